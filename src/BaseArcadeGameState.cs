@@ -1,0 +1,6 @@
+/// <summary>
+/// Common base for arcade minigame states.
+/// </summary>
+public abstract class BaseArcadeGameState : BaseGameState
+{
+}

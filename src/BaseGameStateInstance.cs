@@ -1,0 +1,6 @@
+/// <summary>
+/// Singleton accessor type for BaseGameState.
+/// </summary>
+public class BaseGameStateInstance : UnitySingleton<BaseGameState>
+{
+}

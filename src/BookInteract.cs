@@ -1,0 +1,151 @@
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using HawkNetworking;
+using System.Collections.Generic;
+using GameUI;
+using System.Collections;
+
+[RequireComponent(typeof(ActionEnterExitInteract))]
+public class BookInteract : HawkNetworkBehaviour
+{
+    [SerializeField]
+    private AssetReference bookCanvasPrefab;
+
+    [SerializeField]
+    private Animator bookWorldAnimator;
+
+    /// <summary>
+    /// Both maps are keyed by the local controller and created lazily, so they stay null until a
+    /// local player enters.
+    /// </summary>
+    private Dictionary<PlayerController, GameObject> spawnedUI;
+    private Dictionary<PlayerController, Coroutine> delayUI;
+
+    protected override void NetworkStart(HawkNetworkObject networkObject)
+    {
+        base.NetworkStart(networkObject);
+
+        ActionEnterExitInteract enterExitInteract = GetComponent<ActionEnterExitInteract>();
+        enterExitInteract.onPlayerEntered += OnPlayerEntered;
+        enterExitInteract.onPlayerExited += OnPlayerExited;
+        enterExitInteract.isAllowedToInteract.AddCallback(IsAllowedToInteract);
+    }
+
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+
+        // Book canvases still spawned when this object goes away are hidden and their Addressable
+        // instances released.
+        if(spawnedUI != null)
+        {
+            foreach(var kvp in spawnedUI)
+            {
+                if(kvp.Value)
+                {
+                    UIElement uiElement = kvp.Value.GetComponent<UIElement>();
+                    if(uiElement)
+                    {
+                        uiElement.Hide();
+                    }
+
+                    Addressables.ReleaseInstance(kvp.Value);
+                }
+            }
+        }
+    }
+
+    private void OnPlayerEntered(PlayerController controller)
+    {
+        if (!controller) return;
+
+        if (controller.IsLocal())
+        {
+            if (spawnedUI == null)
+                spawnedUI = new Dictionary<PlayerController, GameObject>();
+            if (delayUI == null)
+                delayUI = new Dictionary<PlayerController, Coroutine>();
+
+            // A local player who re-enters while the delay is still pending does not start a
+            // second spawn.
+            if (!delayUI.ContainsKey(controller))
+            {
+                Coroutine delay = StartCoroutine(DelaySpawnBook(controller));
+                delayUI.Add(controller, delay);
+            }
+        }
+
+        // The world animation runs for any player, while the reading UI is shown only to local
+        // players.
+        if (bookWorldAnimator)
+        {
+            bookWorldAnimator.SetBool("bOpen", true);
+        }
+    }
+
+    private IEnumerator DelaySpawnBook(PlayerController controller)
+    {
+        // The 1.5 second wait gives the world book its opening time before the screen appears.
+        yield return new WaitForSeconds(1.5f);
+
+        PlayerBasedUI playerBasedUI = controller.GetPlayerBasedUI();
+        if (playerBasedUI)
+        {
+            UIPlayerBasedGameplayCanvas bookCanvas = playerBasedUI.GetUIGameplayCanvas();
+            if (bookCanvas)
+            {
+                bookCanvas.CreateAddressable(bookCanvasPrefab, delegate (UIElement x)
+                {
+                    // Add would throw if this controller already had a canvas, and the callback
+                    // could also arrive after the player left.
+                    spawnedUI.Add(controller, x.gameObject);
+                    x.Show();
+                });
+            }
+        }
+
+        delayUI.Remove(controller);
+    }
+
+    private void OnPlayerExited(PlayerController controller)
+    {
+        // The delay map is created together with spawnedUI, so checking spawnedUI covers both
+        // maps.
+        if(spawnedUI != null)
+        {
+            Coroutine delayCoroutine;
+            if (delayUI.TryGetValue(controller, out delayCoroutine))
+            {
+                // Stopping the pending delay keeps a canvas from appearing after the player has
+                // already walked away.
+                StopCoroutine(delayCoroutine);
+                delayUI.Remove(controller);
+            }
+
+            GameObject ui;
+            if (spawnedUI.TryGetValue(controller, out ui))
+            {
+                if (ui)
+                {
+                    UIElement uiElement = ui.GetComponent<UIElement>();
+                    if (uiElement)
+                    {
+                        uiElement.Hide();
+                    }
+                    Addressables.ReleaseInstance(ui);
+                }
+                spawnedUI.Remove(controller);
+            }
+        }
+
+        if (bookWorldAnimator)
+        {
+            bookWorldAnimator.SetBool("bOpen", false);
+        }
+    }
+
+    protected virtual bool IsAllowedToInteract(PlayerController playerController)
+    {
+        return true;
+    }
+}

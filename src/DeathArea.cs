@@ -1,0 +1,19 @@
+using UnityEngine;
+
+/// <summary>
+/// Simple MonoBehavior that kills any living player character that enters its trigger collider.
+/// </summary>
+[DisallowMultipleComponent]
+public class DeathArea : MonoBehaviour
+{
+	private void OnTriggerEnter(Collider other)
+	{
+		// Matches colliders on child objects of a player character too.
+		PlayerCharacter componentElseParent = other.GetComponentElseParent<PlayerCharacter>();
+		if ((bool)componentElseParent && !componentElseParent.IsDead())
+		{
+			// Skipping dead players avoids killing the same character twice.
+			componentElseParent.Kill(1f);
+		}
+	}
+}

@@ -1,0 +1,8 @@
+using Rewired;
+using UnityEngine;
+using UnityEngine.UI;
+
+public abstract class DeveloperMenuBasePlayerController : DeveloperMenuBase
+{
+    
+}

@@ -1,0 +1,8 @@
+using LocationSystem;
+using Rewired;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class DeveloperMenuPlayerController : DeveloperMenuBasePlayerController
+{
+}

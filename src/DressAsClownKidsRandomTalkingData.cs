@@ -1,0 +1,18 @@
+[System.Serializable]
+public class DressAsClownKidsRandomTalkingData
+{
+  [UnityEngine.SerializeField]
+  private PlayerNPCDialog npcDialog;
+  [UnityEngine.SerializeField]
+  private NPCDialogType dialogType = NPCDialogType.Normal;
+  [UnityEngine.SerializeField]
+  private NPCDialogScriptableObject dialog;
+
+  public void Play()
+  {
+    if (!(bool) (UnityEngine.Object) this.npcDialog || !(bool) (UnityEngine.Object) this.dialog)
+      return;
+    // Interrupt-type lines are the only ones that cut off dialog already playing.
+    this.npcDialog.PlayDialog(this.dialog, this.dialogType, this.dialogType == NPCDialogType.Interrupt);
+  }
+}

@@ -1,0 +1,17 @@
+using UnityEngine;
+
+/// <summary>
+/// Placed on child colliders so their collisions reach the Fence on this object or a parent.
+/// </summary>
+[DisallowMultipleComponent]
+public class FenceCollision : MonoBehaviour
+{
+    private void OnCollisionEnter(Collision collision)
+    {
+        Fence fence = base.gameObject.GetComponentElseParent<Fence>();
+        if ((bool)fence)
+        {
+            fence.OnFenceCollisionEnter(collision);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Receives an explosion described by an ExplodeData value.
+/// </summary>
+public interface IExplode
+{
+    void Explode(ExplodeData data);
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Break receives the RockMachine involved.
+/// </summary>
+public interface IRockMachineBreakable
+{
+    void Break(RockMachine rockMachine);
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// The latest road input, plus whether controls are enabled.
+/// </summary>
+public interface IVehicleRoadInput
+{
+    bool IsControlsEnabled();
+    VehicleRoadInput GetLatestInput();
+}

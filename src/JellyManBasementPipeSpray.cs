@@ -1,0 +1,71 @@
+using HawkNetworking;
+using UnityEngine;
+
+public class JellyManBasementPipeSpray : HawkNetworkBehaviour, IWobblySetBool
+{
+	[SerializeField] private BaseParticle baseParticle;
+
+	private byte RPC_CLIENT_SET_IS_ON;
+
+	private bool bOn = false;
+
+	protected override void RegisterRPCs(HawkNetworkObject networkObject)
+	{
+		base.RegisterRPCs(networkObject);
+
+		RPC_CLIENT_SET_IS_ON = networkObject.RegisterRPC(ClientSetIsOn);
+	}
+
+	public void Set(bool bValue)
+	{
+		// Input is inverted: Set(true) turns the spray off. Toggle passes !bOn, which after
+		// inversion keeps the current state.
+		bValue = !bValue;
+
+		if (networkObject == null || !networkObject.IsServer())
+		{
+			return;
+		}
+
+		bool bRequestedCompute = this.bOn == bValue;
+		if (bRequestedCompute)
+		{
+			return;
+		}
+
+		// Buffered so late joiners get the current spray state.
+		networkObject.SendRPC(RPC_CLIENT_SET_IS_ON, true, RPCRecievers.Owner | RPCRecievers.Buffer, bValue);
+	}
+
+	public void Toggle()
+	{
+		Set(!bOn);
+	}
+
+	private void Set_Internal(bool bOn)
+	{
+		this.bOn = bOn;
+
+		if (baseParticle)
+		{
+			if (bOn)
+			{
+				baseParticle.Play();
+			}
+			else
+			{
+				baseParticle.Stop();
+			}
+		}
+	}
+
+	private void ClientSetIsOn(HawkNetReader reader, HawkRPCInfo info)
+	{
+		if (!info.sender.IsHost)
+		{
+			return;
+		}
+
+		Set_Internal(reader.ReadBoolean());
+	}
+}

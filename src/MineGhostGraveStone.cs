@@ -1,0 +1,58 @@
+using UnityEngine;
+
+/// <summary>
+/// A grave stone that the rock machine crushes with the ghost effect; the first grab makes the mine
+/// spooky.
+/// </summary>
+public class MineGhostGraveStone : MineOre, IGrabInteract
+{
+    private bool bSpook;
+
+    public override void Break(RockMachine rockMachine)
+    {
+        if ((bool)rockMachine)
+        {
+            rockMachine.PlayCrushed(RockMachineCrush.Ghost);
+        }
+    }
+
+    public bool IsGrabable()
+    {
+        return true;
+    }
+
+    public void OnPlayerArmGrab(PlayerCharacter character, RagdollHandJoint handJoint)
+    {
+        // bSpook limits this to the first grab by this instance.
+        if (!bSpook)
+        {
+            bSpook = true;
+            // includeInactive also reaches lights on disabled objects.
+            MineLight[] array = Object.FindObjectsOfType<MineLight>(includeInactive: true);
+            foreach (MineLight mineLight in array)
+            {
+                // SetSpooky sends only on the server, so on clients this call changes nothing.
+                mineLight.SetSpooky(bSpooky: true);
+            }
+            MineAmbience mineAmbience = Object.FindObjectOfType<MineAmbience>();
+            if ((bool)mineAmbience)
+            {
+                mineAmbience.SetSecret(bSecret: true);
+            }
+            MinerJobMission minerJobMission = Object.FindObjectOfType<MinerJobMission>();
+            if ((bool)minerJobMission)
+            {
+                minerJobMission.OnServerGhostRockGrabbed();
+            }
+            MineArea mineArea = Object.FindObjectOfType<MineArea>();
+            if ((bool)mineArea)
+            {
+                mineArea.OnGhostRockGrabbed();
+            }
+        }
+    }
+
+    public void OnPlayerArmRelease(PlayerCharacter character, RagdollHandJoint handJoint)
+    {
+    }
+}

@@ -1,0 +1,134 @@
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.Assertions;
+using UnityEngine.Networking;
+using UnityEngine.Rendering;
+using UnityEngine.Serialization;
+
+/// <summary>
+/// Plays a dialog cutscene for the local players whenever all requirements hold, and applies the
+/// var setters afterwards.
+/// </summary>
+public class MissionCommonComponentSimpleCutscene : MonoBehaviour
+{
+    [SerializeField]
+    private MissionCommonComponentRequirement[] requirements;
+
+    [SerializeField]
+    private MissionDialogScriptableObject missionDialog;
+
+    [SerializeField]
+    private MissionCommonVarSetter[] completedCutsceneVarSet;
+
+    private Coroutine cutsceneCoroutine;
+
+    List<PlayerController> cacheLocalPlayers = new List<PlayerController>();
+
+    private void OnEnable()
+    {
+        //  Setup variables
+        if (requirements != null)
+        {
+            for (int i = 0; i < requirements.Length; i++)
+            {
+                requirements[i].SetupVariableChangeCallback(OnVariableChanged);
+            }
+        }
+    }
+
+    private void OnDisable()
+    {
+        if (requirements != null)
+        {
+            for (int i = 0; i < requirements.Length; i++)
+            {
+                requirements[i].UnsetupVariableChangeCallback(OnVariableChanged);
+            }
+        }
+    }
+
+    void OnVariableChanged(WorldMissionCommon mission, string variableGUIDStr, int variableValue)
+    {
+        Check();
+    }
+
+    /// <summary>
+    /// At most one cutscene runs at a time; losing the requirements stops a running one.
+    /// </summary>
+    void Check()
+    {
+        if (IsRequirementsMet())
+        {
+            if (cutsceneCoroutine == null)
+            {
+                cutsceneCoroutine = StartCoroutine(Cutscene());
+            }
+        }
+        else
+        {
+            if (cutsceneCoroutine != null)
+            {
+                // Stopping here skips EndCutscene, so the manager is not told the cutscene ended.
+                StopCoroutine(cutsceneCoroutine);
+                cutsceneCoroutine = null;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Retries every 3 seconds until at least one local player existed for a pass; StartCutscene
+    /// and EndCutscene are called even on an empty pass.
+    /// </summary>
+    IEnumerator Cutscene()
+    {
+        do
+        {
+
+            cacheLocalPlayers.Clear();
+
+            UnitySingleton<GameInstance>.Instance.GetLocalPlayerControllersNonAlloc(cacheLocalPlayers);
+
+            UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, cacheLocalPlayers);
+
+            if (cacheLocalPlayers.Count > 0)
+            {
+                yield return missionDialog.PlayDialogLocally(cacheLocalPlayers);
+
+                if (completedCutsceneVarSet != null && cacheLocalPlayers.Count > 0)
+                {
+                    for (int i = 0; i < completedCutsceneVarSet.Length; i++)
+                    {
+                        completedCutsceneVarSet[i].Apply();
+                    }
+                }
+            }
+
+            UnitySingleton<WorldMissionManager>.Instance.EndCutscene(this, cacheLocalPlayers);
+
+            //If for some reason there are no local players wait and try to cutscene again
+            yield return new WaitForSeconds(3f);
+        }
+        while (cacheLocalPlayers.Count == 0);
+
+        // Cleared so the next Check can start a new cutscene.
+        cutsceneCoroutine = null;
+    }
+
+    bool IsRequirementsMet()
+    {
+        if (requirements != null)
+        {
+            for (int i = 0; i < requirements.Length; i++)
+            {
+                if (!requirements[i].IsRequirementsMet())
+                {
+                    return false;
+                }
+            }
+        }
+
+        return true;
+    }
+}

@@ -1,0 +1,243 @@
+using HawkNetworking;
+using UnityEngine;
+
+// Token: 0x020003B1 RID: 945
+[RequireComponent(typeof(ConfigurableJoint))]
+public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
+{
+	// Token: 0x060012B1 RID: 4785 RVA: 0x0003E5CC File Offset: 0x0003C7CC
+	protected override void Awake()
+	{
+		base.Awake();
+		this.spaceHopper = base.GetComponent<PlayerSpaceHopper>();
+		// Drive strength follows whether a driver is present, so the joint stiffens on entry and
+		// relaxes on exit.
+		this.spaceHopper.onPlayerDriverChanged += this.OnDriverChanged;
+		this.startRotation = base.transform.localRotation;
+		this.joint = base.GetComponent<ConfigurableJoint>();
+		if (this.joint)
+		{
+			// The joint is configured in local space with up and right as its axes, so target
+			// rotations are relative to the rotation captured at Awake.
+			this.joint.rotationDriveMode = RotationDriveMode.XYAndZ;
+			this.joint.configuredInWorldSpace = false;
+			this.joint.swapBodies = true;
+			this.joint.axis = Vector3.up;
+			this.joint.secondaryAxis = Vector3.right;
+			this.SetTargetRotation(false);
+		}
+		// Every layer except the two water layers, so the ground probe never bounces off water.
+		this.collideMask = ~LayerMask.GetMask(new string[]
+		{
+			"Water",
+			"WaterCollide"
+		});
+	}
+
+	// Token: 0x060012B2 RID: 4786 RVA: 0x0003E67C File Offset: 0x0003C87C
+	protected override void Start()
+	{
+		base.Start();
+		this.spaceHopperSpace = this.spaceHopper.GetPlayerSpaceHopperSound();
+	}
+
+	// Token: 0x060012B3 RID: 4787 RVA: 0x0003E695 File Offset: 0x0003C895
+	private void OnDriverChanged(ActionEnterExitInteract actionInteract, PlayerController previousDriver, PlayerController currentDriver)
+	{
+		this.SetTargetRotation(currentDriver);
+	}
+
+	// Token: 0x060012B4 RID: 4788 RVA: 0x0003E6A0 File Offset: 0x0003C8A0
+	protected override void FixedUpdate_Special()
+	{
+		// Nothing simulates until the network object exists; only the server drives movement, and
+		// only while a driver is seated.
+		if (this.networkObject == null)
+		{
+			return;
+		}
+		if (this.networkObject.IsServer() && this.spaceHopper.GetDriverPlayerController())
+		{
+			PlayerSpaceHopperInput playerSpaceHopperInput = this.spaceHopper.GetPlayerSpaceHopperInput();
+			if (playerSpaceHopperInput)
+			{
+				this.SimulateMovement(playerSpaceHopperInput.GetLatestInput());
+			}
+		}
+		base.FixedUpdate_Special();
+	}
+
+	// Token: 0x060012B5 RID: 4789 RVA: 0x0003E6FC File Offset: 0x0003C8FC
+	private void SimulateMovement(SpaceHopperInput input)
+	{
+		if (!this.rigidbody || !this.joint)
+		{
+			return;
+		}
+		this.previousInput = input;
+		// Yaw from the camera angle; its inverse becomes the joint target so the hopper turns to
+		// face the camera direction.
+		Quaternion quaternion = Quaternion.AngleAxis(input.cameraY, Vector3.up);
+		Vector3 velocity = (input.vertical * base.transform.forward + input.horizontal * base.transform.right) * 10f;
+		// Horizontal speed comes from input at 10 units per second while vertical speed is kept,
+		// so steering never cancels a fall or a bounce.
+		velocity.y = this.rigidbody.velocity.y;
+		RaycastHit raycastHit;
+		// A bounce needs 0.5 s since the last one, solid non-trigger ground within 1 unit below,
+		// and no trampoline, which handles its own bounce.
+		if (Time.time - this.time >= 0.5f && Physics.Raycast(base.transform.position, Vector3.down, out raycastHit, 10f, this.collideMask) && !raycastHit.collider.GetComponentElseParent<Trampoline>() && raycastHit.distance <= 1f && !raycastHit.collider.isTrigger)
+		{
+			this.time = Time.time;
+			velocity.y = this.GetBounceValue(input.bJump);
+			this.OnBounce(velocity.y);
+		}
+		this.rigidbody.velocity = velocity;
+		this.joint.SetTargetRotationLocal(Quaternion.identity * Quaternion.Inverse(quaternion), this.startRotation);
+	}
+
+	// Token: 0x060012B6 RID: 4790 RVA: 0x0003E84C File Offset: 0x0003CA4C
+	protected override void OnCollisionEnter(Collision collision)
+	{
+		base.OnCollisionEnter(collision);
+		// Collision bounces share the 0.5 s cooldown with the ground probe, so one landing cannot
+		// bounce twice.
+		if (collision.gameObject.GetComponentElseParent<Trampoline>())
+		{
+			return;
+		}
+		if (!this.spaceHopper)
+		{
+			return;
+		}
+		if (!this.spaceHopper.GetDriverPlayerController())
+		{
+			return;
+		}
+		if (Time.time - this.time < 0.5f)
+		{
+			return;
+		}
+		// Only impulses pointing mostly upward count; a dot below 0.8 means a side or ceiling hit.
+		if (Vector3.Dot(collision.impulse, Vector3.up) < 0.8f)
+		{
+			return;
+		}
+		this.time = Time.time;
+		Vector3 velocity = this.rigidbody.velocity;
+		velocity.y = this.GetBounceValue(this.previousInput.bJump);
+		this.rigidbody.velocity = velocity;
+		this.OnBounce(velocity.y);
+	}
+
+	// Token: 0x060012B7 RID: 4791 RVA: 0x0003E8FC File Offset: 0x0003CAFC
+	private void OnBounce(float up)
+	{
+		if (!this.spaceHopperSpace)
+		{
+			return;
+		}
+		// With a minimum of 50, or 100 when jump is held, a result of 100 or more plays the big
+		// bounce sound.
+		this.spaceHopperSpace.Bounce(up >= 100f);
+	}
+
+	// Token: 0x060012B8 RID: 4792 RVA: 0x0003E918 File Offset: 0x0003CB18
+	private float GetBounceValue(bool bBounceHigher)
+	{
+		// Bounce is nine times the stored vertical speed, at least 50 or 100 when jump is held;
+		// falling at 8 gives 72, at 3 gives 27 raised to 50.
+		float num = 50f * (bBounceHigher ? 2f : 1f);
+		float num2 = Mathf.Abs(this.previousVelocity.y * 9f);
+		if (num2 < num)
+		{
+			num2 = num;
+		}
+		return num2;
+	}
+
+	// Token: 0x060012B9 RID: 4793 RVA: 0x0003E958 File Offset: 0x0003CB58
+	private void SetTargetRotation(bool bTarget)
+	{
+		// While driven, both angular drives pull at 20000 to hold the yaw target; otherwise X is
+		// free and only YZ pulls at 10000.
+		if (bTarget)
+		{
+			JointDrive drive = default(JointDrive);
+			drive.positionSpring = 20000f;
+			drive.positionDamper = 0f;
+			drive.maximumForce = float.PositiveInfinity;
+			this.joint.angularXDrive = drive;
+			this.joint.angularYZDrive = drive;
+			return;
+		}
+		this.joint.angularXDrive = default(JointDrive);
+		this.joint.angularYZDrive = new JointDrive
+		{
+			positionSpring = 10000f,
+			positionDamper = 0f,
+			maximumForce = float.PositiveInfinity
+		};
+	}
+
+	// Token: 0x060012BA RID: 4794 RVA: 0x0003E9F9 File Offset: 0x0003CBF9
+	protected override void OnVehicleEnabledChanged(bool bVehicleEnabled)
+	{
+		base.OnVehicleEnabledChanged(bVehicleEnabled);
+		if (this.rigidbody)
+		{
+			if (bVehicleEnabled)
+			{
+				// Continuous detection while enabled keeps fast bounces from passing through
+				// colliders; discrete is cheaper when idle.
+				this.rigidbody.collisionDetectionMode = CollisionDetectionMode.Continuous;
+				return;
+			}
+			this.rigidbody.collisionDetectionMode = CollisionDetectionMode.Discrete;
+		}
+	}
+
+	// Token: 0x04000F94 RID: 3988
+	private const float OffSpringStrength = 10000f;
+
+	// Token: 0x04000F95 RID: 3989
+	private const float OnSpringStrength = 20000f;
+
+	// Token: 0x04000F96 RID: 3990
+	private const float SpringDamp = 0f;
+
+	// Token: 0x04000F97 RID: 3991
+	private const float MinBounce = 50f;
+
+	// Token: 0x04000F98 RID: 3992
+	private const float ReduceBounce = 9f;
+
+	// Token: 0x04000F99 RID: 3993
+	private const float TimeTillNextBounce = 0.5f;
+
+	// Token: 0x04000F9A RID: 3994
+	private const float Speed = 10f;
+
+	// Token: 0x04000F9B RID: 3995
+	private const float Distance = 1f;
+
+	// Token: 0x04000F9C RID: 3996
+	private PlayerSpaceHopper spaceHopper;
+
+	// Token: 0x04000F9D RID: 3997
+	private PlayerSpaceHopperSound spaceHopperSpace;
+
+	// Token: 0x04000F9E RID: 3998
+	private ConfigurableJoint joint;
+
+	// Token: 0x04000F9F RID: 3999
+	private Quaternion startRotation;
+
+	// Token: 0x04000FA0 RID: 4000
+	private LayerMask collideMask;
+
+	// Token: 0x04000FA1 RID: 4001
+	private float time;
+
+	// Token: 0x04000FA2 RID: 4002
+	private SpaceHopperInput previousInput;
+}

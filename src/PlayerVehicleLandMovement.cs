@@ -1,0 +1,6 @@
+using UnityEngine;
+
+// Token: 0x020003A9 RID: 937
+public abstract class PlayerVehicleLandMovement : PlayerVehicleMovement
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Marker class for vehicles that travel on water.
+/// </summary>
+public class PlayerVehicleSea : PlayerVehicle, IVehicleSea
+{
+}

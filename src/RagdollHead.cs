@@ -1,0 +1,7 @@
+using UnityEngine;
+
+/// <summary>
+/// Marker component for the head bone.
+/// </summary>
+[DisallowMultipleComponent]
+public class RagdollHead : MonoBehaviour {}

@@ -1,0 +1,9 @@
+/// <summary>
+/// Three brake light levels, ordered from unlit to brightest.
+/// </summary>
+public enum RoadVehicleBrakeLight
+{
+    Off,
+    Dim,
+    Full,
+}

@@ -1,0 +1,29 @@
+using UnityEngine;
+
+/// <summary>
+/// Adds an animation and a splash particle to the normal bounce sound.
+/// </summary>
+public class SpongeTrampoline : Trampoline
+{
+	[SerializeField]
+	private Animator animator;
+
+	[SerializeField]
+	private BaseParticle splashParticlePrefab;
+
+	[SerializeField]
+	private Transform splashParticleTransform;
+
+	protected override void PlayBounceSound_Internal()
+	{
+		base.PlayBounceSound_Internal();
+		if ((bool)animator)
+		{
+			animator.SetTrigger("tBounce");
+		}
+		if ((bool)splashParticleTransform && (bool)splashParticlePrefab)
+		{
+			UnitySingleton<ParticleManager>.Instance.PopPlayPush(splashParticlePrefab, splashParticleTransform.position, splashParticleTransform.rotation, 1f, SoundRoom.None);
+		}
+	}
+}

@@ -1,0 +1,6 @@
+using HawkNetworking;
+using UnityEngine;
+
+public class TaxiJobDispensor : JobDispensor<TaxiJobMission>
+{
+}

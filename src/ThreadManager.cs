@@ -1,0 +1,81 @@
+using System.Collections.Generic;
+using System.Threading;
+using UnityEngine;
+
+/// <summary>
+/// Runs queued actions in order on one background thread, off Unity's main thread, so actions must
+/// avoid main-thread-only Unity APIs.
+/// </summary>
+[UnitySingleton(UnitySingletonAttribute.Type.SingletonPersists, false, "", false, true)]
+public class ThreadManager : UnitySingleton<ThreadManager>
+{
+    object threadLock = new object();
+    private Thread thread;
+
+    private List<System.Action> actions = new List<System.Action>();
+
+    private void Start()
+    {
+        thread = new Thread(RunThread);
+        thread?.Start();
+    }
+
+    private void OnDestroy()
+    {
+        if (thread != null && thread.IsAlive)
+        {
+            thread.Abort();
+        }
+    }
+
+    private void RunThread()
+    {
+        List<System.Action> newActions = new List<System.Action>();
+        while (true)
+        {
+            lock (threadLock)
+            {
+                if (actions.Count == 0)
+                {
+                    // Wait releases the lock until Run pulses. The loop then takes everything
+                    // queued so far.
+                    Monitor.Wait(threadLock);
+                }
+
+                // The queue is copied under the lock and run after the lock is released, so Run
+                // never blocks on a slow action.
+                newActions.AddRange(actions);
+                actions.Clear();
+            }
+
+            foreach (System.Action action in newActions)
+            {
+                action?.Invoke();
+            }
+
+            newActions.Clear();
+        }
+    }
+
+    /// <summary>
+    /// Outside play mode, or with no instance, the action is dropped and never runs.
+    /// </summary>
+    public static void Run(System.Action action)
+    {
+        if (!Application.isPlaying)
+        {
+            return; // Unity freaks out if we try to run an action while edit editing
+        }
+
+        if (ThreadManager.Instance)
+        {
+            ThreadManager r = GetRawInstance();
+
+            lock (r.threadLock)
+            {
+                r.actions.Add(action);
+                Monitor.Pulse(r.threadLock);
+            }
+        }
+    }
+}

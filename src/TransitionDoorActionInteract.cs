@@ -1,0 +1,54 @@
+/// <summary>
+/// Interact target for a TransitionDoor on the same object. When entry is not allowed, a configured
+/// dialog explains why.
+/// </summary>
+public class TransitionDoorActionInteract : ActionInteract
+{
+  [UnityEngine.SerializeField]
+  private MissionDialogScriptableObject nonInteractableDialog;
+  /// <summary>
+  /// With no delegates bound, the result depends on HawkFuncBool's empty behaviour.
+  /// </summary>
+  public HawkFuncBool<PlayerController> isInteractable = new HawkFuncBool<PlayerController>();
+
+  protected override void OnInteract(PlayerController playerController)
+  {
+    if (this.IsAllowedToEnter(playerController))
+    {
+      TransitionDoor component = this.GetComponent<TransitionDoor>();
+      if (!(bool) (UnityEngine.Object) component)
+        return;
+      component.RequestEnter(playerController);
+    }
+    else
+    {
+      if (!(bool) (UnityEngine.Object) this.nonInteractableDialog)
+        return;
+      this.StartCoroutine(this.Dialog(playerController, this.nonInteractableDialog));
+    }
+  }
+
+  private System.Collections.IEnumerator Dialog(
+    PlayerController controller,
+    MissionDialogScriptableObject dialog)
+  {
+    WorldMissionManager instance = UnitySingleton<WorldMissionManager>.Instance;
+    TransitionDoorActionInteract missionUiTrigger = this;
+    System.Collections.Generic.List<PlayerController> players = new System.Collections.Generic.List<PlayerController>();
+    players.Add(controller);
+    yield return (object) instance.PlaySimpleCutscene((object) missionUiTrigger, players, null, dialog);
+  }
+
+  protected virtual bool IsAllowedToEnter(PlayerController playerController)
+  {
+    return this.isInteractable.Invoke(playerController);
+  }
+
+  public override bool IsAvaliableToEnter(PlayerController playerController)
+  {
+    if (!base.IsAvaliableToEnter(playerController) || UnitySingleton<WorldMissionManager>.Instance.IsPlayingCutscene(playerController))
+      return false;
+    // A door with a refusal dialog stays available, so the player can still get the explanation.
+    return (bool) (UnityEngine.Object) this.nonInteractableDialog || this.isInteractable.Invoke(playerController);
+  }
+}

@@ -1,0 +1,5 @@
+#define DEVELOPER_UI
+
+public class UIPlayerBasedDeveloperCanvas : UIPlayerBasedCanvas
+{
+}

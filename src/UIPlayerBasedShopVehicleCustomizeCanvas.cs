@@ -1,0 +1,293 @@
+using Rewired;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// Colour picker that edits a vehicle colour through hue, saturation and value sliders, each in the
+/// 0 to 1 range.
+/// </summary>
+public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
+{
+	[Header("Sliders")]
+	[SerializeField]
+	private Slider hueSlider;
+
+	[SerializeField]
+	private Slider saturationSlider;
+
+	[SerializeField]
+	private Slider valueSlider;
+
+	[SerializeField]
+	private RawImage hueSliderBackground;
+
+	[SerializeField]
+	private RawImage saturationSliderBackground;
+
+	[SerializeField]
+	private RawImage valueSliderBackground;
+
+	[Header("Buttons")]
+	[SerializeField]
+	private Button buyButton;
+
+	[SerializeField]
+	private Button cancelButton;
+
+	[Header("Utils")]
+	[SerializeField]
+	private TextMeshProUGUI priceText;
+
+	private Texture2D saturationTexture;
+
+	private VehicleCustomizeShopDisplay customizeDisplay;
+
+	protected override void Awake()
+	{
+		// This calls the base Start, not the base Awake.
+		base.Start();
+		if ((bool)hueSliderBackground)
+		{
+			hueSliderBackground.texture = CreateHueTexture();
+		}
+		if ((bool)valueSliderBackground)
+		{
+			valueSliderBackground.texture = CreateValueTexture();
+		}
+		// The saturation gradient depends on the current hue, so it must be built before any
+		// slider event fires.
+		SetSaturationColour(GetHueColour());
+		if ((bool)hueSlider)
+		{
+			hueSlider.onValueChanged.AddListener(OnHueSliderChanged);
+		}
+		if ((bool)saturationSlider)
+		{
+			saturationSlider.onValueChanged.AddListener(OnSaturationSliderChanged);
+		}
+		if ((bool)valueSlider)
+		{
+			valueSlider.onValueChanged.AddListener(OnValueSliderChanged);
+		}
+		if ((bool)buyButton)
+		{
+			buyButton.onClick.AddListener(Buy);
+		}
+		if ((bool)cancelButton)
+		{
+			cancelButton.onClick.AddListener(Cancel);
+		}
+	}
+
+	private void OnValueSliderChanged(float value)
+	{
+		OnColourChanged();
+	}
+
+	private void OnSaturationSliderChanged(float saturation)
+	{
+		OnColourChanged();
+	}
+
+	private void OnHueSliderChanged(float hue)
+	{
+		// Only a hue change alters the saturation gradient's end colour; saturation and value
+		// changes reuse it.
+		SetSaturationColour(GetHueColour());
+		OnColourChanged();
+	}
+
+	private void OnColourChanged()
+	{
+		if ((bool)customizeDisplay)
+		{
+			customizeDisplay.SetColour(GetHSVColour());
+		}
+	}
+
+	public void Show(VehicleCustomizeShopDisplay customizeDisplay)
+	{
+		if (!customizeDisplay)
+		{
+			return;
+		}
+		this.customizeDisplay = customizeDisplay;
+		SetCursorVisible(visible: true);
+		SetGameplayInputEnabled(enable: false);
+		// Sets the sliders before storing the display would matter: the slider callbacks push the
+		// colour back to the display, which is already assigned here.
+		SetColour(customizeDisplay.GetColour());
+		if ((bool)priceText)
+		{
+			priceText.text = "$" + customizeDisplay.GetCost().ToString();
+		}
+		Show();
+	}
+
+	public void Hide(VehicleCustomizeShopDisplay customizeDisplay)
+	{
+		this.customizeDisplay = null;
+		SetCursorVisible(visible: false);
+		SetGameplayInputEnabled(enable: true);
+		Hide();
+	}
+
+	public override void Show()
+	{
+		base.Show();
+		UIPlayerBasedGameplayCanvas uIGameplayCanvas = playerBasedUI.GetUIGameplayCanvas();
+		if ((bool)uIGameplayCanvas)
+		{
+			UIPlayerBasedGameplayGenericCanvas genericCanvas = uIGameplayCanvas.GetGenericCanvas();
+			if ((bool)genericCanvas)
+			{
+				genericCanvas.ShowMoney(this);
+			}
+		}
+		if ((bool)playerController)
+		{
+			playerController.SetMinimapVisible(visible: false);
+			PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
+			if ((bool)playerControllerInputHint)
+			{
+				playerControllerInputHint.HideInputHints(this);
+			}
+		}
+	}
+
+	public override void Hide()
+	{
+		base.Hide();
+		UIPlayerBasedGameplayCanvas uIGameplayCanvas = playerBasedUI.GetUIGameplayCanvas();
+		if ((bool)uIGameplayCanvas)
+		{
+			UIPlayerBasedGameplayGenericCanvas genericCanvas = uIGameplayCanvas.GetGenericCanvas();
+			if ((bool)genericCanvas)
+			{
+				genericCanvas.HideMoney(this);
+			}
+		}
+		if ((bool)playerController)
+		{
+			playerController.SetMinimapVisible(visible: true);
+			PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
+			if ((bool)playerControllerInputHint)
+			{
+				playerControllerInputHint.ShowInputHints(this);
+			}
+		}
+	}
+
+	private void Cancel()
+	{
+		if ((bool)customizeDisplay)
+		{
+			customizeDisplay.Cancel(GetPlayerController());
+		}
+	}
+
+	private void Buy()
+	{
+		if ((bool)customizeDisplay)
+		{
+			customizeDisplay.Buy(GetPlayerController());
+		}
+	}
+
+	private Texture2D CreateHueTexture()
+	{
+		// Seven stops spread evenly along the texture's width. Red appears at both ends, so slider
+		// values 0 and 1 show the same hue, matching HSVToRGB.
+		Color[] array = new Color[7]
+		{
+			new Color(1f, 0f, 0f),
+			new Color(1f, 1f, 0f),
+			new Color(0f, 1f, 0f),
+			new Color(0f, 1f, 1f),
+			new Color(0f, 0f, 1f),
+			new Color(1f, 0f, 1f),
+			new Color(1f, 0f, 0f)
+		};
+		Texture2D texture2D = new Texture2D(array.Length, 1);
+		texture2D.name = "HueTexture";
+		texture2D.SetPixels(array);
+		texture2D.wrapMode = TextureWrapMode.Clamp;
+		texture2D.Apply();
+		return texture2D;
+	}
+
+	private Texture2D CreateValueTexture()
+	{
+		Color[] array = new Color[2] { Color.black, Color.white };
+		Texture2D texture2D = new Texture2D(array.Length, 1);
+		texture2D.name = "ValueTexture";
+		texture2D.SetPixels(array);
+		texture2D.wrapMode = TextureWrapMode.Clamp;
+		texture2D.Apply();
+		return texture2D;
+	}
+
+	private void SetSaturationColour(Color hueColor)
+	{
+		if (saturationTexture == null)
+		{
+			// Created once and rewritten on every hue change instead of allocating a new texture
+			// each time.
+			saturationTexture = new Texture2D(2, 1);
+			saturationTexture.name = "SaturationTexture";
+		}
+		Color[] colors = new Color[2]
+		{
+			Color.white,
+			hueColor
+		};
+		if ((bool)saturationTexture)
+		{
+			saturationTexture.SetPixels(colors);
+			saturationTexture.wrapMode = TextureWrapMode.Clamp;
+			saturationTexture.Apply();
+		}
+		if ((bool)saturationSliderBackground)
+		{
+			saturationSliderBackground.texture = saturationTexture;
+		}
+	}
+
+	public Color GetHueColour()
+	{
+		if (hueSlider != null)
+		{
+			return Color.HSVToRGB(hueSlider.value, 1f, 1f);
+		}
+		return Color.white;
+	}
+
+	public Color GetHSVColour()
+	{
+		if (hueSlider != null && saturationSlider != null && valueSlider != null)
+		{
+			return Color.HSVToRGB(hueSlider.value, saturationSlider.value, valueSlider.value);
+		}
+		return Color.white;
+	}
+
+	public void SetColour(Color color)
+	{
+		// For greys, RGBToHSV gives a hue of 0, so the hue slider jumps to red when the saturation
+		// is 0.
+		Color.RGBToHSV(color, out var H, out var S, out var V);
+		if ((bool)hueSlider)
+		{
+			hueSlider.value = H;
+		}
+		if ((bool)saturationSlider)
+		{
+			saturationSlider.value = S;
+		}
+		if ((bool)valueSlider)
+		{
+			valueSlider.value = V;
+		}
+	}
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Singleton access for the save system canvas.
+/// </summary>
+public class UISaveSystemCanvasInstance : UnitySingleton<UISaveSystemCanvas>
+{
+}

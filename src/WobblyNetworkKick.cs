@@ -1,0 +1,7 @@
+/// <summary>
+/// Reason sent to a client that is removed from the session.
+/// </summary>
+public enum WobblyNetworkKick
+{
+    Kicked,
+}
