@@ -1,69 +1,201 @@
-// Stand-in for UnityEngine.Component, Behaviour and MonoBehaviour: SKELETON, signatures only; filled in by the engine stand-in work.
+// Stand-in for UnityEngine.Component, Behaviour and MonoBehaviour (the engine is not here): a component's
+// object and transform, enabled with OnEnable/OnDisable, and MonoBehaviour's coroutines and Invoke; the messages
+// (Awake, Start, Update...) are found by reflection and called by the frame loop in StandIn/Engine.cs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
     public partial class Component : Object
     {
-        public GameObject gameObject => throw new NotImplementedException();
-        public Transform transform => throw new NotImplementedException();
+        // The object a component is being created for: read by the constructor, so that it is known in Awake.
+        [ThreadStatic] internal static GameObject s_Constructing;
+        internal GameObject m_GameObject;
+
+        public Component()
+        {
+            m_GameObject = s_Constructing;
+            s_Constructing = null;
+        }
+
+        public GameObject gameObject => m_GameObject;
+        public Transform transform => m_GameObject?.m_Transform;
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string tag) => gameObject.CompareTag(tag);
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
+        public Component GetComponent(string type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
+        public bool TryGetComponent(Type type, out Component component) => gameObject.TryGetComponent(type, out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
+        public Component[] GetComponents(Type type) => gameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
+        public Component GetComponentInChildren(Type type) => gameObject.GetComponentInChildren(type);
+        public Component GetComponentInChildren(Type type, bool includeInactive) => gameObject.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(List<T> results) => gameObject.GetComponentsInChildren(results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
+        public Component[] GetComponentsInChildren(Type type) => gameObject.GetComponentsInChildren(type);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
+        public Component GetComponentInParent(Type type) => gameObject.GetComponentInParent(type);
         public T[] GetComponentsInParent<T>() => gameObject.GetComponentsInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive) => gameObject.GetComponentsInParent<T>(includeInactive);
+        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInParent(includeInactive, results);
         public void SendMessage(string methodName) => gameObject.SendMessage(methodName);
+        public void SendMessage(string methodName, object value) => gameObject.SendMessage(methodName, value);
+        public void SendMessage(string methodName, SendMessageOptions options) => gameObject.SendMessage(methodName, options);
+        public void SendMessage(string methodName, object value, SendMessageOptions options) => gameObject.SendMessage(methodName, value, options);
+        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => gameObject.SendMessageUpwards(methodName, value, options);
+        public void BroadcastMessage(string methodName) => gameObject.BroadcastMessage(methodName);
+        public void BroadcastMessage(string methodName, object parameter) => gameObject.BroadcastMessage(methodName, parameter);
+        public void BroadcastMessage(string methodName, SendMessageOptions options) => gameObject.BroadcastMessage(methodName, options);
+        public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options) => gameObject.BroadcastMessage(methodName, parameter, options);
     }
 
     public partial class Behaviour : Component
     {
-        public bool enabled { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public bool isActiveAndEnabled => throw new NotImplementedException();
+        internal bool m_Enabled = true;
+
+        public bool enabled
+        {
+            get => m_Enabled;
+            set
+            {
+                if (m_Enabled == value)
+                    return;
+                m_Enabled = value;
+                if (this is MonoBehaviour mb && !m_Destroyed && m_GameObject != null && m_GameObject.activeInHierarchy)
+                {
+                    if (value)
+                        mb.Activate();
+                    else
+                        mb.Deactivate(false);
+                }
+            }
+        }
+
+        public bool isActiveAndEnabled => this is MonoBehaviour mb ? mb.m_EnabledState : m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy;
     }
 
     public partial class MonoBehaviour : Behaviour
     {
-        public Coroutine StartCoroutine(IEnumerator routine) => throw new NotImplementedException();
-        public Coroutine StartCoroutine(string methodName) => throw new NotImplementedException();
-        public void StopCoroutine(Coroutine routine) => throw new NotImplementedException();
-        public void StopCoroutine(IEnumerator routine) => throw new NotImplementedException();
-        public void StopCoroutine(string methodName) => throw new NotImplementedException();
-        public void StopAllCoroutines() => throw new NotImplementedException();
-        public void Invoke(string methodName, float time) => throw new NotImplementedException();
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => throw new NotImplementedException();
-        public void CancelInvoke() => throw new NotImplementedException();
-        public void CancelInvoke(string methodName) => throw new NotImplementedException();
-        public bool IsInvoking(string methodName) => throw new NotImplementedException();
+        internal bool m_Awoken;
+        internal bool m_EnabledState;
+        internal bool m_Started;
+        internal bool m_StartQueued;
+        internal int m_Sequence;
+        internal Messages m_Messages;
+        internal readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
+        internal readonly List<Engine.InvokeEntry> m_Invokes = new List<Engine.InvokeEntry>();
+
+        public bool useGUILayout { get; set; } = true;
+
+        // Called when the object becomes active in the hierarchy or the behaviour is enabled: Awake once, then OnEnable.
+        internal void Activate()
+        {
+            if (m_Destroyed)
+                return;
+            Messages msg = m_Messages ??= Messages.For(GetType());
+            if (!m_Awoken)
+            {
+                m_Awoken = true;
+                Messages.Call(msg.Awake, this, null);
+                if (m_Destroyed || m_GameObject == null || !m_GameObject.activeInHierarchy)
+                    return;
+            }
+            if (m_Enabled && !m_EnabledState)
+            {
+                m_EnabledState = true;
+                Messages.Call(msg.OnEnable, this, null);
+                if (!m_Started && !m_StartQueued && m_EnabledState)
+                    Engine.QueueStart(this);
+            }
+        }
+
+        internal void Deactivate(bool objectDeactivated)
+        {
+            if (objectDeactivated)
+                StopAllCoroutines();
+            if (!m_EnabledState)
+                return;
+            m_EnabledState = false;
+            Messages.Call((m_Messages ??= Messages.For(GetType())).OnDisable, this, null);
+        }
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null)
+                throw new NullReferenceException("routine is null");
+            if (m_Destroyed || m_GameObject == null || !m_GameObject.activeInHierarchy)
+            {
+                Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
+                return null;
+            }
+            return Engine.StartCoroutine(this, routine);
+        }
+
+        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
+
+        public Coroutine StartCoroutine(string methodName, object value)
+        {
+            MethodInfo m = Messages.FindMethod(GetType(), methodName, value);
+            if (m == null || !typeof(IEnumerator).IsAssignableFrom(m.ReturnType))
+            {
+                Debug.LogError("Coroutine '" + methodName + "' couldn't be started!");
+                return null;
+            }
+            var routine = (IEnumerator)m.Invoke(this, m.GetParameters().Length == 0 ? null : new[] { value });
+            Coroutine c = StartCoroutine(routine);
+            if (c != null)
+                c.m_MethodName = methodName;
+            return c;
+        }
+
+        public void StopCoroutine(Coroutine routine)
+        {
+            if (routine != null && routine.m_Owner == this)
+                routine.Stop();
+        }
+
+        public void StopCoroutine(IEnumerator routine)
+        {
+            foreach (Coroutine c in m_Coroutines.ToArray())
+            {
+                if (c.m_Root == routine)
+                    c.Stop();
+            }
+        }
+
+        public void StopCoroutine(string methodName)
+        {
+            foreach (Coroutine c in m_Coroutines.ToArray())
+            {
+                if (c.m_MethodName == methodName)
+                    c.Stop();
+            }
+        }
+
+        public void StopAllCoroutines()
+        {
+            foreach (Coroutine c in m_Coroutines.ToArray())
+                c.Stop();
+        }
+
+        public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time, -1f);
+        public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.AddInvoke(this, methodName, time, repeatRate);
+        public void CancelInvoke() => m_Invokes.Clear();
+        public void CancelInvoke(string methodName) => m_Invokes.RemoveAll(e => e.Method == methodName);
+        public bool IsInvoking() => m_Invokes.Count > 0;
+        public bool IsInvoking(string methodName) => m_Invokes.Exists(e => e.Method == methodName);
         public static void print(object message) => Debug.Log(message);
-    }
-
-    public sealed partial class Coroutine : YieldInstruction { }
-    public partial class YieldInstruction { }
-
-    public partial class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject => throw new NotImplementedException();
-        public static ScriptableObject CreateInstance(Type type) => throw new NotImplementedException();
-    }
-
-    public static partial class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
     }
 }

@@ -1,44 +1,422 @@
-// Stand-in for UnityEngine.GameObject: SKELETON, signatures only; filled in by the engine stand-in work.
+// Stand-in for UnityEngine.GameObject (the engine is not here): its components, AddComponent honouring
+// [RequireComponent]/[DisallowMultipleComponent], GetComponent(s) searches, SetActive with OnEnable/OnDisable,
+// tag, layer, scene, Find, SendMessage/BroadcastMessage by reflection.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
     public sealed partial class GameObject : Object
     {
-        public GameObject() => throw new NotImplementedException();
-        public GameObject(string name) => throw new NotImplementedException();
-        public GameObject(string name, params Type[] components) => throw new NotImplementedException();
+        internal Transform m_Transform;
+        internal readonly List<Component> m_Components = new List<Component>();
+        internal bool m_ActiveSelf = true;
+        internal int m_Scene;
+        internal bool m_IsAsset;
+        string m_Tag = "Untagged";
 
-        public Transform transform => throw new NotImplementedException();
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name) : this(name, false) { }
+
+        public GameObject(string name, params Type[] components) : this(name, components != null && Array.IndexOf(components, typeof(RectTransform)) >= 0)
+        {
+            foreach (Type t in components)
+            {
+                if (t != typeof(Transform) && t != typeof(RectTransform))
+                    AddComponent(t);
+            }
+        }
+
+        internal GameObject(string name, bool rectTransform)
+        {
+            this.name = name;
+            m_Scene = SceneManager.ActiveHandle;
+            Engine.CreateComponent(this, rectTransform ? typeof(RectTransform) : typeof(Transform));
+            Engine.Register(this);
+        }
+
+        public Transform transform => m_Transform;
         public GameObject gameObject => this;
         public int layer { get; set; }
-        public string tag { get; set; }
-        public bool activeSelf => throw new NotImplementedException();
-        public bool activeInHierarchy => throw new NotImplementedException();
-        public void SetActive(bool value) => throw new NotImplementedException();
-        public bool CompareTag(string tag) => this.tag == tag;
+        public bool isStatic { get; set; }
+        public string tag { get => m_Tag; set => m_Tag = value ?? "Untagged"; }
+        public bool CompareTag(string tag) => m_Tag == tag;
+        public Scene scene => new Scene(m_Transform.root.m_GameObject.m_Scene);
 
-        public T AddComponent<T>() where T : Component => throw new NotImplementedException();
-        public Component AddComponent(Type componentType) => throw new NotImplementedException();
-        public T GetComponent<T>() => throw new NotImplementedException();
-        public Component GetComponent(Type type) => throw new NotImplementedException();
-        public bool TryGetComponent<T>(out T component) => throw new NotImplementedException();
-        public T[] GetComponents<T>() => throw new NotImplementedException();
-        public void GetComponents<T>(List<T> results) => throw new NotImplementedException();
-        public T GetComponentInChildren<T>() => throw new NotImplementedException();
-        public T GetComponentInChildren<T>(bool includeInactive) => throw new NotImplementedException();
-        public T[] GetComponentsInChildren<T>() => throw new NotImplementedException();
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => throw new NotImplementedException();
-        public void GetComponentsInChildren<T>(List<T> results) => throw new NotImplementedException();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => throw new NotImplementedException();
-        public T GetComponentInParent<T>() => throw new NotImplementedException();
-        public T[] GetComponentsInParent<T>() => throw new NotImplementedException();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => throw new NotImplementedException();
-        public void SendMessage(string methodName) => throw new NotImplementedException();
+        public bool activeSelf => m_ActiveSelf;
 
-        public static GameObject Find(string name) => throw new NotImplementedException();
-        public static GameObject FindWithTag(string tag) => throw new NotImplementedException();
-        public static GameObject[] FindGameObjectsWithTag(string tag) => throw new NotImplementedException();
+        public bool activeInHierarchy
+        {
+            get
+            {
+                for (Transform t = m_Transform; ; t = t.m_Parent)
+                {
+                    if (!t.m_GameObject.m_ActiveSelf)
+                        return false;
+                    if (t.m_Parent == null)
+                        return !t.m_GameObject.m_IsAsset && !m_Destroyed;
+                }
+            }
+        }
+
+        public void SetActive(bool value)
+        {
+            if (m_ActiveSelf == value || m_Destroyed)
+                return;
+            bool was = activeInHierarchy;
+            m_ActiveSelf = value;
+            bool now = activeInHierarchy;
+            if (was != now)
+                Engine.HierarchyActivation(this, now);
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type componentType)
+        {
+            if (componentType == null || !typeof(Component).IsAssignableFrom(componentType) || componentType.IsAbstract)
+            {
+                Debug.LogError("AddComponent: '" + componentType + "' is not a component type that can be added.");
+                return null;
+            }
+            if (componentType == typeof(Transform) || componentType == typeof(RectTransform) && m_Transform is RectTransform)
+                return m_Transform;
+            for (Type t = componentType; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+            {
+                if (t.IsDefined(typeof(DisallowMultipleComponent), false) && GetComponent(t) != null)
+                {
+                    Debug.LogError("Can't add component '" + componentType.Name + "' to " + name + " because such a component is already added to the game object!");
+                    return null;
+                }
+            }
+            foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+            {
+                foreach (Type needed in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                {
+                    if (needed != null && !needed.IsAbstract && GetComponent(needed) == null)
+                        AddComponent(needed);
+                }
+            }
+            Component c = Engine.CreateComponent(this, componentType);
+            if (c is MonoBehaviour mb && activeInHierarchy)
+                mb.Activate();
+            return c;
+        }
+
+        public T GetComponent<T>()
+        {
+            foreach (Component c in m_Components)
+            {
+                if (c is T t)
+                    return t;
+            }
+            return default;
+        }
+
+        public Component GetComponent(Type type)
+        {
+            foreach (Component c in m_Components)
+            {
+                if (type.IsInstanceOfType(c))
+                    return c;
+            }
+            return null;
+        }
+
+        public Component GetComponent(string type)
+        {
+            foreach (Component c in m_Components)
+            {
+                if (c.GetType().Name == type || c.GetType().FullName == type)
+                    return c;
+            }
+            return null;
+        }
+
+        public bool TryGetComponent<T>(out T component)
+        {
+            component = GetComponent<T>();
+            return component != null;
+        }
+
+        public bool TryGetComponent(Type type, out Component component)
+        {
+            component = GetComponent(type);
+            return component != null;
+        }
+
+        public T[] GetComponents<T>()
+        {
+            var list = new List<T>();
+            GetComponents(list);
+            return list.ToArray();
+        }
+
+        public void GetComponents<T>(List<T> results)
+        {
+            results.Clear();
+            foreach (Component c in m_Components)
+            {
+                if (c is T t)
+                    results.Add(t);
+            }
+        }
+
+        public Component[] GetComponents(Type type)
+        {
+            var list = new List<Component>();
+            foreach (Component c in m_Components)
+            {
+                if (type.IsInstanceOfType(c))
+                    list.Add(c);
+            }
+            return list.ToArray();
+        }
+
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+
+        public T GetComponentInChildren<T>(bool includeInactive)
+        {
+            if (!includeInactive && !activeInHierarchy)
+                return default;
+            T found = GetComponent<T>();
+            if (found != null)
+                return found;
+            foreach (Transform child in m_Transform.m_Children)
+            {
+                found = child.m_GameObject.GetComponentInChildren<T>(includeInactive);
+                if (found != null)
+                    return found;
+            }
+            return default;
+        }
+
+        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
+
+        public Component GetComponentInChildren(Type type, bool includeInactive)
+        {
+            var list = new List<Component>();
+            CollectInChildren(type, includeInactive, list);
+            return list.Count > 0 ? list[0] : null;
+        }
+
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        {
+            var list = new List<T>();
+            GetComponentsInChildren(includeInactive, list);
+            return list.ToArray();
+        }
+
+        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
+
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
+        {
+            results.Clear();
+            CollectInChildren(includeInactive, results);
+        }
+
+        public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
+
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive)
+        {
+            var list = new List<Component>();
+            CollectInChildren(type, includeInactive, list);
+            return list.ToArray();
+        }
+
+        void CollectInChildren<T>(bool includeInactive, List<T> results)
+        {
+            if (!includeInactive && !activeInHierarchy)
+                return;
+            foreach (Component c in m_Components)
+            {
+                if (c is T t)
+                    results.Add(t);
+            }
+            foreach (Transform child in m_Transform.m_Children)
+                child.m_GameObject.CollectInChildren(includeInactive, results);
+        }
+
+        void CollectInChildren(Type type, bool includeInactive, List<Component> results)
+        {
+            if (!includeInactive && !activeInHierarchy)
+                return;
+            foreach (Component c in m_Components)
+            {
+                if (type.IsInstanceOfType(c))
+                    results.Add(c);
+            }
+            foreach (Transform child in m_Transform.m_Children)
+                child.m_GameObject.CollectInChildren(type, includeInactive, results);
+        }
+
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+
+        public T GetComponentInParent<T>(bool includeInactive)
+        {
+            for (Transform t = m_Transform; t != null; t = t.m_Parent)
+            {
+                if (!includeInactive && !t.m_GameObject.activeInHierarchy)
+                    continue;
+                T found = t.m_GameObject.GetComponent<T>();
+                if (found != null)
+                    return found;
+            }
+            return default;
+        }
+
+        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
+
+        public Component GetComponentInParent(Type type, bool includeInactive)
+        {
+            for (Transform t = m_Transform; t != null; t = t.m_Parent)
+            {
+                if (!includeInactive && !t.m_GameObject.activeInHierarchy)
+                    continue;
+                Component found = t.m_GameObject.GetComponent(type);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
+        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
+
+        public T[] GetComponentsInParent<T>(bool includeInactive)
+        {
+            var list = new List<T>();
+            GetComponentsInParent(includeInactive, list);
+            return list.ToArray();
+        }
+
+        public void GetComponentsInParent<T>(bool includeInactive, List<T> results)
+        {
+            results.Clear();
+            for (Transform t = m_Transform; t != null; t = t.m_Parent)
+            {
+                if (!includeInactive && !t.m_GameObject.activeInHierarchy)
+                    continue;
+                foreach (Component c in t.m_GameObject.m_Components)
+                {
+                    if (c is T found)
+                        results.Add(found);
+                }
+            }
+        }
+
+        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
+        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
+        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
+
+        public void SendMessage(string methodName, object value, SendMessageOptions options)
+        {
+            if (!Deliver(methodName, value) && options == SendMessageOptions.RequireReceiver)
+                Debug.LogError("SendMessage " + methodName + " has no receiver!");
+        }
+
+        public void SendMessageUpwards(string methodName) => SendMessageUpwards(methodName, null, SendMessageOptions.RequireReceiver);
+        public void SendMessageUpwards(string methodName, object value) => SendMessageUpwards(methodName, value, SendMessageOptions.RequireReceiver);
+        public void SendMessageUpwards(string methodName, SendMessageOptions options) => SendMessageUpwards(methodName, null, options);
+
+        public void SendMessageUpwards(string methodName, object value, SendMessageOptions options)
+        {
+            bool received = false;
+            for (Transform t = m_Transform; t != null; t = t.m_Parent)
+                received |= t.m_GameObject.Deliver(methodName, value);
+            if (!received && options == SendMessageOptions.RequireReceiver)
+                Debug.LogError("SendMessage " + methodName + " has no receiver!");
+        }
+
+        public void BroadcastMessage(string methodName) => BroadcastMessage(methodName, null, SendMessageOptions.RequireReceiver);
+        public void BroadcastMessage(string methodName, object parameter) => BroadcastMessage(methodName, parameter, SendMessageOptions.RequireReceiver);
+        public void BroadcastMessage(string methodName, SendMessageOptions options) => BroadcastMessage(methodName, null, options);
+
+        public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options)
+        {
+            if (!Broadcast(methodName, parameter) && options == SendMessageOptions.RequireReceiver)
+                Debug.LogError("BroadcastMessage " + methodName + " has no receiver!");
+        }
+
+        bool Broadcast(string methodName, object parameter)
+        {
+            bool received = Deliver(methodName, parameter);
+            foreach (Transform child in m_Transform.m_Children.ToArray())
+                received |= child.m_GameObject.Broadcast(methodName, parameter);
+            return received;
+        }
+
+        // Calls the named method on each MonoBehaviour of this (active) object, as Unity's SendMessage does.
+        bool Deliver(string methodName, object value)
+        {
+            if (!activeInHierarchy)
+                return false;
+            bool received = false;
+            foreach (Component c in m_Components.ToArray())
+            {
+                if (!(c is MonoBehaviour mb) || mb.m_Destroyed)
+                    continue;
+                MethodInfo m = Messages.FindMethod(c.GetType(), methodName, value);
+                if (m == null)
+                    continue;
+                received = true;
+                Messages.Call(m, c, m.GetParameters().Length == 0 ? null : new[] { value });
+            }
+            return received;
+        }
+
+        public static GameObject Find(string name)
+        {
+            if (name != null && name.Contains('/'))
+            {
+                string path = name.TrimStart('/');
+                int slash = path.IndexOf('/');
+                string rootName = slash < 0 ? path : path.Substring(0, slash);
+                foreach (GameObject go in Engine.GameObjects())
+                {
+                    if (go.m_Transform.m_Parent != null || go.name != rootName || !go.activeInHierarchy)
+                        continue;
+                    Transform found = slash < 0 ? go.m_Transform : go.m_Transform.Find(path.Substring(slash + 1));
+                    if (found != null && found.m_GameObject.activeInHierarchy)
+                        return found.m_GameObject;
+                }
+                return null;
+            }
+            foreach (GameObject go in Engine.GameObjects())
+            {
+                if (go.name == name && go.activeInHierarchy)
+                    return go;
+            }
+            return null;
+        }
+
+        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
+
+        public static GameObject FindGameObjectWithTag(string tag)
+        {
+            foreach (GameObject go in Engine.GameObjects())
+            {
+                if (go.m_Tag == tag && go.activeInHierarchy)
+                    return go;
+            }
+            return null;
+        }
+
+        public static GameObject[] FindGameObjectsWithTag(string tag)
+        {
+            var list = new List<GameObject>();
+            foreach (GameObject go in Engine.GameObjects())
+            {
+                if (go.m_Tag == tag && go.activeInHierarchy)
+                    list.Add(go);
+            }
+            return list.ToArray();
+        }
     }
+
+    public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
 }

@@ -1,0 +1,223 @@
+// Stand-in for UnityEngine.SceneManagement (the engine is not here): there are no scene files, so a scene loaded by
+// name (or build index) is an empty scene of that name, loaded at the start of the next frame with Unity's events;
+// a single load destroys the objects of the other scenes except those under DontDestroyOnLoad. Before any load
+// there is one empty untitled scene.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Events;
+using UnityEngine.StandIn;
+
+namespace UnityEngine.SceneManagement
+{
+    public partial struct Scene : IEquatable<Scene>
+    {
+        internal readonly int m_Handle;
+
+        internal Scene(int handle) { m_Handle = handle; }
+
+        SceneManager.SceneData Data => SceneManager.Get(m_Handle);
+
+        public int handle => m_Handle;
+        public string name => Data?.Name;
+        public string path => Data?.Path;
+        public int buildIndex => Data?.BuildIndex ?? -1;
+        public bool isLoaded => Data != null && Data.IsLoaded;
+        public bool isDirty => false;
+        public int rootCount => GetRootGameObjects().Length;
+        public bool IsValid() => Data != null;
+
+        public GameObject[] GetRootGameObjects()
+        {
+            var list = new List<GameObject>();
+            GetRootGameObjects(list);
+            return list.ToArray();
+        }
+
+        public void GetRootGameObjects(List<GameObject> rootGameObjects)
+        {
+            rootGameObjects.Clear();
+            foreach (GameObject go in Engine.GameObjects())
+            {
+                if (go.m_Transform.m_Parent == null && go.m_Scene == m_Handle)
+                    rootGameObjects.Add(go);
+            }
+        }
+
+        public static bool operator ==(Scene lhs, Scene rhs) => lhs.m_Handle == rhs.m_Handle;
+        public static bool operator !=(Scene lhs, Scene rhs) => lhs.m_Handle != rhs.m_Handle;
+        public bool Equals(Scene other) => m_Handle == other.m_Handle;
+        public override bool Equals(object other) => other is Scene s && Equals(s);
+        public override int GetHashCode() => m_Handle;
+    }
+
+    public enum LoadSceneMode { Single = 0, Additive = 1 }
+
+    public partial class SceneManager
+    {
+        internal sealed class SceneData
+        {
+            public int Handle;
+            public string Name, Path;
+            public int BuildIndex;
+            public bool IsLoaded;
+        }
+
+        internal const int DontDestroyOnLoadHandle = -1;
+        static readonly Dictionary<int, SceneData> s_All = new Dictionary<int, SceneData>();
+        static readonly List<SceneData> s_Loaded = new List<SceneData>();
+        static int s_NextHandle;
+        static int s_Active;
+
+        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
+        public static event UnityAction<Scene> sceneUnloaded;
+        public static event UnityAction<Scene, Scene> activeSceneChanged;
+
+        static SceneManager() => ResetScenes();
+
+        internal static int ActiveHandle => s_Active;
+        internal static SceneData Get(int handle) => s_All.TryGetValue(handle, out SceneData d) ? d : null;
+
+        internal static void ResetScenes()
+        {
+            s_All.Clear();
+            s_Loaded.Clear();
+            sceneLoaded = null;
+            sceneUnloaded = null;
+            activeSceneChanged = null;
+            s_All[DontDestroyOnLoadHandle] = new SceneData { Handle = DontDestroyOnLoadHandle, Name = "DontDestroyOnLoad", Path = "", BuildIndex = -1, IsLoaded = true };
+            s_Active = Add("", -1, true).Handle;
+        }
+
+        static SceneData Add(string name, int buildIndex, bool loaded)
+        {
+            var d = new SceneData
+            {
+                Handle = ++s_NextHandle,
+                Name = name,
+                Path = name.Length == 0 ? "" : "Assets/Scenes/" + name + ".unity",
+                BuildIndex = buildIndex,
+                IsLoaded = loaded,
+            };
+            s_All[d.Handle] = d;
+            s_Loaded.Add(d);
+            return d;
+        }
+
+        public static int sceneCount => s_Loaded.Count;
+        public static int loadedSceneCount => s_Loaded.FindAll(d => d.IsLoaded).Count;
+        public static int sceneCountInBuildSettings => 0;
+        public static Scene GetActiveScene() => new Scene(s_Active);
+
+        public static bool SetActiveScene(Scene scene)
+        {
+            SceneData d = Get(scene.m_Handle);
+            if (d == null || !d.IsLoaded || d.Handle == DontDestroyOnLoadHandle)
+                return false;
+            if (d.Handle != s_Active)
+            {
+                var previous = new Scene(s_Active);
+                s_Active = d.Handle;
+                activeSceneChanged?.Invoke(previous, scene);
+            }
+            return true;
+        }
+
+        public static Scene GetSceneAt(int index) => new Scene(s_Loaded[index].Handle);
+        public static Scene GetSceneByName(string name) => new Scene(s_Loaded.Find(d => d.Name == name || d.Path == name)?.Handle ?? 0);
+        public static Scene GetSceneByPath(string scenePath) => new Scene(s_Loaded.Find(d => d.Path == scenePath)?.Handle ?? 0);
+        public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(s_Loaded.Find(d => d.BuildIndex == buildIndex && buildIndex >= 0)?.Handle ?? 0);
+
+        public static void LoadScene(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
+        public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadSceneAsync(sceneName, mode);
+        public static void LoadScene(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
+        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => LoadSceneAsync(sceneBuildIndex, mode);
+        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Load(sceneName, -1, mode);
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => Load("Scene" + sceneBuildIndex, sceneBuildIndex, mode);
+
+        static AsyncOperation Load(string name, int buildIndex, LoadSceneMode mode)
+        {
+            SceneData d = Add(name, buildIndex, false);
+            var op = new AsyncOperation();
+            op.m_Complete = () => FinishLoad(d, mode);
+            Engine.AddOperation(op);
+            return op;
+        }
+
+        static void FinishLoad(SceneData d, LoadSceneMode mode)
+        {
+            if (!s_Loaded.Contains(d))
+                return;
+            if (mode == LoadSceneMode.Single)
+            {
+                foreach (SceneData other in s_Loaded.ToArray())
+                {
+                    if (other != d && other.IsLoaded)
+                        Unload(other);
+                }
+            }
+            d.IsLoaded = true;
+            var scene = new Scene(d.Handle);
+            if (mode == LoadSceneMode.Single || Get(s_Active) == null)
+            {
+                var previous = new Scene(s_Active);
+                s_Active = d.Handle;
+                Time.LevelLoaded();
+                activeSceneChanged?.Invoke(previous, scene);
+            }
+            sceneLoaded?.Invoke(scene, mode);
+        }
+
+        static void Unload(SceneData d)
+        {
+            foreach (GameObject go in new Scene(d.Handle).GetRootGameObjects())
+                Engine.DestroyNow(go);
+            d.IsLoaded = false;
+            s_Loaded.Remove(d);
+            s_All.Remove(d.Handle);
+            if (s_Active == d.Handle)
+                s_Active = s_Loaded.Find(x => x.IsLoaded)?.Handle ?? 0;
+            sceneUnloaded?.Invoke(new Scene(d.Handle));
+        }
+
+        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
+        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
+
+        public static AsyncOperation UnloadSceneAsync(Scene scene)
+        {
+            SceneData d = Get(scene.m_Handle);
+            if (d == null || !s_Loaded.Contains(d) || s_Loaded.Count <= 1)
+            {
+                Debug.LogError("Unloading the last loaded scene or an invalid scene is not supported.");
+                return null;
+            }
+            var op = new AsyncOperation();
+            op.m_Complete = () =>
+            {
+                if (s_Loaded.Contains(d))
+                    Unload(d);
+            };
+            Engine.AddOperation(op);
+            return op;
+        }
+
+        public static Scene CreateScene(string sceneName)
+        {
+            var scene = new Scene(Add(sceneName, -1, true).Handle);
+            return scene;
+        }
+
+        public static void MoveGameObjectToScene(GameObject go, Scene scene)
+        {
+            if (go == null || !scene.IsValid() || !scene.isLoaded)
+                throw new ArgumentException("MoveGameObjectToScene: the object and a loaded scene are needed.");
+            if (go.m_Transform.m_Parent != null)
+            {
+                Debug.LogError("Gameobject is not a root in a scene");
+                return;
+            }
+            go.m_Scene = scene.m_Handle;
+        }
+    }
+}
