@@ -369,6 +369,26 @@ namespace UnityEngine
             return received;
         }
 
+        // A primitive with the mesh, renderer and collider components of the other stand-ins, where they exist.
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            string collider = type switch
+            {
+                PrimitiveType.Sphere => "SphereCollider",
+                PrimitiveType.Capsule or PrimitiveType.Cylinder => "CapsuleCollider",
+                PrimitiveType.Cube => "BoxCollider",
+                _ => "MeshCollider",
+            };
+            foreach (string component in new[] { "MeshFilter", "MeshRenderer", collider })
+            {
+                Type t = typeof(GameObject).Assembly.GetType("UnityEngine." + component);
+                if (t != null)
+                    go.AddComponent(t);
+            }
+            return go;
+        }
+
         public static GameObject Find(string name)
         {
             if (name != null && name.Contains('/'))
@@ -417,6 +437,8 @@ namespace UnityEngine
             return list.ToArray();
         }
     }
+
+    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
 
     public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
 }

@@ -3,6 +3,8 @@
 // fields first; ISerializationCallbackReceiver is called around writing and reading.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
@@ -27,7 +29,10 @@ namespace UnityEngine
         {
             if (obj == null)
                 return "";
-            return JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, s_Settings);
+            var text = new StringWriter(CultureInfo.InvariantCulture);
+            using (var writer = new JsonTextWriter(text) { Formatting = prettyPrint ? Formatting.Indented : Formatting.None, Indentation = 4 })
+                JsonSerializer.Create(s_Settings).Serialize(writer, obj);
+            return text.ToString();
         }
 
         public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));

@@ -38,10 +38,13 @@ namespace UnityEngine.StandIn
             root.name = source.name + "(Clone)";
             foreach ((object src, object dst) in pairs)
             {
+                BeforeSerialize(src);
                 cloner.CopyFields(src, dst, src.GetType());
                 if (src is Behaviour b)
                     ((Behaviour)dst).m_Enabled = b.m_Enabled;
             }
+            foreach ((object _, object dst) in pairs)
+                AfterDeserialize(dst);
 
             Transform t = root.m_Transform;
             if (parent != null)
@@ -109,12 +112,38 @@ namespace UnityEngine.StandIn
             if (clone.m_InstanceID == 0)
                 clone.NewInstanceID();
             m_Map[original] = clone;
+            BeforeSerialize(original);
             CopyFields(original, clone, type);
+            AfterDeserialize(clone);
             clone.name = original.name + "(Clone)";
             clone.hideFlags = original.hideFlags;
             if (clone is ScriptableObject so)
                 so.AwakeAndEnable();
             return clone;
+        }
+
+        static void BeforeSerialize(object o)
+        {
+            try
+            {
+                (o as ISerializationCallbackReceiver)?.OnBeforeSerialize();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
+        }
+
+        static void AfterDeserialize(object o)
+        {
+            try
+            {
+                (o as ISerializationCallbackReceiver)?.OnAfterDeserialize();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
         }
 
         static object New(Type type) =>
@@ -168,10 +197,14 @@ namespace UnityEngine.StandIn
             else if (t.IsValueType && t.Assembly == typeof(Object).Assembly)
                 ok = true;
             else
-                ok = !t.IsAbstract && !t.IsInterface && !t.IsGenericTypeDefinition && t.IsDefined(typeof(SerializableAttribute), false);
+                ok = !t.IsAbstract && !t.IsInterface && !t.IsGenericTypeDefinition && IsSerializableClass(t);
             s_Serializable[t] = ok;
             return ok;
         }
+
+        // [Serializable], or one of the engine's own classes (AnimationCurve, Gradient...) that Unity serializes natively.
+        static bool IsSerializableClass(Type t) =>
+            t.IsDefined(typeof(SerializableAttribute), false) || t.Assembly == typeof(Object).Assembly && t.Namespace != null && t.Namespace.StartsWith("UnityEngine", StringComparison.Ordinal);
 
         // A value type that holds references (to re-point or copy) is copied field by field.
         static bool NeedsDeep(Type t)
@@ -247,11 +280,13 @@ namespace UnityEngine.StandIn
             }
             if (t.Namespace != null && t.Namespace.StartsWith("System", StringComparison.Ordinal))
                 return value;
-            if (t.IsDefined(typeof(SerializableAttribute), false))
+            if (IsSerializableClass(t) && !t.IsAbstract)
             {
                 object copy = New(t);
                 m_Map[value] = copy;
+                BeforeSerialize(value);
                 CopyFields(value, copy, t);
+                AfterDeserialize(copy);
                 return copy;
             }
             return value;

@@ -98,6 +98,7 @@ namespace UnityEngine.StandIn
                 bool wasActive = go.activeInHierarchy;
                 go.m_Transform.Attach(null);
                 go.m_IsAsset = true;
+                go.m_Scene = 0;
                 if (wasActive)
                     HierarchyActivation(go, false);
             }
@@ -286,7 +287,7 @@ namespace UnityEngine.StandIn
         {
             foreach (MonoBehaviour mb in s_Behaviours.ToArray())
             {
-                if (!mb.m_Destroyed && mb.m_Awoken)
+                if (!mb.m_Destroyed && mb.m_Awoken && !mb.m_GameObject.m_Transform.root.m_GameObject.m_IsAsset)
                     Messages.Call(mb.m_Messages.OnApplicationQuit, mb, null);
             }
         }
