@@ -102,7 +102,7 @@ namespace UnityEngine
         Action<AsyncOperation> m_Completed;
 
         public bool isDone => m_Done;
-        public float progress => m_Done ? 1f : allowSceneActivation ? 0f : 0.9f;
+        public float progress => m_Done ? 1f : 0.9f;
         public int priority { get; set; }
         public bool allowSceneActivation { get; set; } = true;
 

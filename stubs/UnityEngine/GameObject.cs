@@ -180,13 +180,13 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy)
-                return default;
             T found = GetComponent<T>();
             if (found != null)
                 return found;
             foreach (Transform child in m_Transform.m_Children)
             {
+                if (!includeInactive && !child.m_GameObject.activeInHierarchy)
+                    continue;
                 found = child.m_GameObject.GetComponentInChildren<T>(includeInactive);
                 if (found != null)
                     return found;
@@ -229,30 +229,33 @@ namespace UnityEngine
             return list.ToArray();
         }
 
+        // This object is always searched; its children only while active, unless includeInactive (as in Unity).
         void CollectInChildren<T>(bool includeInactive, List<T> results)
         {
-            if (!includeInactive && !activeInHierarchy)
-                return;
             foreach (Component c in m_Components)
             {
                 if (c is T t)
                     results.Add(t);
             }
             foreach (Transform child in m_Transform.m_Children)
-                child.m_GameObject.CollectInChildren(includeInactive, results);
+            {
+                if (includeInactive || child.m_GameObject.activeInHierarchy)
+                    child.m_GameObject.CollectInChildren(includeInactive, results);
+            }
         }
 
         void CollectInChildren(Type type, bool includeInactive, List<Component> results)
         {
-            if (!includeInactive && !activeInHierarchy)
-                return;
             foreach (Component c in m_Components)
             {
                 if (type.IsInstanceOfType(c))
                     results.Add(c);
             }
             foreach (Transform child in m_Transform.m_Children)
-                child.m_GameObject.CollectInChildren(type, includeInactive, results);
+            {
+                if (includeInactive || child.m_GameObject.activeInHierarchy)
+                    child.m_GameObject.CollectInChildren(type, includeInactive, results);
+            }
         }
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
@@ -261,7 +264,7 @@ namespace UnityEngine
         {
             for (Transform t = m_Transform; t != null; t = t.m_Parent)
             {
-                if (!includeInactive && !t.m_GameObject.activeInHierarchy)
+                if (!includeInactive && t != m_Transform && !t.m_GameObject.activeInHierarchy)
                     continue;
                 T found = t.m_GameObject.GetComponent<T>();
                 if (found != null)
@@ -276,7 +279,7 @@ namespace UnityEngine
         {
             for (Transform t = m_Transform; t != null; t = t.m_Parent)
             {
-                if (!includeInactive && !t.m_GameObject.activeInHierarchy)
+                if (!includeInactive && t != m_Transform && !t.m_GameObject.activeInHierarchy)
                     continue;
                 Component found = t.m_GameObject.GetComponent(type);
                 if (found != null)
@@ -299,7 +302,7 @@ namespace UnityEngine
             results.Clear();
             for (Transform t = m_Transform; t != null; t = t.m_Parent)
             {
-                if (!includeInactive && !t.m_GameObject.activeInHierarchy)
+                if (!includeInactive && t != m_Transform && !t.m_GameObject.activeInHierarchy)
                     continue;
                 foreach (Component c in t.m_GameObject.m_Components)
                 {
