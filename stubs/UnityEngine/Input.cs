@@ -97,36 +97,3 @@ namespace UnityEngine.StandIn
         public static void SetMousePosition(Vector3 position) => Input.s_MousePosition = position;
     }
 }
-
-namespace UnityEngine.Assertions
-{
-    public partial class AssertionException : Exception
-    {
-        public AssertionException(string message, string userMessage) : base(userMessage == null ? message : message + "\n" + userMessage) { }
-    }
-
-    // Stand-in for UnityEngine.Assertions.Assert: a failed assertion throws AssertionException.
-    public static partial class Assert
-    {
-        static void Fail(string message, string userMessage) => throw new AssertionException(message, userMessage);
-
-        public static void IsTrue(bool condition, string message = null) { if (!condition) Fail("Value was False", message); }
-        public static void IsFalse(bool condition, string message = null) { if (condition) Fail("Value was True", message); }
-        public static void IsNull(object value, string message = null) { if (!IsNullValue(value)) Fail("Value was not Null", message); }
-        public static void IsNotNull(object value, string message = null) { if (IsNullValue(value)) Fail("Value was Null", message); }
-
-        public static void AreEqual<T>(T expected, T actual, string message = null)
-        {
-            if (!EqualityComparer<T>.Default.Equals(expected, actual))
-                Fail("Values are not equal.\nExpected: " + expected + " == " + actual, message);
-        }
-
-        public static void AreNotEqual<T>(T expected, T actual, string message = null)
-        {
-            if (EqualityComparer<T>.Default.Equals(expected, actual))
-                Fail("Values are equal.\nExpected: " + expected + " != " + actual, message);
-        }
-
-        static bool IsNullValue(object value) => value is Object o ? o == null : value == null;
-    }
-}
