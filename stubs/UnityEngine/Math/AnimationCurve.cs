@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.AnimationCurve, Keyframe and WrapMode (the engine is not here): curves evaluated for real,
-// cubic Hermite between keys using their tangents (key weights are not applied).
+// cubic Hermite between keys using their tangents (key weights are not kept).
 using System;
 
 namespace UnityEngine
@@ -14,14 +14,6 @@ namespace UnityEngine
         Clamp = 1,
     }
 
-    public enum WeightedMode
-    {
-        None = 0,
-        In = 1,
-        Out = 2,
-        Both = 3,
-    }
-
     [Serializable]
     public partial struct Keyframe
     {
@@ -29,9 +21,6 @@ namespace UnityEngine
         private float m_Value;
         private float m_InTangent;
         private float m_OutTangent;
-        private int m_WeightedMode;
-        private float m_InWeight;
-        private float m_OutWeight;
 
         public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
 
@@ -41,30 +30,16 @@ namespace UnityEngine
             m_Value = value;
             m_InTangent = inTangent;
             m_OutTangent = outTangent;
-            m_WeightedMode = 0;
-            m_InWeight = 1f / 3f;
-            m_OutWeight = 1f / 3f;
-        }
-
-        public Keyframe(float time, float value, float inTangent, float outTangent, float inWeight, float outWeight)
-            : this(time, value, inTangent, outTangent)
-        {
-            m_WeightedMode = (int)WeightedMode.Both;
-            m_InWeight = inWeight;
-            m_OutWeight = outWeight;
         }
 
         public float time { get => m_Time; set => m_Time = value; }
         public float value { get => m_Value; set => m_Value = value; }
         public float inTangent { get => m_InTangent; set => m_InTangent = value; }
         public float outTangent { get => m_OutTangent; set => m_OutTangent = value; }
-        public float inWeight { get => m_InWeight; set => m_InWeight = value; }
-        public float outWeight { get => m_OutWeight; set => m_OutWeight = value; }
-        public WeightedMode weightedMode { get => (WeightedMode)m_WeightedMode; set => m_WeightedMode = (int)value; }
     }
 
     [Serializable]
-    public partial class AnimationCurve : IEquatable<AnimationCurve>
+    public partial class AnimationCurve
     {
         private Keyframe[] m_Curve;
 
@@ -206,24 +181,5 @@ namespace UnityEngine
             float h11 = s3 - s2;
             return h00 * k0.value + h10 * dt * m0 + h01 * k1.value + h11 * dt * m1;
         }
-
-        public bool Equals(AnimationCurve other)
-        {
-            if (other is null || other.m_Curve.Length != m_Curve.Length)
-            {
-                return false;
-            }
-            for (int i = 0; i < m_Curve.Length; i++)
-            {
-                if (!m_Curve[i].Equals(other.m_Curve[i]))
-                {
-                    return false;
-                }
-            }
-            return true;
-        }
-
-        public override bool Equals(object o) => o is AnimationCurve c && Equals(c);
-        public override int GetHashCode() => m_Curve.Length;
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine.Matrix4x4 (the engine is not here): real 4x4 matrix maths, column vectors, as Unity documents.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -20,7 +19,6 @@ namespace UnityEngine
             m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
         }
 
-        public static Matrix4x4 zero => default;
         public static Matrix4x4 identity => new Matrix4x4(new Vector4(1f, 0f, 0f, 0f), new Vector4(0f, 1f, 0f, 0f), new Vector4(0f, 0f, 1f, 0f), new Vector4(0f, 0f, 0f, 1f));
 
         public float this[int row, int column]
@@ -89,14 +87,6 @@ namespace UnityEngine
             this[1, index] = column.y;
             this[2, index] = column.z;
             this[3, index] = column.w;
-        }
-
-        public void SetRow(int index, Vector4 row)
-        {
-            this[index, 0] = row.x;
-            this[index, 1] = row.y;
-            this[index, 2] = row.z;
-            this[index, 3] = row.w;
         }
 
         public Matrix4x4 transpose
@@ -290,12 +280,5 @@ namespace UnityEngine
             => GetColumn(0).Equals(other.GetColumn(0)) && GetColumn(1).Equals(other.GetColumn(1)) && GetColumn(2).Equals(other.GetColumn(2)) && GetColumn(3).Equals(other.GetColumn(3));
         public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
         public override int GetHashCode() => HashCode.Combine(GetColumn(0), GetColumn(1), GetColumn(2), GetColumn(3));
-
-        public override string ToString()
-        {
-            CultureInfo ci = CultureInfo.InvariantCulture;
-            return string.Format(ci, "{0:F5}\t{1:F5}\t{2:F5}\t{3:F5}\n{4:F5}\t{5:F5}\t{6:F5}\t{7:F5}\n{8:F5}\t{9:F5}\t{10:F5}\t{11:F5}\n{12:F5}\t{13:F5}\t{14:F5}\t{15:F5}\n",
-                m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33);
-        }
     }
 }

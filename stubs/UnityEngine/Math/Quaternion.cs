@@ -66,29 +66,29 @@ namespace UnityEngine
             get
             {
                 Quaternion q = Normalize(this);
-                float m02 = 2f * (q.x * q.z + q.w * q.y);
-                float m22 = 1f - 2f * (q.x * q.x + q.y * q.y);
-                float m12 = 2f * (q.y * q.z - q.w * q.x);
-                float m10 = 2f * (q.x * q.y + q.w * q.z);
-                float m11 = 1f - 2f * (q.x * q.x + q.z * q.z);
-                float m20 = 2f * (q.x * q.z - q.w * q.y);
-                float m00 = 1f - 2f * (q.y * q.y + q.z * q.z);
-                float sx = Mathf.Clamp(-m12, -1f, 1f);
-                float ex, ey, ez;
-                if (MathF.Abs(sx) < 0.99999f)
+                double qx = q.x, qy = q.y, qz = q.z, qw = q.w;
+                double m02 = 2.0 * (qx * qz + qw * qy);
+                double m22 = 1.0 - 2.0 * (qx * qx + qy * qy);
+                double m12 = 2.0 * (qy * qz - qw * qx);
+                double m10 = 2.0 * (qx * qy + qw * qz);
+                double m11 = 1.0 - 2.0 * (qx * qx + qz * qz);
+                double m20 = 2.0 * (qx * qz - qw * qy);
+                double m00 = 1.0 - 2.0 * (qy * qy + qz * qz);
+                double cosX = Math.Sqrt(m02 * m02 + m22 * m22);
+                double ex = Math.Atan2(-m12, cosX);
+                double ey, ez;
+                if (cosX > 1E-06)
                 {
-                    ex = MathF.Asin(sx);
-                    ey = MathF.Atan2(m02, m22);
-                    ez = MathF.Atan2(m10, m11);
+                    ey = Math.Atan2(m02, m22);
+                    ez = Math.Atan2(m10, m11);
                 }
                 else
                 {
                     // Looking straight up or down: Y and Z turn about the same axis; put it all in Y.
-                    ex = sx > 0f ? MathF.PI / 2f : -MathF.PI / 2f;
-                    ey = MathF.Atan2(-m20, m00);
-                    ez = 0f;
+                    ey = Math.Atan2(-m20, m00);
+                    ez = 0.0;
                 }
-                return new Vector3(WrapDegrees(ex * Mathf.Rad2Deg), WrapDegrees(ey * Mathf.Rad2Deg), WrapDegrees(ez * Mathf.Rad2Deg));
+                return new Vector3(WrapDegrees(ex * (180.0 / Math.PI)), WrapDegrees(ey * (180.0 / Math.PI)), WrapDegrees(ez * (180.0 / Math.PI)));
             }
             set
             {
@@ -96,14 +96,15 @@ namespace UnityEngine
             }
         }
 
-        private static float WrapDegrees(float angle)
+        private static float WrapDegrees(double angle)
         {
-            angle %= 360f;
-            if (angle < 0f)
+            angle %= 360.0;
+            if (angle < 0.0)
             {
-                angle += 360f;
+                angle += 360.0;
             }
-            return angle >= 360f ? 0f : angle;
+            float f = (float)angle;
+            return f >= 360f || f == 0f ? 0f : f;
         }
 
         public static Quaternion Euler(float x, float y, float z)

@@ -125,7 +125,6 @@ namespace UnityEngine
             return onNormal * (Dot(vector, onNormal) / sqr);
         }
 
-
         // Spherical interpolation of direction, linear interpolation of length.
         public static Vector3 Slerp(Vector3 a, Vector3 b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
 
