@@ -37,7 +37,8 @@ namespace UnityEngine
             {
                 if (value == null || value.Length != 32)
                 {
-                    throw new ArgumentException("Array needs to contain exactly 32 floats for layerCullDistances.");
+                    Debug.LogError("Array needs to contain exactly 32 floats for layerCullDistances.");
+                    return;
                 }
                 cullDistances = (float[])value.Clone();
             }

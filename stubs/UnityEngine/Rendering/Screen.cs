@@ -49,11 +49,11 @@ namespace UnityEngine
     {
         private static int level = 5;
 
-        // Unity's default quality levels.
+        // Unity's default quality levels; a new project starts on the last, Ultra (shadows All, resolution VeryHigh).
         public static string[] names => new[] { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" };
         public static int vSyncCount { get; set; } = 1;
         public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
-        public static ShadowResolution shadowResolution { get; set; } = ShadowResolution.High;
+        public static ShadowResolution shadowResolution { get; set; } = ShadowResolution.VeryHigh;
 
         public static int GetQualityLevel() => level;
 
