@@ -96,6 +96,8 @@ namespace UnityEngine.AddressableAssets
     public partial class AssetReference
     {
         protected internal string m_AssetGUID = string.Empty;
+        [NonSerialized]
+        private OperationState m_Operation;
 
         public AssetReference()
         {
@@ -111,6 +113,34 @@ namespace UnityEngine.AddressableAssets
 
         // The key is an asset GUID (32 hex digits, as the editor writes it).
         public virtual bool RuntimeKeyIsValid() => Guid.TryParse(m_AssetGUID, out _);
+
+        // The load the reference holds, for the missing AddressablesManager's LoadAssetAsync_Fix/ReleaseAssetAsync_Fix.
+        public virtual Object Asset => IsValid() ? m_Operation.Result as Object : null;
+
+        public bool IsValid() => m_Operation != null && !m_Operation.Released;
+
+        public virtual AsyncOperationHandle<TObject> LoadAssetAsync<TObject>()
+        {
+            if (IsValid())
+            {
+                Debug.LogError("Attempting to load AssetReference that has already been loaded. Handle is exposed through getter OperationHandle");
+                return default;
+            }
+            AsyncOperationHandle<TObject> handle = Addressables.LoadAssetAsync<TObject>(RuntimeKey);
+            m_Operation = handle.m_State;
+            return handle;
+        }
+
+        public virtual void ReleaseAsset()
+        {
+            if (!IsValid())
+            {
+                Debug.LogWarning("Cannot release a null or unloaded asset.");
+                return;
+            }
+            m_Operation.Released = true;
+            m_Operation = null;
+        }
 
         public virtual AsyncOperationHandle<GameObject> InstantiateAsync(Transform parent = null, bool instantiateInWorldSpace = false)
         {

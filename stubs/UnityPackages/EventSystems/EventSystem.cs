@@ -31,7 +31,6 @@ namespace UnityEngine.EventSystems
 
         public bool sendNavigationEvents { get => m_sendNavigationEvents; set => m_sendNavigationEvents = value; }
         public GameObject currentSelectedGameObject => m_CurrentSelected;
-        public bool alreadySelecting => m_SelectionGuard;
 
         public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
         {

@@ -163,7 +163,14 @@ namespace UnityEngine.UI
             isPointerInside = false;
             isPointerDown = false;
             hasSelection = false;
-            DoStateTransition(currentSelectionState, true);
+            if (m_Transition == Transition.ColorTint && m_TargetGraphic != null)
+            {
+                m_TargetGraphic.CrossFadeColor(Color.white, 0f, true, true);
+            }
+            else if (m_Transition == Transition.SpriteSwap && image != null)
+            {
+                image.overrideSprite = null;
+            }
             base.OnDisable();
         }
 
@@ -182,7 +189,7 @@ namespace UnityEngine.UI
 
         protected virtual void DoStateTransition(SelectionState state, bool instant)
         {
-            if (m_TargetGraphic == null)
+            if (m_TargetGraphic == null || !gameObject.activeInHierarchy)
             {
                 return;
             }
@@ -213,15 +220,6 @@ namespace UnityEngine.UI
                 }
                 image.overrideSprite = sprite;
             }
-        }
-
-        public virtual void Select()
-        {
-            if (EventSystem.current == null || EventSystem.current.alreadySelecting)
-            {
-                return;
-            }
-            EventSystem.current.SetSelectedGameObject(gameObject);
         }
 
         private static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
