@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.EventSystems.EventSystem (Unity UI package): keeps the current selection and sends
-// OnDeselect/OnSelect to the handlers of the old and new selected objects; no pointer input, so raycasts find nothing.
+// OnDeselect/OnSelect to the handlers of the old and new selected objects, and runs its input module every frame;
+// nothing is drawn, so raycasts find nothing.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -62,6 +63,22 @@ namespace UnityEngine.EventSystems
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
+        }
+
+        protected virtual void Update()
+        {
+            if (current != this)
+            {
+                return;
+            }
+            foreach (BaseInputModule module in GetComponents<BaseInputModule>())
+            {
+                if (module.IsActive())
+                {
+                    module.Process();
+                    return;
+                }
+            }
         }
 
         protected override void OnEnable()
