@@ -17,7 +17,7 @@ namespace Steamworks
 
         public static void Init(uint appid, bool asyncCallbacks = true)
         {
-            throw new Exception("SteamApi_Init returned false. Steam isn't running, couldn't find Steam, AppId is ureleased, Don't own AppId.");
+            throw new Exception("Steam client initialisation failed: Steam is not running on this machine.");
         }
 
         public static void Shutdown()

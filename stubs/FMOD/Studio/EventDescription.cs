@@ -43,7 +43,6 @@ namespace FMOD.Studio
             }
             InstanceState created = new InstanceState { Description = state };
             instance = new EventInstance(Host.Add(created));
-            state.Instances.Add(instance.handle);
             return RESULT.OK;
         }
     }

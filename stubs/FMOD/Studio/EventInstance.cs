@@ -58,7 +58,6 @@ namespace FMOD.Studio
                 return RESULT.ERR_INVALID_HANDLE;
             }
             Host.Remove(handle);
-            state.Description.Instances.Remove(handle);
             state.Raise(handle, EVENT_CALLBACK_TYPE.DESTROYED, IntPtr.Zero);
             return RESULT.OK;
         }

@@ -14,7 +14,6 @@ namespace FMOD.Studio
         public string Path;
         public Guid Id;
         public IntPtr Handle;
-        public readonly List<IntPtr> Instances = new List<IntPtr>();
     }
 
     internal sealed class InstanceState
@@ -79,7 +78,6 @@ namespace FMOD.Studio
         private static IntPtr masterGroup;
 
         public static readonly Dictionary<string, float> GlobalParameters = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
-        public static readonly Dictionary<int, ATTRIBUTES_3D> Listeners = new Dictionary<int, ATTRIBUTES_3D>();
         public static int NumListeners = 1;
 
         public static void Reset()
@@ -90,7 +88,6 @@ namespace FMOD.Studio
                 mixers.Clear();
                 banks.Clear();
                 GlobalParameters.Clear();
-                Listeners.Clear();
                 NumListeners = 1;
                 studioSystem = IntPtr.Zero;
                 coreSystem = IntPtr.Zero;

@@ -11,8 +11,8 @@ namespace FMODUnity
         None,
         ObjectStart,
         ObjectDestroy,
-        ObjectEnable = 11,
-        ObjectDisable = 12
+        ObjectEnable,
+        ObjectDisable
     }
 
     [Serializable]
