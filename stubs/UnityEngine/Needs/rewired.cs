@@ -18,3 +18,18 @@ namespace UnityEngine.EventSystems
         public abstract void Process();
     }
 }
+
+namespace UnityEngine
+{
+    public partial class Renderer : Component
+    {
+    }
+
+    public partial class SkinnedMeshRenderer : Renderer
+    {
+    }
+
+    public sealed partial class Sprite : Object
+    {
+    }
+}
