@@ -33,3 +33,38 @@ namespace UnityEngine
     {
     }
 }
+
+namespace Unity.Collections
+{
+    public enum Allocator
+    {
+        Invalid = 0,
+        None = 1,
+        Temp = 2,
+        TempJob = 3,
+        Persistent = 4
+    }
+
+    public partial struct NativeArray<T> : System.IDisposable where T : struct
+    {
+        private T[] items;
+
+        public NativeArray(int length, Allocator allocator)
+        {
+            items = new T[length];
+        }
+
+        public int Length => items != null ? items.Length : 0;
+
+        public T this[int index]
+        {
+            get => items[index];
+            set => items[index] = value;
+        }
+
+        public void Dispose()
+        {
+            items = null;
+        }
+    }
+}
