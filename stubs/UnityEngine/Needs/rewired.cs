@@ -68,3 +68,14 @@ namespace Unity.Collections
         }
     }
 }
+
+namespace UnityEngine
+{
+    public partial class Texture : Object
+    {
+    }
+
+    public sealed partial class Camera : Behaviour
+    {
+    }
+}
