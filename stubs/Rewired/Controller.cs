@@ -14,33 +14,25 @@ namespace Rewired
 
     public abstract class Controller
     {
-        protected Controller(ControllerType type, string name)
+        protected Controller(ControllerType type)
         {
             this.type = type;
-            this.name = name;
         }
 
         public int id => 0;
         public ControllerType type { get; }
-        public string name { get; }
-        public string hardwareName => name;
-        public bool isConnected => true;
-        public bool enabled { get; set; } = true;
-        public virtual Guid hardwareTypeGuid => Guid.Empty;
+
+        // Identifies a joystick model; the keyboard and mouse have none.
+        public Guid hardwareTypeGuid => Guid.Empty;
     }
 
     public sealed class Keyboard : Controller
     {
-        internal Keyboard() : base(ControllerType.Keyboard, "Keyboard") { }
+        internal Keyboard() : base(ControllerType.Keyboard) { }
     }
 
     public sealed class Mouse : Controller
     {
-        internal Mouse() : base(ControllerType.Mouse, "Mouse") { }
-    }
-
-    public sealed class Joystick : Controller
-    {
-        private Joystick() : base(ControllerType.Joystick, "Joystick") { }
+        internal Mouse() : base(ControllerType.Mouse) { }
     }
 }

@@ -7,11 +7,9 @@ namespace Rewired
         {
             this.id = id;
             this.name = name;
-            descriptiveName = name;
         }
 
         public int id { get; }
         public string name { get; }
-        public string descriptiveName { get; }
     }
 }

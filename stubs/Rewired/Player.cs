@@ -1,7 +1,7 @@
 // Stand-in for Rewired.Player (the input library is not here): no devices are read; each action's value is a state
 // that a test or the start sets with SetButton/SetAxis. A state set during frame N (Time.frameCount) is read from
-// frame N + 1 on, as real input is sampled at the start of a frame; GetButtonDown/Up are true only in that frame.
-using System;
+// frame N + 1 on, as real input is sampled at the start of a frame; the Down queries are true only in that frame.
+// A value above 0 presses the action's button, below 0 its negative button.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -11,18 +11,13 @@ namespace Rewired
     {
         private readonly Dictionary<int, ActionState> states = new Dictionary<int, ActionState>();
 
-        internal Player(int id, string name)
+        internal Player(int id)
         {
             this.id = id;
-            this.name = name;
-            descriptiveName = name;
             controllers = new ControllerHelper(this);
         }
 
         public int id { get; }
-        public string name { get; set; }
-        public string descriptiveName { get; set; }
-        public bool isPlaying { get; set; } = true;
         public ControllerHelper controllers { get; }
 
         // --- Input state set from outside (no devices here) ---
@@ -49,8 +44,6 @@ namespace Rewired
 
         public float GetAxis(int actionId) => Value(actionId);
         public float GetAxis(string actionName) => Value(Id(actionName));
-        public float GetAxisRaw(int actionId) => Value(actionId);
-        public float GetAxisRaw(string actionName) => Value(Id(actionName));
         public Vector2 GetAxis2D(int xAxisActionId, int yAxisActionId) => new Vector2(Value(xAxisActionId), Value(yAxisActionId));
         public Vector2 GetAxis2D(string xAxisActionName, string yAxisActionName) => new Vector2(Value(Id(xAxisActionName)), Value(Id(yAxisActionName)));
 
@@ -58,15 +51,11 @@ namespace Rewired
         public bool GetButton(string actionName) => GetButton(Id(actionName));
         public bool GetButtonDown(int actionId) => Changed(actionId, out float before, out float after) && after > 0f && before <= 0f;
         public bool GetButtonDown(string actionName) => GetButtonDown(Id(actionName));
-        public bool GetButtonUp(int actionId) => Changed(actionId, out float before, out float after) && after <= 0f && before > 0f;
-        public bool GetButtonUp(string actionName) => GetButtonUp(Id(actionName));
 
         public bool GetNegativeButton(int actionId) => Value(actionId) < 0f;
         public bool GetNegativeButton(string actionName) => GetNegativeButton(Id(actionName));
         public bool GetNegativeButtonDown(int actionId) => Changed(actionId, out float before, out float after) && after < 0f && before >= 0f;
         public bool GetNegativeButtonDown(string actionName) => GetNegativeButtonDown(Id(actionName));
-        public bool GetNegativeButtonUp(int actionId) => Changed(actionId, out float before, out float after) && after >= 0f && before < 0f;
-        public bool GetNegativeButtonUp(string actionName) => GetNegativeButtonUp(Id(actionName));
 
         private static int Id(string actionName) => ReInput.mapping.GetActionId(actionName);
 
@@ -120,20 +109,12 @@ namespace Rewired
             }
 
             public bool excludeFromControllerAutoAssignment { get; set; }
-            public bool hasKeyboard => list.Contains(ReInput.controllers.Keyboard);
-            public bool hasMouse => list.Contains(ReInput.controllers.Mouse);
-            public Keyboard Keyboard => hasKeyboard ? ReInput.controllers.Keyboard : null;
-            public Mouse Mouse => hasMouse ? ReInput.controllers.Mouse : null;
-            public int joystickCount => list.FindAll(x => x.type == ControllerType.Joystick).Count;
-            public IList<Controller> Controllers => list.AsReadOnly();
 
             public Controller GetLastActiveController() => lastActive;
-            public ControllerType GetLastActiveControllerType() => lastActive != null ? lastActive.type : ControllerType.Keyboard;
 
             public bool ContainsController(Controller controller) => controller != null && list.Contains(controller);
-            public bool ContainsController(ControllerType controllerType, int controllerId) => list.Exists(x => x.type == controllerType && x.id == controllerId);
 
-            public void AddController(Controller controller, bool removeFromOtherPlayers)
+            internal void AddController(Controller controller, bool removeFromOtherPlayers)
             {
                 if (controller == null)
                 {
@@ -141,7 +122,7 @@ namespace Rewired
                 }
                 if (removeFromOtherPlayers)
                 {
-                    foreach (Player other in ReInput.players.AllPlayers)
+                    foreach (Player other in ReInput.players.all)
                     {
                         if (other != player)
                         {
@@ -161,7 +142,7 @@ namespace Rewired
                 AddController(Find(controllerType, controllerId), removeFromOtherPlayers);
             }
 
-            public bool RemoveController(Controller controller)
+            internal bool RemoveController(Controller controller)
             {
                 if (controller == lastActive)
                 {

@@ -1,7 +1,6 @@
 // Stand-in for Rewired.ReInput (the input library is not here): ready once an InputManager has awoken; its players,
 // controllers (a keyboard and a mouse, no joysticks) and actions (defined by name on first use, as the editor data
 // that lists them is not here).
-using System;
 using System.Collections.Generic;
 
 namespace Rewired
@@ -11,7 +10,7 @@ namespace Rewired
 
     public static class ReInput
     {
-        public const int SystemPlayerId = 9999999;
+        private const int SystemPlayerId = 9999999;
 
         private static InputManager owner;
 
@@ -30,11 +29,11 @@ namespace Rewired
             owner = manager;
             for (int i = 0; i < manager.playerCount; i++)
             {
-                Player player = new Player(i, "Player" + i);
+                Player player = new Player(i);
                 players.list.Add(player);
                 players.all.Add(player);
             }
-            players.all.Add(new Player(SystemPlayerId, "SYSTEM"));
+            players.all.Add(new Player(SystemPlayerId));
             if (players.list.Count > 0)
             {
                 players.list[0].controllers.AddController(controllers.Keyboard, false);
@@ -67,26 +66,9 @@ namespace Rewired
             public int playerCount => list.Count;
             public int allPlayerCount => all.Count;
             public IList<Player> Players => list.AsReadOnly();
-            public IList<Player> AllPlayers => all.AsReadOnly();
 
-            public Player GetPlayer(int playerId)
-            {
-                foreach (Player player in all)
-                {
-                    if (player.id == playerId)
-                    {
-                        return player;
-                    }
-                }
-                return null;
-            }
-
-            public Player GetPlayer(string playerName)
-            {
-                return all.Find(x => x.name == playerName);
-            }
-
-            public Player GetSystemPlayer() => GetPlayer(SystemPlayerId);
+            // Null for an id no player has.
+            public Player GetPlayer(int playerId) => all.Find(x => x.id == playerId);
         }
 
         public sealed class ControllerHelper
@@ -94,10 +76,8 @@ namespace Rewired
             private ActiveControllerChangedDelegate lastActiveChanged;
             private Controller lastActive;
 
-            public Keyboard Keyboard { get; } = new Keyboard();
-            public Mouse Mouse { get; } = new Mouse();
-            public int joystickCount => 0;
-            public IList<Joystick> Joysticks { get; } = Array.AsReadOnly(new Joystick[0]);
+            internal Keyboard Keyboard { get; } = new Keyboard();
+            internal Mouse Mouse { get; } = new Mouse();
 
             public Controller GetLastActiveController() => lastActive;
 
@@ -131,25 +111,12 @@ namespace Rewired
         {
             private readonly List<InputAction> actions = new List<InputAction>();
 
-            public IList<InputAction> Actions => actions.AsReadOnly();
-
+            // An action is defined the first time its name is asked for; -1 for no name.
             public int GetActionId(string actionName)
-            {
-                InputAction action = GetAction(actionName);
-                return action != null ? action.id : -1;
-            }
-
-            public InputAction GetAction(int actionId)
-            {
-                return actionId >= 0 && actionId < actions.Count ? actions[actionId] : null;
-            }
-
-            // An action is defined the first time its name is asked for.
-            public InputAction GetAction(string actionName)
             {
                 if (string.IsNullOrEmpty(actionName))
                 {
-                    return null;
+                    return -1;
                 }
                 InputAction action = actions.Find(x => x.name == actionName);
                 if (action == null)
@@ -157,7 +124,7 @@ namespace Rewired
                     action = new InputAction(actions.Count, actionName);
                     actions.Add(action);
                 }
-                return action;
+                return action.id;
             }
 
             internal void Reset() => actions.Clear();

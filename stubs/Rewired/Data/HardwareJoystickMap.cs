@@ -8,6 +8,5 @@ namespace Rewired.Data.Mapping
     public class HardwareJoystickMap : ScriptableObject
     {
         public Guid Guid { get; set; }
-        public string ControllerName { get; set; }
     }
 }

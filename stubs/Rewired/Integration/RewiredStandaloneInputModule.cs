@@ -10,8 +10,6 @@ namespace Rewired.Integration.UnityUI
     {
         private readonly List<IMouseInputSource> mouseInputSources = new List<IMouseInputSource>();
 
-        public IList<IMouseInputSource> MouseInputSources => mouseInputSources.AsReadOnly();
-
         public void AddMouseInputSource(IMouseInputSource source)
         {
             if (source != null && !mouseInputSources.Contains(source))

@@ -5,6 +5,26 @@ namespace UnityEngine
     {
         public static int frameCount { get; internal set; }
     }
+
+    public partial class Renderer : Component
+    {
+    }
+
+    public partial class SkinnedMeshRenderer : Renderer
+    {
+    }
+
+    public partial class Texture : Object
+    {
+    }
+
+    public sealed partial class Sprite : Object
+    {
+    }
+
+    public sealed partial class Camera : Behaviour
+    {
+    }
 }
 
 namespace UnityEngine.EventSystems
@@ -16,21 +36,6 @@ namespace UnityEngine.EventSystems
     public abstract partial class BaseInputModule : UIBehaviour
     {
         public abstract void Process();
-    }
-}
-
-namespace UnityEngine
-{
-    public partial class Renderer : Component
-    {
-    }
-
-    public partial class SkinnedMeshRenderer : Renderer
-    {
-    }
-
-    public sealed partial class Sprite : Object
-    {
     }
 }
 
@@ -66,16 +71,5 @@ namespace Unity.Collections
         {
             items = null;
         }
-    }
-}
-
-namespace UnityEngine
-{
-    public partial class Texture : Object
-    {
-    }
-
-    public sealed partial class Camera : Behaviour
-    {
     }
 }
