@@ -21,10 +21,6 @@ namespace Rewired
 
         internal static void Initialize(InputManager manager)
         {
-            if (owner && owner != manager)
-            {
-                return;
-            }
             Shutdown();
             owner = manager;
             for (int i = 0; i < manager.playerCount; i++)
