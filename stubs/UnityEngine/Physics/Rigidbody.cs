@@ -132,6 +132,7 @@ namespace UnityEngine
 
     public partial class Rigidbody2D : Component
     {
+        public Vector2 velocity { get; set; }
     }
 
     public enum ForceMode

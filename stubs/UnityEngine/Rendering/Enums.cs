@@ -18,7 +18,6 @@ namespace UnityEngine
     public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
     public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 }
 
 namespace UnityEngine.Rendering
