@@ -1,0 +1,164 @@
+// Stand-in for HawkNetworking.HawkNetworkObject (the maker's networking library is not here): the network side of
+// one HawkNetworkBehaviour: its id, its owner, its registered RPCs. RPCs are dispatched in this process: the
+// arguments are written with a HawkNetWriter and the handler reads them back from a fresh HawkNetReader, once, if
+// the target includes this process (see RPCRecievers); remote peers do not exist.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace HawkNetworking
+{
+    public class HawkNetworkObject
+    {
+        public delegate void RPCCallback(HawkNetReader reader, HawkRPCInfo info);
+
+        private readonly HawkNetworkManager manager;
+        private readonly HawkNetworkBehaviour behaviour;
+        private readonly uint networkId;
+        private readonly bool bSceneObject;
+        private readonly List<RPCCallback> rpcs = new List<RPCCallback>();
+        private HawkConnection owner;
+
+        /// <summary>Raised once when the network object goes away (destroyed over the network or with its object).</summary>
+        public readonly HawkAction<HawkNetworkObject> onDestroy = new HawkAction<HawkNetworkObject>();
+
+        /// <summary>Raised with the new "this process owns it" value when the owner changes.</summary>
+        public readonly HawkAction<bool> ownershipChanged = new HawkAction<bool>();
+
+        internal HawkNetworkObject(HawkNetworkManager manager, HawkNetworkBehaviour behaviour, uint networkId, HawkConnection owner, bool bSceneObject)
+        {
+            this.manager = manager;
+            this.behaviour = behaviour;
+            this.networkId = networkId;
+            this.owner = owner;
+            this.bSceneObject = bSceneObject;
+        }
+
+        internal bool bDestroyed;
+
+        public uint GetNetworkID() => networkId;
+
+        public HawkConnection GetOwner() => owner;
+
+        public bool IsOwner() => owner != null && owner.Me;
+
+        public bool IsServer() => manager && manager.IsServer();
+
+        public bool IsClient() => manager && manager.IsClient();
+
+        public HawkNetworkBehaviour GetNetworkBehaviour() => behaviour;
+
+        /// <summary>True for an object that was in a scene, false for one spawned with InstantiateNetworkPrefab.</summary>
+        public bool IsSceneNetworkObject() => bSceneObject;
+
+        /// <summary>Server only: gives the object to <paramref name="newOwner"/> (null: the server).</summary>
+        public void SetOwner(HawkConnection newOwner)
+        {
+            if (!IsServer())
+            {
+                Debug.LogWarning("HawkNetworkObject.SetOwner: only the server changes owners");
+                return;
+            }
+            newOwner ??= manager.GetMe();
+            if (newOwner == owner)
+            {
+                return;
+            }
+            bool bWasOwner = IsOwner();
+            owner = newOwner;
+            if (bWasOwner != IsOwner())
+            {
+                ownershipChanged.Invoke(IsOwner());
+            }
+        }
+
+        /// <summary>Adds a handler; its index is the id that SendRPC takes.</summary>
+        public byte RegisterRPC(RPCCallback callback)
+        {
+            if (rpcs.Count > byte.MaxValue)
+            {
+                throw new InvalidOperationException("HawkNetworkObject: more than 256 RPCs on " + behaviour);
+            }
+            rpcs.Add(callback);
+            return (byte)(rpcs.Count - 1);
+        }
+
+        public void SendRPC(byte rpcid) => Send(rpcid, ReachesMe(RPCRecievers.All), Array.Empty<object>());
+
+        public void SendRPC(byte rpcid, RPCRecievers receivers, params object[] args) => Send(rpcid, ReachesMe(receivers), args);
+
+        /// <summary>The flag asks peers that join later to get the call too (nobody can join here).</summary>
+        public void SendRPC(byte rpcid, bool bBuffered, RPCRecievers receivers, params object[] args) => Send(rpcid, ReachesMe(receivers), args);
+
+        public void SendRPC(byte rpcid, HawkConnection target, params object[] args) => Send(rpcid, target != null && target.Me, args);
+
+        public void SendRPCUnreliable(byte rpcid, RPCRecievers receivers, params object[] args) => Send(rpcid, ReachesMe(receivers), args);
+
+        public void SendRPCUnreliable(byte rpcid, HawkConnection target, params object[] args) => Send(rpcid, target != null && target.Me, args);
+
+        /// <summary>Forgets buffered calls (none are kept: nobody can join later).</summary>
+        public void ClearBuffered()
+        {
+        }
+
+        /// <summary>Server only: destroys the object on every peer.</summary>
+        public void Destroy()
+        {
+            if (bDestroyed)
+            {
+                return;
+            }
+            if (!IsServer())
+            {
+                Debug.LogWarning("HawkNetworkObject.Destroy: only the server destroys network objects");
+                return;
+            }
+            manager.DestroyNetworkObject(this);
+        }
+
+        /// <summary>Whether a call to <paramref name="receivers"/> reaches this process, which is the server, the host's
+        /// client and the caller at once, and the owner when IsOwner().</summary>
+        private bool ReachesMe(RPCRecievers receivers)
+        {
+            bool bOwner = IsOwner();
+            bool bIncluded = (receivers & (RPCRecievers.Server | RPCRecievers.Clients | RPCRecievers.Sender)) != 0
+                || ((receivers & RPCRecievers.Owner) != 0 && bOwner);
+            bool bExcluded = (receivers & (RPCRecievers.ExceptServer | RPCRecievers.ExceptSender)) != 0
+                || ((receivers & RPCRecievers.ExceptOwner) != 0 && bOwner);
+            return bIncluded && !bExcluded;
+        }
+
+        private void Send(byte rpcid, bool bToMe, object[] args)
+        {
+            if (bDestroyed || !manager || !manager.IsConnected())
+            {
+                return;
+            }
+            HawkNetWriter writer = new HawkNetWriter();
+            if (args != null)
+            {
+                foreach (object arg in args)
+                {
+                    writer.WriteObject(arg);
+                }
+            }
+            if (!bToMe)
+            {
+                return;
+            }
+            if (rpcid >= rpcs.Count)
+            {
+                Debug.LogError("HawkNetworkObject: RPC " + rpcid + " is not registered on " + behaviour);
+                return;
+            }
+            try
+            {
+                rpcs[rpcid](new HawkNetReader(writer.ToArray()), new HawkRPCInfo(manager.GetMe()));
+            }
+            catch (Exception e)
+            {
+                Debug.LogError("RPC " + rpcs[rpcid].Method.Name + " on " + behaviour + " threw: " + e);
+            }
+        }
+    }
+}
