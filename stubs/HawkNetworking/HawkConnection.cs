@@ -19,6 +19,8 @@ namespace HawkNetworking
         public readonly ulong id;
         public readonly string name;
 
+        public string Name => name;
+
         /// <summary>True for this process's own connection.</summary>
         public bool Me { get; }
 

@@ -22,18 +22,61 @@ namespace HawkNetworking
     {
         /// <summary>Null until the object is networked.</summary>
         [field: NonSerialized]
-        public HawkNetworkObject networkObject { get; private set; }
+        public HawkNetworkObject networkObject { get; protected set; }
 
-        /// <summary>The prefab's id, kept by its instances (made the first time it is asked for).</summary>
+        /// <summary>Raised after this behaviour's (and its sub-behaviours') RegisterRPCs, so helpers can add RPCs.</summary>
+        public readonly HawkAction<HawkNetworkObject> registerRPCs = new HawkAction<HawkNetworkObject>();
+
+        /// <summary>Raised after this behaviour's (and its sub-behaviours') NetworkStart.</summary>
+        public readonly HawkAction<HawkNetworkObject> networkStart = new HawkAction<HawkNetworkObject>();
+
+        /// <summary>Raised after this behaviour's (and its sub-behaviours') NetworkPost.</summary>
+        public readonly HawkAction<HawkNetworkObject> networkPost = new HawkAction<HawkNetworkObject>();
+
+        /// <summary>Raised once when the network object is destroyed or the behaviour itself is.</summary>
+        public readonly HawkAction<HawkNetworkBehaviour> onDestroy = new HawkAction<HawkNetworkBehaviour>();
+
+        /// <summary>The prefab's addressable asset GUID (32 hex digits), stamped on a network prefab and kept by its
+        /// instances; one is made the first time it is asked for if none was stamped.</summary>
+        [SerializeField]
         private string assetId;
 
-        public Guid GetAssetId()
+        [NonSerialized]
+        private bool bDestroyRaised;
+
+        public string GetAssetIdRaw()
         {
             if (string.IsNullOrEmpty(assetId))
             {
-                assetId = Guid.NewGuid().ToString();
+                assetId = Guid.NewGuid().ToString("N");
             }
-            return Guid.Parse(assetId);
+            return assetId;
+        }
+
+        public Guid GetAssetId() => Guid.Parse(GetAssetIdRaw());
+
+        internal void CopyAssetId(HawkNetworkBehaviour prefab) => assetId = prefab.GetAssetIdRaw();
+
+        /// <summary>True when the network object is one that was in a scene (not spawned).</summary>
+        public bool IsSceneObject() => networkObject != null && networkObject.IsSceneNetworkObject();
+
+        /// <summary>Gives this behaviour a network object of its own at once, known only in this process (not in the
+        /// manager's list), and runs its start callbacks; for objects that are not shared over the network.</summary>
+        public void FakeInitialize()
+        {
+            if (networkObject == null)
+            {
+                HawkNetworkManager.DefaultInstance.FakeInitialize(this);
+            }
+        }
+
+        internal void RaiseDestroyed()
+        {
+            if (!bDestroyRaised)
+            {
+                bDestroyRaised = true;
+                onDestroy.Invoke(this);
+            }
         }
 
         protected virtual void Awake()
@@ -57,6 +100,7 @@ namespace HawkNetworking
             {
                 HawkNetworkManager.DefaultInstance.OnBehaviourDestroyed(this);
             }
+            RaiseDestroyed();
         }
 
         protected virtual void OnValidate()
@@ -117,6 +161,7 @@ namespace HawkNetworking
                 }
                 sub.RegisterRPCs(networkObject);
             }
+            registerRPCs.Invoke(networkObject);
         }
 
         internal void CallNetworkStart()
@@ -126,6 +171,7 @@ namespace HawkNetworking
             {
                 sub.NetworkStart(networkObject);
             }
+            networkStart.Invoke(networkObject);
         }
 
         internal void CallNetworkPost()
@@ -135,6 +181,7 @@ namespace HawkNetworking
             {
                 sub.NetworkPost(networkObject);
             }
+            networkPost.Invoke(networkObject);
         }
     }
 
@@ -142,7 +189,7 @@ namespace HawkNetworking
     public class HawkNetworkSubBehaviour : MonoBehaviour, IHawkNetworkSubBehaviour
     {
         [field: NonSerialized]
-        public HawkNetworkObject networkObject { get; private set; }
+        public HawkNetworkObject networkObject { get; protected set; }
 
         internal void Attach(HawkNetworkObject networkObject) => this.networkObject = networkObject;
 

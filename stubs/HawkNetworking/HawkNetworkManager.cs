@@ -48,6 +48,7 @@ namespace HawkNetworking
         private readonly List<HawkNetworkBehaviour> pending = new List<HawkNetworkBehaviour>();
         private bool bProcessingPending;
         private readonly Dictionary<Guid, AssetReference> networkAssets = new Dictionary<Guid, AssetReference>();
+        private readonly Dictionary<Guid, GameObject> knownPrefabs = new Dictionary<Guid, GameObject>();
 
         /// <summary>The manager, found or made (a SteamP2PNetworkManager kept across scene loads) when first asked for.</summary>
         public static HawkNetworkManager DefaultInstance
@@ -82,6 +83,7 @@ namespace HawkNetworking
                 instance = this;
             }
             EnsureMe();
+            NetworkCoroutine.TouchInstance();
         }
 
         protected virtual void Update()
@@ -308,17 +310,27 @@ namespace HawkNetworking
 
         // ---- network objects ----
 
-        /// <summary>Registers the addressable asset of a network prefab so GetNetworkAssetReference finds it by the
-        /// prefab's asset id (the editor's list of network prefabs).</summary>
-        public void RegisterNetworkPrefab(AssetReference reference, GameObject prefab)
+        /// <summary>Registers network prefabs by their addressable asset GUID (a prefab's HawkNetworkBehaviour asset id).</summary>
+        public void RegisterPrefabs(AssetReference[] references)
         {
-            HawkNetworkBehaviour behaviour = prefab ? prefab.GetComponent<HawkNetworkBehaviour>() : null;
-            if (reference == null || behaviour == null)
+            foreach (AssetReference reference in references ?? Array.Empty<AssetReference>())
             {
-                Debug.LogError("HawkNetworkManager.RegisterNetworkPrefab: needs an asset reference and a prefab with a HawkNetworkBehaviour");
-                return;
+                if (reference != null && Guid.TryParse(reference.AssetGUID, out Guid assetId))
+                {
+                    networkAssets[assetId] = reference;
+                }
             }
-            networkAssets[behaviour.GetAssetId()] = reference;
+        }
+
+        public void UnregisterPrefabs(AssetReference[] references)
+        {
+            foreach (AssetReference reference in references ?? Array.Empty<AssetReference>())
+            {
+                if (reference != null && Guid.TryParse(reference.AssetGUID, out Guid assetId))
+                {
+                    networkAssets.Remove(assetId);
+                }
+            }
         }
 
         public AssetReference GetNetworkAssetReference(Guid assetId) => networkAssets.TryGetValue(assetId, out AssetReference reference) ? reference : null;
@@ -340,22 +352,108 @@ namespace HawkNetworking
                 onComplete?.Invoke(null);
                 return;
             }
-            foreach (HawkNetworkBehaviour prefabBehaviour in prefab.GetComponentsInChildren<HawkNetworkBehaviour>(true))
-            {
-                prefabBehaviour.GetAssetId();
-            }
-            GameObject clone = position.HasValue || rotation.HasValue
-                ? Instantiate(prefab, position ?? prefab.transform.position, rotation ?? prefab.transform.rotation)
-                : Instantiate(prefab);
-            List<HawkNetworkBehaviour> batch = new List<HawkNetworkBehaviour>(clone.GetComponentsInChildren<HawkNetworkBehaviour>(true));
+            GameObject clone = Clone(prefab, position, rotation, out List<HawkNetworkBehaviour> batch);
             foreach (HawkNetworkBehaviour behaviour in batch)
             {
-                pending.Remove(behaviour);
                 Assign(behaviour, owner ?? me, false);
             }
             StartBatch(batch);
             HawkNetworkBehaviour root = clone.GetComponent<HawkNetworkBehaviour>();
             onComplete?.Invoke(root != null ? root : batch[0]);
+        }
+
+        /// <summary>Makes a copy of <paramref name="prefab"/> that is not shared over the network: its behaviours get
+        /// network objects known only here (see HawkNetworkBehaviour.FakeInitialize), then <paramref name="onComplete"/>
+        /// gets the root behaviour (null if the prefab has none).</summary>
+        public void InstantiateNonNetworkedPrefab(GameObject prefab, Action<HawkNetworkBehaviour> onComplete)
+        {
+            if (prefab == null || prefab.GetComponentInChildren<HawkNetworkBehaviour>(true) == null)
+            {
+                Debug.LogError("HawkNetworkManager.InstantiateNonNetworkedPrefab: the prefab has no HawkNetworkBehaviour");
+                onComplete?.Invoke(null);
+                return;
+            }
+            GameObject clone = Clone(prefab, null, null, out List<HawkNetworkBehaviour> batch);
+            foreach (HawkNetworkBehaviour behaviour in batch)
+            {
+                AttachLocal(behaviour);
+            }
+            StartBatch(batch);
+            HawkNetworkBehaviour root = clone.GetComponent<HawkNetworkBehaviour>();
+            onComplete?.Invoke(root != null ? root : batch[0]);
+        }
+
+        /// <summary>As above, for the prefab with this asset id; only prefabs this manager has instantiated before are
+        /// known (no asset is loaded here), others give null.</summary>
+        public void InstantiateNonNetworkedPrefab(Guid assetId, Action<HawkNetworkBehaviour> onComplete)
+        {
+            if (knownPrefabs.TryGetValue(assetId, out GameObject prefab) && prefab != null)
+            {
+                InstantiateNonNetworkedPrefab(prefab, onComplete);
+                return;
+            }
+            Debug.LogWarning("HawkNetworkManager.InstantiateNonNetworkedPrefab: no prefab known for asset " + assetId);
+            onComplete?.Invoke(null);
+        }
+
+        /// <summary>Instantiates the prefab (its behaviours keep the prefab's asset ids) and returns the copy's behaviours,
+        /// taken out of the waiting list.</summary>
+        private GameObject Clone(GameObject prefab, Vector3? position, Quaternion? rotation, out List<HawkNetworkBehaviour> behaviours)
+        {
+            HawkNetworkBehaviour[] prefabBehaviours = prefab.GetComponentsInChildren<HawkNetworkBehaviour>(true);
+            foreach (HawkNetworkBehaviour prefabBehaviour in prefabBehaviours)
+            {
+                knownPrefabs[prefabBehaviour.GetAssetId()] = prefabBehaviour.gameObject;
+            }
+            GameObject clone = position.HasValue || rotation.HasValue
+                ? Instantiate(prefab, position ?? prefab.transform.position, rotation ?? prefab.transform.rotation)
+                : Instantiate(prefab);
+            behaviours = new List<HawkNetworkBehaviour>(clone.GetComponentsInChildren<HawkNetworkBehaviour>(true));
+            for (int i = 0; i < behaviours.Count; i++)
+            {
+                pending.Remove(behaviours[i]);
+                if (i < prefabBehaviours.Length)
+                {
+                    behaviours[i].CopyAssetId(prefabBehaviours[i]);
+                }
+            }
+            return clone;
+        }
+
+        internal void FakeInitialize(HawkNetworkBehaviour behaviour)
+        {
+            pending.Remove(behaviour);
+            AttachLocal(behaviour);
+            StartBatch(new List<HawkNetworkBehaviour> { behaviour });
+        }
+
+        private void AttachLocal(HawkNetworkBehaviour behaviour)
+        {
+            HawkNetworkObject networkObject = new HawkNetworkObject(this, behaviour, 0, EnsureMe(), false);
+            networkObject.bLocalOnly = true;
+            behaviour.Attach(networkObject);
+        }
+
+        public HawkNetworkObject FindNetworkObject(uint networkId) => networkObjects.TryGetValue(networkId, out HawkNetworkObject networkObject) ? networkObject : null;
+
+        public ICollection<HawkNetworkObject> GetNetworkObjects() => networkObjects.Values;
+
+        /// <summary>Network objects announced by the server but not made here yet (none: this process is the server).</summary>
+        public List<HawkNetworkObject> GetPendNetworkObjects() => new List<HawkNetworkObject>();
+
+        /// <summary>Behaviours waiting for their network object.</summary>
+        public List<HawkNetworkBehaviour> GetPendNetworkBehaviours() => pending;
+
+        /// <summary>True when nothing is waiting to be networked.</summary>
+        public bool HasFlushed() => pending.Count == 0;
+
+        /// <summary>The round trip to the server in milliseconds: 0, the server is this process.</summary>
+        public uint GetPing() => 0;
+
+        /// <summary>Opens the platform's invite overlay: there is no platform overlay here.</summary>
+        public void InviteOverlay()
+        {
+            Debug.Log("HawkNetworkManager.InviteOverlay: no platform overlay is available");
         }
 
         public HawkNetworkBehaviour FindNetworkBehaviour(uint networkId)
@@ -391,6 +489,7 @@ namespace HawkNetworking
                 return;
             }
             Unregister(networkObject);
+            networkObject.GetNetworkBehaviour()?.RaiseDestroyed();
             HawkNetworkBehaviour behaviour = networkObject.GetNetworkBehaviour();
             if (bDestroyGameObject && behaviour != null)
             {

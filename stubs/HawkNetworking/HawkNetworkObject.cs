@@ -108,12 +108,23 @@ namespace HawkNetworking
             {
                 return;
             }
-            if (!IsServer())
+            if (!IsServer() && !bLocalOnly)
             {
                 Debug.LogWarning("HawkNetworkObject.Destroy: only the server destroys network objects");
                 return;
             }
             manager.DestroyNetworkObject(this);
+        }
+
+        /// <summary>Server only: destroys the object on every peer after <paramref name="delay"/> seconds.</summary>
+        public void Destroy(float delay)
+        {
+            if (delay <= 0f)
+            {
+                Destroy();
+                return;
+            }
+            NetworkCoroutine.Instance.StartCoroutine(NetworkCoroutine.Wait(delay, Destroy));
         }
 
         /// <summary>Whether a call to <paramref name="receivers"/> reaches this process, which is the server, the host's
@@ -128,9 +139,12 @@ namespace HawkNetworking
             return bIncluded && !bExcluded;
         }
 
+        /// <summary>True for a network object made by FakeInitialize: known only here, its RPCs run here even offline.</summary>
+        internal bool bLocalOnly;
+
         private void Send(byte rpcid, bool bToMe, object[] args)
         {
-            if (bDestroyed || !manager || !manager.IsConnected())
+            if (bDestroyed || !manager || (!manager.IsConnected() && !bLocalOnly))
             {
                 return;
             }

@@ -1,133 +1,131 @@
-// Stand-in for HawkNetworking.HawkSceneManager and LoadUnloadSceneData (the maker's networking library is not here):
+// Stand-in for the maker's HawkSceneManager and LoadUnloadSceneData (global namespace; the library is not here):
 // loads and unloads scenes through the engine's SceneManager (by the scene's name) and raises the load events.
 // Load mode: a scene data made with bNetworked false (a local scene such as the main menu) replaces the active scene;
 // a networked one replaces it too when the active scene is local (or none), and is added to it when the active
 // scene is itself networked (world chunks and extra scenes added to the world).
 using System;
+using HawkNetworking;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
-namespace HawkNetworking
+public class LoadUnloadSceneData
 {
-    public class LoadUnloadSceneData
+    private readonly string path;
+    private readonly bool bNetworked;
+
+    /// <summary>The mode of the last load of this scene data.</summary>
+    public LoadSceneMode loadMode = LoadSceneMode.Additive;
+
+    /// <summary>Raised with this data when its load has finished.</summary>
+    public Action<LoadUnloadSceneData> complete;
+
+    public LoadUnloadSceneData(string scenePath, bool bNetworked = true)
     {
-        private readonly string path;
-        private readonly bool bNetworked;
-
-        /// <summary>The mode of the last load of this scene data.</summary>
-        public LoadSceneMode loadMode = LoadSceneMode.Additive;
-
-        /// <summary>Raised with this data when its load has finished.</summary>
-        public Action<LoadUnloadSceneData> complete;
-
-        public LoadUnloadSceneData(string scenePath, bool bNetworked = true)
-        {
-            path = scenePath ?? "";
-            this.bNetworked = bNetworked;
-        }
-
-        public bool IsNetworked() => bNetworked;
-
-        /// <summary>The path as given.</summary>
-        public string GetPathRaw() => path;
-
-        /// <summary>The path with forward slashes (there is no asset database here to resolve it further).</summary>
-        public string GetPath() => path.Replace('\\', '/');
-
-        /// <summary>The scene's name: the last part of the path, without ".unity".</summary>
-        public string GetName()
-        {
-            string p = GetPath();
-            string name = p.Substring(p.LastIndexOf('/') + 1);
-            return name.EndsWith(".unity", StringComparison.OrdinalIgnoreCase) ? name.Substring(0, name.Length - 6) : name;
-        }
-
-        public Scene GetLoadedScene() => SceneManager.GetSceneByName(GetName());
-
-        public override bool Equals(object obj) => obj is LoadUnloadSceneData other && other.GetPath() == GetPath();
-
-        public override int GetHashCode() => GetPath().GetHashCode();
-
-        public override string ToString() => path;
+        path = scenePath ?? "";
+        this.bNetworked = bNetworked;
     }
 
-    public static class HawkSceneManager
+    public bool IsNetworked() => bNetworked;
+
+    /// <summary>The path as given.</summary>
+    public string GetPathRaw() => path;
+
+    /// <summary>The path with forward slashes (there is no asset database here to resolve it further).</summary>
+    public string GetPath() => path.Replace('\\', '/');
+
+    /// <summary>The scene's name: the last part of the path, without ".unity".</summary>
+    public string GetName()
     {
-        public static Action<LoadUnloadSceneData> onPreLoadActiveScene;
-        public static Action<LoadUnloadSceneData> onSceneLoaded;
-        public static Action<LoadUnloadSceneData, string> onSceneUnloaded;
-        public static Action onFinishedAllSceneLoadingAsync;
+        string p = GetPath();
+        string name = p.Substring(p.LastIndexOf('/') + 1);
+        return name.EndsWith(".unity", StringComparison.OrdinalIgnoreCase) ? name.Substring(0, name.Length - 6) : name;
+    }
 
-        private static LoadUnloadSceneData activeSceneData;
-        private static int loadsInProgress;
+    public Scene GetLoadedScene() => SceneManager.GetSceneByName(GetName());
 
-        /// <summary>The scene data of the active scene (the last one that replaced it), or null.</summary>
-        public static LoadUnloadSceneData GetActiveSceneData() => activeSceneData;
+    public override bool Equals(object obj) => obj is LoadUnloadSceneData other && other.GetPath() == GetPath();
 
-        public static bool HasFinishedAllSceneAsyncLoading() => loadsInProgress == 0;
+    public override int GetHashCode() => GetPath().GetHashCode();
 
-        public static void LoadSceneAsync(LoadUnloadSceneData sceneData)
+    public override string ToString() => path;
+}
+
+public static class HawkSceneManager
+{
+    public static Action<LoadUnloadSceneData> onPreLoadActiveScene;
+    public static Action<LoadUnloadSceneData> onSceneLoaded;
+    public static Action<LoadUnloadSceneData, string> onSceneUnloaded;
+    public static Action onFinishedAllSceneLoadingAsync;
+
+    private static LoadUnloadSceneData activeSceneData;
+    private static int loadsInProgress;
+
+    /// <summary>The scene data of the active scene (the last one that replaced it), or null.</summary>
+    public static LoadUnloadSceneData GetActiveSceneData() => activeSceneData;
+
+    public static bool HasFinishedAllSceneAsyncLoading() => loadsInProgress == 0;
+
+    public static void LoadSceneAsync(LoadUnloadSceneData sceneData)
+    {
+        bool bSingle = !sceneData.IsNetworked() || activeSceneData == null || !activeSceneData.IsNetworked();
+        sceneData.loadMode = bSingle ? LoadSceneMode.Single : LoadSceneMode.Additive;
+        HawkNetworkManager manager = HawkNetworkManager.InstanceExists ? HawkNetworkManager.DefaultInstance : null;
+        if (bSingle)
         {
-            bool bSingle = !sceneData.IsNetworked() || activeSceneData == null || !activeSceneData.IsNetworked();
-            sceneData.loadMode = bSingle ? LoadSceneMode.Single : LoadSceneMode.Additive;
-            HawkNetworkManager manager = HawkNetworkManager.InstanceExists ? HawkNetworkManager.DefaultInstance : null;
+            onPreLoadActiveScene?.Invoke(sceneData);
+            manager?.onActiveSceneChangingStarted?.Invoke();
+        }
+        loadsInProgress++;
+        AsyncOperation operation = SceneManager.LoadSceneAsync(sceneData.GetName(), sceneData.loadMode);
+        if (operation == null)
+        {
+            loadsInProgress--;
+            Debug.LogError("HawkSceneManager: scene " + sceneData + " could not be loaded");
+            return;
+        }
+        operation.completed += _ =>
+        {
+            loadsInProgress = Math.Max(0, loadsInProgress - 1);
             if (bSingle)
             {
-                onPreLoadActiveScene?.Invoke(sceneData);
-                manager?.onActiveSceneChangingStarted?.Invoke();
+                activeSceneData = sceneData;
             }
-            loadsInProgress++;
-            AsyncOperation operation = SceneManager.LoadSceneAsync(sceneData.GetName(), sceneData.loadMode);
-            if (operation == null)
+            if (HawkNetworkManager.InstanceExists)
             {
-                loadsInProgress--;
-                Debug.LogError("HawkSceneManager: scene " + sceneData + " could not be loaded");
-                return;
+                HawkNetworkManager.DefaultInstance.ProcessPending();
             }
-            operation.completed += _ =>
+            onSceneLoaded?.Invoke(sceneData);
+            sceneData.complete?.Invoke(sceneData);
+            if (bSingle && HawkNetworkManager.InstanceExists)
             {
-                loadsInProgress = Math.Max(0, loadsInProgress - 1);
-                if (bSingle)
-                {
-                    activeSceneData = sceneData;
-                }
-                if (HawkNetworkManager.InstanceExists)
-                {
-                    HawkNetworkManager.DefaultInstance.ProcessPending();
-                }
-                onSceneLoaded?.Invoke(sceneData);
-                sceneData.complete?.Invoke(sceneData);
-                if (bSingle && HawkNetworkManager.InstanceExists)
-                {
-                    HawkNetworkManager.DefaultInstance.onActiveSceneChangingFinished?.Invoke();
-                }
-                if (loadsInProgress == 0)
-                {
-                    onFinishedAllSceneLoadingAsync?.Invoke();
-                }
-            };
-        }
+                HawkNetworkManager.DefaultInstance.onActiveSceneChangingFinished?.Invoke();
+            }
+            if (loadsInProgress == 0)
+            {
+                onFinishedAllSceneLoadingAsync?.Invoke();
+            }
+        };
+    }
 
-        public static void UnloadSceneAsync(LoadUnloadSceneData sceneData)
+    public static void UnloadSceneAsync(LoadUnloadSceneData sceneData)
+    {
+        Scene scene = sceneData.GetLoadedScene();
+        if (!scene.IsValid())
         {
-            Scene scene = sceneData.GetLoadedScene();
-            if (!scene.IsValid())
-            {
-                return;
-            }
-            string scenePath = scene.path;
-            AsyncOperation operation = SceneManager.UnloadSceneAsync(scene);
-            if (operation == null)
-            {
-                return;
-            }
-            operation.completed += _ => onSceneUnloaded?.Invoke(sceneData, scenePath);
+            return;
         }
+        string scenePath = scene.path;
+        AsyncOperation operation = SceneManager.UnloadSceneAsync(scene);
+        if (operation == null)
+        {
+            return;
+        }
+        operation.completed += _ => onSceneUnloaded?.Invoke(sceneData, scenePath);
+    }
 
-        internal static void ResetState()
-        {
-            activeSceneData = null;
-            loadsInProgress = 0;
-        }
+    internal static void ResetState()
+    {
+        activeSceneData = null;
+        loadsInProgress = 0;
     }
 }

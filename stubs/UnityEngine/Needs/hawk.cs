@@ -1,6 +1,6 @@
 // Engine members this stand-in needs until the engine stand-in has them; merged away later.
-// (Needed by stubs/HawkNetworking: Time.unscaledTime, AsyncOperation.completed, SceneManager load/unload/find,
-// Scene, LoadSceneMode, Rigidbody's state, AssetReference.)
+// (Needed by stubs/HawkNetworking: Time.unscaledTime, WaitForSeconds, SerializeField, AsyncOperation.completed,
+// SceneManager load/unload/find, Scene, LoadSceneMode, Rigidbody's state, AssetReference.AssetGUID.)
 using System;
 using System.Collections.Generic;
 
@@ -9,6 +9,18 @@ namespace UnityEngine
     public static partial class Time
     {
         public static float unscaledTime { get; set; }
+    }
+
+    public sealed partial class WaitForSeconds : YieldInstruction
+    {
+        public WaitForSeconds(float seconds) => this.seconds = seconds;
+
+        internal readonly float seconds;
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed partial class SerializeField : Attribute
+    {
     }
 
     public partial class AsyncOperation : YieldInstruction
@@ -108,5 +120,8 @@ namespace UnityEngine.AddressableAssets
 {
     public partial class AssetReference
     {
+        public AssetReference(string guid) => AssetGUID = guid;
+
+        public virtual string AssetGUID { get; }
     }
 }
