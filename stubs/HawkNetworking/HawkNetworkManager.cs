@@ -228,6 +228,7 @@ namespace HawkNetworking
             onServerCreated?.Invoke();
             onConnect?.Invoke();
             onPlayerAccepted?.Invoke(me);
+            CollectSceneBehaviours();
             ProcessPending();
         }
 
@@ -434,9 +435,31 @@ namespace HawkNetworking
             behaviour.Attach(networkObject);
         }
 
-        public HawkNetworkObject FindNetworkObject(uint networkId) => networkObjects.TryGetValue(networkId, out HawkNetworkObject networkObject) ? networkObject : null;
+        public HawkNetworkObject FindNetworkObject(uint networkId)
+        {
+            PurgeDestroyed();
+            return networkObjects.TryGetValue(networkId, out HawkNetworkObject networkObject) ? networkObject : null;
+        }
 
-        public ICollection<HawkNetworkObject> GetNetworkObjects() => networkObjects.Values;
+        public ICollection<HawkNetworkObject> GetNetworkObjects()
+        {
+            PurgeDestroyed();
+            return networkObjects.Values;
+        }
+
+        /// <summary>Unregisters network objects whose behaviour was destroyed without telling the manager (a class that
+        /// hides OnDestroy).</summary>
+        private void PurgeDestroyed()
+        {
+            foreach (HawkNetworkBehaviour behaviour in spawnedBehaviours.ToArray())
+            {
+                if (behaviour == null)
+                {
+                    OnBehaviourDestroyed(behaviour);
+                    behaviour.RaiseDestroyed();
+                }
+            }
+        }
 
         /// <summary>Network objects announced by the server but not made here yet (none: this process is the server).</summary>
         public List<HawkNetworkObject> GetPendNetworkObjects() => new List<HawkNetworkObject>();
@@ -458,13 +481,18 @@ namespace HawkNetworking
 
         public HawkNetworkBehaviour FindNetworkBehaviour(uint networkId)
         {
-            return networkObjects.TryGetValue(networkId, out HawkNetworkObject networkObject) ? networkObject.GetNetworkBehaviour() : null;
+            HawkNetworkObject networkObject = FindNetworkObject(networkId);
+            return networkObject != null ? networkObject.GetNetworkBehaviour() : null;
         }
 
         public T FindNetworkBehaviour<T>(uint networkId) where T : HawkNetworkBehaviour => FindNetworkBehaviour(networkId) as T;
 
         /// <summary>Every networked behaviour (in scenes and spawned), in the order they were networked.</summary>
-        public List<HawkNetworkBehaviour> GetSpawnedNetworkBehaviours() => spawnedBehaviours;
+        public List<HawkNetworkBehaviour> GetSpawnedNetworkBehaviours()
+        {
+            PurgeDestroyed();
+            return spawnedBehaviours;
+        }
 
         /// <summary>True when no behaviour is waiting for its network object.</summary>
         public bool HasFinishedRegisteringNetworkObjects() => pending.Count == 0;
@@ -512,6 +540,19 @@ namespace HawkNetworking
             if (networkObject != null && !networkObject.bDestroyed)
             {
                 Unregister(networkObject);
+            }
+        }
+
+        /// <summary>Adds the active behaviours that have no network object and are not waiting yet (ones whose class hides
+        /// Awake); called when hosting starts and when a scene has loaded.</summary>
+        internal void CollectSceneBehaviours()
+        {
+            foreach (HawkNetworkBehaviour behaviour in FindObjectsOfType<HawkNetworkBehaviour>())
+            {
+                if (behaviour.networkObject == null)
+                {
+                    AddPending(behaviour);
+                }
             }
         }
 

@@ -96,8 +96,8 @@ namespace HawkNetworking
 
         public void SendRPCUnreliable(byte rpcid, HawkConnection target, params object[] args) => Send(rpcid, target != null && target.Me, args);
 
-        /// <summary>Forgets buffered calls (none are kept: nobody can join later).</summary>
-        public void ClearBuffered()
+        /// <summary>Forgets the buffered calls of one RPC (none are kept: nobody can join later).</summary>
+        public void ClearBuffered(byte rpcid)
         {
         }
 

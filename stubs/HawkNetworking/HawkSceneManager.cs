@@ -92,6 +92,7 @@ public static class HawkSceneManager
             }
             if (HawkNetworkManager.InstanceExists)
             {
+                HawkNetworkManager.DefaultInstance.CollectSceneBehaviours();
                 HawkNetworkManager.DefaultInstance.ProcessPending();
             }
             onSceneLoaded?.Invoke(sceneData);

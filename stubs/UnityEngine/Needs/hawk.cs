@@ -92,7 +92,7 @@ namespace UnityEngine.SceneManagement
         internal static readonly List<Scene> loaded = new List<Scene>();
         private static int nextHandle = 1;
 
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
         {
             if (mode == LoadSceneMode.Single)
             {
