@@ -96,6 +96,7 @@ namespace HawkNetworking
             if (instance == this)
             {
                 instance = null;
+                MainThreadManager.Clear();
             }
         }
 
@@ -137,6 +138,14 @@ namespace HawkNetworking
                     return;
                 }
                 queue.Add(new Queued { action = action, mode = mode, readyTime = float.NaN });
+            }
+        }
+
+        internal static void Clear()
+        {
+            lock (queue)
+            {
+                queue.Clear();
             }
         }
 
