@@ -27,10 +27,6 @@ namespace HawkNetworking
         /// <summary>True for the connection of the process that runs the server.</summary>
         public bool IsHost { get; internal set; }
 
-        public ulong GetId() => id;
-
-        public string GetName() => name;
-
         public override string ToString() => name + " (" + id + ")";
     }
 

@@ -73,7 +73,6 @@ namespace HawkNetworking
         public ulong ReadUInt64() => BinaryPrimitives.ReadUInt64LittleEndian(Take(8));
         public float ReadSingle() => BinaryPrimitives.ReadSingleLittleEndian(Take(4));
         public double ReadDouble() => BinaryPrimitives.ReadDoubleLittleEndian(Take(8));
-        public decimal ReadDecimal() => new decimal(new[] { ReadInt32(), ReadInt32(), ReadInt32(), ReadInt32() });
 
         public string ReadString()
         {

@@ -160,8 +160,6 @@ namespace HawkNetworking
 
         public void SetAuthenticator(IHawkAuthenticator authenticator) => this.authenticator = authenticator;
 
-        public IHawkAuthenticator GetAuthenticator() => authenticator;
-
         public virtual void HostServer(int maxPlayers)
         {
             StartLocalServer(maxPlayers, false);
@@ -236,19 +234,13 @@ namespace HawkNetworking
 
         public void SetServerData(string key, string value) => serverData[key] = value;
 
-        public string GetServerData(string key) => serverData.TryGetValue(key, out string value) ? value : "";
-
         public void SetServerName(string name) => serverInformation.serverName = name;
 
         public void SetServerVersion(string version) => serverInformation.serverVersion = version;
 
         public void SetPublicType(HawkPublicType publicType) => this.publicType = publicType;
 
-        public HawkPublicType GetPublicType() => publicType;
-
         public void SetJoinable(bool bJoinable) => this.bJoinable = bJoinable;
-
-        public bool IsJoinable() => bJoinable;
 
         /// <summary>Asks for the open lobbies: none are reachable, so the list comes back empty.</summary>
         public void RequestLobbies()

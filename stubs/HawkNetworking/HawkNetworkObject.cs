@@ -17,12 +17,12 @@ namespace HawkNetworking
         private readonly uint networkId;
         private readonly bool bSceneObject;
         private readonly List<RPCCallback> rpcs = new List<RPCCallback>();
-        private HawkConnection owner;
+        private readonly HawkConnection owner;
 
         /// <summary>Raised once when the network object goes away (destroyed over the network or with its object).</summary>
         public readonly HawkAction<HawkNetworkObject> onDestroy = new HawkAction<HawkNetworkObject>();
 
-        /// <summary>Raised with the new "this process owns it" value when the owner changes.</summary>
+        /// <summary>Raised with the new "this process owns it" value when the owner changes (owners are fixed at spawn here).</summary>
         public readonly HawkAction<bool> ownershipChanged = new HawkAction<bool>();
 
         internal HawkNetworkObject(HawkNetworkManager manager, HawkNetworkBehaviour behaviour, uint networkId, HawkConnection owner, bool bSceneObject)
@@ -50,27 +50,6 @@ namespace HawkNetworking
 
         /// <summary>True for an object that was in a scene, false for one spawned with InstantiateNetworkPrefab.</summary>
         public bool IsSceneNetworkObject() => bSceneObject;
-
-        /// <summary>Server only: gives the object to <paramref name="newOwner"/> (null: the server).</summary>
-        public void SetOwner(HawkConnection newOwner)
-        {
-            if (!IsServer())
-            {
-                Debug.LogWarning("HawkNetworkObject.SetOwner: only the server changes owners");
-                return;
-            }
-            newOwner ??= manager.GetMe();
-            if (newOwner == owner)
-            {
-                return;
-            }
-            bool bWasOwner = IsOwner();
-            owner = newOwner;
-            if (bWasOwner != IsOwner())
-            {
-                ownershipChanged.Invoke(IsOwner());
-            }
-        }
 
         /// <summary>Adds a handler; its index is the id that SendRPC takes.</summary>
         public byte RegisterRPC(RPCCallback callback)
