@@ -1,3 +1,4 @@
+using HawkNetworking;
 using System;
 using System.Collections;
 using System.Collections.Generic;

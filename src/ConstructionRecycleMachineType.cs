@@ -122,7 +122,7 @@ public class ConstructionRecycleMachineType : HawkNetworkSubBehaviour
 		if (!bOn && networkObject != null && networkObject.IsServer())
 		{
 			// The RPC is queued on an ownership change so late owners still learn the state.
-			networkObject.SendRPC(RPC_CLIENT_SET_ON, shouldQueueOnOwnershipChange: true, RPCRecievers.Others, true);
+			networkObject.SendRPC(RPC_CLIENT_SET_ON, bBuffered: true, RPCRecievers.Others, true);
 			this.onComplete = onComplete;
 			OnTurnOn();
 		}
@@ -166,7 +166,7 @@ public class ConstructionRecycleMachineType : HawkNetworkSubBehaviour
 	{
 		if (bOn && networkObject != null && networkObject.IsServer())
 		{
-			networkObject.SendRPC(RPC_CLIENT_SET_ON, shouldQueueOnOwnershipChange: true, RPCRecievers.Others, false);
+			networkObject.SendRPC(RPC_CLIENT_SET_ON, bBuffered: true, RPCRecievers.Others, false);
 			// The callback fires before OnTurnOff, so it sees IsOn() as true.
 			onComplete?.Invoke(this);
 			OnTurnOff();

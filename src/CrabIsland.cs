@@ -55,7 +55,7 @@ public class CrabIsland : HawkNetworkBehaviour
 
 	private void OnSystemComplete(BundleButtonSystem buttonSystem)
 	{
-		networkObject.SendRPC(RPC_CLIENT_RAISE, shouldQueueOnOwnershipChange: true, RPCRecievers.Everyone);
+		networkObject.SendRPC(RPC_CLIENT_RAISE, bBuffered: true, RPCRecievers.Everyone);
 	}
 
 	private void ClientRaise(HawkNetReader reader, HawkRPCInfo info)

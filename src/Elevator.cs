@@ -454,7 +454,7 @@ public class Elevator : StaticObject, IGrabInteract
         if (networkObject != null && networkObject.IsServer() && flag)
         {
             // The RPC is sent only when the sound state actually changed.
-            networkObject.SendRPC(RPC_CLIENT_MOVING, bReliable: true, RPCRecievers.ServerOnly_TargetedClients, bMoving);
+            networkObject.SendRPC(RPC_CLIENT_MOVING, bBuffered: true, RPCRecievers.ServerOnly_TargetedClients, bMoving);
         }
 
         onMovingChanged?.Invoke(bMoving);
@@ -466,7 +466,7 @@ public class Elevator : StaticObject, IGrabInteract
         if (networkObject != null && networkObject.IsServer())
         {
             // The floor index is sent as a byte, so floors above 255 would wrap on clients.
-            networkObject.SendRPC(RPC_CLIENT_REACHED_FLOOR, bReliable: true, RPCRecievers.ServerOnly_TargetedClients, (byte)floorNum);
+            networkObject.SendRPC(RPC_CLIENT_REACHED_FLOOR, bBuffered: true, RPCRecievers.ServerOnly_TargetedClients, (byte)floorNum);
         }
     }
 

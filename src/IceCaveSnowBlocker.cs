@@ -115,7 +115,7 @@ public class IceCaveSnowBlocker : HawkNetworkBehaviour
 		yield return new WaitForSeconds(4f);
 		if (networkObject.IsServer())
 		{
-			networkObject.SendRPC(RPC_CLIENT_SET_SNOWBLOCKER_DISABLED, targetUpdate: true, RPCRecievers.ServerExcludingSender);
+			networkObject.SendRPC(RPC_CLIENT_SET_SNOWBLOCKER_DISABLED, bBuffered: true, RPCRecievers.ServerExcludingSender);
 		}
 		bIsSnowBlockerChanging = false;
 	}

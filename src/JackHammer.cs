@@ -152,7 +152,7 @@ public class JackHammer : GrabStat, IHawkNetworkSubBehaviour
                {
                        if (bOn)
                        {
-                               networkObject.SendRPC(RPC_CLIENT_SET_ON, targetUpdate: true, RPCRecievers.ServerExcludingSender, bOn);
+                               networkObject.SendRPC(RPC_CLIENT_SET_ON, bBuffered: true, RPCRecievers.ServerExcludingSender, bOn);
                        }
                        else
                        {

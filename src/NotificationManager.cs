@@ -1,3 +1,4 @@
+using UnityEngine;
 using HawkNetworking;
 using System.Collections.Generic;
 

@@ -265,7 +265,7 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
                     // Buffered so late joiners also see the light broken. The arguments are
                     // written as false, true, then the network id, which the reader reads in that
                     // order.
-                    networkObject.SendRPC(RPC_CLIENT_TRAFFIC_LIGHT_BREAK, useBuffering: true, RPCRecievers.AllClientsAndServer, false, true, networkLampDynamic.networkObject.GetNetworkID());
+                    networkObject.SendRPC(RPC_CLIENT_TRAFFIC_LIGHT_BREAK, bBuffered: true, RPCRecievers.AllClientsAndServer, false, true, networkLampDynamic.networkObject.GetNetworkID());
                 }
             }, base.transform.position, base.transform.rotation);
         }

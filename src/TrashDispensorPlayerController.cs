@@ -1,3 +1,4 @@
+using HawkNetworking;
 using UnityEngine;
 using UnityEngine.Playables;
 
