@@ -1,6 +1,6 @@
 // The FMOD stand-in's own registry (the FMOD audio engine is not here): handles of the silent objects it hands out
 // (event instances, descriptions, buses, sounds...) map to the state they keep. Tests and the start may call Reset
-// between runs and FireTimelineMarker to play a timeline marker the way the engine would.
+// between runs (the engine's Reset does it too) and FireTimelineMarker to play a timeline marker the way the engine would.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -13,6 +13,11 @@ namespace FMOD.StandIn
         private static readonly object gate = new object();
         private static readonly Dictionary<IntPtr, object> objects = new Dictionary<IntPtr, object>();
         private static long lastHandle;
+
+        static Host()
+        {
+            UnityEngine.StandIn.Engine.Resetting += Reset;
+        }
 
         internal static IntPtr Add(object state)
         {
