@@ -177,7 +177,7 @@ public class GameInstance : UnitySingleton<GameInstance>
 
 
         PersistentContentManager.TouchInstance();
-        ConstantEventSystem.TouchInstance();
+        UnitySingleton<ConstantEventSystem>.TouchInstance();
         DynamicResolutionManager.TouchInstance();
 
         LocalPlayerManager.TouchInstance();

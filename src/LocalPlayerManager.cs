@@ -86,7 +86,7 @@ public class LocalPlayerManager : UnitySingleton<LocalPlayerManager>
     private void LateUpdate()
     {
         constantCanvas = UIConstantCanvas.Instance;
-        saveSystemInstance = UISaveSystemCanvas.Instance;
+        saveSystemInstance = UnitySingleton<UISaveSystemCanvas>.Instance;
         BaseGamemode currentGamemode = GameInstance.Instance.GetGamemode();
 
         if (constantCanvas && saveSystemInstance && currentGamemode)

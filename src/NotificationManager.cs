@@ -66,7 +66,7 @@ public class NotificationManager : StaticObject
     {
         if (promptsQueue.Count == 0) return;
 
-        UINotificationCanvas notificationCanvas = UINotificationCanvas.Instance;
+        UINotificationCanvas notificationCanvas = UnitySingleton<UINotificationCanvas>.Instance;
         if (notificationCanvas && !notificationCanvas.IsPromptShowing())
         {
             notificationCanvas.ShowPrompt(promptsQueue.Dequeue());

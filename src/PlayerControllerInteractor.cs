@@ -154,7 +154,7 @@ public class PlayerControllerInteractor : MonoBehaviour
             {
                 if (player.GetButtonDown(rewired_actionPauseMenu_id))
                 {
-                    UIPauseMenuCanvas.Instance?.TogglePauseMenu(playerController);
+                    UnitySingleton<UIPauseMenuCanvas>.Instance?.TogglePauseMenu(playerController);
                 }
 
                 bool bEmoteWheelDown = false;

@@ -570,7 +570,7 @@ public class PowerPlantJobMission : JobMission
         uint contollerNetworkID = reader.ReadUInt32();
         uint networkBehaviourID = reader.ReadUInt32();
 
-        PlayerController playerController = GameInstance.Singleton.GetPlayerControllerByNetworkID(contollerNetworkID);
+        PlayerController playerController = GameInstance.Instance.GetPlayerControllerByNetworkID(contollerNetworkID);
         if (playerController && playerController.IsLocal())
         {
             // The barrel's network object may not exist yet on this client when the RPC arrives,
@@ -597,7 +597,7 @@ public class PowerPlantJobMission : JobMission
     {
         uint contollerNetworkID = reader.ReadUInt32();
 
-        PlayerController playerController = GameInstance.Singleton.GetPlayerControllerByNetworkID(contollerNetworkID);
+        PlayerController playerController = GameInstance.Instance.GetPlayerControllerByNetworkID(contollerNetworkID);
         // The stat is kept per local player, so only the client owning that controller updates it.
         if (playerController && playerController.IsLocal())
         {

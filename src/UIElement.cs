@@ -337,7 +337,7 @@ public class UIElement : MonoBehaviour, IUIElement
     public virtual PlayerEventSystem GetPlayerEventSystem()
     {
         if (!ReInput.isReady) return null;
-        return ConstantEventSystem.Instance;
+        return UnitySingleton<ConstantEventSystem>.Instance;
     }
 
     public virtual ControllerType GetActiveControllerType()

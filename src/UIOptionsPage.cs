@@ -170,14 +170,14 @@ public abstract class UIOptionsPage : UIElement
         // Moves gamepad focus to the first row only while this page is shown.
         if (bPageActive && uiOptions.Count > 0 && GetActiveControllerType() == Rewired.ControllerType.Joystick)
         {
-            ConstantEventSystem.Instance.SetSelected(uiOptions[0].gameObject);
+            UnitySingleton<ConstantEventSystem>.Instance.SetSelected(uiOptions[0].gameObject);
         }
     }
 
     public void ShowPage()
     {
         // Without the event system the page is not shown at all.
-        if (!ConstantEventSystem.Instance)
+        if (!UnitySingleton<ConstantEventSystem>.Instance)
         {
             return;
         }
@@ -199,7 +199,7 @@ public abstract class UIOptionsPage : UIElement
 
         if (uiOptions.Count > 0 && GetActiveControllerType() == Rewired.ControllerType.Joystick)
         {
-            ConstantEventSystem.Instance.SetSelected(uiOptions[0].gameObject);
+            UnitySingleton<ConstantEventSystem>.Instance.SetSelected(uiOptions[0].gameObject);
         }
 
         if (layoutRoot) // try to force layout resort so rows aren't off
