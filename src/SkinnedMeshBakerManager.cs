@@ -49,5 +49,4 @@ public class SkinnedMeshBakerManager : UnitySingleton<SkinnedMeshBakerManager>
             }
         }
     }
-
 }
