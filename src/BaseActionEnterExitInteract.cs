@@ -259,4 +259,9 @@ public abstract class BaseActionEnterExitInteract : HawkNetworkSubBehaviour, IAc
     {
         return 0;
     }
+
+    public GameObject GetGameObject()
+    {
+        return gameObject;
+    }
 }

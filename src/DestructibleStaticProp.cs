@@ -157,6 +157,11 @@ public class DestructibleStaticProp : HawkNetworkSubBehaviour, IExplode, IFenceB
 		this.fenceBatcher = fenceBatcher;
 	}
 
+	public GameObject GetGameObject()
+	{
+		return gameObject;
+	}
+
 	public bool IsFenceBatchable()
 	{
 		return bIsFenceBatchable;

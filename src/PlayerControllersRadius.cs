@@ -11,7 +11,7 @@ public class PlayerControllersRadius : MonoBehaviour
     /// overrideRadius replaces the serialized radius for this call only. The gizmo always draws the
     /// serialized radius.
     /// </summary>
-    public List<PlayerController> GetPlayerControllers(bool bLocalOnly, float? overrideRadius = null)
+    public List<PlayerController> GetPlayerControllers(bool bLocalOnly = true, float? overrideRadius = null)
     {
         float r = overrideRadius.HasValue ? overrideRadius.Value : radius;
         return UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(transform.position, r, bLocalOnly);

@@ -210,6 +210,10 @@ public abstract class PlayerVehicle : HawkNetworkBehaviour, IDestoryGameObject, 
     {
     }
 
+    protected virtual void OnDisable()
+    {
+    }
+
     protected override void OnDestroy()
     {
         base.OnDestroy();

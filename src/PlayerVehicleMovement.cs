@@ -337,6 +337,11 @@ public abstract class PlayerVehicleMovement : HawkNetworkSubBehaviour, IVehicleM
         }
     }
 
+    public GameObject GetGameObject()
+    {
+        return gameObject;
+    }
+
     public void OnExitedWater(Water water, Collider collider)
     {
         this.water = null;

@@ -91,6 +91,11 @@ public class SoundActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInte
 		return 0;
 	}
 
+	public GameObject GetGameObject()
+	{
+		return gameObject;
+	}
+
 	private void ClientInteract(HawkNetReader reader, HawkRPCInfo info)
 	{
 		Interact_Internal();
