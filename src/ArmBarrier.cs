@@ -2,8 +2,6 @@
 
 using System.Collections.Generic;
 using UnityEngine;
-using UnityExtends;
-using UnityExtends.Extensions;
 
 #endregion
 

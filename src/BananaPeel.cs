@@ -2,7 +2,6 @@
 
 using HawkNetworking;
 using UnityEngine;
-using UnityExtends.Extensions;
 
 #endregion
 

@@ -4,7 +4,6 @@ using System;
 using FMODUnity;
 using HawkNetworking;
 using UnityEngine;
-using UnityExtends.Extensions;
 
 #endregion
 

@@ -3,7 +3,6 @@
 using HawkNetworking;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using UnityExtends;
 
 #endregion
 

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using HawkNetworking;
 using System.Collections.Generic;
-using GameUI;
 using System.Collections;
 
 [RequireComponent(typeof(ActionEnterExitInteract))]

@@ -1,4 +1,3 @@
-using Fenleno.ScienceMachine;
 using HawkNetworking;
 using UnityEngine;
 using FMODUnity;

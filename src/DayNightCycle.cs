@@ -1,7 +1,6 @@
 using UnityEngine;
 using Rewired;
 using HawkNetworking;
-using Utils;
 using FMODUnity;
 
 /// <summary>

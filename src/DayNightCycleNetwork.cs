@@ -1,7 +1,6 @@
 using UnityEngine;
 using System;
 using HawkNetworking;
-using Utils;
 
 internal struct DayNightCyclePacket : IHawkMessage
 {

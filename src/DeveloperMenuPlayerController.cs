@@ -1,4 +1,3 @@
-using LocationSystem;
 using Rewired;
 using UnityEngine;
 using UnityEngine.UI;

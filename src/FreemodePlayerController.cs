@@ -1,10 +1,6 @@
 using FMODUnity;
 using Rewired;
-using Player;
-using UI.Builder;
 using UnityEngine;
-using Utils;
-using World.Stinger;
 
 [RequireComponent(typeof(MinimapIcon))]
 public class FreemodePlayerController : PlayerController

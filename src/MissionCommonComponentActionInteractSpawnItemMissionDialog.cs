@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using CustomSystems;
 using HawkNetworking;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

@@ -1,5 +1,4 @@
 using FMODUnity;
-using Fenleno.ScienceMachine;
 using HawkNetworking;
 using System;
 using System.Collections;

@@ -1,5 +1,4 @@
 using FMODUnity;
-using Fenleno.ScienceMachine;
 using HawkNetworking;
 using System.Collections;
 using System.Collections.Generic;

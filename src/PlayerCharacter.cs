@@ -3,7 +3,6 @@ using ModWobblyLife;
 using Rewired;
 using System;
 using UnityEngine;
-using Utils;
 
 /// <summary>
 /// Networked player character. The server decides death, emotes, sleeping and bed state and sends

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using HawkNetworking;
 using UnityEngine;
-using Utils;
 
 public class PlayerCharacterMovement : MonoBehaviour, IWaterInteract, IExplode
 {

@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using Utils;
 
 /// <summary>
 /// Vehicle destructable in which the body will exist in 3 stages and objects will fall off when reaching certain damage thresholds.

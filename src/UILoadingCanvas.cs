@@ -1,4 +1,3 @@
-using GameMap;
 using HawkNetworking;
 using System;
 using System.Collections;

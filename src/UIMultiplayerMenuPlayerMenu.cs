@@ -2,7 +2,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using Utils;
 
 /// <summary>
 /// Player detail popup with a kick button. It restores the prior UI selection when it closes.

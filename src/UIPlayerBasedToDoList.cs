@@ -1,6 +1,5 @@
 using FMODUnity;
 using Rewired;
-using ShadowArena.MapScripts;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using FMODUnity;
-using ShadowArena.MapScripts;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System;
 using UnityEngine;
-using Utils;
 using Wobbly.Game;
 
 /// <summary>

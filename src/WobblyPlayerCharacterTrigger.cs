@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System;
 using UnityEngine;
-using Utils;
 
 /// <summary>
 /// Wire format: one count byte, then a uint per ID.

@@ -1,7 +1,5 @@
 using UnityEngine;
 using Rewired;
-using Wobbly.Core.Input;
-using Wobbly.Core.Gameplay;
 
 namespace Wobbly.Game
 {
