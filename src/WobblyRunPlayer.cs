@@ -49,7 +49,7 @@ public class WobblyRunPlayer : ArcadeMachineEntity
 	{
 		// A jump is allowed only after landing. With JUMP 160 and GRAVITY 400 the apex is 0.4 s
 		// later at 32 units above the floor (160²/(2·400)).
-		if (this.bCanJump && game.inputManager.IsKeyPressed(AMKey.Up))
+		if (this.bCanJump && game.inputManager.IsKeyPressed(ArcadeMachineInputManager.VK_UI_UP))
 		{
 			this.velocity.y = JUMP;
 			this.bCanJump = false;
