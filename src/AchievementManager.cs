@@ -154,7 +154,7 @@ public abstract class AchievementManager : MonoBehaviour
     /// </summary>
     public virtual void UnlockAchievement(WobblyAchievement achievement, PlayerController playerController)
     {
-        if (achievement == WobblyAchievement.None)
+        if (achievement == WobblyAchievement.NONE)
         {
             return;
         }
@@ -171,7 +171,7 @@ public abstract class AchievementManager : MonoBehaviour
     }
     public virtual void LockAchievement(WobblyAchievement achievement, PlayerController playerController)
     {
-        if (achievement == WobblyAchievement.None)
+        if (achievement == WobblyAchievement.NONE)
         {
             return;
         }

@@ -56,7 +56,7 @@ public class MainMenuPet : MonoBehaviour
 				PetMovement petMovement = pet.GetPetMovement();
 				if (petMovement)
 				{
-					petMovement.TriggerFlourish();
+					petMovement.TriggerFlourish(false);
 				}
 			}
 		}

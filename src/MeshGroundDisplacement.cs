@@ -208,7 +208,7 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
 
     private void FixedUpdate()
     {
-        if (allowed != MeshGroundAllowed.Nothing)
+        if (allowed != MeshGroundAllowed.None)
         {
             // Plain colliders only count in Everything mode, while impactors are still checked in
             // Specific mode, where Impact filters them by type.
@@ -552,7 +552,7 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
     /// </summary>
     public bool Impact(Vector3 point, MeshGroundImpactorType impactorType, int impact = 1)
     {
-        if (allowed == MeshGroundAllowed.Nothing)
+        if (allowed == MeshGroundAllowed.None)
         {
             return false;
         }
@@ -774,7 +774,7 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
         updatePacket.Deserialize(reader.ReadBytesAndSize());
 
         // The packet is still read before returning, so the reader is fully consumed.
-        if (allowed == MeshGroundAllowed.Nothing)
+        if (allowed == MeshGroundAllowed.None)
         {
             return;
         }

@@ -119,7 +119,7 @@ public class PlayerAttach : MonoBehaviour
     {
         switch (attachJointType)
         {
-            case AttachJointType.Default:
+            case AttachJointType.HingeJoint:
                 return typeof(HingeJoint);
             case AttachJointType.FixedJoint:
                 return typeof(FixedJoint);

@@ -263,7 +263,7 @@ public class RockMachine : HawkNetworkBehaviour
     {
         if (mineCartOre)
         {
-            mineCartOre.SetOre(MineOreType.None, bHasAnim: false, 0.0f);
+            mineCartOre.SetOre(MineOreType.None, bFull: false, 0.0f);
         }
 
         if (networkObject != null && networkObject.IsServer())

@@ -81,7 +81,7 @@ public class ShutterDoor : HawkNetworkSubBehaviour
         if (!soundInstance.isValid())
         {
             soundInstance = RuntimeManager.CreateInstance(sound);
-            RuntimeManager.AttachInstanceToGameObject(soundInstance, transform, null);
+            RuntimeManager.AttachInstanceToGameObject(soundInstance, transform, rigidbody: null);
             soundInstance.start();
         }
 

@@ -89,15 +89,15 @@ public class StoneDoorway : HawkNetworkBehaviour, IWobblySetBool
 		}
 	}
 
-	public void SetDoorOpen(bool bDoorOpen)
+	public void SetDoorOpen(bool bOpen)
 	{
 		// Repeated values are ignored, so the animator only sees real changes.
-		if (this.bDoorOpen != bDoorOpen)
+		if (bDoorOpen != bOpen)
 		{
-			this.bDoorOpen = bDoorOpen;
+			bDoorOpen = bOpen;
 			if (networkObject != null && networkObject.IsServer() && (bool)animator)
 			{
-				animator.SetBool("bOpened", bDoorOpen);
+				animator.SetBool("bOpened", bOpen);
 			}
 		}
 	}

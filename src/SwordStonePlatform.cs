@@ -156,7 +156,7 @@ public class SwordStonePlatform : HawkNetworkBehaviour
         PlayerController playerController = character.GetPlayerController();
         if (playerController && rewardData)
         {
-            rewardData.Reward(playerController);
+            rewardData.Reward(new[] { playerController });
         }
 
         GrabStat grabStat = attachedSword.GetComponent<GrabStat>();

@@ -189,9 +189,9 @@ public class TrashDispensorGamemode : BaseArcadeGamemode
         playerCharacter.GetRagdollController()?.Ragdoll();
         if (playerController == trashDispensorGameState.GetTrashmanPlayerController())
         {
-            playerCharacter.GetPlayerCharacterCustomize()?.SetClothingPiece(ClothingSelectionType.hat, trashManClothes.clothingHat);
-            playerCharacter.GetPlayerCharacterCustomize()?.SetClothingPiece(ClothingSelectionType.top, trashManClothes.clothingTop);
-            playerCharacter.GetPlayerCharacterCustomize()?.SetClothingPiece(ClothingSelectionType.bottom, trashManClothes.clothingBottom);
+            playerCharacter.GetPlayerCharacterCustomize()?.SetClothingPiece(ClothingSelectionType.Hat, trashManClothes.clothingHat);
+            playerCharacter.GetPlayerCharacterCustomize()?.SetClothingPiece(ClothingSelectionType.Top, trashManClothes.clothingTop);
+            playerCharacter.GetPlayerCharacterCustomize()?.SetClothingPiece(ClothingSelectionType.Bottom, trashManClothes.clothingBottom);
         }
     }
 

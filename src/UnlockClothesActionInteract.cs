@@ -85,7 +85,7 @@ public class UnlockClothesActionInteract : ActionInteract
             {
                 if (rewards[i])
                 {
-                    rewards[i].Reward(playerController);
+                    rewards[i].Reward(new[] { playerController });
                 }
             }
         }

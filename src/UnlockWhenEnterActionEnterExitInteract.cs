@@ -64,7 +64,7 @@ public class UnlockWhenEnterActionEnterExitInteract : MonoBehaviour
             {
                 if (reward != null)
                 {
-                    reward.Reward(playerController);
+                    reward.Reward(new[] { playerController });
                 }
             }
         }

@@ -15,7 +15,7 @@ public class WobblySoundEmitterOneShotAllEnterExit : WobblyPlayerCharacterTrigge
     [FMODUnity.EventRef]
     [SerializeField] private string soundEventExit;
     
-    [SerializeField] private SoundRoomData soundRoom = null;
+    [SerializeField] private SoundRoomData soundRoom;
 
     //when we want the sound to be heard specifically from a different objects possiion (the static sound mesh pad) set this to use that position instead
     [SerializeField] private Transform overridePositionTransform = null;
