@@ -54,7 +54,7 @@ public class ActionInteractMissionDialog : MonoBehaviour, IActionEnterExitIntera
 
                 // Waits on the mission manager before any line is shown, so the dialog does not
                 // overlap another cutscene for this player.
-                yield return WorldMissionManager.Instance.StartCutsceneCheck(this, playerController);
+                yield return WorldMissionManager.Instance.StartCutsceneCheck(this, playerController, false);
 
                 yield return OnPrePlayDialog(playerController);
                 // Stops early if the player is destroyed mid-dialog; a null or empty dialog array

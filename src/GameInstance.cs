@@ -587,7 +587,7 @@ public class GameInstance : UnitySingleton<GameInstance>
 
         return null;
     }
-    public List<PlayerController> GetPlayerControllersWithinRadius(Vector3 position, float radius, bool bLocalOnly)
+    public List<PlayerController> GetPlayerControllersWithinRadius(Vector3 position, float radius, bool bLocalOnly = true)
     {
         List<PlayerController> foundPlayerControllers = new List<PlayerController>();
         

@@ -1,3 +1,4 @@
+using HawkNetworking;
 using UnityEngine;
 
 public class MainMenuPet : MonoBehaviour
