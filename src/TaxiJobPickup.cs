@@ -61,7 +61,7 @@ public class TaxiJobPickup : HawkNetworkBehaviour
         {
             if (npcControllers[i])
             {
-                npcControllers[i].gameObject.SetVisibleLocal(false);
+                VanishComponent.SetVisibleLocal(npcControllers[i].gameObject, false);
             }
         }
     }
@@ -197,12 +197,12 @@ public class TaxiJobPickup : HawkNetworkBehaviour
                 {
                     if (bNPCValues[i])
                     {
-                        npcControllers[i].gameObject.Reappear();
+                        VanishComponent.Reappear(npcControllers[i].gameObject);
                         npcControllers[i].gameObject.AddComponent<CharacterNPCRandomClothes>();
                     }
                     else
                     {
-                        npcControllers[i].gameObject.Vanish();
+                        VanishComponent.Vanish(npcControllers[i].gameObject);
                     }
                 }
             }
@@ -254,7 +254,7 @@ public class TaxiJobPickup : HawkNetworkBehaviour
         {
             if (npcControllers[i].gameObject.activeSelf)
             {
-                npcControllers[i].gameObject.Vanish();
+                VanishComponent.Vanish(npcControllers[i].gameObject);
             }
         }
     }

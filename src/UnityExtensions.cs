@@ -62,25 +62,6 @@ public static class UnityExtensions
         return copy;
     }
 
-    #region Vanish
-
-    public static void Vanish(this GameObject gameObject)
-    {
-        VanishComponent.Vanish(gameObject);
-    }
-
-    public static void Reappear(this GameObject gameObject)
-    {
-        VanishComponent.Reappear(gameObject);
-    }
-
-    public static void SetVisibleLocal(this GameObject gameObject, bool bVisible)
-    {
-        VanishComponent.SetVisibleLocal(gameObject, bVisible);
-    }
-
-    #endregion
-
     #region UI
 
     /// <summary>
