@@ -1,3 +1,4 @@
+using HawkNetworking;
 using UnityEngine;
 
 public class MainMenuPet : MonoBehaviour
@@ -56,7 +57,7 @@ public class MainMenuPet : MonoBehaviour
 				PetMovement petMovement = pet.GetPetMovement();
 				if (petMovement)
 				{
-					petMovement.TriggerFlourish();
+					petMovement.TriggerFlourish(false);
 				}
 			}
 		}
