@@ -152,6 +152,11 @@ public abstract class CameraFocus : HawkNetworkSubBehaviour
         return networkObject;
     }
 
+    public GameObject GetGameObject()
+    {
+        return gameObject;
+    }
+
     public bool IsUsingCharacterCutoff()
     {
         return bUseCharacterCutoff;
