@@ -3,8 +3,10 @@ using UnityEngine;
 
 /// <summary>
 /// Pools particle instances per prefab, so effects played often are not instantiated every time,
-/// and replays the particles registered with a timer.
+/// and replays the particles registered with a timer. Made on first use in each scene; the pooled
+/// instances live under it.
 /// </summary>
+[UnitySingleton(UnitySingletonAttribute.Type.Game)]
 public class ParticleManager : UnitySingleton<ParticleManager>
 {
     /// <summary>
