@@ -39,6 +39,9 @@ public class BaseParticle : MonoBehaviour
     /// </summary>
     public virtual void Play(System.Action<EventInstance> onPrePlaySound = null)
     {
+        // Playing again while playing goes on as it is, sound included.
+        bool bWasPlaying = IsPlaying();
+
         ParticleSystem[] systems = GetParticleSystems();
         for (int i = 0; i < systems.Length; i++)
         {
@@ -46,7 +49,7 @@ public class BaseParticle : MonoBehaviour
             systems[i].Play(false);
         }
 
-        if (!string.IsNullOrEmpty(sound))
+        if (!bWasPlaying && !string.IsNullOrEmpty(sound))
         {
             // A replay starts a fresh sound; the previous one is left to finish.
             ReleaseSound();
