@@ -649,7 +649,7 @@ public class CharacterCustomize : HawkNetworkSubBehaviour
     /// <param name="color"></param>
     /// <param name="bSmoothTransition"></param>
     /// <param name="timeTillDefault">Time until it goes to default color. (0 means it will stay forever)</param>
-    public void SetCharacterColor(Color color, bool bSmoothTransition, float timeTillDefault = 0)
+    public void SetCharacterColor(Color color, bool bSmoothTransition = true, float timeTillDefault = 0)
     {
         if (this.networkObject == null)
         {

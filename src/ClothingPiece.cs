@@ -643,6 +643,20 @@ public abstract partial class ClothingPiece : MonoBehaviour, ISerializationCallb
         }
     }
 
+    /// <summary>
+    /// Before Awake (in the editor) only the colour is stored; Start applies it.
+    /// </summary>
+    public void SetPrimaryColor(Color color)
+    {
+        primaryColor = color;
+
+        if (propertyBlock != null)
+        {
+            propertyBlock.SetColor(COLOR_PROPERTY_ID, color);
+            ApplyProperty();
+        }
+    }
+
     public Color GetPrimaryColor()
     {
         return primaryColor;
@@ -657,6 +671,11 @@ public abstract partial class ClothingPiece : MonoBehaviour, ISerializationCallb
     {
         this.bAllowedCustom = bAllowedCustom;
         onClothingAllowedCustomChanged?.Invoke(bAllowedCustom);
+    }
+
+    public bool IsAllowedCustom()
+    {
+        return bAllowedCustom;
     }
 
     public Sprite GetIconSprite()

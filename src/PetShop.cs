@@ -100,7 +100,7 @@ public class PetShop : HawkNetworking.HawkNetworkBehaviour
                                         {
                                             PurchasePet_Internal(playerController, petData, petSlotIndex);
                                         }),
-                                    new PromptButtonAction("No")
+                                    new PromptButtonAction("No", null)
                                 );
                             }
                             return;

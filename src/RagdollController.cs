@@ -118,7 +118,7 @@ public class RagdollController : HawkNetworkSubBehaviour
         bool bNotGrabbing = false;
         // Counts as not grabbing when neither hand holds anything, or when both hands hold
         // non-player moveables.
-        bNotGrabbing |= !leftHand.isGrabbing && !rightHand.isGrabbing;
+        bNotGrabbing |= !leftHand.IsGrabbing() && !rightHand.IsGrabbing();
         bNotGrabbing |= leftHand.IsGrabbingNonPlayerMoveable() && rightHand.IsGrabbingNonPlayerMoveable();
 
         if (bNotGrabbing)
