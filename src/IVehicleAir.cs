@@ -1,0 +1,6 @@
+/// <summary>
+/// Marks a vehicle that travels in the air.
+/// </summary>
+public interface IVehicleAir
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Marks a vehicle that travels on land.
+/// </summary>
+public interface IVehicleLand
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Marks a vehicle that travels on water.
+/// </summary>
+public interface IVehicleSea
+{
+}
