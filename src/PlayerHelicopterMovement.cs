@@ -234,8 +234,8 @@ public class PlayerHelicopterMovement : PlayerVehicleAirMovement
         PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
         if (playerControllerInputHint)
         {
-            playerControllerInputHint.AddHint(this, ActionID_Up, "Up");
-            playerControllerInputHint.AddHint(this, ActionID_Down, "Down");
+            playerControllerInputHint.AddHint(this, ActionID_Up, "Up", null);
+            playerControllerInputHint.AddHint(this, ActionID_Down, "Down", null);
         }
     }
 

@@ -469,6 +469,11 @@ public abstract class PlayerVehicle : HawkNetworkBehaviour, IDestoryGameObject, 
         return playerVehicleMovementBase && playerVehicleMovementBase.IsLockedMovement();
     }
 
+    protected bool IsServer()
+    {
+        return networkObject != null && networkObject.IsServer();
+    }
+
     public PlayerController GetDriverPlayerController()
     {
         return actionInteract == null ? null : actionInteract.GetDriverController();

@@ -56,7 +56,7 @@ public class PlayerVehicleRoadSound : PlayerVehicleSound
 
     private static string FMOD_DAMAGE_PARAMETER = "VehicleDamage";
 
-    private WobblySurface previousThickSurface = WobblySurface.Ground;
+    private WobblySurface previousThickSurface = WobblySurface.General;
 
     private Guid vehicleSkiddingEvent_GUID;
     private bool bLoadedParameters;

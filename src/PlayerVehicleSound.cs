@@ -78,7 +78,7 @@ public abstract class PlayerVehicleSound : HawkNetworkSubBehaviour
     }
 
     #region Audio
-    public void PlayOneShot(string eventName, bool bOcclusion, bool bTunnel, System.Action<EventInstance> onCreated = null)
+    public void PlayOneShot(string eventName, bool bOcclusion = true, bool bTunnel = true, System.Action<EventInstance> onCreated = null)
     {
         //sceneObject always tick moving in and moving out
         if (networkObject != null && networkObject.IsSceneNetworkObject() && worldDynamicObject && worldDynamicObject.IsMoveSceneOnChunkChanged())
@@ -109,7 +109,7 @@ public abstract class PlayerVehicleSound : HawkNetworkSubBehaviour
     /// </summary>
     /// <param name="bAttached"> If true, event instance will be destroyed after destroying game object</param>
     /// <returns></returns>
-    public EventInstance CreateAudioEvent(string eventName, bool bAttached, bool bOcclusion, bool bTunnel)
+    public EventInstance CreateAudioEvent(string eventName, bool bAttached = true, bool bOcclusion = true, bool bTunnel = true)
     {
         return CreateAudioEvent(FMODUnity.RuntimeManager.PathToGUID(eventName), bAttached, bOcclusion, bTunnel);
     }
@@ -153,7 +153,7 @@ public abstract class PlayerVehicleSound : HawkNetworkSubBehaviour
         return eventInstance;
     }
 
-    public void DestroyAudioEvent_Stop(EventInstance eventInstance, FMOD.Studio.STOP_MODE stopMode)
+    public void DestroyAudioEvent_Stop(EventInstance eventInstance, FMOD.Studio.STOP_MODE stopMode = FMOD.Studio.STOP_MODE.ALLOWFADEOUT)
     {
         if (!eventInstance.isValid())
         {
