@@ -58,7 +58,7 @@ public class IceCreamBucketMachine : HawkNetworkBehaviour
                 // from it.
                 networkObject.SendRPC(RPC_CLIENT_ON_BUCKET_SPAWNED, RPCRecievers.AllClients);
             }
-        }, spawnTransform.position, spawnTransform.rotation, bRunAntiStuckCheck: true);
+        }, spawnTransform.position, spawnTransform.rotation);
     }
 
     private void ClientOnBucketSpawned(HawkNetReader reader, HawkRPCInfo info)
