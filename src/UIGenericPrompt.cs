@@ -10,7 +10,7 @@ public class PromptButtonAction
 
 	protected System.Action onClicked = null;
 
-	public PromptButtonAction(string text, System.Action onClicked)
+	public PromptButtonAction(string text, System.Action onClicked = null)
 	{
 		this.text = text;
 		this.onClicked = onClicked;

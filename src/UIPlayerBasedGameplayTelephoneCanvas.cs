@@ -62,22 +62,22 @@ public class UIPlayerBasedGameplayTelephoneCanvas : UIPlayerBasedCanvas
 	public override void Show()
 	{
 		base.Show();
-		SetCursorVisible(visible: true);
-		SetGameplayInputEnabled(enable: false);
+		SetCursorVisible(true);
+		SetGameplayInputEnabled(false);
 		if ((bool)playerController)
 		{
-			playerController.SetMinimapVisible(visible: false);
+			playerController.SetMinimapVisible(false);
 		}
 	}
 
 	public override void Hide()
 	{
 		base.Hide();
-		SetCursorVisible(visible: false);
-		SetGameplayInputEnabled(enable: true);
+		SetCursorVisible(false);
+		SetGameplayInputEnabled(true);
 		if ((bool)playerController)
 		{
-			playerController.SetMinimapVisible(visible: true);
+			playerController.SetMinimapVisible(true);
 		}
 	}
 

@@ -62,8 +62,8 @@ public class UIPlayerBasedShopPropCanvas : UIPlayerBasedCanvas
 	public override void Show()
 	{
 		base.Show();
-		SetCursorVisible(visible: true);
-		SetGameplayInputEnabled(enable: false);
+		SetCursorVisible(true);
+		SetGameplayInputEnabled(false);
 		if ((bool)scrollbar)
 		{
 			// The scrollbar is only usable with mouse or keyboard; with a joystick, selection
@@ -85,8 +85,8 @@ public class UIPlayerBasedShopPropCanvas : UIPlayerBasedCanvas
 	public override void Hide()
 	{
 		base.Hide();
-		SetCursorVisible(visible: false);
-		SetGameplayInputEnabled(enable: true);
+		SetCursorVisible(false);
+		SetGameplayInputEnabled(true);
 		UIPlayerBasedGameplayCanvas uIGameplayCanvas = playerBasedUI.GetUIGameplayCanvas();
 		if ((bool)uIGameplayCanvas)
 		{

@@ -113,8 +113,8 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 			return;
 		}
 		this.customizeDisplay = customizeDisplay;
-		SetCursorVisible(visible: true);
-		SetGameplayInputEnabled(enable: false);
+		SetCursorVisible(true);
+		SetGameplayInputEnabled(false);
 		// Sets the sliders before storing the display would matter: the slider callbacks push the
 		// colour back to the display, which is already assigned here.
 		SetColour(customizeDisplay.GetColour());
@@ -128,8 +128,8 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 	public void Hide(VehicleCustomizeShopDisplay customizeDisplay)
 	{
 		this.customizeDisplay = null;
-		SetCursorVisible(visible: false);
-		SetGameplayInputEnabled(enable: true);
+		SetCursorVisible(false);
+		SetGameplayInputEnabled(true);
 		Hide();
 	}
 
@@ -147,7 +147,7 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 		}
 		if ((bool)playerController)
 		{
-			playerController.SetMinimapVisible(visible: false);
+			playerController.SetMinimapVisible(false);
 			PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
 			if ((bool)playerControllerInputHint)
 			{
@@ -170,7 +170,7 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 		}
 		if ((bool)playerController)
 		{
-			playerController.SetMinimapVisible(visible: true);
+			playerController.SetMinimapVisible(true);
 			PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
 			if ((bool)playerControllerInputHint)
 			{

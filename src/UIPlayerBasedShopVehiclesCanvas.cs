@@ -116,11 +116,11 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
 	public override void Show()
 	{
 		base.Show();
-		SetCursorVisible(visible: true);
-		SetGameplayInputEnabled(enable: false);
+		SetCursorVisible(true);
+		SetGameplayInputEnabled(false);
 		if ((bool)playerController)
 		{
-			playerController.SetMinimapVisible(visible: false);
+			playerController.SetMinimapVisible(false);
 		}
 		UIPlayerBasedGameplayCanvas uIGameplayCanvas = playerBasedUI.GetUIGameplayCanvas();
 		if ((bool)uIGameplayCanvas)
@@ -136,11 +136,11 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
 	public override void Hide()
 	{
 		base.Hide();
-		SetCursorVisible(visible: false);
-		SetGameplayInputEnabled(enable: true);
+		SetCursorVisible(false);
+		SetGameplayInputEnabled(true);
 		if ((bool)playerController)
 		{
-			playerController.SetMinimapVisible(visible: true);
+			playerController.SetMinimapVisible(true);
 		}
 		UIPlayerBasedGameplayCanvas uIGameplayCanvas = playerBasedUI.GetUIGameplayCanvas();
 		if ((bool)uIGameplayCanvas)

@@ -645,13 +645,14 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
     }
 
     /// <summary>
-    /// Reports Right only in the same state in which OnUIRightMove forwards input.
+    /// Asks for the right stick's vertical axis, which the description scrolls on, only in the
+    /// same state in which OnUIRightMove forwards input.
     /// </summary>
     public UIMoveDirectionHold GetHoldingRightButtonDirection()
     {
         if (description && description.IsShowing() && !description.IsAnimating())
         {
-            return UIMoveDirectionHold.Right;
+            return UIMoveDirectionHold.Vertical;
         }
 
         return UIMoveDirectionHold.None;

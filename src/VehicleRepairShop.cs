@@ -104,18 +104,18 @@ public class VehicleRepairShop : HawkNetworkBehaviour
                     component.ServerResetVehicle();
                     // Movement is locked for the repair duration so the vehicle cannot leave while
                     // repairingVehicle is set.
-                    playerVehicle.SetLockMovement(this, bLockMovement: true);
+                    playerVehicle.SetLockMovement(this, true);
                     // ServerShutterDoor waits on this field, so the door does not reopen
                     // mid-repair.
                     repairingVehicle = playerVehicle;
                     networkObject.SendRPC(RPC_CLIENT_VEHICLE_REPAIRED);
                     yield return new WaitForSeconds(repairTime);
                     repairingVehicle = null;
-                    playerVehicle.SetLockMovement(this, bLockMovement: false);
+                    playerVehicle.SetLockMovement(this, false);
                 }
                 // Reopens even when the vehicle has no destructable component, so the garage is
                 // never left shut.
-                shutterDoor.ServerSetShutterOpen(bOpen: true);
+                shutterDoor.ServerSetShutterOpen(true);
             }
             else if (serverShutterDoorCoroutine == null)
             {
@@ -136,7 +136,7 @@ public class VehicleRepairShop : HawkNetworkBehaviour
         {
             yield return null;
         }
-        shutterDoor.ServerSetShutterOpen(bOpen: true);
+        shutterDoor.ServerSetShutterOpen(true);
         while (true)
         {
             yield return null;
@@ -145,7 +145,7 @@ public class VehicleRepairShop : HawkNetworkBehaviour
                 break;
             }
         }
-        shutterDoor.ServerSetShutterOpen(bOpen: false);
+        shutterDoor.ServerSetShutterOpen(false);
         serverShutterDoorCoroutine = null;
     }
 
