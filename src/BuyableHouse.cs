@@ -68,7 +68,8 @@ public class BuyableHouse : HawkNetworkBehaviour
 
         PlayerControllerUnlocker unlocker = playerController.GetPlayerControllerUnlocker();
         PlayerControllerEmployment employment = playerController.GetPlayerControllerEmployment();
-        if (!unlocker || !employment || unlocker.IsHouseUnlocked(this))
+        // As at the sign's panel: a player owns one house at a time.
+        if (!unlocker || !employment || unlocker.IsHouseUnlocked(this) || unlocker.GetHousesUnlockedCount() >= 1)
             return;
 
         if (!IsEnoughMoney(employment.GetLocalMoney()))

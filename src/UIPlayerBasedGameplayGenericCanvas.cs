@@ -25,7 +25,7 @@ public class UIPlayerBasedGameplayGenericCanvas : UIPlayerBasedCanvas
     }
 
     //Show Money
-    public void ShowMoney(object lockHandle)
+    public void ShowMoney(object lockHandle = null)
     {
         // Show comes before Lock so the display is visible when the lock starts holding it.
         if (money)
