@@ -1,14 +1,15 @@
-using UnityEngine;
-
 /// <summary>
 /// Keeps players out of the enter/exit action on this object (a bed) while its house is locked.
 /// </summary>
-[RequireComponent(typeof(BaseActionEnterExitInteract))]
 public class BuyableHouseActionInteractEnterExitLock : BuyableHouseLock
 {
-    protected override void Awake()
+    /// <summary>
+    /// The action is looked up here, not in Awake: the bed's action requires this component, so
+    /// this one is added (and woken) first.
+    /// </summary>
+    protected override void Start()
     {
-        base.Awake();
+        base.Start();
 
         BaseActionEnterExitInteract actionInteract = GetComponent<BaseActionEnterExitInteract>();
         if (actionInteract)
