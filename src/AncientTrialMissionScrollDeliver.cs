@@ -84,7 +84,7 @@ public class AncientTrialMissionScrollDeliver : HawkNetworkSubBehaviour
 	{
 		if ((bool)deliverTrigger && (bool)controllersRadius)
 		{
-			List<PlayerController> nearbyControllers = controllersRadius.GetPlayerControllers();
+			List<PlayerController> nearbyControllers = controllersRadius.GetPlayerControllers(true);
 			UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, nearbyControllers);
 			// With nobody in range the cutscene is not marked as played, so it can run again on
 			// the next entry.
@@ -121,7 +121,7 @@ public class AncientTrialMissionScrollDeliver : HawkNetworkSubBehaviour
 		{
 			yield break;
 		}
-		List<PlayerController> nearbyControllers = controllersRadius.GetPlayerControllers();
+		List<PlayerController> nearbyControllers = controllersRadius.GetPlayerControllers(true);
 		UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, nearbyControllers);
 		if ((bool)scrollTableCamera)
 		{

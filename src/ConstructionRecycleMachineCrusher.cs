@@ -83,7 +83,7 @@ public class ConstructionRecycleMachineCrusher : ConstructionRecycleMachineType 
 
 		//Shake camera of all nearby players
 		if (shakeRadius) {
-			List<PlayerController> playerControllers = shakeRadius.GetPlayerControllers();
+			List<PlayerController> playerControllers = shakeRadius.GetPlayerControllers(false);
 			for (int i = 0; i < playerControllers.Count; i++) {
 				playerControllers[i].ShakeCamera(shakeSettings);
 			}

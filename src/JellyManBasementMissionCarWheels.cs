@@ -200,7 +200,7 @@ public class JellyManBasementMissionCarWheels : HawkNetworkSubBehaviour {
         }
 
         // Check if any local player near
-        List<PlayerController> localControllers = controllersRadius.GetPlayerControllers();
+        List<PlayerController> localControllers = controllersRadius.GetPlayerControllers(true);
         if (localControllers.Count > 0)
         {
             mission.PlacedAllWheels();
@@ -215,7 +215,7 @@ public class JellyManBasementMissionCarWheels : HawkNetworkSubBehaviour {
     /// </summary>
     private IEnumerator PlacedWheelCutscene(JellyManBasementCarWheel carWheel)
     {
-        List<PlayerController> localControllers = controllersRadius.GetPlayerControllers();
+        List<PlayerController> localControllers = controllersRadius.GetPlayerControllers(true);
         UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, localControllers);
 
         if (carWheel.cameraFocus) {

@@ -45,7 +45,7 @@ public class JellyManBasementMissionCollectedJellies : HawkNetworkSubBehaviour {
     {
         if (cutsceneRadius)
         {
-            List<PlayerController> controllers = cutsceneRadius.GetPlayerControllers();
+            List<PlayerController> controllers = cutsceneRadius.GetPlayerControllers(true);
 
             UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, controllers);
 

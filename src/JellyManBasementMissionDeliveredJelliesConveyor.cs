@@ -92,7 +92,7 @@ public class JellyManBasementMissionDeliveredJelliesConveyor : HawkNetworkSubBeh
             return;
         }
 
-        List<PlayerController> localControllers = cutsceneRadius.GetPlayerControllers();
+        List<PlayerController> localControllers = cutsceneRadius.GetPlayerControllers(true);
         if (localControllers.Count > 0) {
             cutsceneCoroutine = StartCoroutine(Cutscene(localControllers));
         }

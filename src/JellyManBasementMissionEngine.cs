@@ -247,7 +247,7 @@ public class JellyManBasementMissionEngine : HawkNetworkSubBehaviour {
         // Each guard stops a duplicate or early placement: one cutscene at a time, not already
         // placed, and the intro done first.
         if (mission && engineCutsceneCoroutine == null && !mission.HasPlacedEngine() && mission.HasCompletedEngineRoomIntro()) {
-            List<PlayerController> localPlayers = cutsceneRadius.GetPlayerControllers();
+            List<PlayerController> localPlayers = cutsceneRadius.GetPlayerControllers(true);
             if (localPlayers.Count > 0) {
                 // Perform cutscene (dropped engine)
                 engineCutsceneCoroutine = StartCoroutine(EngineCutscene(localPlayers));

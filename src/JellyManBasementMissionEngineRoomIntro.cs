@@ -51,7 +51,7 @@ public class JellyManBasementMissionEngineRoomIntro : HawkNetworkSubBehaviour
         if (cutsceneRadius)
         {
             // The cutscene is shown only to the players inside the radius when the intro begins.
-            List<PlayerController> controllers = cutsceneRadius.GetPlayerControllers();
+            List<PlayerController> controllers = cutsceneRadius.GetPlayerControllers(true);
             
             UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, controllers, false, false);
 

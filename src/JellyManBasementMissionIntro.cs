@@ -57,7 +57,7 @@ public class JellyManBasementMissionIntro : HawkNetworkSubBehaviour
     {
         if (cutsceneRadius)
         {
-            List<PlayerController> controllers = cutsceneRadius.GetPlayerControllers();
+            List<PlayerController> controllers = cutsceneRadius.GetPlayerControllers(true);
             
             UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, controllers, false, false);
 

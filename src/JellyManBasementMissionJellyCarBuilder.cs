@@ -182,7 +182,7 @@ public class JellyManBasementMissionJellyCarBuilder : HawkNetworkSubBehaviour
             return;
         }
 
-        List<PlayerController> playerControllers = controllersRadius.GetPlayerControllers();
+        List<PlayerController> playerControllers = controllersRadius.GetPlayerControllers(true);
         // With no players in range the press does nothing and the button stays enabled.
         if (playerControllers.Count > 0)
         {

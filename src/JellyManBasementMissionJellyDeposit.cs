@@ -149,7 +149,7 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworking.HawkNetworkSub
 		{
 			return;
 		}
-		List<PlayerController> playerControllers = controllersRadius.GetPlayerControllers();
+		List<PlayerController> playerControllers = controllersRadius.GetPlayerControllers(false);
 		for (int i = 0; i < playerControllers.Count; i++)
 		{
 			PlayerController playerController = playerControllers[i];
@@ -180,7 +180,7 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworking.HawkNetworkSub
 		// earlier check.
 		if ((bool)activeMission && activeMission.HasCompletedBasementIntro() && !activeMission.HasDeliveredJellys() && activeMission.HasPlacedEngine() && hawkNetworkBehaviour.gameObject.activeInHierarchy)
 		{
-			List<PlayerController> playerControllers = controllersRadius.GetPlayerControllers(onlyLocallyControlled: true);
+			List<PlayerController> playerControllers = controllersRadius.GetPlayerControllers(bLocalOnly: true);
 			if (playerControllers.Count > 0)
 			{
 				activeMission.IncrementJellyDeliveredCount();

@@ -61,7 +61,7 @@ public class JellyManBasementMissionKeyDeposit : HawkNetworking.HawkNetworkSubBe
 		{
 			return;
 		}
-		List<PlayerController> playerControllers = controllersRadius.GetPlayerControllers();
+		List<PlayerController> playerControllers = controllersRadius.GetPlayerControllers(false);
 		for (int i = 0; i < playerControllers.Count; i++)
 		{
 			PlayerController playerController = playerControllers[i];

@@ -90,7 +90,7 @@ public class JellyManBasementMissionPlacedWheels : HawkNetworking.HawkNetworkSub
 
 	private void OnPlacedAllWheels()
 	{
-		List<PlayerController> playerControllers = cutsceneRadius.GetPlayerControllers(onlyLocallyControlled: true);
+		List<PlayerController> playerControllers = cutsceneRadius.GetPlayerControllers(bLocalOnly: true);
 		// With no local player in the radius nothing plays, so the flag stays unset and the
 		// trigger path can retry.
 		if (playerControllers.Count > 0)

@@ -77,7 +77,7 @@ public class JellyManBasementMissionSteeringWheel : HawkNetworkSubBehaviour {
         // Only resumes the post-placement cutscene for a player arriving after the wheel was
         // placed, and never while another cutscene coroutine is running.
         if (mission && mission.HasPlacedSteeringWheel() && cutsceneCoroutine == null) {
-            List<PlayerController> potentialControllers = cutsceneRadius.GetPlayerControllers(includeLocalPlayers: true);
+            List<PlayerController> potentialControllers = cutsceneRadius.GetPlayerControllers(bLocalOnly: true);
             cutsceneCoroutine = StartCoroutine(CutscenePlacedWheelPost(potentialControllers));
         }
     }
@@ -133,7 +133,7 @@ public class JellyManBasementMissionSteeringWheel : HawkNetworkSubBehaviour {
                 previousTime = Time.time;
 
                 //check all potential clients
-                List<PlayerController> playerControllers = cutsceneRadius.GetPlayerControllers(includeLocalPlayers: false);
+                List<PlayerController> playerControllers = cutsceneRadius.GetPlayerControllers(bLocalOnly: false);
                 for(int i = 0; i < playerControllers.Count; ++i) {
                     networkObject.SendRPC(RPC_CLIENT_CHECK_STEERING_WHEEL, playerControllers[i].networkObject.GetOwner(), NetworkBehaviour.networkObject.GetNetworkID());
                 }
@@ -198,7 +198,7 @@ public class JellyManBasementMissionSteeringWheel : HawkNetworkSubBehaviour {
             return;
         }
 
-        List<PlayerController> localPlayersInArea = cutsceneRadius.GetPlayerControllers(includeLocalPlayers: true);
+        List<PlayerController> localPlayersInArea = cutsceneRadius.GetPlayerControllers(bLocalOnly: true);
 
         if (localPlayersInArea.Count > 0 && mission && mission.IsJellyCarBuilt() && !mission.HasPlacedSteeringWheel()) {
             // The wheel ID is read only when the conditions pass; otherwise the payload is left

@@ -63,7 +63,7 @@ public class JellyManBasementMissionSteeringWheelPlatformCutscene : HawkNetworkB
             if (placedWheels != null) {
                 foreach (var placedWheel in placedWheels) {
                     if (placedWheel && wheelSupposeTransform && Vector3.Distance(placedWheel.transform.position, wheelSupposeTransform.position) <= wheelMaxCutsceneRadius) {
-                        List<PlayerController> potentialControllers = cutsceneRadius.GetPlayerControllers(includeLocalPlayers: false);
+                        List<PlayerController> potentialControllers = cutsceneRadius.GetPlayerControllers(bLocalOnly: false);
                         for (int i = 0; i < potentialControllers.Count; i++) {
                             networkObject.SendRPC(RPC_CLIENT_PLAY_CUTSCENE, potentialControllers);
                         }

@@ -88,7 +88,7 @@ public class MissionCommonComponentWaterDamageCollision : HawkNetworkSubBehaviou
         // Without a radius assigned, a hit never applies the setters.
         if (cutsceneRadius)
         {
-            var players = cutsceneRadius.GetPlayerControllers();
+            var players = cutsceneRadius.GetPlayerControllers(true);
 
             if (players.Count > 0)
             {

@@ -99,7 +99,7 @@ public class MountainBaseUFOEggMission : HawkNetworkSubBehaviour
         // Without a radius no player can confirm, so the check is abandoned.
         if (!cutsceneRadius) yield break; 
         
-        List<PlayerController> nearByControllers = cutsceneRadius.GetPlayerControllers();
+        List<PlayerController> nearByControllers = cutsceneRadius.GetPlayerControllers(false);
 
         //Send confirm
         if (nearByControllers.Count > 0)

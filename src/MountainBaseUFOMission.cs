@@ -112,7 +112,7 @@ public class MountainBaseUFOMission : HawkNetworkBehaviour
 	{
         if (!cutsceneRadius) yield break;
 
-        List<PlayerController> nearByControllers = cutsceneRadius.GetPlayerControllers();
+        List<PlayerController> nearByControllers = cutsceneRadius.GetPlayerControllers(false);
 
         //Send confirm
         if (nearByControllers.Count > 0)

@@ -52,7 +52,7 @@ public class MountainBaseUFOMissionInitial : MonoBehaviour
             return;
         }
 
-        List<PlayerController> nearbyControllers = cutsceneRadius.GetPlayerControllers();
+        List<PlayerController> nearbyControllers = cutsceneRadius.GetPlayerControllers(true);
         // The triggering player may stand outside cutsceneRadius, so they are added to make sure
         // they see it.
         if (!nearbyControllers.Contains(playerController))

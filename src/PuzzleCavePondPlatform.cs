@@ -146,7 +146,7 @@ public class PuzzleCavePondPlatform : HawkNetworkBehaviour, IWobblySetBool
         // Guards against a second cutscene when the RPC arrives again while one is still running.
         if (controllersRadius && cutsceneCoroutine == null)
         {
-            List<PlayerController> controllers = controllersRadius.GetPlayerControllers();
+            List<PlayerController> controllers = controllersRadius.GetPlayerControllers(true);
             cutsceneCoroutine = StartCoroutine(Cutscene(controllers));
         }
     }
