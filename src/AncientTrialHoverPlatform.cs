@@ -206,7 +206,7 @@ public class AncientTrialHoverPlatform : HawkNetworkBehaviour, IPlayerCharacterN
             if (!eventInstance.isValid() && soundTranform)
             {
                 eventInstance = WobblySoundRoomManager.CreateInstance(soundRoom, sound, 1f);
-                RuntimeManager.AttachInstanceToGameObject(eventInstance, soundTranform, null);
+                RuntimeManager.AttachInstanceToGameObject(eventInstance, soundTranform, (Rigidbody)null);
                 eventInstance.start();
             }
         }

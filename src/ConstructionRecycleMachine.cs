@@ -46,7 +46,7 @@ public class ConstructionRecycleMachine : HawkNetworkBehaviour {
 	[SerializeField]
 	private BaseParticle wrongItemParticleInstance = null;
 	[SerializeField]
-	private SoundRoomData soundRoom = null;
+	private SoundRoomData soundRoom = default(SoundRoomData);
 
 	[SerializeField]
 	private DynamicObject[] outputPrefabs = null;

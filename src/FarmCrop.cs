@@ -82,7 +82,7 @@ public class FarmCrop : HawkNetworkBehaviour
         return false;
     }
 
-    public void Grow(float startScale, float endScale, float time)
+    public void Grow(float startScale, float endScale, float time = 1f)
     {
         Vector2Int chunkPosition = WorldManager.WorldToChunkSpace(base.transform.position);
         // Nothing is sent unless the crop's chunk is loaded on the server.

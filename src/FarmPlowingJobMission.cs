@@ -11,7 +11,7 @@ public class FarmPlowingJobMission : FarmDisplacementJobMission
     /// </summary>
     protected override void OnFarmSetup(MeshGroundDisplacement groundDisplacement, bool bOnJob)
     {
-        ApplyFarm(groundDisplacement, textureOverride, true, 0.1f, bOnJob ? MeshGroundAllowed.Plowing : MeshGroundAllowed.None, MeshGroundImpactorType.Plow, true, 0.49f);
+        ApplyFarm(groundDisplacement, textureOverride, true, 0.1f, bOnJob ? MeshGroundAllowed.Specific : MeshGroundAllowed.None, MeshGroundImpactorType.Plow, true, 0.49f);
     }
 
     protected override void OnGroundPercentageUpdated(float raisedPercent, float flatternedPercent)

@@ -419,7 +419,7 @@ public class FishingJobMission : JobMission
                 // An arrow is created even when hiding, and it also starts hidden for everyone.
                 if (!componentInChildren)
                 {
-                    componentInChildren = PointingArrow.AttachCreateInstance(worldTransform, 1f, snap: true);
+                    componentInChildren = PointingArrow.AttachCreateInstance(worldTransform, 1f, bUseFading: true);
                     componentInChildren.HideAll();
                 }
                 if ((bool)componentInChildren)

@@ -403,7 +403,7 @@ public class FishingRod : HawkNetworkBehaviour
             {
                 if (bVisible)
                 {
-                    inputHintManager.AddHint(this, actionName, text);
+                    inputHintManager.AddHint(this, actionName, text, null);
                 }
                 else
                 {

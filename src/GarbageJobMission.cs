@@ -378,7 +378,7 @@ public class GarbageJobMission : JobMission
 				PointingArrow pointingArrow = garbageBagObject.garbageBag.GetComponentInChildren<PointingArrow>();
 				if (!pointingArrow)
 				{
-					pointingArrow = PointingArrow.AttachCreateInstance(garbageBagObject.garbageBag.transform, 2f, snap: true);
+					pointingArrow = PointingArrow.AttachCreateInstance(garbageBagObject.garbageBag.transform, 2f, bUseFading: true);
 				}
 				if ((bool)pointingArrow)
 				{
@@ -394,7 +394,7 @@ public class GarbageJobMission : JobMission
 					}
 					if ((bool)minimapIcon)
 					{
-						minimapIcon.SetClampToMinimap(clampToMinimap: true);
+						minimapIcon.SetClampToMinimap(bClampToMinimap: true);
 						minimapIcon.SetIcon(garbageBagMinimapSprite, MinimapCategory.ActiveJob);
 						minimapIcon.Show(playerController);
 					}

@@ -104,7 +104,7 @@ public class JellyManBasementEngineOutConveyorSystem : HawkNetworkBehaviour
 				engineRigidbody = x.GetComponent<Rigidbody>();
 				engineRigidbody.isKinematic = true;
 				SceneManager.MoveGameObjectToScene(x.gameObject, base.gameObject.scene);
-			}, startTransform.position, startTransform.rotation, null, worldPositionStays: false, makeChild: true, bAddToSceneContext: false);
+			}, startTransform.position, startTransform.rotation, null, false, true, false);
 			// The server waits for the spawn callback before the delivery timing starts.
 			yield return new WaitUntil(() => (bool)engineRigidbody);
 		}

@@ -47,7 +47,7 @@ public class JellyManBasementSecretDoorInteract : HawkNetworkSubBehaviour
     private void OnServerLastPlayerExited(PlayerCharacter playerCharacter)
     {
         // Only acts when a successful scan left the interact locked with the door open.
-        if (actionEnterExitInteract.IsLocked() && automaticSingle.IsOpen())
+        if (actionEnterExitInteract.IsLocked(null) && automaticSingle.IsOpen())
         {
             automaticSingle.CloseDoor();
             actionEnterExitInteract.SetLocked(false);

@@ -978,7 +978,7 @@ public abstract class JobMission : HawkNetworkBehaviour
                 
                 if (jobCanvas)
                 {
-                    jobCanvas.ShowJobRequestQuit(QuitJob);
+                    jobCanvas.ShowJobRequestQuit(QuitJob, null);
                 }
             }
         }

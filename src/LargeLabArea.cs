@@ -41,7 +41,7 @@ public class LargeLabArea : HawkNetworkBehaviour
         if ((bool)playerCharacterCustomize)
         {
             // Passing this zone as the key lets the same source lift its own restriction later.
-            playerCharacterCustomize.SetAllowCustoms(this, bAllow: false);
+            playerCharacterCustomize.SetAllowCustoms(this, bAllowedCustoms: false);
         }
     }
 
@@ -51,7 +51,7 @@ public class LargeLabArea : HawkNetworkBehaviour
         CharacterCustomize playerCharacterCustomize = playerCharacter.GetPlayerCharacterCustomize();
         if ((bool)playerCharacterCustomize)
         {
-            playerCharacterCustomize.SetAllowCustoms(this, bAllow: true);
+            playerCharacterCustomize.SetAllowCustoms(this, bAllowedCustoms: true);
         }
     }
 

@@ -155,7 +155,7 @@ public class MineArea : StaticObject
 						kvp.Key.GetPlayerController().GetPlayerControllerInteractor().ForceRequestExit();
 					}
 
-					kvp.Key?.SetPlayerPositionAndRotation(teleportTransform.position, teleportTransform.rotation, ResetMovementSmoothing: true);
+					kvp.Key?.SetPlayerPositionAndRotation(teleportTransform.position, teleportTransform.rotation, bResetVelocity: true);
 				}
 
 				i++;

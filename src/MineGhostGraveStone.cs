@@ -37,7 +37,7 @@ public class MineGhostGraveStone : MineOre, IGrabInteract
             MineAmbience mineAmbience = Object.FindObjectOfType<MineAmbience>();
             if ((bool)mineAmbience)
             {
-                mineAmbience.SetSecret(bSecret: true);
+                mineAmbience.SetSecret(bOn: true);
             }
             MinerJobMission minerJobMission = Object.FindObjectOfType<MinerJobMission>();
             if ((bool)minerJobMission)

@@ -88,7 +88,7 @@ public class MineSecretTempleDoor : MonoBehaviour
     {
         if ((bool)stoneDoorway)
         {
-            stoneDoorway.SetDoorOpen(bOpen: true);
+            stoneDoorway.SetDoorOpen(bDoorOpen: true);
         }
         // bSpawnedPrefab means at most one secret room per door, even when the door closes and
         // opens again.
@@ -106,7 +106,7 @@ public class MineSecretTempleDoor : MonoBehaviour
     {
         if ((bool)stoneDoorway)
         {
-            stoneDoorway.SetDoorOpen(bOpen: false);
+            stoneDoorway.SetDoorOpen(bDoorOpen: false);
         }
     }
 }

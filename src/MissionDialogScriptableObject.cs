@@ -118,8 +118,7 @@ public class MissionDialogScriptableObject : ScriptableObject
                 UIPlayerBasedMissionCanvas missionCanvas = playerBasedUI.GetUIMissionCanvas();
                 if (missionCanvas)
                 {
-                    // Asks the canvas to freeze the player while the dialog shows.
-                    missionCanvas.ShowMissionDialog(dialogData, bShouldFreezePlayerController: true);
+                    missionCanvas.ShowMissionDialog(dialogData);
                 }
             }
         }
@@ -196,7 +195,7 @@ public class MissionDialogScriptableObject : ScriptableObject
                     }
                     else
                     {
-                        inputManager.DisableGameplayInput(this, bIncludeUI: true);
+                        inputManager.DisableGameplayInput(this);
                     }
                 }
             }

@@ -33,7 +33,7 @@ public class MissionMuseumActiveOnFoundCamera : MissionMuseumActiveOnFound
             }
 
             // Find players nearby
-            controllers = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(transform.position, playerRadius);
+            controllers = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(transform.position, playerRadius, true);
 
             // Remove those that are having a cutscene
             for (int i = controllers.Count - 1; i >= 0; --i)

@@ -120,7 +120,7 @@ public class ObservatoryMachineManager : HawkNetworkBehaviour
                 // Plays only once per mission and never while the cutscene is still running.
                 if (!observatoryMission.HasDoneCorrectCodes() && localPlayCorrectCoroutine == null)
 				{
-                    List<PlayerController> nearbyPlayerControllers = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(transform.position, playerDistanceRadius);
+                    List<PlayerController> nearbyPlayerControllers = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(transform.position, playerDistanceRadius, true);
                     localPlayCorrectCoroutine = StartCoroutine(LocalPlayCorrect(nearbyPlayerControllers));
                     if(!string.IsNullOrEmpty(correctCodeSound))
                     {

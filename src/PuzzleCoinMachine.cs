@@ -445,7 +445,7 @@ public class PuzzleCoinMachine : HawkNetworkBehaviour
         // see if any player is within the area, if so, do a cutscene that is focused on the flowing water
         if (centerRoomTransform)
         {
-            List<PlayerController> playerControllers = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(centerRoomTransform.position, playerRadius);
+            List<PlayerController> playerControllers = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(centerRoomTransform.position, playerRadius, true);
             
             // The success sound and cutscenes play only if a player is within playerRadius of the
             // room center.

@@ -109,7 +109,7 @@ public class PuzzleTempleBallSystem : HawkNetworkBehaviour {
                     ballTrack.networkObject.Destroy();
                 }
             }
-        }, position: null, rotation: null, propagateToClients: true, startDisabled: false);
+        }, position: null, rotation: null);
     }
 
     public void SetDoorOpen(bool bOpen) {

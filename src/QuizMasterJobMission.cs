@@ -314,7 +314,7 @@ public class QuizMasterJobMission : JobMission
 
                 if (prize.reward)
                 {
-                    prize.reward.Reward(playerController);
+                    prize.reward.Reward(new PlayerController[] { playerController });
                 }
             }
         }

@@ -94,7 +94,7 @@ public class UFOPizzaDeliveryJobMission : PizzaDeliveryJobMission
 
         if (triggerEvent)
         {
-            Collider[] colliders = triggerEvent.GetOverlappingColliders();
+            Collider[] colliders = triggerEvent.GetOverlappingColliders().ToArray();
             for (int x = 0; x < colliders.Length; x++)
             {
                 Collider collider = colliders[x];

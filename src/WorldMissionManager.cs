@@ -351,7 +351,7 @@ public class WorldMissionManager : UnitySingleton<WorldMissionManager>
   /// Main usage to lock player and camera movement
   /// Optional
   /// </summary>
-  public void StartCutscene(object cutsceneHandle, PlayerController playerController, bool bAllowRespawning, bool bAllowMovement = false)
+  public void StartCutscene(object cutsceneHandle, PlayerController playerController, bool bAllowRespawning = false, bool bAllowMovement = false)
   {
     // Only logs; the player is still added again and localPreviousCameras.Add then throws on the
     // duplicate key.

@@ -45,7 +45,7 @@ public class WorldMissionWobblyIslandBuildUFO : WorldMission
 		base.OnMissionCheck();
 		if (missionData.bInitial)
 		{
-			StartMissionIfNotAlready(bAutoSave: true);
+			StartMissionIfNotAlready(bPromptPlayer: true);
 		}
 		if ((bool)minimapIcon_DeliverParts)
 		{
@@ -53,11 +53,11 @@ public class WorldMissionWobblyIslandBuildUFO : WorldMission
 			// collected.
 			if (HasCollectedThemAll() || !HasPlayedInitial())
 			{
-				minimapIcon_DeliverParts.SetGlobalVisible(bVisible: false);
+				minimapIcon_DeliverParts.SetGlobalVisible(bGlobalVisible: false);
 			}
 			else
 			{
-				minimapIcon_DeliverParts.SetGlobalVisible(bVisible: true);
+				minimapIcon_DeliverParts.SetGlobalVisible(bGlobalVisible: true);
 			}
 		}
 	}
@@ -105,7 +105,7 @@ public class WorldMissionWobblyIslandBuildUFO : WorldMission
 		{
 			missionData.bInitial = true;
 			SaveMission();
-			StartMissionIfNotAlready(bAutoSave: true);
+			StartMissionIfNotAlready(bPromptPlayer: true);
 		}
 	}
 
@@ -154,11 +154,11 @@ public class WorldMissionWobblyIslandBuildUFO : WorldMission
 		{
 			// The header task is the objective itself; the four part rows follow in fixed order:
 			// keys, battery, fuse, fuel.
-			outMissionTasks.Add(new WorldMissionTask(buildUFOTask, isDoneObjective: true, false));
-			outMissionTasks.Add(new WorldMissionTask(buildUFOTask_Keys, isDoneObjective: false, HasCollected(MissionBuildUFOPart.Keys)));
-			outMissionTasks.Add(new WorldMissionTask(buildUFOTask_Battery, isDoneObjective: false, HasCollected(MissionBuildUFOPart.Battery)));
-			outMissionTasks.Add(new WorldMissionTask(buildUFOTask_Fuse, isDoneObjective: false, HasCollected(MissionBuildUFOPart.Fuse)));
-			outMissionTasks.Add(new WorldMissionTask(buildUFOTask_Fuel, isDoneObjective: false, HasCollected(MissionBuildUFOPart.Fuel)));
+			outMissionTasks.Add(new WorldMissionTask(buildUFOTask, bTaskHeading: true, false));
+			outMissionTasks.Add(new WorldMissionTask(buildUFOTask_Keys, bTaskHeading: false, HasCollected(MissionBuildUFOPart.Keys)));
+			outMissionTasks.Add(new WorldMissionTask(buildUFOTask_Battery, bTaskHeading: false, HasCollected(MissionBuildUFOPart.Battery)));
+			outMissionTasks.Add(new WorldMissionTask(buildUFOTask_Fuse, bTaskHeading: false, HasCollected(MissionBuildUFOPart.Fuse)));
+			outMissionTasks.Add(new WorldMissionTask(buildUFOTask_Fuel, bTaskHeading: false, HasCollected(MissionBuildUFOPart.Fuel)));
 		}
 	}
 

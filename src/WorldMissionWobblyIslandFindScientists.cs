@@ -96,12 +96,12 @@ public class WorldMissionWobblyIslandFindScientists : WorldMission
             // never starts it.
             if (!HasPlayedIntro() || HasFoundThemAll())
             {
-                minimapIcon_FindScientists.SetGlobalVisible(bVisible: false);
+                minimapIcon_FindScientists.SetGlobalVisible(bGlobalVisible: false);
             }
             else
             {
-                minimapIcon_FindScientists.SetGlobalVisible(bVisible: true);
-                StartMissionIfNotAlready(bAutoSave: true);
+                minimapIcon_FindScientists.SetGlobalVisible(bGlobalVisible: true);
+                StartMissionIfNotAlready(bPromptPlayer: true);
             }
         }
         if ((bool)scientist1Star)
@@ -148,7 +148,7 @@ public class WorldMissionWobblyIslandFindScientists : WorldMission
     {
         missionData.bIntro = true;
         SaveMission();
-        StartMissionIfNotAlready(bAutoSave: true);
+        StartMissionIfNotAlready(bPromptPlayer: true);
         // Scientists found before the intro complete the mission here; bIntro is already true at
         // this point.
         if (missionData.HasFoundThemAll() && missionData.bIntro)
@@ -202,7 +202,7 @@ public class WorldMissionWobblyIslandFindScientists : WorldMission
         base.GetMissionTasks(outMissionTasks);
         if (HasPlayedIntro())
         {
-            outMissionTasks.Add(new WorldMissionTask(findScientistTask, isDoneObjective:false, HasFoundThemAll(),missionData.GetFoundCount()));
+            outMissionTasks.Add(new WorldMissionTask(findScientistTask, bTaskHeading:false, HasFoundThemAll(),missionData.GetFoundCount()));
         }
     }
 

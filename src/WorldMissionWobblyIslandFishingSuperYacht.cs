@@ -43,7 +43,7 @@ public class WorldMissionWobblyIslandFishingSuperYacht : WorldMission
 		base.Awake();
 		if ((bool)visitOldFishermanMinimapIcon)
 		{
-			visitOldFishermanMinimapIcon.SetGlobalVisible(bVisible: false);
+			visitOldFishermanMinimapIcon.SetGlobalVisible(bGlobalVisible: false);
 		}
 		if ((bool)oldFisherManIcon)
 		{
@@ -114,7 +114,7 @@ public class WorldMissionWobblyIslandFishingSuperYacht : WorldMission
 		{
 			if ((bool)visitOldFishermanMinimapIcon)
 			{
-				visitOldFishermanMinimapIcon.SetGlobalVisible(bVisible: true);
+				visitOldFishermanMinimapIcon.SetGlobalVisible(bGlobalVisible: true);
 			}
 			if ((bool)oldFisherManIcon)
 			{
@@ -129,14 +129,14 @@ public class WorldMissionWobblyIslandFishingSuperYacht : WorldMission
 			}
 			if ((bool)visitOldFishermanMinimapIcon)
 			{
-				visitOldFishermanMinimapIcon.SetGlobalVisible(bVisible: false);
+				visitOldFishermanMinimapIcon.SetGlobalVisible(bGlobalVisible: false);
 			}
 		}
 	}
 
 	private void OnCaughtFish(string fishAssetid, PlayerController controller)
 	{
-		StartMissionIfNotAlready(bAutoSave: true);
+		StartMissionIfNotAlready(bPromptPlayer: true);
 		// Each catch after the last fish restarts the dialog until the flag is saved, as the flag
 		// is set only when the cutscene ends.
 		if (!HasCompletedFoundAllFishes() && (bool)fishingMission && fishingMission.HasCollectedAllFishes())
@@ -213,10 +213,10 @@ public class WorldMissionWobblyIslandFishingSuperYacht : WorldMission
 		if ((bool)firstActiveMissionByType)
 		{
 			firstActiveMissionByType.GetFishStats(out var outNumFishCollected, out var outTotalFishCount, out var _);
-			outMissionTasks.Add(new WorldMissionTask(taskFishCaught, isDoneObjective:false,HasCompletedFoundAllFishes(),outNumFishCollected, outTotalFishCount));
+			outMissionTasks.Add(new WorldMissionTask(taskFishCaught, bTaskHeading:false,HasCompletedFoundAllFishes(),outNumFishCollected, outTotalFishCount));
 			if (HasCompletedFoundAllFishes())
 			{
-				outMissionTasks.Add(new WorldMissionTask(taskSpeakToFisherman, isDoneObjective: false, IsCompleted()));
+				outMissionTasks.Add(new WorldMissionTask(taskSpeakToFisherman, bTaskHeading: false, IsCompleted()));
 			}
 		}
 	}
