@@ -29,7 +29,7 @@ public class PuzzleWaterShooter : HawkNetworkBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(ClientSetOn));
+        RPC_CLIENT_SET_ON = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(ClientSetOn));
     }
 
     protected override void NetworkStart(HawkNetworkObject networkObject)

@@ -1188,6 +1188,7 @@ public class QuizMasterJobMission : JobMission
 
     private void SetScore_Internal(int score)
     {
+        this.score = score;
         if (masterDesk)
         {
             masterDesk.SetScore(score);
