@@ -407,7 +407,7 @@ public abstract partial class ClothingPiece : MonoBehaviour, ISerializationCallb
             // Stats initialize
             piece.skinnedMeshRenderer = modClothing.GetSkinnedMeshRenderer();
             piece.iconSprite = modClothing.GetIconSprite();
-            piece.materialPropertyIndex = modClothing.GetMaterialPropertyIndex();
+            piece.materialPropertyIndex = (ClothingMaterialIndex)modClothing.GetMaterialPropertyIndex();
             piece.bIsAllowedToChangePrimaryColor = modClothing.IsAllowedToChangePrimaryColor();
             piece.defaultPrimaryColor = modClothing.GetDefaultPrimaryColor();
         }

@@ -19,6 +19,14 @@ public static class InputGlyphs
     private static InputGlyphsScriptableObject glyphs;
 
     /// <summary>
+    /// The joystick layout an unknown pad is shown as on this platform, or null when the glyph data has none.
+    /// </summary>
+    public static Rewired.Data.Mapping.HardwareJoystickMap GetDefaultPlatformJoystickHardwareMap()
+    {
+        return LoadGlyphs() ? glyphs.GetDefaultPlatformJoystickHardwareMap() : null;
+    }
+
+    /// <summary>
     /// The glyph of the button the action is bound to, or null when there is none.
     /// </summary>
     public static Sprite GetGlyph(Player player, string actionName)
@@ -62,13 +70,9 @@ public static class InputGlyphs
             return null;
         }
 
-        if (!glyphs)
+        if (!LoadGlyphs())
         {
-            glyphs = Resources.Load<InputGlyphsScriptableObject>(GlyphsResourcePath);
-            if (!glyphs)
-            {
-                return null;
-            }
+            return null;
         }
 
         Controller controller = player.controllers.GetLastActiveController();
@@ -85,5 +89,14 @@ public static class InputGlyphs
             glyph = glyphs.GetGlyph(ControllerType.Keyboard, actionName, out spriteAsset);
         }
         return glyph;
+    }
+
+    private static bool LoadGlyphs()
+    {
+        if (!glyphs)
+        {
+            glyphs = Resources.Load<InputGlyphsScriptableObject>(GlyphsResourcePath);
+        }
+        return glyphs;
     }
 }

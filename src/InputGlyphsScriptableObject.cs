@@ -28,6 +28,15 @@ public class InputGlyphsScriptableObject : ScriptableObject
     [SerializeField]
     private ControllerGlyphs[] controllers = new ControllerGlyphs[0];
 
+    [Tooltip("The joystick layout whose glyphs an unknown pad shows on this platform")]
+    [SerializeField]
+    private Rewired.Data.Mapping.HardwareJoystickMap defaultPlatformJoystickHardwareMap;
+
+    public Rewired.Data.Mapping.HardwareJoystickMap GetDefaultPlatformJoystickHardwareMap()
+    {
+        return defaultPlatformJoystickHardwareMap;
+    }
+
     public Sprite GetGlyph(ControllerType controllerType, string actionName, out TMP_SpriteAsset spriteAsset)
     {
         spriteAsset = null;

@@ -248,11 +248,11 @@ public class PowerPlantJobMission : JobMission
         Transform playerTransform = playerController.GetPlayerTransform();
         if (playerTransform)
         {
-            if (RewardManager.Instance != null)
+            if (UnitySingleton<RewardManager>.Instance != null)
             {
                 // Pay scales with delivered barrels, e.g. 5 barrels at 10 each gives 100, spawned
                 // 3 units above the player.
-                RewardManager.Instance.ServerReward(playerController, RewardType.MoneyBag, jobInformation.propDeliveredCount * perBarrelMoney, playerTransform.position + Vector3.up * 3f, Quaternion.identity);
+                UnitySingleton<RewardManager>.Instance.ServerReward(playerController, RewardType.MoneyBag, jobInformation.propDeliveredCount * perBarrelMoney, playerTransform.position + Vector3.up * 3f, Quaternion.identity);
             }
         }
     }

@@ -42,11 +42,11 @@ public class StoneDoorway : HawkNetworkBehaviour, IWobblySetBool
 			// leaves.
 			colliderTrigger.onServerFirstPlayerEnter += delegate
 			{
-				SetDoorOpen(bOpen: true);
+				SetDoorOpen(bDoorOpen: true);
 			};
 			colliderTrigger.onServerLastPlayerExit += delegate
 			{
-				SetDoorOpen(bOpen: false);
+				SetDoorOpen(bDoorOpen: false);
 			};
 		}
 	}
@@ -89,15 +89,15 @@ public class StoneDoorway : HawkNetworkBehaviour, IWobblySetBool
 		}
 	}
 
-	public void SetDoorOpen(bool bOpen)
+	public void SetDoorOpen(bool bDoorOpen)
 	{
 		// Repeated values are ignored, so the animator only sees real changes.
-		if (bDoorOpen != bOpen)
+		if (this.bDoorOpen != bDoorOpen)
 		{
-			bDoorOpen = bOpen;
+			this.bDoorOpen = bDoorOpen;
 			if (networkObject != null && networkObject.IsServer() && (bool)animator)
 			{
-				animator.SetBool("bOpened", bOpen);
+				animator.SetBool("bOpened", bDoorOpen);
 			}
 		}
 	}

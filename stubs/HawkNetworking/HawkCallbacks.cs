@@ -18,7 +18,7 @@ namespace Hawk
             }
         }
 
-        public void RemoveCallback(TDelegate callback) => callbacks.Remove(callback);
+        public bool RemoveCallback(TDelegate callback) => callbacks.Remove(callback);
 
         public bool HasCallbacks() => callbacks.Count > 0;
 

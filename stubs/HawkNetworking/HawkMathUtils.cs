@@ -38,6 +38,18 @@ public static class HawkMathUtils
         return Math.Clamp((value - a) / (b - a), 0f, 1f);
     }
 
+    /// <summary>Where value's projection lies on the segment from a to b, clamped to 0..1 (0 when a equals b).</summary>
+    public static float InverseLerp(Vector3 a, Vector3 b, Vector3 value)
+    {
+        Vector3 ab = b - a;
+        float lengthSquared = Vector3.Dot(ab, ab);
+        if (lengthSquared == 0f)
+        {
+            return 0f;
+        }
+        return Math.Clamp(Vector3.Dot(value - a, ab) / lengthSquared, 0f, 1f);
+    }
+
     /// <summary>Maps value from [fromMin, fromMax] to [toMin, toMax] (not clamped).</summary>
     public static float ConvertRange(float value, float fromMin, float fromMax, float toMin, float toMax)
     {

@@ -95,6 +95,12 @@ namespace HawkNetworking
 
     public static class SerializerDeserializerExtensions
     {
+        /// <summary>A copy of the bytes that stays valid after the reader's buffer is reused.</summary>
+        public static ArraySegment<byte> Copy(this byte[] data)
+        {
+            return new ArraySegment<byte>((byte[])data.Clone());
+        }
+
         /// <summary>The message's bytes (a fresh copy, safe to keep).</summary>
         public static ArraySegment<byte> SerializeNonAlloc(this IHawkMessage message)
         {

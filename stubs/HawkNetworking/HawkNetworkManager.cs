@@ -360,13 +360,19 @@ namespace HawkNetworking
         /// gets the root behaviour (null if the prefab has none).</summary>
         public void InstantiateNonNetworkedPrefab(GameObject prefab, Action<HawkNetworkBehaviour> onComplete)
         {
+            InstantiateNonNetworkedPrefab(prefab, onComplete, prefab != null ? prefab.transform.position : Vector3.zero, prefab != null ? prefab.transform.rotation : Quaternion.identity);
+        }
+
+        /// <summary>As above, with the copy placed at <paramref name="position"/> and <paramref name="rotation"/>.</summary>
+        public void InstantiateNonNetworkedPrefab(GameObject prefab, Action<HawkNetworkBehaviour> onComplete, Vector3 position, Quaternion rotation)
+        {
             if (prefab == null || prefab.GetComponentInChildren<HawkNetworkBehaviour>(true) == null)
             {
                 Debug.LogError("HawkNetworkManager.InstantiateNonNetworkedPrefab: the prefab has no HawkNetworkBehaviour");
                 onComplete?.Invoke(null);
                 return;
             }
-            GameObject clone = Clone(prefab, null, null, out List<HawkNetworkBehaviour> batch);
+            GameObject clone = Clone(prefab, position, rotation, out List<HawkNetworkBehaviour> batch);
             foreach (HawkNetworkBehaviour behaviour in batch)
             {
                 AttachLocal(behaviour);
@@ -380,9 +386,19 @@ namespace HawkNetworking
         /// known (no asset is loaded here), others give null.</summary>
         public void InstantiateNonNetworkedPrefab(Guid assetId, Action<HawkNetworkBehaviour> onComplete)
         {
+            InstantiateNonNetworkedPrefab(assetId, onComplete, null, null);
+        }
+
+        public void InstantiateNonNetworkedPrefab(Guid assetId, Action<HawkNetworkBehaviour> onComplete, Vector3 position, Quaternion rotation)
+        {
+            InstantiateNonNetworkedPrefab(assetId, onComplete, (Vector3?)position, rotation);
+        }
+
+        private void InstantiateNonNetworkedPrefab(Guid assetId, Action<HawkNetworkBehaviour> onComplete, Vector3? position, Quaternion? rotation)
+        {
             if (knownPrefabs.TryGetValue(assetId, out GameObject prefab) && prefab != null)
             {
-                InstantiateNonNetworkedPrefab(prefab, onComplete);
+                InstantiateNonNetworkedPrefab(prefab, onComplete, position ?? prefab.transform.position, rotation ?? prefab.transform.rotation);
                 return;
             }
             Debug.LogWarning("HawkNetworkManager.InstantiateNonNetworkedPrefab: no prefab known for asset " + assetId);

@@ -96,14 +96,14 @@ namespace HawkNetworking
         }
 
         /// <summary>Server only: destroys the object on every peer after <paramref name="delay"/> seconds.</summary>
-        public void Destroy(float delay)
+        public void Destroy(float gracePeriod)
         {
-            if (delay <= 0f)
+            if (gracePeriod <= 0f)
             {
                 Destroy();
                 return;
             }
-            NetworkCoroutine.Instance.StartCoroutine(NetworkCoroutine.Wait(delay, Destroy));
+            NetworkCoroutine.Instance.StartCoroutine(NetworkCoroutine.Wait(gracePeriod, Destroy));
         }
 
         /// <summary>Whether a call to <paramref name="receivers"/> reaches this process, which is the server, the host's

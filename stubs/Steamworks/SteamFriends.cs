@@ -15,5 +15,8 @@ namespace Steamworks
         public static void OpenWebOverlay(string url, bool modal = false)
         {
         }
+
+        /// <summary>No Steam client runs here, so nothing is shown to friends.</summary>
+        public static bool SetRichPresence(string key, string value) => false;
     }
 }

@@ -11,6 +11,8 @@ namespace UnityEngine
         private bool playing;
         private MinMaxGradient mainStartColor = new MinMaxGradient(Color.white);
         private bool mainLoop = true;
+        private float mainDuration = 5f;
+        private MinMaxCurve mainStartLifetime = new MinMaxCurve(5f);
         private bool emissionEnabled = true;
         private ParticleSystemCollisionQuality collisionQuality;
         private float collisionColliderForce;
@@ -79,6 +81,48 @@ namespace UnityEngine
                 get => system.mainLoop;
                 set => system.mainLoop = value;
             }
+
+            public float duration
+            {
+                get => system.mainDuration;
+                set => system.mainDuration = value;
+            }
+
+            public MinMaxCurve startLifetime
+            {
+                get => system.mainStartLifetime;
+                set => system.mainStartLifetime = value;
+            }
+        }
+
+        public partial struct MinMaxCurve
+        {
+            public float constantMin;
+            public float constantMax;
+
+            public MinMaxCurve(float constant)
+            {
+                constantMin = constant;
+                constantMax = constant;
+            }
+
+            public MinMaxCurve(float min, float max)
+            {
+                constantMin = min;
+                constantMax = max;
+            }
+
+            public float constant
+            {
+                get => constantMax;
+                set
+                {
+                    constantMin = value;
+                    constantMax = value;
+                }
+            }
+
+            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
         public partial struct EmissionModule

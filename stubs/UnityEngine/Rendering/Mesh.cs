@@ -30,6 +30,27 @@ namespace UnityEngine
             bounds = new Bounds(Vector3.zero, Vector3.zero);
         }
 
+        // The mesh a skinned renderer bakes: nothing animates here, so the pose is the shared mesh itself.
+        internal void CopyFrom(Mesh source, Vector3 scale)
+        {
+            Clear();
+            vertexList = new Vector3[source.vertexList.Length];
+            for (int i = 0; i < vertexList.Length; i++)
+            {
+                vertexList[i] = Vector3.Scale(source.vertexList[i], scale);
+            }
+            foreach (KeyValuePair<int, Vector2[]> channel in source.uvChannels)
+            {
+                uvChannels[channel.Key] = (Vector2[])channel.Value.Clone();
+            }
+            foreach (KeyValuePair<int, int[]> subMesh in source.subMeshIndices)
+            {
+                subMeshIndices[subMesh.Key] = (int[])subMesh.Value.Clone();
+                subMeshTopology[subMesh.Key] = source.subMeshTopology[subMesh.Key];
+            }
+            bounds = RenderMath.BoundsOf(vertexList, vertexList.Length);
+        }
+
         // Only a hint to the GPU upload in Unity.
         public void MarkDynamic()
         {

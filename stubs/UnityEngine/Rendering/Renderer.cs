@@ -120,6 +120,14 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
         public Transform rootBone { get; set; }
 
+        public void BakeMesh(Mesh mesh, bool useScale)
+        {
+            if (sharedMesh != null)
+            {
+                mesh.CopyFrom(sharedMesh, useScale ? transform.lossyScale : Vector3.one);
+            }
+        }
+
         public Transform[] bones
         {
             get => (Transform[])boneList.Clone();

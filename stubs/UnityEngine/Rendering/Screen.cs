@@ -80,3 +80,14 @@ namespace UnityEngine.Rendering
         public static bool isFinished => true;
     }
 }
+
+namespace UnityEngine
+{
+    // Stand-in for UnityEngine.ScreenCapture: nothing is drawn here, so there is no picture to save.
+    public static partial class ScreenCapture
+    {
+        public static void CaptureScreenshot(string filename, int superSize)
+        {
+        }
+    }
+}
