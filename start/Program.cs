@@ -1,6 +1,8 @@
 // The program's start: it plays the engine's part of starting the game (Unity loads the first scene,
 // MainMenu, whose GameInstance does the rest) and steps the frame loop until Application.Quit or --frames N.
 using System;
+using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 
 public static class Program
@@ -14,7 +16,10 @@ public static class Program
                 frames = int.Parse(args[i + 1]);
         }
 
-        // GameInstance joins here once it builds (it is pending until its classes exist).
+        // Unity opens the first scene, MainMenu, which holds the GameInstance.
+        SceneManager.LoadScene("MainMenu");
+        Engine.Step(1);
+        new GameObject("GameInstance").AddComponent<GameInstance>();
 
         for (int frame = 0; (frames < 0 || frame < frames) && !Engine.QuitRequested; frame++)
             Engine.Step(1);
