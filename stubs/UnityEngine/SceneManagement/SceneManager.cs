@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.SceneManagement (the engine is not here): there are no scene files, so a scene loaded by
-// name (or build index) is an empty scene of that name, loaded at the start of the next frame with Unity's events;
-// a single load destroys the objects of the other scenes except those under DontDestroyOnLoad. Before any load
-// there is one empty untitled scene.
+// name (or build index) is a scene of that name holding what Engine.AddScene registered for it (else empty), loaded
+// at the start of the next frame with Unity's events; a single load destroys the objects of the other scenes except
+// those under DontDestroyOnLoad. Before any load there is one empty untitled scene.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -159,6 +159,20 @@ namespace UnityEngine.SceneManagement
             }
             d.IsLoaded = true;
             var scene = new Scene(d.Handle);
+            Action build = Engine.GetSceneContent(d.Name);
+            if (build != null)
+            {
+                int active = s_Active;
+                s_Active = d.Handle;
+                try
+                {
+                    build();
+                }
+                finally
+                {
+                    s_Active = active;
+                }
+            }
             if (mode == LoadSceneMode.Single || Get(s_Active) == null)
             {
                 var previous = new Scene(s_Active);

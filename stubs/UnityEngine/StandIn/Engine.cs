@@ -21,6 +21,7 @@ namespace UnityEngine.StandIn
         static readonly List<(Object obj, double time)> s_DestroyQueue = new List<(Object, double)>();
         static readonly List<AsyncOperation> s_Operations = new List<AsyncOperation>();
         static readonly Dictionary<string, Object> s_Resources = new Dictionary<string, Object>();
+        static readonly Dictionary<string, Action> s_SceneContents = new Dictionary<string, Action>();
         static int s_Sequence;
         static bool s_SortDirty, s_Compact;
 
@@ -80,6 +81,7 @@ namespace UnityEngine.StandIn
             s_DestroyQueue.Clear();
             s_Operations.Clear();
             s_Resources.Clear();
+            s_SceneContents.Clear();
             s_SortDirty = s_Compact = false;
             QuitRequested = false;
             Time.ResetTime();
@@ -108,6 +110,13 @@ namespace UnityEngine.StandIn
             }
             s_Resources[Normalize(path)] = asset;
         }
+
+        /// <summary>Registers what the scene of this name holds (there are no scene files): build runs each time
+        /// the scene loads, with that scene taking the objects it creates, before the load's events.</summary>
+        public static void AddScene(string sceneName, Action build) => s_SceneContents[sceneName] = build;
+
+        internal static Action GetSceneContent(string sceneName) =>
+            s_SceneContents.TryGetValue(sceneName, out Action build) ? build : null;
 
         static string Normalize(string path)
         {

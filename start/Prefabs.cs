@@ -1,0 +1,86 @@
+// The start's part: the prefabs and data assets the game loads from Resources or Addressables by path. The editor's
+// assets are not here, so each is built in its plainest form (a GameObject with the game's components and the
+// serialized fields they need, or an empty data asset) and registered with Engine.AddResource, which turns a
+// GameObject into a prefab.
+using System.Collections.Generic;
+using Rewired;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+public static partial class Prefabs
+{
+    /// <summary>Registers every prefab and asset below; call after Engine.Reset.</summary>
+    public static void Register()
+    {
+        // A prefab asset never wakes: each is built under this inactive holder, which AddResource takes it out of.
+        workshop = new GameObject("Prefab workshop");
+        workshop.SetActive(false);
+
+        Engine.AddResource("Prefabs/Utils/Rewired Input Manager", RewiredInputManager());
+        RegisterUi();
+        // The FMOD bank lists are empty: the banks are not here (the audio stand-in needs none).
+        Engine.AddResource("Prefabs/Manager/AudioBankLoader", Plain<AudioBankLoader>("AudioBankLoader").GetComponent<AudioBankLoader>()
+            .Set("banks", new List<string>()).Set("loadingBanks", new List<string>()).gameObject);
+        Engine.AddResource("Prefabs/Manager/VegetationManager", Plain<VegetationManager>("VegetationManager"));
+
+        // The startup content PersistentContentManager loads (the data lists are empty: no item data is here).
+        Engine.AddResource("Game/ScriptableObject/Data/AllClothes.asset", ScriptableObject.CreateInstance<ClothingScriptableObject>());
+        Engine.AddResource("Game/ScriptableObject/Data/NPCClothes.asset", ScriptableObject.CreateInstance<ClothingScriptableObject>());
+        Engine.AddResource("Game/ScriptableObject/Data/DefaultClothes.asset", ScriptableObject.CreateInstance<ClothingScriptableObject>());
+        Engine.AddResource("Game/ScriptableObject/Data/AllPets.asset", ScriptableObject.CreateInstance<PetsScriptableObject>().Set("pets", new Pet[0]));
+        Engine.AddResource("Game/ScriptableObject/Data/AllRewards.asset", ScriptableObject.CreateInstance<RewardScriptableObject>().Set("rewardDatas", new RewardData[0]));
+        Engine.AddResource("Game/ScriptableObject/Data/StaticRewardData.asset", ScriptableObject.CreateInstance<StaticRewardData>());
+        Engine.AddResource("Game/ScriptableObject/Data/MiscData.asset", ScriptableObject.CreateInstance<MiscDataScriptableObject>());
+        Engine.AddResource("Game/ScriptableObject/Data/TerrainLayersSurfaceData.asset", ScriptableObject.CreateInstance<TerrainLayersSurfaceData>());
+        Engine.AddResource("Game/RegisteredBehaviours.asset", ScriptableObject.CreateInstance<WobblyNetworkBehavioursData>());
+        Engine.AddResource("Game/Prefabs/Player/Controllers/PlayerController.prefab", PlayerController());
+        Engine.AddResource("Game/Prefabs/Player/Characters/PlayerCharacter.prefab", PlayerCharacter());
+        Engine.AddResource("Game/Prefabs/Player/NPC/NPC Vehicle.prefab", Plain<PlayerNPCVehicle>("NPC Vehicle"));
+        Engine.AddResource("Game/Prefabs/Player/NPC/NPC World Vehicle Rigidbody.prefab", Plain<DynamicObject>("NPC World Vehicle Rigidbody"));
+        Engine.AddResource("Game/Prefabs/GameState/BaseGameState.prefab", Plain<BaseGameState>("BaseGameState"));
+        Engine.AddResource("Game/Prefabs/Job/PointingArrow.prefab", Plain<PointingArrow>("PointingArrow"));
+        Engine.AddResource("Game/Prefabs/UI/PlayerBasedUI/Gameplay/PlayerCharacterCam.prefab", Plain<UIPlayerBasedGameplayPlayerCharacterCam>("PlayerCharacterCam"));
+        Engine.AddResource("Game/Prefabs/Camera/GameplayCamera.prefab", Plain<GameplayCamera>("GameplayCamera"));
+
+        Object.DestroyImmediate(workshop);
+    }
+
+    static GameObject workshop;
+
+    /// <summary>A new prefab root (not awake until instantiated).</summary>
+    static GameObject Root(string name)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(workshop.transform, false);
+        return go;
+    }
+
+    /// <summary>A prefab whose root holds one component of the game (and the ones it requires).</summary>
+    static GameObject Plain<T>(string name) where T : Component
+    {
+        GameObject go = Root(name);
+        go.AddComponent<T>();
+        return go;
+    }
+
+    static GameObject PlayerController()
+    {
+        GameObject go = Root("PlayerController");
+        go.AddComponent<PlayerController>();
+        return go;
+    }
+
+    static GameObject PlayerCharacter()
+    {
+        GameObject go = Root("PlayerCharacter");
+        go.AddComponent<PlayerCharacter>();
+        return go;
+    }
+
+    static GameObject RewiredInputManager()
+    {
+        GameObject go = Root("Rewired Input Manager");
+        go.AddComponent<InputManager>();
+        return go;
+    }
+}

@@ -1,0 +1,119 @@
+// The start's part: the UI canvases the game loads from Resources ("Prefabs/UI/...-Canvas"), each a canvas with the
+// game's canvas component and the child elements its serialized fields point at; buttons the game wires in code get
+// no listener here.
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.StandIn;
+
+public static partial class Prefabs
+{
+    static void RegisterUi()
+    {
+        Engine.AddResource("Prefabs/UI/Constant-Canvas", ConstantCanvas());
+        Engine.AddResource("Prefabs/UI/Statistics-Canvas", Canvas<UIStatisticsCanvas>("Statistics-Canvas").gameObject);
+        Engine.AddResource("Prefabs/UI/Loading-Canvas", LoadingCanvas());
+        Engine.AddResource("Prefabs/UI/Prompts-Canvas", PromptsCanvas());
+        Engine.AddResource("Prefabs/UI/SaveSystem-Canvas", SaveSystemCanvas());
+    }
+
+    static T Canvas<T>(string name) where T : Component
+    {
+        GameObject go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(workshop.transform, false);
+        return Ui.Canvas<T>(go);
+    }
+
+    static GameObject ConstantCanvas()
+    {
+        UIConstantCanvas canvas = Canvas<UIConstantCanvas>("Constant-Canvas");
+        // One join prompt per Rewired player, indexed by player id.
+        UIConstantLocalPlayerJoin[] joins = new UIConstantLocalPlayerJoin[4];
+        for (int i = 0; i < joins.Length; i++)
+        {
+            joins[i] = Ui.Child<UIConstantLocalPlayerJoin>(canvas.transform, "LocalPlayerJoin " + (i + 1));
+            joins[i].Set("image", joins[i].gameObject.AddComponent<Image>());
+        }
+        canvas.Set("localPlayerJoins", joins).Set("savingTransform", Ui.Child(canvas.transform, "Saving").GetComponent<RectTransform>());
+        return canvas.gameObject;
+    }
+
+    static GameObject LoadingCanvas()
+    {
+        UILoadingCanvas canvas = Canvas<UILoadingCanvas>("Loading-Canvas");
+        canvas.Set("uILoadingGame", Ui.Child<UILoadingGame>(canvas.transform, "LoadingGame"));
+        return canvas.gameObject;
+    }
+
+    static GameObject PromptsCanvas()
+    {
+        UIPromptsCanvas canvas = Canvas<UIPromptsCanvas>("Prompts-Canvas");
+        Transform root = canvas.transform;
+
+        UIGenericPrompt generic = GenericPrompt<UIGenericPrompt>(root, "GenericPrompt");
+        UIGenericPrompt respawn = GenericPrompt<UIRespawnPrompt>(root, "RespawnPrompt");
+
+        UIEarlyAccessPrompt earlyAccess = Ui.Child<UIEarlyAccessPrompt>(root, "EarlyAccessPrompt");
+        Button ok = Ui.Button(earlyAccess.transform, "Ok");
+        earlyAccess.Set("okButton", ok).Set("firstSelected", ok.gameObject);
+
+        UINetworkJoining joining = Ui.Child<UINetworkJoining>(root, "NetworkJoining");
+        joining.Set("selectedGameObject", Ui.Button(joining.transform, "Cancel").gameObject);
+
+        canvas.Set("genericPrompt", generic).Set("respawnPrompt", respawn).Set("earlyAccessPrompt", earlyAccess)
+            .Set("networkJoiningUI", joining).Set("loadingSaveDataPrompt", Ui.Child<UILoadingSaveData>(root, "LoadingSaveData"));
+        return canvas.gameObject;
+    }
+
+    /// <summary>A prompt with a title, a description and a row the game fills with buttons made from a button prefab.</summary>
+    static T GenericPrompt<T>(Transform parent, string name) where T : UIGenericPrompt
+    {
+        T prompt = Ui.Child<T>(parent, name);
+        GameObject button = new GameObject("PromptButton", typeof(RectTransform));
+        button.transform.SetParent(workshop.transform, false);
+        Ui.Button(button.transform, "Prompt");
+        Engine.AddResource("Start/UI/" + name + "Button", button);
+        prompt.Set("titleText", Ui.Child<Text>(prompt.transform, "Title")).Set("descriptionText", Ui.Child<Text>(prompt.transform, "Description"))
+            .Set("promptButton", button).Set("buttonLayout", Ui.Child<HorizontalLayoutGroup>(prompt.transform, "Buttons"));
+        return prompt;
+    }
+
+    static GameObject SaveSystemCanvas()
+    {
+        UISaveSystemCanvas canvas = Canvas<UISaveSystemCanvas>("SaveSystem-Canvas");
+        Transform root = canvas.transform;
+
+        UISaveSlotSelector slots = Ui.Child<UISaveSlotSelector>(root, "SaveSlotSelector");
+        slots.Set("buttonPrefab", SaveSlotButton("SaveSlotButton")).Set("buttonEmptyPrefab", SaveSlotButton("SaveSlotButtonEmpty"))
+            .Set("content", Ui.Child(slots.transform, "Content").GetComponent<RectTransform>())
+            .Set("backButton", Ui.Button(slots.transform, "Back")).Set("titleText", Ui.Child<TextMeshProUGUI>(slots.transform, "Title"))
+            .Set("loadingElement", Ui.Child<UIElement>(slots.transform, "Loading"));
+
+        UISavePlayerSelector players = Ui.Child<UISavePlayerSelector>(root, "SavePlayerSelector");
+        UISavePlayerSlot[] playerSlots = new UISavePlayerSlot[4];
+        for (int i = 0; i < playerSlots.Length; i++)
+        {
+            playerSlots[i] = Ui.Child<UISavePlayerSlot>(players.transform, "PlayerSlot " + (i + 1));
+            Ui.Button(playerSlots[i].transform, "Player " + (i + 1));
+            playerSlots[i].Set("image", Ui.Child<RawImage>(playerSlots[i].transform, "Image"));
+        }
+        players.Set("playerSlots", playerSlots).Set("backButton", Ui.Button(players.transform, "Back"));
+
+        canvas.Set("saveSystemLoad", slots).Set("playerSelector", players);
+        return canvas.gameObject;
+    }
+
+    /// <summary>A world slot button (a prefab of its own that the slot selector instantiates per slot).</summary>
+    static UISaveSlotButton SaveSlotButton(string name)
+    {
+        GameObject go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(workshop.transform, false);
+        UISaveSlotButton slot = go.AddComponent<UISaveSlotButton>();
+        Button button = go.AddComponent<Button>();
+        slot.Set("button", button).Set("deleteButton", Ui.Button(go.transform, "Delete"))
+            .Set("worldText", Ui.Child<TextMeshProUGUI>(go.transform, "World")).Set("dateText", Ui.Child<TextMeshProUGUI>(go.transform, "Date"))
+            .Set("loadImage", Ui.Child<RawImage>(go.transform, "Image"));
+        Engine.AddResource("Start/UI/" + name, go);
+        return slot;
+    }
+}
