@@ -3,8 +3,10 @@
 // serialized fields they need, or an empty data asset) and registered with Engine.AddResource, which turns a
 // GameObject into a prefab.
 using System.Collections.Generic;
+using HawkNetworking;
 using Rewired;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using UnityEngine.StandIn;
 
 public static partial class Prefabs
@@ -32,12 +34,20 @@ public static partial class Prefabs
         Engine.AddResource("Game/ScriptableObject/Data/StaticRewardData.asset", ScriptableObject.CreateInstance<StaticRewardData>());
         Engine.AddResource("Game/ScriptableObject/Data/MiscData.asset", ScriptableObject.CreateInstance<MiscDataScriptableObject>());
         Engine.AddResource("Game/ScriptableObject/Data/TerrainLayersSurfaceData.asset", ScriptableObject.CreateInstance<TerrainLayersSurfaceData>());
-        Engine.AddResource("Game/RegisteredBehaviours.asset", ScriptableObject.CreateInstance<WobblyNetworkBehavioursData>());
-        Engine.AddResource("Game/Prefabs/Player/Controllers/PlayerController.prefab", PlayerController());
-        Engine.AddResource("Game/Prefabs/Player/Characters/PlayerCharacter.prefab", PlayerCharacter());
+        // The network prefabs, each also listed in the registered behaviours asset under its asset id.
+        networkPrefabs = new List<AssetReference>();
+        Network("Game/Prefabs/Player/Controllers/PlayerController.prefab", PlayerController<PlayerController>("PlayerController"));
+        FreemodePlayerController = Network("Start/Prefabs/FreemodePlayerController", PlayerController<FreemodePlayerController>("FreemodePlayerController"))
+            .GetComponent<FreemodePlayerController>();
+        Network("Game/Prefabs/Player/Characters/PlayerCharacter.prefab", PlayerCharacter());
+        Network("Game/Prefabs/GameState/BaseGameState.prefab", Plain<BaseGameState>("BaseGameState"));
+        Network("Game/Prefabs/Manager/NotificationManager.prefab", Plain<NotificationManager>("NotificationManager"));
+        Network("Game/Prefabs/Manager/RewardManager.prefab", Plain<RewardManager>("RewardManager"));
+        Engine.AddResource("Game/RegisteredBehaviours.asset", ScriptableObject.CreateInstance<WobblyNetworkBehavioursData>()
+            .Set("networkBehaviourReferences", networkPrefabs.ToArray()));
+
         Engine.AddResource("Game/Prefabs/Player/NPC/NPC Vehicle.prefab", Plain<PlayerNPCVehicle>("NPC Vehicle"));
         Engine.AddResource("Game/Prefabs/Player/NPC/NPC World Vehicle Rigidbody.prefab", Plain<DynamicObject>("NPC World Vehicle Rigidbody"));
-        Engine.AddResource("Game/Prefabs/GameState/BaseGameState.prefab", Plain<BaseGameState>("BaseGameState"));
         Engine.AddResource("Game/Prefabs/Job/PointingArrow.prefab", Plain<PointingArrow>("PointingArrow"));
         Engine.AddResource("Game/Prefabs/UI/PlayerBasedUI/Gameplay/PlayerCharacterCam.prefab", Plain<UIPlayerBasedGameplayPlayerCharacterCam>("PlayerCharacterCam"));
         Engine.AddResource("Game/Prefabs/Camera/GameplayCamera.prefab", Plain<GameplayCamera>("GameplayCamera"));
@@ -46,12 +56,32 @@ public static partial class Prefabs
     }
 
     static GameObject workshop;
+    static List<AssetReference> networkPrefabs;
+
+    /// <summary>Registers a network prefab at its address and under its asset id (the key of its AssetReference),
+    /// and lists it for the network manager.</summary>
+    static GameObject Network(string address, GameObject prefab)
+    {
+        string assetId = prefab.GetComponent<HawkNetworkBehaviour>().GetAssetIdRaw();
+        Engine.AddResource(address, prefab);
+        Engine.AddResource(assetId, prefab);
+        networkPrefabs.Add(new AssetReference(assetId));
+        return prefab;
+    }
 
     /// <summary>A new prefab root (not awake until instantiated).</summary>
     static GameObject Root(string name)
     {
         GameObject go = new GameObject(name);
         go.transform.SetParent(workshop.transform, false);
+        return go;
+    }
+
+    /// <summary>A child object under parent.</summary>
+    static GameObject Child(Transform parent, string name)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(parent, false);
         return go;
     }
 
@@ -63,17 +93,13 @@ public static partial class Prefabs
         return go;
     }
 
-    static GameObject PlayerController()
-    {
-        GameObject go = Root("PlayerController");
-        go.AddComponent<PlayerController>();
-        return go;
-    }
+    /// <summary>The player controller the freemode world's gamemode spawns for each player.</summary>
+    public static FreemodePlayerController FreemodePlayerController { get; private set; }
 
-    static GameObject PlayerCharacter()
+    static GameObject PlayerController<T>(string name) where T : PlayerController
     {
-        GameObject go = Root("PlayerCharacter");
-        go.AddComponent<PlayerCharacter>();
+        GameObject go = Root(name);
+        go.AddComponent<T>();
         return go;
     }
 

@@ -15,6 +15,7 @@ public static partial class Prefabs
         Engine.AddResource("Prefabs/UI/Loading-Canvas", LoadingCanvas());
         Engine.AddResource("Prefabs/UI/Prompts-Canvas", PromptsCanvas());
         Engine.AddResource("Prefabs/UI/SaveSystem-Canvas", SaveSystemCanvas());
+
     }
 
     static T Canvas<T>(string name) where T : Component
@@ -69,9 +70,11 @@ public static partial class Prefabs
     static T GenericPrompt<T>(Transform parent, string name) where T : UIGenericPrompt
     {
         T prompt = Ui.Child<T>(parent, name);
+        // The button and its label on the root: the game looks them up while the prompt is still hidden.
         GameObject button = new GameObject("PromptButton", typeof(RectTransform));
         button.transform.SetParent(workshop.transform, false);
-        Ui.Button(button.transform, "Prompt");
+        button.AddComponent<Button>();
+        button.AddComponent<Text>();
         Engine.AddResource("Start/UI/" + name + "Button", button);
         prompt.Set("titleText", Ui.Child<Text>(prompt.transform, "Title")).Set("descriptionText", Ui.Child<Text>(prompt.transform, "Description"))
             .Set("promptButton", button).Set("buttonLayout", Ui.Child<HorizontalLayoutGroup>(prompt.transform, "Buttons"));
@@ -84,7 +87,7 @@ public static partial class Prefabs
         Transform root = canvas.transform;
 
         UISaveSlotSelector slots = Ui.Child<UISaveSlotSelector>(root, "SaveSlotSelector");
-        slots.Set("buttonPrefab", SaveSlotButton("SaveSlotButton")).Set("buttonEmptyPrefab", SaveSlotButton("SaveSlotButtonEmpty"))
+        slots.Set("buttonPrefab", SaveSlotButton("SaveSlotButton", false)).Set("buttonEmptyPrefab", SaveSlotButton("SaveSlotButtonEmpty", true))
             .Set("content", Ui.Child(slots.transform, "Content").GetComponent<RectTransform>())
             .Set("backButton", Ui.Button(slots.transform, "Back")).Set("titleText", Ui.Child<TextMeshProUGUI>(slots.transform, "Title"))
             .Set("loadingElement", Ui.Child<UIElement>(slots.transform, "Loading"));
@@ -93,26 +96,36 @@ public static partial class Prefabs
         UISavePlayerSlot[] playerSlots = new UISavePlayerSlot[4];
         for (int i = 0; i < playerSlots.Length; i++)
         {
-            playerSlots[i] = Ui.Child<UISavePlayerSlot>(players.transform, "PlayerSlot " + (i + 1));
-            Ui.Button(playerSlots[i].transform, "Player " + (i + 1));
+            // The slot's button on the slot itself: the slot looks it up while the selector is still hidden.
+            playerSlots[i] = Ui.Child<UISavePlayerSlot>(players.transform, "Player " + (i + 1));
+            playerSlots[i].gameObject.AddComponent<Image>();
+            playerSlots[i].gameObject.AddComponent<Button>();
             playerSlots[i].Set("image", Ui.Child<RawImage>(playerSlots[i].transform, "Image"));
         }
-        players.Set("playerSlots", playerSlots).Set("backButton", Ui.Button(players.transform, "Back"));
+        players.Set("characterUIRendererPrefab", CharacterUIRenderer().GetComponent<CharacterUIRenderer>()).Set("playerSlots", playerSlots).Set("backButton", Ui.Button(players.transform, "Back"));
 
         canvas.Set("saveSystemLoad", slots).Set("playerSelector", players);
         return canvas.gameObject;
     }
 
-    /// <summary>A world slot button (a prefab of its own that the slot selector instantiates per slot).</summary>
-    static UISaveSlotButton SaveSlotButton(string name)
+    /// <summary>A world slot button (a prefab of its own that the slot selector instantiates per slot); the one
+    /// for an empty slot has only a title, which the selector fills.</summary>
+    static UISaveSlotButton SaveSlotButton(string name, bool empty)
     {
         GameObject go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(workshop.transform, false);
         UISaveSlotButton slot = go.AddComponent<UISaveSlotButton>();
-        Button button = go.AddComponent<Button>();
-        slot.Set("button", button).Set("deleteButton", Ui.Button(go.transform, "Delete"))
-            .Set("worldText", Ui.Child<TextMeshProUGUI>(go.transform, "World")).Set("dateText", Ui.Child<TextMeshProUGUI>(go.transform, "Date"))
-            .Set("loadImage", Ui.Child<RawImage>(go.transform, "Image"));
+        go.AddComponent<Image>();
+        slot.Set("button", go.AddComponent<Button>());
+        if (empty)
+        {
+            Ui.Child<TextMeshProUGUI>(go.transform, "Title");
+        }
+        else
+        {
+            slot.Set("worldText", Ui.Child<TextMeshProUGUI>(go.transform, "World")).Set("dateText", Ui.Child<TextMeshProUGUI>(go.transform, "Date"))
+                .Set("loadImage", Ui.Child<RawImage>(go.transform, "Image")).Set("deleteButton", Ui.Button(go.transform, "Delete"));
+        }
         Engine.AddResource("Start/UI/" + name, go);
         return slot;
     }

@@ -7,17 +7,22 @@ using UnityEngine.UI;
 
 public static class Scenes
 {
+    /// <summary>The tutorial world mission's id, which the MainMenu scene's GameInstance holds (the mission asset is
+    /// not here, so this id is the start's own).</summary>
+    public const string TutorialMissionId = "6f1c2a52-0d4e-4c59-9b1e-2f7d3c8a9e01";
+
     /// <summary>Registers every scene below; call after Engine.Reset.</summary>
     public static void Register()
     {
         Engine.AddScene("MainMenu", MainMenu);
+        Engine.AddScene("WobblyIsland", WobblyIsland);
     }
 
     /// <summary>The first scene: the GameInstance (with its mode and debug components beside it), the scene-only
     /// managers, the main menu camera, the main menu canvas and the play canvas.</summary>
     static void MainMenu()
     {
-        new GameObject("GameInstance").AddComponent<GameInstance>();
+        new GameObject("GameInstance").AddComponent<GameInstance>().Set("tutorialMissionid", TutorialMissionId);
         new GameObject("LocalPlayerManager").AddComponent<LocalPlayerManager>();
         new GameObject("MusicManager").AddComponent<MusicManager>();
 
@@ -40,9 +45,9 @@ public static class Scenes
         menuObject.SetActive(true);
         mainMenuCanvasObject.SetActive(true);
 
-        // The play canvas (hidden until Play) and its first page, the pick page.
+        // The play canvas and its first page, the pick page: active behind the main menu, which keeps it
+        // non-interactable until Play.
         GameObject playCanvasObject = new GameObject("Play-Canvas", typeof(RectTransform));
-        playCanvasObject.SetActive(false);
         UIPlayCanvas playCanvas = Ui.Canvas<UIPlayCanvas>(playCanvasObject);
         playCanvas.Set("mainMenuCamera", camera);
         GameObject pickObject = Ui.Child(playCanvasObject.transform, "Pick");
@@ -51,5 +56,20 @@ public static class Scenes
         Ui.Button(pickObject.transform, "Tutorial", pick.OnTutorialButtonClicked);
         Ui.Button(pickObject.transform, "Back", pick.OnBackButtonClicked);
         pick.Set("firstSelected", solo.gameObject);
+    }
+
+    /// <summary>The freemode world: its gamemode (spawning freemode player controllers) and the players' start spawn
+    /// point.</summary>
+    static void WobblyIsland()
+    {
+        GameObject spawn = new GameObject("PlayerStartSpawnPoint");
+        spawn.transform.position = new Vector3(0f, 1f, 0f);
+        PlayerCharacterSpawnPoint spawnPoint = spawn.AddComponent<PlayerCharacterSpawnPoint>();
+
+        GameObject gamemode = new GameObject("FreemodeGamemode");
+        gamemode.SetActive(false);
+        gamemode.AddComponent<FreemodeGamemode>().Set("playerStartSpawnPoint", spawnPoint)
+            .Set("playerControllerPrefab", Prefabs.FreemodePlayerController);
+        gamemode.SetActive(true);
     }
 }
