@@ -52,7 +52,7 @@ public static partial class Prefabs
         hips.AddComponent<PlayerBody>().Set("leftHand", leftHandJoint).Set("rightHand", rightHandJoint)
             .Set("leftFoot", leftFoot.AddComponent<RagdollFoot>()).Set("rightFoot", rightFoot.AddComponent<RagdollFoot>())
             .Set("head", head.GetComponent<RagdollPart>()).Set("rigidbody", hips.GetComponent<Rigidbody>());
-        Child(head.transform, "CameraFocus").AddComponent<CameraFocus>();
+        Child(head.transform, "CameraFocus").AddComponent<CameraFocusPlayerCharacter>();
 
         animation.AddComponent<Animator>();
         animation.AddComponent<PlayerCharacterAnimController>().Set("playerAnimator", animation.GetComponent<Animator>())

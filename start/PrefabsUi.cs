@@ -15,6 +15,7 @@ public static partial class Prefabs
         Engine.AddResource("Prefabs/UI/Loading-Canvas", LoadingCanvas());
         Engine.AddResource("Prefabs/UI/Prompts-Canvas", PromptsCanvas());
         Engine.AddResource("Prefabs/UI/SaveSystem-Canvas", SaveSystemCanvas());
+        Engine.AddResource("Game/Prefabs/UI/Player-Based-UI.prefab", PlayerBasedUI());
 
     }
 
@@ -128,5 +129,32 @@ public static partial class Prefabs
         }
         Engine.AddResource("Start/UI/" + name, go);
         return slot;
+    }
+
+    /// <summary>The local player's own UI: the player-based canvases under one PlayerBasedUI.</summary>
+    static GameObject PlayerBasedUI()
+    {
+        GameObject go = new GameObject("Player-Based-UI", typeof(RectTransform));
+        go.transform.SetParent(workshop.transform, false);
+        Transform root = go.transform;
+        UIPlayerBasedGamemodeCanvas gamemode = ChildCanvas<UIPlayerBasedGamemodeCanvas>(root, "Gamemode-Canvas");
+        gamemode.Set("uIFreemode", ChildCanvas<UIPlayerBasedFreemodeCanvas>(gamemode.transform, "Freemode-Canvas"));
+        go.AddComponent<PlayerBasedUI>()
+            .Set("gameplayCanvas", ChildCanvas<UIPlayerBasedGameplayCanvas>(root, "Gameplay-Canvas"))
+            .Set("jobCanvas", ChildCanvas<UIPlayerBasedJobCanvas>(root, "Job-Canvas"))
+            .Set("gamemodeCanvas", gamemode)
+            .Set("developerCanvas", ChildCanvas<UIPlayerBasedDeveloperCanvas>(root, "Developer-Canvas"))
+            .Set("promptCanvas", ChildCanvas<UIPlayerBasedPromptCanvas>(root, "Prompt-Canvas"))
+            .Set("missionCanvas", ChildCanvas<UIPlayerBasedMissionCanvas>(root, "Mission-Canvas"))
+            .Set("arcadeMachineCanvas", ChildCanvas<UIPlayerBasedArcadeMachineCanvas>(root, "ArcadeMachine-Canvas"))
+            .Set("effectsCanvas", ChildCanvas<UIPlayerBasedEffectsCanvas>(root, "Effects-Canvas"))
+            .Set("mapCanvas", ChildCanvas<UIPlayerBasedMapCanvas>(root, "Map-Canvas"));
+        return go;
+    }
+
+    /// <summary>A canvas under parent: Canvas, CanvasGroup and the game's canvas component.</summary>
+    static T ChildCanvas<T>(Transform parent, string name) where T : Component
+    {
+        return Ui.Canvas<T>(Ui.Child(parent, name));
     }
 }

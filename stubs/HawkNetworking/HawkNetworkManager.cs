@@ -619,6 +619,15 @@ namespace HawkNetworking
             RunEach(batch, b => b.CallRegisterRPCs(), "RegisterRPCs");
             RunEach(batch, b => b.CallNetworkStart(), "NetworkStart");
             RunEach(batch, b => b.CallNetworkPost(), "NetworkPost");
+            // The owner is given once the object has started: this process's own objects see their ownership change
+            // to owned.
+            RunEach(batch, b =>
+            {
+                if (b.networkObject.IsOwner())
+                {
+                    b.networkObject.ownershipChanged.Invoke(true);
+                }
+            }, "ownershipChanged");
         }
 
         private static void RunEach(List<HawkNetworkBehaviour> batch, Action<HawkNetworkBehaviour> step, string stepName)

@@ -22,7 +22,8 @@ namespace HawkNetworking
         /// <summary>Raised once when the network object goes away (destroyed over the network or with its object).</summary>
         public readonly HawkAction<HawkNetworkObject> onDestroy = new HawkAction<HawkNetworkObject>();
 
-        /// <summary>Raised with the new "this process owns it" value when the owner changes (owners are fixed at spawn here).</summary>
+        /// <summary>Raised with the new "this process owns it" value when the owner changes: here only when the object has
+        /// started and its owner is this process (owners are fixed at spawn).</summary>
         public readonly HawkAction<bool> ownershipChanged = new HawkAction<bool>();
 
         internal HawkNetworkObject(HawkNetworkManager manager, HawkNetworkBehaviour behaviour, uint networkId, HawkConnection owner, bool bSceneObject)

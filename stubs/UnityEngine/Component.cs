@@ -102,7 +102,7 @@ namespace UnityEngine
         // Called when the object becomes active in the hierarchy or the behaviour is enabled: Awake once, then OnEnable.
         internal void Activate()
         {
-            if (m_Destroyed)
+            if (m_Destroyed || Engine.DeferActivation(this))
                 return;
             Messages msg = m_Messages ??= Messages.For(GetType());
             if (!m_Awoken)

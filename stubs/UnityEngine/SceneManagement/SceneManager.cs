@@ -166,7 +166,7 @@ namespace UnityEngine.SceneManagement
                 s_Active = d.Handle;
                 try
                 {
-                    build();
+                    Engine.BuildScene(build);
                 }
                 finally
                 {

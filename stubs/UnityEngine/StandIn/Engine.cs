@@ -112,11 +112,43 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>Registers what the scene of this name holds (there are no scene files): build runs each time
-        /// the scene loads, with that scene taking the objects it creates, before the load's events.</summary>
+        /// the scene loads, with that scene taking the objects it creates, before the load's events; the objects wake
+        /// once it has run, in script execution order.</summary>
         public static void AddScene(string sceneName, Action build) => s_SceneContents[sceneName] = build;
 
         internal static Action GetSceneContent(string sceneName) =>
             s_SceneContents.TryGetValue(sceneName, out Action build) ? build : null;
+
+        // While a scene's content is built its behaviours wait here; then they wake (Awake and OnEnable) in script
+        // execution order, as the objects of a loading scene do.
+        static List<MonoBehaviour> s_Deferred;
+
+        internal static bool DeferActivation(MonoBehaviour mb)
+        {
+            if (s_Deferred == null)
+                return false;
+            s_Deferred.Add(mb);
+            return true;
+        }
+
+        internal static void BuildScene(Action build)
+        {
+            var deferred = s_Deferred = new List<MonoBehaviour>();
+            try
+            {
+                build();
+            }
+            finally
+            {
+                s_Deferred = null;
+            }
+            deferred.Sort(ByOrder);
+            foreach (MonoBehaviour mb in deferred)
+            {
+                if (!mb.m_Destroyed && mb.m_GameObject.activeInHierarchy)
+                    mb.Activate();
+            }
+        }
 
         static string Normalize(string path)
         {

@@ -64,7 +64,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
                     }
                     catch (Exception e)
                     {
-                        Debug.LogError(e);
+                        Debug.LogException(e);
                     }
                 }
             }

@@ -59,7 +59,7 @@ namespace UnityEngine.EventSystems
                 }
                 catch (System.Exception e)
                 {
-                    Debug.LogError(e);
+                    Debug.LogException(e);
                 }
             }
             return handlers.Count > 0;
