@@ -54,8 +54,15 @@ public static class Scenes
         UIPlayPick pick = pickObject.AddComponent<UIPlayPick>();
         Button solo = Ui.Button(pickObject.transform, "Solo", pick.OnSoloButtonClicked);
         Ui.Button(pickObject.transform, "Tutorial", pick.OnTutorialButtonClicked);
+        Ui.Button(pickObject.transform, "Online", pick.OnPlayOnlineClicked);
         Ui.Button(pickObject.transform, "Back", pick.OnBackButtonClicked);
-        pick.Set("firstSelected", solo.gameObject);
+        // The online page (hosting), hidden until the pick page's Online.
+        GameObject onlineObject = Ui.Child(playCanvasObject.transform, "Online", false);
+        UIPlayOnline online = onlineObject.AddComponent<UIPlayOnline>();
+        Button host = Ui.Button(onlineObject.transform, "Host", online.OnHostButtonClicked);
+        Ui.Button(onlineObject.transform, "Back", online.OnBackButtonClicked);
+        online.Set("pickPage", pick).Set("firstSelected", host.gameObject);
+        pick.Set("firstSelected", solo.gameObject).Set("onlinePage", online);
     }
 
     /// <summary>The freemode world: its gamemode (spawning freemode player controllers) and the players' start spawn

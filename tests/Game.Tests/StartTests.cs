@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// The start as the program runs it (start/: Program.Boot with its scenes and prefabs), then the user's presses.
+/// </summary>
+public class StartTests : IDisposable
+{
+    readonly List<string> exceptions = new List<string>();
+    readonly string dataPath = Path.Combine(Path.GetTempPath(), "start-tests-" + Guid.NewGuid().ToString("N"));
+    readonly string previousDataPath = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
+
+    public StartTests()
+    {
+        Engine.Reset();
+        Environment.SetEnvironmentVariable("GAME_DATA_PATH", dataPath);
+        Application.logMessageReceived += OnLog;
+        // A fresh process: the flags the game's own teardown (or an earlier boot) left set.
+        SetStatic(typeof(PlatformInstance), "bApplicationQuitting", false);
+        SetStatic(typeof(UIMainMenu), "bEarlyAccessShown", false);
+        Program.Boot();
+        Engine.Step(60);
+    }
+
+    public void Dispose()
+    {
+        Engine.Reset();
+        Application.logMessageReceived -= OnLog;
+        Environment.SetEnvironmentVariable("GAME_DATA_PATH", previousDataPath);
+        if (Directory.Exists(dataPath))
+            Directory.Delete(dataPath, true);
+    }
+
+    void OnLog(string condition, string stackTrace, LogType type)
+    {
+        if (type == LogType.Exception)
+            exceptions.Add(condition + "\n" + stackTrace);
+    }
+
+    static void SetStatic(Type type, string field, object value) =>
+        type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+
+    /// <summary>Clicks the showing button with this label (its text, or its name), as the pointer does, then lets half a
+    /// second pass.</summary>
+    static void Press(string label)
+    {
+        Button button = UnityEngine.Object.FindObjectsOfType<Button>().FirstOrDefault(b => b.gameObject.activeInHierarchy
+            && (b.name == label || b.GetComponentsInChildren<Text>().Any(t => t.text == label)
+                || b.GetComponentsInChildren<TextMeshProUGUI>().Any(t => t.text == label)));
+        Assert.True(button, "no button " + label);
+        ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+        Engine.Step(30);
+    }
+
+    [Fact]
+    public void BootShowsTheMainMenuOnceTheEarlyAccessPromptIsClosed()
+    {
+        UIMainMenu menu = UnitySingleton<UIMainMenuCanvas>.Instance.GetUIMainMenu();
+        Assert.True(UnitySingleton<UIPromptsCanvas>.Instance.IsShowingEarlyAccessPrompt());
+        Assert.False(menu.IsShowing());
+
+        Press("Ok");
+
+        Assert.True(menu.IsShowing());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void WithoutSteamNoSaveIsLoadedSoPlayWaitsBeforeTheWorldSelection()
+    {
+        Press("Ok");
+        Press("Play");
+        Press("Solo");
+
+        Assert.Null(SaveGameManager.Instance.GetSaveInfoData());
+        Assert.True(UnityEngine.Object.FindObjectOfType<UILoadingSaveData>().IsShowing());
+        Assert.False(UnityEngine.Object.FindObjectOfType<UISaveSlotSelector>(true).IsShowing());
+        Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+        Assert.Empty(exceptions);
+    }
+
+    // Runs once the save loads: ComputerSaveGameManager.LoadAll loads nothing while SteamClient.IsValid is false, and
+    // Steam is absent here (its check stays in force), so the world selection never opens (see the test above).
+    [Fact(Skip = "the save loads only with a Steam client (ComputerSaveGameManager.LoadAll); Steam is absent here")]
+    public void PlayingSoloLoadsTheFreemodeWorldAndSpawnsTheLocalPlayersCharacter()
+    {
+        Press("Ok");
+        Press("Play");
+        Press("Solo");
+        Press("New Game");
+        Press("Player 1");
+        Press("No");
+        Engine.Step(120);
+
+        Assert.Equal("WobblyIsland", SceneManager.GetActiveScene().name);
+        Assert.IsType<FreemodeGamemode>(UnitySingleton<GameInstance>.Instance.GetGamemode());
+        PlayerController player = UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController();
+        Assert.IsType<FreemodePlayerController>(player);
+        Assert.True(player.GetPlayerCharacter());
+        Assert.Equal(new Vector3(0f, 1f, 0f), player.GetPlayerCharacter().GetPlayerPosition());
+        Assert.Empty(exceptions);
+    }
+}
