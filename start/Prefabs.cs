@@ -18,7 +18,7 @@ public static partial class Prefabs
         workshop = new GameObject("Prefab workshop");
         workshop.SetActive(false);
 
-        Engine.AddResource("Prefabs/Utils/Rewired Input Manager", RewiredInputManager());
+        Engine.AddResource("Prefabs/Utils/Rewired Input Manager", Plain<InputManager>("Rewired Input Manager"));
         RegisterUi();
         // The FMOD bank lists are empty: the banks are not here (the audio stand-in needs none).
         Engine.AddResource("Prefabs/Manager/AudioBankLoader", Plain<AudioBankLoader>("AudioBankLoader").GetComponent<AudioBankLoader>()
@@ -36,8 +36,8 @@ public static partial class Prefabs
         Engine.AddResource("Game/ScriptableObject/Data/TerrainLayersSurfaceData.asset", ScriptableObject.CreateInstance<TerrainLayersSurfaceData>());
         // The network prefabs, each also listed in the registered behaviours asset under its asset id.
         networkPrefabs = new List<AssetReference>();
-        Network("Game/Prefabs/Player/Controllers/PlayerController.prefab", PlayerController<PlayerController>("PlayerController"));
-        FreemodePlayerController = Network("Start/Prefabs/FreemodePlayerController", PlayerController<FreemodePlayerController>("FreemodePlayerController"))
+        Network("Game/Prefabs/Player/Controllers/PlayerController.prefab", Plain<PlayerController>("PlayerController"));
+        FreemodePlayerController = Network("Start/Prefabs/FreemodePlayerController", Plain<FreemodePlayerController>("FreemodePlayerController"))
             .GetComponent<FreemodePlayerController>();
         Network("Game/Prefabs/Player/Characters/PlayerCharacter.prefab", PlayerCharacter());
         Network("Game/Prefabs/GameState/BaseGameState.prefab", Plain<BaseGameState>("BaseGameState"));
@@ -95,18 +95,4 @@ public static partial class Prefabs
 
     /// <summary>The player controller the freemode world's gamemode spawns for each player.</summary>
     public static FreemodePlayerController FreemodePlayerController { get; private set; }
-
-    static GameObject PlayerController<T>(string name) where T : PlayerController
-    {
-        GameObject go = Root(name);
-        go.AddComponent<T>();
-        return go;
-    }
-
-    static GameObject RewiredInputManager()
-    {
-        GameObject go = Root("Rewired Input Manager");
-        go.AddComponent<InputManager>();
-        return go;
-    }
 }

@@ -13,7 +13,6 @@ public static partial class Prefabs
     static GameObject PlayerCharacter()
     {
         GameObject go = Root("PlayerCharacter");
-        go.SetActive(false);
         go.AddComponent<PlayerCharacter>();
         go.GetComponent<CharacterCustomize>().Set("skinnedMesh", Model(go.transform));
 
@@ -63,7 +62,6 @@ public static partial class Prefabs
             .Set("rightUpperArmAnimTarget", Target(rightUpperArm)).Set("rightLowerArmAnimTarget", Target(rightHand))
             .Set("leftUpperLegAnimTarget", Target(leftUpperLeg)).Set("leftLowerLegAnimTarget", Target(leftFoot))
             .Set("rightUpperLegAnimTarget", Target(rightUpperLeg)).Set("rightLowerLegAnimTarget", Target(rightFoot));
-        go.SetActive(true);
         return go;
     }
 

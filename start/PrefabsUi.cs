@@ -16,15 +16,17 @@ public static partial class Prefabs
         Engine.AddResource("Prefabs/UI/Prompts-Canvas", PromptsCanvas());
         Engine.AddResource("Prefabs/UI/SaveSystem-Canvas", SaveSystemCanvas());
         Engine.AddResource("Game/Prefabs/UI/Player-Based-UI.prefab", PlayerBasedUI());
-
     }
 
-    static T Canvas<T>(string name) where T : Component
+    /// <summary>A new UI prefab root (with a RectTransform).</summary>
+    static GameObject UiRoot(string name)
     {
         GameObject go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(workshop.transform, false);
-        return Ui.Canvas<T>(go);
+        return go;
     }
+
+    static T Canvas<T>(string name) where T : Component => Ui.Canvas<T>(UiRoot(name));
 
     static GameObject ConstantCanvas()
     {
@@ -72,8 +74,7 @@ public static partial class Prefabs
     {
         T prompt = Ui.Child<T>(parent, name);
         // The button and its label on the root: the game looks them up while the prompt is still hidden.
-        GameObject button = new GameObject("PromptButton", typeof(RectTransform));
-        button.transform.SetParent(workshop.transform, false);
+        GameObject button = UiRoot("PromptButton");
         button.AddComponent<Button>();
         button.AddComponent<Text>();
         Engine.AddResource("Start/UI/" + name + "Button", button);
@@ -103,7 +104,8 @@ public static partial class Prefabs
             playerSlots[i].gameObject.AddComponent<Button>();
             playerSlots[i].Set("image", Ui.Child<RawImage>(playerSlots[i].transform, "Image"));
         }
-        players.Set("characterUIRendererPrefab", CharacterUIRenderer().GetComponent<CharacterUIRenderer>()).Set("playerSlots", playerSlots).Set("backButton", Ui.Button(players.transform, "Back"));
+        players.Set("characterUIRendererPrefab", CharacterUIRenderer().GetComponent<CharacterUIRenderer>())
+            .Set("playerSlots", playerSlots).Set("backButton", Ui.Button(players.transform, "Back"));
 
         canvas.Set("saveSystemLoad", slots).Set("playerSelector", players);
         return canvas.gameObject;
@@ -113,8 +115,7 @@ public static partial class Prefabs
     /// for an empty slot has only a title, which the selector fills.</summary>
     static UISaveSlotButton SaveSlotButton(string name, bool empty)
     {
-        GameObject go = new GameObject(name, typeof(RectTransform));
-        go.transform.SetParent(workshop.transform, false);
+        GameObject go = UiRoot(name);
         UISaveSlotButton slot = go.AddComponent<UISaveSlotButton>();
         go.AddComponent<Image>();
         slot.Set("button", go.AddComponent<Button>());
@@ -134,8 +135,7 @@ public static partial class Prefabs
     /// <summary>The local player's own UI: the player-based canvases under one PlayerBasedUI.</summary>
     static GameObject PlayerBasedUI()
     {
-        GameObject go = new GameObject("Player-Based-UI", typeof(RectTransform));
-        go.transform.SetParent(workshop.transform, false);
+        GameObject go = UiRoot("Player-Based-UI");
         Transform root = go.transform;
         UIPlayerBasedGamemodeCanvas gamemode = ChildCanvas<UIPlayerBasedGamemodeCanvas>(root, "Gamemode-Canvas");
         gamemode.Set("uIFreemode", ChildCanvas<UIPlayerBasedFreemodeCanvas>(gamemode.transform, "Freemode-Canvas"));
@@ -153,8 +153,5 @@ public static partial class Prefabs
     }
 
     /// <summary>A canvas under parent: Canvas, CanvasGroup and the game's canvas component.</summary>
-    static T ChildCanvas<T>(Transform parent, string name) where T : Component
-    {
-        return Ui.Canvas<T>(Ui.Child(parent, name));
-    }
+    static T ChildCanvas<T>(Transform parent, string name) where T : Component => Ui.Canvas<T>(Ui.Child(parent, name));
 }

@@ -1,6 +1,6 @@
 // The start's part: what the game's scenes hold (the scene files are not here). Each scene is registered with
-// Engine.AddScene and built when it loads, before the load's events, as Unity would wake the scene's objects.
-// Buttons get the listeners the scene gives them (the game's own handlers).
+// Engine.AddScene and built when it loads, before the load's events; its objects wake once it is built, in script
+// execution order (the GameInstance first). Buttons get the listeners the scene gives them (the game's handlers).
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
@@ -30,10 +30,8 @@ public static class Scenes
 
         // The main menu canvas and its menu page.
         GameObject mainMenuCanvasObject = new GameObject("MainMenu-Canvas", typeof(RectTransform));
-        mainMenuCanvasObject.SetActive(false);
         UIMainMenuCanvas mainMenuCanvas = Ui.Canvas<UIMainMenuCanvas>(mainMenuCanvasObject);
         GameObject menuObject = Ui.Child(mainMenuCanvasObject.transform, "MainMenu");
-        menuObject.SetActive(false);
         UIMainMenu menu = menuObject.AddComponent<UIMainMenu>();
         GameObject content = Ui.Child(menuObject.transform, "Content");
         Button play = Ui.Button(content.transform, "Play", menu.OnPlayButtonClicked);
@@ -42,8 +40,6 @@ public static class Scenes
         menu.Set("content", content).Set("destroyOnRelease", new GameObject[0]).Set("quitButton", quit.gameObject)
             .Set("firstSelected", play.gameObject);
         mainMenuCanvas.Set("uIMainMenu", menu).Set("mainMenuCamera", camera);
-        menuObject.SetActive(true);
-        mainMenuCanvasObject.SetActive(true);
 
         // The play canvas and its first page, the pick page: active behind the main menu, which keeps it
         // non-interactable until Play.
@@ -73,10 +69,7 @@ public static class Scenes
         spawn.transform.position = new Vector3(0f, 1f, 0f);
         PlayerCharacterSpawnPoint spawnPoint = spawn.AddComponent<PlayerCharacterSpawnPoint>();
 
-        GameObject gamemode = new GameObject("FreemodeGamemode");
-        gamemode.SetActive(false);
-        gamemode.AddComponent<FreemodeGamemode>().Set("playerStartSpawnPoint", spawnPoint)
+        new GameObject("FreemodeGamemode").AddComponent<FreemodeGamemode>().Set("playerStartSpawnPoint", spawnPoint)
             .Set("playerControllerPrefab", Prefabs.FreemodePlayerController);
-        gamemode.SetActive(true);
     }
 }
