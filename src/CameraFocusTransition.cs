@@ -25,9 +25,10 @@ public class CameraFocusTransition : CameraFocus
     private Quaternion startRotation = Quaternion.identity;
 
     /// <summary>
-    /// Puts this shot on every controller's camera. bSnap cuts straight to it instead of moving
-    /// there. With bImmediate the coroutine waits until the camera has arrived; without it, it
-    /// returns at once and the caller times the rest with GetDuration.
+    /// Puts this shot on every controller's camera at once, so a caller that does not wait still
+    /// switches the camera. bSnap cuts straight to it instead of moving there. With bImmediate the
+    /// returned coroutine waits until the camera has arrived; without it, it ends at once and the
+    /// caller times the rest with GetDuration.
     /// </summary>
     public IEnumerator SetToCamera(IEnumerable<PlayerController> controllers, bool bSnap = false, bool bImmediate = true)
     {
@@ -41,9 +42,14 @@ public class CameraFocusTransition : CameraFocus
         }
         this.bSnap = false;
 
-        if (bImmediate && !bSnap && duration > 0.0f)
+        return WaitForTransition(bImmediate && !bSnap ? duration : 0.0f);
+    }
+
+    private IEnumerator WaitForTransition(float seconds)
+    {
+        if (seconds > 0.0f)
         {
-            yield return new WaitForSeconds(duration);
+            yield return new WaitForSeconds(seconds);
         }
     }
 

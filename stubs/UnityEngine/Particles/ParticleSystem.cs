@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.ParticleSystem, its modules and ParticleCollisionEvent (the engine is not here): the system
-// holds its settings and its play state; nothing is emitted or drawn, so there are never any live particles. As in
-// Unity, a module is a view onto its system: setting a property on a copied module struct changes the system.
+// holds its settings and its play state; nothing is emitted or drawn, so there are never any live particles, and a
+// system that does not loop is done playing once its duration has passed. As in Unity, a module is a view onto its
+// system: setting a property on a copied module struct changes the system.
 using System;
 using System.Collections.Generic;
 
@@ -9,6 +10,7 @@ namespace UnityEngine
     public partial class ParticleSystem : Component
     {
         private bool playing;
+        private float playTime;
         private MinMaxGradient mainStartColor = new MinMaxGradient(Color.white);
         private bool mainLoop = true;
         private float mainDuration = 5f;
@@ -20,7 +22,7 @@ namespace UnityEngine
         private readonly List<Component> triggerColliders = new List<Component>();
         private MinMaxGradient trailsColorOverLifetime = new MinMaxGradient(Color.white);
 
-        public bool isPlaying => playing;
+        public bool isPlaying => playing && (mainLoop || Time.time - playTime < mainDuration);
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
         public CollisionModule collision => new CollisionModule(this);
@@ -33,7 +35,11 @@ namespace UnityEngine
         {
             foreach (ParticleSystem system in Systems(withChildren))
             {
-                system.playing = true;
+                if (!system.isPlaying)
+                {
+                    system.playing = true;
+                    system.playTime = Time.time;
+                }
             }
         }
 
