@@ -95,12 +95,12 @@ public class CameraCanvasScaler : CanvasScaler
                     break;
                 }
             case ScreenMatchMode.Shrink:
-                // Shrink keeps the whole reference area visible; Expand fills the screen on the
-                // larger axis.
-                scaleFactor = Mathf.Min(screenSize.x / m_ReferenceResolution.x, screenSize.y / m_ReferenceResolution.y);
+                // Shrink fills the screen on the larger axis; Expand keeps the whole reference
+                // area visible.
+                scaleFactor = Mathf.Max(screenSize.x / m_ReferenceResolution.x, screenSize.y / m_ReferenceResolution.y);
                 break;
             case ScreenMatchMode.Expand:
-                scaleFactor = Mathf.Max(screenSize.x / m_ReferenceResolution.x, screenSize.y / m_ReferenceResolution.y);
+                scaleFactor = Mathf.Min(screenSize.x / m_ReferenceResolution.x, screenSize.y / m_ReferenceResolution.y);
                 break;
         }
 

@@ -1,0 +1,331 @@
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+
+public class UITests
+{
+    public UITests()
+    {
+        Engine.Reset();
+    }
+
+    static void Set(object target, string field, object value)
+    {
+        for (System.Type t = target.GetType(); t != null; t = t.BaseType)
+        {
+            FieldInfo f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+            if (f != null)
+            {
+                f.SetValue(target, value);
+                return;
+            }
+        }
+        throw new System.MissingFieldException(target.GetType().Name, field);
+    }
+
+    // A prefab at a resources path, as the game's singletons load them; it wakes only when instantiated.
+    static void Prefab<T>(string path) where T : Component
+    {
+        GameObject go = new GameObject(path);
+        go.SetActive(false);
+        go.AddComponent<T>();
+        Register(path, go);
+    }
+
+    // Makes a GameObject built inactive a prefab, so that only its instances wake.
+    static void Register(string path, GameObject go)
+    {
+        Engine.AddResource(path, go);
+        go.SetActive(true);
+    }
+
+    // The save manager's default options; applying settings shows the loading canvas, loaded from its resources path.
+    static SaveOptionsData DefaultOptions()
+    {
+        Prefab<UILoadingCanvas>("Prefabs/UI/Loading-Canvas");
+        SaveGameManager.Instance.DefaultOptions();
+        return SaveGameManager.Instance.GetOptionsData();
+    }
+
+    // The game instance as the start makes it, with the input manager its scene holds.
+    static void StartGame()
+    {
+        new GameObject("Rewired Input Manager").AddComponent<Rewired.InputManager>();
+        new GameObject("GameInstance").AddComponent<GameInstance>();
+    }
+
+    static T Child<T>(GameObject parent, string name) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        return go.AddComponent<T>();
+    }
+
+    static void Click(Component control)
+    {
+        ExecuteEvents.Execute(control.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler);
+    }
+
+    // An options page as its prefab holds it: a selection row prefab (arrows and value text) and a layout root.
+    static T OptionsPage<T>() where T : UIOptionsPage
+    {
+        GameObject row = new GameObject("SelectionRow");
+        row.SetActive(false);
+        UIOptionsMenuSettingSelection selection = row.AddComponent<UIOptionsMenuSettingSelection>();
+        Set(selection, "leftArrowButton", Child<Button>(row, "Left"));
+        Set(selection, "rightArrowButton", Child<Button>(row, "Right"));
+        Set(selection, "settingText", Child<TextMeshProUGUI>(row, "Value"));
+        Register("Test/SelectionRow", row);
+
+        GameObject sliderRow = new GameObject("SliderRow");
+        sliderRow.SetActive(false);
+        UIOptionsMenuSettingSlider slider = sliderRow.AddComponent<UIOptionsMenuSettingSlider>();
+        Set(slider, "slider", Child<Slider>(sliderRow, "Slider"));
+        Register("Test/SliderRow", sliderRow);
+
+        GameObject pageObject = new GameObject("Page");
+        T page = pageObject.AddComponent<T>();
+        Set(page, "selectionPrefab", selection);
+        Set(page, "sliderPrefab", slider);
+        Set(page, "layoutRoot", Child<RectTransform>(pageObject, "Layout"));
+        return page;
+    }
+
+    static UIOptionsMenuSettingSelection Row(UIOptionsPage page, int index) =>
+        page.GetLayoutRoot().GetChild(index).GetComponent<UIOptionsMenuSettingSelection>();
+
+    static Button Arrow(UIOptionsMenuSettingSelection row, string name) => row.transform.Find(name).GetComponent<Button>();
+
+    static string Label(UIOptionsMenuSettingSelection row) => row.transform.Find("Value").GetComponent<TMP_Text>().text;
+
+    // A gamepad move, as the player event system hands it to the selected IUIMove.
+    static void Move(IUIMove target, MoveDirection direction) =>
+        target.OnUIMove(new AxisEventData(EventSystem.current) { moveDir = direction });
+
+    static Sprite NewSprite() => Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
+
+    [Fact]
+    public void GamePageArrowClickThenApplyWritesTheOptionIntoTheOptionsData()
+    {
+        SaveOptionsData options = DefaultOptions();
+        UIOptionsGamePage page = OptionsPage<UIOptionsGamePage>();
+        page.CreateOptionsPage(null);
+        UIOptionsMenuSettingSelection droneCam = Row(page, 0);
+
+        Click(Arrow(droneCam, "Right"));
+        Assert.Equal("OFF", Label(droneCam));
+        Assert.True(options.bShowDroneCam);
+
+        page.Apply();
+        Assert.False(options.bShowDroneCam);
+    }
+
+    [Fact]
+    public void SelectionRowWrapsBothWaysOnGamepadMovesAndAppliesTheEnumValue()
+    {
+        SaveOptionsData options = DefaultOptions();
+        UIOptionsGamePage page = OptionsPage<UIOptionsGamePage>();
+        page.CreateOptionsPage(null);
+        UIOptionsMenuSettingSelection precision = Row(page, 5);
+        Assert.Equal("High", Label(precision));
+
+        Move(precision, MoveDirection.Left);
+        Assert.Equal("Low", Label(precision));
+        Move(precision, MoveDirection.Right);
+        Assert.Equal("High", Label(precision));
+        Move(precision, MoveDirection.Left);
+
+        page.Apply();
+        Assert.Equal(PhysicsPrecisionMode.Low, options.physicsPrecision);
+    }
+
+    [Fact]
+    public void AudioSliderSetsTheVolumeLiveAppliesItToTheOptionsAndDiscardRestoresIt()
+    {
+        SaveOptionsData options = DefaultOptions();
+        FMOD.Studio.VCA music = FMODUnity.RuntimeManager.GetVCA("vca:/Music");
+        music.setVolume(0.8f);
+        UIOptionsAudioPage page = OptionsPage<UIOptionsAudioPage>();
+        page.CreateOptionsPage(null);
+        Slider slider = page.GetLayoutRoot().GetChild(1).GetComponentInChildren<Slider>();
+        Assert.Equal(0.8f, slider.value);
+
+        slider.value = 0.25f;
+        music.getVolume(out float live, out _);
+        Assert.Equal(0.25f, live);
+        Assert.Equal(1f, options.MusicVolume);
+
+        page.Apply();
+        Assert.Equal(0.25f, options.MusicVolume);
+
+        slider.value = 0.5f;
+        page.Discard();
+        music.getVolume(out float discarded, out _);
+        Assert.Equal(0.8f, discarded);
+    }
+
+    [Fact]
+    public void GraphicsPageShowsTheSmaaRowOnlyWhileSmaaIsPicked()
+    {
+        DefaultOptions();
+        UIOptionsGraphicsPage page = OptionsPage<UIOptionsGraphicsPage>();
+        page.CreateOptionsPage(null);
+        UIOptionsMenuSettingSelection antialiasing = Row(page, 4);
+        UIOptionsMenuSettingSelection smaa = Row(page, 5);
+
+        page.ShowPage();
+        Assert.Equal("CTAA", Label(antialiasing));
+        Assert.False(smaa.gameObject.activeSelf);
+
+        Move(antialiasing, MoveDirection.Left);
+        Move(antialiasing, MoveDirection.Left);
+        Assert.True(smaa.gameObject.activeSelf);
+        Move(antialiasing, MoveDirection.Right);
+        Assert.False(smaa.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void GraphicsPageResolutionRowStartsOnTheScreenAndAppliesThePickedSize()
+    {
+        Screen.SetResolution(1920, 1080, FullScreenMode.FullScreenWindow, 60);
+        DefaultOptions();
+        UIOptionsGraphicsPage page = OptionsPage<UIOptionsGraphicsPage>();
+        page.CreateOptionsPage(null);
+        UIOptionsMenuSettingSelection resolution = Row(page, 1);
+        Assert.Equal("1920 x 1080", Label(resolution));
+
+        Move(resolution, MoveDirection.Left);
+        try
+        {
+            page.Apply();
+            Assert.Equal(1600, Screen.width);
+            Assert.Equal(900, Screen.height);
+        }
+        finally
+        {
+            Screen.SetResolution(1920, 1080, FullScreenMode.FullScreenWindow, 60);
+        }
+    }
+
+    // Unity's CanvasScaler: Expand takes the smaller axis ratio (the reference area stays whole on screen), Shrink the
+    // larger; a split-screen camera scales against its viewport.
+    [Theory]
+    [InlineData(CanvasScaler.ScreenMatchMode.Expand, 0.5f, 0.75f)]
+    [InlineData(CanvasScaler.ScreenMatchMode.Shrink, 1f, 1.5f)]
+    public void CameraCanvasScalerMatchesTheScreenLikeCanvasScaler(CanvasScaler.ScreenMatchMode mode, float viewportWidth, float expected)
+    {
+        Screen.SetResolution(1920, 1080, FullScreenMode.FullScreenWindow, 60);
+        GameObject go = new GameObject("Canvas");
+        Canvas canvas = go.AddComponent<Canvas>();
+        canvas.renderMode = RenderMode.ScreenSpaceCamera;
+        canvas.worldCamera = new GameObject("Camera").AddComponent<Camera>();
+        canvas.worldCamera.rect = new Rect(0f, 0f, viewportWidth, 1f);
+        CameraCanvasScaler scaler = go.AddComponent<CameraCanvasScaler>();
+        scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+        Set(scaler, "m_ReferenceResolution", new Vector2(1280f, 1024f));
+        Set(scaler, "m_ScreenMatchMode", mode);
+
+        Engine.Step(1);
+        Assert.Equal(expected, canvas.scaleFactor, 3);
+    }
+
+    [Fact]
+    public void PlayOnlineFriendsCheckboxFollowsTheOptionsAndAClickTogglesThemAndItsSprites()
+    {
+        SaveOptionsData options = DefaultOptions();
+        options.bOnlyFriends = true;
+        GameObject page = new GameObject("Online");
+        page.SetActive(false);
+        GameObject box = new GameObject("FriendsOnly");
+        box.transform.SetParent(page.transform, false);
+        Image image = box.AddComponent<Image>();
+        UIButtonCheckbox checkbox = box.AddComponent<UIButtonCheckbox>();
+        Sprite on = NewSprite(), onPressed = NewSprite(), off = NewSprite(), offPressed = NewSprite();
+        Set(checkbox, "checkedDefault", on);
+        Set(checkbox, "checkedPressed", onPressed);
+        Set(checkbox, "uncheckedDefault", off);
+        Set(checkbox, "uncheckedPressed", offPressed);
+        UIPlayOnline online = page.AddComponent<UIPlayOnline>();
+        Set(online, "onlyFriendsCheckbox", checkbox);
+        page.SetActive(true);
+
+        online.Show();
+        Assert.Same(on, image.sprite);
+        Assert.Same(onPressed, box.GetComponent<Button>().spriteState.pressedSprite);
+
+        Click(box.GetComponent<Button>());
+        Assert.False(options.bOnlyFriends);
+        Assert.Same(off, image.sprite);
+        Assert.Same(offPressed, box.GetComponent<Button>().spriteState.pressedSprite);
+    }
+
+    [Fact]
+    public void GenericPromptButtonHidesThePromptBeforeItsActionSoTheActionCanPromptAgain()
+    {
+        StartGame();
+        GameObject buttonPrefab = new GameObject("PromptButton");
+        buttonPrefab.SetActive(false);
+        buttonPrefab.AddComponent<Button>();
+        Register("Test/PromptButton", buttonPrefab);
+        GameObject promptObject = new GameObject("Prompt");
+        UIGenericPrompt prompt = promptObject.AddComponent<UIGenericPrompt>();
+        Set(prompt, "promptButton", buttonPrefab);
+        HorizontalLayoutGroup layout = Child<HorizontalLayoutGroup>(promptObject, "Buttons");
+        Set(prompt, "buttonLayout", layout);
+        prompt.ForceHide();
+
+        bool bSecondAnswered = false;
+        prompt.ShowPrompt("Default Options", "Sure?",
+            new PromptButtonAction("Yes", () => prompt.ShowPrompt("Again", "Really sure?", new PromptButtonAction("OK", () => bSecondAnswered = true))),
+            new PromptButtonAction("No"));
+        Button yes = layout.transform.GetChild(0).GetComponent<Button>();
+        Button no = layout.transform.GetChild(1).GetComponent<Button>();
+        Assert.Same(no, yes.navigation.selectOnLeft);
+        Assert.Same(yes, no.navigation.selectOnRight);
+
+        Click(yes);
+        Engine.Step(1);
+        Assert.True(prompt.IsShowing());
+        Assert.Equal(1, layout.transform.childCount);
+        Click(layout.transform.GetChild(0).GetComponent<Button>());
+        Assert.False(prompt.IsShowing());
+        Assert.True(bSecondAnswered);
+    }
+
+    [Fact]
+    public void OptionsCanvasLbAndRbButtonsWrapAroundAndSkipInactivePages()
+    {
+        StartGame();
+        GameObject canvasObject = new GameObject("Options-Canvas");
+        canvasObject.SetActive(false);
+        UIOptionsCanvas canvas = canvasObject.AddComponent<UIOptionsCanvas>();
+        Button[] tabs = new Button[3];
+        for (int i = 0; i < tabs.Length; i++)
+        {
+            UIOptionsGamePage page = Child<UIOptionsGamePage>(canvasObject, "Page" + i);
+            tabs[i] = Child<Button>(canvasObject, "Tab" + i);
+            Set(page, "tabButton", tabs[i]);
+        }
+        Button lb = Child<Button>(canvasObject, "LB");
+        Button rb = Child<Button>(canvasObject, "RB");
+        Set(canvas, "lbButton", lb);
+        Set(canvas, "rbButton", rb);
+        canvasObject.SetActive(true);
+        canvasObject.transform.Find("Page2").gameObject.SetActive(false);
+
+        canvas.Show();
+        Assert.False(tabs[0].interactable);
+
+        Click(lb);
+        Assert.False(tabs[1].interactable);
+        Assert.True(tabs[0].interactable);
+
+        Click(rb);
+        Assert.False(tabs[0].interactable);
+        Assert.True(tabs[1].interactable);
+    }
+}
