@@ -1,6 +1,7 @@
 // Stand-in for Rewired.ReInput (the input library is not here): ready once an InputManager has awoken; its players,
 // controllers (a keyboard and a mouse, no joysticks) and actions (defined by name on first use, as the editor data
-// that lists them is not here).
+// that lists them is not here; like ids read from that data, an action keeps its id for the life of the process, so
+// ids the game caches in static fields stay right when the input manager is made again).
 using System.Collections.Generic;
 
 namespace Rewired
@@ -51,7 +52,6 @@ namespace Rewired
             players.list.Clear();
             players.all.Clear();
             controllers.Reset();
-            mapping.Reset();
         }
 
         public sealed class PlayerHelper
@@ -122,8 +122,6 @@ namespace Rewired
                 }
                 return action.id;
             }
-
-            internal void Reset() => actions.Clear();
         }
     }
 }
