@@ -338,9 +338,9 @@ public class Elevator : StaticObject, IGrabInteract
 
     private void NextFloor_Internal(int offset = 1, bool bLoop = true)
     {
-        // With looping, stepping past the last floor wraps to floor 0; without looping, it stops
-        // at the end.
-        int num = ((!bLoop) ? (currentFloorIndex + offset) : ((currentFloorIndex + offset > elevatorFloors.Length - 1) ? 0 : (currentFloorIndex + offset)));
+        // With looping, stepping past the last floor wraps round to floor 0 and on; without
+        // looping, it stops at the end.
+        int num = ((!bLoop) ? (currentFloorIndex + offset) : ((currentFloorIndex + offset) % elevatorFloors.Length));
         if (num >= elevatorFloors.Length)
         {
             return;
@@ -383,8 +383,7 @@ public class Elevator : StaticObject, IGrabInteract
 
     private void PreviousFloor_Internal(int offset = 1, bool bLoop = true)
     {
-        // Here the wrap goes to the last floor, not to index (count - offset).
-        int num = ((!bLoop) ? (currentFloorIndex - offset) : ((currentFloorIndex - offset < 0) ? (elevatorFloors.Length - 1) : (currentFloorIndex - offset)));
+        int num = ((!bLoop) ? (currentFloorIndex - offset) : (((currentFloorIndex - offset) % elevatorFloors.Length + elevatorFloors.Length) % elevatorFloors.Length));
         if (num < 0)
         {
             return;
