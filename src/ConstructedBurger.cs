@@ -85,11 +85,12 @@ public class ConstructedBurger : DynamicObject
             networkObject.SendRPC(RPC_CONSTRUCT_BURGER, true, RPCRecievers.ClientsOnly, modularMessage.SerializeNonAlloc());
         }
 
-        int ingredientCount = System.Enum.GetValues(typeof(JobBurgerRecipeData.BurgerIngredient)).Length;
+        // Valid ingredients only (without `None`), so the last one is ingredientCount - 1.
+        int ingredientCount = System.Enum.GetValues(typeof(JobBurgerRecipeData.BurgerIngredient)).Length - 1;
         foreach (BurgerModularPieceMessage modularPiece in modularMessage)
         {
-            // Shifts each ingredient six entries on in the enum. With a ten-value enum, index 2
-            // becomes 8 and is kept, while index 5 would give 11 and is dropped.
+            // Shifts each ingredient six entries on in the enum: raw becomes cooked and cooked
+            // becomes burnt, while a burnt piece would pass the last ingredient and is dropped.
             int ingredientIndexIncrease = (int)modularPiece.ingredient + 6;
             if (ingredientIndexIncrease < ingredientCount)
             {
@@ -240,7 +241,7 @@ public class ConstructedBurger : DynamicObject
             ingredientMeshGO.AddComponent<BoxCollider>();
 
             // Track ingredients in this burger
-            int ingredientCount = System.Enum.GetValues(typeof(JobBurgerRecipeData.BurgerIngredient)).Length;
+            int ingredientCount = System.Enum.GetValues(typeof(JobBurgerRecipeData.BurgerIngredient)).Length - 1;
             {
                 // Records the ingredient six enum entries on, as with advanceMessage; values past
                 // the end of the enum are not added to ingredients.

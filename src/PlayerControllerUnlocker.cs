@@ -334,7 +334,7 @@ public class PlayerControllerUnlocker : MonoBehaviour
         {
             List<Guid> houses = data.HousesData.GetHouses(scene);
             // A missing list means this scene has no houses recorded yet, so the add is attempted.
-            if (houses == null || houses.Count <= MAX_HOUSES_PER_SCENE)
+            if (houses == null || houses.Count < MAX_HOUSES_PER_SCENE)
             {
                 success = data.HousesData.AddHouse(scene, houseGUID);
             }
