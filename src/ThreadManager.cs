@@ -16,7 +16,9 @@ public class ThreadManager : UnitySingleton<ThreadManager>
 
     private void Start()
     {
+        // A background thread, so it never keeps the process from exiting.
         thread = new Thread(RunThread);
+        thread.IsBackground = true;
         thread?.Start();
     }
 
@@ -24,36 +26,43 @@ public class ThreadManager : UnitySingleton<ThreadManager>
     {
         if (thread != null && thread.IsAlive)
         {
-            thread.Abort();
+            // .NET has no Thread.Abort: the interrupt ends RunThread at its next wait.
+            thread.Interrupt();
         }
     }
 
     private void RunThread()
     {
         List<System.Action> newActions = new List<System.Action>();
-        while (true)
+        try
         {
-            lock (threadLock)
+            while (true)
             {
-                if (actions.Count == 0)
+                lock (threadLock)
                 {
-                    // Wait releases the lock until Run pulses. The loop then takes everything
-                    // queued so far.
-                    Monitor.Wait(threadLock);
+                    if (actions.Count == 0)
+                    {
+                        // Wait releases the lock until Run pulses. The loop then takes everything
+                        // queued so far.
+                        Monitor.Wait(threadLock);
+                    }
+
+                    // The queue is copied under the lock and run after the lock is released, so Run
+                    // never blocks on a slow action.
+                    newActions.AddRange(actions);
+                    actions.Clear();
                 }
 
-                // The queue is copied under the lock and run after the lock is released, so Run
-                // never blocks on a slow action.
-                newActions.AddRange(actions);
-                actions.Clear();
-            }
+                foreach (System.Action action in newActions)
+                {
+                    action?.Invoke();
+                }
 
-            foreach (System.Action action in newActions)
-            {
-                action?.Invoke();
+                newActions.Clear();
             }
-
-            newActions.Clear();
+        }
+        catch (ThreadInterruptedException)
+        {
         }
     }
 
