@@ -1,7 +1,8 @@
 /// <summary>
-/// Ids of the network messages GameInstanceMode sends; unique among all message ids (see EMessageTypes).
+/// Ids of the network messages GameInstanceMode sends, taken from the game's message id table
+/// (WobblyNetworkMessages): the game type is sent when the server type changes.
 /// </summary>
 public enum DefaultUnreliableOrdered : byte
 {
-    GameInstance_GameType = 103
+    GameInstance_GameType = WobblyNetworkMessages.SERVERTYPEGANE_CHANGED
 }

@@ -1,8 +1,8 @@
 /// <summary>
-/// Ids of the network messages GameInstance sends. They share one byte with every other message id
-/// (101, 102 transform sync, 103 game type, 105 to 107 local players), so each must stay unique.
+/// Ids of the network messages GameInstance sends, taken from the game's message id table
+/// (WobblyNetworkMessages), so every peer reads each id as the same message.
 /// </summary>
 public enum EMessageTypes : byte
 {
-    PhysicsPrecisionMode = 104
+    PhysicsPrecisionMode = WobblyNetworkMessages.PHYSICS_PRECISION_MODE_CHANGED
 }

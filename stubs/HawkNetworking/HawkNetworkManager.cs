@@ -579,7 +579,8 @@ namespace HawkNetworking
                     List<HawkNetworkBehaviour> batch = new List<HawkNetworkBehaviour>();
                     foreach (HawkNetworkBehaviour behaviour in pending)
                     {
-                        if (behaviour != null && behaviour.networkObject == null)
+                        // A behaviour whose object became a prefab asset (no scene) is not networked.
+                        if (behaviour != null && behaviour.networkObject == null && behaviour.gameObject.scene.IsValid())
                         {
                             batch.Add(behaviour);
                         }

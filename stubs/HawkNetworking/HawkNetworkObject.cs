@@ -107,11 +107,12 @@ namespace HawkNetworking
         }
 
         /// <summary>Whether a call to <paramref name="receivers"/> reaches this process, which is the server, the host's
-        /// client and the caller at once, and the owner when IsOwner().</summary>
+        /// client and the caller at once, and the owner when IsOwner(); a target naming no group is everyone.</summary>
         private bool ReachesMe(RPCRecievers receivers)
         {
             bool bOwner = IsOwner();
-            bool bIncluded = (receivers & (RPCRecievers.Server | RPCRecievers.Clients | RPCRecievers.Sender)) != 0
+            bool bEveryone = (receivers & (RPCRecievers.Server | RPCRecievers.Clients | RPCRecievers.Sender | RPCRecievers.Owner | RPCRecievers.RemoteClients)) == 0;
+            bool bIncluded = bEveryone || (receivers & (RPCRecievers.Server | RPCRecievers.Clients | RPCRecievers.Sender)) != 0
                 || ((receivers & RPCRecievers.Owner) != 0 && bOwner);
             bool bExcluded = (receivers & (RPCRecievers.ExceptServer | RPCRecievers.ExceptSender)) != 0
                 || ((receivers & RPCRecievers.ExceptOwner) != 0 && bOwner);

@@ -1,6 +1,11 @@
 // Stand-in for the HawkNetworking RPC target and delivery enums (the maker's networking library is not here).
-// One process is server, host, sender, a client and (usually) the owner at once, so a target reaches the local
-// handler when it includes any of those and does not exclude them; remote peers do not exist.
+// A target is a set of receiver groups; one that names no group (0: the default value, None, All) goes to
+// everyone, as the game's callers need: default(RPCRecievers) (MountainBaseRocketTest, AncientTrialBatTrigger)
+// and RPCRecievers.None (CharacterCustomize) send a server's update on to every peer, and (RPCRecievers)7
+// (MoneyBag, MountainBaseLiquidMachine: server, clients and sender) pushes a server value to everyone, whose
+// handler skips the server. One process is server, host, sender, a client and (usually) the owner at once, so a
+// target reaches the local handler when it includes any of those and does not exclude them; remote peers do not
+// exist.
 using System;
 
 namespace HawkNetworking
@@ -8,7 +13,10 @@ namespace HawkNetworking
     [Flags]
     public enum RPCRecievers
     {
-        None = 0,
+        // everyone: no group named
+        All = 0,
+        None = All,
+
         // building blocks
         Server = 1,                 // the server (the host: this process)
         Clients = 2,                // every client, the host's own client included
@@ -21,7 +29,6 @@ namespace HawkNetworking
         ExceptOwner = 256,
 
         // everyone
-        All = Server | Clients,
         ALL = All, Everyone = All, EVERYONE = All, Broadcast = All, ToAll = All, IncludeAll = All, NETWORK = All,
         Replicated = All, AllWithHost = All, IncludeHost = All, ClientsAndServer = All, ServerAndClients = All,
         AllClientsAndServer = All, ClientsAndHost = All, ServerPlus = All, AllPlayersIncludingSender = All,
