@@ -24,6 +24,7 @@ namespace UnityEngine
                 return null;
             }
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            Cloner.FillSerializedDefaults(so);
             so.AwakeAndEnable();
             return so;
         }

@@ -146,6 +146,26 @@ namespace UnityEngine.StandIn
             }
         }
 
+        // A new script's serialized fields as Unity's serializer leaves them: never null for a string, array, list or
+        // [Serializable] class (UnityEvent, AnimationCurve...), nested at most a few levels deep.
+        internal static void FillSerializedDefaults(object obj, int depth = 0)
+        {
+            for (Type t = obj.GetType(); !IsEngineBase(t) && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
+            {
+                foreach (FieldInfo f in FieldsOf(t))
+                {
+                    if (f.FieldType.IsValueType || typeof(Object).IsAssignableFrom(f.FieldType) || f.GetValue(obj) != null)
+                        continue;
+                    object value = f.FieldType == typeof(string) ? string.Empty
+                        : f.FieldType.IsArray ? Array.CreateInstance(f.FieldType.GetElementType(), 0)
+                        : depth < 7 ? New(f.FieldType) : null;
+                    if (value != null && !value.GetType().IsArray && !(value is string) && !(value is IList))
+                        FillSerializedDefaults(value, depth + 1);
+                    f.SetValue(obj, value);
+                }
+            }
+        }
+
         static object New(Type type) =>
             type.GetConstructor(Declared, null, Type.EmptyTypes, null) != null ? Activator.CreateInstance(type, true) : RuntimeHelpers.GetUninitializedObject(type);
 

@@ -144,6 +144,7 @@ namespace UnityEngine.StandIn
                 Component.s_Constructing = null;
             }
             c.m_GameObject = go;
+            Cloner.FillSerializedDefaults(c);
             go.m_Components.Add(c);
             if (c is Transform t)
                 go.m_Transform = t;
