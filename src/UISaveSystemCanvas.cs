@@ -76,7 +76,7 @@ public class UISaveSystemCanvas : UICanvas
                     UnitySingleton<GameInstance>.Instance.CheckTutorial(
                         () =>
                         {
-                            UnitySingleton<GameInstance>.Instance.Play(false, LoadScene.WobblyIsland);
+                            UnitySingleton<GameInstance>.Instance.Play(false, LoadScene.WobblyIsland, true);
                         }, 
                         () =>
                         {

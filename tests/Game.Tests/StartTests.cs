@@ -89,11 +89,22 @@ public class StartTests : IDisposable
         Assert.Empty(exceptions);
     }
 
-    // Runs once the save loads: ComputerSaveGameManager.LoadAll loads nothing while SteamClient.IsValid is false, and
-    // Steam is absent here (its check stays in force), so the world selection never opens (see the test above).
-    [Fact(Skip = "the save loads only with a Steam client (ComputerSaveGameManager.LoadAll); Steam is absent here")]
-    public void PlayingSoloLoadsTheFreemodeWorldAndSpawnsTheLocalPlayersCharacter()
+    /// <summary>Begins behind the Steam check (the save loads only for a signed-in Steam user): the save info a first
+    /// start's load leaves, handed to the save manager as its load hands it on.</summary>
+    static void SignedInSaveLoaded()
     {
+        SaveInfoData info = new SaveInfoData();
+        info.Default();
+        info.PostLoad();
+        typeof(SaveGameManager).GetMethod("OnLoadSaveInfoData", BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(SaveGameManager.Instance, new object[] { info });
+        Engine.Step(1);
+    }
+
+    [Fact]
+    public void PlayingSoloInANewWorldLoadsTheFreemodeWorldAndSpawnsTheLocalPlayersCharacter()
+    {
+        SignedInSaveLoaded();
         Press("Ok");
         Press("Play");
         Press("Solo");
@@ -108,6 +119,24 @@ public class StartTests : IDisposable
         Assert.IsType<FreemodePlayerController>(player);
         Assert.True(player.GetPlayerCharacter());
         Assert.Equal(new Vector3(0f, 1f, 0f), player.GetPlayerCharacter().GetPlayerPosition());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void ChoosingTheTutorialAfterTheWorldSelectionLoadsTheWorldWithoutAskingAgain()
+    {
+        SignedInSaveLoaded();
+        Press("Ok");
+        Press("Play");
+        Press("Solo");
+        Press("New Game");
+        Press("Player 1");
+        Press("Yes");
+        Engine.Step(120);
+
+        Assert.False(UnitySingleton<UIPromptsCanvas>.Instance.IsShowingGeneric());
+        Assert.Equal("WobblyIsland", SceneManager.GetActiveScene().name);
+        Assert.False(SaveGameManager.Instance.GetSaveMissionData().IsCompleted(Guid.Parse(Scenes.TutorialMissionId)));
         Assert.Empty(exceptions);
     }
 }

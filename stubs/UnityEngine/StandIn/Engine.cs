@@ -62,13 +62,20 @@ namespace UnityEngine.StandIn
             ProcessDestroys();
         }
 
-        /// <summary>Destroys every object and clears every registry, for the next test.</summary>
+        /// <summary>Destroys every object and clears every registry, for the next test. Objects made while others are
+        /// destroyed (a singleton looked up from OnDestroy) are destroyed in a further pass.</summary>
         public static void Reset()
         {
-            foreach (GameObject go in s_GameObjects.ToArray())
+            for (int pass = 0; pass < 8; pass++)
             {
-                if (!go.m_Destroyed && go.m_Transform.m_Parent == null)
-                    DestroyNow(go);
+                GameObject[] roots = s_GameObjects.FindAll(go => !go.m_Destroyed && go.m_Transform.m_Parent == null).ToArray();
+                if (roots.Length == 0)
+                    break;
+                foreach (GameObject go in roots)
+                {
+                    if (!go.m_Destroyed && go.m_Transform.m_Parent == null)
+                        DestroyNow(go);
+                }
             }
             foreach (Object asset in s_Assets.ToArray())
                 DestroyNow(asset);
