@@ -21,16 +21,15 @@ public static partial class Prefabs
         Engine.AddResource("Prefabs/Utils/Rewired Input Manager", Plain<InputManager>("Rewired Input Manager"));
         RegisterUi();
         // The FMOD bank lists are empty: the banks are not here (the audio stand-in needs none).
-        Engine.AddResource("Prefabs/Manager/AudioBankLoader", Plain<AudioBankLoader>("AudioBankLoader").GetComponent<AudioBankLoader>()
-            .Set("banks", new List<string>()).Set("loadingBanks", new List<string>()).gameObject);
+        Engine.AddResource("Prefabs/Manager/AudioBankLoader", Plain<AudioBankLoader>("AudioBankLoader"));
         Engine.AddResource("Prefabs/Manager/VegetationManager", Plain<VegetationManager>("VegetationManager"));
 
         // The startup content PersistentContentManager loads (the data lists are empty: no item data is here).
         Engine.AddResource("Game/ScriptableObject/Data/AllClothes.asset", ScriptableObject.CreateInstance<ClothingScriptableObject>());
         Engine.AddResource("Game/ScriptableObject/Data/NPCClothes.asset", ScriptableObject.CreateInstance<ClothingScriptableObject>());
         Engine.AddResource("Game/ScriptableObject/Data/DefaultClothes.asset", ScriptableObject.CreateInstance<ClothingScriptableObject>());
-        Engine.AddResource("Game/ScriptableObject/Data/AllPets.asset", ScriptableObject.CreateInstance<PetsScriptableObject>().Set("pets", new Pet[0]));
-        Engine.AddResource("Game/ScriptableObject/Data/AllRewards.asset", ScriptableObject.CreateInstance<RewardScriptableObject>().Set("rewardDatas", new RewardData[0]));
+        Engine.AddResource("Game/ScriptableObject/Data/AllPets.asset", ScriptableObject.CreateInstance<PetsScriptableObject>());
+        Engine.AddResource("Game/ScriptableObject/Data/AllRewards.asset", ScriptableObject.CreateInstance<RewardScriptableObject>());
         Engine.AddResource("Game/ScriptableObject/Data/StaticRewardData.asset", ScriptableObject.CreateInstance<StaticRewardData>());
         Engine.AddResource("Game/ScriptableObject/Data/MiscData.asset", ScriptableObject.CreateInstance<MiscDataScriptableObject>());
         Engine.AddResource("Game/ScriptableObject/Data/TerrainLayersSurfaceData.asset", ScriptableObject.CreateInstance<TerrainLayersSurfaceData>());

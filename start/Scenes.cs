@@ -37,7 +37,7 @@ public static class Scenes
         Button play = Ui.Button(content.transform, "Play", menu.OnPlayButtonClicked);
         Ui.Button(content.transform, "Options", menu.OnOptionsButtonClicked);
         Button quit = Ui.Button(content.transform, "Quit", menu.OnQuitButtonClicked);
-        menu.Set("content", content).Set("destroyOnRelease", new GameObject[0]).Set("quitButton", quit.gameObject)
+        menu.Set("content", content).Set("quitButton", quit.gameObject)
             .Set("firstSelected", play.gameObject);
         mainMenuCanvas.Set("uIMainMenu", menu).Set("mainMenuCamera", camera);
 

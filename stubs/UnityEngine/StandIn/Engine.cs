@@ -1,6 +1,7 @@
 // The engine's frame loop and object registry (the engine is not here), driven by start/ and the tests: Step runs
 // frames in Unity's order (fixed steps of Time.fixedDeltaTime as time accumulates, Start, Update, Invoke, coroutines,
-// LateUpdate, end of frame, then the destroys that came due); Reset clears everything for the next test.
+// LateUpdate, end of frame, then the destroys that came due); Reset clears everything for the next test; AddResource and
+// AddScene stand for the assets and scene files (what Resources/Addressables load, what a scene holds when it loads).
 using System;
 using System.Collections;
 using System.Collections.Generic;
