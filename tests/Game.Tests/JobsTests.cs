@@ -9,85 +9,8 @@ using UnityEngine.StandIn;
 using Xunit;
 using Ingredient = JobBurgerRecipeData.BurgerIngredient;
 
-public class JobsTests : IDisposable
+public class JobsTests : GameTest
 {
-    private readonly List<string> exceptions = new List<string>();
-
-    public JobsTests()
-    {
-        Engine.Reset();
-        Application.logMessageReceived += OnLog;
-    }
-
-    public void Dispose()
-    {
-        Application.logMessageReceived -= OnLog;
-    }
-
-    private void OnLog(string condition, string stackTrace, LogType type)
-    {
-        if (type == LogType.Exception)
-            exceptions.Add(condition + "\n" + stackTrace);
-    }
-
-    private static void Set(object target, string field, object value)
-    {
-        for (Type type = target.GetType(); type != null; type = type.BaseType)
-        {
-            FieldInfo info = type.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
-            if (info != null)
-            {
-                info.SetValue(target, value);
-                return;
-            }
-        }
-        throw new MissingFieldException(target.GetType().Name, field);
-    }
-
-    // A scene object: components added and serialized fields set before it wakes.
-    private static T Add<T>(string name, params (string field, object value)[] fields) where T : Component
-    {
-        GameObject go = new GameObject(name);
-        go.SetActive(false);
-        T component = go.AddComponent<T>();
-        foreach ((string field, object value) in fields)
-            Set(component, field, value);
-        go.SetActive(true);
-        return component;
-    }
-
-    // The host's first local player, with the save slot that the slot menu would have loaded (the save
-    // files themselves are read only for a signed-in Steam user).
-    private static PlayerController HostPlayer(int money)
-    {
-        HawkNetworkManager.DefaultInstance.HostServer(4);
-        new GameObject("Rewired Input Manager").AddComponent<Rewired.InputManager>();
-        new GameObject("GameInstance").AddComponent<GameInstance>();
-        new GameObject("LocalPlayerManager").AddComponent<LocalPlayerManager>();
-        new GameObject("Loading-Canvas").AddComponent<UILoadingCanvas>();
-        new GameObject("MusicManager").AddComponent<MusicManager>();
-        new GameObject("RewardManager").AddComponent<RewardManager>();
-
-        SavePlayerPersistentData save = new SavePlayerPersistentData();
-        save.PostLoad();
-        save.MiscData.money = money;
-        SaveSlotInfoData slot = new SaveSlotInfoData { lastSelectedPlayerSlot = 0 };
-        slot.playerPersistentDatas[0] = save;
-        slot.playerSettingsData[0] = new SavePlayerSettingsData();
-        Set(slot, "bLoaded", true);
-        Set(SaveGameManager.Instance, "activeSlotInfoData", slot);
-
-        GameObject go = new GameObject("PlayerController");
-        go.SetActive(false);
-        PlayerController player = go.AddComponent<PlayerController>();
-        go.AddComponent<PlayerControllerEmployment>();
-        go.SetActive(true);
-        Engine.Step(1);
-        player.SetLocalPlayerid(0);
-        Engine.Step(1);
-        return player;
-    }
-
     private static BuyHouseSign HouseForSale(string guid, int price)
     {
         BuyHouseSign sign = Add<BuyHouseSign>("BuyHouseSign");

@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using HawkNetworking;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+/// <summary>
+/// What the tests share: a fresh engine world per test, the exceptions the game logs (as Unity does, messages and
+/// coroutines log them instead of throwing), serialized fields set as a scene or prefab would, and a hosted local
+/// player.
+/// </summary>
+public abstract class GameTest : IDisposable
+{
+    protected readonly List<string> exceptions = new List<string>();
+
+    protected GameTest()
+    {
+        Engine.Reset();
+        Application.logMessageReceived += OnLog;
+    }
+
+    public virtual void Dispose()
+    {
+        Application.logMessageReceived -= OnLog;
+    }
+
+    private void OnLog(string condition, string stackTrace, LogType type)
+    {
+        if (type == LogType.Exception)
+            exceptions.Add(condition + "\n" + stackTrace);
+    }
+
+    /// <summary>Sets a field declared on the object's type or one of its bases, as the inspector would.</summary>
+    public static void Set(object target, string field, object value)
+    {
+        for (Type type = target.GetType(); type != null; type = type.BaseType)
+        {
+            FieldInfo info = type.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+            if (info != null)
+            {
+                info.SetValue(target, value);
+                return;
+            }
+        }
+        throw new MissingFieldException(target.GetType().Name, field);
+    }
+
+    /// <summary>A scene object: components added and serialized fields set before it wakes.</summary>
+    public static T Add<T>(string name, params (string field, object value)[] fields) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        T component = go.AddComponent<T>();
+        foreach ((string field, object value) in fields)
+            Set(component, field, value);
+        go.SetActive(true);
+        return component;
+    }
+
+    /// <summary>
+    /// The host's first local player, with the save slot that the slot menu would have loaded (the save files
+    /// themselves are read only for a signed-in Steam user, so the test begins behind that check).
+    /// </summary>
+    public static PlayerController HostPlayer(int money)
+    {
+        HawkNetworkManager.DefaultInstance.HostServer(4);
+        new GameObject("Rewired Input Manager").AddComponent<Rewired.InputManager>();
+        new GameObject("GameInstance").AddComponent<GameInstance>();
+        new GameObject("LocalPlayerManager").AddComponent<LocalPlayerManager>();
+        new GameObject("Loading-Canvas").AddComponent<UILoadingCanvas>();
+        new GameObject("MusicManager").AddComponent<MusicManager>();
+        new GameObject("RewardManager").AddComponent<RewardManager>();
+
+        SavePlayerPersistentData save = new SavePlayerPersistentData();
+        save.PostLoad();
+        save.MiscData.money = money;
+        SaveSlotInfoData slot = new SaveSlotInfoData { lastSelectedPlayerSlot = 0 };
+        slot.playerPersistentDatas[0] = save;
+        slot.playerSettingsData[0] = new SavePlayerSettingsData();
+        Set(slot, "bLoaded", true);
+        Set(SaveGameManager.Instance, "activeSlotInfoData", slot);
+
+        GameObject go = new GameObject("PlayerController");
+        go.SetActive(false);
+        PlayerController player = go.AddComponent<PlayerController>();
+        go.AddComponent<PlayerControllerEmployment>();
+        go.SetActive(true);
+        Engine.Step(1);
+        player.SetLocalPlayerid(0);
+        Engine.Step(1);
+        return player;
+    }
+}
