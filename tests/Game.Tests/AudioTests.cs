@@ -7,32 +7,8 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-public class AudioTests
+public class AudioTests : GameTest
 {
-    public AudioTests()
-    {
-        Engine.Reset();
-    }
-
-    private static T Add<T>(string name) where T : Component => new GameObject(name).AddComponent<T>();
-
-    private static void Set(object target, string field, object value)
-    {
-        for (Type type = target.GetType(); type != null; type = type.BaseType)
-        {
-            FieldInfo info = type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            if (info != null)
-            {
-                info.SetValue(target, value);
-                return;
-            }
-        }
-        throw new MissingFieldException(target.GetType().Name, field);
-    }
-
-    private static T Get<T>(object target, string field) =>
-        (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
-
     private static float Param(EventInstance instance, string name)
     {
         instance.getParameterByName(name, out float value);

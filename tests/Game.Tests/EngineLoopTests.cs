@@ -4,13 +4,8 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-public class EngineLoopTests
+public class EngineLoopTests : GameTest
 {
-    public EngineLoopTests()
-    {
-        Engine.Reset();
-    }
-
     [Fact]
     public void GrowScalesOverItsTimeInUpdateThenRemovesItself()
     {
@@ -32,7 +27,7 @@ public class EngineLoopTests
         GameObject go = new GameObject("Fences");
         MeshCombiner combiner = go.AddComponent<MeshCombiner>();
         FenceBatcher batcher = go.AddComponent<FenceBatcher>();
-        typeof(FenceBatcher).GetField("meshCombiner", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(batcher, combiner);
+        Set(batcher, "meshCombiner", combiner);
 
         Engine.Step(1);
         Assert.False(combiner.jobSettings.useMainThread);

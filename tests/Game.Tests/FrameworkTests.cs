@@ -9,32 +9,23 @@ using UnityEngine.StandIn;
 using Xunit;
 using Object = UnityEngine.Object;
 
-public class FrameworkTests : IDisposable
+public class FrameworkTests : GameTest
 {
     readonly string dataPath = Path.Combine(Path.GetTempPath(), "FrameworkTests-" + Guid.NewGuid().ToString("N"));
     readonly string previousDataPath = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
-    readonly List<string> exceptions = new List<string>();
 
     public FrameworkTests()
     {
-        Engine.Reset();
         Environment.SetEnvironmentVariable("GAME_DATA_PATH", dataPath);
-        Application.logMessageReceived += OnLog;
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        Application.logMessageReceived -= OnLog;
+        base.Dispose();
         Engine.Reset();
         Environment.SetEnvironmentVariable("GAME_DATA_PATH", previousDataPath);
         if (Directory.Exists(dataPath))
             Directory.Delete(dataPath, true);
-    }
-
-    void OnLog(string condition, string stackTrace, LogType type)
-    {
-        if (type == LogType.Exception)
-            exceptions.Add(condition);
     }
 
     [Fact]

@@ -46,6 +46,18 @@ public abstract class GameTest : IDisposable
         throw new MissingFieldException(target.GetType().Name, field);
     }
 
+    /// <summary>Reads a field declared on the object's type or one of its bases.</summary>
+    public static T Get<T>(object target, string field)
+    {
+        for (Type type = target.GetType(); type != null; type = type.BaseType)
+        {
+            FieldInfo info = type.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+            if (info != null)
+                return (T)info.GetValue(target);
+        }
+        throw new MissingFieldException(target.GetType().Name, field);
+    }
+
     /// <summary>A scene object: components added and serialized fields set before it wakes.</summary>
     public static T Add<T>(string name, params (string field, object value)[] fields) where T : Component
     {

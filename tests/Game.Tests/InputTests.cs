@@ -9,13 +9,12 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-public class InputTests
+public class InputTests : GameTest
 {
     private readonly List<string> errors = new List<string>();
 
     public InputTests()
     {
-        Engine.Reset();
         // The platform instance marks the application as quitting when it is destroyed (in the game only at quit);
         // Engine.Reset destroys it, so the flag is cleared for the next one to be made.
         typeof(PlatformInstance).GetField("bApplicationQuitting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);

@@ -7,13 +7,8 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-public class NetworkingTests
+public class NetworkingTests : GameTest
 {
-    public NetworkingTests()
-    {
-        Engine.Reset();
-    }
-
     /// <summary>Hosts as the game does (WobblyNetworkManager over the Steam transport), with no world scene to load.</summary>
     private static HawkNetworkManager Host()
     {
@@ -21,20 +16,6 @@ public class NetworkingTests
         WobblyNetworkManager.Instance.HostServer(LoadScene.Invaild);
         Engine.Step(1);
         return HawkNetworkManager.DefaultInstance;
-    }
-
-    private static void Set(object target, string field, object value)
-    {
-        for (Type type = target.GetType(); type != null; type = type.BaseType)
-        {
-            FieldInfo info = type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
-            if (info != null)
-            {
-                info.SetValue(target, value);
-                return;
-            }
-        }
-        throw new MissingFieldException(target.GetType().Name, field);
     }
 
     [Fact]

@@ -5,32 +5,8 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-public class ParticleTests
+public class ParticleTests : GameTest
 {
-    public ParticleTests()
-    {
-        Engine.Reset();
-    }
-
-    private static void Set(object target, string field, object value)
-    {
-        for (Type type = target.GetType(); type != null; type = type.BaseType)
-        {
-            FieldInfo info = type.GetField(field, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
-            if (info != null)
-            {
-                info.SetValue(target, value);
-                return;
-            }
-        }
-        throw new MissingFieldException(target.GetType().Name, field);
-    }
-
-    private static T Get<T>(object target, string field)
-    {
-        return (T)target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
-    }
-
     /// <summary>A particle prefab with one system lasting a second, as a prefab asset is: inactive, in no scene.</summary>
     private static BaseParticle ParticlePrefab(bool bLoop)
     {

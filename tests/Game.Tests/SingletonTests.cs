@@ -6,13 +6,8 @@ using UnityEngine.StandIn;
 using Xunit;
 using Object = UnityEngine.Object;
 
-public class SingletonTests
+public class SingletonTests : GameTest
 {
-    public SingletonTests()
-    {
-        Engine.Reset();
-    }
-
     // A prefab as Resources holds it: its components are not woken.
     static GameObject AddPrefab(string path, Type component)
     {

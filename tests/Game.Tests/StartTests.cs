@@ -14,17 +14,14 @@ using Xunit;
 /// <summary>
 /// The start as the program runs it (start/: Program.Boot with its scenes and prefabs), then the user's presses.
 /// </summary>
-public class StartTests : IDisposable
+public class StartTests : GameTest
 {
-    readonly List<string> exceptions = new List<string>();
     readonly string dataPath = Path.Combine(Path.GetTempPath(), "start-tests-" + Guid.NewGuid().ToString("N"));
     readonly string previousDataPath = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
 
     public StartTests()
     {
-        Engine.Reset();
         Environment.SetEnvironmentVariable("GAME_DATA_PATH", dataPath);
-        Application.logMessageReceived += OnLog;
         // A fresh process: the flags the game's own teardown (or an earlier boot) left set.
         SetStatic(typeof(PlatformInstance), "bApplicationQuitting", false);
         SetStatic(typeof(UIMainMenu), "bEarlyAccessShown", false);
@@ -32,19 +29,13 @@ public class StartTests : IDisposable
         Engine.Step(60);
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         Engine.Reset();
-        Application.logMessageReceived -= OnLog;
+        base.Dispose();
         Environment.SetEnvironmentVariable("GAME_DATA_PATH", previousDataPath);
         if (Directory.Exists(dataPath))
             Directory.Delete(dataPath, true);
-    }
-
-    void OnLog(string condition, string stackTrace, LogType type)
-    {
-        if (type == LogType.Exception)
-            exceptions.Add(condition + "\n" + stackTrace);
     }
 
     static void SetStatic(Type type, string field, object value) =>

@@ -6,27 +6,8 @@ using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
 
-public class UITests
+public class UITests : GameTest
 {
-    public UITests()
-    {
-        Engine.Reset();
-    }
-
-    static void Set(object target, string field, object value)
-    {
-        for (System.Type t = target.GetType(); t != null; t = t.BaseType)
-        {
-            FieldInfo f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-            if (f != null)
-            {
-                f.SetValue(target, value);
-                return;
-            }
-        }
-        throw new System.MissingFieldException(target.GetType().Name, field);
-    }
-
     // A prefab at a resources path, as the game's singletons load them; it wakes only when instantiated.
     static void Prefab<T>(string path) where T : Component
     {

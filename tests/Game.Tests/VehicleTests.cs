@@ -6,23 +6,14 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-public class VehicleTests
+public class VehicleTests : GameTest
 {
     public VehicleTests()
     {
-        Engine.Reset();
         // The vehicle manager's optimisation pass reads the players from the GameInstance, which these tests do not
         // build; a disabled manager still takes the vehicles' registrations.
         new GameObject("VehicleManager").AddComponent<VehicleManager>().enabled = false;
         HawkNetworkManager.DefaultInstance.HostServer(4);
-    }
-
-    static void Set(object target, string field, object value)
-    {
-        FieldInfo f = null;
-        for (Type t = target.GetType(); f == null; t = t.BaseType)
-            f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        f.SetValue(target, value);
     }
 
     static Transform Child(GameObject parent, Vector3 localPosition)
