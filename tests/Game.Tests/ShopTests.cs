@@ -1,0 +1,538 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using HawkNetworking;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.StandIn;
+using Xunit;
+using Xunit.Abstractions;
+
+/// <summary>
+/// Shops, money and unlocks: the clothes, dye, prop and pet shops, the wardrobe, pets and their beds, the bank, and
+/// the player's save data as the save manager writes and reads it.
+/// </summary>
+public class ShopTests : GameTest
+{
+    readonly ITestOutputHelper output;
+    public ShopTests(ITestOutputHelper output) { this.output = output; }
+
+    const string HatGuid = "0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d01", TopGuid = "0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d02";
+
+    // Prefabs are built under this inactive holder (as the start does) and registered, which takes them out of it.
+    static GameObject Prefab(string name)
+    {
+        GameObject holder = new GameObject("Prefab holder");
+        holder.SetActive(false);
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(holder.transform, false);
+        return go;
+    }
+
+    // A clothing prefab registered with the clothing manager, as the content manager registers the clothes list.
+    static T Piece<T>(string guid) where T : ClothingPiece
+    {
+        GameObject go = Prefab(typeof(T).Name);
+        Set(go.AddComponent<GUIDComponent>(), "guidString", guid);
+        T piece = go.AddComponent<T>();
+        Engine.AddResource(typeof(T).Name + guid, go);
+        UnitySingleton<ClothingManager>.Instance.Register(new ClothingPiece[] { piece });
+        return piece;
+    }
+
+    /// <summary>The host's player with the start's prefabs (its UI, its character spawned); the controller prefab
+    /// also holds the pet component, so the player is built again with it on the hosted world.</summary>
+    static PlayerController Player(int money)
+    {
+        Prefabs.Register();
+        ShopUi(Resources.Load<GameObject>("Game/Prefabs/UI/Player-Based-UI.prefab").GetComponent<PlayerBasedUI>());
+        PlayerController player = HostPlayer(money);
+        UnityEngine.Object.Destroy(player.gameObject);
+        Engine.Step(1);
+        GameObject go = new GameObject("PlayerController");
+        go.SetActive(false);
+        player = go.AddComponent<PlayerController>();
+        go.AddComponent<PlayerControllerEmployment>();
+        go.AddComponent<PlayerControllerPet>();
+        go.SetActive(true);
+        Engine.Step(1);
+        player.SetLocalPlayerid(0);
+        Engine.Step(1);
+        player.ServerSpawnPlayerCharacter(Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>());
+        // The content manager's loads take a frame each.
+        Engine.Step(30);
+        return player;
+    }
+
+    static T UiChild<T>(Transform parent, string name) where T : Component
+    {
+        GameObject go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        return go.AddComponent<T>();
+    }
+
+    /// <summary>The player's UI prefab with what these shops drive: the basic prompt, and the shop canvas holding the
+    /// prop shop canvas (its item button a prefab of its own).</summary>
+    static void ShopUi(PlayerBasedUI ui)
+    {
+        UIPlayerBasedPromptCanvas prompts = ui.GetUIPromptCanvas();
+        UIPlayerBasedPromptBasicPrompt prompt = UiChild<UIPlayerBasedPromptBasicPrompt>(prompts.transform, "BasicPrompt");
+        GameObject button = Prefab("PromptButton");
+        button.AddComponent<UnityEngine.UI.Button>();
+        button.AddComponent<UnityEngine.UI.Text>();
+        Engine.AddResource("Shop/PromptButton", button);
+        Set(prompt, "titleText", UiChild<UnityEngine.UI.Text>(prompt.transform, "Title"));
+        Set(prompt, "promptButton", button);
+        Set(prompt, "buttonLayout", UiChild<UnityEngine.UI.HorizontalLayoutGroup>(prompt.transform, "Buttons"));
+        Set(prompts, "basicPrompt", prompt);
+
+        UIPlayerBasedGameplayCanvas gameplay = ui.GetUIGameplayCanvas();
+        UIPlayerBasedGameplayShopCanvas shops = Ui.Canvas<UIPlayerBasedGameplayShopCanvas>(Ui.Child(gameplay.transform, "Shop-Canvas"));
+        UIPlayerBasedShopPropCanvas props = Ui.Canvas<UIPlayerBasedShopPropCanvas>(Ui.Child(shops.transform, "PropShop-Canvas"));
+        GameObject item = Prefab("PropShopItemButton");
+        item.AddComponent<UnityEngine.UI.Button>();
+        Engine.AddResource("Shop/PropShopItemButton", item);
+        Set(props, "propButtonPrefab", item.AddComponent<UIPropShopItemButton>());
+        Set(props, "content", Ui.Child(props.transform, "Content").GetComponent<RectTransform>());
+        Set(props, "purchaseButton", Ui.Button(props.transform, "Purchase"));
+        Set(props, "backButton", Ui.Button(props.transform, "Back"));
+        Set(shops, "propShopCanvas", props);
+        Set(gameplay, "shopCanvas", shops);
+    }
+
+    static string PromptTitle(PlayerController player)
+    {
+        UIPlayerBasedPromptBasicPrompt prompt = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedPromptBasicPrompt>(true);
+        return prompt.IsShowing() ? prompt.GetComponentInChildren<UnityEngine.UI.Text>(true).text : null;
+    }
+
+    // One seat under the interaction, as the booth's prefab holds it.
+    static void Seat(ActionEnterExitInteract interact)
+    {
+        GameObject seat = new GameObject("Seat");
+        seat.transform.SetParent(interact.transform, false);
+        VehicleSeatAllocation seats = new VehicleSeatAllocation();
+        Set(seats, "playerSeats", new[] { seat.AddComponent<PlayerSeat>() });
+        Set(interact, "seatAllocation", seats);
+    }
+
+    static int Money(PlayerController player) => player.GetPlayerControllerEmployment().GetLocalMoney();
+
+    // A clothes shop selling one hat, with a changing room under it.
+    static ClothesShop ClothesShop(ClothingHat hat, int price, out ClothesShopChangingRoom room)
+    {
+        ShopClothesHatCatalog hats = ScriptableObject.CreateInstance<ShopClothesHatCatalog>();
+        Set(hats, "clothingPieces", new[] { new ShopClothingItem { clothingPiece = hat, itemPrice = price } });
+        ShopClothesCatalog catalog = ScriptableObject.CreateInstance<ShopClothesCatalog>();
+        Set(catalog, "hatCatalog", hats);
+        GameObject go = new GameObject("ClothesShop");
+        go.SetActive(false);
+        ClothesShop shop = go.AddComponent<ClothesShop>();
+        Set(shop, "catalog", catalog);
+        GameObject roomObject = new GameObject("ChangingRoom");
+        roomObject.transform.SetParent(go.transform, false);
+        room = roomObject.AddComponent<ClothesShopChangingRoom>();
+        Seat(room);
+        go.SetActive(true);
+        Engine.Step(1);
+        return shop;
+    }
+
+    static CharacterCustomize Customize(PlayerController player) => player.GetPlayerCharacter().GetPlayerCharacterCustomize();
+
+    [Fact]
+    public void ClothesShopSellsTheTriedOnHatAndThePlayerKeepsWearingIt()
+    {
+        PlayerController player = Player(100);
+        ClothingHat hat = Piece<ClothingHat>(HatGuid);
+        ClothesShop shop = ClothesShop(hat, 30, out ClothesShopChangingRoom room);
+        room.RequestEnter(player);
+        Engine.Step(1);
+
+        shop.TryOn(player, hat);
+        Assert.Equal(30, shop.GetOverallPrice(player));
+        shop.Buy(player);
+        Engine.Step(1);
+
+        Assert.Equal(70, Money(player));
+        Assert.True(player.GetPlayerControllerUnlocker().IsClothingUnlocked(hat));
+        Assert.Equal(hat.GetGuid(), player.GetPlayerPersistentData().CurrentClothes.ClothingHat.clothingPrefabGUID);
+        Assert.Null(room.GetDriverController());
+        Assert.Equal(hat.GetGuid(), Customize(player).GetClothingHat().GetGuid());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void ClothesShopChargesNothingForAHatThePlayerAlreadyOwns()
+    {
+        PlayerController player = Player(0);
+        ClothingHat hat = Piece<ClothingHat>(HatGuid);
+        player.GetPlayerControllerUnlocker().UnlockClothing(hat);
+        ClothesShop shop = ClothesShop(hat, 30, out ClothesShopChangingRoom room);
+        room.RequestEnter(player);
+        Engine.Step(1);
+
+        shop.TryOn(player, hat);
+        Assert.Equal(0, shop.GetOverallPrice(player));
+        shop.Buy(player);
+        Engine.Step(1);
+
+        Assert.Equal(hat.GetGuid(), player.GetPlayerPersistentData().CurrentClothes.ClothingHat.clothingPrefabGUID);
+        Assert.Single(player.GetPlayerPersistentData().WardrobeData.WardrobeHats);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void ClothesShopSellsNothingDearerThanTheMoneyAndLeavingTheRoomTakesTheTriedOnHatOff()
+    {
+        PlayerController player = Player(29);
+        ClothingHat hat = Piece<ClothingHat>(HatGuid);
+        ClothesShop shop = ClothesShop(hat, 30, out ClothesShopChangingRoom room);
+        room.RequestEnter(player);
+        Engine.Step(1);
+
+        shop.TryOn(player, hat);
+        shop.Buy(player);
+        Engine.Step(1);
+        Assert.Equal(29, Money(player));
+        Assert.Equal("Not enough money", PromptTitle(player));
+        Assert.False(player.GetPlayerControllerUnlocker().IsClothingUnlocked(hat));
+        Assert.Equal(player, room.GetDriverController());
+
+        room.RequestExit(player);
+        Engine.Step(1);
+        Assert.False(Customize(player).GetClothingHat());
+        Assert.Empty(exceptions);
+    }
+
+    // A booth the player sits in: the interaction with its seat and camera focus, then the booth's own component.
+    static T Booth<T>(string name) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        ActionEnterExitInteract interact = go.AddComponent<ActionEnterExitInteract>();
+        Seat(interact);
+        GameObject focus = new GameObject("CameraFocus");
+        focus.transform.SetParent(go.transform, false);
+        focus.transform.localPosition = new Vector3(0f, 1f, 2f);
+        Set(interact, "cameraFocus", focus.AddComponent<CameraFocusFree>());
+        T booth = go.AddComponent<T>();
+        go.SetActive(true);
+        Engine.Step(1);
+        return booth;
+    }
+
+    // The player wears (and owns) this piece, as saved.
+    static void Wear(PlayerController player, ClothingPiece piece)
+    {
+        player.GetPlayerControllerUnlocker().UnlockClothing(piece);
+        Customize(player).SetClothingPiece(piece.GetClothingSelectionType(), piece);
+        player.ClientUpdateClothes(Customize(player).GetClothesData());
+    }
+
+    [Fact]
+    public void DyeShopRecoloursTheWornHatForItsCostAndTheWardrobeKeepsTheColour()
+    {
+        PlayerController player = Player(50);
+        ClothingHat hat = Piece<ClothingHat>(HatGuid);
+        Wear(player, hat);
+        DyeShop dye = Booth<DyeShop>("DyeShop");
+        dye.GetActionEnterExitInteract().RequestEnter(player);
+        Engine.Step(1);
+
+        dye.SetSelectedClothes(ClothingSelectionType.Hat);
+        dye.SetCurrentClothingColor(Color.red);
+        dye.Buy(player);
+        Engine.Step(1);
+
+        Assert.Equal(30, Money(player));
+        Assert.Equal(Color.red, (Color)player.GetPlayerPersistentData().CurrentClothes.ClothingHat.clothingPrimaryColor);
+        Assert.Equal(Color.red, (Color)player.GetPlayerPersistentData().WardrobeData.WardrobeHats[0].clothingPrimaryColor);
+        Assert.Equal(Color.red, Customize(player).GetClothingHat().GetPrimaryColor());
+        Assert.Null(dye.GetActionEnterExitInteract().GetDriverController());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void DyeShopWithTooLittleMoneyChargesNothingAndLeavingUndoesThePreview()
+    {
+        PlayerController player = Player(19);
+        ClothingHat hat = Piece<ClothingHat>(HatGuid);
+        Wear(player, hat);
+        DyeShop dye = Booth<DyeShop>("DyeShop");
+        dye.GetActionEnterExitInteract().RequestEnter(player);
+        Engine.Step(1);
+
+        dye.SetSelectedClothes(ClothingSelectionType.Hat);
+        dye.SetCurrentClothingColor(Color.red);
+        dye.Buy(player);
+        Engine.Step(1);
+        Assert.Equal(19, Money(player));
+        Assert.Equal(player, dye.GetActionEnterExitInteract().GetDriverController());
+
+        dye.CancelDyeShop(player);
+        Engine.Step(1);
+        Assert.Equal(Color.white, Customize(player).GetClothingHat().GetPrimaryColor());
+        Assert.Equal(Color.white, (Color)player.GetPlayerPersistentData().CurrentClothes.ClothingHat.clothingPrimaryColor);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void WardrobeOffersOnlyUnlockedClothesAndDressesThePlayerInTheOneApplied()
+    {
+        PlayerController player = Player(0);
+        ClothingHat hat = Piece<ClothingHat>(HatGuid);
+        ClothingTop top = Piece<ClothingTop>(TopGuid);
+        player.GetPlayerControllerUnlocker().UnlockClothing(hat);
+        Wardrobe wardrobe = Booth<Wardrobe>("Wardrobe");
+
+        Assert.Equal(new ClothingPiece[] { hat }, wardrobe.GetUnlockClothingPrefabs(player, ClothingSelectionType.Hat));
+        Assert.Empty(wardrobe.GetUnlockClothingPrefabs(player, ClothingSelectionType.Top));
+
+        wardrobe.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
+        Engine.Step(1);
+        wardrobe.TryOn(hat);
+        wardrobe.Apply();
+        Engine.Step(1);
+
+        Assert.Equal(hat.GetGuid(), player.GetPlayerPersistentData().CurrentClothes.ClothingHat.clothingPrefabGUID);
+        Assert.Equal(hat.GetGuid(), Customize(player).GetClothingHat().GetGuid());
+        Assert.Null(wardrobe.GetDriverController());
+        Assert.Empty(exceptions);
+    }
+
+    const string PetGuid = "0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d10";
+
+    // A pet prefab, registered as a network prefab and with the pet manager (as the content manager's pet list is).
+    static Pet PetPrefab(string guid)
+    {
+        GameObject go = Prefab("Pet");
+        Set(go.AddComponent<GUIDComponent>(), "guidString", guid);
+        Pet pet = go.AddComponent<Pet>();
+        string assetId = pet.GetAssetIdRaw();
+        Engine.AddResource(assetId, go);
+        HawkNetworkManager.DefaultInstance.RegisterPrefabs(new[] { new AssetReference(assetId) });
+        UnitySingleton<PetManager>.Instance.Register(pet);
+        return pet;
+    }
+
+    static PetShop PetShop(Pet pet, int cost)
+    {
+        ShopPetData data = ScriptableObject.CreateInstance<ShopPetData>();
+        Set(data, "petPrefab", pet);
+        Set(data, "cost", cost);
+        GameObject display = Prefab("PetShopDisplay");
+        display.AddComponent<PetShopDisplay>();
+        Engine.AddResource("PetShopDisplay", display);
+        GameObject go = new GameObject("PetShop");
+        go.SetActive(false);
+        Seat(go.AddComponent<ActionEnterExitInteract>());
+        PetShop shop = go.AddComponent<PetShop>();
+        Set(shop, "petShopData", data);
+        Set(shop, "displayPrefab", display.GetComponent<PetShopDisplay>());
+        go.SetActive(true);
+        Engine.Step(1);
+        return shop;
+    }
+
+    [Fact]
+    public void PetShopAdoptsThePetIntoTheChosenSlotAndItComesOutToFollowItsOwner()
+    {
+        PlayerController player = Player(1500);
+        Pet prefab = PetPrefab(PetGuid);
+        PetShop shop = PetShop(prefab, 1000);
+        shop.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
+        Engine.Step(1);
+
+        shop.PurchasePet(player, new PetData { petName = "Rex", petColor = Color.red }, 1);
+        Engine.Step(5);
+
+        Assert.Equal(500, Money(player));
+        PlayerControllerPet owner = player.GetPlayerControllerPet();
+        Assert.Equal(prefab.GetGuid(), owner.GetPetInSlot(1).Value.guid);
+        Assert.Equal("Rex", owner.GetPetInSlot(1).Value.petName);
+        Assert.Equal(1, player.GetPlayerPersistentData().PetData.GetSelectedPetIndex());
+        Pet pet = owner.GetActivePet();
+        output.WriteLine("mgr " + UnitySingleton<PetManager>.Instance.GetPetPrefab(prefab.GetGuid()) + " ref " + HawkNetworkManager.DefaultInstance.GetNetworkAssetReference(prefab.GetAssetId()) + " loaded " + UnitySingleton<PersistentContentManager>.Instance.IsLoaded() + " pets " + UnityEngine.Object.FindObjectsOfType<Pet>().Length);
+        Assert.True(pet);
+        Assert.Equal(player, pet.GetPetOwner());
+        Assert.Equal("Rex", pet.GetPetName());
+        Assert.Equal(Color.red, pet.GetColour());
+        Assert.Null(shop.GetComponent<ActionEnterExitInteract>().GetDriverController());
+
+        pet.transform.position = new Vector3(20f, 0f, 0f);
+        Engine.Step(240);
+        output.WriteLine("pet at " + pet.transform.position + " owner feet " + player.GetPlayerCharacter().GetCenterFeetPosition());
+        Assert.InRange(Vector3.Distance(pet.transform.position, player.GetPlayerCharacter().GetCenterFeetPosition()), 0f, 3.5f);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void PetBedTakesTheOwnersPetOutOfFollowingAndGivesItBack()
+    {
+        PlayerController player = Player(0);
+        Pet prefab = PetPrefab(PetGuid);
+        PlayerControllerPet owner = player.GetPlayerControllerPet();
+        owner.SetPetSlot(0, prefab, new PetData { guid = prefab.GetGuid(), petName = "Rex" });
+        owner.SetActivePet(0);
+        Engine.Step(5);
+        Pet pet = owner.GetActivePet();
+
+        GameObject go = new GameObject("PetBed");
+        go.SetActive(false);
+        go.transform.position = new Vector3(5f, 0f, 5f);
+        PetBedActionInteract bed = go.AddComponent<PetBedActionInteract>();
+        Set(bed, "petSeatTransform", go.transform);
+        go.AddComponent<PetBed>();
+        go.SetActive(true);
+        Engine.Step(1);
+
+        bed.RequestEnter(player);
+        Engine.Step(1);
+        Assert.True(bed.IsPetInBed(player));
+        Assert.False(pet.GetPetMovement().IsPetFollowing());
+        Assert.Equal(new Vector3(5f, 0f, 5f), pet.transform.position);
+        Engine.Step(60);
+        Assert.Equal(new Vector3(5f, 0f, 5f), pet.transform.position);
+
+        bed.RequestEnter(player);
+        Engine.Step(1);
+        Assert.False(bed.IsPetInBed(player));
+        Assert.True(pet.GetPetMovement().IsPetFollowing());
+        Assert.Empty(exceptions);
+    }
+
+    // A prop shop selling one prop (a network prefab) for its cost, spawning it at its spawn point.
+    static PropShop PropShop(int cost, out ShopPropItem item)
+    {
+        GameObject prop = Prefab("Crate");
+        prop.AddComponent<DynamicObject>();
+        Engine.AddResource("Shop/Crate", prop);
+        item = ScriptableObject.CreateInstance<ShopPropItem>();
+        item.cost = cost;
+        item.propTitle = "Crate";
+        item.propPrefab = prop;
+        ShopPropCatalog catalog = ScriptableObject.CreateInstance<ShopPropCatalog>();
+        Set(catalog, "propItems", new[] { item });
+        GameObject go = new GameObject("PropShop");
+        go.SetActive(false);
+        Seat(go.AddComponent<ActionEnterExitInteract>());
+        GameObject spawn = new GameObject("SpawnPoint");
+        spawn.transform.position = new Vector3(3f, 0f, 0f);
+        PropShop shop = go.AddComponent<PropShop>();
+        Set(shop, "propCatalog", catalog);
+        Set(shop, "propSpawnPoint", spawn.transform);
+        go.SetActive(true);
+        Engine.Step(1);
+        return shop;
+    }
+
+    static int Crates() => Array.FindAll(UnityEngine.Object.FindObjectsOfType<DynamicObject>(), x => x.name.StartsWith("Crate")).Length;
+
+    [Fact]
+    public void PropShopCanvasBuysTheSelectedPropWhichSpawnsAtTheShopAndIsPaidFor()
+    {
+        PlayerController player = Player(100);
+        PropShop shop = PropShop(40, out ShopPropItem item);
+        shop.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
+        Engine.Step(1);
+        UIPlayerBasedShopPropCanvas canvas = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedShopPropCanvas>(true);
+        Assert.True(canvas.IsShowing());
+
+        canvas.BuySelected();
+        Engine.Step(2);
+
+        Assert.Equal(60, Money(player));
+        DynamicObject crate = Array.Find(UnityEngine.Object.FindObjectsOfType<DynamicObject>(), x => x.name.StartsWith("Crate"));
+        Assert.True(crate);
+        Assert.Equal(new Vector3(3f, 0f, 0f), crate.transform.position);
+        Assert.False(canvas.IsShowing());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void PropShopCanvasWithTooLittleMoneySpawnsNothing()
+    {
+        PlayerController player = Player(39);
+        PropShop shop = PropShop(40, out ShopPropItem item);
+        shop.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
+        Engine.Step(1);
+        UIPlayerBasedShopPropCanvas canvas = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedShopPropCanvas>(true);
+
+        canvas.BuySelected();
+        Engine.Step(2);
+
+        Assert.Equal(39, Money(player));
+        Assert.Equal(0, Crates());
+        Assert.Equal("Not enough money", PromptTitle(player));
+        Assert.Empty(exceptions);
+    }
+
+    // The bank's deposit trigger and a money bag of this type and value.
+    static Bank Bank(MoneyType accepted, out Collider deposit)
+    {
+        GameObject go = new GameObject("Bank");
+        go.SetActive(false);
+        GameObject trigger = new GameObject("Deposit");
+        trigger.transform.SetParent(go.transform, false);
+        deposit = trigger.AddComponent<BoxCollider>();
+        deposit.isTrigger = true;
+        ColliderTriggerEvent triggerEvent = trigger.AddComponent<ColliderTriggerEvent>();
+        triggerEvent.onTriggerEnter = new ColliderTriggerUnityEvent();
+        triggerEvent.onTriggerExit = new ColliderTriggerUnityEvent();
+        Bank bank = go.AddComponent<Bank>();
+        Set(bank, "moneyDepositEvent", triggerEvent);
+        Set(bank, "acceptedMoneyTypes", accepted);
+        go.SetActive(true);
+        Engine.Step(1);
+        return bank;
+    }
+
+    static MoneyBag Bag(MoneyType type, int money)
+    {
+        GameObject go = new GameObject("MoneyBag");
+        go.SetActive(false);
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<BoxCollider>();
+        MoneyBag bag = go.AddComponent<MoneyBag>();
+        Set(bag, "money", money);
+        Set(bag, "moneyType", type);
+        go.SetActive(true);
+        Engine.Step(1);
+        return bag;
+    }
+
+    [Fact]
+    public void BankPaysTheBagsFirstGrabberAndTakesTheBag()
+    {
+        PlayerController player = Player(10);
+        Bank(MoneyType.MoneyBag | MoneyType.Treasure, out Collider deposit);
+        MoneyBag bag = Bag(MoneyType.MoneyBag, 250);
+        PlayerCharacter character = player.GetPlayerCharacter();
+        bag.GetComponent<GrabStat>().OnPlayerArmGrab(character, character.GetPlayerBody().GetLeftHand());
+
+        Engine.BeginContact(bag.GetComponent<Collider>(), deposit);
+        Engine.Step(2);
+
+        Assert.Equal(260, Money(player));
+        Assert.False(bag);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void BankLeavesABagOfAMoneyTypeItDoesNotTake()
+    {
+        PlayerController player = Player(10);
+        Bank(MoneyType.Treasure, out Collider deposit);
+        MoneyBag bag = Bag(MoneyType.Fish, 250);
+        PlayerCharacter character = player.GetPlayerCharacter();
+        bag.GetComponent<GrabStat>().OnPlayerArmGrab(character, character.GetPlayerBody().GetLeftHand());
+
+        Engine.BeginContact(bag.GetComponent<Collider>(), deposit);
+        Engine.Step(2);
+
+        Assert.Equal(10, Money(player));
+        Assert.True(bag && bag.gameObject.activeSelf);
+        Assert.Empty(exceptions);
+    }
+}
