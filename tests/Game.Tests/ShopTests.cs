@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.StandIn;
 using Xunit;
-using Xunit.Abstractions;
 
 /// <summary>
 /// Shops, money and unlocks: the clothes, dye, prop and pet shops, the wardrobe, pets and their beds, the bank, and
@@ -14,9 +13,6 @@ using Xunit.Abstractions;
 /// </summary>
 public class ShopTests : GameTest
 {
-    readonly ITestOutputHelper output;
-    public ShopTests(ITestOutputHelper output) { this.output = output; }
-
     const string HatGuid = "0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d01", TopGuid = "0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d02";
 
     // Prefabs are built under this inactive holder (as the start does) and registered, which takes them out of it.
@@ -42,9 +38,10 @@ public class ShopTests : GameTest
 
     /// <summary>The host's player with the start's prefabs (its UI, its character spawned); the controller prefab
     /// also holds the pet component, so the player is built again with it on the hosted world.</summary>
-    static PlayerController Player(int money)
+    static PlayerController Player(int money, Action content = null)
     {
         Prefabs.Register();
+        content?.Invoke();
         ShopUi(Resources.Load<GameObject>("Game/Prefabs/UI/Player-Based-UI.prefab").GetComponent<PlayerBasedUI>());
         PlayerController player = HostPlayer(money);
         UnityEngine.Object.Destroy(player.gameObject);
@@ -64,26 +61,19 @@ public class ShopTests : GameTest
         return player;
     }
 
-    static T UiChild<T>(Transform parent, string name) where T : Component
-    {
-        GameObject go = new GameObject(name, typeof(RectTransform));
-        go.transform.SetParent(parent, false);
-        return go.AddComponent<T>();
-    }
-
     /// <summary>The player's UI prefab with what these shops drive: the basic prompt, and the shop canvas holding the
     /// prop shop canvas (its item button a prefab of its own).</summary>
     static void ShopUi(PlayerBasedUI ui)
     {
         UIPlayerBasedPromptCanvas prompts = ui.GetUIPromptCanvas();
-        UIPlayerBasedPromptBasicPrompt prompt = UiChild<UIPlayerBasedPromptBasicPrompt>(prompts.transform, "BasicPrompt");
+        UIPlayerBasedPromptBasicPrompt prompt = Ui.Child<UIPlayerBasedPromptBasicPrompt>(prompts.transform, "BasicPrompt");
         GameObject button = Prefab("PromptButton");
         button.AddComponent<UnityEngine.UI.Button>();
         button.AddComponent<UnityEngine.UI.Text>();
         Engine.AddResource("Shop/PromptButton", button);
-        Set(prompt, "titleText", UiChild<UnityEngine.UI.Text>(prompt.transform, "Title"));
+        Set(prompt, "titleText", Ui.Child<UnityEngine.UI.Text>(prompt.transform, "Title"));
         Set(prompt, "promptButton", button);
-        Set(prompt, "buttonLayout", UiChild<UnityEngine.UI.HorizontalLayoutGroup>(prompt.transform, "Buttons"));
+        Set(prompt, "buttonLayout", Ui.Child<UnityEngine.UI.HorizontalLayoutGroup>(prompt.transform, "Buttons"));
         Set(prompts, "basicPrompt", prompt);
 
         UIPlayerBasedGameplayCanvas gameplay = ui.GetUIGameplayCanvas();
@@ -118,13 +108,16 @@ public class ShopTests : GameTest
 
     static int Money(PlayerController player) => player.GetPlayerControllerEmployment().GetLocalMoney();
 
-    // A clothes shop selling one hat, with a changing room under it.
-    static ClothesShop ClothesShop(ClothingHat hat, int price, out ClothesShopChangingRoom room)
+    // A clothes shop selling a hat (and a top), with a changing room under it.
+    static ClothesShop ClothesShop(out ClothesShopChangingRoom room, ClothingHat hat, int hatPrice, ClothingTop top = null, int topPrice = 0)
     {
         ShopClothesHatCatalog hats = ScriptableObject.CreateInstance<ShopClothesHatCatalog>();
-        Set(hats, "clothingPieces", new[] { new ShopClothingItem { clothingPiece = hat, itemPrice = price } });
+        Set(hats, "clothingPieces", new[] { new ShopClothingItem { clothingPiece = hat, itemPrice = hatPrice } });
+        ShopClothesTopCatalog tops = ScriptableObject.CreateInstance<ShopClothesTopCatalog>();
+        Set(tops, "clothingPieces", new[] { new ShopClothingItem { clothingPiece = top, itemPrice = topPrice } });
         ShopClothesCatalog catalog = ScriptableObject.CreateInstance<ShopClothesCatalog>();
         Set(catalog, "hatCatalog", hats);
+        Set(catalog, "topCatalog", tops);
         GameObject go = new GameObject("ClothesShop");
         go.SetActive(false);
         ClothesShop shop = go.AddComponent<ClothesShop>();
@@ -145,7 +138,7 @@ public class ShopTests : GameTest
     {
         PlayerController player = Player(100);
         ClothingHat hat = Piece<ClothingHat>(HatGuid);
-        ClothesShop shop = ClothesShop(hat, 30, out ClothesShopChangingRoom room);
+        ClothesShop shop = ClothesShop(out ClothesShopChangingRoom room, hat, 30);
         room.RequestEnter(player);
         Engine.Step(1);
 
@@ -168,7 +161,7 @@ public class ShopTests : GameTest
         PlayerController player = Player(0);
         ClothingHat hat = Piece<ClothingHat>(HatGuid);
         player.GetPlayerControllerUnlocker().UnlockClothing(hat);
-        ClothesShop shop = ClothesShop(hat, 30, out ClothesShopChangingRoom room);
+        ClothesShop shop = ClothesShop(out ClothesShopChangingRoom room, hat, 30);
         room.RequestEnter(player);
         Engine.Step(1);
 
@@ -187,7 +180,7 @@ public class ShopTests : GameTest
     {
         PlayerController player = Player(29);
         ClothingHat hat = Piece<ClothingHat>(HatGuid);
-        ClothesShop shop = ClothesShop(hat, 30, out ClothesShopChangingRoom room);
+        ClothesShop shop = ClothesShop(out ClothesShopChangingRoom room, hat, 30);
         room.RequestEnter(player);
         Engine.Step(1);
 
@@ -304,10 +297,12 @@ public class ShopTests : GameTest
     const string PetGuid = "0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d10";
 
     // A pet prefab, registered as a network prefab and with the pet manager (as the content manager's pet list is).
-    static Pet PetPrefab(string guid)
+    static Pet PetPrefab(string guid, Sprite lockedHint = null)
     {
         GameObject go = Prefab("Pet");
         Set(go.AddComponent<GUIDComponent>(), "guidString", guid);
+        if (lockedHint)
+            Set(go.AddComponent<PetLocked>(), "lockedHint", lockedHint);
         Pet pet = go.AddComponent<Pet>();
         string assetId = pet.GetAssetIdRaw();
         Engine.AddResource(assetId, go);
@@ -353,7 +348,6 @@ public class ShopTests : GameTest
         Assert.Equal("Rex", owner.GetPetInSlot(1).Value.petName);
         Assert.Equal(1, player.GetPlayerPersistentData().PetData.GetSelectedPetIndex());
         Pet pet = owner.GetActivePet();
-        output.WriteLine("mgr " + UnitySingleton<PetManager>.Instance.GetPetPrefab(prefab.GetGuid()) + " ref " + HawkNetworkManager.DefaultInstance.GetNetworkAssetReference(prefab.GetAssetId()) + " loaded " + UnitySingleton<PersistentContentManager>.Instance.IsLoaded() + " pets " + UnityEngine.Object.FindObjectsOfType<Pet>().Length);
         Assert.True(pet);
         Assert.Equal(player, pet.GetPetOwner());
         Assert.Equal("Rex", pet.GetPetName());
@@ -362,7 +356,6 @@ public class ShopTests : GameTest
 
         pet.transform.position = new Vector3(20f, 0f, 0f);
         Engine.Step(240);
-        output.WriteLine("pet at " + pet.transform.position + " owner feet " + player.GetPlayerCharacter().GetCenterFeetPosition());
         Assert.InRange(Vector3.Distance(pet.transform.position, player.GetPlayerCharacter().GetCenterFeetPosition()), 0f, 3.5f);
         Assert.Empty(exceptions);
     }
@@ -534,5 +527,261 @@ public class ShopTests : GameTest
         Assert.Equal(10, Money(player));
         Assert.True(bag && bag.gameObject.activeSelf);
         Assert.Empty(exceptions);
+    }
+
+    /// <summary>Writes the slot's files with the save manager and reads them back into a new slot (in a folder of its
+    /// own), as the game saves a world and loads it again.</summary>
+    static SaveSlotInfoData SavedAndLoaded(SaveSlotInfoData slot)
+    {
+        string dataPath = Path.Combine(Path.GetTempPath(), "shop-tests-" + Guid.NewGuid().ToString("N"));
+        string previous = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
+        Environment.SetEnvironmentVariable("GAME_DATA_PATH", dataPath);
+        try
+        {
+            slot.SetSaveSlot(2);
+            slot.Save_Internal();
+            SaveSlotInfoData loaded = new SaveSlotInfoData();
+            loaded.SetSaveSlot(2);
+            loaded.Load_Internal(null);
+            return loaded;
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GAME_DATA_PATH", previous);
+            if (Directory.Exists(dataPath))
+                Directory.Delete(dataPath, true);
+        }
+    }
+
+    [Fact]
+    public void PlayersSaveComesBackFromTheSaveFilesAsItWasWritten()
+    {
+        Guid hat = new Guid(HatGuid), house = new Guid("0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d20"), car = new Guid("0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d30");
+        Guid pet = new Guid(PetGuid), present = new Guid("0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d40");
+        UnityEngine.SceneManagement.Scene scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
+        SavePlayerPersistentData save = new SavePlayerPersistentData();
+        save.PostLoad();
+        ClothingPieceData red = new ClothingPieceData { clothingPrefabGUID = hat, clothingPrimaryColor = Color.red };
+        save.CurrentClothes = new PlayerClothesData { ClothingHat = red };
+        save.WardrobeData.WardrobeHats.Add(red);
+        save.VehiclesData.Vehicles.Add(new VehicleData { VehicleID = car });
+        save.HousesData.AddHouse(scene, house);
+        save.MiscData.money = 4321;
+        save.MiscData.UnlockPresent(present);
+        save.MiscData.SetWobblyStat(WobblyPlayerStat.CandyCanes, 7);
+        save.PetData.UnlockPet(pet);
+        save.PetData.SetPetData(2, new PetData { guid = pet, petName = "Rex", petColor = Color.blue });
+        save.PetData.SetSelectedPetIndex(2);
+        SaveSlotInfoData slot = new SaveSlotInfoData();
+        slot.playerPersistentDatas[1] = save;
+        slot.playerSettingsData[1] = new SavePlayerSettingsData { sensitivity = 0.3f, version = 1 };
+
+        SaveSlotInfoData loaded = SavedAndLoaded(slot);
+
+        SavePlayerPersistentData back = loaded.GetPlayerPersistentData(1);
+        Assert.Equal(red, back.CurrentClothes.ClothingHat);
+        Assert.Equal(new[] { red }, back.WardrobeData.WardrobeHats);
+        Assert.Equal(car, Assert.Single(back.VehiclesData.Vehicles).VehicleID);
+        Assert.True(back.HousesData.ContainsHouse(scene, house));
+        Assert.Equal(4321, back.MiscData.money);
+        Assert.True(back.MiscData.IsPresentUnlocked(present));
+        Assert.Equal(7, back.MiscData.GetWobblyStat(WobblyPlayerStat.CandyCanes));
+        Assert.True(back.PetData.IsUnlocked(pet));
+        Assert.Equal(2, back.PetData.GetSelectedPetIndex());
+        Assert.Equal("Rex", back.PetData.GetSelectedPet().Value.petName);
+        Assert.Equal(0.3f, loaded.GetPlayerSettingsData(1).sensitivity);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void LoadingASaveDropsEntriesWithoutAGuidAndMoneyBelowZero()
+    {
+        UnityEngine.SceneManagement.Scene scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
+        SavePlayerPersistentData save = new SavePlayerPersistentData();
+        save.PostLoad();
+        save.WardrobeData.WardrobeTops.Add(new ClothingPieceData());
+        save.VehiclesData.Vehicles.Add(new VehicleData());
+        save.HousesData.AddHouse(scene, Guid.Empty);
+        save.MiscData.presentsUnlocked.Add(Guid.Empty);
+        save.MiscData.money = -5;
+        Assert.False(save.IsValid());
+
+        save.PostLoad();
+
+        Assert.True(save.IsValid());
+        Assert.Empty(save.WardrobeData.WardrobeTops);
+        Assert.Empty(save.VehiclesData.Vehicles);
+        Assert.Empty(save.HousesData.GetHouses(scene));
+        Assert.Empty(save.MiscData.presentsUnlocked);
+        Assert.Equal(0, save.MiscData.money);
+    }
+
+    [Fact]
+    public void SettingsSavedByAnotherVersionLoadAsTheDefaults()
+    {
+        SaveSlotInfoData slot = new SaveSlotInfoData();
+        slot.playerSettingsData[0] = new SavePlayerSettingsData { sensitivity = 0.3f, Fov = 90, bLookInvertY = true, version = 0 };
+
+        SavePlayerSettingsData settings = SavedAndLoaded(slot).GetPlayerSettingsData(0);
+
+        Assert.Equal(0.8f, settings.sensitivity);
+        Assert.Equal(60, settings.Fov);
+        Assert.False(settings.bLookInvertY);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void NewPlayerFindsTheDefaultClothesInTheWardrobe()
+    {
+        ClothingHat hat = null;
+        PlayerController player = Player(0, () =>
+        {
+            hat = Piece<ClothingHat>(HatGuid);
+            Set(Resources.Load<ClothingScriptableObject>("Game/ScriptableObject/Data/DefaultClothes.asset"), "clothingHats", new[] { hat });
+        });
+
+        Assert.True(player.GetPlayerControllerUnlocker().IsClothingUnlocked(hat));
+        Assert.Single(player.GetPlayerPersistentData().WardrobeData.WardrobeHats);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void LockedPetTakesNoSlotUntilItsRewardUnlocksIt()
+    {
+        PlayerController player = Player(0);
+        Pet prefab = PetPrefab(PetGuid, Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero));
+        PlayerControllerPet owner = player.GetPlayerControllerPet();
+        PetData rex = new PetData { guid = prefab.GetGuid(), petName = "Rex" };
+
+        owner.SetPetSlot(0, prefab, rex);
+        Assert.Equal(Guid.Empty, owner.GetPetInSlot(0).Value.guid);
+
+        RewardPetData reward = ScriptableObject.CreateInstance<RewardPetData>();
+        Set(reward, "pet", prefab);
+        reward.RewardLocal(player);
+        Assert.True(reward.IsRewardAlreadyUnlocked(player));
+        owner.SetPetSlot(0, prefab, rex);
+        Assert.Equal(prefab.GetGuid(), owner.GetPetInSlot(0).Value.guid);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void VehicleShopUnlocksTheVehicleOnceForItsPrice()
+    {
+        PlayerController player = Player(500);
+        GameObject car = Prefab("BumperCar");
+        Set(car.AddComponent<GUIDComponent>(), "guidString", "0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d30");
+        ShopVehicleItem item = new ShopVehicleItem { vehicle = car.AddComponent<PlayerBumperCar>(), price = 300 };
+        Engine.AddResource("Shop/BumperCar", car);
+        GameObject go = new GameObject("VehicleShop");
+        go.SetActive(false);
+        Seat(go.AddComponent<ActionEnterExitInteract>());
+        VehicleShop shop = go.AddComponent<VehicleShop>();
+        go.SetActive(true);
+        Engine.Step(1);
+        PlayerControllerUnlocker unlocker = player.GetPlayerControllerUnlocker();
+
+        shop.Buy(item, player);
+        Assert.Equal(200, Money(player));
+        Assert.True(unlocker.IsVehicleUnlocked(item.vehicle));
+
+        shop.Buy(item, player);
+        Assert.Equal(200, Money(player));
+        Assert.Single(player.GetPlayerPersistentData().VehiclesData.Vehicles);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void ClothesShopBasketCostsEachTriedOnPieceUntilItIsPutBack()
+    {
+        PlayerController player = Player(100);
+        ClothingHat hat = Piece<ClothingHat>(HatGuid);
+        ClothingTop top = Piece<ClothingTop>(TopGuid);
+        ClothesShop shop = ClothesShop(out ClothesShopChangingRoom room, hat, 30, top, 20);
+        room.RequestEnter(player);
+        Engine.Step(1);
+
+        shop.TryOn(player, hat);
+        shop.TryOn(player, top);
+        Assert.Equal(50, shop.GetOverallPrice(player));
+        shop.Discard(ClothingSelectionType.Top, player);
+        Assert.Equal(30, shop.GetOverallPrice(player));
+        shop.Buy(player);
+        Engine.Step(1);
+
+        Assert.Equal(70, Money(player));
+        Assert.True(player.GetPlayerControllerUnlocker().IsClothingUnlocked(hat));
+        Assert.False(player.GetPlayerControllerUnlocker().IsClothingUnlocked(top));
+        Assert.False(Customize(player).GetClothingTop());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void AdoptedPetComesOutWithItsNameFilteredAndCutToFifteenLetters()
+    {
+        PlayerController player = Player(1000);
+        Crosstales.BWF.BWFManager.Instance.AddBadWords("Names", "darn");
+        Pet prefab = PetPrefab(PetGuid);
+        PetShop shop = PetShop(prefab, 0);
+        shop.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
+        Engine.Step(1);
+
+        shop.PurchasePet(player, new PetData { petName = "darn Rexington the Third" }, 0);
+        Engine.Step(5);
+
+        Assert.Equal(1000, Money(player));
+        Assert.Equal("**** Rexington ", player.GetPlayerControllerPet().GetActivePet().GetPetName());
+        Assert.Empty(exceptions);
+    }
+
+    static void Press(PlayerController player, string label)
+    {
+        UnityEngine.UI.Button button = Array.Find(player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedPromptBasicPrompt>(true).GetComponentsInChildren<UnityEngine.UI.Button>(),
+            x => x.GetComponentInChildren<UnityEngine.UI.Text>().text == label);
+        button.onClick.Invoke();
+        Engine.Step(1);
+    }
+
+    [Fact]
+    public void PetShopAsksBeforeReplacingThePetInATakenSlot()
+    {
+        PlayerController player = Player(2500);
+        Pet prefab = PetPrefab(PetGuid);
+        PetShop shop = PetShop(prefab, 1000);
+        ActionEnterExitInteract seat = shop.GetComponent<ActionEnterExitInteract>();
+        PlayerControllerPet owner = player.GetPlayerControllerPet();
+        seat.RequestEnter(player);
+        Engine.Step(1);
+        shop.PurchasePet(player, new PetData { petName = "Rex" }, 0);
+        Engine.Step(5);
+        seat.RequestEnter(player);
+        Engine.Step(1);
+
+        shop.PurchasePet(player, new PetData { petName = "Max" }, 0);
+        Engine.Step(5);
+        Assert.Equal("Replace pet", PromptTitle(player));
+        Assert.Equal(1500, Money(player));
+        Assert.Equal("Rex", owner.GetPetInSlot(0).Value.petName);
+
+        Press(player, "Yes");
+        Engine.Step(5);
+        Assert.Equal(500, Money(player));
+        Assert.Equal("Max", owner.GetPetInSlot(0).Value.petName);
+        Assert.Equal("Max", owner.GetActivePet().GetPetName());
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<Pet>());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void SpendingMoreThanTheBalanceLeavesNoMoneyRatherThanDebt()
+    {
+        PlayerControllerEmployment employment = HostPlayer(30).GetPlayerControllerEmployment();
+        List<(int amount, int money)> changes = new List<(int, int)>();
+        employment.onLocalMoneyChanged += (amount, money) => changes.Add((amount, money));
+
+        employment.UpdateMoney(-50);
+
+        Assert.Equal(0, employment.GetLocalMoney());
+        Assert.Equal(new[] { (-50, 0) }, changes);
     }
 }
