@@ -62,7 +62,7 @@ public class ShopTests : GameTest
     }
 
     /// <summary>The player's UI prefab with what these shops drive: the basic prompt, and the shop canvas holding the
-    /// prop shop canvas (its item button a prefab of its own).</summary>
+    /// prop shop and pet adoption canvases (item and slot buttons prefabs of their own), and the pet slot picker.</summary>
     static void ShopUi(PlayerBasedUI ui)
     {
         UIPlayerBasedPromptCanvas prompts = ui.GetUIPromptCanvas();
@@ -75,6 +75,13 @@ public class ShopTests : GameTest
         Set(prompt, "promptButton", button);
         Set(prompt, "buttonLayout", Ui.Child<UnityEngine.UI.HorizontalLayoutGroup>(prompt.transform, "Buttons"));
         Set(prompts, "basicPrompt", prompt);
+        UIPlayerBasedPromptPetSlotPicker picker = Ui.Canvas<UIPlayerBasedPromptPetSlotPicker>(Ui.Child(prompts.transform, "PetSlotPicker"));
+        GameObject slot = Prefab("PetSlot");
+        slot.AddComponent<UnityEngine.UI.Button>();
+        Engine.AddResource("Shop/PetSlot", slot);
+        Set(picker, "uiPetSlotDisplay", slot.AddComponent<UIPetSlot>());
+        Set(picker, "slotContent", picker.transform);
+        Set(prompts, "petSlotPicker", picker);
 
         UIPlayerBasedGameplayCanvas gameplay = ui.GetUIGameplayCanvas();
         UIPlayerBasedGameplayShopCanvas shops = Ui.Canvas<UIPlayerBasedGameplayShopCanvas>(Ui.Child(gameplay.transform, "Shop-Canvas"));
@@ -87,6 +94,14 @@ public class ShopTests : GameTest
         Set(props, "purchaseButton", Ui.Button(props.transform, "Purchase"));
         Set(props, "backButton", Ui.Button(props.transform, "Back"));
         Set(shops, "propShopCanvas", props);
+        UIPlayerBasedShopPetAdoptionCanvas adoptions = Ui.Canvas<UIPlayerBasedShopPetAdoptionCanvas>(Ui.Child(shops.transform, "PetAdoption-Canvas"));
+        UIPlayerBasedShopPetAdoption adoption = Ui.Child<UIPlayerBasedShopPetAdoption>(adoptions.transform, "PetAdoption");
+        Set(adoption, "petNameField", Ui.Child<TMPro.TMP_InputField>(adoption.transform, "Name"));
+        Set(adoption, "buyButton", Ui.Button(adoption.transform, "Adopt"));
+        foreach (string slider in new[] { "hueSlider", "saturationSlider", "valueSlider" })
+            Set(adoption, slider, Ui.Child<UnityEngine.UI.Slider>(adoption.transform, slider));
+        Set(adoptions, "petAdoption", adoption);
+        Set(shops, "petAdoptionCanvas", adoptions);
         Set(gameplay, "shopCanvas", shops);
     }
 
@@ -717,6 +732,35 @@ public class ShopTests : GameTest
     }
 
     [Fact]
+    public void AdoptionScreenAdoptsThePetNamedAndColouredThereIntoTheSlotPicked()
+    {
+        PlayerController player = Player(1500);
+        Pet prefab = PetPrefab(PetGuid);
+        PetShop shop = PetShop(prefab, 1000);
+        shop.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
+        Engine.Step(1);
+        UIPlayerBasedShopPetAdoption adoption = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedShopPetAdoption>(true);
+        Assert.True(adoption.IsShowing());
+        TMPro.TMP_InputField name = adoption.GetComponentInChildren<TMPro.TMP_InputField>();
+        Assert.Equal("Default Name", name.text);
+
+        name.text = "Rex";
+        Array.Find(adoption.GetComponentsInChildren<UnityEngine.UI.Slider>(), x => x.name == "saturationSlider").value = 1f;
+        Array.Find(adoption.GetComponentsInChildren<UnityEngine.UI.Button>(), x => x.name == "Adopt Button").onClick.Invoke();
+        UIPlayerBasedPromptPetSlotPicker picker = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedPromptPetSlotPicker>(true);
+        Assert.True(picker.IsShowing());
+        picker.GetComponentsInChildren<UnityEngine.UI.Button>()[2].onClick.Invoke();
+        Engine.Step(5);
+
+        Assert.Equal(500, Money(player));
+        PetData rex = player.GetPlayerControllerPet().GetPetInSlot(2).Value;
+        Assert.Equal("Rex", rex.petName);
+        Assert.Equal(Color.red, (Color)rex.petColor);
+        Assert.False(adoption.IsShowing());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
     public void AdoptedPetComesOutWithItsNameFilteredAndCutToFifteenLetters()
     {
         PlayerController player = Player(1000);
@@ -783,5 +827,40 @@ public class ShopTests : GameTest
 
         Assert.Equal(0, employment.GetLocalMoney());
         Assert.Equal(new[] { (-50, 0) }, changes);
+    }
+
+    [Fact]
+    public void PetGoesToTheBedInItsOwnersHouseAndLeavesItWhenTheHouseIsSold()
+    {
+        PlayerController player = Player(1000);
+        Pet prefab = PetPrefab(PetGuid);
+        PlayerControllerPet owner = player.GetPlayerControllerPet();
+        owner.SetPetSlot(0, prefab, new PetData { guid = prefab.GetGuid(), petName = "Rex" });
+        owner.SetActivePet(0);
+        GameObject go = new GameObject("House");
+        go.SetActive(false);
+        Set(go.AddComponent<GUIDComponent>(), "guidString", "0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d20");
+        BuyableHouse house = go.AddComponent<BuyableHouse>();
+        GameObject bedObject = new GameObject("PetBed");
+        bedObject.transform.SetParent(go.transform, false);
+        bedObject.transform.localPosition = new Vector3(5f, 0f, 5f);
+        PetBedActionInteract bed = bedObject.AddComponent<PetBedActionInteract>();
+        Set(bed, "petSeatTransform", bedObject.transform);
+        bedObject.AddComponent<PetBed>();
+        go.SetActive(true);
+        Engine.Step(5);
+        house.Buy(player);
+        Pet pet = owner.GetActivePet();
+
+        owner.SetActivePetInBed();
+        Engine.Step(60);
+        Assert.True(bed.IsPetInBed(pet));
+        Assert.False(pet.GetPetMovement().IsPetFollowing());
+
+        house.Sell(player);
+        Engine.Step(1);
+        Assert.False(bed.IsPetInBed(pet));
+        Assert.True(pet.GetPetMovement().IsPetFollowing());
+        Assert.Empty(exceptions);
     }
 }
