@@ -1,0 +1,866 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using HawkNetworking;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.StandIn;
+using Xunit;
+
+/// <summary>
+/// Shops, money and unlocks: the clothes, dye, prop and pet shops, the wardrobe, pets and their beds, the bank, and
+/// the player's save data as the save manager writes and reads it.
+/// </summary>
+public class ShopTests : GameTest
+{
+    const string HatGuid = "0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d01", TopGuid = "0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d02";
+
+    // Prefabs are built under this inactive holder (as the start does) and registered, which takes them out of it.
+    static GameObject Prefab(string name)
+    {
+        GameObject holder = new GameObject("Prefab holder");
+        holder.SetActive(false);
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(holder.transform, false);
+        return go;
+    }
+
+    // A clothing prefab registered with the clothing manager, as the content manager registers the clothes list.
+    static T Piece<T>(string guid) where T : ClothingPiece
+    {
+        GameObject go = Prefab(typeof(T).Name);
+        Set(go.AddComponent<GUIDComponent>(), "guidString", guid);
+        T piece = go.AddComponent<T>();
+        Engine.AddResource(typeof(T).Name + guid, go);
+        UnitySingleton<ClothingManager>.Instance.Register(new ClothingPiece[] { piece });
+        return piece;
+    }
+
+    /// <summary>The host's player with the start's prefabs (its UI, its character spawned); the controller prefab
+    /// also holds the pet component, so the player is built again with it on the hosted world.</summary>
+    static PlayerController Player(int money, Action content = null)
+    {
+        Prefabs.Register();
+        content?.Invoke();
+        ShopUi(Resources.Load<GameObject>("Game/Prefabs/UI/Player-Based-UI.prefab").GetComponent<PlayerBasedUI>());
+        PlayerController player = HostPlayer(money);
+        UnityEngine.Object.Destroy(player.gameObject);
+        Engine.Step(1);
+        GameObject go = new GameObject("PlayerController");
+        go.SetActive(false);
+        player = go.AddComponent<PlayerController>();
+        go.AddComponent<PlayerControllerEmployment>();
+        go.AddComponent<PlayerControllerPet>();
+        go.SetActive(true);
+        Engine.Step(1);
+        player.SetLocalPlayerid(0);
+        Engine.Step(1);
+        player.ServerSpawnPlayerCharacter(Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>());
+        // The content manager's loads take a frame each.
+        Engine.Step(30);
+        return player;
+    }
+
+    /// <summary>The player's UI prefab with what these shops drive: the basic prompt, and the shop canvas holding the
+    /// prop shop and pet adoption canvases (item and slot buttons prefabs of their own), and the pet slot picker.</summary>
+    static void ShopUi(PlayerBasedUI ui)
+    {
+        UIPlayerBasedPromptCanvas prompts = ui.GetUIPromptCanvas();
+        UIPlayerBasedPromptBasicPrompt prompt = Ui.Child<UIPlayerBasedPromptBasicPrompt>(prompts.transform, "BasicPrompt");
+        GameObject button = Prefab("PromptButton");
+        button.AddComponent<UnityEngine.UI.Button>();
+        button.AddComponent<UnityEngine.UI.Text>();
+        Engine.AddResource("Shop/PromptButton", button);
+        Set(prompt, "titleText", Ui.Child<UnityEngine.UI.Text>(prompt.transform, "Title"));
+        Set(prompt, "promptButton", button);
+        Set(prompt, "buttonLayout", Ui.Child<UnityEngine.UI.HorizontalLayoutGroup>(prompt.transform, "Buttons"));
+        Set(prompts, "basicPrompt", prompt);
+        UIPlayerBasedPromptPetSlotPicker picker = Ui.Canvas<UIPlayerBasedPromptPetSlotPicker>(Ui.Child(prompts.transform, "PetSlotPicker"));
+        GameObject slot = Prefab("PetSlot");
+        slot.AddComponent<UnityEngine.UI.Button>();
+        Engine.AddResource("Shop/PetSlot", slot);
+        Set(picker, "uiPetSlotDisplay", slot.AddComponent<UIPetSlot>());
+        Set(picker, "slotContent", picker.transform);
+        Set(prompts, "petSlotPicker", picker);
+
+        UIPlayerBasedGameplayCanvas gameplay = ui.GetUIGameplayCanvas();
+        UIPlayerBasedGameplayShopCanvas shops = Ui.Canvas<UIPlayerBasedGameplayShopCanvas>(Ui.Child(gameplay.transform, "Shop-Canvas"));
+        UIPlayerBasedShopPropCanvas props = Ui.Canvas<UIPlayerBasedShopPropCanvas>(Ui.Child(shops.transform, "PropShop-Canvas"));
+        GameObject item = Prefab("PropShopItemButton");
+        item.AddComponent<UnityEngine.UI.Button>();
+        Engine.AddResource("Shop/PropShopItemButton", item);
+        Set(props, "propButtonPrefab", item.AddComponent<UIPropShopItemButton>());
+        Set(props, "content", Ui.Child(props.transform, "Content").GetComponent<RectTransform>());
+        Set(props, "purchaseButton", Ui.Button(props.transform, "Purchase"));
+        Set(props, "backButton", Ui.Button(props.transform, "Back"));
+        Set(shops, "propShopCanvas", props);
+        UIPlayerBasedShopPetAdoptionCanvas adoptions = Ui.Canvas<UIPlayerBasedShopPetAdoptionCanvas>(Ui.Child(shops.transform, "PetAdoption-Canvas"));
+        UIPlayerBasedShopPetAdoption adoption = Ui.Child<UIPlayerBasedShopPetAdoption>(adoptions.transform, "PetAdoption");
+        Set(adoption, "petNameField", Ui.Child<TMPro.TMP_InputField>(adoption.transform, "Name"));
+        Set(adoption, "buyButton", Ui.Button(adoption.transform, "Adopt"));
+        foreach (string slider in new[] { "hueSlider", "saturationSlider", "valueSlider" })
+            Set(adoption, slider, Ui.Child<UnityEngine.UI.Slider>(adoption.transform, slider));
+        Set(adoptions, "petAdoption", adoption);
+        Set(shops, "petAdoptionCanvas", adoptions);
+        Set(gameplay, "shopCanvas", shops);
+    }
+
+    static string PromptTitle(PlayerController player)
+    {
+        UIPlayerBasedPromptBasicPrompt prompt = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedPromptBasicPrompt>(true);
+        return prompt.IsShowing() ? prompt.GetComponentInChildren<UnityEngine.UI.Text>(true).text : null;
+    }
+
+    // One seat under the interaction, as the booth's prefab holds it.
+    static void Seat(ActionEnterExitInteract interact)
+    {
+        GameObject seat = new GameObject("Seat");
+        seat.transform.SetParent(interact.transform, false);
+        VehicleSeatAllocation seats = new VehicleSeatAllocation();
+        Set(seats, "playerSeats", new[] { seat.AddComponent<PlayerSeat>() });
+        Set(interact, "seatAllocation", seats);
+    }
+
+    static int Money(PlayerController player) => player.GetPlayerControllerEmployment().GetLocalMoney();
+
+    // A clothes shop selling a hat (and a top), with a changing room under it.
+    static ClothesShop ClothesShop(out ClothesShopChangingRoom room, ClothingHat hat, int hatPrice, ClothingTop top = null, int topPrice = 0)
+    {
+        ShopClothesHatCatalog hats = ScriptableObject.CreateInstance<ShopClothesHatCatalog>();
+        Set(hats, "clothingPieces", new[] { new ShopClothingItem { clothingPiece = hat, itemPrice = hatPrice } });
+        ShopClothesTopCatalog tops = ScriptableObject.CreateInstance<ShopClothesTopCatalog>();
+        Set(tops, "clothingPieces", new[] { new ShopClothingItem { clothingPiece = top, itemPrice = topPrice } });
+        ShopClothesCatalog catalog = ScriptableObject.CreateInstance<ShopClothesCatalog>();
+        Set(catalog, "hatCatalog", hats);
+        Set(catalog, "topCatalog", tops);
+        GameObject go = new GameObject("ClothesShop");
+        go.SetActive(false);
+        ClothesShop shop = go.AddComponent<ClothesShop>();
+        Set(shop, "catalog", catalog);
+        GameObject roomObject = new GameObject("ChangingRoom");
+        roomObject.transform.SetParent(go.transform, false);
+        room = roomObject.AddComponent<ClothesShopChangingRoom>();
+        Seat(room);
+        go.SetActive(true);
+        Engine.Step(1);
+        return shop;
+    }
+
+    static CharacterCustomize Customize(PlayerController player) => player.GetPlayerCharacter().GetPlayerCharacterCustomize();
+
+    [Fact]
+    public void ClothesShopSellsTheTriedOnHatAndThePlayerKeepsWearingIt()
+    {
+        PlayerController player = Player(100);
+        ClothingHat hat = Piece<ClothingHat>(HatGuid);
+        ClothesShop shop = ClothesShop(out ClothesShopChangingRoom room, hat, 30);
+        room.RequestEnter(player);
+        Engine.Step(1);
+
+        shop.TryOn(player, hat);
+        Assert.Equal(30, shop.GetOverallPrice(player));
+        shop.Buy(player);
+        Engine.Step(1);
+
+        Assert.Equal(70, Money(player));
+        Assert.True(player.GetPlayerControllerUnlocker().IsClothingUnlocked(hat));
+        Assert.Equal(hat.GetGuid(), player.GetPlayerPersistentData().CurrentClothes.ClothingHat.clothingPrefabGUID);
+        Assert.Null(room.GetDriverController());
+        Assert.Equal(hat.GetGuid(), Customize(player).GetClothingHat().GetGuid());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void ClothesShopChargesNothingForAHatThePlayerAlreadyOwns()
+    {
+        PlayerController player = Player(0);
+        ClothingHat hat = Piece<ClothingHat>(HatGuid);
+        player.GetPlayerControllerUnlocker().UnlockClothing(hat);
+        ClothesShop shop = ClothesShop(out ClothesShopChangingRoom room, hat, 30);
+        room.RequestEnter(player);
+        Engine.Step(1);
+
+        shop.TryOn(player, hat);
+        Assert.Equal(0, shop.GetOverallPrice(player));
+        shop.Buy(player);
+        Engine.Step(1);
+
+        Assert.Equal(hat.GetGuid(), player.GetPlayerPersistentData().CurrentClothes.ClothingHat.clothingPrefabGUID);
+        Assert.Single(player.GetPlayerPersistentData().WardrobeData.WardrobeHats);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void ClothesShopSellsNothingDearerThanTheMoneyAndLeavingTheRoomTakesTheTriedOnHatOff()
+    {
+        PlayerController player = Player(29);
+        ClothingHat hat = Piece<ClothingHat>(HatGuid);
+        ClothesShop shop = ClothesShop(out ClothesShopChangingRoom room, hat, 30);
+        room.RequestEnter(player);
+        Engine.Step(1);
+
+        shop.TryOn(player, hat);
+        shop.Buy(player);
+        Engine.Step(1);
+        Assert.Equal(29, Money(player));
+        Assert.Equal("Not enough money", PromptTitle(player));
+        Assert.False(player.GetPlayerControllerUnlocker().IsClothingUnlocked(hat));
+        Assert.Equal(player, room.GetDriverController());
+
+        room.RequestExit(player);
+        Engine.Step(1);
+        Assert.False(Customize(player).GetClothingHat());
+        Assert.Empty(exceptions);
+    }
+
+    // A booth the player sits in: the interaction with its seat and camera focus, then the booth's own component.
+    static T Booth<T>(string name) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        ActionEnterExitInteract interact = go.AddComponent<ActionEnterExitInteract>();
+        Seat(interact);
+        GameObject focus = new GameObject("CameraFocus");
+        focus.transform.SetParent(go.transform, false);
+        focus.transform.localPosition = new Vector3(0f, 1f, 2f);
+        Set(interact, "cameraFocus", focus.AddComponent<CameraFocusFree>());
+        T booth = go.AddComponent<T>();
+        go.SetActive(true);
+        Engine.Step(1);
+        return booth;
+    }
+
+    // The player wears (and owns) this piece, as saved.
+    static void Wear(PlayerController player, ClothingPiece piece)
+    {
+        player.GetPlayerControllerUnlocker().UnlockClothing(piece);
+        Customize(player).SetClothingPiece(piece.GetClothingSelectionType(), piece);
+        player.ClientUpdateClothes(Customize(player).GetClothesData());
+    }
+
+    [Fact]
+    public void DyeShopRecoloursTheWornHatForItsCostAndTheWardrobeKeepsTheColour()
+    {
+        PlayerController player = Player(50);
+        ClothingHat hat = Piece<ClothingHat>(HatGuid);
+        Wear(player, hat);
+        DyeShop dye = Booth<DyeShop>("DyeShop");
+        dye.GetActionEnterExitInteract().RequestEnter(player);
+        Engine.Step(1);
+
+        dye.SetSelectedClothes(ClothingSelectionType.Hat);
+        dye.SetCurrentClothingColor(Color.red);
+        dye.Buy(player);
+        Engine.Step(1);
+
+        Assert.Equal(30, Money(player));
+        Assert.Equal(Color.red, (Color)player.GetPlayerPersistentData().CurrentClothes.ClothingHat.clothingPrimaryColor);
+        Assert.Equal(Color.red, (Color)player.GetPlayerPersistentData().WardrobeData.WardrobeHats[0].clothingPrimaryColor);
+        Assert.Equal(Color.red, Customize(player).GetClothingHat().GetPrimaryColor());
+        Assert.Null(dye.GetActionEnterExitInteract().GetDriverController());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void DyeShopWithTooLittleMoneyChargesNothingAndLeavingUndoesThePreview()
+    {
+        PlayerController player = Player(19);
+        ClothingHat hat = Piece<ClothingHat>(HatGuid);
+        Wear(player, hat);
+        DyeShop dye = Booth<DyeShop>("DyeShop");
+        dye.GetActionEnterExitInteract().RequestEnter(player);
+        Engine.Step(1);
+
+        dye.SetSelectedClothes(ClothingSelectionType.Hat);
+        dye.SetCurrentClothingColor(Color.red);
+        dye.Buy(player);
+        Engine.Step(1);
+        Assert.Equal(19, Money(player));
+        Assert.Equal(player, dye.GetActionEnterExitInteract().GetDriverController());
+
+        dye.CancelDyeShop(player);
+        Engine.Step(1);
+        Assert.Equal(Color.white, Customize(player).GetClothingHat().GetPrimaryColor());
+        Assert.Equal(Color.white, (Color)player.GetPlayerPersistentData().CurrentClothes.ClothingHat.clothingPrimaryColor);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void WardrobeOffersOnlyUnlockedClothesAndDressesThePlayerInTheOneApplied()
+    {
+        PlayerController player = Player(0);
+        ClothingHat hat = Piece<ClothingHat>(HatGuid);
+        ClothingTop top = Piece<ClothingTop>(TopGuid);
+        player.GetPlayerControllerUnlocker().UnlockClothing(hat);
+        Wardrobe wardrobe = Booth<Wardrobe>("Wardrobe");
+
+        Assert.Equal(new ClothingPiece[] { hat }, wardrobe.GetUnlockClothingPrefabs(player, ClothingSelectionType.Hat));
+        Assert.Empty(wardrobe.GetUnlockClothingPrefabs(player, ClothingSelectionType.Top));
+
+        wardrobe.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
+        Engine.Step(1);
+        wardrobe.TryOn(hat);
+        wardrobe.Apply();
+        Engine.Step(1);
+
+        Assert.Equal(hat.GetGuid(), player.GetPlayerPersistentData().CurrentClothes.ClothingHat.clothingPrefabGUID);
+        Assert.Equal(hat.GetGuid(), Customize(player).GetClothingHat().GetGuid());
+        Assert.Null(wardrobe.GetDriverController());
+        Assert.Empty(exceptions);
+    }
+
+    const string PetGuid = "0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d10";
+
+    // A pet prefab, registered as a network prefab and with the pet manager (as the content manager's pet list is).
+    static Pet PetPrefab(string guid, Sprite lockedHint = null)
+    {
+        GameObject go = Prefab("Pet");
+        Set(go.AddComponent<GUIDComponent>(), "guidString", guid);
+        if (lockedHint)
+            Set(go.AddComponent<PetLocked>(), "lockedHint", lockedHint);
+        Pet pet = go.AddComponent<Pet>();
+        string assetId = pet.GetAssetIdRaw();
+        Engine.AddResource(assetId, go);
+        HawkNetworkManager.DefaultInstance.RegisterPrefabs(new[] { new AssetReference(assetId) });
+        UnitySingleton<PetManager>.Instance.Register(pet);
+        return pet;
+    }
+
+    static PetShop PetShop(Pet pet, int cost)
+    {
+        ShopPetData data = ScriptableObject.CreateInstance<ShopPetData>();
+        Set(data, "petPrefab", pet);
+        Set(data, "cost", cost);
+        GameObject display = Prefab("PetShopDisplay");
+        display.AddComponent<PetShopDisplay>();
+        Engine.AddResource("PetShopDisplay", display);
+        GameObject go = new GameObject("PetShop");
+        go.SetActive(false);
+        Seat(go.AddComponent<ActionEnterExitInteract>());
+        PetShop shop = go.AddComponent<PetShop>();
+        Set(shop, "petShopData", data);
+        Set(shop, "displayPrefab", display.GetComponent<PetShopDisplay>());
+        go.SetActive(true);
+        Engine.Step(1);
+        return shop;
+    }
+
+    [Fact]
+    public void PetShopAdoptsThePetIntoTheChosenSlotAndItComesOutToFollowItsOwner()
+    {
+        PlayerController player = Player(1500);
+        Pet prefab = PetPrefab(PetGuid);
+        PetShop shop = PetShop(prefab, 1000);
+        shop.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
+        Engine.Step(1);
+
+        shop.PurchasePet(player, new PetData { petName = "Rex", petColor = Color.red }, 1);
+        Engine.Step(5);
+
+        Assert.Equal(500, Money(player));
+        PlayerControllerPet owner = player.GetPlayerControllerPet();
+        Assert.Equal(prefab.GetGuid(), owner.GetPetInSlot(1).Value.guid);
+        Assert.Equal("Rex", owner.GetPetInSlot(1).Value.petName);
+        Assert.Equal(1, player.GetPlayerPersistentData().PetData.GetSelectedPetIndex());
+        Pet pet = owner.GetActivePet();
+        Assert.True(pet);
+        Assert.Equal(player, pet.GetPetOwner());
+        Assert.Equal("Rex", pet.GetPetName());
+        Assert.Equal(Color.red, pet.GetColour());
+        Assert.Null(shop.GetComponent<ActionEnterExitInteract>().GetDriverController());
+
+        pet.transform.position = new Vector3(20f, 0f, 0f);
+        Engine.Step(240);
+        Assert.InRange(Vector3.Distance(pet.transform.position, player.GetPlayerCharacter().GetCenterFeetPosition()), 0f, 3.5f);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void PetBedTakesTheOwnersPetOutOfFollowingAndGivesItBack()
+    {
+        PlayerController player = Player(0);
+        Pet prefab = PetPrefab(PetGuid);
+        PlayerControllerPet owner = player.GetPlayerControllerPet();
+        owner.SetPetSlot(0, prefab, new PetData { guid = prefab.GetGuid(), petName = "Rex" });
+        owner.SetActivePet(0);
+        Engine.Step(5);
+        Pet pet = owner.GetActivePet();
+
+        GameObject go = new GameObject("PetBed");
+        go.SetActive(false);
+        go.transform.position = new Vector3(5f, 0f, 5f);
+        PetBedActionInteract bed = go.AddComponent<PetBedActionInteract>();
+        Set(bed, "petSeatTransform", go.transform);
+        go.AddComponent<PetBed>();
+        go.SetActive(true);
+        Engine.Step(1);
+
+        bed.RequestEnter(player);
+        Engine.Step(1);
+        Assert.True(bed.IsPetInBed(player));
+        Assert.False(pet.GetPetMovement().IsPetFollowing());
+        Assert.Equal(new Vector3(5f, 0f, 5f), pet.transform.position);
+        Engine.Step(60);
+        Assert.Equal(new Vector3(5f, 0f, 5f), pet.transform.position);
+
+        bed.RequestEnter(player);
+        Engine.Step(1);
+        Assert.False(bed.IsPetInBed(player));
+        Assert.True(pet.GetPetMovement().IsPetFollowing());
+        Assert.Empty(exceptions);
+    }
+
+    // A prop shop selling one prop (a network prefab) for its cost, spawning it at its spawn point.
+    static PropShop PropShop(int cost, out ShopPropItem item)
+    {
+        GameObject prop = Prefab("Crate");
+        prop.AddComponent<DynamicObject>();
+        Engine.AddResource("Shop/Crate", prop);
+        item = ScriptableObject.CreateInstance<ShopPropItem>();
+        item.cost = cost;
+        item.propTitle = "Crate";
+        item.propPrefab = prop;
+        ShopPropCatalog catalog = ScriptableObject.CreateInstance<ShopPropCatalog>();
+        Set(catalog, "propItems", new[] { item });
+        GameObject go = new GameObject("PropShop");
+        go.SetActive(false);
+        Seat(go.AddComponent<ActionEnterExitInteract>());
+        GameObject spawn = new GameObject("SpawnPoint");
+        spawn.transform.position = new Vector3(3f, 0f, 0f);
+        PropShop shop = go.AddComponent<PropShop>();
+        Set(shop, "propCatalog", catalog);
+        Set(shop, "propSpawnPoint", spawn.transform);
+        go.SetActive(true);
+        Engine.Step(1);
+        return shop;
+    }
+
+    static int Crates() => Array.FindAll(UnityEngine.Object.FindObjectsOfType<DynamicObject>(), x => x.name.StartsWith("Crate")).Length;
+
+    [Fact]
+    public void PropShopCanvasBuysTheSelectedPropWhichSpawnsAtTheShopAndIsPaidFor()
+    {
+        PlayerController player = Player(100);
+        PropShop shop = PropShop(40, out ShopPropItem item);
+        shop.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
+        Engine.Step(1);
+        UIPlayerBasedShopPropCanvas canvas = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedShopPropCanvas>(true);
+        Assert.True(canvas.IsShowing());
+
+        canvas.BuySelected();
+        Engine.Step(2);
+
+        Assert.Equal(60, Money(player));
+        DynamicObject crate = Array.Find(UnityEngine.Object.FindObjectsOfType<DynamicObject>(), x => x.name.StartsWith("Crate"));
+        Assert.True(crate);
+        Assert.Equal(new Vector3(3f, 0f, 0f), crate.transform.position);
+        Assert.False(canvas.IsShowing());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void PropShopCanvasWithTooLittleMoneySpawnsNothing()
+    {
+        PlayerController player = Player(39);
+        PropShop shop = PropShop(40, out ShopPropItem item);
+        shop.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
+        Engine.Step(1);
+        UIPlayerBasedShopPropCanvas canvas = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedShopPropCanvas>(true);
+
+        canvas.BuySelected();
+        Engine.Step(2);
+
+        Assert.Equal(39, Money(player));
+        Assert.Equal(0, Crates());
+        Assert.Equal("Not enough money", PromptTitle(player));
+        Assert.Empty(exceptions);
+    }
+
+    // The bank's deposit trigger and a money bag of this type and value.
+    static Bank Bank(MoneyType accepted, out Collider deposit)
+    {
+        GameObject go = new GameObject("Bank");
+        go.SetActive(false);
+        GameObject trigger = new GameObject("Deposit");
+        trigger.transform.SetParent(go.transform, false);
+        deposit = trigger.AddComponent<BoxCollider>();
+        deposit.isTrigger = true;
+        ColliderTriggerEvent triggerEvent = trigger.AddComponent<ColliderTriggerEvent>();
+        triggerEvent.onTriggerEnter = new ColliderTriggerUnityEvent();
+        triggerEvent.onTriggerExit = new ColliderTriggerUnityEvent();
+        Bank bank = go.AddComponent<Bank>();
+        Set(bank, "moneyDepositEvent", triggerEvent);
+        Set(bank, "acceptedMoneyTypes", accepted);
+        go.SetActive(true);
+        Engine.Step(1);
+        return bank;
+    }
+
+    static MoneyBag Bag(MoneyType type, int money)
+    {
+        GameObject go = new GameObject("MoneyBag");
+        go.SetActive(false);
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<BoxCollider>();
+        MoneyBag bag = go.AddComponent<MoneyBag>();
+        Set(bag, "money", money);
+        Set(bag, "moneyType", type);
+        go.SetActive(true);
+        Engine.Step(1);
+        return bag;
+    }
+
+    [Fact]
+    public void BankPaysTheBagsFirstGrabberAndTakesTheBag()
+    {
+        PlayerController player = Player(10);
+        Bank(MoneyType.MoneyBag | MoneyType.Treasure, out Collider deposit);
+        MoneyBag bag = Bag(MoneyType.MoneyBag, 250);
+        PlayerCharacter character = player.GetPlayerCharacter();
+        bag.GetComponent<GrabStat>().OnPlayerArmGrab(character, character.GetPlayerBody().GetLeftHand());
+
+        Engine.BeginContact(bag.GetComponent<Collider>(), deposit);
+        Engine.Step(2);
+
+        Assert.Equal(260, Money(player));
+        Assert.False(bag);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void BankLeavesABagOfAMoneyTypeItDoesNotTake()
+    {
+        PlayerController player = Player(10);
+        Bank(MoneyType.Treasure, out Collider deposit);
+        MoneyBag bag = Bag(MoneyType.Fish, 250);
+        PlayerCharacter character = player.GetPlayerCharacter();
+        bag.GetComponent<GrabStat>().OnPlayerArmGrab(character, character.GetPlayerBody().GetLeftHand());
+
+        Engine.BeginContact(bag.GetComponent<Collider>(), deposit);
+        Engine.Step(2);
+
+        Assert.Equal(10, Money(player));
+        Assert.True(bag && bag.gameObject.activeSelf);
+        Assert.Empty(exceptions);
+    }
+
+    /// <summary>Writes the slot's files with the save manager and reads them back into a new slot (in a folder of its
+    /// own), as the game saves a world and loads it again.</summary>
+    static SaveSlotInfoData SavedAndLoaded(SaveSlotInfoData slot)
+    {
+        string dataPath = Path.Combine(Path.GetTempPath(), "shop-tests-" + Guid.NewGuid().ToString("N"));
+        string previous = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
+        Environment.SetEnvironmentVariable("GAME_DATA_PATH", dataPath);
+        try
+        {
+            slot.SetSaveSlot(2);
+            slot.Save_Internal();
+            SaveSlotInfoData loaded = new SaveSlotInfoData();
+            loaded.SetSaveSlot(2);
+            loaded.Load_Internal(null);
+            return loaded;
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GAME_DATA_PATH", previous);
+            if (Directory.Exists(dataPath))
+                Directory.Delete(dataPath, true);
+        }
+    }
+
+    [Fact]
+    public void PlayersSaveComesBackFromTheSaveFilesAsItWasWritten()
+    {
+        Guid hat = new Guid(HatGuid), house = new Guid("0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d20"), car = new Guid("0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d30");
+        Guid pet = new Guid(PetGuid), present = new Guid("0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d40");
+        UnityEngine.SceneManagement.Scene scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
+        SavePlayerPersistentData save = new SavePlayerPersistentData();
+        save.PostLoad();
+        ClothingPieceData red = new ClothingPieceData { clothingPrefabGUID = hat, clothingPrimaryColor = Color.red };
+        save.CurrentClothes = new PlayerClothesData { ClothingHat = red };
+        save.WardrobeData.WardrobeHats.Add(red);
+        save.VehiclesData.Vehicles.Add(new VehicleData { VehicleID = car });
+        save.HousesData.AddHouse(scene, house);
+        save.MiscData.money = 4321;
+        save.MiscData.UnlockPresent(present);
+        save.MiscData.SetWobblyStat(WobblyPlayerStat.CandyCanes, 7);
+        save.PetData.UnlockPet(pet);
+        save.PetData.SetPetData(2, new PetData { guid = pet, petName = "Rex", petColor = Color.blue });
+        save.PetData.SetSelectedPetIndex(2);
+        SaveSlotInfoData slot = new SaveSlotInfoData();
+        slot.playerPersistentDatas[1] = save;
+        slot.playerSettingsData[1] = new SavePlayerSettingsData { sensitivity = 0.3f, version = 1 };
+
+        SaveSlotInfoData loaded = SavedAndLoaded(slot);
+
+        SavePlayerPersistentData back = loaded.GetPlayerPersistentData(1);
+        Assert.Equal(red, back.CurrentClothes.ClothingHat);
+        Assert.Equal(new[] { red }, back.WardrobeData.WardrobeHats);
+        Assert.Equal(car, Assert.Single(back.VehiclesData.Vehicles).VehicleID);
+        Assert.True(back.HousesData.ContainsHouse(scene, house));
+        Assert.Equal(4321, back.MiscData.money);
+        Assert.True(back.MiscData.IsPresentUnlocked(present));
+        Assert.Equal(7, back.MiscData.GetWobblyStat(WobblyPlayerStat.CandyCanes));
+        Assert.True(back.PetData.IsUnlocked(pet));
+        Assert.Equal(2, back.PetData.GetSelectedPetIndex());
+        Assert.Equal("Rex", back.PetData.GetSelectedPet().Value.petName);
+        Assert.Equal(0.3f, loaded.GetPlayerSettingsData(1).sensitivity);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void LoadingASaveDropsEntriesWithoutAGuidAndMoneyBelowZero()
+    {
+        UnityEngine.SceneManagement.Scene scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
+        SavePlayerPersistentData save = new SavePlayerPersistentData();
+        save.PostLoad();
+        save.WardrobeData.WardrobeTops.Add(new ClothingPieceData());
+        save.VehiclesData.Vehicles.Add(new VehicleData());
+        save.HousesData.AddHouse(scene, Guid.Empty);
+        save.MiscData.presentsUnlocked.Add(Guid.Empty);
+        save.MiscData.money = -5;
+        Assert.False(save.IsValid());
+
+        save.PostLoad();
+
+        Assert.True(save.IsValid());
+        Assert.Empty(save.WardrobeData.WardrobeTops);
+        Assert.Empty(save.VehiclesData.Vehicles);
+        Assert.Empty(save.HousesData.GetHouses(scene));
+        Assert.Empty(save.MiscData.presentsUnlocked);
+        Assert.Equal(0, save.MiscData.money);
+    }
+
+    [Fact]
+    public void SettingsSavedByAnotherVersionLoadAsTheDefaults()
+    {
+        SaveSlotInfoData slot = new SaveSlotInfoData();
+        slot.playerSettingsData[0] = new SavePlayerSettingsData { sensitivity = 0.3f, Fov = 90, bLookInvertY = true, version = 0 };
+
+        SavePlayerSettingsData settings = SavedAndLoaded(slot).GetPlayerSettingsData(0);
+
+        Assert.Equal(0.8f, settings.sensitivity);
+        Assert.Equal(60, settings.Fov);
+        Assert.False(settings.bLookInvertY);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void NewPlayerFindsTheDefaultClothesInTheWardrobe()
+    {
+        ClothingHat hat = null;
+        PlayerController player = Player(0, () =>
+        {
+            hat = Piece<ClothingHat>(HatGuid);
+            Set(Resources.Load<ClothingScriptableObject>("Game/ScriptableObject/Data/DefaultClothes.asset"), "clothingHats", new[] { hat });
+        });
+
+        Assert.True(player.GetPlayerControllerUnlocker().IsClothingUnlocked(hat));
+        Assert.Single(player.GetPlayerPersistentData().WardrobeData.WardrobeHats);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void LockedPetTakesNoSlotUntilItsRewardUnlocksIt()
+    {
+        PlayerController player = Player(0);
+        Pet prefab = PetPrefab(PetGuid, Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero));
+        PlayerControllerPet owner = player.GetPlayerControllerPet();
+        PetData rex = new PetData { guid = prefab.GetGuid(), petName = "Rex" };
+
+        owner.SetPetSlot(0, prefab, rex);
+        Assert.Equal(Guid.Empty, owner.GetPetInSlot(0).Value.guid);
+
+        RewardPetData reward = ScriptableObject.CreateInstance<RewardPetData>();
+        Set(reward, "pet", prefab);
+        reward.RewardLocal(player);
+        Assert.True(reward.IsRewardAlreadyUnlocked(player));
+        owner.SetPetSlot(0, prefab, rex);
+        Assert.Equal(prefab.GetGuid(), owner.GetPetInSlot(0).Value.guid);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void VehicleShopUnlocksTheVehicleOnceForItsPrice()
+    {
+        PlayerController player = Player(500);
+        GameObject car = Prefab("BumperCar");
+        Set(car.AddComponent<GUIDComponent>(), "guidString", "0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d30");
+        ShopVehicleItem item = new ShopVehicleItem { vehicle = car.AddComponent<PlayerBumperCar>(), price = 300 };
+        Engine.AddResource("Shop/BumperCar", car);
+        GameObject go = new GameObject("VehicleShop");
+        go.SetActive(false);
+        Seat(go.AddComponent<ActionEnterExitInteract>());
+        VehicleShop shop = go.AddComponent<VehicleShop>();
+        go.SetActive(true);
+        Engine.Step(1);
+        PlayerControllerUnlocker unlocker = player.GetPlayerControllerUnlocker();
+
+        shop.Buy(item, player);
+        Assert.Equal(200, Money(player));
+        Assert.True(unlocker.IsVehicleUnlocked(item.vehicle));
+
+        shop.Buy(item, player);
+        Assert.Equal(200, Money(player));
+        Assert.Single(player.GetPlayerPersistentData().VehiclesData.Vehicles);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void ClothesShopBasketCostsEachTriedOnPieceUntilItIsPutBack()
+    {
+        PlayerController player = Player(100);
+        ClothingHat hat = Piece<ClothingHat>(HatGuid);
+        ClothingTop top = Piece<ClothingTop>(TopGuid);
+        ClothesShop shop = ClothesShop(out ClothesShopChangingRoom room, hat, 30, top, 20);
+        room.RequestEnter(player);
+        Engine.Step(1);
+
+        shop.TryOn(player, hat);
+        shop.TryOn(player, top);
+        Assert.Equal(50, shop.GetOverallPrice(player));
+        shop.Discard(ClothingSelectionType.Top, player);
+        Assert.Equal(30, shop.GetOverallPrice(player));
+        shop.Buy(player);
+        Engine.Step(1);
+
+        Assert.Equal(70, Money(player));
+        Assert.True(player.GetPlayerControllerUnlocker().IsClothingUnlocked(hat));
+        Assert.False(player.GetPlayerControllerUnlocker().IsClothingUnlocked(top));
+        Assert.False(Customize(player).GetClothingTop());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void AdoptionScreenAdoptsThePetNamedAndColouredThereIntoTheSlotPicked()
+    {
+        PlayerController player = Player(1500);
+        Pet prefab = PetPrefab(PetGuid);
+        PetShop shop = PetShop(prefab, 1000);
+        shop.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
+        Engine.Step(1);
+        UIPlayerBasedShopPetAdoption adoption = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedShopPetAdoption>(true);
+        Assert.True(adoption.IsShowing());
+        TMPro.TMP_InputField name = adoption.GetComponentInChildren<TMPro.TMP_InputField>();
+        Assert.Equal("Default Name", name.text);
+
+        name.text = "Rex";
+        Array.Find(adoption.GetComponentsInChildren<UnityEngine.UI.Slider>(), x => x.name == "saturationSlider").value = 1f;
+        Array.Find(adoption.GetComponentsInChildren<UnityEngine.UI.Button>(), x => x.name == "Adopt Button").onClick.Invoke();
+        UIPlayerBasedPromptPetSlotPicker picker = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedPromptPetSlotPicker>(true);
+        Assert.True(picker.IsShowing());
+        picker.GetComponentsInChildren<UnityEngine.UI.Button>()[2].onClick.Invoke();
+        Engine.Step(5);
+
+        Assert.Equal(500, Money(player));
+        PetData rex = player.GetPlayerControllerPet().GetPetInSlot(2).Value;
+        Assert.Equal("Rex", rex.petName);
+        Assert.Equal(Color.red, (Color)rex.petColor);
+        Assert.False(adoption.IsShowing());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void AdoptedPetComesOutWithItsNameFilteredAndCutToFifteenLetters()
+    {
+        PlayerController player = Player(1000);
+        Crosstales.BWF.BWFManager.Instance.AddBadWords("Names", "darn");
+        Pet prefab = PetPrefab(PetGuid);
+        PetShop shop = PetShop(prefab, 0);
+        shop.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
+        Engine.Step(1);
+
+        shop.PurchasePet(player, new PetData { petName = "darn Rexington the Third" }, 0);
+        Engine.Step(5);
+
+        Assert.Equal(1000, Money(player));
+        Assert.Equal("**** Rexington ", player.GetPlayerControllerPet().GetActivePet().GetPetName());
+        Assert.Empty(exceptions);
+    }
+
+    static void Press(PlayerController player, string label)
+    {
+        UnityEngine.UI.Button button = Array.Find(player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedPromptBasicPrompt>(true).GetComponentsInChildren<UnityEngine.UI.Button>(),
+            x => x.GetComponentInChildren<UnityEngine.UI.Text>().text == label);
+        button.onClick.Invoke();
+        Engine.Step(1);
+    }
+
+    [Fact]
+    public void PetShopAsksBeforeReplacingThePetInATakenSlot()
+    {
+        PlayerController player = Player(2500);
+        Pet prefab = PetPrefab(PetGuid);
+        PetShop shop = PetShop(prefab, 1000);
+        ActionEnterExitInteract seat = shop.GetComponent<ActionEnterExitInteract>();
+        PlayerControllerPet owner = player.GetPlayerControllerPet();
+        seat.RequestEnter(player);
+        Engine.Step(1);
+        shop.PurchasePet(player, new PetData { petName = "Rex" }, 0);
+        Engine.Step(5);
+        seat.RequestEnter(player);
+        Engine.Step(1);
+
+        shop.PurchasePet(player, new PetData { petName = "Max" }, 0);
+        Engine.Step(5);
+        Assert.Equal("Replace pet", PromptTitle(player));
+        Assert.Equal(1500, Money(player));
+        Assert.Equal("Rex", owner.GetPetInSlot(0).Value.petName);
+
+        Press(player, "Yes");
+        Engine.Step(5);
+        Assert.Equal(500, Money(player));
+        Assert.Equal("Max", owner.GetPetInSlot(0).Value.petName);
+        Assert.Equal("Max", owner.GetActivePet().GetPetName());
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<Pet>());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void SpendingMoreThanTheBalanceLeavesNoMoneyRatherThanDebt()
+    {
+        PlayerControllerEmployment employment = HostPlayer(30).GetPlayerControllerEmployment();
+        List<(int amount, int money)> changes = new List<(int, int)>();
+        employment.onLocalMoneyChanged += (amount, money) => changes.Add((amount, money));
+
+        employment.UpdateMoney(-50);
+
+        Assert.Equal(0, employment.GetLocalMoney());
+        Assert.Equal(new[] { (-50, 0) }, changes);
+    }
+
+    [Fact]
+    public void PetGoesToTheBedInItsOwnersHouseAndLeavesItWhenTheHouseIsSold()
+    {
+        PlayerController player = Player(1000);
+        Pet prefab = PetPrefab(PetGuid);
+        PlayerControllerPet owner = player.GetPlayerControllerPet();
+        owner.SetPetSlot(0, prefab, new PetData { guid = prefab.GetGuid(), petName = "Rex" });
+        owner.SetActivePet(0);
+        GameObject go = new GameObject("House");
+        go.SetActive(false);
+        Set(go.AddComponent<GUIDComponent>(), "guidString", "0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d20");
+        BuyableHouse house = go.AddComponent<BuyableHouse>();
+        GameObject bedObject = new GameObject("PetBed");
+        bedObject.transform.SetParent(go.transform, false);
+        bedObject.transform.localPosition = new Vector3(5f, 0f, 5f);
+        PetBedActionInteract bed = bedObject.AddComponent<PetBedActionInteract>();
+        Set(bed, "petSeatTransform", bedObject.transform);
+        bedObject.AddComponent<PetBed>();
+        go.SetActive(true);
+        Engine.Step(5);
+        house.Buy(player);
+        Pet pet = owner.GetActivePet();
+
+        owner.SetActivePetInBed();
+        Engine.Step(60);
+        Assert.True(bed.IsPetInBed(pet));
+        Assert.False(pet.GetPetMovement().IsPetFollowing());
+
+        house.Sell(player);
+        Engine.Step(1);
+        Assert.False(bed.IsPetInBed(pet));
+        Assert.True(pet.GetPetMovement().IsPetFollowing());
+        Assert.Empty(exceptions);
+    }
+}
