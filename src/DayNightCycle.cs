@@ -854,6 +854,8 @@ public class DayNightCycle : HawkNetworkBehaviour
             if (newTime >= 270 || newTime < timeOfDay)
             {
                 ServerTriggerNextDay();
+                // Counted here, so Update does not count it again on finding the time past 270.
+                bNextDaySent = true;
             }
         }
 
