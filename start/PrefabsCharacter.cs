@@ -30,6 +30,7 @@ public static partial class Prefabs
 
         // The ragdoll: the hips hold the body; hands end the arms and feet the legs.
         GameObject hips = Part(go.transform, "Hips", new Vector3(0f, 1f, 0f), animHips);
+        hips.GetComponent<RagdollPart>().Set("bParent", true);
         GameObject chest = Part(hips.transform, "Chest", new Vector3(0f, 0.3f, 0f), animChest);
         GameObject head = Part(chest.transform, "Head", new Vector3(0f, 0.4f, 0f), animHead);
         GameObject leftUpperArm = Part(chest.transform, "LeftUpperArm", new Vector3(-0.25f, 0.2f, 0f), animArms[0]);

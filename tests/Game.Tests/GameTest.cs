@@ -18,6 +18,9 @@ public abstract class GameTest : IDisposable
     {
         Engine.Reset();
         Application.logMessageReceived += OnLog;
+        // The platform instance marks the application as quitting when it is destroyed (in the game only at quit);
+        // the engine's reset destroys it, so a new process's flag is put back for the next one to be made.
+        typeof(PlatformInstance).GetField("bApplicationQuitting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
     }
 
     public virtual void Dispose()
@@ -32,19 +35,7 @@ public abstract class GameTest : IDisposable
     }
 
     /// <summary>Sets a field declared on the object's type or one of its bases, as the inspector would.</summary>
-    public static void Set(object target, string field, object value)
-    {
-        for (Type type = target.GetType(); type != null; type = type.BaseType)
-        {
-            FieldInfo info = type.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
-            if (info != null)
-            {
-                info.SetValue(target, value);
-                return;
-            }
-        }
-        throw new MissingFieldException(target.GetType().Name, field);
-    }
+    public static void Set(object target, string field, object value) => target.Set(field, value);
 
     /// <summary>Reads a field declared on the object's type or one of its bases.</summary>
     public static T Get<T>(object target, string field)

@@ -13,13 +13,6 @@ public class InputTests : GameTest
 {
     private readonly List<string> errors = new List<string>();
 
-    public InputTests()
-    {
-        // The platform instance marks the application as quitting when it is destroyed (in the game only at quit);
-        // Engine.Reset destroys it, so the flag is cleared for the next one to be made.
-        typeof(PlatformInstance).GetField("bApplicationQuitting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-    }
-
     private void OnLog(string condition, string stackTrace, LogType type)
     {
         if (type == LogType.Error)

@@ -23,7 +23,6 @@ public class StartTests : GameTest
     {
         Environment.SetEnvironmentVariable("GAME_DATA_PATH", dataPath);
         // A fresh process: the flags the game's own teardown (or an earlier boot) left set.
-        SetStatic(typeof(PlatformInstance), "bApplicationQuitting", false);
         SetStatic(typeof(UIMainMenu), "bEarlyAccessShown", false);
         Program.Boot();
         Engine.Step(60);
@@ -109,7 +108,7 @@ public class StartTests : GameTest
         PlayerController player = UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController();
         Assert.IsType<FreemodePlayerController>(player);
         Assert.True(player.GetPlayerCharacter());
-        Assert.Equal(new Vector3(0f, 1f, 0f), player.GetPlayerCharacter().GetPlayerPosition());
+        Assert.Equal(new Vector3(0f, 1f, 0f), player.GetPlayerCharacter().GetCenterFeetPosition());
         Assert.Empty(exceptions);
     }
 

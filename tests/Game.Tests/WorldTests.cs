@@ -19,12 +19,6 @@ public class WorldTests : GameTest
     const string PresentA = "0a4c1f52-7d1e-4b8a-9f61-2c3d4e5f6c01", PresentB = "0a4c1f52-7d1e-4b8a-9f61-2c3d4e5f6c02";
     const string Artifact = "0a4c1f52-7d1e-4b8a-9f61-2c3d4e5f6d01";
 
-    public WorldTests()
-    {
-        // A fresh process: the platform instance an earlier test destroyed left its quitting flag set.
-        typeof(PlatformInstance).GetField("bApplicationQuitting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-    }
-
     /// <summary>
     /// The host with an empty mission save, as a new world starts. The world's managers are scene objects that wake
     /// after the save is loaded, so those the player's set-up looked up early are taken away.
@@ -426,15 +420,13 @@ public class WorldTests : GameTest
     }
 
     /// <summary>
-    /// The host's player character (the start's prefab), standing at the position. Its hips are the ragdoll's root,
-    /// which moves with the player rather than snapping back to its pose (the start's prefab leaves that unmarked).
+    /// The host's player character (the start's prefab), standing at the position.
     /// </summary>
     static PlayerCharacter Character(PlayerController player, Vector3 position)
     {
         PlayerCharacter character = null;
         player.ServerSpawnPlayerCharacter(x => character = x);
         Engine.Step(2);
-        Set(character.GetPlayerBody().GetComponent<RagdollPart>(), "bParent", true);
         player.SetPosition(position);
         return character;
     }
