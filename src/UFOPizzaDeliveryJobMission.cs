@@ -67,6 +67,9 @@ public class UFOPizzaDeliveryJobMission : PizzaDeliveryJobMission
     {
         // Set before the trigger so PauseAnimation cannot stop the exit animation.
         bJobFinished = true;
+        // Turned off as the base teardown does, so the finished job is not failed again ("No
+        // Players") on every frame while the UFO flies off.
+        enabled = false;
 
         if (ufoAnimator)
         {

@@ -141,7 +141,7 @@ public static partial class Prefabs
         gamemode.Set("uIFreemode", ChildCanvas<UIPlayerBasedFreemodeCanvas>(gamemode.transform, "Freemode-Canvas"));
         go.AddComponent<PlayerBasedUI>()
             .Set("gameplayCanvas", ChildCanvas<UIPlayerBasedGameplayCanvas>(root, "Gameplay-Canvas"))
-            .Set("jobCanvas", ChildCanvas<UIPlayerBasedJobCanvas>(root, "Job-Canvas"))
+            .Set("jobCanvas", JobCanvas(root))
             .Set("gamemodeCanvas", gamemode)
             .Set("developerCanvas", ChildCanvas<UIPlayerBasedDeveloperCanvas>(root, "Developer-Canvas"))
             .Set("promptCanvas", ChildCanvas<UIPlayerBasedPromptCanvas>(root, "Prompt-Canvas"))
@@ -150,6 +150,20 @@ public static partial class Prefabs
             .Set("effectsCanvas", ChildCanvas<UIPlayerBasedEffectsCanvas>(root, "Effects-Canvas"))
             .Set("mapCanvas", ChildCanvas<UIPlayerBasedMapCanvas>(root, "Map-Canvas"));
         return go;
+    }
+
+    /// <summary>The job canvas: the job offer sheet (one plain sheet, the one the game falls back on for every job)
+    /// with its accept and decline buttons, and the quit-job dialog with its yes and no buttons.</summary>
+    static UIPlayerBasedJobCanvas JobCanvas(Transform parent)
+    {
+        UIPlayerBasedJobCanvas canvas = ChildCanvas<UIPlayerBasedJobCanvas>(parent, "Job-Canvas");
+        UIJobInfo info = Ui.Child<UIJobInfo>(canvas.transform, "JobInfo");
+        UIJobInfoElement sheet = Ui.Child<UIJobInfoElement>(info.transform, "JobSheet");
+        sheet.Set("jobBackground", sheet.gameObject.AddComponent<Image>())
+            .Set("acceptJobButton", Ui.Button(sheet.transform, "Accept")).Set("declineJobButton", Ui.Button(sheet.transform, "Decline"));
+        UIJobRequestQuit quit = Ui.Child<UIJobRequestQuit>(canvas.transform, "JobRequestQuit");
+        quit.Set("yesButton", Ui.Button(quit.transform, "Yes")).Set("noButton", Ui.Button(quit.transform, "No"));
+        return canvas.Set("uIJobInfo", info.Set("prototypeJobInfo", sheet)).Set("uIJobRequestQuit", quit);
     }
 
     /// <summary>A canvas under parent: Canvas, CanvasGroup and the game's canvas component.</summary>

@@ -25,8 +25,9 @@ public static class Ui
     public static Button Button(Transform parent, string label, UnityAction onClick = null)
     {
         GameObject go = Child(parent, label + " Button");
-        go.AddComponent<Image>();
         Button button = go.AddComponent<Button>();
+        // The button's look is its image, as the editor wires a new button.
+        button.targetGraphic = go.AddComponent<Image>();
         Child<Text>(go.transform, "Text").text = label;
         if (onClick != null)
             button.onClick.AddListener(onClick);

@@ -1,5 +1,7 @@
 // Stand-in for UnityEngine.Physics, RaycastHit and QueryTriggerInteraction (the engine is not here): there is no
-// physics scene, so every query finds nothing (false, 0 or an empty array); settings and ignored pairs are kept.
+// physics scene, so casts and checks find nothing (false, 0 or an empty array); the sphere overlaps find the enabled
+// colliders of active objects on the mask's layers whose shape (Collider.ClosestPoint) reaches into the sphere, triggers
+// too unless the query ignores them (Unity's queriesHitTriggers is on by default); settings and ignored pairs are kept.
 using System;
 using System.Collections.Generic;
 
@@ -63,12 +65,33 @@ namespace UnityEngine
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return new Collider[0];
+            return Overlapping(position, radius, layerMask, queryTriggerInteraction).ToArray();
         }
 
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return 0;
+            List<Collider> found = Overlapping(position, radius, layerMask, queryTriggerInteraction);
+            int count = Math.Min(found.Count, results.Length);
+            found.CopyTo(0, results, 0, count);
+            return count;
+        }
+
+        private static List<Collider> Overlapping(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            List<Collider> found = new List<Collider>();
+            foreach (Collider collider in Object.FindObjectsOfType<Collider>())
+            {
+                if (!collider.enabled || (layerMask & (1 << collider.gameObject.layer)) == 0
+                    || (collider.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore))
+                {
+                    continue;
+                }
+                if ((collider.ClosestPoint(position) - position).sqrMagnitude <= radius * radius)
+                {
+                    found.Add(collider);
+                }
+            }
+            return found;
         }
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
