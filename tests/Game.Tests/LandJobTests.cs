@@ -115,15 +115,25 @@ public class LandJobTests : GameTest
         return prefab;
     }
 
-    // The harvesting job with its crops and the delivery trigger, and the farm system that offers it.
-    private FarmHarvestingJobMission HarvestingJob(PlayerController player, int crops, List<HawkNetworkBehaviour> harvested)
+    // The harvesting job's field of crops (instances of one crop prefab) and the delivery trigger, in the farm system.
+    private static FarmHarvestingJobDispensor HarvestingDispensor(int crops)
     {
         FarmField();
+        GameObject cropPrefab = new GameObject("Crop");
+        cropPrefab.SetActive(false);
+        cropPrefab.AddComponent<BoxCollider>();
+        FarmCrop cropAsset = cropPrefab.AddComponent<FarmCrop>();
+        Set(cropAsset, "harvestVersionPrefab", BodyPrefab("HarvestedCrop"));
+        Engine.AddResource("Crop", cropPrefab);
+        cropPrefab.SetActive(true);
+
         GameObject prefab = new GameObject("FarmHarvestingJob");
         prefab.SetActive(false);
-        GameObject cropPrefab = BodyPrefab("HarvestedCrop");
         for (int i = 0; i < crops; i++)
-            Set(Child<FarmCrop>(prefab, "Crop" + i), "harvestVersionPrefab", cropPrefab);
+        {
+            GameObject crop = Object.Instantiate(cropPrefab, prefab.transform);
+            crop.transform.position = new Vector3(i, 0f, 0f);
+        }
         prefab.AddComponent<JobMissionObjective>();
         FarmHarvestingJobMission mission = prefab.AddComponent<FarmHarvestingJobMission>();
         Set(mission, "farmGuid", FarmGuid);
@@ -134,7 +144,12 @@ public class LandJobTests : GameTest
         FarmHarvestingJobDispensor dispensor = Add<FarmHarvestingJobDispensor>("HarvestingDispensor", ("jobMissionPrefabs", new[] { mission }));
         Add<FarmJobSystem>("FarmJobSystem", ("jobDispensors", new List<JobDispensorBehaviour> { dispensor }));
         Engine.Step(2);
+        return dispensor;
+    }
 
+    private static FarmHarvestingJobMission HarvestingJob(PlayerController player, int crops, List<HawkNetworkBehaviour> harvested)
+    {
+        FarmHarvestingJobDispensor dispensor = HarvestingDispensor(crops);
         FarmHarvestingJobMission job = null;
         dispensor.StartJob(player, x => job = (FarmHarvestingJobMission)x);
         Engine.Step(2);
@@ -147,30 +162,6 @@ public class LandJobTests : GameTest
     {
         Engine.BeginContact(trigger.GetComponent<Collider>(), body.GetComponent<Collider>());
         Engine.Step(1);
-    }
-
-    [Fact]
-    public void HarvestedCropsDeliveredToTheTriggerCompleteTheHarvestingJobAndPayPerCrop()
-    {
-        PlayerController player = PlayerOnFoot();
-        List<HawkNetworkBehaviour> harvested = new List<HawkNetworkBehaviour>();
-        FarmHarvestingJobMission job = HarvestingJob(player, 3, harvested);
-        ColliderTriggerEvent delivery = job.GetComponentInChildren<ColliderTriggerEvent>();
-        Transform harvester = new GameObject("HarvesterSpawnPoint").transform;
-
-        foreach (FarmCrop crop in job.GetComponentsInChildren<FarmCrop>())
-            crop.Harvest(harvester);
-        Engine.Step(1);
-        Assert.Equal(3, harvested.Count);
-        Assert.Empty(job.GetComponentsInChildren<FarmCrop>());
-
-        foreach (HawkNetworkBehaviour crop in harvested)
-            Enter(delivery, crop);
-        Engine.Step(2);
-
-        Assert.False(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
-        Assert.Equal(new[] { 21 }, MoneyBagsPaid());
-        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
     }
 
     [Fact]
@@ -273,12 +264,8 @@ public class LandJobTests : GameTest
         return ore;
     }
 
-    [Fact]
-    public void OreCrushedByTheRockMachineIsPaidToTheMinersWhenTheirTimeIsUp()
+    private static void MinerOnTheJob(PlayerController player)
     {
-        PlayerController player = PlayerOnFoot();
-        RockMachine machine = RockMachineInMine();
-        ColliderTriggerEvent crusher = machine.GetComponentInChildren<ColliderTriggerEvent>();
         MinerJobMission mission = MissionPrefab<MinerJobMission>("MinerJob", ("rockMachineGUIDStr", RockMachineGuid),
             ("ironDoorsGUIDStr", Guid.Empty.ToString()), ("secretTempleRoomGUIDStr", Guid.Empty.ToString()));
         Set(mission.gameObject.AddComponent<JobMissionTimer>(), "jobTimerInSeconds", 5UL);
@@ -286,6 +273,15 @@ public class LandJobTests : GameTest
         Engine.Step(1);
         dispensor.StartJob(player, null);
         Engine.Step(1);
+    }
+
+    [Fact]
+    public void OreCrushedByTheRockMachineIsPaidToTheMinersWhenTheirTimeIsUp()
+    {
+        PlayerController player = PlayerOnFoot();
+        RockMachine machine = RockMachineInMine();
+        ColliderTriggerEvent crusher = machine.GetComponentInChildren<ColliderTriggerEvent>();
+        MinerOnTheJob(player);
 
         Enter(crusher, Ore(MineOreType.Gold, 250));
         CartLeaves(machine, RockMachineAnimation_State.ToProcessing);
@@ -317,6 +313,7 @@ public class LandJobTests : GameTest
         LumberMillSaw saw = go.AddComponent<LumberMillSaw>();
         Set(saw, "treePlacementTrigger", TriggerIn(go, "TreePlacement"));
         Set(saw, "mainAnimator", go.GetComponent<Animator>());
+        Set(saw, "sawAnimator", Child<Animator>(go, "Saws"));
         Set(saw, "planksDynamicPrefab", BodyPrefab("Planks"));
         Set(saw, "planksSpawnPointTransform", Child<Transform>(go, "PlanksSpawn"));
         Set(saw, "planksSecondSpawnPointTransform", Child<Transform>(go, "PlanksSpawn2"));
@@ -406,6 +403,379 @@ public class LandJobTests : GameTest
 
         Assert.False(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
         Assert.Equal(new[] { 12 }, MoneyBagsPaid());
+        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+    }
+
+    private const string FishGuid = "3d6f1c2a8b4e4a7d9c105e2f3a4b6c05";
+
+    // A fishing area holding one fish (a money bag of the Fish kind), and the fishing system that knows it.
+    private static FishAreaScriptableObject Lake(int fishWorth)
+    {
+        GameObject fish = BodyPrefab("Trout");
+        fish.SetActive(false);
+        MoneyBag bag = fish.AddComponent<MoneyBag>();
+        Set(bag, "money", fishWorth);
+        bag.SetMoneyType(MoneyType.Fish);
+        fish.SetActive(true);
+        Engine.AddResource(FishGuid, fish);
+        FishCatchableScriptableObject trout = ScriptableObject.CreateInstance<FishCatchableScriptableObject>();
+        Set(trout, "prefabDynamic", new UnityEngine.AddressableAssets.AssetReference(FishGuid));
+        Set(trout, "rarity", FishCatchableRarity.Common);
+        FishAreaScriptableObject lake = ScriptableObject.CreateInstance<FishAreaScriptableObject>();
+        Set(lake, "uniqueid", 5u);
+        Set(lake, "fishCatchables", new[] { trout });
+        Add<FishingSystem>("FishingSystem", ("defaultFishArea", lake), ("fishAreas", new FishAreaScriptableObject[0]),
+            ("textureSize", 4), ("bakedTexture", new Texture2D(4, 4)));
+        return lake;
+    }
+
+    // A rod on the shore that the player takes hold of.
+    private static FishingRod RodHeldBy(PlayerController player)
+    {
+        GameObject go = new GameObject("FishingRod");
+        go.SetActive(false);
+        FishingRod rod = go.AddComponent<FishingRod>();
+        ActionEnterExitInteract action = go.AddComponent<ActionEnterExitInteract>();
+        VehicleSeatAllocation seats = new VehicleSeatAllocation();
+        Set(seats, "playerSeats", new[] { Child<PlayerSeat>(go, "Seat") });
+        Set(action, "seatAllocation", seats);
+        Set(rod, "actionInteract", action);
+        Set(rod, "spawnCatchableTransform", Child<Transform>(go, "CatchSpawn"));
+        go.SetActive(true);
+        Engine.Step(1);
+        action.RequestEnter(player);
+        Engine.Step(1);
+        return rod;
+    }
+
+    // The driver's client reports the fish it reeled in (area id, catchable index), as the rod sends it.
+    private static void ReelIn(FishingRod rod, FishAreaScriptableObject area)
+    {
+        byte rpc = (byte)typeof(FishingRod).GetField("RPC_SERVER_CAUGHT_FISH", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rod);
+        rod.networkObject.SendRPC(rpc, RPCRecievers.Host, area.GetUniqueID(), (sbyte)0);
+        Engine.Step(1);
+    }
+
+    [Fact]
+    public void FishCaughtOnTheJobAndSoldAtTheFishBankPayTheBaseMoneyPlusTheirWorth()
+    {
+        PlayerController player = PlayerOnFoot();
+        player.gameObject.SetActive(false);
+        Set(player, "controllerInteractor", player.gameObject.AddComponent<PlayerControllerInteractor>());
+        player.gameObject.SetActive(true);
+        FishAreaScriptableObject lake = Lake(30);
+        GameObject penObject = new GameObject("FishPen");
+        penObject.SetActive(false);
+        Set(penObject.AddComponent<FishPen>(), "fishParents", new[] { new FishPenFish { parent = Child<Transform>(penObject, "Slot") } });
+        FishBank bank = Child<FishBank>(penObject, "FishBank");
+        Set(bank, "moneyDepositEvent", TriggerIn(bank.gameObject, "Deposit"));
+        Set(bank, "acceptedMoneyTypes", MoneyType.Fish);
+        penObject.SetActive(true);
+
+        JobMission mission = MissionPrefab<FishingJobMission>("FishingJob", ("fishToCatchCount", 2), ("baseMoney", 20));
+        Set(mission, "fishAreaMinimapIcon", Child<MinimapIcon>(mission.gameObject, "FishingArea"));
+        GenericJobDispensor dispensor = Add<GenericJobDispensor>("FishingDispensor", ("jobMissionPrefabs", new[] { mission }));
+        Engine.Step(1);
+        dispensor.StartJob(player, null);
+        Engine.Step(1);
+
+        List<MoneyBag> fish = new List<MoneyBag>();
+        FishingRod rod = RodHeldBy(player);
+        rod.onServerFishCaught += (p, f) => fish.Add(f.GetComponent<MoneyBag>());
+        ReelIn(rod, lake);
+        Assert.False(rod.GetComponent<ActionEnterExitInteract>().GetDriverController());
+        rod.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
+        ReelIn(rod, lake);
+        Assert.Equal(2, fish.Count);
+        Assert.All(fish, x => Assert.Equal(0, x.GetMoney()));
+
+        foreach (MoneyBag caught in fish)
+        {
+            caught.GetComponent<DynamicObject>().SetLastGrabber(player);
+            Enter(bank.GetMoneyDepositTrigger(), caught);
+        }
+        Engine.Step(2);
+
+        Assert.False(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+        Assert.Equal(new[] { 80 }, MoneyBagsPaid());
+        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+    }
+
+    [Fact]
+    public void ACastLineBitesNoSoonerThanThreeSecondsAfterTheCastOrAMissAndABiteNotStruckWithinThreeSecondsIsMissed()
+    {
+        UnityEngine.Random.InitState(11);
+        FishAreaScriptableObject lake = Lake(30);
+        List<float> bites = new List<float>(), misses = new List<float>();
+        FishCatchableScriptableObject bitten = null;
+        object line = new object();
+        float cast = Time.time;
+
+        FishingSystem.Instance.StartAwaitCatchable(line, Vector3.zero, (area, fish) => { bites.Add(Time.time); bitten = fish; }, () => misses.Add(Time.time));
+        Engine.Step(60 * 30);
+        FishingSystem.Instance.StopAwaitCatchable(line);
+        Engine.Step(60 * 30);
+
+        Assert.Same(lake.GetAllCatchables()[0], bitten);
+        Assert.True(bites.Count >= 2);
+        Assert.Equal(bites.Count, misses.Count + (bites.Count > misses.Count ? 1 : 0));
+        for (int i = 0; i < bites.Count; i++)
+        {
+            Assert.True(bites[i] - (i == 0 ? cast : misses[i - 1]) >= 3f);
+            if (i < misses.Count)
+                Assert.InRange(misses[i] - bites[i], 3f, 3.02f);
+        }
+        Assert.True(bites.Concat(misses).Max() < cast + 30.1f);
+    }
+
+    [Fact]
+    public void ARarityPassedWithNoFishInTheAreaFallsThroughToTheNextAndAllRollsFailedGiveNothing()
+    {
+        UnityEngine.Random.InitState(5);
+        FishCatchableScriptableObject Fish(FishCatchableRarity rarity)
+        {
+            FishCatchableScriptableObject fish = ScriptableObject.CreateInstance<FishCatchableScriptableObject>();
+            Set(fish, "rarity", rarity);
+            return fish;
+        }
+        FishCatchableScriptableObject boot = Fish(FishCatchableRarity.Junk), crab = Fish(FishCatchableRarity.Rare);
+        FishAreaScriptableObject pond = ScriptableObject.CreateInstance<FishAreaScriptableObject>();
+        Set(pond, "fishCatchables", new[] { crab, null, boot });
+
+        FishCatchableScriptableObject[] catches = Enumerable.Range(0, 3000).Select(_ => pond.GetRandomFishCatchable()).ToArray();
+
+        // Junk passes three times in ten; the rest fall through Common and Uncommon (none here) to Rare.
+        Assert.InRange(catches.Count(x => x == boot), 840, 960);
+        Assert.InRange(catches.Count(x => x == crab), 570, 690);
+        Assert.InRange(catches.Count(x => x == null), 1410, 1530);
+    }
+
+    // A harvester: its arm counts the cuts and its blade, once the machine is on, cuts what it touches.
+    private static PlayerVehicleHarvester Harvester()
+    {
+        GameObject go = new GameObject("Harvester");
+        go.SetActive(false);
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<PlayerVehicleRoadMovement>();
+        go.AddComponent<PlayerVehicleRoad>();
+        HarvesterArm arm = Child<HarvesterArm>(go, "Arm");
+        Set(arm, "spawnPoint", Child<Transform>(arm.gameObject, "CropSpawn"));
+        Set(arm, "progressBar", Child<Transform>(arm.gameObject, "ProgressBar"));
+        PlayerVehicleHarvester harvester = go.AddComponent<PlayerVehicleHarvester>();
+        Set(harvester, "harvesterArm", arm);
+        Set(harvester, "harvesterJoint", arm.GetComponent<HingeJoint>());
+        ColliderTriggerEvent blade = TriggerIn(go, "Blade");
+        blade.gameObject.AddComponent<Rigidbody>();
+        Set(harvester, "harvesterBladeCollider", blade);
+        go.SetActive(true);
+        Engine.Step(1);
+        harvester.SetHavesterMachineOn(true);
+        Engine.Step(1);
+        return harvester;
+    }
+
+    [Fact]
+    public void HarvesterBladeCutsTheCropsAndEveryFourthPopsOutACropWhoseDeliveryCompletesTheHarvestingJob()
+    {
+        PlayerController player = PlayerOnFoot();
+        List<HawkNetworkBehaviour> harvested = new List<HawkNetworkBehaviour>();
+        FarmHarvestingJobMission job = HarvestingJob(player, 5, harvested);
+        PlayerVehicleHarvester harvester = Harvester();
+        Transform bar = harvester.transform.Find("Arm/ProgressBar");
+
+        ColliderTriggerEvent blade = harvester.GetComponentInChildren<ColliderTriggerEvent>();
+        FarmCrop[] crops = job.GetComponentsInChildren<FarmCrop>();
+        for (int i = 0; i < 3; i++)
+            Enter(blade, crops[i]);
+        Engine.Step(30);
+        Assert.Equal(0.75f, bar.localScale.z, 3);
+        Assert.Equal(3, harvested.Count);
+        Assert.DoesNotContain(harvested, x => x);
+
+        Enter(blade, crops[3]);
+        Enter(blade, crops[4]);
+        Engine.Step(90);
+        HawkNetworkBehaviour popped = Assert.Single(harvested, x => x);
+        Assert.Same(harvested[3], popped);
+        Assert.Equal(harvester.transform.Find("Arm/CropSpawn").position, popped.transform.position);
+        Assert.Equal(0.25f, bar.localScale.z, 3);
+
+        Enter(job.GetComponentInChildren<ColliderTriggerEvent>(), popped);
+        Engine.Step(2);
+        Assert.False(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+        Assert.Equal(new[] { 7 }, MoneyBagsPaid());
+        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+    }
+
+    [Fact]
+    public void MillSawSwitchedOffWhileSawingFinishesTheTreeWithoutPlanksAndTakesNoTreeMeanwhile()
+    {
+        HawkNetworkManager.DefaultInstance.HostServer(4);
+        LumberMillSaw saw = MillSaw();
+        ColliderTriggerEvent placement = saw.GetComponentInChildren<ColliderTriggerEvent>();
+        List<HawkNetworkBehaviour> planks = new List<HawkNetworkBehaviour>();
+        saw.onPlankSpawned += planks.Add;
+        GameObject treePrefab = BodyPrefab("LumberTreeDynamic");
+        treePrefab.AddComponent<LumberTreeCut>();
+        HawkNetworkBehaviour Tree()
+        {
+            HawkNetworkBehaviour tree = null;
+            NetworkPrefab.SpawnNetworkPrefab(treePrefab, x => tree = x);
+            return tree;
+        }
+        Engine.Step(1);
+
+        HawkNetworkBehaviour early = Tree();
+        Enter(placement, early);
+        Assert.True(early);
+        saw.SetOn(true);
+        HawkNetworkBehaviour first = Tree(), second = Tree();
+        Enter(placement, first);
+        Enter(placement, second);
+        Assert.False(first);
+        Assert.True(second);
+
+        Animator saws = saw.transform.Find("Saws").GetComponent<Animator>();
+        saw.SetOn(false);
+        Assert.True(saws.GetBool("bOn"));
+        SawTree(saw);
+        Assert.False(saws.GetBool("bOn"));
+        Engine.Step(10);
+        Enter(placement, second);
+        Assert.True(second);
+        Assert.Empty(planks);
+        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+    }
+
+    // An ore rock in the mine, breaking into pieces of the given prefabs.
+    private static MineBreakableOre Rock(Vector3 position, MineOre small, MineOre mid, MineOre large)
+    {
+        MineBreakableOre rock = Add<MineBreakableOre>("OreRock", ("orePrefab_Small", small), ("orePrefab_Mid", mid), ("orePrefab_Large", large));
+        rock.gameObject.AddComponent<BoxCollider>();
+        rock.transform.position = position;
+        Engine.Step(1);
+        return rock;
+    }
+
+    private static MineOre OrePrefab(string name)
+    {
+        GameObject prefab = BodyPrefab(name);
+        prefab.SetActive(false);
+        MineOre ore = prefab.AddComponent<MineOre>();
+        Set(ore, "mineOreData", new MineOreData { mineOreType = MineOreType.Gold });
+        prefab.SetActive(true);
+        return ore;
+    }
+
+    [Fact]
+    public void OreRockBreaksOnTheThirdPickaxeBlowHalfASecondApartOrInABlastWithinFourUnits()
+    {
+        HawkNetworkManager.DefaultInstance.HostServer(4);
+        MineOre small = OrePrefab("SmallOre"), mid = OrePrefab("MidOre"), large = OrePrefab("LargeOre");
+        GameObject pickaxe = BodyPrefab("Pickaxe");
+        pickaxe.AddComponent<HandTool>();
+        HandTool tool = null;
+        NetworkPrefab.SpawnNetworkPrefab(pickaxe, x => tool = x.GetComponent<HandTool>());
+        int Pieces() => Object.FindObjectsOfType<MineOre>().Count(x => x.GetComponent<DynamicObject>().networkObject != null);
+        MineBreakableOre mined = Rock(Vector3.zero, small, mid, large);
+
+        Hit(tool, mined, 2);
+        Engine.BeginContact(tool.GetComponent<Collider>(), mined.GetComponent<Collider>());
+        Engine.Step(1);
+        Assert.True(mined.gameObject.activeSelf);
+        Hit(tool, mined, 1);
+        Assert.False(mined.gameObject.activeSelf);
+        Assert.InRange(Pieces(), 1, 3);
+
+        MineBreakableOre far = Rock(new Vector3(20f, 0f, 0f), small, mid, large), near = Rock(new Vector3(-20f, 0f, 0f), small, mid, large);
+        int before = Pieces();
+        ExplodeData blast = new ExplodeData { position = new Vector3(-16.5f, 0f, 0f), force = 10f, radius = 10f };
+        far.Explode(blast);
+        near.Explode(blast);
+        Engine.Step(1);
+        Assert.True(far.gameObject.activeSelf);
+        Assert.False(near.gameObject.activeSelf);
+        Assert.InRange(Pieces() - before, 1, 3);
+        Engine.Step(70);
+        Assert.False(near);
+        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+    }
+
+    [Fact]
+    public void MinersTimeRunsOutUnpaidWhenTheCartBroughtOutNoOre()
+    {
+        PlayerController player = PlayerOnFoot();
+        RockMachine machine = RockMachineInMine();
+        MinerOnTheJob(player);
+
+        Enter(machine.GetComponentInChildren<ColliderTriggerEvent>(), Ore(MineOreType.Gold, 250));
+        CartLeaves(machine, RockMachineAnimation_State.ToProcessing);
+        Engine.Step(300);
+
+        Assert.False(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+        Assert.Empty(MoneyBagsPaid());
+    }
+
+    [Fact]
+    public void CowIsFlungOnlyByAHitOfAHundredMomentumFromABodyMovingAtOneMetreASecondOrMore()
+    {
+        HawkNetworkManager.DefaultInstance.HostServer(4);
+        Cow cow = Add<Cow>("Cow", ("dynamicCowPrefab", BodyPrefab("DynamicCow")));
+        cow.gameObject.AddComponent<BoxCollider>();
+        Engine.Step(1);
+        void HitBy(float mass, Vector3 velocity)
+        {
+            Rigidbody body = new GameObject("Body").AddComponent<Rigidbody>();
+            body.gameObject.AddComponent<BoxCollider>();
+            body.mass = mass;
+            body.velocity = velocity;
+            Engine.BeginContact(body.GetComponent<Collider>(), cow.GetComponent<Collider>());
+            Engine.Step(1);
+        }
+
+        HitBy(1000f, new Vector3(0.5f, 0f, 0f));
+        HitBy(9f, new Vector3(10f, 0f, 0f));
+        Assert.True(cow.gameObject.activeSelf);
+        Assert.Null(Object.FindObjectsOfType<DynamicObject>().FirstOrDefault(x => x.networkObject != null));
+
+        HitBy(10f, new Vector3(0f, 0f, 10f));
+        Assert.False(cow.gameObject.activeSelf);
+        Rigidbody flung = Object.FindObjectsOfType<DynamicObject>().Single(x => x.networkObject != null).GetComponent<Rigidbody>();
+        Assert.Equal(30f, new Vector3(flung.velocity.x, 0f, flung.velocity.z).magnitude, 3);
+        Assert.InRange(flung.velocity.y, 5f, 20f);
+        Assert.False(flung.useGravity);
+        Engine.Step(310);
+        Assert.False(cow);
+        Assert.False(flung);
+        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+    }
+
+    [Fact]
+    public void FishPenShowsEachFishSoldInTheNextSlotAndReplacesTheOldestOnceEverySlotIsFull()
+    {
+        HawkNetworkManager.DefaultInstance.HostServer(4);
+        FishAreaScriptableObject lake = Lake(30);
+        FishCatchableScriptableObject trout = lake.GetAllCatchables()[0];
+        const string staticGuid = "3d6f1c2a8b4e4a7d9c105e2f3a4b6c06";
+        Engine.AddResource(staticGuid, new GameObject("TroutOnDisplay"));
+        Set(trout, "prefabStatic", new UnityEngine.AddressableAssets.AssetReference(staticGuid));
+        GameObject go = new GameObject("FishPen");
+        go.SetActive(false);
+        Transform[] slots = { Child<Transform>(go, "Slot0"), Child<Transform>(go, "Slot1") };
+        FishPen pen = go.AddComponent<FishPen>();
+        Set(pen, "fishParents", slots.Select(x => new FishPenFish { parent = x }).ToArray());
+        go.SetActive(true);
+        Engine.Step(1);
+
+        pen.ServerSpawnFish(lake, trout);
+        pen.ServerSpawnFish(lake, trout);
+        Engine.Step(1);
+        GameObject first = slots[0].GetChild(0).gameObject;
+        pen.ServerSpawnFish(lake, trout);
+        Engine.Step(1);
+
+        Assert.False(first);
+        Assert.All(slots, x => Assert.Equal(1, x.childCount));
         Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
     }
 }
