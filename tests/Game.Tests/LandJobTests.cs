@@ -43,12 +43,19 @@ public class LandJobTests : GameTest
         return mission;
     }
 
+    // A scene object that others find by its GUID.
+    private static GameObject WithGuid(string name, string guid)
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        Set(go.AddComponent<GUIDComponent>(), "guidString", guid);
+        return go;
+    }
+
     // A 4 x 4 farm field: its splat texture is 30 x 30 pixels.
     private static MeshGroundDisplacement FarmField()
     {
-        GameObject go = new GameObject("FarmField");
-        go.SetActive(false);
-        Set(go.AddComponent<GUIDComponent>(), "guidString", FarmGuid);
+        GameObject go = WithGuid("FarmField", FarmGuid);
         Mesh mesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(4f, 0f, 4f)) };
         go.AddComponent<MeshFilter>().sharedMesh = mesh;
         go.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
@@ -64,7 +71,7 @@ public class LandJobTests : GameTest
             .Invoke(ground, new object[] { uv, scale });
 
     [Fact]
-    public void PloughingTheWholeFieldCompletesThePlowingJobAndPaysItsMoney()
+    public void PloughingAllButAFifthOfTheFieldCompletesThePlowingJobAndPaysItsMoney()
     {
         PlayerController player = PlayerOnFoot();
         MeshGroundDisplacement field = FarmField();
@@ -78,8 +85,13 @@ public class LandJobTests : GameTest
         PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
         Assert.True(employment.IsAlreadyOnAJob());
 
-        Assert.True(Stamp(field, new Vector2(0.5f, 0.5f), 10));
-        Engine.Step(90);
+        // 475 of the 900 pixels, then 735: a fifth of the field is given, so 720 flattened count as all of it.
+        Assert.True(Stamp(field, new Vector2(0.5f, 0.5f), 4));
+        Engine.Step(70);
+        Assert.True(employment.IsAlreadyOnAJob());
+        Assert.Equal(475f / 720f * 100f, field.GetFlatternedPercent(), 3);
+        Assert.True(Stamp(field, new Vector2(0.5f, 0.5f), 5));
+        Engine.Step(70);
 
         Assert.False(employment.IsAlreadyOnAJob());
         Assert.Equal(new[] { 35 }, MoneyBagsPaid());
@@ -233,9 +245,7 @@ public class LandJobTests : GameTest
     // The mine's rock machine: a crusher trigger and a cart whose animator states report to it.
     private static RockMachine RockMachineInMine()
     {
-        GameObject go = new GameObject("RockMachine");
-        go.SetActive(false);
-        Set(go.AddComponent<GUIDComponent>(), "guidString", RockMachineGuid);
+        GameObject go = WithGuid("RockMachine", RockMachineGuid);
         RockMachine machine = go.AddComponent<RockMachine>();
         Set(machine, "crushColliderTrigger", TriggerIn(go, "Crusher"));
         Set(machine, "mineCartAnimator", Child<Animator>(go, "MineCart"));
@@ -297,14 +307,6 @@ public class LandJobTests : GameTest
     }
 
     private const string MillGuid = "3d6f1c2a-8b4e-4a7d-9c10-5e2f3a4b6c03", PlanksGuid = "3d6f1c2a-8b4e-4a7d-9c10-5e2f3a4b6c04";
-
-    private static GameObject WithGuid(string name, string guid)
-    {
-        GameObject go = new GameObject(name);
-        go.SetActive(false);
-        Set(go.AddComponent<GUIDComponent>(), "guidString", guid);
-        return go;
-    }
 
     // The lumber mill's saw: the tree goes onto its trigger, its animator's events run the two saws.
     private static LumberMillSaw MillSaw()
@@ -776,6 +778,28 @@ public class LandJobTests : GameTest
 
         Assert.False(first);
         Assert.All(slots, x => Assert.Equal(1, x.childCount));
+        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+    }
+
+    [Fact]
+    public void CropGrowsFromItsStartToItsEndScaleOverTheGivenTimeOnlyWhereTheWorldHasItsChunkLoaded()
+    {
+        HostPlayer(0);
+        FarmCrop crop = Add<FarmCrop>("Crop");
+        Engine.Step(1);
+        crop.Grow(0.2f, 1f, 2f);
+        Engine.Step(1);
+        Assert.Null(crop.GetComponent<Grow>());
+
+        Add<WorldManager>("WorldManager", ("worldSizeExtent", 0u));
+        Engine.Step(1);
+        crop.Grow(0.2f, 1f, 2f);
+        Assert.Equal(0.2f, crop.transform.localScale.x, 3);
+        Engine.Step(60);
+        Assert.Equal(0.6f, crop.transform.localScale.x, 2);
+        Engine.Step(61);
+        Assert.Equal(Vector3.one, crop.transform.localScale);
+        Assert.Null(crop.GetComponent<Grow>());
         Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
     }
 }
