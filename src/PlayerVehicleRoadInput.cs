@@ -12,12 +12,12 @@ public struct VehicleRoadInput : IInput, IHawkMessage
     public bool bHandbrake;
 
     /// <summary>
-    /// Resets to full reverse with handbrake on, so a vehicle without input brakes and stays parked
+    /// Resets to no throttle with handbrake on, so a vehicle without input brakes and stays parked
     /// instead of coasting.
     /// </summary>
     public void ResetInput()
     {
-        acceleration = -1f;
+        acceleration = 0f;
         steering = 0f;
         bHorn = false;
         bHandbrake = true;
