@@ -95,12 +95,36 @@ public class DrivingTests : GameTest
         });
     }
 
+    // A car that takes its owner's colour, with the GUID its shop listing and the player's save know it by.
+    static GameObject PaintableCarPrefab(string guid) => Prefab("Car", go =>
+    {
+        BuildCar(go);
+        Set(go.GetComponent<GUIDComponent>(), "guidString", guid);
+        Child(go, "Body", Vector3.zero).gameObject.AddComponent<MeshRenderer>();
+        go.AddComponent<PlayerVehicleCustomizeColour>();
+    });
+
+    // A car whose body dents: its health falls in stages (the empty particle and part slots as the prefab leaves them).
+    static GameObject DentableCarPrefab() => Prefab("Car", go =>
+    {
+        BuildCar(go);
+        go.AddComponent<BoxCollider>().size = new Vector3(2f, 1.5f, 4f);
+        PlayerVehicleRoadDestructable destructable = go.AddComponent<PlayerVehicleRoadDestructable>();
+        Set(destructable, "jointPieces", new VehicleRoadDestructableJointPiece[0]);
+        Set(destructable, "bodyDamagedParticleOneShots", new BaseParticleInstance[0]);
+        Set(destructable, "jointFallenParticleOneShots", new BaseParticleInstance[0]);
+        foreach (string smoke in new[] { "damagedSmokeParticle", "veryDamagedSmokeParticle", "destroyedSmokeParticle" })
+            Set(destructable, smoke, new BaseParticleInstance());
+        Set(destructable, "bodyFilter", Child(go, "Body", Vector3.zero).gameObject.AddComponent<MeshFilter>());
+        Set(destructable, "destroyedVehiclePrefab", new AssetReference());
+    });
+
     static PlayerVehicleRoad Car(bool frontWheelDrive = false) =>
         Spawn<PlayerVehicleRoad>(Prefab("Car", go => BuildCar(go, frontWheelDrive)));
 
-    static void Enter(PlayerVehicle vehicle, PlayerController player)
+    static void Enter(Component vehicle, PlayerController player)
     {
-        vehicle.GetActionEnterExitInteract().RequestEnter(player);
+        vehicle.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
         Engine.Step(2);
     }
 
@@ -201,5 +225,119 @@ public class DrivingTests : GameTest
         Assert.Equal(rearTorque, Math.Abs(rear.leftWheel.motorTorque), 3);
         Assert.Equal(rearBrake, rear.rightWheel.brakeTorque);
         Assert.Equal(frontSteer, front.leftWheel.steerAngle, 3);
+    }
+
+    [Fact]
+    public void PhoneBoxSpawnsTheChosenUnlockedCarInTheOwnersColourAsTheirOnePersonalVehicle()
+    {
+        PlayerController player = Driver();
+        PlayerVehicle carPrefab = PaintableCarPrefab("3f2c7c1e-5a7d-4d0b-9c1a-2b8e6f4d1a01").GetComponent<PlayerVehicle>();
+        player.GetPlayerControllerUnlocker().UnlockVehicle(carPrefab);
+        player.GetPlayerPersistentData().VehiclesData.GetUnlockedData(carPrefab).CustomizeData =
+            new VehicleCustomizeColourData { primaryColor = Color.red }; // as the paint shop saved it
+        VehiclesScriptableObject vehicles = ScriptableObject.CreateInstance<VehiclesScriptableObject>();
+        Set(vehicles, "vehiclePrefabs", new[] { carPrefab });
+        GameObject box = new GameObject("TelephoneBox");
+        box.SetActive(false);
+        Seats(box, 1);
+        TelephoneBox phone = box.AddComponent<TelephoneBox>();
+        Set(phone, "vehicleSpawnTransform", Child(box, "Spawn", new Vector3(10f, 0f, 0f)));
+        Set(phone, "avaliableVehiclesData", vehicles);
+        box.SetActive(true);
+        Engine.Step(1);
+        PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
+
+        Enter(phone, player);
+        Assert.Equal(new[] { carPrefab }, phone.GetUnlockedVehicles(player));
+        phone.ClientSpawnVehicle(carPrefab, player);
+        Engine.Step(2);
+
+        PlayerVehicle car = employment.GetPersonalVehicle();
+        Assert.NotNull(car);
+        Assert.NotSame(carPrefab, car);
+        Assert.Equal(new Vector3(10f, 0f, 0f), car.transform.position);
+        Assert.Null(phone.GetActionEnterExitInteract().GetDriverController());
+        Assert.Same(player, car.GetDriverPlayerController());
+        Assert.True(car.IsPersonalVehicle() && car.IsDriverTheOwner());
+        Assert.Equal(Color.red, ((PlayerVehicleCustomizeColour)car.GetVehicleCustomize()).GetPrimaryColour());
+
+        Enter(phone, player);
+        phone.ClientSpawnVehicle(carPrefab, player);
+        Engine.Step(60);
+
+        Assert.False(car); // the last one vanished
+        Assert.True(employment.GetPersonalVehicle());
+        Assert.Same(player, employment.GetPersonalVehicle().GetDriverPlayerController());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void LimitSpawnerRemovesTheOldestOfItsVehiclesBeforeASpawnSoItsLimitHolds()
+    {
+        HostPlayer(0);
+        GameObject carPrefab = Prefab("Car", go => BuildCar(go));
+        GameObject depot = new GameObject("Depot");
+        depot.SetActive(false);
+        Set(depot.AddComponent<GUIDComponent>(), "guidString", "0d8a4f52-7b61-4c2e-8f3a-5e9b1c7d2a10");
+        PlayerVehicleLimitSpawner spawner = depot.AddComponent<PlayerVehicleLimitSpawner>();
+        Set(spawner, "limit", 2);
+        depot.SetActive(true);
+        Engine.Step(1);
+
+        var spawned = new List<PlayerVehicle>();
+        for (int i = 0; i < 3; i++)
+        {
+            Assert.True(i < 2 == spawner.IsSpawnable());
+            spawner.ServerSpawn(carPrefab, spawned.Add, new Vector3(5f * i, 0f, 0f));
+            Engine.Step(60);
+        }
+
+        Assert.False(spawned[0]);
+        Assert.True(spawned[1] && spawned[2]);
+        Assert.False(spawner.IsSpawnable());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void HeadOnCrashesDentTheCarAtMostTenAtATimeAndABadlyDentedCarDrivesWithLessTorque()
+    {
+        PlayerController player = Driver();
+        PlayerVehicleRoad car = Spawn<PlayerVehicleRoad>(DentableCarPrefab());
+        PlayerVehicleDestructable body = car.GetComponent<PlayerVehicleDestructable>();
+        Rigidbody rigidbody = car.GetComponent<Rigidbody>();
+        GameObject wall = new GameObject("Wall");
+        wall.transform.position = new Vector3(0f, 0f, 5f);
+        wall.AddComponent<BoxCollider>().size = new Vector3(10f, 3f, 1f);
+        Enter(car, player);
+        ReInput.players.GetPlayer(0).SetAxis("Acceleration", 1f);
+        void Crash(Vector3 velocity)
+        {
+            rigidbody.velocity = velocity;
+            Engine.BeginContact(car.GetComponent<BoxCollider>(), wall.GetComponent<BoxCollider>());
+            Engine.EndContact(car.GetComponent<BoxCollider>(), wall.GetComponent<BoxCollider>());
+        }
+
+        Crash(new Vector3(0f, 0f, 15f));
+        Assert.Equal(90, body.GetHealth());
+        Crash(new Vector3(0f, 0f, 15f)); // within half a second of the last
+        Engine.Step(30);
+        Crash(new Vector3(0f, 0f, -15f)); // backing away from it
+        Crash(new Vector3(15f, 0f, 0f)); // grazing along it
+        Assert.Equal(90, body.GetHealth());
+        Engine.Step(30);
+        Crash(new Vector3(0f, 0f, 3f));
+        Assert.Equal(87, body.GetHealth());
+        Assert.Equal(900f, Math.Abs(car.GetComponent<PlayerVehicleRoadMovement>().GetAxleInfos()[1].leftWheel.motorTorque));
+
+        for (int i = 0; i < 6; i++)
+        {
+            Engine.Step(30);
+            Crash(new Vector3(0f, 0f, 20f));
+        }
+        Engine.Step(2);
+
+        Assert.Equal(27, body.GetHealth());
+        Assert.Equal(720f, Math.Abs(car.GetComponent<PlayerVehicleRoadMovement>().GetAxleInfos()[1].leftWheel.motorTorque), 3);
+        Assert.Empty(exceptions);
     }
 }

@@ -2,7 +2,9 @@
 // says that two colliders touch or part, and the engine sends what Unity sends then. When either collider is a
 // trigger: OnTriggerEnter/OnTriggerExit(Collider other), if either side has a rigidbody. Otherwise:
 // OnCollisionEnter/OnCollisionExit(Collision), if either side has a non-kinematic rigidbody; each side's Collision
-// describes the other side (its collider and rigidbody, one contact point on it, the relative velocity of the two).
+// describes the other side (its collider and rigidbody, one contact point on it with the normal pointing back at this
+// side, and the relative velocity of the two: the other's velocity less this side's, so a head-on hit runs along the
+// normal).
 // The messages go to the scripts (disabled ones too) of each collider's object and, if it differs, of the object of
 // the rigidbody the collider is attached to.
 namespace UnityEngine
@@ -14,7 +16,7 @@ namespace UnityEngine
             collider = other;
             Rigidbody mine = self.attachedRigidbody;
             Rigidbody theirs = other.attachedRigidbody;
-            relativeVelocity = (mine != null ? mine.velocity : Vector3.zero) - (theirs != null ? theirs.velocity : Vector3.zero);
+            relativeVelocity = (theirs != null ? theirs.velocity : Vector3.zero) - (mine != null ? mine.velocity : Vector3.zero);
             Vector3 center = self.bounds.center;
             Vector3 point = other.ClosestPoint(center);
             Vector3 normal = (center - point).normalized;
