@@ -5,7 +5,7 @@
 // (MoneyBag, MountainBaseLiquidMachine: server, clients and sender) pushes a server value to everyone, whose
 // handler skips the server. One process is server, host, sender, a client and (usually) the owner at once, so a
 // target reaches the local handler when it includes any of those and does not exclude them; remote peers do not
-// exist.
+// exist. AllBufferedCache reaches only the other peers (see its entry).
 using System;
 
 namespace HawkNetworking
@@ -34,7 +34,7 @@ namespace HawkNetworking
         AllClientsAndServer = All, ClientsAndHost = All, ServerPlus = All, AllPlayersIncludingSender = All,
         ClientsInclusive = All, ClientsIncludingSelf = All, ClientsIncludingLocal = All, AndSelf = All,
         TargetAll = All, TargetAllClient = All,
-        AllBuffered = All | Buffered, AllBufferedCache = AllBuffered, AllClientsBuffered = AllBuffered,
+        AllBuffered = All | Buffered, AllClientsBuffered = AllBuffered,
         ReplicatedBuffered = AllBuffered, Buffer = Buffered,
 
         // the server
@@ -58,6 +58,10 @@ namespace HawkNetworking
         ToClientNotSelf = Others, ClientsExcludingLocal = Others, OtherClients = Others, OthersInScope = Others,
         OthersNoBufferedCache = Others, ServerExcludingSender = Server | ExceptSender, JoiningUsers = RemoteClients | Buffered,
         OthersBuffered = Others | Buffered,
+        // the other peers and those who join later: WorldDynamicObject's replacement notice. The server has already
+        // hidden the original when its own copy would arrive, and the handler skips a hidden original; delivered at
+        // once in this one process it would find the original still showing and replace it again, without end.
+        AllBufferedCache = OthersBuffered,
 
         // the caller
         Me = Sender, Local = Sender, LocalClient = Sender, LocalClientOnly = Sender,

@@ -340,4 +340,176 @@ public class DrivingTests : GameTest
         Assert.Equal(720f, Math.Abs(car.GetComponent<PlayerVehicleRoadMovement>().GetAxleInfos()[1].leftWheel.motorTorque), 3);
         Assert.Empty(exceptions);
     }
+
+    static VehicleTriggerEvent Trigger(GameObject parent, string name, float z)
+    {
+        GameObject go = Child(parent, name, new Vector3(0f, 0f, z)).gameObject;
+        go.AddComponent<BoxCollider>().isTrigger = true;
+        return go.AddComponent<VehicleTriggerEvent>();
+    }
+
+    [Fact]
+    public void RepairShopShutsItsShutterBehindADrivenCarRepairsItWhileHeldStillThenOpensAgain()
+    {
+        PlayerController player = Driver();
+        PlayerVehicleRoad car = Spawn<PlayerVehicleRoad>(DentableCarPrefab());
+        PlayerVehicleDestructable body = car.GetComponent<PlayerVehicleDestructable>();
+        Enter(car, player);
+        body.ServerDamage(40, false);
+        GameObject go = new GameObject("RepairShop");
+        go.SetActive(false);
+        VehicleRepairShop shop = go.AddComponent<VehicleRepairShop>();
+        ShutterDoor shutter = Child(go, "Shutter", Vector3.zero).gameObject.AddComponent<ShutterDoor>();
+        Set(shop, "shutterDoor", shutter);
+        Set(shop, "shutterDoorTrigger", Trigger(go, "Door", 0f));
+        Set(shop, "shutterDoorSensorTrigger", Trigger(go, "Sensor", -3f));
+        Set(shop, "repairTrigger", Trigger(go, "Bay", 4f));
+        Set(shop, "repairTime", 2f);
+        go.SetActive(true);
+        Engine.Step(1);
+        Collider carCollider = car.GetComponent<BoxCollider>();
+        Collider Zone(string name) => go.transform.Find(name).GetComponent<Collider>();
+
+        Engine.BeginContact(carCollider, Zone("Door"));
+        Engine.Step(60);
+        Assert.True(shutter.IsOpen() && shutter.transform.localScale.y == 0f);
+        Engine.BeginContact(carCollider, Zone("Bay"));
+        Engine.EndContact(carCollider, Zone("Door"));
+        Engine.Step(60); // the shutter rolls down (1.5 a second), then the repair starts
+
+        Assert.True(shutter.IsClosed() && Mathf.Approximately(shutter.transform.localScale.y, 1f));
+        Assert.Equal(100, body.GetHealth());
+        Assert.True(car.IsLockedMovement());
+        Engine.Step(120);
+        Assert.False(car.IsLockedMovement());
+        Assert.True(shutter.IsOpen());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void BoatOnTheWaterIsPushedAheadAndTurnsToTheRewiredSteerButNotOnceItsMotorIsOutOfTheWater()
+    {
+        PlayerController player = Driver();
+        GameObject sea = new GameObject("Sea");
+        sea.transform.position = new Vector3(0f, 1f, 0f);
+        NWH.DWP2.WaterData.FlatWaterDataProvider water = sea.AddComponent<NWH.DWP2.WaterData.FlatWaterDataProvider>();
+        PlayerBoat boat = Spawn<PlayerBoat>(Prefab("Boat", go =>
+        {
+            go.AddComponent<PlayerBoat>();
+            Seats(go, 1);
+            NWH.DWP2.WaterObjects.WaterObject hull = go.AddComponent<NWH.DWP2.WaterObjects.WaterObject>();
+            hull.waterDataProvider = water; // floating in the sea
+            PlayerBoatMovement movement = go.GetComponent<PlayerBoatMovement>();
+            Set(movement, "mainWaterObject", hull);
+            Set(movement, "motorTransforms", new[] { new PlayerBoatMotor { motorTransform = Child(go, "Motor", new Vector3(0f, -0.5f, -2f)) } });
+            Set(movement, "propellas", new PlayerBoatPropella[0]);
+            Set(movement, "accelerationWaterParticles", new BaseParticle[0]);
+        }));
+        Rigidbody rigidbody = boat.GetComponent<Rigidbody>();
+        Enter(boat, player);
+        Assert.True(boat.IsEngineOn());
+
+        Player rewired = ReInput.players.GetPlayer(0);
+        rewired.SetAxis("Acceleration", 1f);
+        rewired.SetAxis("SteerAxis", 1f);
+        Engine.Step(30);
+
+        Assert.True(boat.GetPlayerBoatMovement().GetCurrentSpeed() > 1f);
+        Assert.True(rigidbody.angularVelocity.y > 0.1f); // a right turn
+        boat.transform.position = new Vector3(0f, 3f, 0f); // lifted clear of the sea
+        Vector3 velocity = rigidbody.velocity;
+        Engine.Step(10);
+        Assert.Equal(velocity, rigidbody.velocity);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void PlaneGathersSpeedOnTheThrottleAndPastLiftSpeedClimbsAndTurnsWhereThePlayerLooks()
+    {
+        PlayerController player = Driver();
+        PlayerPlane plane = Spawn<PlayerPlane>(Prefab("Plane", go =>
+        {
+            go.AddComponent<PlayerPlane>();
+            go.AddComponent<PlayerPlaneMovement>();
+            Seats(go, 1);
+        }));
+        PlayerPlaneMovement movement = plane.GetComponent<PlayerPlaneMovement>();
+        Rigidbody rigidbody = plane.GetComponent<Rigidbody>();
+        Enter(plane, player);
+        Player rewired = ReInput.players.GetPlayer(0);
+        rewired.SetAxis("Acceleration", 1f);
+
+        Engine.Step(60); // 10 a second faster each second
+        Assert.InRange(movement.GetCurrentSpeed(), 9.5f, 10.5f);
+        Assert.Equal(0f, rigidbody.velocity.y);
+
+        rewired.SetAxis("LookDeltaX", 1f); // the camera turns right and up
+        rewired.SetAxis("LookDeltaY", 1f);
+        Engine.Step(10);
+        rewired.SetAxis("LookDeltaX", 0f);
+        rewired.SetAxis("LookDeltaY", 0f);
+        Engine.Step(120);
+        Assert.InRange(movement.GetCurrentSpeed(), 30f, 32f);
+        Assert.True(rigidbody.velocity.y > 5f);
+        Assert.InRange(plane.transform.eulerAngles.y, 10f, 90f);
+
+        Engine.Step(300);
+        Assert.InRange(movement.GetCurrentSpeed(), 50f, 50.25f); // its top speed (a step over it falls back)
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void HelicopterSpinsItsRotorUpBeforeItLiftsThenRisesAndFliesOnTheRewiredAxes()
+    {
+        PlayerController player = Driver();
+        PlayerHelicopter helicopter = Spawn<PlayerHelicopter>(Prefab("Helicopter", go =>
+        {
+            go.AddComponent<PlayerHelicopter>();
+            Seats(go, 1);
+            Set(go.GetComponent<ActionEnterExitInteract>(), "cameraFocus", go.AddComponent<CameraFocusVehicle>());
+        }));
+        PlayerHelicopterMovement movement = helicopter.GetPlayerHelicopterMovement();
+        Rigidbody rigidbody = helicopter.GetComponent<Rigidbody>();
+        Enter(helicopter, player);
+        Player rewired = ReInput.players.GetPlayer(0);
+        rewired.SetAxis("VehicleHeight", 1f);
+        rewired.SetAxis("Acceleration_Alt", 1f);
+
+        Engine.Step(180); // 3 s: the rotor is at 1200 of the 1400 it lifts at
+        Assert.InRange(movement.GetCurrentPropellerSpeed(), 1150f, 1250f);
+        Assert.Equal(Vector3.zero, rigidbody.velocity);
+
+        Engine.Step(60);
+        Assert.True(rigidbody.velocity.y > 0f);
+        Assert.True(rigidbody.velocity.z > 0f);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void ParkedSceneCarBoardedIsReplacedByANetworkedCopyThatKeepsItsDentsAndPaintAndTakesTheDriver()
+    {
+        PlayerController player = Driver();
+        GameObject prefab = DentableCarPrefab();
+        prefab.AddComponent<PlayerVehicleCustomizeColour>();
+        GameObject parked = UnityEngine.Object.Instantiate(prefab, new Vector3(3f, 0f, 7f), Quaternion.Euler(0f, 90f, 0f));
+        Engine.Step(2);
+        PlayerVehicle original = parked.GetComponent<PlayerVehicle>();
+        original.GetComponent<PlayerVehicleDestructable>().ServerDamage(25, false);
+        ((PlayerVehicleCustomizeColour)original.GetVehicleCustomize()).SetPrimaryColour(Color.blue);
+
+        Enter(original, player);
+
+        PlayerVehicle copy = player.GetPlayerTransform().GetComponent<PlayerVehicle>();
+        Assert.NotSame(original, copy);
+        Assert.False(parked.activeSelf);
+        Assert.Null(original.GetDriverPlayerController());
+        Assert.Same(player, copy.GetDriverPlayerController());
+        Assert.False(copy.GetWorldDynamicObject().IsOrignalObject());
+        Assert.Equal(new Vector3(3f, 0f, 7f), copy.transform.position);
+        Assert.Equal(75, copy.GetComponent<PlayerVehicleDestructable>().GetHealth());
+        Assert.Equal(Color.blue, ((PlayerVehicleCustomizeColour)copy.GetVehicleCustomize()).GetPrimaryColour());
+        Engine.Step(330);
+        Assert.False(original); // gone five seconds later
+        Assert.Empty(exceptions);
+    }
 }
