@@ -36,6 +36,20 @@ public class DrivingTests : GameTest
         return player;
     }
 
+    // Another local player of the host (as LocalPlayerManager adds one who joins on the same machine).
+    static PlayerController SecondPlayer(int localId)
+    {
+        GameObject go = new GameObject("PlayerController " + localId);
+        go.SetActive(false);
+        PlayerController player = go.AddComponent<PlayerController>();
+        go.AddComponent<PlayerControllerEmployment>();
+        go.SetActive(true);
+        Engine.Step(1);
+        player.SetLocalPlayerid(localId);
+        Engine.Step(1);
+        return player;
+    }
+
     // A vehicle prefab: built inactive (as an asset never wakes), registered under its asset id as a network prefab.
     static GameObject Prefab(string name, Action<GameObject> build)
     {
@@ -510,6 +524,119 @@ public class DrivingTests : GameTest
         Assert.Equal(Color.blue, ((PlayerVehicleCustomizeColour)copy.GetVehicleCustomize()).GetPrimaryColour());
         Engine.Step(330);
         Assert.False(original); // gone five seconds later
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void VehiclesOutOfReachOfEveryPlayerRestOnceStillForThreeSecondsAndWakeWhenOneComesNear()
+    {
+        Driver(); // standing at the origin
+        GameObject prefab = Prefab("Car", go => BuildCar(go));
+        Rigidbody near = Spawn<PlayerVehicleRoad>(prefab, new Vector3(3f, 0f, 0f)).GetComponent<Rigidbody>();
+        Rigidbody far = Spawn<PlayerVehicleRoad>(prefab, new Vector3(40f, 0f, 0f)).GetComponent<Rigidbody>();
+        Engine.Step(5);
+        Assert.False(near.isKinematic);
+        Assert.True(far.isKinematic);
+
+        near.transform.position = new Vector3(0f, 0f, 6.5f); // pushed just out of its reach of 5
+        near.velocity = new Vector3(0f, 0f, 0.5f);
+        Engine.Step(300);
+        Assert.False(near.isKinematic); // still rolling
+        near.velocity = Vector3.zero;
+        Engine.Step(150);
+        Assert.False(near.isKinematic);
+        Engine.Step(60);
+        Assert.True(near.isKinematic);
+
+        far.transform.position = new Vector3(4f, 0f, 0f);
+        Engine.Step(5);
+        Assert.False(far.isKinematic);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void PassengerTakesTheNextSeatAndStaysWhenTheDriverLeavesAndAFullCarTurnsAwayAThird()
+    {
+        PlayerController driver = Driver();
+        PlayerController passenger = SecondPlayer(1);
+        PlayerController third = SecondPlayer(2);
+        PlayerVehicleRoad car = Car();
+        ActionEnterExitInteract seats = car.GetActionEnterExitInteract();
+
+        Enter(car, driver);
+        Enter(car, passenger);
+        Assert.Same(driver, car.GetDriverPlayerController());
+        Assert.Same(passenger, seats.GetSeat(1).GetOccupier());
+        Assert.False(seats.IsAvaliableToEnter(third));
+        Enter(car, third);
+        Assert.Equal(2, seats.GetControllersInVehicleCount());
+
+        seats.RequestExit(driver);
+        Engine.Step(2);
+        Assert.Null(car.GetDriverPlayerController());
+        Assert.False(car.IsEngineOn());
+        Assert.Same(passenger, seats.GetSeat(1).GetOccupier());
+        Enter(car, third);
+        Assert.Same(third, car.GetDriverPlayerController()); // the free driver's seat
+        Assert.Same(third, seats.GetDriversSeat().GetOccupier());
+        Assert.True(car.IsEngineOn());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void PaintShopShutsBehindTheOwnerInTheirCarPaintsItTheChosenColourChargesAndSavesItThenLetsItOut()
+    {
+        PlayerController player = Driver(money: 80);
+        PlayerVehicle carPrefab = PaintableCarPrefab("3f2c7c1e-5a7d-4d0b-9c1a-2b8e6f4d1a01").GetComponent<PlayerVehicle>();
+        carPrefab.gameObject.AddComponent<BoxCollider>();
+        player.GetPlayerControllerUnlocker().UnlockVehicle(carPrefab);
+        PlayerVehicle car = Spawn<PlayerVehicle>(carPrefab.gameObject, new Vector3(0f, 0f, -10f));
+        player.GetPlayerControllerEmployment().SetPersonalVehicle(car);
+        Enter(car, player);
+
+        GameObject displayPrefab = new GameObject("CustomizeDisplay");
+        displayPrefab.AddComponent<PlayerVisibilityRenderer>();
+        Set(displayPrefab.AddComponent<VehicleCustomizeShopDisplay>(), "vehiclePivotTransform", displayPrefab.transform);
+        Engine.AddResource("CustomizeDisplay", displayPrefab);
+        GameObject go = new GameObject("PaintShop");
+        go.SetActive(false);
+        VehicleCustomizeShop shop = go.AddComponent<VehicleCustomizeShop>();
+        ShutterDoor shutter = Child(go, "Shutter", Vector3.zero).gameObject.AddComponent<ShutterDoor>();
+        Set(shop, "shutterDoor", shutter);
+        Set(shop, "shutterDoorTrigger", Trigger(go, "Door", 0f));
+        Set(shop, "shutterSensorTrigger", Trigger(go, "Sensor", -3f));
+        Set(shop, "vehicleTriggerEvent", Trigger(go, "Bay", 4f));
+        GameObject notice = Child(go, "Notice", Vector3.zero).gameObject;
+        notice.AddComponent<BoxCollider>().isTrigger = true;
+        Set(shop, "notificationTrigger", notice.AddComponent<VehicleTriggerEventNetworked>());
+        Set(shop, "customizeShopDisplayPrefab", new AssetReference("CustomizeDisplay"));
+        go.SetActive(true);
+        Engine.Step(1);
+        Collider carCollider = car.GetComponent<BoxCollider>();
+        Collider Zone(string name) => go.transform.Find(name).GetComponent<Collider>();
+
+        Engine.BeginContact(carCollider, Zone("Door"));
+        Engine.Step(60);
+        Assert.True(shutter.IsOpen());
+        Engine.BeginContact(carCollider, Zone("Bay"));
+        Engine.EndContact(carCollider, Zone("Door"));
+        Engine.Step(180);
+
+        Assert.True(shutter.IsClosed());
+        Assert.True(shop.InUse());
+        Assert.True(car.IsLockedMovement());
+        VehicleCustomizeShopDisplay display = UnityEngine.Object.FindObjectOfType<VehicleCustomizeShopDisplay>();
+        display.SetColour(Color.green);
+        display.Buy(player);
+        Engine.Step(60);
+
+        Assert.Equal(Color.green, ((PlayerVehicleCustomizeColour)car.GetVehicleCustomize()).GetPrimaryColour());
+        Assert.Equal(30, player.GetPlayerControllerEmployment().GetLocalMoney());
+        Assert.Equal(Color.green, (Color)((VehicleCustomizeColourData)player.GetPlayerPersistentData().VehiclesData.GetUnlockedData(carPrefab).CustomizeData).primaryColor);
+        Assert.False(shop.InUse());
+        Assert.False(display);
+        Assert.False(car.IsLockedMovement());
+        Assert.True(shutter.IsOpen());
         Assert.Empty(exceptions);
     }
 }
