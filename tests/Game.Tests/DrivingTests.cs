@@ -136,6 +136,13 @@ public class DrivingTests : GameTest
     static PlayerVehicleRoad Car(bool frontWheelDrive = false) =>
         Spawn<PlayerVehicleRoad>(Prefab("Car", go => BuildCar(go, frontWheelDrive)));
 
+    static VehicleTriggerEvent Trigger(GameObject parent, string name, float z)
+    {
+        GameObject go = Child(parent, name, new Vector3(0f, 0f, z)).gameObject;
+        go.AddComponent<BoxCollider>().isTrigger = true;
+        return go.AddComponent<VehicleTriggerEvent>();
+    }
+
     static void Enter(Component vehicle, PlayerController player)
     {
         vehicle.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
@@ -353,13 +360,6 @@ public class DrivingTests : GameTest
         Assert.Equal(27, body.GetHealth());
         Assert.Equal(720f, Math.Abs(car.GetComponent<PlayerVehicleRoadMovement>().GetAxleInfos()[1].leftWheel.motorTorque), 3);
         Assert.Empty(exceptions);
-    }
-
-    static VehicleTriggerEvent Trigger(GameObject parent, string name, float z)
-    {
-        GameObject go = Child(parent, name, new Vector3(0f, 0f, z)).gameObject;
-        go.AddComponent<BoxCollider>().isTrigger = true;
-        return go.AddComponent<VehicleTriggerEvent>();
     }
 
     [Fact]
@@ -638,5 +638,31 @@ public class DrivingTests : GameTest
         Assert.False(car.IsLockedMovement());
         Assert.True(shutter.IsOpen());
         Assert.Empty(exceptions);
+    }
+
+    // Two presses of the horn button: a plain horn sounds while it is held, a toggling one starts on the first press
+    // and stops on the next.
+    [Theory]
+    [InlineData(false, new[] { true, false, true, false })]
+    [InlineData(true, new[] { true, false })]
+    public void HornFollowsTheHornButton(bool toggle, bool[] sounding)
+    {
+        PlayerController player = Driver();
+        PlayerVehicleRoad car = Spawn<PlayerVehicleRoad>(Prefab("Car", go =>
+        {
+            BuildCar(go);
+            Set(go.GetComponent<PlayerVehicleRoad>(), "bHornToggle", toggle);
+        }));
+        var horn = new List<bool>();
+        car.onHornStateChanged.AddCallback(on => horn.Add(on));
+        Enter(car, player);
+
+        foreach (bool held in new[] { true, false, true, false })
+        {
+            ReInput.players.GetPlayer(0).SetButton("Horn", held);
+            Engine.Step(5);
+        }
+
+        Assert.Equal(sounding, horn);
     }
 }
