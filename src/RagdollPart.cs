@@ -125,7 +125,8 @@ public class RagdollPart : MonoBehaviour, IGrabInteract, IExplode {
   public void ResetPose() {
     if (!bParent) {
       // Resets both transform and rigidbody, so the part teleports without physics interpolation.
-      rigidbody.position = transform.localPosition = startPosition;
+      transform.localPosition = startPosition;
+      rigidbody.position = transform.position;
     }
   }
 

@@ -35,8 +35,8 @@ public static partial class Prefabs
         Engine.AddResource("Game/ScriptableObject/Data/TerrainLayersSurfaceData.asset", ScriptableObject.CreateInstance<TerrainLayersSurfaceData>());
         // The network prefabs, each also listed in the registered behaviours asset under its asset id.
         networkPrefabs = new List<AssetReference>();
-        Network("Game/Prefabs/Player/Controllers/PlayerController.prefab", Plain<PlayerController>("PlayerController"));
-        FreemodePlayerController = Network("Start/Prefabs/FreemodePlayerController", Plain<FreemodePlayerController>("FreemodePlayerController"))
+        Network("Game/Prefabs/Player/Controllers/PlayerController.prefab", PlayerController<PlayerController>("PlayerController"));
+        FreemodePlayerController = Network("Start/Prefabs/FreemodePlayerController", PlayerController<FreemodePlayerController>("FreemodePlayerController"))
             .GetComponent<FreemodePlayerController>();
         Network("Game/Prefabs/Player/Characters/PlayerCharacter.prefab", PlayerCharacter());
         Network("Game/Prefabs/GameState/BaseGameState.prefab", Plain<BaseGameState>("BaseGameState"));
@@ -89,6 +89,15 @@ public static partial class Prefabs
     {
         GameObject go = Root(name);
         go.AddComponent<T>();
+        return go;
+    }
+
+    /// <summary>A player controller prefab: the controller (with the parts it requires) and the interactor through
+    /// which its player enters and leaves seats and uses things.</summary>
+    static GameObject PlayerController<T>(string name) where T : PlayerController
+    {
+        GameObject go = Plain<T>(name);
+        go.AddComponent<PlayerControllerInteractor>();
         return go;
     }
 

@@ -52,11 +52,16 @@ public static partial class Prefabs
             .Set("leftFoot", leftFoot.AddComponent<RagdollFoot>()).Set("rightFoot", rightFoot.AddComponent<RagdollFoot>())
             .Set("head", head.GetComponent<RagdollPart>()).Set("rigidbody", hips.GetComponent<Rigidbody>());
         Child(head.transform, "CameraFocus").AddComponent<CameraFocusPlayerCharacter>();
+        // The points under the hips that stand on a standing spot (the feet) and rest on a seat (the bottom).
+        Transform feet = Child(hips.transform, "Feet").transform;
+        feet.localPosition = new Vector3(0f, -0.9f, 0f);
+        Transform bottom = Child(hips.transform, "Bottom").transform;
+        bottom.localPosition = new Vector3(0f, -0.2f, 0f);
 
         animation.AddComponent<Animator>();
         animation.AddComponent<PlayerCharacterAnimController>().Set("playerAnimator", animation.GetComponent<Animator>())
-            .Set("anim_hipTransform", animHips).Set("anim_ChestTransform", animChest).Set("feetTransform", animHips)
-            .Set("bottomSitdownTransform", animHips)
+            .Set("anim_hipTransform", animHips).Set("anim_ChestTransform", animChest).Set("feetTransform", feet)
+            .Set("bottomSitdownTransform", bottom)
             .Set("hipAnimTarget", Target(hips)).Set("chestAnimTarget", Target(chest)).Set("headAnimTarget", Target(head))
             .Set("leftUpperArmAnimTarget", Target(leftUpperArm)).Set("leftLowerArmAnimTarget", Target(leftHand))
             .Set("rightUpperArmAnimTarget", Target(rightUpperArm)).Set("rightLowerArmAnimTarget", Target(rightHand))
@@ -67,11 +72,12 @@ public static partial class Prefabs
 
     static RagdollAnimTarget Target(GameObject part) => part.GetComponent<RagdollAnimTarget>();
 
-    /// <summary>A ragdoll part: a rigidbody with a sphere collider, jointed to its parent and driven towards its
-    /// bone of the animated skeleton.</summary>
+    /// <summary>A ragdoll part on the Ragdoll layer: a rigidbody with a sphere collider, jointed to its parent and
+    /// driven towards its bone of the animated skeleton.</summary>
     static GameObject Part(Transform parent, string name, Vector3 localPosition, Transform bone)
     {
         GameObject part = Child(parent, name);
+        part.layer = LayerMask.NameToLayer("Ragdoll");
         part.transform.localPosition = localPosition;
         bone.localPosition = localPosition;
         part.AddComponent<SphereCollider>();

@@ -139,8 +139,10 @@ public static partial class Prefabs
         Transform root = go.transform;
         UIPlayerBasedGamemodeCanvas gamemode = ChildCanvas<UIPlayerBasedGamemodeCanvas>(root, "Gamemode-Canvas");
         gamemode.Set("uIFreemode", ChildCanvas<UIPlayerBasedFreemodeCanvas>(gamemode.transform, "Freemode-Canvas"));
+        UIPlayerBasedGameplayCanvas gameplay = ChildCanvas<UIPlayerBasedGameplayCanvas>(root, "Gameplay-Canvas");
+        gameplay.Set("gameCanvas", GameCanvas(gameplay.transform));
         go.AddComponent<PlayerBasedUI>()
-            .Set("gameplayCanvas", ChildCanvas<UIPlayerBasedGameplayCanvas>(root, "Gameplay-Canvas"))
+            .Set("gameplayCanvas", gameplay)
             .Set("jobCanvas", ChildCanvas<UIPlayerBasedJobCanvas>(root, "Job-Canvas"))
             .Set("gamemodeCanvas", gamemode)
             .Set("developerCanvas", ChildCanvas<UIPlayerBasedDeveloperCanvas>(root, "Developer-Canvas"))
@@ -150,6 +152,24 @@ public static partial class Prefabs
             .Set("effectsCanvas", ChildCanvas<UIPlayerBasedEffectsCanvas>(root, "Effects-Canvas"))
             .Set("mapCanvas", ChildCanvas<UIPlayerBasedMapCanvas>(root, "Map-Canvas"));
         return go;
+    }
+
+    /// <summary>The in-game canvas of the gameplay canvas: the interact notification (a key glyph and a text) and the
+    /// emote wheel (a cursor and six wedge buttons, each playing its emote).</summary>
+    static UIPlayerBasedGameplayGameCanvas GameCanvas(Transform parent)
+    {
+        UIPlayerBasedGameplayGameCanvas canvas = ChildCanvas<UIPlayerBasedGameplayGameCanvas>(parent, "Game-Canvas");
+        UIPlayerBasedGameplayInteractNotification notification = Ui.Child<UIPlayerBasedGameplayInteractNotification>(canvas.transform, "InteractNotification");
+        notification.Set("buttonIconImage", Ui.Child<Image>(notification.transform, "ButtonIcon"))
+            .Set("text", Ui.Child<TextMeshProUGUI>(notification.transform, "Text"))
+            .Set("layoutRect", notification.GetComponent<RectTransform>());
+        UIGameplayEmoteWheel emoteWheel = Ui.Child<UIGameplayEmoteWheel>(canvas.transform, "EmoteWheel");
+        emoteWheel.Set("fakeMouseTransform", Ui.Child(emoteWheel.transform, "FakeMouse").GetComponent<RectTransform>());
+        UnityEngine.Events.UnityAction[] emotes = { emoteWheel.OnEmote_01, emoteWheel.OnEmote_02, emoteWheel.OnEmote_03,
+            emoteWheel.OnEmote_04, emoteWheel.OnEmote_05, emoteWheel.OnEmote_06 };
+        for (int i = 0; i < emotes.Length; i++)
+            Ui.Button(emoteWheel.transform, "Emote " + (i + 1), emotes[i]);
+        return canvas.Set("interactNotification", notification).Set("emoteWheel", emoteWheel);
     }
 
     /// <summary>A canvas under parent: Canvas, CanvasGroup and the game's canvas component.</summary>

@@ -1,5 +1,8 @@
 // Stand-in for UnityEngine.Physics, RaycastHit and QueryTriggerInteraction (the engine is not here): there is no
-// physics scene, so every query finds nothing (false, 0 or an empty array); settings and ignored pairs are kept.
+// physics simulation; settings and ignored pairs are kept. The ray, line and sphere queries look at the enabled box and
+// sphere colliders of active objects on the layers of the mask (trigger colliders unless the query ignores them; the
+// global setting hits them, Unity's default): a ray reports the nearest hit, RaycastAll every hit, the overlaps every
+// collider touching the sphere. SphereCast and OverlapBox find nothing.
 using System;
 using System.Collections.Generic;
 
@@ -19,24 +22,32 @@ namespace UnityEngine
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return false;
+            return Raycast(origin, direction, out RaycastHit _, maxDistance, layerMask, queryTriggerInteraction);
         }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             hitInfo = default(RaycastHit);
-            return false;
+            bool found = false;
+            foreach (RaycastHit hit in Hits(origin, direction, maxDistance, layerMask, queryTriggerInteraction))
+            {
+                if (!found || hit.distance < hitInfo.distance)
+                {
+                    hitInfo = hit;
+                    found = true;
+                }
+            }
+            return found;
         }
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            hitInfo = default(RaycastHit);
-            return false;
+            return Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         }
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return new RaycastHit[0];
+            return Hits(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
         }
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -47,33 +58,86 @@ namespace UnityEngine
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return false;
+            return Linecast(start, end, out RaycastHit _, layerMask, queryTriggerInteraction);
         }
 
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            hitInfo = default(RaycastHit);
-            return false;
+            return Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
         }
 
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return false;
+            return Overlaps(position, radius, layerMask, queryTriggerInteraction).Count > 0;
         }
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return new Collider[0];
+            return Overlaps(position, radius, layerMask, queryTriggerInteraction).ToArray();
         }
 
+        /// <summary>Fills results with the colliders touching the sphere, as many as fit, and returns how many.</summary>
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return 0;
+            List<Collider> found = Overlaps(position, radius, layerMask, queryTriggerInteraction);
+            int count = Math.Min(found.Count, results.Length);
+            found.CopyTo(0, results, 0, count);
+            return count;
         }
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return new Collider[0];
+        }
+
+        /// <summary>The colliders a query looks at: enabled, on an active object, on a layer of the mask, and not
+        /// a trigger when the query ignores triggers.</summary>
+        private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            foreach (Object found in UnityEngine.StandIn.Engine.FindObjects(typeof(Collider), false, false))
+            {
+                Collider collider = (Collider)found;
+                if (!collider.enabled || (layerMask & (1 << collider.gameObject.layer)) == 0)
+                {
+                    continue;
+                }
+                if (collider.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore)
+                {
+                    continue;
+                }
+                yield return collider;
+            }
+        }
+
+        private static List<RaycastHit> Hits(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            List<RaycastHit> hits = new List<RaycastHit>();
+            if (direction == Vector3.zero)
+            {
+                return hits;
+            }
+            Ray ray = new Ray(origin, direction);
+            foreach (Collider collider in Candidates(layerMask, queryTriggerInteraction))
+            {
+                if (collider.IntersectRay(ray, maxDistance, out float distance, out Vector3 normal))
+                {
+                    hits.Add(new RaycastHit { point = ray.GetPoint(distance), normal = normal, distance = distance, collider = collider });
+                }
+            }
+            return hits;
+        }
+
+        private static List<Collider> Overlaps(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            List<Collider> found = new List<Collider>();
+            foreach (Collider collider in Candidates(layerMask, queryTriggerInteraction))
+            {
+                if (collider.OverlapsSphere(position, radius))
+                {
+                    found.Add(collider);
+                }
+            }
+            return found;
         }
 
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
@@ -116,7 +180,7 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Collider collider { get; private set; }
+        public Collider collider { get; internal set; }
         public Vector2 textureCoord { get; private set; }
     }
 

@@ -1,0 +1,287 @@
+using System.Linq;
+using System.Reflection;
+using Rewired;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+/// <summary>
+/// The player's character in the freemode world: walking, turning and jumping through its input, going limp and
+/// getting up, grabbing, entering and leaving seats, emotes and respawning.
+/// </summary>
+public class CharacterTests : GameTest
+{
+    static readonly Vector3 SpawnPosition = new Vector3(5f, 0f, 0f);
+
+    PlayerController player;
+    PlayerCharacter character;
+    FreemodeGamemode gamemode;
+
+    static Player Input => ReInput.players.GetPlayer(0);
+
+    public CharacterTests()
+    {
+        // A fresh process: the platform (which hands the local players their Rewired players) is made anew, not
+        // refused as after the quit that the last test's teardown looked like.
+        typeof(PlatformInstance).GetField("bApplicationQuitting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+    }
+
+    /// <summary>
+    /// The freemode world on a floor, loaded a second after the start (the character's ground check waits half a
+    /// second after the start): the world's gamemode spawns the host's player controller (the start's prefab) and,
+    /// with the save loaded, its character standing on the spawn point.
+    /// </summary>
+    void Play()
+    {
+        Prefabs.Register();
+        // The hips carry the body (only the limbs are pulled back to their pose when they stray).
+        GameObject prefab = Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab");
+        Set(prefab.GetComponentInChildren<PlayerBody>(true).GetComponent<RagdollPart>(), "bParent", true);
+        PlayerController host = HostPlayer(0);
+        Object.Destroy(host.gameObject);
+        Engine.Step(60);
+
+        Floor(new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+        PlayerCharacterSpawnPoint spawnPoint = SpawnPoint("PlayerStartSpawnPoint", SpawnPosition);
+        gamemode = Add<FreemodeGamemode>("FreemodeGamemode", ("playerStartSpawnPoint", spawnPoint),
+            ("playerControllerPrefab", Prefabs.FreemodePlayerController));
+        Engine.Step(30);
+        player = UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController();
+        character = player.GetPlayerCharacter();
+    }
+
+    static BoxCollider Floor(Vector3 position, Vector3 size)
+    {
+        BoxCollider floor = new GameObject("Floor").AddComponent<BoxCollider>();
+        floor.transform.position = position;
+        floor.size = size;
+        return floor;
+    }
+
+    static PlayerCharacterSpawnPoint SpawnPoint(string name, Vector3 position)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.position = position;
+        return go.AddComponent<PlayerCharacterSpawnPoint>();
+    }
+
+    Vector3 HipVelocity => character.GetHipRigidbody().velocity;
+
+    static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-3f, $"expected {expected}, was {actual}");
+
+    /// <summary>Presses and releases a button, a few frames each.</summary>
+    static void Press(string action)
+    {
+        Input.SetButton(action, true);
+        Engine.Step(3);
+        Input.SetButton(action, false);
+        Engine.Step(3);
+    }
+
+    /// <summary>
+    /// A seat beside the spawn point as a scene holds it: a collider the interactor finds, the network behaviour T
+    /// with its enter/exit action I, and one seat whose exit point is a metre in front of it.
+    /// </summary>
+    static I Seat<T, I>(string name) where T : HawkNetworking.HawkNetworkBehaviour where I : ActionEnterExitInteract
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        go.transform.position = SpawnPosition + new Vector3(0.8f, 0.25f, 0f);
+        go.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.5f, 0.5f);
+        go.AddComponent<T>();
+        I action = go.GetComponent<I>() ?? go.AddComponent<I>();
+        PlayerSeat seat = new GameObject("Seat").AddComponent<PlayerSeat>();
+        seat.transform.SetParent(go.transform, false);
+        seat.transform.localPosition = new Vector3(0f, 0.25f, 0f);
+        Transform exit = new GameObject("Exit").transform;
+        exit.SetParent(go.transform, false);
+        exit.localPosition = new Vector3(0f, -0.15f, -1f);
+        Set(seat, "seatExitTransform", exit);
+        VehicleSeatAllocation seats = new VehicleSeatAllocation();
+        Set(seats, "playerSeats", new[] { seat });
+        Set(action, "seatAllocation", seats);
+        go.SetActive(true);
+        return action;
+    }
+
+    [Theory]
+    [InlineData(0f, 1f, 0f, 8f)]
+    [InlineData(0f, -1f, 0f, -7f)]
+    [InlineData(1f, 0f, 5f, 0f)]
+    public void WalkInputDrivesTheHipAtTheSpeedOfItsDirection(float horizontal, float vertical, float x, float z)
+    {
+        Play();
+
+        Input.SetAxis("Horizontal", horizontal);
+        Input.SetAxis("Vertical", vertical);
+        Engine.Step(10);
+
+        Assert.Equal(new Vector3(x, 0f, z), HipVelocity);
+        Assert.True(character.GetRagdollController().IsActiveRagdoll());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void TurningTheCameraTurnsTheCharactersHipsToItsHeading()
+    {
+        Play();
+        CameraFocusPlayerCharacter focus = (CameraFocusPlayerCharacter)character.GetCameraFocus();
+
+        Input.SetAxis("LookDeltaX", 1f);
+        Engine.Step(10);
+        Input.SetAxis("LookDeltaX", 0f);
+        Engine.Step(10);
+
+        float heading = focus.GetRotationAxis().y;
+        Assert.True(heading > 10f);
+        Transform animHips = character.GetPlayerCharacterAnimController().transform.Find("Hips");
+        Assert.Equal(heading, animHips.localEulerAngles.y, 3);
+    }
+
+    [Fact]
+    public void JumpLaunchesAGroundedCharacterUpwards()
+    {
+        Play();
+        Assert.True(character.GetPlayerCharacterMovement().IsGrounded());
+
+        Input.SetButton("Jump", true);
+        Engine.Step(2);
+
+        Assert.True(HipVelocity.y > 0f);
+        Assert.False(character.GetPlayerCharacterMovement().IsGrounded());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void RagdollButtonMakesTheCharacterLimpAndJumpGetsItUpOnceTwoSecondsHavePassed()
+    {
+        Play();
+        RagdollController ragdoll = character.GetRagdollController();
+
+        Input.SetButton("Ragdoll", true);
+        Engine.Step(2);
+        Input.SetButton("Ragdoll", false);
+        Assert.False(ragdoll.IsActiveRagdoll());
+
+        Input.SetButton("Jump", true);
+        Engine.Step(60);
+        Assert.False(ragdoll.IsActiveRagdoll());
+        Engine.Step(70);
+        Assert.True(ragdoll.IsActiveRagdoll());
+        Assert.Empty(exceptions);
+    }
+
+    [Theory]
+    [InlineData(25f, true)]
+    [InlineData(15f, false)]
+    public void AHardHitKnocksTheCharacterOutAndItsHandsLetGo(float speed, bool bKnockedOut)
+    {
+        Play();
+        RagdollHandJoint hand = character.GetPlayerBody().GetLeftHand();
+        BoxCollider rail = Floor(hand.transform.position, new Vector3(0.1f, 0.1f, 0.1f));
+        Input.SetButton("LeftArmGrab", true);
+        Engine.Step(5);
+        Assert.True(hand.IsGrabbing());
+
+        Rigidbody crate = new GameObject("Crate").AddComponent<Rigidbody>();
+        crate.gameObject.AddComponent<BoxCollider>();
+        crate.transform.position = character.GetPlayerBody().GetHead().transform.position + Vector3.up;
+        crate.velocity = new Vector3(0f, -speed, 0f);
+        Engine.BeginContact(character.GetPlayerBody().GetHead().GetComponent<Collider>(), crate.GetComponent<Collider>());
+        Engine.Step(1);
+
+        Assert.Equal(bKnockedOut, character.GetRagdollController().IsKnockedout());
+        Assert.Equal(!bKnockedOut, character.GetRagdollController().IsActiveRagdoll());
+        Assert.Equal(!bKnockedOut, hand.IsGrabbing());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void GrabButtonHoldsWhatTheHandTouchesUntilItIsReleased()
+    {
+        Play();
+        RagdollHandJoint hand = character.GetPlayerBody().GetRightHand();
+        Rigidbody box = new GameObject("Box").AddComponent<Rigidbody>();
+        box.gameObject.AddComponent<BoxCollider>();
+        box.transform.position = hand.GetAnchorTransform().position + new Vector3(0.5f, 0f, 0f);
+
+        Input.SetButton("RightArmGrab", true);
+        Engine.Step(5);
+        Assert.True(hand.IsGrabbing());
+        Assert.Equal(box, hand.GetGrabbingObjectRigidbody());
+
+        Input.SetButton("RightArmGrab", false);
+        Engine.Step(5);
+        Assert.False(hand.IsGrabbing());
+        Assert.False(hand.GetComponent<ConfigurableJoint>() is ConfigurableJoint joint && joint.connectedBody == box);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void InteractNearAToiletSeatsThePlayerAndInteractAgainGetsThemUpAtItsExit()
+    {
+        ActionEnterExitInteract toilet = Seat<Toilet, ActionEnterExitInteract>("Toilet");
+        Play();
+        PlayerSeat seat = toilet.GetSeat(0);
+        PlayerControllerInteractor interactor = player.GetPlayerControllerInteractor();
+
+        Press("ActionEnterExitInteract");
+
+        Assert.Same(toilet, interactor.GetEnteredAction());
+        Assert.Same(player, toilet.GetDriverController());
+        Assert.Same(player, seat.GetOccupier());
+        Assert.True(toilet.GetComponent<Toilet>().enabled);
+        Assert.False(character.GetPlayerCharacterInput().IsControlsEnabled());
+        Near(seat.transform.position + new Vector3(0f, 0.2f, 0f), character.GetPlayerPosition());
+
+        Press("ActionEnterExitInteract");
+
+        Assert.Null(interactor.GetEnteredAction());
+        Assert.Null(toilet.GetDriverController());
+        Assert.False(seat.IsVehicleSeatOccupied());
+        Assert.False(toilet.GetComponent<Toilet>().enabled);
+        Assert.True(character.GetPlayerCharacterInput().IsControlsEnabled());
+        Near(seat.GetSeatExitTransform().position, character.GetCenterFeetPosition());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void ABedTakesThePlayerInAndOutOfBed()
+    {
+        BedActionEnterExitInteract bed = Seat<StaticObject, BedActionEnterExitInteract>("Bed");
+        Play();
+
+        Press("ActionEnterExitInteract");
+        Assert.True(character.IsInBed());
+        Assert.Same(player, bed.GetDriverController());
+
+        Press("ActionEnterExitInteract");
+        Assert.False(character.IsInBed());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void InteractNearAShowerTurnsItOnAndAgainOff()
+    {
+        GameObject go = new GameObject("Shower");
+        go.SetActive(false);
+        go.transform.position = SpawnPosition + new Vector3(0.8f, 0.25f, 0f);
+        go.AddComponent<BoxCollider>();
+        Shower shower = go.AddComponent<Shower>();
+        GameObject water = new GameObject("Water");
+        water.transform.SetParent(go.transform, false);
+        water.AddComponent<ParticleSystem>();
+        BaseParticle particle = water.AddComponent<BaseParticle>();
+        Set(shower, "showerParticle", particle);
+        go.SetActive(true);
+        Play();
+
+        Press("ActionEnterExitInteract");
+        Assert.True(particle.IsPlaying());
+        Assert.Null(player.GetPlayerControllerInteractor().GetEnteredAction());
+
+        Press("ActionEnterExitInteract");
+        Assert.False(particle.IsPlaying());
+        Assert.Empty(exceptions);
+    }
+}
