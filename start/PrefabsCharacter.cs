@@ -1,7 +1,7 @@
 // The start's part: the character model the game dresses (a skinned mesh with its material, under a
 // CharacterCustomize) and the prefabs built on it: the menu's character renderer and the networked player
 // character, a ragdoll (hips holding the body, chest, head, arms ending in grabbing hands, legs ending in feet)
-// with the camera's focus point.
+// with the camera's focus point and a speech bubble.
 using UnityEngine;
 using UnityEngine.StandIn;
 
@@ -52,6 +52,12 @@ public static partial class Prefabs
             .Set("leftFoot", leftFoot.AddComponent<RagdollFoot>()).Set("rightFoot", rightFoot.AddComponent<RagdollFoot>())
             .Set("head", head.GetComponent<RagdollPart>()).Set("rigidbody", hips.GetComponent<Rigidbody>());
         Child(head.transform, "CameraFocus").AddComponent<CameraFocusPlayerCharacter>();
+        // The speech bubble over the head (the character's dialog copies it for each local player).
+        GameObject bubble = Child(head.transform, "Dialog");
+        GameObject bubbleCanvas = Child(bubble.transform, "Canvas");
+        bubbleCanvas.AddComponent<Canvas>();
+        bubble.AddComponent<NPCDialog>().Set("speechBubbleTransform", bubbleCanvas.transform)
+            .Set("bubbleText", Child(bubbleCanvas.transform, "Text").AddComponent<TMPro.TextMeshProUGUI>());
         // The points under the hips that stand on a standing spot (the feet) and rest on a seat (the bottom).
         Transform feet = Child(hips.transform, "Feet").transform;
         feet.localPosition = new Vector3(0f, -0.9f, 0f);

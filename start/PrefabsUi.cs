@@ -1,7 +1,8 @@
 // The start's part: the UI canvases the game loads from Resources ("Prefabs/UI/...-Canvas"), each a canvas with the
 // game's canvas component and the child elements its serialized fields point at; buttons the game wires in code get
-// no listener here.
+// no listener here, the others a persistent one (as the inspector gives them).
 using TMPro;
+using UnityEditor.Events;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.StandIn;
@@ -168,7 +169,7 @@ public static partial class Prefabs
         UnityEngine.Events.UnityAction[] emotes = { emoteWheel.OnEmote_01, emoteWheel.OnEmote_02, emoteWheel.OnEmote_03,
             emoteWheel.OnEmote_04, emoteWheel.OnEmote_05, emoteWheel.OnEmote_06 };
         for (int i = 0; i < emotes.Length; i++)
-            Ui.Button(emoteWheel.transform, "Emote " + (i + 1), emotes[i]);
+            UnityEventTools.AddPersistentListener(Ui.Button(emoteWheel.transform, "Emote " + (i + 1)).onClick, emotes[i]);
         return canvas.Set("interactNotification", notification).Set("emoteWheel", emoteWheel);
     }
 

@@ -1,8 +1,11 @@
 using System.Linq;
 using System.Reflection;
 using Rewired;
+using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
+using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
@@ -19,28 +22,32 @@ public class CharacterTests : GameTest
 
     static Player Input => ReInput.players.GetPlayer(0);
 
+    /// <summary>
+    /// The host is up with its save loaded (behind the Steam check) and content loaded; the menu's player controller
+    /// is gone, so the world's gamemode will spawn the player's own.
+    /// </summary>
     public CharacterTests()
     {
         // A fresh process: the platform (which hands the local players their Rewired players) is made anew, not
         // refused as after the quit that the last test's teardown looked like.
         typeof(PlatformInstance).GetField("bApplicationQuitting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-    }
-
-    /// <summary>
-    /// The freemode world on a floor, loaded a second after the start (the character's ground check waits half a
-    /// second after the start): the world's gamemode spawns the host's player controller (the start's prefab) and,
-    /// with the save loaded, its character standing on the spawn point.
-    /// </summary>
-    void Play()
-    {
         Prefabs.Register();
         // The hips carry the body (only the limbs are pulled back to their pose when they stray).
         GameObject prefab = Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab");
         Set(prefab.GetComponentInChildren<PlayerBody>(true).GetComponent<RagdollPart>(), "bParent", true);
         PlayerController host = HostPlayer(0);
-        Object.Destroy(host.gameObject);
         Engine.Step(60);
+        Object.Destroy(host.gameObject);
+        Engine.Step(1);
+    }
 
+    /// <summary>
+    /// The freemode world on a floor (with whatever the test has put in it), loaded a second after the start (the
+    /// character's ground check waits half a second after the start): the world's gamemode spawns the host's player
+    /// controller (the start's prefab) and, the save being loaded, its character standing on the spawn point.
+    /// </summary>
+    void Play()
+    {
         Floor(new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
         PlayerCharacterSpawnPoint spawnPoint = SpawnPoint("PlayerStartSpawnPoint", SpawnPosition);
         gamemode = Add<FreemodeGamemode>("FreemodeGamemode", ("playerStartSpawnPoint", spawnPoint),
@@ -282,6 +289,181 @@ public class CharacterTests : GameTest
 
         Press("ActionEnterExitInteract");
         Assert.False(particle.IsPlaying());
+        Assert.Empty(exceptions);
+    }
+
+    /// <summary>A trigger volume under the given behaviour, far from the spawn point.</summary>
+    static T Volume<T>(string name, Vector3 position) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        go.transform.position = position;
+        BoxCollider box = go.AddComponent<BoxCollider>();
+        box.size = new Vector3(10f, 1f, 10f);
+        box.isTrigger = true;
+        T component = go.AddComponent<T>();
+        go.SetActive(true);
+        return component;
+    }
+
+    /// <summary>The character's body (its hips) enters the volume.</summary>
+    void Enter(Component volume) =>
+        Engine.BeginContact(character.GetPlayerBody().GetComponent<Collider>(), volume.GetComponent<Collider>());
+
+    [Fact]
+    public void FallingUnderTheMapKillsThePlayerWhoRespawnsAtTheSpawnPoint()
+    {
+        UndermapTrigger undermap = Volume<UndermapTrigger>("Undermap", new Vector3(0f, -50f, 0f));
+        Play();
+        PlayerCharacter fallen = character;
+        fallen.SetPlayerPosition(new Vector3(20f, -50f, 0f));
+
+        Enter(undermap);
+        Engine.Step(5);
+
+        Assert.False(fallen);
+        PlayerCharacter respawned = player.GetPlayerCharacter();
+        Assert.True(respawned);
+        Near(SpawnPosition, respawned.GetCenterFeetPosition());
+        Assert.Empty(exceptions);
+    }
+
+    /// <summary>A respawn system's volume (around the spawn point) with one default option per spawn position.</summary>
+    static RespawnSystem RespawnSystem<T>(params Vector3[] spawns) where T : RespawnSystem
+    {
+        GameObject go = new GameObject("RespawnSystem");
+        go.SetActive(false);
+        go.transform.position = SpawnPosition;
+        BoxCollider box = go.AddComponent<BoxCollider>();
+        box.size = new Vector3(10f, 4f, 10f);
+        box.isTrigger = true;
+        T system = go.AddComponent<T>();
+        foreach (Vector3 spawn in spawns)
+        {
+            DefaultRespawnOption option = new GameObject("Option").AddComponent<DefaultRespawnOption>();
+            option.transform.SetParent(go.transform, false);
+            Set(option, "overrideSpawnPoint", SpawnPoint("OptionSpawnPoint", spawn));
+        }
+        go.SetActive(true);
+        return system;
+    }
+
+    [Fact]
+    public void AfterEnteringARespawnSystemADeadPlayerRespawnsAtItsOption()
+    {
+        RespawnSystem system = RespawnSystem<RespawnSystem>(new Vector3(-10f, 0f, 0f));
+        UndermapTrigger undermap = Volume<UndermapTrigger>("Undermap", new Vector3(0f, -50f, 0f));
+        Play();
+
+        Enter(system);
+        Engine.Step(2);
+        Assert.Same(system, player.GetRespawnSystem());
+        Enter(undermap);
+        Engine.Step(5);
+
+        Near(new Vector3(-10f, 0f, 0f), player.GetPlayerCharacter().GetCenterFeetPosition());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void ADeathAreaKillsThePlayerWhoseBodyLingersASecondBeforeTheyRespawn()
+    {
+        DeathArea deathArea = Volume<DeathArea>("DeathArea", new Vector3(20f, 0f, 0f));
+        Play();
+        PlayerCharacter dying = character;
+
+        Enter(deathArea);
+        Engine.Step(1);
+        Assert.True(dying.IsDead());
+        Assert.False(dying.GetRagdollController().IsActiveRagdoll());
+        Assert.False(dying.GetPlayerBody().GetHead().IsGrabable());
+
+        Engine.Step(50);
+        Assert.True(dying);
+        Engine.Step(15);
+        Assert.False(dying);
+        Near(SpawnPosition, player.GetPlayerCharacter().GetCenterFeetPosition());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void ARespawnAreaSendsThePlayerToItsNearestSpawnPoint()
+    {
+        RespawnArea area = Volume<RespawnArea>("RespawnArea", new Vector3(20f, -10f, 0f));
+        ColliderTriggerEvent trigger = area.gameObject.AddComponent<ColliderTriggerEvent>();
+        Set(area, "colliderTriggerEvent", trigger);
+        Set(area, "spawnPoints", new[] { SpawnPoint("Far", new Vector3(40f, 0f, 0f)), SpawnPoint("Near", new Vector3(25f, 0f, 0f)) });
+        Play();
+        PlayerCharacter fallen = character;
+        fallen.SetPlayerPosition(new Vector3(20f, -10f, 0f));
+
+        Enter(area);
+        Assert.False(fallen.gameObject.activeSelf);
+        Engine.Step(2);
+
+        Near(new Vector3(25f, 0f, 0f), player.GetPlayerCharacter().GetCenterFeetPosition());
+        Assert.Empty(exceptions);
+    }
+
+    /// <summary>Clicks the button as the pointer does.</summary>
+    static void Click(Component parent, string label)
+    {
+        Button button = parent.GetComponentsInChildren<Button>().Single(b => b.name == label + " Button");
+        ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+        Engine.Step(3);
+    }
+
+    [Fact]
+    public void TheEmoteWheelShowsWhileItsButtonIsHeldAndItsWedgesPlayTheirEmotes()
+    {
+        Play();
+        UIGameplayEmoteWheel wheel = player.GetPlayerBasedUI().GetComponentInChildren<UIGameplayEmoteWheel>(true);
+        Assert.False(wheel.IsShowing());
+
+        Input.SetButton("EmoteWheel", true);
+        Engine.Step(3);
+        Assert.True(wheel.IsShowing());
+        Click(wheel, "Emote 3");
+        Click(wheel, "Emote 1");
+        Input.SetButton("EmoteWheel", false);
+        Engine.Step(3);
+
+        Assert.False(wheel.IsShowing());
+        Assert.Equal("Follow me\n<size=350%><sprite name=Emote_Follow>", character.GetComponentInChildren<TextMeshProUGUI>().text);
+        Animator animator = character.GetPlayerCharacterAnimController().GetPlayerAnimator();
+        Assert.Equal((int)EmoteLeftArmType.Wave, animator.GetInteger("EmoteLeftArmIndex"));
+        Assert.True(character.GetPlayerCharacterAnimController().IsEmoteLeftArmPlaying());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void APlayerWhoseHeadStaysUnderWaterForThreeSecondsDrownsAndRespawns()
+    {
+        GameObject lake = new GameObject("Lake");
+        lake.SetActive(false);
+        lake.transform.position = new Vector3(20f, 0f, 0f);
+        Set(lake.AddComponent<Water>(), "waterDataScriptableObject", ScriptableObject.CreateInstance<WaterDataScriptableObject>());
+        GameObject volume = new GameObject("WaterTrigger");
+        volume.transform.SetParent(lake.transform, false);
+        volume.AddComponent<WaterTrigger>();
+        BoxCollider box = volume.AddComponent<BoxCollider>();
+        box.size = new Vector3(20f, 10f, 20f);
+        box.isTrigger = true;
+        lake.SetActive(true);
+        Play();
+        PlayerCharacter drowning = character;
+        drowning.SetPlayerPosition(new Vector3(20f, -4f, 0f));
+
+        Enter(volume.GetComponent<WaterTrigger>());
+        Engine.Step(170);
+        Assert.True(drowning.GetPlayerCharacterMovement().IsInWater());
+        Assert.False(drowning.IsDead());
+        Engine.Step(15);
+        Assert.True(drowning.IsDead());
+
+        Engine.Step(240);
+        Assert.False(drowning);
+        Near(SpawnPosition, player.GetPlayerCharacter().GetCenterFeetPosition());
         Assert.Empty(exceptions);
     }
 }

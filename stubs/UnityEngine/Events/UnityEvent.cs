@@ -1,6 +1,8 @@
 // Stand-in for UnityEngine.Events (the engine is not here): UnityEvent and UnityEvent<T0..T3> with real listeners
-// added in code (AddListener/RemoveListener/RemoveAllListeners) called in order by Invoke; no persistent
-// (inspector) listeners, as no scene or prefab is loaded.
+// added in code (AddListener/RemoveListener/RemoveAllListeners) called in order by Invoke. A UnityEvent also keeps
+// the persistent (inspector) listeners that the start's prefabs are given (UnityEditor.Events.UnityEventTools): a
+// target object and the name of its method without parameters, serialized with the event (so a copied prefab calls
+// its own copy of the target) and called before the listeners added in code; one whose target is destroyed is skipped.
 using System;
 using System.Collections.Generic;
 
@@ -36,7 +38,33 @@ namespace UnityEngine.Events
         internal Delegate[] Listeners => m_Listeners == null ? Array.Empty<Delegate>() : m_Listeners.ToArray();
 
         public void RemoveAllListeners() => m_Listeners?.Clear();
-        public int GetPersistentEventCount() => 0;
+        public int GetPersistentEventCount() => m_PersistentCalls == null ? 0 : m_PersistentCalls.Count;
+
+        List<PersistentCall> m_PersistentCalls;
+
+        internal void AddPersistent(Object target, string methodName) =>
+            (m_PersistentCalls ??= new List<PersistentCall>()).Add(new PersistentCall { target = target, methodName = methodName });
+
+        internal void InvokePersistent()
+        {
+            if (m_PersistentCalls == null)
+                return;
+            foreach (PersistentCall call in m_PersistentCalls.ToArray())
+            {
+                if (call.target == null)
+                    continue;
+                System.Reflection.MethodInfo method = call.target.GetType().GetMethod(call.methodName,
+                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                method?.Invoke(call.target, null);
+            }
+        }
+
+        [Serializable]
+        sealed class PersistentCall
+        {
+            public Object target;
+            public string methodName;
+        }
     }
 
     [Serializable]
@@ -47,6 +75,7 @@ namespace UnityEngine.Events
 
         public void Invoke()
         {
+            InvokePersistent();
             foreach (Delegate d in Listeners)
                 ((UnityAction)d)();
         }
