@@ -86,14 +86,14 @@ public class CharacterTests : GameTest
     }
 
     /// <summary>
-    /// A seat beside the spawn point as a scene holds it: a collider the interactor finds, the network behaviour T
+    /// A seat beside the spawn point (x metres aside) as a scene holds it: a collider the interactor finds, the network behaviour T
     /// with its enter/exit action I, and one seat whose exit point is a metre in front of it.
     /// </summary>
-    static I Seat<T, I>(string name) where T : HawkNetworking.HawkNetworkBehaviour where I : ActionEnterExitInteract
+    static I Seat<T, I>(string name, float x = 0.8f) where T : HawkNetworking.HawkNetworkBehaviour where I : ActionEnterExitInteract
     {
         GameObject go = new GameObject(name);
         go.SetActive(false);
-        go.transform.position = SpawnPosition + new Vector3(0.8f, 0.25f, 0f);
+        go.transform.position = SpawnPosition + new Vector3(x, 0.25f, 0f);
         go.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.5f, 0.5f);
         go.AddComponent<T>();
         I action = go.GetComponent<I>() ?? go.AddComponent<I>();
@@ -125,6 +125,54 @@ public class CharacterTests : GameTest
 
         Assert.Equal(new Vector3(x, 0f, z), HipVelocity);
         Assert.True(character.GetRagdollController().IsActiveRagdoll());
+        // The walk animation blends by the speed (over the full speed of its direction) plus the input.
+        Animator animator = character.GetPlayerCharacterAnimController().GetPlayerAnimator();
+        Assert.Equal(2f * horizontal, animator.GetFloat("xVelocity"), 3);
+        Assert.Equal(2f * vertical, animator.GetFloat("zVelocity"), 3);
+        Assert.Empty(exceptions);
+    }
+
+    /// <summary>On a slope (falling away towards +x) a walkable one is walked up as flat ground; one too steep to walk
+    /// (over about 42 degrees) slides the walking character down it instead.</summary>
+    [Theory]
+    [InlineData(20f, 0f, 8f)]
+    [InlineData(60f, 9.743f, 0f)]
+    public void OnASlopeTooSteepToWalkTheWalkingCharacterSlidesDown(float angle, float x, float z)
+    {
+        BoxCollider ramp = new GameObject("Ramp").AddComponent<BoxCollider>();
+        ramp.size = new Vector3(4f, 1f, 4f);
+        ramp.transform.rotation = Quaternion.Euler(0f, 0f, -angle);
+        ramp.transform.position = SpawnPosition + new Vector3(0f, 0.05f, 0f) - ramp.transform.up * 0.5f;
+        Play();
+
+        Input.SetAxis("Vertical", 1f);
+        Engine.Step(10);
+
+        Near(new Vector3(x, 0f, z), HipVelocity);
+        Assert.Empty(exceptions);
+    }
+
+    /// <summary>A conveyor belt carries the whole body standing on it; walking on it adds the belt's speed.</summary>
+    [Theory]
+    [InlineData(0f, 2f)]
+    [InlineData(1f, 10f)]
+    public void AConveyorBeltCarriesTheCharacterStandingOnIt(float vertical, float z)
+    {
+        GameObject belt = new GameObject("Belt");
+        belt.SetActive(false);
+        belt.transform.position = SpawnPosition + new Vector3(0f, -0.45f, 0f);
+        belt.AddComponent<Rigidbody>().isKinematic = true;
+        belt.AddComponent<BoxCollider>().size = new Vector3(2f, 1f, 2f);
+        belt.AddComponent<ConveyorBeltPlatform>();
+        belt.SetActive(true);
+        Play();
+
+        Input.SetAxis("Vertical", vertical);
+        Engine.Step(10);
+
+        Near(new Vector3(0f, 0f, z), HipVelocity);
+        if (vertical == 0f)
+            Assert.All(character.GetPlayerBody().GetRagdollParts(), part => Near(new Vector3(0f, 0f, z), part.GetRigidbody().velocity));
         Assert.Empty(exceptions);
     }
 
@@ -160,7 +208,7 @@ public class CharacterTests : GameTest
     }
 
     [Fact]
-    public void RagdollButtonMakesTheCharacterLimpAndJumpGetsItUpOnceTwoSecondsHavePassed()
+    public void RagdollButtonMakesTheCharacterLimpAndJumpGetsItUpAfterTwoSecondsButJumpsASecondLater()
     {
         Play();
         RagdollController ragdoll = character.GetRagdollController();
@@ -171,30 +219,36 @@ public class CharacterTests : GameTest
         Assert.False(ragdoll.IsActiveRagdoll());
 
         Input.SetButton("Jump", true);
-        Engine.Step(60);
+        Engine.Step(115);
         Assert.False(ragdoll.IsActiveRagdoll());
-        Engine.Step(70);
+        Engine.Step(15);
         Assert.True(ragdoll.IsActiveRagdoll());
+        Engine.Step(45);
+        Assert.Equal(0f, HipVelocity.y);
+        Engine.Step(15);
+        Assert.True(HipVelocity.y > 0f);
         Assert.Empty(exceptions);
     }
 
     [Theory]
-    [InlineData(25f, true)]
-    [InlineData(15f, false)]
-    public void AHardHitKnocksTheCharacterOutAndItsHandsLetGo(float speed, bool bKnockedOut)
+    [InlineData(25f, false, true)]
+    [InlineData(15f, false, false)]
+    [InlineData(25f, true, false)]
+    public void AHardHitKnocksTheCharacterOutAndItsHandsLetGoButNotOnWhatTheyHold(float speed, bool bHittingHeld, bool bKnockedOut)
     {
         Play();
         RagdollHandJoint hand = character.GetPlayerBody().GetLeftHand();
-        BoxCollider rail = Floor(hand.transform.position, new Vector3(0.1f, 0.1f, 0.1f));
+        RagdollPart head = character.GetPlayerBody().GetHead();
+        Vector3 handAt = hand.GetAnchorTransform().position, headAt = head.transform.position;
+        // The rail held is either small, by the hand, or a bar reaching over the head too.
+        BoxCollider rail = bHittingHeld ? Floor((handAt + headAt) / 2f, new Vector3(1.5f, 1f, 1f)) : Floor(handAt, new Vector3(0.1f, 0.1f, 0.1f));
         Input.SetButton("LeftArmGrab", true);
         Engine.Step(5);
         Assert.True(hand.IsGrabbing());
 
-        Rigidbody crate = new GameObject("Crate").AddComponent<Rigidbody>();
-        crate.gameObject.AddComponent<BoxCollider>();
-        crate.transform.position = character.GetPlayerBody().GetHead().transform.position + Vector3.up;
-        crate.velocity = new Vector3(0f, -speed, 0f);
-        Engine.BeginContact(character.GetPlayerBody().GetHead().GetComponent<Collider>(), crate.GetComponent<Collider>());
+        Collider hit = bHittingHeld ? rail : Floor(headAt, new Vector3(0.5f, 0.5f, 0.5f));
+        head.GetRigidbody().velocity = new Vector3(0f, speed, 0f);
+        Engine.BeginContact(head.GetComponent<Collider>(), hit);
         Engine.Step(1);
 
         Assert.Equal(bKnockedOut, character.GetRagdollController().IsKnockedout());
@@ -231,8 +285,12 @@ public class CharacterTests : GameTest
         Play();
         PlayerSeat seat = toilet.GetSeat(0);
         PlayerControllerInteractor interactor = player.GetPlayerControllerInteractor();
+        UIPlayerBasedGameplayInteractNotification notification = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedGameplayInteractNotification>(true);
+        Assert.True(notification.IsShowing());
+        Assert.Equal("Interact", notification.GetComponentInChildren<TextMeshProUGUI>().text);
 
         Press("ActionEnterExitInteract");
+        Assert.False(notification.IsShowing());
 
         Assert.Same(toilet, interactor.GetEnteredAction());
         Assert.Same(player, toilet.GetDriverController());
@@ -264,6 +322,50 @@ public class CharacterTests : GameTest
 
         Press("ActionEnterExitInteract");
         Assert.False(character.IsInBed());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void InteractEntersTheNearestSeat()
+    {
+        ActionEnterExitInteract near = Seat<Toilet, ActionEnterExitInteract>("Near", -0.5f);
+        ActionEnterExitInteract far = Seat<Toilet, ActionEnterExitInteract>("Far", 0.9f);
+        Play();
+
+        Press("ActionEnterExitInteract");
+
+        Assert.Same(player, near.GetDriverController());
+        Assert.Null(far.GetDriverController());
+    }
+
+    [Theory]
+    [InlineData(19.5f, false)]
+    [InlineData(20f, true)]
+    public void LeavingASeatAtSpeedKnocksThePlayerOut(float speed, bool bKnockedOut)
+    {
+        Seat<Toilet, ActionEnterExitInteract>("Toilet");
+        Play();
+        Press("ActionEnterExitInteract");
+        Engine.Step(40);
+
+        character.GetHipRigidbody().velocity = new Vector3(speed, 0f, 0f);
+        Press("ActionEnterExitInteract");
+
+        Assert.Null(player.GetPlayerControllerInteractor().GetEnteredAction());
+        Assert.Equal(bKnockedOut, character.GetRagdollController().IsKnockedout());
+    }
+
+    [Fact]
+    public void APlayerWhoseWayOutIsBlockedLeavesTheSeatTenMetresAboveIt()
+    {
+        ActionEnterExitInteract toilet = Seat<Toilet, ActionEnterExitInteract>("Toilet");
+        Floor(toilet.GetSeat(0).transform.position + new Vector3(0f, -0.2f, -0.5f), new Vector3(1f, 1f, 0.1f));
+        Play();
+        Press("ActionEnterExitInteract");
+
+        Press("ActionEnterExitInteract");
+
+        Near(toilet.transform.position + Vector3.up * 10f, character.GetCenterFeetPosition());
         Assert.Empty(exceptions);
     }
 
@@ -329,7 +431,7 @@ public class CharacterTests : GameTest
     }
 
     /// <summary>A respawn system's volume (around the spawn point) with one default option per spawn position.</summary>
-    static RespawnSystem RespawnSystem<T>(params Vector3[] spawns) where T : RespawnSystem
+    static RespawnSystem RespawnSystem(System.Type type, params Vector3[] spawns)
     {
         GameObject go = new GameObject("RespawnSystem");
         go.SetActive(false);
@@ -337,7 +439,7 @@ public class CharacterTests : GameTest
         BoxCollider box = go.AddComponent<BoxCollider>();
         box.size = new Vector3(10f, 4f, 10f);
         box.isTrigger = true;
-        T system = go.AddComponent<T>();
+        RespawnSystem system = (RespawnSystem)go.AddComponent(type);
         foreach (Vector3 spawn in spawns)
         {
             DefaultRespawnOption option = new GameObject("Option").AddComponent<DefaultRespawnOption>();
@@ -348,20 +450,46 @@ public class CharacterTests : GameTest
         return system;
     }
 
-    [Fact]
-    public void AfterEnteringARespawnSystemADeadPlayerRespawnsAtItsOption()
+    /// <summary>The player, having entered a respawn system with an option by where they fall (unlocked first) and
+    /// one far off, falls under the map: the plain system takes the option unlocked last, the closest one the nearest.
+    /// </summary>
+    [Theory]
+    [InlineData(typeof(RespawnSystem), -30f)]
+    [InlineData(typeof(RespawnSystemClosest), 25f)]
+    public void AfterEnteringARespawnSystemADeadPlayerRespawnsAtTheOptionItChooses(System.Type type, float x)
     {
-        RespawnSystem system = RespawnSystem<RespawnSystem>(new Vector3(-10f, 0f, 0f));
+        RespawnSystem system = RespawnSystem(type, new Vector3(25f, 0f, 0f), new Vector3(-30f, 0f, 0f));
         UndermapTrigger undermap = Volume<UndermapTrigger>("Undermap", new Vector3(0f, -50f, 0f));
         Play();
 
         Enter(system);
         Engine.Step(2);
         Assert.Same(system, player.GetRespawnSystem());
+        character.SetPlayerPosition(new Vector3(20f, -50f, 0f));
         Enter(undermap);
         Engine.Step(5);
 
-        Near(new Vector3(-10f, 0f, 0f), player.GetPlayerCharacter().GetCenterFeetPosition());
+        Near(new Vector3(x, 0f, 0f), player.GetPlayerCharacter().GetCenterFeetPosition());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void LeavingARespawnSystemForgetsItsOptions()
+    {
+        RespawnSystem system = RespawnSystem(typeof(RespawnSystem), new Vector3(-30f, 0f, 0f));
+        UndermapTrigger undermap = Volume<UndermapTrigger>("Undermap", new Vector3(0f, -50f, 0f));
+        Play();
+        Enter(system);
+        Engine.Step(2);
+
+        Engine.EndContact(character.GetPlayerBody().GetComponent<Collider>(), system.GetComponent<Collider>());
+        Engine.Step(10);
+        Assert.Null(player.GetRespawnSystem());
+        Assert.Empty(system.GetRespawnOptions(player));
+        Enter(undermap);
+        Engine.Step(5);
+
+        Near(SpawnPosition, player.GetPlayerCharacter().GetCenterFeetPosition());
         Assert.Empty(exceptions);
     }
 
