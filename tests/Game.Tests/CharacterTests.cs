@@ -18,7 +18,6 @@ public class CharacterTests : GameTest
 
     PlayerController player;
     PlayerCharacter character;
-    FreemodeGamemode gamemode;
 
     static Player Input => ReInput.players.GetPlayer(0);
 
@@ -44,13 +43,15 @@ public class CharacterTests : GameTest
     /// <summary>
     /// The freemode world on a floor (with whatever the test has put in it), loaded a second after the start (the
     /// character's ground check waits half a second after the start): the world's gamemode spawns the host's player
-    /// controller (the start's prefab) and, the save being loaded, its character standing on the spawn point.
+    /// controller (the start's prefab) and, the save being loaded, its character standing on the spawn point (which
+    /// faces the given heading).
     /// </summary>
-    void Play()
+    void Play(float spawnHeading = 0f)
     {
         Floor(new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
         PlayerCharacterSpawnPoint spawnPoint = SpawnPoint("PlayerStartSpawnPoint", SpawnPosition);
-        gamemode = Add<FreemodeGamemode>("FreemodeGamemode", ("playerStartSpawnPoint", spawnPoint),
+        spawnPoint.transform.rotation = Quaternion.Euler(0f, spawnHeading, 0f);
+        Add<FreemodeGamemode>("FreemodeGamemode", ("playerStartSpawnPoint", spawnPoint),
             ("playerControllerPrefab", Prefabs.FreemodePlayerController));
         Engine.Step(30);
         player = UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController();
@@ -86,8 +87,8 @@ public class CharacterTests : GameTest
     }
 
     /// <summary>
-    /// A seat beside the spawn point (x metres aside) as a scene holds it: a collider the interactor finds, the network behaviour T
-    /// with its enter/exit action I, and one seat whose exit point is a metre in front of it.
+    /// A seat x metres beside the spawn point as a scene holds it: a collider the interactor finds, the network
+    /// behaviour T with its enter/exit action I, and one seat whose exit point is a metre in front of it.
     /// </summary>
     static I Seat<T, I>(string name, float x = 0.8f) where T : HawkNetworking.HawkNetworkBehaviour where I : ActionEnterExitInteract
     {
@@ -109,6 +110,52 @@ public class CharacterTests : GameTest
         Set(action, "seatAllocation", seats);
         go.SetActive(true);
         return action;
+    }
+
+    /// <summary>A trigger volume (10 by 1 by 10 metres) at the position, with the behaviour T.</summary>
+    static T Volume<T>(string name, Vector3 position) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        go.transform.position = position;
+        BoxCollider box = go.AddComponent<BoxCollider>();
+        box.size = new Vector3(10f, 1f, 10f);
+        box.isTrigger = true;
+        T component = go.AddComponent<T>();
+        go.SetActive(true);
+        return component;
+    }
+
+    /// <summary>The character's body (its hips) enters the volume.</summary>
+    void Enter(Component volume) =>
+        Engine.BeginContact(character.GetPlayerBody().GetComponent<Collider>(), volume.GetComponent<Collider>());
+
+    /// <summary>A respawn system's volume (around the spawn point) with one default option per spawn position.</summary>
+    static RespawnSystem RespawnSystem(System.Type type, params Vector3[] spawns)
+    {
+        GameObject go = new GameObject("RespawnSystem");
+        go.SetActive(false);
+        go.transform.position = SpawnPosition;
+        BoxCollider box = go.AddComponent<BoxCollider>();
+        box.size = new Vector3(10f, 4f, 10f);
+        box.isTrigger = true;
+        RespawnSystem system = (RespawnSystem)go.AddComponent(type);
+        foreach (Vector3 spawn in spawns)
+        {
+            DefaultRespawnOption option = new GameObject("Option").AddComponent<DefaultRespawnOption>();
+            option.transform.SetParent(go.transform, false);
+            Set(option, "overrideSpawnPoint", SpawnPoint("OptionSpawnPoint", spawn));
+        }
+        go.SetActive(true);
+        return system;
+    }
+
+    /// <summary>Clicks the button as the pointer does.</summary>
+    static void Click(Component parent, string label)
+    {
+        Button button = parent.GetComponentsInChildren<Button>().Single(b => b.name == label + " Button");
+        ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+        Engine.Step(3);
     }
 
     [Theory]
@@ -173,6 +220,20 @@ public class CharacterTests : GameTest
         Near(new Vector3(0f, 0f, z), HipVelocity);
         if (vertical == 0f)
             Assert.All(character.GetPlayerBody().GetRagdollParts(), part => Near(new Vector3(0f, 0f, z), part.GetRigidbody().velocity));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void TheCharacterSpawnsFacingLikeItsSpawnPointWithTheCameraBehindAndWalksThatWay()
+    {
+        Play(90f);
+        CameraFocusPlayerCharacter focus = (CameraFocusPlayerCharacter)character.GetCameraFocus();
+
+        Input.SetAxis("Vertical", 1f);
+        Engine.Step(10);
+
+        Assert.Equal(90f, focus.GetRotationAxis().y, 3);
+        Near(new Vector3(8f, 0f, 0f), HipVelocity);
         Assert.Empty(exceptions);
     }
 
@@ -274,7 +335,32 @@ public class CharacterTests : GameTest
         Input.SetButton("RightArmGrab", false);
         Engine.Step(5);
         Assert.False(hand.IsGrabbing());
-        Assert.False(hand.GetComponent<ConfigurableJoint>() is ConfigurableJoint joint && joint.connectedBody == box);
+        Assert.Null(hand.GetGrabbingObjectRigidbody());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void EasyGrabPullsAPointingHandTowardsAHandleThatComesWithinReachForHalfASecond()
+    {
+        Play();
+        RagdollHandJoint hand = character.GetPlayerBody().GetRightHand();
+        Rigidbody handBody = hand.GetComponent<Rigidbody>();
+        Input.SetButton("RightArmGrab", true);
+        Engine.Step(3);
+
+        GameObject handle = new GameObject("Handle");
+        handle.transform.position = hand.GetAnchorTransform().position + new Vector3(0.6f, 0f, 0f);
+        handle.AddComponent<BoxCollider>().size = new Vector3(0.1f, 0.1f, 0.1f);
+        handle.AddComponent<GrabInteract>();
+        handle.AddComponent<EasyPlayerGrab>();
+        Engine.Step(2);
+        Assert.False(hand.IsGrabbing());
+        Near(new Vector3(10f, 0f, 0f), handBody.velocity);
+
+        Engine.Step(30);
+        handBody.velocity = Vector3.zero;
+        Engine.Step(10);
+        Assert.Equal(Vector3.zero, handBody.velocity);
         Assert.Empty(exceptions);
     }
 
@@ -311,6 +397,25 @@ public class CharacterTests : GameTest
     }
 
     [Fact]
+    public void APlayerKilledOnASeatLeavesItFreeAndRespawns()
+    {
+        ActionEnterExitInteract toilet = Seat<Toilet, ActionEnterExitInteract>("Toilet");
+        UndermapTrigger undermap = Volume<UndermapTrigger>("Undermap", new Vector3(0f, -50f, 0f));
+        Play();
+        Press("ActionEnterExitInteract");
+        Assert.Same(player, toilet.GetDriverController());
+
+        Enter(undermap);
+        Engine.Step(5);
+
+        Assert.Null(toilet.GetDriverController());
+        Assert.False(toilet.GetSeat(0).IsVehicleSeatOccupied());
+        Assert.False(player.GetPlayerControllerInteractor().HasEnteredAction());
+        Assert.True(player.GetPlayerCharacter());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
     public void ABedTakesThePlayerInAndOutOfBed()
     {
         BedActionEnterExitInteract bed = Seat<StaticObject, BedActionEnterExitInteract>("Bed");
@@ -336,6 +441,7 @@ public class CharacterTests : GameTest
 
         Assert.Same(player, near.GetDriverController());
         Assert.Null(far.GetDriverController());
+        Assert.Empty(exceptions);
     }
 
     [Theory]
@@ -394,24 +500,6 @@ public class CharacterTests : GameTest
         Assert.Empty(exceptions);
     }
 
-    /// <summary>A trigger volume under the given behaviour, far from the spawn point.</summary>
-    static T Volume<T>(string name, Vector3 position) where T : Component
-    {
-        GameObject go = new GameObject(name);
-        go.SetActive(false);
-        go.transform.position = position;
-        BoxCollider box = go.AddComponent<BoxCollider>();
-        box.size = new Vector3(10f, 1f, 10f);
-        box.isTrigger = true;
-        T component = go.AddComponent<T>();
-        go.SetActive(true);
-        return component;
-    }
-
-    /// <summary>The character's body (its hips) enters the volume.</summary>
-    void Enter(Component volume) =>
-        Engine.BeginContact(character.GetPlayerBody().GetComponent<Collider>(), volume.GetComponent<Collider>());
-
     [Fact]
     public void FallingUnderTheMapKillsThePlayerWhoRespawnsAtTheSpawnPoint()
     {
@@ -428,26 +516,6 @@ public class CharacterTests : GameTest
         Assert.True(respawned);
         Near(SpawnPosition, respawned.GetCenterFeetPosition());
         Assert.Empty(exceptions);
-    }
-
-    /// <summary>A respawn system's volume (around the spawn point) with one default option per spawn position.</summary>
-    static RespawnSystem RespawnSystem(System.Type type, params Vector3[] spawns)
-    {
-        GameObject go = new GameObject("RespawnSystem");
-        go.SetActive(false);
-        go.transform.position = SpawnPosition;
-        BoxCollider box = go.AddComponent<BoxCollider>();
-        box.size = new Vector3(10f, 4f, 10f);
-        box.isTrigger = true;
-        RespawnSystem system = (RespawnSystem)go.AddComponent(type);
-        foreach (Vector3 spawn in spawns)
-        {
-            DefaultRespawnOption option = new GameObject("Option").AddComponent<DefaultRespawnOption>();
-            option.transform.SetParent(go.transform, false);
-            Set(option, "overrideSpawnPoint", SpawnPoint("OptionSpawnPoint", spawn));
-        }
-        go.SetActive(true);
-        return system;
     }
 
     /// <summary>The player, having entered a respawn system with an option by where they fall (unlocked first) and
@@ -531,14 +599,6 @@ public class CharacterTests : GameTest
 
         Near(new Vector3(25f, 0f, 0f), player.GetPlayerCharacter().GetCenterFeetPosition());
         Assert.Empty(exceptions);
-    }
-
-    /// <summary>Clicks the button as the pointer does.</summary>
-    static void Click(Component parent, string label)
-    {
-        Button button = parent.GetComponentsInChildren<Button>().Single(b => b.name == label + " Button");
-        ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
-        Engine.Step(3);
     }
 
     [Fact]
