@@ -319,6 +319,31 @@ public class CharacterTests : GameTest
     }
 
     [Fact]
+    public void AKnockedOutCharacterGetsUpAfterTwoSecondsAndItsHandsGrabAgain()
+    {
+        Play();
+        RagdollHandJoint hand = character.GetPlayerBody().GetLeftHand();
+        RagdollPart head = character.GetPlayerBody().GetHead();
+        Floor(hand.GetAnchorTransform().position, new Vector3(0.1f, 0.1f, 0.1f));
+        Input.SetButton("LeftArmGrab", true);
+        head.GetRigidbody().velocity = new Vector3(0f, 30f, 0f);
+        Engine.BeginContact(head.GetComponent<Collider>(), Floor(head.transform.position, new Vector3(0.5f, 0.5f, 0.5f)));
+        Engine.Step(1);
+        Assert.True(character.GetRagdollController().IsKnockedout());
+
+        Input.SetButton("Jump", true);
+        Engine.Step(115);
+        Assert.True(character.GetRagdollController().IsKnockedout());
+        Assert.False(hand.IsGrabbing());
+        Engine.Step(15);
+
+        Assert.False(character.GetRagdollController().IsKnockedout());
+        Assert.True(character.GetRagdollController().IsActiveRagdoll());
+        Assert.True(hand.IsGrabbing());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
     public void GrabButtonHoldsWhatTheHandTouchesUntilItIsReleased()
     {
         Play();
