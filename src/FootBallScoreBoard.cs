@@ -44,8 +44,7 @@ public class FootBallScoreBoard : HawkNetworkBehaviour
 			rightScoreText.text = rscore.ToString();
 		}
 
-		// Only the server broadcasts; clients applying the RPC land here too but skip the send, so
-		// updates do not echo back.
+		// Only the server broadcasts; clients applying the RPC land here too but skip the send.
 		if(networkObject != null && networkObject.IsServer())
 		{
 			networkObject.SendRPC(RPC_CLIENT_UPDATE_SCORES, true, RPCRecievers.Server | RPCRecievers.All, leftScore, rightScore);
@@ -86,7 +85,9 @@ public class FootBallScoreBoard : HawkNetworkBehaviour
 	#region RPCs
 	private void ClientUpdateScores(HawkNetReader reader, HawkRPCInfo info)
 	{
-		// Reads left then right, matching the argument order sent by SetScores.
+		// The server set its scores before sending, so it ignores its own broadcast (which would
+		// send again). Reads left then right, matching the argument order sent by SetScores.
+		if (networkObject.IsServer()) { return; }
 		SetScores(reader.ReadByte(), reader.ReadByte());
 	}
 	#endregion
