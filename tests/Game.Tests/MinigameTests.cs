@@ -40,6 +40,46 @@ public class MinigameTests : GameTest
         Engine.EndContact(a, b);
     }
 
+    /// <summary>The player's character, spawned from the start's character prefab.</summary>
+    private static PlayerCharacter Character(PlayerController player, Vector3 position = default)
+    {
+        Prefabs.Register();
+        PlayerCharacter prefab = Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>();
+        PlayerCharacter character = null;
+        player.ServerSpawnPlayerCharacter(prefab, x => character = x, position, Quaternion.identity, false);
+        Engine.Step(1);
+        return character;
+    }
+
+    /// <summary>A scene object found by its GUID (as the scene's GUIDComponent registers it).</summary>
+    private static T WithGuid<T>(string name, string guid, params (string field, object value)[] fields) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        Set(go.AddComponent<GUIDComponent>(), "guidString", guid);
+        T component = go.AddComponent<T>();
+        foreach ((string field, object value) in fields)
+            Set(component, field, value);
+        go.SetActive(true);
+        return component;
+    }
+
+    /// <summary>A networked sliding door that a GUID reaches (IWobblySetBool opens and closes it).</summary>
+    private static AutomaticSingleDoor SlidingDoor(string guid)
+    {
+        GameObject go = new GameObject("Door");
+        go.SetActive(false);
+        Set(go.AddComponent<GUIDComponent>(), "guidString", guid);
+        go.AddComponent<StaticObject>();
+        AutomaticSingleDoor door = go.AddComponent<AutomaticSingleDoor>();
+        Transform panel = new GameObject("Panel").transform;
+        panel.SetParent(go.transform);
+        Set(door, "door", panel);
+        go.SetActive(true);
+        Engine.Step(1);
+        return door;
+    }
+
     private static void Seconds(float seconds) => Engine.Step(Mathf.CeilToInt(seconds * 60f));
 
     /// <summary>A prefab of a body (rigidbody and collider): components added and fields set while it is inactive, then registered as an asset.</summary>
@@ -235,6 +275,176 @@ public class MinigameTests : GameTest
         Engine.BeginContact(tunnel.GetComponent<Collider>(), ball.GetComponent<Collider>());
         Assert.Equal(exit.position, ball.transform.position);
         Assert.Equal(Vector3.zero, stone.transform.position);
+        Assert.Empty(exceptions);
+    }
+
+    // ---- Temple: falling floors ----
+
+    /// <summary>A room of floor tiles (cracked ones unstable) that drop as falling blocks.</summary>
+    private static List<PuzzleFallingFloor> FallingFloorRoom(PuzzleRoomFallingFloor.PuzzleRoomFallingFloorMode mode, params bool[] unstable)
+    {
+        GameObject block = Prefab<PuzzleFallingFloorDynamic>("FallingBlock");
+        GameObject room = new GameObject("Room");
+        room.SetActive(false);
+        List<PuzzleFallingFloor> tiles = unstable.Select((x, i) =>
+        {
+            GameObject tile = new GameObject("Tile " + i);
+            tile.transform.SetParent(room.transform);
+            tile.AddComponent<BoxCollider>();
+            PuzzleFallingFloor floor = tile.AddComponent<PuzzleFallingFloor>();
+            Set(floor, "bUnstable", x);
+            Set(floor, "dynamicFallingBlock", block);
+            return floor;
+        }).ToList();
+        Set(room.AddComponent<PuzzleRoomFallingFloor>(), "floorMode", mode);
+        room.SetActive(true);
+        Engine.Step(1);
+        return tiles;
+    }
+
+    private static int FallingBlocks() => UnityEngine.Object.FindObjectsOfType<PuzzleFallingFloorDynamic>().Length;
+
+    [Fact]
+    public void SteppingOnACrackedTileOfAnAllFallRoomDropsEveryTileButAFallingBlockSetsOffNothing()
+    {
+        Host();
+        List<PuzzleFallingFloor> tiles = FallingFloorRoom(PuzzleRoomFallingFloor.PuzzleRoomFallingFloorMode.AllFall, true, false, true);
+
+        Touch(tiles[1].GetComponent<Collider>(), Body("Player"));
+        Touch(tiles[0].GetComponent<Collider>(), UnityEngine.Object.Instantiate(Prefab<PuzzleFallingFloorDynamic>("Debris")).GetComponent<Collider>());
+        Engine.Step(1);
+        Assert.Equal(1, FallingBlocks());
+
+        Touch(tiles[2].GetComponent<Collider>(), Body("Player"));
+        Engine.Step(1);
+        Assert.Equal(1 + 3, FallingBlocks());
+        Seconds(0.6f);
+        Assert.All(tiles, x => Assert.False(x));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void RevealingThePathDropsTheCrackedTilesAndLeavesTheSafeOnesStanding()
+    {
+        Host();
+        List<PuzzleFallingFloor> tiles = FallingFloorRoom(PuzzleRoomFallingFloor.PuzzleRoomFallingFloorMode.AllFall, true, false, true);
+        ColliderTriggerEvent reveal = TriggerEvent("Reveal");
+        reveal.onTriggerEnter.AddListener(tiles[0].GetComponentInParent<PuzzleRoomFallingFloor>().OnRevealTriggerEnter);
+        PlayerCharacter character = Character(HostPlayer(0));
+
+        Engine.BeginContact(reveal.GetComponent<Collider>(), character.GetComponentInChildren<Collider>());
+        Seconds(0.6f);
+        Assert.Equal(2, FallingBlocks());
+        Assert.Equal(new[] { false, true, false }, tiles.Select(x => (bool)x));
+        Assert.Empty(exceptions);
+    }
+
+    // ---- Temple: wheel, boulders, water, beams ----
+
+    [Fact]
+    public void WheelTurnsWithItsRotatorFromWhereItStood()
+    {
+        Host();
+        const string guid = "0b7d4d2e-6a0f-4c61-9f3e-2f8b1c7a5e01";
+        PuzzleWheelRotator rotator = WithGuid<PuzzleWheelRotator>("Rotator", guid);
+        PuzzleWheel wheel = Add<PuzzleWheel>("Wheel", ("wheelRotatorGuidStr", guid));
+        Quaternion start = Quaternion.Euler(0f, 90f, 0f);
+        wheel.transform.rotation = start;
+        Engine.Step(2);
+
+        Quaternion turned = Quaternion.Euler(0f, 0f, 45f);
+        rotator.GetRigidbody().rotation = turned;
+        Engine.Step(3);
+        Assert.True(Quaternion.Angle(start * turned, wheel.transform.rotation) < 0.01f);
+        Assert.False(wheel.enabled);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void BoulderTrackWaitsAtTheStartBehindTheClosedDoorAndOpenDoorsSendANewOneEveryInterval()
+    {
+        Host();
+        GameObject track = new GameObject("BoulderTrack");
+        track.SetActive(false);
+        track.AddComponent<PuzzleTempleBallTrack>();
+        Engine.AddResource("BoulderTrack", track);
+        track.SetActive(true);
+        GameObject door = new GameObject("Door");
+        PuzzleTempleBallSystem system = Add<PuzzleTempleBallSystem>("BallSystem",
+            ("ballTrackPrefab", track.GetComponent<PuzzleTempleBallTrack>()), ("spawnTimeSeconds", 4f), ("doorGameObject", door));
+        Func<PuzzleTempleBallTrack[]> tracks = UnityEngine.Object.FindObjectsOfType<PuzzleTempleBallTrack>;
+        Engine.Step(1);
+
+        Seconds(10f);
+        Assert.Single(tracks());
+        Assert.True(door.activeSelf);
+        tracks()[0].OnReachedStart();
+        Assert.False(tracks()[0].GetComponent<Animator>().enabled);
+
+        system.SetDoorOpen(true);
+        Assert.False(door.activeSelf);
+        Assert.True(tracks()[0].GetComponent<Animator>().enabled);
+        Seconds(3f);
+        system.SetDoorOpen(false);
+        Seconds(5f);
+        system.SetDoorOpen(true);
+        Seconds(0.9f);
+        Assert.Single(tracks());
+        Seconds(0.2f);
+        Assert.Equal(2, tracks().Length);
+
+        tracks()[0].OnReachedEnd();
+        tracks()[1].OnReachedEnd();
+        system.SetDoorOpen(false);
+        Engine.Step(2);
+        Assert.Single(tracks());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void WaterShooterSpraysForItsToggleTimeThenRestsAndPushesWhatIsInItsJetOnlyWhileSpraying()
+    {
+        Host();
+        BaseParticle spray = Particle("Spray");
+        spray.GetComponent<ParticleSystem>().Stop();
+        RigidbodyTriggerEvent jet = Add<RigidbodyTriggerEvent>("Jet");
+        PuzzleWaterShooter shooter = Add<PuzzleWaterShooter>("WaterShooter", ("particle", spray), ("rigidbodyTrigger", jet), ("toggleSeconds", 2f), ("force", 10f));
+        Collider crate = Body("Crate");
+        Engine.BeginContact(Trigger(jet), crate);
+        Rigidbody body = crate.attachedRigidbody;
+
+        Seconds(1.9f);
+        Assert.False(spray.IsPlaying());
+        Assert.Equal(Vector3.zero, body.velocity);
+        Seconds(0.2f);
+        Assert.True(spray.IsPlaying());
+        Assert.True(body.velocity.z > 0f);
+        Seconds(2f);
+        Assert.False(spray.IsPlaying());
+        Vector3 pushed = body.velocity;
+        Seconds(1f);
+        Assert.Equal(pushed, body.velocity);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void BeamReachingAPillarOpensWhatThePillarIsSetToAndClosesItWhenTheBeamLeaves()
+    {
+        Host();
+        const string guid = "0b7d4d2e-6a0f-4c61-9f3e-2f8b1c7a5e02";
+        AutomaticSingleDoor door = SlidingDoor(guid);
+        PuzzleBeamEnd end = Add<PuzzleBeamEnd>("BeamEnd", ("onBeamHitChanged", new PuzzleBeamHitChanged()));
+        GameObject lit = new GameObject("Lit");
+        Add<PuzzleBeamPiller>("Pillar", ("endBeam", end), ("setGuid", guid), ("showOnHit", lit));
+        Engine.Step(1);
+        Assert.False(lit.activeSelf);
+
+        end.OnBeamHitChanged(true);
+        Assert.True(lit.activeSelf);
+        Assert.True(door.IsOpen());
+        end.OnBeamHitChanged(false);
+        Assert.False(lit.activeSelf);
+        Assert.False(door.IsOpen());
         Assert.Empty(exceptions);
     }
 }

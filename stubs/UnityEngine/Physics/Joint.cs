@@ -1,9 +1,11 @@
 // Stand-in for UnityEngine.Joint, ConfigurableJoint, HingeJoint, FixedJoint and their settings structs (the engine is
-// not here): they hold what is set on them; with no physics nothing is driven, limited or broken.
+// not here): they hold what is set on them; with no physics nothing is driven, limited or broken. As in Unity, a joint
+// requires a Rigidbody on its object.
 using System;
 
 namespace UnityEngine
 {
+    [RequireComponent(typeof(Rigidbody))]
     public partial class Joint : Component
     {
         public Rigidbody connectedBody { get; set; }
