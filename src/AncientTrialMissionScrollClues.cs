@@ -31,8 +31,8 @@ public class AncientTrialMissionScrollClues : MonoBehaviour
 			}
 			else if (UnitySingleton<WorldMissionManager>.Instance.IsMissionCompleted(ancientTrialMissionGUID))
 			{
-				// With the mission already completed there is no mission object, so mission is
-				// still null and this call changes nothing.
+				// With the mission already completed there is no mission object; the override lights
+				// every marker without one.
 				UpdateScrolls(bOverrideComplete: true);
 			}
 			// Registered even when the mission is already active, so a later restart rebinds to
@@ -90,11 +90,12 @@ public class AncientTrialMissionScrollClues : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Does nothing until a mission is bound; the override flag is passed through to each marker.
+	/// Does nothing until a mission is bound, unless overridden as complete; the override flag is
+	/// passed through to each marker.
 	/// </summary>
 	private void UpdateScrolls(bool bOverrideComplete = false)
 	{
-		if ((bool)mission)
+		if ((bool)mission || bOverrideComplete)
 		{
 			for (int i = 0; i < scrollClues.Length; i++)
 			{

@@ -447,4 +447,76 @@ public class MinigameTests : GameTest
         Assert.False(door.IsOpen());
         Assert.Empty(exceptions);
     }
+
+    // ---- Ancient trials ----
+
+    [Fact]
+    public void LightBeamPillarsLitInTheOrderOfTheCentrePillarOpenItsDoorAndAWrongOrderPutsThemAllOut()
+    {
+        const string mainGuid = "1c6e2f3a-7b8d-4e9f-a0b1-c2d3e4f5a601", doorGuid = "1c6e2f3a-7b8d-4e9f-a0b1-c2d3e4f5a602";
+        CharacterCustomize wearer = Character(HostPlayer(0)).GetPlayerCharacterCustomize();
+        Animator door = new GameObject("DoorAnimator").AddComponent<Animator>();
+        WithGuid<AncientTrialBeamPillarDoor>("PillarDoor", doorGuid, ("animator", door));
+        AncientTrialBeamPillarType[] order = { AncientTrialBeamPillarType.SunRise, AncientTrialBeamPillarType.Midday, AncientTrialBeamPillarType.SunSet };
+        WithGuid<AncientTrialBeamPillarMain>("CentrePillar", mainGuid,
+            ("stages", order.Select(x => new AncientTrialBeamPillarMainData { correctType = x, renderers = new Renderer[0] }).ToArray()),
+            ("beamRenderer", new GameObject("Beam").AddComponent<LineRenderer>()), ("pillarDoorGUIDStr", doorGuid));
+        Dictionary<AncientTrialBeamPillarType, AncientTrialHatInteractor> pillars = order.ToDictionary(x => x,
+            x => Add<AncientTrialBeamPillar>("Pillar " + x, ("pillarType", x), ("pillarMainGUIDStr", mainGuid)).GetComponent<AncientTrialHatInteractor>());
+        Engine.Step(1);
+        Action<AncientTrialBeamPillarType> light = x =>
+        {
+            pillars[x].ServerSetAsInteractor(wearer, 0.5f);
+            Seconds(2f);
+        };
+
+        light(AncientTrialBeamPillarType.Midday);
+        light(AncientTrialBeamPillarType.SunRise);
+        Assert.False(pillars[AncientTrialBeamPillarType.Midday].IsAllowedToBeActivated());
+        light(AncientTrialBeamPillarType.SunSet);
+        Seconds(3f);
+        Assert.All(pillars.Values, x => Assert.True(x.IsAllowedToBeActivated()));
+        Assert.False(door.GetBool("bOpen"));
+
+        foreach (AncientTrialBeamPillarType type in order)
+            light(type);
+        Seconds(2.5f);
+        Assert.False(door.GetBool("bOpen"));
+        Seconds(2.5f);
+        Assert.True(door.GetBool("bOpen"));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void OnceTheTrialsAreCompletedTheScrollTableShowsEveryScrollAndEveryCaveClueIsLit()
+    {
+        const string missionGuid = "1c6e2f3a-7b8d-4e9f-a0b1-c2d3e4f5a610";
+        HostPlayer(0);
+        SaveMissionData missions = new SaveMissionData();
+        missions.Complete(Guid.Parse(missionGuid));
+        SaveGameManager.Instance.GetActiveSlotData().missionData = missions;
+        // The world's mission manager takes the slot's mission data as it is enabled.
+        UnitySingleton<WorldMissionManager>.Instance.gameObject.SetActive(false);
+        UnitySingleton<WorldMissionManager>.Instance.gameObject.SetActive(true);
+        Material found = new Material(Shader.Find("Standard")), notFound = new Material(Shader.Find("Standard"));
+        AncientTrialMissionScrollCluesData[] clues = Enum.GetValues(typeof(AncientTrialsScrollChestType)).Cast<AncientTrialsScrollChestType>().Select(x =>
+        {
+            AncientTrialMissionScrollCluesData clue = new AncientTrialMissionScrollCluesData();
+            Set(clue, "scrollType", x);
+            Set(clue, "renderer", new GameObject("Clue " + x).AddComponent<MeshRenderer>());
+            Set(clue, "foundMaterial", found);
+            Set(clue, "notFoundMaterial", notFound);
+            Set(clue, "bHideWhenNotFound", true);
+            return clue;
+        }).ToArray();
+        Add<AncientTrialMissionScrollClues>("CaveClues", ("scrollClues", clues), ("ancientTrialMissionGUIDStr", missionGuid));
+        GameObject[] scrolls = Enumerable.Range(0, 4).Select(i => new GameObject("Scroll " + i)).ToArray();
+        Array.ForEach(scrolls, x => x.SetActive(false));
+        Add<AncientTrialMissionScrollTable>("ScrollTable", ("scrollGameObjects", scrolls), ("ancientMissionGUIDStr", missionGuid));
+        Engine.Step(1);
+
+        Assert.All(scrolls, x => Assert.True(x.activeSelf));
+        Assert.All(clues, x => Assert.Same(found, UnityEngine.Object.FindObjectsOfType<MeshRenderer>().Single(r => r.name == "Clue " + x.GetScrollChestType()).sharedMaterial));
+        Assert.Empty(exceptions);
+    }
 }
