@@ -41,12 +41,12 @@ public class MinigameTests : GameTest
     }
 
     /// <summary>The player's character, spawned from the start's character prefab.</summary>
-    private static PlayerCharacter Character(PlayerController player, Vector3 position = default)
+    private static PlayerCharacter Character(PlayerController player)
     {
         Prefabs.Register();
         PlayerCharacter prefab = Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>();
         PlayerCharacter character = null;
-        player.ServerSpawnPlayerCharacter(prefab, x => character = x, position, Quaternion.identity, false);
+        player.ServerSpawnPlayerCharacter(prefab, x => character = x, null, null, false);
         Engine.Step(1);
         return character;
     }
@@ -78,6 +78,33 @@ public class MinigameTests : GameTest
         go.SetActive(true);
         Engine.Step(1);
         return door;
+    }
+
+    private static Transform Child(GameObject parent, string name, Vector3 localPosition = default)
+    {
+        Transform child = new GameObject(name).transform;
+        child.SetParent(parent.transform, false);
+        child.localPosition = localPosition;
+        return child;
+    }
+
+    /// <summary>A job's prefab, built by build while inactive and registered as an asset.</summary>
+    private static T JobPrefab<T>(string name, Action<GameObject, T> build) where T : JobMission
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        T mission = go.AddComponent<T>();
+        build(go, mission);
+        Engine.AddResource(name, go);
+        go.SetActive(true);
+        return mission;
+    }
+
+    private static RewardData[] Pay(int money)
+    {
+        RewardMoneyData pay = ScriptableObject.CreateInstance<RewardMoneyData>();
+        Set(pay, "money", money);
+        return new RewardData[] { pay };
     }
 
     private static void Seconds(float seconds) => Engine.Step(Mathf.CeilToInt(seconds * 60f));
@@ -517,6 +544,88 @@ public class MinigameTests : GameTest
 
         Assert.All(scrolls, x => Assert.True(x.activeSelf));
         Assert.All(clues, x => Assert.Same(found, UnityEngine.Object.FindObjectsOfType<MeshRenderer>().Single(r => r.name == "Clue " + x.GetScrollChestType()).sharedMaterial));
+        Assert.Empty(exceptions);
+    }
+
+    // ---- Races ----
+
+    /// <summary>A car prefab with a driver's seat, registered as a network prefab.</summary>
+    private static PlayerVehicle CarPrefab()
+    {
+        GameObject car = new GameObject("RaceCar");
+        car.SetActive(false);
+        car.AddComponent<Rigidbody>();
+        PlayerVehicleRoad vehicle = car.AddComponent<PlayerVehicleRoad>();
+        car.AddComponent<PlayerVehicleRoadMovement>();
+        car.AddComponent<PlayerVehicleRoadInput>();
+        PlayerSeat seat = Child(car, "Seat", new Vector3(0f, 0.5f, 0f)).gameObject.AddComponent<PlayerSeat>();
+        Set(seat, "seatExitTransform", Child(car, "Exit", new Vector3(-2f, 0f, 0f)));
+        VehicleSeatAllocation seats = new VehicleSeatAllocation();
+        Set(seats, "playerSeats", new[] { seat });
+        Set(car.AddComponent<ActionEnterExitInteract>(), "seatAllocation", seats);
+        string assetId = vehicle.GetAssetIdRaw();
+        Engine.AddResource(assetId, car);
+        car.SetActive(true);
+        HawkNetworkManager.DefaultInstance.RegisterPrefabs(new[] { new UnityEngine.AddressableAssets.AssetReference(assetId) });
+        return vehicle;
+    }
+
+    [Fact]
+    public void RaceCountsCheckpointsOnlyInTrackOrderAndPaysAtTheLastCheckpointOfTheLastLap()
+    {
+        PlayerController player = HostPlayer(0);
+        // The player controller prefab also holds the interactor that enters vehicles.
+        Set(player, "controllerInteractor", player.gameObject.AddComponent<PlayerControllerInteractor>());
+        PlayerCharacter character = Character(player);
+        PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
+        RaceJobMission race = JobPrefab<RaceJobMission>("RaceJob", (go, mission) =>
+        {
+            GameObject starts = Child(go, "StartPoints").gameObject;
+            Child(starts, "Start 1", new Vector3(0f, 0f, -5f));
+            GameObject track = Child(go, "Track").gameObject;
+            track.AddComponent<RaceJobTrack>();
+            for (int i = 0; i < 3; i++)
+            {
+                Transform node = Child(track, "Checkpoint " + i, new Vector3(0f, 0f, 20f * i));
+                node.gameObject.AddComponent<RaceJobMarkerNode>();
+                Trigger(node);
+            }
+            Set(mission, "laps", 2);
+            Set(mission, "playerStartPoints", starts.transform);
+            Set(mission, "defaultVehicle", CarPrefab());
+            Set(mission, "rewardsOnComplete", Pay(40));
+        });
+        RaceGroundJobDispensor dispensor = Add<RaceGroundJobDispensor>("RaceDispensor", ("jobMissionPrefabs", new[] { race }));
+        Engine.Step(1);
+
+        dispensor.StartJob(race, null, player);
+        Engine.Step(1);
+        Assert.True(employment.IsAlreadyOnAJob());
+        Collider body = character.GetComponentInChildren<PlayerBody>().GetComponent<Collider>();
+        Collider[] checkpoints = UnityEngine.Object.FindObjectOfType<RaceJobTrack>().GetComponentsInChildren<Collider>();
+        Action<int> reach = i => Touch(checkpoints[i], body);
+        PlayerVehicle car = UnityEngine.Object.FindObjectsOfType<PlayerVehicle>().Single();
+        Assert.Same(player, car.GetDriverPlayerController());
+        Seconds(4.5f);
+        Assert.True(car.IsLockedMovement());
+        Seconds(2f);
+        Assert.False(car.IsLockedMovement());
+
+        reach(1);
+        reach(2);
+        reach(0);
+        reach(0);
+        reach(1);
+        Assert.Equal(0, employment.GetLocalMoney());
+        reach(2);
+        Assert.True(employment.IsAlreadyOnAJob());
+        reach(0);
+        reach(1);
+        Assert.Equal(0, employment.GetLocalMoney());
+        reach(2);
+        Engine.Step(2);
+        Assert.Equal(40, employment.GetLocalMoney());
+        Assert.False(employment.IsAlreadyOnAJob());
         Assert.Empty(exceptions);
     }
 }
