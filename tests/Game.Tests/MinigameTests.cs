@@ -628,4 +628,119 @@ public class MinigameTests : GameTest
         Assert.False(employment.IsAlreadyOnAJob());
         Assert.Empty(exceptions);
     }
+
+    // ---- Disco ----
+
+    private const string DiscoFloorGuid = "2d7f3a4b-8c9e-4fa0-b1c2-d3e4f5a6b701";
+
+    /// <summary>A dance floor with one player's grid of nine tiles (top left first), and the disco job at it.</summary>
+    private static (GenericJobDispensor dispensor, DiscoJobMission job, Collider[] tiles) Disco(int pay)
+    {
+        GameObject floor = new GameObject("DiscoFloor");
+        floor.SetActive(false);
+        Set(floor.AddComponent<GUIDComponent>(), "guidString", DiscoFloorGuid);
+        GameObject grid = Child(floor, "Grid").gameObject;
+        Collider[] tiles = Enumerable.Range(0, 9).Select(i =>
+        {
+            GameObject tile = Child(grid, "Tile " + i, new Vector3(i % 3, 0f, -(i / 3))).gameObject;
+            BoxCollider box = tile.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            Set(tile.AddComponent<DiscoDanceFloorTile>(), "renderer", tile.AddComponent<MeshRenderer>());
+            return (Collider)box;
+        }).ToArray();
+        DiscoDanceFloorGrid danceGrid = grid.AddComponent<DiscoDanceFloorGrid>();
+        Set(danceGrid, "tiles", tiles.Select(x => x.GetComponent<DiscoDanceFloorTile>()).ToArray());
+        Set(danceGrid, "hideWhenActive", new GameObject[0]);
+        Set(danceGrid, "showWhenActive", new GameObject[0]);
+        DiscoDanceFloor danceFloor = floor.AddComponent<DiscoDanceFloor>();
+        Set(danceFloor, "floorPlayers", new[] { new DiscoDanceFloorPlayer { grid = danceGrid } });
+        Set(danceFloor, "playerCharacterPrefab", Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>());
+        Set(danceFloor, "outsideSpawnPoints", new List<PlayerCharacterSpawnPoint>());
+        floor.SetActive(true);
+
+        DiscoJobMission disco = JobPrefab<DiscoJobMission>("DiscoJob", (go, mission) =>
+        {
+            Set(mission, "discoFloorGUIDStr", DiscoFloorGuid);
+            Set(mission, "rewardsOnComplete", Pay(pay));
+        });
+        GenericJobDispensor dispensor = Add<GenericJobDispensor>("DiscoDispensor", ("jobMissionPrefabs", new JobMission[] { disco }));
+        Engine.Step(1);
+        return (dispensor, disco, tiles);
+    }
+
+    /// <summary>Plays the tempo track's marker, as the music reaches it.</summary>
+    private static void Marker(string name)
+    {
+        DiscoJobMission running = UnityEngine.Object.FindObjectsOfType<DiscoJobMission>().Single(x => x.IsJobStarted());
+        FMOD.Studio.EventInstance tempo = (FMOD.Studio.EventInstance)typeof(DiscoJobMission).GetField("serverTempoInstance", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(running);
+        FMOD.StandIn.Host.FireTimelineMarker(tempo, name, 0);
+    }
+
+    [Fact]
+    public void DancerWhoStepsOnTheLitTilesOnTheBeatUntilTheSongEndsIsPaid()
+    {
+        PlayerController player = HostPlayer(0);
+        Collider feet = Character(player).GetComponentInChildren<PlayerBody>().GetComponent<Collider>();
+        (GenericJobDispensor dispensor, DiscoJobMission disco, Collider[] tiles) = Disco(25);
+        float success = 0f;
+        UnityEngine.Object.FindObjectOfType<DiscoDanceFloor>().onDiscoSuccessValueChanged += x => success = x;
+        dispensor.StartJob(disco, null, player);
+        Engine.Step(2);
+        Assert.True(tiles[4].gameObject.activeInHierarchy);
+
+        Marker("MM");
+        Seconds(1.832f);
+        Touch(tiles[4], feet);
+        Marker("BR");
+        Seconds(1.832f + 0.15f);
+        Touch(tiles[8], feet);
+        Seconds(0.2f);
+        Assert.Equal(0.6f, success, 3);
+
+        Marker("EOT");
+        Engine.Step(2);
+        Assert.Equal(25, player.GetPlayerControllerEmployment().GetLocalMoney());
+        Assert.False(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void EarlyStepsAndMissedTilesCostTheDancerDoubleWhileAheadAndFailTheJobAtTheBottom()
+    {
+        PlayerController player = HostPlayer(0);
+        Collider feet = Character(player).GetComponentInChildren<PlayerBody>().GetComponent<Collider>();
+        (GenericJobDispensor dispensor, DiscoJobMission disco, Collider[] tiles) = Disco(25);
+        float success = 0f;
+        UnityEngine.Object.FindObjectOfType<DiscoDanceFloor>().onDiscoSuccessValueChanged += x => success = x;
+        dispensor.StartJob(disco, null, player);
+        Engine.Step(2);
+
+        Marker("TL"); // on the beat
+        Seconds(1.9f);
+        Touch(tiles[0], feet);
+        Marker("TM"); // far too early: the step is not judged, and the tile is missed
+        Seconds(0.2f);
+        Touch(tiles[1], feet);
+        Seconds(0.2f);
+        Assert.Equal(0.3f, success, 3);
+        Seconds(2.5f);
+        Assert.Equal(-0.3f, success, 3);
+
+        Marker("TR"); // early
+        Seconds(1f);
+        Touch(tiles[2], feet);
+        Seconds(0.2f);
+        Assert.Equal(-0.6f, success, 3);
+        Marker("ML");
+        Seconds(3f);
+        Assert.Equal(-0.9f, success, 3);
+        Assert.True(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+
+        Marker("MR");
+        Seconds(3f);
+        Assert.Equal(-1f, success, 3);
+        Assert.False(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+        Assert.Equal(0, player.GetPlayerControllerEmployment().GetLocalMoney());
+        Assert.Empty(exceptions);
+    }
 }
