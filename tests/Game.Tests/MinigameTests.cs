@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using HawkNetworking;
+using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -741,6 +742,118 @@ public class MinigameTests : GameTest
         Assert.Equal(-1f, success, 3);
         Assert.False(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
         Assert.Equal(0, player.GetPlayerControllerEmployment().GetLocalMoney());
+        Assert.Empty(exceptions);
+    }
+
+    // ---- Quiz ----
+
+    private const string QuizSeatsGuid = "3e8a4b5c-9d0f-4a1b-c2d3-e4f5a6b7c801", QuizDeskGuid = "3e8a4b5c-9d0f-4a1b-c2d3-e4f5a6b7c802";
+
+    /// <summary>The studio (seats, score desk) and the quiz job at it: three questions whose answer is B, a prize paying
+    /// prize, and a presenter whose line after a right answer shows the score.</summary>
+    private static (QuizMasterJobDispensor dispensor, QuizMasterJobMission job, TextMeshPro score) Quiz(int seats, int prize)
+    {
+        for (int i = 0; i < seats; i++)
+        {
+            ActionEnterExitInteract seat = WithGuid<StaticObject>("QuizSeat " + i, QuizSeatsGuid).gameObject.AddComponent<ActionEnterExitInteract>();
+            PlayerSeat place = Child(seat.gameObject, "Seat").gameObject.AddComponent<PlayerSeat>();
+            Set(place, "seatExitTransform", Child(seat.gameObject, "Exit", new Vector3(0f, 0f, 2f)));
+            VehicleSeatAllocation allocation = new VehicleSeatAllocation();
+            Set(allocation, "playerSeats", new[] { place });
+            Set(seat, "seatAllocation", allocation);
+        }
+        TextMeshPro score = new GameObject("Score").AddComponent<TextMeshPro>();
+        WithGuid<QuizMasterDesk>("ScoreDesk", QuizDeskGuid, ("scoreText", score));
+
+        QuizMasterQuestionsData questions = ScriptableObject.CreateInstance<QuizMasterQuestionsData>();
+        Set(questions, "questions", Enumerable.Range(1, 3).Select(i => new QuizMasterQuestion { question = "Question " + i, correctAnswer = JobAnswerButtonType.B }).ToArray());
+        MissionDialogScriptableObject correct = ScriptableObject.CreateInstance<MissionDialogScriptableObject>();
+        Set(correct, "dialogDatas", new MissionDialogData[3]);
+        QuizMasterJobMission quiz = JobPrefab<QuizMasterJobMission>("QuizJob", (go, mission) =>
+        {
+            Set(mission, "questionsData", questions);
+            Set(mission, "quizSeatsGuidStr", QuizSeatsGuid);
+            Set(mission, "deskScoreGuidStr", QuizDeskGuid);
+            Set(mission, "maxQuestions", 2);
+            Set(mission, "rewardMoney", 0);
+            Set(mission, "prizes", new[] { new QuizMasterPrize { reward = Pay(prize)[0] } });
+            Set(mission, "correctDialog", new[] { correct });
+        });
+        QuizMasterJobDispensor dispensor = Add<QuizMasterJobDispensor>("QuizDispensor", ("jobMissionPrefabs", new[] { quiz }));
+        Engine.Step(1);
+        return (dispensor, quiz, score);
+    }
+
+    /// <summary>The player presses an answer button on their job screen.</summary>
+    private static void Answer(PlayerController player, JobAnswerButtonType answer)
+    {
+        JobMissionAnswerButton buttons = UnityEngine.Object.FindObjectsOfType<JobMissionAnswerButton>().Single(x => x.GetComponent<JobMission>().IsJobStarted());
+        typeof(JobMissionAnswerButton).GetMethod("OnPlayerSubmittedAnswer_Client", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(buttons, new object[] { player, answer });
+    }
+
+    [Theory]
+    [InlineData(JobAnswerButtonType.B, 30)]
+    [InlineData(JobAnswerButtonType.A, 0)]
+    public void QuizContestantWinsThePrizeOnlyByAnsweringEveryQuestionRight(JobAnswerButtonType secondAnswer, int paid)
+    {
+        PlayerController player = HostPlayer(0);
+        Character(player);
+        (QuizMasterJobDispensor dispensor, QuizMasterJobMission quiz, TextMeshPro score) = Quiz(1, 30);
+        dispensor.StartJob(quiz, null, player);
+        Seconds(1f);
+        Assert.True(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+        ActionEnterExitInteract seat = UnityEngine.Object.FindObjectOfType<ActionEnterExitInteract>();
+        Assert.Same(player, seat.GetDriverController());
+
+        Answer(player, JobAnswerButtonType.B);
+        Seconds(20f);
+        Assert.Equal("1", score.text);
+        Answer(player, secondAnswer);
+        Seconds(20f);
+
+        Assert.False(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+        Assert.Null(seat.GetDriverController());
+        Assert.Equal(paid, player.GetPlayerControllerEmployment().GetLocalMoney());
+        Assert.Empty(exceptions);
+    }
+
+    /// <summary>The host's second local player (couch co-op), with its save data.</summary>
+    private static PlayerController SecondPlayer()
+    {
+        SaveSlotInfoData slot = SaveGameManager.Instance.GetActiveSlotData();
+        SavePlayerPersistentData save = new SavePlayerPersistentData();
+        save.PostLoad();
+        slot.playerPersistentDatas[1] = save;
+        slot.playerSettingsData[1] = new SavePlayerSettingsData();
+        GameObject go = new GameObject("PlayerController 2");
+        go.SetActive(false);
+        PlayerController player = go.AddComponent<PlayerController>();
+        go.AddComponent<PlayerControllerEmployment>();
+        go.SetActive(true);
+        Engine.Step(1);
+        player.SetLocalPlayerid(1);
+        Engine.Step(1);
+        return player;
+    }
+
+    [Theory]
+    [InlineData(JobAnswerButtonType.B, JobAnswerButtonType.A, true)]
+    [InlineData(JobAnswerButtonType.A, JobAnswerButtonType.B, false)]
+    public void QuizTeamSplitEvenlyBetweenTwoAnswersIsJudgedOnTheAnswerGivenFirst(JobAnswerButtonType first, JobAnswerButtonType second, bool bStillPlaying)
+    {
+        PlayerController one = HostPlayer(0), two = SecondPlayer();
+        Character(one);
+        Character(two);
+        (QuizMasterJobDispensor dispensor, QuizMasterJobMission quiz, _) = Quiz(2, 30);
+        dispensor.StartJob(quiz, null, one, two);
+        Seconds(1f);
+        Assert.True(two.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+
+        Answer(two, first);
+        Answer(one, second);
+        Seconds(20f);
+        Assert.Equal(bStillPlaying, one.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+        Assert.Equal(bStillPlaying, two.GetPlayerControllerEmployment().IsAlreadyOnAJob());
         Assert.Empty(exceptions);
     }
 }
