@@ -16,6 +16,11 @@ public class TrashDispensorGameState : BaseArcadeGameState
 
     private void ClientRPCTrashmanSet(HawkNetReader reader, HawkRPCInfo info)
     {
+        // The server set the trashman before sending, so it ignores its own broadcast (which would
+        // send again).
+        if (networkObject.IsServer())
+            return;
+
         // A newer RPC cancels a pending wait, so an older trashman cannot be applied after a newer
         // one.
         if (clientSetTrashmanCoroutine != null)

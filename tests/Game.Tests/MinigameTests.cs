@@ -856,4 +856,123 @@ public class MinigameTests : GameTest
         Assert.Equal(bStillPlaying, two.GetPlayerControllerEmployment().IsAlreadyOnAJob());
         Assert.Empty(exceptions);
     }
+
+    // ---- Arcade: the trash dispensor ----
+
+    /// <summary>A network prefab of a component, registered under its asset id.</summary>
+    private static GameObject NetworkPrefabOf<T>(string name, params (string field, object value)[] fields) where T : HawkNetworkBehaviour
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        T component = go.AddComponent<T>();
+        foreach ((string field, object value) in fields)
+            Set(component, field, value);
+        Engine.AddResource(component.GetAssetIdRaw(), go);
+        go.SetActive(true);
+        HawkNetworkManager.DefaultInstance.RegisterPrefabs(new[] { new UnityEngine.AddressableAssets.AssetReference(component.GetAssetIdRaw()) });
+        return go;
+    }
+
+    private static PlayerCharacterSpawnPoint SpawnPoint(string name, Vector3 position)
+    {
+        PlayerCharacterSpawnPoint point = new GameObject(name).AddComponent<PlayerCharacterSpawnPoint>();
+        point.transform.position = position;
+        return point;
+    }
+
+    /// <summary>
+    /// The trash dispensor arcade scene as a host with two local players plays it (the editor's fake server, which the
+    /// gamemode lets play with fewer than two connections): its gamemode, the scoreboard canvas, and the loaded save slot.
+    /// </summary>
+    private static TrashDispensorGamemode TrashDispensorArcade()
+    {
+        Prefabs.Register();
+        // The arcade's player UI: the player-based canvases with the arcade's round prompt under the gamemode canvas.
+        UIPlayerBasedGamemodeCanvas gamemodeCanvas = Resources.Load<GameObject>("Game/Prefabs/UI/Player-Based-UI.prefab").GetComponentInChildren<UIPlayerBasedGamemodeCanvas>(true);
+        UIPlayerBasedArcadeCanvas arcadeCanvas = Ui.Canvas<UIPlayerBasedArcadeCanvas>(Ui.Child(gamemodeCanvas.transform, "Arcade-Canvas"));
+        UIPlayerBasedTrashDispensorCanvas trashCanvas = Ui.Canvas<UIPlayerBasedTrashDispensorCanvas>(Ui.Child(arcadeCanvas.transform, "TrashDispensor-Canvas"));
+        UIPlayerBasedTrashDispensorRoundStartPrompt prompt = Ui.Child<UIPlayerBasedTrashDispensorRoundStartPrompt>(trashCanvas.transform, "RoundStartPrompt");
+        Set(prompt, "text", Ui.Child<UnityEngine.UI.Text>(prompt.transform, "Text"));
+        Set(trashCanvas, "roundStartPrompt", prompt);
+        Set(arcadeCanvas, "trashDispensorCanvas", trashCanvas);
+        Set(gamemodeCanvas, "uiArcadeCanvas", arcadeCanvas);
+
+        new GameObject("Rewired Input Manager").AddComponent<Rewired.InputManager>();
+        HawkNetworkManager.DefaultInstance.HostServer(4);
+        Set(WobblyNetworkManager.Instance, "serverType", WobblyNetworkManager.ServerType.EditorFakeServer);
+        new GameObject("GameInstance").AddComponent<GameInstance>();
+        new GameObject("LocalPlayerManager").AddComponent<LocalPlayerManager>();
+        new GameObject("Loading-Canvas").AddComponent<UILoadingCanvas>();
+        SaveSlotInfoData slot = new SaveSlotInfoData { lastSelectedPlayerSlot = 0 };
+        for (int i = 0; i < 2; i++)
+        {
+            slot.playerPersistentDatas[i] = new SavePlayerPersistentData();
+            slot.playerPersistentDatas[i].PostLoad();
+            slot.playerSettingsData[i] = new SavePlayerSettingsData();
+        }
+        Set(slot, "bLoaded", true);
+        Set(SaveGameManager.Instance, "activeSlotInfoData", slot);
+
+        // The arcade canvas the game loads from its resources: the scoreboard with a row per player.
+        GameObject canvas = new GameObject("Arcade-Canvas");
+        canvas.SetActive(false);
+        UIArcadeScoreboard scoreboard = Ui.Child<UIArcadeScoreboard>(canvas.transform, "Scoreboard");
+        Set(scoreboard, "playerScores", new[] { Ui.Child<UIArcadeScoreboardPlayer>(scoreboard.transform, "Row 1"), Ui.Child<UIArcadeScoreboardPlayer>(scoreboard.transform, "Row 2") });
+        Set(Ui.Canvas<UIArcadeCanvas>(canvas), "arcadeScoreboard", scoreboard);
+        Engine.AddResource("Prefabs/UI/Arcade-Canvas", canvas);
+        canvas.SetActive(true);
+
+        PlayerCharacter character = Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>();
+        GameObject go = new GameObject("TrashDispensorGamemode");
+        go.SetActive(false);
+        TrashDispensorGamemode gamemode = go.AddComponent<TrashDispensorGamemode>();
+        Set(gamemode, "gameStatePrefab", NetworkPrefabOf<TrashDispensorGameState>("TrashDispensorGameState").GetComponent<BaseGameState>());
+        Set(gamemode, "playerControllerPrefab", NetworkPrefabOf<TrashDispensorPlayerController>("TrashDispensorPlayerController", ("playerCharacterPrefab", character)).GetComponent<PlayerController>());
+        Set(gamemode, "trashManSpawnTransform", SpawnPoint("TrashmanSpawn", new Vector3(0f, 5f, 0f)));
+        Set(gamemode, "nonTrashmanSpawnPoints", new[] { SpawnPoint("FloorSpawn", new Vector3(3f, 0f, 0f)) });
+        FieldInfo clothes = typeof(TrashDispensorGamemode).GetField("trashManClothes", BindingFlags.NonPublic | BindingFlags.Instance);
+        clothes.SetValue(gamemode, Activator.CreateInstance(clothes.FieldType));
+        go.SetActive(true);
+        Engine.Step(30);
+        gamemode.SpawnPlayerController(HawkNetworkManager.DefaultInstance.GetPlayers()[0], null, 1);
+        Engine.Step(2);
+        return gamemode;
+    }
+
+    [Fact]
+    public void KnockingOutTheTrashmanScoresTheSurvivorsAndTheFirstToFourPointsWinsTheMatch()
+    {
+        UnityEngine.Random.InitState(7);
+        TrashDispensorGamemode arcade = TrashDispensorArcade();
+        TrashDispensorGameState state = (TrashDispensorGameState)arcade.GetBaseGameState();
+        List<PlayerController> players = arcade.GetPlayerControllers();
+        Assert.Equal(2, players.Count);
+        Dictionary<PlayerController, int> points = players.ToDictionary(x => x, x => 0);
+        UIArcadeScoreboard scoreboard = UnitySingleton<UIArcadeCanvas>.Instance.GetUIArcadeScoreboard();
+
+        arcade.SetGameState(GamemodeState.MatchStarted);
+        for (int round = 0; round < 8 && !arcade.GetWinningPlayer(); round++)
+        {
+            Engine.Step(2);
+            TrashDispensorPlayerController trashman = state.GetTrashmanPlayerController();
+            Assert.True(trashman);
+            Assert.All(players, x => Assert.True(x.GetPlayerCharacter()));
+            arcade.SetGameState(GamemodeState.Game);
+            Engine.Step(2);
+            Assert.Equal("Take out the trash!", trashman.GetUITrashDispensor().GetComponentInChildren<UnityEngine.UI.Text>(true).text);
+
+            arcade.DestoryPlayerCharacter(trashman);
+            Engine.Step(2);
+            Assert.True(scoreboard.IsShowing());
+            Assert.All(players, x => Assert.False(x.GetPlayerCharacter()));
+            points[players.Single(x => x != trashman)]++;
+            scoreboard.onCountDownFinished();
+        }
+
+        PlayerController winner = points.Single(x => x.Value == 4).Key;
+        Assert.Same(winner, arcade.GetWinningPlayer());
+        Engine.Step(2);
+        Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName("Arcade_Additive_Win").IsValid());
+        Assert.Empty(exceptions);
+    }
 }
