@@ -975,4 +975,76 @@ public class MinigameTests : GameTest
         Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName("Arcade_Additive_Win").IsValid());
         Assert.Empty(exceptions);
     }
+
+    // ---- Arcade machines ----
+
+    [Fact]
+    public void SittingAtTheWobblyRunCabinetStartsTheGameOnThePlayersScreenAndLeavingStopsIt()
+    {
+        Prefabs.Register();
+        PlayerController player = HostPlayer(0), other = SecondPlayer();
+        Character(player);
+        Character(other);
+        Engine.Step(30);
+        GameObject cabinet = new GameObject("ArcadeMachine");
+        cabinet.SetActive(false);
+        PlayerSeat[] stools = Enumerable.Range(0, 2).Select(i => Child(cabinet, "Stool " + i).gameObject.AddComponent<PlayerSeat>()).ToArray();
+        Array.ForEach(stools, x => Set(x, "seatExitTransform", Child(cabinet, "Exit", new Vector3(0f, 0f, 1f))));
+        VehicleSeatAllocation seats = new VehicleSeatAllocation();
+        Set(seats, "playerSeats", stools);
+        Set(cabinet.AddComponent<ActionEnterExitInteract>(), "seatAllocation", seats);
+        Texture2D sprites = new Texture2D(256, 128);
+        WobblyRunArcadeMachineGame game = cabinet.AddComponent<WobblyRunArcadeMachineGame>();
+        Set(game, "spriteSheet", sprites);
+        Set(cabinet.AddComponent<ArcadeMachine>(), "game", game);
+        cabinet.SetActive(true);
+        Engine.Step(1);
+        ActionEnterExitInteract interact = cabinet.GetComponent<ActionEnterExitInteract>();
+        UIPlayerBasedArcadeMachineCanvas screen = player.GetPlayerBasedUI().GetArcadeMachineCanvas();
+
+        interact.RequestEnter(player);
+        Engine.Step(2);
+        Assert.Same(player, interact.GetDriverController());
+        Assert.False(interact.IsAvaliableToEnter(other));
+        Assert.True(screen.IsShowing());
+        Assert.Equal(160 * 160, game.pixels.Length);
+
+        interact.RequestExit(player);
+        Engine.Step(2);
+        Assert.True(interact.IsAvaliableToEnter(other));
+        Assert.False(screen.IsShowing());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void WobblyRunnerFallsOntoTheGrassAndJumpsThirtyTwoPixelsOnlyFromTheGround()
+    {
+        PlayerController player = HostPlayer(0);
+        Rewired.Player input = player.GetPlayerControllerInputManager().GetRewiredPlayer();
+        WobblyRunArcadeMachineGame game = new GameObject("Cabinet").AddComponent<WobblyRunArcadeMachineGame>();
+        game.inputManager.Assign(player);
+        ArcadeMachineTexture sprites = new ArcadeMachineTexture(new Texture2D(256, 128));
+        WobblyRunLevel level = new WobblyRunLevel(game, sprites);
+        WobblyRunPlayer runner = new WobblyRunPlayer(game, level, sprites, new Vector2(32f, 160f));
+        Func<bool, float> frame = jump =>
+        {
+            input.SetButton("UIVertical", jump);
+            Engine.Step(1);
+            game.inputManager.UpdateUnity();
+            runner.Update(1f / 30f);
+            game.inputManager.PostUpdate(1f / 30f);
+            return runner.GetPosition().y;
+        };
+
+        frame(true); // in the air: no jump
+        Assert.True(frame(false) < 160f);
+        for (int i = 0; i < 40; i++)
+            frame(false);
+        Assert.Equal(35f, runner.GetPosition().y);
+
+        float apex = Enumerable.Range(0, 40).Select(i => frame(i == 0)).Max();
+        Assert.InRange(apex, 35f + 29f, 35f + 35f);
+        Assert.Equal(35f, runner.GetPosition().y);
+        Assert.Empty(exceptions);
+    }
 }
