@@ -191,11 +191,11 @@ public class PuzzleCoinMachine : HawkNetworkBehaviour
     {
         WaitForSeconds wait = new WaitForSeconds(showDisplayEverySeconds);
         
-        // Stops broadcasting once every input is correct. The server itself is not sent this RPC,
-        // since it goes to Others.
+        // Stops broadcasting once every input is correct. Sent to all, so the host's players see
+        // the code too.
         while (completeCount < inputs.Length)
         {
-            networkObject.SendRPC(RPC_CLIENT_SHOW_DISPLAY, RPCRecievers.Others);
+            networkObject.SendRPC(RPC_CLIENT_SHOW_DISPLAY, RPCRecievers.All);
             
             yield return wait;
         }

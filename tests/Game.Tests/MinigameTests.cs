@@ -367,6 +367,69 @@ public class MinigameTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    // ---- Temple: coin machine ----
+
+    [Fact]
+    public void CoinMachineShowsItsCodeOnTheDisplaysAndTheMatchingCoinsInTheSlotsStopTheWaterfall()
+    {
+        Host();
+        Mesh[] symbols = { new Mesh(), new Mesh(), new Mesh() };
+        GameObject[] coins = symbols.Select((x, i) =>
+        {
+            GameObject coin = NetworkPrefabOf<DynamicObject>("Coin " + i);
+            coin.AddComponent<PuzzleCoin>();
+            coin.AddComponent<Rigidbody>();
+            coin.AddComponent<SphereCollider>();
+            return coin;
+        }).ToArray();
+        PuzzleCoinMachineDisplay[] displays = Enumerable.Range(0, 2).Select(i =>
+        {
+            GameObject display = new GameObject("Display " + i);
+            MeshRenderer renderer = display.AddComponent<MeshRenderer>();
+            renderer.enabled = false;
+            return new PuzzleCoinMachineDisplay { renderer = renderer, meshFilter = display.AddComponent<MeshFilter>() };
+        }).ToArray();
+        ColliderTriggerEvent[] slots = { TriggerEvent("Slot 0"), TriggerEvent("Slot 1") };
+        PuzzleCoinDoor[] doors = slots.Select((x, i) =>
+        {
+            GameObject door = new GameObject("CoinDoor " + i);
+            door.SetActive(false);
+            door.AddComponent<StaticObject>();
+            PuzzleCoinDoor coinDoor = door.AddComponent<PuzzleCoinDoor>();
+            Set(coinDoor, "colliderTriggerEvent", x);
+            Set(coinDoor, "coinPlacementTransform", Child(door, "Placement"));
+            door.SetActive(true);
+            return coinDoor;
+        }).ToArray();
+        Animator waterfall = new GameObject("Waterfall").AddComponent<Animator>();
+        Add<PuzzleCoinMachine>("CoinMachine",
+            ("potentialCodes", symbols.Select((x, i) => new PuzzleCoinMachineData { displayMesh = x, puzzlePrefab = coins[i].GetComponent<DynamicObject>() }).ToArray()),
+            ("inputs", doors), ("codeDisplays", displays), ("waterAnimator", waterfall));
+        Engine.Step(1);
+
+        int[] code = new int[2];
+        for (int i = 0; i < 2; i++)
+        {
+            Engine.Step(30);
+            Assert.True(displays[i].renderer.enabled);
+            Assert.False(displays[1 - i].renderer.enabled);
+            code[i] = Array.IndexOf(symbols, displays[i].meshFilter.sharedMesh);
+        }
+        Assert.NotEqual(code[0], code[1]);
+
+        for (int i = 0; i < 2; i++)
+        {
+            DynamicObject coin = null;
+            NetworkPrefab.SpawnNetworkPrefab(coins[code[i]], x => coin = (DynamicObject)x);
+            Engine.Step(1);
+            Engine.BeginContact(slots[i].GetComponent<Collider>(), coin.GetComponent<Collider>());
+            Seconds(3.5f);
+            Assert.True(coin.GetRigidbody().isKinematic);
+        }
+        Assert.True(waterfall.GetBool("bHide"));
+        Assert.Empty(exceptions);
+    }
+
     // ---- Temple: wheel, boulders, water, beams ----
 
     [Fact]
