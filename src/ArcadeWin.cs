@@ -27,12 +27,12 @@ public class ArcadeWin : MonoBehaviour
 
     private IEnumerator SpawnPlayersCoroutine(List<KeyValuePair<PlayerController, ArcadeScoreboardPlayerResult>> results)
     {
-        // Sorts the caller's list in place, ascending by score. Element 0 goes to the first-place
+        // Sorts the caller's list in place, highest score first. Element 0 goes to the first-place
         // spawn, element 1 to second, and so on.
         results.Sort((KeyValuePair<PlayerController, ArcadeScoreboardPlayerResult> lhs, KeyValuePair<PlayerController, ArcadeScoreboardPlayerResult> rhs) =>
         {
             var bLhs = lhs.Value;
-            return bLhs.score.CompareTo(rhs.Value.score);
+            return rhs.Value.score.CompareTo(bLhs.score);
         });
         if (results.Count > 0)
         {

@@ -996,6 +996,15 @@ public class MinigameTests : GameTest
         FieldInfo clothes = typeof(TrashDispensorGamemode).GetField("trashManClothes", BindingFlags.NonPublic | BindingFlags.Instance);
         clothes.SetValue(gamemode, Activator.CreateInstance(clothes.FieldType));
         go.SetActive(true);
+        Engine.AddScene("Arcade_Additive_Win", () =>
+        {
+            GameObject podium = new GameObject("ArcadeWin");
+            podium.SetActive(false);
+            ArcadeWin win = podium.AddComponent<ArcadeWin>();
+            for (int i = 0; i < 4; i++)
+                Set(win, new[] { "first", "second", "third", "fourth" }[i] + "PlacePlayerSpawnTransform", Child(podium, "Place " + (i + 1), new Vector3(2f * i, 1f - 0.3f * i, 0f)));
+            podium.SetActive(true);
+        });
         Engine.Step(30);
         gamemode.SpawnPlayerController(HawkNetworkManager.DefaultInstance.GetPlayers()[0], null, 1);
         Engine.Step(2);
@@ -1032,10 +1041,15 @@ public class MinigameTests : GameTest
             scoreboard.onCountDownFinished();
         }
 
-        PlayerController winner = points.Single(x => x.Value == 4).Key;
+        PlayerController winner = points.Single(x => x.Value == 4).Key, loser = players.Single(x => x != winner);
         Assert.Same(winner, arcade.GetWinningPlayer());
-        Engine.Step(2);
+        // The win scene puts the players on the podium one place a second, the winner first.
+        Engine.Step(10);
         Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName("Arcade_Additive_Win").IsValid());
+        Assert.True(winner.GetPlayerCharacter());
+        Assert.False(loser.GetPlayerCharacter());
+        Seconds(1f);
+        Assert.True(loser.GetPlayerCharacter());
         Assert.Empty(exceptions);
     }
 
