@@ -14,6 +14,13 @@ using Xunit;
 /// </summary>
 public class MinigameTests : GameTest
 {
+    public MinigameTests()
+    {
+        // A fresh process: the flag PlatformInstance's teardown (an earlier test's reset) leaves set would keep the
+        // local players from getting their Rewired players.
+        typeof(PlatformInstance).GetField("bApplicationQuitting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+    }
+
     private static void Host()
     {
         HawkNetworkManager.DefaultInstance.HostServer(4);
@@ -110,16 +117,14 @@ public class MinigameTests : GameTest
 
     private static void Seconds(float seconds) => Engine.Step(Mathf.CeilToInt(seconds * 60f));
 
-    /// <summary>A prefab of a body (rigidbody and collider): components added and fields set while it is inactive, then registered as an asset.</summary>
-    private static GameObject Prefab<T>(string name, params (string field, object value)[] fields) where T : Component
+    /// <summary>A prefab of a body (rigidbody and collider) holding T, built inactive and registered as an asset.</summary>
+    private static GameObject Prefab<T>(string name) where T : Component
     {
         GameObject go = new GameObject(name);
         go.SetActive(false);
         go.AddComponent<Rigidbody>();
         go.AddComponent<SphereCollider>();
-        T component = go.AddComponent<T>();
-        foreach ((string field, object value) in fields)
-            Set(component, field, value);
+        go.AddComponent<T>();
         Engine.AddResource(name, go);
         go.SetActive(true);
         return go;
@@ -216,13 +221,13 @@ public class MinigameTests : GameTest
         Assert.Equal((1, 2), (board.GetLeftScore(), board.GetRightScore()));
         Assert.True(leftWins.IsPlaying());
         Assert.False(rightWins.IsPlaying());
-        Assert.Empty(UnityEngine.Object.FindObjectsOfType<DynamicObject>().Where(x => x.name.StartsWith("Football")));
+        Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<DynamicObject>(), x => x.name.StartsWith("Football"));
 
         football.ResetMinigame();
         Engine.Step(2);
         Assert.Equal((0, 0), (board.GetLeftScore(), board.GetRightScore()));
         Assert.False(leftWins.IsPlaying());
-        Assert.Single(UnityEngine.Object.FindObjectsOfType<DynamicObject>().Where(x => x.name.StartsWith("Football")));
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<DynamicObject>(), x => x.name.StartsWith("Football"));
         Assert.Empty(exceptions);
     }
 
@@ -308,8 +313,8 @@ public class MinigameTests : GameTest
 
     // ---- Temple: falling floors ----
 
-    /// <summary>A room of floor tiles (cracked ones unstable) that drop as falling blocks.</summary>
-    private static List<PuzzleFallingFloor> FallingFloorRoom(PuzzleRoomFallingFloor.PuzzleRoomFallingFloorMode mode, params bool[] unstable)
+    /// <summary>A room of floor tiles (cracked ones unstable) that all drop as falling blocks when one does.</summary>
+    private static List<PuzzleFallingFloor> FallingFloorRoom(params bool[] unstable)
     {
         GameObject block = Prefab<PuzzleFallingFloorDynamic>("FallingBlock");
         GameObject room = new GameObject("Room");
@@ -324,7 +329,7 @@ public class MinigameTests : GameTest
             Set(floor, "dynamicFallingBlock", block);
             return floor;
         }).ToList();
-        Set(room.AddComponent<PuzzleRoomFallingFloor>(), "floorMode", mode);
+        Set(room.AddComponent<PuzzleRoomFallingFloor>(), "floorMode", PuzzleRoomFallingFloor.PuzzleRoomFallingFloorMode.AllFall);
         room.SetActive(true);
         Engine.Step(1);
         return tiles;
@@ -336,7 +341,7 @@ public class MinigameTests : GameTest
     public void SteppingOnACrackedTileOfAnAllFallRoomDropsEveryTileButAFallingBlockSetsOffNothing()
     {
         Host();
-        List<PuzzleFallingFloor> tiles = FallingFloorRoom(PuzzleRoomFallingFloor.PuzzleRoomFallingFloorMode.AllFall, true, false, true);
+        List<PuzzleFallingFloor> tiles = FallingFloorRoom(true, false, true);
 
         Touch(tiles[1].GetComponent<Collider>(), Body("Player"));
         Touch(tiles[0].GetComponent<Collider>(), UnityEngine.Object.Instantiate(Prefab<PuzzleFallingFloorDynamic>("Debris")).GetComponent<Collider>());
@@ -355,7 +360,7 @@ public class MinigameTests : GameTest
     public void RevealingThePathDropsTheCrackedTilesAndLeavesTheSafeOnesStanding()
     {
         Host();
-        List<PuzzleFallingFloor> tiles = FallingFloorRoom(PuzzleRoomFallingFloor.PuzzleRoomFallingFloorMode.AllFall, true, false, true);
+        List<PuzzleFallingFloor> tiles = FallingFloorRoom(true, false, true);
         ColliderTriggerEvent reveal = TriggerEvent("Reveal");
         reveal.onTriggerEnter.AddListener(tiles[0].GetComponentInParent<PuzzleRoomFallingFloor>().OnRevealTriggerEnter);
         PlayerCharacter character = Character(HostPlayer(0));
@@ -575,6 +580,38 @@ public class MinigameTests : GameTest
         Assert.False(door.GetBool("bOpen"));
         Seconds(2.5f);
         Assert.True(door.GetBool("bOpen"));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void HoverPlatformRisesToItsHeightHoversThereAndSinksBackWhereItStarted()
+    {
+        Host();
+        Rigidbody platform = new GameObject("Platform").AddComponent<Rigidbody>();
+        platform.isKinematic = true;
+        platform.position = new Vector3(0f, 1f, 0f);
+        Transform height = new GameObject("Height").transform;
+        height.position = new Vector3(0f, 5f, 0f);
+        AncientTrialHoverPlatform hover = Add<AncientTrialHoverPlatform>("HoverPlatform",
+            ("platformRigidbody", platform), ("heightTransform", height), ("hoverCurve", AnimationCurve.Constant(0f, 10f, 0f)), ("riseSpeed", 2f), ("lowerSpeed", 4f));
+        Engine.Step(1);
+
+        hover.SetHovering(true);
+        Seconds(1f);
+        Assert.InRange(platform.position.y, 2.8f, 3.2f);
+        Seconds(1.2f);
+        Assert.Equal(5f, platform.position.y, 3);
+        Seconds(3f);
+        Assert.Equal(5f, platform.position.y, 3);
+
+        hover.SetHovering(false);
+        Seconds(0.5f);
+        Assert.InRange(platform.position.y, 2.8f, 3.2f);
+        Seconds(0.7f);
+        Assert.Equal(1f, platform.position.y, 3);
+        Assert.True(hover.IsAnimating());
+        Seconds(1.1f);
+        Assert.False(hover.IsAnimating());
         Assert.Empty(exceptions);
     }
 
