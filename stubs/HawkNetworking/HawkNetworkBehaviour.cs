@@ -25,15 +25,19 @@ namespace HawkNetworking
         public HawkNetworkObject networkObject { get; protected set; }
 
         /// <summary>Raised after this behaviour's (and its sub-behaviours') RegisterRPCs, so helpers can add RPCs.</summary>
+        [NonSerialized]
         public readonly HawkAction<HawkNetworkObject> registerRPCs = new HawkAction<HawkNetworkObject>();
 
         /// <summary>Raised after this behaviour's (and its sub-behaviours') NetworkStart.</summary>
+        [NonSerialized]
         public readonly HawkAction<HawkNetworkObject> networkStart = new HawkAction<HawkNetworkObject>();
 
         /// <summary>Raised after this behaviour's (and its sub-behaviours') NetworkPost.</summary>
+        [NonSerialized]
         public readonly HawkAction<HawkNetworkObject> networkPost = new HawkAction<HawkNetworkObject>();
 
         /// <summary>Raised once when the network object is destroyed or the behaviour itself is.</summary>
+        [NonSerialized]
         public readonly HawkAction<HawkNetworkBehaviour> onDestroy = new HawkAction<HawkNetworkBehaviour>();
 
         /// <summary>The prefab's addressable asset GUID (32 hex digits), stamped on a network prefab and kept by its

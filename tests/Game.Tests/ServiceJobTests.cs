@@ -1,0 +1,589 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HawkNetworking;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+public class ServiceJobTests : GameTest
+{
+    // The reward manager's money bag, as its prefab holds it; the bags the jobs pay out are read back.
+    private static void MoneyBags()
+    {
+        GameObject bag = new GameObject("MoneyBag");
+        bag.SetActive(false);
+        bag.AddComponent<MoneyBag>();
+        Engine.AddResource("MoneyBag", bag);
+        bag.SetActive(true);
+        Set(UnitySingleton<RewardManager>.Instance, "moneyBagPrefab", bag);
+    }
+
+    // The host's player stands in the world (the bags are paid out where the player stands).
+    private static PlayerController Player(int money = 0)
+    {
+        // The shared content the jobs mark their objects with.
+        GameObject arrow = new GameObject("PointingArrow");
+        arrow.SetActive(false);
+        arrow.AddComponent<PointingArrow>();
+        Engine.AddResource("Game/Prefabs/Job/PointingArrow.prefab", arrow);
+        arrow.SetActive(true);
+        PlayerController player = HostPlayer(money);
+        player.SetPlayerTransform(new GameObject("PlayerBody").transform);
+        MoneyBags();
+        return player;
+    }
+
+    private static int[] Paid() => UnityEngine.Object.FindObjectsOfType<MoneyBag>().Select(x => x.GetMoney()).OrderBy(x => x).ToArray();
+
+    private static Sprite Icon() => Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), Vector2.zero);
+
+    // A player's hand takes hold of the object (the ragdoll itself is not built).
+    private static void Hold(GrabStat grabbed)
+    {
+        GameObject body = new GameObject("Ragdoll");
+        body.SetActive(false);
+        PlayerCharacter character = body.AddComponent<PlayerCharacter>();
+        RagdollHandJoint hand = Child<RagdollUpperArm>(body, "Arm").gameObject.AddComponent<RagdollHandJoint>();
+        grabbed.OnPlayerArmGrab(character, hand);
+    }
+
+    // A job's prefab: the mission on its root, children made by the caller, registered so it can be spawned.
+    private static T Prefab<T>(string name, Action<GameObject> build = null, params (string field, object value)[] fields) where T : JobMission
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        build?.Invoke(go);
+        T mission = go.AddComponent<T>();
+        foreach ((string field, object value) in fields)
+            Set(mission, field, value);
+        Engine.AddResource(name, go);
+        go.SetActive(true);
+        return mission;
+    }
+
+    private static T Child<T>(GameObject parent, string name, Vector3 position = default) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        go.transform.localPosition = position;
+        return go.AddComponent<T>();
+    }
+
+    [Fact]
+    public void FurnitureDeliveredByHandToTheDropOffPaysTheMoneyBag()
+    {
+        PlayerController player = Player();
+
+        GameObject item = new GameObject("Sofa");
+        item.SetActive(false);
+        item.AddComponent<DynamicObject>();
+        item.AddComponent<BoxCollider>();
+        Engine.AddResource("Sofa", item);
+        item.SetActive(true);
+        JobDeliveryItemData data = ScriptableObject.CreateInstance<JobDeliveryItemData>();
+        Set(data, "deliveryItemPrefab", item);
+        Set(data, "deliveryItemSprite", Icon());
+
+        DeliveryEndpointTrigger endpoint = null;
+        Transform spawn = null;
+        FurnitureDeliveryJobMission prefab = Prefab<FurnitureDeliveryJobMission>("FurnitureJob", go =>
+        {
+            endpoint = Child<BoxCollider>(go, "DropOff", new Vector3(0, 0, 40)).gameObject.AddComponent<DeliveryEndpointTrigger>();
+            spawn = Child<Transform>(go, "ItemSpawn");
+        });
+        Set(prefab, "deliveryItemsData", new[] { data });
+        Set(prefab, "deliveryItemSpawnPoints", new[] { spawn });
+        Set(prefab, "deliveryEndpointTrigger", endpoint);
+
+        FurnitureDeliveryJobDispensor dispensor = Add<FurnitureDeliveryJobDispensor>("FurnitureDispensor", ("jobMissionPrefabs", new[] { prefab }));
+        Engine.Step(1);
+        JobMission job = null;
+        dispensor.StartJob(prefab, x => job = x, player);
+        Engine.Step(10);
+        PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
+        Assert.True(employment.IsAlreadyOnAJob());
+        DeliveryJobMission delivery = (DeliveryJobMission)job;
+        HawkNetworkBehaviour sofa = delivery.GetFirstDeliveryObjectInstance();
+        Collider dropOff = delivery.GetDeliveryEndpointTrigger().GetComponent<Collider>();
+        dropOff.isTrigger = true;
+        sofa.gameObject.AddComponent<Rigidbody>();
+
+        // Pushed in without a player holding it, it does not count.
+        Engine.BeginContact(sofa.GetComponent<Collider>(), dropOff);
+        Engine.Step(1);
+        Assert.True(employment.IsAlreadyOnAJob());
+
+        Hold(sofa.GetComponent<GrabStat>());
+        Engine.BeginContact(sofa.GetComponent<Collider>(), dropOff);
+        Engine.Step(70);
+        Assert.False(employment.IsAlreadyOnAJob());
+        Assert.False(sofa);
+        Assert.Equal(new[] { 40 }, Paid());
+        Assert.Empty(exceptions);
+    }
+
+    // A flame as the fire job's prefab holds it: its fire particle playing, its collider on.
+    private static BurningFlame Flame(GameObject job, float health)
+    {
+        GameObject go = new GameObject("Flame");
+        go.transform.SetParent(job.transform, false);
+        go.AddComponent<BoxCollider>();
+        BurningFlame flame = go.AddComponent<BurningFlame>();
+        BaseParticle fire = Child<ParticleSystem>(go, "Fire").gameObject.AddComponent<BaseParticle>();
+        Set(flame, "fireParticle", fire);
+        Set(flame, "health", health);
+        return flame;
+    }
+
+    [Fact]
+    public void FiresPutOutWithWaterCompleteTheFireJobAndPayPerFlame()
+    {
+        PlayerController player = Player();
+        FireFighterJobMission prefab = Prefab<FireFighterJobMission>("FireJob", go =>
+        {
+            Flame(go, 2f);
+            Flame(go, 2f);
+        });
+        FireFighterJobDispensor dispensor = Add<FireFighterJobDispensor>("FireStation", ("jobMissionPrefabs", new[] { prefab }));
+        Engine.Step(1);
+        JobMission job = null;
+        dispensor.StartJob(prefab, x => job = x, player);
+        Engine.Step(10);
+        PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
+        Assert.True(employment.IsAlreadyOnAJob());
+
+        GameObject water = new GameObject("Water");
+        water.AddComponent<WaterDamage>();
+        BurningFlame[] flames = job.GetComponentsInChildren<BurningFlame>();
+        foreach (BurningFlame flame in flames)
+        {
+            flame.SendMessage("OnParticleCollision", water);
+            Engine.Step(1);
+            flame.SendMessage("OnParticleCollision", water);
+            Engine.Step(60);
+            if (flame != flames[^1])
+                Assert.True(employment.IsAlreadyOnAJob());
+        }
+
+        Assert.False(employment.IsAlreadyOnAJob());
+        Assert.Equal(new[] { 10 }, Paid());
+        Assert.Empty(exceptions);
+    }
+
+    // A network prop as its prefab holds it (registered so the jobs can spawn it).
+    private static GameObject Prop(string name, Action<GameObject> build = null)
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        go.AddComponent<DynamicObject>();
+        go.AddComponent<BoxCollider>();
+        go.AddComponent<Rigidbody>();
+        build?.Invoke(go);
+        Engine.AddResource(name, go);
+        go.SetActive(true);
+        return go;
+    }
+
+    // A trigger volume whose enter event the scene wires to a listener.
+    private static ColliderTriggerEvent Trigger(string name, UnityEngine.Events.UnityAction<ColliderTriggerEvent, Collider> onEnter = null)
+    {
+        ColliderTriggerEvent trigger = Add<ColliderTriggerEvent>(name, ("onTriggerEnter", new ColliderTriggerUnityEvent()), ("onTriggerExit", new ColliderTriggerUnityEvent()));
+        trigger.gameObject.AddComponent<BoxCollider>().isTrigger = true;
+        if (onEnter != null)
+            trigger.onTriggerEnter.AddListener(onEnter);
+        return trigger;
+    }
+
+    // A road vehicle as its prefab holds it: body, movement and the vehicle itself.
+    private static T Vehicle<T>(string name) where T : PlayerVehicle
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<PlayerVehicleRoadMovement>();
+        T vehicle = go.AddComponent<T>();
+        go.SetActive(true);
+        return vehicle;
+    }
+
+    // The job's station hands the job to the player.
+    private static JobMission StartJob<T>(JobMission prefab, PlayerController player) where T : JobDispensorBehaviour
+    {
+        Type type = typeof(T);
+        while (!type.IsGenericType)
+            type = type.BaseType;
+        Array prefabs = Array.CreateInstance(type.GetGenericArguments()[0], 1);
+        prefabs.SetValue(prefab, 0);
+        T dispensor = Add<T>(typeof(T).Name, ("jobMissionPrefabs", prefabs));
+        Engine.Step(1);
+        JobMission job = null;
+        dispensor.StartJob(prefab, x => job = x, player);
+        Engine.Step(10);
+        return job;
+    }
+
+    [Fact]
+    public void GarbageBagsLiftedIntoTheTruckCompleteTheRoundAndPayPerBag()
+    {
+        PlayerController player = Player();
+        new GameObject("VehicleManager").AddComponent<VehicleManager>().enabled = false;
+        GarbageTruck truck = Vehicle<GarbageTruck>("GarbageTruck");
+        ColliderTriggerEvent hopper = Trigger("Hopper", truck.OnTriggerEnterGarbageDispose);
+        Engine.Step(1);
+
+        GameObject bag = Prop("GarbageBag", x => x.AddComponent<GarbageBag>());
+        Transform spawns = null;
+        GarbageJobMission prefab = Prefab<GarbageJobMission>("GarbageJob", go =>
+        {
+            spawns = Child<Transform>(go, "Spawns");
+            Child<Transform>(spawns.gameObject, "Spawn");
+        });
+        Set(prefab, "garbagePrefabs", new[] { bag.GetComponent<GarbageBag>() });
+        Set(prefab, "garbageSpawnParent", spawns);
+        Set(prefab, "amountOfGarbageBags", 2u);
+        JobMission job = StartJob<GarbageJobDispensor>(prefab, player);
+        PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
+        Assert.True(employment.IsAlreadyOnAJob());
+
+        GarbageBag[] bags = UnityEngine.Object.FindObjectsOfType<GarbageBag>();
+        Assert.Equal(2, bags.Length);
+        foreach (GarbageBag b in bags)
+        {
+            Engine.BeginContact(b.GetComponent<Collider>(), hopper.GetComponent<Collider>());
+            Engine.Step(10);
+        }
+
+        Assert.False(employment.IsAlreadyOnAJob());
+        Assert.Equal(new[] { 10 }, Paid());
+        Assert.Empty(exceptions);
+    }
+
+    // A taxi stop as the job's prefab holds it: its trigger and the three waiting passengers.
+    private static T Stop<T>(GameObject job, string name, Vector3 position) where T : HawkNetworkBehaviour
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(job.transform, false);
+        go.transform.localPosition = position;
+        ColliderTriggerEvent trigger = Child<ColliderTriggerEvent>(go, "Trigger");
+        Set(trigger, "onTriggerEnter", new ColliderTriggerUnityEvent());
+        Set(trigger, "onTriggerExit", new ColliderTriggerUnityEvent());
+        trigger.gameObject.AddComponent<BoxCollider>().isTrigger = true;
+        PlayerNPCController[] npcs = Enumerable.Range(0, 3).Select(i =>
+        {
+            PlayerNPCController npc = Child<PlayerNPCController>(go, "NPC");
+            npc.gameObject.AddComponent<CharacterCustomize>();
+            return npc;
+        }).ToArray();
+        T stop = go.AddComponent<T>();
+        Set(stop, "triggerEvent", trigger);
+        Set(stop, "npcControllers", npcs);
+        return stop;
+    }
+
+    // The vehicle drives into a stop's trigger.
+    private static void DriveInto(PlayerVehicle vehicle, Component stop)
+    {
+        vehicle.transform.position = stop.transform.position;
+        Engine.BeginContact(vehicle.GetComponent<Collider>(), stop.GetComponentInChildren<ColliderTriggerEvent>().GetComponent<Collider>());
+        Engine.Step(30);
+    }
+
+    [Fact]
+    public void TaxiFaresPickedUpAndDroppedOffCompleteTheShiftAndPayByDistance()
+    {
+        PlayerController player = Player();
+        Set(player, "controllerInteractor", player.gameObject.AddComponent<PlayerControllerInteractor>());
+        new GameObject("VehicleManager").AddComponent<VehicleManager>().enabled = false;
+
+        GameObject taxi = new GameObject("Taxi");
+        taxi.SetActive(false);
+        taxi.AddComponent<Rigidbody>();
+        taxi.AddComponent<BoxCollider>();
+        taxi.AddComponent<PlayerVehicleRoadMovement>();
+        taxi.AddComponent<PlayerVehicleRoad>();
+        Engine.AddResource("Taxi", taxi);
+        taxi.SetActive(true);
+
+        Transform spawn = null;
+        TaxiJobPickup pickup = null;
+        TaxiJobDropoff[] dropoffs = null;
+        TaxiJobMission prefab = Prefab<TaxiJobMission>("TaxiJob", go =>
+        {
+            spawn = Child<Transform>(go, "TaxiSpawn");
+            // The fare waits 100 from the rank; both drop-offs lie 480 from it.
+            pickup = Stop<TaxiJobPickup>(go, "Pickup", new Vector3(0, 0, 100));
+            dropoffs = new[] { Stop<TaxiJobDropoff>(go, "DropoffA", new Vector3(480, 0, 100)), Stop<TaxiJobDropoff>(go, "DropoffB", new Vector3(-480, 0, 100)) };
+        }, ("taxiVehiclePrefab", taxi.GetComponent<PlayerVehicle>()), ("winStateDeliveredCount", 2));
+        Set(prefab, "playerVehicleSpawns", new[] { spawn });
+
+        JobMission job = StartJob<TaxiJobDispensor>(prefab, player);
+        PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
+        Assert.True(employment.IsAlreadyOnAJob());
+        PlayerVehicle cab = UnityEngine.Object.FindObjectsOfType<PlayerVehicle>().Single(x => x.gameObject.scene.IsValid());
+        pickup = job.GetComponentInChildren<TaxiJobPickup>(true);
+        dropoffs = job.GetComponentsInChildren<TaxiJobDropoff>(true);
+        Engine.Step(60);
+
+        for (int trip = 0; trip < 2; trip++)
+        {
+            DriveInto(cab, pickup);
+            DriveInto(cab, dropoffs[0]);
+            DriveInto(cab, dropoffs[1]);
+        }
+
+        Assert.False(employment.IsAlreadyOnAJob());
+        // Each fare pays Lerp(3, 10, 480 / 1200) = 5.8, truncated.
+        Assert.Equal(10, employment.GetLocalMoney());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void ToxicBarrelsFromThePlantFedToTheMonsterCompleteThePowerPlantJob()
+    {
+        PlayerController player = Player();
+        const string plantGuid = "7d2e1f3a-2b66-4c1b-8f62-8b1e3c4d5e01", beltGuid = "7d2e1f3a-2b66-4c1b-8f62-8b1e3c4d5e02";
+        GameObject barrel = Prop("ToxicBarrel");
+        GameObject plant = new GameObject("PowerPlant");
+        plant.SetActive(false);
+        Set(plant.AddComponent<GUIDComponent>(), "guidString", plantGuid);
+        PropDispenser dispenser = Child<PropDispenser>(plant, "BarrelDispenser");
+        Set(dispenser, "propPrefab", barrel);
+        Set(dispenser, "spawnInterval", 1f);
+        plant.SetActive(true);
+
+        ColliderTriggerEvent mouth = Trigger("MonsterMouth");
+        Transform inside = new GameObject("InsideMouth").transform;
+        inside.position = new Vector3(0, 0, 0.5f);
+        PowerPlantJobMission prefab = Prefab<PowerPlantJobMission>("PowerPlantJob", null,
+            ("powerPlantGUID", plantGuid), ("monsterConveyorBeltGUID", beltGuid), ("deliveryEndpointTrigger", mouth),
+            ("insideMouthTransform", inside), ("propDeliveryCount", 2));
+        JobMission job = StartJob<PowerPlantJobDispensor>(prefab, player);
+        PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
+        Assert.True(employment.IsAlreadyOnAJob());
+
+        // Anything that is not the plant's barrel is spat out.
+        GameObject junk = UnityEngine.Object.Instantiate(barrel);
+        Engine.Step(1);
+        Engine.BeginContact(junk.GetComponent<Collider>(), mouth.GetComponent<Collider>());
+        Engine.Step(60);
+        Assert.False(junk);
+
+        for (int fed = 0; fed < 2; fed++)
+        {
+            Engine.Step(60);
+            DynamicObject next = UnityEngine.Object.FindObjectsOfType<DynamicObject>().First(x => x.name.StartsWith("ToxicBarrel(Clone)"));
+            Engine.BeginContact(next.GetComponent<Collider>(), mouth.GetComponent<Collider>());
+            Engine.Step(30);
+            Assert.False(next);
+            Assert.Equal(fed == 0, employment.IsAlreadyOnAJob());
+        }
+
+        Assert.Equal(new[] { 20 }, Paid());
+        Assert.Empty(exceptions);
+    }
+
+    private const string HouseGuid = "8e3f2a4b-3c77-4d2c-9a73-9c2f4d5e6f01";
+
+    // An addressable prefab, loaded by its asset reference.
+    private static UnityEngine.AddressableAssets.AssetReference Addressable(GameObject prefab)
+    {
+        string key = Guid.NewGuid().ToString("N");
+        Engine.AddResource(key, prefab);
+        return new UnityEngine.AddressableAssets.AssetReference(key);
+    }
+
+    private static GameObject Empty(GameObject parent, string name) => Child<Transform>(parent, name).gameObject;
+
+    // The building site as the scene holds it: the house (its stages and roof) with the given build pieces and walls.
+    private static ConstructionHouse House(int pieces, int walls)
+    {
+        GameObject go = new GameObject("ConstructionHouse");
+        go.SetActive(false);
+        Set(go.AddComponent<GUIDComponent>(), "guidString", HouseGuid);
+        ConstructionHouse house = go.AddComponent<ConstructionHouse>();
+        GameObject construction = Empty(go, "Construction"), destruction = Empty(go, "Destruction");
+        Set(house, "constructionTransform", construction.transform);
+        Set(house, "destructionTransform", destruction.transform);
+        Set(house, "noneTransform", Empty(go, "None").transform);
+        for (int i = 0; i < pieces; i++)
+        {
+            ConstructionPiece piece = Child<ConstructionPiece>(construction, "Wall");
+            piece.gameObject.AddComponent<BoxCollider>().isTrigger = true;
+            Set(piece, "renderers", new Renderer[0]);
+            Set(piece, "showOnComplete", new GameObject[0]);
+            Set(piece, "hammerHitParticlePrefab", Child<BaseParticle>(go, "HammerHit"));
+        }
+        for (int i = 0; i < walls; i++)
+        {
+            ConstructionDestructable wall = Child<ConstructionDestructable>(destruction, "Wall");
+            wall.gameObject.AddComponent<BoxCollider>();
+            Set(wall, "brokenPrefabs", new GameObject[0]);
+            Set(wall, "spawnTransforms", new Transform[0]);
+            Set(wall, "breakParticles", new BaseParticleInstance[0]);
+            Set(wall, "handToolHitParticlePrefab", Child<BaseParticle>(go, "ToolHit"));
+        }
+        ConstructionRoofComplete roof = go.AddComponent<ConstructionRoofComplete>();
+        Set(roof, "roofObjects", Enumerable.Range(0, 4).Select(i => Empty(go, "Roof")).ToArray());
+        Set(roof, "scaffoldingObjects", new[] { Empty(go, "Scaffolding") });
+        Set(roof, "scaffoldingNPCs", new PlayerNPCController[0]);
+        go.SetActive(true);
+        Engine.Step(1);
+        return house;
+    }
+
+    // A tool as its prefab holds it.
+    private static GameObject Tool(string name) => Prop(name, x => Set(x.AddComponent<HandTool>(), "toolType", HandTool.HandToolType.Hammer));
+
+    // A player swings the tool into the collider.
+    private static void Swing(GameObject tool, Collider target)
+    {
+        Engine.BeginContact(tool.GetComponent<Collider>(), target);
+        Engine.Step(40);
+    }
+
+    private static GameObject Spawned(string name) => UnityEngine.Object.FindObjectsOfType<DynamicObject>().First(x => x.name == name + "(Clone)").gameObject;
+
+    [Fact]
+    public void HouseBuiltFromTheJobsBricksAndHammeredToTheRoofCompletesTheBuildingJob()
+    {
+        PlayerController player = Player();
+        ConstructionHouse house = House(2, 0);
+        GameObject bricks = Prop("Bricks", x => Set(x.AddComponent<ConstructionResourceBag>(), "nextMeshes", new[] { new Mesh() }));
+        Transform spawn = new GameObject("Spawn").transform;
+        ConstructionBuildingJobMission prefab = Prefab<ConstructionBuildingJobMission>("BuildJob", null,
+            ("constructionHouseGUIDStr", HouseGuid), ("resourceBagPrefabs", new[] { Addressable(bricks) }), ("resourceBagSpawns", new[] { spawn }),
+            ("hammerPrefabs", new[] { Addressable(Tool("Hammer")) }), ("hammerSpawns", new[] { spawn }));
+        JobMission job = StartJob<GenericJobDispensor>(prefab, player);
+        PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
+        Assert.True(employment.IsAlreadyOnAJob());
+
+        // One bag (of two loads) for the two walls.
+        ConstructionResourceBag bag = Spawned("Bricks").GetComponent<ConstructionResourceBag>();
+        GameObject hammer = Spawned("Hammer");
+        foreach (ConstructionPiece piece in house.GetConstructionPieces())
+        {
+            Engine.BeginContact(bag.GetComponent<Collider>(), piece.GetComponent<Collider>());
+            Engine.Step(60);
+            Assert.False(piece.GetComponent<Collider>().isTrigger);
+            for (int hit = 0; hit < 3; hit++)
+                Swing(hammer, piece.GetComponent<Collider>());
+            Assert.True(piece.IsComplete());
+        }
+        Assert.False(bag);
+
+        Engine.Step(600);
+        Assert.False(employment.IsAlreadyOnAJob());
+        Assert.Equal(new[] { 4 }, Paid());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void WallsKnockedDownWithToolsCompleteTheDemolitionJobWhichAloneLetsThemBreak()
+    {
+        PlayerController player = Player();
+        ConstructionHouse house = House(0, 2);
+        house.ServerSetCurrentMode(ConstructionHouseMode.Destruction);
+        Engine.Step(1);
+        ConstructionDestructable[] walls = house.GetConstructionDestructables();
+
+        // Off the job the walls stand whatever hits them.
+        GameObject sledgehammer = Tool("Sledgehammer");
+        GameObject own = UnityEngine.Object.Instantiate(sledgehammer);
+        for (int hit = 0; hit < 2; hit++)
+            Swing(own, walls[0].GetComponent<Collider>());
+        Assert.False(walls[0].IsDestructed());
+
+        Transform spawn = new GameObject("Spawn").transform;
+        JobMission job = StartJob<GenericJobDispensor>(Prefab<ConstructionDestructionJobMission>("DemolitionJob", null, ("constructionHouseGUIDStr", HouseGuid),
+            ("destructToolPrefabs", new[] { Addressable(sledgehammer) }), ("desturctToolSpawns", new[] { spawn })), player);
+        GameObject tool = Spawned("Sledgehammer");
+        PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
+        Assert.True(employment.IsAlreadyOnAJob());
+        foreach (ConstructionDestructable wall in walls)
+        {
+            Swing(tool, wall.GetComponent<Collider>());
+            Assert.False(wall.IsDestructed());
+            Swing(tool, wall.GetComponent<Collider>());
+            Assert.True(wall.IsDestructed());
+            Assert.False(wall.gameObject.activeSelf);
+        }
+
+        Engine.Step(10);
+        Assert.False(employment.IsAlreadyOnAJob());
+        Assert.Equal(new[] { 30 }, Paid());
+        Assert.Empty(exceptions);
+    }
+
+    // The recycling machine as the site holds it: its seat, deposit chute, three stages and the two bags it spits out.
+    private static ConstructionRecycleMachine RecycleMachine(GameObject output)
+    {
+        GameObject go = new GameObject("RecycleMachine");
+        go.SetActive(false);
+        ConstructionRecycleMachine machine = go.AddComponent<ConstructionRecycleMachine>();
+        ActionEnterExitInteract seat = Child<ActionEnterExitInteract>(go, "Seat");
+        ConstructionRecycleMachineType[] stages = Enumerable.Range(0, 3).Select(i =>
+        {
+            ConstructionRecycleMachineType stage = Child<ConstructionRecycleMachineType>(go, "Stage" + i);
+            Set(stage, "seatLocation", i);
+            Set(stage, "seatInteract", seat);
+            Set(stage, "turnOnGameObjects", new GameObject[0]);
+            return stage;
+        }).ToArray();
+        ColliderTriggerEvent chute = Child<ColliderTriggerEvent>(go, "Chute");
+        Set(chute, "onTriggerEnter", new ColliderTriggerUnityEvent());
+        Set(chute, "onTriggerExit", new ColliderTriggerUnityEvent());
+        chute.gameObject.AddComponent<BoxCollider>().isTrigger = true;
+        Set(machine, "seatActionInteract", seat);
+        Set(machine, "spitoutCamera", Child<CameraFocusTransition>(go, "SpitOutCamera"));
+        Set(machine, "machineTypes", stages);
+        Set(machine, "seatAnimator", go.AddComponent<Animator>());
+        Set(machine, "depositTrigger", chute);
+        Set(machine, "outputPrefabs", new[] { output.GetComponent<DynamicObject>() });
+        Set(machine, "outputSpawns", new[] { Child<Transform>(go, "Out") });
+        go.SetActive(true);
+        Engine.Step(1);
+        return machine;
+    }
+
+    [Fact]
+    public void RubbleRecycledIntoBagsAndStackedCompletesTheRecycleJobAndPaysPerBag()
+    {
+        PlayerController player = Player();
+        ConstructionRecycleMachine machine = RecycleMachine(Prop("Materials"));
+        ColliderTriggerEvent stack = Trigger("BagStack");
+        ConstructionRecycleResourcesJobMission prefab = Prefab<ConstructionRecycleResourcesJobMission>("RecycleJob", null,
+            ("resourcesRequiredPerPlayer", 2), ("resourcePrefabs", new[] { Addressable(Prop("Rubble")) }), ("resourceSpawns", new[] { new GameObject("Spawn").transform }),
+            ("resourceTrigger", stack), ("moneyPerRecycleBagPlayers", new[] { 7.5f, 5f }));
+        JobMission job = StartJob<GenericJobDispensor>(prefab, player);
+        PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
+        Assert.True(employment.IsAlreadyOnAJob());
+
+        Engine.BeginContact(Spawned("Rubble").GetComponent<Collider>(), machine.GetComponentInChildren<ColliderTriggerEvent>().GetComponent<Collider>());
+        Engine.Step(1);
+        // Each stage is worked in turn; the seat's animation reports when it has moved on to the next.
+        foreach (ConstructionRecycleMachineType stage in machine.GetComponentsInChildren<ConstructionRecycleMachineType>())
+        {
+            if (!stage.IsOn())
+                machine.AnimationEvent_FinishedSeatMovement();
+            Assert.True(stage.IsOn());
+            stage.TurnOff();
+            Engine.Step(1);
+        }
+        Engine.Step(180);
+
+        DynamicObject[] bags = UnityEngine.Object.FindObjectsOfType<DynamicObject>().Where(x => x.name == "Materials(Clone)").ToArray();
+        Assert.Equal(2, bags.Length);
+
+        foreach (DynamicObject bag in bags)
+        {
+            Assert.True(employment.IsAlreadyOnAJob());
+            Engine.BeginContact(bag.GetComponent<Collider>(), stack.GetComponent<Collider>());
+            Engine.Step(10);
+        }
+
+        Assert.False(employment.IsAlreadyOnAJob());
+        Assert.Equal(new[] { 15 }, Paid());
+        Assert.Empty(exceptions);
+    }
+}
