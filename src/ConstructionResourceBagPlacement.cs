@@ -124,8 +124,8 @@ public class ConstructionResourceBagPlacement : HawkNetworkBehaviour
     }
 
     /// <summary>
-    /// This only sends to other peers and never updates bagsVisible locally, so the early-out
-    /// compares against the last value received.
+    /// The change reaches every peer, the host included, through the RPC, so the early-out
+    /// compares against the last value applied.
     /// </summary>
     public void ServerSetBagsVisible(ushort bagsVisible)
     {
@@ -139,7 +139,7 @@ public class ConstructionResourceBagPlacement : HawkNetworkBehaviour
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_ON_BAGS_VISIBLE_CHANGED, true, RPCRecievers.Others, 
+        networkObject.SendRPC(RPC_CLIENT_ON_BAGS_VISIBLE_CHANGED, true, RPCRecievers.All, 
             HawkNetworkManager.DefaultInstance.GetTimestep(),
             bagsVisible);
     }

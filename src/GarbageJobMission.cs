@@ -292,12 +292,13 @@ public class GarbageJobMission : JobMission
 			return;
 		}
 		// Null entries are removed here as well, so bags already gone from the network do not
-		// block completion.
+		// keep the round open.
 		jobInformation.garbageBagObjects.RemoveAll((GarbageBagObject x) => !x.garbageBag || x.garbageBag.GetNetworkObject() == networkObject);
 		bagsDumped++;
+		// As on the disposed path, a round with a dumped bag ends as a failure.
 		if (jobInformation.garbageBagObjects.Count == 0)
 		{
-			ServerJobCompleted();
+			ServerJobFailed("You dumped bags");
 		}
 	}
 

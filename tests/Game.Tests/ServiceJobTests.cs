@@ -70,56 +70,131 @@ public class ServiceJobTests : GameTest
         return go.AddComponent<T>();
     }
 
-    [Fact]
-    public void FurnitureDeliveredByHandToTheDropOffPaysTheMoneyBag()
+    // A delivery job's prefab: one item to carry from its spawn to the drop-off 40 away.
+    private static T DeliveryJob<T>(string name, params (string field, object value)[] fields) where T : DeliveryJobMission
     {
-        PlayerController player = Player();
-
-        GameObject item = new GameObject("Sofa");
-        item.SetActive(false);
-        item.AddComponent<DynamicObject>();
-        item.AddComponent<BoxCollider>();
-        Engine.AddResource("Sofa", item);
-        item.SetActive(true);
+        GameObject item = Prop(name + "Item");
         JobDeliveryItemData data = ScriptableObject.CreateInstance<JobDeliveryItemData>();
         Set(data, "deliveryItemPrefab", item);
         Set(data, "deliveryItemSprite", Icon());
-
         DeliveryEndpointTrigger endpoint = null;
         Transform spawn = null;
-        FurnitureDeliveryJobMission prefab = Prefab<FurnitureDeliveryJobMission>("FurnitureJob", go =>
+        T prefab = Prefab<T>(name, go =>
         {
-            endpoint = Child<BoxCollider>(go, "DropOff", new Vector3(0, 0, 40)).gameObject.AddComponent<DeliveryEndpointTrigger>();
+            BoxCollider dropOff = Child<BoxCollider>(go, "DropOff", new Vector3(0, 0, 40));
+            dropOff.isTrigger = true;
+            endpoint = dropOff.gameObject.AddComponent<DeliveryEndpointTrigger>();
             spawn = Child<Transform>(go, "ItemSpawn");
-        });
+        }, fields);
         Set(prefab, "deliveryItemsData", new[] { data });
         Set(prefab, "deliveryItemSpawnPoints", new[] { spawn });
         Set(prefab, "deliveryEndpointTrigger", endpoint);
+        return prefab;
+    }
 
-        FurnitureDeliveryJobDispensor dispensor = Add<FurnitureDeliveryJobDispensor>("FurnitureDispensor", ("jobMissionPrefabs", new[] { prefab }));
-        Engine.Step(1);
-        JobMission job = null;
-        dispensor.StartJob(prefab, x => job = x, player);
-        Engine.Step(10);
+    // The item is carried (or pushed) into the drop-off.
+    private static void Deliver(JobMission job, bool held)
+    {
+        DeliveryJobMission delivery = (DeliveryJobMission)job;
+        HawkNetworkBehaviour item = delivery.GetFirstDeliveryObjectInstance();
+        if (held)
+            Hold(item.GetComponent<GrabStat>());
+        Engine.BeginContact(item.GetComponent<Collider>(), delivery.GetDeliveryEndpointTrigger().GetComponent<Collider>());
+        Engine.Step(70);
+    }
+
+    [Fact]
+    public void FurnitureCarriedToTheDropOffCompletesTheDeliveryAndPaysTheMoneyBag()
+    {
+        PlayerController player = Player();
+        JobMission job = StartJob<FurnitureDeliveryJobDispensor>(DeliveryJob<FurnitureDeliveryJobMission>("FurnitureJob"), player);
         PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
         Assert.True(employment.IsAlreadyOnAJob());
-        DeliveryJobMission delivery = (DeliveryJobMission)job;
-        HawkNetworkBehaviour sofa = delivery.GetFirstDeliveryObjectInstance();
-        Collider dropOff = delivery.GetDeliveryEndpointTrigger().GetComponent<Collider>();
-        dropOff.isTrigger = true;
-        sofa.gameObject.AddComponent<Rigidbody>();
+        HawkNetworkBehaviour sofa = ((DeliveryJobMission)job).GetFirstDeliveryObjectInstance();
 
         // Pushed in without a player holding it, it does not count.
-        Engine.BeginContact(sofa.GetComponent<Collider>(), dropOff);
-        Engine.Step(1);
+        Deliver(job, false);
         Assert.True(employment.IsAlreadyOnAJob());
 
-        Hold(sofa.GetComponent<GrabStat>());
-        Engine.BeginContact(sofa.GetComponent<Collider>(), dropOff);
-        Engine.Step(70);
+        Deliver(job, true);
         Assert.False(employment.IsAlreadyOnAJob());
         Assert.False(sofa);
         Assert.Equal(new[] { 40 }, Paid());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void PatientRushedToTheHospitalBeforeTheTimerRunsOutCompletesTheAmbulanceJob()
+    {
+        PlayerController player = Player();
+        HospitalDeliveryJobMission prefab = DeliveryJob<HospitalDeliveryJobMission>("HospitalJob", ("moneyBagReward", 60));
+        Set(prefab.GetComponent<JobMissionTimer>(), "jobTimerInSeconds", 5ul);
+        JobMission job = StartJob<HospitalJobDispensor>(prefab, player);
+        Engine.Step(180);
+        Assert.True(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+
+        Deliver(job, true);
+
+        Assert.False(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+        Assert.Equal(new[] { 60 }, Paid());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void PizzaStillUndeliveredWhenTheTimerRunsOutFailsTheJobPaysNothingAndIsCleared()
+    {
+        PlayerController player = Player();
+        PizzaDeliveryJobMission prefab = DeliveryJob<PizzaDeliveryJobMission>("PizzaJob");
+        Set(prefab.GetComponent<JobMissionTimer>(), "jobTimerInSeconds", 5ul);
+        JobMission job = StartJob<PizzaShopJobDispensor>(prefab, player);
+        HawkNetworkBehaviour pizza = ((DeliveryJobMission)job).GetFirstDeliveryObjectInstance();
+        Engine.Step(240);
+        Assert.True(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+
+        Engine.Step(120);
+
+        Assert.False(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+        Assert.False(pizza);
+        Assert.Empty(Paid());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void PizzaShopDealsTheUfoDeliveryInItsHourAndTheUfoLeavesOnlyWhenItsExitAnimationEnds()
+    {
+        PlayerController player = Player();
+        DayNightCycle clock = Add<DayNightCycle>("DayNightCycle", ("lightTransform", new GameObject("Sun").transform),
+            ("sunLight", new GameObject("SunLight").AddComponent<Light>()), ("moonLight", new GameObject("MoonLight").AddComponent<Light>()),
+            ("skyBoxMaterialShared", new Material(Shader.Find("Skybox"))));
+        PizzaDeliveryJobMission pizza = DeliveryJob<PizzaDeliveryJobMission>("PizzaJob");
+        UFOPizzaDeliveryJobMission ufo = DeliveryJob<UFOPizzaDeliveryJobMission>("UfoPizzaJob");
+        PizzaShopJobDispensor shop = Add<PizzaShopJobDispensor>("PizzaShop", ("jobMissionPrefabs", new[] { pizza }), ("ufoDeliveryJobMission", ufo));
+        Engine.Step(1);
+        JobMission Deal(float timeOfDay)
+        {
+            clock.SetTimeOfDay(timeOfDay);
+            JobMission dealt = null;
+            shop.StartJob(player, x => dealt = x);
+            Engine.Step(10);
+            return dealt;
+        }
+
+        JobMission job = Deal(200f);
+        Assert.IsType<PizzaDeliveryJobMission>(job);
+        Deliver(job, true);
+
+        job = Deal(275f);
+        Assert.IsType<UFOPizzaDeliveryJobMission>(job);
+        Deliver(job, true);
+        Assert.False(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+        Assert.Equal(new[] { 40, 40 }, Paid());
+        Engine.Step(120);
+        Assert.True(job);
+        ((UFOPizzaDeliveryJobMission)job).FinalizeDestroyJob();
+        Engine.Step(120);
+        Assert.False(job);
+
+        Assert.IsType<UFOPizzaDeliveryJobMission>(Deal(278f));
         Assert.Empty(exceptions);
     }
 
@@ -223,8 +298,19 @@ public class ServiceJobTests : GameTest
         return job;
     }
 
-    [Fact]
-    public void GarbageBagsLiftedIntoTheTruckCompleteTheRoundAndPayPerBag()
+    // The round's completion pay (on top of the bags) shows whether the round counted as done.
+    private static RewardData[] CompletionPay(int money)
+    {
+        RewardMoneyData pay = ScriptableObject.CreateInstance<RewardMoneyData>();
+        Set(pay, "money", money);
+        return new RewardData[] { pay };
+    }
+
+    [Theory]
+    [InlineData(-1, 100, new[] { 10 })]
+    [InlineData(0, 0, new[] { 5 })]
+    [InlineData(1, 0, new[] { 5 })]
+    public void GarbageRoundCompletesOnlyWhenEveryBagGoesIntoTheTruckAndPaysPerBagLifted(int dumped, int completionPay, int[] bagPay)
     {
         PlayerController player = Player();
         new GameObject("VehicleManager").AddComponent<VehicleManager>().enabled = false;
@@ -238,24 +324,28 @@ public class ServiceJobTests : GameTest
         {
             spawns = Child<Transform>(go, "Spawns");
             Child<Transform>(spawns.gameObject, "Spawn");
-        });
+        }, ("amountOfGarbageBags", 2u), ("rewardsOnComplete", CompletionPay(100)));
         Set(prefab, "garbagePrefabs", new[] { bag.GetComponent<GarbageBag>() });
         Set(prefab, "garbageSpawnParent", spawns);
-        Set(prefab, "amountOfGarbageBags", 2u);
-        JobMission job = StartJob<GarbageJobDispensor>(prefab, player);
+        StartJob<GarbageJobDispensor>(prefab, player);
         PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
         Assert.True(employment.IsAlreadyOnAJob());
 
         GarbageBag[] bags = UnityEngine.Object.FindObjectsOfType<GarbageBag>();
         Assert.Equal(2, bags.Length);
-        foreach (GarbageBag b in bags)
+        for (int i = 0; i < bags.Length; i++)
         {
-            Engine.BeginContact(b.GetComponent<Collider>(), hopper.GetComponent<Collider>());
+            // A dumped bag is lost some other way (in the sea, say).
+            if (i == dumped)
+                bags[i].GetNetworkObject().Destroy();
+            else
+                Engine.BeginContact(bags[i].GetComponent<Collider>(), hopper.GetComponent<Collider>());
             Engine.Step(10);
         }
 
         Assert.False(employment.IsAlreadyOnAJob());
-        Assert.Equal(new[] { 10 }, Paid());
+        Assert.Equal(completionPay, employment.GetLocalMoney());
+        Assert.Equal(bagPay, Paid());
         Assert.Empty(exceptions);
     }
 
@@ -396,7 +486,7 @@ public class ServiceJobTests : GameTest
     private static GameObject Empty(GameObject parent, string name) => Child<Transform>(parent, name).gameObject;
 
     // The building site as the scene holds it: the house (its stages and roof) with the given build pieces and walls.
-    private static ConstructionHouse House(int pieces, int walls)
+    private static ConstructionHouse House(int pieces, int walls, Action<ConstructionDestructable[]> build = null)
     {
         GameObject go = new GameObject("ConstructionHouse");
         go.SetActive(false);
@@ -423,6 +513,7 @@ public class ServiceJobTests : GameTest
             Set(wall, "breakParticles", new BaseParticleInstance[0]);
             Set(wall, "handToolHitParticlePrefab", Child<BaseParticle>(go, "ToolHit"));
         }
+        build?.Invoke(destruction.GetComponentsInChildren<ConstructionDestructable>(true));
         ConstructionRoofComplete roof = go.AddComponent<ConstructionRoofComplete>();
         Set(roof, "roofObjects", Enumerable.Range(0, 4).Select(i => Empty(go, "Roof")).ToArray());
         Set(roof, "scaffoldingObjects", new[] { Empty(go, "Scaffolding") });
@@ -482,7 +573,15 @@ public class ServiceJobTests : GameTest
     public void WallsKnockedDownWithToolsCompleteTheDemolitionJobWhichAloneLetsThemBreak()
     {
         PlayerController player = Player();
-        ConstructionHouse house = House(0, 2);
+        // Two walls stand on the ground; the third rests on the first alone.
+        ConstructionHouse house = House(0, 3, walls =>
+        {
+            Set(walls[0].GetComponent<ConstructionDestructableStability>(), "bIgnoreStablity", true);
+            Set(walls[1].GetComponent<ConstructionDestructableStability>(), "bIgnoreStablity", true);
+            walls[2].transform.localPosition = new Vector3(0, 2, 0);
+            Set(walls[2].GetComponent<ConstructionDestructableStability>(), "supportDestructables", new[] { walls[0] });
+            Set(walls[2].GetComponent<ConstructionDestructableStability>(), "bakedStablityScore", 1);
+        });
         house.ServerSetCurrentMode(ConstructionHouseMode.Destruction);
         Engine.Step(1);
         ConstructionDestructable[] walls = house.GetConstructionDestructables();
@@ -500,13 +599,15 @@ public class ServiceJobTests : GameTest
         GameObject tool = Spawned("Sledgehammer");
         PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
         Assert.True(employment.IsAlreadyOnAJob());
-        foreach (ConstructionDestructable wall in walls)
+        foreach (ConstructionDestructable wall in walls.Take(2))
         {
             Swing(tool, wall.GetComponent<Collider>());
             Assert.False(wall.IsDestructed());
             Swing(tool, wall.GetComponent<Collider>());
             Assert.True(wall.IsDestructed());
             Assert.False(wall.gameObject.activeSelf);
+            // With its support gone the top wall falls by itself.
+            Assert.True(walls[2].IsDestructed());
         }
 
         Engine.Step(10);
@@ -552,9 +653,17 @@ public class ServiceJobTests : GameTest
         PlayerController player = Player();
         ConstructionRecycleMachine machine = RecycleMachine(Prop("Materials"));
         ColliderTriggerEvent stack = Trigger("BagStack");
+        // The site's pile shows one bag for each bag stacked.
+        const string pileGuid = "9f4a3b5c-4d88-4e3d-8b84-ad3e5f6a7b01";
+        GameObject[] piled = { new GameObject("Bag1"), new GameObject("Bag2"), new GameObject("Bag3") };
+        GameObject pile = new GameObject("BagPile");
+        pile.SetActive(false);
+        Set(pile.AddComponent<GUIDComponent>(), "guidString", pileGuid);
+        Set(pile.AddComponent<ConstructionResourceBagPlacement>(), "resourcesBags", piled);
+        pile.SetActive(true);
         ConstructionRecycleResourcesJobMission prefab = Prefab<ConstructionRecycleResourcesJobMission>("RecycleJob", null,
             ("resourcesRequiredPerPlayer", 2), ("resourcePrefabs", new[] { Addressable(Prop("Rubble")) }), ("resourceSpawns", new[] { new GameObject("Spawn").transform }),
-            ("resourceTrigger", stack), ("moneyPerRecycleBagPlayers", new[] { 7.5f, 5f }));
+            ("resourceTrigger", stack), ("moneyPerRecycleBagPlayers", new[] { 7.5f, 5f }), ("resourceBagPlacementGuidStr", pileGuid));
         JobMission job = StartJob<GenericJobDispensor>(prefab, player);
         PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
         Assert.True(employment.IsAlreadyOnAJob());
@@ -583,7 +692,53 @@ public class ServiceJobTests : GameTest
         }
 
         Assert.False(employment.IsAlreadyOnAJob());
+        Assert.Equal(new[] { true, true, false }, piled.Select(x => x.activeSelf));
         Assert.Equal(new[] { 15 }, Paid());
+        Assert.Empty(exceptions);
+    }
+
+    // A body of the given mass moving into the collider at the given speed.
+    private static void Ram(Collider target, float mass, float speed)
+    {
+        GameObject go = new GameObject("Body");
+        Rigidbody body = go.AddComponent<Rigidbody>();
+        body.mass = mass;
+        body.velocity = new Vector3(speed, 0, 0);
+        Engine.BeginContact(go.AddComponent<BoxCollider>(), target);
+        UnityEngine.Object.Destroy(go);
+        Engine.Step(1);
+    }
+
+    [Fact]
+    public void HydrantKnockedHardEnoughBreaksAndSpraysWaterForFifteenSeconds()
+    {
+        HawkNetworkManager.DefaultInstance.HostServer(4);
+        GameObject fountain = new GameObject("WaterFountain");
+        fountain.SetActive(false);
+        fountain.AddComponent<ParticleSystem>();
+        fountain.AddComponent<WaterParticle>();
+        Engine.AddResource("WaterFountain", fountain);
+        fountain.SetActive(true);
+        GameObject top = new GameObject("TopHalf");
+        Transform nozzle = new GameObject("Nozzle").transform;
+        FireHydrant hydrant = Add<FireHydrant>("FireHydrant", ("waterFountainParticlePrefab", fountain.GetComponent<BaseParticle>()),
+            ("topHalfHydrant", top), ("particleTransform", nozzle));
+        Collider collider = hydrant.gameObject.AddComponent<BoxCollider>();
+        Engine.Step(1);
+
+        // 50 kg at 1.98 m/s is short of the 100 it takes; at 2 m/s it breaks.
+        Ram(collider, 50f, 1.98f);
+        Assert.True(top.activeSelf);
+        Assert.Empty(nozzle.GetComponentsInChildren<BaseParticle>());
+        Ram(collider, 50f, 2f);
+        Assert.False(top.activeSelf);
+        BaseParticle water = nozzle.GetComponentInChildren<BaseParticle>();
+        Assert.True(water.IsPlaying());
+
+        Engine.Step(60 * 14);
+        Assert.True(water.IsPlaying());
+        Engine.Step(60 * 2);
+        Assert.False(water && water.IsPlaying());
         Assert.Empty(exceptions);
     }
 }
