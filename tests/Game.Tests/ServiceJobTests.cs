@@ -20,17 +20,20 @@ public class ServiceJobTests : GameTest
     }
 
     // The host's player stands in the world (the bags are paid out where the player stands).
-    private static PlayerController Player(int money = 0)
+    // The host's player, with the start's prefabs and content registered; it stands in the world as a plain body or,
+    // where a job seats it, as its character. The job pays money bags to where it stands.
+    private static PlayerController Player(bool character = false)
     {
-        // The shared content the jobs mark their objects with.
-        GameObject arrow = new GameObject("PointingArrow");
-        arrow.SetActive(false);
-        arrow.AddComponent<PointingArrow>();
-        Engine.AddResource("Game/Prefabs/Job/PointingArrow.prefab", arrow);
-        arrow.SetActive(true);
-        PlayerController player = HostPlayer(money);
-        player.SetPlayerTransform(new GameObject("PlayerBody").transform);
+        Prefabs.Register();
+        PlayerController player = HostPlayer(0);
+        Set(player, "controllerInteractor", player.gameObject.AddComponent<PlayerControllerInteractor>());
         MoneyBags();
+        Engine.Step(10);
+        if (character)
+            player.ServerSpawnPlayerCharacter();
+        else
+            player.SetPlayerTransform(new GameObject("PlayerBody").transform);
+        Engine.Step(10);
         return player;
     }
 
@@ -383,7 +386,6 @@ public class ServiceJobTests : GameTest
     public void TaxiFaresPickedUpAndDroppedOffCompleteTheShiftAndPayByDistance()
     {
         PlayerController player = Player();
-        Set(player, "controllerInteractor", player.gameObject.AddComponent<PlayerControllerInteractor>());
         new GameObject("VehicleManager").AddComponent<VehicleManager>().enabled = false;
 
         GameObject taxi = new GameObject("Taxi");
@@ -739,6 +741,101 @@ public class ServiceJobTests : GameTest
         Assert.True(water.IsPlaying());
         Engine.Step(60 * 2);
         Assert.False(water && water.IsPlaying());
+        Assert.Empty(exceptions);
+    }
+
+    // A paper cannon as the news round's prefab holds it: a one-seat interact, its aim and the muzzle papers leave by.
+    private static PlayerControlledCannon Cannon(GameObject job, GameObject paper, int i)
+    {
+        GameObject go = new GameObject("Cannon" + i);
+        go.transform.SetParent(job.transform, false);
+        go.transform.localPosition = new Vector3(i * 3, 0, 0);
+        go.AddComponent<Rigidbody>().isKinematic = true;
+        PlayerSeat seat = Child<PlayerSeat>(go, "Seat");
+        ActionEnterExitInteract interact = go.AddComponent<ActionEnterExitInteract>();
+        Set(GetField(interact, "seatAllocation"), "playerSeats", new[] { seat });
+        Child<CameraFocusVehicle>(go, "CameraFocus");
+        PlayerControlledCannon cannon = go.AddComponent<PlayerControlledCannon>();
+        Set(cannon, "prefabToFire", paper);
+        Set(cannon, "prefabFirePoint", Child<Transform>(go, "Muzzle", new Vector3(0, 1, 1)));
+        return cannon;
+    }
+
+    private static object GetField(object target, string field)
+    {
+        for (Type type = target.GetType(); type != null; type = type.BaseType)
+        {
+            var info = type.GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly);
+            if (info != null)
+                return info.GetValue(target);
+        }
+        throw new MissingFieldException(target.GetType().Name, field);
+    }
+
+    [Theory]
+    [InlineData(2, 100)]
+    [InlineData(1, 0)]
+    public void NewsRoundCompletesWhenTheTrainEndsItsRunWithAPaperFiredIntoEveryDropAndPaysPerPaper(int papers, int completionPay)
+    {
+        PlayerController player = Player(character: true);
+        GameObject paper = Prop("Paper");
+        PlayerControlledCannon[] cannons = null;
+        Transform[] exits = null;
+        TrainTrackNode end = null;
+        Transform drops = null;
+        NewsRoundJobMission prefab = Prefab<NewsRoundJobMission>("NewsRoundJob", go =>
+        {
+            cannons = Enumerable.Range(0, 4).Select(i => Cannon(go, paper, i)).ToArray();
+            exits = Enumerable.Range(0, 4).Select(i => Child<Transform>(go, "Exit" + i, new Vector3(i, 0, -5))).ToArray();
+            end = Child<TrainTrackNode>(go, "LastNode", new Vector3(0, 0, 200));
+            drops = Child<Transform>(go, "Drops");
+            for (int i = 0; i < 2; i++)
+            {
+                ColliderTriggerEvent drop = Child<ColliderTriggerEvent>(drops.gameObject, "Drop" + i, new Vector3(20, 0, 50 * i));
+                Set(drop, "onTriggerEnter", new ColliderTriggerUnityEvent());
+                Set(drop, "onTriggerExit", new ColliderTriggerUnityEvent());
+                drop.gameObject.AddComponent<BoxCollider>().isTrigger = true;
+            }
+        }, ("rewardsOnComplete", CompletionPay(100)));
+        Set(prefab, "playerCannons", cannons);
+        Set(prefab, "playerExitSpawns", exits);
+        Set(prefab, "lastTrackNode", end);
+        Set(prefab, "triggerParent", drops);
+        JobMission job = StartJob<NewsRoundJobDispensor>(prefab, player);
+        PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
+        Assert.True(employment.IsAlreadyOnAJob());
+        // The player is seated in a cannon (the last one), which stays locked for the run.
+        PlayerControlledCannon seat = job.GetComponentsInChildren<PlayerControlledCannon>()[3];
+        Assert.Equal(player, seat.GetActionInteract().GetDriverController());
+        ColliderTriggerEvent[] targets = job.GetComponentsInChildren<ColliderTriggerEvent>();
+
+        // Only the cannons' papers count.
+        Engine.BeginContact(UnityEngine.Object.Instantiate(paper).GetComponent<Collider>(), targets[0].GetComponent<Collider>());
+        Engine.Step(60);
+        Assert.True(targets[0].gameObject.activeSelf);
+
+        Rewired.Player input = player.GetPlayerControllerInputManager().GetRewiredPlayer();
+        foreach (ColliderTriggerEvent target in targets.Take(papers))
+        {
+            input.SetButton("VehicleFire", true);
+            Engine.Step(5);
+            input.SetButton("VehicleFire", false);
+            Engine.Step(60);
+            DynamicObject shot = UnityEngine.Object.FindObjectsOfType<DynamicObject>().Single(x => x.name == "Paper(Clone)" && x.GetLastGrabber() == player);
+            Engine.BeginContact(shot.GetComponent<Collider>(), target.GetComponent<Collider>());
+            Engine.Step(5);
+            Assert.False(target.gameObject.activeSelf);
+        }
+        Assert.True(employment.IsAlreadyOnAJob());
+
+        // The train reaches the end of its track.
+        job.GetComponentInChildren<TrainTrackNode>().OnTrainPartReachedNode(null, null);
+        Engine.Step(60);
+
+        Assert.False(employment.IsAlreadyOnAJob());
+        Assert.Null(seat.GetActionInteract().GetDriverController());
+        Assert.Equal(completionPay, employment.GetLocalMoney());
+        Assert.Equal(new[] { 2 * papers }, Paid());
         Assert.Empty(exceptions);
     }
 }
