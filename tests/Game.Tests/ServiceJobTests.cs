@@ -382,51 +382,78 @@ public class ServiceJobTests : GameTest
         Engine.Step(30);
     }
 
-    [Fact]
-    public void TaxiFaresPickedUpAndDroppedOffCompleteTheShiftAndPayByDistance()
+    // A taxi shift for the player: the rank spawns the cab (a driver's seat and three for passengers) and seats the
+    // player at the wheel; the fare waits 100 from the rank and both drop-offs lie 480 from it.
+    private static JobMission TaxiShift(PlayerController player, int fares, out PlayerVehicle cab)
     {
-        PlayerController player = Player();
         new GameObject("VehicleManager").AddComponent<VehicleManager>().enabled = false;
-
         GameObject taxi = new GameObject("Taxi");
         taxi.SetActive(false);
         taxi.AddComponent<Rigidbody>();
         taxi.AddComponent<BoxCollider>();
         taxi.AddComponent<PlayerVehicleRoadMovement>();
+        taxi.AddComponent<PlayerVehicleRoadInput>();
         taxi.AddComponent<PlayerVehicleRoad>();
+        ActionEnterExitInteract doors = taxi.AddComponent<ActionEnterExitInteract>();
+        Set(GetField(doors, "seatAllocation"), "playerSeats", Enumerable.Range(0, 4).Select(i => Child<PlayerSeat>(taxi, "Seat" + i)).ToArray());
         Engine.AddResource("Taxi", taxi);
         taxi.SetActive(true);
 
         Transform spawn = null;
-        TaxiJobPickup pickup = null;
-        TaxiJobDropoff[] dropoffs = null;
         TaxiJobMission prefab = Prefab<TaxiJobMission>("TaxiJob", go =>
         {
             spawn = Child<Transform>(go, "TaxiSpawn");
-            // The fare waits 100 from the rank; both drop-offs lie 480 from it.
-            pickup = Stop<TaxiJobPickup>(go, "Pickup", new Vector3(0, 0, 100));
-            dropoffs = new[] { Stop<TaxiJobDropoff>(go, "DropoffA", new Vector3(480, 0, 100)), Stop<TaxiJobDropoff>(go, "DropoffB", new Vector3(-480, 0, 100)) };
-        }, ("taxiVehiclePrefab", taxi.GetComponent<PlayerVehicle>()), ("winStateDeliveredCount", 2));
+            Stop<TaxiJobPickup>(go, "Pickup", new Vector3(0, 0, 100));
+            Stop<TaxiJobDropoff>(go, "DropoffA", new Vector3(480, 0, 100));
+            Stop<TaxiJobDropoff>(go, "DropoffB", new Vector3(-480, 0, 100));
+        }, ("taxiVehiclePrefab", taxi.GetComponent<PlayerVehicle>()), ("winStateDeliveredCount", fares));
         Set(prefab, "playerVehicleSpawns", new[] { spawn });
-
         JobMission job = StartJob<TaxiJobDispensor>(prefab, player);
+        cab = UnityEngine.Object.FindObjectsOfType<PlayerVehicle>().Single(x => x.gameObject.scene.IsValid());
+        Engine.Step(60);
+        return job;
+    }
+
+    // One fare: the cab drives to the pickup, then through both drop-offs (only the fare's own counts).
+    private static void Fare(JobMission job, PlayerVehicle cab)
+    {
+        DriveInto(cab, job.GetComponentInChildren<TaxiJobPickup>(true));
+        foreach (TaxiJobDropoff dropoff in job.GetComponentsInChildren<TaxiJobDropoff>(true))
+            DriveInto(cab, dropoff);
+    }
+
+    [Fact]
+    public void TaxiFaresPickedUpAndDroppedOffCompleteTheShiftAndPayByDistance()
+    {
+        PlayerController player = Player(character: true);
+        JobMission job = TaxiShift(player, 2, out PlayerVehicle cab);
         PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
         Assert.True(employment.IsAlreadyOnAJob());
-        PlayerVehicle cab = UnityEngine.Object.FindObjectsOfType<PlayerVehicle>().Single(x => x.gameObject.scene.IsValid());
-        pickup = job.GetComponentInChildren<TaxiJobPickup>(true);
-        dropoffs = job.GetComponentsInChildren<TaxiJobDropoff>(true);
-        Engine.Step(60);
+        Assert.Equal(player, cab.GetActionEnterExitInteract().GetDriverController());
 
-        for (int trip = 0; trip < 2; trip++)
-        {
-            DriveInto(cab, pickup);
-            DriveInto(cab, dropoffs[0]);
-            DriveInto(cab, dropoffs[1]);
-        }
+        Fare(job, cab);
+        Assert.True(employment.IsAlreadyOnAJob());
+        Fare(job, cab);
 
         Assert.False(employment.IsAlreadyOnAJob());
         // Each fare pays Lerp(3, 10, 480 / 1200) = 5.8, truncated.
         Assert.Equal(10, employment.GetLocalMoney());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void TaxiDriverLeavingTheCabEndsTheShiftWithTheFaresEarnedAndTheRanksCabIsTakenAway()
+    {
+        PlayerController player = Player(character: true);
+        JobMission job = TaxiShift(player, 5, out PlayerVehicle cab);
+        Fare(job, cab);
+
+        cab.GetActionEnterExitInteract().RequestExit(player);
+        Engine.Step(180);
+
+        Assert.False(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+        Assert.Equal(5, player.GetPlayerControllerEmployment().GetLocalMoney());
+        Assert.False(cab);
         Assert.Empty(exceptions);
     }
 
@@ -443,35 +470,56 @@ public class ServiceJobTests : GameTest
         Set(dispenser, "propPrefab", barrel);
         Set(dispenser, "spawnInterval", 1f);
         plant.SetActive(true);
+        DynamicObject[] Barrels() => UnityEngine.Object.FindObjectsOfType<DynamicObject>().Where(x => x.name == "ToxicBarrel(Clone)").ToArray();
 
-        ColliderTriggerEvent mouth = Trigger("MonsterMouth");
-        Transform inside = new GameObject("InsideMouth").transform;
-        inside.position = new Vector3(0, 0, 0.5f);
-        PowerPlantJobMission prefab = Prefab<PowerPlantJobMission>("PowerPlantJob", null,
-            ("powerPlantGUID", plantGuid), ("monsterConveyorBeltGUID", beltGuid), ("deliveryEndpointTrigger", mouth),
-            ("insideMouthTransform", inside), ("propDeliveryCount", 2));
+        ColliderTriggerEvent mouth = null;
+        PowerPlantJobToxicMonsterAnimation monster = null;
+        PowerPlantJobMission prefab = Prefab<PowerPlantJobMission>("PowerPlantJob", go =>
+        {
+            mouth = Child<ColliderTriggerEvent>(go, "MonsterMouth");
+            Set(mouth, "onTriggerEnter", new ColliderTriggerUnityEvent());
+            Set(mouth, "onTriggerExit", new ColliderTriggerUnityEvent());
+            mouth.gameObject.AddComponent<BoxCollider>().isTrigger = true;
+            monster = Child<PowerPlantJobToxicMonsterAnimation>(go, "Monster");
+            Set(monster, "monsterAnimator", monster.GetComponent<Animator>());
+        }, ("powerPlantGUID", plantGuid), ("monsterConveyorBeltGUID", beltGuid), ("propDeliveryCount", 2));
+        Set(prefab, "deliveryEndpointTrigger", mouth);
+        Set(prefab, "toxicMonsterAnimation", monster);
+        Set(prefab, "insideMouthTransform", Child<Transform>(prefab.gameObject, "InsideMouth", new Vector3(0, 0, 0.5f)));
         JobMission job = StartJob<PowerPlantJobDispensor>(prefab, player);
+        PowerPlantJobDispensor station = UnityEngine.Object.FindObjectOfType<PowerPlantJobDispensor>();
         PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
+        Collider mouthCollider = job.GetComponentInChildren<ColliderTriggerEvent>().GetComponent<Collider>();
         Assert.True(employment.IsAlreadyOnAJob());
+        Assert.False(station.IsServerAllowedDispenseJob());
 
         // Anything that is not the plant's barrel is spat out.
         GameObject junk = UnityEngine.Object.Instantiate(barrel);
         Engine.Step(1);
-        Engine.BeginContact(junk.GetComponent<Collider>(), mouth.GetComponent<Collider>());
+        Engine.BeginContact(junk.GetComponent<Collider>(), mouthCollider);
         Engine.Step(60);
         Assert.False(junk);
 
         for (int fed = 0; fed < 2; fed++)
         {
             Engine.Step(60);
-            DynamicObject next = UnityEngine.Object.FindObjectsOfType<DynamicObject>().First(x => x.name.StartsWith("ToxicBarrel(Clone)"));
-            Engine.BeginContact(next.GetComponent<Collider>(), mouth.GetComponent<Collider>());
+            DynamicObject next = Barrels().First();
+            Engine.BeginContact(next.GetComponent<Collider>(), mouthCollider);
             Engine.Step(30);
             Assert.False(next);
             Assert.Equal(fed == 0, employment.IsAlreadyOnAJob());
         }
-
         Assert.Equal(new[] { 20 }, Paid());
+
+        // The plant stops and its leftover barrels go; the station deals again; the monster walks off before the job goes.
+        Assert.Empty(Barrels());
+        Engine.Step(180);
+        Assert.Empty(Barrels());
+        Assert.True(station.IsServerAllowedDispenseJob());
+        Assert.True(job);
+        job.GetComponentInChildren<PowerPlantJobToxicMonsterAnimation>().OnMonsterExited();
+        Engine.Step(90);
+        Assert.False(job);
         Assert.Empty(exceptions);
     }
 
