@@ -19,7 +19,6 @@ public class ServiceJobTests : GameTest
         Set(UnitySingleton<RewardManager>.Instance, "moneyBagPrefab", bag);
     }
 
-    // The host's player stands in the world (the bags are paid out where the player stands).
     // The host's player, with the start's prefabs and content registered; it stands in the world as a plain body or,
     // where a job seats it, as its character. The job pays money bags to where it stands.
     private static PlayerController Player(bool character = false)
@@ -223,11 +222,7 @@ public class ServiceJobTests : GameTest
             Flame(go, 2f);
             Flame(go, 2f);
         });
-        FireFighterJobDispensor dispensor = Add<FireFighterJobDispensor>("FireStation", ("jobMissionPrefabs", new[] { prefab }));
-        Engine.Step(1);
-        JobMission job = null;
-        dispensor.StartJob(prefab, x => job = x, player);
-        Engine.Step(10);
+        JobMission job = StartJob<FireFighterJobDispensor>(prefab, player);
         PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
         Assert.True(employment.IsAlreadyOnAJob());
 
@@ -744,6 +739,76 @@ public class ServiceJobTests : GameTest
         Assert.False(employment.IsAlreadyOnAJob());
         Assert.Equal(new[] { true, true, false }, piled.Select(x => x.activeSelf));
         Assert.Equal(new[] { 15 }, Paid());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void FireTruckHoseSpraysWhileHeldAndReelsBackToTheTruckAfterRelease()
+    {
+        PlayerController player = Player(character: true);
+        GameObject truck = Prop("FireTruck", go =>
+        {
+            Transform anchor = Child<Transform>(go, "HoseAnchor", new Vector3(0, 1, -3));
+            Rigidbody nozzle = Child<Rigidbody>(go, "Hose", new Vector3(0, 1, -3));
+            FireTruckHose hose = nozzle.gameObject.AddComponent<FireTruckHose>();
+            Set(hose, "lineRenderer", hose.gameObject.AddComponent<LineRenderer>());
+            Set(hose, "hoseStartTransform", anchor);
+            Set(hose, "hoseStartAnchorTransform", anchor);
+            Set(hose, "handGrabPositionTransform", Child<Transform>(hose.gameObject, "Grip"));
+            ParticleSystem water = Child<ParticleSystem>(hose.gameObject, "Water");
+            Set(hose, "waterParticleSystem", water.gameObject.AddComponent<WaterParticle>());
+        });
+        FireTruckHose hose = null;
+        NetworkPrefab.SpawnNetworkPrefab(truck, x => hose = x.GetComponentInChildren<FireTruckHose>());
+        Engine.Step(1);
+        BaseParticle spray = hose.GetComponentInChildren<WaterParticle>();
+        ConfigurableJoint joint = hose.GetComponent<ConfigurableJoint>();
+        RagdollHandJoint hand = player.GetPlayerCharacter().GetPlayerBody().GetRightHand();
+
+        hand.ForceGrab(hose.gameObject, null, true);
+        Engine.Step(10);
+        Assert.True(spray.IsPlaying());
+        Assert.Equal(10f, joint.linearLimit.limit);
+
+        // Dragged off and let go, it stops spraying and is reeled back in.
+        hose.GetComponent<Rigidbody>().position = new Vector3(8, 1, 0);
+        hand.ForceUngrab();
+        Engine.Step(10);
+        Assert.False(spray.IsPlaying());
+        Assert.Equal(0.001f, joint.linearLimit.limit);
+        Engine.Step(180);
+        Assert.Equal(new Vector3(0, 1, -3), hose.GetComponent<Rigidbody>().position);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void AmbulanceRearDoorsSwingOpenTogetherMirroredAndCloseAgain()
+    {
+        HawkNetworkManager.DefaultInstance.HostServer(4);
+        new GameObject("VehicleManager").AddComponent<VehicleManager>().enabled = false;
+        GameObject go = new GameObject("Ambulance");
+        go.SetActive(false);
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<PlayerVehicleRoadMovement>();
+        go.AddComponent<PlayerVehicleRoadInput>();
+        PlayerVehicleAmbulance ambulance = go.AddComponent<PlayerVehicleAmbulance>();
+        HingeJoint left = Child<HingeJoint>(go, "LeftDoor"), right = Child<HingeJoint>(go, "RightDoor");
+        Set(ambulance, "leftDoorJoint", left);
+        Set(ambulance, "rightDoorJoint", right);
+        go.SetActive(true);
+        Engine.Step(1);
+
+        ambulance.ToggleDoor();
+        Engine.Step(10);
+        Assert.InRange(left.spring.targetPosition, 1f, 89f);
+        Engine.Step(20);
+        Assert.True(ambulance.IsDoorOpened());
+        Assert.Equal((90f, -90f), (left.spring.targetPosition, right.spring.targetPosition));
+
+        ambulance.ToggleDoor();
+        Engine.Step(30);
+        Assert.True(ambulance.IsDoorClosed());
+        Assert.Equal((0f, 0f), (left.spring.targetPosition, -right.spring.targetPosition));
         Assert.Empty(exceptions);
     }
 
