@@ -426,7 +426,7 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
 
     public bool GetClosestMinimapIcon(Vector2 worldPositionXZ, out MinimapIcon minimapIcon, out float closestDist, Func<MinimapIcon, bool> condition = null)
     {
-        // closestDist holds the squared distance, not the distance.
+        // Squared distances are compared in the loop; closestDist is handed back as the distance.
         closestDist = float.MaxValue;
         minimapIcon = null;
         for (int i = 0; i < icons.Count; ++i)
@@ -448,6 +448,7 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
             }
         }
 
+        closestDist = Mathf.Sqrt(closestDist);
         return minimapIcon;
     }
 

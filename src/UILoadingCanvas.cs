@@ -136,9 +136,9 @@ public class UILoadingCanvas : UnitySingleton<UILoadingCanvas>, IUIElement
                 // may have been emptied by HideLoadingScreen meanwhile.
                 if (loadingHandle.Invoke() && loadingHandles.Count > 0)
                 {
-                    // This always removes the first entry, even if HideLoadingScreen or a repeat
-                    // ShowLoadingScreen changed the front during the wait.
-                    loadingHandles.RemoveAt(0);
+                    // Removes this entry only; HideLoadingScreen or a repeat ShowLoadingScreen may
+                    // have taken it out or changed the front during the wait.
+                    loadingHandles.Remove(loadingHandle);
                 }
             }
         }

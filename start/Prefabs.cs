@@ -49,7 +49,11 @@ public static partial class Prefabs
         Engine.AddResource("Game/Prefabs/Player/NPC/NPC World Vehicle Rigidbody.prefab", Plain<DynamicObject>("NPC World Vehicle Rigidbody"));
         Engine.AddResource("Game/Prefabs/Job/PointingArrow.prefab", Plain<PointingArrow>("PointingArrow"));
         Engine.AddResource("Game/Prefabs/UI/PlayerBasedUI/Gameplay/PlayerCharacterCam.prefab", Plain<UIPlayerBasedGameplayPlayerCharacterCam>("PlayerCharacterCam"));
-        Engine.AddResource("Game/Prefabs/Camera/GameplayCamera.prefab", Plain<GameplayCamera>("GameplayCamera"));
+        Engine.AddResource("Game/Prefabs/Camera/GameplayCamera.prefab", GameplayCamera());
+        Engine.AddResource("Game/Prefabs/Camera/MinimapCamera.prefab", Plain<MinimapCamera>("MinimapCamera"));
+        MapCamera = Plain<MapCamera>("MapCamera").GetComponent<MapCamera>();
+        MapCamera.GetComponent<Camera>().orthographicSize = 500f;
+        Engine.AddResource("Start/Prefabs/MapCamera", MapCamera.gameObject);
 
         Object.DestroyImmediate(workshop);
     }
@@ -100,6 +104,21 @@ public static partial class Prefabs
         go.AddComponent<PlayerControllerInteractor>();
         return go;
     }
+
+    /// <summary>The player's camera, with the rectangle of its screen-space canvas (three units in front, where a
+    /// canvas bound to the camera lies).</summary>
+    static GameObject GameplayCamera()
+    {
+        GameObject go = Plain<GameplayCamera>("GameplayCamera");
+        GameObject canvas = new GameObject("Canvas", typeof(RectTransform));
+        canvas.transform.SetParent(go.transform, false);
+        canvas.transform.localPosition = new Vector3(0f, 0f, 3f);
+        go.GetComponent<GameplayCamera>().Set("canvasRectTransform", canvas.GetComponent<RectTransform>());
+        return go;
+    }
+
+    /// <summary>The world map's camera (top-down), made for each player who opens the map.</summary>
+    public static MapCamera MapCamera { get; private set; }
 
     /// <summary>The player controller the freemode world's gamemode spawns for each player.</summary>
     public static FreemodePlayerController FreemodePlayerController { get; private set; }

@@ -16,6 +16,11 @@ public static partial class Prefabs
         Engine.AddResource("Prefabs/UI/Loading-Canvas", LoadingCanvas());
         Engine.AddResource("Prefabs/UI/Prompts-Canvas", PromptsCanvas());
         Engine.AddResource("Prefabs/UI/SaveSystem-Canvas", SaveSystemCanvas());
+        Engine.AddResource("Prefabs/UI/PauseMenu-Canvas", PauseMenuCanvas());
+        Engine.AddResource("Prefabs/UI/Options-Canvas", OptionsCanvas());
+        Engine.AddResource("Prefabs/UI/Controls-Canvas", ControlsCanvas());
+        Engine.AddResource("Prefabs/UI/MultiplayerMenu-Canvas", MultiplayerMenuCanvas());
+        Engine.AddResource("Prefabs/UI/Notification-Canvas", NotificationCanvas());
         Engine.AddResource("Game/Prefabs/UI/Player-Based-UI.prefab", PlayerBasedUI());
     }
 
@@ -82,6 +87,109 @@ public static partial class Prefabs
         prompt.Set("titleText", Ui.Child<Text>(prompt.transform, "Title")).Set("descriptionText", Ui.Child<Text>(prompt.transform, "Description"))
             .Set("promptButton", button).Set("buttonLayout", Ui.Child<HorizontalLayoutGroup>(prompt.transform, "Buttons"));
         return prompt;
+    }
+
+    /// <summary>A button whose click calls action on the prefab's own component (a persistent listener, as the
+    /// inspector gives it, so each instance calls its own copy).</summary>
+    static Button PrefabButton(Transform parent, string label, UnityEngine.Events.UnityAction action)
+    {
+        Button button = Ui.Button(parent, label);
+        UnityEventTools.AddPersistentListener(button.onClick, action);
+        return button;
+    }
+
+    /// <summary>The pause menu: a button per choice, each calling its handler; the game shows or hides the
+    /// respawn, map, multiplayer, exit and drop-out buttons by player.</summary>
+    static GameObject PauseMenuCanvas()
+    {
+        UIPauseMenuCanvas canvas = Canvas<UIPauseMenuCanvas>("PauseMenu-Canvas");
+        Transform root = canvas.transform;
+        Button resume = PrefabButton(root, "Resume", canvas.OnResumeButtonClicked);
+        canvas.Set("respawnButton", PrefabButton(root, "Respawn", canvas.OnRespawnButtonClicked).gameObject)
+            .Set("mapButton", PrefabButton(root, "Map", canvas.OnMapButtonClicked).gameObject)
+            .Set("multiplayerMenuButton", PrefabButton(root, "Multiplayer", canvas.OnMultiplayerMenuButtonClicked).gameObject);
+        PrefabButton(root, "Options", canvas.OnOptionsButtonClicked);
+        PrefabButton(root, "Controls", canvas.OnControlsButtonClicked);
+        canvas.Set("exitButton", PrefabButton(root, "Exit", canvas.OnExitToMainMenuButtonClicked).gameObject)
+            .Set("dropOutButton", PrefabButton(root, "Drop Out", canvas.OnDropoutButtonClicked).gameObject)
+            .Set("firstSelected", resume.gameObject);
+        return canvas.gameObject;
+    }
+
+    /// <summary>The options menu: the game page (its tab, a layout root and the row prefabs it fills it with), the
+    /// LB/RB page buttons, and Apply, Back (discard) and Default.</summary>
+    static GameObject OptionsCanvas()
+    {
+        UIOptionsCanvas canvas = Canvas<UIOptionsCanvas>("Options-Canvas");
+        Transform root = canvas.transform;
+        UIOptionsGamePage game = Ui.Child<UIOptionsGamePage>(root, "GamePage");
+        game.Set("selectionPrefab", SelectionRow()).Set("sliderPrefab", SliderRow())
+            .Set("layoutRoot", Ui.Child(game.transform, "Layout").GetComponent<RectTransform>()).Set("tabButton", Ui.Button(root, "Game"));
+        canvas.Set("lbButton", Ui.Button(root, "LB")).Set("rbButton", Ui.Button(root, "RB"));
+        PrefabButton(root, "Apply", canvas.Apply);
+        PrefabButton(root, "Back", canvas.Discard);
+        PrefabButton(root, "Default", canvas.Defaults);
+        return canvas.gameObject;
+    }
+
+    /// <summary>An options row with a title, the value and arrows that step through the choices.</summary>
+    static UIOptionsMenuSettingSelection SelectionRow()
+    {
+        GameObject go = UiRoot("SelectionRow");
+        UIOptionsMenuSettingSelection row = go.AddComponent<UIOptionsMenuSettingSelection>();
+        row.Set("titleText", Ui.Child<TextMeshProUGUI>(go.transform, "Title")).Set("settingText", Ui.Child<TextMeshProUGUI>(go.transform, "Value"))
+            .Set("leftArrowButton", Ui.Button(go.transform, "<")).Set("rightArrowButton", Ui.Button(go.transform, ">"));
+        Engine.AddResource("Start/UI/SelectionRow", go);
+        return row;
+    }
+
+    /// <summary>An options row with a title and a slider.</summary>
+    static UIOptionsMenuSettingSlider SliderRow()
+    {
+        GameObject go = UiRoot("SliderRow");
+        UIOptionsMenuSettingSlider row = go.AddComponent<UIOptionsMenuSettingSlider>();
+        row.Set("titleText", Ui.Child<TextMeshProUGUI>(go.transform, "Title")).Set("slider", Ui.Child<Slider>(go.transform, "Slider"));
+        Engine.AddResource("Start/UI/SliderRow", go);
+        return row;
+    }
+
+    /// <summary>The controls sheet: an overlay prefab (an addressable) for the keyboard and one for gamepads, and a
+    /// Back button; no pad-specific sheets (no joystick is ever connected here).</summary>
+    static GameObject ControlsCanvas()
+    {
+        UIControlsCanvas canvas = Canvas<UIControlsCanvas>("Controls-Canvas");
+        canvas.Set("controls", new ControllerUIEntry[0])
+            .Set("keyboardControls", ControlsOverlay("KeyboardControls", "4a6c1e0b2d8f4e7a9b3c5d1e2f3a4b5c"))
+            .Set("defaultGamepadControls", ControlsOverlay("GamepadControls", "8e2d4c6b1a3f4d5e8c7b9a0f1e2d3c4b"))
+            .Set("nativePlayStation4Controls", new ControllerUIEntryData()).Set("nativePlayStation5Controls", new ControllerUIEntryData());
+        PrefabButton(canvas.transform, "Back", canvas.Hide);
+        return canvas.gameObject;
+    }
+
+    /// <summary>A controls overlay prefab registered under its asset GUID, and the entry that refers to it.</summary>
+    static ControllerUIEntryData ControlsOverlay(string name, string guid)
+    {
+        GameObject overlay = UiRoot(name);
+        overlay.AddComponent<Image>();
+        Engine.AddResource(guid, overlay);
+        return new ControllerUIEntryData().Set("controlsUIPrefab", new UnityEngine.AddressableAssets.AssetReference(guid));
+    }
+
+    /// <summary>The multiplayer menu with its Back button (the game wires it); no player slots.</summary>
+    static GameObject MultiplayerMenuCanvas()
+    {
+        UIMultiplayerMenuCanvas canvas = Canvas<UIMultiplayerMenuCanvas>("MultiplayerMenu-Canvas");
+        canvas.Set("playerButtons", new UIMultiplayerMenuPlayerButton[0]).Set("backButton", Ui.Button(canvas.transform, "Back"));
+        return canvas.gameObject;
+    }
+
+    /// <summary>The notification canvas: one prompt (animated in and out by its animator) with its text.</summary>
+    static GameObject NotificationCanvas()
+    {
+        UINotificationCanvas canvas = Canvas<UINotificationCanvas>("Notification-Canvas");
+        UINotificationPrompt prompt = Ui.Child<UINotificationPrompt>(canvas.transform, "NotificationPrompt");
+        canvas.Set("notificationPrompt", prompt.Set("text", Ui.Child<Text>(prompt.transform, "Text")));
+        return canvas.gameObject;
     }
 
     static GameObject SaveSystemCanvas()
@@ -151,8 +259,23 @@ public static partial class Prefabs
             .Set("missionCanvas", ChildCanvas<UIPlayerBasedMissionCanvas>(root, "Mission-Canvas"))
             .Set("arcadeMachineCanvas", ChildCanvas<UIPlayerBasedArcadeMachineCanvas>(root, "ArcadeMachine-Canvas"))
             .Set("effectsCanvas", ChildCanvas<UIPlayerBasedEffectsCanvas>(root, "Effects-Canvas"))
-            .Set("mapCanvas", ChildCanvas<UIPlayerBasedMapCanvas>(root, "Map-Canvas"));
+            .Set("mapCanvas", MapCanvas(root));
         return go;
+    }
+
+    /// <summary>The full-screen map: the image the map camera renders into, the gamepad cursor over it and the
+    /// popup telling of the icon under the cursor (scaling in and out over half a second).</summary>
+    static UIPlayerBasedMapCanvas MapCanvas(Transform parent)
+    {
+        UIPlayerBasedMapCanvas canvas = ChildCanvas<UIPlayerBasedMapCanvas>(parent, "Map-Canvas");
+        RawImage map = Ui.Child<RawImage>(canvas.transform, "Map");
+        UIPlayerBasedMapMinimapIconInfo info = Ui.Child<UIPlayerBasedMapMinimapIconInfo>(canvas.transform, "IconInfo");
+        Transform popup = Ui.Child(info.transform, "Popup").transform;
+        info.Set("renderTransform", popup).Set("openCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f)).Set("closeCurve", AnimationCurve.Linear(0f, 1f, 1f, 0f))
+            .Set("iconImage", Ui.Child<Image>(popup, "Icon")).Set("titleText", Ui.Child<TextMeshProUGUI>(popup, "Title"))
+            .Set("descriptionText", Ui.Child<TextMeshProUGUI>(popup, "Description"));
+        return canvas.Set("mapImage", map).Set("mapTransform", map.GetComponent<RectTransform>()).Set("iconInfo", info)
+            .Set("cursorTransform", Ui.Child(canvas.transform, "Cursor").GetComponent<RectTransform>());
     }
 
     /// <summary>The job canvas: the job offer sheet (one plain sheet, the one the game falls back on for every job)

@@ -61,10 +61,16 @@ public static class Scenes
         pick.Set("firstSelected", solo.gameObject).Set("onlinePage", online);
     }
 
-    /// <summary>The freemode world: its gamemode (spawning freemode player controllers) and the players' start spawn
-    /// point.</summary>
+    /// <summary>The freemode world: its gamemode (spawning freemode player controllers), the players' start spawn
+    /// point, the world map (its camera starts high above the island, looking down) and the renderer of the map's
+    /// icons (every category shown).</summary>
     static void WobblyIsland()
     {
+        new GameObject("MinimapIconRenderer").AddComponent<MinimapIconRenderer>().Set("defaultCategory", (MinimapCategory)~0);
+        Transform mapStart = new GameObject("MapCameraStart").transform;
+        mapStart.SetPositionAndRotation(new Vector3(0f, 500f, 0f), Quaternion.Euler(90f, 0f, 0f));
+        new GameObject("WobblyMap").AddComponent<WobblyMap>().Set("mapCameraPrefab", Prefabs.MapCamera).Set("cameraStartTransform", mapStart);
+
         GameObject spawn = new GameObject("PlayerStartSpawnPoint");
         spawn.transform.position = new Vector3(0f, 1f, 0f);
         PlayerCharacterSpawnPoint spawnPoint = spawn.AddComponent<PlayerCharacterSpawnPoint>();
