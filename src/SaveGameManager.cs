@@ -134,8 +134,8 @@ public abstract class SaveGameManager : MonoBehaviour
     {
         if (Time.time - saveTime >= SaveIntervalSeconds || bForceSaveNextFrame)
         {
-            bForceSaveNextFrame = false;
             SaveAll();
+            bForceSaveNextFrame = false;
         }
     }
 

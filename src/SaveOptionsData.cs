@@ -46,9 +46,6 @@ public class SaveOptionsData : ISaveGame
 
     public PhysicsPrecisionMode physicsPrecision;
 
-    /// <summary>
-    /// bShowPetNames is not reset here, so after a version reset it keeps whatever was loaded.
-    /// </summary>
     public void Default()
     {
         version = CurrentVersion;
@@ -61,6 +58,7 @@ public class SaveOptionsData : ISaveGame
         bUsePlayerOneGamepad = true;
         bOnlyFriends = false;
         bShowDroneCam = true;
+        bShowPetNames = true;
         bShowPlayerNames = true;
         bShowInputHints = true;
         splitScreenMode = SplitscreenMode.Horizontal;
