@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using FMOD.Studio;
 using FMODUnity;
 using HawkNetworking;
 using TMPro;
@@ -166,6 +165,20 @@ public class SettingsTests : GameTest
         Assert.True(look > 0f);
         Assert.Equal(0.5f * look, camera.GetAxisDeltaX(), 5);
         Assert.Equal(-0.5f * look, camera.GetAxisDeltaY(), 5);
+    }
+
+    [Fact]
+    public void EasyGrabFollowsThePlayersSettingOnceApplied()
+    {
+        PlayerController player = HostPlayer(0);
+        PlayerControllerSettings settings = player.GetComponent<PlayerControllerSettings>();
+        Assert.True(settings.IsEasyGrabEnabled());
+
+        Defaults().GetPlayerSettingsData(player.GetPlayerSaveSelectedSlot()).bUseEasyGrab = false;
+        SaveGameManager.Instance.ApplyAllSettings();
+
+        Assert.False(settings.IsEasyGrabEnabled());
+        Assert.Empty(exceptions);
     }
 
     [Fact]
@@ -343,5 +356,180 @@ public class SettingsTests : GameTest
         Assert.Empty(Showing("World 2"));
         Assert.Equal(5, Showing("New Game").Count());
         Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void AWorldsCharacterSlotThatAnotherLocalPlayerPlaysIsTintedAndCannotBePicked()
+    {
+        HostPlayer(0);
+        var picked = new List<int>();
+        UISavePlayerSlot[] slots = Enumerable.Range(0, 2).Select(i =>
+        {
+            UISavePlayerSlot slot = Add<UISavePlayerSlot>("Player " + (i + 1), ("inUseTint", Color.grey));
+            slot.gameObject.AddComponent<Image>();
+            slot.gameObject.AddComponent<Button>();
+            slot.onPressed += picked.Add;
+            slot.Set(i, null);
+            ExecuteEvents.Execute(slot.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+            return slot;
+        }).ToArray();
+
+        Assert.Equal(new[] { 1 }, picked);
+        Assert.Equal(Color.grey, slots[0].GetComponent<Image>().color);
+        Assert.Equal(Color.white, slots[1].GetComponent<Image>().color);
+    }
+
+    [Theory]
+    [InlineData(5, 0, true)]
+    [InlineData(6, 0, false)]
+    [InlineData(1, -1, false)]
+    public void AWorldIsSavedOnlyInASlotFromOneToFiveAndWithItsPlayerPicked(int slot, int player, bool bSaved)
+    {
+        SaveSlotInfoData world = new SaveSlotInfoData { lastSelectedPlayerSlot = player };
+        world.SetSaveSlot(slot);
+
+        Invoke(SaveGameManager.Instance, "SaveSlot", world);
+
+        string folder = SaveGameManager.Instance.GetFullSavePath() + SaveGameManager.SAVE_PATH + "SaveSlot_" + slot + "/";
+        Assert.Equal(bSaved, File.Exists(folder + "SlotInfo.sav"));
+        Assert.Equal(bSaved, File.Exists(folder + "MissionData.sav"));
+    }
+
+    // ---------------------------------------------------------------- player stats
+
+    /// <summary>The host's player, with the counter rewards of the static reward data: ten money when a counter's
+    /// reward list has nothing left to give.</summary>
+    static PlayerController PlayerWithCounterRewards()
+    {
+        StaticRewardData rewards = ScriptableObject.CreateInstance<StaticRewardData>();
+        SpecialCounterRewardData counter = ScriptableObject.CreateInstance<SpecialCounterRewardData>();
+        Set(counter, "rewards", new RewardData[0]);
+        Set(rewards, "snowmanCounterRewardData", counter);
+        Set(rewards, "candyCanesCounterRewardData", counter);
+        Engine.AddResource("Game/ScriptableObject/Data/StaticRewardData.asset", rewards);
+        return HostPlayer(0);
+    }
+
+    [Fact]
+    public void SnowmanKnockedDownByAThrownBallCountsForItsThrowerAndEveryTenthPaysTheCounterReward()
+    {
+        PlayerController player = PlayerWithCounterRewards();
+        player.GetPlayerPersistentData().MiscData.SetWobblyStat(WobblyPlayerStat.SnowmanDestroyed, 9);
+        GameObject head = new GameObject("SnowmanHead");
+        head.AddComponent<StaticObject>();
+        Engine.AddResource("Test/SnowmanHead", head);
+        GameObject snowmanObject = new GameObject("Snowman");
+        snowmanObject.AddComponent<BoxCollider>();
+        Snowman snowman = snowmanObject.AddComponent<Snowman>();
+        Set(snowman, "snowManHeadPrefab", head);
+        Set(snowman, "snowManHead", new GameObject("Head").transform);
+        GameObject ball = new GameObject("Snowball");
+        ball.AddComponent<Rigidbody>().velocity = new Vector3(5f, 0f, 0f);
+        ball.AddComponent<DynamicObject>().SetLastGrabber(player);
+        Engine.Step(1);
+
+        Engine.BeginContact(ball.AddComponent<SphereCollider>(), snowmanObject.GetComponent<Collider>());
+        Engine.Step(1);
+
+        Assert.False(snowmanObject.activeSelf);
+        Assert.Equal(10, player.GetPlayerControllerUnlocker().GetWobblyStat(WobblyPlayerStat.SnowmanDestroyed));
+        Assert.Equal(10, player.GetPlayerControllerEmployment().GetLocalMoney());
+        Assert.Empty(exceptions);
+    }
+
+    // ---------------------------------------------------------------- achievements
+
+    [Fact]
+    public void WithoutSteamStatsAchievementChangesWaitInTheQueueInTheirOrder()
+    {
+        PlayerController player = HostPlayer(0);
+        AchievementManager manager = AchievementManager.Instance;
+        System.Collections.IList tokens = Get<System.Collections.IList>(manager, "tokens");
+        tokens.Clear();
+
+        manager.UnlockAchievement(WobblyAchievement.HAVE_1000_IN_THE_BANK, player);
+        manager.UnlockAchievement(WobblyAchievement.NONE, player);
+        manager.LockAchievement(WobblyAchievement.HAVE_5000_IN_THE_BANK, player);
+        Engine.Step(10);
+
+        Assert.IsType<SteamAchievementManager>(manager);
+        Assert.Equal(new[] { (WobblyAchievement.HAVE_1000_IN_THE_BANK, true), (WobblyAchievement.HAVE_5000_IN_THE_BANK, false) },
+            tokens.Cast<WobblyAchievementToken>().Select(x => (x.achievement, x.bUnlock)));
+        Assert.All(tokens.Cast<WobblyAchievementToken>(), x => Assert.Same(player, x.playerController));
+    }
+
+    // ---------------------------------------------------------------- developer tools
+
+    [Fact]
+    public void DeveloperMenuButtonShowsItsLabelRunsItsActionForThePlayerAndLightsUpWhileSelected()
+    {
+        EventSystem events = new GameObject("EventSystem").AddComponent<EventSystem>();
+        GameObject go = new GameObject("DeveloperButton");
+        go.SetActive(false);
+        Button button = go.AddComponent<Button>();
+        Text label = Ui.Child<Text>(go.transform, "Text");
+        label.color = Color.grey;
+        Set(go.AddComponent<UIDeveloperMenuButton>(), "selectedTextColor", Color.yellow);
+        Set(go.GetComponent<UIDeveloperMenuButton>(), "text", label);
+        go.SetActive(true);
+        PlayerController player = Add<PlayerController>("PlayerController");
+        PlayerController ranFor = null;
+
+        new DeveloperMenuButtonAction("Teleport", x => ranFor = x).Assign(button, player);
+        Assert.Equal("Teleport", label.text);
+        ExecuteEvents.Execute(go, new PointerEventData(events), ExecuteEvents.pointerClickHandler);
+        Assert.Same(player, ranFor);
+
+        events.SetSelectedGameObject(go);
+        Assert.Equal(Color.yellow, label.color);
+        events.SetSelectedGameObject(null);
+        Assert.Equal(Color.grey, label.color);
+    }
+
+    [Fact]
+    public void FreeCameraScreenshotButtonSavesAScreenshotOnlyWhileTheCursorIsHidden()
+    {
+        PlayerController player = HostPlayer(0);
+        FreeCamera freeCamera = Add<FreeCamera>("FreeCamera");
+        Engine.Step(1);
+        freeCamera.AssignPlayerController(player);
+        PlayerControllerInputManager input = player.GetPlayerControllerInputManager();
+        string folder = Path.Combine(Application.persistentDataPath, "Screenshots");
+
+        input.ShowCursor(this);
+        Tap(input.GetRewiredPlayer(), "FreeCameraScreenshot");
+        Assert.False(Directory.Exists(folder));
+
+        input.HideCursor(this);
+        Tap(input.GetRewiredPlayer(), "FreeCameraScreenshot");
+        Assert.True(Directory.Exists(folder));
+        Assert.Empty(exceptions);
+    }
+
+    static void Tap(Rewired.Player player, string action)
+    {
+        player.SetButton(action, true);
+        Engine.Step(1);
+        player.SetButton(action, false);
+        Engine.Step(1);
+    }
+
+    [Fact]
+    public void F5TogglesTheDebugOverlayWhichCountsTheFramesPerSecond()
+    {
+        new GameObject("Rewired Input Manager").AddComponent<Rewired.InputManager>();
+        GameInstanceDebug overlay = new GameObject("GameInstance").AddComponent<GameInstance>().GetComponent<GameInstanceDebug>();
+        Assert.False(overlay.enabled);
+
+        Engine.SetKey(KeyCode.F5, true);
+        Engine.Step(1);
+        Engine.SetKey(KeyCode.F5, false);
+        Assert.True(overlay.enabled);
+        Engine.Step(60);
+        Assert.Equal(60, Get<int>(overlay, "fps"));
+
+        Engine.SetKey(KeyCode.F5, true);
+        Engine.Step(1);
+        Assert.False(overlay.enabled);
     }
 }
