@@ -65,7 +65,7 @@ public class JellyManBasementMissionSteeringWheelPlatformCutscene : HawkNetworkB
                     if (placedWheel && wheelSupposeTransform && Vector3.Distance(placedWheel.transform.position, wheelSupposeTransform.position) <= wheelMaxCutsceneRadius) {
                         List<PlayerController> potentialControllers = cutsceneRadius.GetPlayerControllers(bLocalOnly: false);
                         for (int i = 0; i < potentialControllers.Count; i++) {
-                            networkObject.SendRPC(RPC_CLIENT_PLAY_CUTSCENE, potentialControllers);
+                            networkObject.SendRPC(RPC_CLIENT_PLAY_CUTSCENE, potentialControllers[i].networkObject.GetOwner(), potentialControllers[i].networkObject.GetNetworkID());
                         }
                         // Stops after the first wheel in range, so several matching wheels do not
                         // send the RPC more than once per player.

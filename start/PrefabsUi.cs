@@ -16,6 +16,8 @@ public static partial class Prefabs
         Engine.AddResource("Prefabs/UI/Loading-Canvas", LoadingCanvas());
         Engine.AddResource("Prefabs/UI/Prompts-Canvas", PromptsCanvas());
         Engine.AddResource("Prefabs/UI/SaveSystem-Canvas", SaveSystemCanvas());
+        // The story's cutscenes (page books loaded from Addressables) are shown under this canvas.
+        Engine.AddResource("Prefabs/UI/Mission-Canvas", Canvas<UIMissionCanvas>("Mission-Canvas").gameObject);
         Engine.AddResource("Game/Prefabs/UI/Player-Based-UI.prefab", PlayerBasedUI());
     }
 
@@ -148,11 +150,22 @@ public static partial class Prefabs
             .Set("gamemodeCanvas", gamemode)
             .Set("developerCanvas", ChildCanvas<UIPlayerBasedDeveloperCanvas>(root, "Developer-Canvas"))
             .Set("promptCanvas", ChildCanvas<UIPlayerBasedPromptCanvas>(root, "Prompt-Canvas"))
-            .Set("missionCanvas", ChildCanvas<UIPlayerBasedMissionCanvas>(root, "Mission-Canvas"))
+            .Set("missionCanvas", MissionCanvas(root))
             .Set("arcadeMachineCanvas", ChildCanvas<UIPlayerBasedArcadeMachineCanvas>(root, "ArcadeMachine-Canvas"))
             .Set("effectsCanvas", ChildCanvas<UIPlayerBasedEffectsCanvas>(root, "Effects-Canvas"))
             .Set("mapCanvas", ChildCanvas<UIPlayerBasedMapCanvas>(root, "Map-Canvas"));
         return go;
+    }
+
+    /// <summary>The mission canvas: the story's dialog box (the line's text, the continue prompt and the speaker's
+    /// picture).</summary>
+    static UIPlayerBasedMissionCanvas MissionCanvas(Transform parent)
+    {
+        UIPlayerBasedMissionCanvas canvas = ChildCanvas<UIPlayerBasedMissionCanvas>(parent, "Mission-Canvas");
+        UIPlayerBasedMissionDialog dialog = Ui.Child<UIPlayerBasedMissionDialog>(canvas.transform, "MissionDialog");
+        dialog.Set("dialogText", Ui.Child<TextMeshProUGUI>(dialog.transform, "Text")).Set("promptText", Ui.Child<TextMeshProUGUI>(dialog.transform, "Prompt"))
+            .Set("wobblySpriteImage", Ui.Child<Image>(dialog.transform, "Speaker"));
+        return canvas.Set("missionDialog", dialog);
     }
 
     /// <summary>The job canvas: the job offer sheet (one plain sheet, the one the game falls back on for every job)

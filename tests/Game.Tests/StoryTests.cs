@@ -1,0 +1,621 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Rewired;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+/// <summary>
+/// The story: mission dialogs and cutscenes, the island's story missions, NPC speech bubbles and the telephone box.
+/// </summary>
+public class StoryTests : GameTest
+{
+    PlayerController player;
+
+    static Player Input => ReInput.players.GetPlayer(0);
+
+    /// <summary>The host with the start's prefabs (its UI with the dialog box) and an empty mission save.</summary>
+    void Host()
+    {
+        Prefabs.Register();
+        player = HostPlayer(0);
+        SaveGameManager.Instance.GetActiveSlotData().missionData = new SaveMissionData();
+        if (WorldMissionManager.InstanceExists)
+            UnityEngine.Object.DestroyImmediate(WorldMissionManager.GetRawInstance().gameObject);
+        Engine.Step(30);
+    }
+
+    static WorldMissionManager Missions(params WorldMission[] prefabs)
+    {
+        WorldMissionManager manager = Add<WorldMissionManager>("WorldMissionManager", ("missions", prefabs.ToList()));
+        Engine.Step(1);
+        return manager;
+    }
+
+    static MissionDialogScriptableObject Dialog(params string[] lines)
+    {
+        MissionDialogScriptableObject dialog = ScriptableObject.CreateInstance<MissionDialogScriptableObject>();
+        Set(dialog, "dialogDatas", lines.Select(x => new MissionDialogData { text = x }).ToArray());
+        return dialog;
+    }
+
+    static RewardMoneyData Money(int amount)
+    {
+        RewardMoneyData reward = ScriptableObject.CreateInstance<RewardMoneyData>();
+        Set(reward, "money", amount);
+        return reward;
+    }
+
+    UIPlayerBasedMissionDialog DialogBox => player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedMissionDialog>(true);
+
+    string ShownLine => DialogBox.IsShowing() ? Get<string>(DialogBox, "text") : null;
+
+    /// <summary>The player presses the submit button once.</summary>
+    static void Press()
+    {
+        Input.SetButton("UISubmit", true);
+        Engine.Step(2);
+        Input.SetButton("UISubmit", false);
+        Engine.Step(10);
+    }
+
+    /// <summary>The player presses continue on the dialog box (a moment after the line shows, twice: the first press
+    /// finishes the typing).</summary>
+    static void Continue()
+    {
+        Engine.Step(8);
+        Press();
+        Press();
+    }
+
+    const string MissionA = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4e01", MissionB = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4e02";
+    const string CameraGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f01", CutsceneGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f02";
+    const string HatGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f03";
+
+    /// <summary>The host's character (the start's prefab), standing at the position.</summary>
+    PlayerCharacter Character(Vector3 position)
+    {
+        player.ServerSpawnPlayerCharacter(Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>());
+        Engine.Step(30);
+        player.SetPosition(position);
+        Engine.Step(1);
+        return player.GetPlayerCharacter();
+    }
+
+    /// <summary>A mission prefab as the manager's list holds it: its guid, the missions it waits for, its fields.</summary>
+    static T MissionPrefab<T>(string guid, string[] required, params (string field, object value)[] fields) where T : WorldMission
+    {
+        GameObject go = new GameObject(typeof(T).Name);
+        go.SetActive(false);
+        Set(go.AddComponent<GUIDComponent>(), "guidString", guid);
+        Set(go.AddComponent<WorldMissionRequirement>(), "missionsCompletedRequired", required);
+        T mission = go.AddComponent<T>();
+        foreach ((string field, object value) in fields)
+            Set(mission, field, value);
+        Engine.AddResource(go.name + guid, go);
+        go.SetActive(true);
+        return mission;
+    }
+
+    static T Active<T>(string guid) where T : WorldMission => WorldMissionManager.Instance.GetActiveMission<T>(new Guid(guid));
+
+    /// <summary>A scene object found by its guid (as a camera shot the story looks up).</summary>
+    static T WithGuid<T>(string name, string guid) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        Set(go.AddComponent<GUIDComponent>(), "guidString", guid);
+        T component = go.AddComponent<T>();
+        go.SetActive(true);
+        return component;
+    }
+
+    /// <summary>A hat registered with the clothing manager and a reward that unlocks it.</summary>
+    static (ClothingHat hat, RewardClothesData reward) Hat()
+    {
+        GameObject holder = new GameObject("Prefab holder");
+        holder.SetActive(false);
+        GameObject go = new GameObject("Hat");
+        go.transform.SetParent(holder.transform, false);
+        Set(go.AddComponent<GUIDComponent>(), "guidString", HatGuid);
+        ClothingHat hat = go.AddComponent<ClothingHat>();
+        Engine.AddResource("Hat" + HatGuid, go);
+        UnitySingleton<ClothingManager>.Instance.Register(new ClothingPiece[] { hat });
+        RewardClothesData reward = ScriptableObject.CreateInstance<RewardClothesData>();
+        Set(reward, "clothingPieces", new ClothingPiece[] { hat });
+        return (hat, reward);
+    }
+
+    /// <summary>A trigger volume around the position with the behaviour T set up before it wakes.</summary>
+    static T Volume<T>(string name, Vector3 position, params (string field, object value)[] fields) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        go.transform.position = position;
+        BoxCollider box = go.AddComponent<BoxCollider>();
+        box.size = new Vector3(4f, 4f, 4f);
+        box.isTrigger = true;
+        T component = go.AddComponent<T>();
+        foreach ((string field, object value) in fields)
+            Set(component, field, value);
+        go.SetActive(true);
+        return component;
+    }
+
+    /// <summary>A scene object with a network behaviour (a static object) that the sub-behaviour T takes part in.</summary>
+    static T Networked<T>(string name, params (string field, object value)[] fields) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        go.AddComponent<StaticObject>();
+        T component = go.AddComponent<T>();
+        foreach ((string field, object value) in fields)
+            Set(component, field, value);
+        go.SetActive(true);
+        return component;
+    }
+
+    /// <summary>The enter/exit action of a place the player steps into (one seat).</summary>
+    static ActionEnterExitInteract Seat(GameObject go)
+    {
+        ActionEnterExitInteract action = go.AddComponent<ActionEnterExitInteract>();
+        PlayerSeat seat = new GameObject("Seat").AddComponent<PlayerSeat>();
+        seat.transform.SetParent(go.transform, false);
+        VehicleSeatAllocation seats = new VehicleSeatAllocation();
+        Set(seats, "playerSeats", new[] { seat });
+        Set(action, "seatAllocation", seats);
+        return action;
+    }
+
+    /// <summary>A trigger collider forwarding its contacts (as a scene's trigger with its unity events).</summary>
+    static ColliderTriggerEvent Trigger(string name, Vector3 position)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.position = position;
+        go.AddComponent<BoxCollider>().isTrigger = true;
+        ColliderTriggerEvent trigger = go.AddComponent<ColliderTriggerEvent>();
+        trigger.onTriggerEnter = new ColliderTriggerUnityEvent();
+        trigger.onTriggerExit = new ColliderTriggerUnityEvent();
+        return trigger;
+    }
+
+    /// <summary>A network prefab (a dynamic object with a body and a collider) registered under its name.</summary>
+    static DynamicObject NetPrefab(string name)
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<BoxCollider>();
+        DynamicObject dynamicObject = go.AddComponent<DynamicObject>();
+        Engine.AddResource(name, go);
+        go.SetActive(true);
+        return dynamicObject;
+    }
+
+    static T Spawn<T>(Component prefab, Vector3 position) where T : Component
+    {
+        T spawned = null;
+        NetworkPrefab.SpawnNetworkPrefab(prefab.gameObject, x => spawned = x.GetComponent<T>(), position);
+        Engine.Step(2);
+        return spawned;
+    }
+
+    /// <summary>A cutscene book of pages (loaded from Addressables under the guid) that fades in and out.</summary>
+    static UnityEngine.AddressableAssets.AssetReference CutscenePages(int pages)
+    {
+        GameObject go = new GameObject("Cutscene");
+        go.SetActive(false);
+        UIMissionCutscenePages cutscene = go.AddComponent<UIMissionCutscenePages>();
+        Set(cutscene, "pages", Enumerable.Range(1, pages).Select(i => Ui.Child<UIMissionCutscenePage>(go.transform, "Page " + i)).ToArray());
+        Set(cutscene, "alphaFader", Ui.Child<UIImageAlphaFade>(go.transform, "Fade"));
+        Engine.AddResource(CutsceneGuid, go);
+        return new UnityEngine.AddressableAssets.AssetReference(CutsceneGuid);
+    }
+
+    /// <summary>The player reads a cutscene book through: it fades in, a press per page, and it fades out.</summary>
+    static void ReadPages(int pages)
+    {
+        Engine.Step(60);
+        for (int i = 0; i < pages; i++)
+            Press();
+        Engine.Step(70);
+    }
+
+    /// <summary>Saved progress of a mission, as a loaded world holds it.</summary>
+    static void Saved(string guid, WorldMissionSaveData data) =>
+        SaveGameManager.Instance.GetSaveMissionData().GetActiveMissionData(new Guid(guid)).data = JsonUtility.ToJson(data);
+
+    void Enter(Component volume) =>
+        Engine.BeginContact(player.GetPlayerCharacter().GetPlayerBody().GetComponent<Collider>(), volume.GetComponent<Collider>());
+
+    /// <summary>The player talks to the interactable and reads its lines to the end.</summary>
+    void Talk(IActionEnterExitInteract npc, int lines)
+    {
+        npc.RequestEnter(player);
+        Engine.Step(5);
+        for (int i = 0; i < lines; i++)
+            Continue();
+    }
+
+    // ---------------------------------------------------------------- dialogs
+
+    [Fact]
+    public void DialogNpcHoldsThePlayerInACutsceneLineByLineAndThenGivesItsReward()
+    {
+        Host();
+        WorldMissionManager manager = Missions();
+        ActionInteractMissionDialogReward npc = Add<ActionInteractMissionDialogReward>("Npc", ("dialogData", Dialog("Hello", "Take this")), ("rewardDatas", new RewardData[] { Money(50) }));
+
+        npc.RequestEnter(player);
+        Engine.Step(5);
+        Assert.Equal("Hello", ShownLine);
+        Assert.True(manager.IsPlayingCutscene(player));
+        Assert.False(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
+        Continue();
+        Assert.Equal("Take this", ShownLine);
+        Assert.Equal(0, player.GetPlayerControllerEmployment().GetLocalMoney());
+        Continue();
+        Engine.Step(20);
+
+        Assert.Null(ShownLine);
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.True(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
+        Assert.Equal(50, player.GetPlayerControllerEmployment().GetLocalMoney());
+        Assert.Empty(exceptions);
+    }
+
+    // ---------------------------------------------------------------- the island's story
+
+    [Fact]
+    public void IslandIntroHoldsBackTheCharacterUntilTheOpeningPagesAreRead()
+    {
+        Host();
+        Transform start = new GameObject("IntroStart").transform;
+        start.position = new Vector3(7f, 0f, 3f);
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandIntro>(MissionA, null,
+            ("cutsceneReference", CutscenePages(2)), ("playerTransform", start)));
+        Engine.Step(10);
+
+        Assert.False(player.IsAllowedPlayerCharacter());
+        Assert.Same(start, player.GetPlayerTransform());
+        Engine.Step(60); // the pages fade in
+        Press();
+        Assert.True(manager.IsMissionActive(new Guid(MissionA)));
+        Press();
+        Engine.Step(70); // and out
+
+        Assert.True(manager.IsMissionCompleted(new Guid(MissionA)));
+        Assert.True(player.IsAllowedPlayerCharacter());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void ScientistsFoundAfterTheLabIntroCompleteTheMissionAndHandOutTheirOutfit()
+    {
+        Host();
+        Character(new Vector3(0f, 0f, 2f));
+        (ClothingHat hat, RewardClothesData outfit) = Hat();
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandFindScientists>(MissionA, null, ("scientistOutfitReward", outfit)));
+        WithGuid<CameraFocusLookAt>("ShrinkMachineCamera", CameraGuid);
+        LabIntroScientistCutscene intro = Volume<LabIntroScientistCutscene>("LabIntro", Vector3.zero,
+            ("findScientistMissionGUIDStr", MissionA), ("introDialog", Dialog("Help us", "Find them")));
+        LabScientist[] scientists = new[] { FindScientistsType.Scientist_1, FindScientistsType.Scientist_2, FindScientistsType.Scientist_3, FindScientistsType.Scientist_4 }
+            .Select(type => Add<LabScientist>("Scientist " + type, ("scientistType", type), ("findScientistMissionGuidStr", MissionA), ("cameraFocusGUIDStr", CameraGuid),
+                ("foundDialog", Dialog("You found me")), ("alreadyFoundDialog", Dialog("Again?")), ("foundAllDialog", Dialog("Thanks")))).ToArray();
+        WorldMissionWobblyIslandFindScientists mission = Active<WorldMissionWobblyIslandFindScientists>(MissionA);
+        Assert.False(scientists[0].IsAvaliableToEnter(player) && mission.HasPlayedIntro());
+
+        Enter(intro);
+        Engine.Step(5);
+        Assert.Equal("Help us", ShownLine);
+        Continue();
+        Continue();
+        Engine.Step(20);
+        Assert.True(mission.HasPlayedIntro());
+        Assert.True(mission.HasMissionStarted());
+
+        foreach (LabScientist scientist in scientists)
+        {
+            Talk(scientist, 1);
+            Engine.Step(240);
+        }
+
+        Assert.True(manager.IsMissionCompleted(new Guid(MissionA)));
+        Assert.True(player.GetPlayerControllerUnlocker().IsClothingUnlocked(hat));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void UnspeakablePetCluesFollowThePetShopAndTheLastOneEndsTheMissionWithItsCutscene()
+    {
+        Host();
+        Character(Vector3.zero);
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandUnspeakablePet>(MissionA, null));
+        GameObject shop = new GameObject("PetShop");
+        shop.SetActive(false);
+        shop.AddComponent<StaticObject>();
+        ActionEnterExitInteract door = Seat(shop);
+        Set(shop.AddComponent<UnspeakablePetMissionPetShop>(), "actionInteract", door);
+        Set(shop.GetComponent<UnspeakablePetMissionPetShop>(), "worldMissionGUIDStr", MissionA);
+        shop.SetActive(true);
+        UnspeakablePetMissionClueAction first = Add<UnspeakablePetMissionClueAction>("FirstClue", ("dialogData", Dialog("A clue")), ("missionGUID", MissionA),
+            ("requiredCompleted", new[] { MissionUnspeakablePet.SeenPetShop }), ("state", MissionUnspeakablePet.FirstClue));
+        UnspeakablePetMissionClueAction second = Add<UnspeakablePetMissionClueAction>("SecondClue", ("dialogData", Dialog("Another clue")), ("missionGUID", MissionA),
+            ("requiredCompleted", new[] { MissionUnspeakablePet.FirstClue }), ("state", MissionUnspeakablePet.SecondClue));
+        UnspeakablePetMissionLastPetCutscene cutscene = Add<UnspeakablePetMissionLastPetCutscene>("LastPetCutscene", ("missionGUIDStr", MissionA));
+        UnspeakablePetMissionLastAction last = Add<UnspeakablePetMissionLastAction>("LastClue", ("dialogData", Dialog("It was you")), ("missionGUID", MissionA),
+            ("requiredCompleted", new[] { MissionUnspeakablePet.SecondClue }), ("cutscene", cutscene));
+        Engine.Step(2);
+        WorldMissionWobblyIslandUnspeakablePet mission = Active<WorldMissionWobblyIslandUnspeakablePet>(MissionA);
+        Assert.False(first.IsAvaliableToEnter(player));
+
+        door.RequestEnter(player);
+        Engine.Step(2);
+        Assert.True(mission.IsCompleted(MissionUnspeakablePet.SeenPetShop));
+        Assert.True(first.IsAvaliableToEnter(player));
+        Assert.False(second.IsAvaliableToEnter(player));
+        Talk(first, 1);
+        Engine.Step(20);
+        Assert.True(mission.IsCompleted(MissionUnspeakablePet.FirstClue));
+        Talk(second, 1);
+        Engine.Step(20);
+        Assert.True(last.IsAvaliableToEnter(player));
+        Talk(last, 1);
+        Engine.Step(20);
+
+        Assert.True(manager.IsMissionCompleted(new Guid(MissionA)));
+        Assert.False(cutscene.gameObject.activeSelf);
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void LocalRewardHandsOutItsHatOnceAndThenOffersNothingMore()
+    {
+        Host();
+        (ClothingHat hat, RewardClothesData reward) = Hat();
+        ActionInteractLocalReward chest = Add<ActionInteractLocalReward>("HatChest", ("rewardDatas", new RewardData[] { null, reward }));
+        Assert.True(chest.IsAvaliableToEnter(player));
+
+        chest.RequestEnter(player);
+
+        Assert.True(player.GetPlayerControllerUnlocker().IsClothingUnlocked(hat));
+        Assert.False(chest.IsAvaliableToEnter(player));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void MuseumGuideGreetsThePlayerWalkingInOnceAndStartsTheMuseumMission()
+    {
+        Host();
+        Character(new Vector3(0f, 0f, 3f));
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandMuseumIntro>(MissionA, null, ("startMissionGUIDStr", MissionB)),
+            MissionPrefab<WorldMissionMuseum>(MissionB, null));
+        CameraFocusLookAt guideCamera = new GameObject("GuideCamera").AddComponent<CameraFocusLookAt>();
+        ColliderTriggerEvent door = Trigger("MuseumDoor", Vector3.zero);
+        Add<WobblyIslandMusumIntro>("MuseumGuide", ("colliderTrigger", door), ("missionDialog", Dialog("Welcome", "Find the artifacts")),
+            ("cameraFocus_MuseumGuy", guideCamera));
+        Engine.Step(2);
+        CameraFocus before = player.GetCurrentCameraFocus();
+        Collider body = player.GetPlayerCharacter().GetPlayerBody().GetComponent<Collider>();
+
+        Engine.BeginContact(body, door.GetComponent<Collider>());
+        Engine.Step(2);
+        Assert.Equal("Welcome", ShownLine);
+        Assert.Same(guideCamera, player.GetCurrentCameraFocus());
+        Assert.True(manager.IsPlayingCutscene(player));
+        Continue();
+        Continue();
+        Engine.Step(10);
+
+        Assert.True(Active<WorldMissionWobblyIslandMuseumIntro>(MissionA).HasPlayedIntro());
+        Assert.True(Active<WorldMissionMuseum>(MissionB).HasMissionStarted());
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.NotSame(guideCamera, player.GetCurrentCameraFocus());
+        Engine.EndContact(body, door.GetComponent<Collider>());
+        Engine.Step(60);
+        Engine.BeginContact(body, door.GetComponent<Collider>());
+        Engine.Step(5);
+        Assert.Null(ShownLine);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void UfoPartsBroughtToTheLabAreCollectedAfterTheirDialogAndTheLastBuildsTheUfo()
+    {
+        Host();
+        Character(new Vector3(0f, 0f, 3f));
+        Saved(MissionA, new MissionBuildUFOData { collectedParts = MissionBuildUFOPart.Keys | MissionBuildUFOPart.Battery | MissionBuildUFOPart.Fuel });
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandBuildUFO>(MissionA, null, ("cutsceneReference", CutscenePages(1))));
+        WorldMissionWobblyIslandBuildUFO mission = Active<WorldMissionWobblyIslandBuildUFO>(MissionA);
+        WobblyPlayerCharacterTrigger lab = Volume<WobblyPlayerCharacterTrigger>("LabEntrance", Vector3.zero);
+        PlayerControllersRadius radius = Add<PlayerControllersRadius>("CutsceneRadius");
+        Add<MountainBaseUFOMissionInitial>("UfoIntro", ("characterTrigger", lab), ("ufoMissionGUIDStr", MissionA), ("cutsceneRadius", radius),
+            ("initialDialog", Dialog("Build us a UFO")));
+        DynamicObject[] parts = new[] { "Keys", "Battery", "Fuse", "Fuel" }.Select(NetPrefab).ToArray();
+        ColliderTriggerEvent dropZone = Trigger("UfoDropZone", new Vector3(5f, 0f, 0f));
+        Add<MountainBaseUFOMission>("UfoTerminal", ("missionGUIDStr", MissionA), ("triggerEvent", dropZone), ("keysPrefab", parts[0]), ("batteryPrefab", parts[1]),
+            ("fusePrefab", parts[2]), ("fuelPrefab", parts[3]), ("cutsceneRadius", radius), ("fuseCollectDialog", Dialog("A fuse!")), ("foundAllDialog", Dialog("That's all of them")));
+        Engine.Step(2);
+        DynamicObject fuse = Spawn<DynamicObject>(parts[2], new Vector3(5f, 0f, 0f));
+
+        Enter(lab);
+        Engine.Step(2);
+        Assert.Equal("Build us a UFO", ShownLine);
+        Continue();
+        Engine.Step(10);
+        Assert.True(mission.HasPlayedInitial() && mission.HasMissionStarted());
+
+        Engine.BeginContact(fuse.GetComponent<Collider>(), dropZone.GetComponent<Collider>());
+        Engine.Step(3);
+        Assert.False(fuse);
+        Assert.Equal("A fuse!", ShownLine);
+        Assert.False(mission.HasCollected(MissionBuildUFOPart.Fuse));
+        Continue();
+        Engine.Step(80);
+        Assert.True(mission.HasCollected(MissionBuildUFOPart.Fuse));
+        Assert.Equal("That's all of them", ShownLine);
+        Continue();
+        ReadPages(1);
+
+        Assert.True(manager.IsMissionCompleted(new Guid(MissionA)));
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.Empty(exceptions);
+    }
+
+    static MissionJellyManBasementData JellyCarBuilt() => new MissionJellyManBasementData { bUnlockedBasement = true, bBasementIntro = true, bPlacedAllWheels = true,
+        bPlacedWheelsDialogPlayed = true, bEngineRoomIntro = true, bHasPlacedEngine = true, jellysDeliveredCount = 5, bJellysDeliveredDialog = true,
+        jellysDeliveredInConveyor = 5, bPostJellyDeliveredInConveyorComplete = true, bIsJellyCarBuilt = true };
+
+    [Fact]
+    public void SteeringWheelPutInTheJellyCarEndsTheBasementMissionAfterTheCarsCutscene()
+    {
+        Host();
+        Character(new Vector3(0f, 0f, 3f));
+        Saved(MissionA, JellyCarBuilt());
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandJellyManBasement>(MissionA, null, ("jellyCarCutscene", CutscenePages(1))));
+        DynamicObject wheelPrefab = NetPrefab("SteeringWheel");
+        ColliderTriggerEvent dashboard = Trigger("Dashboard", new Vector3(4f, 0f, 0f));
+        GameObject fitted = new GameObject("FittedSteeringWheel");
+        GameObject marker = new GameObject("DepositMarker");
+        Networked<JellyManBasementMissionSteeringWheel>("JellyCar", ("jellyManBasementMissionGuidStr", MissionA), ("triggerEvent", dashboard),
+            ("cutsceneRadius", Add<PlayerControllersRadius>("CutsceneRadius")), ("steeringWheelPrefab", wheelPrefab), ("steerWheelGameObject", fitted),
+            ("completedDialog", Dialog("She drives!")), ("characterTrigger", Volume<WobblyPlayerCharacterTrigger>("Garage", new Vector3(0f, 0f, 50f))),
+            ("depositRenderer", marker));
+        Engine.Step(2);
+        Assert.False(fitted.activeSelf);
+        Assert.True(marker.activeSelf);
+        DynamicObject wheel = Spawn<DynamicObject>(wheelPrefab, new Vector3(4f, 0f, 0f));
+
+        Engine.BeginContact(wheel.GetComponent<Collider>(), dashboard.GetComponent<Collider>());
+        Engine.Step(2);
+        Assert.True(fitted.activeSelf);
+        Assert.False(marker.activeSelf);
+        Assert.True(manager.IsPlayingCutscene(player));
+        ReadPages(1);
+        Assert.Equal("She drives!", ShownLine);
+        Continue();
+        Engine.Step(70);
+
+        Assert.False(wheel.gameObject.activeSelf);
+        Assert.True(manager.IsMissionCompleted(new Guid(MissionA)));
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void PlatformRoomShowsTheWaitingSteeringWheelToThePlayerWalkingInOnce()
+    {
+        const string WheelGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f04";
+        Host();
+        Character(new Vector3(0f, 0f, 1f));
+        Saved(MissionA, JellyCarBuilt());
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandJellyManBasement>(MissionA, null));
+        Transform platform = new GameObject("Platform").transform;
+        platform.position = new Vector3(20f, 0f, 0f);
+        WithGuid<Transform>("SteeringWheel", WheelGuid).position = new Vector3(21f, 0f, 0f);
+        CameraFocusTransition wheelCamera = new GameObject("WheelCamera").AddComponent<CameraFocusTransition>();
+        WobblyPlayerCharacterTrigger room = Volume<WobblyPlayerCharacterTrigger>("PlatformRoom", Vector3.zero);
+        Add<JellyManBasementMissionSteeringWheelPlatformCutscene>("PlatformCutscene", ("cutsceneRadius", Add<PlayerControllersRadius>("CutsceneRadius")),
+            ("characterTrigger", room), ("wheelCamera", wheelCamera), ("wheelGUIDStr", WheelGuid), ("wheelSupposeTransform", platform));
+        Engine.Step(2);
+        Collider body = player.GetPlayerCharacter().GetPlayerBody().GetComponent<Collider>();
+
+        Engine.BeginContact(body, room.GetComponent<Collider>());
+        Engine.Step(2);
+        Assert.True(manager.IsPlayingCutscene(player));
+        Assert.Same(wheelCamera, player.GetCurrentCameraFocus());
+        Engine.Step(250);
+        Assert.False(manager.IsPlayingCutscene(player));
+
+        Engine.EndContact(body, room.GetComponent<Collider>());
+        Engine.BeginContact(body, room.GetComponent<Collider>());
+        Engine.Step(2);
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void AncientTrialsEndWithTheHoverboardCutsceneAndTheArchaeologistsLastWord()
+    {
+        Host();
+        Character(new Vector3(0f, 0f, 3f));
+        (ClothingHat hat, RewardClothesData hatReward) = Hat();
+        const AncientTrialsScrollChestType allScrolls = (AncientTrialsScrollChestType)15;
+        Saved(MissionA, new WorldMissionWobblyIslandAncientTrialsData { bIntro = true, foundScrolls = allScrolls, deliveredScrolls = allScrolls,
+            bHasAllScrollsDeliveredPlayed = true, bHasDeliveredHat = true });
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandAncientTrials>(MissionA, null, ("ancientTrialHatReward", hatReward)));
+        WorldMissionWobblyIslandAncientTrials mission = Active<WorldMissionWobblyIslandAncientTrials>(MissionA);
+        PlayerControllersRadius radius = Add<PlayerControllersRadius>("CutsceneRadius");
+        GameObject hoverboard = new GameObject("Hoverboard");
+        WobblyPlayerCharacterTrigger altar = Volume<WobblyPlayerCharacterTrigger>("TrialsAltar", Vector3.zero);
+        Networked<AncientTrialMissionCompleteTrials>("CompleteTrials", ("missionGUIDStr", MissionA), ("completeTrigger", altar), ("cutsceneRadius", radius),
+            ("hoverboardGameObject", hoverboard), ("hoverboardUnlockParticle", new GameObject("Sparkles").AddComponent<BaseParticle>()),
+            ("textDialog", Dialog("The trials", "are complete")));
+        WobblyPlayerCharacterTrigger camp = Volume<WobblyPlayerCharacterTrigger>("ArchaeologistCamp", new Vector3(0f, 0f, 20f));
+        Networked<AncientTrialMissionPostTrials>("PostTrials", ("characterTrigger", camp), ("controllersRadius", radius), ("postTrialsDialog", Dialog("Well done")));
+        Engine.Step(2);
+        Assert.True(player.GetPlayerControllerUnlocker().IsClothingUnlocked(hat));
+        Assert.True(hoverboard.activeSelf);
+
+        Enter(camp);
+        Engine.Step(5);
+        Assert.Null(ShownLine);
+        Enter(altar);
+        Engine.Step(95);
+        Assert.Equal("The trials", ShownLine);
+        Continue();
+        Continue();
+        Engine.Step(300);
+        Assert.False(hoverboard.activeSelf);
+        Assert.True(mission.HasCompletedTrials());
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.False(manager.IsMissionCompleted(new Guid(MissionA)));
+
+        Engine.EndContact(player.GetPlayerCharacter().GetPlayerBody().GetComponent<Collider>(), camp.GetComponent<Collider>());
+        Engine.Step(2);
+        Enter(camp);
+        Engine.Step(2);
+        Assert.Equal("Well done", ShownLine);
+        Continue();
+        Engine.Step(10);
+
+        Assert.True(manager.IsMissionCompleted(new Guid(MissionA)));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void FishermansCutsceneAfterEveryFishEndsTheSuperYachtMissionAndOpensItsPhoneBox()
+    {
+        Host();
+        Character(new Vector3(0f, 0f, 3f));
+        Saved(MissionA, new WorldMissionWobblyIslandFishingSuperYachtData { bFoundAllFishes = true });
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandFishingSuperYacht>(MissionA, null));
+        GameObject box = new GameObject("YachtPhoneBox");
+        box.SetActive(false);
+        Seat(box);
+        TelephoneBox phone = box.AddComponent<TelephoneBox>();
+        GameObject sign = new GameObject("AvailableSign");
+        Set(box.AddComponent<SuperYachtFishingTelephoneBox>(), "superYachtMissionGuidStr", MissionA);
+        Set(box.GetComponent<SuperYachtFishingTelephoneBox>(), "avaliableGameObject", sign);
+        box.SetActive(true);
+        SuperYachtFishingNPCDialogInteract fisherman = Add<SuperYachtFishingNPCDialogInteract>("OldFisherman", ("superYachtMissionGuidStr", MissionA),
+            ("cutsceneRadius", Add<PlayerControllersRadius>("CutsceneRadius")), ("collectedAllFishDialogCutscene", Dialog("You caught them all")),
+            ("collectedAllFishDialog", Dialog("Enjoy the yacht")));
+        Engine.Step(2);
+        Assert.False(sign.activeSelf);
+        Assert.False(phone.GetActionEnterExitInteract().IsAvaliableToEnter(player));
+
+        Talk(fisherman, 1);
+        Engine.Step(10);
+
+        Assert.True(manager.IsMissionCompleted(new Guid(MissionA)));
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.True(sign.activeSelf);
+        Assert.True(phone.GetActionEnterExitInteract().IsAvaliableToEnter(player));
+        Talk(fisherman, 0);
+        Assert.Equal("Enjoy the yacht", ShownLine);
+        Assert.Empty(exceptions);
+    }
+}
