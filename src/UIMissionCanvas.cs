@@ -28,7 +28,7 @@ public class UIMissionCanvas : UICanvas
                 cutscene.Show();
                 // Waits until the cutscene stops showing; the null check also ends the wait if the
                 // instance is destroyed by other means.
-                yield return new WaitUntil(() => cutscene && !cutscene.IsShowing());
+                yield return new WaitUntil(() => !cutscene || !cutscene.IsShowing());
                 // The instance came from Addressables, so it is released through Addressables
                 // rather than destroyed directly.
                 Addressables.ReleaseInstance(loadingHandle);

@@ -618,4 +618,387 @@ public class StoryTests : GameTest
         Assert.Equal("Enjoy the yacht", ShownLine);
         Assert.Empty(exceptions);
     }
+
+    // ---------------------------------------------------------------- NPC speech bubbles
+
+    /// <summary>An NPC (a network behaviour) with its speech bubble (a canvas with the text), as the NPC prefab holds it.</summary>
+    static PlayerNPCDialog Npc(string name)
+    {
+        GameObject npc = new GameObject(name);
+        npc.SetActive(false);
+        npc.AddComponent<StaticObject>();
+        GameObject bubble = new GameObject("SpeechBubble");
+        bubble.transform.SetParent(npc.transform);
+        GameObject canvas = new GameObject("Canvas");
+        canvas.transform.SetParent(bubble.transform);
+        canvas.AddComponent<Canvas>();
+        NPCDialog dialog = bubble.AddComponent<NPCDialog>();
+        Set(dialog, "speechBubbleTransform", canvas.transform);
+        Set(dialog, "bubbleText", canvas.AddComponent<TMPro.TextMeshProUGUI>());
+        PlayerNPCDialog speech = npc.AddComponent<PlayerNPCDialog>();
+        npc.SetActive(true);
+        return speech;
+    }
+
+    /// <summary>The lines the NPC's bubble (the first player's copy) shows from now on.</summary>
+    static List<string> Said(PlayerNPCDialog npc)
+    {
+        List<string> said = new List<string>();
+        npc.GetComponentInChildren<NPCDialog>().onShowBubble += (line, type) => said.Add(line.text);
+        return said;
+    }
+
+    static NPCDialogLineData[] Lines(params string[] lines) => lines.Select(x => new NPCDialogLineData { text = x }).ToArray();
+
+    static NPCDialogScriptableObject NpcLines(params string[] lines)
+    {
+        NPCDialogScriptableObject dialog = ScriptableObject.CreateInstance<NPCDialogScriptableObject>();
+        Set(dialog, "dialogLines", Lines(lines));
+        return dialog;
+    }
+
+    [Fact]
+    public void NpcInterruptedMidLineSaysTheInterruptionThenRepeatsTheLineItWasSaying()
+    {
+        PlayerNPCDialog npc = Npc("Shopkeeper");
+        List<string> said = Said(npc);
+        bool finished = false;
+        npc.GetComponentInChildren<NPCDialog>().onDialogFinished += () => finished = true;
+
+        npc.PlayDialog(Lines("Welcome", "Have a look around"));
+        Engine.Step(60);
+        npc.PlayDialog(Lines("Hey, put that down!"), NPCDialogType.Interrupt);
+        Engine.Step(60);
+        Assert.Equal(new[] { "Welcome", "Hey, put that down!" }, said);
+        Assert.True(npc.IsPlayingDialog());
+        Engine.Step(1200);
+
+        Assert.Equal(new[] { "Welcome", "Hey, put that down!", "Welcome", "Have a look around" }, said);
+        Assert.False(npc.IsPlayingDialog());
+        Assert.True(finished);
+    }
+
+    [Fact]
+    public void NpcSpeaksWhenThePlayerWalksIntoItsTriggerOnlyOnceTheServerHasSetItsPredicate()
+    {
+        Host();
+        Character(new Vector3(0f, 0f, 1f));
+        PlayerNPCDialog npc = Npc("Guard");
+        List<string> said = Said(npc);
+        SetPredicateComponent gateOpen = Networked<SetPredicateComponent>("GateOpen");
+        ColliderTriggerEvent area = Trigger("GuardArea", Vector3.zero);
+        area.transform.SetParent(npc.transform);
+        PlayerNPCDialogTrigger trigger = area.gameObject.AddComponent<PlayerNPCDialogTrigger>();
+        Set(trigger, "dialogData", NpcLines("You may pass"));
+        Set(trigger, "triggerEvent", area);
+        Set(trigger, "collisionMask", (LayerMask)(-1));
+        Set(trigger, "predicate", gateOpen);
+        Engine.Step(2);
+        Collider body = player.GetPlayerCharacter().GetPlayerBody().GetComponent<Collider>();
+
+        Engine.BeginContact(body, area.GetComponent<Collider>());
+        Engine.Step(30);
+        Assert.Empty(said);
+        Engine.EndContact(body, area.GetComponent<Collider>());
+
+        gateOpen.SetTrue(true);
+        Engine.Step(60);
+        Engine.BeginContact(body, area.GetComponent<Collider>());
+        Engine.Step(30);
+
+        Assert.Equal(new[] { "You may pass" }, said);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void SequentialNpcTriggerSaysItsNextLineEachVisitAndStartsOverAfterTheLast()
+    {
+        Host();
+        Character(new Vector3(0f, 0f, 1f));
+        PlayerNPCDialog npc = Npc("Parrot");
+        List<string> said = Said(npc);
+        ColliderTriggerEvent area = Trigger("Perch", Vector3.zero);
+        area.transform.SetParent(npc.transform);
+        PlayerNPCDialogTriggerSequential trigger = area.gameObject.AddComponent<PlayerNPCDialogTriggerSequential>();
+        Set(trigger, "dialogData", new[] { NpcLines("Hello"), NpcLines("Pretty bird") });
+        Set(trigger, "triggerEvent", area);
+        Set(trigger, "collisionMask", (LayerMask)(-1));
+        Engine.Step(2);
+        Collider body = player.GetPlayerCharacter().GetPlayerBody().GetComponent<Collider>();
+
+        for (int visit = 0; visit < 3; visit++)
+        {
+            Engine.BeginContact(body, area.GetComponent<Collider>());
+            Engine.EndContact(body, area.GetComponent<Collider>());
+            Engine.Step(400);
+        }
+
+        Assert.Equal(new[] { "Hello", "Pretty bird", "Hello" }, said);
+        Assert.Empty(exceptions);
+    }
+
+    // ---------------------------------------------------------------- cutscenes
+
+    [Fact]
+    public void CutsceneWhoseHandleIsDestroyedEndsForItsPlayerAndGivesTheCameraBack()
+    {
+        Host();
+        Character(Vector3.zero);
+        WorldMissionManager manager = Missions();
+        CameraFocus before = player.GetCurrentCameraFocus();
+        GameObject director = new GameObject("CutsceneDirector");
+        CameraFocusTransition shot = new GameObject("Shot").AddComponent<CameraFocusTransition>();
+
+        manager.StartCutscene(director, player);
+        player.SetOwnerCameraFocus(shot, true);
+        Engine.Step(2);
+        Assert.False(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
+        UnityEngine.Object.Destroy(director);
+        Engine.Step(15);
+
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.Same(before, player.GetCurrentCameraFocus());
+        Assert.True(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void DialogNpcWaitsForTheCutsceneThePlayerIsInBeforeItsFirstLine()
+    {
+        Host();
+        WorldMissionManager manager = Missions();
+        GameObject other = new GameObject("OtherCutscene");
+        manager.StartCutscene(other, player);
+        ActionInteractMissionDialog npc = Add<ActionInteractMissionDialog>("Npc", ("dialogData", Dialog("At last")));
+
+        npc.RequestEnter(player);
+        Engine.Step(30);
+        Assert.Null(ShownLine);
+        Assert.False(npc.IsAvaliableToEnter(player));
+        manager.StopCutscene(other, player);
+        Engine.Step(2);
+
+        Assert.Equal("At last", ShownLine);
+        Assert.True(manager.IsPlayingCutscene(player));
+        Continue();
+        Engine.Step(10);
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.True(npc.IsAvaliableToEnter(player));
+        Assert.Empty(exceptions);
+    }
+
+    [Theory]
+    [InlineData(false, false, false)] // the mission it waits for is not done
+    [InlineData(true, false, false)]  // done, but the mission that must be running has not started (it waits for another)
+    [InlineData(true, true, true)]
+    public void DialogNpcIsOfferedOnlyOnceItsMissionsAreDoneAndRunning(bool firstDone, bool otherDone, bool offered)
+    {
+        const string MissionC = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4e03";
+        Host();
+        Missions(MissionPrefab<WorldMissionWobblyIslandUFOEgg>(MissionA, null), MissionPrefab<WorldMissionWobblyIslandUFOEgg>(MissionC, null),
+            MissionPrefab<WorldMissionWobblyIslandUFOEgg>(MissionB, new[] { MissionA, MissionC }));
+        if (firstDone)
+            Active<WorldMissionWobblyIslandUFOEgg>(MissionA).HandRecipe();
+        if (otherDone)
+            Active<WorldMissionWobblyIslandUFOEgg>(MissionC).HandRecipe();
+        ActionInteractMissionDialog npc = Add<ActionInteractMissionDialog>("Npc", ("dialogData", Dialog("Hi")),
+            ("requiredMissionsCompleted", new[] { MissionA }), ("requiredMissionsActive", new[] { MissionB }));
+
+        Assert.Equal(offered, npc.IsAvaliableToEnter(player));
+    }
+
+    [Fact]
+    public void IslandIntroStillLetsTheCharacterInWhenItsCutsceneIsTakenAway()
+    {
+        Host();
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandIntro>(MissionA, null, ("cutsceneReference", CutscenePages(2))));
+        Engine.Step(60);
+
+        UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectOfType<UIMissionCutscenePages>().gameObject);
+        Engine.Step(2);
+
+        Assert.True(manager.IsMissionCompleted(new Guid(MissionA)));
+        Assert.True(player.IsAllowedPlayerCharacter());
+        Assert.Empty(exceptions);
+    }
+
+    [Theory]
+    [InlineData(0, "Find my wheels")]
+    [InlineData(1, "Bring me jellies")]
+    [InlineData(2, "Find the steering wheel")]
+    [InlineData(3, "Thank you")]
+    public void JellyManTalksAboutTheFirstStepOfHisBasementStillToDo(int stage, string expected)
+    {
+        Host();
+        MissionJellyManBasementData data = stage == 2 ? JellyCarBuilt() : new MissionJellyManBasementData { bUnlockedBasement = true, bBasementIntro = true };
+        if (stage == 1)
+        {
+            data.bPlacedAllWheels = data.bEngineRoomIntro = data.bHasPlacedEngine = true;
+            data.jellysDeliveredCount = 4;
+        }
+        Saved(MissionA, data);
+        if (stage == 3)
+            SaveGameManager.Instance.GetSaveMissionData().Complete(new Guid(MissionA));
+        Missions(MissionPrefab<WorldMissionWobblyIslandJellyManBasement>(MissionA, null));
+        JellyManBasementJellyManMissionDialogActionInteract jellyMan = Add<JellyManBasementJellyManMissionDialogActionInteract>("JellyMan", ("missionGUIDStr", MissionA),
+            ("findingWheelsDialog", Dialog("Find my wheels")), ("engineTestDialog", Dialog("Test the engine")), ("collectingJellyDialog", Dialog("Bring me jellies")),
+            ("jelliesIntoConveyorDialog", Dialog("Into the conveyor")), ("preBuiltJellyCarDialog", Dialog("Build the car")),
+            ("steeringWheelFindingDialog", Dialog("Find the steering wheel")), ("completedDialog", Dialog("Thank you")));
+        Assert.True(jellyMan.IsAvaliableToEnter(player));
+
+        jellyMan.RequestEnter(player);
+        Engine.Step(70);
+
+        Assert.Equal(expected, ShownLine);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void CommonMissionCutscenePlaysWhenItsVariableIsReachedAndMovesTheStoryOn()
+    {
+        const string Step = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f05";
+        Host();
+        Character(new Vector3(0f, 0f, 2f));
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionCommon>(MissionA, null,
+            ("variables", new[] { new WorldMissionCommonVariable { name = "step", guid = Step } }),
+            ("missionRequirements", new[] { new WorldMissionCommonRequirements { subRequirements = new[] {
+                new WorldMissionCommonRequirementData { variableGUIDStr = Step, compareValue = 3, compare = CommonMissionCompareRequirement.GreaterThanEqualTo } } } })));
+        MissionCommonVar StepVar()
+        {
+            MissionCommonVar variable = new MissionCommonVar();
+            Set(variable, "missionGUID", MissionA);
+            Set(variable, "variableGUIDStr", Step);
+            return variable;
+        }
+        MissionCommonComponentRequirement atStepOne = Add<MissionCommonComponentRequirement>("AtStepOne", ("requirements",
+            new[] { new MissionCommonComponentRequirementData { variable = StepVar(), compare = CommonMissionCompareRequirement.Equal, compareValue = 1 } }));
+        MissionCommonVarSetter toStepTwo = new MissionCommonVarSetter();
+        Set(toStepTwo, "variable", StepVar());
+        Set(toStepTwo, "setterType", MissionCommonVarSetter.MissionCommonVarSetterType.Set);
+        Set(toStepTwo, "setValue", 2);
+        Networked<MissionCommonComponentCutscene>("StepOneCutscene", ("cutsceneRadius", Add<PlayerControllersRadius>("CutsceneRadius")),
+            ("triggerEvent", Volume<WobblyPlayerCharacterTrigger>("Porch", new Vector3(0f, 0f, 30f))), ("startDialogVar", new MissionCommonVarSetter()),
+            ("requirements", new[] { atStepOne }), ("missionDialog", Dialog("Step one is done")), ("lines", new MissionCommonComponentMissionDialogLineData[0]),
+            ("completedDialogVar", toStepTwo));
+        Engine.Step(2);
+        Assert.Null(ShownLine);
+
+        StepVar().SetVariable(1);
+        Engine.Step(2);
+        Assert.Equal("Step one is done", ShownLine);
+        Assert.True(manager.IsPlayingCutscene(player));
+        Continue();
+        Engine.Step(10);
+
+        Assert.Equal(2, StepVar().GetVariable());
+        Assert.Null(ShownLine);
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.True(manager.GetMission(new Guid(MissionA)).HasMissionStarted());
+        Assert.Empty(exceptions);
+    }
+
+    [Theory]
+    [InlineData(0, "Do the tutorial first")]
+    [InlineData(1, "Nice work on the tutorial")]
+    [InlineData(2, "How are my wheels coming?")]
+    [InlineData(3, "My car runs beautifully")]
+    public void JellyManCallsOutToPassersByAccordingToHowFarTheirStoryHasGot(int stage, string expected)
+    {
+        Host();
+        Character(new Vector3(0f, 0f, 1f));
+        if (stage >= 1)
+            SaveGameManager.Instance.GetSaveMissionData().Complete(new Guid(MissionB));
+        if (stage == 2)
+            Saved(MissionA, new MissionJellyManBasementData { bUnlockedBasement = true, bBasementIntro = true });
+        if (stage == 3)
+            SaveGameManager.Instance.GetSaveMissionData().Complete(new Guid(MissionA));
+        Missions(MissionPrefab<WorldMissionWobblyIslandUFOEgg>(MissionB, null), MissionPrefab<WorldMissionWobblyIslandJellyManBasement>(MissionA, null));
+        PlayerNPCDialog npc = Npc("JellyMan");
+        List<string> said = Said(npc);
+        ColliderTriggerEvent area = Trigger("JellyManYard", Vector3.zero);
+        area.transform.SetParent(npc.transform);
+        JellyManNPCDialog calls = area.gameObject.AddComponent<JellyManNPCDialog>();
+        Set(calls, "triggerEvent", area);
+        Set(calls, "collisionMask", (LayerMask)(-1));
+        Set(calls, "tutorialMission", MissionB);
+        Set(calls, "basementMission", MissionA);
+        Set(calls, "beforeTutorialDialog", NpcLines("Do the tutorial first"));
+        Set(calls, "afterTutorialDialog", NpcLines("Nice work on the tutorial"));
+        Set(calls, "activeMissionDialog", NpcLines("How are my wheels coming?"));
+        Set(calls, "afterMissionDialog", NpcLines("My car runs beautifully"));
+        Engine.Step(2);
+
+        Engine.BeginContact(player.GetPlayerCharacter().GetPlayerBody().GetComponent<Collider>(), area.GetComponent<Collider>());
+        Engine.Step(2);
+
+        Assert.Equal(new[] { expected }, said);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void GrabbedNpcProtestsWhileHeldAndSaysSoWhenLetGo()
+    {
+        Host();
+        PlayerCharacter character = Character(new Vector3(0f, 0f, 1f));
+        GameObject go = new GameObject("Villager");
+        go.SetActive(false);
+        go.AddComponent<PlayerNPCController>();
+        GameObject bubble = new GameObject("SpeechBubble");
+        bubble.transform.SetParent(go.transform);
+        new GameObject("Canvas").AddComponent<Canvas>().transform.SetParent(bubble.transform);
+        Set(bubble.AddComponent<NPCDialog>(), "speechBubbleTransform", bubble.transform.GetChild(0));
+        PlayerNPCDialog npc = go.AddComponent<PlayerNPCDialog>();
+        PlayerNPCDialogGrabbed grabbed = go.AddComponent<PlayerNPCDialogGrabbed>();
+        Set(grabbed, "grabbedDialogData", new[] { NpcLines("Put me down!"), NpcLines("Two of you?!") });
+        Set(grabbed, "ungrabbedDialogData", new[] { NpcLines("Thank you") });
+        go.SetActive(true);
+        Engine.Step(2);
+        List<string> said = Said(npc);
+        npc.GetComponentInChildren<NPCDialog>().onShowBubble += (line, type) => Assert.Equal(NPCDialogType.Interrupt, type);
+
+        grabbed.OnPlayerArmGrab(character, null);
+        Engine.Step(30);
+        grabbed.OnPlayerArmRelease(character, null);
+        Engine.Step(60);
+
+        Assert.Equal(new[] { "Put me down!", "Thank you" }, said);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void JelliesDroppedDownTheHouseChuteCountToFiveAndTheLastBringsJellyMansThanks()
+    {
+        Host();
+        Character(new Vector3(0f, 0f, 3f));
+        Saved(MissionA, new MissionJellyManBasementData { bUnlockedBasement = true, bBasementIntro = true, bPlacedAllWheels = true, bEngineRoomIntro = true,
+            bHasPlacedEngine = true, jellysDeliveredCount = 3 });
+        Missions(MissionPrefab<WorldMissionWobblyIslandJellyManBasement>(MissionA, null));
+        WorldMissionWobblyIslandJellyManBasement mission = Active<WorldMissionWobblyIslandJellyManBasement>(MissionA);
+        DynamicObject jellyPrefab = NetPrefab("Jelly");
+        ColliderTriggerEvent chute = Trigger("HouseChute", new Vector3(3f, 0f, 0f));
+        GameObject marker = new GameObject("ChuteMarker");
+        marker.SetActive(false);
+        Networked<JellyManBasementMissionJellyDeposit>("JellyDeposit", ("triggerEvent", chute), ("jellyPrefab", jellyPrefab),
+            ("controllersRadius", Add<PlayerControllersRadius>("Radius")), ("jellyBasementGUIDStr", MissionA), ("lastJellyDialog", Dialog("That's all five!")),
+            ("depositRendererGameObject", marker));
+        Engine.Step(2);
+        Assert.True(marker.activeSelf);
+
+        DynamicObject fourth = Spawn<DynamicObject>(jellyPrefab, new Vector3(3f, 0f, 0f));
+        Engine.BeginContact(fourth.GetComponent<Collider>(), chute.GetComponent<Collider>());
+        Engine.BeginContact(fourth.GetComponent<Collider>(), chute.GetComponent<Collider>());
+        Engine.Step(2);
+        Assert.False(fourth.gameObject.activeSelf);
+        Assert.False(mission.HasDeliveredJellys());
+        Assert.Null(ShownLine);
+        DynamicObject fifth = Spawn<DynamicObject>(jellyPrefab, new Vector3(3f, 0f, 0f));
+        Engine.BeginContact(fifth.GetComponent<Collider>(), chute.GetComponent<Collider>());
+        Engine.Step(2);
+
+        Assert.True(mission.HasDeliveredJellys());
+        Assert.False(marker.activeSelf);
+        Assert.Equal("That's all five!", ShownLine);
+        Assert.False(fifth.gameObject.activeSelf);
+        Assert.Empty(exceptions);
+    }
 }
