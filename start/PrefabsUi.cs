@@ -143,7 +143,7 @@ public static partial class Prefabs
         UIPlayerBasedGamemodeCanvas gamemode = ChildCanvas<UIPlayerBasedGamemodeCanvas>(root, "Gamemode-Canvas");
         gamemode.Set("uIFreemode", ChildCanvas<UIPlayerBasedFreemodeCanvas>(gamemode.transform, "Freemode-Canvas"));
         UIPlayerBasedGameplayCanvas gameplay = ChildCanvas<UIPlayerBasedGameplayCanvas>(root, "Gameplay-Canvas");
-        gameplay.Set("gameCanvas", GameCanvas(gameplay.transform));
+        gameplay.Set("gameCanvas", GameCanvas(gameplay.transform)).Set("telephoneCanvas", TelephoneCanvas(gameplay.transform));
         go.AddComponent<PlayerBasedUI>()
             .Set("gameplayCanvas", gameplay)
             .Set("jobCanvas", JobCanvas(root))
@@ -155,6 +155,21 @@ public static partial class Prefabs
             .Set("effectsCanvas", ChildCanvas<UIPlayerBasedEffectsCanvas>(root, "Effects-Canvas"))
             .Set("mapCanvas", ChildCanvas<UIPlayerBasedMapCanvas>(root, "Map-Canvas"));
         return go;
+    }
+
+    /// <summary>The telephone box's vehicle picker: previous, next and order buttons over the turning preview, the
+    /// note shown when nothing is unlocked, and the hang-up button.</summary>
+    static UIPlayerBasedGameplayTelephoneCanvas TelephoneCanvas(Transform parent)
+    {
+        UIPlayerBasedGameplayTelephoneCanvas canvas = ChildCanvas<UIPlayerBasedGameplayTelephoneCanvas>(parent, "Telephone-Canvas");
+        GameObject selection = Ui.Child(canvas.transform, "Selection");
+        UnityEventTools.AddPersistentListener(Ui.Button(selection.transform, "Previous").onClick, canvas.PreviousVehicle);
+        UnityEventTools.AddPersistentListener(Ui.Button(selection.transform, "Next").onClick, canvas.NextVehicle);
+        UnityEventTools.AddPersistentListener(Ui.Button(selection.transform, "Order").onClick, canvas.Apply);
+        Button cancel = Ui.Button(canvas.transform, "Cancel");
+        UnityEventTools.AddPersistentListener(cancel.onClick, canvas.Cancel);
+        return canvas.Set("noVehiclesText", Ui.Child<Text>(canvas.transform, "NoVehicles")).Set("selectionTransform", selection.GetComponent<RectTransform>())
+            .Set("cancelButton", cancel);
     }
 
     /// <summary>The mission canvas: the story's dialog box (the line's text, the continue prompt and the speaker's

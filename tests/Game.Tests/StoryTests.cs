@@ -437,7 +437,17 @@ public class StoryTests : GameTest
         ColliderTriggerEvent dropZone = Trigger("UfoDropZone", new Vector3(5f, 0f, 0f));
         Add<MountainBaseUFOMission>("UfoTerminal", ("missionGUIDStr", MissionA), ("triggerEvent", dropZone), ("keysPrefab", parts[0]), ("batteryPrefab", parts[1]),
             ("fusePrefab", parts[2]), ("fuelPrefab", parts[3]), ("cutsceneRadius", radius), ("fuseCollectDialog", Dialog("A fuse!")), ("foundAllDialog", Dialog("That's all of them")));
+        GameObject terminal = new GameObject("UfoTelephoneTerminal");
+        terminal.SetActive(false);
+        Seat(terminal);
+        GameObject lights = new GameObject("TerminalLights");
+        MountainBaseTelephoneBoxUFO ufoPhone = terminal.AddComponent<MountainBaseTelephoneBoxUFO>();
+        Set(ufoPhone, "completedMissionStr", MissionA);
+        Set(ufoPhone, "showWhenCompleted", new[] { lights });
+        terminal.SetActive(true);
         Engine.Step(2);
+        Assert.False(lights.activeSelf);
+        Assert.False(ufoPhone.GetActionEnterExitInteract().IsAvaliableToEnter(player));
         DynamicObject fuse = Spawn<DynamicObject>(parts[2], new Vector3(5f, 0f, 0f));
 
         Enter(lab);
@@ -461,6 +471,8 @@ public class StoryTests : GameTest
 
         Assert.True(manager.IsMissionCompleted(new Guid(MissionA)));
         Assert.False(manager.IsPlayingCutscene(player));
+        Assert.True(lights.activeSelf);
+        Assert.True(ufoPhone.GetActionEnterExitInteract().IsAvaliableToEnter(player));
         Assert.Empty(exceptions);
     }
 
@@ -999,6 +1011,129 @@ public class StoryTests : GameTest
         Assert.False(marker.activeSelf);
         Assert.Equal("That's all five!", ShownLine);
         Assert.False(fifth.gameObject.activeSelf);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void LastScrollFoundInItsChestAndHandedInAtTheTableCompletesTheScrollHunt()
+    {
+        Host();
+        Character(new Vector3(0f, 0f, 1f));
+        const AncientTrialsScrollChestType threeScrolls = AncientTrialsScrollChestType.PondCave | AncientTrialsScrollChestType.CoinCave | AncientTrialsScrollChestType.ZiplineCave;
+        Saved(MissionA, new WorldMissionWobblyIslandAncientTrialsData { bIntro = true, foundScrolls = threeScrolls, deliveredScrolls = threeScrolls });
+        Missions(MissionPrefab<WorldMissionWobblyIslandAncientTrials>(MissionA, null));
+        WorldMissionWobblyIslandAncientTrials mission = Active<WorldMissionWobblyIslandAncientTrials>(MissionA);
+        AncientTrialScrollChest chest = Add<AncientTrialScrollChest>("FallingRocksChest", ("scrollChestType", AncientTrialsScrollChestType.FallingRocksCave),
+            ("ancientMissionGUIDStr", MissionA), ("unlockedDialog", Dialog("A scroll!")), ("notDeliveredDialog", Dialog("Take it to the table")));
+        WobblyPlayerCharacterTrigger table = Volume<WobblyPlayerCharacterTrigger>("ScrollTable", new Vector3(0f, 0f, 30f));
+        Networked<AncientTrialMissionScrollDeliver>("ScrollDeliver", ("deliverTrigger", table), ("controllersRadius", Add<PlayerControllersRadius>("Radius")),
+            ("foundScrollDialog", new[] { Dialog("One more for the table") }), ("foundMultipleScrollsDialog", Dialog("So many")),
+            ("lastScrollHandedDialog", Dialog("That was the last one")));
+        Engine.Step(2);
+
+        Talk(chest, 1);
+        Engine.Step(10);
+        Assert.True(mission.IsScrollFound(AncientTrialsScrollChestType.FallingRocksCave));
+        Assert.Equal(4, mission.GetScrollsCollectedCount());
+        Talk(chest, 0);
+        Assert.Equal("Take it to the table", ShownLine);
+        Continue();
+
+        player.SetPosition(new Vector3(0f, 0f, 31f));
+        Engine.Step(2);
+        Enter(table);
+        Engine.Step(2);
+        Assert.True(mission.HasDeliveredAllScrolls());
+        Assert.Equal("One more for the table", ShownLine);
+        Continue();
+        Engine.Step(20);
+        Assert.Equal("That was the last one", ShownLine);
+        Continue();
+        Engine.Step(10);
+
+        Assert.True(mission.HasPlayedAllScrollsDelivered());
+        Assert.False(WorldMissionManager.Instance.IsPlayingCutscene(player));
+        Assert.Empty(exceptions);
+    }
+
+    // ---------------------------------------------------------------- the telephone box
+
+    /// <summary>A car prefab (a road vehicle with a driver's seat) known by its guid, registered as a network prefab.</summary>
+    static PlayerVehicle CarPrefab(string guid)
+    {
+        GameObject holder = new GameObject("Car prefab");
+        holder.SetActive(false);
+        GameObject go = new GameObject("Car");
+        go.transform.SetParent(holder.transform, false);
+        go.AddComponent<Rigidbody>();
+        PlayerVehicle car = go.AddComponent<PlayerVehicleRoad>();
+        Set(go.AddComponent<PlayerVehicleRoadMovement>(), "axleInfos", new List<AxleInfo>());
+        go.AddComponent<PlayerVehicleRoadInput>();
+        Seat(go);
+        Set(go.GetComponent<GUIDComponent>(), "guidString", guid);
+        Engine.AddResource(car.GetAssetIdRaw(), go);
+        HawkNetworking.HawkNetworkManager.DefaultInstance.RegisterPrefabs(new[] { new UnityEngine.AddressableAssets.AssetReference(car.GetAssetIdRaw()) });
+        return car;
+    }
+
+    [Fact]
+    public void PhoneBoxShowsTheUnlockedVehiclesInTurnAndOrdersTheOneOnShow()
+    {
+        Host();
+        Character(Vector3.zero);
+        PlayerVehicle[] cars = new[] { "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f11", "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f12", "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f13" }
+            .Select(CarPrefab).ToArray();
+        player.GetPlayerControllerUnlocker().UnlockVehicle(cars[0]);
+        player.GetPlayerControllerUnlocker().UnlockVehicle(cars[2]);
+        VehiclesScriptableObject vehicles = ScriptableObject.CreateInstance<VehiclesScriptableObject>();
+        Set(vehicles, "vehiclePrefabs", cars);
+        GameObject screen = new GameObject("VehicleDisplay");
+        screen.SetActive(false);
+        screen.AddComponent<PlayerVisibilityRenderer>();
+        TelephoneBoxVehicleDisplay displayPrefab = screen.AddComponent<TelephoneBoxVehicleDisplay>();
+        Transform pivot = new GameObject("Pivot").transform;
+        pivot.SetParent(screen.transform, false);
+        Set(displayPrefab, "vehiclePivot", pivot);
+        Set(displayPrefab, "cameraFocus", new GameObject("DisplayCamera").AddComponent<CameraFocusTransition>());
+        Engine.AddResource("VehicleDisplay", screen);
+        screen.SetActive(true);
+        GameObject box = new GameObject("TelephoneBox");
+        box.SetActive(false);
+        Seat(box);
+        TelephoneBox phone = box.AddComponent<TelephoneBox>();
+        Transform spawn = new GameObject("Spawn").transform;
+        spawn.position = new Vector3(10f, 0f, 0f);
+        Set(phone, "vehicleSpawnTransform", spawn);
+        Set(phone, "avaliableVehiclesData", vehicles);
+        Set(phone, "vehicleDisplayPrefab", displayPrefab);
+        box.SetActive(true);
+        Engine.Step(2);
+        UIPlayerBasedGameplayTelephoneCanvas canvas = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedGameplayTelephoneCanvas>(true);
+        Guid OnShow() => UnityEngine.Object.FindObjectOfType<TelephoneBoxVehicleDisplay>().GetComponentInChildren<PlayerVehicle>().GetGUIDComponent().GetGUID();
+        void Click(string label)
+        {
+            canvas.GetComponentsInChildren<UnityEngine.UI.Button>().Single(x => x.name == label + " Button").onClick.Invoke();
+            Engine.Step(2);
+        }
+
+        phone.GetActionEnterExitInteract().RequestEnter(player);
+        Engine.Step(2);
+        Assert.True(canvas.IsShowing());
+        Assert.Equal(cars[0].GetGUIDComponent().GetGUID(), OnShow());
+        Click("Next");
+        Assert.Equal(cars[2].GetGUIDComponent().GetGUID(), OnShow());
+        Click("Next");
+        Assert.Equal(cars[0].GetGUIDComponent().GetGUID(), OnShow());
+        Click("Previous");
+        Assert.Equal(cars[2].GetGUIDComponent().GetGUID(), OnShow());
+        Click("Order");
+        Engine.Step(2);
+
+        PlayerVehicle ordered = player.GetPlayerControllerEmployment().GetPersonalVehicle();
+        Assert.Equal(cars[2].GetGUIDComponent().GetGUID(), ordered.GetGUIDComponent().GetGUID());
+        Assert.Equal(spawn.position, ordered.transform.position);
+        Assert.False(canvas.IsShowing());
+        Assert.Null(UnityEngine.Object.FindObjectOfType<TelephoneBoxVehicleDisplay>());
         Assert.Empty(exceptions);
     }
 }
