@@ -11,6 +11,10 @@ using Xunit;
 /// </summary>
 public class StoryTests : GameTest
 {
+    const string MissionA = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4e01", MissionB = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4e02";
+    const string CameraGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f01", CutsceneGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f02";
+    const string HatGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f03";
+
     PlayerController player;
 
     static Player Input => ReInput.players.GetPlayer(0);
@@ -68,10 +72,6 @@ public class StoryTests : GameTest
         Press();
         Press();
     }
-
-    const string MissionA = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4e01", MissionB = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4e02";
-    const string CameraGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f01", CutsceneGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f02";
-    const string HatGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f03";
 
     /// <summary>The host's character (the start's prefab), standing at the position.</summary>
     PlayerCharacter Character(Vector3 position)
@@ -238,7 +238,7 @@ public class StoryTests : GameTest
             Continue();
     }
 
-    // ---------------------------------------------------------------- dialogs
+    // ---------------------------------------------------------------- dialogs and cutscenes
 
     [Fact]
     public void DialogNpcHoldsThePlayerInACutsceneLineByLineAndThenGivesItsReward()
@@ -265,6 +265,133 @@ public class StoryTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    [Fact]
+    public void LocalRewardHandsOutItsHatOnceAndThenOffersNothingMore()
+    {
+        Host();
+        (ClothingHat hat, RewardClothesData reward) = Hat();
+        ActionInteractLocalReward chest = Add<ActionInteractLocalReward>("HatChest", ("rewardDatas", new RewardData[] { null, reward }));
+        Assert.True(chest.IsAvaliableToEnter(player));
+
+        chest.RequestEnter(player);
+
+        Assert.True(player.GetPlayerControllerUnlocker().IsClothingUnlocked(hat));
+        Assert.False(chest.IsAvaliableToEnter(player));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void DialogNpcWaitsForTheCutsceneThePlayerIsInBeforeItsFirstLine()
+    {
+        Host();
+        WorldMissionManager manager = Missions();
+        GameObject other = new GameObject("OtherCutscene");
+        manager.StartCutscene(other, player);
+        ActionInteractMissionDialog npc = Add<ActionInteractMissionDialog>("Npc", ("dialogData", Dialog("At last")));
+
+        npc.RequestEnter(player);
+        Engine.Step(30);
+        Assert.Null(ShownLine);
+        Assert.False(npc.IsAvaliableToEnter(player));
+        manager.StopCutscene(other, player);
+        Engine.Step(2);
+
+        Assert.Equal("At last", ShownLine);
+        Assert.True(manager.IsPlayingCutscene(player));
+        Continue();
+        Engine.Step(10);
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.True(npc.IsAvaliableToEnter(player));
+        Assert.Empty(exceptions);
+    }
+
+    [Theory]
+    [InlineData(false, false, false)] // the mission it waits for is not done
+    [InlineData(true, false, false)]  // done, but the mission that must be running has not started (it waits for another)
+    [InlineData(true, true, true)]
+    public void DialogNpcIsOfferedOnlyOnceItsMissionsAreDoneAndRunning(bool firstDone, bool otherDone, bool offered)
+    {
+        const string MissionC = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4e03";
+        Host();
+        Missions(MissionPrefab<WorldMissionWobblyIslandUFOEgg>(MissionA, null), MissionPrefab<WorldMissionWobblyIslandUFOEgg>(MissionC, null),
+            MissionPrefab<WorldMissionWobblyIslandUFOEgg>(MissionB, new[] { MissionA, MissionC }));
+        if (firstDone)
+            Active<WorldMissionWobblyIslandUFOEgg>(MissionA).HandRecipe();
+        if (otherDone)
+            Active<WorldMissionWobblyIslandUFOEgg>(MissionC).HandRecipe();
+        ActionInteractMissionDialog npc = Add<ActionInteractMissionDialog>("Npc", ("dialogData", Dialog("Hi")),
+            ("requiredMissionsCompleted", new[] { MissionA }), ("requiredMissionsActive", new[] { MissionB }));
+
+        Assert.Equal(offered, npc.IsAvaliableToEnter(player));
+    }
+
+    [Fact]
+    public void CutsceneWhoseHandleIsDestroyedEndsForItsPlayerAndGivesTheCameraBack()
+    {
+        Host();
+        Character(Vector3.zero);
+        WorldMissionManager manager = Missions();
+        CameraFocus before = player.GetCurrentCameraFocus();
+        GameObject director = new GameObject("CutsceneDirector");
+        CameraFocusTransition shot = new GameObject("Shot").AddComponent<CameraFocusTransition>();
+
+        manager.StartCutscene(director, player);
+        player.SetOwnerCameraFocus(shot, true);
+        Engine.Step(2);
+        Assert.False(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
+        UnityEngine.Object.Destroy(director);
+        Engine.Step(15);
+
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.Same(before, player.GetCurrentCameraFocus());
+        Assert.True(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void CommonMissionCutscenePlaysWhenItsVariableIsReachedAndMovesTheStoryOn()
+    {
+        const string Step = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f05";
+        Host();
+        Character(new Vector3(0f, 0f, 2f));
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionCommon>(MissionA, null,
+            ("variables", new[] { new WorldMissionCommonVariable { name = "step", guid = Step } }),
+            ("missionRequirements", new[] { new WorldMissionCommonRequirements { subRequirements = new[] {
+                new WorldMissionCommonRequirementData { variableGUIDStr = Step, compareValue = 3, compare = CommonMissionCompareRequirement.GreaterThanEqualTo } } } })));
+        MissionCommonVar StepVar()
+        {
+            MissionCommonVar variable = new MissionCommonVar();
+            Set(variable, "missionGUID", MissionA);
+            Set(variable, "variableGUIDStr", Step);
+            return variable;
+        }
+        MissionCommonComponentRequirement atStepOne = Add<MissionCommonComponentRequirement>("AtStepOne", ("requirements",
+            new[] { new MissionCommonComponentRequirementData { variable = StepVar(), compare = CommonMissionCompareRequirement.Equal, compareValue = 1 } }));
+        MissionCommonVarSetter toStepTwo = new MissionCommonVarSetter();
+        Set(toStepTwo, "variable", StepVar());
+        Set(toStepTwo, "setterType", MissionCommonVarSetter.MissionCommonVarSetterType.Set);
+        Set(toStepTwo, "setValue", 2);
+        Networked<MissionCommonComponentCutscene>("StepOneCutscene", ("cutsceneRadius", Add<PlayerControllersRadius>("CutsceneRadius")),
+            ("triggerEvent", Volume<WobblyPlayerCharacterTrigger>("Porch", new Vector3(0f, 0f, 30f))), ("startDialogVar", new MissionCommonVarSetter()),
+            ("requirements", new[] { atStepOne }), ("missionDialog", Dialog("Step one is done")), ("lines", new MissionCommonComponentMissionDialogLineData[0]),
+            ("completedDialogVar", toStepTwo));
+        Engine.Step(2);
+        Assert.Null(ShownLine);
+
+        StepVar().SetVariable(1);
+        Engine.Step(2);
+        Assert.Equal("Step one is done", ShownLine);
+        Assert.True(manager.IsPlayingCutscene(player));
+        Continue();
+        Engine.Step(10);
+
+        Assert.Equal(2, StepVar().GetVariable());
+        Assert.Null(ShownLine);
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.True(manager.GetMission(new Guid(MissionA)).HasMissionStarted());
+        Assert.Empty(exceptions);
+    }
+
     // ---------------------------------------------------------------- the island's story
 
     [Fact]
@@ -287,6 +414,56 @@ public class StoryTests : GameTest
 
         Assert.True(manager.IsMissionCompleted(new Guid(MissionA)));
         Assert.True(player.IsAllowedPlayerCharacter());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void IslandIntroStillLetsTheCharacterInWhenItsCutsceneIsTakenAway()
+    {
+        Host();
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandIntro>(MissionA, null, ("cutsceneReference", CutscenePages(2))));
+        Engine.Step(60);
+
+        UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectOfType<UIMissionCutscenePages>().gameObject);
+        Engine.Step(2);
+
+        Assert.True(manager.IsMissionCompleted(new Guid(MissionA)));
+        Assert.True(player.IsAllowedPlayerCharacter());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void MuseumGuideGreetsThePlayerWalkingInOnceAndStartsTheMuseumMission()
+    {
+        Host();
+        Character(new Vector3(0f, 0f, 3f));
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandMuseumIntro>(MissionA, null, ("startMissionGUIDStr", MissionB)),
+            MissionPrefab<WorldMissionMuseum>(MissionB, null));
+        CameraFocusLookAt guideCamera = new GameObject("GuideCamera").AddComponent<CameraFocusLookAt>();
+        ColliderTriggerEvent door = Trigger("MuseumDoor", Vector3.zero);
+        Add<WobblyIslandMusumIntro>("MuseumGuide", ("colliderTrigger", door), ("missionDialog", Dialog("Welcome", "Find the artifacts")),
+            ("cameraFocus_MuseumGuy", guideCamera));
+        Engine.Step(2);
+        Collider body = player.GetPlayerCharacter().GetPlayerBody().GetComponent<Collider>();
+
+        Engine.BeginContact(body, door.GetComponent<Collider>());
+        Engine.Step(2);
+        Assert.Equal("Welcome", ShownLine);
+        Assert.Same(guideCamera, player.GetCurrentCameraFocus());
+        Assert.True(manager.IsPlayingCutscene(player));
+        Continue();
+        Continue();
+        Engine.Step(10);
+
+        Assert.True(Active<WorldMissionWobblyIslandMuseumIntro>(MissionA).HasPlayedIntro());
+        Assert.True(Active<WorldMissionMuseum>(MissionB).HasMissionStarted());
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.NotSame(guideCamera, player.GetCurrentCameraFocus());
+        Engine.EndContact(body, door.GetComponent<Collider>());
+        Engine.Step(60);
+        Engine.BeginContact(body, door.GetComponent<Collider>());
+        Engine.Step(5);
+        Assert.Null(ShownLine);
         Assert.Empty(exceptions);
     }
 
@@ -323,101 +500,6 @@ public class StoryTests : GameTest
 
         Assert.True(manager.IsMissionCompleted(new Guid(MissionA)));
         Assert.True(player.GetPlayerControllerUnlocker().IsClothingUnlocked(hat));
-        Assert.Empty(exceptions);
-    }
-
-    [Fact]
-    public void UnspeakablePetCluesFollowThePetShopAndTheLastOneEndsTheMissionWithItsCutscene()
-    {
-        Host();
-        Character(Vector3.zero);
-        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandUnspeakablePet>(MissionA, null));
-        GameObject shop = new GameObject("PetShop");
-        shop.SetActive(false);
-        shop.AddComponent<StaticObject>();
-        ActionEnterExitInteract door = Seat(shop);
-        Set(shop.AddComponent<UnspeakablePetMissionPetShop>(), "actionInteract", door);
-        Set(shop.GetComponent<UnspeakablePetMissionPetShop>(), "worldMissionGUIDStr", MissionA);
-        shop.SetActive(true);
-        UnspeakablePetMissionClueAction first = Add<UnspeakablePetMissionClueAction>("FirstClue", ("dialogData", Dialog("A clue")), ("missionGUID", MissionA),
-            ("requiredCompleted", new[] { MissionUnspeakablePet.SeenPetShop }), ("state", MissionUnspeakablePet.FirstClue));
-        UnspeakablePetMissionClueAction second = Add<UnspeakablePetMissionClueAction>("SecondClue", ("dialogData", Dialog("Another clue")), ("missionGUID", MissionA),
-            ("requiredCompleted", new[] { MissionUnspeakablePet.FirstClue }), ("state", MissionUnspeakablePet.SecondClue));
-        UnspeakablePetMissionLastPetCutscene cutscene = Add<UnspeakablePetMissionLastPetCutscene>("LastPetCutscene", ("missionGUIDStr", MissionA));
-        UnspeakablePetMissionLastAction last = Add<UnspeakablePetMissionLastAction>("LastClue", ("dialogData", Dialog("It was you")), ("missionGUID", MissionA),
-            ("requiredCompleted", new[] { MissionUnspeakablePet.SecondClue }), ("cutscene", cutscene));
-        Engine.Step(2);
-        WorldMissionWobblyIslandUnspeakablePet mission = Active<WorldMissionWobblyIslandUnspeakablePet>(MissionA);
-        Assert.False(first.IsAvaliableToEnter(player));
-
-        door.RequestEnter(player);
-        Engine.Step(2);
-        Assert.True(mission.IsCompleted(MissionUnspeakablePet.SeenPetShop));
-        Assert.True(first.IsAvaliableToEnter(player));
-        Assert.False(second.IsAvaliableToEnter(player));
-        Talk(first, 1);
-        Engine.Step(20);
-        Assert.True(mission.IsCompleted(MissionUnspeakablePet.FirstClue));
-        Talk(second, 1);
-        Engine.Step(20);
-        Assert.True(last.IsAvaliableToEnter(player));
-        Talk(last, 1);
-        Engine.Step(20);
-
-        Assert.True(manager.IsMissionCompleted(new Guid(MissionA)));
-        Assert.False(cutscene.gameObject.activeSelf);
-        Assert.False(manager.IsPlayingCutscene(player));
-        Assert.Empty(exceptions);
-    }
-
-    [Fact]
-    public void LocalRewardHandsOutItsHatOnceAndThenOffersNothingMore()
-    {
-        Host();
-        (ClothingHat hat, RewardClothesData reward) = Hat();
-        ActionInteractLocalReward chest = Add<ActionInteractLocalReward>("HatChest", ("rewardDatas", new RewardData[] { null, reward }));
-        Assert.True(chest.IsAvaliableToEnter(player));
-
-        chest.RequestEnter(player);
-
-        Assert.True(player.GetPlayerControllerUnlocker().IsClothingUnlocked(hat));
-        Assert.False(chest.IsAvaliableToEnter(player));
-        Assert.Empty(exceptions);
-    }
-
-    [Fact]
-    public void MuseumGuideGreetsThePlayerWalkingInOnceAndStartsTheMuseumMission()
-    {
-        Host();
-        Character(new Vector3(0f, 0f, 3f));
-        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandMuseumIntro>(MissionA, null, ("startMissionGUIDStr", MissionB)),
-            MissionPrefab<WorldMissionMuseum>(MissionB, null));
-        CameraFocusLookAt guideCamera = new GameObject("GuideCamera").AddComponent<CameraFocusLookAt>();
-        ColliderTriggerEvent door = Trigger("MuseumDoor", Vector3.zero);
-        Add<WobblyIslandMusumIntro>("MuseumGuide", ("colliderTrigger", door), ("missionDialog", Dialog("Welcome", "Find the artifacts")),
-            ("cameraFocus_MuseumGuy", guideCamera));
-        Engine.Step(2);
-        CameraFocus before = player.GetCurrentCameraFocus();
-        Collider body = player.GetPlayerCharacter().GetPlayerBody().GetComponent<Collider>();
-
-        Engine.BeginContact(body, door.GetComponent<Collider>());
-        Engine.Step(2);
-        Assert.Equal("Welcome", ShownLine);
-        Assert.Same(guideCamera, player.GetCurrentCameraFocus());
-        Assert.True(manager.IsPlayingCutscene(player));
-        Continue();
-        Continue();
-        Engine.Step(10);
-
-        Assert.True(Active<WorldMissionWobblyIslandMuseumIntro>(MissionA).HasPlayedIntro());
-        Assert.True(Active<WorldMissionMuseum>(MissionB).HasMissionStarted());
-        Assert.False(manager.IsPlayingCutscene(player));
-        Assert.NotSame(guideCamera, player.GetCurrentCameraFocus());
-        Engine.EndContact(body, door.GetComponent<Collider>());
-        Engine.Step(60);
-        Engine.BeginContact(body, door.GetComponent<Collider>());
-        Engine.Step(5);
-        Assert.Null(ShownLine);
         Assert.Empty(exceptions);
     }
 
@@ -476,75 +558,45 @@ public class StoryTests : GameTest
         Assert.Empty(exceptions);
     }
 
-    static MissionJellyManBasementData JellyCarBuilt() => new MissionJellyManBasementData { bUnlockedBasement = true, bBasementIntro = true, bPlacedAllWheels = true,
-        bPlacedWheelsDialogPlayed = true, bEngineRoomIntro = true, bHasPlacedEngine = true, jellysDeliveredCount = 5, bJellysDeliveredDialog = true,
-        jellysDeliveredInConveyor = 5, bPostJellyDeliveredInConveyorComplete = true, bIsJellyCarBuilt = true };
-
     [Fact]
-    public void SteeringWheelPutInTheJellyCarEndsTheBasementMissionAfterTheCarsCutscene()
+    public void LastScrollFoundInItsChestAndHandedInAtTheTableCompletesTheScrollHunt()
     {
-        Host();
-        Character(new Vector3(0f, 0f, 3f));
-        Saved(MissionA, JellyCarBuilt());
-        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandJellyManBasement>(MissionA, null, ("jellyCarCutscene", CutscenePages(1))));
-        DynamicObject wheelPrefab = NetPrefab("SteeringWheel");
-        ColliderTriggerEvent dashboard = Trigger("Dashboard", new Vector3(4f, 0f, 0f));
-        GameObject fitted = new GameObject("FittedSteeringWheel");
-        GameObject marker = new GameObject("DepositMarker");
-        Networked<JellyManBasementMissionSteeringWheel>("JellyCar", ("jellyManBasementMissionGuidStr", MissionA), ("triggerEvent", dashboard),
-            ("cutsceneRadius", Add<PlayerControllersRadius>("CutsceneRadius")), ("steeringWheelPrefab", wheelPrefab), ("steerWheelGameObject", fitted),
-            ("completedDialog", Dialog("She drives!")), ("characterTrigger", Volume<WobblyPlayerCharacterTrigger>("Garage", new Vector3(0f, 0f, 50f))),
-            ("depositRenderer", marker));
-        Engine.Step(2);
-        Assert.False(fitted.activeSelf);
-        Assert.True(marker.activeSelf);
-        DynamicObject wheel = Spawn<DynamicObject>(wheelPrefab, new Vector3(4f, 0f, 0f));
-
-        Engine.BeginContact(wheel.GetComponent<Collider>(), dashboard.GetComponent<Collider>());
-        Engine.Step(2);
-        Assert.True(fitted.activeSelf);
-        Assert.False(marker.activeSelf);
-        Assert.True(manager.IsPlayingCutscene(player));
-        ReadPages(1);
-        Assert.Equal("She drives!", ShownLine);
-        Continue();
-        Engine.Step(70);
-
-        Assert.False(wheel.gameObject.activeSelf);
-        Assert.True(manager.IsMissionCompleted(new Guid(MissionA)));
-        Assert.False(manager.IsPlayingCutscene(player));
-        Assert.Empty(exceptions);
-    }
-
-    [Fact]
-    public void PlatformRoomShowsTheWaitingSteeringWheelToThePlayerWalkingInOnce()
-    {
-        const string WheelGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f04";
         Host();
         Character(new Vector3(0f, 0f, 1f));
-        Saved(MissionA, JellyCarBuilt());
-        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandJellyManBasement>(MissionA, null));
-        Transform platform = new GameObject("Platform").transform;
-        platform.position = new Vector3(20f, 0f, 0f);
-        WithGuid<Transform>("SteeringWheel", WheelGuid).position = new Vector3(21f, 0f, 0f);
-        CameraFocusTransition wheelCamera = new GameObject("WheelCamera").AddComponent<CameraFocusTransition>();
-        WobblyPlayerCharacterTrigger room = Volume<WobblyPlayerCharacterTrigger>("PlatformRoom", Vector3.zero);
-        Add<JellyManBasementMissionSteeringWheelPlatformCutscene>("PlatformCutscene", ("cutsceneRadius", Add<PlayerControllersRadius>("CutsceneRadius")),
-            ("characterTrigger", room), ("wheelCamera", wheelCamera), ("wheelGUIDStr", WheelGuid), ("wheelSupposeTransform", platform));
+        const AncientTrialsScrollChestType threeScrolls = AncientTrialsScrollChestType.PondCave | AncientTrialsScrollChestType.CoinCave | AncientTrialsScrollChestType.ZiplineCave;
+        Saved(MissionA, new WorldMissionWobblyIslandAncientTrialsData { bIntro = true, foundScrolls = threeScrolls, deliveredScrolls = threeScrolls });
+        Missions(MissionPrefab<WorldMissionWobblyIslandAncientTrials>(MissionA, null));
+        WorldMissionWobblyIslandAncientTrials mission = Active<WorldMissionWobblyIslandAncientTrials>(MissionA);
+        AncientTrialScrollChest chest = Add<AncientTrialScrollChest>("FallingRocksChest", ("scrollChestType", AncientTrialsScrollChestType.FallingRocksCave),
+            ("ancientMissionGUIDStr", MissionA), ("unlockedDialog", Dialog("A scroll!")), ("notDeliveredDialog", Dialog("Take it to the table")));
+        WobblyPlayerCharacterTrigger table = Volume<WobblyPlayerCharacterTrigger>("ScrollTable", new Vector3(0f, 0f, 30f));
+        Networked<AncientTrialMissionScrollDeliver>("ScrollDeliver", ("deliverTrigger", table), ("controllersRadius", Add<PlayerControllersRadius>("Radius")),
+            ("foundScrollDialog", new[] { Dialog("One more for the table") }), ("foundMultipleScrollsDialog", Dialog("So many")),
+            ("lastScrollHandedDialog", Dialog("That was the last one")));
         Engine.Step(2);
-        Collider body = player.GetPlayerCharacter().GetPlayerBody().GetComponent<Collider>();
 
-        Engine.BeginContact(body, room.GetComponent<Collider>());
-        Engine.Step(2);
-        Assert.True(manager.IsPlayingCutscene(player));
-        Assert.Same(wheelCamera, player.GetCurrentCameraFocus());
-        Engine.Step(250);
-        Assert.False(manager.IsPlayingCutscene(player));
+        Talk(chest, 1);
+        Engine.Step(10);
+        Assert.True(mission.IsScrollFound(AncientTrialsScrollChestType.FallingRocksCave));
+        Assert.Equal(4, mission.GetScrollsCollectedCount());
+        Talk(chest, 0);
+        Assert.Equal("Take it to the table", ShownLine);
+        Continue();
 
-        Engine.EndContact(body, room.GetComponent<Collider>());
-        Engine.BeginContact(body, room.GetComponent<Collider>());
+        player.SetPosition(new Vector3(0f, 0f, 31f));
         Engine.Step(2);
-        Assert.False(manager.IsPlayingCutscene(player));
+        Enter(table);
+        Engine.Step(2);
+        Assert.True(mission.HasDeliveredAllScrolls());
+        Assert.Equal("One more for the table", ShownLine);
+        Continue();
+        Engine.Step(20);
+        Assert.Equal("That was the last one", ShownLine);
+        Continue();
+        Engine.Step(10);
+
+        Assert.True(mission.HasPlayedAllScrollsDelivered());
+        Assert.False(WorldMissionManager.Instance.IsPlayingCutscene(player));
         Assert.Empty(exceptions);
     }
 
@@ -628,6 +680,231 @@ public class StoryTests : GameTest
         Assert.True(phone.GetActionEnterExitInteract().IsAvaliableToEnter(player));
         Talk(fisherman, 0);
         Assert.Equal("Enjoy the yacht", ShownLine);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void UnspeakablePetCluesFollowThePetShopAndTheLastOneEndsTheMissionWithItsCutscene()
+    {
+        Host();
+        Character(Vector3.zero);
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandUnspeakablePet>(MissionA, null));
+        GameObject shop = new GameObject("PetShop");
+        shop.SetActive(false);
+        shop.AddComponent<StaticObject>();
+        ActionEnterExitInteract door = Seat(shop);
+        Set(shop.AddComponent<UnspeakablePetMissionPetShop>(), "actionInteract", door);
+        Set(shop.GetComponent<UnspeakablePetMissionPetShop>(), "worldMissionGUIDStr", MissionA);
+        shop.SetActive(true);
+        UnspeakablePetMissionClueAction first = Add<UnspeakablePetMissionClueAction>("FirstClue", ("dialogData", Dialog("A clue")), ("missionGUID", MissionA),
+            ("requiredCompleted", new[] { MissionUnspeakablePet.SeenPetShop }), ("state", MissionUnspeakablePet.FirstClue));
+        UnspeakablePetMissionClueAction second = Add<UnspeakablePetMissionClueAction>("SecondClue", ("dialogData", Dialog("Another clue")), ("missionGUID", MissionA),
+            ("requiredCompleted", new[] { MissionUnspeakablePet.FirstClue }), ("state", MissionUnspeakablePet.SecondClue));
+        UnspeakablePetMissionLastPetCutscene cutscene = Add<UnspeakablePetMissionLastPetCutscene>("LastPetCutscene", ("missionGUIDStr", MissionA));
+        UnspeakablePetMissionLastAction last = Add<UnspeakablePetMissionLastAction>("LastClue", ("dialogData", Dialog("It was you")), ("missionGUID", MissionA),
+            ("requiredCompleted", new[] { MissionUnspeakablePet.SecondClue }), ("cutscene", cutscene));
+        Engine.Step(2);
+        WorldMissionWobblyIslandUnspeakablePet mission = Active<WorldMissionWobblyIslandUnspeakablePet>(MissionA);
+        Assert.False(first.IsAvaliableToEnter(player));
+
+        door.RequestEnter(player);
+        Engine.Step(2);
+        Assert.True(mission.IsCompleted(MissionUnspeakablePet.SeenPetShop));
+        Assert.True(first.IsAvaliableToEnter(player));
+        Assert.False(second.IsAvaliableToEnter(player));
+        Talk(first, 1);
+        Engine.Step(20);
+        Assert.True(mission.IsCompleted(MissionUnspeakablePet.FirstClue));
+        Talk(second, 1);
+        Engine.Step(20);
+        Assert.True(last.IsAvaliableToEnter(player));
+        Talk(last, 1);
+        Engine.Step(20);
+
+        Assert.True(manager.IsMissionCompleted(new Guid(MissionA)));
+        Assert.False(cutscene.gameObject.activeSelf);
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.Empty(exceptions);
+    }
+
+    [Theory]
+    [InlineData(true, "What a recipe!")]
+    [InlineData(false, "Build the UFO first")]
+    public void EggRecipeBroughtToTheLabIsTakenOnlyOnceTheUfoIsBuilt(bool ufoBuilt, string said)
+    {
+        Host();
+        Character(new Vector3(0f, 0f, 2f));
+        if (ufoBuilt)
+            SaveGameManager.Instance.GetSaveMissionData().Complete(new Guid(MissionB));
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandUFOEgg>(MissionA, null));
+        SciencePackage recipe = new SciencePackage { scienceLiquid = ScienceLiquid.Purple, scienceOre = ScienceOre.Gold, scienceVegitable = ScienceVegitable.Tomato };
+        DynamicObject containerPrefab = NetPrefab("ScienceContainer");
+        containerPrefab.gameObject.SetActive(false);
+        MountainBaseScienceSmallContainer contents = containerPrefab.gameObject.AddComponent<MountainBaseScienceSmallContainer>();
+        Set(contents, "liquidMeshDatas", new List<ScienceLiquidMeshData>());
+        Set(contents, "oreMeshDatas", new List<ScienceOreMeshData>());
+        Set(contents, "vegitableMeshDatas", new List<ScienceVegitableMeshData>());
+        containerPrefab.gameObject.SetActive(true);
+        ColliderTriggerEvent hatch = Trigger("EggHatch", new Vector3(3f, 0f, 0f));
+        Networked<MountainBaseUFOEggMission>("EggLab", ("missionGUIDStr", MissionA), ("missionBuildUFOGUIDStr", MissionB), ("eggUFORecipe", recipe),
+            ("fuelPrefab", containerPrefab), ("triggerEvent", hatch), ("cutsceneRadius", Add<PlayerControllersRadius>("Radius")),
+            ("deliverDialog", Dialog("What a recipe!")), ("notCompletedBuildUFODialog", Dialog("Build the UFO first")));
+        Engine.Step(2);
+        DynamicObject container = Spawn<DynamicObject>(containerPrefab, new Vector3(3f, 0f, 0f));
+        container.GetComponent<MountainBaseScienceSmallContainer>().SetSciencePackage(new SciencePackage { scienceLiquid = ScienceLiquid.Purple,
+            scienceOre = ScienceOre.Gold, scienceVegitable = ScienceVegitable.Tomato });
+
+        Engine.BeginContact(container.GetComponent<Collider>(), hatch.GetComponent<Collider>());
+        Engine.Step(2);
+        Assert.Equal(said, ShownLine);
+        Continue();
+        Engine.Step(10);
+
+        Assert.Equal(ufoBuilt, manager.IsMissionCompleted(new Guid(MissionA)));
+        Assert.Equal(!ufoBuilt, (bool)container);
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.Empty(exceptions);
+    }
+
+    // ---------------------------------------------------------------- the Jelly Man's basement
+
+    static MissionJellyManBasementData JellyCarBuilt() => new MissionJellyManBasementData { bUnlockedBasement = true, bBasementIntro = true, bPlacedAllWheels = true,
+        bPlacedWheelsDialogPlayed = true, bEngineRoomIntro = true, bHasPlacedEngine = true, jellysDeliveredCount = 5, bJellysDeliveredDialog = true,
+        jellysDeliveredInConveyor = 5, bPostJellyDeliveredInConveyorComplete = true, bIsJellyCarBuilt = true };
+
+    [Theory]
+    [InlineData(0, "Find my wheels")]
+    [InlineData(1, "Bring me jellies")]
+    [InlineData(2, "Find the steering wheel")]
+    [InlineData(3, "Thank you")]
+    public void JellyManTalksAboutTheFirstStepOfHisBasementStillToDo(int stage, string expected)
+    {
+        Host();
+        MissionJellyManBasementData data = stage == 2 ? JellyCarBuilt() : new MissionJellyManBasementData { bUnlockedBasement = true, bBasementIntro = true };
+        if (stage == 1)
+        {
+            data.bPlacedAllWheels = data.bEngineRoomIntro = data.bHasPlacedEngine = true;
+            data.jellysDeliveredCount = 4;
+        }
+        Saved(MissionA, data);
+        if (stage == 3)
+            SaveGameManager.Instance.GetSaveMissionData().Complete(new Guid(MissionA));
+        Missions(MissionPrefab<WorldMissionWobblyIslandJellyManBasement>(MissionA, null));
+        JellyManBasementJellyManMissionDialogActionInteract jellyMan = Add<JellyManBasementJellyManMissionDialogActionInteract>("JellyMan", ("missionGUIDStr", MissionA),
+            ("findingWheelsDialog", Dialog("Find my wheels")), ("engineTestDialog", Dialog("Test the engine")), ("collectingJellyDialog", Dialog("Bring me jellies")),
+            ("jelliesIntoConveyorDialog", Dialog("Into the conveyor")), ("preBuiltJellyCarDialog", Dialog("Build the car")),
+            ("steeringWheelFindingDialog", Dialog("Find the steering wheel")), ("completedDialog", Dialog("Thank you")));
+        Assert.True(jellyMan.IsAvaliableToEnter(player));
+
+        jellyMan.RequestEnter(player);
+        Engine.Step(70);
+
+        Assert.Equal(expected, ShownLine);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void JelliesDroppedDownTheHouseChuteCountToFiveAndTheLastBringsJellyMansThanks()
+    {
+        Host();
+        Character(new Vector3(0f, 0f, 3f));
+        Saved(MissionA, new MissionJellyManBasementData { bUnlockedBasement = true, bBasementIntro = true, bPlacedAllWheels = true, bEngineRoomIntro = true,
+            bHasPlacedEngine = true, jellysDeliveredCount = 3 });
+        Missions(MissionPrefab<WorldMissionWobblyIslandJellyManBasement>(MissionA, null));
+        WorldMissionWobblyIslandJellyManBasement mission = Active<WorldMissionWobblyIslandJellyManBasement>(MissionA);
+        DynamicObject jellyPrefab = NetPrefab("Jelly");
+        ColliderTriggerEvent chute = Trigger("HouseChute", new Vector3(3f, 0f, 0f));
+        GameObject marker = new GameObject("ChuteMarker");
+        marker.SetActive(false);
+        Networked<JellyManBasementMissionJellyDeposit>("JellyDeposit", ("triggerEvent", chute), ("jellyPrefab", jellyPrefab),
+            ("controllersRadius", Add<PlayerControllersRadius>("Radius")), ("jellyBasementGUIDStr", MissionA), ("lastJellyDialog", Dialog("That's all five!")),
+            ("depositRendererGameObject", marker));
+        Engine.Step(2);
+        Assert.True(marker.activeSelf);
+
+        DynamicObject fourth = Spawn<DynamicObject>(jellyPrefab, new Vector3(3f, 0f, 0f));
+        Engine.BeginContact(fourth.GetComponent<Collider>(), chute.GetComponent<Collider>());
+        Engine.BeginContact(fourth.GetComponent<Collider>(), chute.GetComponent<Collider>());
+        Engine.Step(2);
+        Assert.False(fourth.gameObject.activeSelf);
+        Assert.False(mission.HasDeliveredJellys());
+        Assert.Null(ShownLine);
+        DynamicObject fifth = Spawn<DynamicObject>(jellyPrefab, new Vector3(3f, 0f, 0f));
+        Engine.BeginContact(fifth.GetComponent<Collider>(), chute.GetComponent<Collider>());
+        Engine.Step(2);
+
+        Assert.True(mission.HasDeliveredJellys());
+        Assert.False(marker.activeSelf);
+        Assert.Equal("That's all five!", ShownLine);
+        Assert.False(fifth.gameObject.activeSelf);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void SteeringWheelPutInTheJellyCarEndsTheBasementMissionAfterTheCarsCutscene()
+    {
+        Host();
+        Character(new Vector3(0f, 0f, 3f));
+        Saved(MissionA, JellyCarBuilt());
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandJellyManBasement>(MissionA, null, ("jellyCarCutscene", CutscenePages(1))));
+        DynamicObject wheelPrefab = NetPrefab("SteeringWheel");
+        ColliderTriggerEvent dashboard = Trigger("Dashboard", new Vector3(4f, 0f, 0f));
+        GameObject fitted = new GameObject("FittedSteeringWheel");
+        GameObject marker = new GameObject("DepositMarker");
+        Networked<JellyManBasementMissionSteeringWheel>("JellyCar", ("jellyManBasementMissionGuidStr", MissionA), ("triggerEvent", dashboard),
+            ("cutsceneRadius", Add<PlayerControllersRadius>("CutsceneRadius")), ("steeringWheelPrefab", wheelPrefab), ("steerWheelGameObject", fitted),
+            ("completedDialog", Dialog("She drives!")), ("characterTrigger", Volume<WobblyPlayerCharacterTrigger>("Garage", new Vector3(0f, 0f, 50f))),
+            ("depositRenderer", marker));
+        Engine.Step(2);
+        Assert.False(fitted.activeSelf);
+        Assert.True(marker.activeSelf);
+        DynamicObject wheel = Spawn<DynamicObject>(wheelPrefab, new Vector3(4f, 0f, 0f));
+
+        Engine.BeginContact(wheel.GetComponent<Collider>(), dashboard.GetComponent<Collider>());
+        Engine.Step(2);
+        Assert.True(fitted.activeSelf);
+        Assert.False(marker.activeSelf);
+        Assert.True(manager.IsPlayingCutscene(player));
+        ReadPages(1);
+        Assert.Equal("She drives!", ShownLine);
+        Continue();
+        Engine.Step(70);
+
+        Assert.False(wheel.gameObject.activeSelf);
+        Assert.True(manager.IsMissionCompleted(new Guid(MissionA)));
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void PlatformRoomShowsTheWaitingSteeringWheelToThePlayerWalkingInOnce()
+    {
+        const string WheelGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f04";
+        Host();
+        Character(new Vector3(0f, 0f, 1f));
+        Saved(MissionA, JellyCarBuilt());
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandJellyManBasement>(MissionA, null));
+        Transform platform = new GameObject("Platform").transform;
+        platform.position = new Vector3(20f, 0f, 0f);
+        WithGuid<MeshRenderer>("SteeringWheel", WheelGuid).transform.position = new Vector3(21f, 0f, 0f);
+        CameraFocusTransition wheelCamera = new GameObject("WheelCamera").AddComponent<CameraFocusTransition>();
+        WobblyPlayerCharacterTrigger room = Volume<WobblyPlayerCharacterTrigger>("PlatformRoom", Vector3.zero);
+        Add<JellyManBasementMissionSteeringWheelPlatformCutscene>("PlatformCutscene", ("cutsceneRadius", Add<PlayerControllersRadius>("CutsceneRadius")),
+            ("characterTrigger", room), ("wheelCamera", wheelCamera), ("wheelGUIDStr", WheelGuid), ("wheelSupposeTransform", platform));
+        Engine.Step(2);
+        Collider body = player.GetPlayerCharacter().GetPlayerBody().GetComponent<Collider>();
+
+        Engine.BeginContact(body, room.GetComponent<Collider>());
+        Engine.Step(2);
+        Assert.True(manager.IsPlayingCutscene(player));
+        Assert.Same(wheelCamera, player.GetCurrentCameraFocus());
+        Engine.Step(250);
+        Assert.False(manager.IsPlayingCutscene(player));
+
+        Engine.EndContact(body, room.GetComponent<Collider>());
+        Engine.BeginContact(body, room.GetComponent<Collider>());
+        Engine.Step(2);
+        Assert.False(manager.IsPlayingCutscene(player));
         Assert.Empty(exceptions);
     }
 
@@ -749,166 +1026,6 @@ public class StoryTests : GameTest
         Assert.Empty(exceptions);
     }
 
-    // ---------------------------------------------------------------- cutscenes
-
-    [Fact]
-    public void CutsceneWhoseHandleIsDestroyedEndsForItsPlayerAndGivesTheCameraBack()
-    {
-        Host();
-        Character(Vector3.zero);
-        WorldMissionManager manager = Missions();
-        CameraFocus before = player.GetCurrentCameraFocus();
-        GameObject director = new GameObject("CutsceneDirector");
-        CameraFocusTransition shot = new GameObject("Shot").AddComponent<CameraFocusTransition>();
-
-        manager.StartCutscene(director, player);
-        player.SetOwnerCameraFocus(shot, true);
-        Engine.Step(2);
-        Assert.False(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
-        UnityEngine.Object.Destroy(director);
-        Engine.Step(15);
-
-        Assert.False(manager.IsPlayingCutscene(player));
-        Assert.Same(before, player.GetCurrentCameraFocus());
-        Assert.True(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
-        Assert.Empty(exceptions);
-    }
-
-    [Fact]
-    public void DialogNpcWaitsForTheCutsceneThePlayerIsInBeforeItsFirstLine()
-    {
-        Host();
-        WorldMissionManager manager = Missions();
-        GameObject other = new GameObject("OtherCutscene");
-        manager.StartCutscene(other, player);
-        ActionInteractMissionDialog npc = Add<ActionInteractMissionDialog>("Npc", ("dialogData", Dialog("At last")));
-
-        npc.RequestEnter(player);
-        Engine.Step(30);
-        Assert.Null(ShownLine);
-        Assert.False(npc.IsAvaliableToEnter(player));
-        manager.StopCutscene(other, player);
-        Engine.Step(2);
-
-        Assert.Equal("At last", ShownLine);
-        Assert.True(manager.IsPlayingCutscene(player));
-        Continue();
-        Engine.Step(10);
-        Assert.False(manager.IsPlayingCutscene(player));
-        Assert.True(npc.IsAvaliableToEnter(player));
-        Assert.Empty(exceptions);
-    }
-
-    [Theory]
-    [InlineData(false, false, false)] // the mission it waits for is not done
-    [InlineData(true, false, false)]  // done, but the mission that must be running has not started (it waits for another)
-    [InlineData(true, true, true)]
-    public void DialogNpcIsOfferedOnlyOnceItsMissionsAreDoneAndRunning(bool firstDone, bool otherDone, bool offered)
-    {
-        const string MissionC = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4e03";
-        Host();
-        Missions(MissionPrefab<WorldMissionWobblyIslandUFOEgg>(MissionA, null), MissionPrefab<WorldMissionWobblyIslandUFOEgg>(MissionC, null),
-            MissionPrefab<WorldMissionWobblyIslandUFOEgg>(MissionB, new[] { MissionA, MissionC }));
-        if (firstDone)
-            Active<WorldMissionWobblyIslandUFOEgg>(MissionA).HandRecipe();
-        if (otherDone)
-            Active<WorldMissionWobblyIslandUFOEgg>(MissionC).HandRecipe();
-        ActionInteractMissionDialog npc = Add<ActionInteractMissionDialog>("Npc", ("dialogData", Dialog("Hi")),
-            ("requiredMissionsCompleted", new[] { MissionA }), ("requiredMissionsActive", new[] { MissionB }));
-
-        Assert.Equal(offered, npc.IsAvaliableToEnter(player));
-    }
-
-    [Fact]
-    public void IslandIntroStillLetsTheCharacterInWhenItsCutsceneIsTakenAway()
-    {
-        Host();
-        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionWobblyIslandIntro>(MissionA, null, ("cutsceneReference", CutscenePages(2))));
-        Engine.Step(60);
-
-        UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectOfType<UIMissionCutscenePages>().gameObject);
-        Engine.Step(2);
-
-        Assert.True(manager.IsMissionCompleted(new Guid(MissionA)));
-        Assert.True(player.IsAllowedPlayerCharacter());
-        Assert.Empty(exceptions);
-    }
-
-    [Theory]
-    [InlineData(0, "Find my wheels")]
-    [InlineData(1, "Bring me jellies")]
-    [InlineData(2, "Find the steering wheel")]
-    [InlineData(3, "Thank you")]
-    public void JellyManTalksAboutTheFirstStepOfHisBasementStillToDo(int stage, string expected)
-    {
-        Host();
-        MissionJellyManBasementData data = stage == 2 ? JellyCarBuilt() : new MissionJellyManBasementData { bUnlockedBasement = true, bBasementIntro = true };
-        if (stage == 1)
-        {
-            data.bPlacedAllWheels = data.bEngineRoomIntro = data.bHasPlacedEngine = true;
-            data.jellysDeliveredCount = 4;
-        }
-        Saved(MissionA, data);
-        if (stage == 3)
-            SaveGameManager.Instance.GetSaveMissionData().Complete(new Guid(MissionA));
-        Missions(MissionPrefab<WorldMissionWobblyIslandJellyManBasement>(MissionA, null));
-        JellyManBasementJellyManMissionDialogActionInteract jellyMan = Add<JellyManBasementJellyManMissionDialogActionInteract>("JellyMan", ("missionGUIDStr", MissionA),
-            ("findingWheelsDialog", Dialog("Find my wheels")), ("engineTestDialog", Dialog("Test the engine")), ("collectingJellyDialog", Dialog("Bring me jellies")),
-            ("jelliesIntoConveyorDialog", Dialog("Into the conveyor")), ("preBuiltJellyCarDialog", Dialog("Build the car")),
-            ("steeringWheelFindingDialog", Dialog("Find the steering wheel")), ("completedDialog", Dialog("Thank you")));
-        Assert.True(jellyMan.IsAvaliableToEnter(player));
-
-        jellyMan.RequestEnter(player);
-        Engine.Step(70);
-
-        Assert.Equal(expected, ShownLine);
-        Assert.Empty(exceptions);
-    }
-
-    [Fact]
-    public void CommonMissionCutscenePlaysWhenItsVariableIsReachedAndMovesTheStoryOn()
-    {
-        const string Step = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f05";
-        Host();
-        Character(new Vector3(0f, 0f, 2f));
-        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionCommon>(MissionA, null,
-            ("variables", new[] { new WorldMissionCommonVariable { name = "step", guid = Step } }),
-            ("missionRequirements", new[] { new WorldMissionCommonRequirements { subRequirements = new[] {
-                new WorldMissionCommonRequirementData { variableGUIDStr = Step, compareValue = 3, compare = CommonMissionCompareRequirement.GreaterThanEqualTo } } } })));
-        MissionCommonVar StepVar()
-        {
-            MissionCommonVar variable = new MissionCommonVar();
-            Set(variable, "missionGUID", MissionA);
-            Set(variable, "variableGUIDStr", Step);
-            return variable;
-        }
-        MissionCommonComponentRequirement atStepOne = Add<MissionCommonComponentRequirement>("AtStepOne", ("requirements",
-            new[] { new MissionCommonComponentRequirementData { variable = StepVar(), compare = CommonMissionCompareRequirement.Equal, compareValue = 1 } }));
-        MissionCommonVarSetter toStepTwo = new MissionCommonVarSetter();
-        Set(toStepTwo, "variable", StepVar());
-        Set(toStepTwo, "setterType", MissionCommonVarSetter.MissionCommonVarSetterType.Set);
-        Set(toStepTwo, "setValue", 2);
-        Networked<MissionCommonComponentCutscene>("StepOneCutscene", ("cutsceneRadius", Add<PlayerControllersRadius>("CutsceneRadius")),
-            ("triggerEvent", Volume<WobblyPlayerCharacterTrigger>("Porch", new Vector3(0f, 0f, 30f))), ("startDialogVar", new MissionCommonVarSetter()),
-            ("requirements", new[] { atStepOne }), ("missionDialog", Dialog("Step one is done")), ("lines", new MissionCommonComponentMissionDialogLineData[0]),
-            ("completedDialogVar", toStepTwo));
-        Engine.Step(2);
-        Assert.Null(ShownLine);
-
-        StepVar().SetVariable(1);
-        Engine.Step(2);
-        Assert.Equal("Step one is done", ShownLine);
-        Assert.True(manager.IsPlayingCutscene(player));
-        Continue();
-        Engine.Step(10);
-
-        Assert.Equal(2, StepVar().GetVariable());
-        Assert.Null(ShownLine);
-        Assert.False(manager.IsPlayingCutscene(player));
-        Assert.True(manager.GetMission(new Guid(MissionA)).HasMissionStarted());
-        Assert.Empty(exceptions);
-    }
-
     [Theory]
     [InlineData(0, "Do the tutorial first")]
     [InlineData(1, "Nice work on the tutorial")]
@@ -974,85 +1091,6 @@ public class StoryTests : GameTest
         Engine.Step(60);
 
         Assert.Equal(new[] { "Put me down!", "Thank you" }, said);
-        Assert.Empty(exceptions);
-    }
-
-    [Fact]
-    public void JelliesDroppedDownTheHouseChuteCountToFiveAndTheLastBringsJellyMansThanks()
-    {
-        Host();
-        Character(new Vector3(0f, 0f, 3f));
-        Saved(MissionA, new MissionJellyManBasementData { bUnlockedBasement = true, bBasementIntro = true, bPlacedAllWheels = true, bEngineRoomIntro = true,
-            bHasPlacedEngine = true, jellysDeliveredCount = 3 });
-        Missions(MissionPrefab<WorldMissionWobblyIslandJellyManBasement>(MissionA, null));
-        WorldMissionWobblyIslandJellyManBasement mission = Active<WorldMissionWobblyIslandJellyManBasement>(MissionA);
-        DynamicObject jellyPrefab = NetPrefab("Jelly");
-        ColliderTriggerEvent chute = Trigger("HouseChute", new Vector3(3f, 0f, 0f));
-        GameObject marker = new GameObject("ChuteMarker");
-        marker.SetActive(false);
-        Networked<JellyManBasementMissionJellyDeposit>("JellyDeposit", ("triggerEvent", chute), ("jellyPrefab", jellyPrefab),
-            ("controllersRadius", Add<PlayerControllersRadius>("Radius")), ("jellyBasementGUIDStr", MissionA), ("lastJellyDialog", Dialog("That's all five!")),
-            ("depositRendererGameObject", marker));
-        Engine.Step(2);
-        Assert.True(marker.activeSelf);
-
-        DynamicObject fourth = Spawn<DynamicObject>(jellyPrefab, new Vector3(3f, 0f, 0f));
-        Engine.BeginContact(fourth.GetComponent<Collider>(), chute.GetComponent<Collider>());
-        Engine.BeginContact(fourth.GetComponent<Collider>(), chute.GetComponent<Collider>());
-        Engine.Step(2);
-        Assert.False(fourth.gameObject.activeSelf);
-        Assert.False(mission.HasDeliveredJellys());
-        Assert.Null(ShownLine);
-        DynamicObject fifth = Spawn<DynamicObject>(jellyPrefab, new Vector3(3f, 0f, 0f));
-        Engine.BeginContact(fifth.GetComponent<Collider>(), chute.GetComponent<Collider>());
-        Engine.Step(2);
-
-        Assert.True(mission.HasDeliveredJellys());
-        Assert.False(marker.activeSelf);
-        Assert.Equal("That's all five!", ShownLine);
-        Assert.False(fifth.gameObject.activeSelf);
-        Assert.Empty(exceptions);
-    }
-
-    [Fact]
-    public void LastScrollFoundInItsChestAndHandedInAtTheTableCompletesTheScrollHunt()
-    {
-        Host();
-        Character(new Vector3(0f, 0f, 1f));
-        const AncientTrialsScrollChestType threeScrolls = AncientTrialsScrollChestType.PondCave | AncientTrialsScrollChestType.CoinCave | AncientTrialsScrollChestType.ZiplineCave;
-        Saved(MissionA, new WorldMissionWobblyIslandAncientTrialsData { bIntro = true, foundScrolls = threeScrolls, deliveredScrolls = threeScrolls });
-        Missions(MissionPrefab<WorldMissionWobblyIslandAncientTrials>(MissionA, null));
-        WorldMissionWobblyIslandAncientTrials mission = Active<WorldMissionWobblyIslandAncientTrials>(MissionA);
-        AncientTrialScrollChest chest = Add<AncientTrialScrollChest>("FallingRocksChest", ("scrollChestType", AncientTrialsScrollChestType.FallingRocksCave),
-            ("ancientMissionGUIDStr", MissionA), ("unlockedDialog", Dialog("A scroll!")), ("notDeliveredDialog", Dialog("Take it to the table")));
-        WobblyPlayerCharacterTrigger table = Volume<WobblyPlayerCharacterTrigger>("ScrollTable", new Vector3(0f, 0f, 30f));
-        Networked<AncientTrialMissionScrollDeliver>("ScrollDeliver", ("deliverTrigger", table), ("controllersRadius", Add<PlayerControllersRadius>("Radius")),
-            ("foundScrollDialog", new[] { Dialog("One more for the table") }), ("foundMultipleScrollsDialog", Dialog("So many")),
-            ("lastScrollHandedDialog", Dialog("That was the last one")));
-        Engine.Step(2);
-
-        Talk(chest, 1);
-        Engine.Step(10);
-        Assert.True(mission.IsScrollFound(AncientTrialsScrollChestType.FallingRocksCave));
-        Assert.Equal(4, mission.GetScrollsCollectedCount());
-        Talk(chest, 0);
-        Assert.Equal("Take it to the table", ShownLine);
-        Continue();
-
-        player.SetPosition(new Vector3(0f, 0f, 31f));
-        Engine.Step(2);
-        Enter(table);
-        Engine.Step(2);
-        Assert.True(mission.HasDeliveredAllScrolls());
-        Assert.Equal("One more for the table", ShownLine);
-        Continue();
-        Engine.Step(20);
-        Assert.Equal("That was the last one", ShownLine);
-        Continue();
-        Engine.Step(10);
-
-        Assert.True(mission.HasPlayedAllScrollsDelivered());
-        Assert.False(WorldMissionManager.Instance.IsPlayingCutscene(player));
         Assert.Empty(exceptions);
     }
 
