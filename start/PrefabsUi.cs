@@ -21,6 +21,8 @@ public static partial class Prefabs
         Engine.AddResource("Prefabs/UI/Controls-Canvas", ControlsCanvas());
         Engine.AddResource("Prefabs/UI/MultiplayerMenu-Canvas", MultiplayerMenuCanvas());
         Engine.AddResource("Prefabs/UI/Notification-Canvas", NotificationCanvas());
+        // The story's cutscenes (page books loaded from Addressables) are shown under this canvas.
+        Engine.AddResource("Prefabs/UI/Mission-Canvas", Canvas<UIMissionCanvas>("Mission-Canvas").gameObject);
         Engine.AddResource("Game/Prefabs/UI/Player-Based-UI.prefab", PlayerBasedUI());
     }
 
@@ -249,14 +251,14 @@ public static partial class Prefabs
         UIPlayerBasedGamemodeCanvas gamemode = ChildCanvas<UIPlayerBasedGamemodeCanvas>(root, "Gamemode-Canvas");
         gamemode.Set("uIFreemode", ChildCanvas<UIPlayerBasedFreemodeCanvas>(gamemode.transform, "Freemode-Canvas"));
         UIPlayerBasedGameplayCanvas gameplay = ChildCanvas<UIPlayerBasedGameplayCanvas>(root, "Gameplay-Canvas");
-        gameplay.Set("gameCanvas", GameCanvas(gameplay.transform));
+        gameplay.Set("gameCanvas", GameCanvas(gameplay.transform)).Set("telephoneCanvas", TelephoneCanvas(gameplay.transform));
         go.AddComponent<PlayerBasedUI>()
             .Set("gameplayCanvas", gameplay)
             .Set("jobCanvas", JobCanvas(root))
             .Set("gamemodeCanvas", gamemode)
             .Set("developerCanvas", ChildCanvas<UIPlayerBasedDeveloperCanvas>(root, "Developer-Canvas"))
             .Set("promptCanvas", ChildCanvas<UIPlayerBasedPromptCanvas>(root, "Prompt-Canvas"))
-            .Set("missionCanvas", ChildCanvas<UIPlayerBasedMissionCanvas>(root, "Mission-Canvas"))
+            .Set("missionCanvas", MissionCanvas(root))
             .Set("arcadeMachineCanvas", ChildCanvas<UIPlayerBasedArcadeMachineCanvas>(root, "ArcadeMachine-Canvas"))
             .Set("effectsCanvas", ChildCanvas<UIPlayerBasedEffectsCanvas>(root, "Effects-Canvas"))
             .Set("mapCanvas", MapCanvas(root));
@@ -276,6 +278,32 @@ public static partial class Prefabs
             .Set("descriptionText", Ui.Child<TextMeshProUGUI>(popup, "Description"));
         return canvas.Set("mapImage", map).Set("mapTransform", map.GetComponent<RectTransform>()).Set("iconInfo", info)
             .Set("cursorTransform", Ui.Child(canvas.transform, "Cursor").GetComponent<RectTransform>());
+    }
+
+    /// <summary>The telephone box's vehicle picker: previous, next and order buttons over the turning preview, the
+    /// note shown when nothing is unlocked, and the hang-up button.</summary>
+    static UIPlayerBasedGameplayTelephoneCanvas TelephoneCanvas(Transform parent)
+    {
+        UIPlayerBasedGameplayTelephoneCanvas canvas = ChildCanvas<UIPlayerBasedGameplayTelephoneCanvas>(parent, "Telephone-Canvas");
+        GameObject selection = Ui.Child(canvas.transform, "Selection");
+        UnityEventTools.AddPersistentListener(Ui.Button(selection.transform, "Previous").onClick, canvas.PreviousVehicle);
+        UnityEventTools.AddPersistentListener(Ui.Button(selection.transform, "Next").onClick, canvas.NextVehicle);
+        UnityEventTools.AddPersistentListener(Ui.Button(selection.transform, "Order").onClick, canvas.Apply);
+        Button cancel = Ui.Button(canvas.transform, "Cancel");
+        UnityEventTools.AddPersistentListener(cancel.onClick, canvas.Cancel);
+        return canvas.Set("noVehiclesText", Ui.Child<Text>(canvas.transform, "NoVehicles")).Set("selectionTransform", selection.GetComponent<RectTransform>())
+            .Set("cancelButton", cancel);
+    }
+
+    /// <summary>The mission canvas: the story's dialog box (the line's text, the continue prompt and the speaker's
+    /// picture).</summary>
+    static UIPlayerBasedMissionCanvas MissionCanvas(Transform parent)
+    {
+        UIPlayerBasedMissionCanvas canvas = ChildCanvas<UIPlayerBasedMissionCanvas>(parent, "Mission-Canvas");
+        UIPlayerBasedMissionDialog dialog = Ui.Child<UIPlayerBasedMissionDialog>(canvas.transform, "MissionDialog");
+        dialog.Set("dialogText", Ui.Child<TextMeshProUGUI>(dialog.transform, "Text")).Set("promptText", Ui.Child<TextMeshProUGUI>(dialog.transform, "Prompt"))
+            .Set("wobblySpriteImage", Ui.Child<Image>(dialog.transform, "Speaker"));
+        return canvas.Set("missionDialog", dialog);
     }
 
     /// <summary>The job canvas: the job offer sheet (one plain sheet, the one the game falls back on for every job)
