@@ -16,6 +16,8 @@ public static partial class Prefabs
         Engine.AddResource("Prefabs/UI/Loading-Canvas", LoadingCanvas());
         Engine.AddResource("Prefabs/UI/Prompts-Canvas", PromptsCanvas());
         Engine.AddResource("Prefabs/UI/SaveSystem-Canvas", SaveSystemCanvas());
+        Engine.AddResource("Prefabs/UI/LobbySelect-Canvas", LobbySelectCanvas());
+        Engine.AddResource("Prefabs/UI/MultiplayerMenu-Canvas", MultiplayerMenuCanvas());
         Engine.AddResource("Game/Prefabs/UI/Player-Based-UI.prefab", PlayerBasedUI());
     }
 
@@ -109,6 +111,65 @@ public static partial class Prefabs
             .Set("playerSlots", playerSlots).Set("backButton", Ui.Button(players.transform, "Back"));
 
         canvas.Set("saveSystemLoad", slots).Set("playerSelector", players);
+        return canvas.gameObject;
+    }
+
+    /// <summary>The lobby search: a list the game fills with one button per lobby found (a prefab of its own), the
+    /// spinner shown while the search runs, and the back and refresh buttons.</summary>
+    static GameObject LobbySelectCanvas()
+    {
+        LobbySelectCanvas canvas = Canvas<LobbySelectCanvas>("LobbySelect-Canvas");
+        Transform root = canvas.transform;
+
+        GameObject lobbyButton = UiRoot("LobbyButton");
+        lobbyButton.AddComponent<Image>();
+        lobbyButton.AddComponent<Button>();
+        LobbySelectLobbyButton lobby = lobbyButton.AddComponent<LobbySelectLobbyButton>()
+            .Set("lobbyNameText", Ui.Child<Text>(lobbyButton.transform, "Name"))
+            .Set("lobbyPlayerCountText", Ui.Child<Text>(lobbyButton.transform, "Players"));
+        Engine.AddResource("Start/UI/LobbyButton", lobbyButton);
+
+        Button back = Ui.Button(root, "Back");
+        UnityEventTools.AddPersistentListener(back.onClick, canvas.OnBackButtonClicked);
+        Button refresh = Ui.Button(root, "Refresh");
+        UnityEventTools.AddPersistentListener(refresh.onClick, canvas.RefreshLobbies);
+        canvas.Set("lobbiesLayout", Ui.Child<VerticalLayoutGroup>(root, "Lobbies")).Set("lobbyButtonPrefab", lobby)
+            .Set("backButton", back).Set("refreshButton", refresh).Set("loadingGameObject", Ui.Child(root, "Loading"))
+            .Set("firstSelected", back.gameObject);
+        return canvas.gameObject;
+    }
+
+    /// <summary>The in-game multiplayer menu: a slot per player (an invite button while empty, else the player's
+    /// button and picture), the friends-only checkbox row, the invite and back buttons, and the player menu (name,
+    /// picture, kick and back) that a player's slot opens.</summary>
+    static GameObject MultiplayerMenuCanvas()
+    {
+        UIMultiplayerMenuCanvas canvas = Canvas<UIMultiplayerMenuCanvas>("MultiplayerMenu-Canvas");
+        Transform root = canvas.transform;
+
+        UIMultiplayerMenuPlayerButton[] slots = new UIMultiplayerMenuPlayerButton[4];
+        for (int i = 0; i < slots.Length; i++)
+        {
+            slots[i] = Ui.Child<UIMultiplayerMenuPlayerButton>(root, "Slot " + (i + 1));
+            slots[i].Set("noPlayerButton", Ui.Button(slots[i].transform, "Invite To Slot " + (i + 1)))
+                .Set("playerButton", Ui.Button(slots[i].transform, "Player In Slot " + (i + 1)))
+                .Set("playerRenderImage", Ui.Child<RawImage>(slots[i].transform, "Picture"));
+        }
+
+        GameObject friendsOnly = Ui.Child(root, "FriendsOnly");
+        GameObject box = Ui.Child(friendsOnly.transform, "Friends Only");
+        box.AddComponent<Image>();
+        UIButtonCheckbox checkbox = box.AddComponent<UIButtonCheckbox>();
+
+        UIMultiplayerMenuPlayerMenu playerMenu = Ui.Child<UIMultiplayerMenuPlayerMenu>(root, "PlayerMenu");
+        playerMenu.Set("playerNameText", Ui.Child<TextMeshProUGUI>(playerMenu.transform, "Name"))
+            .Set("kickButton", Ui.Button(playerMenu.transform, "Kick")).Set("backButton", Ui.Button(playerMenu.transform, "Back"))
+            .Set("playerImage", Ui.Child<RawImage>(playerMenu.transform, "Picture"));
+
+        Button back = Ui.Button(root, "Back");
+        canvas.Set("playerButtons", slots).Set("backButton", back).Set("friendsOnlyButton", checkbox)
+            .Set("inviteButton", Ui.Button(root, "Invite")).Set("friendsOnlyTransform", friendsOnly.transform)
+            .Set("playerMenu", playerMenu).Set("firstSelected", back.gameObject);
         return canvas.gameObject;
     }
 

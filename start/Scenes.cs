@@ -52,10 +52,11 @@ public static class Scenes
         Ui.Button(pickObject.transform, "Tutorial", pick.OnTutorialButtonClicked);
         Ui.Button(pickObject.transform, "Online", pick.OnPlayOnlineClicked);
         Ui.Button(pickObject.transform, "Back", pick.OnBackButtonClicked);
-        // The online page (hosting), hidden until the pick page's Online.
+        // The online page (hosting, or searching for another machine's game), hidden until the pick page's Online.
         GameObject onlineObject = Ui.Child(playCanvasObject.transform, "Online", false);
         UIPlayOnline online = onlineObject.AddComponent<UIPlayOnline>();
         Button host = Ui.Button(onlineObject.transform, "Host", online.OnHostButtonClicked);
+        Ui.Button(onlineObject.transform, "Search", online.OnSearchGamesClicked);
         Ui.Button(onlineObject.transform, "Back", online.OnBackButtonClicked);
         online.Set("pickPage", pick).Set("firstSelected", host.gameObject);
         pick.Set("firstSelected", solo.gameObject).Set("onlinePage", online);

@@ -65,7 +65,7 @@ namespace HawkNetworking
         }
     }
 
-    /// <summary>Checks joining players (no player can join here, so the server side is never asked).</summary>
+    /// <summary>Checks joining players: here only the host's own connection joins, and is checked as any other.</summary>
     public interface IHawkAuthenticator
     {
         void ServerIssueChallenge(HawkNetworkManager networkManager, HawkConnection player, Action<HawkConnection, ArraySegment<byte>> issueChallenge);

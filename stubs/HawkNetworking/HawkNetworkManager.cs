@@ -1,8 +1,9 @@
 // Stand-in for HawkNetworking.HawkNetworkManager and its transports SteamP2PNetworkManager and LiteNetworkManager
 // (the maker's networking library is not here). No socket is opened: this process can host (or play offline), in
-// which case it is server and client at once and its own connection is the only one; joining another machine fails
-// as with no reachable host. The manager numbers network objects, runs their start callbacks, dispatches messages
-// to this process's handlers and destroys network objects.
+// which case it is server and client at once and its own connection is the only one (let in through the game's
+// authenticator, as any connection is); joining another machine fails as with no reachable host. The manager numbers
+// network objects, runs their start callbacks, dispatches messages to this process's handlers and destroys network
+// objects.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -225,10 +226,38 @@ namespace HawkNetworking
             serverInformation.maxPlayers = maxPlayers;
             onServerCreated?.Invoke();
             onConnect?.Invoke();
-            onPlayerAccepted?.Invoke(me);
+            Accept(me);
+            if (!bConnected)
+            {
+                return;
+            }
             CollectSceneBehaviours();
             ProcessPending();
         }
+
+        /// <summary>The server lets a connection in once its authenticator (if one is set) has accepted it, its own
+        /// connection included: the challenge, the client's answer and the verdict pass in-process, their bytes copied as
+        /// a network would carry them. A rejected client is handed the reason, and its connection closes.</summary>
+        private void Accept(HawkConnection player)
+        {
+            if (authenticator == null)
+            {
+                onPlayerAccepted?.Invoke(player);
+                return;
+            }
+            authenticator.ServerIssueChallenge(this, player, (challenged, challenge) =>
+                authenticator.ClientHandleChallenge(this, me, Copy(challenge), answer =>
+                    authenticator.ServerVerifyChallengeResponse(this, challenged, Copy(answer),
+                        accepted => onPlayerAccepted?.Invoke(accepted),
+                        (rejected, reason) =>
+                        {
+                            authenticator.ClientHandleReject(this, me, Copy(reason));
+                            Disconnect();
+                        })));
+        }
+
+        private static ArraySegment<byte> Copy(ArraySegment<byte> data) =>
+            data.Array == null ? new ArraySegment<byte>(Array.Empty<byte>()) : new ArraySegment<byte>(data.AsSpan().ToArray());
 
         // ---- server settings (kept; there is no lobby service to publish them to) ----
 
