@@ -413,7 +413,7 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
         Vector2 clipPosition = positionViewport;
 
         // clamp on minimap
-        if (clipPosition.sqrMagnitude > minimapRadiusClamp)
+        if (clipPosition.magnitude > minimapRadiusClamp)
         {
             Vector2 clipDir = clipPosition.normalized;
             var tempZ = positionViewport.z;

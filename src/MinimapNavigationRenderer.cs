@@ -154,10 +154,9 @@ public class MinimapNavigationRenderer : MonoBehaviour
             var normal = Vector3.Cross(Vector3.up, p1 - p0);
             normal.Normalize();
 
-            // The first pair is built at path[1], not path[0], so the first quad is zero-length
-            // and the line starts at the second point.
-            Vector3 w0 = p1 + normal * 4.0f;
-            Vector3 w1 = p1 + normal * -4.0f;
+            // The first pair is built at path[0], so the line starts at the first point.
+            Vector3 w0 = p0 + normal * 4.0f;
+            Vector3 w1 = p0 + normal * -4.0f;
 
             vertices[vertexIdx++] = w1;
             vertices[vertexIdx++] = w0;

@@ -39,6 +39,7 @@ public static partial class Prefabs
         FreemodePlayerController = Network("Start/Prefabs/FreemodePlayerController", PlayerController<FreemodePlayerController>("FreemodePlayerController"))
             .GetComponent<FreemodePlayerController>();
         Network("Game/Prefabs/Player/Characters/PlayerCharacter.prefab", PlayerCharacter());
+        Network("Game/Prefabs/Camera/FreeCamera.prefab", FreeCamera());
         Network("Game/Prefabs/GameState/BaseGameState.prefab", Plain<BaseGameState>("BaseGameState"));
         Network("Game/Prefabs/Manager/NotificationManager.prefab", Plain<NotificationManager>("NotificationManager"));
         Network("Game/Prefabs/Manager/RewardManager.prefab", Plain<RewardManager>("RewardManager"));
@@ -50,6 +51,7 @@ public static partial class Prefabs
         Engine.AddResource("Game/Prefabs/Job/PointingArrow.prefab", Plain<PointingArrow>("PointingArrow"));
         Engine.AddResource("Game/Prefabs/UI/PlayerBasedUI/Gameplay/PlayerCharacterCam.prefab", Plain<UIPlayerBasedGameplayPlayerCharacterCam>("PlayerCharacterCam"));
         Engine.AddResource("Game/Prefabs/Camera/GameplayCamera.prefab", Plain<GameplayCamera>("GameplayCamera"));
+        Engine.AddResource("Game/Prefabs/Camera/MinimapCamera.prefab", MinimapCamera());
 
         Object.DestroyImmediate(workshop);
     }
@@ -98,6 +100,22 @@ public static partial class Prefabs
     {
         GameObject go = Plain<T>(name);
         go.AddComponent<PlayerControllerInteractor>();
+        return go;
+    }
+
+    /// <summary>The spectator camera a player toggles: the networked free camera with the camera focus that flies it.</summary>
+    static GameObject FreeCamera()
+    {
+        GameObject go = Plain<FreeCamera>("FreeCamera");
+        go.AddComponent<CameraFocusFree>();
+        return go;
+    }
+
+    /// <summary>The minimap's camera, looking straight down (it follows its player from above).</summary>
+    static GameObject MinimapCamera()
+    {
+        GameObject go = Plain<MinimapCamera>("MinimapCamera");
+        go.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
         return go;
     }
 

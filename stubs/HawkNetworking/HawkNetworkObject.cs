@@ -115,8 +115,10 @@ namespace HawkNetworking
             bool bEveryone = (receivers & (RPCRecievers.Server | RPCRecievers.Clients | RPCRecievers.Sender | RPCRecievers.Owner | RPCRecievers.RemoteClients)) == 0;
             bool bIncluded = bEveryone || (receivers & (RPCRecievers.Server | RPCRecievers.Clients | RPCRecievers.Sender)) != 0
                 || ((receivers & RPCRecievers.Owner) != 0 && bOwner);
-            bool bExcluded = (receivers & (RPCRecievers.ExceptServer | RPCRecievers.ExceptSender)) != 0
-                || ((receivers & RPCRecievers.ExceptOwner) != 0 && bOwner);
+            // A group named alongside an exclusion adds it back: Others | Me is everyone else and the caller.
+            bool bExcluded = ((receivers & RPCRecievers.ExceptServer) != 0 && (receivers & RPCRecievers.Server) == 0)
+                || ((receivers & RPCRecievers.ExceptSender) != 0 && (receivers & RPCRecievers.Sender) == 0)
+                || ((receivers & RPCRecievers.ExceptOwner) != 0 && bOwner && (receivers & RPCRecievers.Owner) == 0);
             return bIncluded && !bExcluded;
         }
 

@@ -15,7 +15,7 @@ namespace UnityEngine
             "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "",
             "Player", "Ragdoll", "OnlyRagdoll", "World", "Building", "DynamicObject", "Terrain", "Vehicle",
             "Wheel", "Road", "Tunnel", "Audio", "MeshDisplacement", "Visible", "Invisible", "Weather",
-            "WaterCollide", "Minimap", "CameraCollide", "", "", "", "", "",
+            "WaterCollide", "Minimap", "CameraCollide", "Player1", "Player2", "Player3", "Player4", "",
         };
 
         public int value { get => m_Mask; set => m_Mask = value; }

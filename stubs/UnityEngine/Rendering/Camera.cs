@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Camera (the engine is not here): holds its settings and does the real projection maths
 // (perspective, from its transform's position and rotation and its pixel rect on the screen or its target texture);
-// nothing is drawn. Render() raises onPreCull and onPostRender for it, with Camera.current set meanwhile.
+// nothing is drawn. Render() sends OnPreCull, OnPreRender and OnPostRender to the enabled scripts on the camera's object
+// and raises onPreCull and onPostRender for it, with Camera.current set meanwhile; the frame loop renders no camera.
 using System;
 
 namespace UnityEngine
@@ -51,11 +52,24 @@ namespace UnityEngine
             try
             {
                 onPreCull?.Invoke(this);
+                SendToScripts("OnPreCull");
+                SendToScripts("OnPreRender");
+                SendToScripts("OnPostRender");
                 onPostRender?.Invoke(this);
             }
             finally
             {
                 current = previous;
+            }
+        }
+
+        private void SendToScripts(string message)
+        {
+            foreach (MonoBehaviour script in GetComponents<MonoBehaviour>())
+            {
+                System.Reflection.MethodInfo method = StandIn.Messages.FindMethod(script.GetType(), message, null);
+                if (script.isActiveAndEnabled && method != null && method.GetParameters().Length == 0)
+                    StandIn.Messages.Call(method, script, null);
             }
         }
 
