@@ -40,6 +40,7 @@ public class GameplayCameraWater : MonoBehaviour
         if (GameplayCameraManager.Instance)
         {
             GameplayCameraManager.Instance.onCameraAssigned.AddCallback(OnCameraAssigned);
+            GameplayCameraManager.Instance.onCameraUnassigned.AddCallback(OnCameraUnassigned);
         }
     }
 
@@ -47,7 +48,8 @@ public class GameplayCameraWater : MonoBehaviour
     {
         if (GameplayCameraManager.Instance)
         {
-            GameplayCameraManager.Instance.onCameraAssigned.RemoveCallback(OnCameraUnassigned);
+            GameplayCameraManager.Instance.onCameraAssigned.RemoveCallback(OnCameraAssigned);
+            GameplayCameraManager.Instance.onCameraUnassigned.RemoveCallback(OnCameraUnassigned);
         }
     }
 

@@ -5,14 +5,16 @@ using Rewired;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
-using Xunit.Abstractions;
 using Object = UnityEngine.Object;
 
+/// <summary>
+/// Cameras and what they show: the gameplay camera following, zooming and shaking, one per local player in split
+/// screen, handed between focuses (vehicles, the free camera, camera rooms); the map and the minimap with their icons
+/// and waypoint line; per-player visibility, vanishing, occlusion, tunnels and the lights near a rendering camera.
+/// </summary>
 public class CameraTests : GameTest
 {
-    readonly ITestOutputHelper output;
-    public CameraTests(ITestOutputHelper output) { this.output = output; }
-
+    // The host's player with the character the gamemode would spawn for it, and the gameplay camera made for it.
     static PlayerController Player(bool registerPrefabs = true)
     {
         if (registerPrefabs)
@@ -23,6 +25,7 @@ public class CameraTests : GameTest
         return player;
     }
 
+    // Another local player of the host, as LocalPlayerManager adds one who joins on the same machine.
     static PlayerController LocalPlayer(int localId)
     {
         GameObject go = new GameObject("PlayerController " + localId);
@@ -39,6 +42,62 @@ public class CameraTests : GameTest
     static void Near(Vector3 expected, Vector3 actual, float tolerance = 1e-3f) =>
         Assert.True((expected - actual).magnitude < tolerance, $"expected {expected}, was {actual}");
 
+    // The freemode world's player (the start's controller prefab, with its interactor and its UI), spawned by the
+    // world's gamemode once the host is up, in a world holding what world adds.
+    static PlayerController FreemodePlayer(Action world = null)
+    {
+        Prefabs.Register();
+        Object.Destroy(HostPlayer(0).gameObject);
+        Engine.Step(1);
+        world?.Invoke();
+        GameObject spawn = new GameObject("PlayerStartSpawnPoint");
+        Add<FreemodeGamemode>("FreemodeGamemode", ("playerStartSpawnPoint", spawn.AddComponent<PlayerCharacterSpawnPoint>()),
+            ("playerControllerPrefab", Prefabs.FreemodePlayerController));
+        Engine.Step(30);
+        return UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController();
+    }
+
+    static void Press(string action)
+    {
+        ReInput.players.GetPlayer(0).SetButton(action, true);
+        Engine.Step(2);
+        ReInput.players.GetPlayer(0).SetButton(action, false);
+        Engine.Step(2);
+    }
+
+    static BoxCollider Box(string name, string layer, Vector3 position, Vector3 size, bool trigger = false)
+    {
+        GameObject go = new GameObject(name);
+        go.layer = LayerMask.NameToLayer(layer);
+        go.transform.position = position;
+        BoxCollider box = go.AddComponent<BoxCollider>();
+        box.size = size;
+        box.isTrigger = trigger;
+        return box;
+    }
+
+    // The vertices a mesh holds (the stand-in keeps them; nothing draws them). A threaded bake lands a few frames on.
+    static Vector3[] Vertices(Mesh mesh, bool wait = false)
+    {
+        for (int i = 0; wait && i < 400 && Get<Vector3[]>(mesh, "vertexList").Length == 0; i++)
+        {
+            System.Threading.Thread.Sleep(5);
+            Engine.Step(1);
+        }
+        return Get<Vector3[]>(mesh, "vertexList");
+    }
+
+    // The world map: its camera prefab (an orthographic view of half a kilometre) starting high above the middle.
+    static WobblyMap Map()
+    {
+        GameObject mapCameraPrefab = new GameObject("MapCamera");
+        mapCameraPrefab.AddComponent<Camera>().orthographicSize = 500f;
+        Engine.AddResource("MapCamera", mapCameraPrefab);
+        Transform above = new GameObject("MapStart").transform;
+        above.SetPositionAndRotation(new Vector3(0f, 1000f, 0f), Quaternion.Euler(90f, 0f, 0f));
+        return Add<WobblyMap>("WobblyMap", ("mapCameraPrefab", mapCameraPrefab.AddComponent<MapCamera>()), ("cameraStartTransform", above));
+    }
+
     [Fact]
     public void TheCameraStaysBehindTheCharacterAndComesInFrontOfAWallBetweenThem()
     {
@@ -48,10 +107,7 @@ public class CameraTests : GameTest
         Vector3 focus = player.GetPlayerTransform().position + new Vector3(0f, 0.5f, 0f);
         Near(focus - camera.forward * 5f, camera.position);
 
-        GameObject wall = new GameObject("Wall");
-        wall.layer = LayerMask.NameToLayer("World");
-        wall.transform.position = focus + new Vector3(0f, 0f, -2f);
-        wall.AddComponent<BoxCollider>().size = new Vector3(10f, 10f, 1f);
+        Box("Wall", "World", focus + new Vector3(0f, 0f, -2f), new Vector3(10f, 10f, 1f));
         Engine.Step(1);
 
         // Where the view line meets the wall's face, then the near plane's distance off it.
@@ -68,7 +124,6 @@ public class CameraTests : GameTest
 
         input.SetAxis("FovZoom", 1f);
         Engine.Step(120);
-        output.WriteLine($"{camera.GetFOV()} {player.GetPlayerSettings().Fov}");
         Assert.Equal(GameplayCamera.FOV_MIN, camera.GetFOV(), 1);
         Assert.Equal(camera.GetFOV(), player.GetPlayerSettings().Fov);
 
@@ -92,7 +147,6 @@ public class CameraTests : GameTest
         Engine.Step(20);
         Vector3 rest = camera.transform.position;
         camera.GetCamera().Render();
-        output.WriteLine($"{rest} {rendered}");
         Assert.True(Vector3.Distance(rest, rendered) > 0.01f);
         Assert.Equal(rest, camera.transform.position);
 
@@ -135,29 +189,6 @@ public class CameraTests : GameTest
         Assert.Empty(exceptions);
     }
 
-    // The freemode world's player (the start's controller prefab, with its interactor and its UI), spawned by the
-    // world's gamemode once the host is up, in a world holding what world adds.
-    static PlayerController FreemodePlayer(Action world = null)
-    {
-        Prefabs.Register();
-        Object.Destroy(HostPlayer(0).gameObject);
-        Engine.Step(1);
-        world?.Invoke();
-        GameObject spawn = new GameObject("PlayerStartSpawnPoint");
-        Add<FreemodeGamemode>("FreemodeGamemode", ("playerStartSpawnPoint", spawn.AddComponent<PlayerCharacterSpawnPoint>()),
-            ("playerControllerPrefab", Prefabs.FreemodePlayerController));
-        Engine.Step(30);
-        return UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController();
-    }
-
-    static void Press(string action)
-    {
-        ReInput.players.GetPlayer(0).SetButton(action, true);
-        Engine.Step(2);
-        ReInput.players.GetPlayer(0).SetButton(action, false);
-        Engine.Step(2);
-    }
-
     [Fact]
     public void TheFreeCameraFliesWhereThePlayerLooksAndHandsTheCameraBackWhenLeft()
     {
@@ -166,11 +197,7 @@ public class CameraTests : GameTest
         CameraFocus characterFocus = camera.GetCameraFocus();
         Player input = ReInput.players.GetPlayer(0);
 
-        input.SetButton("FreeCameraSelect", true);
-        Engine.Step(2);
-        input.SetButton("FreeCameraSelect", false);
-        Engine.Step(2);
-        output.WriteLine($"{camera.GetCameraFocus()} {player.IsInFreeCam()}");
+        Press("FreeCameraSelect");
         CameraFocusFree free = Assert.IsType<CameraFocusFree>(camera.GetCameraFocus());
         Vector3 start = camera.transform.position;
         input.SetAxis("FreeCameraForward", 1f);
@@ -181,11 +208,9 @@ public class CameraTests : GameTest
         Near(start + camera.transform.forward * (5f * 50f / 60f), camera.transform.position);
         Near(camera.transform.position, free.transform.position);
 
-        input.SetButton("FreeCameraSelect", true);
-        Engine.Step(2);
+        Press("FreeCameraSelect");
         Assert.Same(characterFocus, camera.GetCameraFocus());
         Assert.False(free);
-        foreach (var e in exceptions) output.WriteLine(e);
         Assert.Empty(exceptions);
     }
 
@@ -201,14 +226,12 @@ public class CameraTests : GameTest
         first.SetOwnerCameraFocus(focus);
         second.SetOwnerCameraFocus(focus);
         CameraFocus secondFocus = second.GetGameplayCamera().GetCameraFocus();
-        output.WriteLine($"{first.GetGameplayCamera().GetCameraFocus()} {secondFocus}");
         Assert.Same(focus, first.GetGameplayCamera().GetCameraFocus());
         Assert.NotSame(focus, secondFocus);
         Assert.Same(focus.gameObject, secondFocus.gameObject);
 
         ReInput.players.GetPlayer(1).SetAxis("LookDeltaX", 1f);
         Engine.Step(10);
-        output.WriteLine($"{first.GetGameplayCamera().transform.eulerAngles} {second.GetGameplayCamera().transform.eulerAngles}");
         Assert.Equal(0f, first.GetGameplayCamera().transform.eulerAngles.y, 3);
         Assert.True(second.GetGameplayCamera().transform.eulerAngles.y > 10f);
 
@@ -216,19 +239,7 @@ public class CameraTests : GameTest
         Engine.Step(1);
         Assert.False(secondFocus);
         Assert.Same(focus, first.GetGameplayCamera().GetCameraFocus());
-        foreach (var e in exceptions) output.WriteLine(e);
         Assert.Empty(exceptions);
-    }
-
-    static BoxCollider Box(string name, string layer, Vector3 position, Vector3 size, bool trigger = false)
-    {
-        GameObject go = new GameObject(name);
-        go.layer = LayerMask.NameToLayer(layer);
-        go.transform.position = position;
-        BoxCollider box = go.AddComponent<BoxCollider>();
-        box.size = size;
-        box.isTrigger = trigger;
-        return box;
     }
 
     [Fact]
@@ -279,7 +290,6 @@ public class CameraTests : GameTest
         Assert.True(box);
         Engine.Step(20);
         Assert.False(box);
-        foreach (var e in exceptions) output.WriteLine(e);
         Assert.Empty(exceptions);
     }
 
@@ -309,7 +319,6 @@ public class CameraTests : GameTest
         Assert.True(nearLit);
         Assert.False(farLit);
         Assert.False(near.enabled);
-        foreach (var e in exceptions) output.WriteLine(e);
         Assert.Empty(exceptions);
     }
 
@@ -351,20 +360,13 @@ public class CameraTests : GameTest
         Engine.Step(10);
 
         Assert.Equal(expected, occlusion.GetOcclusionType());
-        foreach (var e in exceptions) output.WriteLine(e);
         Assert.Empty(exceptions);
     }
 
     [Fact]
     public void TheMapShowsTheWorldFromAboveOverThePlayerZoomsOutToItsLimitAndClosesBackToTheGame()
     {
-        GameObject mapCameraPrefab = new GameObject("MapCamera");
-        mapCameraPrefab.AddComponent<Camera>().orthographicSize = 500f;
-        Engine.AddResource("MapCamera", mapCameraPrefab);
-        Transform above = new GameObject("MapStart").transform;
-        above.SetPositionAndRotation(new Vector3(0f, 1000f, 0f), Quaternion.Euler(90f, 0f, 0f));
-        Add<WobblyMap>("WobblyMap", ("mapCameraPrefab", mapCameraPrefab.AddComponent<MapCamera>()), ("cameraStartTransform", above));
-        PlayerController player = FreemodePlayer();
+        PlayerController player = FreemodePlayer(() => Map());
         GameplayCamera gameplayCamera = player.GetGameplayCamera();
         UIPlayerBasedMapCanvas canvas = player.GetPlayerBasedUI().GetMapCanvas();
         Set(canvas, "cursorTransform", new GameObject("Cursor", typeof(RectTransform)).transform);
@@ -385,19 +387,7 @@ public class CameraTests : GameTest
         Press("Map");
         Assert.False(map);
         Assert.True(gameplayCamera.GetCamera().enabled);
-        foreach (var e in exceptions) output.WriteLine(e);
         Assert.Empty(exceptions);
-    }
-
-    // The vertices a mesh holds (the stand-in keeps them; nothing draws them). A threaded bake lands a few frames on.
-    static Vector3[] Vertices(Mesh mesh, bool wait = false)
-    {
-        for (int i = 0; wait && i < 400 && Get<Vector3[]>(mesh, "vertexList").Length == 0; i++)
-        {
-            System.Threading.Thread.Sleep(5);
-            Engine.Step(1);
-        }
-        return Get<Vector3[]>(mesh, "vertexList");
     }
 
     [Fact]
@@ -418,7 +408,6 @@ public class CameraTests : GameTest
         ReInput.players.GetPlayer(0).SetAxis("LookDeltaX", 0f);
         Engine.Step(120);
         float yaw = player.GetGameplayCamera().transform.eulerAngles.y;
-        output.WriteLine($"{yaw} {minimap.transform.eulerAngles}");
         Assert.True(yaw > 10f);
         Assert.Equal(yaw, minimap.transform.eulerAngles.y, 1);
 
@@ -434,20 +423,8 @@ public class CameraTests : GameTest
         Vector3[] quad = Vertices(icons.GetComponent<MeshFilter>().sharedMesh, true);
         Assert.Equal(4, quad.Length);
         Vector3 shown = viewProjection.MultiplyPoint((quad[0] + quad[1] + quad[2] + quad[3]) / 4f);
-        output.WriteLine($"{waypoint} {shown}");
         Assert.Equal(0.81f, new Vector2(shown.x, shown.y).magnitude, 2);
-        foreach (var e in exceptions) output.WriteLine(e);
         Assert.Empty(exceptions);
-    }
-
-    static WobblyMap Map()
-    {
-        GameObject mapCameraPrefab = new GameObject("MapCamera");
-        mapCameraPrefab.AddComponent<Camera>().orthographicSize = 500f;
-        Engine.AddResource("MapCamera", mapCameraPrefab);
-        Transform above = new GameObject("MapStart").transform;
-        above.SetPositionAndRotation(new Vector3(0f, 1000f, 0f), Quaternion.Euler(90f, 0f, 0f));
-        return Add<WobblyMap>("WobblyMap", ("mapCameraPrefab", mapCameraPrefab.AddComponent<MapCamera>()), ("cameraStartTransform", above));
     }
 
     [Fact]
@@ -546,6 +523,65 @@ public class CameraTests : GameTest
         Assert.Equal((true, (byte)3), (cameraTunnel.IsInTunnel(), cameraTunnel.GetCurrentTunnelID()));
         Get<FMOD.Studio.EventInstance>(cameraTunnel, "tunnelSoundEvent").getPlaybackState(out FMOD.Studio.PLAYBACK_STATE state);
         Assert.Equal(FMOD.Studio.PLAYBACK_STATE.PLAYING, state);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void TheFirstCameraRoomEnteredTakesTheCameraUntilLeftThenTheNextOneStillEntered()
+    {
+        PlayerController player = Player();
+        Transform camera = player.GetGameplayCamera().transform;
+        Collider hips = player.GetPlayerTransform().GetComponent<Collider>();
+        CameraRoomLookAt Room(string name, Vector3 stand)
+        {
+            BoxCollider trigger = Box(name, "Default", Vector3.zero, new Vector3(20f, 20f, 20f), true);
+            trigger.transform.position = stand;
+            return trigger.gameObject.AddComponent<CameraRoomLookAt>();
+        }
+        CameraRoomLookAt hall = Room("Hall", new Vector3(6f, 3f, 0f)), garage = Room("Garage", new Vector3(-6f, 3f, 0f));
+
+        Engine.BeginContact(hall.GetComponent<Collider>(), hips);
+        Engine.BeginContact(garage.GetComponent<Collider>(), hips);
+        Engine.Step(1);
+        Assert.Equal(hall.transform.position, camera.position);
+        Near((player.GetPlayerTransform().position - hall.transform.position).normalized, camera.forward);
+
+        Engine.EndContact(hall.GetComponent<Collider>(), hips);
+        Engine.Step(1);
+        Assert.Equal(garage.transform.position, camera.position);
+        Engine.EndContact(garage.GetComponent<Collider>(), hips);
+        Engine.Step(1);
+        Near(player.GetPlayerTransform().position + new Vector3(0f, 0.5f, 0f) - camera.forward * 5f, camera.position);
+        Assert.Empty(exceptions);
+    }
+
+    [Theory]
+    [InlineData(12f, 10f)]
+    [InlineData(20f, 0f)]
+    public void AFreeCameraKeptNearThePlayerIsPulledBackToItsReachOrOntoThePlayerWhenFarOut(float away, float kept)
+    {
+        PlayerController player = Player();
+        player.SetOwnerCameraFocus(Add<CameraFocusFree>("Booth camera", ("bLockDistanceEnabled", true), ("lockDistance", 10f)));
+        Transform camera = player.GetGameplayCamera().transform;
+        Vector3 target = player.GetPlayerTransform().position;
+
+        camera.position = target + new Vector3(0f, 0f, -away);
+        Engine.Step(1);
+        Near(target + new Vector3(0f, 0f, -kept), camera.position);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void WhenTheSplitScreenPartnerLeavesTheRemainingCameraGoesBackToTheSinglePlayerUnderwaterSound()
+    {
+        PlayerController first = Player();
+        GameplayCameraWater water = first.GetGameplayCamera().GetComponent<GameplayCameraWater>();
+        PlayerController second = LocalPlayer(1);
+        Assert.Equal("event:/Ambience/Amb_2D_Underwater_Splitscreen", Get<string>(water, "underwaterSound"));
+
+        Object.Destroy(second.gameObject);
+        Engine.Step(1);
+        Assert.Equal("event:/Ambience/Amb_2D_Underwater", Get<string>(water, "underwaterSound"));
         Assert.Empty(exceptions);
     }
 }
