@@ -5,7 +5,8 @@
 // (MoneyBag, MountainBaseLiquidMachine: server, clients and sender) pushes a server value to everyone, whose
 // handler skips the server. One process is server, host, sender, a client and (usually) the owner at once, so a
 // target reaches the local handler when it includes any of those and does not exclude them (a group named beside its
-// exclusion counts: Others | Me is everyone else and the caller); remote peers do not exist. AllBufferedCache reaches only the other peers (see its entry).
+// exclusion counts: Others | Me is everyone else and the caller); remote peers do not exist. AllBufferedCache reaches
+// only the other peers (see its entry).
 using System;
 
 namespace HawkNetworking
