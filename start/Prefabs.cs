@@ -39,6 +39,7 @@ public static partial class Prefabs
         FreemodePlayerController = Network("Start/Prefabs/FreemodePlayerController", PlayerController<FreemodePlayerController>("FreemodePlayerController"))
             .GetComponent<FreemodePlayerController>();
         Network("Game/Prefabs/Player/Characters/PlayerCharacter.prefab", PlayerCharacter());
+        Network("Game/Prefabs/Camera/FreeCamera.prefab", FreeCamera());
         Network("Game/Prefabs/GameState/BaseGameState.prefab", Plain<BaseGameState>("BaseGameState"));
         Network("Game/Prefabs/Manager/NotificationManager.prefab", Plain<NotificationManager>("NotificationManager"));
         Network("Game/Prefabs/Manager/RewardManager.prefab", Plain<RewardManager>("RewardManager"));
@@ -50,7 +51,7 @@ public static partial class Prefabs
         Engine.AddResource("Game/Prefabs/Job/PointingArrow.prefab", Plain<PointingArrow>("PointingArrow"));
         Engine.AddResource("Game/Prefabs/UI/PlayerBasedUI/Gameplay/PlayerCharacterCam.prefab", Plain<UIPlayerBasedGameplayPlayerCharacterCam>("PlayerCharacterCam"));
         Engine.AddResource("Game/Prefabs/Camera/GameplayCamera.prefab", GameplayCamera());
-        Engine.AddResource("Game/Prefabs/Camera/MinimapCamera.prefab", Plain<MinimapCamera>("MinimapCamera"));
+        Engine.AddResource("Game/Prefabs/Camera/MinimapCamera.prefab", MinimapCamera());
         MapCamera = Plain<MapCamera>("MapCamera").GetComponent<MapCamera>();
         MapCamera.GetComponent<Camera>().orthographicSize = 500f;
         Engine.AddResource("Start/Prefabs/MapCamera", MapCamera.gameObject);
@@ -119,6 +120,22 @@ public static partial class Prefabs
 
     /// <summary>The world map's camera (top-down), made for each player who opens the map.</summary>
     public static MapCamera MapCamera { get; private set; }
+
+    /// <summary>The spectator camera a player toggles: the networked free camera with the camera focus that flies it.</summary>
+    static GameObject FreeCamera()
+    {
+        GameObject go = Plain<FreeCamera>("FreeCamera");
+        go.AddComponent<CameraFocusFree>();
+        return go;
+    }
+
+    /// <summary>The minimap's camera, looking straight down (it follows its player from above).</summary>
+    static GameObject MinimapCamera()
+    {
+        GameObject go = Plain<MinimapCamera>("MinimapCamera");
+        go.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
+        return go;
+    }
 
     /// <summary>The player controller the freemode world's gamemode spawns for each player.</summary>
     public static FreemodePlayerController FreemodePlayerController { get; private set; }
