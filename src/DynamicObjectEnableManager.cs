@@ -42,15 +42,16 @@ public class DynamicObjectEnableManager : UnitySingleton<DynamicObjectEnableMana
         int numPlayers = playerControllers.Count;
         if (numPlayers == 0) return;
 
+        // The modulo keeps the index in range when the player count drops between steps, and
+        // wraps it back to 0 after the last player.
+        playerIndex %= numPlayers;
+
         // Index 0 means the previous sweep has ended, so anything no player saw during it gets
         // idled.
         if(playerIndex == 0)
         {
             DisableUnusedThisCycle();
         }
-
-        // The modulo keeps the index in range when the player count drops between steps.
-        playerIndex %= numPlayers;
         Transform playerTransform = playerControllers[playerIndex].GetPlayerTransform();
 
         if (playerTransform)

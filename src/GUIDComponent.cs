@@ -128,6 +128,14 @@ public class GUIDComponent : MonoBehaviour
         // Fires before the value changes, so listeners can still read the old GUID.
         onPreGUIDChanged?.Invoke(this);
 
+        // Only re-register once Ready has done the first Assign. Before that, Ready will register
+        // with the new GUID. The old entry is taken out while the old GUID is still held.
+        bool bReassign = bReady && GUIDComponentManager.Instance;
+        if (bReassign)
+        {
+            GUIDComponentManager.GetRawInstance().Unassign(this);
+        }
+
         // On an invalid string the error is logged and guidString keeps its old text.
         if (Guid.TryParse(guidString, out guid))
         {
@@ -140,15 +148,9 @@ public class GUIDComponent : MonoBehaviour
         }
 
         // Reinsert us so that we're in the correct dictionary
-        if (bReady)
+        if (bReassign)
         {
-            // Only re-register once Ready has done the first Assign. Before that, Ready will
-            // register with the new GUID.
-            if (GUIDComponentManager.Instance)
-            {
-                GUIDComponentManager.GetRawInstance().Unassign(this);
-                GUIDComponentManager.GetRawInstance().Assign(this);
-            }
+            GUIDComponentManager.GetRawInstance().Assign(this);
         }
 
         onPostGUIDChanged?.Invoke(this);

@@ -122,8 +122,8 @@ public class GUIDComponentManager : UnitySingleton<GUIDComponentManager>
     }
 
     /// <summary>
-    /// The GUID is read once, at assignment. If it changes later, Unassign looks under the new key
-    /// and the old entry stays behind.
+    /// The GUID is read at assignment. GUIDComponent.SetGUID unassigns under the old GUID before
+    /// changing it, then assigns again.
     /// </summary>
     public void Assign(GUIDComponent guidComponent)
     {

@@ -672,11 +672,11 @@ public class WorldManager : UnitySingleton<WorldManager>
         Vector2Int minChunk = WorldToChunkSpace(min);
         Vector2Int maxChunk = WorldToChunkSpace(max);
 
-        // The upper bound is exclusive. In the example this loads x from 0 to 3 and y from -2 to
-        // 1, a 4x4 block of 16 chunks. Out-of-range chunks are dropped by GetChunkSceneName.
-        for (int x = minChunk.x; x < maxChunk.x; x++)
+        // Both bounds are inclusive. In the example this loads x from 0 to 4 and y from -2 to 2, a
+        // 5x5 block of 25 chunks. Out-of-range chunks are dropped by GetChunkSceneName.
+        for (int x = minChunk.x; x <= maxChunk.x; x++)
         {
-            for (int y = minChunk.y; y < maxChunk.y; y++)
+            for (int y = minChunk.y; y <= maxChunk.y; y++)
             {
                 Vector2Int chunk = new Vector2Int(x, y);
                 LoadChunk(chunk);

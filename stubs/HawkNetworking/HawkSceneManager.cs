@@ -124,9 +124,15 @@ public static class HawkSceneManager
         operation.completed += _ => onSceneUnloaded?.Invoke(sceneData, scenePath);
     }
 
+    /// <summary>When the network manager goes (the end of the world, or a test's reset): no scene and no listeners left,
+    /// as in a new process.</summary>
     internal static void ResetState()
     {
         activeSceneData = null;
         loadsInProgress = 0;
+        onPreLoadActiveScene = null;
+        onSceneLoaded = null;
+        onSceneUnloaded = null;
+        onFinishedAllSceneLoadingAsync = null;
     }
 }

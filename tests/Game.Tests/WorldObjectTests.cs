@@ -1,0 +1,398 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HawkNetworking;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+using Xunit;
+using Xunit.Abstractions;
+using Object = UnityEngine.Object;
+
+public class WorldObjectTests : GameTest
+{
+    readonly ITestOutputHelper output;
+    public WorldObjectTests(ITestOutputHelper output) { this.output = output; }
+
+    /// <summary>
+    /// The freemode world as a networked scene (the chunk scenes are added to it), the host with its character standing
+    /// at the position.
+    /// </summary>
+    static PlayerController World(Vector3 position)
+    {
+        HawkSceneManager.LoadSceneAsync(new LoadUnloadSceneData("WobblyIsland"));
+        Engine.Step(1);
+        Prefabs.Register();
+        PlayerController player = HostPlayer(0);
+        player.ServerSpawnPlayerCharacter(x => { });
+        Engine.Step(2);
+        player.SetPosition(position);
+        return player;
+    }
+
+    /// <summary>
+    /// The host playing in the freemode world on a floor: the world's gamemode spawns the start's player controller,
+    /// whose input moves the character (the menu's controller made by the host's set-up is gone).
+    /// </summary>
+    static PlayerController Freemode()
+    {
+        Prefabs.Register();
+        PlayerController host = HostPlayer(0);
+        Engine.Step(60);
+        Object.Destroy(host.gameObject);
+        Engine.Step(1);
+        BoxCollider floor = new GameObject("Floor").AddComponent<BoxCollider>();
+        floor.transform.position = new Vector3(0f, -0.5f, 0f);
+        floor.size = new Vector3(100f, 1f, 100f);
+        PlayerCharacterSpawnPoint spawnPoint = new GameObject("PlayerStartSpawnPoint").AddComponent<PlayerCharacterSpawnPoint>();
+        Add<FreemodeGamemode>("FreemodeGamemode", ("playerStartSpawnPoint", spawnPoint), ("playerControllerPrefab", Prefabs.FreemodePlayerController));
+        Engine.Step(30);
+        return UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController();
+    }
+
+    static WorldManager Streaming(params (string field, object value)[] fields) =>
+        Add<WorldManager>("WorldManager", fields.Prepend(("worldSizeExtent", 10u)).ToArray());
+
+    static bool Loaded(string scene) => SceneManager.GetSceneByName(scene).isLoaded;
+
+    static Collider Body(PlayerController player) => player.GetPlayerCharacter().GetComponentInChildren<PlayerBody>().GetComponent<Collider>();
+
+    static T Trigger<T>(string name) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        go.AddComponent<StaticObject>();
+        go.AddComponent<BoxCollider>().isTrigger = true;
+        T component = go.AddComponent<T>();
+        go.SetActive(true);
+        return component;
+    }
+
+    [Fact]
+    public void ChunkScenesLoadAroundThePlayerWithTheExtraScenesAndUnloadWithTheirObjectsOnceThePlayerIsFarAway()
+    {
+        Engine.AddScene("Master_2,0", () => new GameObject("Lamp").AddComponent<StaticObject>());
+        PlayerController player = World(new Vector3(250f, 0f, 50f));
+        WorldManager world = Streaming(("extraScenes", new[] { "Trees" }));
+        List<Vector2Int> loaded = new List<Vector2Int>(), unloaded = new List<Vector2Int>();
+        world.onSceneChunkLoaded += loaded.Add;
+        world.onSceneChunkUnloaded += unloaded.Add;
+        Engine.Step(15); // the world looks around the players five times a second
+
+        Assert.True(Loaded("Master_2,0"));
+        Assert.Contains(new Vector2Int(2, 0), loaded);
+        Assert.True(Loaded("Trees"));
+        Assert.True(world.HasLoadedExtraScenes());
+        StaticObject lamp = GameObject.Find("Lamp").GetComponent<StaticObject>();
+        Assert.NotNull(lamp.networkObject);
+
+        player.SetPosition(new Vector3(-750f, 0f, -750f));
+        Engine.Step(15);
+
+        Assert.False(Loaded("Master_2,0"));
+        Assert.Contains(new Vector2Int(2, 0), unloaded);
+        Assert.False(lamp);
+        Assert.True(Loaded("Master_-8,-8"));
+        Assert.True(Loaded("Trees"));
+        Assert.Empty(exceptions);
+    }
+
+    [Theory]
+    [InlineData(250f, 50f, 0, 4, -2, 2)]     // two chunks each way around the player's chunk (2, 0)
+    [InlineData(950f, -950f, 7, 9, -10, -8)] // the world's corner: nothing beyond its extent
+    public void ChunksWithinTwoOfThePlayersChunkLoadOnEverySideButNoneOutsideTheWorld(float x, float z, int minX, int maxX, int minY, int maxY)
+    {
+        World(new Vector3(x, 0f, z));
+        WorldManager world = Streaming();
+        Engine.Step(15);
+
+        List<Vector2Int> expected = new List<Vector2Int>();
+        for (int cx = minX; cx <= maxX; cx++)
+            for (int cy = minY; cy <= maxY; cy++)
+                expected.Add(new Vector2Int(cx, cy));
+        Assert.Equal(expected.OrderBy(c => c.x).ThenBy(c => c.y), world.GetAllLoadedChunks().OrderBy(c => c.x).ThenBy(c => c.y));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void SpecialSceneLoadsWhileItsLoaderIsInTheWorld()
+    {
+        World(Vector3.zero);
+        Streaming(("specialScenes", new[] { "Golf_Cave" }));
+        LoadSpecialScene loader = Add<LoadSpecialScene>("CaveLoader", ("sceneName", "Golf_Cave"));
+        Engine.Step(2);
+        Assert.True(Loaded("Golf_Cave"));
+
+        Object.Destroy(loader.gameObject);
+        Engine.Step(2);
+        Assert.False(Loaded("Golf_Cave"));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void OnlyARegisteredSpecialSceneLoadsAndOnlyOnce()
+    {
+        World(Vector3.zero);
+        WorldManager world = Streaming(("specialScenes", new[] { "Golf_Cave" }));
+        List<string> errors = new List<string>();
+        Application.logMessageReceived += (message, trace, type) => { if (type == LogType.Error) errors.Add(message); };
+
+        Assert.False(world.LoadSpecialScene("Nowhere"));
+        Assert.True(world.LoadSpecialScene("Golf_Cave"));
+        Assert.False(world.LoadSpecialScene("Golf_Cave"));
+        Engine.Step(2);
+
+        Assert.False(Loaded("Nowhere"));
+        Assert.Equal(new[] { "Special scene is not registered in WorldManager: Nowhere" }, errors);
+        Assert.True(world.UnloadSpecialScene("Golf_Cave"));
+        Assert.False(world.UnloadSpecialScene("Golf_Cave"));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void SpecialSceneAreaLoadsItsScenesForThePlayersInsideAndUnloadsThemFiveSecondsAfterTheLastLeaves()
+    {
+        PlayerController player = World(Vector3.zero);
+        Streaming(("specialScenes", new[] { "Mine_Inside" }));
+        SpecialSceneArea area = Trigger<SpecialSceneArea>("MineArea");
+        Set(area, "specialScenes", new[] { "Mine_Inside" });
+        Engine.Step(1);
+        Collider body = Body(player), zone = area.GetComponent<Collider>();
+
+        Engine.BeginContact(body, zone);
+        Engine.Step(2);
+        Assert.True(Loaded("Mine_Inside"));
+
+        Engine.EndContact(body, zone);
+        Engine.Step(240);
+        Engine.BeginContact(body, zone); // back within the five seconds: the scenes stay
+        Engine.Step(120);
+        Assert.True(Loaded("Mine_Inside"));
+
+        Engine.EndContact(body, zone);
+        Engine.Step(290);
+        Assert.True(Loaded("Mine_Inside"));
+        Engine.Step(20);
+        Assert.False(Loaded("Mine_Inside"));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void SceneIsUnloadedAfterTenSecondsWithNoPlayerInIt()
+    {
+        PlayerController player = World(Vector3.zero);
+        WorldManager world = Streaming(("specialScenes", new[] { "Arcade" }));
+        world.LoadSpecialScene("Arcade");
+        UnloadSceneWhenNoPlayerAreInIt unloader = Trigger<UnloadSceneWhenNoPlayerAreInIt>("ArcadeRoom");
+        Set(unloader, "sceneNames", new[] { "Arcade" });
+        Engine.Step(1);
+        Collider body = Body(player);
+
+        Engine.BeginContact(body, unloader.GetComponent<Collider>());
+        Engine.Step(900);
+        Assert.True(Loaded("Arcade"));
+
+        Engine.EndContact(body, unloader.GetComponent<Collider>());
+        Engine.Step(590);
+        Assert.True(Loaded("Arcade"));
+        Engine.Step(20);
+        Assert.False(Loaded("Arcade"));
+        Assert.Empty(exceptions);
+    }
+
+    // ---------------------------------------------------------------- registry and props
+
+    const string Lantern = "5b7e2c10-4a3d-4e6f-8b9a-0c1d2e3f4a01", Crate = "5b7e2c10-4a3d-4e6f-8b9a-0c1d2e3f4a02";
+
+    /// <summary>A network prefab (built inside an inactive holder, as an asset never wakes), registered under its asset
+    /// id so the network can spawn and duplicate it.</summary>
+    static GameObject Prefab(string name, Action<GameObject> build)
+    {
+        GameObject holder = new GameObject(name + " prefab");
+        holder.SetActive(false);
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(holder.transform, false);
+        build(go);
+        string assetId = go.GetComponent<HawkNetworkBehaviour>().GetAssetIdRaw();
+        Engine.AddResource(assetId, go);
+        HawkNetworkManager.DefaultInstance.RegisterPrefabs(new[] { new UnityEngine.AddressableAssets.AssetReference(assetId) });
+        return go;
+    }
+
+    /// <summary>A loose prop: a box with a body, grabbable.</summary>
+    static GameObject PropPrefab(Action<GameObject> build = null) => Prefab("Box", go =>
+    {
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<BoxCollider>();
+        go.AddComponent<DynamicObject>();
+        build?.Invoke(go);
+    });
+
+    static T Spawn<T>(GameObject prefab, Vector3 position) where T : Component
+    {
+        T spawned = null;
+        NetworkPrefab.SpawnNetworkPrefab(prefab, x => spawned = x.GetComponent<T>(), position, Quaternion.identity);
+        Engine.Step(1);
+        return spawned;
+    }
+
+    [Fact]
+    public void ObjectIsFoundByItsGuidOnceItsNetworkedPartsHaveStartedUntilItIsDestroyed()
+    {
+        GameObject lantern = new GameObject("Lantern");
+        lantern.SetActive(false);
+        Set(lantern.AddComponent<GUIDComponent>(), "guidString", Lantern);
+        lantern.AddComponent<StaticObject>();
+        lantern.SetActive(true);
+        List<string> calls = new List<string>();
+        GUIDComponentManager.Instance.AddAssignedCallback(Guid.Parse(Lantern), x => calls.Add("assigned " + x.name));
+        GUIDComponentManager.Instance.AddUnassignedCallback(Guid.Parse(Lantern), x => calls.Add("unassigned " + x.name));
+        Engine.Step(2);
+        Assert.Null(GUIDComponentManager.Instance.GetGUIDComponents(Lantern)); // no network yet
+
+        HostPlayer(0);
+        Assert.Same(lantern.GetComponent<GUIDComponent>(), GUIDComponentManager.Instance.GetFirstGUIDComponent(Guid.Parse(Lantern)));
+
+        Object.Destroy(lantern);
+        Engine.Step(1);
+        Assert.False(GUIDComponentManager.Instance.Contains(Guid.Parse(Lantern)));
+        Assert.Equal(new[] { "assigned Lantern", "unassigned Lantern" }, calls);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void ObjectGivenAnotherGuidIsFoundByTheNewOneOnly()
+    {
+        HostPlayer(0);
+        GUIDComponent guid = Add<GUIDComponent>("Key", ("guidString", Lantern));
+        Engine.Step(1);
+        Assert.True(GUIDComponentManager.Instance.Contains(Guid.Parse(Lantern)));
+
+        guid.SetGUID(Crate);
+
+        Assert.Null(GUIDComponentManager.Instance.GetGUIDComponents(Lantern));
+        Assert.Same(guid, GUIDComponentManager.Instance.GetFirstGUIDComponent(Guid.Parse(Crate)));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void GrabbedPropKnowsItsHolderAndKeepsItsThrowerAfterTheHandLetsGo()
+    {
+        PlayerController player = Freemode();
+        RagdollHandJoint hand = player.GetPlayerCharacter().GetPlayerBody().GetRightHand();
+        DynamicObject box = Spawn<DynamicObject>(PropPrefab(), hand.GetAnchorTransform().position + new Vector3(0.3f, 0f, 0f));
+        box.GetRigidbody().Sleep();
+        Rewired.Player input = Rewired.ReInput.players.GetPlayer(0);
+
+        input.SetButton("RightArmGrab", true);
+        Engine.Step(5);
+        Assert.Equal(new[] { hand }, box.GetGrabbers());
+        Assert.Same(player, box.GetFirstGrabber());
+
+        input.SetButton("RightArmGrab", false);
+        Engine.Step(5);
+        Assert.False(box.HasGrabbers());
+        Assert.Same(player, box.GetLastGrabber());
+        Assert.False(box.GetRigidbody().IsSleeping());
+        Assert.Empty(exceptions);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void PropLeftInAChunkThatUnloadsIsClearedUnlessAListenerKeepsIt(bool bKeep)
+    {
+        PlayerController player = World(new Vector3(50f, 0f, 50f));
+        Streaming();
+        Engine.Step(15);
+        DynamicObject box = Spawn<DynamicObject>(PropPrefab(), new Vector3(150f, 0f, 50f));
+        WorldDynamicObject world = box.GetComponent<WorldDynamicObject>();
+        world.onPreDestory += x => !bKeep;
+
+        player.SetPosition(new Vector3(-850f, 0f, -850f));
+        Engine.Step(90);
+
+        Assert.False(SceneManager.GetSceneByName("Master_1,0").IsValid());
+        Assert.Equal(bKeep, (bool)box);
+        Assert.Empty(exceptions);
+    }
+
+    /// <summary>
+    /// Only a prop moved from where it was placed comes back, and the copy will come back to the first place in turn.
+    /// (Where the copy itself appears depends on the asset load: Unity finishes it a frame later, when the destroyed
+    /// prop is gone; the stand-in finishes it at once, so the copy takes the destroyed prop's pose.)
+    /// </summary>
+    [Theory]
+    [InlineData(20f, 1)]
+    [InlineData(3.05f, 0)]
+    public void PropDestroyedAwayFromItsPlaceIsRespawnedAndTheCopyKeepsThatPlace(float x, int copies)
+    {
+        World(Vector3.zero);
+        GameObject placed = Object.Instantiate(PropPrefab(), new Vector3(3f, 0f, 7f), Quaternion.Euler(0f, 90f, 0f));
+        placed.AddComponent<RespawnPropWhenDestroyed>(); // the scene's prop respawns, not every box
+        Engine.Step(2);
+        DynamicObject box = placed.GetComponent<DynamicObject>();
+        Assert.True(box.IsSceneObject());
+
+        box.transform.position = new Vector3(x, 0f, 7f);
+        box.networkObject.Destroy();
+        Engine.Step(2);
+
+        DynamicObject[] left = Object.FindObjectsOfType<DynamicObject>();
+        Assert.Equal(copies, left.Length);
+        foreach (DynamicObject copy in left)
+        {
+            Assert.False(copy.GetComponent<WorldDynamicObject>().IsOrignalObject());
+            Assert.Equal(new Vector3(3f, 0f, 7f), Get<Vector3>(copy.GetComponent<RespawnPropWhenDestroyed>(), "spawnPosition"));
+        }
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void ObjectsNearAPlayerAreWokenAndIdledOnceNoPlayerIsNear()
+    {
+        PlayerController player = World(Vector3.zero);
+        GameObject sled = new GameObject("Sled");
+        sled.SetActive(false);
+        sled.layer = LayerMask.NameToLayer("DynamicObject");
+        sled.transform.position = new Vector3(10f, 0f, 0f);
+        sled.AddComponent<StaticObject>();
+        sled.AddComponent<SphereCollider>();
+        DynamicObjectEnable enable = sled.AddComponent<DynamicObjectEnable>();
+        sled.SetActive(true);
+        List<string> calls = new List<string>();
+        enable.onDynamicObjectEnabled += x => calls.Add("enabled");
+        enable.onDynamicObjectDisabled += x => calls.Add("disabled");
+
+        Engine.Step(10);
+        Assert.Equal(new[] { "enabled" }, calls);
+
+        player.SetPosition(new Vector3(500f, 0f, 0f));
+        Engine.Step(10);
+        Assert.Equal(new[] { "enabled", "disabled" }, calls);
+
+        player.SetPosition(new Vector3(20f, 0f, 0f));
+        Engine.Step(10);
+        Assert.Equal(new[] { "enabled", "disabled", "enabled" }, calls);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void PropEnteringADestroyerIsDestroyedOverTheNetwork()
+    {
+        World(Vector3.zero);
+        DynamicObject box = Spawn<DynamicObject>(PropPrefab(), new Vector3(0f, 5f, 0f));
+        Collider loose = new GameObject("Pebble").AddComponent<SphereCollider>();
+        PropDestroyer destroyer = new GameObject("Lava").AddComponent<PropDestroyer>();
+        BoxCollider zone = destroyer.gameObject.AddComponent<BoxCollider>();
+        zone.isTrigger = true;
+
+        Engine.BeginContact(box.GetComponent<Collider>(), zone);
+        Engine.BeginContact(loose, zone);
+        Engine.Step(1);
+
+        Assert.False(box);
+        Assert.True(loose);
+        Assert.Empty(exceptions);
+    }
+}
