@@ -54,7 +54,7 @@ public class Bomb : GrabStat, IGrabInteract, IExplode, IHawkNetworkSubBehaviour
 
         // The RPC covers remote clients and the server runs the same path locally, so every peer
         // hides the bomb the same way.
-        networkObject.SendRPC(RPC_CLIENT_EXPLODE, RPCRecievers.All);
+        networkObject.SendRPC(RPC_CLIENT_EXPLODE, RPCRecievers.AllButSender);
         Explode_Internal();
     }
 
@@ -114,9 +114,9 @@ public class Bomb : GrabStat, IGrabInteract, IExplode, IHawkNetworkSubBehaviour
             fuse = fuseTimeOverride.Value;
         }
 
-        // The sender is left out because the server does not play the fuse particle itself in this
-        // method.
-        networkObject.SendRPC(RPC_CLIENT_PLAY_FUSE, true, RPCRecievers.AllButSender);
+        // Sent to everyone, the server included, since the server does not play the fuse particle
+        // itself in this method.
+        networkObject.SendRPC(RPC_CLIENT_PLAY_FUSE, true, RPCRecievers.All);
 
         // A scene bomb is swapped for a replacement first, and the fuse then runs on the
         // replacement, keeping the same fuse length. This bomb never starts its own coroutine.

@@ -395,4 +395,257 @@ public class WorldObjectTests : GameTest
         Assert.True(loose);
         Assert.Empty(exceptions);
     }
+
+    // ---------------------------------------------------------------- things that break
+
+    /// <summary>A one-second effect, as a prefab asset is.</summary>
+    static BaseParticle ParticlePrefab(string name)
+    {
+        GameObject go = new GameObject(name);
+        ParticleSystem.MainModule main = go.AddComponent<ParticleSystem>().main;
+        main.duration = 1f;
+        BaseParticle prefab = go.AddComponent<BaseParticle>();
+        Engine.AddResource(name, go);
+        return prefab;
+    }
+
+    static BaseParticle Played(BaseParticle prefab) =>
+        ParticleManager.Instance.GetComponentsInChildren<BaseParticle>(true).SingleOrDefault(x => x.name.StartsWith(prefab.name) && x.IsPlaying());
+
+    /// <summary>A networked scene object with a collider, its parts added before it wakes.</summary>
+    static GameObject Placed(string name, Vector3 position, Action<GameObject> build)
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        go.transform.position = position;
+        go.AddComponent<BoxCollider>();
+        build(go);
+        go.SetActive(true);
+        Engine.Step(1);
+        return go;
+    }
+
+    /// <summary>A thrown body of the given mass and velocity.</summary>
+    static Collider Thrown(float mass, Vector3 velocity, Action<GameObject> build = null)
+    {
+        GameObject go = new GameObject("Thrown");
+        build?.Invoke(go);
+        Rigidbody body = go.GetComponent<Rigidbody>() ?? go.AddComponent<Rigidbody>();
+        body.mass = mass;
+        body.velocity = velocity;
+        return go.AddComponent<SphereCollider>();
+    }
+
+    [Theory]
+    [InlineData(10f, true)]
+    [InlineData(9.9f, false)]
+    public void StaticPropHitHardEnoughBreaksIntoItsLooseVersionThrownOnwards(float speed, bool bBreaks)
+    {
+        HostPlayer(0);
+        GameObject loosePrefab = PropPrefab();
+        GameObject lamp = Placed("Lamp", new Vector3(4f, 0f, 2f), go =>
+            Set(go.AddComponent<DestructibleStaticProp>(), "dynamicVersionPrefab", loosePrefab));
+
+        Engine.BeginContact(Thrown(5f, new Vector3(speed, 0f, 0f)), lamp.GetComponent<Collider>());
+        Engine.Step(1);
+
+        DynamicObject loose = Object.FindObjectsOfType<DynamicObject>().SingleOrDefault();
+        Assert.Equal(!bBreaks, lamp.activeSelf);
+        Assert.Equal(bBreaks, (bool)loose);
+        if (bBreaks)
+        {
+            Assert.Equal(new Vector3(4f, 0f, 2f), loose.transform.position);
+            Assert.Equal(new Vector3(speed, 0f, 0f), loose.GetRigidbody().velocity);
+            Engine.Step(120);
+            Assert.False(lamp);
+            Engine.Step(480);
+            Assert.False(loose); // the loose version vanishes ten seconds on
+        }
+        Assert.Empty(exceptions);
+    }
+
+    [Theory]
+    [InlineData(13f, true)]
+    [InlineData(12.9f, false)]
+    public void WindowBreaksOnAHitOfThirteenAndGoesASecondLater(float speed, bool bBreaks)
+    {
+        HostPlayer(0);
+        BaseParticle shards = ParticlePrefab("Shards");
+        GameObject window = Placed("Window", new Vector3(0f, 2f, 0f), go =>
+        {
+            go.AddComponent<StaticObject>();
+            Set(go.AddComponent<ImpactBreak>(), "particlePrefab", shards);
+        });
+
+        Engine.BeginContact(Thrown(1f, new Vector3(0f, 0f, speed)), window.GetComponent<Collider>());
+        Engine.Step(1);
+
+        Assert.Equal(!bBreaks, window.activeSelf);
+        Assert.Equal(bBreaks ? new Vector3(0f, 2f, 0f) : (Vector3?)null, Played(shards)?.transform.position);
+        Engine.Step(60);
+        Assert.Equal(!bBreaks, (bool)window);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void BreakableBreaksWhenABodyPassesThroughIt()
+    {
+        HostPlayer(0);
+        BaseParticle splinters = ParticlePrefab("Splinters");
+        GameObject crate = Placed("Crate", new Vector3(1f, 0f, 1f), go =>
+        {
+            go.GetComponent<BoxCollider>().isTrigger = true;
+            TriggerBreakable breakable = go.AddComponent<TriggerBreakable>();
+            Set(breakable, "breakParticlePrefab", splinters);
+            Set(breakable, "particleTransform", go.transform);
+        });
+
+        Engine.BeginContact(Thrown(1f, Vector3.zero), crate.GetComponent<Collider>());
+        Engine.Step(1);
+
+        Assert.False(crate.activeSelf);
+        Assert.NotNull(Played(splinters));
+        Engine.Step(60);
+        Assert.False(crate);
+        Assert.Empty(exceptions);
+    }
+
+    static Fence FenceAt(Vector3 position, params (string field, object value)[] fields) =>
+        Placed("Fence", position, go =>
+        {
+            Fence fence = go.AddComponent<Fence>();
+            foreach ((string field, object value) in fields)
+                Set(fence, field, value);
+        }).GetComponent<Fence>();
+
+    [Fact]
+    public void FenceBreaksUnderAHeavyHitOrTheThirdToolHit()
+    {
+        HostPlayer(0);
+        BaseParticle chips = ParticlePrefab("Chips");
+        Fence rammed = FenceAt(new Vector3(0f, 0f, 0f), ("handToolHitParticlePrefab", chips));
+        Fence chopped = FenceAt(new Vector3(5f, 0f, 0f), ("handToolHitParticlePrefab", chips));
+        Collider axe = Thrown(1f, new Vector3(3f, 0f, 0f), go =>
+        {
+            go.AddComponent<DynamicObject>();
+            Set(go.AddComponent<HandTool>(), "toolType", HandTool.HandToolType.Hatchet);
+        });
+        Engine.Step(30);
+
+        Engine.BeginContact(Thrown(4f, new Vector3(19.9f, 0f, 0f)), rammed.GetComponent<Collider>());
+        Assert.True(rammed.gameObject.activeSelf);
+        Engine.BeginContact(Thrown(4f, new Vector3(20f, 0f, 0f)), rammed.GetComponent<Collider>());
+        for (int hit = 0; hit < 4; hit++)
+        {
+            Assert.True(chopped.gameObject.activeSelf);
+            Engine.BeginContact(axe, chopped.GetComponent<Collider>());
+            Engine.Step(hit == 0 ? 20 : 35); // the second hit comes too soon after the first to count
+        }
+
+        Assert.False(rammed.gameObject.activeSelf);
+        Assert.False(chopped.gameObject.activeSelf);
+        Engine.Step(30);
+        Assert.False(rammed);
+        Assert.False(chopped);
+        Assert.Empty(exceptions);
+    }
+
+    // ---------------------------------------------------------------- bombs
+
+    /// <summary>An effect lasting a second (or looping) under the object.</summary>
+    static T Effect<T>(GameObject parent, string name, bool bLoop = false) where T : BaseParticle
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        ParticleSystem.MainModule main = go.AddComponent<ParticleSystem>().main;
+        main.loop = bLoop;
+        main.duration = 1f;
+        return go.AddComponent<T>();
+    }
+
+    static GameObject BombPrefab(float fuseTime) => PropPrefab(go =>
+    {
+        Bomb bomb = go.AddComponent<Bomb>();
+        Set(bomb, "fuseTime", fuseTime);
+        Set(bomb, "fuseParticle", Effect<BaseParticle>(go, "Sparks", true));
+        Set(bomb, "explosionParticle", Effect<ExplosionParticle>(go, "Blast"));
+    });
+
+    /// <summary>The right hand grabs what is beside it, then lets go.</summary>
+    static void GrabAndLetGo()
+    {
+        Rewired.Player input = Rewired.ReInput.players.GetPlayer(0);
+        input.SetButton("RightArmGrab", true);
+        Engine.Step(5);
+        input.SetButton("RightArmGrab", false);
+        Engine.Step(5);
+    }
+
+    static Vector3 BesideTheRightHand(PlayerController player) =>
+        player.GetPlayerCharacter().GetPlayerBody().GetRightHand().GetAnchorTransform().position + new Vector3(0.3f, 0f, 0f);
+
+    [Fact]
+    public void BombLetGoLightsItsFuseAndBlowsUpWhatIsAroundItWhenItBurnsDown()
+    {
+        PlayerController player = Freemode();
+        Bomb bomb = Spawn<Bomb>(BombPrefab(2f), BesideTheRightHand(player));
+        Fence fence = FenceAt(bomb.transform.position + new Vector3(0f, 0f, 3f));
+        DynamicObject crate = Spawn<DynamicObject>(PropPrefab(), bomb.transform.position + new Vector3(0f, 0f, -3f));
+        BaseParticle fuse = Get<BaseParticle>(bomb, "fuseParticle");
+
+        GrabAndLetGo();
+        Assert.True(fuse.IsPlaying());
+        Engine.Step(110);
+        Assert.True(bomb.gameObject.activeSelf);
+        Assert.True(fence.gameObject.activeSelf);
+
+        Vector3 blastAt = bomb.transform.position;
+        Engine.Step(10);
+        Assert.False(bomb.gameObject.activeSelf);
+        Assert.False(fence.gameObject.activeSelf);
+        Rigidbody once = new GameObject("Once").AddComponent<Rigidbody>(); // what one blast gives the crate
+        once.transform.position = crate.transform.position;
+        new ExplodeData { position = blastAt, force = 10f, radius = 5f }.ApplyForce(once);
+        Assert.Equal(once.velocity, crate.GetRigidbody().velocity);
+        Engine.Step(60);
+        Assert.False(bomb);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void PlacedBombCaughtInABlastIsSwappedForACopyThatGoesOffAfterATenthOfTheBlastsRadiusInSeconds()
+    {
+        World(Vector3.zero);
+        GameObject placed = Object.Instantiate(BombPrefab(6f), new Vector3(2f, 0f, 2f), Quaternion.identity);
+        Engine.Step(2);
+
+        placed.GetComponent<Bomb>().Explode(new ExplodeData { position = Vector3.zero, force = 10f, radius = 10f });
+        Engine.Step(1);
+
+        Assert.False(placed.activeSelf);
+        Bomb copy = Object.FindObjectsOfType<Bomb>().Single();
+        Assert.False(copy.GetComponent<WorldDynamicObject>().IsOrignalObject());
+        Engine.Step(58);
+        Assert.True(copy.gameObject.activeSelf);
+        Engine.Step(2);
+        Assert.False(copy.gameObject.activeSelf);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void DudFizzlesOnceWhenLetGoAndNeverAgain()
+    {
+        PlayerController player = Freemode();
+        BombDud dud = Spawn<BombDud>(PropPrefab(go => Set(go.AddComponent<BombDud>(), "baseParticle", Effect<BaseParticle>(go, "Fizz"))),
+            BesideTheRightHand(player));
+        BaseParticle fizz = Get<BaseParticle>(dud, "baseParticle");
+
+        GrabAndLetGo();
+        Assert.True(fizz.IsPlaying());
+        Engine.Step(60);
+        GrabAndLetGo();
+        Assert.False(fizz.IsPlaying());
+        Assert.True(dud);
+        Assert.Empty(exceptions);
+    }
 }
