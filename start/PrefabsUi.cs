@@ -150,9 +150,18 @@ public static partial class Prefabs
             .Set("promptCanvas", ChildCanvas<UIPlayerBasedPromptCanvas>(root, "Prompt-Canvas"))
             .Set("missionCanvas", ChildCanvas<UIPlayerBasedMissionCanvas>(root, "Mission-Canvas"))
             .Set("arcadeMachineCanvas", ChildCanvas<UIPlayerBasedArcadeMachineCanvas>(root, "ArcadeMachine-Canvas"))
-            .Set("effectsCanvas", ChildCanvas<UIPlayerBasedEffectsCanvas>(root, "Effects-Canvas"))
+            .Set("effectsCanvas", EffectsCanvas(root))
             .Set("mapCanvas", ChildCanvas<UIPlayerBasedMapCanvas>(root, "Map-Canvas"));
         return go;
+    }
+
+    /// <summary>The effects canvas with its circle fade (a screen-wide image the fade shows and hides).</summary>
+    static UIPlayerBasedEffectsCanvas EffectsCanvas(Transform parent)
+    {
+        UIPlayerBasedEffectsCanvas canvas = ChildCanvas<UIPlayerBasedEffectsCanvas>(parent, "Effects-Canvas");
+        UIPlayerBasedEffectsFade fade = Ui.Child<UIPlayerBasedEffectsFade>(canvas.transform, "FadeCircle");
+        fade.Set("image", fade.gameObject.AddComponent<RawImage>());
+        return canvas.Set("fadeCircleEffect", fade);
     }
 
     /// <summary>The job canvas: the job offer sheet (one plain sheet, the one the game falls back on for every job)

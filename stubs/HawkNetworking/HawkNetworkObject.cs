@@ -108,14 +108,17 @@ namespace HawkNetworking
         }
 
         /// <summary>Whether a call to <paramref name="receivers"/> reaches this process, which is the server, the host's
-        /// client and the caller at once, and the owner when IsOwner(); a target naming no group is everyone.</summary>
+        /// client and the caller at once, and the owner when IsOwner(); a target naming no group is everyone; one that
+        /// names the caller reaches it even when joined with the others.</summary>
         private bool ReachesMe(RPCRecievers receivers)
         {
             bool bOwner = IsOwner();
             bool bEveryone = (receivers & (RPCRecievers.Server | RPCRecievers.Clients | RPCRecievers.Sender | RPCRecievers.Owner | RPCRecievers.RemoteClients)) == 0;
             bool bIncluded = bEveryone || (receivers & (RPCRecievers.Server | RPCRecievers.Clients | RPCRecievers.Sender)) != 0
                 || ((receivers & RPCRecievers.Owner) != 0 && bOwner);
-            bool bExcluded = (receivers & (RPCRecievers.ExceptServer | RPCRecievers.ExceptSender)) != 0
+            // A target naming the caller itself reaches it even beside "the others" (Others | Me: everyone).
+            bool bExceptSender = (receivers & RPCRecievers.ExceptSender) != 0 && (receivers & RPCRecievers.Sender) == 0;
+            bool bExcluded = (receivers & RPCRecievers.ExceptServer) != 0 || bExceptSender
                 || ((receivers & RPCRecievers.ExceptOwner) != 0 && bOwner);
             return bIncluded && !bExcluded;
         }

@@ -14,14 +14,19 @@ public class WorldObjectTests : GameTest
     readonly ITestOutputHelper output;
     public WorldObjectTests(ITestOutputHelper output) { this.output = output; }
 
+    static void NetworkedWorld()
+    {
+        HawkSceneManager.LoadSceneAsync(new LoadUnloadSceneData("WobblyIsland"));
+        Engine.Step(1);
+    }
+
     /// <summary>
     /// The freemode world as a networked scene (the chunk scenes are added to it), the host with its character standing
     /// at the position.
     /// </summary>
     static PlayerController World(Vector3 position)
     {
-        HawkSceneManager.LoadSceneAsync(new LoadUnloadSceneData("WobblyIsland"));
-        Engine.Step(1);
+        NetworkedWorld();
         Prefabs.Register();
         PlayerController player = HostPlayer(0);
         player.ServerSpawnPlayerCharacter(x => { });
@@ -36,6 +41,7 @@ public class WorldObjectTests : GameTest
     /// </summary>
     static PlayerController Freemode()
     {
+        NetworkedWorld();
         Prefabs.Register();
         PlayerController host = HostPlayer(0);
         Engine.Step(60);
@@ -197,6 +203,39 @@ public class WorldObjectTests : GameTest
         Assert.True(Loaded("Arcade"));
         Engine.Step(20);
         Assert.False(Loaded("Arcade"));
+        Assert.Empty(exceptions);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void PlayersAllInBedSleepThroughToTheMorningUnlessOneGetsUpFirst(bool bGetsUp)
+    {
+        PlayerController player = Freemode();
+        GameObject go = new GameObject("DayNightCycle");
+        go.SetActive(false);
+        DayNightCycle cycle = go.AddComponent<DayNightCycle>();
+        Set(cycle, "startTimeOfDay", 200f);
+        Set(cycle, "speed", 0f);
+        Set(cycle, "skyBoxMaterialShared", new Material((Shader)null));
+        Set(cycle, "lightTransform", new GameObject("Sun").transform);
+        foreach (string setting in new[] { "morningSettings", "middaySettings", "eveningSettings", "midnightSettings" })
+            Set(cycle, setting, new DayNightSetting());
+        go.SetActive(true);
+        Streaming();
+        Engine.Step(1);
+        PlayerCharacter character = player.GetPlayerCharacter();
+
+        character.SetIsInBed(true);
+        Engine.Step(1);
+        Assert.True(character.IsSleeping());
+        Engine.Step(540); // the sleep screen's nine seconds
+        if (bGetsUp)
+            character.SetIsInBed(false);
+        Engine.Step(30);
+
+        Assert.Equal(bGetsUp ? 200f : 0f, cycle.GetTimeOfDay(), 2);
+        Assert.False(character.IsSleeping());
         Assert.Empty(exceptions);
     }
 
@@ -646,6 +685,325 @@ public class WorldObjectTests : GameTest
         GrabAndLetGo();
         Assert.False(fizz.IsPlaying());
         Assert.True(dud);
+        Assert.Empty(exceptions);
+    }
+
+    // ---------------------------------------------------------------- doors and gates
+
+    /// <summary>A trigger zone under the door that tells it who comes and goes.</summary>
+    static ColliderTriggerEvent Sensor(GameObject door)
+    {
+        GameObject go = new GameObject("Sensor");
+        go.transform.SetParent(door.transform, false);
+        go.AddComponent<BoxCollider>().isTrigger = true;
+        return go.AddComponent<ColliderTriggerEvent>();
+    }
+
+    static Transform Panel(GameObject door, string name, Vector3 localPosition)
+    {
+        Transform panel = new GameObject(name).transform;
+        panel.SetParent(door.transform, false);
+        panel.localPosition = localPosition;
+        return panel;
+    }
+
+    /// <summary>A networked doorway (in a house that can lock it) with a sensor, its door built by build.</summary>
+    static T Doorway<T>(Action<GameObject, T, ColliderTriggerEvent> build) where T : Component
+    {
+        GameObject go = new GameObject(typeof(T).Name);
+        go.SetActive(false);
+        if (!go.GetComponent<HawkNetworkBehaviour>() && !typeof(HawkNetworkBehaviour).IsAssignableFrom(typeof(T)))
+            go.AddComponent<StaticObject>();
+        go.AddComponent<BuyableHouseLock>();
+        T door = go.AddComponent<T>();
+        ColliderTriggerEvent sensor = Sensor(go);
+        build(go, door, sensor);
+        go.SetActive(true);
+        Engine.Step(2);
+        return door;
+    }
+
+    static Collider Walker(string layer)
+    {
+        Collider walker = Thrown(60f, Vector3.zero);
+        walker.gameObject.layer = LayerMask.NameToLayer(layer);
+        return walker;
+    }
+
+    static readonly LayerMask Players = LayerMask.GetMask("Player");
+
+    [Fact]
+    public void SlidingDoorOpensForTheFirstAllowedWalkerAndClosesBehindTheLast()
+    {
+        HostPlayer(0);
+        AutomaticSingleDoor door = Doorway<AutomaticSingleDoor>((go, x, sensor) =>
+        {
+            Set(x, "door", Panel(go, "Panel", Vector3.zero));
+            Set(x, "detectionEvents", new[] { sensor });
+            Set(x, "allowedMask", Players);
+        });
+        Transform panel = Get<Transform>(door, "door");
+        Collider sensor = door.GetComponentInChildren<ColliderTriggerEvent>().GetComponent<Collider>();
+        Collider crate = Walker("DynamicObject"), first = Walker("Player"), second = Walker("Player");
+
+        Engine.BeginContact(crate, sensor);
+        Engine.Step(65); // a second's travel
+        Assert.Equal(Vector3.zero, panel.localPosition);
+
+        Engine.BeginContact(first, sensor);
+        Engine.BeginContact(second, sensor);
+        Engine.Step(65); // a second's travel
+        Assert.True(door.IsOpen());
+        Assert.Equal(new Vector3(0f, 0f, 1.5f), panel.localPosition);
+
+        Engine.EndContact(first, sensor);
+        Engine.Step(65); // a second's travel
+        Assert.True(door.IsOpen());
+        Engine.EndContact(second, sensor);
+        Engine.Step(65); // a second's travel
+        Assert.False(door.IsOpen());
+        Assert.Equal(Vector3.zero, panel.localPosition);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void LockedHouseShutsItsDoorOnAWalkerInsideAndOpensItAgainWhenUnlocked()
+    {
+        HostPlayer(0);
+        AutomaticSingleDoor door = Doorway<AutomaticSingleDoor>((go, x, sensor) =>
+        {
+            Set(x, "door", Panel(go, "Panel", Vector3.zero));
+            Set(x, "detectionEvents", new[] { sensor });
+            Set(x, "allowedMask", Players);
+        });
+        BuyableHouseLock houseLock = door.GetComponent<BuyableHouseLock>();
+        Engine.BeginContact(Walker("Player"), door.GetComponentInChildren<ColliderTriggerEvent>().GetComponent<Collider>());
+        Engine.Step(65);
+
+        houseLock.SetLocked(true);
+        Engine.Step(65);
+        Assert.False(door.IsOpen());
+        Assert.Equal(Vector3.zero, Get<Transform>(door, "door").localPosition);
+        door.Set(true);
+        Assert.False(door.IsOpen());
+
+        houseLock.SetLocked(false);
+        Engine.Step(65);
+        Assert.True(door.IsOpen());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void DoubleDoorThatWaitsFinishesOpeningBeforeItClosesBehindAWalkerWhoTurnedBack()
+    {
+        HostPlayer(0);
+        AutomaticDoubleDoor door = Doorway<AutomaticDoubleDoor>((go, x, sensor) =>
+        {
+            Set(x, "leftDoor", Panel(go, "Left", new Vector3(0f, 0f, -0.5f)));
+            Set(x, "rightDoor", Panel(go, "Right", new Vector3(0f, 0f, 0.5f)));
+            Set(x, "detectionEvents", new[] { sensor });
+            Set(x, "allowedMask", Players);
+            Set(x, "bWaitTillDoorHasFinishedMoving", true);
+        });
+        Transform left = Get<Transform>(door, "leftDoor"), right = Get<Transform>(door, "rightDoor");
+        Collider walker = Walker("Player"), sensor = door.GetComponentInChildren<ColliderTriggerEvent>().GetComponent<Collider>();
+
+        Engine.BeginContact(walker, sensor);
+        Engine.Step(20);
+        Engine.EndContact(walker, sensor);
+        float widest = 0f;
+        for (int frame = 0; frame < 120; frame++)
+        {
+            Engine.Step(1);
+            widest = Mathf.Max(widest, right.localPosition.z - left.localPosition.z);
+        }
+
+        Assert.Equal(4f, widest, 3);
+        Assert.False(door.IsOpen());
+        Assert.Equal(new Vector3(0f, 0f, -0.5f), left.localPosition);
+        Assert.Equal(new Vector3(0f, 0f, 0.5f), right.localPosition);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void GateSlidesAlongItsRightSideForAllowedTrafficAndBack()
+    {
+        HostPlayer(0);
+        AutomaticGate gate = Doorway<AutomaticGate>((go, x, sensor) =>
+        {
+            Rigidbody bars = Panel(go, "Bars", new Vector3(2f, 0f, 0f)).gameObject.AddComponent<Rigidbody>();
+            Set(x, "doorRigidbody", bars);
+            Set(x, "detectionEvents", new[] { sensor });
+            Set(x, "allowedMask", (LayerMask)LayerMask.GetMask("Vehicle"));
+            Set(x, "openDistance", 6f);
+        });
+        Rigidbody bars = Get<Rigidbody>(gate, "doorRigidbody");
+        Collider car = Walker("Vehicle"), sensor = gate.GetComponentInChildren<ColliderTriggerEvent>().GetComponent<Collider>();
+
+        Engine.BeginContact(Walker("Player"), sensor);
+        Engine.Step(65);
+        Assert.Equal(new Vector3(2f, 0f, 0f), bars.position);
+
+        Engine.BeginContact(car, sensor);
+        Engine.Step(65);
+        Assert.Equal(new Vector3(8f, 0f, 0f), bars.position);
+        Engine.EndContact(car, sensor);
+        Engine.Step(65);
+        Assert.Equal(new Vector3(2f, 0f, 0f), bars.position);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void AnimatedDoorTellsItsAnimatorToOpenWhileSomeoneIsThereUnlessItsHouseIsLocked()
+    {
+        HostPlayer(0);
+        AutomaticAnimatedDoor door = Doorway<AutomaticAnimatedDoor>((go, x, sensor) =>
+        {
+            Set(x, "animator", go.AddComponent<Animator>());
+            Set(x, "detectionEvents", new[] { sensor });
+            Set(x, "allowedMask", Players);
+        });
+        Animator animator = door.GetComponent<Animator>();
+        Collider walker = Walker("Player"), sensor = door.GetComponentInChildren<ColliderTriggerEvent>().GetComponent<Collider>();
+
+        Engine.BeginContact(walker, sensor);
+        Assert.True(animator.GetBool("bIsOpen"));
+        door.GetComponent<BuyableHouseLock>().SetLocked(true);
+        Assert.False(animator.GetBool("bIsOpen"));
+        door.Set(true);
+        Assert.False(animator.GetBool("bIsOpen"));
+
+        door.GetComponent<BuyableHouseLock>().SetLocked(false);
+        Assert.True(animator.GetBool("bIsOpen"));
+        Engine.EndContact(walker, sensor);
+        Assert.False(animator.GetBool("bIsOpen"));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void HouseDoorSwingsFreelyUntilItsHouseLocksItShut()
+    {
+        HostPlayer(0);
+        GameObject go = new GameObject("FrontDoor");
+        go.SetActive(false);
+        go.transform.rotation = Quaternion.Euler(0f, 30f, 0f);
+        go.AddComponent<StaticObject>();
+        go.AddComponent<HingeJoint>().spring = new JointSpring { spring = 10f, damper = 1f };
+        Door door = go.AddComponent<Door>();
+        go.SetActive(true);
+        Engine.Step(2);
+        HingeJoint hinge = go.GetComponent<HingeJoint>();
+        Assert.False(door.GetRigidbody().isKinematic);
+
+        go.transform.rotation = Quaternion.Euler(0f, 100f, 0f);
+        go.GetComponent<BuyableHouseLock>().SetLocked(true);
+
+        Assert.True(door.GetRigidbody().isKinematic);
+        Assert.Equal(float.PositiveInfinity, hinge.spring.spring);
+        Assert.True(Quaternion.Angle(Quaternion.Euler(0f, 30f, 0f), go.transform.rotation) < 0.01f);
+
+        go.GetComponent<BuyableHouseLock>().SetLocked(false);
+        Assert.False(door.GetRigidbody().isKinematic);
+        Assert.Equal(10f, hinge.spring.spring);
+        Assert.Empty(exceptions);
+    }
+
+    [Theory]
+    [InlineData(false, 80f, -10f)]
+    [InlineData(true, -10f, 80f)]
+    public void HingedDoorSteersItsSpringToTheLimitThatOpensIt(bool bMinIsOpen, float open, float closed)
+    {
+        GameObject go = new GameObject("Gate");
+        go.SetActive(false);
+        go.AddComponent<HingeJoint>().limits = new JointLimits { min = -10f, max = 80f };
+        HingeJointDoor door = go.AddComponent<HingeJointDoor>();
+        Set(door, "bMinIsOpen", bMinIsOpen);
+        go.SetActive(true);
+
+        door.SetIsOpen(true);
+        Assert.Equal(open, go.GetComponent<HingeJoint>().spring.targetPosition);
+        door.Toggle();
+        Assert.False(door.IsDoorOpen());
+        Assert.Equal(closed, go.GetComponent<HingeJoint>().spring.targetPosition);
+    }
+
+    // ---------------------------------------------------------------- teleports
+
+    const string CaveExit = "5b7e2c10-4a3d-4e6f-8b9a-0c1d2e3f4b01";
+
+    /// <summary>The special scene holding the exit (found by its GUID) and the exit's spawn point.</summary>
+    static void CaveScene(string scene, Vector3 spawnAt) => Engine.AddScene(scene, () =>
+    {
+        GameObject exit = new GameObject("CaveExit");
+        exit.SetActive(false);
+        Set(exit.AddComponent<GUIDComponent>(), "guidString", CaveExit);
+        PlayerCharacterSpawnPoint spawnPoint = new GameObject("CaveSpawn").AddComponent<PlayerCharacterSpawnPoint>();
+        spawnPoint.transform.position = spawnAt;
+        Set(exit.AddComponent<TeleportExit>(), "spawnPoint", spawnPoint);
+        exit.SetActive(true);
+    });
+
+    static TeleportEnter Entrance(string scene)
+    {
+        GameObject go = new GameObject("CaveEntrance");
+        go.SetActive(false);
+        go.AddComponent<StaticObject>();
+        go.AddComponent<BoxCollider>().isTrigger = true;
+        TeleportEnter enter = go.AddComponent<TeleportEnter>();
+        Set(enter, "playerTrigger", go.AddComponent<PlayerTriggerEvent>());
+        Set(enter, "sceneName", scene);
+        Set(enter, "teleportExitGuidStr", CaveExit);
+        go.SetActive(true);
+        Engine.Step(1);
+        return enter;
+    }
+
+    [Fact]
+    public void EntranceLoadsTheSceneOfItsExitAndBringsThePlayerOutThere()
+    {
+        CaveScene("Golf_Cave", new Vector3(40f, 1f, 40f));
+        PlayerController player = Freemode();
+        Streaming(("specialScenes", new[] { "Golf_Cave" }));
+        TeleportEnter entrance = Entrance("Golf_Cave");
+
+        Engine.BeginContact(Body(player), entrance.GetComponent<Collider>());
+        Engine.Step(10);
+
+        Assert.True(Loaded("Golf_Cave"));
+        Vector3 at = player.GetPlayerCharacter().GetPlayerPosition();
+        Assert.True(Vector2.Distance(new Vector2(40f, 40f), new Vector2(at.x, at.z)) < 1f, at.ToString());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void WalkingIntoATransitionDoorOpensItAndTakesThePlayerThroughInACutscene()
+    {
+        CaveScene("WobblyIsland_Basement", new Vector3(-30f, 1f, 12f));
+        PlayerController player = Freemode();
+        Streaming(("specialScenes", new[] { "WobblyIsland_Basement" }));
+        TeleportEnter through = Entrance("WobblyIsland_Basement");
+        GameObject go = new GameObject("BasementDoor");
+        go.SetActive(false);
+        go.AddComponent<BoxCollider>().isTrigger = true;
+        TransitionDoor door = go.AddComponent<TransitionDoor>();
+        Set(door, "animator", go.AddComponent<Animator>());
+        Set(door, "teleportEnter", through);
+        Set(door, "bUseScreenFade", false);
+        Set(door, "autoTrigger", go.AddComponent<WobblyPlayerCharacterTrigger>());
+        go.SetActive(true);
+        Engine.Step(1);
+
+        Engine.BeginContact(Body(player), go.GetComponent<Collider>());
+        Engine.Step(1);
+        Assert.True(door.IsDoorOpen());
+        Assert.True(go.GetComponent<Animator>().GetBool("bOpen"));
+        Assert.True(WorldMissionManager.Instance.IsPlayingCutscene(player));
+
+        Engine.Step(10);
+        Vector3 at = player.GetPlayerCharacter().GetPlayerPosition();
+        Assert.True(Vector2.Distance(new Vector2(-30f, 12f), new Vector2(at.x, at.z)) < 1f, at.ToString());
+        Assert.False(door.IsDoorOpen());
+        Assert.False(WorldMissionManager.Instance.IsPlayingCutscene(player));
         Assert.Empty(exceptions);
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.UI.Graphic, MaskableGraphic, Image, RawImage and Text (Unity UI package): they hold what is
-// set on them; nothing is drawn, and cross-fades set the CanvasRenderer's colour at once.
+// set on them (a graphic with no material reads the shared default one); nothing is drawn, and cross-fades set the
+// CanvasRenderer's colour at once.
 using UnityEngine;
 using UnityEngine.EventSystems;
 
@@ -13,7 +14,23 @@ namespace UnityEngine.UI
 
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
-        public virtual Material material { get => m_Material; set => m_Material = value; }
+        private static Material s_DefaultGraphicMaterial;
+
+        /// <summary>The canvas's shared default material, which a graphic with none set uses.</summary>
+        public static Material defaultGraphicMaterial
+        {
+            get
+            {
+                if (s_DefaultGraphicMaterial == null)
+                {
+                    s_DefaultGraphicMaterial = new Material((Shader)null) { name = "Default UI Material" };
+                }
+                return s_DefaultGraphicMaterial;
+            }
+        }
+
+        public virtual Material defaultMaterial => defaultGraphicMaterial;
+        public virtual Material material { get => m_Material != null ? m_Material : defaultMaterial; set => m_Material = value; }
         public virtual Material materialForRendering => material;
 
         public CanvasRenderer canvasRenderer
