@@ -99,7 +99,7 @@ public class Door : HawkNetworking.HawkNetworkSubBehaviour
             // Both rigidbody and transform are reset so the snap applies at once rather than on
             // the next physics step.
             rigidbody.rotation = lockedRotation;
-            rigidbody.transform.localRotation = lockedRotation;
+            rigidbody.transform.rotation = lockedRotation;
             rigidbody.isKinematic = true;
         }
     }

@@ -121,6 +121,33 @@ public class WorldObjectTests : GameTest
     }
 
     [Fact]
+    public void ShutterLeftOpenClosesWhenItsChunkUnloads()
+    {
+        PlayerController player = World(new Vector3(50f, 0f, 50f));
+        Streaming();
+        Engine.Step(15);
+        GameObject go = new GameObject("GarageShutter");
+        go.SetActive(false);
+        go.transform.position = new Vector3(150f, 0f, 50f);
+        go.AddComponent<StaticObject>();
+        ShutterDoor shutter = go.AddComponent<ShutterDoor>();
+        Set(go.AddComponent<ShutterDoorChunk>(), "chunkState", ShutterDoorChunk.ShutterDoorChunkState.CloseOnUnload);
+        go.SetActive(true);
+        Engine.Step(1);
+        shutter.ServerSetShutterOpen(true);
+        Engine.Step(60);
+        Assert.Equal(0f, go.transform.localScale.y, 3);
+
+        player.SetPosition(new Vector3(-850f, 0f, -850f));
+        Engine.Step(90);
+
+        Assert.False(Loaded("Master_1,0"));
+        Assert.True(shutter.IsClosed());
+        Assert.Equal(1f, go.transform.localScale.y, 3);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
     public void SpecialSceneLoadsWhileItsLoaderIsInTheWorld()
     {
         World(Vector3.zero);
@@ -549,6 +576,31 @@ public class WorldObjectTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    [Fact]
+    public void VaseDroppedHardShattersIntoPiecesThatKeepItsFall()
+    {
+        World(Vector3.zero);
+        GameObject shards = PropPrefab();
+        DynamicObject vase = Spawn<DynamicObject>(PropPrefab(go => Set(go.AddComponent<DestructableDynamicObject>(), "destructableVersionPrefab", shards)),
+            new Vector3(2f, 1f, 0f));
+        vase.GetRigidbody().velocity = new Vector3(0f, -9f, 0f);
+        Collider floor = new GameObject("Floor").AddComponent<BoxCollider>();
+
+        Engine.BeginContact(vase.GetComponent<Collider>(), floor);
+        Assert.True(vase.gameObject.activeSelf); // a fall at nine does not break it
+        vase.GetRigidbody().velocity = new Vector3(0f, -10f, 0f);
+        Engine.BeginContact(vase.GetComponent<Collider>(), floor);
+        Engine.Step(1);
+
+        Assert.False(vase.gameObject.activeSelf);
+        DynamicObject piece = Object.FindObjectsOfType<DynamicObject>().Single();
+        Assert.Equal(new Vector3(2f, 1f, 0f), piece.transform.position);
+        Assert.Equal(new Vector3(0f, -10f, 0f), piece.GetRigidbody().velocity);
+        Engine.Step(120);
+        Assert.False(vase);
+        Assert.Empty(exceptions);
+    }
+
     static Fence FenceAt(Vector3 position, params (string field, object value)[] fields) =>
         Placed("Fence", position, go =>
         {
@@ -794,6 +846,29 @@ public class WorldObjectTests : GameTest
     }
 
     [Fact]
+    public void DoorForTheDressedUpStaysShutForAPlayerWithoutTheClothesButNotForACrate()
+    {
+        PlayerController player = Freemode();
+        AutomaticSingleDoor door = Doorway<AutomaticSingleDoor>((go, x, sensor) =>
+        {
+            Set(x, "door", Panel(go, "Panel", Vector3.zero));
+            Set(x, "detectionEvents", new[] { sensor });
+            Set(x, "allowedMask", (LayerMask)~0);
+            Set(go.AddComponent<AutomaticDoorWobblyClothesDetection>(), "requiredClothesData", ScriptableObject.CreateInstance<ClothingScriptableObject>());
+        });
+        Collider sensor = door.GetComponentInChildren<ColliderTriggerEvent>().GetComponent<Collider>();
+
+        Engine.BeginContact(Body(player), sensor);
+        Engine.Step(1);
+        Assert.False(door.IsOpen());
+
+        Engine.BeginContact(Walker("DynamicObject"), sensor);
+        Engine.Step(1);
+        Assert.True(door.IsOpen());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
     public void DoubleDoorThatWaitsFinishesOpeningBeforeItClosesBehindAWalkerWhoTurnedBack()
     {
         HostPlayer(0);
@@ -884,9 +959,12 @@ public class WorldObjectTests : GameTest
     public void HouseDoorSwingsFreelyUntilItsHouseLocksItShut()
     {
         HostPlayer(0);
+        Transform house = new GameObject("House").transform;
+        house.rotation = Quaternion.Euler(0f, 90f, 0f);
         GameObject go = new GameObject("FrontDoor");
         go.SetActive(false);
-        go.transform.rotation = Quaternion.Euler(0f, 30f, 0f);
+        go.transform.SetParent(house, false);
+        go.transform.localRotation = Quaternion.Euler(0f, -60f, 0f); // 30 degrees in the world
         go.AddComponent<StaticObject>();
         go.AddComponent<HingeJoint>().spring = new JointSpring { spring = 10f, damper = 1f };
         Door door = go.AddComponent<Door>();
