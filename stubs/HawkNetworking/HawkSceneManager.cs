@@ -124,15 +124,23 @@ public static class HawkSceneManager
         operation.completed += _ => onSceneUnloaded?.Invoke(sceneData, scenePath);
     }
 
-    /// <summary>When the network manager goes (the end of the world, or a test's reset): no scene and no listeners left,
-    /// as in a new process.</summary>
-    internal static void ResetState()
+    static HawkSceneManager()
     {
-        activeSceneData = null;
-        loadsInProgress = 0;
+        UnityEngine.StandIn.Engine.Resetting += ResetListeners;
+    }
+
+    /// <summary>The engine's reset (a new process for the next test) leaves no listeners behind.</summary>
+    private static void ResetListeners()
+    {
         onPreLoadActiveScene = null;
         onSceneLoaded = null;
         onSceneUnloaded = null;
         onFinishedAllSceneLoadingAsync = null;
+    }
+
+    internal static void ResetState()
+    {
+        activeSceneData = null;
+        loadsInProgress = 0;
     }
 }

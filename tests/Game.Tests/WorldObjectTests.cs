@@ -6,14 +6,15 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using Xunit;
-using Xunit.Abstractions;
 using Object = UnityEngine.Object;
 
+/// <summary>
+/// The world's objects: chunk scenes streamed around the players, special scenes, sleeping through the night, the GUID
+/// registry, props grabbed, cleared, respawned and woken, things that break or blow up, doors, gates and teleports.
+/// </summary>
 public class WorldObjectTests : GameTest
 {
-    readonly ITestOutputHelper output;
-    public WorldObjectTests(ITestOutputHelper output) { this.output = output; }
-
+    /// <summary>The freemode world's scene, loaded as a networked scene (the chunk and special scenes join it).</summary>
     static void NetworkedWorld()
     {
         HawkSceneManager.LoadSceneAsync(new LoadUnloadSceneData("WobblyIsland"));
@@ -462,6 +463,35 @@ public class WorldObjectTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    [Fact]
+    public void LimitSpawnerLoweredTrimsAtOnceButSparesWhatItsListenersKeep()
+    {
+        HostPlayer(0);
+        GameObject prefab = PropPrefab();
+        GameObject stall = new GameObject("BallStall");
+        stall.SetActive(false);
+        Set(stall.AddComponent<GUIDComponent>(), "guidString", Crate);
+        DynamicObjectLimitSpawner spawner = stall.AddComponent<DynamicObjectLimitSpawner>();
+        stall.SetActive(true);
+        Engine.Step(1);
+        List<DynamicObject> balls = new List<DynamicObject>();
+        for (int i = 0; i < 3; i++)
+        {
+            spawner.ServerSpawn(prefab, balls.Add, new Vector3(i, 0f, 0f));
+            Engine.Step(1);
+        }
+        spawner.onShouldDestory.AddCallback(x => x != balls[0]); // the first is being held
+
+        spawner.SetLimit(1);
+        Engine.Step(121);
+
+        Assert.True(balls[0]);
+        Assert.False(balls[1]);
+        Assert.False(balls[2]);
+        Assert.False(spawner.IsSpawnable());
+        Assert.Empty(exceptions);
+    }
+
     // ---------------------------------------------------------------- things that break
 
     /// <summary>A one-second effect, as a prefab asset is.</summary>
@@ -764,7 +794,7 @@ public class WorldObjectTests : GameTest
     {
         GameObject go = new GameObject(typeof(T).Name);
         go.SetActive(false);
-        if (!go.GetComponent<HawkNetworkBehaviour>() && !typeof(HawkNetworkBehaviour).IsAssignableFrom(typeof(T)))
+        if (!typeof(HawkNetworkBehaviour).IsAssignableFrom(typeof(T)))
             go.AddComponent<StaticObject>();
         go.AddComponent<BuyableHouseLock>();
         T door = go.AddComponent<T>();
