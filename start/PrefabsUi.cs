@@ -312,7 +312,7 @@ public static partial class Prefabs
             .Set("promptCanvas", ChildCanvas<UIPlayerBasedPromptCanvas>(root, "Prompt-Canvas"))
             .Set("missionCanvas", MissionCanvas(root))
             .Set("arcadeMachineCanvas", ChildCanvas<UIPlayerBasedArcadeMachineCanvas>(root, "ArcadeMachine-Canvas"))
-            .Set("effectsCanvas", ChildCanvas<UIPlayerBasedEffectsCanvas>(root, "Effects-Canvas"))
+            .Set("effectsCanvas", EffectsCanvas(root))
             .Set("mapCanvas", MapCanvas(root));
         return go;
     }
@@ -356,6 +356,15 @@ public static partial class Prefabs
         dialog.Set("dialogText", Ui.Child<TextMeshProUGUI>(dialog.transform, "Text")).Set("promptText", Ui.Child<TextMeshProUGUI>(dialog.transform, "Prompt"))
             .Set("wobblySpriteImage", Ui.Child<Image>(dialog.transform, "Speaker"));
         return canvas.Set("missionDialog", dialog);
+    }
+
+    /// <summary>The effects canvas with its circle fade (a screen-wide image the fade shows and hides).</summary>
+    static UIPlayerBasedEffectsCanvas EffectsCanvas(Transform parent)
+    {
+        UIPlayerBasedEffectsCanvas canvas = ChildCanvas<UIPlayerBasedEffectsCanvas>(parent, "Effects-Canvas");
+        UIPlayerBasedEffectsFade fade = Ui.Child<UIPlayerBasedEffectsFade>(canvas.transform, "FadeCircle");
+        fade.Set("image", fade.gameObject.AddComponent<RawImage>());
+        return canvas.Set("fadeCircleEffect", fade);
     }
 
     /// <summary>The job canvas: the job offer sheet (one plain sheet, the one the game falls back on for every job)

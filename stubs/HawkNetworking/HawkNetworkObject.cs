@@ -108,7 +108,8 @@ namespace HawkNetworking
         }
 
         /// <summary>Whether a call to <paramref name="receivers"/> reaches this process, which is the server, the host's
-        /// client and the caller at once, and the owner when IsOwner(); a target naming no group is everyone.</summary>
+        /// client and the caller at once, and the owner when IsOwner(); a target naming no group is everyone; one that
+        /// names the caller reaches it even when joined with the others.</summary>
         private bool ReachesMe(RPCRecievers receivers)
         {
             bool bOwner = IsOwner();

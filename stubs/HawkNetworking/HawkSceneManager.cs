@@ -124,6 +124,20 @@ public static class HawkSceneManager
         operation.completed += _ => onSceneUnloaded?.Invoke(sceneData, scenePath);
     }
 
+    static HawkSceneManager()
+    {
+        UnityEngine.StandIn.Engine.Resetting += ResetListeners;
+    }
+
+    /// <summary>The engine's reset (a new process for the next test) leaves no listeners behind.</summary>
+    private static void ResetListeners()
+    {
+        onPreLoadActiveScene = null;
+        onSceneLoaded = null;
+        onSceneUnloaded = null;
+        onFinishedAllSceneLoadingAsync = null;
+    }
+
     internal static void ResetState()
     {
         activeSceneData = null;
