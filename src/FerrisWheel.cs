@@ -65,7 +65,7 @@ public class FerrisWheel : MonoBehaviour
         {
             // Stores the wheel-to-kart vector, not the kart position; the karts are placed using
             // this offset.
-            kartStartPositions[i] = wheelRigidbody.transform.position - kartsRigidbody[i].transform.position;
+            kartStartPositions[i] = kartsRigidbody[i].transform.position - wheelRigidbody.transform.position;
         }
     }
 

@@ -44,13 +44,17 @@ namespace HawkNetworking
         // every client (the host's client is one)
         AllClients = Clients, ClientsAll = Clients, ToAllClients = Clients, ClientOnly = Clients, ClientsOnly = Clients,
         ServerToClients = Clients, AllTrackingClients = Clients, Observers = Clients, InRange = Clients,
-        EveryoneInChunk = Clients, ToClientsNetworkObjects = Clients, ToAllClientsNetworkObjects = Clients,
+        ToClientsNetworkObjects = Clients, ToAllClientsNetworkObjects = Clients,
         TargetClient = Clients, Target = Clients, TargetClientAndAllPlayerCharacters = Clients,
         GrabbingClients = Clients,
 
         // clients but not the server (the host is the server: nobody here)
         AllExceptServer = Clients | ExceptServer, ClientsExcludingServer = AllExceptServer, NonServer = AllExceptServer,
         NotHost = AllExceptServer, EveryoneExceptServer = AllExceptServer,
+
+        // the other peers in the object's chunk (nobody here): its two callers, FerrisWheel and FakeTVFrames, apply
+        // the state on the server themselves, and the wheel's handler sends it again (it would call itself without end)
+        EveryoneInChunk = RemoteClients,
 
         // everyone but the caller (nobody here)
         Others = All | RemoteClients | ExceptSender, OTHERS = Others, EveryoneElse = Others, NotLocal = Others,
