@@ -46,9 +46,8 @@ public class HauntedCaveCardboardMonster : HawkNetworkBehaviour
         if (playerCharacter)
         {
             bAnimationPlaying = true;
-            // The RPC goes to Others, so the sender does not animate through this path.
-            // ClientTrigger accepts the call only from the host.
-            networkObject.SendRPC(RPC_CLIENT_TRIGGER, RPCRecievers.Others);
+            // ClientTrigger accepts the call only from the host, which animates with everyone else.
+            networkObject.SendRPC(RPC_CLIENT_TRIGGER, RPCRecievers.All);
         }
     }
 

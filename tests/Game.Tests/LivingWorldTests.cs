@@ -20,10 +20,13 @@ public class LivingWorldTests : GameTest
         return child;
     }
 
-    /// <summary>The host's player with its character standing in the world (the start's prefabs).</summary>
+    /// <summary>The host's player with its character standing on a floor (the start's prefabs).</summary>
     static PlayerController Player(int money = 0)
     {
         Prefabs.Register();
+        BoxCollider floor = new GameObject("Floor").AddComponent<BoxCollider>();
+        floor.transform.position = new Vector3(0f, -0.5f, 0f);
+        floor.size = new Vector3(100f, 1f, 100f);
         PlayerController player = HostPlayer(money);
         player.ServerSpawnPlayerCharacter(Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>());
         Engine.Step(30);
@@ -57,5 +60,193 @@ public class LivingWorldTests : GameTest
         Engine.Step(60);
         Assert.Equal(stopped, kart.position);
         Assert.Empty(exceptions);
+    }
+
+    static bool Triggered(Animator animator, string name) => Get<HashSet<int>>(animator, "triggers").Contains(Animator.StringToHash(name));
+
+    /// <summary>A trigger volume as a child of the parent, with the trigger event T on it.</summary>
+    static T Volume<T>(GameObject parent, string name) where T : Component
+    {
+        GameObject go = Child(parent, name, Vector3.zero).gameObject;
+        go.AddComponent<BoxCollider>().isTrigger = true;
+        return go.GetComponent<T>() ?? go.AddComponent<T>();
+    }
+
+    [Fact]
+    public void CardboardMonsterJumpsOutAtAPlayerAndAgainOnlyHalfASecondAfterItsAnimationFinished()
+    {
+        PlayerController player = Player();
+        GameObject go = new GameObject("CardboardMonster");
+        go.SetActive(false);
+        HauntedCaveCardboardMonster monster = go.AddComponent<HauntedCaveCardboardMonster>();
+        Animator animator = go.AddComponent<Animator>();
+        ColliderTriggerEvent trigger = Volume<ColliderTriggerEvent>(go, "Trigger");
+        Set(monster, "colliderTrigger", trigger);
+        Set(monster, "animator", animator);
+        Set(monster, "triggerName", "tJump");
+        go.SetActive(true);
+        Engine.Step(60);
+
+        Engine.BeginContact(Body(player), trigger.GetComponent<Collider>());
+        Assert.True(Triggered(animator, "tJump"));
+
+        animator.ResetTrigger("tJump");
+        Engine.EndContact(Body(player), trigger.GetComponent<Collider>());
+        Engine.BeginContact(Body(player), trigger.GetComponent<Collider>());
+        Assert.False(Triggered(animator, "tJump")); // still playing
+
+        monster.AnimationEvent_AnimationFinished();
+        Engine.Step(20);
+        Engine.EndContact(Body(player), trigger.GetComponent<Collider>());
+        Engine.BeginContact(Body(player), trigger.GetComponent<Collider>());
+        Assert.False(Triggered(animator, "tJump"));
+        Engine.Step(20);
+        Engine.EndContact(Body(player), trigger.GetComponent<Collider>());
+        Engine.BeginContact(Body(player), trigger.GetComponent<Collider>());
+        Assert.True(Triggered(animator, "tJump"));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void SeagullsFlyOffTheFirstTimeAPlayerComesNear()
+    {
+        PlayerController player = Player();
+        GameObject go = new GameObject("Seagulls");
+        go.SetActive(false);
+        go.AddComponent<StaticObject>();
+        SeagullFlyawayTrigger seagulls = Volume<SeagullFlyawayTrigger>(go, "Trigger");
+        Animator animator = seagulls.GetComponent<Animator>();
+        go.SetActive(true);
+        Engine.Step(1);
+
+        Engine.BeginContact(new GameObject("Ball").AddComponent<SphereCollider>(), seagulls.GetComponent<Collider>());
+        Assert.False(Triggered(animator, "tFlyaway"));
+        Engine.BeginContact(Body(player), seagulls.GetComponent<Collider>());
+        Assert.True(Triggered(animator, "tFlyaway"));
+
+        animator.ResetTrigger("tFlyaway");
+        Engine.EndContact(Body(player), seagulls.GetComponent<Collider>());
+        Engine.BeginContact(Body(player), seagulls.GetComponent<Collider>());
+        Assert.False(Triggered(animator, "tFlyaway"));
+    }
+
+    [Fact]
+    public void WindmillBladesTurnAtTheirSpeedWhereTheChunkIsLoaded()
+    {
+        HostPlayer(0);
+        Add<WorldManager>("WorldManager", ("worldSizeExtent", 0u));
+        GameObject go = new GameObject("Windmill");
+        go.SetActive(false);
+        WindMill windmill = go.AddComponent<WindMill>();
+        Rigidbody blade = Child(go, "Blade", Vector3.zero).gameObject.AddComponent<Rigidbody>();
+        Transform still = Child(go, "BladeNonPhysics", Vector3.zero);
+        Set(windmill, "bladeRigidbody", blade);
+        Set(windmill, "bladeNonPhysics", still);
+        go.SetActive(true);
+
+        Engine.Step(60);
+
+        Assert.True(blade.gameObject.activeSelf);
+        Assert.False(still.gameObject.activeSelf);
+        Assert.InRange(blade.rotation.eulerAngles.z, 19f, 21f);
+        Assert.Empty(exceptions);
+    }
+
+    static GUIDComponent Guid(Component component, string guid)
+    {
+        GUIDComponent guidComponent = component.GetComponent<GUIDComponent>() ?? component.gameObject.AddComponent<GUIDComponent>();
+        Set(guidComponent, "guidString", guid);
+        return guidComponent;
+    }
+
+    [Fact]
+    public void GreenScreenButtonShowsItsBackdropAndSetsTheStudioSoundsEnvironment()
+    {
+        HawkNetworkManager.DefaultInstance.HostServer(4);
+        Material[] backdrops = { new Material((Shader)null), new Material((Shader)null), new Material((Shader)null) };
+        GameObject screenObject = new GameObject("GreenScreen");
+        screenObject.SetActive(false);
+        GreenScreen screen = screenObject.AddComponent<GreenScreen>();
+        MeshRenderer renderer = screenObject.AddComponent<MeshRenderer>();
+        Guid(screen, "6a1e0a56-3b55-4d47-9d8e-7f31c2f0a001");
+        Set(screen, "materials", backdrops);
+        Set(screen, "meshRenderer", renderer);
+        Set(screen, "wobblySoundEmitterGUIDStr", "6a1e0a56-3b55-4d47-9d8e-7f31c2f0a002");
+        screenObject.SetActive(true);
+        GameObject emitterObject = new GameObject("StudioSound");
+        emitterObject.SetActive(false);
+        WobblySoundEmitter emitter = emitterObject.AddComponent<WobblySoundEmitter>();
+        Set(emitter, "soundEvent", "event:/Objects/Studio");
+        Guid(emitter, "6a1e0a56-3b55-4d47-9d8e-7f31c2f0a002");
+        emitterObject.SetActive(true);
+        GameObject buttonObject = new GameObject("Button");
+        buttonObject.SetActive(false);
+        buttonObject.AddComponent<StaticObject>();
+        TouchInteractButton button = buttonObject.AddComponent<TouchInteractButton>();
+        GreenScreenButton greenScreenButton = buttonObject.AddComponent<GreenScreenButton>();
+        Set(greenScreenButton, "greenScreenGuid", "6a1e0a56-3b55-4d47-9d8e-7f31c2f0a001");
+        Set(greenScreenButton, "materialIndex", (byte)2);
+        buttonObject.SetActive(true);
+        Engine.Step(5);
+        emitter.Play();
+
+        button.ButtonPressed();
+
+        Assert.Same(backdrops[2], renderer.sharedMaterial);
+        emitter.GetEventInstance().getParameterByName("Environment", out float environment);
+        Assert.Equal(2f, environment);
+        Assert.Empty(exceptions);
+    }
+
+    static float Param(FMOD.Studio.EventInstance instance, string name)
+    {
+        instance.getParameterByName(name, out float value);
+        return value;
+    }
+
+    [Fact]
+    public void HifiPlaysItsPlaylistWhenSwitchedOnAndStepsThroughTheTracksRoundTheEnds()
+    {
+        HawkNetworkManager.DefaultInstance.HostServer(4);
+        Add<WobblySoundRoomManager>("SoundRooms");
+        HIFISystem hifi = Add<HIFISystem>("Hifi", ("minPlaylistIndex", 1), ("maxPlaylistIndex", 3), ("currentIndex", 3));
+        Engine.Step(1);
+
+        hifi.ToggleOn();
+        FMOD.Studio.EventInstance music = Get<FMOD.Studio.EventInstance>(hifi, "instance");
+        music.getPlaybackState(out FMOD.Studio.PLAYBACK_STATE state);
+        Assert.Equal(FMOD.Studio.PLAYBACK_STATE.PLAYING, state);
+        Assert.Equal(3f, Param(music, "MusicPlaylist"));
+
+        hifi.NextMusic();
+        Assert.Equal(1f, Param(music, "MusicPlaylist"));
+        hifi.PreviousMusic();
+        Assert.Equal(3f, Param(music, "MusicPlaylist"));
+        hifi.PreviousMusic();
+        Assert.Equal(2f, Param(music, "MusicPlaylist"));
+
+        hifi.ToggleOn();
+        Assert.False(music.isValid());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void SlideLaysThePlayerWhoGoesDownItFlat()
+    {
+        PlayerController player = Player();
+        GameObject go = new GameObject("Slide");
+        go.SetActive(false);
+        Slide slide = go.AddComponent<Slide>();
+        ColliderTriggerEvent trigger = Volume<ColliderTriggerEvent>(go, "Chute");
+        Set(slide, "colliderTrigger", trigger);
+        go.SetActive(true);
+        Engine.Step(1);
+        RagdollController ragdoll = player.GetPlayerCharacter().GetRagdollController();
+        ragdoll.Wakeup(true); // back on their feet after the spawn
+        Assert.True(ragdoll.IsActiveRagdoll());
+
+        Engine.BeginContact(Body(player), trigger.GetComponent<Collider>());
+
+        Assert.False(ragdoll.IsActiveRagdoll());
     }
 }
