@@ -249,4 +249,151 @@ public class LivingWorldTests : GameTest
 
         Assert.False(ragdoll.IsActiveRagdoll());
     }
+
+    /// <summary>A swing hanging from its network parent: its seat (facing along +z) a metre below the pivot.</summary>
+    static Swing Swing()
+    {
+        GameObject frame = new GameObject("SwingFrame");
+        frame.SetActive(false);
+        frame.AddComponent<StaticObject>();
+        GameObject go = Child(frame, "Swing", Vector3.zero).gameObject;
+        go.AddComponent<Rigidbody>();
+        Swing swing = go.AddComponent<Swing>();
+        PlayerSeat seat = Child(go, "Seat", new Vector3(0f, -1f, 0f)).gameObject.AddComponent<PlayerSeat>();
+        Set(seat, "seatExitTransform", Child(go, "Exit", new Vector3(0f, -1f, -1f)));
+        Set(Get<VehicleSeatAllocation>(go.GetComponent<ActionEnterExitInteract>(), "seatAllocation"), "playerSeats", new[] { seat });
+        frame.SetActive(true);
+        Engine.Step(1);
+        return swing;
+    }
+
+    [Theory]
+    [InlineData(5f, true)]
+    [InlineData(4.9f, false)]
+    public void SwingIsPushedFromItsSeatByTheRidersInputAndThrowsARiderWhoLeavesItSwingingHard(float spin, bool thrown)
+    {
+        PlayerController player = Player();
+        Swing swing = Swing();
+        Rigidbody rigidbody = swing.GetComponent<Rigidbody>();
+        ActionEnterExitInteract seat = swing.GetComponent<ActionEnterExitInteract>();
+
+        seat.RequestEnter(player);
+        Rewired.ReInput.players.GetPlayer(0).SetAxis("Vertical", 1f);
+        Engine.Step(3);
+        Assert.Same(player, seat.GetDriverController());
+        Assert.True(rigidbody.velocity.z >= 10f); // 10 a step along the seat's forward
+        Assert.True(rigidbody.angularVelocity.x < 0f); // pushed below its centre the seat swings forward
+
+        Rewired.ReInput.players.GetPlayer(0).SetAxis("Vertical", 0f);
+        Engine.Step(3);
+        rigidbody.velocity = Vector3.zero;
+        rigidbody.angularVelocity = new Vector3(-spin, 0f, 0f);
+        RagdollController ragdoll = player.GetPlayerCharacter().GetRagdollController();
+        ragdoll.Wakeup(true);
+        seat.RequestExit(player);
+        Engine.Step(1);
+        Assert.Equal(thrown, !ragdoll.IsActiveRagdoll());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void SpongeTrampolineSquashesAndSplashesAsItBounces()
+    {
+        HawkNetworkManager.DefaultInstance.HostServer(4);
+        new GameObject("ParticleManager").AddComponent<ParticleManager>();
+        GameObject go = new GameObject("Sponge");
+        go.SetActive(false);
+        go.AddComponent<Rigidbody>().isKinematic = true;
+        BoxCollider bed = go.AddComponent<BoxCollider>();
+        SpongeTrampoline sponge = go.AddComponent<SpongeTrampoline>();
+        Animator animator = go.AddComponent<Animator>();
+        GameObject splash = new GameObject("Splash");
+        splash.AddComponent<ParticleSystem>();
+        Set(sponge, "animator", animator);
+        Set(sponge, "splashParticlePrefab", splash.AddComponent<BaseParticle>());
+        Set(sponge, "splashParticleTransform", Child(go, "SplashPoint", Vector3.up));
+        Engine.AddResource("Splash", splash);
+        go.SetActive(true);
+        GameObject ball = new GameObject("Ball");
+        ball.transform.position = Vector3.up;
+        ball.AddComponent<Rigidbody>().velocity = Vector3.down * 5f;
+        Engine.Step(1);
+
+        Engine.BeginContact(ball.AddComponent<SphereCollider>(), bed);
+
+        Assert.Equal(15f, ball.GetComponent<Rigidbody>().velocity.y);
+        Assert.True(Triggered(animator, "tBounce"));
+        Assert.Contains(UnityEngine.Object.FindObjectsOfType<BaseParticle>(), x => x.name.StartsWith("Splash") && x.transform.position == Vector3.up);
+        Assert.Empty(exceptions);
+    }
+
+    /// <summary>A hidden thing whose anchor lies sunk 10 under the sea, raised by a button system of one button.</summary>
+    static T Sunk<T>(out BundleButtonSystem buttons, out Transform anchor, out Renderer shown) where T : HawkNetworkBehaviour
+    {
+        buttons = new GameObject("Buttons").AddComponent<BundleButtonSystem>();
+        GameObject go = new GameObject(typeof(T).Name);
+        go.SetActive(false);
+        T component = go.AddComponent<T>();
+        anchor = Child(go, "Anchor", new Vector3(3f, -10f, 4f));
+        anchor.gameObject.AddComponent<Rigidbody>();
+        shown = anchor.gameObject.AddComponent<MeshRenderer>();
+        Set(component, "anchorTransform", anchor);
+        Set(component, "buttonSystem", buttons);
+        Set(component, "showRenderersOnUnlock", new[] { shown });
+        go.SetActive(true);
+        Engine.Step(1);
+        return component;
+    }
+
+    [Fact]
+    public void CrabIslandRisesOutOfTheSeaWhileTheCameraShakesOnceItsButtonIsPressed()
+    {
+        HostPlayer(0);
+        CrabIsland island = Sunk<CrabIsland>(out BundleButtonSystem buttons, out Transform anchor, out Renderer shown);
+        Set(island, "cameraShake", new CameraShakeSettings { duration = 4f });
+        Assert.False(shown.enabled);
+
+        buttons.ButtonPressed(System.Guid.NewGuid());
+        Engine.Step(120);
+        Assert.True(shown.enabled);
+        Assert.InRange(anchor.position.y, -5.2f, -4.8f);
+        Engine.Step(130);
+
+        Assert.Equal(new Vector3(3f, 0f, 4f), anchor.position);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void CrabRisesInFiveSecondsThenDancesAndGivesEveryPlayerItsClothes()
+    {
+        PlayerController player = HostPlayer(0);
+        GameObject hat = new GameObject("CrabHat");
+        hat.SetActive(false);
+        Set(hat.AddComponent<GUIDComponent>(), "guidString", "0c7a1c52-8a43-4e0b-b5a8-3f7e1d2c9b01");
+        ClothingHat piece = hat.AddComponent<ClothingHat>();
+        Engine.AddResource("CrabHat", hat);
+        RewardClothesData clothes = ScriptableObject.CreateInstance<RewardClothesData>();
+        Set(clothes, "assetid", "0c7a1c52-8a43-4e0b-b5a8-3f7e1d2c9b02");
+        Set(clothes, "clothingPieces", new ClothingPiece[] { piece });
+        RewardScriptableObject rewards = ScriptableObject.CreateInstance<RewardScriptableObject>();
+        Set(rewards, "rewardDatas", new RewardData[] { clothes });
+        rewards.Register();
+        CrabIslandCrab crab = Sunk<CrabIslandCrab>(out BundleButtonSystem buttons, out Transform anchor, out Renderer shown);
+        Animator animator = crab.gameObject.AddComponent<Animator>();
+        Set(crab, "animator", animator);
+        Set(crab, "rewardClothes", clothes);
+
+        buttons.ButtonPressed(System.Guid.NewGuid());
+        Engine.Step(150);
+        Assert.InRange(anchor.position.y, -5.2f, -4.8f);
+        Assert.False(animator.GetBool("bDance"));
+        Engine.Step(160);
+        Assert.Equal(new Vector3(3f, 0f, 4f), anchor.position);
+        Assert.True(animator.GetBool("bDance"));
+        Assert.False(player.GetPlayerControllerUnlocker().IsClothingUnlocked(piece));
+        Engine.Step(60);
+
+        Assert.True(player.GetPlayerControllerUnlocker().IsClothingUnlocked(piece));
+        Assert.Empty(exceptions);
+    }
 }
