@@ -396,4 +396,100 @@ public class LivingWorldTests : GameTest
         Assert.True(player.GetPlayerControllerUnlocker().IsClothingUnlocked(piece));
         Assert.Empty(exceptions);
     }
+
+    /// <summary>A network prefab: built inactive (as an asset never wakes), registered under its asset id.</summary>
+    static GameObject NetworkPrefab(string name, Action<GameObject> build)
+    {
+        GameObject holder = new GameObject(name + " prefab");
+        holder.SetActive(false);
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(holder.transform, false);
+        build(go);
+        string assetId = go.GetComponent<HawkNetworkBehaviour>().GetAssetIdRaw();
+        Engine.AddResource(assetId, go);
+        HawkNetworkManager.DefaultInstance.RegisterPrefabs(new[] { new UnityEngine.AddressableAssets.AssetReference(assetId) });
+        return go;
+    }
+
+    /// <summary>A car (the traffic gives it its driver, the road AI): a driver's seat and two for passengers, the front axle steering, the rear driving.</summary>
+    static GameObject TrafficCarPrefab() => NetworkPrefab("TrafficCar", car =>
+    {
+        car.AddComponent<Rigidbody>().mass = 1200f;
+        car.AddComponent<BoxCollider>().size = new Vector3(2f, 1.5f, 4f);
+        car.AddComponent<PlayerVehicleRoad>();
+        PlayerVehicleRoadMovement movement = car.AddComponent<PlayerVehicleRoadMovement>();
+        car.AddComponent<PlayerVehicleRoadInput>();
+        ActionEnterExitInteract doors = car.AddComponent<ActionEnterExitInteract>();
+        PlayerSeat[] seats = new PlayerSeat[3];
+        for (int i = 0; i < seats.Length; i++)
+        {
+            seats[i] = Child(car, "Seat " + i, new Vector3(i % 2 == 0 ? -0.5f : 0.5f, 0.5f, -i / 2)).gameObject.AddComponent<PlayerSeat>();
+            Set(seats[i], "seatExitTransform", Child(car, "Exit " + i, new Vector3(i % 2 == 0 ? -2f : 2f, 0f, -i / 2)));
+        }
+        Set(Get<VehicleSeatAllocation>(doors, "seatAllocation"), "playerSeats", seats);
+        WheelCollider Wheel(float x, float z)
+        {
+            WheelCollider wheel = Child(car, "Wheel", new Vector3(x, 0f, z)).gameObject.AddComponent<WheelCollider>();
+            Child(wheel.gameObject, "Visual", Vector3.zero);
+            return wheel;
+        }
+        Set(movement, "axleInfos", new List<AxleInfo>
+        {
+            new AxleInfo { leftWheel = Wheel(-1f, 1.5f), rightWheel = Wheel(1f, 1.5f), bSteering = true },
+            new AxleInfo { leftWheel = Wheel(-1f, -1.5f), rightWheel = Wheel(1f, -1.5f), bMotor = true, bHandbrake = true },
+        });
+    });
+
+    /// <summary>A road of nodes through the points, each facing the next.</summary>
+    static RoadNode[] Road(string name, params Vector3[] points)
+    {
+        GameObject road = new GameObject(name);
+        road.SetActive(false);
+        road.AddComponent<Road>();
+        RoadNode[] nodes = points.Select((p, i) =>
+        {
+            RoadNode node = Child(road, "Node " + i, p).gameObject.AddComponent<RoadNode>();
+            return node;
+        }).ToArray();
+        for (int i = 0; i + 1 < nodes.Length; i++)
+            nodes[i].SetNextNode(nodes[i + 1]);
+        if (nodes.Length > 1)
+            nodes[nodes.Length - 1].transform.rotation = nodes[nodes.Length - 2].transform.rotation;
+        road.SetActive(true);
+        return nodes;
+    }
+
+    /// <summary>The island's traffic: the manager with the car as its one generic vehicle.</summary>
+    static TrafficManager Traffic(GameObject carPrefab, int maxTrafficCount)
+    {
+        VehiclesScriptableObject vehicles = ScriptableObject.CreateInstance<VehiclesScriptableObject>();
+        Set(vehicles, "vehiclePrefabs", new[] { carPrefab.GetComponent<PlayerVehicle>() });
+        return Add<TrafficManager>("TrafficManager", ("genericVehiclesData", vehicles), ("maxTrafficCount", maxTrafficCount));
+    }
+
+    static float Steer(PlayerVehicle car) => ((PlayerVehicleRoadMovement)car.GetVehicleMovementBase()).GetAxleInfos()[0].leftWheel.steerAngle;
+    static float Torque(PlayerVehicle car) => ((PlayerVehicleRoadMovement)car.GetVehicleMovementBase()).GetAxleInfos()[1].leftWheel.motorTorque;
+
+    [Fact]
+    public void TrafficSpawnsOutOfThePlayersSightOnTheRoadAndDrivesOnToTheNextNodeAndTheOneAfter()
+    {
+        PlayerController player = Player();
+        GameObject carPrefab = TrafficCarPrefab();
+        Traffic(carPrefab, 1);
+        // The road runs north past the player (who stands at the origin), then turns east: only its nodes 80 to
+        // 200 away are out of sight yet near enough.
+        RoadNode[] road = Road("Road", new Vector3(10f, 0f, 20f), new Vector3(10f, 0f, 120f), new Vector3(10f, 0f, 240f), new Vector3(60f, 0f, 240f));
+        Engine.Step(90);
+
+        PlayerVehicle car = UnityEngine.Object.FindObjectsOfType<PlayerVehicleRoad>().Single();
+        Assert.Equal(road[1].transform.position, car.transform.position);
+        Assert.Equal(0f, car.transform.rotation.eulerAngles.y, 3);
+        Assert.Equal(900f, Math.Abs(Torque(car))); // full throttle
+        Assert.Equal(0f, Steer(car), 3);
+
+        car.transform.position = new Vector3(10f, 0f, 236f); // arrived at the turn: it steers right for the next
+        Engine.Step(3);
+        Assert.True(Steer(car) > 0f);
+        Assert.Empty(exceptions);
+    }
 }
