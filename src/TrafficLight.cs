@@ -182,7 +182,7 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
         }
         if (networkObject.IsServer())
         {
-            networkObject.SendRPCUnreliable(RPC_CLIENT_SHOW_RED_LIGHT, RPCRecievers.AllClients);
+            networkObject.SendRPCUnreliable(RPC_CLIENT_SHOW_RED_LIGHT, RPCRecievers.Others);
         }
     }
 
@@ -207,7 +207,7 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
         }
         if (networkObject.IsServer())
         {
-            networkObject.SendRPCUnreliable(RPC_CLIENT_SHOW_YELLOW_LIGHT, RPCRecievers.AllClients);
+            networkObject.SendRPCUnreliable(RPC_CLIENT_SHOW_YELLOW_LIGHT, RPCRecievers.Others);
         }
     }
 
@@ -232,7 +232,7 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
         }
         if (networkObject.IsServer())
         {
-            networkObject.SendRPCUnreliable(RPC_CLIENT_SHOW_GREEN_LIGHT, RPCRecievers.AllClients);
+            networkObject.SendRPCUnreliable(RPC_CLIENT_SHOW_GREEN_LIGHT, RPCRecievers.Others);
         }
     }
 

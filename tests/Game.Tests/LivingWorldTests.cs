@@ -398,7 +398,7 @@ public class LivingWorldTests : GameTest
     }
 
     /// <summary>A network prefab: built inactive (as an asset never wakes), registered under its asset id.</summary>
-    static GameObject NetworkPrefab(string name, Action<GameObject> build)
+    static GameObject RegisteredPrefab(string name, Action<GameObject> build)
     {
         GameObject holder = new GameObject(name + " prefab");
         holder.SetActive(false);
@@ -412,7 +412,7 @@ public class LivingWorldTests : GameTest
     }
 
     /// <summary>A car (the traffic gives it its driver, the road AI): a driver's seat and two for passengers, the front axle steering, the rear driving.</summary>
-    static GameObject TrafficCarPrefab() => NetworkPrefab("TrafficCar", car =>
+    static GameObject TrafficCarPrefab() => RegisteredPrefab("TrafficCar", car =>
     {
         car.AddComponent<Rigidbody>().mass = 1200f;
         car.AddComponent<BoxCollider>().size = new Vector3(2f, 1.5f, 4f);
@@ -490,6 +490,72 @@ public class LivingWorldTests : GameTest
         car.transform.position = new Vector3(10f, 0f, 236f); // arrived at the turn: it steers right for the next
         Engine.Step(3);
         Assert.True(Steer(car) > 0f);
+        Assert.Empty(exceptions);
+    }
+
+    /// <summary>A traffic light: the three lamps, each lit with its own material.</summary>
+    static TrafficLight Light(string name, out Material red, out Material green, out MeshRenderer redLamp, out MeshRenderer greenLamp)
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        TrafficLight light = go.AddComponent<TrafficLight>();
+        red = new Material((Shader)null);
+        green = new Material((Shader)null);
+        redLamp = Child(go, "Red", Vector3.zero).gameObject.AddComponent<MeshRenderer>();
+        greenLamp = Child(go, "Green", Vector3.zero).gameObject.AddComponent<MeshRenderer>();
+        Set(light, "redLightMaterial", red);
+        Set(light, "greenLightMaterial", green);
+        Set(light, "defaultMaterial", new Material((Shader)null));
+        Set(light, "yellowLightMaterial", new Material((Shader)null));
+        Set(light, "redLightRenderer", redLamp);
+        Set(light, "greenLightRenderer", greenLamp);
+        Set(light, "yellowLightRenderer", Child(go, "Yellow", Vector3.zero).gameObject.AddComponent<MeshRenderer>());
+        go.SetActive(true);
+        return light;
+    }
+
+    [Fact]
+    public void CarWaitsAtTheRedLightOfTheJunctionAndDrivesOnOnceItsApproachTurnsGreen()
+    {
+        PlayerController player = Player();
+        GameObject carPrefab = TrafficCarPrefab();
+        TrafficManager traffic = Traffic(carPrefab, 0);
+        // The lane ends at the junction 90 north of the player; across it the road goes on east.
+        RoadNode[] lane = Road("Lane", new Vector3(0f, 0f, 90f));
+        RoadNode[] across = Road("Across", new Vector3(30f, 0f, 90f), new Vector3(200f, 0f, 90f));
+        GameObject stopLine = new GameObject("StopLine");
+        stopLine.SetActive(false);
+        stopLine.transform.position = new Vector3(0f, 0f, 100f);
+        RoadJunctionNodeStart start = stopLine.AddComponent<RoadJunctionNodeStart>();
+        Set(start, "potentialRoads", new[] { across[0].GetParentRoad() });
+        stopLine.SetActive(true);
+        lane[0].SetNextNode(start);
+        TrafficLight light = Light("TrafficLight", out Material red, out Material green, out MeshRenderer redLamp, out MeshRenderer greenLamp);
+        GameObject junctionObject = new GameObject("Junction");
+        junctionObject.SetActive(false);
+        Junction junction = junctionObject.AddComponent<Junction>();
+        JunctionRoad approach = new JunctionRoad { startNodes = new[] { start }, trafficLights = new[] { light } };
+        Set(junction, "junctionRoadsStart", new[] { approach });
+        junctionObject.SetActive(true);
+        PlayerVehicle car = null;
+        NetworkPrefab.SpawnNetworkPrefab(carPrefab, x => car = (PlayerVehicle)x, new Vector3(0f, 0f, 99f), Quaternion.identity);
+        car.gameObject.AddComponent<PlayerVehicleRoadAI>().SetTargetNode(start);
+        Engine.Step(60);
+
+        // Every approach starts red; the cycle turns it yellow at 15 s, then red again and yellow while the lanes
+        // change, and green at 19 s.
+        Assert.Same(red, redLamp.sharedMaterial);
+        Assert.False(across[0].CanMoveToNode());
+        Assert.True(((PlayerVehicleRoadMovement)car.GetVehicleMovementBase()).GetAxleInfos()[1].leftWheel.brakeTorque > 0f);
+        Engine.Step(1020); // to 18 s
+        Assert.NotSame(green, greenLamp.sharedMaterial);
+        Assert.Equal(0f, Steer(car), 3);
+
+        Engine.Step(90); // to 19.5 s
+        Assert.Same(green, greenLamp.sharedMaterial);
+        Assert.NotSame(red, redLamp.sharedMaterial);
+        Assert.True(across[0].CanMoveToNode());
+        Assert.True(Steer(car) > 0f); // away to the east
         Assert.Empty(exceptions);
     }
 }
