@@ -45,7 +45,7 @@ public static partial class Prefabs
         Engine.AddResource("Game/RegisteredBehaviours.asset", ScriptableObject.CreateInstance<WobblyNetworkBehavioursData>()
             .Set("networkBehaviourReferences", networkPrefabs.ToArray()));
 
-        Engine.AddResource("Game/Prefabs/Player/NPC/NPC Vehicle.prefab", Plain<PlayerNPCVehicle>("NPC Vehicle"));
+        Engine.AddResource("Game/Prefabs/Player/NPC/NPC Vehicle.prefab", NpcVehicle());
         Engine.AddResource("Game/Prefabs/Player/NPC/NPC World Vehicle Rigidbody.prefab", Plain<DynamicObject>("NPC World Vehicle Rigidbody"));
         Engine.AddResource("Game/Prefabs/Job/PointingArrow.prefab", Plain<PointingArrow>("PointingArrow"));
         Engine.AddResource("Game/Prefabs/UI/PlayerBasedUI/Gameplay/PlayerCharacterCam.prefab", Plain<UIPlayerBasedGameplayPlayerCharacterCam>("PlayerCharacterCam"));
@@ -98,6 +98,18 @@ public static partial class Prefabs
     {
         GameObject go = Plain<T>(name);
         go.AddComponent<PlayerControllerInteractor>();
+        return go;
+    }
+
+    /// <summary>The NPC that rides in traffic vehicles: its body's animator and the point under it that sits on a
+    /// seat.</summary>
+    static GameObject NpcVehicle()
+    {
+        GameObject go = Plain<PlayerNPCVehicle>("NPC Vehicle");
+        Child(go.transform, "Body").AddComponent<Animator>();
+        GameObject bottom = Child(go.transform, "BottomSitdown");
+        bottom.transform.localPosition = new Vector3(0f, 0.5f, 0f);
+        go.GetComponent<PlayerNPCVehicle>().Set("bottomSitdownTransform", bottom.transform);
         return go;
     }
 

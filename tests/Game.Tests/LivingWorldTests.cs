@@ -412,7 +412,7 @@ public class LivingWorldTests : GameTest
     }
 
     /// <summary>A car (the traffic gives it its driver, the road AI): a driver's seat and two for passengers, the front axle steering, the rear driving.</summary>
-    static GameObject TrafficCarPrefab() => RegisteredPrefab("TrafficCar", car =>
+    static GameObject TrafficCarPrefab(int seatCount = 3) => RegisteredPrefab("TrafficCar", car =>
     {
         car.AddComponent<Rigidbody>().mass = 1200f;
         car.AddComponent<BoxCollider>().size = new Vector3(2f, 1.5f, 4f);
@@ -420,12 +420,13 @@ public class LivingWorldTests : GameTest
         PlayerVehicleRoadMovement movement = car.AddComponent<PlayerVehicleRoadMovement>();
         car.AddComponent<PlayerVehicleRoadInput>();
         ActionEnterExitInteract doors = car.AddComponent<ActionEnterExitInteract>();
-        PlayerSeat[] seats = new PlayerSeat[3];
+        PlayerSeat[] seats = new PlayerSeat[seatCount];
         for (int i = 0; i < seats.Length; i++)
         {
             seats[i] = Child(car, "Seat " + i, new Vector3(i % 2 == 0 ? -0.5f : 0.5f, 0.5f, -i / 2)).gameObject.AddComponent<PlayerSeat>();
             Set(seats[i], "seatExitTransform", Child(car, "Exit " + i, new Vector3(i % 2 == 0 ? -2f : 2f, 0f, -i / 2)));
         }
+        Set(seats[0], "bDriveMode", true);
         Set(Get<VehicleSeatAllocation>(doors, "seatAllocation"), "playerSeats", seats);
         WheelCollider Wheel(float x, float z)
         {
@@ -556,6 +557,35 @@ public class LivingWorldTests : GameTest
         Assert.NotSame(red, redLamp.sharedMaterial);
         Assert.True(across[0].CanMoveToNode());
         Assert.True(Steer(car) > 0f); // away to the east
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void TrafficCarComesWithItsNpcAtTheWheelWhoMovesOverWhenThePlayerTakesItAndTheCarLeavesTheTraffic()
+    {
+        PlayerController player = Player();
+        GameObject carPrefab = TrafficCarPrefab(seatCount: 2);
+        TrafficManager traffic = Traffic(carPrefab, 1);
+        Road("Road", new Vector3(0f, 0f, 100f), new Vector3(0f, 0f, 300f));
+        Engine.Step(90);
+        PlayerVehicle car = UnityEngine.Object.FindObjectsOfType<PlayerVehicleRoad>().Single();
+        ActionEnterExitInteract doors = car.GetComponent<ActionEnterExitInteract>();
+        PlayerNPCVehicle npc = UnityEngine.Object.FindObjectsOfType<PlayerNPCVehicle>().Single();
+        Animator animator = npc.GetComponentInChildren<Animator>();
+
+        Assert.Same(doors.GetSeat(0), npc.GetActiveSeat());
+        Assert.Equal(doors.GetSeat(0).transform.position - new Vector3(0f, 0.5f, 0f), npc.transform.position);
+        Assert.True(animator.GetBool("bDrive") && animator.GetBool("bSitdown"));
+        Assert.Equal(1, traffic.GetTrafficCount());
+
+        doors.RequestEnter(player);
+        Engine.Step(2);
+
+        Assert.Same(player, car.GetDriverPlayerController());
+        Assert.Same(doors.GetSeat(1), npc.GetActiveSeat());
+        Assert.Equal(doors.GetSeat(1).transform.position - new Vector3(0f, 0.5f, 0f), npc.transform.position);
+        Assert.False(animator.GetBool("bDrive"));
+        Assert.Equal(0, traffic.GetTrafficCount());
         Assert.Empty(exceptions);
     }
 }
