@@ -12,6 +12,9 @@ using Xunit;
 /// </summary>
 public class LivingWorldTests : GameTest
 {
+    // The engine's random numbers start from the clock: each test here starts them from one seed instead.
+    public LivingWorldTests() => UnityEngine.Random.InitState(1);
+
     static Transform Child(GameObject parent, string name, Vector3 localPosition)
     {
         Transform child = new GameObject(name).transform;
@@ -586,6 +589,54 @@ public class LivingWorldTests : GameTest
         Assert.Equal(doors.GetSeat(1).transform.position - new Vector3(0f, 0.5f, 0f), npc.transform.position);
         Assert.False(animator.GetBool("bDrive"));
         Assert.Equal(0, traffic.GetTrafficCount());
+        Assert.Empty(exceptions);
+    }
+
+    /// <summary>
+    /// The player bumps a traffic car from its right with their own car: one bump in ten enrages its driver, who
+    /// chases the player's car honking, until the player bumps it again two seconds later.
+    /// </summary>
+    [Fact]
+    public void BumpedTrafficCarSometimesChasesThePlayersCarHonkingUntilBumpedAgain()
+    {
+        PlayerController player = Player();
+        GameObject carPrefab = TrafficCarPrefab();
+        Traffic(carPrefab, 1);
+        Road("Road", new Vector3(0f, 0f, 100f), new Vector3(0f, 0f, 300f));
+        Engine.Step(150);
+        PlayerVehicleRoad car = UnityEngine.Object.FindObjectsOfType<PlayerVehicleRoad>().Single();
+        PlayerVehicle playersCar = null;
+        NetworkPrefab.SpawnNetworkPrefab(carPrefab, x => playersCar = (PlayerVehicle)x, new Vector3(20f, 0f, 110f), Quaternion.identity);
+        Engine.Step(1);
+        playersCar.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
+        Engine.Step(2);
+        var horn = new List<bool>();
+        car.onHornStateChanged.AddCallback(on => horn.Add(on));
+        Collider body = car.GetComponent<Collider>(), playersBody = playersCar.GetComponent<Collider>();
+        Assert.Equal(0f, Steer(car), 3);
+
+        UnityEngine.Random.InitState(7);
+        int bumps = 0;
+        for (; bumps < 200 && !playersCar.GetComponent<RoadNode>(); bumps++)
+        {
+            Engine.BeginContact(body, playersBody);
+            Engine.EndContact(body, playersBody);
+        }
+        Assert.InRange(bumps, 2, 60);
+        Engine.Step(60);
+        Assert.True(Steer(car) > 0f); // after the player's car
+        Engine.BeginContact(body, playersBody); // too soon to calm it
+        Engine.EndContact(body, playersBody);
+        Engine.Step(60);
+        Assert.True(Steer(car) > 0f);
+        Assert.Contains(true, horn);
+        Assert.Contains(false, horn);
+
+        Engine.BeginContact(body, playersBody);
+        Engine.EndContact(body, playersBody);
+        Engine.Step(3);
+        Assert.False(horn[horn.Count - 1]);
+        Assert.Equal(0f, Steer(car), 3); // back on the road
         Assert.Empty(exceptions);
     }
 }
