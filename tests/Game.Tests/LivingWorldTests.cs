@@ -639,4 +639,58 @@ public class LivingWorldTests : GameTest
         Assert.Equal(0f, Steer(car), 3); // back on the road
         Assert.Empty(exceptions);
     }
+
+    static PlayerCharacterSpawnPoint SpawnPoint(Transform parent, Vector3 position)
+    {
+        GameObject go = new GameObject("SpawnPoint");
+        go.transform.SetParent(parent, false);
+        go.transform.position = position;
+        return go.AddComponent<PlayerCharacterSpawnPoint>();
+    }
+
+    /// <summary>
+    /// In the freemode world a player with no home of their own who falls under the map comes back at the bus stop
+    /// closest to where they fell.
+    /// </summary>
+    [Fact]
+    public void PlayerWhoFallsUnderTheMapComesBackAtTheClosestBusStop()
+    {
+        Prefabs.Register();
+        UnityEngine.Object.Destroy(HostPlayer(0).gameObject); // the freemode world's gamemode spawns its own
+        Engine.Step(1);
+        BoxCollider floor = new GameObject("Floor").AddComponent<BoxCollider>();
+        floor.transform.position = new Vector3(0f, -0.5f, 0f);
+        floor.size = new Vector3(200f, 1f, 200f);
+        GameObject undermap = new GameObject("Undermap");
+        undermap.SetActive(false);
+        undermap.transform.position = new Vector3(0f, -50f, 0f);
+        BoxCollider volume = undermap.AddComponent<BoxCollider>();
+        volume.size = new Vector3(200f, 1f, 200f);
+        volume.isTrigger = true;
+        undermap.AddComponent<UndermapTrigger>();
+        undermap.SetActive(true);
+        foreach (float x in new[] { 60f, -40f })
+        {
+            GameObject busStop = new GameObject("BusStop");
+            busStop.SetActive(false);
+            busStop.transform.position = new Vector3(x, 0f, 10f);
+            busStop.AddComponent<BusStop>();
+            SpawnPoint(busStop.transform, new Vector3(x, 0f, 12f)); // the shelter's pavement
+            busStop.SetActive(true);
+        }
+        Add<FreemodeGamemode>("FreemodeGamemode", ("playerStartSpawnPoint", SpawnPoint(null, Vector3.zero)),
+            ("playerControllerPrefab", Prefabs.FreemodePlayerController));
+        Engine.Step(30);
+        PlayerController player = UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController();
+        PlayerCharacter fallen = player.GetPlayerCharacter();
+        fallen.SetPlayerPosition(new Vector3(-20f, -50f, 0f));
+
+        Engine.BeginContact(fallen.GetPlayerBody().GetComponent<Collider>(), volume);
+        Engine.Step(5);
+
+        Assert.False(fallen);
+        Vector3 feet = player.GetPlayerCharacter().GetCenterFeetPosition();
+        Assert.True((feet - new Vector3(-40f, 0f, 12f)).magnitude < 1e-3f, feet.ToString());
+        Assert.Empty(exceptions);
+    }
 }
