@@ -693,4 +693,62 @@ public class LivingWorldTests : GameTest
         Assert.True((feet - new Vector3(-40f, 0f, 12f)).magnitude < 1e-3f, feet.ToString());
         Assert.Empty(exceptions);
     }
+
+    static RollerCoasterNode CoasterNode(Vector3 position)
+    {
+        RollerCoasterNode node = new GameObject("CoasterNode").AddComponent<RollerCoasterNode>();
+        node.transform.position = position;
+        return node;
+    }
+
+    /// <summary>
+    /// A roller coaster round a square of 10 (its nodes at normal speed, 5 a second), its one cart waiting at the
+    /// station's start node: the ride leaves once a rider has sat in the cart for a second and a half, runs round and
+    /// stops back at the start.
+    /// </summary>
+    [Fact]
+    public void RollerCoasterSetsOffWithItsRiderGoesRoundTheTrackAndStopsBackAtTheStation()
+    {
+        PlayerController player = Player();
+        RollerCoasterNode start = CoasterNode(new Vector3(0f, 5f, 0f));
+        RollerCoasterNode[] track = { start, CoasterNode(new Vector3(0f, 5f, 10f)), CoasterNode(new Vector3(10f, 5f, 10f)), CoasterNode(new Vector3(10f, 5f, 0f)) };
+        for (int i = 0; i < track.Length; i++)
+            track[i].SetNextNode(track[(i + 1) % track.Length]);
+        GameObject station = new GameObject("Station");
+        station.SetActive(false);
+        station.transform.position = new Vector3(0f, 5f, 0f);
+        station.AddComponent<BoxCollider>();
+        Set(station.AddComponent<RollerCoasterRide>(), "startNode", start);
+        station.SetActive(true);
+        GameObject go = new GameObject("Carts");
+        go.SetActive(false);
+        go.transform.position = new Vector3(0f, 5f, 0f);
+        RollerCoasterCarts carts = go.AddComponent<RollerCoasterCarts>();
+        GameObject cartObject = Child(go, "Cart", Vector3.zero).gameObject;
+        Rigidbody cart = cartObject.AddComponent<Rigidbody>();
+        ActionEnterExitInteract seat = cartObject.AddComponent<ActionEnterExitInteract>();
+        PlayerSeat playerSeat = Child(cartObject, "Seat", Vector3.up).gameObject.AddComponent<PlayerSeat>();
+        Set(playerSeat, "seatExitTransform", Child(go, "Exit", new Vector3(-2f, 0f, 0f)));
+        Set(Get<VehicleSeatAllocation>(seat, "seatAllocation"), "playerSeats", new[] { playerSeat });
+        Set(carts, "cartRigidbodies", new[] { cart });
+        go.SetActive(true);
+        Engine.Step(120);
+        Assert.Equal(new Vector3(0f, 5f, 0f), cart.position); // nobody aboard
+
+        seat.RequestEnter(player);
+        var positions = new List<Vector3>();
+        for (int seconds = 0; seconds < 16; seconds++)
+        {
+            Engine.Step(60);
+            positions.Add(cart.position);
+        }
+
+        Assert.True((positions[1] - start.transform.position).magnitude < 0.01f); // it first settles at the start
+        Assert.Contains(positions, p => p.z > 9.5f && p.x > 4f && p.x < 6f); // along the far side
+        Assert.Contains(positions, p => p.x > 9.5f && p.z < 6f && p.z > 4f); // and down the last
+        int rest = Enumerable.Range(4, positions.Count - 4).First(i => positions[i] == positions[i - 1]);
+        Assert.True((positions[rest] - start.transform.position).magnitude <= 0.5f); // back at the station
+        Assert.NotEqual(positions[rest], positions[rest + 2]); // and off again with its rider still aboard
+        Assert.Empty(exceptions);
+    }
 }
