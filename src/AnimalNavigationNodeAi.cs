@@ -97,14 +97,13 @@ public class AnimalNavigationNodeAi : AnimalAi
             this.nextNodeInterval = UnityEngine.Random.Range(this.nextNodeIntervalMin, this.nextNodeIntervalMax);
 
             // Without bServerMovementOnly, the server moves through the RPC handler like everyone
-            // else; RPCRecievers.Others excludes the server, so its own agent gets no destination
-            // here.
+            // else.
             int nextNodeIndex = navigationArea.GetRandomNodeIndex(this.gameObject);
 
             if (!this.bServerMovementOnly)
             {
-                // Tell everyone else.
-                this.networkObject.SendRPC(this.RPC_CLIENT_SET_NODE, RPCRecievers.Others, (ushort)nextNodeIndex);
+                // Tell everyone.
+                this.networkObject.SendRPC(this.RPC_CLIENT_SET_NODE, RPCRecievers.All, (ushort)nextNodeIndex);
             }
         }
     }

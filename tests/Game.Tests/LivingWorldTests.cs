@@ -751,4 +751,51 @@ public class LivingWorldTests : GameTest
         Assert.NotEqual(positions[rest], positions[rest + 2]); // and off again with its rider still aboard
         Assert.Empty(exceptions);
     }
+
+    const string PenGuid = "9b7e2d1c-4a3f-4e8b-a6d5-1c2b3a4f5e60";
+
+    /// <summary>
+    /// A pen of open grass (baked for walking) with its two nodes 10 either side of its middle, and a hen in the middle
+    /// that wanders between the pen's nodes.
+    /// </summary>
+    static Animal Hen(out Collider pen, out Animator animator)
+    {
+        HostPlayer(0);
+        Engine.BakeNavMesh(new Bounds(Vector3.zero, new Vector3(60f, 2f, 60f)));
+        GameObject area = new GameObject("Pen");
+        area.SetActive(false);
+        NodeNavigationArea navigation = area.AddComponent<NodeNavigationArea>();
+        Set(area.GetComponent<GUIDComponent>(), "guidString", PenGuid);
+        Set(navigation, "nodes", new List<Transform> { Child(area, "Node", new Vector3(10f, 0f, 0f)), Child(area, "Node", new Vector3(-10f, 0f, 0f)) });
+        pen = area.AddComponent<BoxCollider>();
+        ((BoxCollider)pen).size = new Vector3(40f, 4f, 40f);
+        pen.isTrigger = true;
+        area.SetActive(true);
+        GameObject go = new GameObject("Hen");
+        go.SetActive(false);
+        Animal hen = go.AddComponent<Animal>();
+        animator = Child(go, "Body", Vector3.zero).gameObject.AddComponent<Animator>();
+        Set(go.AddComponent<AnimalNavigationNodeAi>(), "navigationAreaGUID", PenGuid);
+        go.SetActive(true);
+        return hen;
+    }
+
+    [Fact]
+    public void HenWalksOverToANodeOfItsPenEveryFewSeconds()
+    {
+        Animal hen = Hen(out _, out Animator animator);
+        var speeds = new List<float>();
+        var xs = new List<float>();
+        for (int i = 0; i < 40; i++)
+        {
+            Engine.Step(15);
+            speeds.Add(animator.GetFloat("Speed"));
+            xs.Add(hen.transform.position.x);
+        }
+
+        Assert.Contains(3.5f, speeds); // walking at its agent's speed
+        Assert.Contains(0f, speeds.Skip(8)); // and standing at a node
+        Assert.Contains(xs, x => Math.Abs(Math.Abs(x) - 10f) < 0.01f);
+        Assert.Empty(exceptions);
+    }
 }

@@ -1,6 +1,6 @@
 // The engine's frame loop and object registry (the engine is not here), driven by start/ and the tests: Step runs
 // frames in Unity's order (fixed steps of Time.fixedDeltaTime as time accumulates, Start, Update, Invoke, coroutines,
-// LateUpdate, end of frame, then the destroys that came due); Reset clears everything for the next test; AddResource and
+// NavMesh agents, LateUpdate, end of frame, then the destroys that came due); Reset clears everything for the next test; AddResource and
 // AddScene stand for the assets and scene files (what Resources/Addressables load, what a scene holds when it loads).
 using System;
 using System.Collections;
@@ -55,6 +55,7 @@ namespace UnityEngine.StandIn
             CallAll(m => m.Update);
             RunInvokes();
             ResumeCoroutines(null);
+            AI.NavMeshAgent.StepAgents(Time.deltaTime);
             ProcessDestroys();
             FlushStarts();
             CallAll(m => m.LateUpdate);
