@@ -798,4 +798,38 @@ public class LivingWorldTests : GameTest
         Assert.Contains(xs, x => Math.Abs(Math.Abs(x) - 10f) < 0.01f);
         Assert.Empty(exceptions);
     }
+
+    /// <summary>Grain thrown into the pen: the hen makes for it rather than for a node, and pecks it up.</summary>
+    [Fact]
+    public void HenMakesForFoodThrownIntoItsPenAndEatsItUp()
+    {
+        Animal hen = Hen(out Collider pen, out Animator animator);
+        Set(hen.GetComponent<AnimalNavigationNodeAi>(), "eatPower", 25f);
+        GameObject grain = new GameObject("Grain");
+        grain.SetActive(false);
+        grain.transform.position = new Vector3(0f, 0f, 8f);
+        grain.AddComponent<StaticObject>();
+        grain.AddComponent<Rigidbody>();
+        grain.AddComponent<Food>();
+        Collider grainCollider = grain.AddComponent<SphereCollider>();
+        grain.SetActive(true);
+        Engine.Step(2);
+
+        Engine.BeginContact(grainCollider, pen);
+        bool pecked = false;
+        for (int i = 0; i < 600 && grain.activeSelf; i++)
+        {
+            Engine.Step(1);
+            pecked |= animator.GetBool("bEat");
+            Assert.Equal(0f, hen.transform.position.x, 3);
+        }
+
+        Assert.True(pecked);
+        Assert.False(grain.activeSelf); // eaten in four pecks
+        Assert.Equal(new Vector3(0f, 0f, 8f), hen.transform.position);
+        Engine.Step(130); // the eaten grain goes two seconds later, and the hen stops pecking
+        Assert.False(grain);
+        Assert.False(animator.GetBool("bEat"));
+        Assert.Empty(exceptions);
+    }
 }
