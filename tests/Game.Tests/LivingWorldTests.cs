@@ -758,9 +758,9 @@ public class LivingWorldTests : GameTest
     /// A pen of open grass (baked for walking) with its two nodes 10 either side of its middle, and a hen in the middle
     /// that wanders between the pen's nodes.
     /// </summary>
-    static Animal Hen(out Collider pen, out Animator animator)
+    static Animal Hen(out Collider pen, out Animator animator, out PlayerController player)
     {
-        HostPlayer(0);
+        player = Player();
         Engine.BakeNavMesh(new Bounds(Vector3.zero, new Vector3(60f, 2f, 60f)));
         GameObject area = new GameObject("Pen");
         area.SetActive(false);
@@ -777,13 +777,14 @@ public class LivingWorldTests : GameTest
         animator = Child(go, "Body", Vector3.zero).gameObject.AddComponent<Animator>();
         Set(go.AddComponent<AnimalNavigationNodeAi>(), "navigationAreaGUID", PenGuid);
         go.SetActive(true);
+        Engine.Step(1);
         return hen;
     }
 
     [Fact]
     public void HenWalksOverToANodeOfItsPenEveryFewSeconds()
     {
-        Animal hen = Hen(out _, out Animator animator);
+        Animal hen = Hen(out _, out Animator animator, out _);
         var speeds = new List<float>();
         var xs = new List<float>();
         for (int i = 0; i < 40; i++)
@@ -803,7 +804,7 @@ public class LivingWorldTests : GameTest
     [Fact]
     public void HenMakesForFoodThrownIntoItsPenAndEatsItUp()
     {
-        Animal hen = Hen(out Collider pen, out Animator animator);
+        Animal hen = Hen(out Collider pen, out Animator animator, out _);
         Set(hen.GetComponent<AnimalNavigationNodeAi>(), "eatPower", 25f);
         GameObject grain = new GameObject("Grain");
         grain.SetActive(false);
@@ -830,6 +831,47 @@ public class LivingWorldTests : GameTest
         Engine.Step(130); // the eaten grain goes two seconds later, and the hen stops pecking
         Assert.False(grain);
         Assert.False(animator.GetBool("bEat"));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void HenWithNoFoodAboutFollowsAPlayerWhoComesIntoItsPen()
+    {
+        Animal hen = Hen(out Collider pen, out _, out PlayerController player);
+        PlayerCharacter character = player.GetPlayerCharacter();
+        character.SetPlayerPosition(new Vector3(4f, 0f, -6f));
+        Engine.BeginContact(Body(player), pen);
+
+        Engine.Step(600);
+
+        Vector3 target = character.GetPlayerTransform().position;
+        Assert.True((new Vector3(target.x, 0f, target.z) - hen.transform.position).magnitude < 0.01f, hen.transform.position.ToString());
+        Assert.Empty(exceptions);
+    }
+
+    /// <summary>
+    /// With the traffic at its limit, a car that every player has left more than 300 behind is taken off the road
+    /// there and put back on a node out of sight ahead of them.
+    /// </summary>
+    [Fact]
+    public void TrafficAtItsLimitBringsACarLeftFarBehindBackNearThePlayers()
+    {
+        PlayerController player = Player();
+        TrafficManager traffic = Traffic(TrafficCarPrefab(), 1);
+        RoadNode[] road = Road("Road", new Vector3(0f, 0f, 100f), new Vector3(0f, 0f, 400f), new Vector3(0f, 0f, 800f));
+        Engine.Step(90);
+        PlayerVehicle car = UnityEngine.Object.FindObjectsOfType<PlayerVehicleRoad>().Single();
+        Assert.Equal(road[0].transform.position, car.transform.position);
+
+        car.transform.position = new Vector3(0f, 0f, 299f); // not yet far enough
+        Engine.Step(120);
+        Assert.Equal(new Vector3(0f, 0f, 299f), car.transform.position);
+        car.transform.position = new Vector3(0f, 0f, 301f);
+        Engine.Step(60);
+
+        Assert.Equal(road[0].transform.position, car.transform.position);
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<PlayerVehicleRoad>());
+        Assert.Equal(1, traffic.GetTrafficCount());
         Assert.Empty(exceptions);
     }
 }
