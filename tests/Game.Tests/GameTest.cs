@@ -21,6 +21,13 @@ public abstract class GameTest : IDisposable
         // The platform instance marks the application as quitting when it is destroyed (in the game only at quit);
         // the engine's reset destroys it, so a new process's flag is put back for the next one to be made.
         typeof(PlatformInstance).GetField("bApplicationQuitting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        // The save manager's static events would still hold an earlier test's listeners; a new process starts with none.
+        SaveGameManager.onApplySettings = null;
+        SaveGameManager.onPreSave = null;
+        // Nor does it remember which save slot an earlier test's local players picked.
+        ((System.Collections.IDictionary)typeof(LocalPlayerManager).GetField("LocalPlayerPlayerSelect", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        // Random draws repeat from run to run.
+        UnityEngine.Random.InitState(1);
     }
 
     public virtual void Dispose()
