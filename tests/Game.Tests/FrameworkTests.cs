@@ -11,23 +11,6 @@ using Object = UnityEngine.Object;
 
 public class FrameworkTests : GameTest
 {
-    readonly string dataPath = Path.Combine(Path.GetTempPath(), "FrameworkTests-" + Guid.NewGuid().ToString("N"));
-    readonly string previousDataPath = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
-
-    public FrameworkTests()
-    {
-        Environment.SetEnvironmentVariable("GAME_DATA_PATH", dataPath);
-    }
-
-    public override void Dispose()
-    {
-        base.Dispose();
-        Engine.Reset();
-        Environment.SetEnvironmentVariable("GAME_DATA_PATH", previousDataPath);
-        if (Directory.Exists(dataPath))
-            Directory.Delete(dataPath, true);
-    }
-
     [Fact]
     public void PerFrameManagerRunsQueuedActionsInItsNextUpdateAndAFailingOneDoesNotStopTheRest()
     {

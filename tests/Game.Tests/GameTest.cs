@@ -1,22 +1,31 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using HawkNetworking;
 using UnityEngine;
 using UnityEngine.StandIn;
 
 /// <summary>
-/// What the tests share: a fresh engine world per test, the exceptions the game logs (as Unity does, messages and
-/// coroutines log them instead of throwing), serialized fields set as a scene or prefab would, and a hosted local
-/// player.
+/// What the tests share: a fresh engine world and an empty data folder per test, the exceptions the game logs (as
+/// Unity does, messages and coroutines log them instead of throwing), serialized fields set as a scene or prefab
+/// would, and a hosted local player.
 /// </summary>
 public abstract class GameTest : IDisposable
 {
     protected readonly List<string> exceptions = new List<string>();
 
+    /// <summary>
+    /// The test's own data folder (GAME_DATA_PATH: the stand-in's Application.dataPath, persistentDataPath and the
+    /// PlayerPrefs file under it), empty as a first start finds it; deleted when the test ends.
+    /// </summary>
+    protected string DataPath { get; } = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly string previousDataPath = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
+
     protected GameTest()
     {
         Engine.Reset();
+        Environment.SetEnvironmentVariable("GAME_DATA_PATH", DataPath);
         Application.logMessageReceived += OnLog;
         // The platform instance marks the application as quitting when it is destroyed (in the game only at quit);
         // the engine's reset destroys it, so a new process's flag is put back for the next one to be made.
@@ -32,7 +41,13 @@ public abstract class GameTest : IDisposable
 
     public virtual void Dispose()
     {
+        // The reset destroys what the test left, and the game's teardown may still write its settings or saves: it
+        // runs while GAME_DATA_PATH still names the test's folder, before that folder is deleted.
+        Engine.Reset();
         Application.logMessageReceived -= OnLog;
+        Environment.SetEnvironmentVariable("GAME_DATA_PATH", previousDataPath);
+        if (Directory.Exists(DataPath))
+            Directory.Delete(DataPath, true);
     }
 
     private void OnLog(string condition, string stackTrace, LogType type)

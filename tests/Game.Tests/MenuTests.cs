@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using Rewired;
@@ -16,25 +15,12 @@ using Xunit;
 /// </summary>
 public class MenuTests : GameTest
 {
-    readonly string dataPath = Path.Combine(Path.GetTempPath(), "menu-tests-" + Guid.NewGuid().ToString("N"));
-    readonly string previousDataPath = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
-
     public MenuTests()
     {
-        Environment.SetEnvironmentVariable("GAME_DATA_PATH", dataPath);
         // A fresh process: the early access prompt has not been shown yet.
         typeof(UIMainMenu).GetField("bEarlyAccessShown", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         Program.Boot();
         Engine.Step(60);
-    }
-
-    public override void Dispose()
-    {
-        Engine.Reset();
-        base.Dispose();
-        Environment.SetEnvironmentVariable("GAME_DATA_PATH", previousDataPath);
-        if (Directory.Exists(dataPath))
-            Directory.Delete(dataPath, true);
     }
 
     /// <summary>Clicks the showing button with this label under root (anywhere when null), as the pointer does, then

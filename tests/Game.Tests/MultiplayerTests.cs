@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using HawkNetworking;
@@ -20,12 +19,8 @@ using Xunit;
 /// </summary>
 public class MultiplayerTests : GameTest
 {
-    readonly string dataPath = Path.Combine(Path.GetTempPath(), "mp-tests-" + Guid.NewGuid().ToString("N"));
-    readonly string previousDataPath = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
-
     public MultiplayerTests()
     {
-        Environment.SetEnvironmentVariable("GAME_DATA_PATH", dataPath);
         typeof(UIMainMenu).GetField("bEarlyAccessShown", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         Program.Boot();
         Engine.Step(60);
@@ -43,15 +38,6 @@ public class MultiplayerTests : GameTest
 
     static void Load(string loaded, object data) =>
         typeof(SaveGameManager).GetMethod(loaded, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(SaveGameManager.Instance, new[] { data });
-
-    public override void Dispose()
-    {
-        Engine.Reset();
-        base.Dispose();
-        Environment.SetEnvironmentVariable("GAME_DATA_PATH", previousDataPath);
-        if (Directory.Exists(dataPath))
-            Directory.Delete(dataPath, true);
-    }
 
     /// <summary>Clicks the showing button with this label, as the pointer does, then lets half a second pass.</summary>
     static void Press(string label)

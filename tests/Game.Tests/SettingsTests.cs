@@ -20,19 +20,11 @@ using Xunit;
 /// </summary>
 public class SettingsTests : GameTest
 {
-    readonly string dataPath = Path.Combine(Path.GetTempPath(), "SettingsTests-" + Guid.NewGuid().ToString("N"));
-    readonly string previousDataPath = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
     readonly (int, int, ShadowQuality, ShadowResolution) quality =
         (QualitySettings.GetQualityLevel(), QualitySettings.vSyncCount, QualitySettings.shadows, QualitySettings.shadowResolution);
 
-    public SettingsTests()
-    {
-        Environment.SetEnvironmentVariable("GAME_DATA_PATH", dataPath);
-    }
-
     public override void Dispose()
     {
-        Engine.Reset();
         base.Dispose();
         (int level, int vSync, ShadowQuality shadows, ShadowResolution resolution) = quality;
         QualitySettings.SetQualityLevel(level);
@@ -40,9 +32,6 @@ public class SettingsTests : GameTest
         QualitySettings.shadows = shadows;
         QualitySettings.shadowResolution = resolution;
         Screen.SetResolution(1920, 1080, FullScreenMode.FullScreenWindow, 60);
-        Environment.SetEnvironmentVariable("GAME_DATA_PATH", previousDataPath);
-        if (Directory.Exists(dataPath))
-            Directory.Delete(dataPath, true);
     }
 
     /// <summary>The save manager's default options (applying them shows the loading canvas, a resources prefab).</summary>

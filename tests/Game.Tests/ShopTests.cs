@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using HawkNetworking;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -544,28 +543,16 @@ public class ShopTests : GameTest
         Assert.Empty(exceptions);
     }
 
-    /// <summary>Writes the slot's files with the save manager and reads them back into a new slot (in a folder of its
-    /// own), as the game saves a world and loads it again.</summary>
+    /// <summary>Writes the slot's files with the save manager and reads them back into a new slot (in the test's own
+    /// data folder), as the game saves a world and loads it again.</summary>
     static SaveSlotInfoData SavedAndLoaded(SaveSlotInfoData slot)
     {
-        string dataPath = Path.Combine(Path.GetTempPath(), "shop-tests-" + Guid.NewGuid().ToString("N"));
-        string previous = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
-        Environment.SetEnvironmentVariable("GAME_DATA_PATH", dataPath);
-        try
-        {
-            slot.SetSaveSlot(2);
-            slot.Save_Internal();
-            SaveSlotInfoData loaded = new SaveSlotInfoData();
-            loaded.SetSaveSlot(2);
-            loaded.Load_Internal(null);
-            return loaded;
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("GAME_DATA_PATH", previous);
-            if (Directory.Exists(dataPath))
-                Directory.Delete(dataPath, true);
-        }
+        slot.SetSaveSlot(2);
+        slot.Save_Internal();
+        SaveSlotInfoData loaded = new SaveSlotInfoData();
+        loaded.SetSaveSlot(2);
+        loaded.Load_Internal(null);
+        return loaded;
     }
 
     [Fact]

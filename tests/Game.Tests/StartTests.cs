@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using TMPro;
@@ -16,25 +15,12 @@ using Xunit;
 /// </summary>
 public class StartTests : GameTest
 {
-    readonly string dataPath = Path.Combine(Path.GetTempPath(), "start-tests-" + Guid.NewGuid().ToString("N"));
-    readonly string previousDataPath = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
-
     public StartTests()
     {
-        Environment.SetEnvironmentVariable("GAME_DATA_PATH", dataPath);
         // A fresh process: the flags the game's own teardown (or an earlier boot) left set.
         SetStatic(typeof(UIMainMenu), "bEarlyAccessShown", false);
         Program.Boot();
         Engine.Step(60);
-    }
-
-    public override void Dispose()
-    {
-        Engine.Reset();
-        base.Dispose();
-        Environment.SetEnvironmentVariable("GAME_DATA_PATH", previousDataPath);
-        if (Directory.Exists(dataPath))
-            Directory.Delete(dataPath, true);
     }
 
     static void SetStatic(Type type, string field, object value) =>
