@@ -84,6 +84,19 @@ public abstract class GameTest : IDisposable
     }
 
     /// <summary>
+    /// The start as the program runs it (start/: Program.Boot registers the prefabs and scenes and opens MainMenu),
+    /// a second later: MainMenu loaded and the early access prompt showing (the main menu shows once it is closed).
+    /// The prompt shows once a process (a static flag that outlives the engine reset), so a new process's flag is put
+    /// back first.
+    /// </summary>
+    protected static void BootToMainMenu()
+    {
+        typeof(UIMainMenu).GetField("bEarlyAccessShown", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        Program.Boot();
+        Engine.Step(60);
+    }
+
+    /// <summary>
     /// The host's first local player, with the save slot that the slot menu would have loaded (the save files
     /// themselves are read only for a signed-in Steam user, so the test begins behind that check).
     /// </summary>

@@ -17,10 +17,7 @@ public class MenuTests : GameTest
 {
     public MenuTests()
     {
-        // A fresh process: the early access prompt has not been shown yet.
-        typeof(UIMainMenu).GetField("bEarlyAccessShown", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-        Program.Boot();
-        Engine.Step(60);
+        BootToMainMenu();
     }
 
     /// <summary>Clicks the showing button with this label under root (anywhere when null), as the pointer does, then

@@ -21,9 +21,7 @@ public class MultiplayerTests : GameTest
 {
     public MultiplayerTests()
     {
-        typeof(UIMainMenu).GetField("bEarlyAccessShown", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-        Program.Boot();
-        Engine.Step(60);
+        BootToMainMenu();
         // Behind the Steam check: the save info and options a signed-in user's first load leaves.
         SaveInfoData info = new SaveInfoData();
         info.Default();

@@ -271,9 +271,7 @@ public class SettingsTests : GameTest
     /// </summary>
     static SaveSlotInfoData BootWithASavedWorld(int money)
     {
-        typeof(UIMainMenu).GetField("bEarlyAccessShown", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-        Program.Boot();
-        Engine.Step(60);
+        BootToMainMenu();
         SaveSlotInfoData world = new SaveSlotInfoData { lastSelectedPlayerSlot = 0, missionData = new SaveMissionData() };
         world.SetSaveSlot(2);
         world.missionData.Complete(Guid.Parse(Scenes.TutorialMissionId));

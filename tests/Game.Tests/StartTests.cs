@@ -17,14 +17,8 @@ public class StartTests : GameTest
 {
     public StartTests()
     {
-        // A fresh process: the flags the game's own teardown (or an earlier boot) left set.
-        SetStatic(typeof(UIMainMenu), "bEarlyAccessShown", false);
-        Program.Boot();
-        Engine.Step(60);
+        BootToMainMenu();
     }
-
-    static void SetStatic(Type type, string field, object value) =>
-        type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
 
     /// <summary>Clicks the showing button with this label (its text, or its name), as the pointer does, then lets half a
     /// second pass.</summary>
