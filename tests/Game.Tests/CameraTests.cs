@@ -14,31 +14,6 @@ using Object = UnityEngine.Object;
 /// </summary>
 public class CameraTests : GameTest
 {
-    // The host's player with the character the gamemode would spawn for it, and the gameplay camera made for it.
-    static PlayerController Player(bool registerPrefabs = true)
-    {
-        if (registerPrefabs)
-            Prefabs.Register();
-        PlayerController player = HostPlayer(0);
-        player.ServerSpawnPlayerCharacter(Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>());
-        Engine.Step(30);
-        return player;
-    }
-
-    // Another local player of the host, as LocalPlayerManager adds one who joins on the same machine.
-    static PlayerController LocalPlayer(int localId)
-    {
-        GameObject go = new GameObject("PlayerController " + localId);
-        go.SetActive(false);
-        PlayerController player = go.AddComponent<PlayerController>();
-        go.AddComponent<PlayerControllerEmployment>();
-        go.SetActive(true);
-        Engine.Step(1);
-        player.SetLocalPlayerid(localId);
-        Engine.Step(1);
-        return player;
-    }
-
     static void Near(Vector3 expected, Vector3 actual, float tolerance = 1e-3f) =>
         Assert.True((expected - actual).magnitude < tolerance, $"expected {expected}, was {actual}");
 
@@ -101,7 +76,7 @@ public class CameraTests : GameTest
     [Fact]
     public void TheCameraStaysBehindTheCharacterAndComesInFrontOfAWallBetweenThem()
     {
-        PlayerController player = Player();
+        PlayerController player = HostPlayerWithCharacter();
         Set(player.GetGameplayCamera(), "cameraCollideMask", (LayerMask)LayerMask.GetMask("World"));
         Transform camera = player.GetGameplayCamera().transform;
         Vector3 focus = player.GetPlayerTransform().position + new Vector3(0f, 0.5f, 0f);
@@ -118,7 +93,7 @@ public class CameraTests : GameTest
     [Fact]
     public void ZoomInputNarrowsTheViewToItsLimitAndSavesItButNotWhileGameplayInputIsOff()
     {
-        PlayerController player = Player();
+        PlayerController player = HostPlayerWithCharacter();
         GameplayCamera camera = player.GetGameplayCamera();
         Player input = ReInput.players.GetPlayer(0);
 
@@ -137,7 +112,7 @@ public class CameraTests : GameTest
     [Fact]
     public void AShakeMovesTheCameraOnlyWhileItRendersAndSettlesAfterItsTime()
     {
-        PlayerController player = Player();
+        PlayerController player = HostPlayerWithCharacter();
         GameplayCamera camera = player.GetGameplayCamera();
         Vector3 rendered = default;
         camera.onPreCull += c => rendered = c.transform.position;
@@ -163,7 +138,7 @@ public class CameraTests : GameTest
         GameObject uiCameraPrefab = new GameObject("UICamera");
         Engine.AddResource("UICamera", uiCameraPrefab);
         Set(Resources.Load<GameObject>("Game/Prefabs/Camera/GameplayCamera.prefab").GetComponent<GameplayCamera>(), "uiCameraPrefab", uiCameraPrefab.AddComponent<UICamera>());
-        PlayerController first = Player(registerPrefabs: false);
+        PlayerController first = HostPlayerWithCharacter(registerPrefabs: false);
         PlayerController second = LocalPlayer(1);
         Camera one = first.GetGameplayCamera().GetCamera(), two = second.GetGameplayCamera().GetCamera();
         UICamera secondUI = second.GetGameplayCamera().GetUICamera();
@@ -217,9 +192,9 @@ public class CameraTests : GameTest
     [Fact]
     public void TwoLocalPlayersInOneVehicleEachOrbitItWithTheirOwnCamera()
     {
-        PlayerController first = Player();
+        PlayerController first = HostPlayerWithCharacter();
         PlayerController second = LocalPlayer(1);
-        second.ServerSpawnPlayerCharacter(Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>());
+        second.ServerSpawnPlayerCharacter(CharacterPrefab());
         Engine.Step(30);
         CameraFocusVehicle focus = new GameObject("Car").AddComponent<CameraFocusVehicle>();
 
@@ -245,7 +220,7 @@ public class CameraTests : GameTest
     [Fact]
     public void AnObjectHiddenFromOnePlayerIsLeftOutOfThatPlayersViewOnly()
     {
-        PlayerController first = Player();
+        PlayerController first = HostPlayerWithCharacter();
         PlayerController second = LocalPlayer(1);
         GameObject sign = new GameObject("Sign");
         MeshRenderer renderer = sign.AddComponent<MeshRenderer>();
@@ -296,7 +271,7 @@ public class CameraTests : GameTest
     [Fact]
     public void ALampOnAMovableObjectLightsOnlyWhileACameraNearItRenders()
     {
-        PlayerController player = Player();
+        PlayerController player = HostPlayerWithCharacter();
         GameplayCamera camera = player.GetGameplayCamera();
         Light Lamp(Vector3 position)
         {
@@ -330,7 +305,7 @@ public class CameraTests : GameTest
     public void AnObjectIsOccludedByABuildingBetweenItAndTheCameraOrByBeingInAnotherTunnel(bool wall, byte objectTunnel, byte cameraTunnel, OcclusionType expected)
     {
         Add<OcclusionManager>("OcclusionManager");
-        PlayerController player = Player();
+        PlayerController player = HostPlayerWithCharacter();
         Vector3 cameraPosition = player.GetGameplayCamera().transform.position;
         GameObject go = new GameObject("Car");
         go.SetActive(false);
@@ -495,7 +470,7 @@ public class CameraTests : GameTest
     [Fact]
     public void AVehicleStaysInATunnelUntilItLeavesTheLastOverlappingPartAndTheCameraInsideHearsTheTunnel()
     {
-        PlayerController player = Player();
+        PlayerController player = HostPlayerWithCharacter();
         GameObject car = new GameObject("Car");
         car.SetActive(false);
         car.AddComponent<StaticObject>();
@@ -534,7 +509,7 @@ public class CameraTests : GameTest
     [Fact]
     public void TheFirstCameraRoomEnteredTakesTheCameraUntilLeftThenTheNextOneStillEntered()
     {
-        PlayerController player = Player();
+        PlayerController player = HostPlayerWithCharacter();
         Transform camera = player.GetGameplayCamera().transform;
         Collider hips = player.GetPlayerTransform().GetComponent<Collider>();
         CameraRoomLookAt Room(string name, Vector3 stand)
@@ -565,7 +540,7 @@ public class CameraTests : GameTest
     [InlineData(20f, 0f)]
     public void AFreeCameraKeptNearThePlayerIsPulledBackToItsReachOrOntoThePlayerWhenFarOut(float away, float kept)
     {
-        PlayerController player = Player();
+        PlayerController player = HostPlayerWithCharacter();
         player.SetOwnerCameraFocus(Add<CameraFocusFree>("Booth camera", ("bLockDistanceEnabled", true), ("lockDistance", 10f)));
         Transform camera = player.GetGameplayCamera().transform;
         Vector3 target = player.GetPlayerTransform().position;
@@ -579,7 +554,7 @@ public class CameraTests : GameTest
     [Fact]
     public void WhenTheSplitScreenPartnerLeavesTheRemainingCameraGoesBackToTheSinglePlayerUnderwaterSound()
     {
-        PlayerController first = Player();
+        PlayerController first = HostPlayerWithCharacter();
         GameplayCameraWater water = first.GetGameplayCamera().GetComponent<GameplayCameraWater>();
         PlayerController second = LocalPlayer(1);
         Assert.Equal("event:/Ambience/Amb_2D_Underwater_Splitscreen", Get<string>(water, "underwaterSound"));

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using Rewired;
 using TMPro;
 using UnityEngine;
@@ -27,13 +26,9 @@ public class CharacterTests : GameTest
     /// </summary>
     public CharacterTests()
     {
-        // A fresh process: the platform (which hands the local players their Rewired players) is made anew, not
-        // refused as after the quit that the last test's teardown looked like.
-        typeof(PlatformInstance).GetField("bApplicationQuitting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         Prefabs.Register();
         // The hips carry the body (only the limbs are pulled back to their pose when they stray).
-        GameObject prefab = Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab");
-        Set(prefab.GetComponentInChildren<PlayerBody>(true).GetComponent<RagdollPart>(), "bParent", true);
+        Set(CharacterPrefab().GetComponentInChildren<PlayerBody>(true).GetComponent<RagdollPart>(), "bParent", true);
         PlayerController host = HostPlayer(0);
         Engine.Step(60);
         Object.Destroy(host.gameObject);

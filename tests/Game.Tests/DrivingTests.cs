@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using HawkNetworking;
 using Rewired;
 using UnityEngine;
@@ -10,60 +9,6 @@ using Xunit;
 
 public class DrivingTests : GameTest
 {
-    public DrivingTests()
-    {
-        // The platform instance marks the application as quitting when it is destroyed (in the game only at quit);
-        // the world's reset destroys it, so the flag is cleared for the next one, which maps the new Rewired players.
-        typeof(PlatformInstance).GetField("bApplicationQuitting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-    }
-
-    static Transform Child(GameObject parent, string name, Vector3 localPosition)
-    {
-        Transform child = new GameObject(name).transform;
-        child.SetParent(parent.transform, false);
-        child.localPosition = localPosition;
-        return child;
-    }
-
-    // The host's player with the character the gamemode would spawn for it (and its gameplay camera), from the
-    // start's prefabs.
-    static PlayerController Driver(int money = 0)
-    {
-        Prefabs.Register();
-        PlayerController player = HostPlayer(money);
-        player.ServerSpawnPlayerCharacter(Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>());
-        Engine.Step(30);
-        return player;
-    }
-
-    // Another local player of the host (as LocalPlayerManager adds one who joins on the same machine).
-    static PlayerController SecondPlayer(int localId)
-    {
-        GameObject go = new GameObject("PlayerController " + localId);
-        go.SetActive(false);
-        PlayerController player = go.AddComponent<PlayerController>();
-        go.AddComponent<PlayerControllerEmployment>();
-        go.SetActive(true);
-        Engine.Step(1);
-        player.SetLocalPlayerid(localId);
-        Engine.Step(1);
-        return player;
-    }
-
-    // A vehicle prefab: built inactive (as an asset never wakes), registered under its asset id as a network prefab.
-    static GameObject Prefab(string name, Action<GameObject> build)
-    {
-        GameObject holder = new GameObject(name + " prefab");
-        holder.SetActive(false);
-        GameObject go = new GameObject(name);
-        go.transform.SetParent(holder.transform, false);
-        build(go);
-        string assetId = go.GetComponent<HawkNetworkBehaviour>().GetAssetIdRaw();
-        Engine.AddResource(assetId, go);
-        HawkNetworkManager.DefaultInstance.RegisterPrefabs(new[] { new AssetReference(assetId) });
-        return go;
-    }
-
     static T Spawn<T>(GameObject prefab, Vector3 position = default) where T : HawkNetworkBehaviour
     {
         T spawned = null;
@@ -110,7 +55,7 @@ public class DrivingTests : GameTest
     }
 
     // A car that takes its owner's colour, with the GUID its shop listing and the player's save know it by.
-    static GameObject PaintableCarPrefab(string guid) => Prefab("Car", go =>
+    static GameObject PaintableCarPrefab(string guid) => RegisteredPrefab("Car", go =>
     {
         BuildCar(go);
         Set(go.GetComponent<GUIDComponent>(), "guidString", guid);
@@ -119,7 +64,7 @@ public class DrivingTests : GameTest
     });
 
     // A car whose body dents: its health falls in stages (the empty particle and part slots as the prefab leaves them).
-    static GameObject DentableCarPrefab() => Prefab("Car", go =>
+    static GameObject DentableCarPrefab() => RegisteredPrefab("Car", go =>
     {
         BuildCar(go);
         go.AddComponent<BoxCollider>().size = new Vector3(2f, 1.5f, 4f);
@@ -134,7 +79,7 @@ public class DrivingTests : GameTest
     });
 
     static PlayerVehicleRoad Car(bool frontWheelDrive = false) =>
-        Spawn<PlayerVehicleRoad>(Prefab("Car", go => BuildCar(go, frontWheelDrive)));
+        Spawn<PlayerVehicleRoad>(RegisteredPrefab("Car", go => BuildCar(go, frontWheelDrive)));
 
     static VehicleTriggerEvent Trigger(GameObject parent, string name, float z)
     {
@@ -152,7 +97,7 @@ public class DrivingTests : GameTest
     [Fact]
     public void DriverEntersTheCarAndTheRewiredAxesTurnTheFrontWheelsDriveTheRearAndPushTheBodyUpAHill()
     {
-        PlayerController player = Driver();
+        PlayerController player = HostPlayerWithCharacter();
         PlayerVehicleRoad car = Car();
         PlayerVehicleRoadMovement movement = car.GetComponent<PlayerVehicleRoadMovement>();
         car.transform.rotation = Quaternion.Euler(-10f, 0f, 0f); // nose up a slope: the hill start pushes
@@ -183,7 +128,7 @@ public class DrivingTests : GameTest
     [Fact]
     public void DriverLeavingAtTheSeatsExitStopsTheEngineAndBrakesTheDrivenWheels()
     {
-        PlayerController player = Driver();
+        PlayerController player = HostPlayerWithCharacter();
         PlayerVehicleRoad car = Car();
         PlayerVehicleRoadMovement movement = car.GetComponent<PlayerVehicleRoadMovement>();
         Enter(car, player);
@@ -209,7 +154,7 @@ public class DrivingTests : GameTest
     [Fact]
     public void DriverOpeningAMenuLeavesTheCarWithoutThrottle()
     {
-        PlayerController player = Driver();
+        PlayerController player = HostPlayerWithCharacter();
         PlayerVehicleRoad car = Car(frontWheelDrive: true);
         PlayerVehicleRoadMovement movement = car.GetComponent<PlayerVehicleRoadMovement>();
         Enter(car, player);
@@ -251,7 +196,7 @@ public class DrivingTests : GameTest
     [Fact]
     public void PhoneBoxSpawnsTheChosenUnlockedCarInTheOwnersColourAsTheirOnePersonalVehicle()
     {
-        PlayerController player = Driver();
+        PlayerController player = HostPlayerWithCharacter();
         PlayerVehicle carPrefab = PaintableCarPrefab("3f2c7c1e-5a7d-4d0b-9c1a-2b8e6f4d1a01").GetComponent<PlayerVehicle>();
         player.GetPlayerControllerUnlocker().UnlockVehicle(carPrefab);
         player.GetPlayerPersistentData().VehiclesData.GetUnlockedData(carPrefab).CustomizeData =
@@ -296,7 +241,7 @@ public class DrivingTests : GameTest
     public void LimitSpawnerRemovesTheOldestOfItsVehiclesBeforeASpawnSoItsLimitHolds()
     {
         HostPlayer(0);
-        GameObject carPrefab = Prefab("Car", go => BuildCar(go));
+        GameObject carPrefab = RegisteredPrefab("Car", go => BuildCar(go));
         GameObject depot = new GameObject("Depot");
         depot.SetActive(false);
         Set(depot.AddComponent<GUIDComponent>(), "guidString", "0d8a4f52-7b61-4c2e-8f3a-5e9b1c7d2a10");
@@ -322,7 +267,7 @@ public class DrivingTests : GameTest
     [Fact]
     public void HeadOnCrashesDentTheCarAtMostTenAtATimeAndABadlyDentedCarDrivesWithLessTorque()
     {
-        PlayerController player = Driver();
+        PlayerController player = HostPlayerWithCharacter();
         PlayerVehicleRoad car = Spawn<PlayerVehicleRoad>(DentableCarPrefab());
         PlayerVehicleDestructable body = car.GetComponent<PlayerVehicleDestructable>();
         Rigidbody rigidbody = car.GetComponent<Rigidbody>();
@@ -365,7 +310,7 @@ public class DrivingTests : GameTest
     [Fact]
     public void RepairShopShutsItsShutterBehindADrivenCarRepairsItWhileHeldStillThenOpensAgain()
     {
-        PlayerController player = Driver();
+        PlayerController player = HostPlayerWithCharacter();
         PlayerVehicleRoad car = Spawn<PlayerVehicleRoad>(DentableCarPrefab());
         PlayerVehicleDestructable body = car.GetComponent<PlayerVehicleDestructable>();
         Enter(car, player);
@@ -403,11 +348,11 @@ public class DrivingTests : GameTest
     [Fact]
     public void BoatOnTheWaterIsPushedAheadAndTurnsToTheRewiredSteerButNotOnceItsMotorIsOutOfTheWater()
     {
-        PlayerController player = Driver();
+        PlayerController player = HostPlayerWithCharacter();
         GameObject sea = new GameObject("Sea");
         sea.transform.position = new Vector3(0f, 1f, 0f);
         NWH.DWP2.WaterData.FlatWaterDataProvider water = sea.AddComponent<NWH.DWP2.WaterData.FlatWaterDataProvider>();
-        PlayerBoat boat = Spawn<PlayerBoat>(Prefab("Boat", go =>
+        PlayerBoat boat = Spawn<PlayerBoat>(RegisteredPrefab("Boat", go =>
         {
             go.AddComponent<PlayerBoat>();
             Seats(go, 1);
@@ -440,8 +385,8 @@ public class DrivingTests : GameTest
     [Fact]
     public void PlaneGathersSpeedOnTheThrottleAndPastLiftSpeedClimbsAndTurnsWhereThePlayerLooks()
     {
-        PlayerController player = Driver();
-        PlayerPlane plane = Spawn<PlayerPlane>(Prefab("Plane", go =>
+        PlayerController player = HostPlayerWithCharacter();
+        PlayerPlane plane = Spawn<PlayerPlane>(RegisteredPrefab("Plane", go =>
         {
             go.AddComponent<PlayerPlane>();
             go.AddComponent<PlayerPlaneMovement>();
@@ -475,8 +420,8 @@ public class DrivingTests : GameTest
     [Fact]
     public void HelicopterSpinsItsRotorUpBeforeItLiftsThenRisesAndFliesOnTheRewiredAxes()
     {
-        PlayerController player = Driver();
-        PlayerHelicopter helicopter = Spawn<PlayerHelicopter>(Prefab("Helicopter", go =>
+        PlayerController player = HostPlayerWithCharacter();
+        PlayerHelicopter helicopter = Spawn<PlayerHelicopter>(RegisteredPrefab("Helicopter", go =>
         {
             go.AddComponent<PlayerHelicopter>();
             Seats(go, 1);
@@ -502,7 +447,7 @@ public class DrivingTests : GameTest
     [Fact]
     public void ParkedSceneCarBoardedIsReplacedByANetworkedCopyThatKeepsItsDentsAndPaintAndTakesTheDriver()
     {
-        PlayerController player = Driver();
+        PlayerController player = HostPlayerWithCharacter();
         GameObject prefab = DentableCarPrefab();
         prefab.AddComponent<PlayerVehicleCustomizeColour>();
         GameObject parked = UnityEngine.Object.Instantiate(prefab, new Vector3(3f, 0f, 7f), Quaternion.Euler(0f, 90f, 0f));
@@ -530,8 +475,8 @@ public class DrivingTests : GameTest
     [Fact]
     public void VehiclesOutOfReachOfEveryPlayerRestOnceStillForThreeSecondsAndWakeWhenOneComesNear()
     {
-        Driver(); // standing at the origin
-        GameObject prefab = Prefab("Car", go => BuildCar(go));
+        HostPlayerWithCharacter(); // standing at the origin
+        GameObject prefab = RegisteredPrefab("Car", go => BuildCar(go));
         Rigidbody near = Spawn<PlayerVehicleRoad>(prefab, new Vector3(3f, 0f, 0f)).GetComponent<Rigidbody>();
         Rigidbody far = Spawn<PlayerVehicleRoad>(prefab, new Vector3(40f, 0f, 0f)).GetComponent<Rigidbody>();
         Engine.Step(5);
@@ -557,9 +502,9 @@ public class DrivingTests : GameTest
     [Fact]
     public void PassengerTakesTheNextSeatAndStaysWhenTheDriverLeavesAndAFullCarTurnsAwayAThird()
     {
-        PlayerController driver = Driver();
-        PlayerController passenger = SecondPlayer(1);
-        PlayerController third = SecondPlayer(2);
+        PlayerController driver = HostPlayerWithCharacter();
+        PlayerController passenger = LocalPlayer(1);
+        PlayerController third = LocalPlayer(2);
         PlayerVehicleRoad car = Car();
         ActionEnterExitInteract seats = car.GetActionEnterExitInteract();
 
@@ -586,7 +531,7 @@ public class DrivingTests : GameTest
     [Fact]
     public void PaintShopShutsBehindTheOwnerInTheirCarPaintsItTheChosenColourChargesAndSavesItThenLetsItOut()
     {
-        PlayerController player = Driver(money: 80);
+        PlayerController player = HostPlayerWithCharacter(money: 80);
         PlayerVehicle carPrefab = PaintableCarPrefab("3f2c7c1e-5a7d-4d0b-9c1a-2b8e6f4d1a01").GetComponent<PlayerVehicle>();
         carPrefab.gameObject.AddComponent<BoxCollider>();
         player.GetPlayerControllerUnlocker().UnlockVehicle(carPrefab);
@@ -647,8 +592,8 @@ public class DrivingTests : GameTest
     [InlineData(true, new[] { true, false })]
     public void HornFollowsTheHornButton(bool toggle, bool[] sounding)
     {
-        PlayerController player = Driver();
-        PlayerVehicleRoad car = Spawn<PlayerVehicleRoad>(Prefab("Car", go =>
+        PlayerController player = HostPlayerWithCharacter();
+        PlayerVehicleRoad car = Spawn<PlayerVehicleRoad>(RegisteredPrefab("Car", go =>
         {
             BuildCar(go);
             Set(go.GetComponent<PlayerVehicleRoad>(), "bHornToggle", toggle);

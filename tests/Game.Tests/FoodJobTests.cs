@@ -23,15 +23,10 @@ public class FoodJobTests : GameTest
         Prefabs.Register();
         // The ragdoll's parent part is its hips: the body moves with them (the start's prefab leaves them springing
         // back to their pose like the limbs, so a teleported character would snap back to where it was made).
-        Set(Character().GetComponentInChildren<PlayerBody>(true).GetComponent<RagdollPart>(), "bParent", true);
+        Set(CharacterPrefab().GetComponentInChildren<PlayerBody>(true).GetComponent<RagdollPart>(), "bParent", true);
         PlayerController player = HostPlayer(0);
-        GameObject bag = new GameObject("MoneyBag");
-        bag.SetActive(false);
-        bag.AddComponent<MoneyBag>();
-        Engine.AddResource("MoneyBag", bag);
-        bag.SetActive(true);
-        Set(UnitySingleton<RewardManager>.Instance, "moneyBagPrefab", bag);
-        Set(player, "playerCharacterPrefab", Character());
+        MoneyBagPrefab();
+        Set(player, "playerCharacterPrefab", CharacterPrefab());
         player.ServerSpawnPlayerCharacter();
         Engine.Step(2);
         return player;
@@ -44,9 +39,6 @@ public class FoodJobTests : GameTest
         Set(player, "controllerInteractor", player.gameObject.AddComponent<PlayerControllerInteractor>());
         return player;
     }
-
-    private static PlayerCharacter Character() =>
-        Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>();
 
     // The save slots the joining local players picked (the game keeps them for the whole run).
     private static Dictionary<int, int> SlotPicks => (Dictionary<int, int>)typeof(LocalPlayerManager)
@@ -71,7 +63,7 @@ public class FoodJobTests : GameTest
         go.SetActive(false);
         PlayerController player = go.AddComponent<PlayerController>();
         go.AddComponent<PlayerControllerEmployment>();
-        Set(player, "playerCharacterPrefab", Character());
+        Set(player, "playerCharacterPrefab", CharacterPrefab());
         go.SetActive(true);
         Engine.Step(1);
         player.SetLocalPlayerid(localPlayerid);
@@ -91,14 +83,6 @@ public class FoodJobTests : GameTest
         return go;
     }
 
-    private static Transform Child(GameObject parent, string name, Vector3 position)
-    {
-        GameObject go = new GameObject(name);
-        go.transform.SetParent(parent.transform, false);
-        go.transform.localPosition = position;
-        return go.transform;
-    }
-
     private static int Bags() => UnityEngine.Object.FindObjectsOfType<MoneyBag>().Sum(x => x.GetMoney());
 
     // A pizza delivery job: a pizza on the counter, an address down the road, a time limit, 25 paid on delivery
@@ -114,8 +98,7 @@ public class FoodJobTests : GameTest
         JobDeliveryItemData pizza = ScriptableObject.CreateInstance<JobDeliveryItemData>();
         Set(pizza, "deliveryItemPrefab", pizzaPrefab);
         Set(pizza, "deliveryItemSprite", Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero));
-        RewardMoneyData pay = ScriptableObject.CreateInstance<RewardMoneyData>();
-        Set(pay, "money", 25);
+        RewardMoneyData pay = MoneyReward(25);
 
         T mission = null;
         Prefab(typeof(T).Name, go =>

@@ -1,15 +1,23 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using HawkNetworking;
+using TMPro;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
 
 /// <summary>
 /// What the tests share: a fresh engine world and an empty data folder per test, the exceptions the game logs (as
-/// Unity does, messages and coroutines log them instead of throwing), serialized fields set as a scene or prefab
-/// would, and a hosted local player.
+/// Unity does, messages and coroutines log them instead of throwing), scene objects and prefabs built as a scene or
+/// the editor would (serialized fields set, network prefabs registered), the start booted to its main menu with the
+/// pointer's button clicks, and a hosted local player (with its character, further local players and the reward
+/// manager's money bag).
 /// </summary>
 public abstract class GameTest : IDisposable
 {
@@ -83,6 +91,40 @@ public abstract class GameTest : IDisposable
         return component;
     }
 
+    /// <summary>A child object of parent, placed at localPosition in the parent's space.</summary>
+    protected static Transform Child(GameObject parent, string name, Vector3 localPosition = default)
+    {
+        Transform child = new GameObject(name).transform;
+        child.SetParent(parent.transform, false);
+        child.localPosition = localPosition;
+        return child;
+    }
+
+    /// <summary>
+    /// A network prefab: built by build inside an inactive holder (as an asset never wakes), registered as a resource
+    /// under its asset id (which takes it out of the holder) and with the network manager, so the network can spawn it.
+    /// </summary>
+    protected static GameObject RegisteredPrefab(string name, Action<GameObject> build)
+    {
+        GameObject holder = new GameObject(name + " prefab");
+        holder.SetActive(false);
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(holder.transform, false);
+        build(go);
+        string assetId = go.GetComponent<HawkNetworkBehaviour>().GetAssetIdRaw();
+        Engine.AddResource(assetId, go);
+        HawkNetworkManager.DefaultInstance.RegisterPrefabs(new[] { new AssetReference(assetId) });
+        return go;
+    }
+
+    /// <summary>A money reward of this many coins, as a mission's or job's reward list holds one.</summary>
+    protected static RewardMoneyData MoneyReward(int money)
+    {
+        RewardMoneyData reward = ScriptableObject.CreateInstance<RewardMoneyData>();
+        Set(reward, "money", money);
+        return reward;
+    }
+
     /// <summary>
     /// The start as the program runs it (start/: Program.Boot registers the prefabs and scenes and opens MainMenu),
     /// a second later: MainMenu loaded and the early access prompt showing (the main menu shows once it is closed).
@@ -94,6 +136,19 @@ public abstract class GameTest : IDisposable
         typeof(UIMainMenu).GetField("bEarlyAccessShown", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         Program.Boot();
         Engine.Step(60);
+    }
+
+    /// <summary>Clicks the showing button with this label (its name, or a text in it) under root (anywhere when null),
+    /// as the pointer does, then lets half a second pass.</summary>
+    protected static void PressButton(string label, Component root = null)
+    {
+        Button[] buttons = root ? root.GetComponentsInChildren<Button>() : UnityEngine.Object.FindObjectsOfType<Button>();
+        Button button = buttons.FirstOrDefault(b => b.gameObject.activeInHierarchy
+            && (b.name == label || b.GetComponentsInChildren<Text>().Any(t => t.text == label)
+                || b.GetComponentsInChildren<TextMeshProUGUI>().Any(t => t.text == label)));
+        Assert.True(button, "no button " + label);
+        ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+        Engine.Step(30);
     }
 
     /// <summary>
@@ -119,14 +174,53 @@ public abstract class GameTest : IDisposable
         Set(slot, "bLoaded", true);
         Set(SaveGameManager.Instance, "activeSlotInfoData", slot);
 
-        GameObject go = new GameObject("PlayerController");
+        return LocalPlayer(0, "PlayerController");
+    }
+
+    /// <summary>
+    /// A local player of the host, as LocalPlayerManager adds one who joins on the same machine: a player controller
+    /// (with its employment) that wakes, then takes its local player id (named "PlayerController id" unless named).
+    /// </summary>
+    protected static PlayerController LocalPlayer(int localId, string name = null)
+    {
+        GameObject go = new GameObject(name ?? "PlayerController " + localId);
         go.SetActive(false);
         PlayerController player = go.AddComponent<PlayerController>();
         go.AddComponent<PlayerControllerEmployment>();
         go.SetActive(true);
         Engine.Step(1);
-        player.SetLocalPlayerid(0);
+        player.SetLocalPlayerid(localId);
         Engine.Step(1);
         return player;
+    }
+
+    /// <summary>The start's player character prefab (registered by Prefabs.Register).</summary>
+    protected static PlayerCharacter CharacterPrefab() =>
+        Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>();
+
+    /// <summary>
+    /// The host's player (HostPlayer) with the character the gamemode would spawn for it from the start's prefab, and
+    /// the gameplay camera made for it, half a second on. The start's prefabs are registered first unless the test has
+    /// registered (and changed) them itself.
+    /// </summary>
+    protected static PlayerController HostPlayerWithCharacter(int money = 0, bool registerPrefabs = true)
+    {
+        if (registerPrefabs)
+            Prefabs.Register();
+        PlayerController player = HostPlayer(money);
+        player.ServerSpawnPlayerCharacter(CharacterPrefab());
+        Engine.Step(30);
+        return player;
+    }
+
+    /// <summary>The reward manager's money bag, as its prefab holds it (the bags that rewards pay out are copies).</summary>
+    protected static void MoneyBagPrefab()
+    {
+        GameObject bag = new GameObject("MoneyBag");
+        bag.SetActive(false);
+        bag.AddComponent<MoneyBag>();
+        Engine.AddResource("MoneyBag", bag);
+        bag.SetActive(true);
+        Set(UnitySingleton<RewardManager>.Instance, "moneyBagPrefab", bag);
     }
 }

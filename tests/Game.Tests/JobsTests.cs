@@ -122,8 +122,7 @@ public class JobsTests : GameTest
         Set(pipeDelivery, "enterPointTrigger", Trigger("EnterPointTrigger"));
         pipe.SetActive(true);
 
-        RewardMoneyData pay = ScriptableObject.CreateInstance<RewardMoneyData>();
-        Set(pay, "money", 50);
+        RewardMoneyData pay = MoneyReward(50);
         GameObject prefab = new GameObject("ScienceMachineJob");
         prefab.SetActive(false);
         ScienceMachineJobMission mission = prefab.AddComponent<ScienceMachineJobMission>();

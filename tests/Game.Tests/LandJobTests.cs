@@ -17,12 +17,7 @@ public class LandJobTests : GameTest
     {
         PlayerController player = HostPlayer(0);
         player.SetPlayerTransform(new GameObject("PlayerBody").transform);
-        GameObject bag = new GameObject("MoneyBag");
-        bag.SetActive(false);
-        bag.AddComponent<MoneyBag>();
-        Engine.AddResource("Prefabs/MoneyBag", bag);
-        bag.SetActive(true);
-        Set(UnitySingleton<RewardManager>.Instance, "moneyBagPrefab", bag);
+        MoneyBagPrefab();
         return player;
     }
 

@@ -12,28 +12,13 @@ using Xunit;
 /// </summary>
 public class LivingWorldTests : GameTest
 {
-    // The engine's random numbers start from the clock: each test here starts them from one seed instead.
-    public LivingWorldTests() => UnityEngine.Random.InitState(1);
-
-    static Transform Child(GameObject parent, string name, Vector3 localPosition)
-    {
-        Transform child = new GameObject(name).transform;
-        child.SetParent(parent.transform, false);
-        child.localPosition = localPosition;
-        return child;
-    }
-
     /// <summary>The host's player with its character standing on a floor (the start's prefabs).</summary>
     static PlayerController Player(int money = 0)
     {
-        Prefabs.Register();
         BoxCollider floor = new GameObject("Floor").AddComponent<BoxCollider>();
         floor.transform.position = new Vector3(0f, -0.5f, 0f);
         floor.size = new Vector3(100f, 1f, 100f);
-        PlayerController player = HostPlayer(money);
-        player.ServerSpawnPlayerCharacter(Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>());
-        Engine.Step(30);
-        return player;
+        return HostPlayerWithCharacter(money);
     }
 
     static Collider Body(PlayerController player) => player.GetPlayerCharacter().GetPlayerBody().GetComponent<Collider>();
@@ -398,20 +383,6 @@ public class LivingWorldTests : GameTest
 
         Assert.True(player.GetPlayerControllerUnlocker().IsClothingUnlocked(piece));
         Assert.Empty(exceptions);
-    }
-
-    /// <summary>A network prefab: built inactive (as an asset never wakes), registered under its asset id.</summary>
-    static GameObject RegisteredPrefab(string name, Action<GameObject> build)
-    {
-        GameObject holder = new GameObject(name + " prefab");
-        holder.SetActive(false);
-        GameObject go = new GameObject(name);
-        go.transform.SetParent(holder.transform, false);
-        build(go);
-        string assetId = go.GetComponent<HawkNetworkBehaviour>().GetAssetIdRaw();
-        Engine.AddResource(assetId, go);
-        HawkNetworkManager.DefaultInstance.RegisterPrefabs(new[] { new UnityEngine.AddressableAssets.AssetReference(assetId) });
-        return go;
     }
 
     /// <summary>A car (the traffic gives it its driver, the road AI): a driver's seat and two for passengers, the front axle steering, the rear driving.</summary>

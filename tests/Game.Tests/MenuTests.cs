@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using Rewired;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
@@ -18,19 +17,6 @@ public class MenuTests : GameTest
     public MenuTests()
     {
         BootToMainMenu();
-    }
-
-    /// <summary>Clicks the showing button with this label under root (anywhere when null), as the pointer does, then
-    /// lets half a second pass.</summary>
-    static void Press(string label, Component root = null)
-    {
-        Button[] buttons = root ? root.GetComponentsInChildren<Button>() : UnityEngine.Object.FindObjectsOfType<Button>();
-        Button button = buttons.FirstOrDefault(b => b.gameObject.activeInHierarchy
-            && (b.name == label || b.GetComponentsInChildren<Text>().Any(t => t.text == label)
-                || b.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Any(t => t.text == label)));
-        Assert.True(button, "no button " + label);
-        ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
-        Engine.Step(30);
     }
 
     /// <summary>Presses and releases an action of the first local player's input.</summary>
@@ -64,12 +50,12 @@ public class MenuTests : GameTest
     static void StartSoloWorld()
     {
         SignedInSaveLoaded();
-        Press("Ok");
-        Press("Play");
-        Press("Solo");
-        Press("New Game");
-        Press("Player 1");
-        Press("No");
+        PressButton("Ok");
+        PressButton("Play");
+        PressButton("Solo");
+        PressButton("New Game");
+        PressButton("Player 1");
+        PressButton("No");
     }
 
     static PlayerController PlaySolo()
@@ -90,10 +76,10 @@ public class MenuTests : GameTest
     {
         // The boot made the statistics overlay and hid it.
         Assert.False(UIStatisticsCanvas.GetRawInstance().IsShowing());
-        Press("Ok");
+        PressButton("Ok");
         try
         {
-            Press("Quit");
+            PressButton("Quit");
             Assert.True(Engine.QuitRequested);
         }
         finally
@@ -125,17 +111,17 @@ public class MenuTests : GameTest
     public void MainMenuOptionsOpenInPlaceOfTheMenuAndBackBringsTheMenuBack()
     {
         SignedInSaveLoaded();
-        Press("Ok");
+        PressButton("Ok");
         UIMainMenu menu = UnitySingleton<UIMainMenuCanvas>.Instance.GetUIMainMenu();
 
-        Press("Options", menu);
+        PressButton("Options", menu);
 
         UIOptionsCanvas options = UIOptionsCanvasInstance.GetRawInstance();
         Assert.True(options.IsShowing());
         Assert.False(menu.IsShowing());
         Assert.NotEmpty(options.GetComponentsInChildren<UIOptionsMenuSettingSelection>(true));
 
-        Press("Back", options);
+        PressButton("Back", options);
 
         Assert.False(options.IsShowing());
         Assert.True(menu.IsShowing());
@@ -171,7 +157,7 @@ public class MenuTests : GameTest
         string[] shown = pause.GetComponentsInChildren<Button>().Select(b => b.GetComponentInChildren<Text>().text).ToArray();
         Assert.Equal(new[] { "Resume", "Respawn", "Map", "Options", "Controls", "Exit" }, shown);
 
-        Press("Resume", pause);
+        PressButton("Resume", pause);
 
         Assert.False(pause.IsShowing());
         Assert.True(GameplayInput(player));
@@ -184,7 +170,7 @@ public class MenuTests : GameTest
         PlaySolo();
         Tap("ActionPauseMenu");
 
-        Press("Exit", PauseMenu());
+        PressButton("Exit", PauseMenu());
         Assert.True(UILoadingCanvas.Instance.IsShowingLoading());
         Engine.Step(120);
 
@@ -206,7 +192,7 @@ public class MenuTests : GameTest
         Tap("ActionPauseMenu");
         UIPauseMenuCanvas pause = PauseMenu();
 
-        Press("Controls", pause);
+        PressButton("Controls", pause);
 
         UIControlsCanvas controls = UIControlsCanvasInstance.GetRawInstance();
         Assert.True(controls.IsShowing());
@@ -215,7 +201,7 @@ public class MenuTests : GameTest
         Assert.Null(controls.transform.Find("GamepadControls(Clone)"));
         Assert.False(GameplayInput(player));
 
-        Press("Back", controls);
+        PressButton("Back", controls);
 
         Assert.False(controls.IsShowing());
         Assert.True(pause.IsShowing());
@@ -284,7 +270,7 @@ public class MenuTests : GameTest
         Assert.False(character.GetCenterFeetPosition() == new Vector3(0f, 1f, 0f));
         Tap("ActionPauseMenu");
 
-        Press("Respawn", PauseMenu());
+        PressButton("Respawn", PauseMenu());
         Engine.Step(120);
 
         Assert.False(PauseMenu().IsShowing());
@@ -300,7 +286,7 @@ public class MenuTests : GameTest
     {
         PlayerController player = PlaySolo();
         Tap("ActionPauseMenu");
-        Press("Options", PauseMenu());
+        PressButton("Options", PauseMenu());
         UIOptionsCanvas options = UIOptionsCanvasInstance.GetRawInstance();
         Assert.True(options.IsShowing());
         Assert.False(PauseMenu().IsShowing());
@@ -319,13 +305,13 @@ public class MenuTests : GameTest
         PlayerController player = PlaySolo();
         Tap("ActionPauseMenu");
         UIPauseMenuCanvas pause = PauseMenu();
-        Press("Controls", pause);
+        PressButton("Controls", pause);
         UIControlsCanvas controls = UIControlsCanvasInstance.GetRawInstance();
 
         Tap("UICancel");
         Assert.True(controls.IsShowing());
 
-        Press("Back", controls);
+        PressButton("Back", controls);
         Tap("UICancel");
         Assert.False(pause.IsShowing());
         Assert.True(GameplayInput(player));
@@ -338,7 +324,7 @@ public class MenuTests : GameTest
         PlayerController player = PlaySolo();
         Tap("ActionPauseMenu");
 
-        Press("Map", PauseMenu());
+        PressButton("Map", PauseMenu());
 
         Assert.False(PauseMenu().IsShowing());
         Assert.True(player.GetPlayerBasedUI().GetMapCanvas().IsShowing());

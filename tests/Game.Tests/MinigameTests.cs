@@ -14,13 +14,6 @@ using Xunit;
 /// </summary>
 public class MinigameTests : GameTest
 {
-    public MinigameTests()
-    {
-        // A fresh process: the flag PlatformInstance's teardown (an earlier test's reset) leaves set would keep the
-        // local players from getting their Rewired players.
-        typeof(PlatformInstance).GetField("bApplicationQuitting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-    }
-
     private static void Host()
     {
         HawkNetworkManager.DefaultInstance.HostServer(4);
@@ -52,7 +45,7 @@ public class MinigameTests : GameTest
     private static PlayerCharacter Character(PlayerController player)
     {
         Prefabs.Register();
-        PlayerCharacter prefab = Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>();
+        PlayerCharacter prefab = CharacterPrefab();
         PlayerCharacter character = null;
         player.ServerSpawnPlayerCharacter(prefab, x => character = x, null, null, false);
         Engine.Step(1);
@@ -88,14 +81,6 @@ public class MinigameTests : GameTest
         return door;
     }
 
-    private static Transform Child(GameObject parent, string name, Vector3 localPosition = default)
-    {
-        Transform child = new GameObject(name).transform;
-        child.SetParent(parent.transform, false);
-        child.localPosition = localPosition;
-        return child;
-    }
-
     /// <summary>A job's prefab, built by build while inactive and registered as an asset.</summary>
     private static T JobPrefab<T>(string name, Action<GameObject, T> build) where T : JobMission
     {
@@ -108,12 +93,7 @@ public class MinigameTests : GameTest
         return mission;
     }
 
-    private static RewardData[] Pay(int money)
-    {
-        RewardMoneyData pay = ScriptableObject.CreateInstance<RewardMoneyData>();
-        Set(pay, "money", money);
-        return new RewardData[] { pay };
-    }
+    private static RewardData[] Pay(int money) => new RewardData[] { MoneyReward(money) };
 
     private static void Seconds(float seconds) => Engine.Step(Mathf.CeilToInt(seconds * 60f));
 
@@ -755,7 +735,7 @@ public class MinigameTests : GameTest
         Set(danceGrid, "showWhenActive", new GameObject[0]);
         DiscoDanceFloor danceFloor = floor.AddComponent<DiscoDanceFloor>();
         Set(danceFloor, "floorPlayers", new[] { new DiscoDanceFloorPlayer { grid = danceGrid } });
-        Set(danceFloor, "playerCharacterPrefab", Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>());
+        Set(danceFloor, "playerCharacterPrefab", CharacterPrefab());
         Set(danceFloor, "outsideSpawnPoints", new List<PlayerCharacterSpawnPoint>());
         floor.SetActive(true);
 
@@ -925,15 +905,7 @@ public class MinigameTests : GameTest
         save.PostLoad();
         slot.playerPersistentDatas[1] = save;
         slot.playerSettingsData[1] = new SavePlayerSettingsData();
-        GameObject go = new GameObject("PlayerController 2");
-        go.SetActive(false);
-        PlayerController player = go.AddComponent<PlayerController>();
-        go.AddComponent<PlayerControllerEmployment>();
-        go.SetActive(true);
-        Engine.Step(1);
-        player.SetLocalPlayerid(1);
-        Engine.Step(1);
-        return player;
+        return LocalPlayer(1, "PlayerController 2");
     }
 
     [Theory]
@@ -1022,7 +994,7 @@ public class MinigameTests : GameTest
         Engine.AddResource("Prefabs/UI/Arcade-Canvas", canvas);
         canvas.SetActive(true);
 
-        PlayerCharacter character = Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>();
+        PlayerCharacter character = CharacterPrefab();
         GameObject go = new GameObject("TrashDispensorGamemode");
         go.SetActive(false);
         TrashDispensorGamemode gamemode = go.AddComponent<TrashDispensorGamemode>();

@@ -4,9 +4,7 @@ using System.Linq;
 using System.Reflection;
 using HawkNetworking;
 using Rewired;
-using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
@@ -31,32 +29,21 @@ public class MultiplayerTests : GameTest
         options.Default();
         Load("OnLoadOptionData", options);
         Engine.Step(1);
-        Press("Ok");
+        PressButton("Ok");
     }
 
     static void Load(string loaded, object data) =>
         typeof(SaveGameManager).GetMethod(loaded, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(SaveGameManager.Instance, new[] { data });
 
-    /// <summary>Clicks the showing button with this label, as the pointer does, then lets half a second pass.</summary>
-    static void Press(string label)
-    {
-        Button button = UnityEngine.Object.FindObjectsOfType<Button>().FirstOrDefault(b => b.gameObject.activeInHierarchy
-            && (b.name == label || b.GetComponentsInChildren<Text>().Any(t => t.text == label)
-                || b.GetComponentsInChildren<TextMeshProUGUI>().Any(t => t.text == label)));
-        Assert.True(button, "no button " + label);
-        ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
-        Engine.Step(30);
-    }
-
     /// <summary>Plays a new world from the pick page ("Solo") or the online page ("Host"), skipping the tutorial.</summary>
     static GameInstance Play(params string[] path)
     {
-        Press("Play");
+        PressButton("Play");
         foreach (string label in path)
-            Press(label);
-        Press("New Game");
-        Press("Player 1");
-        Press("No");
+            PressButton(label);
+        PressButton("New Game");
+        PressButton("Player 1");
+        PressButton("No");
         Engine.Step(120);
         Assert.Equal("WobblyIsland", SceneManager.GetActiveScene().name);
         return UnitySingleton<GameInstance>.Instance;
@@ -83,7 +70,7 @@ public class MultiplayerTests : GameTest
     static PlayerController Join(GameInstance game, int id)
     {
         PressJoin(id);
-        Press("Player " + (id + 1));
+        PressButton("Player " + (id + 1));
         Engine.Step(60);
         return game.GetPlayerController(ReInput.players.GetPlayer(id));
     }
@@ -103,12 +90,12 @@ public class MultiplayerTests : GameTest
     /// <summary>Opens the lobby search from the online page, through the world and character pick.</summary>
     static LobbySelectCanvas SearchGames()
     {
-        Press("Play");
-        Press("Online");
-        Press("Search");
-        Press("New Game");
-        Press("Player 1");
-        Press("No");
+        PressButton("Play");
+        PressButton("Online");
+        PressButton("Search");
+        PressButton("New Game");
+        PressButton("Player 1");
+        PressButton("No");
         return UnitySingleton<LobbySelectCanvas>.Instance;
     }
 
@@ -135,7 +122,7 @@ public class MultiplayerTests : GameTest
         Player pad = PressJoin(1);
         Assert.True(JoinPrompt(1).IsShowing());
         Assert.True(UnitySingleton<UISaveSystemCanvas>.Instance.IsShowingPlayerSelect());
-        Press("Player 2");
+        PressButton("Player 2");
         Engine.Step(60);
 
         Assert.Equal(2, game.GetLocalPlayerControllers().Count);
@@ -184,11 +171,11 @@ public class MultiplayerTests : GameTest
         Engine.Step(1);
         Assert.False(Showing("Invite To Slot 2"));
 
-        Press("Player In Slot 1");
+        PressButton("Player In Slot 1");
         Assert.False(menu.GetComponentInChildren<UIMultiplayerMenuPlayerMenu>(true).IsShowing());
-        Press("Player In Slot 2");
+        PressButton("Player In Slot 2");
         Assert.True(menu.GetComponentInChildren<UIMultiplayerMenuPlayerMenu>(true).IsShowing());
-        Press("Kick");
+        PressButton("Kick");
 
         Assert.False(second);
         Assert.Single(game.GetPlayerControllers());
@@ -215,7 +202,7 @@ public class MultiplayerTests : GameTest
         Assert.Equal(HawkPublicType.FRIENDS, Get<HawkPublicType>(net, "publicType"));
 
         UnitySingleton<UIMultiplayerMenuCanvas>.Instance.Show(null);
-        Press("Friends Only");
+        PressButton("Friends Only");
         Assert.Equal(HawkPublicType.PUBLIC, Get<HawkPublicType>(net, "publicType"));
         Assert.False(SaveGameManager.Instance.GetOptionsData().bOnlyFriends);
         Assert.Empty(exceptions);
@@ -258,7 +245,7 @@ public class MultiplayerTests : GameTest
         Assert.Empty(lobbies.GetComponentsInChildren<LobbySelectLobbyButton>());
         Assert.False(lobbies.transform.Find("Loading").gameObject.activeSelf);
 
-        Press("Back");
+        PressButton("Back");
         Assert.False(lobbies.IsShowing());
         Assert.True(UnitySingleton<UIPlayCanvas>.Instance.IsShowing());
         Assert.Empty(exceptions);
@@ -270,14 +257,14 @@ public class MultiplayerTests : GameTest
         SearchGames();
         LobbiesFound(("Far Away", ThisBuild, "2", "4"));
 
-        Press("Far Away");
+        PressButton("Far Away");
         Engine.Step(60);
 
         Assert.Equal("Failed to connect: Could not reach the host", Prompt());
         Assert.False(HawkNetworkManager.DefaultInstance.IsConnected());
         Assert.Equal(WobblyNetworkManager.ServerType.None, WobblyNetworkManager.Instance.GetServerType());
         Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
-        Press("Ok");
+        PressButton("Ok");
         Assert.Null(Prompt());
 
         Play("Solo");
@@ -298,7 +285,7 @@ public class MultiplayerTests : GameTest
         Assert.Same(buttons[1].GetButton(), buttons[0].GetButton().navigation.selectOnDown);
         Assert.Same(buttons[0].GetButton(), buttons[1].GetButton().navigation.selectOnUp);
 
-        Press("Full");
+        PressButton("Full");
         Assert.Equal("Cannot connect: Server is full", Prompt());
         Assert.Equal(WobblyNetworkManager.ServerType.None, WobblyNetworkManager.Instance.GetServerType());
         Assert.Empty(exceptions);

@@ -8,17 +8,6 @@ using Xunit;
 
 public class ServiceJobTests : GameTest
 {
-    // The reward manager's money bag, as its prefab holds it; the bags the jobs pay out are read back.
-    private static void MoneyBags()
-    {
-        GameObject bag = new GameObject("MoneyBag");
-        bag.SetActive(false);
-        bag.AddComponent<MoneyBag>();
-        Engine.AddResource("MoneyBag", bag);
-        bag.SetActive(true);
-        Set(UnitySingleton<RewardManager>.Instance, "moneyBagPrefab", bag);
-    }
-
     // The host's player, with the start's prefabs and content registered; it stands in the world as a plain body or,
     // where a job seats it, as its character. The job pays money bags to where it stands.
     private static PlayerController Player(bool character = false)
@@ -26,7 +15,7 @@ public class ServiceJobTests : GameTest
         Prefabs.Register();
         PlayerController player = HostPlayer(0);
         Set(player, "controllerInteractor", player.gameObject.AddComponent<PlayerControllerInteractor>());
-        MoneyBags();
+        MoneyBagPrefab();
         Engine.Step(10);
         if (character)
             player.ServerSpawnPlayerCharacter();
@@ -297,12 +286,7 @@ public class ServiceJobTests : GameTest
     }
 
     // The round's completion pay (on top of the bags) shows whether the round counted as done.
-    private static RewardData[] CompletionPay(int money)
-    {
-        RewardMoneyData pay = ScriptableObject.CreateInstance<RewardMoneyData>();
-        Set(pay, "money", money);
-        return new RewardData[] { pay };
-    }
+    private static RewardData[] CompletionPay(int money) => new RewardData[] { MoneyReward(money) };
 
     [Theory]
     [InlineData(-1, 100, new[] { 10 })]

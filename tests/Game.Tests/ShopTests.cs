@@ -54,7 +54,7 @@ public class ShopTests : GameTest
         Engine.Step(1);
         player.SetLocalPlayerid(0);
         Engine.Step(1);
-        player.ServerSpawnPlayerCharacter(Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>());
+        player.ServerSpawnPlayerCharacter(CharacterPrefab());
         // The content manager's loads take a frame each.
         Engine.Step(30);
         return player;

@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
-using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
@@ -20,18 +17,6 @@ public class StartTests : GameTest
         BootToMainMenu();
     }
 
-    /// <summary>Clicks the showing button with this label (its text, or its name), as the pointer does, then lets half a
-    /// second pass.</summary>
-    static void Press(string label)
-    {
-        Button button = UnityEngine.Object.FindObjectsOfType<Button>().FirstOrDefault(b => b.gameObject.activeInHierarchy
-            && (b.name == label || b.GetComponentsInChildren<Text>().Any(t => t.text == label)
-                || b.GetComponentsInChildren<TextMeshProUGUI>().Any(t => t.text == label)));
-        Assert.True(button, "no button " + label);
-        ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
-        Engine.Step(30);
-    }
-
     [Fact]
     public void BootShowsTheMainMenuOnceTheEarlyAccessPromptIsClosed()
     {
@@ -39,7 +24,7 @@ public class StartTests : GameTest
         Assert.True(UnitySingleton<UIPromptsCanvas>.Instance.IsShowingEarlyAccessPrompt());
         Assert.False(menu.IsShowing());
 
-        Press("Ok");
+        PressButton("Ok");
 
         Assert.True(menu.IsShowing());
         Assert.Empty(exceptions);
@@ -48,9 +33,9 @@ public class StartTests : GameTest
     [Fact]
     public void WithoutSteamNoSaveIsLoadedSoPlayWaitsBeforeTheWorldSelection()
     {
-        Press("Ok");
-        Press("Play");
-        Press("Solo");
+        PressButton("Ok");
+        PressButton("Play");
+        PressButton("Solo");
 
         Assert.Null(SaveGameManager.Instance.GetSaveInfoData());
         Assert.True(UnityEngine.Object.FindObjectOfType<UILoadingSaveData>().IsShowing());
@@ -75,12 +60,12 @@ public class StartTests : GameTest
     public void PlayingSoloInANewWorldLoadsTheFreemodeWorldAndSpawnsTheLocalPlayersCharacter()
     {
         SignedInSaveLoaded();
-        Press("Ok");
-        Press("Play");
-        Press("Solo");
-        Press("New Game");
-        Press("Player 1");
-        Press("No");
+        PressButton("Ok");
+        PressButton("Play");
+        PressButton("Solo");
+        PressButton("New Game");
+        PressButton("Player 1");
+        PressButton("No");
         Engine.Step(120);
 
         Assert.Equal("WobblyIsland", SceneManager.GetActiveScene().name);
@@ -96,12 +81,12 @@ public class StartTests : GameTest
     public void ChoosingTheTutorialAfterTheWorldSelectionLoadsTheWorldWithoutAskingAgain()
     {
         SignedInSaveLoaded();
-        Press("Ok");
-        Press("Play");
-        Press("Solo");
-        Press("New Game");
-        Press("Player 1");
-        Press("Yes");
+        PressButton("Ok");
+        PressButton("Play");
+        PressButton("Solo");
+        PressButton("New Game");
+        PressButton("Player 1");
+        PressButton("Yes");
         Engine.Step(120);
 
         Assert.False(UnitySingleton<UIPromptsCanvas>.Instance.IsShowingGeneric());

@@ -44,13 +44,6 @@ public class StoryTests : GameTest
         return dialog;
     }
 
-    static RewardMoneyData Money(int amount)
-    {
-        RewardMoneyData reward = ScriptableObject.CreateInstance<RewardMoneyData>();
-        Set(reward, "money", amount);
-        return reward;
-    }
-
     UIPlayerBasedMissionDialog DialogBox => player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedMissionDialog>(true);
 
     string ShownLine => DialogBox.IsShowing() ? Get<string>(DialogBox, "text") : null;
@@ -76,7 +69,7 @@ public class StoryTests : GameTest
     /// <summary>The host's character (the start's prefab), standing at the position.</summary>
     PlayerCharacter Character(Vector3 position)
     {
-        player.ServerSpawnPlayerCharacter(Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>());
+        player.ServerSpawnPlayerCharacter(CharacterPrefab());
         Engine.Step(30);
         player.SetPosition(position);
         Engine.Step(1);
@@ -245,7 +238,7 @@ public class StoryTests : GameTest
     {
         Host();
         WorldMissionManager manager = Missions();
-        ActionInteractMissionDialogReward npc = Add<ActionInteractMissionDialogReward>("Npc", ("dialogData", Dialog("Hello", "Take this")), ("rewardDatas", new RewardData[] { Money(50) }));
+        ActionInteractMissionDialogReward npc = Add<ActionInteractMissionDialogReward>("Npc", ("dialogData", Dialog("Hello", "Take this")), ("rewardDatas", new RewardData[] { MoneyReward(50) }));
 
         npc.RequestEnter(player);
         Engine.Step(5);

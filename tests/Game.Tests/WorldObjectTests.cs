@@ -271,23 +271,8 @@ public class WorldObjectTests : GameTest
 
     const string Lantern = "5b7e2c10-4a3d-4e6f-8b9a-0c1d2e3f4a01", Crate = "5b7e2c10-4a3d-4e6f-8b9a-0c1d2e3f4a02";
 
-    /// <summary>A network prefab (built inside an inactive holder, as an asset never wakes), registered under its asset
-    /// id so the network can spawn and duplicate it.</summary>
-    static GameObject Prefab(string name, Action<GameObject> build)
-    {
-        GameObject holder = new GameObject(name + " prefab");
-        holder.SetActive(false);
-        GameObject go = new GameObject(name);
-        go.transform.SetParent(holder.transform, false);
-        build(go);
-        string assetId = go.GetComponent<HawkNetworkBehaviour>().GetAssetIdRaw();
-        Engine.AddResource(assetId, go);
-        HawkNetworkManager.DefaultInstance.RegisterPrefabs(new[] { new UnityEngine.AddressableAssets.AssetReference(assetId) });
-        return go;
-    }
-
     /// <summary>A loose prop: a box with a body, grabbable.</summary>
-    static GameObject PropPrefab(Action<GameObject> build = null) => Prefab("Box", go =>
+    static GameObject PropPrefab(Action<GameObject> build = null) => RegisteredPrefab("Box", go =>
     {
         go.AddComponent<Rigidbody>();
         go.AddComponent<BoxCollider>();

@@ -56,13 +56,6 @@ public class WorldTests : GameTest
         return manager;
     }
 
-    static RewardMoneyData Money(int amount)
-    {
-        RewardMoneyData reward = ScriptableObject.CreateInstance<RewardMoneyData>();
-        Set(reward, "money", amount);
-        return reward;
-    }
-
     /// <summary>The achievement requests waiting to be applied (Steam is absent, so they wait for its stats).</summary>
     static IList AchievementTokens() =>
         (IList)typeof(AchievementManager).GetField("tokens", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AchievementManager.Instance);
@@ -134,8 +127,8 @@ public class WorldTests : GameTest
         PlayerController player = Host();
         WorldMissionNone prefab = MissionPrefab<WorldMissionNone>(MissionA, null);
         WorldMissionReward reward = prefab.gameObject.AddComponent<WorldMissionReward>();
-        Set(reward, "rewardDatas", new RewardData[] { Money(10) });
-        Set(reward, "rewardDatasOnlyOnce", new RewardData[] { Money(100) });
+        Set(reward, "rewardDatas", new RewardData[] { MoneyReward(10) });
+        Set(reward, "rewardDatasOnlyOnce", new RewardData[] { MoneyReward(100) });
         WorldMissionManager manager = Missions(prefab);
         PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
 
@@ -452,8 +445,8 @@ public class WorldTests : GameTest
         PlayerController player = Host();
         Collider body = Character(player, Vector3.zero).GetComponentInChildren<PlayerBody>().GetComponent<Collider>();
         Add<PresentManager>("PresentManager", ("allPresentsCount", 2), ("presentsGUIDs", new List<string> { PresentA, PresentB }));
-        Present present = PresentWith(PresentA, Money(25));
-        PresentWith(PresentB, Money(25));
+        Present present = PresentWith(PresentA, MoneyReward(25));
+        PresentWith(PresentB, MoneyReward(25));
         Engine.Step(2);
         PlayerControllerUnlocker unlocker = player.GetPlayerControllerUnlocker();
 
@@ -478,7 +471,7 @@ public class WorldTests : GameTest
         Engine.Step(1);
         PlayerController player = Host();
         Add<PresentManager>("PresentManager", ("allPresentsCount", 2), ("presentsGUIDs", new List<string> { PresentA, PresentB }));
-        Present first = PresentWith(PresentA, Money(25)), last = PresentWith(PresentB, Money(25));
+        Present first = PresentWith(PresentA, MoneyReward(25)), last = PresentWith(PresentB, MoneyReward(25));
         Engine.Step(2);
         AchievementTokens().Clear(); // asked for while the save loaded, before the island's present manager woke
 
@@ -504,7 +497,7 @@ public class WorldTests : GameTest
         shelf.transform.SetParent(museum.transform);
         MissionMuseumCollectionData collection = shelf.AddComponent<MissionMuseumCollectionData>();
         Set(collection, "requiredArtifacts", new[] { Artifact });
-        Set(collection, "rewards", new RewardData[] { Money(500) });
+        Set(collection, "rewards", new RewardData[] { MoneyReward(500) });
         WorldMissionManager manager = Missions(museum);
 
         GameObject depositPoint = new GameObject("MuseumDeposit");
