@@ -17,6 +17,18 @@ namespace FMOD.Studio
 
         private InstanceState State => Host.Get<InstanceState>(handle);
 
+        // Applies a change to the kept state; a released (or never created) instance answers ERR_INVALID_HANDLE.
+        private RESULT Change(Action<InstanceState> change)
+        {
+            InstanceState state = State;
+            if (state == null)
+            {
+                return RESULT.ERR_INVALID_HANDLE;
+            }
+            change(state);
+            return RESULT.OK;
+        }
+
         public void clearHandle() => handle = IntPtr.Zero;
         public bool isValid() => State != null;
 
@@ -110,16 +122,7 @@ namespace FMOD.Studio
             return name != null ? setParameterByName(name, value, ignoreseekspeed) : RESULT.ERR_INVALID_PARAM;
         }
 
-        public RESULT setVolume(float volume)
-        {
-            InstanceState state = State;
-            if (state == null)
-            {
-                return RESULT.ERR_INVALID_HANDLE;
-            }
-            state.Volume = volume;
-            return RESULT.OK;
-        }
+        public RESULT setVolume(float volume) => Change(x => x.Volume = volume);
 
         public RESULT getVolume(out float volume)
         {
@@ -128,16 +131,7 @@ namespace FMOD.Studio
             return state != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE;
         }
 
-        public RESULT setPitch(float pitch)
-        {
-            InstanceState state = State;
-            if (state == null)
-            {
-                return RESULT.ERR_INVALID_HANDLE;
-            }
-            state.Pitch = pitch;
-            return RESULT.OK;
-        }
+        public RESULT setPitch(float pitch) => Change(x => x.Pitch = pitch);
 
         public RESULT getPitch(out float pitch)
         {
@@ -146,38 +140,11 @@ namespace FMOD.Studio
             return state != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE;
         }
 
-        public RESULT setPaused(bool paused)
-        {
-            InstanceState state = State;
-            if (state == null)
-            {
-                return RESULT.ERR_INVALID_HANDLE;
-            }
-            state.Paused = paused;
-            return RESULT.OK;
-        }
+        public RESULT setPaused(bool paused) => Change(x => x.Paused = paused);
 
-        public RESULT set3DAttributes(ATTRIBUTES_3D attributes)
-        {
-            InstanceState state = State;
-            if (state == null)
-            {
-                return RESULT.ERR_INVALID_HANDLE;
-            }
-            state.Attributes = attributes;
-            return RESULT.OK;
-        }
+        public RESULT set3DAttributes(ATTRIBUTES_3D attributes) => Change(x => x.Attributes = attributes);
 
-        public RESULT setTimelinePosition(int position)
-        {
-            InstanceState state = State;
-            if (state == null)
-            {
-                return RESULT.ERR_INVALID_HANDLE;
-            }
-            state.TimelinePosition = position;
-            return RESULT.OK;
-        }
+        public RESULT setTimelinePosition(int position) => Change(x => x.TimelinePosition = position);
 
         public RESULT getTimelinePosition(out int position)
         {
@@ -186,16 +153,7 @@ namespace FMOD.Studio
             return state != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE;
         }
 
-        public RESULT setListenerMask(uint mask)
-        {
-            InstanceState state = State;
-            if (state == null)
-            {
-                return RESULT.ERR_INVALID_HANDLE;
-            }
-            state.ListenerMask = mask;
-            return RESULT.OK;
-        }
+        public RESULT setListenerMask(uint mask) => Change(x => x.ListenerMask = mask);
 
         // A sustain point has no timeline to hold here: the cue is accepted and nothing else changes.
         public RESULT triggerCue()
