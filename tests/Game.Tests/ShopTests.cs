@@ -237,12 +237,10 @@ public class ShopTests : GameTest
         player.ClientUpdateClothes(Customize(player).GetClothesData());
     }
 
-    [Fact]
-    public void DyeShopRecoloursTheWornHatForItsCostAndTheWardrobeKeepsTheColour()
+    // The player, wearing the hat, takes the dye shop's booth, picks the hat and red, and pays.
+    static DyeShop DyeWornHatRed(PlayerController player)
     {
-        PlayerController player = Player(50);
-        ClothingHat hat = Piece<ClothingHat>(HatGuid);
-        Wear(player, hat);
+        Wear(player, Piece<ClothingHat>(HatGuid));
         DyeShop dye = Booth<DyeShop>("DyeShop");
         dye.GetActionEnterExitInteract().RequestEnter(player);
         Engine.Step(1);
@@ -251,6 +249,14 @@ public class ShopTests : GameTest
         dye.SetCurrentClothingColor(Color.red);
         dye.Buy(player);
         Engine.Step(1);
+        return dye;
+    }
+
+    [Fact]
+    public void DyeShopRecoloursTheWornHatForItsCostAndTheWardrobeKeepsTheColour()
+    {
+        PlayerController player = Player(50);
+        DyeShop dye = DyeWornHatRed(player);
 
         Assert.Equal(30, Money(player));
         Assert.Equal(Color.red, (Color)player.GetPlayerPersistentData().CurrentClothes.ClothingHat.clothingPrimaryColor);
@@ -264,16 +270,7 @@ public class ShopTests : GameTest
     public void DyeShopWithTooLittleMoneyChargesNothingAndLeavingUndoesThePreview()
     {
         PlayerController player = Player(19);
-        ClothingHat hat = Piece<ClothingHat>(HatGuid);
-        Wear(player, hat);
-        DyeShop dye = Booth<DyeShop>("DyeShop");
-        dye.GetActionEnterExitInteract().RequestEnter(player);
-        Engine.Step(1);
-
-        dye.SetSelectedClothes(ClothingSelectionType.Hat);
-        dye.SetCurrentClothingColor(Color.red);
-        dye.Buy(player);
-        Engine.Step(1);
+        DyeShop dye = DyeWornHatRed(player);
         Assert.Equal(19, Money(player));
         Assert.Equal(player, dye.GetActionEnterExitInteract().GetDriverController());
 
