@@ -97,12 +97,14 @@ public static partial class Prefabs
         return go;
     }
 
-    /// <summary>A player controller prefab: the controller (with the parts it requires) and the interactor through
-    /// which its player enters and leaves seats and uses things.</summary>
+    /// <summary>A player controller prefab: the controller (with the parts it requires), the interactor through
+    /// which its player enters and leaves seats and uses things, its employment (money and jobs) and its pet.</summary>
     static GameObject PlayerController<T>(string name) where T : PlayerController
     {
         GameObject go = Plain<T>(name);
         go.AddComponent<PlayerControllerInteractor>();
+        go.AddComponent<PlayerControllerEmployment>();
+        go.AddComponent<PlayerControllerPet>();
         return go;
     }
 
