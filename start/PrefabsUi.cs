@@ -119,15 +119,19 @@ public static partial class Prefabs
         return canvas.gameObject;
     }
 
-    /// <summary>The options menu: the game page (its tab, a layout root and the row prefabs it fills it with), the
-    /// LB/RB page buttons, and Apply, Back (discard) and Default.</summary>
+    /// <summary>The options menu: the game, graphics, audio and settings pages (each its tab, a layout root and the
+    /// row prefabs it fills it with, one selection row and one slider row for all), the LB/RB page buttons, and
+    /// Apply, Back (discard) and Default.</summary>
     static GameObject OptionsCanvas()
     {
         UIOptionsCanvas canvas = Canvas<UIOptionsCanvas>("Options-Canvas");
         Transform root = canvas.transform;
-        UIOptionsGamePage game = Ui.Child<UIOptionsGamePage>(root, "GamePage");
-        game.Set("selectionPrefab", SelectionRow()).Set("sliderPrefab", SliderRow())
-            .Set("layoutRoot", Ui.Child(game.transform, "Layout").GetComponent<RectTransform>()).Set("tabButton", Ui.Button(root, "Game"));
+        UIOptionsMenuSettingSelection selection = SelectionRow();
+        UIOptionsMenuSettingSlider slider = SliderRow();
+        OptionsPage<UIOptionsGamePage>(root, "Game", selection, slider);
+        OptionsPage<UIOptionsGraphicsPage>(root, "Graphics", selection, slider);
+        OptionsPage<UIOptionsAudioPage>(root, "Audio", selection, slider);
+        OptionsPage<UIOptionsSettingsPage>(root, "Settings", selection, slider);
         canvas.Set("lbButton", Ui.Button(root, "LB")).Set("rbButton", Ui.Button(root, "RB"));
         PrefabButton(root, "Apply", canvas.Apply);
         PrefabButton(root, "Back", canvas.Discard);
@@ -135,23 +139,35 @@ public static partial class Prefabs
         return canvas.gameObject;
     }
 
-    /// <summary>An options row with a title, the value and arrows that step through the choices.</summary>
+    /// <summary>An options page under the canvas: its layout root, the row prefabs and its tab button (the canvas
+    /// wires the tab in code).</summary>
+    static T OptionsPage<T>(Transform root, string name, UIOptionsMenuSettingSelection selection, UIOptionsMenuSettingSlider slider) where T : UIOptionsPage
+    {
+        T page = Ui.Child<T>(root, name + "Page");
+        return page.Set("selectionPrefab", selection).Set("sliderPrefab", slider)
+            .Set("layoutRoot", Ui.Child(page.transform, "Layout").GetComponent<RectTransform>()).Set("tabButton", Ui.Button(root, name));
+    }
+
+    /// <summary>An options row with a title, the value, arrows that step through the choices and the indent shown
+    /// for a row under another.</summary>
     static UIOptionsMenuSettingSelection SelectionRow()
     {
         GameObject go = UiRoot("SelectionRow");
         UIOptionsMenuSettingSelection row = go.AddComponent<UIOptionsMenuSettingSelection>();
         row.Set("titleText", Ui.Child<TextMeshProUGUI>(go.transform, "Title")).Set("settingText", Ui.Child<TextMeshProUGUI>(go.transform, "Value"))
-            .Set("leftArrowButton", Ui.Button(go.transform, "<")).Set("rightArrowButton", Ui.Button(go.transform, ">"));
+            .Set("leftArrowButton", Ui.Button(go.transform, "<")).Set("rightArrowButton", Ui.Button(go.transform, ">"))
+            .Set("tab", Ui.Child(go.transform, "Tab"));
         Engine.AddResource("Start/UI/SelectionRow", go);
         return row;
     }
 
-    /// <summary>An options row with a title and a slider.</summary>
+    /// <summary>An options row with a title, a slider and the indent shown for a row under another.</summary>
     static UIOptionsMenuSettingSlider SliderRow()
     {
         GameObject go = UiRoot("SliderRow");
         UIOptionsMenuSettingSlider row = go.AddComponent<UIOptionsMenuSettingSlider>();
-        row.Set("titleText", Ui.Child<TextMeshProUGUI>(go.transform, "Title")).Set("slider", Ui.Child<Slider>(go.transform, "Slider"));
+        row.Set("titleText", Ui.Child<TextMeshProUGUI>(go.transform, "Title")).Set("slider", Ui.Child<Slider>(go.transform, "Slider"))
+            .Set("tab", Ui.Child(go.transform, "Tab"));
         Engine.AddResource("Start/UI/SliderRow", go);
         return row;
     }

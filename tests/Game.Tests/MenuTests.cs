@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using Rewired;
+using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
@@ -29,10 +30,14 @@ public class MenuTests : GameTest
         Engine.Step(1);
     }
 
-    /// <summary>Begins behind the Steam check (the saves load only for a signed-in Steam user): the options and the
-    /// save info a first start's load leaves, handed to the save manager as its load hands them on.</summary>
+    /// <summary>Begins behind the Steam check (the saves load only for a signed-in Steam user): the graphics, the
+    /// options and the save info a first start's load leaves, handed to the save manager as its load hands them on.</summary>
     static void SignedInSaveLoaded()
     {
+        SaveGraphicsData graphics = new SaveGraphicsData();
+        graphics.Default();
+        typeof(SaveGameManager).GetMethod("OnLoadGraphics", BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(SaveGameManager.Instance, new object[] { graphics });
         SaveOptionsData options = new SaveOptionsData();
         options.Default();
         SaveInfoData info = new SaveInfoData();
@@ -206,6 +211,64 @@ public class MenuTests : GameTest
         Assert.False(controls.IsShowing());
         Assert.True(pause.IsShowing());
         Assert.False(GameplayInput(player));
+        Assert.Empty(exceptions);
+    }
+
+    /// <summary>The row titled so on the options page showing.</summary>
+    static UIOptionsMenuSettingBase OptionRow(UIOptionsCanvas options, string title) => options.GetComponentsInChildren<UIOptionsMenuSettingBase>()
+        .Single(x => x.transform.Find("Title").GetComponent<TMP_Text>().text == title);
+
+    static float Volume(string vca)
+    {
+        FMODUnity.RuntimeManager.GetVCA(vca).getVolume(out float volume, out _);
+        return volume;
+    }
+
+    [Fact]
+    public void OptionsPagesApplyTheirChangesWhileBackDiscardsThemAndDefaultRestoresEveryPage()
+    {
+        PlayerController player = PlaySolo();
+        Camera camera = player.GetGameplayCamera().GetCamera();
+        SaveOptionsData data = SaveGameManager.Instance.GetOptionsData();
+        Tap("ActionPauseMenu");
+        PressButton("Options", PauseMenu());
+        UIOptionsCanvas options = UIOptionsCanvasInstance.GetRawInstance();
+        Assert.Equal(4, options.GetComponentsInChildren<UIOptionsPage>().Length);
+
+        PressButton(">", OptionRow(options, "Show Drone Camera"));
+        PressButton("Graphics", options);
+        PressButton("<", OptionRow(options, "Shadows"));
+        PressButton(">", OptionRow(options, "Occlusion Culling"));
+        PressButton("Audio", options);
+        OptionRow(options, "Music").GetComponentInChildren<Slider>().value = 0.25f;
+        PressButton("Settings", options);
+        PressButton(">", OptionRow(options, "Enable P1 Gamepad"));
+        PressButton("Apply", options);
+
+        Assert.False(options.IsShowing());
+        Assert.Equal(ShadowQuality.HardOnly, QualitySettings.shadows);
+        Assert.False(camera.useOcclusionCulling);
+        Assert.Equal(0.25f, Volume(SaveOptionsData.VCA_Music));
+        Assert.False(data.bUsePlayerOneGamepad);
+        Assert.False(data.bShowDroneCam);
+
+        PressButton("Options", PauseMenu());
+        PressButton("Audio", options);
+        OptionRow(options, "Music").GetComponentInChildren<Slider>().value = 0.75f;
+        Assert.Equal(0.75f, Volume(SaveOptionsData.VCA_Music));
+        PressButton("Back", options);
+        Assert.Equal(0.25f, Volume(SaveOptionsData.VCA_Music));
+        Assert.Equal(0.25f, data.MusicVolume);
+
+        PressButton("Options", PauseMenu());
+        PressButton("Default", options);
+        PressButton("Yes");
+        data = SaveGameManager.Instance.GetOptionsData();
+        Assert.Equal(ShadowQuality.All, QualitySettings.shadows);
+        Assert.True(camera.useOcclusionCulling);
+        Assert.Equal(1f, Volume(SaveOptionsData.VCA_Music));
+        Assert.True(data.bUsePlayerOneGamepad);
+        Assert.True(data.bShowDroneCam);
         Assert.Empty(exceptions);
     }
 

@@ -51,35 +51,20 @@ public class UITests : GameTest
         ExecuteEvents.Execute(control.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler);
     }
 
-    // An options page as its prefab holds it: a selection row prefab (arrows and value text) and a layout root.
-    static T OptionsPage<T>() where T : UIOptionsPage
+    // A page of the start's options canvas (start/PrefabsUi.cs), opened over the start's main menu with the default
+    // options and shown by its tab.
+    static T OptionsPage<T>(string tab) where T : UIOptionsPage
     {
-        GameObject row = new GameObject("SelectionRow");
-        row.SetActive(false);
-        UIOptionsMenuSettingSelection selection = row.AddComponent<UIOptionsMenuSettingSelection>();
-        Set(selection, "leftArrowButton", Child<Button>(row, "Left"));
-        Set(selection, "rightArrowButton", Child<Button>(row, "Right"));
-        Set(selection, "settingText", Child<TextMeshProUGUI>(row, "Value"));
-        Register("Test/SelectionRow", row);
-
-        GameObject sliderRow = new GameObject("SliderRow");
-        sliderRow.SetActive(false);
-        UIOptionsMenuSettingSlider slider = sliderRow.AddComponent<UIOptionsMenuSettingSlider>();
-        Set(slider, "slider", Child<Slider>(sliderRow, "Slider"));
-        Register("Test/SliderRow", sliderRow);
-
-        GameObject pageObject = new GameObject("Page");
-        T page = pageObject.AddComponent<T>();
-        Set(page, "selectionPrefab", selection);
-        Set(page, "sliderPrefab", slider);
-        Set(page, "layoutRoot", Child<RectTransform>(pageObject, "Layout"));
-        return page;
+        BootToMainMenu();
+        SaveGameManager.Instance.DefaultOptions();
+        UIOptionsCanvas options = UIOptionsCanvasInstance.Instance;
+        options.Show(null);
+        PressButton(tab, options);
+        return options.GetComponentInChildren<T>();
     }
 
     static UIOptionsMenuSettingSelection Row(UIOptionsPage page, int index) =>
         page.GetLayoutRoot().GetChild(index).GetComponent<UIOptionsMenuSettingSelection>();
-
-    static Button Arrow(UIOptionsMenuSettingSelection row, string name) => row.transform.Find(name).GetComponent<Button>();
 
     static string Label(UIOptionsMenuSettingSelection row) => row.transform.Find("Value").GetComponent<TMP_Text>().text;
 
@@ -90,27 +75,9 @@ public class UITests : GameTest
     static Sprite NewSprite() => Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
 
     [Fact]
-    public void GamePageArrowClickThenApplyWritesTheOptionIntoTheOptionsData()
-    {
-        SaveOptionsData options = DefaultOptions();
-        UIOptionsGamePage page = OptionsPage<UIOptionsGamePage>();
-        page.CreateOptionsPage(null);
-        UIOptionsMenuSettingSelection droneCam = Row(page, 0);
-
-        Click(Arrow(droneCam, "Right"));
-        Assert.Equal("OFF", Label(droneCam));
-        Assert.True(options.bShowDroneCam);
-
-        page.Apply();
-        Assert.False(options.bShowDroneCam);
-    }
-
-    [Fact]
     public void SelectionRowWrapsBothWaysOnGamepadMovesAndAppliesTheEnumValue()
     {
-        SaveOptionsData options = DefaultOptions();
-        UIOptionsGamePage page = OptionsPage<UIOptionsGamePage>();
-        page.CreateOptionsPage(null);
+        UIOptionsGamePage page = OptionsPage<UIOptionsGamePage>("Game");
         UIOptionsMenuSettingSelection precision = Row(page, 5);
         Assert.Equal("High", Label(precision));
 
@@ -121,44 +88,16 @@ public class UITests : GameTest
         Move(precision, MoveDirection.Left);
 
         page.Apply();
-        Assert.Equal(PhysicsPrecisionMode.Low, options.physicsPrecision);
-    }
-
-    [Fact]
-    public void AudioSliderSetsTheVolumeLiveAppliesItToTheOptionsAndDiscardRestoresIt()
-    {
-        SaveOptionsData options = DefaultOptions();
-        FMOD.Studio.VCA music = FMODUnity.RuntimeManager.GetVCA("vca:/Music");
-        music.setVolume(0.8f);
-        UIOptionsAudioPage page = OptionsPage<UIOptionsAudioPage>();
-        page.CreateOptionsPage(null);
-        Slider slider = page.GetLayoutRoot().GetChild(1).GetComponentInChildren<Slider>();
-        Assert.Equal(0.8f, slider.value);
-
-        slider.value = 0.25f;
-        music.getVolume(out float live, out _);
-        Assert.Equal(0.25f, live);
-        Assert.Equal(1f, options.MusicVolume);
-
-        page.Apply();
-        Assert.Equal(0.25f, options.MusicVolume);
-
-        slider.value = 0.5f;
-        page.Discard();
-        music.getVolume(out float discarded, out _);
-        Assert.Equal(0.8f, discarded);
+        Assert.Equal(PhysicsPrecisionMode.Low, SaveGameManager.Instance.GetOptionsData().physicsPrecision);
     }
 
     [Fact]
     public void GraphicsPageShowsTheSmaaRowOnlyWhileSmaaIsPicked()
     {
-        DefaultOptions();
-        UIOptionsGraphicsPage page = OptionsPage<UIOptionsGraphicsPage>();
-        page.CreateOptionsPage(null);
+        UIOptionsGraphicsPage page = OptionsPage<UIOptionsGraphicsPage>("Graphics");
         UIOptionsMenuSettingSelection antialiasing = Row(page, 4);
         UIOptionsMenuSettingSelection smaa = Row(page, 5);
 
-        page.ShowPage();
         Assert.Equal("CTAA", Label(antialiasing));
         Assert.False(smaa.gameObject.activeSelf);
 
@@ -173,9 +112,7 @@ public class UITests : GameTest
     public void GraphicsPageResolutionRowStartsOnTheScreenAndAppliesThePickedSize()
     {
         Screen.SetResolution(1920, 1080, FullScreenMode.FullScreenWindow, 60);
-        DefaultOptions();
-        UIOptionsGraphicsPage page = OptionsPage<UIOptionsGraphicsPage>();
-        page.CreateOptionsPage(null);
+        UIOptionsGraphicsPage page = OptionsPage<UIOptionsGraphicsPage>("Graphics");
         UIOptionsMenuSettingSelection resolution = Row(page, 1);
         Assert.Equal("1920 x 1080", Label(resolution));
 
