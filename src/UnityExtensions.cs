@@ -92,10 +92,12 @@ public static class UnityExtensions
 
     /// <summary>
     /// Columns (x) and rows (y) of the laid-out grid: the active children sharing the first one's row count as the columns.
+    /// The layout is rebuilt first, as children added this frame are placed only when the canvas next renders.
     /// </summary>
     public static Vector2Int GetColumRowCount(this GridLayoutGroup gridLayout)
     {
         Transform grid = gridLayout.transform;
+        LayoutRebuilder.ForceRebuildLayoutImmediate((RectTransform)grid);
         int count = 0;
         int columns = 0;
         float firstRowY = 0.0f;

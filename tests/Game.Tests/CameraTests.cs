@@ -552,6 +552,24 @@ public class CameraTests : GameTest
     }
 
     [Fact]
+    public void TheFreeCameraFlownAtAWallStopsShortOfIt()
+    {
+        PlayerController player = HostPlayerWithCharacter();
+        Set(player.GetGameplayCamera(), "cameraCollideMask", (LayerMask)LayerMask.GetMask("World"));
+        player.SetOwnerCameraFocus(Add<CameraFocusFree>("Free camera"));
+        Transform camera = player.GetGameplayCamera().transform;
+        Engine.Step(1);
+        Vector3 start = camera.position;
+        Box("Wall", "World", start + camera.forward * 3f, new Vector3(10f, 10f, 1f)).transform.rotation = camera.rotation;
+
+        ReInput.players.GetPlayer(0).SetAxis("FreeCameraForward", 1f);
+        Engine.Step(120);
+        // The wall's face is 2.5 ahead: the camera stops the near plane's distance off it.
+        Near(start + camera.forward * (2.5f - 0.51f), camera.position);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
     public void WhenTheSplitScreenPartnerLeavesTheRemainingCameraGoesBackToTheSinglePlayerUnderwaterSound()
     {
         PlayerController first = HostPlayerWithCharacter();

@@ -645,6 +645,32 @@ public class ServiceJobTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    [Fact]
+    public void StartingABuildClearsTheItemsInTheSiteButNoneOutsideIt()
+    {
+        Player();
+        ConstructionHouse house = House(0, 0);
+        BoxBounds site = Child<BoxBounds>(house.gameObject, "ItemRemover");
+        site.SetBounds(new Bounds(Vector3.zero, new Vector3(10f, 4f, 10f)));
+        Set(house, "itemRemoverBounds", site);
+        GameObject Item(Vector3 position)
+        {
+            GameObject go = new GameObject("Crate");
+            go.transform.position = position;
+            go.AddComponent<DynamicObject>();
+            go.AddComponent<BoxCollider>();
+            return go;
+        }
+        GameObject inside = Item(new Vector3(4f, 0f, -3f)), outside = Item(new Vector3(6f, 0f, 0f));
+        Engine.Step(1);
+
+        house.ServerSetCurrentMode(ConstructionHouseMode.Construction);
+        Engine.Step(1);
+        Assert.False(inside);
+        Assert.True(outside);
+        Assert.Empty(exceptions);
+    }
+
     // The recycling machine as the site holds it: its seat, deposit chute, three stages and the two bags it spits out.
     private static ConstructionRecycleMachine RecycleMachine(GameObject output)
     {

@@ -1,8 +1,9 @@
 // Stand-in for UnityEngine.Collider, BoxCollider, SphereCollider and PhysicMaterial (the engine is not here): they hold
 // what is set on them; bounds and ClosestPoint are worked out from the transform and the shape; nothing collides. The
-// box and the sphere answer the Physics queries (a ray that starts inside a shape does not hit it, as in Unity); other
-// colliders have no shape here and are never found.
+// box and the sphere answer the Physics queries (a ray that starts inside a shape does not hit it, as in Unity; a box
+// query looks at their bounds); other colliders have no shape here and are never found.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -23,9 +24,9 @@ namespace UnityEngine
             return new Vector3(Math.Clamp(position.x, min.x, max.x), Math.Clamp(position.y, min.y, max.y), Math.Clamp(position.z, min.z, max.z));
         }
 
-        /// <summary>Whether the shape is hit by the ray (unit direction) within maxDistance: where and with which
-        /// outward normal.</summary>
-        internal virtual bool IntersectRay(Ray ray, float maxDistance, out float distance, out Vector3 normal)
+        /// <summary>Whether the shape, grown by widen all round, is hit by the ray (unit direction) within
+        /// maxDistance: where and with which outward normal.</summary>
+        internal virtual bool IntersectRay(Ray ray, float maxDistance, out float distance, out Vector3 normal, float widen)
         {
             distance = 0f;
             normal = Vector3.zero;
@@ -34,6 +35,36 @@ namespace UnityEngine
 
         /// <summary>Whether the shape touches or lies inside the sphere.</summary>
         internal virtual bool OverlapsSphere(Vector3 center, float radius) => false;
+
+        /// <summary>Whether the shape touches the box (centre, half extents, orientation).</summary>
+        internal virtual bool OverlapsBox(Vector3 center, Vector3 halfExtents, Quaternion orientation) => false;
+
+        /// <summary>Whether the bounds touch the box: two boxes are apart only along an axis that separates them, one
+        /// of either box's three face normals or one of the nine crossings of those.</summary>
+        protected bool BoundsTouchBox(Vector3 center, Vector3 halfExtents, Quaternion orientation)
+        {
+            Bounds b = bounds;
+            Vector3[] boxAxes = { orientation * Vector3.right, orientation * Vector3.up, orientation * Vector3.forward };
+            Vector3[] worldAxes = { Vector3.right, Vector3.up, Vector3.forward };
+            List<Vector3> axes = new List<Vector3>(boxAxes);
+            axes.AddRange(worldAxes);
+            foreach (Vector3 u in boxAxes)
+            {
+                foreach (Vector3 w in worldAxes)
+                    axes.Add(Vector3.Cross(u, w));
+            }
+            Vector3 offset = b.center - center;
+            foreach (Vector3 axis in axes)
+            {
+                if (axis.sqrMagnitude < 1e-9f)
+                    continue;
+                float reach = Math.Abs(Vector3.Dot(boxAxes[0], axis)) * halfExtents.x + Math.Abs(Vector3.Dot(boxAxes[1], axis)) * halfExtents.y
+                    + Math.Abs(Vector3.Dot(boxAxes[2], axis)) * halfExtents.z + Math.Abs(axis.x) * b.extents.x + Math.Abs(axis.y) * b.extents.y + Math.Abs(axis.z) * b.extents.z;
+                if (Math.Abs(Vector3.Dot(offset, axis)) > reach)
+                    return false;
+            }
+            return true;
+        }
     }
 
     public partial class BoxCollider : Collider
@@ -66,14 +97,18 @@ namespace UnityEngine
 
         internal override bool OverlapsSphere(Vector3 position, float radius) => (ClosestPoint(position) - position).magnitude <= radius;
 
-        internal override bool IntersectRay(Ray ray, float maxDistance, out float distance, out Vector3 normal)
+        internal override bool OverlapsBox(Vector3 center, Vector3 halfExtents, Quaternion orientation) => BoundsTouchBox(center, halfExtents, orientation);
+
+        internal override bool IntersectRay(Ray ray, float maxDistance, out float distance, out Vector3 normal, float widen)
         {
             distance = 0f;
             normal = Vector3.zero;
             // The slabs of the box in its own space; a point there at parameter t is the world point at distance t.
             Vector3 origin = transform.InverseTransformPoint(ray.origin) - center;
             Vector3 direction = transform.InverseTransformPoint(ray.origin + ray.direction) - center - origin;
-            Vector3 e = size * 0.5f;
+            // Grown by widen in world units: its share of each local axis's scale.
+            Vector3 scale = transform.lossyScale;
+            Vector3 e = size * 0.5f + new Vector3(widen / Math.Abs(scale.x), widen / Math.Abs(scale.y), widen / Math.Abs(scale.z));
             float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
             int axis = -1;
             for (int i = 0; i < 3; i++)
@@ -137,12 +172,14 @@ namespace UnityEngine
 
         internal override bool OverlapsSphere(Vector3 position, float radius) => (transform.TransformPoint(center) - position).magnitude <= WorldRadius + radius;
 
-        internal override bool IntersectRay(Ray ray, float maxDistance, out float distance, out Vector3 normal)
+        internal override bool OverlapsBox(Vector3 center, Vector3 halfExtents, Quaternion orientation) => BoundsTouchBox(center, halfExtents, orientation);
+
+        internal override bool IntersectRay(Ray ray, float maxDistance, out float distance, out Vector3 normal, float widen)
         {
             distance = 0f;
             normal = Vector3.zero;
             Vector3 c = transform.TransformPoint(center);
-            float r = WorldRadius;
+            float r = WorldRadius + widen;
             Vector3 toOrigin = ray.origin - c;
             float b = Vector3.Dot(toOrigin, ray.direction);
             float q = toOrigin.sqrMagnitude - r * r;

@@ -2,7 +2,8 @@
 // physics simulation; settings and ignored pairs are kept. The ray, line and sphere queries look at the enabled box and
 // sphere colliders of active objects on the layers of the mask (trigger colliders unless the query ignores them; the
 // global setting hits them, Unity's default): a ray reports the nearest hit, RaycastAll every hit, the overlaps every
-// collider touching the sphere. SphereCast and OverlapBox find nothing.
+// collider touching the sphere, OverlapBox every collider whose bounds touch the box; SphereCast is a ray against the
+// colliders widened by its radius, reporting the nearest touch.
 using System;
 using System.Collections.Generic;
 
@@ -27,17 +28,7 @@ namespace UnityEngine
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            hitInfo = default(RaycastHit);
-            bool found = false;
-            foreach (RaycastHit hit in Hits(origin, direction, maxDistance, layerMask, queryTriggerInteraction))
-            {
-                if (!found || hit.distance < hitInfo.distance)
-                {
-                    hitInfo = hit;
-                    found = true;
-                }
-            }
-            return found;
+            return Nearest(Hits(origin, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
         }
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -52,8 +43,7 @@ namespace UnityEngine
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            hitInfo = default(RaycastHit);
-            return false;
+            return Nearest(Hits(origin, direction, maxDistance, layerMask, queryTriggerInteraction, radius), out hitInfo);
         }
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -87,7 +77,15 @@ namespace UnityEngine
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return new Collider[0];
+            List<Collider> found = new List<Collider>();
+            foreach (Collider collider in Candidates(layerMask, queryTriggerInteraction))
+            {
+                if (collider.OverlapsBox(center, halfExtents, orientation))
+                {
+                    found.Add(collider);
+                }
+            }
+            return found.ToArray();
         }
 
         /// <summary>The colliders a query looks at: enabled, on an active object, on a layer of the mask, and not
@@ -109,7 +107,9 @@ namespace UnityEngine
             }
         }
 
-        private static List<RaycastHit> Hits(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        /// <summary>The colliders the ray meets, each widened by radius (a swept sphere's): the hit point is on the
+        /// collider itself.</summary>
+        private static List<RaycastHit> Hits(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction, float radius = 0f)
         {
             List<RaycastHit> hits = new List<RaycastHit>();
             if (direction == Vector3.zero)
@@ -119,12 +119,25 @@ namespace UnityEngine
             Ray ray = new Ray(origin, direction);
             foreach (Collider collider in Candidates(layerMask, queryTriggerInteraction))
             {
-                if (collider.IntersectRay(ray, maxDistance, out float distance, out Vector3 normal))
+                if (collider.IntersectRay(ray, maxDistance, out float distance, out Vector3 normal, radius))
                 {
-                    hits.Add(new RaycastHit { point = ray.GetPoint(distance), normal = normal, distance = distance, collider = collider });
+                    hits.Add(new RaycastHit { point = ray.GetPoint(distance) - normal * radius, normal = normal, distance = distance, collider = collider });
                 }
             }
             return hits;
+        }
+
+        private static bool Nearest(List<RaycastHit> hits, out RaycastHit hitInfo)
+        {
+            hitInfo = default(RaycastHit);
+            foreach (RaycastHit hit in hits)
+            {
+                if (hitInfo.collider is null || hit.distance < hitInfo.distance)
+                {
+                    hitInfo = hit;
+                }
+            }
+            return hits.Count > 0;
         }
 
         private static List<Collider> Overlaps(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
