@@ -24,6 +24,7 @@ public static partial class Prefabs
         Engine.AddResource("Prefabs/UI/Notification-Canvas", NotificationCanvas());
         // The story's cutscenes (page books loaded from Addressables) are shown under this canvas.
         Engine.AddResource("Prefabs/UI/Mission-Canvas", Canvas<UIMissionCanvas>("Mission-Canvas").gameObject);
+        Engine.AddResource("Prefabs/UI/Arcade-Canvas", ArcadeScoreboardCanvas());
         Engine.AddResource("Game/Prefabs/UI/Player-Based-UI.prefab", PlayerBasedUI());
     }
 
@@ -301,7 +302,8 @@ public static partial class Prefabs
         GameObject go = UiRoot("Player-Based-UI");
         Transform root = go.transform;
         UIPlayerBasedGamemodeCanvas gamemode = ChildCanvas<UIPlayerBasedGamemodeCanvas>(root, "Gamemode-Canvas");
-        gamemode.Set("uIFreemode", ChildCanvas<UIPlayerBasedFreemodeCanvas>(gamemode.transform, "Freemode-Canvas"));
+        gamemode.Set("uIFreemode", ChildCanvas<UIPlayerBasedFreemodeCanvas>(gamemode.transform, "Freemode-Canvas"))
+            .Set("uiArcadeCanvas", ArcadeCanvas(gamemode.transform));
         UIPlayerBasedGameplayCanvas gameplay = ChildCanvas<UIPlayerBasedGameplayCanvas>(root, "Gameplay-Canvas");
         gameplay.Set("gameCanvas", GameCanvas(gameplay.transform)).Set("telephoneCanvas", TelephoneCanvas(gameplay.transform));
         go.AddComponent<PlayerBasedUI>()
@@ -311,14 +313,15 @@ public static partial class Prefabs
             .Set("developerCanvas", ChildCanvas<UIPlayerBasedDeveloperCanvas>(root, "Developer-Canvas"))
             .Set("promptCanvas", ChildCanvas<UIPlayerBasedPromptCanvas>(root, "Prompt-Canvas"))
             .Set("missionCanvas", MissionCanvas(root))
-            .Set("arcadeMachineCanvas", ChildCanvas<UIPlayerBasedArcadeMachineCanvas>(root, "ArcadeMachine-Canvas"))
+            .Set("arcadeMachineCanvas", ArcadeMachineCanvas(root))
             .Set("effectsCanvas", EffectsCanvas(root))
             .Set("mapCanvas", MapCanvas(root));
         return go;
     }
 
-    /// <summary>The full-screen map: the image the map camera renders into, the gamepad cursor over it and the
-    /// popup telling of the icon under the cursor (scaling in and out over half a second).</summary>
+    /// <summary>The full-screen map: the image the map camera renders into, the gamepad cursor over it, the popup
+    /// telling of the icon under the cursor (scaling in and out over half a second) and the glyphs of the close and
+    /// waypoint controls.</summary>
     static UIPlayerBasedMapCanvas MapCanvas(Transform parent)
     {
         UIPlayerBasedMapCanvas canvas = ChildCanvas<UIPlayerBasedMapCanvas>(parent, "Map-Canvas");
@@ -329,7 +332,8 @@ public static partial class Prefabs
             .Set("iconImage", Ui.Child<Image>(popup, "Icon")).Set("titleText", Ui.Child<TextMeshProUGUI>(popup, "Title"))
             .Set("descriptionText", Ui.Child<TextMeshProUGUI>(popup, "Description"));
         return canvas.Set("mapImage", map).Set("mapTransform", map.GetComponent<RectTransform>()).Set("iconInfo", info)
-            .Set("cursorTransform", Ui.Child(canvas.transform, "Cursor").GetComponent<RectTransform>());
+            .Set("cursorTransform", Ui.Child(canvas.transform, "Cursor").GetComponent<RectTransform>())
+            .Set("closeMapControlIcon", Ui.Child<Image>(canvas.transform, "CloseMapIcon")).Set("waypointControlIcon", Ui.Child<Image>(canvas.transform, "WaypointIcon"));
     }
 
     /// <summary>The telephone box's vehicle picker: previous, next and order buttons over the turning preview, the
@@ -358,17 +362,19 @@ public static partial class Prefabs
         return canvas.Set("missionDialog", dialog);
     }
 
-    /// <summary>The effects canvas with its circle fade (a screen-wide image the fade shows and hides).</summary>
+    /// <summary>The effects canvas with its circle fade (a screen-wide image the fade shows and hides) and the sleep
+    /// effect.</summary>
     static UIPlayerBasedEffectsCanvas EffectsCanvas(Transform parent)
     {
         UIPlayerBasedEffectsCanvas canvas = ChildCanvas<UIPlayerBasedEffectsCanvas>(parent, "Effects-Canvas");
         UIPlayerBasedEffectsFade fade = Ui.Child<UIPlayerBasedEffectsFade>(canvas.transform, "FadeCircle");
         fade.Set("image", fade.gameObject.AddComponent<RawImage>());
-        return canvas.Set("fadeCircleEffect", fade);
+        return canvas.Set("fadeCircleEffect", fade).Set("sleepEffect", SleepEffect(canvas.transform));
     }
 
     /// <summary>The job canvas: the job offer sheet (one plain sheet, the one the game falls back on for every job)
-    /// with its accept and decline buttons, and the quit-job dialog with its yes and no buttons.</summary>
+    /// with its accept and decline buttons, the quit-job dialog with its yes and no buttons, the job widgets and the
+    /// race countdown.</summary>
     static UIPlayerBasedJobCanvas JobCanvas(Transform parent)
     {
         UIPlayerBasedJobCanvas canvas = ChildCanvas<UIPlayerBasedJobCanvas>(parent, "Job-Canvas");
@@ -378,7 +384,8 @@ public static partial class Prefabs
             .Set("acceptJobButton", Ui.Button(sheet.transform, "Accept")).Set("declineJobButton", Ui.Button(sheet.transform, "Decline"));
         UIJobRequestQuit quit = Ui.Child<UIJobRequestQuit>(canvas.transform, "JobRequestQuit");
         quit.Set("yesButton", Ui.Button(quit.transform, "Yes")).Set("noButton", Ui.Button(quit.transform, "No"));
-        return canvas.Set("uIJobInfo", info.Set("prototypeJobInfo", sheet)).Set("uIJobRequestQuit", quit);
+        return canvas.Set("uIJobInfo", info.Set("prototypeJobInfo", sheet)).Set("uIJobRequestQuit", quit)
+            .Set("uIJobComponentCanvas", JobComponentCanvas(canvas.transform)).Set("uiRaceJobComponentCanvas", RaceJobComponentCanvas(canvas.transform));
     }
 
     /// <summary>The in-game canvas of the gameplay canvas: the interact notification (a key glyph and a text) and the

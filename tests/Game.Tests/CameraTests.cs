@@ -349,8 +349,6 @@ public class CameraTests : GameTest
         });
         GameplayCamera gameplayCamera = player.GetGameplayCamera();
         UIPlayerBasedMapCanvas canvas = player.GetPlayerBasedUI().GetMapCanvas();
-        Set(canvas, "cursorTransform", new GameObject("Cursor", typeof(RectTransform)).transform);
-        Set(gameplayCamera, "canvasRectTransform", new GameObject("Canvas", typeof(RectTransform)).transform);
         player.GetPlayerTransform().position = new Vector3(40f, 1f, -30f);
 
         Press("Map");

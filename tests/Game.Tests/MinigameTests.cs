@@ -864,28 +864,26 @@ public class MinigameTests : GameTest
         return (dispensor, quiz, score);
     }
 
-    /// <summary>The player presses an answer button on their job screen.</summary>
-    private static void Answer(PlayerController player, JobAnswerButtonType answer)
-    {
-        JobMissionAnswerButton buttons = UnityEngine.Object.FindObjectsOfType<JobMissionAnswerButton>().Single(x => x.GetComponent<JobMission>().IsJobStarted());
-        typeof(JobMissionAnswerButton).GetMethod("OnPlayerSubmittedAnswer_Client", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(buttons, new object[] { player, answer });
-    }
+    /// <summary>The player clicks an answer button on their job screen.</summary>
+    private static void Answer(PlayerController player, JobAnswerButtonType answer) => PressButton(answer.ToString(), player.GetPlayerBasedUI());
 
     [Theory]
     [InlineData(JobAnswerButtonType.B, 30)]
     [InlineData(JobAnswerButtonType.A, 0)]
     public void QuizContestantWinsThePrizeOnlyByAnsweringEveryQuestionRight(JobAnswerButtonType secondAnswer, int paid)
     {
-        PlayerController player = HostPlayer(0);
-        Character(player);
+        PlayerController player = HostPlayerWithCharacter();
         (QuizMasterJobDispensor dispensor, QuizMasterJobMission quiz, TextMeshPro score) = Quiz(1, 30);
         dispensor.StartJob(quiz, null, player);
         Seconds(1f);
         Assert.True(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
         ActionEnterExitInteract seat = UnityEngine.Object.FindObjectOfType<ActionEnterExitInteract>();
         Assert.Same(player, seat.GetDriverController());
+        UIJobComponentJobAnswerButtons answers = player.GetPlayerBasedUI().GetComponentInChildren<UIJobComponentJobAnswerButtons>();
+        Assert.Equal(new[] { "A", "B", "C", "D" }, answers.GetComponentsInChildren<UnityEngine.UI.Button>().Select(x => x.GetComponentInChildren<UnityEngine.UI.Text>().text));
 
         Answer(player, JobAnswerButtonType.B);
+        Assert.False(answers.IsShowing());
         Seconds(20f);
         Assert.Equal("1", score.text);
         Answer(player, secondAnswer);
@@ -913,8 +911,7 @@ public class MinigameTests : GameTest
     [InlineData(JobAnswerButtonType.A, JobAnswerButtonType.B, false)]
     public void QuizTeamSplitEvenlyBetweenTwoAnswersIsJudgedOnTheAnswerGivenFirst(JobAnswerButtonType first, JobAnswerButtonType second, bool bStillPlaying)
     {
-        PlayerController one = HostPlayer(0), two = SecondPlayer();
-        Character(one);
+        PlayerController one = HostPlayerWithCharacter(), two = SecondPlayer();
         Character(two);
         (QuizMasterJobDispensor dispensor, QuizMasterJobMission quiz, _) = Quiz(2, 30);
         dispensor.StartJob(quiz, null, one, two);
@@ -954,21 +951,12 @@ public class MinigameTests : GameTest
 
     /// <summary>
     /// The trash dispensor arcade scene as a host with two local players plays it (the editor's fake server, which the
-    /// gamemode lets play with fewer than two connections): its gamemode, the scoreboard canvas, and the loaded save slot.
+    /// gamemode lets play with fewer than two connections): its gamemode and the loaded save slot, with the start's player
+    /// UI and scoreboard canvas.
     /// </summary>
     private static TrashDispensorGamemode TrashDispensorArcade()
     {
         Prefabs.Register();
-        // The arcade's player UI: the player-based canvases with the arcade's round prompt under the gamemode canvas.
-        UIPlayerBasedGamemodeCanvas gamemodeCanvas = Resources.Load<GameObject>("Game/Prefabs/UI/Player-Based-UI.prefab").GetComponentInChildren<UIPlayerBasedGamemodeCanvas>(true);
-        UIPlayerBasedArcadeCanvas arcadeCanvas = Ui.Canvas<UIPlayerBasedArcadeCanvas>(Ui.Child(gamemodeCanvas.transform, "Arcade-Canvas"));
-        UIPlayerBasedTrashDispensorCanvas trashCanvas = Ui.Canvas<UIPlayerBasedTrashDispensorCanvas>(Ui.Child(arcadeCanvas.transform, "TrashDispensor-Canvas"));
-        UIPlayerBasedTrashDispensorRoundStartPrompt prompt = Ui.Child<UIPlayerBasedTrashDispensorRoundStartPrompt>(trashCanvas.transform, "RoundStartPrompt");
-        Set(prompt, "text", Ui.Child<UnityEngine.UI.Text>(prompt.transform, "Text"));
-        Set(trashCanvas, "roundStartPrompt", prompt);
-        Set(arcadeCanvas, "trashDispensorCanvas", trashCanvas);
-        Set(gamemodeCanvas, "uiArcadeCanvas", arcadeCanvas);
-
         new GameObject("Rewired Input Manager").AddComponent<Rewired.InputManager>();
         HawkNetworkManager.DefaultInstance.HostServer(4);
         Set(WobblyNetworkManager.Instance, "serverType", WobblyNetworkManager.ServerType.EditorFakeServer);
@@ -984,15 +972,6 @@ public class MinigameTests : GameTest
         }
         Set(slot, "bLoaded", true);
         Set(SaveGameManager.Instance, "activeSlotInfoData", slot);
-
-        // The arcade canvas the game loads from its resources: the scoreboard with a row per player.
-        GameObject canvas = new GameObject("Arcade-Canvas");
-        canvas.SetActive(false);
-        UIArcadeScoreboard scoreboard = Ui.Child<UIArcadeScoreboard>(canvas.transform, "Scoreboard");
-        Set(scoreboard, "playerScores", new[] { Ui.Child<UIArcadeScoreboardPlayer>(scoreboard.transform, "Row 1"), Ui.Child<UIArcadeScoreboardPlayer>(scoreboard.transform, "Row 2") });
-        Set(Ui.Canvas<UIArcadeCanvas>(canvas), "arcadeScoreboard", scoreboard);
-        Engine.AddResource("Prefabs/UI/Arcade-Canvas", canvas);
-        canvas.SetActive(true);
 
         PlayerCharacter character = CharacterPrefab();
         GameObject go = new GameObject("TrashDispensorGamemode");
@@ -1093,6 +1072,7 @@ public class MinigameTests : GameTest
         Assert.Same(player, interact.GetDriverController());
         Assert.False(interact.IsAvaliableToEnter(other));
         Assert.True(screen.IsShowing());
+        Assert.Same(Get<Texture2D>(game, "context"), screen.GetComponentInChildren<UnityEngine.UI.RawImage>().texture);
         Assert.Equal(160 * 160, game.pixels.Length);
 
         interact.RequestExit(player);

@@ -257,6 +257,7 @@ public class WorldObjectTests : GameTest
         character.SetIsInBed(true);
         Engine.Step(1);
         Assert.True(character.IsSleeping());
+        Assert.True(player.GetPlayerBasedUI().GetUIEffectsCanvas().GetSleepEffect().GetComponent<UnityEngine.UI.RawImage>().enabled);
         Engine.Step(540); // the sleep screen's nine seconds
         if (bGetsUp)
             character.SetIsInBed(false);
