@@ -304,12 +304,13 @@ public static partial class Prefabs
         gamemode.Set("uIFreemode", ChildCanvas<UIPlayerBasedFreemodeCanvas>(gamemode.transform, "Freemode-Canvas"));
         UIPlayerBasedGameplayCanvas gameplay = ChildCanvas<UIPlayerBasedGameplayCanvas>(root, "Gameplay-Canvas");
         gameplay.Set("gameCanvas", GameCanvas(gameplay.transform)).Set("telephoneCanvas", TelephoneCanvas(gameplay.transform));
+        gameplay.Set("shopCanvas", ShopCanvas(gameplay.transform));
         go.AddComponent<PlayerBasedUI>()
             .Set("gameplayCanvas", gameplay)
             .Set("jobCanvas", JobCanvas(root))
             .Set("gamemodeCanvas", gamemode)
             .Set("developerCanvas", ChildCanvas<UIPlayerBasedDeveloperCanvas>(root, "Developer-Canvas"))
-            .Set("promptCanvas", ChildCanvas<UIPlayerBasedPromptCanvas>(root, "Prompt-Canvas"))
+            .Set("promptCanvas", PromptCanvas(root))
             .Set("missionCanvas", MissionCanvas(root))
             .Set("arcadeMachineCanvas", ChildCanvas<UIPlayerBasedArcadeMachineCanvas>(root, "ArcadeMachine-Canvas"))
             .Set("effectsCanvas", EffectsCanvas(root))

@@ -41,7 +41,6 @@ public class ShopTests : GameTest
     {
         Prefabs.Register();
         content?.Invoke();
-        ShopUi(Resources.Load<GameObject>("Game/Prefabs/UI/Player-Based-UI.prefab").GetComponent<PlayerBasedUI>());
         PlayerController player = HostPlayer(money);
         UnityEngine.Object.Destroy(player.gameObject);
         Engine.Step(1);
@@ -58,50 +57,6 @@ public class ShopTests : GameTest
         // The content manager's loads take a frame each.
         Engine.Step(30);
         return player;
-    }
-
-    /// <summary>The player's UI prefab with what these shops drive: the basic prompt, and the shop canvas holding the
-    /// prop shop and pet adoption canvases (item and slot buttons prefabs of their own), and the pet slot picker.</summary>
-    static void ShopUi(PlayerBasedUI ui)
-    {
-        UIPlayerBasedPromptCanvas prompts = ui.GetUIPromptCanvas();
-        UIPlayerBasedPromptBasicPrompt prompt = Ui.Child<UIPlayerBasedPromptBasicPrompt>(prompts.transform, "BasicPrompt");
-        GameObject button = Prefab("PromptButton");
-        button.AddComponent<UnityEngine.UI.Button>();
-        button.AddComponent<UnityEngine.UI.Text>();
-        Engine.AddResource("Shop/PromptButton", button);
-        Set(prompt, "titleText", Ui.Child<UnityEngine.UI.Text>(prompt.transform, "Title"));
-        Set(prompt, "promptButton", button);
-        Set(prompt, "buttonLayout", Ui.Child<UnityEngine.UI.HorizontalLayoutGroup>(prompt.transform, "Buttons"));
-        Set(prompts, "basicPrompt", prompt);
-        UIPlayerBasedPromptPetSlotPicker picker = Ui.Canvas<UIPlayerBasedPromptPetSlotPicker>(Ui.Child(prompts.transform, "PetSlotPicker"));
-        GameObject slot = Prefab("PetSlot");
-        slot.AddComponent<UnityEngine.UI.Button>();
-        Engine.AddResource("Shop/PetSlot", slot);
-        Set(picker, "uiPetSlotDisplay", slot.AddComponent<UIPetSlot>());
-        Set(picker, "slotContent", picker.transform);
-        Set(prompts, "petSlotPicker", picker);
-
-        UIPlayerBasedGameplayCanvas gameplay = ui.GetUIGameplayCanvas();
-        UIPlayerBasedGameplayShopCanvas shops = Ui.Canvas<UIPlayerBasedGameplayShopCanvas>(Ui.Child(gameplay.transform, "Shop-Canvas"));
-        UIPlayerBasedShopPropCanvas props = Ui.Canvas<UIPlayerBasedShopPropCanvas>(Ui.Child(shops.transform, "PropShop-Canvas"));
-        GameObject item = Prefab("PropShopItemButton");
-        item.AddComponent<UnityEngine.UI.Button>();
-        Engine.AddResource("Shop/PropShopItemButton", item);
-        Set(props, "propButtonPrefab", item.AddComponent<UIPropShopItemButton>());
-        Set(props, "content", Ui.Child(props.transform, "Content").GetComponent<RectTransform>());
-        Set(props, "purchaseButton", Ui.Button(props.transform, "Purchase"));
-        Set(props, "backButton", Ui.Button(props.transform, "Back"));
-        Set(shops, "propShopCanvas", props);
-        UIPlayerBasedShopPetAdoptionCanvas adoptions = Ui.Canvas<UIPlayerBasedShopPetAdoptionCanvas>(Ui.Child(shops.transform, "PetAdoption-Canvas"));
-        UIPlayerBasedShopPetAdoption adoption = Ui.Child<UIPlayerBasedShopPetAdoption>(adoptions.transform, "PetAdoption");
-        Set(adoption, "petNameField", Ui.Child<TMPro.TMP_InputField>(adoption.transform, "Name"));
-        Set(adoption, "buyButton", Ui.Button(adoption.transform, "Adopt"));
-        foreach (string slider in new[] { "hueSlider", "saturationSlider", "valueSlider" })
-            Set(adoption, slider, Ui.Child<UnityEngine.UI.Slider>(adoption.transform, slider));
-        Set(adoptions, "petAdoption", adoption);
-        Set(shops, "petAdoptionCanvas", adoptions);
-        Set(gameplay, "shopCanvas", shops);
     }
 
     static string PromptTitle(PlayerController player)
@@ -147,24 +102,49 @@ public class ShopTests : GameTest
 
     static CharacterCustomize Customize(PlayerController player) => player.GetPlayerCharacter().GetPlayerCharacterCustomize();
 
+    // The player's canvas of this type (from the start's UI), asserted showing.
+    static T Shown<T>(PlayerController player) where T : UIElement
+    {
+        T canvas = player.GetPlayerBasedUI().GetComponentInChildren<T>(true);
+        Assert.True(canvas.IsShowing());
+        return canvas;
+    }
+
+    static string TextOf(Component root, string name) => Array.Find(root.GetComponentsInChildren<TMPro.TextMeshProUGUI>(), x => x.name == name).text;
+
+    // Clicks the tab's icon at index (0 is the none icon), made a frame after the tab opens, as the pointer does.
+    static void ClickIcon(UIPlayerBasedShopClothesCanvas canvas, int index)
+    {
+        Engine.Step(2);
+        GameObject icon = canvas.GetComponentsInChildren<UIClothingIcon>()[index].gameObject;
+        UnityEngine.EventSystems.ExecuteEvents.Execute(icon, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current),
+            UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+    }
+
     [Fact]
-    public void ClothesShopSellsTheTriedOnHatAndThePlayerKeepsWearingIt()
+    public void ClothesShopCanvasShowsEachTabsPiecesAndSellsTheTriedOnOnesWhichThePlayerKeepsWearing()
     {
         PlayerController player = Player(100);
         ClothingHat hat = Piece<ClothingHat>(HatGuid);
-        ClothesShop shop = ClothesShop(out ClothesShopChangingRoom room, hat, 30);
+        ClothingTop top = Piece<ClothingTop>(TopGuid);
+        ClothesShop(out ClothesShopChangingRoom room, hat, 30, top, 20);
         room.RequestEnter(player);
         Engine.Step(1);
+        UIPlayerBasedShopClothesCanvas canvas = Shown<UIPlayerBasedShopClothesCanvas>(player);
 
-        shop.TryOn(player, hat);
-        Assert.Equal(30, shop.GetOverallPrice(player));
-        shop.Buy(player);
-        Engine.Step(1);
+        ClickIcon(canvas, 1);
+        Assert.Equal(2, canvas.GetComponentsInChildren<UIClothingIcon>().Length);
+        PressButton("Tops", canvas);
+        ClickIcon(canvas, 1);
+        Assert.Equal("$50", TextOf(canvas, "Price"));
+        PressButton("Apply", canvas);
 
-        Assert.Equal(70, Money(player));
+        Assert.Equal(50, Money(player));
         Assert.True(player.GetPlayerControllerUnlocker().IsClothingUnlocked(hat));
-        Assert.Equal(hat.GetGuid(), player.GetPlayerPersistentData().CurrentClothes.ClothingHat.clothingPrefabGUID);
+        Assert.True(player.GetPlayerControllerUnlocker().IsClothingUnlocked(top));
+        Assert.Equal(top.GetGuid(), player.GetPlayerPersistentData().CurrentClothes.ClothingTop.clothingPrefabGUID);
         Assert.Null(room.GetDriverController());
+        Assert.False(canvas.IsShowing());
         Assert.Equal(hat.GetGuid(), Customize(player).GetClothingHat().GetGuid());
         Assert.Empty(exceptions);
     }
@@ -194,13 +174,13 @@ public class ShopTests : GameTest
     {
         PlayerController player = Player(29);
         ClothingHat hat = Piece<ClothingHat>(HatGuid);
-        ClothesShop shop = ClothesShop(out ClothesShopChangingRoom room, hat, 30);
+        ClothesShop(out ClothesShopChangingRoom room, hat, 30);
         room.RequestEnter(player);
         Engine.Step(1);
+        UIPlayerBasedShopClothesCanvas canvas = Shown<UIPlayerBasedShopClothesCanvas>(player);
 
-        shop.TryOn(player, hat);
-        shop.Buy(player);
-        Engine.Step(1);
+        ClickIcon(canvas, 1);
+        PressButton("Apply", canvas);
         Assert.Equal(29, Money(player));
         Assert.Equal("Not enough money", PromptTitle(player));
         Assert.False(player.GetPlayerControllerUnlocker().IsClothingUnlocked(hat));
@@ -237,18 +217,19 @@ public class ShopTests : GameTest
         player.ClientUpdateClothes(Customize(player).GetClothesData());
     }
 
-    // The player, wearing the hat, takes the dye shop's booth, picks the hat and red, and pays.
+    // The player, wearing the hat, takes the dye shop's booth, where its canvas opens on the hat: the saturation
+    // slider turns the white hat red, and buy pays.
     static DyeShop DyeWornHatRed(PlayerController player)
     {
         Wear(player, Piece<ClothingHat>(HatGuid));
         DyeShop dye = Booth<DyeShop>("DyeShop");
         dye.GetActionEnterExitInteract().RequestEnter(player);
         Engine.Step(1);
+        UIPlayerBasedShopDyeClothes canvas = Shown<UIPlayerBasedShopDyeClothes>(player);
+        Assert.Equal("$20", TextOf(canvas, "Cost"));
 
-        dye.SetSelectedClothes(ClothingSelectionType.Hat);
-        dye.SetCurrentClothingColor(Color.red);
-        dye.Buy(player);
-        Engine.Step(1);
+        Array.Find(canvas.GetComponentsInChildren<UnityEngine.UI.Slider>(), x => x.name == "saturationSlider").value = 1f;
+        PressButton("Buy", canvas);
         return dye;
     }
 
@@ -274,8 +255,7 @@ public class ShopTests : GameTest
         Assert.Equal(19, Money(player));
         Assert.Equal(player, dye.GetActionEnterExitInteract().GetDriverController());
 
-        dye.CancelDyeShop(player);
-        Engine.Step(1);
+        PressButton("Cancel", Shown<UIPlayerBasedShopDyeClothes>(player));
         Assert.Equal(Color.white, Customize(player).GetClothingHat().GetPrimaryColor());
         Assert.Equal(Color.white, (Color)player.GetPlayerPersistentData().CurrentClothes.ClothingHat.clothingPrimaryColor);
         Assert.Empty(exceptions);
@@ -440,11 +420,10 @@ public class ShopTests : GameTest
         PropShop shop = PropShop(40, out ShopPropItem item);
         shop.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
         Engine.Step(1);
-        UIPlayerBasedShopPropCanvas canvas = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedShopPropCanvas>(true);
-        Assert.True(canvas.IsShowing());
+        UIPlayerBasedShopPropCanvas canvas = Shown<UIPlayerBasedShopPropCanvas>(player);
+        Assert.Equal("$40", TextOf(canvas, "SelectedPrice"));
 
-        canvas.BuySelected();
-        Engine.Step(2);
+        PressButton("Purchase", canvas);
 
         Assert.Equal(60, Money(player));
         DynamicObject crate = Array.Find(UnityEngine.Object.FindObjectsOfType<DynamicObject>(), x => x.name.StartsWith("Crate"));
@@ -461,10 +440,7 @@ public class ShopTests : GameTest
         PropShop shop = PropShop(40, out ShopPropItem item);
         shop.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
         Engine.Step(1);
-        UIPlayerBasedShopPropCanvas canvas = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedShopPropCanvas>(true);
-
-        canvas.BuySelected();
-        Engine.Step(2);
+        PressButton("Purchase", Shown<UIPlayerBasedShopPropCanvas>(player));
 
         Assert.Equal(39, Money(player));
         Assert.Equal(0, Crates());
@@ -645,7 +621,7 @@ public class ShopTests : GameTest
     }
 
     [Fact]
-    public void LockedPetTakesNoSlotUntilItsRewardUnlocksIt()
+    public void LockedPetTakesNoSlotUntilItsRewardUnlocksItWithAnUnlockNotification()
     {
         PlayerController player = Player(0);
         Pet prefab = PetPrefab(PetGuid, Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero));
@@ -657,35 +633,52 @@ public class ShopTests : GameTest
 
         RewardPetData reward = ScriptableObject.CreateInstance<RewardPetData>();
         Set(reward, "pet", prefab);
+        Set(reward, "text", "Rex unlocked");
         reward.RewardLocal(player);
         Assert.True(reward.IsRewardAlreadyUnlocked(player));
+        Engine.Step(1);
+        Assert.Equal("Rex unlocked", TextOf(Shown<UIPlayerBasedPromptUnlockNotification>(player), "Text"));
         owner.SetPetSlot(0, prefab, rex);
         Assert.Equal(prefab.GetGuid(), owner.GetPetInSlot(0).Value.guid);
         Assert.Empty(exceptions);
     }
 
     [Fact]
-    public void VehicleShopUnlocksTheVehicleOnceForItsPrice()
+    public void VehicleShopCanvasSellsTheShownVehicleOnceForItsPrice()
     {
         PlayerController player = Player(500);
         GameObject car = Prefab("BumperCar");
         Set(car.AddComponent<GUIDComponent>(), "guidString", "0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d30");
         ShopVehicleItem item = new ShopVehicleItem { vehicle = car.AddComponent<PlayerBumperCar>(), price = 300 };
         Engine.AddResource("Shop/BumperCar", car);
+        ShopVehiclesCatalog catalog = ScriptableObject.CreateInstance<ShopVehiclesCatalog>();
+        Set(catalog, "vehicles", new[] { item });
+        GameObject display = Prefab("VehicleShopDisplay");
+        display.AddComponent<VehicleShopDisplay>();
+        Engine.AddResource("Shop/VehicleShopDisplay", display);
         GameObject go = new GameObject("VehicleShop");
         go.SetActive(false);
-        Seat(go.AddComponent<ActionEnterExitInteract>());
+        ActionEnterExitInteract seat = go.AddComponent<ActionEnterExitInteract>();
+        Seat(seat);
         VehicleShop shop = go.AddComponent<VehicleShop>();
+        Set(shop, "catalog", catalog);
+        Set(shop, "displayPrefab", display.GetComponent<VehicleShopDisplay>());
         go.SetActive(true);
         Engine.Step(1);
-        PlayerControllerUnlocker unlocker = player.GetPlayerControllerUnlocker();
+        seat.RequestEnter(player);
+        Engine.Step(1);
+        UIPlayerBasedShopVehiclesCanvas canvas = Shown<UIPlayerBasedShopVehiclesCanvas>(player);
+        Assert.Equal("$300", TextOf(canvas, "Display"));
 
-        shop.Buy(item, player);
+        PressButton("Buy", canvas);
         Assert.Equal(200, Money(player));
-        Assert.True(unlocker.IsVehicleUnlocked(item.vehicle));
+        Assert.True(player.GetPlayerControllerUnlocker().IsVehicleUnlocked(item.vehicle));
+        Assert.False(canvas.IsShowing());
 
-        shop.Buy(item, player);
-        Assert.Equal(200, Money(player));
+        seat.RequestEnter(player);
+        Engine.Step(1);
+        Assert.Equal("Owned", TextOf(canvas, "Display"));
+        Assert.False(Array.Find(canvas.GetComponentsInChildren<UnityEngine.UI.Button>(), x => x.name == "Buy Button").interactable);
         Assert.Single(player.GetPlayerPersistentData().VehiclesData.Vehicles);
         Assert.Empty(exceptions);
     }
@@ -723,18 +716,16 @@ public class ShopTests : GameTest
         PetShop shop = PetShop(prefab, 1000);
         shop.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
         Engine.Step(1);
-        UIPlayerBasedShopPetAdoption adoption = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedShopPetAdoption>(true);
-        Assert.True(adoption.IsShowing());
+        UIPlayerBasedShopPetAdoption adoption = Shown<UIPlayerBasedShopPetAdoption>(player);
         TMPro.TMP_InputField name = adoption.GetComponentInChildren<TMPro.TMP_InputField>();
         Assert.Equal("Default Name", name.text);
 
         name.text = "Rex";
         Array.Find(adoption.GetComponentsInChildren<UnityEngine.UI.Slider>(), x => x.name == "saturationSlider").value = 1f;
-        Array.Find(adoption.GetComponentsInChildren<UnityEngine.UI.Button>(), x => x.name == "Adopt Button").onClick.Invoke();
-        UIPlayerBasedPromptPetSlotPicker picker = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedPromptPetSlotPicker>(true);
-        Assert.True(picker.IsShowing());
-        picker.GetComponentsInChildren<UnityEngine.UI.Button>()[2].onClick.Invoke();
-        Engine.Step(5);
+        PressButton("Adopt", adoption);
+        UIPetSlot[] slots = Shown<UIPlayerBasedPromptPetSlotPicker>(player).GetComponentsInChildren<UIPetSlot>();
+        Assert.Equal(3, slots.Length);
+        PressButton(slots[2].name, slots[2]);
 
         Assert.Equal(500, Money(player));
         PetData rex = player.GetPlayerControllerPet().GetPetInSlot(2).Value;
