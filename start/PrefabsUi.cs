@@ -322,12 +322,13 @@ public static partial class Prefabs
             .Set("uiArcadeCanvas", ArcadeCanvas(gamemode.transform));
         UIPlayerBasedGameplayCanvas gameplay = ChildCanvas<UIPlayerBasedGameplayCanvas>(root, "Gameplay-Canvas");
         gameplay.Set("gameCanvas", GameCanvas(gameplay.transform)).Set("telephoneCanvas", TelephoneCanvas(gameplay.transform));
+        gameplay.Set("shopCanvas", ShopCanvas(gameplay.transform));
         go.AddComponent<PlayerBasedUI>()
             .Set("gameplayCanvas", gameplay)
             .Set("jobCanvas", JobCanvas(root))
             .Set("gamemodeCanvas", gamemode)
             .Set("developerCanvas", ChildCanvas<UIPlayerBasedDeveloperCanvas>(root, "Developer-Canvas"))
-            .Set("promptCanvas", ChildCanvas<UIPlayerBasedPromptCanvas>(root, "Prompt-Canvas"))
+            .Set("promptCanvas", PromptCanvas(root))
             .Set("missionCanvas", MissionCanvas(root))
             .Set("arcadeMachineCanvas", ArcadeMachineCanvas(root))
             .Set("effectsCanvas", EffectsCanvas(root))
