@@ -117,6 +117,9 @@ public abstract class ArcadeMachineGame : MonoBehaviour
         // scale is zero.
         long lastTicks = System.DateTime.Now.Ticks;
 
+        // The frame that started the game is not polled: its interact press sat the player down.
+        yield return null;
+
         while (true)
         {
             // Polled every Unity frame and OR-accumulated, so a press between game frames is not
@@ -136,6 +139,10 @@ public abstract class ArcadeMachineGame : MonoBehaviour
                 UpdateGame(deltaTime);
                 RenderGame(deltaTime);
 
+                // Gameplay input, and with it the interactor's own exit, is off while the cabinet's canvas shows: the
+                // interact press asks the interactor to leave once this frame is done (leaving stops the game).
+                bool bExit = inputManager.IsKeyPressed(ArcadeMachineInputManager.VK_F);
+
                 // Clears the accumulated input only after the game has read it this frame.
                 inputManager.PostUpdate(deltaTime);
 
@@ -145,6 +152,9 @@ public abstract class ArcadeMachineGame : MonoBehaviour
                 context.Apply();
 
                 frameCount++;
+
+                if (bExit)
+                    playingController.GetPlayerControllerInteractor()?.ForceRequestExit();
             }
             yield return null;
         }

@@ -451,6 +451,31 @@ public class CharacterTests : GameTest
     }
 
     [Fact]
+    public void InteractSeatsThePlayerAtAnArcadeCabinetAndOnlyTheNextPressGetsThemUp()
+    {
+        ActionEnterExitInteract cabinet = Seat<ArcadeMachine, ActionEnterExitInteract>("ArcadeMachine");
+        Set(cabinet.GetComponent<ArcadeMachine>(), "game", cabinet.gameObject.AddComponent<TestArcadeMachineGame>());
+        Play();
+        // The cabinet's game runs a frame each 1/30 s of the clock.
+        System.Action pressAndWait = () =>
+        {
+            Press("ActionEnterExitInteract");
+            System.Threading.Thread.Sleep(50);
+            Engine.Step(2);
+        };
+
+        pressAndWait();
+        Assert.Same(player, cabinet.GetDriverController());
+        Assert.False(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
+
+        pressAndWait();
+        Assert.Null(cabinet.GetDriverController());
+        Assert.True(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
+        Assert.True(character.GetPlayerCharacterInput().IsControlsEnabled());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
     public void InteractEntersTheNearestSeat()
     {
         ActionEnterExitInteract near = Seat<Toilet, ActionEnterExitInteract>("Near", -0.5f);
