@@ -41,10 +41,11 @@ public static class Scenes
             .Set("firstSelected", play.gameObject);
         mainMenuCanvas.Set("uIMainMenu", menu).Set("mainMenuCamera", camera);
 
-        // The play canvas and its first page, the pick page: active behind the main menu, which keeps it
-        // non-interactable until Play.
+        // The play canvas and its first page, the pick page: active behind the main menu and saved non-interactable,
+        // as the menu's Show leaves it (a menu loaded again after a game shows without Show), until Play.
         GameObject playCanvasObject = new GameObject("Play-Canvas", typeof(RectTransform));
         UIPlayCanvas playCanvas = Ui.Canvas<UIPlayCanvas>(playCanvasObject);
+        playCanvasObject.GetComponent<CanvasGroup>().interactable = false;
         playCanvas.Set("mainMenuCamera", camera);
         GameObject pickObject = Ui.Child(playCanvasObject.transform, "Pick");
         UIPlayPick pick = pickObject.AddComponent<UIPlayPick>();

@@ -179,8 +179,10 @@ public class MenuTests : GameTest
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<PlayerCharacter>());
         Assert.Null(UnityEngine.Object.FindObjectOfType<FreemodeGamemode>());
         Assert.False(PauseMenu());
-        // The early access prompt shows once per run: the menu comes back by itself.
+        // The early access prompt shows once per run: the menu comes back by itself, and only its buttons can be pressed.
         Assert.True(UnitySingleton<UIMainMenuCanvas>.Instance.GetUIMainMenu().IsShowing());
+        Assert.Equal(new[] { "Play", "Options", "Quit" }, UnityEngine.Object.FindObjectsOfType<Button>()
+            .Where(b => b.IsActive() && b.IsInteractable()).Select(b => b.GetComponentInChildren<Text>().text));
         Assert.False(UILoadingCanvas.Instance.IsShowingLoading());
         Assert.Empty(exceptions);
     }
