@@ -303,7 +303,9 @@ public static partial class Prefabs
         UIPlayerBasedGamemodeCanvas gamemode = ChildCanvas<UIPlayerBasedGamemodeCanvas>(root, "Gamemode-Canvas");
         gamemode.Set("uIFreemode", ChildCanvas<UIPlayerBasedFreemodeCanvas>(gamemode.transform, "Freemode-Canvas"));
         UIPlayerBasedGameplayCanvas gameplay = ChildCanvas<UIPlayerBasedGameplayCanvas>(root, "Gameplay-Canvas");
-        gameplay.Set("gameCanvas", GameCanvas(gameplay.transform)).Set("telephoneCanvas", TelephoneCanvas(gameplay.transform));
+        gameplay.Set("gameCanvas", WithTimeAndWeather(GameCanvas(gameplay.transform))).Set("telephoneCanvas", TelephoneCanvas(gameplay.transform))
+            .Set("genericCanvas", GenericCanvas(gameplay.transform)).Set("houseCanvas", HouseCanvas(gameplay.transform))
+            .Set("wardrobeCanvas", WardrobeCanvas(gameplay.transform)).Set("worldIconCanvas", WorldIconCanvas(gameplay.transform));
         go.AddComponent<PlayerBasedUI>()
             .Set("gameplayCanvas", gameplay)
             .Set("jobCanvas", JobCanvas(root))

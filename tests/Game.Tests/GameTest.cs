@@ -43,6 +43,8 @@ public abstract class GameTest : IDisposable
         SaveGameManager.onPreSave = null;
         // Nor does it remember which save slot an earlier test's local players picked.
         ((System.Collections.IDictionary)typeof(LocalPlayerManager).GetField("LocalPlayerPlayerSelect", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        // Nor is the day/night cycle still working out a clock text that an earlier test's world ended before it came back.
+        typeof(DayNightCycle).GetField("bUpdatingTimeString", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         // Random draws repeat from run to run.
         UnityEngine.Random.InitState(1);
     }

@@ -11,9 +11,16 @@ using Ingredient = JobBurgerRecipeData.BurgerIngredient;
 
 public class JobsTests : GameTest
 {
+    // A house with its sale sign, which seats the player who walks up to it.
     private static BuyHouseSign HouseForSale(string guid, int price)
     {
-        BuyHouseSign sign = Add<BuyHouseSign>("BuyHouseSign");
+        GameObject signObject = new GameObject("BuyHouseSign");
+        signObject.SetActive(false);
+        VehicleSeatAllocation seats = new VehicleSeatAllocation();
+        Set(seats, "playerSeats", new[] { Child(signObject, "Seat").gameObject.AddComponent<PlayerSeat>() });
+        Set(signObject.AddComponent<ActionEnterExitInteract>(), "seatAllocation", seats);
+        BuyHouseSign sign = signObject.AddComponent<BuyHouseSign>();
+        signObject.SetActive(true);
         GameObject go = new GameObject("House");
         go.SetActive(false);
         Set(go.AddComponent<GUIDComponent>(), "guidString", guid);
@@ -27,17 +34,24 @@ public class JobsTests : GameTest
     }
 
     [Fact]
-    public void HouseBoughtAtItsSignTakesThePriceAndSellingItPaysHalfBack()
+    public void HouseSignShowsTheBuyPanelWhoseBuyMakesThePlayerTheOwnerAndSellingPaysHalfBack()
     {
-        PlayerController player = HostPlayer(1500);
+        PlayerController player = HostPlayerWithCharacter(1500);
         PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
         BuyHouseSign sign = HouseForSale("5b2f6a1e-0c1d-4e55-9a7b-3f1f7c2d8e01", 1000);
         BuyableHouse house = sign.GetBuyableHouse();
 
-        sign.Buy(player);
+        sign.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
+        Engine.Step(1);
+        UIPlayerBasedHouseBuyHouse panel = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedHouseBuyHouse>(true);
+        Assert.True(panel.IsShowing());
+        UIPlayerBasedGameplayMoney money = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedGameplayMoney>();
+        Assert.Equal("1500", Get<TMPro.TextMeshProUGUI>(money, "moneyText").text);
+        PressButton("Buy", panel);
         Assert.Equal(500, employment.GetLocalMoney());
         Assert.True(house.IsHouseOwner(player));
         Assert.True(player.GetPlayerControllerUnlocker().IsHouseUnlocked(house));
+        Assert.False(panel.IsShowing());
 
         sign.Sell(player);
         Assert.Equal(1000, employment.GetLocalMoney());

@@ -102,6 +102,8 @@ public class ServiceJobTests : GameTest
         PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
         Assert.True(employment.IsAlreadyOnAJob());
         HawkNetworkBehaviour sofa = ((DeliveryJobMission)job).GetFirstDeliveryObjectInstance();
+        // The sofa and the drop-off are marked on the player's screen.
+        Assert.Equal(2, player.GetPlayerBasedUI().GetComponentsInChildren<UIPlayerBasedWorldIcon>().Length);
 
         // Pushed in without a player holding it, it does not count.
         Deliver(job, false);
@@ -110,6 +112,7 @@ public class ServiceJobTests : GameTest
         Deliver(job, true);
         Assert.False(employment.IsAlreadyOnAJob());
         Assert.False(sofa);
+        Assert.Empty(player.GetPlayerBasedUI().GetComponentsInChildren<UIPlayerBasedWorldIcon>());
         Assert.Equal(new[] { 40 }, Paid());
         Assert.Empty(exceptions);
     }

@@ -286,22 +286,23 @@ public class ShopTests : GameTest
     {
         PlayerController player = Player(0);
         ClothingHat hat = Piece<ClothingHat>(HatGuid);
-        ClothingTop top = Piece<ClothingTop>(TopGuid);
+        Piece<ClothingTop>(TopGuid);
         player.GetPlayerControllerUnlocker().UnlockClothing(hat);
         Wardrobe wardrobe = Booth<Wardrobe>("Wardrobe");
 
-        Assert.Equal(new ClothingPiece[] { hat }, wardrobe.GetUnlockClothingPrefabs(player, ClothingSelectionType.Hat));
-        Assert.Empty(wardrobe.GetUnlockClothingPrefabs(player, ClothingSelectionType.Top));
-
         wardrobe.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
-        Engine.Step(1);
-        wardrobe.TryOn(hat);
-        wardrobe.Apply();
-        Engine.Step(1);
+        Engine.Step(2);
+        UIPlayerBasedGameplayWardrobeCanvas canvas = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedGameplayWardrobeCanvas>();
+        PressButton("Tops", canvas);
+        Assert.Empty(canvas.GetComponentsInChildren<UIClothingIcon>());
+        PressButton("Hats", canvas);
+        PressButton(Assert.Single(canvas.GetComponentsInChildren<UIClothingIcon>()).name, canvas);
+        Assert.Equal(hat.GetGuid(), Customize(player).GetClothingHat().GetGuid());
+        PressButton("Apply", canvas);
 
         Assert.Equal(hat.GetGuid(), player.GetPlayerPersistentData().CurrentClothes.ClothingHat.clothingPrefabGUID);
-        Assert.Equal(hat.GetGuid(), Customize(player).GetClothingHat().GetGuid());
         Assert.Null(wardrobe.GetDriverController());
+        Assert.False(canvas.IsShowing());
         Assert.Empty(exceptions);
     }
 

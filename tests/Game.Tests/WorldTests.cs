@@ -296,6 +296,30 @@ public class WorldTests : GameTest
         Assert.Equal(expected, DayNightCycle.CalculateTimeString(timeOfDay));
     }
 
+    [Fact]
+    public void TimeDisplayOfThePlayersUiFollowsTheTimeOfDayAsFramesPass()
+    {
+        Prefabs.Register();
+        new GameObject("Rewired Input Manager").AddComponent<Rewired.InputManager>();
+        Cycle(90f, 10f); // noon, an hour of the clock every ten seconds, in the world the player joins
+        UnityEngine.UI.Text time = Get<UnityEngine.UI.Text>(HostPlayer(0).GetPlayerBasedUI().GetComponentInChildren<UIGameplayTimeAndWeather>(), "timeText");
+
+        // The clock's text is worked out on the thread manager's thread and handed back a tenth of a second later.
+        void WaitFor(string hour)
+        {
+            for (int i = 0; i < 200 && !(time.text ?? "").StartsWith(hour); i++)
+            {
+                System.Threading.Thread.Sleep(5);
+                Engine.Step(1);
+            }
+            Assert.Matches("^" + hour + "[0-5][0-9]pm$", time.text);
+        }
+        WaitFor("12:");
+        Engine.Step(1200);
+        WaitFor("2:");
+        Assert.Empty(exceptions);
+    }
+
     [Theory]
     [InlineData(300f, 60f, 330f, true)]
     [InlineData(300f, 60f, 30f, true)]
