@@ -321,8 +321,10 @@ public static partial class Prefabs
         gamemode.Set("uIFreemode", ChildCanvas<UIPlayerBasedFreemodeCanvas>(gamemode.transform, "Freemode-Canvas"))
             .Set("uiArcadeCanvas", ArcadeCanvas(gamemode.transform));
         UIPlayerBasedGameplayCanvas gameplay = ChildCanvas<UIPlayerBasedGameplayCanvas>(root, "Gameplay-Canvas");
-        gameplay.Set("gameCanvas", GameCanvas(gameplay.transform)).Set("telephoneCanvas", TelephoneCanvas(gameplay.transform));
-        gameplay.Set("shopCanvas", ShopCanvas(gameplay.transform));
+        gameplay.Set("gameCanvas", WithTimeAndWeather(GameCanvas(gameplay.transform))).Set("telephoneCanvas", TelephoneCanvas(gameplay.transform))
+            .Set("genericCanvas", GenericCanvas(gameplay.transform)).Set("houseCanvas", HouseCanvas(gameplay.transform))
+            .Set("wardrobeCanvas", WardrobeCanvas(gameplay.transform)).Set("worldIconCanvas", WorldIconCanvas(gameplay.transform))
+            .Set("shopCanvas", ShopCanvas(gameplay.transform));
         go.AddComponent<PlayerBasedUI>()
             .Set("gameplayCanvas", gameplay)
             .Set("jobCanvas", JobCanvas(root))

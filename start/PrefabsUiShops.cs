@@ -26,12 +26,9 @@ public static partial class Prefabs
         UIPlayerBasedShopClothesCanvas canvas = ChildCanvas<UIPlayerBasedShopClothesCanvas>(parent, "ClothesShop-Canvas");
         Transform root = canvas.transform;
         GridLayoutGroup grid = Ui.Child<GridLayoutGroup>(root, "Content");
-        GameObject empty = UiRoot("ShopEmptyClothingIcon");
-        empty.AddComponent<Image>();
-        Engine.AddResource("Start/UI/ShopEmptyClothingIcon", empty);
         Button[] tabs = { PrefabButton(root, "Hats", canvas.ShowHats), PrefabButton(root, "Tops", canvas.ShowTops),
             PrefabButton(root, "Bottoms", canvas.ShowBottoms), PrefabButton(root, "Outfits", canvas.ShowOutfits) };
-        return canvas.Set("uiClothingIconPrefab", ShopClothingIcon()).Set("uiEmptyClothingIconPrefab", empty)
+        return canvas.Set("uiClothingIconPrefab", ClothingIcon()).Set("uiEmptyClothingIconPrefab", EmptyClothingIcon())
             .Set("gridLayout", grid).Set("content", grid.transform).Set("playerImage", Ui.Child<RawImage>(root, "Player"))
             .Set("applyButton", PrefabButton(root, "Apply", canvas.Buy)).Set("backButton", PrefabButton(root, "Back", canvas.Back))
             .Set("lbButton", Ui.Button(root, "LB")).Set("rbButton", Ui.Button(root, "RB")).Set("tabButtons", tabs)
@@ -44,16 +41,6 @@ public static partial class Prefabs
         GameObject go = Plain<ClothingHat>("None");
         Engine.AddResource("Start/Prefabs/NoneClothing", go);
         return go.GetComponent<ClothingHat>();
-    }
-
-    /// <summary>A clothing icon (a prefab of its own): a button showing the piece's icon.</summary>
-    static UIClothingIcon ShopClothingIcon()
-    {
-        GameObject go = UiRoot("ShopClothingIcon");
-        Image image = go.AddComponent<Image>();
-        UIClothingIcon icon = go.AddComponent<UIClothingIcon>().Set("button", go.AddComponent<Button>()).Set("image", image);
-        Engine.AddResource("Start/UI/ShopClothingIcon", go);
-        return icon;
     }
 
     /// <summary>The vehicle shop: the price (or owned) text, and the buy, cancel, next and previous buttons, which
