@@ -404,6 +404,14 @@ public class CameraTests : GameTest
         Assert.Equal(4, quad.Length);
         Vector3 shown = viewProjection.MultiplyPoint((quad[0] + quad[1] + quad[2] + quad[3]) / 4f);
         Assert.Equal(0.81f, new Vector2(shown.x, shown.y).magnitude, 2);
+
+        // The bake's thread is a background one (it never holds the program open), and it ends without an error when
+        // the thread manager goes (.NET has no Thread.Abort).
+        bool background = false;
+        ThreadManager.Run(() => background = System.Threading.Thread.CurrentThread.IsBackground);
+        Assert.True(System.Threading.SpinWait.SpinUntil(() => background, 5000));
+        Object.Destroy(ThreadManager.GetRawInstance().gameObject);
+        Engine.Step(1);
         Assert.Empty(exceptions);
     }
 

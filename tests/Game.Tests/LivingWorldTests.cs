@@ -8,7 +8,7 @@ using Xunit;
 
 /// <summary>
 /// The living world: animals, seagulls and the island's monsters, the road traffic and its lights, buses, and the
-/// parks' and funfair's rides and toys.
+/// parks' and funfair's rides and toys; NPCs walking their routes and stopping to talk.
 /// </summary>
 public class LivingWorldTests : GameTest
 {
@@ -721,6 +721,95 @@ public class LivingWorldTests : GameTest
         Assert.True((positions[rest] - start.transform.position).magnitude <= 0.5f); // back at the station
         Assert.NotEqual(positions[rest], positions[rest + 2]); // and off again with its rider still aboard
         Assert.Empty(exceptions);
+    }
+
+    private static NPCNavigationNode Node(string name, float x, NPCNavigationNode next)
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        go.transform.position = new Vector3(x, 0f, 0f);
+        NPCNavigationNode node = go.AddComponent<NPCNavigationNode>();
+        Set(node, "nextNode", next);
+        return node;
+    }
+
+    /// <summary>An inactive NPC that walks from start at 2 m/s once activated.</summary>
+    private static GameObject Npc(NPCNavigationNode start)
+    {
+        HawkNetworkManager.DefaultInstance.Offline();
+        GameObject npc = new GameObject("NPC");
+        npc.SetActive(false);
+        npc.AddComponent<Animator>();
+        npc.AddComponent<PlayerNPCController>();
+        PlayerNPCNavigation navigation = npc.AddComponent<PlayerNPCNavigation>();
+        Set(navigation, "startNode", start);
+        Set(navigation, "movementSpeed", 2f);
+        return npc;
+    }
+
+    [Fact]
+    public void NpcWalksItsNodesWaitsInThePoseOfAWaitNodeAndTurnsBackAtTheEnd()
+    {
+        NPCNavigationNode end = Node("End", 2f, null);
+        NPCNavigationNode middle = Node("Middle", 1f, end);
+        NPCNavigationNode start = Node("Start", 0f, middle);
+        NPCAnimation wave = new NPCAnimation { bWave = true };
+        Set(middle.gameObject.AddComponent<NPCNavigationWait>(), "waitData", new[] { new NPCNavigationWaitData { npcAnimation = wave, arriveWaitTime = 1f } });
+
+        GameObject npc = Npc(start);
+        Animator animator = npc.GetComponent<Animator>();
+        foreach (NPCNavigationNode node in new[] { start, middle, end })
+        {
+            node.gameObject.SetActive(true);
+        }
+        npc.SetActive(true);
+
+        Engine.Step(15);
+        Assert.InRange(npc.transform.position.x, 0.3f, 0.7f);
+        Assert.True(animator.GetBool("bWalking"));
+
+        Engine.Step(30);
+        Assert.InRange(npc.transform.position.x, 0.9f, 1f);
+        Assert.True(animator.GetBool("bWave"));
+        Assert.False(animator.GetBool("bWalking"));
+
+        Engine.Step(30);
+        Assert.InRange(npc.transform.position.x, 0.9f, 1f);
+
+        Engine.Step(45);
+        Assert.InRange(npc.transform.position.x, 1.9f, 2f);
+        Engine.Step(15);
+        Assert.InRange(npc.transform.position.x, 1.3f, 1.7f);
+        Assert.True(animator.GetBool("bWalking"));
+    }
+
+    [Fact]
+    public void NpcStandsStillWhileItTalksAndWalksOnOnceItsLineIsRead()
+    {
+        NPCNavigationNode end = Node("End", 10f, null);
+        NPCNavigationNode start = Node("Start", 0f, end);
+        GameObject npc = Npc(start);
+        PlayerNPCDialog talk = npc.AddComponent<PlayerNPCDialog>();
+        GameObject bubble = new GameObject("Dialog");
+        bubble.transform.SetParent(npc.transform);
+        Transform canvas = new GameObject("Canvas").AddComponent<Canvas>().transform;
+        canvas.SetParent(bubble.transform);
+        Set(bubble.AddComponent<NPCDialog>(), "speechBubbleTransform", canvas);
+        end.gameObject.SetActive(true);
+        start.gameObject.SetActive(true);
+        npc.SetActive(true);
+
+        Engine.Step(15);
+        talk.PlayDialog(new[] { new NPCDialogLineData { text = "Hello" } });
+        Engine.Step(1);
+        float x = npc.transform.position.x;
+        Engine.Step(180);
+        Assert.Equal(x, npc.transform.position.x);
+        Assert.False(npc.GetComponent<Animator>().GetBool("bWalking"));
+
+        Engine.Step(120);
+        Assert.False(talk.IsPlayingDialog());
+        Assert.True(npc.transform.position.x > x + 0.5f);
     }
 
     const string PenGuid = "9b7e2d1c-4a3f-4e8b-a6d5-1c2b3a4f5e60";

@@ -180,6 +180,7 @@ public class MenuTests : GameTest
         Engine.Step(120);
 
         Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<GameInstance>()); // the scene's new one gave way to the kept one
         Assert.Null(UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController());
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<PlayerCharacter>());
         Assert.Null(UnityEngine.Object.FindObjectOfType<FreemodeGamemode>());

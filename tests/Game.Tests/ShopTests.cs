@@ -8,7 +8,7 @@ using Xunit;
 
 /// <summary>
 /// Shops, money and unlocks: the clothes, dye, prop and pet shops, the wardrobe, pets and their beds, the bank, and
-/// the player's save data as the save manager writes and reads it.
+/// the player's save data as the save manager writes and reads it; the clothes a character wears.
 /// </summary>
 public class ShopTests : GameTest
 {
@@ -303,6 +303,84 @@ public class ShopTests : GameTest
         Assert.Equal(hat.GetGuid(), Customize(player).GetClothingHat().GetGuid());
         Assert.Null(wardrobe.GetDriverController());
         Assert.Empty(exceptions);
+    }
+
+    private static T Clothing<T>(string name) where T : ClothingPiece
+    {
+        GameObject go = new GameObject(name);
+        T piece = go.AddComponent<T>();
+        go.GetComponent<GUIDComponent>().GenerateNewGUID();
+        Set(piece, "externalRenderers", new Renderer[0]);
+        Engine.AddResource(name, go);
+        return piece;
+    }
+
+    private static ClothingScriptableObject ClothesData(ClothingHat[] hats, ClothingOutfit[] outfits)
+    {
+        ClothingScriptableObject clothesData = ScriptableObject.CreateInstance<ClothingScriptableObject>();
+        Set(clothesData, "clothingHats", hats);
+        Set(clothesData, "clothingOutfits", outfits);
+        clothesData.Register();
+        return clothesData;
+    }
+
+    /// <summary>An NPC as its prefab holds it: a skinned body whose root bone carries the LOD group.</summary>
+    private static CharacterCustomize Character()
+    {
+        HawkNetworkManager.DefaultInstance.Offline();
+        GameObject npc = new GameObject("NPC");
+        npc.SetActive(false);
+        SkinnedMeshRenderer body = new GameObject("Body").AddComponent<SkinnedMeshRenderer>();
+        body.transform.SetParent(npc.transform);
+        body.sharedMaterial = new Material((Shader)null);
+        body.rootBone = new GameObject("Root").transform;
+        body.rootBone.SetParent(npc.transform);
+        body.rootBone.gameObject.AddComponent<LODGroup>().SetLODs(new[] { new LOD { renderers = new Renderer[] { body } } });
+        npc.AddComponent<PlayerNPCController>();
+        CharacterCustomize customize = npc.AddComponent<CharacterCustomize>();
+        Set(customize, "skinnedMesh", body);
+        npc.SetActive(true);
+        Engine.Step(1);
+        return customize;
+    }
+
+    [Fact]
+    public void SavedClothesAreFoundByGuidAndAWornOutfitDecidesWhatTheCharacterIsWearing()
+    {
+        ClothingHat cap = Clothing<ClothingHat>("Cap");
+        ClothingOutfit suit = Clothing<ClothingOutfit>("Suit");
+        ClothingScriptableObject hats = ClothesData(new[] { cap, Clothing<ClothingHat>("Crown") }, new ClothingOutfit[0]);
+        ClothingScriptableObject costumes = ClothesData(new ClothingHat[0], new[] { suit });
+        CharacterCustomize customize = Character();
+
+        customize.SetClothesData(new PlayerClothesData { ClothingHat = new ClothingPieceData { clothingPrefabGUID = cap.GetGuid() } });
+        Engine.Step(5);
+        Assert.NotSame(cap, customize.GetClothingHat());
+        Assert.Equal(cap.GetGuid(), customize.GetClothingHat().GetGuid());
+        Assert.True(customize.IsWearing(hats));
+        Assert.False(customize.IsWearing(costumes));
+
+        customize.SetClothesData(ClothingSelectionType.Outfit, new ClothingPieceData { clothingPrefabGUID = suit.GetGuid() });
+        Assert.False(customize.IsWearing(hats));
+        Assert.True(customize.IsWearing(costumes));
+    }
+
+    [Fact]
+    public void ClothingTakenOffGoesBackToThePoolAndIsWornAgainFromThere()
+    {
+        ClothingHat cap = Clothing<ClothingHat>("Cap");
+        ClothingHat crown = Clothing<ClothingHat>("Crown");
+        ClothesData(new[] { cap, crown }, new ClothingOutfit[0]);
+        CharacterCustomize customize = Character();
+
+        customize.SetClothingPiece(ClothingSelectionType.Hat, cap);
+        ClothingPiece worn = customize.GetClothingHat();
+        customize.SetClothingPiece(ClothingSelectionType.Hat, crown);
+        Assert.False(worn.gameObject.activeSelf);
+
+        customize.SetClothingPiece(ClothingSelectionType.Hat, cap);
+        Assert.Same(worn, customize.GetClothingHat());
+        Assert.True(worn.gameObject.activeSelf);
     }
 
     const string PetGuid = "0b0e3a8c-3e6e-4d0f-9a51-1c7d2b3c4d10";

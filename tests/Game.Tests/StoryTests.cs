@@ -342,6 +342,26 @@ public class StoryTests : GameTest
     }
 
     [Fact]
+    public void CutsceneShotTakesTheCameraAtOnceAndMovesItThereOverItsDuration()
+    {
+        Host();
+        Character(Vector3.zero);
+        Transform camera = player.GetGameplayCamera().transform;
+        CameraFocusTransition shot = new GameObject("Shot").AddComponent<CameraFocusTransition>();
+        shot.transform.position = new Vector3(0f, 10f, 0f);
+
+        // Called without waiting, as MountainBaseUFOMissionInitial does before its dialog.
+        shot.SetToCamera(new[] { player });
+        Assert.Same(shot, player.GetCurrentCameraFocus());
+
+        Engine.Step(30);
+        Assert.InRange(camera.position.y, 5f, 7f); // about halfway up from behind the character
+        Engine.Step(32);
+        Assert.Equal(10f, camera.position.y, 3);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
     public void CommonMissionCutscenePlaysWhenItsVariableIsReachedAndMovesTheStoryOn()
     {
         const string Step = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f05";
