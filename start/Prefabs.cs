@@ -42,13 +42,16 @@ public static partial class Prefabs
         Network("Game/Prefabs/Camera/FreeCamera.prefab", FreeCamera());
         Network("Game/Prefabs/GameState/BaseGameState.prefab", Plain<BaseGameState>("BaseGameState"));
         Network("Game/Prefabs/Manager/NotificationManager.prefab", Plain<NotificationManager>("NotificationManager"));
-        Network("Game/Prefabs/Manager/RewardManager.prefab", Plain<RewardManager>("RewardManager"));
+        GameObject moneyBag = Network("Start/Prefabs/MoneyBag", MoneyBag());
+        Network("Game/Prefabs/Manager/RewardManager.prefab", Plain<RewardManager>("RewardManager"))
+            .GetComponent<RewardManager>().Set("moneyBagPrefab", moneyBag);
         Engine.AddResource("Game/RegisteredBehaviours.asset", ScriptableObject.CreateInstance<WobblyNetworkBehavioursData>()
             .Set("networkBehaviourReferences", networkPrefabs.ToArray()));
 
         Engine.AddResource("Game/Prefabs/Player/NPC/NPC Vehicle.prefab", NpcVehicle());
         Engine.AddResource("Game/Prefabs/Player/NPC/NPC World Vehicle Rigidbody.prefab", Plain<DynamicObject>("NPC World Vehicle Rigidbody"));
         Engine.AddResource("Game/Prefabs/Job/PointingArrow.prefab", Plain<PointingArrow>("PointingArrow"));
+        Engine.AddResource("Game/Prefabs/Pet/Utils/Pet_NameTag.prefab", PetNameTag());
         Engine.AddResource("Game/Prefabs/UI/PlayerBasedUI/Gameplay/PlayerCharacterCam.prefab", Plain<UIPlayerBasedGameplayPlayerCharacterCam>("PlayerCharacterCam"));
         Engine.AddResource("Game/Prefabs/Camera/GameplayCamera.prefab", GameplayCamera());
         Engine.AddResource("Game/Prefabs/Camera/MinimapCamera.prefab", MinimapCamera());
@@ -136,6 +139,25 @@ public static partial class Prefabs
     {
         GameObject go = Plain<MinimapCamera>("MinimapCamera");
         go.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
+        return go;
+    }
+
+    /// <summary>The bag the reward manager drops for money-bag pay: a body with a collider (a bank's trigger takes it
+    /// in) and the money bag, which brings the grabbable dynamic object.</summary>
+    static GameObject MoneyBag()
+    {
+        GameObject go = Root("MoneyBag");
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<BoxCollider>();
+        go.AddComponent<MoneyBag>();
+        return go;
+    }
+
+    /// <summary>The name shown over a pet: the name tag and the text it writes the name into.</summary>
+    static GameObject PetNameTag()
+    {
+        GameObject go = Plain<CharacterNameTag>("Pet_NameTag");
+        go.GetComponent<CharacterNameTag>().Set("nameText", Child(go.transform, "Text").AddComponent<TMPro.TextMeshPro>());
         return go;
     }
 

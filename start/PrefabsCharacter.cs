@@ -14,6 +14,8 @@ public static partial class Prefabs
     {
         GameObject go = Root("PlayerCharacter");
         go.AddComponent<PlayerCharacter>();
+        // What hides the character when it is taken away (a respawn).
+        go.AddComponent<VanishComponent>();
         go.GetComponent<CharacterCustomize>().Set("skinnedMesh", Model(go.transform));
 
         // The animated skeleton the ragdoll follows.

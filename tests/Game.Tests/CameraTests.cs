@@ -138,7 +138,7 @@ public class CameraTests : GameTest
         GameObject uiCameraPrefab = new GameObject("UICamera");
         Engine.AddResource("UICamera", uiCameraPrefab);
         Set(Resources.Load<GameObject>("Game/Prefabs/Camera/GameplayCamera.prefab").GetComponent<GameplayCamera>(), "uiCameraPrefab", uiCameraPrefab.AddComponent<UICamera>());
-        PlayerController first = HostPlayerWithCharacter(registerPrefabs: false);
+        PlayerController first = HostPlayerWithCharacter();
         PlayerController second = LocalPlayer(1);
         Camera one = first.GetGameplayCamera().GetCamera(), two = second.GetGameplayCamera().GetCamera();
         UICamera secondUI = second.GetGameplayCamera().GetUICamera();

@@ -17,7 +17,7 @@ using Ingredient = JobBurgerRecipeData.BurgerIngredient;
 public class FoodJobTests : GameTest
 {
     // The host's player (the start's prefabs at hand, so the player's own UI is built) with a character standing in the
-    // world, and the money bag the reward manager drops.
+    // world.
     private static PlayerController PlayerWithCharacter()
     {
         Prefabs.Register();
@@ -25,18 +25,9 @@ public class FoodJobTests : GameTest
         // back to their pose like the limbs, so a teleported character would snap back to where it was made).
         Set(CharacterPrefab().GetComponentInChildren<PlayerBody>(true).GetComponent<RagdollPart>(), "bParent", true);
         PlayerController player = HostPlayer(0);
-        MoneyBagPrefab();
         Set(player, "playerCharacterPrefab", CharacterPrefab());
         player.ServerSpawnPlayerCharacter();
         Engine.Step(2);
-        return player;
-    }
-
-    // The player able to enter and leave actions, as the player controller prefab has them (the start's plain
-    // controller has no interactor, whose input and prompts need more of the gameplay UI than the start builds).
-    private static PlayerController Worker(PlayerController player)
-    {
-        Set(player, "controllerInteractor", player.gameObject.AddComponent<PlayerControllerInteractor>());
         return player;
     }
 
@@ -59,16 +50,8 @@ public class FoodJobTests : GameTest
         SaveSlotInfoData slot = SaveGameManager.Instance.GetActiveSlotData();
         slot.playerPersistentDatas[localPlayerid] = save;
         slot.playerSettingsData[localPlayerid] = new SavePlayerSettingsData();
-        GameObject go = new GameObject("PlayerController");
-        go.SetActive(false);
-        PlayerController player = go.AddComponent<PlayerController>();
-        go.AddComponent<PlayerControllerEmployment>();
-        Set(player, "playerCharacterPrefab", CharacterPrefab());
-        go.SetActive(true);
-        Engine.Step(1);
-        player.SetLocalPlayerid(localPlayerid);
-        Engine.Step(1);
-        player.ServerSpawnPlayerCharacter(null, position);
+        PlayerController player = LocalPlayer(localPlayerid);
+        player.ServerSpawnPlayerCharacter(CharacterPrefab(), null, position);
         Engine.Step(2);
         return player;
     }
@@ -436,8 +419,8 @@ public class FoodJobTests : GameTest
     [Fact]
     public void BurgerShiftOfFiveRightOrdersPaysEveryWorkerFiveAnOrderAtTheirExit()
     {
-        PlayerController player = Worker(PlayerWithCharacter());
-        PlayerController partner = Worker(LocalPlayer(1, new Vector3(5f, 0f, 0f)));
+        PlayerController player = PlayerWithCharacter();
+        PlayerController partner = LocalPlayer(1, new Vector3(5f, 0f, 0f));
         BurgerJobDispensor dispensor = Kitchen(CheeseBurger());
         Engine.Step(1);
         PlayerController[] workers = { player, partner };
@@ -461,7 +444,7 @@ public class FoodJobTests : GameTest
     [Fact]
     public void BurgerShiftWithAWrongOrderFailsButPaysTheRightOnes()
     {
-        PlayerController player = Worker(PlayerWithCharacter());
+        PlayerController player = PlayerWithCharacter();
         PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
         BurgerJobDispensor dispensor = Kitchen(CheeseBurger());
         Engine.Step(1);
@@ -482,7 +465,7 @@ public class FoodJobTests : GameTest
     [Fact]
     public void BurgerWorkerWhoQuitsIsPaidWhatTheyEarnedAtTheExit()
     {
-        PlayerController player = Worker(PlayerWithCharacter());
+        PlayerController player = PlayerWithCharacter();
         PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
         BurgerJobDispensor dispensor = Kitchen(CheeseBurger());
         Engine.Step(1);
@@ -503,7 +486,7 @@ public class FoodJobTests : GameTest
     [Fact]
     public void PlayerOnAJobIsDealtNoOther()
     {
-        PlayerController player = Worker(PlayerWithCharacter());
+        PlayerController player = PlayerWithCharacter();
         PizzaShopJobDispensor shop = PizzaShop();
         BurgerJobDispensor kitchen = Kitchen(CheeseBurger());
         Engine.Step(1);

@@ -13,15 +13,15 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
-/// What the tests share: a fresh engine world and an empty data folder per test, the exceptions the game logs (as
-/// Unity does, messages and coroutines log them instead of throwing), scene objects and prefabs built as a scene or
-/// the editor would (serialized fields set, network prefabs registered), the start booted to its main menu with the
-/// pointer's button clicks, and a hosted local player (with its character, further local players and the reward
-/// manager's money bag).
+/// What the tests share: a fresh engine world and an empty data folder per test, the exceptions (as Unity does,
+/// messages and coroutines log them instead of throwing) and errors the game logs, scene objects and prefabs built as
+/// a scene or the editor would (serialized fields set, network prefabs registered), the start booted to its main menu
+/// with the pointer's button clicks, and a hosted local player from the start's prefabs (with its character and
+/// further local players).
 /// </summary>
 public abstract class GameTest : IDisposable
 {
-    protected readonly List<string> exceptions = new List<string>();
+    protected readonly List<string> exceptions = new List<string>(), errors = new List<string>();
 
     /// <summary>
     /// The test's own data folder (GAME_DATA_PATH: the stand-in's Application.dataPath, persistentDataPath and the
@@ -62,6 +62,8 @@ public abstract class GameTest : IDisposable
     {
         if (type == LogType.Exception)
             exceptions.Add(condition + "\n" + stackTrace);
+        else if (type == LogType.Error)
+            errors.Add(condition);
     }
 
     /// <summary>Sets a field declared on the object's type or one of its bases, as the inspector would.</summary>
@@ -153,17 +155,19 @@ public abstract class GameTest : IDisposable
 
     /// <summary>
     /// The host's first local player, with the save slot that the slot menu would have loaded (the save files
-    /// themselves are read only for a signed-in Steam user, so the test begins behind that check).
+    /// themselves are read only for a signed-in Steam user, so the test begins behind that check), and the reward
+    /// manager that a gamemode spawns, from the start's prefab.
     /// </summary>
     public static PlayerController HostPlayer(int money)
     {
+        GameObject rewardManager = StartPrefab("Game/Prefabs/Manager/RewardManager.prefab");
         HawkNetworkManager.DefaultInstance.HostServer(4);
         new GameObject("Rewired Input Manager").AddComponent<Rewired.InputManager>();
         new GameObject("GameInstance").AddComponent<GameInstance>();
         new GameObject("LocalPlayerManager").AddComponent<LocalPlayerManager>();
         new GameObject("Loading-Canvas").AddComponent<UILoadingCanvas>();
         new GameObject("MusicManager").AddComponent<MusicManager>();
-        new GameObject("RewardManager").AddComponent<RewardManager>();
+        UnityEngine.Object.Instantiate(rewardManager);
 
         SavePlayerPersistentData save = new SavePlayerPersistentData();
         save.PostLoad();
@@ -179,48 +183,41 @@ public abstract class GameTest : IDisposable
 
     /// <summary>
     /// A local player of the host, as LocalPlayerManager adds one who joins on the same machine: a player controller
-    /// (with its employment) that wakes, then takes its local player id (named "PlayerController id" unless named).
+    /// from the start's prefab that wakes, then takes its local player id (named "PlayerController id" unless named).
     /// </summary>
     protected static PlayerController LocalPlayer(int localId, string name = null)
     {
-        GameObject go = new GameObject(name ?? "PlayerController " + localId);
-        go.SetActive(false);
-        PlayerController player = go.AddComponent<PlayerController>();
-        go.AddComponent<PlayerControllerEmployment>();
-        go.SetActive(true);
+        PlayerController player = UnityEngine.Object.Instantiate(StartPrefab("Game/Prefabs/Player/Controllers/PlayerController.prefab"))
+            .GetComponent<PlayerController>();
+        player.name = name ?? "PlayerController " + localId;
         Engine.Step(1);
         player.SetLocalPlayerid(localId);
         Engine.Step(1);
         return player;
     }
 
-    /// <summary>The start's player character prefab (registered by Prefabs.Register).</summary>
+    /// <summary>The start's player character prefab.</summary>
     protected static PlayerCharacter CharacterPrefab() =>
-        Resources.Load<GameObject>("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>();
+        StartPrefab("Game/Prefabs/Player/Characters/PlayerCharacter.prefab").GetComponent<PlayerCharacter>();
 
     /// <summary>
     /// The host's player (HostPlayer) with the character the gamemode would spawn for it from the start's prefab, and
-    /// the gameplay camera made for it, half a second on. The start's prefabs are registered first unless the test has
-    /// registered (and changed) them itself.
+    /// the gameplay camera made for it, half a second on.
     /// </summary>
-    protected static PlayerController HostPlayerWithCharacter(int money = 0, bool registerPrefabs = true)
+    protected static PlayerController HostPlayerWithCharacter(int money = 0)
     {
-        if (registerPrefabs)
-            Prefabs.Register();
         PlayerController player = HostPlayer(money);
         player.ServerSpawnPlayerCharacter(CharacterPrefab());
         Engine.Step(30);
         return player;
     }
 
-    /// <summary>The reward manager's money bag, as its prefab holds it (the bags that rewards pay out are copies).</summary>
-    protected static void MoneyBagPrefab()
+    /// <summary>A prefab of the start (Prefabs.Register registers them first unless the test has registered, and
+    /// perhaps changed, them itself).</summary>
+    protected static GameObject StartPrefab(string address)
     {
-        GameObject bag = new GameObject("MoneyBag");
-        bag.SetActive(false);
-        bag.AddComponent<MoneyBag>();
-        Engine.AddResource("MoneyBag", bag);
-        bag.SetActive(true);
-        Set(UnitySingleton<RewardManager>.Instance, "moneyBagPrefab", bag);
+        if (!Resources.Load<GameObject>(address))
+            Prefabs.Register();
+        return Resources.Load<GameObject>(address);
     }
 }

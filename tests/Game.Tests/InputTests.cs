@@ -11,16 +11,6 @@ using Xunit;
 
 public class InputTests : GameTest
 {
-    private readonly List<string> errors = new List<string>();
-
-    private void OnLog(string condition, string stackTrace, LogType type)
-    {
-        if (type == LogType.Error)
-        {
-            errors.Add(condition);
-        }
-    }
-
     // The MainMenu scene: its Rewired input manager (GameInstance uses the one in the scene), the GameInstance and
     // the local player manager. (Made one by one here, the GameInstance's required components wake before it; the
     // network manager they make touches the platform instance, which must find Rewired ready.)
@@ -32,19 +22,12 @@ public class InputTests : GameTest
         return gameInstance;
     }
 
-    // A local player's controller, made from its prefab (built under an inactive parent, so all its components exist
-    // before any wakes; spawned in this process only, as hosting would load the world) and given its local player id
-    // as the gamemode does when it spawns one.
+    // A local player's controller, made from the start's prefab (spawned in this process only, as hosting would load
+    // the world) and given its local player id as the gamemode does when it spawns one.
     private static PlayerController LocalPlayer()
     {
+        GameObject prefab = StartPrefab("Game/Prefabs/Player/Controllers/PlayerController.prefab");
         StartGame();
-        GameObject prefabs = new GameObject("Prefabs");
-        prefabs.SetActive(false);
-        GameObject prefab = new GameObject("PlayerController");
-        prefab.transform.SetParent(prefabs.transform);
-        prefab.AddComponent<PlayerController>();
-        Engine.AddResource("Game/Prefabs/Player/Controllers/PlayerController.prefab", prefab);
-
         PlayerController controller = null;
         HawkNetworkManager.DefaultInstance.InstantiateNonNetworkedPrefab(prefab, x => controller = (PlayerController)x);
         controller.SetLocalPlayerid(0);
@@ -136,15 +119,7 @@ public class InputTests : GameTest
     [Fact]
     public void SteamAbsentThePlatformKeepsLocalPlayersOnRewiredAndSavesStayLocked()
     {
-        Application.logMessageReceived += OnLog;
-        try
-        {
-            StartGame();
-        }
-        finally
-        {
-            Application.logMessageReceived -= OnLog;
-        }
+        StartGame();
 
         Assert.IsType<SteamPlatformInstance>(PlatformInstance.Instance);
         Assert.Contains(errors, x => x.StartsWith("SteamManager failed"));

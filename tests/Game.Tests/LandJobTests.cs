@@ -12,12 +12,11 @@ public class LandJobTests : GameTest
 {
     private const string FarmGuid = "3d6f1c2a-8b4e-4a7d-9c10-5e2f3a4b6c01";
 
-    // The host's player standing in the world, with the reward manager's money bag prefab set.
+    // The host's player standing in the world.
     private static PlayerController PlayerOnFoot()
     {
         PlayerController player = HostPlayer(0);
         player.SetPlayerTransform(new GameObject("PlayerBody").transform);
-        MoneyBagPrefab();
         return player;
     }
 
@@ -457,9 +456,6 @@ public class LandJobTests : GameTest
     public void FishCaughtOnTheJobAndSoldAtTheFishBankPayTheBaseMoneyPlusTheirWorth()
     {
         PlayerController player = PlayerOnFoot();
-        player.gameObject.SetActive(false);
-        Set(player, "controllerInteractor", player.gameObject.AddComponent<PlayerControllerInteractor>());
-        player.gameObject.SetActive(true);
         FishAreaScriptableObject lake = Lake(30);
         GameObject penObject = new GameObject("FishPen");
         penObject.SetActive(false);

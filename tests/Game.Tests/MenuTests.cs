@@ -269,6 +269,7 @@ public class MenuTests : GameTest
         character.transform.position = new Vector3(300f, 20f, 300f);
         Assert.False(character.GetCenterFeetPosition() == new Vector3(0f, 1f, 0f));
         Tap("ActionPauseMenu");
+        errors.Clear();
 
         PressButton("Respawn", PauseMenu());
         Engine.Step(120);
@@ -277,6 +278,7 @@ public class MenuTests : GameTest
         Assert.True(player.GetPlayerCharacter());
         Assert.True(player.GetPlayerCharacter().GetCenterFeetPosition() == new Vector3(0f, 1f, 0f));
         Assert.Empty(exceptions);
+        Assert.Empty(errors);
     }
 
     // --- The rules they rest on ---

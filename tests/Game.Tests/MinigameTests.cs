@@ -655,8 +655,6 @@ public class MinigameTests : GameTest
     public void RaceCountsCheckpointsOnlyInTrackOrderAndPaysAtTheLastCheckpointOfTheLastLap()
     {
         PlayerController player = HostPlayer(0);
-        // The player controller prefab also holds the interactor that enters vehicles.
-        Set(player, "controllerInteractor", player.gameObject.AddComponent<PlayerControllerInteractor>());
         PlayerCharacter character = Character(player);
         PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
         RaceJobMission race = JobPrefab<RaceJobMission>("RaceJob", (go, mission) =>

@@ -14,8 +14,6 @@ public class ServiceJobTests : GameTest
     {
         Prefabs.Register();
         PlayerController player = HostPlayer(0);
-        Set(player, "controllerInteractor", player.gameObject.AddComponent<PlayerControllerInteractor>());
-        MoneyBagPrefab();
         Engine.Step(10);
         if (character)
             player.ServerSpawnPlayerCharacter();

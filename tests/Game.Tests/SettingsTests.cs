@@ -388,6 +388,7 @@ public class SettingsTests : GameTest
     /// reward list has nothing left to give.</summary>
     static PlayerController PlayerWithCounterRewards()
     {
+        Prefabs.Register();
         StaticRewardData rewards = ScriptableObject.CreateInstance<StaticRewardData>();
         SpecialCounterRewardData counter = ScriptableObject.CreateInstance<SpecialCounterRewardData>();
         Set(counter, "rewards", new RewardData[0]);

@@ -35,25 +35,13 @@ public class ShopTests : GameTest
         return piece;
     }
 
-    /// <summary>The host's player with the start's prefabs (its UI, its character spawned); the controller prefab
-    /// also holds the pet component, so the player is built again with it on the hosted world.</summary>
+    /// <summary>The host's player with the start's prefabs (its UI, its character spawned).</summary>
     static PlayerController Player(int money, Action content = null)
     {
         Prefabs.Register();
         content?.Invoke();
         ShopUi(Resources.Load<GameObject>("Game/Prefabs/UI/Player-Based-UI.prefab").GetComponent<PlayerBasedUI>());
         PlayerController player = HostPlayer(money);
-        UnityEngine.Object.Destroy(player.gameObject);
-        Engine.Step(1);
-        GameObject go = new GameObject("PlayerController");
-        go.SetActive(false);
-        player = go.AddComponent<PlayerController>();
-        go.AddComponent<PlayerControllerEmployment>();
-        go.AddComponent<PlayerControllerPet>();
-        go.SetActive(true);
-        Engine.Step(1);
-        player.SetLocalPlayerid(0);
-        Engine.Step(1);
         player.ServerSpawnPlayerCharacter(CharacterPrefab());
         // The content manager's loads take a frame each.
         Engine.Step(30);
@@ -349,6 +337,7 @@ public class ShopTests : GameTest
         PetShop shop = PetShop(prefab, 1000);
         shop.GetComponent<ActionEnterExitInteract>().RequestEnter(player);
         Engine.Step(1);
+        errors.Clear();
 
         shop.PurchasePet(player, new PetData { petName = "Rex", petColor = Color.red }, 1);
         Engine.Step(5);
@@ -362,6 +351,7 @@ public class ShopTests : GameTest
         Assert.True(pet);
         Assert.Equal(player, pet.GetPetOwner());
         Assert.Equal("Rex", pet.GetPetName());
+        Assert.Equal("Rex", pet.GetComponentInChildren<CharacterNameTag>(true).GetComponentInChildren<TMPro.TMP_Text>(true).text);
         Assert.Equal(Color.red, pet.GetColour());
         Assert.Null(shop.GetComponent<ActionEnterExitInteract>().GetDriverController());
 
@@ -369,6 +359,7 @@ public class ShopTests : GameTest
         Engine.Step(240);
         Assert.InRange(Vector3.Distance(pet.transform.position, player.GetPlayerCharacter().GetCenterFeetPosition()), 0f, 3.5f);
         Assert.Empty(exceptions);
+        Assert.Empty(errors);
     }
 
     [Fact]

@@ -168,8 +168,7 @@ public class WorldObjectTests : GameTest
     {
         World(Vector3.zero);
         WorldManager world = Streaming(("specialScenes", new[] { "Golf_Cave" }));
-        List<string> errors = new List<string>();
-        Application.logMessageReceived += (message, trace, type) => { if (type == LogType.Error) errors.Add(message); };
+        errors.Clear();
 
         Assert.False(world.LoadSpecialScene("Nowhere"));
         Assert.True(world.LoadSpecialScene("Golf_Cave"));
