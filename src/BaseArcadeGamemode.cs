@@ -307,6 +307,7 @@ public abstract class BaseArcadeGamemode : BaseGamemode
         // The snapshot is built from the scores at this moment. Later score changes are not
         // reflected in the scoreboard already shown.
         ArcadeScoreboardResults  results = new ArcadeScoreboardResults();
+        results.timestep = HawkNetworkManager.DefaultInstance.GetTimestep();
         
         for (int i = 0; i < playerControllerScores.Count; i++)
         {

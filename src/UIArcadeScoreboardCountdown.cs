@@ -1,4 +1,5 @@
 using System;
+using HawkNetworking;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -26,7 +27,8 @@ public class UIArcadeScoreboardCountdown : UIElement
 
     private void Update()
     {
-        ulong milliseconds = 1000;
+        ulong now = HawkNetworkManager.DefaultInstance.GetTimestep();
+        ulong milliseconds = endTime > now ? endTime - now : 0;
         uint time = (uint)(milliseconds / 1000f);
 
         SetCountTimerText(time);

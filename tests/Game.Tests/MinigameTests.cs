@@ -1024,7 +1024,10 @@ public class MinigameTests : GameTest
             Assert.True(scoreboard.IsShowing());
             Assert.All(players, x => Assert.False(x.GetPlayerCharacter()));
             points[players.Single(x => x != trashman)]++;
-            scoreboard.onCountDownFinished();
+            // The scoreboard counts down from the round's end and then moves the match on.
+            for (int frame = 0; frame < 600 && scoreboard.IsShowing(); frame++)
+                Engine.Step(1);
+            Assert.False(scoreboard.IsShowing());
         }
 
         PlayerController winner = points.Single(x => x.Value == 4).Key, loser = players.Single(x => x != winner);
