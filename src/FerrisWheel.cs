@@ -194,6 +194,9 @@ public class FerrisWheel : MonoBehaviour
 
     private void ClientStateRunning(HawkNetReader reader, HawkRPCInfo info)
     {
+        // The server set the state before sending, so it ignores its own broadcast (which would send
+        // again).
+        if (networkObject.IsServer()) { return; }
         SetRunning(reader.ReadBoolean());
     }
 }

@@ -79,6 +79,9 @@ public class FlashLightInterval : HawkNetworkBehaviour
 
     private void ClientSetRunning(HawkNetReader reader, HawkRPCInfo info)
     {
+        // The server set the state before sending, so it ignores its own broadcast (which would send
+        // again).
+        if (networkObject.IsServer()) { return; }
         SetRunning(reader.ReadBoolean());
     }
 }

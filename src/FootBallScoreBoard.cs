@@ -44,7 +44,8 @@ public class FootBallScoreBoard : HawkNetworkBehaviour
 			rightScoreText.text = rscore.ToString();
 		}
 
-		// Only the server broadcasts; clients applying the RPC land here too but skip the send.
+		// Only the server broadcasts; clients applying the RPC land here too but skip the send, so
+		// updates do not echo back.
 		if(networkObject != null && networkObject.IsServer())
 		{
 			networkObject.SendRPC(RPC_CLIENT_UPDATE_SCORES, true, RPCRecievers.Server | RPCRecievers.All, leftScore, rightScore);

@@ -256,7 +256,7 @@ public class PlayerPlaneJet : HawkNetworkSubBehaviour
 
         if (networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_SET_GEARS_DOWN, true, RPCRecievers.Server | RPCRecievers.OthersInScope, bGearsDown);
+            networkObject.SendRPC(RPC_CLIENT_SET_GEARS_DOWN, true, RPCRecievers.OthersInScope, bGearsDown);
         }
         else
         {

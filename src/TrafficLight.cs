@@ -182,7 +182,7 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
         }
         if (networkObject.IsServer())
         {
-            networkObject.SendRPCUnreliable(RPC_CLIENT_SHOW_RED_LIGHT, RPCRecievers.Others);
+            networkObject.SendRPCUnreliable(RPC_CLIENT_SHOW_RED_LIGHT, RPCRecievers.AllClients);
         }
     }
 
@@ -207,7 +207,7 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
         }
         if (networkObject.IsServer())
         {
-            networkObject.SendRPCUnreliable(RPC_CLIENT_SHOW_YELLOW_LIGHT, RPCRecievers.Others);
+            networkObject.SendRPCUnreliable(RPC_CLIENT_SHOW_YELLOW_LIGHT, RPCRecievers.AllClients);
         }
     }
 
@@ -232,7 +232,7 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
         }
         if (networkObject.IsServer())
         {
-            networkObject.SendRPCUnreliable(RPC_CLIENT_SHOW_GREEN_LIGHT, RPCRecievers.Others);
+            networkObject.SendRPCUnreliable(RPC_CLIENT_SHOW_GREEN_LIGHT, RPCRecievers.AllClients);
         }
     }
 
@@ -305,16 +305,21 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
 
     private void ClientShowRedLight(HawkNetReader reader, HawkRPCInfo info)
     {
+        // The server lit the lamp before sending, so it ignores its own broadcast (which would send
+        // again), as the other two colours do.
+        if (networkObject.IsServer()) { return; }
         ShowRedLight();
     }
 
     private void ClientShowYellowLight(HawkNetReader reader, HawkRPCInfo info)
     {
+        if (networkObject.IsServer()) { return; }
         ShowYellowLight();
     }
 
     private void ClientShowGreenLight(HawkNetReader reader, HawkRPCInfo info)
     {
+        if (networkObject.IsServer()) { return; }
         ShowGreenLight();
     }
 

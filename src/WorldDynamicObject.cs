@@ -387,6 +387,9 @@ public class WorldDynamicObject : HawkNetworkSubBehaviour, IGrabInteract
 
     private void ClientReplaceObject(HawkNetReader reader, HawkRPCInfo info)
     {
+        // The server runs OnReplacement itself, so it ignores its own broadcast (which would replace
+        // the object again).
+        if (networkObject.IsServer()) { return; }
         uint networkID = reader.ReadUInt32();
         // Inactive originals have already been replaced and cannot start coroutines, so they skip
         // this.

@@ -107,20 +107,18 @@ namespace HawkNetworking
             NetworkCoroutine.Instance.StartCoroutine(NetworkCoroutine.Wait(gracePeriod, Destroy));
         }
 
-        /// <summary>Whether a call to <paramref name="receivers"/> reaches this process, which is the server, the host's
-        /// client and the caller at once, and the owner when IsOwner(); a target naming no group is everyone; one that
-        /// names the caller reaches it even when joined with the others.</summary>
+        /// <summary>Whether a call to <paramref name="receivers"/> reaches this process, which is the server (the host), a
+        /// client and the caller at once (see RPCRecievers): it is in Server, Clients and Me, in Owner when IsOwner() and
+        /// in NotOwner otherwise; never in the remote clients, the others, the joiners or the server excluding the
+        /// caller. A target naming no group is everyone.</summary>
         private bool ReachesMe(RPCRecievers receivers)
         {
             bool bOwner = IsOwner();
-            bool bEveryone = (receivers & (RPCRecievers.Server | RPCRecievers.Clients | RPCRecievers.Sender | RPCRecievers.Owner | RPCRecievers.RemoteClients)) == 0;
-            bool bIncluded = bEveryone || (receivers & (RPCRecievers.Server | RPCRecievers.Clients | RPCRecievers.Sender)) != 0
-                || ((receivers & RPCRecievers.Owner) != 0 && bOwner);
-            // A group named alongside an exclusion adds it back: Others | Me is everyone else and the caller.
-            bool bExcluded = ((receivers & RPCRecievers.ExceptServer) != 0 && (receivers & RPCRecievers.Server) == 0)
-                || ((receivers & RPCRecievers.ExceptSender) != 0 && (receivers & RPCRecievers.Sender) == 0)
-                || ((receivers & RPCRecievers.ExceptOwner) != 0 && bOwner && (receivers & RPCRecievers.Owner) == 0);
-            return bIncluded && !bExcluded;
+            RPCRecievers groups = receivers & ~RPCRecievers.Buffer;
+            return groups == RPCRecievers.None
+                || (groups & (RPCRecievers.Server | RPCRecievers.Clients | RPCRecievers.Me)) != 0
+                || ((groups & RPCRecievers.Owner) != 0 && bOwner)
+                || ((groups & RPCRecievers.NotOwner) != 0 && !bOwner);
         }
 
         /// <summary>True for a network object made by FakeInitialize: known only here, its RPCs run here even offline.</summary>

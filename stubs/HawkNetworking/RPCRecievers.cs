@@ -1,12 +1,10 @@
 // Stand-in for the HawkNetworking RPC target and delivery enums (the maker's networking library is not here).
-// A target is a set of receiver groups; one that names no group (0: the default value, None, All) goes to
-// everyone, as the game's callers need: default(RPCRecievers) (MountainBaseRocketTest, AncientTrialBatTrigger)
-// and RPCRecievers.None (CharacterCustomize) send a server's update on to every peer, and (RPCRecievers)7
-// (MoneyBag, MountainBaseLiquidMachine: server, clients and sender) pushes a server value to everyone, whose
-// handler skips the server. One process is server, host, sender, a client and (usually) the owner at once, so a
-// target reaches the local handler when it includes any of those and does not exclude them (a group named beside its
-// exclusion counts: Others | Me is everyone else and the caller); remote peers do not exist. AllBufferedCache reaches
-// only the other peers (see its entry).
+// A target is a set of receiver groups, and a peer receives the call when it is in any of them (Server | Others:
+// the server and every peer but the caller). The game's server is always a player's host: its server and client
+// halves are one peer, so every peer is a client, the host included, and a peer gets one copy however many of its
+// groups are named. The caller is in every group that names it: it receives its own call to All, Clients or Server
+// when it is the host. A target naming no group (0: the default, None) goes to everyone. Buffered calls are kept
+// for peers that join later (none can join here); JoiningUsers reaches only those.
 using System;
 
 namespace HawkNetworking
@@ -14,71 +12,60 @@ namespace HawkNetworking
     [Flags]
     public enum RPCRecievers
     {
-        // everyone: no group named
-        All = 0,
-        None = All,
-
-        // building blocks
-        Server = 1,                 // the server (the host: this process)
-        Clients = 2,                // every client, the host's own client included
-        Sender = 4,                 // the caller itself
+        // the groups
+        None = 0,
+        Server = 1,                 // the server (the host)
+        Clients = 2,                // every peer: the host is a client too
+        Me = 4,                     // the caller
         Owner = 8,                  // the object's owner
-        RemoteClients = 16,         // clients other than this process (none here)
-        Buffered = 32,              // kept for peers that join later (none can join)
-        ExceptServer = 64,
-        ExceptSender = 128,
-        ExceptOwner = 256,
+        RemoteClients = 16,         // every peer but the host
+        Others = 32,                // every peer but the caller
+        NotOwner = 64,              // every peer but the object's owner
+        ServerExcludingSender = 128, // the server, unless it is the caller
+        Buffer = 256,               // kept for peers that join later, as well as sent now
+        JoiningUsers = 512 | Buffer, // only the peers that join later
 
         // everyone
-        ALL = All, Everyone = All, EVERYONE = All, Broadcast = All, ToAll = All, IncludeAll = All, NETWORK = All,
-        Replicated = All, AllWithHost = All, IncludeHost = All, ClientsAndServer = All, ServerAndClients = All,
-        AllClientsAndServer = All, ClientsAndHost = All, ServerPlus = All, AllPlayersIncludingSender = All,
-        ClientsInclusive = All, ClientsIncludingSelf = All, ClientsIncludingLocal = All, AndSelf = All,
-        TargetAll = All, TargetAllClient = All,
-        AllBuffered = All | Buffered, AllClientsBuffered = AllBuffered,
-        ReplicatedBuffered = AllBuffered, Buffer = Buffered,
+        All = Server | Clients, ALL = All, Everyone = All, EVERYONE = All, Broadcast = All, ToAll = All, IncludeAll = All,
+        NETWORK = All, Replicated = All, AllWithHost = All, IncludeHost = All, ClientsAndServer = All, ServerAndClients = All,
+        AllClientsAndServer = All, ClientsAndHost = All, ServerPlus = All, TargetAll = All,
+        EveryoneInChunk = All,      // everyone with the object's chunk: the host holds every chunk it serves
+        AllPlayersIncludingSender = All | Me, AndSelf = All | Me, LocalAndOthers = Me | Others,
+        AllBuffered = All | Buffer, AllClientsBuffered = Clients | Buffer, ReplicatedBuffered = AllBuffered,
+        AllBufferedCache = AllBuffered,
 
         // the server
-        SERVER = Server, Host = Server, Authority = Server, Auth = Server, ServerOnly_TargetedClients = Server,
-        ServerAndOthers = Server | RemoteClients,
+        SERVER = Server, Host = Server, Authority = Server, Auth = Server,
+        ServerAndOthers = Server | Others,
 
-        // every client (the host's client is one)
+        // the clients
         AllClients = Clients, ClientsAll = Clients, ToAllClients = Clients, ClientOnly = Clients, ClientsOnly = Clients,
-        ServerToClients = Clients, AllTrackingClients = Clients, Observers = Clients, InRange = Clients,
+        ServerToClients = Clients, ServerOnly_TargetedClients = Clients, TargetAllClient = Clients, TargetClient = Clients,
+        Target = Clients, TargetClientAndAllPlayerCharacters = Clients, GrabbingClients = Clients,
         ToClientsNetworkObjects = Clients, ToAllClientsNetworkObjects = Clients,
-        TargetClient = Clients, Target = Clients, TargetClientAndAllPlayerCharacters = Clients,
-        GrabbingClients = Clients,
+        AllTrackingClients = Clients, Observers = Clients, InRange = Clients, // the clients near the object
+        ClientsInclusive = Clients | Me, ClientsIncludingSelf = Clients | Me, ClientsIncludingLocal = Clients | Me,
 
-        // clients but not the server (the host is the server: nobody here)
-        AllExceptServer = Clients | ExceptServer, ClientsExcludingServer = AllExceptServer, NonServer = AllExceptServer,
-        NotHost = AllExceptServer, EveryoneExceptServer = AllExceptServer,
+        // every peer but the host
+        AllExceptServer = RemoteClients, ClientsExcludingServer = RemoteClients, NonServer = RemoteClients,
+        NotHost = RemoteClients, EveryoneExceptServer = RemoteClients,
 
-        // the other peers in the object's chunk (nobody here): its two callers, FerrisWheel and FakeTVFrames, apply
-        // the state on the server themselves, and the wheel's handler sends it again (it would call itself without end)
-        EveryoneInChunk = RemoteClients,
-
-        // everyone but the caller (nobody here)
-        Others = All | RemoteClients | ExceptSender, OTHERS = Others, EveryoneElse = Others, NotLocal = Others,
-        AllExceptSender = Others, AllButSender = Others, AllExcludingSender = Others, AllExcludingSelf = Others,
-        ToClientNotSelf = Others, ClientsExcludingLocal = Others, OtherClients = Others, OthersInScope = Others,
-        OthersNoBufferedCache = Others, ServerExcludingSender = Server | ExceptSender, JoiningUsers = RemoteClients | Buffered,
-        OthersBuffered = Others | Buffered,
-        // the other peers and those who join later: WorldDynamicObject's replacement notice. The server has already
-        // hidden the original when its own copy would arrive, and the handler skips a hidden original; delivered at
-        // once in this one process it would find the original still showing and replace it again, without end.
-        AllBufferedCache = OthersBuffered,
+        // every peer but the caller
+        OTHERS = Others, EveryoneElse = Others, NotLocal = Others, AllExceptSender = Others, AllButSender = Others,
+        AllExcludingSender = Others, AllExcludingSelf = Others, ToClientNotSelf = Others, ClientsExcludingLocal = Others,
+        OtherClients = Others, OthersInScope = Others, OthersNoBufferedCache = Others, OthersBuffered = Others | Buffer,
 
         // the caller
-        Me = Sender, Local = Sender, LocalClient = Sender, LocalClientOnly = Sender,
-        LocalAndOthers = Sender | RemoteClients, LocalAndAllWhoPingedThis = Sender | RemoteClients,
+        Local = Me, LocalClient = Me, LocalClientOnly = Me,
+        LocalAndAllWhoPingedThis = Me | RemoteClients,
 
         // the owner
         Owners = Owner, OwnerOrServer = Owner | Server, OwnerAndServer = Owner | Server, ServerAndOwner = Owner | Server,
         TargetAndServer = Owner | Server,
 
-        // everyone but the owner
-        NotOwner = All | ExceptOwner, NonOwner = NotOwner, AllButOwner = NotOwner, AllExcludingOwner = NotOwner,
-        EveryoneExceptOwner = NotOwner, NotClientOwner = NotOwner, NotLocalOwner = NotOwner,
+        // every peer but the owner
+        NonOwner = NotOwner, AllButOwner = NotOwner, AllExcludingOwner = NotOwner, EveryoneExceptOwner = NotOwner,
+        NotClientOwner = NotOwner, NotLocalOwner = NotOwner,
     }
 
     /// <summary>Server-side names for RPC targets.</summary>

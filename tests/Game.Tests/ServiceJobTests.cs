@@ -448,6 +448,12 @@ public class ServiceJobTests : GameTest
         PropDispenser dispenser = Child<PropDispenser>(plant, "BarrelDispenser");
         Set(dispenser, "propPrefab", barrel);
         Set(dispenser, "spawnInterval", 1f);
+        FlashLightInterval beacon = Child<FlashLightInterval>(plant, "Beacon");
+        Material flash = new Material((Shader)null), unlit = new Material((Shader)null);
+        MeshRenderer lamp = beacon.gameObject.AddComponent<MeshRenderer>();
+        Set(beacon, "flashMaterial", flash);
+        Set(beacon, "defaultMaterial", unlit);
+        Set(beacon, "meshRenderers", new[] { lamp });
         plant.SetActive(true);
         DynamicObject[] Barrels() => UnityEngine.Object.FindObjectsOfType<DynamicObject>().Where(x => x.name == "ToxicBarrel(Clone)").ToArray();
 
@@ -478,6 +484,9 @@ public class ServiceJobTests : GameTest
         Engine.BeginContact(junk.GetComponent<Collider>(), mouthCollider);
         Engine.Step(60);
         Assert.False(junk);
+        Assert.Same(flash, lamp.sharedMaterial); // the running plant's beacon blinks once a second
+        Engine.Step(60);
+        Assert.Same(unlit, lamp.sharedMaterial);
 
         for (int fed = 0; fed < 2; fed++)
         {

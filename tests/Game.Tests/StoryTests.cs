@@ -863,7 +863,7 @@ public class StoryTests : GameTest
         Continue();
         Engine.Step(70);
 
-        Assert.False(wheel.gameObject.activeSelf);
+        Assert.False(wheel); // the server, told along with the others, took the placed wheel away
         Assert.True(manager.IsMissionCompleted(new Guid(MissionA)));
         Assert.False(manager.IsPlayingCutscene(player));
         Assert.Empty(exceptions);
