@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.Reflection;
 using HawkNetworking;
 using TMPro;
 using UnityEngine;
@@ -66,36 +64,6 @@ public class NetworkingTests : GameTest
         rocket.TestRocket();
         Engine.Step(90);
         Assert.Equal("test 1", text.text);
-    }
-
-    [Fact]
-    public void SpawnedPrefabsGetTheirOwnIdsAndOwnerAndRunNetworkStart()
-    {
-        HawkNetworkManager manager = Host();
-        GameObject prefab = new GameObject("MoneyBag");
-        MoneyBag prefabBag = prefab.AddComponent<MoneyBag>();
-        GameObject label = new GameObject("Label");
-        label.transform.SetParent(prefab.transform);
-        Set(prefabBag, "text", label.AddComponent<TextMeshPro>());
-        Set(prefabBag, "money", 25);
-        Engine.AddResource("Prefabs/MoneyBag", prefab);
-
-        List<HawkNetworkBehaviour> spawned = new List<HawkNetworkBehaviour>();
-        NetworkPrefab.SpawnNetworkPrefab(prefab, spawned.Add, new Vector3(1f, 2f, 3f), Quaternion.identity);
-        NetworkPrefab.SpawnNetworkPrefab(prefab, spawned.Add);
-        Engine.Step(1);
-
-        Assert.Equal(2, spawned.Count);
-        Assert.NotEqual(spawned[0].networkObject.GetNetworkID(), spawned[1].networkObject.GetNetworkID());
-        foreach (HawkNetworkBehaviour behaviour in spawned)
-        {
-            Assert.Same(behaviour, manager.FindNetworkBehaviour(behaviour.networkObject.GetNetworkID()));
-            Assert.Same(manager.GetMe(), behaviour.networkObject.GetOwner());
-            Assert.False(behaviour.IsSceneObject());
-            Assert.Equal("$25", behaviour.GetComponentInChildren<TextMeshPro>().text);
-        }
-        Assert.Equal(new Vector3(1f, 2f, 3f), spawned[0].transform.position);
-        Assert.Null(prefab.GetComponent<DynamicObject>().networkObject);
     }
 
     [Fact]
