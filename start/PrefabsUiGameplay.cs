@@ -39,11 +39,20 @@ public static partial class Prefabs
         Transform root = canvas.transform;
         Button[] tabs = { PrefabButton(root, "Hats", canvas.ShowHats), PrefabButton(root, "Tops", canvas.ShowTops),
             PrefabButton(root, "Bottoms", canvas.ShowBottoms), PrefabButton(root, "Outfits", canvas.ShowOutfits) };
-        GridLayoutGroup grid = Ui.Child<GridLayoutGroup>(root, "Content");
+        GridLayoutGroup grid = IconGrid(root);
         return canvas.Set("uiClothingIconPrefab", ClothingIcon()).Set("uiEmptyClothingIconPrefab", EmptyClothingIcon())
             .Set("content", grid.transform).Set("gridLayout", grid).Set("playerImage", Ui.Child<RawImage>(root, "Player"))
             .Set("applyButton", PrefabButton(root, "Apply", canvas.Apply)).Set("backButton", PrefabButton(root, "Back", canvas.Back))
             .Set("lbButton", Ui.Button(root, "LB")).Set("rbButton", Ui.Button(root, "RB")).Set("tabButtons", tabs);
+    }
+
+    /// <summary>The grid the wardrobe and the clothes shop fill with clothing icons, four to a row.</summary>
+    static GridLayoutGroup IconGrid(Transform parent)
+    {
+        GridLayoutGroup grid = Ui.Child<GridLayoutGroup>(parent, "Content");
+        grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
+        grid.constraintCount = 4;
+        return grid;
     }
 
     static UIClothingIcon clothingIcon;

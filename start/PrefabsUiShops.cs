@@ -25,7 +25,7 @@ public static partial class Prefabs
     {
         UIPlayerBasedShopClothesCanvas canvas = ChildCanvas<UIPlayerBasedShopClothesCanvas>(parent, "ClothesShop-Canvas");
         Transform root = canvas.transform;
-        GridLayoutGroup grid = Ui.Child<GridLayoutGroup>(root, "Content");
+        GridLayoutGroup grid = IconGrid(root);
         Button[] tabs = { PrefabButton(root, "Hats", canvas.ShowHats), PrefabButton(root, "Tops", canvas.ShowTops),
             PrefabButton(root, "Bottoms", canvas.ShowBottoms), PrefabButton(root, "Outfits", canvas.ShowOutfits) };
         return canvas.Set("uiClothingIconPrefab", ClothingIcon()).Set("uiEmptyClothingIconPrefab", EmptyClothingIcon())

@@ -138,6 +138,25 @@ public class ShopTests : GameTest
     }
 
     [Fact]
+    public void ClothesShopGridsDownPressMovesOneRowOfIcons()
+    {
+        PlayerController player = Player(100);
+        ShopClothingItem[] items = new ShopClothingItem[5];
+        for (int i = 0; i < items.Length; i++)
+            items[i] = new ShopClothingItem { clothingPiece = Piece<ClothingHat>(HatGuid.Remove(HatGuid.Length - 1) + (i + 5)), itemPrice = 10 };
+        ClothesShop shop = ClothesShop(out ClothesShopChangingRoom room, (ClothingHat)items[0].clothingPiece, 10);
+        Set(Get<ShopClothesHatCatalog>(Get<ShopClothesCatalog>(shop, "catalog"), "hatCatalog"), "clothingPieces", items);
+        room.RequestEnter(player);
+        Engine.Step(3);
+        UIClothingIcon[] icons = Shown<UIPlayerBasedShopClothesCanvas>(player).GetComponentsInChildren<UIClothingIcon>();
+
+        // The none icon and five hats, four to a row: down from the first hat lands on the fifth.
+        UnityEngine.EventSystems.ExecuteEvents.Execute(icons[1].gameObject, new UnityEngine.EventSystems.AxisEventData(UnityEngine.EventSystems.EventSystem.current)
+            { moveDir = UnityEngine.EventSystems.MoveDirection.Down }, UnityEngine.EventSystems.ExecuteEvents.moveHandler);
+        Assert.Same(icons[5].gameObject, UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject);
+    }
+
+    [Fact]
     public void ClothesShopChargesNothingForAHatThePlayerAlreadyOwns()
     {
         PlayerController player = Player(0);
