@@ -53,19 +53,6 @@ public class HawkAction<T> : Hawk.HawkCallbackList<Action<T>>
     public void Invoke(ref T arg) => Invoke(arg);
 }
 
-public class HawkAction<T1, T2> : Hawk.HawkCallbackList<Action<T1, T2>>
-{
-    public void Invoke(T1 arg1, T2 arg2)
-    {
-        foreach (Action<T1, T2> callback in Snapshot())
-        {
-            callback(arg1, arg2);
-        }
-    }
-
-    public void Invoke(ref T1 arg1, ref T2 arg2) => Invoke(arg1, arg2);
-}
-
 public class HawkAction<T1, T2, T3> : Hawk.HawkCallbackList<Action<T1, T2, T3>>
 {
     public void Invoke(T1 arg1, T2 arg2, T3 arg3)

@@ -28,16 +28,6 @@ public static class HawkMathUtils
         return Math.Clamp(a, min, max);
     }
 
-    /// <summary>Where value lies between a and b, clamped to 0..1 (0 when a equals b).</summary>
-    public static float InverseLerp(float a, float b, float value)
-    {
-        if (a == b)
-        {
-            return 0f;
-        }
-        return Math.Clamp((value - a) / (b - a), 0f, 1f);
-    }
-
     /// <summary>Where value's projection lies on the segment from a to b, clamped to 0..1 (0 when a equals b).</summary>
     public static float InverseLerp(Vector3 a, Vector3 b, Vector3 value)
     {

@@ -27,8 +27,6 @@ namespace HawkNetworking
             set => position = Math.Clamp(value, 0, count);
         }
 
-        public int Length => count;
-
         public void SeekZero() => position = 0;
 
         /// <summary>Reads the first <paramref name="length"/> bytes of <paramref name="data"/> from the start.</summary>
@@ -39,8 +37,6 @@ namespace HawkNetworking
             count = Math.Clamp(length, 0, buffer.Length);
             position = 0;
         }
-
-        public void Replace(byte[] data) => Replace(data, data?.Length ?? 0);
 
         public void Replace(ArraySegment<byte> data)
         {
@@ -69,10 +65,8 @@ namespace HawkNetworking
         public ushort ReadUInt16() => BinaryPrimitives.ReadUInt16LittleEndian(Take(2));
         public int ReadInt32() => BinaryPrimitives.ReadInt32LittleEndian(Take(4));
         public uint ReadUInt32() => BinaryPrimitives.ReadUInt32LittleEndian(Take(4));
-        public long ReadInt64() => BinaryPrimitives.ReadInt64LittleEndian(Take(8));
         public ulong ReadUInt64() => BinaryPrimitives.ReadUInt64LittleEndian(Take(8));
         public float ReadSingle() => BinaryPrimitives.ReadSingleLittleEndian(Take(4));
-        public double ReadDouble() => BinaryPrimitives.ReadDoubleLittleEndian(Take(8));
 
         public string ReadString()
         {
@@ -91,10 +85,8 @@ namespace HawkNetworking
 
         public Vector2 ReadVector2() => new Vector2(ReadSingle(), ReadSingle());
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-        public Vector4 ReadVector4() => new Vector4(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
         public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
         public Color ReadColor() => new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color32 ReadColor32() => new Color32(ReadByte(), ReadByte(), ReadByte(), ReadByte());
 
         /// <summary>A message written in place with HawkNetWriter.Write(IHawkMessage).</summary>
         public T ReadHawkMessage<T>() where T : IHawkMessage, new()

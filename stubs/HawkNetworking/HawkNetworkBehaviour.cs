@@ -153,8 +153,6 @@ namespace HawkNetworking
 
         internal void Attach(HawkNetworkObject networkObject) => this.networkObject = networkObject;
 
-        internal void Detach() => networkObject = null;
-
         internal void CallRegisterRPCs()
         {
             RegisterRPCs(networkObject);

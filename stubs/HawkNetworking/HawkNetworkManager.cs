@@ -117,8 +117,6 @@ namespace HawkNetworking
 
         public bool IsServer() => bConnected && bServer;
 
-        public bool IsClient() => bConnected;
-
         public bool IsOffline() => bConnected && bOffline;
 
         /// <summary>Hosting needs no outside service here, so it is always available.</summary>
@@ -409,13 +407,6 @@ namespace HawkNetworking
             StartBatch(batch);
             HawkNetworkBehaviour root = clone.GetComponent<HawkNetworkBehaviour>();
             onComplete?.Invoke(root != null ? root : batch[0]);
-        }
-
-        /// <summary>As above, for the prefab with this asset id; only prefabs this manager has instantiated before are
-        /// known (no asset is loaded here), others give null.</summary>
-        public void InstantiateNonNetworkedPrefab(Guid assetId, Action<HawkNetworkBehaviour> onComplete)
-        {
-            InstantiateNonNetworkedPrefab(assetId, onComplete, null, null);
         }
 
         public void InstantiateNonNetworkedPrefab(Guid assetId, Action<HawkNetworkBehaviour> onComplete, Vector3 position, Quaternion rotation)

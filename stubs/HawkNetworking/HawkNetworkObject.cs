@@ -45,8 +45,6 @@ namespace HawkNetworking
 
         public bool IsServer() => manager && manager.IsServer();
 
-        public bool IsClient() => manager && manager.IsClient();
-
         public HawkNetworkBehaviour GetNetworkBehaviour() => behaviour;
 
         /// <summary>True for an object that was in a scene, false for one spawned with InstantiateNetworkPrefab.</summary>

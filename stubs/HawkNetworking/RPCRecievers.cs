@@ -88,26 +88,20 @@ namespace HawkNetworking
     {
         PUBLIC,
         FRIENDS,
-        PRIVATE,
         Public = PUBLIC,
         SteamFriendsOnly = FRIENDS
     }
 
     public enum HawkSocketError
     {
-        None,
-        ServerDisconnected,
-        AddressBan,
-        ConnectionFailed
+        ServerDisconnected = 1,
+        AddressBan = 2
     }
 
     /// <summary>Rotation compression levels; the stand-in keeps rotations exact whatever the level.</summary>
     public enum NetworkCrusherCompression : byte
     {
-        None = 0,
         BITS_9 = 9,
-        BITS_10 = 10,
-        BITS_12 = 12,
-        BITS_16 = 16
+        BITS_10 = 10
     }
 }

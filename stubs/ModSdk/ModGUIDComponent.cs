@@ -27,14 +27,7 @@ namespace ModWobblyLife
 
         public Guid GetGUID() => Guid.TryParse(guid, out Guid value) ? value : Guid.Empty;
 
-        public void SetGUID(Guid value)
-        {
-            guid = value.ToString();
-            onGuidChanged?.Invoke(this, value);
-        }
-
         public void AddGuidChangedCallback(Action<ModGUIDComponent, Guid> callback) => onGuidChanged += callback;
-        public void RemoveGuidChangedCallback(Action<ModGUIDComponent, Guid> callback) => onGuidChanged -= callback;
     }
 
     public class ModGUIDComponentManager : MonoBehaviour

@@ -1,10 +1,9 @@
 // Stand-in for Rewired.PlayerMouse and Rewired.UI.IMouseInputSource (the input library is not here): a player's
-// on-screen pointer, handed to the UI input module as a mouse source; it holds its player.
+// on-screen pointer, handed to the UI input module as a mouse source.
 namespace Rewired.UI
 {
     public interface IMouseInputSource
     {
-        int playerId { get; }
     }
 }
 
@@ -12,6 +11,5 @@ namespace Rewired
 {
     public sealed class PlayerMouse : UI.IMouseInputSource
     {
-        public int playerId { get; set; }
     }
 }

@@ -19,16 +19,10 @@ namespace Steamworks
     public struct AppId
     {
         public uint Value;
-
-        public static implicit operator uint(AppId value) => value.Value;
         public static explicit operator int(AppId value) => (int)value.Value;
     }
 
     public enum Result : int
     {
-        None = 0,
-        OK = 1,
-        Fail = 2,
-        NoConnection = 3
     }
 }

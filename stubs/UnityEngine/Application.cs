@@ -18,19 +18,9 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static bool isEditor => false;
         public static bool isConsolePlatform => false;
-        public static bool isMobilePlatform => false;
-        public static bool isBatchMode => true;
-        public static bool isFocused => true;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static NetworkReachability internetReachability => NetworkReachability.NotReachable;
         public static string productName => "Game";
-        public static string companyName => "DefaultCompany";
-        public static string identifier => "com.DefaultCompany.Game";
         public static string version => "1.0";
-        public static string unityVersion => "2021.3.0f1";
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
         public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.BelowNormal;
 
         static string Root
@@ -43,8 +33,6 @@ namespace UnityEngine
         }
 
         public static string dataPath => Root;
-        public static string streamingAssetsPath => Path.Combine(Root, "StreamingAssets");
-        public static string temporaryCachePath => Folder("Temp");
         public static string persistentDataPath => Folder("Persistent");
 
         static string Folder(string name)
@@ -53,8 +41,6 @@ namespace UnityEngine
             Directory.CreateDirectory(path);
             return path;
         }
-
-        public static void OpenURL(string url) { }
 
         public static void Quit() => Quit(0);
 
@@ -77,20 +63,9 @@ namespace UnityEngine
 
     public enum RuntimePlatform
     {
-        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11,
-        LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17, PS4 = 25, XboxOne = 27, Switch = 32,
-        GameCoreXboxSeries = 36, GameCoreXboxOne = 37, PS5 = 38,
+        Android = 11,
+        LinuxPlayer = 13
     }
 
-    public enum SystemLanguage
-    {
-        Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English, Estonian,
-        Faroese, Finnish, French, German, Greek, Hebrew, Hungarian, Icelandic, Indonesian, Italian, Japanese, Korean,
-        Latvian, Lithuanian, Norwegian, Polish, Portuguese, Romanian, Russian, SerboCroatian, Slovak, Slovenian,
-        Spanish, Swedish, Thai, Turkish, Ukrainian, Vietnamese, ChineseSimplified, ChineseTraditional, Unknown,
-    }
-
-    public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
-
-    public enum ThreadPriority { Low = 0, BelowNormal = 1, Normal = 2, High = 4 }
+    public enum ThreadPriority { BelowNormal = 1, High = 4 }
 }

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's yield instructions (Coroutine, WaitForSeconds, WaitForSecondsRealtime, WaitForFixedUpdate,
-// WaitForEndOfFrame, WaitUntil, WaitWhile, CustomYieldInstruction, AsyncOperation, ResourceRequest): the frame loop
+// WaitForEndOfFrame, WaitUntil, CustomYieldInstruction, AsyncOperation, ResourceRequest): the frame loop
 // in StandIn/Engine.cs resumes each coroutine when what it yielded says so.
 using System;
 using System.Collections;
@@ -14,7 +14,6 @@ namespace UnityEngine
     {
         internal MonoBehaviour m_Owner;
         internal IEnumerator m_Root;
-        internal string m_MethodName;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal bool m_Done;
         internal object m_Wait;
@@ -87,13 +86,6 @@ namespace UnityEngine
         public override bool keepWaiting => !m_Predicate();
     }
 
-    public sealed partial class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-
     // An operation that the frame loop completes at the start of a later frame (scene loads, Resources.LoadAsync).
     public partial class AsyncOperation : YieldInstruction
     {
@@ -103,7 +95,6 @@ namespace UnityEngine
 
         public bool isDone => m_Done;
         public float progress => m_Done ? 1f : 0.9f;
-        public int priority { get; set; }
         public bool allowSceneActivation { get; set; } = true;
 
         public event Action<AsyncOperation> completed

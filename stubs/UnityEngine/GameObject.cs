@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.GameObject (the engine is not here): its components, AddComponent honouring
 // [RequireComponent]/[DisallowMultipleComponent], GetComponent(s) searches, SetActive with OnEnable/OnDisable,
-// tag, layer, scene, Find, SendMessage/BroadcastMessage by reflection.
+// tag, layer, scene, Find, SendMessage by reflection.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -43,7 +43,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public bool isStatic { get; set; }
         public string tag { get => m_Tag; set => m_Tag = value ?? "Untagged"; }
-        public bool CompareTag(string tag) => m_Tag == tag;
         public Scene scene => new Scene(m_Transform.root.m_GameObject.m_Scene);
 
         public bool activeSelf => m_ActiveSelf;
@@ -126,25 +125,9 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components)
-            {
-                if (c.GetType().Name == type || c.GetType().FullName == type)
-                    return c;
-            }
-            return null;
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
-            return component != null;
-        }
-
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
             return component != null;
         }
 
@@ -165,17 +148,6 @@ namespace UnityEngine
             }
         }
 
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            foreach (Component c in m_Components)
-            {
-                if (type.IsInstanceOfType(c))
-                    list.Add(c);
-            }
-            return list.ToArray();
-        }
-
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive)
@@ -192,15 +164,6 @@ namespace UnityEngine
                     return found;
             }
             return default;
-        }
-
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            var list = new List<Component>();
-            CollectInChildren(type, includeInactive, list);
-            return list.Count > 0 ? list[0] : null;
         }
 
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
@@ -220,15 +183,6 @@ namespace UnityEngine
             CollectInChildren(includeInactive, results);
         }
 
-        public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive)
-        {
-            var list = new List<Component>();
-            CollectInChildren(type, includeInactive, list);
-            return list.ToArray();
-        }
-
         // This object is always searched; its children only while active, unless includeInactive (as in Unity).
         void CollectInChildren<T>(bool includeInactive, List<T> results)
         {
@@ -241,20 +195,6 @@ namespace UnityEngine
             {
                 if (includeInactive || child.m_GameObject.activeInHierarchy)
                     child.m_GameObject.CollectInChildren(includeInactive, results);
-            }
-        }
-
-        void CollectInChildren(Type type, bool includeInactive, List<Component> results)
-        {
-            foreach (Component c in m_Components)
-            {
-                if (type.IsInstanceOfType(c))
-                    results.Add(c);
-            }
-            foreach (Transform child in m_Transform.m_Children)
-            {
-                if (includeInactive || child.m_GameObject.activeInHierarchy)
-                    child.m_GameObject.CollectInChildren(type, includeInactive, results);
             }
         }
 
@@ -271,21 +211,6 @@ namespace UnityEngine
                     return found;
             }
             return default;
-        }
-
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-
-        public Component GetComponentInParent(Type type, bool includeInactive)
-        {
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            {
-                if (!includeInactive && t != m_Transform && !t.m_GameObject.activeInHierarchy)
-                    continue;
-                Component found = t.m_GameObject.GetComponent(type);
-                if (found != null)
-                    return found;
-            }
-            return null;
         }
 
         public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
@@ -314,43 +239,11 @@ namespace UnityEngine
 
         public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
         public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
 
         public void SendMessage(string methodName, object value, SendMessageOptions options)
         {
             if (!Deliver(methodName, value) && options == SendMessageOptions.RequireReceiver)
                 Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
-        public void SendMessageUpwards(string methodName) => SendMessageUpwards(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessageUpwards(string methodName, object value) => SendMessageUpwards(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessageUpwards(string methodName, SendMessageOptions options) => SendMessageUpwards(methodName, null, options);
-
-        public void SendMessageUpwards(string methodName, object value, SendMessageOptions options)
-        {
-            bool received = false;
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-                received |= t.m_GameObject.Deliver(methodName, value);
-            if (!received && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
-        public void BroadcastMessage(string methodName) => BroadcastMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void BroadcastMessage(string methodName, object parameter) => BroadcastMessage(methodName, parameter, SendMessageOptions.RequireReceiver);
-        public void BroadcastMessage(string methodName, SendMessageOptions options) => BroadcastMessage(methodName, null, options);
-
-        public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options)
-        {
-            if (!Broadcast(methodName, parameter) && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("BroadcastMessage " + methodName + " has no receiver!");
-        }
-
-        bool Broadcast(string methodName, object parameter)
-        {
-            bool received = Deliver(methodName, parameter);
-            foreach (Transform child in m_Transform.m_Children.ToArray())
-                received |= child.m_GameObject.Broadcast(methodName, parameter);
-            return received;
         }
 
         // Calls the named method on each MonoBehaviour of this (active) object, as Unity's SendMessage does.
@@ -416,32 +309,9 @@ namespace UnityEngine
             }
             return null;
         }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject go in Engine.GameObjects())
-            {
-                if (go.m_Tag == tag && go.activeInHierarchy)
-                    return go;
-            }
-            return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var list = new List<GameObject>();
-            foreach (GameObject go in Engine.GameObjects())
-            {
-                if (go.m_Tag == tag && go.activeInHierarchy)
-                    list.Add(go);
-            }
-            return list.ToArray();
-        }
     }
 
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3 }
 
     public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
 }

@@ -1,6 +1,6 @@
-// Stand-in for UnityEngine.Input (the engine is not here): there is no keyboard or mouse; keys and buttons read as
-// not pressed, axes 0 and the mouse at (0, 0), unless a test or the start sets them through Engine.SetKey,
-// Engine.SetMouseButton and Engine.SetMousePosition ("down" is true in the frame after the press).
+// Stand-in for UnityEngine.Input (the engine is not here): there is no keyboard or mouse; keys and mouse buttons read
+// as not pressed and the mouse stays at (0, 0), unless a test or the start presses a key through Engine.SetKey ("down"
+// is true in the frame after the press).
 using System;
 using System.Collections.Generic;
 
@@ -17,28 +17,8 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => Held(key);
         public static bool GetKeyDown(KeyCode key) => Changed(key, true);
-        public static bool GetKeyUp(KeyCode key) => Changed(key, false);
         public static bool GetMouseButton(int button) => Held(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => Changed(KeyCode.Mouse0 + button, true);
-        public static bool GetMouseButtonUp(int button) => Changed(KeyCode.Mouse0 + button, false);
-        public static bool GetButton(string buttonName) => false;
-        public static bool GetButtonDown(string buttonName) => false;
-        public static bool GetButtonUp(string buttonName) => false;
-        public static float GetAxis(string axisName) => 0f;
-        public static float GetAxisRaw(string axisName) => 0f;
-
-        public static bool anyKey
-        {
-            get
-            {
-                foreach (var s in s_Keys.Values)
-                {
-                    if (s.held)
-                        return true;
-                }
-                return false;
-            }
-        }
 
         public static bool anyKeyDown
         {
@@ -55,8 +35,6 @@ namespace UnityEngine
 
         public static Vector3 mousePosition => s_MousePosition;
         public static Vector2 mouseScrollDelta => s_MouseScrollDelta;
-        public static int touchCount => 0;
-        public static string inputString => "";
 
         internal static void Set(KeyCode key, bool held)
         {
@@ -74,13 +52,11 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127, UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
-        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
+        Alpha1 = 49, Alpha2 = 50,
+        A = 97, D = 100, F = 102, G = 103, H = 104, M = 109, N = 110, S = 115, T = 116, W = 119,
+        RightArrow = 275, LeftArrow = 276,
+        F5 = 286,
+        Mouse0 = 323
     }
 }
 
@@ -90,10 +66,5 @@ namespace UnityEngine.StandIn
     {
         /// <summary>Presses (or releases) a key for Input.GetKey*; GetKeyDown/Up are true in the next frame.</summary>
         public static void SetKey(KeyCode key, bool pressed) => Input.Set(key, pressed);
-
-        /// <summary>Presses (or releases) a mouse button (0 left, 1 right, 2 middle) for Input.GetMouseButton*.</summary>
-        public static void SetMouseButton(int button, bool pressed) => Input.Set(KeyCode.Mouse0 + button, pressed);
-
-        public static void SetMousePosition(Vector3 position) => Input.s_MousePosition = position;
     }
 }

@@ -20,7 +20,6 @@ namespace UnityEngine
             return asset is GameObject go && typeof(Component).IsAssignableFrom(type) ? go.GetComponent(type) : null;
         }
 
-        public static ResourceRequest LoadAsync(string path) => LoadAsync(path, typeof(Object));
         public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
 
         public static ResourceRequest LoadAsync(string path, Type type)
@@ -31,39 +30,11 @@ namespace UnityEngine
             return request;
         }
 
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            var list = new List<T>();
-            foreach (Object asset in LoadAll(path, typeof(T)))
-                list.Add((T)asset);
-            return list.ToArray();
-        }
-
-        public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
-
-        public static Object[] LoadAll(string path, Type systemTypeInstance)
-        {
-            string folder = path.Replace('\\', '/').Trim('/');
-            var list = new List<Object>();
-            foreach (var entry in Engine.ResourceEntries())
-            {
-                if (folder.Length == 0 || entry.Key == folder || entry.Key.StartsWith(folder + "/", StringComparison.Ordinal))
-                {
-                    Object asset = Cast(entry.Value, systemTypeInstance);
-                    if (asset != null)
-                        list.Add(asset);
-                }
-            }
-            return list.ToArray();
-        }
-
         public static AsyncOperation UnloadUnusedAssets()
         {
             var op = new AsyncOperation();
             Engine.AddOperation(op);
             return op;
         }
-
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 }

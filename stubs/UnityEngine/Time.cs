@@ -12,22 +12,14 @@ namespace UnityEngine
         internal static bool s_InFixed;
 
         public static float time => (float)(s_InFixed ? s_FixedTime : s_Time);
-        public static double timeAsDouble => s_InFixed ? s_FixedTime : s_Time;
         public static float deltaTime => s_InFixed ? fixedDeltaTime : s_DeltaTime;
-        public static float smoothDeltaTime => deltaTime;
         public static float unscaledTime => (float)s_UnscaledTime;
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
         public static float fixedTime => (float)s_FixedTime;
-        public static float fixedUnscaledTime => (float)s_FixedUnscaledTime;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)s_RealTime;
-        public static double realtimeSinceStartupAsDouble => s_RealTime;
-        public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoadTime);
-        public static bool inFixedTimeStep => s_InFixed;
 
         internal static void BeginFrame(float frameTime)
         {

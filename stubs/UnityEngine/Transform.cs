@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.Transform (the engine is not here): parent and children, local position/rotation/scale
 // and the world values computed from them through the parents (real maths), the Transform*/InverseTransform*
-// conversions, Translate/Rotate/LookAt, Find by path and sibling order.
+// conversions, Rotate/LookAt, Find by path and sibling order.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -75,7 +75,6 @@ namespace UnityEngine
         public int childCount => m_Children.Count;
 
         public Matrix4x4 localToWorldMatrix => Columns(TransformVector(Vector3.right), TransformVector(Vector3.up), TransformVector(Vector3.forward), position);
-        public Matrix4x4 worldToLocalMatrix => Columns(InverseTransformVector(Vector3.right), InverseTransformVector(Vector3.up), InverseTransformVector(Vector3.forward), InverseTransformPoint(Vector3.zero));
 
         static Matrix4x4 Columns(Vector3 c0, Vector3 c1, Vector3 c2, Vector3 c3) => new Matrix4x4
         {
@@ -129,12 +128,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            this.localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
-
         public Transform GetChild(int index)
         {
             if (index < 0 || index >= m_Children.Count)
@@ -176,7 +169,6 @@ namespace UnityEngine
             list.Insert(Math.Clamp(index, 0, list.Count), this);
         }
 
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public bool IsChildOf(Transform parent)
@@ -189,19 +181,11 @@ namespace UnityEngine
             return false;
         }
 
-        public void DetachChildren()
-        {
-            foreach (Transform child in m_Children.ToArray())
-                child.SetParent(null, true);
-        }
-
         public Vector3 TransformPoint(Vector3 position)
         {
             Vector3 p = m_LocalPosition + RotateVector(m_LocalRotation, Scale(m_LocalScale, position));
             return m_Parent == null ? p : m_Parent.TransformPoint(p);
         }
-
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
 
         public Vector3 InverseTransformPoint(Vector3 position)
         {
@@ -209,11 +193,8 @@ namespace UnityEngine
             return Unscale(RotateVector(Inverse(m_LocalRotation), p - m_LocalPosition), m_LocalScale);
         }
 
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 TransformDirection(Vector3 direction) => RotateVector(rotation, direction);
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
         public Vector3 InverseTransformDirection(Vector3 direction) => RotateVector(Inverse(rotation), direction);
-        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
 
         public Vector3 TransformVector(Vector3 vector)
         {
@@ -227,17 +208,6 @@ namespace UnityEngine
             return Unscale(RotateVector(Inverse(m_LocalRotation), v), m_LocalScale);
         }
 
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-
-        public void Translate(Vector3 translation, Space relativeTo) =>
-            position += relativeTo == Space.World ? translation : TransformDirection(translation);
-
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z), Space.Self);
-        public void Translate(float x, float y, float z, Space relativeTo) => Translate(new Vector3(x, y, z), relativeTo);
-
-        public void Translate(Vector3 translation, Transform relativeTo) =>
-            position += relativeTo != null ? relativeTo.TransformDirection(translation) : translation;
-
         public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
 
         public void Rotate(Vector3 eulers, Space relativeTo)
@@ -249,8 +219,6 @@ namespace UnityEngine
                 rotation = Mul(q, rotation);
         }
 
-        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
         public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
 
         public void Rotate(Vector3 axis, float angle, Space relativeTo)
@@ -259,13 +227,6 @@ namespace UnityEngine
                 localRotation = Mul(m_LocalRotation, AngleAxis(angle, axis));
             else
                 rotation = Mul(AngleAxis(angle, axis), rotation);
-        }
-
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = AngleAxis(angle, axis);
-            position = point + RotateVector(q, position - point);
-            rotation = Mul(q, rotation);
         }
 
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
@@ -286,7 +247,7 @@ namespace UnityEngine
         }
     }
 
-    public enum Space { World = 0, Self = 1 }
+    public enum Space { Self = 1 }
 
     public partial class UnityException : Exception
     {

@@ -11,12 +11,6 @@ namespace FMOD
     [Flags]
     public enum MODE : uint
     {
-        DEFAULT = 0x00000000,
-        LOOP_OFF = 0x00000001,
-        LOOP_NORMAL = 0x00000002,
-        _2D = 0x00000008,
-        _3D = 0x00000010,
-        CREATESTREAM = 0x00000080,
         CREATESAMPLE = 0x00000100
     }
 

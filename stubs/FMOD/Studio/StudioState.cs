@@ -178,14 +178,6 @@ namespace FMOD.Studio
             }
         }
 
-        public static bool HasBank(string name)
-        {
-            lock (gate)
-            {
-                return banks.Contains(name);
-            }
-        }
-
         // A parameter's ID is derived from its name, so descriptions, instances and the system agree on it.
         public static PARAMETER_ID ParameterId(string name)
         {

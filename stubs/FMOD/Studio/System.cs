@@ -16,8 +16,6 @@ namespace FMOD.Studio
 
         private bool Live => handle != IntPtr.Zero && handle == StudioState.StudioSystem;
 
-        public bool isValid() => Live;
-
         public RESULT update()
         {
             return Live ? RESULT.OK : RESULT.ERR_INVALID_HANDLE;
@@ -70,14 +68,6 @@ namespace FMOD.Studio
             }
             StudioState.NumListeners = numlisteners;
             return RESULT.OK;
-        }
-
-        public RESULT getEvent(string path, out EventDescription _event)
-        {
-            Guid id = StudioState.PathToGuid(path);
-            DescriptionState state = Live ? StudioState.GetEvent(id) : null;
-            _event = new EventDescription(state != null ? state.Handle : IntPtr.Zero);
-            return !Live ? RESULT.ERR_INVALID_HANDLE : state != null ? RESULT.OK : RESULT.ERR_EVENT_NOTFOUND;
         }
 
         public RESULT getEventByID(Guid id, out EventDescription _event)

@@ -14,44 +14,23 @@ namespace FMOD.Studio
     public enum PLAYBACK_STATE : int
     {
         PLAYING,
-        SUSTAINING,
-        STOPPED,
-        STARTING,
-        STOPPING
+        STOPPED = 2
     }
 
     public enum EVENT_PROPERTY : int
     {
-        CHANNELPRIORITY,
-        SCHEDULE_DELAY,
-        SCHEDULE_LOOKAHEAD,
-        MINIMUM_DISTANCE,
-        MAXIMUM_DISTANCE,
-        COOLDOWN,
-        MAX
-    }
-
-    public enum LOADING_STATE : int
-    {
-        UNLOADING,
-        UNLOADED,
-        LOADING,
-        LOADED,
-        ERROR
+        MINIMUM_DISTANCE = 3,
+        MAXIMUM_DISTANCE = 4
     }
 
     [Flags]
     public enum EVENT_CALLBACK_TYPE : uint
     {
-        CREATED = 0x00000001,
         DESTROYED = 0x00000002,
-        STARTING = 0x00000004,
         STARTED = 0x00000008,
         RESTARTED = 0x00000010,
         STOPPED = 0x00000020,
-        START_FAILED = 0x00000040,
         TIMELINE_MARKER = 0x00000800,
-        TIMELINE_BEAT = 0x00001000,
         ALL = 0xFFFFFFFF
     }
 
@@ -59,27 +38,13 @@ namespace FMOD.Studio
 
     public enum PARAMETER_TYPE : int
     {
-        GAME_CONTROLLED,
-        AUTOMATIC_DISTANCE,
-        AUTOMATIC_EVENT_CONE_ANGLE,
-        AUTOMATIC_EVENT_ORIENTATION,
-        AUTOMATIC_DIRECTION,
-        AUTOMATIC_ELEVATION,
-        AUTOMATIC_LISTENER_ORIENTATION,
-        AUTOMATIC_SPEED,
-        AUTOMATIC_SPEED_ABSOLUTE,
-        AUTOMATIC_DISTANCE_NORMALIZED,
-        MAX
+        GAME_CONTROLLED
     }
 
     [Flags]
     public enum PARAMETER_FLAGS : uint
     {
-        READONLY = 0x00000001,
-        AUTOMATIC = 0x00000002,
-        GLOBAL = 0x00000004,
-        DISCRETE = 0x00000008,
-        LABELED = 0x00000010
+        GLOBAL = 0x00000004
     }
 
     [StructLayout(LayoutKind.Sequential)]

@@ -6,9 +6,7 @@ namespace FMODUnity
 {
     public enum BankLoadType
     {
-        All,
-        Specified,
-        None
+        None = 2
     }
 
     public class Settings : ScriptableObject

@@ -37,8 +37,6 @@ namespace FMODUnity
         protected EventInstance instance;
         private bool hasTriggered;
 
-        public EventInstance EventInstance => instance;
-
         private void Start()
         {
             HandleGameEvent(EmitterGameEvent.ObjectStart);
@@ -111,24 +109,6 @@ namespace FMODUnity
             {
                 instance.stop(AllowFadeout ? STOP_MODE.ALLOWFADEOUT : STOP_MODE.IMMEDIATE);
             }
-        }
-
-        public void SetParameter(string name, float value, bool ignoreseekspeed = false)
-        {
-            if (instance.isValid())
-            {
-                instance.setParameterByName(name, value, ignoreseekspeed);
-            }
-        }
-
-        public bool IsPlaying()
-        {
-            if (instance.isValid())
-            {
-                instance.getPlaybackState(out PLAYBACK_STATE state);
-                return state != PLAYBACK_STATE.STOPPED;
-            }
-            return false;
         }
     }
 }

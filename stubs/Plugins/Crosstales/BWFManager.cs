@@ -80,7 +80,6 @@ namespace Crosstales.BWF.Model.Enum
     [Flags]
     public enum ManagerMask
     {
-        None = 0,
         BadWord = 1,
         Domain = 2,
         Capitalization = 4,

@@ -21,10 +21,6 @@ namespace NWH.DWP2.WaterData
         {
         }
 
-        public virtual void GetWaterNormals(WaterObject waterObject, ref NativeArray<Vector3> points, ref NativeArray<Vector3> waterNormals)
-        {
-        }
-
         public virtual void GetWaterFlows(WaterObject waterObject, ref NativeArray<Vector3> points, ref NativeArray<Vector3> waterFlows)
         {
         }
@@ -54,14 +50,6 @@ namespace NWH.DWP2.WaterData
             for (int i = 0; i < waterHeights.Length; i++)
             {
                 waterHeights[i] = height;
-            }
-        }
-
-        public override void GetWaterNormals(WaterObject waterObject, ref NativeArray<Vector3> points, ref NativeArray<Vector3> waterNormals)
-        {
-            for (int i = 0; i < waterNormals.Length; i++)
-            {
-                waterNormals[i] = Vector3.up;
             }
         }
     }

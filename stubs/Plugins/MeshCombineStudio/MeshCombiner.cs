@@ -9,7 +9,6 @@ namespace MeshCombineStudio
     {
         public enum CombineJobMode
         {
-            CombineAtOnce = 0,
             CombinePerFrame = 1
         }
     }

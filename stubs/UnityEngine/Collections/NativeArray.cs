@@ -7,17 +7,13 @@ namespace Unity.Collections
 {
     public enum Allocator
     {
-        Invalid = 0,
-        None = 1,
         Temp = 2,
-        TempJob = 3,
-        Persistent = 4,
+        TempJob = 3
     }
 
     public enum NativeArrayOptions
     {
-        UninitializedMemory = 0,
-        ClearMemory = 1,
+        ClearMemory = 1
     }
 
     public struct NativeArray<T> : IDisposable where T : struct
@@ -33,12 +29,6 @@ namespace Unity.Collections
             m_Array = new T[length];
         }
 
-        public NativeArray(T[] array, Allocator allocator)
-        {
-            m_Array = (T[])array.Clone();
-        }
-
-        public bool IsCreated => m_Array != null;
         public int Length => Items.Length;
 
         public T this[int index]
@@ -48,17 +38,6 @@ namespace Unity.Collections
         }
 
         private T[] Items => m_Array ?? throw new ObjectDisposedException("The NativeArray has been deallocated or was never allocated.");
-
-        public T[] ToArray() => (T[])Items.Clone();
-
-        public void CopyFrom(T[] array)
-        {
-            if (array.Length != Length)
-            {
-                throw new ArgumentException("source and destination length must be the same");
-            }
-            Array.Copy(array, Items, array.Length);
-        }
 
         public void Dispose()
         {
@@ -76,7 +55,6 @@ namespace Unity.Collections
             m_List = new List<T>();
         }
 
-        public bool IsCreated => m_List != null;
         public int Length => Items.Count;
 
         public T this[int index]

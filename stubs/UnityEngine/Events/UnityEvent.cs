@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Events (the engine is not here): UnityEvent and UnityEvent<T0..T3> with real listeners
-// added in code (AddListener/RemoveListener/RemoveAllListeners) called in order by Invoke. A UnityEvent also keeps
+// Stand-in for UnityEngine.Events (the engine is not here): UnityEvent and UnityEvent<T0, T1> with real listeners
+// added in code (AddListener/RemoveAllListeners) called in order by Invoke. A UnityEvent also keeps
 // the persistent (inspector) listeners that the start's prefabs are given (UnityEditor.Events.UnityEventTools): a
 // target object and the name of its method without parameters, serialized with the event (so a copied prefab calls
 // its own copy of the target) and called before the listeners added in code; one whose target is destroyed is skipped.
@@ -11,8 +11,6 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
-    public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
 
     [Serializable]
     public abstract partial class UnityEventBase
@@ -25,20 +23,10 @@ namespace UnityEngine.Events
                 (m_Listeners ??= new List<Delegate>()).Add(call);
         }
 
-        internal void Remove(Delegate call)
-        {
-            if (m_Listeners == null)
-                return;
-            int i = m_Listeners.FindLastIndex(d => d.Equals(call));
-            if (i >= 0)
-                m_Listeners.RemoveAt(i);
-        }
-
         // A copy, so that a listener may add or remove listeners while the event runs.
         internal Delegate[] Listeners => m_Listeners == null ? Array.Empty<Delegate>() : m_Listeners.ToArray();
 
         public void RemoveAllListeners() => m_Listeners?.Clear();
-        public int GetPersistentEventCount() => m_PersistentCalls == null ? 0 : m_PersistentCalls.Count;
 
         List<PersistentCall> m_PersistentCalls;
 
@@ -71,7 +59,6 @@ namespace UnityEngine.Events
     public partial class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => Add(call);
-        public void RemoveListener(UnityAction call) => Remove(call);
 
         public void Invoke()
         {
@@ -85,7 +72,6 @@ namespace UnityEngine.Events
     public partial class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
 
         public void Invoke(T0 arg0)
         {
@@ -98,38 +84,11 @@ namespace UnityEngine.Events
     public partial class UnityEvent<T0, T1> : UnityEventBase
     {
         public void AddListener(UnityAction<T0, T1> call) => Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => Remove(call);
 
         public void Invoke(T0 arg0, T1 arg1)
         {
             foreach (Delegate d in Listeners)
                 ((UnityAction<T0, T1>)d)(arg0, arg1);
-        }
-    }
-
-    [Serializable]
-    public partial class UnityEvent<T0, T1, T2> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1, T2> call) => Add(call);
-        public void RemoveListener(UnityAction<T0, T1, T2> call) => Remove(call);
-
-        public void Invoke(T0 arg0, T1 arg1, T2 arg2)
-        {
-            foreach (Delegate d in Listeners)
-                ((UnityAction<T0, T1, T2>)d)(arg0, arg1, arg2);
-        }
-    }
-
-    [Serializable]
-    public partial class UnityEvent<T0, T1, T2, T3> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1, T2, T3> call) => Add(call);
-        public void RemoveListener(UnityAction<T0, T1, T2, T3> call) => Remove(call);
-
-        public void Invoke(T0 arg0, T1 arg1, T2 arg2, T3 arg3)
-        {
-            foreach (Delegate d in Listeners)
-                ((UnityAction<T0, T1, T2, T3>)d)(arg0, arg1, arg2, arg3);
         }
     }
 }

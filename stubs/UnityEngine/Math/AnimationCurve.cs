@@ -6,12 +6,9 @@ namespace UnityEngine
 {
     public enum WrapMode
     {
-        Once = 1,
         Loop = 2,
         PingPong = 4,
-        Default = 0,
-        ClampForever = 8,
-        Clamp = 1,
+        ClampForever = 8
     }
 
     [Serializable]
@@ -62,7 +59,6 @@ namespace UnityEngine
         }
 
         public int length => m_Curve.Length;
-        public Keyframe this[int index] => m_Curve[index];
         public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;
         public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
 
@@ -87,25 +83,6 @@ namespace UnityEngine
             }
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
         }
-
-        // Adds a key and returns its index; -1 when a key already stands at that time.
-        public int AddKey(Keyframe key)
-        {
-            for (int i = 0; i < m_Curve.Length; i++)
-            {
-                if (m_Curve[i].time == key.time)
-                {
-                    return -1;
-                }
-            }
-            Keyframe[] list = new Keyframe[m_Curve.Length + 1];
-            Array.Copy(m_Curve, list, m_Curve.Length);
-            list[m_Curve.Length] = key;
-            keys = list;
-            return Array.FindIndex(m_Curve, k => k.time == key.time);
-        }
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
 
         public float Evaluate(float time)
         {

@@ -6,8 +6,7 @@ namespace UnityEngine
     public enum GradientMode
     {
         Blend = 0,
-        Fixed = 1,
-        PerceptualBlend = 2,
+        Fixed = 1
     }
 
     [Serializable]
@@ -36,32 +35,6 @@ namespace UnityEngine
         private GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
         public GradientMode mode { get; set; } = GradientMode.Blend;
-
-        public GradientColorKey[] colorKeys
-        {
-            get => (GradientColorKey[])m_ColorKeys.Clone();
-            set
-            {
-                m_ColorKeys = (GradientColorKey[])value.Clone();
-                Array.Sort(m_ColorKeys, (a, b) => a.time.CompareTo(b.time));
-            }
-        }
-
-        public GradientAlphaKey[] alphaKeys
-        {
-            get => (GradientAlphaKey[])m_AlphaKeys.Clone();
-            set
-            {
-                m_AlphaKeys = (GradientAlphaKey[])value.Clone();
-                Array.Sort(m_AlphaKeys, (a, b) => a.time.CompareTo(b.time));
-            }
-        }
-
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
-        {
-            this.colorKeys = colorKeys;
-            this.alphaKeys = alphaKeys;
-        }
 
         public Color Evaluate(float time)
         {

@@ -18,12 +18,8 @@ namespace UnityEngine
             "WaterCollide", "Minimap", "CameraCollide", "Player1", "Player2", "Player3", "Player4", "",
         };
 
-        public int value { get => m_Mask; set => m_Mask = value; }
-
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < LayerNames.Length ? LayerNames[layer] : "";
 
         // -1 for a name no layer has.
         public static int NameToLayer(string layerName)

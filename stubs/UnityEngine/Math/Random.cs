@@ -17,8 +17,6 @@ namespace UnityEngine
 
         private static State s_State = Seeded(Environment.TickCount ^ Guid.NewGuid().GetHashCode());
 
-        public static State state { get => s_State; set => s_State = value; }
-
         public static void InitState(int seed) => s_State = Seeded(seed);
 
         private static State Seeded(int seed)
@@ -77,22 +75,6 @@ namespace UnityEngine
                     if (p.sqrMagnitude <= 1f)
                     {
                         return p;
-                    }
-                }
-            }
-        }
-
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                while (true)
-                {
-                    Vector3 p = insideUnitSphere;
-                    float sqr = p.sqrMagnitude;
-                    if (sqr > 1E-06f)
-                    {
-                        return p / MathF.Sqrt(sqr);
                     }
                 }
             }

@@ -20,54 +20,15 @@ namespace UnityEngine
             m_Height = height;
         }
 
-        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-
         public float x { get => m_XMin; set => m_XMin = value; }
         public float y { get => m_YMin; set => m_YMin = value; }
         public float width { get => m_Width; set => m_Width = value; }
         public float height { get => m_Height; set => m_Height = value; }
 
-        public Vector2 position
-        {
-            get => new Vector2(m_XMin, m_YMin);
-            set { m_XMin = value.x; m_YMin = value.y; }
-        }
-
-        public Vector2 size
-        {
-            get => new Vector2(m_Width, m_Height);
-            set { m_Width = value.x; m_Height = value.y; }
-        }
-
         public Vector2 center
         {
             get => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
             set { m_XMin = value.x - m_Width / 2f; m_YMin = value.y - m_Height / 2f; }
-        }
-
-        public Vector2 min
-        {
-            get => new Vector2(xMin, yMin);
-            set { xMin = value.x; yMin = value.y; }
-        }
-
-        public Vector2 max
-        {
-            get => new Vector2(xMax, yMax);
-            set { xMax = value.x; yMax = value.y; }
-        }
-
-        // Setting a minimum keeps the opposite edge where it is, as in Unity.
-        public float xMin
-        {
-            get => m_XMin;
-            set { float oldMax = xMax; m_XMin = value; m_Width = oldMax - m_XMin; }
-        }
-
-        public float yMin
-        {
-            get => m_YMin;
-            set { float oldMax = yMax; m_YMin = value; m_Height = oldMax - m_YMin; }
         }
 
         public float xMax
@@ -81,9 +42,6 @@ namespace UnityEngine
             get => m_Height + m_YMin;
             set => m_Height = value - m_YMin;
         }
-
-        public bool Contains(Vector2 point)
-            => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
 
         public static Vector2 PointToNormalized(Rect rectangle, Vector2 point)
             => new Vector2(InverseLerp(rectangle.x, rectangle.xMax, point.x), InverseLerp(rectangle.y, rectangle.yMax, point.y));

@@ -111,24 +111,6 @@ namespace UnityEngine
                 constantMin = constant;
                 constantMax = constant;
             }
-
-            public MinMaxCurve(float min, float max)
-            {
-                constantMin = min;
-                constantMax = max;
-            }
-
-            public float constant
-            {
-                get => constantMax;
-                set
-                {
-                    constantMin = value;
-                    constantMax = value;
-                }
-            }
-
-            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
         public partial struct EmissionModule

@@ -103,7 +103,6 @@ namespace UnityEngine
     public enum ConfigurableJointMotion
     {
         Locked = 0,
-        Limited = 1,
         Free = 2
     }
 
@@ -115,8 +114,6 @@ namespace UnityEngine
 
     public enum JointProjectionMode
     {
-        None = 0,
-        PositionAndRotation = 1,
-        PositionOnly = 2
+        PositionAndRotation = 1
     }
 }

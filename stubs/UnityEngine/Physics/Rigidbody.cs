@@ -146,8 +146,7 @@ namespace UnityEngine
     public enum RigidbodyInterpolation
     {
         None = 0,
-        Interpolate = 1,
-        Extrapolate = 2
+        Interpolate = 1
     }
 
     public enum CollisionDetectionMode

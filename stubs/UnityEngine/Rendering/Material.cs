@@ -68,15 +68,12 @@ namespace UnityEngine
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => properties.Set(nameID, value);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => properties.Get<Color>(nameID);
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => properties.Set(nameID, value);
         public void SetInt(string name, int value) => SetInt(Shader.PropertyToID(name), value);
         public void SetInt(int nameID, int value) => properties.Set(nameID, (float)value);
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => properties.Set(nameID, value);
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => properties.Set(nameID, value);
     }
 
@@ -85,16 +82,10 @@ namespace UnityEngine
         private readonly ShaderPropertyStore properties = new ShaderPropertyStore();
 
         internal void CopyFrom(MaterialPropertyBlock other) => properties.CopyFrom(other.properties);
-
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => properties.Set(nameID, value);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => properties.Get<Color>(nameID);
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => properties.Set(nameID, value);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => properties.Get<float>(nameID);
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => properties.Set(nameID, value);
     }
 

@@ -72,7 +72,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum RenderingThreadingMode { Direct, SingleThreaded, MultiThreaded, LegacyJobified, NativeGraphicsJobs, NativeGraphicsJobsWithoutRenderThread }
+    public enum RenderingThreadingMode { Direct }
 
     public partial class SplashScreen
     {

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.SceneManagement (the engine is not here): there are no scene files, so a scene loaded by
-// name (or build index) is a scene of that name holding what Engine.AddScene registered for it (else empty), loaded
+// name is a scene of that name holding what Engine.AddScene registered for it (else empty), loaded
 // at the start of the next frame with Unity's events; a single load destroys the objects of the other scenes except
 // those under DontDestroyOnLoad. Before any load there is one empty untitled scene.
 using System;
@@ -16,14 +16,9 @@ namespace UnityEngine.SceneManagement
         internal Scene(int handle) { m_Handle = handle; }
 
         SceneManager.SceneData Data => SceneManager.Get(m_Handle);
-
-        public int handle => m_Handle;
         public string name => Data?.Name;
         public string path => Data?.Path;
-        public int buildIndex => Data?.BuildIndex ?? -1;
         public bool isLoaded => Data != null && Data.IsLoaded;
-        public bool isDirty => false;
-        public int rootCount => GetRootGameObjects().Length;
         public bool IsValid() => Data != null;
 
         public GameObject[] GetRootGameObjects()
@@ -43,8 +38,6 @@ namespace UnityEngine.SceneManagement
             }
         }
 
-        public static bool operator ==(Scene lhs, Scene rhs) => lhs.m_Handle == rhs.m_Handle;
-        public static bool operator !=(Scene lhs, Scene rhs) => lhs.m_Handle != rhs.m_Handle;
         public bool Equals(Scene other) => m_Handle == other.m_Handle;
         public override bool Equals(object other) => other is Scene s && Equals(s);
         public override int GetHashCode() => m_Handle;
@@ -58,7 +51,6 @@ namespace UnityEngine.SceneManagement
         {
             public int Handle;
             public string Name, Path;
-            public int BuildIndex;
             public bool IsLoaded;
         }
 
@@ -84,18 +76,17 @@ namespace UnityEngine.SceneManagement
             sceneLoaded = null;
             sceneUnloaded = null;
             activeSceneChanged = null;
-            s_All[DontDestroyOnLoadHandle] = new SceneData { Handle = DontDestroyOnLoadHandle, Name = "DontDestroyOnLoad", Path = "", BuildIndex = -1, IsLoaded = true };
-            s_Active = Add("", -1, true).Handle;
+            s_All[DontDestroyOnLoadHandle] = new SceneData { Handle = DontDestroyOnLoadHandle, Name = "DontDestroyOnLoad", Path = "", IsLoaded = true };
+            s_Active = Add("", true).Handle;
         }
 
-        static SceneData Add(string name, int buildIndex, bool loaded)
+        static SceneData Add(string name, bool loaded)
         {
             var d = new SceneData
             {
                 Handle = ++s_NextHandle,
                 Name = name,
                 Path = name.Length == 0 ? "" : "Assets/Scenes/" + name + ".unity",
-                BuildIndex = buildIndex,
                 IsLoaded = loaded,
             };
             s_All[d.Handle] = d;
@@ -103,42 +94,16 @@ namespace UnityEngine.SceneManagement
             return d;
         }
 
-        public static int sceneCount => s_Loaded.Count;
-        public static int loadedSceneCount => s_Loaded.FindAll(d => d.IsLoaded).Count;
-        public static int sceneCountInBuildSettings => 0;
         public static Scene GetActiveScene() => new Scene(s_Active);
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            SceneData d = Get(scene.m_Handle);
-            if (d == null || !d.IsLoaded || d.Handle == DontDestroyOnLoadHandle)
-                return false;
-            if (d.Handle != s_Active)
-            {
-                var previous = new Scene(s_Active);
-                s_Active = d.Handle;
-                activeSceneChanged?.Invoke(previous, scene);
-            }
-            return true;
-        }
-
-        public static Scene GetSceneAt(int index) => new Scene(s_Loaded[index].Handle);
         public static Scene GetSceneByName(string name) => new Scene(s_Loaded.Find(d => d.Name == name || d.Path == name)?.Handle ?? 0);
-        public static Scene GetSceneByPath(string scenePath) => new Scene(s_Loaded.Find(d => d.Path == scenePath)?.Handle ?? 0);
-        public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(s_Loaded.Find(d => d.BuildIndex == buildIndex && buildIndex >= 0)?.Handle ?? 0);
 
         public static void LoadScene(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadSceneAsync(sceneName, mode);
-        public static void LoadScene(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => LoadSceneAsync(sceneBuildIndex, mode);
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Load(sceneName, -1, mode);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => Load("Scene" + sceneBuildIndex, sceneBuildIndex, mode);
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Load(sceneName, mode);
 
-        static AsyncOperation Load(string name, int buildIndex, LoadSceneMode mode)
+        static AsyncOperation Load(string name, LoadSceneMode mode)
         {
-            SceneData d = Add(name, buildIndex, false);
+            SceneData d = Add(name, false);
             var op = new AsyncOperation();
             op.m_Complete = () => FinishLoad(d, mode);
             Engine.AddOperation(op);
@@ -195,9 +160,6 @@ namespace UnityEngine.SceneManagement
             sceneUnloaded?.Invoke(new Scene(d.Handle));
         }
 
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
-
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
             SceneData d = Get(scene.m_Handle);
@@ -214,12 +176,6 @@ namespace UnityEngine.SceneManagement
             };
             Engine.AddOperation(op);
             return op;
-        }
-
-        public static Scene CreateScene(string sceneName)
-        {
-            var scene = new Scene(Add(sceneName, -1, true).Handle);
-            return scene;
         }
 
         public static void MoveGameObjectToScene(GameObject go, Scene scene)

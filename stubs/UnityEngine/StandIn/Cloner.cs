@@ -82,7 +82,6 @@ namespace UnityEngine.StandIn
                 tag = src.tag,
                 layer = src.layer,
                 isStatic = src.isStatic,
-                hideFlags = src.hideFlags,
             };
             Transform st = src.m_Transform, dt = go.m_Transform;
             dt.m_LocalPosition = st.m_LocalPosition;
@@ -96,7 +95,6 @@ namespace UnityEngine.StandIn
                 if (c is Transform || c.m_Destroyed)
                     continue;
                 Component d = Engine.CreateComponent(go, c.GetType());
-                d.hideFlags = c.hideFlags;
                 m_Map[c] = d;
                 pairs.Add((c, d));
             }
@@ -116,7 +114,6 @@ namespace UnityEngine.StandIn
             CopyFields(original, clone, type);
             AfterDeserialize(clone);
             clone.name = original.name + "(Clone)";
-            clone.hideFlags = original.hideFlags;
             if (clone is ScriptableObject so)
                 so.AwakeAndEnable();
             return clone;

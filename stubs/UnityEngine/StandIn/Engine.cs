@@ -169,8 +169,6 @@ namespace UnityEngine.StandIn
         internal static Object GetResource(string path) =>
             s_Resources.TryGetValue(Normalize(path), out Object asset) && !Object.IsNull(asset) ? asset : null;
 
-        internal static IEnumerable<KeyValuePair<string, Object>> ResourceEntries() => s_Resources;
-
         // ---- registry ----
 
         internal static void Register(GameObject go) => s_GameObjects.Add(go);
@@ -438,15 +436,6 @@ namespace UnityEngine.StandIn
             public string Method;
             public double Time;
             public float Repeat;
-        }
-
-        internal static void AddInvoke(MonoBehaviour mb, string methodName, float time, float repeatRate)
-        {
-            if (mb.m_Destroyed)
-                return;
-            mb.m_Invokes.Add(new InvokeEntry { Method = methodName, Time = Time.s_Time + Math.Max(0f, time), Repeat = repeatRate });
-            if (!s_Invokers.Contains(mb))
-                s_Invokers.Add(mb);
         }
 
         static void RunInvokes()

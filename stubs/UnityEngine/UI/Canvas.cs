@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceCamera = 1, WorldSpace = 2 }
 
     public sealed partial class Canvas : Behaviour
     {
@@ -30,7 +30,5 @@ namespace UnityEngine
 
         public void SetColor(Color color) => m_Color = color;
         public Color GetColor() => m_Color;
-        public void SetAlpha(float alpha) => m_Color = new Color(m_Color.r, m_Color.g, m_Color.b, alpha);
-        public float GetAlpha() => m_Color.a;
     }
 }

@@ -42,10 +42,8 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         }
 
         public bool IsValid() => m_State != null && !m_State.Released;
-        public bool IsDone => !IsValid() || State.Status != AsyncOperationStatus.None;
         public AsyncOperationStatus Status => State.Status;
         public TObject Result => State.Result is TObject result ? result : default;
-        public Exception OperationException => State.Exception;
 
         public event Action<AsyncOperationHandle<TObject>> Completed
         {
@@ -72,12 +70,5 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             {
             }
         }
-    }
-}
-
-namespace UnityEngine.ResourceManagement.ResourceProviders
-{
-    public partial struct SceneInstance
-    {
     }
 }

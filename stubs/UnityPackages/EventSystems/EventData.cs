@@ -8,9 +8,6 @@ namespace UnityEngine.EventSystems
     public abstract partial class AbstractEventData
     {
         protected bool m_Used;
-
-        public virtual bool used => m_Used;
-        public virtual void Use() => m_Used = true;
         public virtual void Reset() => m_Used = false;
     }
 

@@ -13,12 +13,6 @@ namespace UnityEngine.Localization
         {
         }
 
-        public LocalizedString(TableReference tableReference, TableEntryReference entryReference)
-        {
-            TableReference = tableReference;
-            TableEntryReference = entryReference;
-        }
-
         public TableReference TableReference { get; set; }
         public TableEntryReference TableEntryReference { get; set; }
 
@@ -54,44 +48,18 @@ namespace UnityEngine.Localization.Tables
     [Serializable]
     public partial struct TableReference
     {
-        public enum Type { Empty, Guid, Name }
+        public enum Type { Empty }
 
         public Type ReferenceType { get; private set; }
-        public string TableCollectionName { get; private set; }
-
-        public static implicit operator TableReference(string tableCollectionName) => new TableReference
-        {
-            ReferenceType = string.IsNullOrEmpty(tableCollectionName) ? Type.Empty : Type.Name,
-            TableCollectionName = tableCollectionName,
-        };
     }
 
     [Serializable]
     public partial struct TableEntryReference
     {
-        public enum Type { Empty, Name, Id }
+        public enum Type { Empty, Name }
 
         public Type ReferenceType { get; private set; }
         public string Key { get; private set; }
         public long KeyId { get; private set; }
-
-        public static implicit operator TableEntryReference(string key) => new TableEntryReference
-        {
-            ReferenceType = string.IsNullOrEmpty(key) ? Type.Empty : Type.Name,
-            Key = key,
-        };
-
-        public static implicit operator TableEntryReference(long keyId) => new TableEntryReference
-        {
-            ReferenceType = keyId == 0 ? Type.Empty : Type.Id,
-            KeyId = keyId,
-        };
-    }
-}
-
-namespace UnityEngine.Localization.PropertyVariants.TrackedProperties
-{
-    public interface ITrackedProperty
-    {
     }
 }

@@ -24,7 +24,7 @@ namespace UnityEngine.Rendering.PostProcessing
 
     public sealed partial class PostProcessLayer : MonoBehaviour
     {
-        public enum Antialiasing { None, FastApproximateAntialiasing, SubpixelMorphologicalAntialiasing, TemporalAntialiasing }
+        public enum Antialiasing { None, SubpixelMorphologicalAntialiasing = 2, TemporalAntialiasing = 3 }
 
         public LayerMask volumeLayer;
         public Antialiasing antialiasingMode = Antialiasing.None;

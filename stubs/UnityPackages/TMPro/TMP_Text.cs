@@ -11,8 +11,7 @@ namespace TMPro
     [Flags]
     public enum FontStyles
     {
-        Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64,
-        Superscript = 128, Subscript = 256, Highlight = 512,
+        Strikethrough = 64
     }
 
     public partial class TMP_SpriteAsset : ScriptableObject

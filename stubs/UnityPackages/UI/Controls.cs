@@ -53,28 +53,21 @@ namespace UnityEngine.UI
         private Direction m_Direction = Direction.LeftToRight;
         private float m_MinValue;
         private float m_MaxValue = 1f;
-        private bool m_WholeNumbers;
         private float m_Value;
         private SliderEvent m_OnValueChanged = new SliderEvent();
 
         public Direction direction { get => m_Direction; set => m_Direction = value; }
         public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); } }
         public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value, true); } }
-        public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value, true); } }
         public virtual float value { get => m_Value; set => Set(value, true); }
         public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
-        // Clamped to [minValue, maxValue] (either way round) and rounded when wholeNumbers; the event is raised only
-        // when the value changes.
+        // Clamped to [minValue, maxValue] (either way round); the event is raised only when the value changes.
         protected virtual void Set(float input, bool sendCallback)
         {
             float lo = Math.Min(m_MinValue, m_MaxValue);
             float hi = Math.Max(m_MinValue, m_MaxValue);
             float newValue = Math.Clamp(input, lo, hi);
-            if (m_WholeNumbers)
-            {
-                newValue = MathF.Round(newValue);
-            }
             if (m_Value == newValue)
             {
                 return;
@@ -121,24 +114,8 @@ namespace UnityEngine.UI
         {
         }
 
-        private string m_Text = string.Empty;
         private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
 
         public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-
-        public string text
-        {
-            get => m_Text;
-            set
-            {
-                string newText = value ?? string.Empty;
-                if (m_Text == newText)
-                {
-                    return;
-                }
-                m_Text = newText;
-                m_OnValueChanged.Invoke(m_Text);
-            }
-        }
     }
 }

@@ -10,10 +10,8 @@ namespace UnityEngine.UI
     {
         protected Material m_Material;
         private Color m_Color = Color.white;
-        private bool m_RaycastTarget = true;
 
         public virtual Color color { get => m_Color; set => m_Color = value; }
-        public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
         private static Material s_DefaultGraphicMaterial;
 
         /// <summary>The canvas's shared default material, which a graphic with none set uses.</summary>
@@ -46,11 +44,6 @@ namespace UnityEngine.UI
         {
             Color current = canvasRenderer.GetColor();
             canvasRenderer.SetColor(new Color(targetColor.r, targetColor.g, targetColor.b, useAlpha ? targetColor.a : current.a));
-        }
-
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale)
-        {
-            canvasRenderer.SetAlpha(alpha);
         }
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for the layout components of UnityEngine.UI (Unity UI package): holders, but for the grid, which places
-// its active children in cells (by cell size, spacing, constraint, start corner and axis, from its rect's upper left)
+// its active children in cells (by cell size, spacing and constraint, row by row from its rect's upper left)
 // each frame, as Unity lays out before the canvas renders, and when a rebuild of it is forced.
 using System;
 using System.Collections.Generic;
@@ -30,12 +30,8 @@ namespace UnityEngine.UI
 
     public partial class GridLayoutGroup : LayoutGroup
     {
-        public enum Corner { UpperLeft = 0, UpperRight = 1, LowerLeft = 2, LowerRight = 3 }
-        public enum Axis { Horizontal = 0, Vertical = 1 }
-        public enum Constraint { Flexible = 0, FixedColumnCount = 1, FixedRowCount = 2 }
+        public enum Constraint { FixedColumnCount = 1, FixedRowCount = 2 }
 
-        public Corner startCorner { get; set; }
-        public Axis startAxis { get; set; }
         public Vector2 cellSize { get; set; } = new Vector2(100f, 100f);
         public Vector2 spacing { get; set; }
         public Constraint constraint { get; set; }
@@ -46,7 +42,7 @@ namespace UnityEngine.UI
             Rebuild();
         }
 
-        /// <summary>Fills the cells along the start axis first, a new line when the constraint's count (or, when
+        /// <summary>Fills the cells from the upper left along each row, a new row when the constraint's count (or, when
         /// flexible, what fits in the rect) is reached; each child takes its cell's size, anchored at the upper left.</summary>
         internal override void Rebuild()
         {
@@ -61,22 +57,13 @@ namespace UnityEngine.UI
             if (children.Count == 0)
                 return;
             int count = children.Count;
-            int columns = Fit(rect.rect.width, cellSize.x, spacing.x), rows = Fit(rect.rect.height, cellSize.y, spacing.y);
-            if (constraint == Constraint.FixedColumnCount)
-                (columns, rows) = (constraintCount, (count + constraintCount - 1) / constraintCount);
-            else if (constraint == Constraint.FixedRowCount)
-                (columns, rows) = ((count + constraintCount - 1) / constraintCount, constraintCount);
-            int perLine = Math.Min(startAxis == Axis.Horizontal ? columns : rows, count);
-            int lines = (count + perLine - 1) / perLine;
-            int countX = startAxis == Axis.Horizontal ? perLine : lines, countY = startAxis == Axis.Horizontal ? lines : perLine;
+            int columns = constraint == Constraint.FixedColumnCount ? constraintCount
+                : constraint == Constraint.FixedRowCount ? (count + constraintCount - 1) / constraintCount
+                : Fit(rect.rect.width, cellSize.x, spacing.x);
+            int perLine = Math.Min(columns, count);
             for (int i = 0; i < count; i++)
             {
-                int x = startAxis == Axis.Horizontal ? i % perLine : i / perLine;
-                int y = startAxis == Axis.Horizontal ? i / perLine : i % perLine;
-                if ((int)startCorner % 2 == 1)
-                    x = countX - 1 - x;
-                if ((int)startCorner / 2 == 1)
-                    y = countY - 1 - y;
+                int x = i % perLine, y = i / perLine;
                 RectTransform child = children[i];
                 child.anchorMin = child.anchorMax = new Vector2(0f, 1f);
                 child.sizeDelta = cellSize;

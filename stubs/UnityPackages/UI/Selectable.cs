@@ -51,10 +51,9 @@ namespace UnityEngine.UI
         public Sprite disabledSprite { get; set; }
     }
 
-    public partial class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler,
-        IPointerExitHandler, ISelectHandler, IDeselectHandler
+    public partial class Selectable : UIBehaviour, IMoveHandler, IPointerEnterHandler, ISelectHandler, IDeselectHandler
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { ColorTint = 1, SpriteSwap = 2 }
 
         protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
 
@@ -67,12 +66,9 @@ namespace UnityEngine.UI
         private Graphic m_TargetGraphic;
         private bool m_Interactable = true;
         private bool isPointerInside;
-        private bool isPointerDown;
         private bool hasSelection;
 
         public Navigation navigation { get => m_Navigation; set => m_Navigation = value; }
-        public Transition transition { get => m_Transition; set { m_Transition = value; OnSetProperty(); } }
-        public ColorBlock colors { get => m_Colors; set { m_Colors = value; OnSetProperty(); } }
         public SpriteState spriteState { get => m_SpriteState; set { m_SpriteState = value; OnSetProperty(); } }
         public Graphic targetGraphic { get => m_TargetGraphic; set { m_TargetGraphic = value; OnSetProperty(); } }
         public Image image { get => m_TargetGraphic as Image; set => targetGraphic = value; }
@@ -129,10 +125,6 @@ namespace UnityEngine.UI
                 {
                     return SelectionState.Disabled;
                 }
-                if (isPointerDown)
-                {
-                    return SelectionState.Pressed;
-                }
                 if (hasSelection)
                 {
                     return SelectionState.Selected;
@@ -161,7 +153,6 @@ namespace UnityEngine.UI
         {
             s_Selectables.Remove(this);
             isPointerInside = false;
-            isPointerDown = false;
             hasSelection = false;
             if (m_Transition == Transition.ColorTint && m_TargetGraphic != null)
             {
@@ -309,39 +300,9 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual void OnPointerDown(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left)
-            {
-                return;
-            }
-            if (IsInteractable() && m_Navigation.mode != Navigation.Mode.None && EventSystem.current != null)
-            {
-                EventSystem.current.SetSelectedGameObject(gameObject, eventData);
-            }
-            isPointerDown = true;
-            EvaluateAndTransitionToSelectionState();
-        }
-
-        public virtual void OnPointerUp(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left)
-            {
-                return;
-            }
-            isPointerDown = false;
-            EvaluateAndTransitionToSelectionState();
-        }
-
         public virtual void OnPointerEnter(PointerEventData eventData)
         {
             isPointerInside = true;
-            EvaluateAndTransitionToSelectionState();
-        }
-
-        public virtual void OnPointerExit(PointerEventData eventData)
-        {
-            isPointerInside = false;
             EvaluateAndTransitionToSelectionState();
         }
 
