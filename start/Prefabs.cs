@@ -143,13 +143,13 @@ public static partial class Prefabs
     }
 
     /// <summary>The bag the reward manager drops for money-bag pay: a body with a collider (a bank's trigger takes it
-    /// in) and the money bag, which brings the grabbable dynamic object.</summary>
+    /// in) and the money bag of the money-bag type, which brings the grabbable dynamic object.</summary>
     static GameObject MoneyBag()
     {
         GameObject go = Root("MoneyBag");
         go.AddComponent<Rigidbody>();
         go.AddComponent<BoxCollider>();
-        go.AddComponent<MoneyBag>();
+        go.AddComponent<MoneyBag>().Set("moneyType", MoneyType.MoneyBag);
         return go;
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Component, Behaviour and MonoBehaviour (the engine is not here): a component's
-// object and transform, enabled with OnEnable/OnDisable, and MonoBehaviour's coroutines and Invoke; the messages
+// object and transform, enabled with OnEnable/OnDisable, and MonoBehaviour's coroutines; the messages
 // (Awake, Start, Update...) are found by reflection and called by the frame loop in StandIn/Engine.cs.
 using System;
 using System.Collections;
@@ -76,7 +76,6 @@ namespace UnityEngine
         internal int m_Sequence;
         internal Messages m_Messages;
         internal readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
-        internal readonly List<Engine.InvokeEntry> m_Invokes = new List<Engine.InvokeEntry>();
 
         // Called when the object becomes active in the hierarchy or the behaviour is enabled: Awake once, then OnEnable.
         internal void Activate()

@@ -576,7 +576,9 @@ public class ShopTests : GameTest
     {
         PlayerController player = Player(10);
         Bank(MoneyType.MoneyBag | MoneyType.Treasure, out Collider deposit);
-        MoneyBag bag = Bag(MoneyType.MoneyBag, 250);
+        UnitySingleton<RewardManager>.Instance.ServerReward(player, RewardType.MoneyBag, 250);
+        Engine.Step(1);
+        MoneyBag bag = UnityEngine.Object.FindObjectOfType<MoneyBag>();
         PlayerCharacter character = player.GetPlayerCharacter();
         bag.GetComponent<GrabStat>().OnPlayerArmGrab(character, character.GetPlayerBody().GetLeftHand());
 

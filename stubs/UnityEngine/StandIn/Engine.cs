@@ -1,5 +1,5 @@
 // The engine's frame loop and object registry (the engine is not here), driven by start/ and the tests: Step runs
-// frames in Unity's order (fixed steps of Time.fixedDeltaTime as time accumulates, Start, Update, Invoke, coroutines,
+// frames in Unity's order (fixed steps of Time.fixedDeltaTime as time accumulates, Start, Update, coroutines,
 // NavMesh agents, LateUpdate, end of frame, then the destroys that came due); Reset clears everything for the next test; AddResource and
 // AddScene stand for the assets and scene files (what Resources/Addressables load, what a scene holds when it loads).
 using System;
@@ -18,7 +18,6 @@ namespace UnityEngine.StandIn
         static readonly List<Object> s_Assets = new List<Object>();
         static readonly List<MonoBehaviour> s_StartQueue = new List<MonoBehaviour>();
         static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
-        static readonly List<MonoBehaviour> s_Invokers = new List<MonoBehaviour>();
         static readonly List<(Object obj, double time)> s_DestroyQueue = new List<(Object, double)>();
         static readonly List<AsyncOperation> s_Operations = new List<AsyncOperation>();
         static readonly Dictionary<string, Object> s_Resources = new Dictionary<string, Object>();
@@ -53,7 +52,6 @@ namespace UnityEngine.StandIn
             }
             FlushStarts();
             CallAll(m => m.Update);
-            RunInvokes();
             ResumeCoroutines(null);
             AI.NavMeshAgent.StepAgents(Time.deltaTime);
             ProcessDestroys();
@@ -86,7 +84,6 @@ namespace UnityEngine.StandIn
             s_Assets.Clear();
             s_StartQueue.Clear();
             s_Coroutines.Clear();
-            s_Invokers.Clear();
             s_DestroyQueue.Clear();
             s_Operations.Clear();
             s_Resources.Clear();
@@ -429,38 +426,6 @@ namespace UnityEngine.StandIn
             }
         }
 
-        // ---- Invoke ----
-
-        internal sealed class InvokeEntry
-        {
-            public string Method;
-            public double Time;
-            public float Repeat;
-        }
-
-        static void RunInvokes()
-        {
-            foreach (MonoBehaviour mb in s_Invokers.ToArray())
-            {
-                foreach (InvokeEntry e in mb.m_Invokes.ToArray())
-                {
-                    if (mb.m_Destroyed || !mb.m_Invokes.Contains(e) || e.Time > Time.s_Time + 1e-9)
-                        continue;
-                    if (e.Repeat > 0f)
-                        e.Time += e.Repeat;
-                    else
-                        mb.m_Invokes.Remove(e);
-                    System.Reflection.MethodInfo m = Messages.FindMethod(mb.GetType(), e.Method, null);
-                    if (m == null || m.GetParameters().Length != 0)
-                        Debug.LogError("Trying to Invoke method: " + mb.GetType().Name + "." + e.Method + " couldn't be called.");
-                    else
-                        Messages.Call(m, mb, null);
-                }
-                if (mb.m_Destroyed || mb.m_Invokes.Count == 0)
-                    s_Invokers.Remove(mb);
-            }
-        }
-
         // ---- asynchronous operations ----
 
         internal static void AddOperation(AsyncOperation op) => s_Operations.Add(op);
@@ -533,7 +498,6 @@ namespace UnityEngine.StandIn
         static void EndBehaviour(MonoBehaviour mb)
         {
             mb.Deactivate(true);
-            mb.m_Invokes.Clear();
             if (mb.m_Awoken)
                 Messages.Call(mb.m_Messages.OnDestroy, mb, null);
         }
