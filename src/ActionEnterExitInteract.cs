@@ -497,8 +497,18 @@ public class ActionEnterExitInteract : BaseActionEnterExitInteract
             PlayerController playerController = from.seatAllocation.GetSeat(i).GetOccupier();
             if (playerController)
             {
+                PlayerController previousDriver = from.GetDriverController();
                 if (from.vehicleInfo.Remove(playerController))
+                {
+                    if (previousDriver != from.GetDriverController())
+                        from.onDriverChanged?.Invoke(from, previousDriver, from.GetDriverController());
+
                     from.HandleExitVehicle(playerController);
+                    from.ServerVehicleInfoUpdate();
+
+                    from.OnPlayerExited(playerController);
+                    from.onPlayerExited?.Invoke(playerController);
+                }
 
                 to.EnterAction(playerController, true);
             }
