@@ -31,8 +31,8 @@ public class AncientTrialBeamPillarWobblySetBoolToggle : HawkNetworkBehaviour
     {
         if (networkObject.IsServer())
         {
-            // Server-targeted RPC, so the trigger fires on the host's animator only.
-            networkObject.SendRPC(RPC_CLIENT_ACTIVATE, RPCRecievers.Server);
+            // Sent to all receivers, so the trigger fires on every animator.
+            networkObject.SendRPC(RPC_CLIENT_ACTIVATE, RPCRecievers.All);
         }
     }
 
