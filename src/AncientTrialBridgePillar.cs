@@ -33,8 +33,8 @@ public class AncientTrialBridgePillar : HawkNetworkBehaviour
     {
         if (networkObject.IsServer())
         {
-            // Sent to the server only, so the host's animator fires the trigger.
-            networkObject.SendRPC(RPC_CLIENT_ACTIVATE, RPCRecievers.Server);
+            // Sent to all peers, so every animator fires the trigger.
+            networkObject.SendRPC(RPC_CLIENT_ACTIVATE, RPCRecievers.All);
         }
     }
 
