@@ -56,7 +56,7 @@ public class AncientTrialMissionScrollCluesData
         {
             if(renderer)
             {
-                if (renderer.sharedMaterial == notFoundMaterial)
+                if (renderer.sharedMaterial == notFoundMaterial && (!bHideWhenNotFound || !renderer.enabled))
                 {
                     return;
                 }
