@@ -118,10 +118,10 @@ public class AnimationSound : MonoBehaviour
     private Dictionary<string, AnimationSoundData> packagedData;
     private bool bBaked;
 
-    private List<AnimationSoundData> playingSounds;
+    private List<AnimationSoundData> playingSounds = new List<AnimationSoundData>();
 
     /// <summary>
-    /// playingSounds is never filled here, so this loop does nothing as the code stands.
+    /// Hard stops every looping sound started through PlaySound.
     /// </summary>
     private void OnDestroy()
     {
@@ -167,6 +167,11 @@ public class AnimationSound : MonoBehaviour
             }
 
             soundData.Play(this.soundRoom, this.transform);
+
+            if (soundData.IsPlaying() && !this.playingSounds.Contains(soundData))
+            {
+                this.playingSounds.Add(soundData);
+            }
         }
     }
 
