@@ -237,8 +237,20 @@ public class AutomaticDoubleDoor : AutomaticDoor
         }
 
         // The door is locked against opening only; closing still works.
-        if(bIsOpen || bIsLocked)
+        if(bIsLocked)
         {
+            return;
+        }
+
+        if(bIsOpen)
+        {
+            // Already open: drops a close that is still pending or waiting on its delay.
+            bPendOpening = true;
+            if (bCloseQueued)
+            {
+                StopCoroutine(openCloseCoroutine);
+                bCloseQueued = false;
+            }
             return;
         }
 
@@ -285,11 +297,13 @@ public class AutomaticDoubleDoor : AutomaticDoor
             StopCoroutine(openCloseCoroutine);
         }
 
+        bCloseQueued = true;
         openCloseCoroutine = StartCoroutine(CloseDoorsDelayed());
     }
 
     bool bPendOpening = false;
     bool bPending = false;
+    bool bCloseQueued = false;
 
     Coroutine openCloseCoroutine;
     IEnumerator<YieldInstruction> OpenCloseDoorsDelayed()
@@ -316,6 +330,8 @@ public class AutomaticDoubleDoor : AutomaticDoor
         networkObject.SendRPC(RPC_CLIENT_SET_OPEN, HawkNetworking.RPCRecievers.Everyone, false);
 
         yield return new WaitForSeconds(closeDelay);
+
+        bCloseQueued = false;
 
         bIsOpen = false;
 
