@@ -114,12 +114,12 @@ public class AutomaticGate : HawkNetworking.HawkNetworkBehaviour
 
     private void OnFirstTriggerEntered()
     {
-        if (!bIsOpen)
+        if (!bIsOpen && !bIsLocked)
         {
             progress = 1 - progress;
             bIsOpen = true;
-            // When locked the state flips to open but does not move; Unlock will not restart it
-            // because bIsOpen is already true.
+            // When locked the state stays closed; Unlock opens it if someone is still inside
+            // the trigger.
             bIsMoving = !bIsLocked;
         }
     }
