@@ -380,7 +380,10 @@ public class AutomaticSingleDoor : AutomaticDoor
         // this delay.
         yield return new WaitForSeconds(openDelay);
 
-        SetMoving(true);
+        if (enabled)
+        {
+            SetMoving(true);
+        }
     }
 
     private IEnumerator CloseEnumerator()
@@ -392,7 +395,10 @@ public class AutomaticSingleDoor : AutomaticDoor
 
         yield return new WaitForSeconds(closeDelay);
 
-        SetMoving(true);
+        if (enabled)
+        {
+            SetMoving(true);
+        }
     }
 
     public override void Set(bool bValue)
