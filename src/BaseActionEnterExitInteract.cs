@@ -143,8 +143,8 @@ public abstract class BaseActionEnterExitInteract : HawkNetworkSubBehaviour, IAc
         PlayerController playerController = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
 
         // A client may only act for a player it owns; requests naming someone else's player are
-        // dropped silently. An unknown network ID gives null, which still reaches EnterAction.
-        if (playerController && playerController.networkObject.GetOwner() != info.sender)
+        // dropped silently. An unknown network ID gives null, which is dropped as well.
+        if (!playerController || playerController.networkObject.GetOwner() != info.sender)
         {
             return;
         }
@@ -159,7 +159,7 @@ public abstract class BaseActionEnterExitInteract : HawkNetworkSubBehaviour, IAc
     private void ServerRequestExit(HawkNetReader reader, HawkRPCInfo info)
     {
         PlayerController playerController = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
-        if (playerController && playerController.networkObject.GetOwner() != info.sender)
+        if (!playerController || playerController.networkObject.GetOwner() != info.sender)
         {
             return;
         }
