@@ -48,6 +48,23 @@ public class BaseParticleHookSoundOnMultipleParticles : MonoBehaviour
 	{
 		CleanUpEmitters(FMOD.Studio.STOP_MODE.IMMEDIATE);
 	}
+	private void OnEnable()
+	{
+		// Resumes only a particle that was played before, not one playing on its first enable.
+		if(emitters != null && baseParticle && baseParticle.IsPlaying())
+		{
+			OnParticlePlayed(baseParticle);
+		}
+	}
+	private void OnDisable()
+	{
+		// Unity stops coroutines on deactivation, so release what the coroutine would have.
+		if(coroutine != null)
+		{
+			coroutine = null;
+			CleanUpEmitters(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
+		}
+	}
 
 	private void OnValidate()
 	{
