@@ -43,6 +43,13 @@ public class BaseParticleOneAudioParticlePosition : MonoBehaviour
 			updateCoroutine = null;
 		}
 	}
+
+	private void OnDisable()
+	{
+		// Disabling the GameObject stops its coroutines, so drop the stale handle.
+		updateCoroutine = null;
+	}
+
 	private IEnumerator UpdateEnumerator()
 	{
 		ParticleSystem[] particleSystems = baseParticle.GetParticleSystems();
