@@ -86,6 +86,7 @@ public class BookInteract : HawkNetworkBehaviour
     {
         // The 1.5 second wait gives the world book its opening time before the screen appears.
         yield return new WaitForSeconds(1.5f);
+        Coroutine self = delayUI[controller];
 
         PlayerBasedUI playerBasedUI = controller.GetPlayerBasedUI();
         if (playerBasedUI)
@@ -95,11 +96,19 @@ public class BookInteract : HawkNetworkBehaviour
             {
                 bookCanvas.CreateAddressable(bookCanvasPrefab, delegate (UIElement x)
                 {
-                    // Add would throw if this controller already had a canvas, and the callback
-                    // could also arrive after the player left.
+                    // The delay entry stays until the canvas arrives, so a canvas whose player
+                    // left (or whose entry was replaced) is released instead of kept.
+                    Coroutine current;
+                    if (!delayUI.TryGetValue(controller, out current) || current != self || spawnedUI.ContainsKey(controller))
+                    {
+                        Addressables.ReleaseInstance(x.gameObject);
+                        return;
+                    }
+                    delayUI.Remove(controller);
                     spawnedUI.Add(controller, x.gameObject);
                     x.Show();
                 });
+                yield break;
             }
         }
 
