@@ -21,9 +21,8 @@ public class BoxBounds : MonoBehaviour
     public Collider[] Overlaps(int layerMask, QueryTriggerInteraction queryTriggerInteraction)
     {
         Quaternion rotation = transform.rotation;
-        // The center is added unrotated here, while GetRandomPointInside rotates it, so they agree
-        // only when the center is zero or the transform has no rotation.
-        return Physics.OverlapBox(transform.position + bounds.center, bounds.extents, rotation, layerMask, queryTriggerInteraction);
+        // The center is rotated here, as in GetRandomPointInside, so both use the same region.
+        return Physics.OverlapBox(transform.position + (rotation * bounds.center), bounds.extents, rotation, layerMask, queryTriggerInteraction);
     }
 
     public void SetBounds(Bounds bounds)
