@@ -278,10 +278,15 @@ public class BurgerJobMission : JobMission
                 if (orderIndex < MaxOrders)
                 {
                     // The next order is shown after 1.5 s so the result of the previous one stays
-                    // visible. The lambda reads orderIndex when it runs, not when it is queued.
+                    // visible. The lambda uses the index as it was when the wait was queued, and
+                    // leaves that order as it is if a later burger was judged on it meanwhile.
+                    int nextOrderIndex = orderIndex;
                     StartCoroutine(NetworkCoroutine.Wait(1.5f, () =>
                     {
-                        SetOrderState(orders[orderIndex], BurgerOrder.BurgerOrderState.Show);
+                        if (nextOrderIndex == orderIndex)
+                        {
+                            SetOrderState(orders[nextOrderIndex], BurgerOrder.BurgerOrderState.Show);
+                        }
                     }));
                 }
                 else
