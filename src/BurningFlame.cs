@@ -102,8 +102,8 @@ public class BurningFlame : HawkNetworkBehaviour, IExplode
         var waterDamage = other.GetComponentElseParent<IWaterDamage>();
         if (waterDamage != null && fireParticle && fireParticle.IsPlaying())
         {
-            // Negative results are ignored by SetHealth, so a hit larger than the remaining health
-            // leaves the fire as it was.
+            // Negative results are clamped to zero by SetHealth, so a hit larger than the remaining
+            // health puts the fire out.
             SetHealth(health - waterDamage.GetBurningDamage());
         }
     }
@@ -120,9 +120,10 @@ public class BurningFlame : HawkNetworkBehaviour, IExplode
     {
         if (networkObject != null)
         {
-            // Sends the raw current health to a player who joins late, not the serialized update
-            // that ClientSetHealth reads.
-            networkObject.SendRPC(RPC_CLIENT_SET_HEALTH, connection, health);
+            // Sends the current health fraction to a player who joins late, as the serialized
+            // update that ClientSetHealth reads.
+            flameUpdate.healthInput = health / initalHealth;
+            networkObject.SendRPC(RPC_CLIENT_SET_HEALTH, connection, flameUpdate.SerializeNonAlloc());
         }
     }
 
@@ -145,10 +146,10 @@ public class BurningFlame : HawkNetworkBehaviour, IExplode
             return;
         }
 
-        // Negative health is dropped rather than clamped to zero.
+        // Negative health is clamped to zero.
         if (health < 0)
         {
-            return;
+            health = 0f;
         }
 
         // Stored as a fraction: health 25 with a starting value of 100 gives 0.25.
@@ -180,16 +181,17 @@ public class BurningFlame : HawkNetworkBehaviour, IExplode
             yield return null;
             if (Time.time - time >= ServerSyncUpdateInterval)
             {
-                // Stops once a full interval passes with no new change, so an idle fire sends
-                // nothing.
+                // Stops once a full interval passes with no new change, after one reliable send of
+                // the final state, so an idle fire sends nothing more.
                 if (!bFlameUpdateDirty)
                 {
+                    networkObject.SendRPC(RPC_CLIENT_SET_HEALTH, RPCRecievers.AllClients, flameUpdate.SerializeNonAlloc());
                     break;
                 }
                 time = Time.time;
                 bFlameUpdateDirty = false;
-                // Unreliable sends can be lost; a later change sends the newest fraction again,
-                // which covers a drop.
+                // Unreliable sends can be lost; the reliable send when the fire goes idle delivers
+                // the newest fraction, which covers a drop.
                 networkObject.SendRPCUnreliable(RPC_CLIENT_SET_HEALTH, RPCRecievers.AllClients, flameUpdate.SerializeNonAlloc());
             }
         }
