@@ -124,7 +124,11 @@ public abstract class CameraFocus : HawkNetworkSubBehaviour
         // Destroy is deferred to the end of the frame, so OnUnfocusCamera below still runs on this
         // copy.
         if (bIsACopy)
-        { Destroy(this); }
+        {
+            this.playerController = null;
+            gameplayCamera = null;
+            Destroy(this);
+        }
 
         OnUnfocusCamera(playerController);
     }
