@@ -190,8 +190,14 @@ public class CharacterCustomize : HawkNetworkSubBehaviour
 
         // Registers for camera pre-cull only for characters that allow the near-camera fade.
         // OnDisable removes it under the same condition.
+        if (CameraManager == null)
+        {
+            CameraManager = GameplayCameraManager.Instance;
+        }
+
         if (bAllowUseCharacterCutoff && CameraManager != null)
         {
+            CameraManager.onCameraPreCull.RemoveCallback(OnCameraPreCull);
             CameraManager.onCameraPreCull.AddCallback(OnCameraPreCull);
         }
 
@@ -208,18 +214,13 @@ public class CharacterCustomize : HawkNetworkSubBehaviour
             NetworkManager = WobblyNetworkManager.Instance;
         }
 
-        if (CameraManager == null)
-        {
-            CameraManager = GameplayCameraManager.Instance;
-        }
-
         if (ClothingManager == null)
         {
             ClothingManager = ClothingManager.Instance;
         }
         
-        // OnEnable runs again after every disable, and OnDisable removes this handler, so it is
-        // never subscribed twice.
+        // Any earlier subscription is removed first, so the handler is never subscribed twice.
+        NetworkManager.onServerPlayerConnected -= this.OnServerPlayerConnected;
         NetworkManager.onServerPlayerConnected += this.OnServerPlayerConnected;
     }
 
@@ -887,8 +888,9 @@ public class CharacterCustomize : HawkNetworkSubBehaviour
                 this.notAllowedCustomsHandles.Add(handle);
             }
         }
-        else if (this.notAllowedCustomsHandles.RemoveAll(x => x == null || handle == x) > 0)
+        else
         {
+            this.notAllowedCustomsHandles.RemoveAll(x => x == null || handle == x);
             if (this.notAllowedCustomsHandles.Count != 0)
             {
                 return;
@@ -1061,7 +1063,7 @@ public class CharacterCustomize : HawkNetworkSubBehaviour
         // The slot type is used directly as an index into customMasks, so the clothing enum values
         // must stay within 0 to 3.
         this.customMasks[(byte)clothingSelectionType] = customMask;
-        this.networkObject.SendRPC(RPC_CLIENT_SET_CUSTOM_MASK, RPCRecievers.None, (byte)clothingSelectionType, customMask);
+        this.networkObject.SendRPC(RPC_CLIENT_SET_CUSTOM_MASK, RPCRecievers.All, (byte)clothingSelectionType, customMask);
     }
 
     private void ServerCharacterClothesChanged(HawkConnection target)
