@@ -84,6 +84,7 @@ public class ConstructionRecycleMachine : HawkNetworkBehaviour {
 		// is not driven locally as well.
 		if (!networkObject.IsServer()) {
 			seatAnimator.enabled = false;
+			return;
 		}
 
 		depositTrigger.onTriggerEnter.AddListener(OnDepositTriggerEnter);
