@@ -199,7 +199,7 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
                     Time.deltaTime * bladeRotationAcceleration);
 
                 // End when almost stopped
-                if (bladeUpdate.bladeValue <= 0.01f && currentBladeRotationSpeed <= 0.01f)
+                if (Mathf.Abs(bladeUpdate.bladeValue) <= 0.01f && currentBladeRotationSpeed <= 0.01f)
                 {
                     break;
                 }
