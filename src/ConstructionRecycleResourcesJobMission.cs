@@ -197,6 +197,11 @@ public class ConstructionRecycleResourcesJobMission : ConstructionBaseJobMission
 
         foreach (HawkNetworkBehaviour resourceBehaviour in jobInformation.resources)
         {
+            if (!resourceBehaviour)
+            {
+                continue;
+            }
+
             PointingArrow pointingArrow = resourceBehaviour.GetComponentInChildren<PointingArrow>();
             if (!pointingArrow)
             {
@@ -386,8 +391,16 @@ public class ConstructionRecycleResourcesJobMission : ConstructionBaseJobMission
                 dynamicObjects[i].onDestroy.AddCallback(OnServerResourceDestroyed);
             }
 
-            ServerSendJobInformation();
+            StartCoroutine(ServerSendJobInformationDelayed());
         }
+    }
+
+    private IEnumerator ServerSendJobInformationDelayed()
+    {
+        // Gives the spawned bags time to exist on clients, so their IDs can resolve.
+        yield return new WaitForSeconds(0.2f);
+
+        ServerSendJobInformation();
     }
 
     protected override void OnDestroy()
