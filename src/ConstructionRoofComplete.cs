@@ -101,7 +101,7 @@ public class ConstructionRoofComplete : HawkNetworkSubBehaviour
     private IEnumerator CompleteRoofAnimation()
     {
         // Roof pieces are split into four runs that animate in parallel; with 10 pieces each run
-        // gets 2, so the last 2 pieces are never animated by a run.
+        // gets 2, and the last run also takes the 2 remaining pieces.
         int countPerSeg = roofDatas.Length / 4;
 
         onRoofCompleteStart?.Invoke();
@@ -142,7 +142,7 @@ public class ConstructionRoofComplete : HawkNetworkSubBehaviour
 
         for (int i = 0; i < 4; i++)
         {
-            coroutines.Add(StartCoroutine(CompleteRoofAnimation_Internal(i * countPerSeg, countPerSeg)));
+            coroutines.Add(StartCoroutine(CompleteRoofAnimation_Internal(i * countPerSeg, i == 3 ? roofDatas.Length - 3 * countPerSeg : countPerSeg)));
         }
 
         // These run coroutines are tracked so a state change can stop them as well as the outer
@@ -244,9 +244,9 @@ public class ConstructionRoofComplete : HawkNetworkSubBehaviour
 
     private IEnumerator CompleteRoofAnimation_Internal(int start, int count)
     {
-        // Staggers the runs by index: start/count is 0, 1, 2, 3, giving delays of 0, 0.15, 0.3 and
-        // 0.45 seconds. A count of 0 makes this integer division throw.
-        yield return new WaitForSeconds(0.3f * (start / count) * 0.5f);
+        // Staggers the runs by index: start divided by the base run size is 0, 1, 2, 3, giving
+        // delays of 0, 0.15, 0.3 and 0.45 seconds.
+        yield return new WaitForSeconds(0.3f * (start / Mathf.Max(1, roofDatas.Length / 4)) * 0.5f);
 
         if(roofDatas.Length > start)
         {
