@@ -35,11 +35,14 @@ public class CrazyGolfTeleporter : HawkNetworkSubBehaviour
     }
 
     /// <summary>
-    /// Runs on every peer that gets the trigger. Only the point index is sent, so clients can play
+    /// Runs only on the server when it gets the trigger. Only the point index is sent, so clients can play
     /// the exit sound at the right tunnel.
     /// </summary>
     private void OnTriggerEnter(Collider other)
     {
+        if (networkObject == null || !networkObject.IsServer())
+            return;
+
         GolfBall golfBall = other.GetComponentElseParent<GolfBall>();
 
         if (!golfBall)
