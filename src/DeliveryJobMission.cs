@@ -376,7 +376,7 @@ public class DeliveryJobMission : JobMission
             HawkNetworkBehaviour networkBehaviour = jobInformation.deliveryItems[x];
             // Destroys only items still tracked; delivered ones were already removed and
             // destroyed.
-            if (!networkObject.Equals(null) && networkBehaviour.networkObject != null)
+            if (!networkBehaviour.Equals(null) && networkBehaviour.networkObject != null)
             {
                 networkBehaviour.networkObject.Destroy();
             }
