@@ -102,7 +102,7 @@ public abstract class DestroyTypeOnDestroy<T> : MonoBehaviour where T : HawkNetw
 	{
 		foreach (KeyValuePair<T, int> destroyObject in destroyObjects)
 		{
-			if ((bool)destroyObject.Key)
+			if ((bool)destroyObject.Key && destroyObject.Key.networkObject != null)
 			{
 				destroyObject.Key.networkObject.onDestroy.RemoveCallback(OnObjectDestroy);
 				WorldDynamicObject component = destroyObject.Key.GetComponent<WorldDynamicObject>();
