@@ -48,6 +48,8 @@ public class DiscoJobMission : JobMission
 	CameraFocusTransition cutsceneCamera;
 	// local data
 	Dictionary<PlayerController, UIElement> localUI = new Dictionary<PlayerController, UIElement>();
+	Dictionary<PlayerController, int> pendingUI = new Dictionary<PlayerController, int>();
+	int uiLoadCounter;
 	// server data
 	DiscoDanceFloor discoFloor;
 	FMOD.Studio.EventInstance serverTempoInstance;
@@ -478,7 +480,15 @@ public class DiscoJobMission : JobMission
 				if (componentCanvas) {
 					// The UI loads asynchronously; it is added to localUI only when ready, so
 					// early RPCs for this player find nothing.
+					int loadToken = ++uiLoadCounter;
+					pendingUI[playerController] = loadToken;
 					componentCanvas.CreateAddressable(uiPrefab, (x) => {
+						int currentToken;
+						if (!pendingUI.TryGetValue(playerController, out currentToken) || currentToken != loadToken) {
+							Addressables.ReleaseInstance(x.gameObject);
+							return;
+						}
+						pendingUI.Remove(playerController);
 						x.Show();
 						localUI.Add(playerController, x);
 					});
@@ -497,6 +507,7 @@ public class DiscoJobMission : JobMission
 		// base
 		base.OnClientJobFinished(playerController);
 
+		pendingUI.Remove(playerController);
 		UIElement uiElement;
 		if (localUI.TryGetValue(playerController, out uiElement)) {
 			// destroy
