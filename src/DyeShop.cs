@@ -131,6 +131,7 @@ public class DyeShop : HawkNetworkBehaviour
         if (playerTargetCamera)
         {
             Destroy(playerTargetCamera.gameObject);
+            playerTargetCamera = null;
             
             // The texture is released only when a camera existed, which matches StartDye creating
             // both together.
