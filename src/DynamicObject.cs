@@ -208,7 +208,7 @@ public class DynamicObject : HawkNetworkBehaviour, IWaterInteract, IExplode, IGr
   private void ClientOnObjectDestroyed(HawkNetReader reader, HawkRPCInfo info) {
     gameObject.SetActive(false);
     onDynamicObjectDestroyed?.Invoke(this);
-    DynamicObjectDestroy[] destroys = GetComponentsInChildren<DynamicObjectDestroy>();
+    DynamicObjectDestroy[] destroys = GetComponentsInChildren<DynamicObjectDestroy>(true);
     foreach (var destroy in destroys) {
       destroy.OnDynamicObjectDestroy(this);
     }
