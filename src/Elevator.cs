@@ -378,7 +378,7 @@ public class Elevator : StaticObject, IGrabInteract
 
     public void PreviousFloor(bool bLoop = true)
     {
-        PreviousFloor_Loop();
+        PreviousFloor_Internal(1, bLoop);
     }
 
     private void PreviousFloor_Internal(int offset = 1, bool bLoop = true)
