@@ -91,6 +91,8 @@ public class FarmJobSystem : StaticObject
             return;
         }
 
+        jobDispensors.RemoveAll((item) => item == null);
+
         // The system starts only once every listed dispenser has reported network start; a
         // dispenser that never starts blocks everything.
         if (initCount != jobDispensors.Count)
