@@ -50,7 +50,7 @@ public class FireWorkMachine : HawkNetworkSubBehaviour
         if (fireworks[nextIndex].rocketRenderer.enabled)
         {
             // Index goes as a byte, so only the first 256 fireworks can be addressed.
-            networkObject.SendRPC(RPC_CLIENT_SHOOT_FIREWORK, RPCRecievers.TargetClient, (byte)nextIndex); nextIndex++;
+            networkObject.SendRPC(RPC_CLIENT_SHOOT_FIREWORK, RPCRecievers.All, (byte)nextIndex); nextIndex++;
         }
         else
         {
