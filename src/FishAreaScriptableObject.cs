@@ -113,7 +113,7 @@ public class FishAreaScriptableObject : ScriptableObject
             {
                 for (int i = 0; i < fishCatchables.Length; i++)
                 {
-                    if (!bOnlyFishes || fishCatchables[i].IsAFish())
+                    if (fishCatchables[i] && (!bOnlyFishes || fishCatchables[i].IsAFish()))
                     {
                         if (fishCatchables[i].GetRarity() == rarity)
                         {
