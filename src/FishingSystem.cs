@@ -117,8 +117,8 @@ public class FishingSystem : UnitySingleton<FishingSystem>
             // a fresh 3 to 12 seconds.
             catchable.RefreshSecondsTillNextFind();
             
-            // Will throw if fishArea is null, as when sampling found no area.
-            FishCatchableScriptableObject fishDropped = catchable.fishArea.GetRandomFishCatchable();
+            // No fish is rolled if fishArea is null, as when sampling found no area.
+            FishCatchableScriptableObject fishDropped = catchable.fishArea ? catchable.fishArea.GetRandomFishCatchable() : null;
             if (fishDropped != null)
             {
                 catchable.onCatchable?.Invoke(catchable.fishArea, fishDropped);
