@@ -65,8 +65,8 @@ public class FreeCameraMovement : MonoBehaviour
                 if (Time.time - time >= SendMovementUpdateInterval)
                 {
                     time = Time.time;
-                    // The update goes only to the server.
-                    networkObject.SendRPCUnreliable(RPC_CLIENT_UPDATE_MOVEMENT, RPCRecievers.Server, transform.position, transform.rotation);
+                    // The update goes to every other connected player.
+                    networkObject.SendRPCUnreliable(RPC_CLIENT_UPDATE_MOVEMENT, RPCRecievers.Others, transform.position, transform.rotation);
                 }
             }
         }
