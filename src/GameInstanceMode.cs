@@ -65,9 +65,8 @@ public class GameInstanceMode : MonoBehaviour
 
     private void OnMessageRecieved(HawkConnection sender, int messageid, ArraySegment<byte> data)
     {
-        // Any sender's message with this id sets the type; a server that receives it would
-        // re-broadcast it to the others.
-        if(messageid == (int)DefaultUnreliableOrdered.GameInstance_GameType)
+        // Only the host's message sets the type; one from any other sender is ignored.
+        if(messageid == (int)DefaultUnreliableOrdered.GameInstance_GameType && sender.IsHost)
         {
             ServerTypeGame type = data.Deserialize<ServerTypeGameMessage>().serverType;
             SetServerTypeGame(type);
