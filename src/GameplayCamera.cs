@@ -786,7 +786,7 @@ public class GameplayCamera : MonoBehaviour
     {
         fov = Mathf.Clamp(fov, FOV_MIN, FOV_MAX);
 
-        fovHandles.RemoveAll(x => x == null);
+        fovHandles.RemoveAll(x => x == null || (x is UnityEngine.Object unityObject && unityObject == null));
 
         bool bFOVLocked = bOverrideLock == false
         && fovHandles.Count > 0;
