@@ -106,8 +106,8 @@ public class GameplayCameraAmbient : MonoBehaviour
                 dayNightCycle.SetOverrideLight(gameplayCamera.GetPlayerController(), overrideDirectional);
             }
 
-            // The fog-colour overrides call dayNightCycle here, and only the null check above
-            // guarded it, not this block.
+            // The fog-colour overrides call dayNightCycle here, so this block checks it for null
+            // as well.
             if(!(weatherSystem is null))
             {
                 weatherSystem.SetUseOverrideFogDistance(gameplayCamera.GetPlayerController(), bUseOverrideFogDistance);
@@ -116,10 +116,13 @@ public class GameplayCameraAmbient : MonoBehaviour
                     weatherSystem.SetOverrideFogDistance(gameplayCamera.GetPlayerController(), overrideFogDistance, overrideFogDistanceBlend);
                 }
 
-                dayNightCycle.SetUseOverrideFogColor(gameplayCamera.GetPlayerController(), bOverrideFogColor);
-                if (bOverrideFogColor)
+                if (dayNightCycle)
                 {
-                    dayNightCycle.SetOverrideFogColor(gameplayCamera.GetPlayerController(), overrideFogColor);
+                    dayNightCycle.SetUseOverrideFogColor(gameplayCamera.GetPlayerController(), bOverrideFogColor);
+                    if (bOverrideFogColor)
+                    {
+                        dayNightCycle.SetOverrideFogColor(gameplayCamera.GetPlayerController(), overrideFogColor);
+                    }
                 }
             }
         }
