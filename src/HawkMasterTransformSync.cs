@@ -338,7 +338,9 @@ public class HawkMasterTransformSync : MonoBehaviour
             {
                 WorldTransformsSyncMessage nextWorldSnapshot = worldSyncCache.Dequeue();
 
-                networkReader.Replace(data.Array, data.Count);
+                byte[] initBytes = new byte[data.Count];
+                Array.Copy(data.Array, data.Offset, initBytes, 0, data.Count);
+                networkReader.Replace(initBytes, data.Count);
                 nextWorldSnapshot.Deserialize(networkReader);
                 // After the init snapshot, the client expects the next streamed id to be the init
                 // id plus one, so packet-loss counting starts from there.
@@ -375,6 +377,7 @@ public class HawkMasterTransformSync : MonoBehaviour
                     System.Threading.Monitor.Wait(waitTillCachedMessageLock, MaxTransformSyncCheckPerFrameLocal);
                 }
             }
+            lock (waitTillCachedMessageLock)
             {
                 // The count is checked again after the wait. If the serializers still have not
                 // returned enough messages, this tick sends nothing rather than dequeuing from a
