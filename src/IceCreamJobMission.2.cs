@@ -386,6 +386,10 @@ public class IceCreamJobMission : JobMission
     }
     private void OnDeliveryTriggerEnter(ColliderTriggerEvent arg0, Collider collider)
     {
+        if (networkObject == null || networkObject.IsServer() == false)
+        {
+            return;
+        }
         IceCreamBucket iceCreamBucket = collider.GetComponentElseParent<IceCreamBucket>();
         if (iceCreamBucket)
         {
