@@ -330,7 +330,7 @@ public class JellyManBasementEngineRoomSystem : HawkNetworking.HawkNetworkBehavi
 		}
 
 		serverUpdatePacketTime = Time.fixedTime;
-		networkObject.SendRPCUnreliable(RPC_CLIENT_UPDATE_PACKET, HawkNetworking.RPCRecievers.Server, updatePacket.SerializeNonAlloc());
+		networkObject.SendRPCUnreliable(RPC_CLIENT_UPDATE_PACKET, HawkNetworking.RPCRecievers.Others, updatePacket.SerializeNonAlloc());
 
 		// The server never receives its own packet through the RPC, so it applies the visuals
 		// directly.
