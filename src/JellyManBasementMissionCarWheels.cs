@@ -30,7 +30,7 @@ public class JellyManBasementMissionCarWheels : HawkNetworkSubBehaviour {
     private CameraFocusTransition completeCamera;
 
     /// <summary>
-    /// Only ever incremented, by whoever detects the wheel in the trigger; it is sent as a byte, so
+    /// Incremented by whoever detects the wheel in the trigger and raised to any received total; it is sent as a byte, so
     /// counts above 255 wrap.
     /// </summary>
     private int placedWheelsCount;
@@ -278,7 +278,9 @@ public class JellyManBasementMissionCarWheels : HawkNetworkSubBehaviour {
     {
         // Clamped so a count larger than the array reveals every wheel rather than indexing past
         // the end.
-        int numWheels = Mathf.Min((int)reader.ReadByte(), carWheels.Length);
+        int receivedCount = (int)reader.ReadByte();
+        placedWheelsCount = Mathf.Max(placedWheelsCount, receivedCount);
+        int numWheels = Mathf.Min(receivedCount, carWheels.Length);
         for (int i = 0; i < numWheels; ++i) {
             JellyManBasementCarWheel carWheel = carWheels[i];
             if (carWheel.renderer) {
