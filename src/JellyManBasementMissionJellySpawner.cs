@@ -100,7 +100,7 @@ public class JellyManBasementMissionJellySpawner : HawkNetworking.HawkNetworkBeh
 	{
 		if (networkObject != null)
 		{
-			networkObject.SendRPC(RPC_SERVER_REQUEST_JELLY, HawkNetworking.RPCRecievers.EveryoneElse);
+			networkObject.SendRPC(RPC_SERVER_REQUEST_JELLY, HawkNetworking.RPCRecievers.Server);
 		}
 	}
 
