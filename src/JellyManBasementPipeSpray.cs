@@ -18,10 +18,6 @@ public class JellyManBasementPipeSpray : HawkNetworkBehaviour, IWobblySetBool
 
 	public void Set(bool bValue)
 	{
-		// Input is inverted: Set(true) turns the spray off. Toggle passes !bOn, which after
-		// inversion keeps the current state.
-		bValue = !bValue;
-
 		if (networkObject == null || !networkObject.IsServer())
 		{
 			return;
@@ -34,7 +30,7 @@ public class JellyManBasementPipeSpray : HawkNetworkBehaviour, IWobblySetBool
 		}
 
 		// Buffered so late joiners get the current spray state.
-		networkObject.SendRPC(RPC_CLIENT_SET_IS_ON, true, RPCRecievers.Owner | RPCRecievers.Buffer, bValue);
+		networkObject.SendRPC(RPC_CLIENT_SET_IS_ON, true, RPCRecievers.All | RPCRecievers.Buffer, bValue);
 	}
 
 	public void Toggle()
