@@ -431,7 +431,7 @@ public abstract class JobMission : HawkNetworkBehaviour
 
         if (networkObject != null)
         {
-            networkObject.SendRPC(RPC_CLIENT_JOB_INFORMATION, controller.networkObject.GetOwner(), controller.networkObject.GetNetworkID());
+            networkObject.SendRPC(RPC_CLIENT_JOB_INFORMATION, HawkNetworking.RPCRecievers.Server, controller.networkObject.GetNetworkID());
         }
     }
 
