@@ -77,7 +77,7 @@ public class JobMissionAnswerButton : JobMissionComponent
 
     private void OnPlayerSubmittedAnswer_Client(PlayerController playerController, JobAnswerButtonType buttonType)
     {
-        networkObject.SendRPC(RPC_SERVER_SUBMIT_ANSWER, playerController.networkObject.GetOwner(), playerController.networkObject.GetNetworkID(), (byte)buttonType);
+        networkObject.SendRPC(RPC_SERVER_SUBMIT_ANSWER, RPCRecievers.SERVER, playerController.networkObject.GetNetworkID(), (byte)buttonType);
     }
 
     private void OnPlayerSubmittedAnswer_Server(PlayerController playerController, JobAnswerButtonType buttonType)
