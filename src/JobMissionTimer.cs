@@ -75,11 +75,15 @@ class JobMissionTimerPlayerData
     public void SetStartTimestep(ulong startTimestep)
     {
         this.startTimestep = startTimestep;
+        if (timerMission)
+        {
+            timeRemaining = timerMission.GetJobTimerInSeconds() * 1000;
+        }
     }
 
     public bool HasRanOutOfTime()
     {
-        return timeRemaining == 0;
+        return timeRemaining == 0 && !(timerMission && timerMission.GetJobTimerInSeconds() == 0);
     }
 
     public bool IsValid()
@@ -160,6 +164,11 @@ public class JobMissionTimer : JobMissionComponent
 
     private void UpdateTimeRemaining()
     {
+        if (!bRunning)
+        {
+            return;
+        }
+
         foreach (JobMissionTimerPlayerData data in playersData)
         {
             data.Update();
@@ -248,6 +257,7 @@ public class JobMissionTimer : JobMissionComponent
     {
         base.OnClientJobFinished(playerController);
         Hide(playerController);
+        RemoveData(playerController);
     }
 
     /// <summary>
