@@ -122,6 +122,11 @@ public class KnightSwordHole : HawkNetworkBehaviour
             // through OnOpenGUIDComponentAssigned.
             GUIDComponentManager.Instance.AddAssignedCallback(openGuid, OnOpenGUIDComponentAssigned);
         }
+
+        if (bOpened)
+        {
+            SetOpened(true);
+        }
     }
 
     private void OnDisable()
@@ -136,6 +141,7 @@ public class KnightSwordHole : HawkNetworkBehaviour
         if (bOpened)
         {
             SetOpened(false);
+            bOpened = true;
         }
     }
 
