@@ -15,6 +15,14 @@ public class LabIntroScientistCutscene : WobblyPlayerCharacterTrigger
     [SerializeField] private CameraFocusLookAt cameraShrinkMachine;
     [SerializeField] private float localPlayerRadius = 10.0f;
 
+    private bool isPlayingIntro;
+
+    private void OnDisable()
+    {
+        // Disabling stops the intro coroutine, so the intro may start again on the next entry.
+        isPlayingIntro = false;
+    }
+
     protected override void OnLocalPlayerEnter(PlayerCharacter playerCharacter)
     {
         base.OnLocalPlayerEnter(playerCharacter);
@@ -24,9 +32,9 @@ public class LabIntroScientistCutscene : WobblyPlayerCharacterTrigger
         {
             if (WorldMissionManager.Instance.GetActiveMission(guid) is WorldMissionWobblyIslandFindScientists mission)
             {
-                // HasPlayedIntro is only set after the whole coroutine ends, so re-entering during
-                // the dialog can start it again.
-                if (mission && mission.HasPlayedIntro() == false)
+                // HasPlayedIntro is only set after the whole coroutine ends, so isPlayingIntro keeps
+                // a re-entry during the dialog from starting it again.
+                if (mission && mission.HasPlayedIntro() == false && !isPlayingIntro)
                 {
                     // Only local players within localPlayerRadius take part; a player outside it
                     // keeps their own camera.
@@ -51,6 +59,7 @@ public class LabIntroScientistCutscene : WobblyPlayerCharacterTrigger
                     // entry can retry.
                     if (nearByControllers.Count > 0)
                     {
+                        isPlayingIntro = true;
                         StartCoroutine(PlayDialog(mission, nearByControllers));
                     }
                 }
@@ -97,6 +106,7 @@ public class LabIntroScientistCutscene : WobblyPlayerCharacterTrigger
         {
             mission.PlayedIntro();
         }
+        isPlayingIntro = false;
     }
 
     /// <summary>
