@@ -134,7 +134,7 @@ public class LabLargeShrinkMachine : HawkNetworkBehaviour
         if (networkObject == null || networkObject.IsServer() == false) yield break;
         if (!shrinkMachineShrinker) yield break;
 
-        networkObject.SendRPC(RPC_CLIENT_SET_SHRINKMACHINE_ACTIVE, true, RPCRecievers.Server, true);
+        networkObject.SendRPC(RPC_CLIENT_SET_SHRINKMACHINE_ACTIVE, true, RPCRecievers.All, true);
 
         shrinkMachineShrinker.transform.localScale = shrinkMachineShrinkerSmall;
 
@@ -154,7 +154,7 @@ public class LabLargeShrinkMachine : HawkNetworkBehaviour
             shrinkMachineShrinker.transform.localScale = Vector3.Lerp(shrinkMachineShrinkerSmall, Vector3.one, alpha);
         }
 
-        networkObject.SendRPC(RPC_CLIENT_SET_SHRINKMACHINE_ACTIVE, true, RPCRecievers.Server, false);
+        networkObject.SendRPC(RPC_CLIENT_SET_SHRINKMACHINE_ACTIVE, true, RPCRecievers.All, false);
 
         shinkMachineShrinkerCoroutine = null;
     }
