@@ -83,6 +83,7 @@ public class LabLazer : HawkNetworkBehaviour
 
         if (laserSoundInstance.isValid())
         {
+            laserSoundInstance.stop(FMOD.Studio.STOP_MODE.IMMEDIATE);
             laserSoundInstance.release();
         }
     }
@@ -186,6 +187,7 @@ public class LabLazer : HawkNetworkBehaviour
         // The old instance is released before a new one is created so sounds do not pile up.
         if (laserSoundInstance.isValid())
         {
+            laserSoundInstance.stop(FMOD.Studio.STOP_MODE.IMMEDIATE);
             laserSoundInstance.release();
             laserSoundInstance.clearHandle();
         }
