@@ -226,7 +226,7 @@ public class LabPC : HawkNetworkBehaviour
         }
 
         // First wait for the camera focus
-        yield return new WaitForSeconds(toScreenCamera.GetDuration());
+        yield return new WaitForSeconds(toScreenCamera ? toScreenCamera.GetDuration() : 0.0f);
 
         // Add an extra wait time
         yield return new WaitForSeconds(1.0f);
@@ -245,7 +245,7 @@ public class LabPC : HawkNetworkBehaviour
         }
 
         // First wait for the camera focus
-        yield return new WaitForSeconds(toButtonCamera.GetDuration());
+        yield return new WaitForSeconds(toButtonCamera ? toButtonCamera.GetDuration() : 0.0f);
 
         // Add an extra wait time
         yield return new WaitForSeconds(1.0f);
