@@ -557,6 +557,8 @@ public class LumberMillSaw : HawkNetworkBehaviour
     {
         // A new tree is taken only while stage 1 is free and the machine is on and not waiting to
         // turn off. This keeps more than one tree from entering at the same time.
+        if (networkObject == null || !networkObject.IsServer()) return;
+
         if (!bStage1Complete) return;
 
         if (!bOn || bPendingTurnOff)
