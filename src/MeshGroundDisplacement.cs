@@ -623,6 +623,11 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
                     int pixel_X = pixelX + i;
                     int pixel_Y = pixelY + j;
 
+                    if (pixel_X < 0 || pixel_Y < 0 || pixel_X >= texture.width || pixel_Y >= texture.height)
+                    {
+                        continue;
+                    }
+
                     Color pixelColor = texture.GetPixel(pixel_X, pixel_Y);
                     bool bImpacted = pixelColor.r >= .5f;
                     if (bImpacted)
@@ -1123,6 +1128,11 @@ public class MeshGroundDisplacementImpactor : MonoBehaviour
     /// </summary>
     private void ClientStartFinishImpact(HawkNetReader reader, HawkRPCInfo info)
     {
+        if (networkObject != null && networkObject.IsServer())
+        {
+            return;
+        }
+
         if (reader.ReadBoolean())
         {
             OnStartedGroundImpact();
