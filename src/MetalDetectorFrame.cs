@@ -72,8 +72,8 @@ public class MetalDetectorFrame : HawkNetworkBehaviour
 
 	private void OnDetectionEventEnter(ColliderTriggerEvent arg0, Collider arg1)
 	{
-		// Only one detection runs at a time; entries during the two seconds are ignored.
-		if (detectionCoroutine == null && networkObject != null)
+		// Only the server runs detection, one at a time; entries during the two seconds are ignored.
+		if (detectionCoroutine == null && networkObject != null && networkObject.IsServer())
 		{
 			detectionCoroutine = StartCoroutine(DetectionSystem());
 		}
