@@ -249,13 +249,16 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
                 return;
         }
 
-        BakeIcons_Thread(job.threadData, job.localplayerid, job.cameraEulers, job.matrixVP, job.inverseMatrixVP, job.bUseClampingMinimap, false);
+        lock (iconDatas_Thread)
+        {
+            BakeIcons_Thread(job.threadData, job.localplayerid, job.cameraEulers, job.matrixVP, job.inverseMatrixVP, job.bUseClampingMinimap, false);
+        }
     }
 
     private void BakeIcons_Thread(MinimapThreadData threadData, int localplayerid, Vector3 cameraEulers, Matrix4x4 matrixVP, Matrix4x4 inverseMatrixVP, bool bUseClampingMinimap, bool bOnMainThread)
     {
-        // iconHeightYOff is a shared field, so bakes running at once on several threads can
-        // interleave their height offsets.
+        // iconHeightYOff is a shared field; worker bakes run one at a time under the
+        // iconDatas_Thread lock, so their height offsets do not interleave.
         iconHeightYOff = 0.0f;
         threadData.indices.Clear();
         threadData.uvs.Clear();
