@@ -203,7 +203,7 @@ public class MissionCommonComponentActionInteractSpawnItemMissionDialog : Action
     {
         PlayerController playerController = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
 
-        if (playerController && !currentlyPlaying && bIsAllowedToInteract_ServerHandled)
+        if (playerController && playerController.networkObject.GetOwner() == info.sender && !currentlyPlaying && bIsAllowedToInteract_ServerHandled)
         {
             currentlyPlaying = playerController;
 
