@@ -59,6 +59,8 @@ public class MissionCommonComponentCutscene : HawkNetworkSubBehaviour
 
     private Coroutine cutsceneCoroutine;
 
+    private bool bCutsceneEnded;
+
     public override void RegisterRPCs(HawkNetworkObject networkObject)
     {
         base.RegisterRPCs(networkObject);
@@ -152,7 +154,12 @@ public class MissionCommonComponentCutscene : HawkNetworkSubBehaviour
         if (requiredClothesData != null && !ClothingManager.IsAtleastOneIsWearing(requiredClothesData, localControllers)) {
             return;
         }
-        cutsceneCoroutine = StartCoroutine(Cutscene(localControllers));
+        bCutsceneEnded = false;
+        Coroutine startedCutscene = StartCoroutine(Cutscene(localControllers));
+        if (!bCutsceneEnded)
+        {
+            cutsceneCoroutine = startedCutscene;
+        }
     }
 
     /// <summary>
@@ -236,6 +243,7 @@ public class MissionCommonComponentCutscene : HawkNetworkSubBehaviour
         // callbacks that call CheckCutscene again, and with the guard cleared a following scene
         // can start.
         cutsceneCoroutine = null;
+        bCutsceneEnded = true;
         if (localControllers.Count > 0)
         {
             completedDialogVar.Apply(true);
