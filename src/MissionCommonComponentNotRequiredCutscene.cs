@@ -25,8 +25,17 @@ public class MissionCommonComponentNotRequiredCutscene : MonoBehaviour {
 
     private Coroutine cutsceneCoroutine;
 
+    private List<PlayerController> cutsceneControllers;
+
+    private bool cutsceneInterrupted;
+
     private void OnEnable() {
         try {
+            if (cutsceneInterrupted) {
+                cutsceneInterrupted = false;
+                CheckCutscene();
+            }
+
             if (requirements is null) {
                 return;
             }
@@ -40,6 +49,12 @@ public class MissionCommonComponentNotRequiredCutscene : MonoBehaviour {
     }
     private void OnDisable() {
         try {
+            if (!(cutsceneCoroutine is null)) {
+                cutsceneCoroutine = null;
+                cutsceneInterrupted = true;
+                UnitySingleton<WorldMissionManager>.Instance.EndCutscene(this, cutsceneControllers);
+            }
+
             if (requirements is null) {
                 return;
             }
@@ -57,13 +72,14 @@ public class MissionCommonComponentNotRequiredCutscene : MonoBehaviour {
     }
 
     /// <summary>
-    /// A running coroutine blocks re-entry. It is cleared only when Cutscene reaches its end.
+    /// A running coroutine blocks re-entry. It is cleared when Cutscene reaches its end or the object is disabled.
     /// </summary>
     private void CheckCutscene() {
         if (!(cutsceneCoroutine is null) || !IsRequirementsMet()) {
             return;
         }
         List<PlayerController> localControllers = cutsceneRadius.GetPlayerControllers(true);
+        cutsceneControllers = localControllers;
         cutsceneCoroutine = StartCoroutine(Cutscene(localControllers));
     }
 
