@@ -140,8 +140,9 @@ public class MountainBaseLiquidMachine : MountainBaseScienceMachineBit
             }
         }
 
-        // Reached immediately when no data or particle matches, so IsDone becomes true without a
+        // Reached after one frame when no data or particle matches, so IsDone becomes true without a
         // fill.
+        yield return null;
         coroutine = null;
 	}
 
