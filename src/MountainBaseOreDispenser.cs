@@ -235,6 +235,8 @@ public class MountainBaseOreDispenser : MountainBaseScienceMachineBit
 
     private IEnumerator StageCoroutine(MountainBaseScienceLargeContainer container)
 	{
+		int oreIndex = oreSelectedIndex;
+
 		// Waits for the dispenser to finish rotating so the pour happens at the selected ore.
 		while (rotateOreCoroutine != null)
 		{
@@ -248,6 +250,18 @@ public class MountainBaseOreDispenser : MountainBaseScienceMachineBit
 			{
 				// Locks the wheel while pouring so the selection cannot change mid-fill.
 				wheelRb.isKinematic = true;
+			}
+		}
+
+		// Returns the selection to the ore recorded on arrival so the pour matches the container.
+		if (oreSelectedIndex != oreIndex)
+		{
+			oreSelectedIndex = oreIndex;
+			networkObject.SendRPC(RPC_CLIENT_SET_SELECTED_ORE, true, RPCRecievers.ClientsIncludingSelf, (byte)oreSelectedIndex);
+			OnSelectedChanged();
+			while (rotateOreCoroutine != null)
+			{
+				yield return null;
 			}
 		}
 
