@@ -83,7 +83,7 @@ public class MountainBaseRocketTest : HawkNetworkBehaviour
         // Disabling objects and papers happen only on the first test.
         if (!bTested)
         {
-            networkObject.SendRPC(RPC_CLIENT_DISABLE_OBJECTS, true, RPCRecievers.ClientsIncludingSelf & ~RPCRecievers.AllClients);
+            networkObject.SendRPC(RPC_CLIENT_DISABLE_OBJECTS, true, RPCRecievers.ClientsIncludingSelf);
             networkObject.SendRPC(RPC_CLIENT_PLAY_PAPERS_PARTICLE);
         }
         for (int i = 0; i < afterMathFlames.Length; i++)
@@ -99,7 +99,10 @@ public class MountainBaseRocketTest : HawkNetworkBehaviour
 			// particle lasts.
 			foreach (Collider collider in overlapping)
 			{
-				collider.attachedRigidbody.AddForce(colliderTriggerEvent.transform.forward.normalized * force, ForceMode.Impulse);
+				if (collider && collider.attachedRigidbody)
+				{
+					collider.attachedRigidbody.AddForce(colliderTriggerEvent.transform.forward.normalized * force, ForceMode.Impulse);
+				}
 			}
 		}
 
