@@ -137,7 +137,7 @@ public class MountainBaseScienceLargeContainer : HawkNetworkBehaviour
 
 			// Adds to the starting scale, so a second fill stacks on the current level: from 0,
 			// fillPercentage 1/3 ends near 0.33.
-			liquidTransform.localScale = startScale + new Vector3(0.0f, inTime * fillPercentage, 0.0f);
+			liquidTransform.localScale = startScale + new Vector3(0.0f, Mathf.Clamp01(inTime) * fillPercentage, 0.0f);
 		}
 	}
 
