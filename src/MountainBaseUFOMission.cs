@@ -61,6 +61,7 @@ public class MountainBaseUFOMission : HawkNetworkBehaviour
 
     private Coroutine collectedCoroutine;
     private Queue<System.Tuple<MissionDialogScriptableObject, MissionBuildUFOPart>> pendingDialog = new Queue<System.Tuple<MissionDialogScriptableObject, MissionBuildUFOPart>>();
+    private HashSet<MissionBuildUFOPart> pendingParts = new HashSet<MissionBuildUFOPart>();
 
     private HawkNetworkBehaviour lastCheckedBehaviour;
 
@@ -241,6 +242,7 @@ public class MountainBaseUFOMission : HawkNetworkBehaviour
             {
                 //Allow if all go
                 if (mission.HasCollected(ufoPart) == false
+                    && pendingParts.Contains(ufoPart) == false
                     && mission.HasPlayedInitial())
                 {
                     //determine dialog
@@ -265,6 +267,7 @@ public class MountainBaseUFOMission : HawkNetworkBehaviour
                     // Queued so deliveries in quick succession each get their dialog in order
                     // instead of overlapping.
                     pendingDialog.Enqueue(new System.Tuple<MissionDialogScriptableObject, MissionBuildUFOPart>(missionDialog, ufoPart));
+                    pendingParts.Add(ufoPart);
                     // A single Collect coroutine drains the queue; one already running also picks
                     // up this entry.
                     if (collectedCoroutine == null)
@@ -345,6 +348,8 @@ public class MountainBaseUFOMission : HawkNetworkBehaviour
                     if (cut != null) yield return cut;
                 }
             }
+
+            pendingParts.Remove(dialogData.Item2);
 
             UnitySingleton<WorldMissionManager>.Instance.EndCutscene(this, nearByControllers);
         }
