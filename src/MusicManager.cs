@@ -126,6 +126,7 @@ public class MusicManager : UnitySingleton<MusicManager> {
         // finished.
         OnLoadingComplete();
 
+        HawkSceneManager.onPreLoadActiveScene -= OnPreLoadActiveScene;
         HawkSceneManager.onPreLoadActiveScene += OnPreLoadActiveScene;
         OnPreLoadActiveScene(null);
     }
@@ -142,7 +143,7 @@ public class MusicManager : UnitySingleton<MusicManager> {
         }
 
         // Play the default immediately if things are already loaded
-        if (HawkSceneManager.HasFinishedAllSceneAsyncLoading() && !UnitySingleton<UILoadingCanvas>.Instance.IsShowingLoading()) {
+        if (HawkSceneManager.HasFinishedAllSceneAsyncLoading() && (!UnitySingleton<UILoadingCanvas>.Instance || !UnitySingleton<UILoadingCanvas>.Instance.IsShowingLoading())) {
             OnLoadingComplete();
         }
     }
