@@ -44,6 +44,9 @@ public class NodeNavigationArea : NavigationArea {
     int indexClosestFood = -1;
     Vector3 position = navAgentGameObject.transform.position;
     for (int i = 0; i < foods.Count; i++){
+      if (!foods[i]) {
+        continue;
+      }
       float num2 = Vector3.Distance(position, foods[i].transform.position);
       if (num2 < distanceClosestFood){
         distanceClosestFood = num2;
@@ -57,6 +60,9 @@ public class NodeNavigationArea : NavigationArea {
     int indexClosestplayer = -1;
     Vector3 position = navAgentGameObject.transform.position;
     for (int i = 0; i < players.Count; i++){
+      if (!players[i]) {
+        continue;
+      }
       float num2 = Vector3.Distance(position, players[i].GetPlayerTransform().position);
       if (num2 < distanceClosestplayer){
         distanceClosestplayer = num2;
