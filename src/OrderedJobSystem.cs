@@ -101,7 +101,7 @@ public class OrderedJobSystem : HawkNetworkBehaviour
         {
             // The random index is a pre-start value. ServerNextJobDispensor advances it by one, so
             // the first active station is index + 1 wrapped.
-            activeJobDispensorIndex = (sbyte)UnityEngine.Random.Range(0, orderedDispensors.Length);
+            activeJobDispensorIndex = (sbyte)UnityEngine.Random.Range(-1, orderedDispensors.Length - 1);
         }
 
         ServerNextJobDispensor();
