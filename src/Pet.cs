@@ -215,7 +215,7 @@ public class Pet : HawkNetworkBehaviour {
             petNameTag.gameObject.transform.localScale = Vector3.one;
             // Uses the visibility setting stored before the load finished.
             petNameTag.gameObject.SetActive(bPetNameVisible);
-            petNameTag.SetText(petName);
+            petNameTag.SetText(this.petName);
           }
         }
       };
