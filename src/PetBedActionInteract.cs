@@ -65,6 +65,11 @@ public class PetBedActionInteract : MonoBehaviour, IActionEnterExitInteract
     private void NetworkStart(HawkNetworkObject networkObject)
     {
         this.networkObject = networkObject;
+
+        if (networkObject.IsServer() == false)
+        {
+            networkObject.SendRPC(RPC_SERVER_REQUEST_PETS, RPCRecievers.Server);
+        }
     }
 
     /// <summary>
@@ -207,6 +212,12 @@ public class PetBedActionInteract : MonoBehaviour, IActionEnterExitInteract
 
     private void OnCameraPostRender(GameplayCamera gameplayCamera)
     {
+        for (int i = 0; i < pets.Count; i++)
+        {
+            Pet pet = pets[i];
+            if (pet != null)
+                pet.GetPetRenderer().SetVisible(true);
+        }
     }
 
     /// <summary>
