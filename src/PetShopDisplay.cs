@@ -62,7 +62,7 @@ public class PetShopDisplay : MonoBehaviour
     // Move the camera back to fit the pet in view
     void UpdateCamera(bool bLookAt = false)
     {
-        if (camera)
+        if (camera && petInstance)
         {
             // Grab combined renderer bounds
             Bounds bounds = new Bounds();
