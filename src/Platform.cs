@@ -42,12 +42,21 @@ public class Platform : UnityEngine.MonoBehaviour
     }
 
     /// <summary>
-    /// Unity stops coroutines when the component is disabled, so the handle is cleared to let
-    /// CheckServerCoroutine start a new one.
+    /// Coroutines keep running when only the component is disabled, so the loop is stopped and
+    /// the handle cleared; OnEnable lets CheckServerCoroutine start a new one.
     /// </summary>
     private void OnDisable()
     {
+        if (serverHandleCoroutine != null)
+        {
+            StopCoroutine(serverHandleCoroutine);
+        }
         serverHandleCoroutine = null;
+    }
+
+    private void OnEnable()
+    {
+        CheckServerCoroutine();
     }
 
     private System.Collections.IEnumerator ServerHandleSimulatePlatformPhysics()
