@@ -116,7 +116,7 @@ public class PlayerBody : MonoBehaviour
     {
         if (!ragdollPart)
             return;
-        if (playersGrabbingYouMap.TryGetValue(character, out int num))
+        if (!ReferenceEquals(character, null) && playersGrabbingYouMap.TryGetValue(character, out int num))
         {
             // Once the count reaches zero the character is taken out of both the map and the list.
             // A release with no matching grab is ignored.
