@@ -1223,6 +1223,11 @@ public class PlayerCharacterMovement : MonoBehaviour, IWaterInteract, IExplode
 		}
 		else if (activePlatform != platform)
 		{
+			if (activePlatform)
+			{
+				activePlatform.RemoveOnObject(this);
+			}
+
 			activePlatform = platform;
 
 			if (activePlatform)
