@@ -21,8 +21,8 @@ public class PlayerCharacterNetworkPositionPatcher : MonoBehaviour
     private PlayerCharacter playerCharacter;
 
     /// <summary>
-    /// Holds one entry per non-null transform, filled in Awake; the server overwrites entries by
-    /// array index, so a null slot shifts the two out of step.
+    /// Holds one entry per array slot, filled in Awake; empty slots keep a zero placeholder so
+    /// the server can overwrite entries by array index.
     /// </summary>
     private HawkMessageList<HawkVector3Type> transformPositions = new HawkMessageList<HawkVector3Type>();
     /// <summary>
@@ -47,6 +47,10 @@ public class PlayerCharacterNetworkPositionPatcher : MonoBehaviour
                 // Local positions, so the values are relative to each transform's parent rather
                 // than world space.
                 transformPositions.Add(new HawkVector3Type(trans.localPosition));
+            }
+            else
+            {
+                transformPositions.Add(new HawkVector3Type(Vector3.zero));
             }
         }
     }
@@ -97,8 +101,7 @@ public class PlayerCharacterNetworkPositionPatcher : MonoBehaviour
                 continue;
             }
 
-            // Indexes the list by array position; this only lines up when no earlier entry in
-            // transformsToSyncPosition was null in Awake.
+            // Indexes the list by array position; Awake keeps a placeholder for every null slot.
             transformPositions[i] = trans.localPosition;
         }
 
