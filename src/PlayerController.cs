@@ -965,15 +965,16 @@ public class PlayerController : HawkNetworkBehaviour
         }
         attemptSetPlayerTransformCoroutine = StartCoroutine(NetworkCoroutine.WaitUntillNetworkObjectAvaliable(playerTransformNetID, x =>
         {
+            Transform playerTransform;
             if (x is PlayerCharacter)
             {
                 PlayerCharacter playerCharacter = (PlayerCharacter)x;
                 this.playerCharacter = playerCharacter;
-                this.playerTransform = playerCharacter.GetPlayerTransform();
+                playerTransform = playerCharacter.GetPlayerTransform();
             }
             else
             {
-                this.playerTransform = x.transform;
+                playerTransform = x.transform;
             }
 
             SetPlayerTransform(playerTransform);
