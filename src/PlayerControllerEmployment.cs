@@ -114,7 +114,7 @@ public class PlayerControllerEmployment : MonoBehaviour
     {
         ShowJobMarkers();
 
-        UnitySingleton<RichPresenceManager>.Instance.OnJobFinished(playerController, activeJob);
+        UnitySingleton<RichPresenceManager>.Instance.OnJobFinished(playerController, jobMission);
         if (UnitySingleton<MinimapIconRenderer>.InstanceExists)
         {
             UnitySingleton<MinimapIconRenderer>.Instance.HideCategory(playerController, MinimapCategory.ActiveJob);
