@@ -66,6 +66,9 @@ public class PlayerControllerInputHint : MonoBehaviour
         {
             for (int i = allHintsData.Count - 1; i >= 0; i--)
             {
+                if (i >= allHintsData.Count)
+                    continue;
+
                 var hintData = allHintsData[i];
                 if ((UnityEngine.Object)hintData.handle == null)
                     RemoveHints(hintData.handle);
@@ -295,13 +298,15 @@ public class PlayerControllerInputHint : MonoBehaviour
 
     public void HideInputHints(object handle)
     {
-        // Each call adds one entry and ShowInputHints removes one, so calls should be paired. This
-        // list doesn't set bHintsDirty, so the change appears at the next rebuild.
+        // Each call adds one entry and ShowInputHints removes one, so calls should be paired. Each
+        // call sets bHintsDirty, so the change appears at the next rebuild.
         hideInputHintHandles.Add(handle);
+        bHintsDirty = true;
     }
 
     public void ShowInputHints(object handle)
     {
         hideInputHintHandles.Remove(handle);
+        bHintsDirty = true;
     }
 }
