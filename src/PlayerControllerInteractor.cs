@@ -357,7 +357,7 @@ public class PlayerControllerInteractor : MonoBehaviour
                         {
                             float dist = Vector3.SqrMagnitude(playerTransform.position - action.GetGameObject().transform.position);
 
-                            if (dist <= closestDist)
+                            if (action.GetOrderID() < closestOrderID || dist <= closestDist)
                             {
                                 closestOrderID = action.GetOrderID();
                                 closestInteract = action;
