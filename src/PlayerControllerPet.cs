@@ -120,10 +120,9 @@ public class PlayerControllerPet : MonoBehaviour
                 if(playerCharacterTransform)
                 {
                     Vector3 deltaToPet = activePet.transform.position - playerCharacterTransform.position;
-                    // The dot product uses the unnormalised delta, so the 0.8 threshold mixes
-                    // distance and angle. A pet straight ahead passes from 0.8 up to the 4-unit
-                    // limit. A pet 1 unit away at 45 degrees gives about 0.71 and fails.
-                    bFlourishButtonActive = (Vector3.Dot(deltaToPet, playerCharacterTransform.forward) >= 0.8f && deltaToPet.magnitude < Flourish_InputDistance);
+                    // The dot product uses the normalised delta, so the 0.8 threshold checks only
+                    // the angle. Distance is limited separately by the 4-unit limit.
+                    bFlourishButtonActive = (Vector3.Dot(deltaToPet.normalized, playerCharacterTransform.forward) >= 0.8f && deltaToPet.magnitude < Flourish_InputDistance);
                 }
             }
         }
