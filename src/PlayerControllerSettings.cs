@@ -48,7 +48,7 @@ public class PlayerControllerSettings : HawkNetworkSubBehaviour
     void SettingsUpdated()
     {
         // Settings events can fire before NetworkStart has set the controller.
-        if (playerController == null)
+        if (playerController == null || !networkObject.IsOwner())
             return;
 
         playerSettingsData = SaveGameManager.Instance.GetPlayerSettingsData(playerController.GetPlayerSaveSelectedSlot());
