@@ -68,6 +68,10 @@ public class PlayerEventInstance {
 
     public void CleanUpAll() {
         bCleanupAll = true;
+        if (UnitySingleton<GameplayCameraManager>.InstanceExists) {
+            UnitySingleton<GameplayCameraManager>.Instance.onCameraAssigned.RemoveCallback(OnCameraAssigned);
+            UnitySingleton<GameplayCameraManager>.Instance.onCameraUnassigned.RemoveCallback(OnCameraUnassigned);
+        }
         foreach (EventInstance instance in instances) {
             Cleanup(instance);
         }
