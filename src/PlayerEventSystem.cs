@@ -268,7 +268,7 @@ public class PlayerEventSystem : MonoBehaviour
 
 				++iteration;
 			}
-			while (bHidden && iteration <= Iteration);
+			while (bHidden && selectable && iteration <= Iteration);
 
 			if (currentSelectedObject)
 			{
