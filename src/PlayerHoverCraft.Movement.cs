@@ -143,6 +143,9 @@ public class PlayerHoverCraftMovement : PlayerVehicleSeaMovement
                 // Sent to Others only; the host reads its own rigidbody speed in GetCurrentSpeed
                 // instead.
                 networkObject.SendRPCUnreliable(RPC_CLIENT_UPDATE, RPCRecievers.Others, currentUpdate.SerializeNonAlloc());
+
+                // Set engine sound input
+                sound.SetEngineSpeed(GetCurrentSpeed());
             }
         }
     }
