@@ -417,9 +417,9 @@ public class PlayerPlaneMovement : PlayerVehicleAirMovement
         OnCurrentSpeedUpdated(GetCurrentSpeed());
 
         if (bReliable)
-            networkObject.SendRPC(RPC_CLIENT_PLANE_VISUAL_UPDATE, HawkNetworking.RPCRecievers.Authority, visualsUpdate.SerializeNonAlloc());
+            networkObject.SendRPC(RPC_CLIENT_PLANE_VISUAL_UPDATE, HawkNetworking.RPCRecievers.Observers, visualsUpdate.SerializeNonAlloc());
         else
-            networkObject.SendRPCUnreliable(RPC_CLIENT_PLANE_VISUAL_UPDATE, HawkNetworking.RPCRecievers.Authority, visualsUpdate.SerializeNonAlloc());
+            networkObject.SendRPCUnreliable(RPC_CLIENT_PLANE_VISUAL_UPDATE, HawkNetworking.RPCRecievers.Observers, visualsUpdate.SerializeNonAlloc());
     }
 
     private void ClientSetIsOnWater(HawkNetworking.HawkNetReader reader, HawkNetworking.HawkRPCInfo info)
