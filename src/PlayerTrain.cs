@@ -91,7 +91,7 @@ public class PlayerTrain : PlayerVehicleLand
 
         if (networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_ENGINE_STATE, true, RPCRecievers.TargetAndServer, true);
+            networkObject.SendRPC(RPC_CLIENT_ENGINE_STATE, true, RPCRecievers.All, true);
         }
 
         SetVehicleEnabled(true);
@@ -115,7 +115,7 @@ public class PlayerTrain : PlayerVehicleLand
 
         if (networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_ENGINE_STATE, true, RPCRecievers.TargetAndServer, false);
+            networkObject.SendRPC(RPC_CLIENT_ENGINE_STATE, true, RPCRecievers.All, false);
         }
 
         SetVehicleEnabled(false);
@@ -214,6 +214,11 @@ public class PlayerTrain : PlayerVehicleLand
     private void ClientEngineState(HawkNetReader reader, HawkRPCInfo info)
     {
         bool bEngineOn = reader.ReadBoolean();
+
+        if (this.bEngineOn == bEngineOn)
+        {
+            return;
+        }
 
         if (bEngineOn)
         {
