@@ -429,6 +429,7 @@ public class PlayerTrainMovement : PlayerVehicleLandMovement
         // 5m will do, more stable
         Collider[] colliders = Physics.OverlapSphere(rigidbody.position, 5f);
         TrainTrackNode node = null;
+        float closestSqrDistance = float.MaxValue;
         
         // we want a collider container parented under a train track piece that has the train track node child
         Array.Find(colliders, x =>
@@ -437,11 +438,17 @@ public class PlayerTrainMovement : PlayerVehicleLandMovement
 
             if (!(trackPiece is null))
             {
-                node = trackPiece.GetComponentInChildren<TrainTrackNode>();
+                TrainTrackNode pieceNode = trackPiece.GetComponentInChildren<TrainTrackNode>();
 
-                if (!(node is null))
+                if (!(pieceNode is null))
                 {
-                    return true;
+                    float sqrDistance = (pieceNode.GetPosition() - rigidbody.position).sqrMagnitude;
+
+                    if (sqrDistance < closestSqrDistance)
+                    {
+                        closestSqrDistance = sqrDistance;
+                        node = pieceNode;
+                    }
                 }
             }
 
