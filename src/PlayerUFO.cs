@@ -29,6 +29,8 @@ public class PlayerUFO : PlayerVehicleAir
         }
 
         SetVehicleEnabled(true);
+
+        onEngineOn?.Invoke();
     }
 
     /// <summary>
@@ -48,6 +50,8 @@ public class PlayerUFO : PlayerVehicleAir
         }
 
         SetVehicleEnabled(false);
+
+        onEngineOff?.Invoke();
     }
 
     public bool IsEngineOn()
