@@ -195,6 +195,10 @@ public class PlayerUFOBeam : MonoBehaviour
 							bool bBodyActive = rigidbody && rigidbody.gameObject.activeInHierarchy;
 							if (bBodyActive)
 							{
+								if (bNoBodies)
+								{
+									bounds = new Bounds(rigidbody.position, Vector3.zero);
+								}
 								bNoBodies = false;
 								bounds.Encapsulate(rigidbody.position);
 							}
