@@ -61,6 +61,11 @@ public class PlayerUFOSound : PlayerVehicleSound
 			this.DestroyAudioEvent_Stop(this.engineInstance, STOP_MODE.IMMEDIATE);
 			this.engineInstance.release();
 		}
+		if (this.vehicleUpdateCoroutine != null)
+		{
+			base.StopCoroutine(this.vehicleUpdateCoroutine);
+			this.vehicleUpdateCoroutine = null;
+		}
 	}
 
 	private IEnumerator VehicleUpdate()
