@@ -636,7 +636,7 @@ public abstract class PlayerVehicle : HawkNetworkBehaviour, IDestoryGameObject, 
         }
 
         // If we are checking the movement and it'll be okay to update the component or we are expected the first set for this
-        if (playerVehicleMovementBase.OnCheckIsOptimizedUpdated(bIsOptimized) || !bOptimizedFirstSet)
+        if (!playerVehicleMovementBase || playerVehicleMovementBase.OnCheckIsOptimizedUpdated(bIsOptimized) || !bOptimizedFirstSet)
         {
             // Update the flag
             bOptimizedFirstSet = true;
@@ -645,7 +645,10 @@ public abstract class PlayerVehicle : HawkNetworkBehaviour, IDestoryGameObject, 
             this.bIsOptimized = bIsOptimized;
 
             // Send out the is optimized component
-            playerVehicleMovementBase.OnIsOptimizedUpdated(bIsOptimized);
+            if (playerVehicleMovementBase)
+            {
+                playerVehicleMovementBase.OnIsOptimizedUpdated(bIsOptimized);
+            }
 
             // If we are using the callback
             onOptimizationChanged?.Invoke(bIsOptimized);
