@@ -22,6 +22,7 @@ public class PlayerVehicleTrailerConnector : MonoBehaviour
 
         if(connectorPart.Connect( this ))
         {
+            connectedPart = connectorPart;
             connectedVehicle = connectorPart.GetPlayerVehicle();
         }
     }
