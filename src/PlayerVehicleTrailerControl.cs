@@ -20,7 +20,7 @@ public abstract class PlayerVehicleTrailerControl : MonoBehaviour
     /// <summary>
     /// -1 means unhitched; anything else is the chain depth sent by the server.
     /// </summary>
-    int connectedLayer;
+    int connectedLayer = -1;
 
     PlayerVehicleTrailerConnectorPart connectorPart;
 
