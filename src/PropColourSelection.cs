@@ -66,7 +66,7 @@ public class PropColourSelection : PropColour
                 
                 if (propColour.networkObject != null && propColour.networkObject.IsServer())
                 {
-                    propColour.networkObject.SendRPC(RPC_CLIENT_SET_SELECTED_INDEX, true, RPCRecievers.Server, selectedIndex);
+                    propColour.networkObject.SendRPC(RPC_CLIENT_SET_SELECTED_INDEX, true, RPCRecievers.ServerPlus, selectedIndex);
                 }
             }
         }
