@@ -218,6 +218,14 @@ public class PuzzleCoinDoor : HawkNetworkSubBehaviour
     {
         if (currentDynamicObject)
         {
+            ParentConstraint parentConstraint = currentDynamicObject.gameObject.GetComponent<ParentConstraint>();
+
+            if (parentConstraint)
+            {
+                parentConstraint.constraintActive = false;
+                Destroy(parentConstraint);
+            }
+
             Rigidbody dynamicRB = currentDynamicObject.GetRigidbody();
 
             if (dynamicRB)
