@@ -30,6 +30,7 @@ public class PuzzleStoneDoorBreakable : HawkNetworkBehaviour, IExplode {
         
         // Server only
         if (networkObject != null && networkObject.IsServer() && partsPrefab) {
+            bExplode = true;
             NetworkPrefab.SpawnNetworkPrefab(partsPrefab.gameObject, parts => {
                 if (parts) {
                     if (parts is PuzzleStoneDoorBreakableParts partsNetworkBehaviour) {
