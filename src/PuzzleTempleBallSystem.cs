@@ -23,6 +23,7 @@ public class PuzzleTempleBallSystem : HawkNetworkBehaviour {
     private float timeOffset;
 
     private List<PuzzleTempleBallTrack> spawnedTracks = new List<PuzzleTempleBallTrack>();
+    private int pendingSpawns;
     
     protected override void NetworkStart(HawkNetworkObject networkObject) {
         base.NetworkStart(networkObject);
@@ -70,7 +71,7 @@ public class PuzzleTempleBallSystem : HawkNetworkBehaviour {
              * but it feels a lot nicer of an experience in testing, at the cost of once in a blue moon you'll
              * get stuck pausing for a new ball to perculate through the spaghetti!
              */
-            if (spawnedTracks.Count == 0) {
+            if (spawnedTracks.Count == 0 && pendingSpawns == 0) {
                 // Count drops back to 0 only through OnBallTrackDestroyed, so a replacement
                 // appears after the waiting ball's track is destroyed.
                 SpawnPuzzleBall();
@@ -87,7 +88,9 @@ public class PuzzleTempleBallSystem : HawkNetworkBehaviour {
             return;
         }
         
+        pendingSpawns++;
         NetworkPrefab.SpawnNetworkPrefab(ballTrackPrefab.gameObject, x => {
+            pendingSpawns--;
             if (x is PuzzleTempleBallTrack ballTrack) {
                 // The spawn is asynchronous; if this system was destroyed meanwhile, the new track
                 // would have no owner to clean it up.
