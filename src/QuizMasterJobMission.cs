@@ -508,7 +508,7 @@ public class QuizMasterJobMission : JobMission
                         yield return SetCameraMode(QuizCameraMode.Presenter);
                         // Not yielded, so the Correct highlight runs alongside the winner dialog
                         // instead of delaying it.
-                        ServerSetMaterialType(QuizMasterQuestionVote.QuestionVoteMaterialType.Correct, 2f, selectedVotes);
+                        StartCoroutine(ServerSetMaterialType(QuizMasterQuestionVote.QuestionVoteMaterialType.Correct, 2f, selectedVotes));
                         yield return ServerShowDialog(QuizDialog.Winner, OnWinnerDialogPlayed);
                         ServerSetCurrentPage(QuizMasterTV.QuizTVPage.Logo);
                         // Leaves the loop before the shared Logo/Presenter/Correct-dialog step
