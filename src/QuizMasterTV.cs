@@ -350,7 +350,7 @@ public class QuizMasterTV : HawkNetworkBehaviour
 
             // Timestep is in milliseconds. The clamp keeps the value inside 0..20 s when clocks
             // differ.
-            float elapsedSeconds = Mathf.Clamp((HawkNetworkManager.DefaultInstance.GetTimestep() - timeStep) / 1000.0f, 0.0f, TimerSeconds);
+            float elapsedSeconds = Mathf.Clamp(((long)HawkNetworkManager.DefaultInstance.GetTimestep() - (long)timeStep) / 1000.0f, 0.0f, TimerSeconds);
 
             float elapsedNormal = elapsedSeconds / TimerSeconds;
             elapsedNormal = Mathf.Clamp01(elapsedNormal);
