@@ -34,6 +34,9 @@ public class RaceJobMission : JobMission
     /// Dictionary storing racing vehicles per player
     Dictionary<PlayerController, PlayerVehicle> racerVehicles = new Dictionary<PlayerController, PlayerVehicle>();
     
+    /// Last movement state applied to racers, also used for vehicles that spawn later
+    bool bRacersAllowedMovement;
+    
     /// Completed controllers, i.e. all players who finished all laps (for success later)
     List<PlayerController> completedControllers = new List<PlayerController>();
     
@@ -169,6 +172,11 @@ public class RaceJobMission : JobMission
             ServerJobFailed("Job not setup properly");
             return;
         }
+
+        // Vehicles spawn through a callback and may not be in racerVehicles yet; the spawn
+        // callback applies this same state to them.
+        SetRacersAllowedMovement(false);
+        SetRacersIndestructable(true);
         
         for(int i=0; i<controllers.Count; ++i)
         {
@@ -203,11 +211,6 @@ public class RaceJobMission : JobMission
             // The timer stays stopped until OnStartCountdownFinished starts it.
             jobTimer.ServerSetRunning(false, false);
         }
-
-        // Vehicles spawn through a callback and may not be in racerVehicles yet, in which case
-        // these two calls skip them.
-        SetRacersAllowedMovement(false);
-        SetRacersIndestructable(true);
     }
 
     public override void ServerJobStarted(PlayerController playerController)
@@ -442,6 +445,8 @@ public class RaceJobMission : JobMission
                         
                         /// Add to dictionary
                         racerVehicles.Add(playerController, playerVehicle);
+                        playerVehicle.SetLockMovement(this, !bRacersAllowedMovement);
+                        playerVehicle.SetIndestructable(this, bUseIndestructableSystem);
                     }
                 },
                 startPoint.position,
@@ -495,6 +500,7 @@ public class RaceJobMission : JobMission
 
     void SetRacersAllowedMovement(bool bAllowedMovement)
     {
+        bRacersAllowedMovement = bAllowedMovement;
         foreach (KeyValuePair<PlayerController, PlayerVehicle> pair in racerVehicles)
         {
             if (pair.Value)
