@@ -237,9 +237,9 @@ public class RagdollController : HawkNetworkSubBehaviour
             bCanWake |= playerCharacterMovement.IsGrounded();
         }
 
-        // This line runs even when playerCharacterMovement is null, unlike the grounded check
-        // above.
-        if (!bCanWake)
+        // Like the grounded check above, this line runs only when playerCharacterMovement
+        // exists.
+        if (!bCanWake && playerCharacterMovement)
         {
             bCanWake |= playerCharacterMovement.IsVelocityApproximatelyZero();
         }
