@@ -36,14 +36,16 @@ public class RainbowBoardGameState : BaseGameState
         if (!networkObject.IsServer())
             return;
 
-        // If the sender also receives the RPC, the server calls SetCurrentStandColor again, so
-        // listeners may fire twice there.
+        // If the sender also receives the RPC, the server ignores it in ClientUpdateStandColor,
+        // since the colour is already set there.
         networkObject.SendRPC(RPC_CLIENT_UPDATE_STAND_COLOR, RPCRecievers.All, color);
     }
 
     private void ClientUpdateStandColor(HawkNetReader reader, HawkRPCInfo info)
     {
         Color standColor = reader.ReadColor();
+        if (networkObject.IsServer())
+            return;
         SetCurrentStandColor(standColor);
     }
 }
