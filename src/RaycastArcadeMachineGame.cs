@@ -153,7 +153,7 @@ public class RaycastArcadeMachineGame : ArcadeMachineGame
             else
             {
                 xx = (int)(yy / 64) * BlockSize;
-                xx = yy - xx;
+                xx = xx - yy;
                 yx = xx / Mathf.Tan(rayAngleInRadians);
                 xa += yx;
                 yy += xx;
