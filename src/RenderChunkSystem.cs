@@ -41,6 +41,8 @@ public class RenderChunkSystem : UnitySingleton<RenderChunkSystem>
             GameplayCameraManager.Instance.onCameraUnassigned.RemoveCallback(OnCameraUnassigned);
             GameplayCameraManager.Instance.onCameraPostRender.RemoveCallback(OnCameraPostRender);
         }
+
+        visibleChunks.Clear();
     }
 
     private void Update()
