@@ -155,14 +155,17 @@ public class RoadNavigationManager : UnitySingleton<RoadNavigationManager>
         }
         RoadNodeBase closestNode = trafficManager.GetClosestNode(from);
         RoadNodeBase closestNode2 = trafficManager.GetClosestNode(to);
-        // When the start has no opposite node, nothing is ever queued, so the callback never fires
-        // for that request.
+        // When the start has no opposite node, an empty result is reported for that request.
         if ((bool)closestNode && (bool)closestNode2)
         {
             RoadNodeBase closestOppisiteNode = trafficManager.GetClosestOppisiteNode(closestNode.GetPosition(), closestNode.GetForward());
             if ((bool)closestOppisiteNode)
             {
                 CalculatePath_Internal(caller, closestNode, closestOppisiteNode, closestNode2, to, callback, pathCache);
+            }
+            else
+            {
+                CalculatePath_Finished_Thread(caller, callback, pathCache);
             }
         }
         else
@@ -255,9 +258,9 @@ public class RoadNavigationManager : UnitySingleton<RoadNavigationManager>
                         {
                             continue;
                         }
-                        // GetDistance takes Vector2, so edge costs use x and y only, truncated to
+                        // GetDistance takes Vector2, so edge costs use x and z only, truncated to
                         // int.
-                        int num4 = roadNavigationNode.gCost + (int)GetDistance(roadNavigationNode.pos, roadNavigationNode2.pos);
+                        int num4 = roadNavigationNode.gCost + (int)GetDistance(new Vector2(roadNavigationNode.pos.x, roadNavigationNode.pos.z), new Vector2(roadNavigationNode2.pos.x, roadNavigationNode2.pos.z));
                         if (!openNodesDic.ContainsKey(roadNavigationNode2))
                         {
                             openNodes.Add(roadNavigationNode2);
@@ -268,7 +271,7 @@ public class RoadNavigationManager : UnitySingleton<RoadNavigationManager>
                             continue;
                         }
                         roadNavigationNode2.gCost = num4;
-                        roadNavigationNode2.hCost = (int)GetDistance(roadNavigationNode2.pos, endNode.pos);
+                        roadNavigationNode2.hCost = (int)GetDistance(new Vector2(roadNavigationNode2.pos.x, roadNavigationNode2.pos.z), new Vector2(endNode.pos.x, endNode.pos.z));
                         roadNavigationNode2.parent = roadNavigationNode;
                     }
                     continue;
@@ -360,8 +363,7 @@ public class RoadNavigationManager : UnitySingleton<RoadNavigationManager>
                 {
                     for (int i = 0; i < editorPath.Count; i++)
                     {
-                        // Path y is drawn as world z at a fixed height, matching the x/y distance
-                        // used by the search.
+                        // Path y is drawn as world z at a fixed height.
                         Gizmos.DrawCube(new Vector3(editorPath[i].x, testPathHeight, editorPath[i].y), size);
                     }
                 }
