@@ -96,14 +96,14 @@ public abstract class RoadNodeBase : MonoBehaviour
     }
 
     /// <summary>
-    /// Always returns true; the chunk query result is discarded.
+    /// Returns whether the node's chunk is loaded; true when no world manager exists.
     /// </summary>
     public bool IsInsideLoadedWorld()
     {
         if ((bool)UnitySingleton<WorldManager>.Instance)
         {
             Vector2Int chunk = WorldManager.WorldToChunkSpace(transform.position);
-            UnitySingleton<WorldManager>.Instance.IsChunkLoaded(chunk);
+            return UnitySingleton<WorldManager>.Instance.IsChunkLoaded(chunk);
         }
         return true;
     }
