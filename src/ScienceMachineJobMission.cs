@@ -118,9 +118,10 @@ public class ScienceMachineJobMission : JobMission
         if (pipeDelivery)
         {
             // Unsubscribing here stops a disabled mission from receiving delivery events. The
-            // pipeDelivery reference is kept, so re-enabling does not resubscribe through
+            // pipeDelivery reference is cleared, so re-enabling resubscribes through
             // OnPipeDeliveryAssigned.
             pipeDelivery.onDelivery -= OnDelivery;
+            pipeDelivery = null;
         }
     }
 
