@@ -50,7 +50,11 @@ public class SetAnimatorTriggerParamCharacterTrigger : HawkNetworking.HawkNetwor
     private void ServerTrigger()
     {
         bServerTriggered = true;
-        // Sent only to the other peers, so the server's own animator is not set by this path.
+        if (animator)
+        {
+            animator.SetTrigger(triggerName);
+        }
+        // Sent only to the other peers; the server sets its own animator above.
         networkObject.SendRPC(RPC_CLIENT_TRIGGER, true, HawkNetworking.RPCRecievers.Others);
     }
 
