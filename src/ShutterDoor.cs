@@ -212,12 +212,31 @@ public class ShutterDoor : HawkNetworkSubBehaviour
     #endregion
 
     #region Clean-up
+    private bool bResumeOnEnable;
+
+    private void OnEnable()
+    {
+        if (bResumeOnEnable)
+        {
+            bResumeOnEnable = false;
+            updaeCoroutine = StartCoroutine(UpdateEnumerator());
+        }
+    }
+
     private void OnDisable()
     {
+        if (updaeCoroutine != null)
+        {
+            // Unity stops coroutines on deactivation; finish the move when re-enabled.
+            updaeCoroutine = null;
+            bResumeOnEnable = true;
+        }
+
         if (soundInstance.isValid())
         {
             soundInstance.stop(STOP_MODE.IMMEDIATE);
             soundInstance.release();
+            soundInstance.clearHandle();
         }
     }
 
