@@ -64,7 +64,7 @@ public class StandButton : HawkNetworkBehaviour
 
         if (networkObject != null && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_BUTTON_SET_PRESSED, true, RPCRecievers.Server | RPCRecievers.GrabbingClients, true);
+            networkObject.SendRPC(RPC_CLIENT_BUTTON_SET_PRESSED, true, RPCRecievers.All, true);
         }
     }
 
@@ -78,7 +78,7 @@ public class StandButton : HawkNetworkBehaviour
 
         if (networkObject != null && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_BUTTON_SET_PRESSED, true, RPCRecievers.Server | RPCRecievers.GrabbingClients, false);
+            networkObject.SendRPC(RPC_CLIENT_BUTTON_SET_PRESSED, true, RPCRecievers.All, false);
         }
     }
 
