@@ -318,9 +318,10 @@ public class TaxiJobMission : JobMission
                     NPCAnimation playerNPCAnimation = new NPCAnimation();
                     playerNPCAnimation.Set(seat);
 
-                    // The spawn callback may run later; it captures seatIndex by reference from
-                    // the enclosing scope, and npcs is filled as spawns finish. The list is
-                    // registered under the vehicle before that happens.
+                    // The spawn callback may run later; it uses a per-NPC copy of seatIndex, and
+                    // npcs is filled as spawns finish. The list is registered under the vehicle
+                    // before that happens.
+                    int npcSeatIndex = seatIndex;
                     NetworkPrefab.SpawnNetworkPrefab(npcVehiclePrefab.gameObject, (npcNetworkBehaviour) =>
                     {
                         if (npcNetworkBehaviour != null)
@@ -334,7 +335,7 @@ public class TaxiJobMission : JobMission
                                 {
                                     npcController.SetAnimation(playerNPCAnimation);
                                     
-                                    playerNPCVehicle.AttachToVehicleSeat(vehicle, actionEnterExitInteract, seatIndex);
+                                    playerNPCVehicle.AttachToVehicleSeat(vehicle, actionEnterExitInteract, npcSeatIndex);
 
                                     CharacterCustomize clothesCustomize = npcController.GetComponent<CharacterCustomize>();
                                     CharacterCustomize playerClothesCustomize = playerNPC.GetComponent<CharacterCustomize>();
