@@ -27,6 +27,8 @@ public class TeleportEnterRandom : HawkNetworking.HawkNetworkSubBehaviour
     TeleportEnter teleportEnter = this.teleportEnters[UnityEngine.Random.Range(0, this.teleportEnters.Length)];
     if (!(bool) (UnityEngine.Object) teleportEnter)
       return;
+    this.previousEnterTime = UnityEngine.Time.time;
+    this.previousCharacter = playerCharacter;
     teleportEnter.Enter(playerCharacter);
   }
 }
