@@ -69,7 +69,7 @@ public class TennisRacket : HawkNetworkSubBehaviour
         }
 
         // The server sends the impact value and then plays the sound locally itself.
-        networkObject.SendRPC(RPC_CLIENT_PLAY_STRIKE, RPCRecievers.Server, impact);
+        networkObject.SendRPC(RPC_CLIENT_PLAY_STRIKE, RPCRecievers.Others, impact);
         Strike_Internal(impact);        
     }
 
