@@ -69,6 +69,8 @@ public class ToggleDoor : HawkNetworking.HawkNetworkBehaviour, IWobblySetBool
     UnityEngine.WaitForFixedUpdate fixedUpdate = new UnityEngine.WaitForFixedUpdate();
     // Target is the base rotation turned by the chosen angle around the axis.
     UnityEngine.Quaternion targetRotation = this.startRotation * UnityEngine.Quaternion.AngleAxis(this.bIsOpen ? this.openAngle : this.closedAngle, this.axisRotation);
+    if ((bool) (UnityEngine.Object) this.transform.parent)
+      targetRotation = this.transform.parent.rotation * targetRotation;
     UnityEngine.Rigidbody component = this.GetComponent<UnityEngine.Rigidbody>();
     float startTime = UnityEngine.Time.time;
     UnityEngine.Quaternion startRotation = component.rotation;
