@@ -83,8 +83,8 @@ public class ToyHelicopter : HawkNetworkSubBehaviour, IGrabInteract
             }
 
             // Buffered so late joiners see the current running state; the server itself is
-            // excluded from receivers.
-            networkObject.SendRPC(RPC_CLIENT_HOLDING_STATE, true, RPCRecievers.AllExceptServer, true);
+            // included in receivers.
+            networkObject.SendRPC(RPC_CLIENT_HOLDING_STATE, true, RPCRecievers.All, true);
         }
     }
 
@@ -100,7 +100,7 @@ public class ToyHelicopter : HawkNetworkSubBehaviour, IGrabInteract
         if (holding == 0 &&
             networkObject != null && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_HOLDING_STATE, true, RPCRecievers.AllExceptServer, false);
+            networkObject.SendRPC(RPC_CLIENT_HOLDING_STATE, true, RPCRecievers.All, false);
         }
 
     }
