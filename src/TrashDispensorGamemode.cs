@@ -96,7 +96,7 @@ public class TrashDispensorGamemode : BaseArcadeGamemode
             SetGameState(GamemodeState.RoundEnded);
         }
 
-        if (Input.GetKeyDown(KeyCode.F))
+        if (Application.isEditor && Input.GetKeyDown(KeyCode.F))
         {
             IteratePlayerControllers((playerController) =>
             {
