@@ -383,7 +383,8 @@ public class TreasureJobMission : JobMission
         {
             int currentAmount = treasureCost;
             // Each pass takes the largest bag that fits what remains. When none fits,
-            // treasurePrefabs[0] is used, which can overshoot. For example, with 30 left and bags
+            // treasurePrefabs[0] is used, or the cheapest bag if that slot is empty, which can
+            // overshoot. For example, with 30 left and bags
             // of 50 and 20, the pass takes 20. With 10 left, it falls back.
             while (currentAmount > 0)
             {
@@ -402,7 +403,7 @@ public class TreasureJobMission : JobMission
 
                 if (randomMoneyBag == null)
                 {
-                    randomMoneyBag = treasurePrefabs[0];
+                    randomMoneyBag = treasurePrefabs[0] ? treasurePrefabs[0] : moneySorts[0].prefabs[0];
                 }
 
                 if (randomMoneyBag != null)
