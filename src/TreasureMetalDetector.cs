@@ -136,6 +136,11 @@ public class TreasureMetalDetector : HawkNetworkSubBehaviour, IGrabInteract
             animator.enabled = true;
         }
 
+        if(hideWhenOff)
+        {
+            hideWhenOff.SetActive(true);
+        }
+
         //Detecting
         if(detectingCoroutine == null)
         {
