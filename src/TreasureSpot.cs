@@ -180,9 +180,8 @@ public class TreasureSpot : HawkNetworkBehaviour
                             prefabs = treasureDugPrefabs;
                         }
 
-                        // A null array spawns nothing. An empty array makes Random.Range(0, 0)
-                        // return 0, and indexing that throws.
-                        if(prefabs != null)
+                        // A null or empty array spawns nothing.
+                        if(prefabs != null && prefabs.Length > 0)
                         {
                             TreasureDug treasureDug = prefabs[UnityEngine.Random.Range(0, prefabs.Length)];
                             if(treasureDug)
