@@ -56,9 +56,9 @@ public class TunnelComponent : HawkNetworkSubBehaviour
         {
             Renderer[] renderers = parent.GetComponentsInChildren<Renderer>();
 
-            // A default Bounds starts at the origin with zero size, so the box always stretches to
-            // include the world origin as well as the renderers.
-            Bounds bounds = new Bounds();
+            // Start from the first renderer's bounds so the box covers only the renderers and not
+            // the world origin.
+            Bounds bounds = renderers.Length > 0 ? renderers[0].bounds : new Bounds();
 
             foreach (Renderer renderer in renderers)
             {
