@@ -48,11 +48,12 @@ public class TypeObjectLimitSpawner<T> : MonoBehaviour where T : HawkNetworkBeha
     public void SetLimit(int limit)
     {
         this.limit = limit;
-        // Lowering the limit destroys objects at once.
-        LimitUpdate();
+        // Lowering the limit destroys objects at once, down to the limit itself (no room is made
+        // for a spawn); objects that may not be destroyed still count toward it.
+        LimitUpdate(false);
     }
 
-    private void LimitUpdate()
+    private void LimitUpdate(bool bMakeRoom = true)
     {
         // The component is fetched on first use.
         if (!guidComponent)
@@ -63,21 +64,27 @@ public class TypeObjectLimitSpawner<T> : MonoBehaviour where T : HawkNetworkBeha
         var guidComponents = UnitySingleton<GUIDComponentManager>.Instance.GetGUIDComponents(uniqueID);
 
         objectsCache.Clear();
+        int keptCount = 0;
         for (int i = 0; i < guidComponents.Count; i++)
         {
             var component = guidComponents[i].GetComponent<T>();
             // Only objects that pass both ShouldDestory and every onShouldDestory check may be
-            // destroyed; the others still exist but are neither counted nor removed here.
+            // destroyed; the others still exist and are not removed here, and only SetLimit
+            // counts them.
             if (component is not null && component.networkObject is not null && ShouldDestory(component) && onShouldDestory.Invoke(component))
             {
                 objectsCache.Add(component);
+            }
+            else if (!bMakeRoom && component is not null && component.networkObject is not null)
+            {
+                keptCount++;
             }
         }
         
         // Trims before the spawn, so the new object fits under the cap: with limit 5 and 5
         // eligible objects, one is destroyed, leaving 4, and the spawn makes 5. A limit of 0 or
         // below destroys every eligible object.
-        while (objectsCache.Count >= limit && objectsCache.Count > 0)
+        while (objectsCache.Count + keptCount + (bMakeRoom ? 1 : 0) > limit && objectsCache.Count > 0)
         {
             objectsCache[0].DestroyGameObject();
             objectsCache.RemoveAt(0);
