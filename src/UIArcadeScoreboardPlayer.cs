@@ -129,6 +129,7 @@ public class UIArcadeScoreboardPlayer : UIElement
     {
         SetPlayerName("");
         SetScore(0);
+        ResetDisplay();
 
         updateTime = Time.time;
     }
