@@ -67,7 +67,7 @@ public class UIButtonTMP : MonoBehaviour
         // Starts from the current color, so an interrupted fade carries on smoothly from where it
         // stopped.
         Color fromColor = text.color;
-        float time = Time.time;
+        float time = Time.unscaledTime;
         float percentage = 0;
 
         while (percentage <= 1)
@@ -75,7 +75,7 @@ public class UIButtonTMP : MonoBehaviour
             yield return null;
             // Example: seconds 0.1 with 0.05 elapsed gives 0.5; the loop ends once percentage
             // passes 1, with Lerp clamping the last step to the target.
-            percentage = (Time.time - time) / seconds;
+            percentage = (Time.unscaledTime - time) / seconds;
             text.color = Color.Lerp(fromColor, toColor, percentage);
         }
     }
