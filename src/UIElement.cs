@@ -259,10 +259,13 @@ public class UIElement : MonoBehaviour, IUIElement
     {
         IEnumerator ShowDelayed() {
             yield return new WaitForSecondsRealtime(delayTime);
-            Show();
+            if (this) Show();
         }
-        // Delayed shows are not tracked, so several can queue and none are cancelled by Hide.
-        StartCoroutine(ShowDelayed());
+        // Delayed shows are not tracked, so several can queue. Hide stops those started while
+        // active; an inactive object cannot run coroutines, so those run on the network
+        // coroutine runner.
+        if (gameObject.activeInHierarchy) StartCoroutine(ShowDelayed());
+        else HawkNetworking.NetworkCoroutine.Instance.StartCoroutine(ShowDelayed());
     }
     
     public virtual void Toggle()
