@@ -96,6 +96,7 @@ public class UIJobComponentJobMiner : UIPlayerBasedElement
 	public void ClearPending()
 	{
 		pendingData.Clear();
+		avaliableDisplays.Clear();
 		if (allDisplays != null)
 		{
 			foreach (UIJobMinerOreDisplay display in allDisplays)
