@@ -99,6 +99,7 @@ public class UIMultiplayerMenuPlayerMenu : UIElement
         // Releases this menu's hold on the character's render camera and drops the controller.
         if (playerController)
         {
+            playerController.onPlayerSpawned -= OnPlayerSpawned;
             OnPlayerDestroy(playerController, playerController.GetPlayerCharacter());
             playerController = null;
         }
