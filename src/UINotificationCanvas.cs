@@ -6,11 +6,11 @@ public class UINotificationCanvas : UICanvas
     [SerializeField] private UINotificationPrompt notificationPrompt;
 
     /// <summary>
-    /// Calls base.Start, not base.Awake, and then hides the prompt.
+    /// Calls base.Awake and then hides the prompt.
     /// </summary>
     protected override void Awake()
     {
-        base.Start();
+        base.Awake();
 
         notificationPrompt?.ForceHide();
     }
