@@ -26,7 +26,7 @@ public class UIOptionsCanvas : UICanvas
         base.Awake();
 
         // The pages are found once, including inactive ones, so their order follows the hierarchy.
-        pages = GetComponentsInChildren<UIOptionsPage>();
+        pages = GetComponentsInChildren<UIOptionsPage>(true);
         if (pages != null)
         {
             foreach (UIOptionsPage page in pages)
