@@ -205,6 +205,10 @@ public class UIOptionsMenuSettingSelection : UIOptionsMenuSetting<int>
 
     private void OnSelectedIndexMoved(int dir)
     {
+        if (selections == null || selections.Length == 0)
+        {
+            return;
+        }
         var option = GetCurrentOption();
         // Stepping wraps around, for example with 3 choices moving right from 2 goes to 0 and left
         // from 0 goes to 2.
@@ -232,7 +236,7 @@ public class UIOptionsMenuSettingSelection : UIOptionsMenuSetting<int>
     {
         base.OnCurrentOptionChanged(currentOption);
 
-        if (settingText)
+        if (settingText && selections != null && selections.Length > 0)
         {
             // Base first so dirty and change listeners run before the label updates.
             settingText.SetText(selections[currentOption]);
