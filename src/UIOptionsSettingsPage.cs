@@ -63,8 +63,7 @@ public class UIOptionsSettingsPage : UIOptionsPage
             (bool x) => { if (settingsData != null) { settingsData.bLookInvertY = x; } }, false
         );
 
-        float currentFOV = settingsData.Fov;
-        // The final delegate re-applies the value captured when the page was built. With a saved
+        // The final delegate re-applies the currently saved value. With a saved
         // Fov of 60 and a slider moved to 80, this delegate sets the camera back to 60.
         var fovOption = CreateOption(
             "Fov",
@@ -79,7 +78,7 @@ public class UIOptionsSettingsPage : UIOptionsPage
                     GameplayCamera gameplayCamera = localPlayerController.GetGameplayCamera();
                     if (gameplayCamera)
                     {
-                        gameplayCamera.SetFOV(currentFOV, true, true);
+                        gameplayCamera.SetFOV(settingsData.Fov, true, true);
                     }
                 }
             }
