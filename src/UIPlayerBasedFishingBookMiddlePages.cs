@@ -145,7 +145,7 @@ public class UIPlayerBasedFishingBookMiddlePages : MonoBehaviour
 
                 if (fishingFishTypeUI)
                 {
-                    fishingFishTypeUI.Set(catchablesSorted[index], worldMissionFishing.GetCaughtData(catchablesSorted[index].GetAssetid()));
+                    fishingFishTypeUI.Set(catchablesSorted[index], worldMissionFishing ? worldMissionFishing.GetCaughtData(catchablesSorted[index].GetAssetid()) : null);
                 }
             }
         }
@@ -167,7 +167,7 @@ public class UIPlayerBasedFishingBookMiddlePages : MonoBehaviour
 
                 if (fishingFishTypeUI)
                 {
-                    fishingFishTypeUI.Set(catchablesSorted[index], worldMissionFishing.GetCaughtData(catchablesSorted[index].GetAssetid()));
+                    fishingFishTypeUI.Set(catchablesSorted[index], worldMissionFishing ? worldMissionFishing.GetCaughtData(catchablesSorted[index].GetAssetid()) : null);
                 }
             }
         }
