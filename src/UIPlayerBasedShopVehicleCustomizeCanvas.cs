@@ -45,8 +45,8 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 
 	protected override void Awake()
 	{
-		// This calls the base Start, not the base Awake.
-		base.Start();
+		// This calls the base Awake.
+		base.Awake();
 		if ((bool)hueSliderBackground)
 		{
 			hueSliderBackground.texture = CreateHueTexture();
