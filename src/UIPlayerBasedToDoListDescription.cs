@@ -62,6 +62,7 @@ public class UIPlayerBasedToDoListDescription : UIPlayerBasedElement
         // Disabling a behaviour stops its coroutines, so the handle is cleared here to keep
         // IsAnimating from staying true.
         showHideCoroutine = null;
+        bShowing = false;
         ForceHide();
     }
 
