@@ -176,6 +176,18 @@ public class UIPlayerBasedWorldIcon : MonoBehaviour
 		{
 			worldIcon.onSpriteChanged -= SetSprite;
 		}
+		if (gameplayCamera)
+		{
+			gameplayCamera.onPreCull -= OnGameplayCameraPreCull;
+		}
+		if (worldIconCanvas)
+		{
+			PlayerController playerController = worldIconCanvas.GetPlayerController();
+			if (playerController)
+			{
+				playerController.onGameplayCameraCreated -= OnGameplayCameraCreated;
+			}
+		}
 	}
 
 	public WorldIcon GetWorldIcon()
