@@ -27,6 +27,8 @@ public class UIPromptsCanvas : UnitySingleton<UIPromptsCanvas>, IUICanvas
     {
         base.Awake();
 
+        canvasGroup = GetComponent<CanvasGroup>();
+
         HideJoiningUI();
         HideGenericPrompt();
         // Passing true asks the early access prompt to restore the element it replaced, even on
