@@ -180,6 +180,7 @@ public class UISavePlayerSelector : UIElement
     private void OnPressed(int playerCharacterSlotIndex)
     {
         PreHide();
+        previousSelected = null;
         onSelectedIndex?.Invoke(playerCharacterSlotIndex);
         Hide();
     }
