@@ -28,6 +28,11 @@ public class VanishComponent : HawkNetworkSubBehaviour
     /// </summary>
     Coroutine coroutine = null;
 
+    /// <summary>
+    /// Time at which the running delay ends, or below zero when no delay is pending.
+    /// </summary>
+    float pendingDestroyTime = -1f;
+
     public override void RegisterRPCs(HawkNetworkObject networkObject)
     {
         base.RegisterRPCs(networkObject);
@@ -198,16 +203,39 @@ public class VanishComponent : HawkNetworkSubBehaviour
     {
         if(coroutine == null)
         {
+            if (!this.gameObject.activeInHierarchy)
+            {
+                // A hidden object cannot run the delay, so the network destroy is scheduled directly.
+                if (networkObject != null && networkObject.IsServer())
+                {
+                    networkObject.Destroy(seconds);
+                    networkObject = null;
+                }
+                return;
+            }
+            pendingDestroyTime = Time.time + seconds;
             coroutine = StartCoroutine(Delay());
         }
 
         IEnumerator Delay()
         {
             yield return new WaitForSeconds(seconds);
+            pendingDestroyTime = -1f;
 
             // Server and ownership are checked only when the delay ends, not when it starts.
             ServerVanishAndDestroy(gameObject);
         }
+    }
+
+    void OnDisable()
+    {
+        // Deactivation halts the delay, so the network destroy is scheduled for the remaining time.
+        if (pendingDestroyTime >= 0f && networkObject != null && networkObject.IsServer())
+        {
+            networkObject.Destroy(Mathf.Max(0f, pendingDestroyTime - Time.time));
+            networkObject = null;
+        }
+        pendingDestroyTime = -1f;
     }
 
     void ServerVanishAndDestroy(GameObject gameObject)
