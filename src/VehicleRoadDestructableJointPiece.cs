@@ -48,6 +48,8 @@ public class VehicleRoadDestructableJointPiece
 
     public void Reset()
     {
+        currentAngle = 0f;
+        currentVelocity = 0f;
         transform.localRotation = startRotation;
     }
 
@@ -92,7 +94,7 @@ public class VehicleRoadDestructableJointPiece
         currentAngle += currentVelocity * Time.deltaTime * VelocityMax;
         currentAngle = Mathf.Clamp(currentAngle, minAngle, maxAngle);
 
-        transform.localRotation = Quaternion.AngleAxis(currentAngle, axis);
+        transform.localRotation = startRotation * Quaternion.AngleAxis(currentAngle, axis);
 
         if (bVisible)
         {
