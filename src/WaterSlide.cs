@@ -75,7 +75,7 @@ public class WaterSlide : StaticObject
             {
                  // Re-checks the count because the object may have entered another collider after
                  // being queued.
-                 if (pendStop[i].colliderCount <= 0)
+                 if (pendStop[i].colliderCount <= 0 && pendStop[i].networkBehaviour)
                 {
                     StopSlidingSound(pendStop[i].networkBehaviour);
                 }
