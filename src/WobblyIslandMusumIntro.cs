@@ -57,10 +57,16 @@ public class WobblyIslandMusumIntro : HawkNetworkBehaviour
 		List<CameraFocus> previousCameras = new List<CameraFocus>();
 		for (int i = 0; i < controllers.Count; i++)
 		{
-			// If any player is already in a cutscene the intro is abandoned, but players earlier
-			// in the list have had StartCutscene called and are not stopped.
+			// If any player is already in a cutscene the intro is abandoned, and players earlier
+			// in the list have their cutscene stopped again.
 			if (controllers[i] && UnitySingleton<WorldMissionManager>.Instance.IsPlayingCutscene(controllers[i]))
 			{
+				for (int m = 0; m < i; m++)
+				{
+					UnitySingleton<WorldMissionManager>.Instance.StopCutscene(this, controllers[m]);
+				}
+				yield return null;
+				this.cutsceneCoroutine = null;
 				yield break;
 			}
 			UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, controllers[i], false, false);
@@ -88,9 +94,8 @@ public class WobblyIslandMusumIntro : HawkNetworkBehaviour
 		{
 			if (controllers[k])
 			{
-				// previousCameras only has entries if cameraFocus_MuseumGuy was set; otherwise
-				// this index is out of range.
-				if (previousCameras[k])
+				// previousCameras only has entries if cameraFocus_MuseumGuy was set.
+				if (k < previousCameras.Count && previousCameras[k])
 				{
 					controllers[k].SetOwnerCameraFocus(previousCameras[k], true);
 				}
