@@ -347,6 +347,7 @@ public class WobblyPlayerCharacterTrigger : HawkNetworkSubBehaviour
 
     private void OnServerPlayerDestroyed(PlayerCharacter playerCharacter)
     {
+        overlapping.Remove(playerCharacter);
         PlayerExit(playerCharacter);
     }
 
