@@ -65,7 +65,7 @@ public class WobblySoundEmitterSpline : WobblySoundEmitterRoom
                 if (players != null && count > 0)
                 {
                     PlayerController controller = players[0].GetPlayerController();
-                    GameplayCamera gameplayCamera = controller.GetGameplayCamera();
+                    GameplayCamera gameplayCamera = controller ? controller.GetGameplayCamera() : null;
 
                     if (gameplayCamera && controller)
                     {
