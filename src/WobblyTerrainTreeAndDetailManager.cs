@@ -182,7 +182,7 @@ public class WobblyTerrainTreeAndDetailManager : MonoBehaviour
 
         List<T> instancedManagers = new List<T>();
         // The first player reuses the scene's own managers; every later player gets clones
-        // parented under this object. Removing the first player destroys those scene managers too.
+        // parented under this object. Removing the first player disables those scene managers so they can be reused.
         if (playerManagersDic.Count == 0)
         {
             instancedManagers.AddRange(mainManagers);
@@ -229,11 +229,23 @@ public class WobblyTerrainTreeAndDetailManager : MonoBehaviour
                 allManagers.Remove(manager);
                 allManagersOfType.Remove(manager);
 
-                Destroy(manager.gameObject);
+                if (IsMainManager(manager))
+                {
+                    manager.enabled = false;
+                }
+                else
+                {
+                    Destroy(manager.gameObject);
+                }
             }
 
             playerManagersDic.Remove(playerController);
         }
+    }
+
+    private bool IsMainManager(GPUInstancerManager manager)
+    {
+        return main_TreeManagers.Exists(m => m == manager) || main_DetailManagers.Exists(m => m == manager) || main_PrefabManagers.Exists(m => m == manager);
     }
 
     /// <summary>
