@@ -27,6 +27,7 @@ public class WorldManagerSleep : MonoBehaviour
 	{
 		UnitySingleton<GameInstance>.Instance.onAssignedPlayerController -= AssignController;
 		UnitySingleton<GameInstance>.Instance.onUnassignedPlayerController -= UnassignController;
+		UnitySingleton<GameInstance>.Instance.IteratePlayerControllers(UnassignController);
 	}
 	private void AssignController(PlayerController playerController)
 	{
