@@ -17,7 +17,7 @@ public class WorldMissionCommonTask
     /// </summary>
     public WorldMissionTask GetMissionTask()
     {
-        if (taskVisibleRequirement.IsRequirementsMet())
+        if (!taskVisibleRequirement || taskVisibleRequirement.IsRequirementsMet())
         {
             // Format arguments are read now, so the task text shows the variable values as they
             // are at this call.
