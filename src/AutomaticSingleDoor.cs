@@ -307,13 +307,15 @@ public class AutomaticSingleDoor : AutomaticDoor
             return;
         }
 
-        if (bIsOpen)
+        if (bIsLocked)
         {
             return;
         }
 
-        if (bIsLocked)
+        if (bIsOpen)
         {
+            // Already open: drops a close still pending from the move.
+            bPendOpening = true;
             return;
         }
 
