@@ -916,6 +916,34 @@ public class WorldObjectTests : GameTest
     }
 
     [Fact]
+    public void DoubleDoorStaysOpenForAWalkerWhoComesBackWhileItWaitsToClose()
+    {
+        HostPlayer(0);
+        AutomaticDoubleDoor door = Doorway<AutomaticDoubleDoor>((go, x, sensor) =>
+        {
+            Set(x, "leftDoor", Panel(go, "Left", new Vector3(0f, 0f, -0.5f)));
+            Set(x, "rightDoor", Panel(go, "Right", new Vector3(0f, 0f, 0.5f)));
+            Set(x, "detectionEvents", new[] { sensor });
+            Set(x, "allowedMask", Players);
+            Set(x, "closeDelay", 1f);
+        });
+        Transform left = Get<Transform>(door, "leftDoor"), right = Get<Transform>(door, "rightDoor");
+        Collider walker = Walker("Player"), sensor = door.GetComponentInChildren<ColliderTriggerEvent>().GetComponent<Collider>();
+
+        Engine.BeginContact(walker, sensor);
+        Engine.Step(65); // a second's travel
+        Engine.EndContact(walker, sensor);
+        Engine.Step(30);
+        Engine.BeginContact(walker, sensor);
+        Engine.Step(130);
+
+        Assert.True(door.IsOpen());
+        Assert.Equal(new Vector3(0f, 0f, -2f), left.localPosition);
+        Assert.Equal(new Vector3(0f, 0f, 2f), right.localPosition);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
     public void GateSlidesAlongItsRightSideForAllowedTrafficAndBack()
     {
         HostPlayer(0);
