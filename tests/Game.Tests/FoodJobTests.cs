@@ -463,6 +463,34 @@ public class FoodJobTests : GameTest
     }
 
     [Fact]
+    public void BurgerShiftServedInQuickSuccessionCompletesWhenEveryOrderIsRight()
+    {
+        PlayerController player = PlayerWithCharacter();
+        BurgerJobDispensor dispensor = Kitchen(CheeseBurger());
+        Engine.Step(1);
+        JobMission started = null;
+        dispensor.StartJob(player, x => started = x);
+        BurgerJobMission job = (BurgerJobMission)started;
+        int completed = 0, failed = 0;
+        job.onServerJobCompleted += () => completed++;
+        job.onServerJobFailed += () => failed++;
+
+        ConstructedBurger[] burgers = Enumerable.Range(0, 5).Select(i => Cook(Ingredient.BottomBun, Ingredient.RawBurger, Ingredient.Cheese, Ingredient.TopBun)).ToArray();
+        Collider plate = job.GetComponentInChildren<ColliderTriggerEvent>().GetComponent<Collider>();
+        foreach (ConstructedBurger burger in burgers)
+        {
+            Engine.BeginContact(burger.GetComponentInChildren<Collider>(), plate);
+            Engine.Step(24); // 0.4 s, before the next order is shown
+        }
+        Engine.Step(100);
+
+        Assert.Equal(1, completed);
+        Assert.Equal(0, failed);
+        Assert.Equal(25, Bags());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
     public void BurgerWorkerWhoQuitsIsPaidWhatTheyEarnedAtTheExit()
     {
         PlayerController player = PlayerWithCharacter();
