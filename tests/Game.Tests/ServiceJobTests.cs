@@ -234,6 +234,27 @@ public class ServiceJobTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    [Fact]
+    public void ASplashBiggerThanWhatIsLeftOfAFirePutsItOut()
+    {
+        PlayerController player = Player();
+        FireFighterJobMission prefab = Prefab<FireFighterJobMission>("FireJob", go => Flame(go, 1.5f));
+        JobMission job = StartJob<FireFighterJobDispensor>(prefab, player);
+        PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
+
+        GameObject water = new GameObject("Water");
+        water.AddComponent<WaterDamage>();
+        BurningFlame flame = job.GetComponentInChildren<BurningFlame>();
+        flame.SendMessage("OnParticleCollision", water);
+        Engine.Step(1);
+        flame.SendMessage("OnParticleCollision", water);
+        Engine.Step(60);
+
+        Assert.False(employment.IsAlreadyOnAJob());
+        Assert.Equal(new[] { 5 }, Paid());
+        Assert.Empty(exceptions);
+    }
+
     // A network prop as its prefab holds it (registered so the jobs can spawn it).
     private static GameObject Prop(string name, Action<GameObject> build = null)
     {
