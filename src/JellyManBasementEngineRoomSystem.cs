@@ -302,8 +302,8 @@ public class JellyManBasementEngineRoomSystem : HawkNetworking.HawkNetworkBehavi
 		ServerSetOn(false, PostEngine.Complete);
 
 		networkObject.SendRPC(RPC_CLIENT_SUCCESS, HawkNetworking.RPCRecievers.All);
-		// Buffered with the Owner flag so players who join later also see the task as completed.
-		networkObject.SendRPC(RPC_CLIENT_SET_COMPLETED, true, HawkNetworking.RPCRecievers.Owner | HawkNetworking.RPCRecievers.Buffer);
+		// Buffered so players who join later also see the task as completed.
+		networkObject.SendRPC(RPC_CLIENT_SET_COMPLETED, true, HawkNetworking.RPCRecievers.All | HawkNetworking.RPCRecievers.Buffer);
 	}
 
 	private void Failed(PostEngine postEngineTest)
@@ -372,7 +372,7 @@ public class JellyManBasementEngineRoomSystem : HawkNetworking.HawkNetworkBehavi
 		{
 			// Turn-on is buffered so late joiners start the running engine; turn-off clears that
 			// buffer so they don't.
-			networkObject.SendRPC(RPC_CLIENT_SET_ON, true, HawkNetworking.RPCRecievers.Owner | HawkNetworking.RPCRecievers.Buffer, bOn);
+			networkObject.SendRPC(RPC_CLIENT_SET_ON, true, HawkNetworking.RPCRecievers.All | HawkNetworking.RPCRecievers.Buffer, bOn);
 		}
 		else
 		{
