@@ -54,7 +54,7 @@ public class ConstantEventSystem : PlayerEventSystem
     protected override void LateUpdate()
     {
         //Lock input system
-        lockInputHandles.RemoveAll(x => x == null);
+        lockInputHandles.RemoveAll(x => x == null || (x is UnityEngine.Object unityObject && unityObject == null));
 
         // While any handle is held, UI events are not processed at all.
         if (lockInputHandles.Count == 0)
