@@ -237,7 +237,7 @@ public class PlayerControllerInputManager : MonoBehaviour
         // ends up empty, even if it was already empty.
         inputGameplayCameraDisableHandles.Remove(handle);
 
-        inputGameplayCameraDisableHandles.RemoveAll(x => x == null);
+        inputGameplayCameraDisableHandles.RemoveAll(x => x == null || (x is UnityEngine.Object unityObject && unityObject == null));
 
         if (inputGameplayCameraDisableHandles.Count == 0)
         {
@@ -277,7 +277,7 @@ public class PlayerControllerInputManager : MonoBehaviour
     {
         inputDisableHandles.Remove(handle);
 
-        inputDisableHandles.RemoveAll(x => x == null);
+        inputDisableHandles.RemoveAll(x => x == null || (x is UnityEngine.Object unityObject && unityObject == null));
 
         if (inputDisableHandles.Count == 0)
         {
@@ -349,7 +349,7 @@ public class PlayerControllerInputManager : MonoBehaviour
     {
         uiInputHandles.Remove(handle);
 
-        uiInputHandles.RemoveAll(x => x == null);
+        uiInputHandles.RemoveAll(x => x == null || (x is UnityEngine.Object unityObject && unityObject == null));
     }
 
     /// <summary>
@@ -365,7 +365,7 @@ public class PlayerControllerInputManager : MonoBehaviour
     {
         inputInteratorDisableHandles.Remove(handle);
 
-        inputInteratorDisableHandles.RemoveAll(x => x == null);
+        inputInteratorDisableHandles.RemoveAll(x => x == null || (x is UnityEngine.Object unityObject && unityObject == null));
 
         if (inputInteratorDisableHandles.Count == 0)
         {
@@ -446,7 +446,7 @@ public class PlayerControllerInputManager : MonoBehaviour
         {
             cursorShowHandles.Remove(handle);
 
-            cursorShowHandles.RemoveAll(x => x == null);
+            cursorShowHandles.RemoveAll(x => x == null || (x is UnityEngine.Object unityObject && unityObject == null));
 
             if (cursorShowHandles.Count == 0)
             {
@@ -494,7 +494,7 @@ public class PlayerControllerInputManager : MonoBehaviour
     {
         // Null handles are purged before the count check, so a pause holder that became null
         // cannot keep the game paused.
-        pauseInputHandles.RemoveAll(x => x == null);
+        pauseInputHandles.RemoveAll(x => x == null || (x is UnityEngine.Object unityObject && unityObject == null));
 
         pauseInputHandles.Remove(handle);
 
