@@ -163,7 +163,7 @@ public class WorldMissionFishing : WorldMission
 
                                 foreach (var fishes in allFishes)
                                 {
-                                    if (fishes.IsAFish() == false)
+                                    if (!fishes || fishes.IsAFish() == false)
                                     {
                                         continue;
                                     }
