@@ -234,6 +234,25 @@ public class LandJobTests : GameTest
         Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
     }
 
+    [Fact]
+    public void FarmSystemWithAnEmptySlotInItsListStillOffersOneOfItsJobs()
+    {
+        PlayerOnFoot();
+        FarmField();
+        FarmPlowingJobMission plough = MissionPrefab<FarmPlowingJobMission>("FarmPlowingJob", ("farmGuid", FarmGuid));
+        FarmSeedingJobMission seed = MissionPrefab<FarmSeedingJobMission>("FarmSeedingJob", ("farmGuid", FarmGuid));
+        JobDispensorBehaviour[] dispensors =
+        {
+            Add<FarmPlowingJobDispensor>("PlowingDispensor", ("jobMissionPrefabs", new[] { plough })),
+            Add<FarmSeedingJobDispensor>("SeedingDispensor", ("jobMissionPrefabs", new[] { seed })),
+        };
+        Add<FarmJobSystem>("FarmJobSystem", ("jobDispensors", new List<JobDispensorBehaviour> { dispensors[0], null, dispensors[1] }));
+        Engine.Step(2);
+
+        Assert.Single(dispensors, x => x.gameObject.activeSelf);
+        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+    }
+
     private const string RockMachineGuid = "3d6f1c2a-8b4e-4a7d-9c10-5e2f3a4b6c02";
 
     // The mine's rock machine: a crusher trigger and a cart whose animator states report to it.
