@@ -152,6 +152,23 @@ public class ServiceJobTests : GameTest
     }
 
     [Fact]
+    public void PizzaWithATimerOfZeroHasNoTimeLimitAndIsNotFailedForRunningOutOfTime()
+    {
+        PlayerController player = Player();
+        PizzaDeliveryJobMission prefab = DeliveryJob<PizzaDeliveryJobMission>("PizzaJob");
+        Set(prefab.GetComponent<JobMissionTimer>(), "jobTimerInSeconds", 0ul);
+        JobMission job = StartJob<PizzaShopJobDispensor>(prefab, player);
+        Engine.Step(360);
+        Assert.True(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+
+        Deliver(job, true);
+
+        Assert.False(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+        Assert.Equal(new[] { 40 }, Paid());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
     public void PizzaShopDealsTheUfoDeliveryInItsHourAndTheUfoLeavesOnlyWhenItsExitAnimationEnds()
     {
         PlayerController player = Player();
