@@ -281,6 +281,22 @@ public class FoodJobTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    [Fact]
+    public void RotationOfOneShopWithARandomStartOpensThatShopAndDealsItsJob()
+    {
+        PlayerController player = PlayerWithCharacter();
+        PizzaShopJobDispensor shop = PizzaShop();
+        Add<OrderedJobSystem>("OrderedJobSystem", ("bRandomStart", true), ("orderedDispensors", new[]
+        {
+            new JobDispensorOrder { dispensorInstance = shop },
+        }));
+        Engine.Step(1);
+
+        Assert.True(shop.gameObject.activeSelf);
+        Assert.True(TakeJob(shop, player));
+        Assert.Empty(exceptions);
+    }
+
     // The world's day-night cycle, at this time of day (0 morning, 90 midday, 180 evening, 270 midnight).
     private static DayNightCycle Clock(float timeOfDay)
     {
