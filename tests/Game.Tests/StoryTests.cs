@@ -405,6 +405,54 @@ public class StoryTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    [Fact]
+    public void CommonMissionCutsceneReachedWithNoPlayerNearPlaysOnceItsVariableIsReachedAgainWithThePlayerNear()
+    {
+        const string Step = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f05";
+        Host();
+        Character(new Vector3(0f, 0f, 150f));
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionCommon>(MissionA, null,
+            ("variables", new[] { new WorldMissionCommonVariable { name = "step", guid = Step } }),
+            ("missionRequirements", new[] { new WorldMissionCommonRequirements { subRequirements = new[] {
+                new WorldMissionCommonRequirementData { variableGUIDStr = Step, compareValue = 3, compare = CommonMissionCompareRequirement.GreaterThanEqualTo } } } })));
+        MissionCommonVar StepVar()
+        {
+            MissionCommonVar variable = new MissionCommonVar();
+            Set(variable, "missionGUID", MissionA);
+            Set(variable, "variableGUIDStr", Step);
+            return variable;
+        }
+        MissionCommonComponentRequirement atStepOne = Add<MissionCommonComponentRequirement>("AtStepOne", ("requirements",
+            new[] { new MissionCommonComponentRequirementData { variable = StepVar(), compare = CommonMissionCompareRequirement.Equal, compareValue = 1 } }));
+        MissionCommonVarSetter toStepTwo = new MissionCommonVarSetter();
+        Set(toStepTwo, "variable", StepVar());
+        Set(toStepTwo, "setterType", MissionCommonVarSetter.MissionCommonVarSetterType.Set);
+        Set(toStepTwo, "setValue", 2);
+        Networked<MissionCommonComponentCutscene>("StepOneCutscene", ("cutsceneRadius", Add<PlayerControllersRadius>("CutsceneRadius")),
+            ("triggerEvent", Volume<WobblyPlayerCharacterTrigger>("Porch", new Vector3(0f, 0f, 30f))), ("startDialogVar", new MissionCommonVarSetter()),
+            ("requirements", new[] { atStepOne }), ("missionDialog", Dialog("Step one is done")), ("lines", new MissionCommonComponentMissionDialogLineData[0]),
+            ("completedDialogVar", toStepTwo));
+        Engine.Step(2);
+
+        StepVar().SetVariable(1);
+        Engine.Step(2);
+        Assert.Null(ShownLine);
+        Assert.Equal(1, StepVar().GetVariable());
+
+        player.SetPosition(new Vector3(0f, 0f, 2f));
+        StepVar().SetVariable(0);
+        StepVar().SetVariable(1);
+        Engine.Step(2);
+        Assert.Equal("Step one is done", ShownLine);
+        Assert.True(manager.IsPlayingCutscene(player));
+        Continue();
+        Engine.Step(10);
+
+        Assert.Equal(2, StepVar().GetVariable());
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.Empty(exceptions);
+    }
+
     // ---------------------------------------------------------------- the island's story
 
     [Fact]
