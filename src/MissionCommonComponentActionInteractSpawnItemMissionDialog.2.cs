@@ -270,7 +270,7 @@ public class MissionCommonComponentActionInteractSpawnItemMissionDialog : Action
         
         if (bIsAllowedToInteract_ServerHandled != bInteractable)
         {
-            networkObject.SendRPC(RPC_CLIENT_SET_INTERACTABLE, true, RPCRecievers.Auth, bInteractable);
+            networkObject.SendRPC(RPC_CLIENT_SET_INTERACTABLE, true, RPCRecievers.All, bInteractable);
             SetInteractable_Internal(bInteractable);
         }
     }
