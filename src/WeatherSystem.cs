@@ -224,9 +224,9 @@ public class WeatherSystem : UnitySingleton<WeatherSystem>
 
 	private void Update()
 	{
-		// The subtraction is unsigned. It relies on the local timestep being at or after the
-		// received changedTime.
-		float timeInSeconds = (float)(HawkNetworkManager.DefaultInstance.GetTimestep() - changedTime) / 1000.0f;
+		// The subtraction is signed, so a local timestep still before the received changedTime
+		// gives a negative time instead of wrapping.
+		float timeInSeconds = (float)((long)HawkNetworkManager.DefaultInstance.GetTimestep() - (long)changedTime) / 1000.0f;
 		UpdateWeatherLerp(previousWeatherData, currentWeatherData, timeInSeconds);
 
 		if (networkObject == null || networkObject.IsServer())
