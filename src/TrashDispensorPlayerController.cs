@@ -54,7 +54,7 @@ public class TrashDispensorPlayerController : BaseArcadePlayerController
             director.Play();
 
             // Starts the cutscene at the correct time
-            director.time = (double)((HawkNetworkManager.DefaultInstance.GetTimestep() - stateChanged.changedTimestep) / 1000);
+            director.time = (double)(((long)HawkNetworkManager.DefaultInstance.GetTimestep() - (long)stateChanged.changedTimestep) / 1000);
         }
     }
 
