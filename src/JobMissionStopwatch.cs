@@ -29,7 +29,7 @@ class MissionStopwatchPlayerData
     {
         if(bStarted)
         {
-            ulong currentStopwatch = HawkNetworkManager.DefaultInstance.GetTimestep() - startTimestep;
+            ulong currentStopwatch = (ulong)System.Math.Max(0L, (long)HawkNetworkManager.DefaultInstance.GetTimestep() - (long)startTimestep);
             if (currentStopwatch != currentStopwatchMiliseconds)
             {
                 currentStopwatchMiliseconds = currentStopwatch;
