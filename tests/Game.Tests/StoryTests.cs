@@ -274,6 +274,33 @@ public class StoryTests : GameTest
     }
 
     [Fact]
+    public void InteractPlaysTheDialogOfHigherPriorityRatherThanANearerOne()
+    {
+        Host();
+        Missions();
+        Vector3 at = Character(Vector3.zero).GetPlayerTransform().position;
+        MissionCommonComponentActionInteractMissionDialog Npc(string line, float x, int priority)
+        {
+            MissionCommonComponentActionInteractMissionDialog npc = Add<MissionCommonComponentActionInteractMissionDialog>(line,
+                ("missionDialog", Dialog(line)), ("priority", priority));
+            npc.transform.position = at + new Vector3(x, 0f, 0f);
+            npc.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.2f);
+            return npc;
+        }
+        Npc("Near", 0.3f, 0);
+        Npc("Far", -0.8f, -1);
+        Engine.Step(2);
+
+        Input.SetButton("ActionEnterExitInteract", true);
+        Engine.Step(3);
+        Input.SetButton("ActionEnterExitInteract", false);
+        Engine.Step(3);
+
+        Assert.Equal("Far", ShownLine);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
     public void DialogNpcWaitsForTheCutsceneThePlayerIsInBeforeItsFirstLine()
     {
         Host();
