@@ -610,4 +610,33 @@ public class DrivingTests : GameTest
 
         Assert.Equal(sounding, horn);
     }
+
+    [Fact]
+    public void ACarsHitchTakesOneTrailerAndASecondTrailerTouchingItStaysLoose()
+    {
+        HostPlayer(0);
+        PlayerVehicleRoad car = Spawn<PlayerVehicleRoad>(RegisteredPrefab("Car", go =>
+        {
+            BuildCar(go);
+            Child(go, "Hitch", new Vector3(0f, 0f, -2.5f)).gameObject.AddComponent<PlayerVehicleTrailerConnector>().GetComponent<SphereCollider>().isTrigger = true;
+        }));
+        GameObject trailerPrefab = RegisteredPrefab("Trailer", go =>
+        {
+            BuildCar(go);
+            Child(go, "Hook", new Vector3(0f, 0f, 2.5f)).gameObject.AddComponent<PlayerVehicleTrailerConnectorPart>();
+        });
+        PlayerVehicleTrailerConnectorPart first = Spawn<PlayerVehicleRoad>(trailerPrefab, new Vector3(0f, 0f, -5f)).GetComponentInChildren<PlayerVehicleTrailerConnectorPart>();
+        PlayerVehicleTrailerConnectorPart second = Spawn<PlayerVehicleRoad>(trailerPrefab, new Vector3(1f, 0f, -5f)).GetComponentInChildren<PlayerVehicleTrailerConnectorPart>();
+        Engine.Step(200); // past the hitch's wait after the start
+        Collider hitch = car.GetComponentInChildren<PlayerVehicleTrailerConnector>().GetComponent<Collider>();
+
+        Engine.BeginContact(hitch, first.GetComponent<Collider>());
+        Engine.Step(1);
+        Engine.BeginContact(hitch, second.GetComponent<Collider>());
+        Engine.Step(1);
+
+        Assert.True(first.IsConnected());
+        Assert.False(second.IsConnected());
+        Assert.Empty(exceptions);
+    }
 }
