@@ -477,6 +477,32 @@ public class WorldObjectTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    [Fact]
+    public void LimitSpawnerSetToTheCountItHoldsDestroysNothing()
+    {
+        HostPlayer(0);
+        GameObject prefab = PropPrefab();
+        GameObject stall = new GameObject("BallStall");
+        stall.SetActive(false);
+        Set(stall.AddComponent<GUIDComponent>(), "guidString", Crate);
+        DynamicObjectLimitSpawner spawner = stall.AddComponent<DynamicObjectLimitSpawner>();
+        stall.SetActive(true);
+        Engine.Step(1);
+        List<DynamicObject> balls = new List<DynamicObject>();
+        for (int i = 0; i < 3; i++)
+        {
+            spawner.ServerSpawn(prefab, balls.Add, new Vector3(i, 0f, 0f));
+            Engine.Step(1);
+        }
+
+        spawner.SetLimit(3);
+        Engine.Step(121);
+
+        Assert.True(balls.All(x => x));
+        Assert.False(spawner.IsSpawnable());
+        Assert.Empty(exceptions);
+    }
+
     // ---------------------------------------------------------------- things that break
 
     /// <summary>A one-second effect, as a prefab asset is.</summary>
