@@ -1042,6 +1042,28 @@ public class MinigameTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    [Fact]
+    public void PressingFDuringATrashDispensorRoundNeitherScoresNorEndsTheRound()
+    {
+        UnityEngine.Random.InitState(7);
+        TrashDispensorGamemode arcade = TrashDispensorArcade();
+        List<PlayerController> players = arcade.GetPlayerControllers();
+        UIArcadeScoreboard scoreboard = UnitySingleton<UIArcadeCanvas>.Instance.GetUIArcadeScoreboard();
+        arcade.SetGameState(GamemodeState.MatchStarted);
+        Engine.Step(2);
+        arcade.SetGameState(GamemodeState.Game);
+        Engine.Step(2);
+
+        Engine.SetKey(KeyCode.F, true);
+        Engine.Step(1);
+        Engine.SetKey(KeyCode.F, false);
+        Engine.Step(2);
+
+        Assert.False(scoreboard.IsShowing());
+        Assert.All(players, x => Assert.True(x.GetPlayerCharacter()));
+        Assert.Empty(exceptions);
+    }
+
     // ---- Arcade machines ----
 
     [Fact]
