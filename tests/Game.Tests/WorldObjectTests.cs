@@ -449,6 +449,34 @@ public class WorldObjectTests : GameTest
     }
 
     [Fact]
+    public void ShutterSwitchedOffWhileMovingFinishesWhenBackAndStillAnswersLaterCalls()
+    {
+        HostPlayer(0);
+        GameObject go = new GameObject("GarageShutter");
+        go.SetActive(false);
+        go.AddComponent<StaticObject>();
+        ShutterDoor shutter = go.AddComponent<ShutterDoor>();
+        go.SetActive(true);
+        Engine.Step(1);
+        shutter.ServerSetShutterOpen(true);
+        Engine.Step(10);
+        Assert.True(shutter.IsMoving());
+
+        go.SetActive(false);
+        Engine.Step(1);
+        go.SetActive(true);
+        Engine.Step(60);
+        Assert.False(shutter.IsMoving());
+        Assert.Equal(0f, go.transform.localScale.y, 3);
+
+        shutter.ServerSetShutterOpen(false);
+        Engine.Step(60);
+        Assert.True(shutter.IsClosed());
+        Assert.Equal(1f, go.transform.localScale.y, 3);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
     public void LimitSpawnerLoweredTrimsAtOnceButSparesWhatItsListenersKeep()
     {
         HostPlayer(0);
