@@ -268,6 +268,38 @@ public class CameraTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    // Debris put away (here by a vanish) before its timed vanish-and-destroy is up, or already away when it is asked,
+    // is still destroyed when its time is up.
+    [Fact]
+    public void ATimedVanishAndDestroyStillDestroysAnObjectPutAwayBeforeItsTimeIsUp()
+    {
+        HawkNetworkManager.DefaultInstance.HostServer(4);
+        GameObject Crate()
+        {
+            GameObject go = new GameObject("Crate");
+            go.SetActive(false);
+            go.AddComponent<StaticObject>();
+            go.AddComponent<VanishComponent>();
+            go.SetActive(true);
+            return go;
+        }
+        GameObject hiddenLater = Crate(), hiddenBefore = Crate();
+        Engine.Step(1);
+
+        VanishComponent.VanishAndDestroy(hiddenLater, 1f);
+        VanishComponent.Vanish(hiddenBefore);
+        VanishComponent.VanishAndDestroy(hiddenBefore, 1f);
+        Engine.Step(30);
+        VanishComponent.Vanish(hiddenLater);
+        Assert.True(hiddenLater);
+        Assert.True(hiddenBefore);
+        Engine.Step(40);
+
+        Assert.False(hiddenLater);
+        Assert.False(hiddenBefore);
+        Assert.Empty(exceptions);
+    }
+
     [Fact]
     public void ALampOnAMovableObjectLightsOnlyWhileACameraNearItRenders()
     {
