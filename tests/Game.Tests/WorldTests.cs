@@ -121,6 +121,24 @@ public class WorldTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    // A task set up with neither a visibility nor a completion requirement is always on the to-do list, not done.
+    [Fact]
+    public void CommonMissionTaskWithNoRequirementsIsListedOnTheToDoAsNotDone()
+    {
+        Host();
+        WorldMissionCommonTask task = new WorldMissionCommonTask();
+        Set(task, "variables", new[] { CounterVar() });
+        WorldMissionCommon mission = CounterMission(3);
+        Set(mission, "missionTasks", new[] { task });
+        Missions(mission);
+
+        var tasks = new List<WorldMissionTask>();
+        WorldMissionManager.Instance.GetActiveMission(new Guid(MissionA)).GetMissionTasks(tasks);
+
+        Assert.False(Assert.Single(tasks).IsTaskCompleted());
+        Assert.Empty(exceptions);
+    }
+
     [Fact]
     public void RewardsComeWithEachCompletionAndTheOnceOnlyRewardWithTheFirst()
     {
