@@ -246,4 +246,31 @@ public class UITests : GameTest
         Assert.False(tabs[0].interactable);
         Assert.True(tabs[1].interactable);
     }
+
+    [Fact]
+    public void OptionsCanvasRbReachesAPageThatWasInactiveWhenTheCanvasWokeOnceItIsActive()
+    {
+        StartGame();
+        GameObject canvasObject = new GameObject("Options-Canvas");
+        canvasObject.SetActive(false);
+        UIOptionsCanvas canvas = canvasObject.AddComponent<UIOptionsCanvas>();
+        Button[] tabs = new Button[2];
+        for (int i = 0; i < tabs.Length; i++)
+        {
+            UIOptionsGamePage page = Child<UIOptionsGamePage>(canvasObject, "Page" + i);
+            tabs[i] = Child<Button>(canvasObject, "Tab" + i);
+            Set(page, "tabButton", tabs[i]);
+        }
+        Button rb = Child<Button>(canvasObject, "RB");
+        Set(canvas, "rbButton", rb);
+        canvasObject.transform.Find("Page1").gameObject.SetActive(false);
+        canvasObject.SetActive(true);
+        canvasObject.transform.Find("Page1").gameObject.SetActive(true);
+
+        canvas.Show();
+        Click(rb);
+
+        Assert.False(tabs[1].interactable);
+        Assert.True(tabs[0].interactable);
+    }
 }
