@@ -13,7 +13,7 @@ public class StoryTests : GameTest
 {
     const string MissionA = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4e01", MissionB = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4e02";
     const string CameraGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f01", CutsceneGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f02";
-    const string HatGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f03";
+    const string HatGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f03", Step = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f05";
 
     PlayerController player;
 
@@ -391,30 +391,9 @@ public class StoryTests : GameTest
     [Fact]
     public void CommonMissionCutscenePlaysWhenItsVariableIsReachedAndMovesTheStoryOn()
     {
-        const string Step = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f05";
         Host();
         Character(new Vector3(0f, 0f, 2f));
-        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionCommon>(MissionA, null,
-            ("variables", new[] { new WorldMissionCommonVariable { name = "step", guid = Step } }),
-            ("missionRequirements", new[] { new WorldMissionCommonRequirements { subRequirements = new[] {
-                new WorldMissionCommonRequirementData { variableGUIDStr = Step, compareValue = 3, compare = CommonMissionCompareRequirement.GreaterThanEqualTo } } } })));
-        MissionCommonVar StepVar()
-        {
-            MissionCommonVar variable = new MissionCommonVar();
-            Set(variable, "missionGUID", MissionA);
-            Set(variable, "variableGUIDStr", Step);
-            return variable;
-        }
-        MissionCommonComponentRequirement atStepOne = Add<MissionCommonComponentRequirement>("AtStepOne", ("requirements",
-            new[] { new MissionCommonComponentRequirementData { variable = StepVar(), compare = CommonMissionCompareRequirement.Equal, compareValue = 1 } }));
-        MissionCommonVarSetter toStepTwo = new MissionCommonVarSetter();
-        Set(toStepTwo, "variable", StepVar());
-        Set(toStepTwo, "setterType", MissionCommonVarSetter.MissionCommonVarSetterType.Set);
-        Set(toStepTwo, "setValue", 2);
-        Networked<MissionCommonComponentCutscene>("StepOneCutscene", ("cutsceneRadius", Add<PlayerControllersRadius>("CutsceneRadius")),
-            ("triggerEvent", Volume<WobblyPlayerCharacterTrigger>("Porch", new Vector3(0f, 0f, 30f))), ("startDialogVar", new MissionCommonVarSetter()),
-            ("requirements", new[] { atStepOne }), ("missionDialog", Dialog("Step one is done")), ("lines", new MissionCommonComponentMissionDialogLineData[0]),
-            ("completedDialogVar", toStepTwo));
+        WorldMissionManager manager = StepOneCutscene();
         Engine.Step(2);
         Assert.Null(ShownLine);
 
@@ -435,30 +414,9 @@ public class StoryTests : GameTest
     [Fact]
     public void CommonMissionCutsceneReachedWithNoPlayerNearPlaysOnceItsVariableIsReachedAgainWithThePlayerNear()
     {
-        const string Step = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f05";
         Host();
         Character(new Vector3(0f, 0f, 150f));
-        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionCommon>(MissionA, null,
-            ("variables", new[] { new WorldMissionCommonVariable { name = "step", guid = Step } }),
-            ("missionRequirements", new[] { new WorldMissionCommonRequirements { subRequirements = new[] {
-                new WorldMissionCommonRequirementData { variableGUIDStr = Step, compareValue = 3, compare = CommonMissionCompareRequirement.GreaterThanEqualTo } } } })));
-        MissionCommonVar StepVar()
-        {
-            MissionCommonVar variable = new MissionCommonVar();
-            Set(variable, "missionGUID", MissionA);
-            Set(variable, "variableGUIDStr", Step);
-            return variable;
-        }
-        MissionCommonComponentRequirement atStepOne = Add<MissionCommonComponentRequirement>("AtStepOne", ("requirements",
-            new[] { new MissionCommonComponentRequirementData { variable = StepVar(), compare = CommonMissionCompareRequirement.Equal, compareValue = 1 } }));
-        MissionCommonVarSetter toStepTwo = new MissionCommonVarSetter();
-        Set(toStepTwo, "variable", StepVar());
-        Set(toStepTwo, "setterType", MissionCommonVarSetter.MissionCommonVarSetterType.Set);
-        Set(toStepTwo, "setValue", 2);
-        Networked<MissionCommonComponentCutscene>("StepOneCutscene", ("cutsceneRadius", Add<PlayerControllersRadius>("CutsceneRadius")),
-            ("triggerEvent", Volume<WobblyPlayerCharacterTrigger>("Porch", new Vector3(0f, 0f, 30f))), ("startDialogVar", new MissionCommonVarSetter()),
-            ("requirements", new[] { atStepOne }), ("missionDialog", Dialog("Step one is done")), ("lines", new MissionCommonComponentMissionDialogLineData[0]),
-            ("completedDialogVar", toStepTwo));
+        WorldMissionManager manager = StepOneCutscene();
         Engine.Step(2);
 
         StepVar().SetVariable(1);
@@ -478,6 +436,35 @@ public class StoryTests : GameTest
         Assert.Equal(2, StepVar().GetVariable());
         Assert.False(manager.IsPlayingCutscene(player));
         Assert.Empty(exceptions);
+    }
+
+    static MissionCommonVar StepVar()
+    {
+        MissionCommonVar variable = new MissionCommonVar();
+        Set(variable, "missionGUID", MissionA);
+        Set(variable, "variableGUIDStr", Step);
+        return variable;
+    }
+
+    /// <summary>Mission A with a "step" variable, and a cutscene near the origin that plays at step 1 and
+    /// moves the story on to step 2.</summary>
+    WorldMissionManager StepOneCutscene()
+    {
+        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionCommon>(MissionA, null,
+            ("variables", new[] { new WorldMissionCommonVariable { name = "step", guid = Step } }),
+            ("missionRequirements", new[] { new WorldMissionCommonRequirements { subRequirements = new[] {
+                new WorldMissionCommonRequirementData { variableGUIDStr = Step, compareValue = 3, compare = CommonMissionCompareRequirement.GreaterThanEqualTo } } } })));
+        MissionCommonComponentRequirement atStepOne = Add<MissionCommonComponentRequirement>("AtStepOne", ("requirements",
+            new[] { new MissionCommonComponentRequirementData { variable = StepVar(), compare = CommonMissionCompareRequirement.Equal, compareValue = 1 } }));
+        MissionCommonVarSetter toStepTwo = new MissionCommonVarSetter();
+        Set(toStepTwo, "variable", StepVar());
+        Set(toStepTwo, "setterType", MissionCommonVarSetter.MissionCommonVarSetterType.Set);
+        Set(toStepTwo, "setValue", 2);
+        Networked<MissionCommonComponentCutscene>("StepOneCutscene", ("cutsceneRadius", Add<PlayerControllersRadius>("CutsceneRadius")),
+            ("triggerEvent", Volume<WobblyPlayerCharacterTrigger>("Porch", new Vector3(0f, 0f, 30f))), ("startDialogVar", new MissionCommonVarSetter()),
+            ("requirements", new[] { atStepOne }), ("missionDialog", Dialog("Step one is done")), ("lines", new MissionCommonComponentMissionDialogLineData[0]),
+            ("completedDialogVar", toStepTwo));
+        return manager;
     }
 
     // ---------------------------------------------------------------- the island's story
