@@ -41,6 +41,10 @@ public class WorldMissionComponent : MonoBehaviour
 
     protected virtual void OnDestroy()
     {
-
+        if (worldMission)
+        {
+            worldMission.onMissionCompleted -= OnMissionCompleted;
+            worldMission.onMissionStarted -= OnMissionStarted;
+        }
     }
 }
