@@ -160,6 +160,23 @@ public class WorldTests : GameTest
     }
 
     [Fact]
+    public void ARewardComponentDestroyedWhileItsMissionStaysGivesNothingOnCompletion()
+    {
+        PlayerController player = Host();
+        WorldMissionNone prefab = MissionPrefab<WorldMissionNone>(MissionA, null);
+        Set(prefab.gameObject.AddComponent<WorldMissionReward>(), "rewardDatas", new RewardData[] { MoneyReward(10) });
+        WorldMissionManager manager = Missions(prefab);
+        WorldMission mission = manager.GetActiveMission(new Guid(MissionA));
+
+        UnityEngine.Object.Destroy(mission.GetComponent<WorldMissionReward>());
+        Engine.Step(1);
+        mission.CompleteMission();
+
+        Assert.Equal(0, player.GetPlayerControllerEmployment().GetLocalMoney());
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
     public void MissionCompletedTodayHoldsBackItsDailyFollowerUntilTheNextDay()
     {
         Host();
