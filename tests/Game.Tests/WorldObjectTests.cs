@@ -476,8 +476,8 @@ public class WorldObjectTests : GameTest
         Assert.Empty(exceptions);
     }
 
-    [Fact]
-    public void LimitSpawnerLoweredTrimsAtOnceButSparesWhatItsListenersKeep()
+    // A host's limit spawner that has spawned three props, in the order they were spawned.
+    private DynamicObjectLimitSpawner StallOfThreeBalls(List<DynamicObject> balls)
     {
         HostPlayer(0);
         GameObject prefab = PropPrefab();
@@ -487,12 +487,19 @@ public class WorldObjectTests : GameTest
         DynamicObjectLimitSpawner spawner = stall.AddComponent<DynamicObjectLimitSpawner>();
         stall.SetActive(true);
         Engine.Step(1);
-        List<DynamicObject> balls = new List<DynamicObject>();
         for (int i = 0; i < 3; i++)
         {
             spawner.ServerSpawn(prefab, balls.Add, new Vector3(i, 0f, 0f));
             Engine.Step(1);
         }
+        return spawner;
+    }
+
+    [Fact]
+    public void LimitSpawnerLoweredTrimsAtOnceButSparesWhatItsListenersKeep()
+    {
+        List<DynamicObject> balls = new List<DynamicObject>();
+        DynamicObjectLimitSpawner spawner = StallOfThreeBalls(balls);
         spawner.onShouldDestory.AddCallback(x => x != balls[0]); // the first is being held
 
         spawner.SetLimit(1);
@@ -508,20 +515,8 @@ public class WorldObjectTests : GameTest
     [Fact]
     public void LimitSpawnerSetToTheCountItHoldsDestroysNothing()
     {
-        HostPlayer(0);
-        GameObject prefab = PropPrefab();
-        GameObject stall = new GameObject("BallStall");
-        stall.SetActive(false);
-        Set(stall.AddComponent<GUIDComponent>(), "guidString", Crate);
-        DynamicObjectLimitSpawner spawner = stall.AddComponent<DynamicObjectLimitSpawner>();
-        stall.SetActive(true);
-        Engine.Step(1);
         List<DynamicObject> balls = new List<DynamicObject>();
-        for (int i = 0; i < 3; i++)
-        {
-            spawner.ServerSpawn(prefab, balls.Add, new Vector3(i, 0f, 0f));
-            Engine.Step(1);
-        }
+        DynamicObjectLimitSpawner spawner = StallOfThreeBalls(balls);
 
         spawner.SetLimit(3);
         Engine.Step(121);
