@@ -839,6 +839,16 @@ public class WorldObjectTests : GameTest
         return door;
     }
 
+    /// <summary>A doorway whose double door opens for players, with field set to value.</summary>
+    static AutomaticDoubleDoor PlayersDoubleDoorway(string field, object value) => Doorway<AutomaticDoubleDoor>((go, x, sensor) =>
+    {
+        Set(x, "leftDoor", Panel(go, "Left", new Vector3(0f, 0f, -0.5f)));
+        Set(x, "rightDoor", Panel(go, "Right", new Vector3(0f, 0f, 0.5f)));
+        Set(x, "detectionEvents", new[] { sensor });
+        Set(x, "allowedMask", Players);
+        Set(x, field, value);
+    });
+
     static Collider Walker(string layer)
     {
         Collider walker = Thrown(60f, Vector3.zero);
@@ -936,14 +946,7 @@ public class WorldObjectTests : GameTest
     public void DoubleDoorThatWaitsFinishesOpeningBeforeItClosesBehindAWalkerWhoTurnedBack()
     {
         HostPlayer(0);
-        AutomaticDoubleDoor door = Doorway<AutomaticDoubleDoor>((go, x, sensor) =>
-        {
-            Set(x, "leftDoor", Panel(go, "Left", new Vector3(0f, 0f, -0.5f)));
-            Set(x, "rightDoor", Panel(go, "Right", new Vector3(0f, 0f, 0.5f)));
-            Set(x, "detectionEvents", new[] { sensor });
-            Set(x, "allowedMask", Players);
-            Set(x, "bWaitTillDoorHasFinishedMoving", true);
-        });
+        AutomaticDoubleDoor door = PlayersDoubleDoorway("bWaitTillDoorHasFinishedMoving", true);
         Transform left = Get<Transform>(door, "leftDoor"), right = Get<Transform>(door, "rightDoor");
         Collider walker = Walker("Player"), sensor = door.GetComponentInChildren<ColliderTriggerEvent>().GetComponent<Collider>();
 
@@ -968,14 +971,7 @@ public class WorldObjectTests : GameTest
     public void DoubleDoorStaysOpenForAWalkerWhoComesBackWhileItWaitsToClose()
     {
         HostPlayer(0);
-        AutomaticDoubleDoor door = Doorway<AutomaticDoubleDoor>((go, x, sensor) =>
-        {
-            Set(x, "leftDoor", Panel(go, "Left", new Vector3(0f, 0f, -0.5f)));
-            Set(x, "rightDoor", Panel(go, "Right", new Vector3(0f, 0f, 0.5f)));
-            Set(x, "detectionEvents", new[] { sensor });
-            Set(x, "allowedMask", Players);
-            Set(x, "closeDelay", 1f);
-        });
+        AutomaticDoubleDoor door = PlayersDoubleDoorway("closeDelay", 1f);
         Transform left = Get<Transform>(door, "leftDoor"), right = Get<Transform>(door, "rightDoor");
         Collider walker = Walker("Player"), sensor = door.GetComponentInChildren<ColliderTriggerEvent>().GetComponent<Collider>();
 
