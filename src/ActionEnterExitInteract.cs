@@ -377,13 +377,13 @@ public class ActionEnterExitInteract : BaseActionEnterExitInteract
 
             for (int i = 0; i < raycastHits.Length; i++)
             {
-                RaycastHit h = raycastHits[i];
+                RaycastHit hit = raycastHits[i];
 
-                if (h.collider.transform.IsChildOf(transform) || h.collider.transform == transform)
+                if (hit.collider.transform.IsChildOf(transform) || hit.collider.transform == transform)
                     continue;
 
                 if (configurableJoint && configurableJoint.connectedBody &&
-                    h.collider.attachedRigidbody == configurableJoint.connectedBody)
+                    hit.collider.attachedRigidbody == configurableJoint.connectedBody)
                     continue;
 
                 return false;

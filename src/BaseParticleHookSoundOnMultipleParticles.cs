@@ -98,20 +98,20 @@ public class BaseParticleHookSoundOnMultipleParticles : MonoBehaviour
 
 	private void UpdateEmitters()
 	{
-		int c = particleSystem.GetParticles(CachedParticles);
+		int particleCount = particleSystem.GetParticles(CachedParticles);
 		int numEmitters = 0;
-		if(c > 0)
+		if(particleCount > 0)
 		{
 			Bounds bounds = new Bounds(CachedParticles[0].position, Vector3.zero);
 
-			// c = 23 with maxEmitters 5 gives ceil(4.6) = 5 per group. c = 6 gives 2, which is
+			// particleCount = 23 with maxEmitters 5 gives ceil(4.6) = 5 per group. particleCount = 6 gives 2, which is
 			// raised to the minimum of 3.
-			int particlesPerEmitter = Mathf.CeilToInt((float)c / (float)maxEmitters);
+			int particlesPerEmitter = Mathf.CeilToInt((float)particleCount / (float)maxEmitters);
 			particlesPerEmitter = Mathf.Max(particlesPerEmitter, minParticlesPerEmitter);
 
 			// Particle 0 seeds the first group. Each index divisible by particlesPerEmitter closes
 			// a group and seeds the next.
-			for(int i = 1; i < c; i++)
+			for(int i = 1; i < particleCount; i++)
 			{
 				if(i % particlesPerEmitter != 0)
 				{
@@ -124,7 +124,7 @@ public class BaseParticleHookSoundOnMultipleParticles : MonoBehaviour
 				}
 			}
 
-			// The trailing partial group gets an emitter only below the cap. With c = 23 and 5 per
+			// The trailing partial group gets an emitter only below the cap. With particleCount = 23 and 5 per
 			// group, indices 20–22 become the fifth.
 			if(numEmitters < maxEmitters)
 			{

@@ -61,8 +61,8 @@ public class BaseParticleOneAudioParticlePosition : MonoBehaviour
 			yield return null;
 
 			// Only the first particle system is read.
-			int c = particleSystems[0].GetParticles(particlesCache);
-			if(c > 0)
+			int particleCount = particleSystems[0].GetParticles(particlesCache);
+			if(particleCount > 0)
 			{
 				FMOD.Studio.EventInstance eventInstance = baseParticle.GetEventInstance();
 				if(eventInstance.isValid())

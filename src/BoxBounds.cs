@@ -34,7 +34,7 @@ public class BoxBounds : MonoBehaviour
     {
         Vector3 extents = bounds.extents;
         // Scale is ignored; only position and rotation apply.
-        Vector3 temp = new Vector3(Random.Range(-extents.x, extents.x), Random.Range(-extents.y, extents.y), Random.Range(-extents.z, extents.z));
-        return transform.position + (transform.rotation * (bounds.center + temp));
+        Vector3 randomOffset = new Vector3(Random.Range(-extents.x, extents.x), Random.Range(-extents.y, extents.y), Random.Range(-extents.z, extents.z));
+        return transform.position + (transform.rotation * (bounds.center + randomOffset));
     }
 }

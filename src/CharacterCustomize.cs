@@ -94,13 +94,13 @@ public class CharacterCustomize : HawkNetworkSubBehaviour
         // The current state is applied once right away so the two start in step.
         if (Application.isPlaying && skinnedMesh)
         {
-            SkinnedMeshEnableDisable isn = skinnedMesh.gameObject.GetComponent<SkinnedMeshEnableDisable>();
-            if (isn != null)
+            SkinnedMeshEnableDisable skinnedMeshEnableDisable = skinnedMesh.gameObject.GetComponent<SkinnedMeshEnableDisable>();
+            if (skinnedMeshEnableDisable != null)
             {
-                isn.onEnable += this.OnCharacterEnable;
-                isn.onDisable += this.OnCharacterDisable;
+                skinnedMeshEnableDisable.onEnable += this.OnCharacterEnable;
+                skinnedMeshEnableDisable.onDisable += this.OnCharacterDisable;
 
-                if (isn.enabled)
+                if (skinnedMeshEnableDisable.enabled)
                 {
                     this.OnCharacterEnable();
                 }
@@ -297,11 +297,11 @@ public class CharacterCustomize : HawkNetworkSubBehaviour
     {
         if (defaultLODs == null)
         {
-            Transform r = this.skinnedMesh.rootBone;
-            this.lodGroup = r.gameObject.GetComponent<LODGroup>();
+            Transform rootBone = this.skinnedMesh.rootBone;
+            this.lodGroup = rootBone.gameObject.GetComponent<LODGroup>();
             if (!lodGroup)
             {
-                Debug.LogError(r.gameObject.name + " has no lodgroup", this.gameObject);
+                Debug.LogError(rootBone.gameObject.name + " has no lodgroup", this.gameObject);
                 return;
             }
             defaultLODs = lodGroup.GetLODs();
@@ -1110,9 +1110,9 @@ public class CharacterCustomize : HawkNetworkSubBehaviour
         }
         
         Color color = reader.ReadColor();
-        bool bImmediate = reader.ReadBoolean();
+        bool bSmoothTransition = reader.ReadBoolean();
         // The second value read here is the bSmoothTransition flag that was sent.
-        this.SetCharacterColor(color, bImmediate);
+        this.SetCharacterColor(color, bSmoothTransition);
     }
 
     private void ClientCharacterClothesChanged(HawkNetReader reader, HawkRPCInfo info)

@@ -53,9 +53,9 @@ public class ClothingJetpack : ClothingCustom
 
 		if(fuelIndicatorMaterial)
 		{
-			foreach(Transform t in fuelIndicators)
+			foreach(Transform fuelIndicator in fuelIndicators)
 			{
-				MeshRenderer mesh = t.GetComponent<MeshRenderer>();
+				MeshRenderer mesh = fuelIndicator.GetComponent<MeshRenderer>();
 				if(mesh)
 				{
 					mesh.sharedMaterial = fuelIndicatorMaterial;

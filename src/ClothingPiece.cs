@@ -98,9 +98,9 @@ public abstract partial class ClothingPiece : MonoBehaviour, ISerializationCallb
 
         for (int i = 0; i < orignalBones.Count; i++)
         {
-            Transform info = orignalBones[i];
+            Transform bone = orignalBones[i];
 
-            orignalBonesLookUp.Add(info.name, info);
+            orignalBonesLookUp.Add(bone.name, bone);
         }
 
 
@@ -204,14 +204,14 @@ public abstract partial class ClothingPiece : MonoBehaviour, ISerializationCallb
                 String boneName = bonesArray[index].name;
 
                 if (orignalBonesLookUp.TryGetValue(boneName, out Transform oriBoneInfo) &&
-                    bonesMap.TryGetValue(boneName, out Transform transform))
+                    bonesMap.TryGetValue(boneName, out Transform characterBone))
                 {
                     attachedBones.Add(bonesArray[index]);
 
                     // The renderer slot now points at the character bone, and the garment's own
                     // bone is snapped to it at zero offset so any child of that bone follows the
                     // character.
-                    bonesArray[index] = transform;
+                    bonesArray[index] = characterBone;
 
                     oriBoneInfo.parent = bonesArray[index];
                     oriBoneInfo.localPosition = Vector3.zero;
@@ -317,17 +317,17 @@ public abstract partial class ClothingPiece : MonoBehaviour, ISerializationCallb
 
             if (externalRenderers != null)
             {
-                foreach (var rdrr in externalRenderers)
+                foreach (var externalRenderer in externalRenderers)
                 {
-                    ApplyProperty(rdrr);
+                    ApplyProperty(externalRenderer);
                 }
             }
 
             if (bakedRenderers != null)
             {
-                foreach (var rdrr in bakedRenderers)
+                foreach (var bakedRenderer in bakedRenderers)
                 {
-                    ApplyProperty(rdrr);
+                    ApplyProperty(bakedRenderer);
                 }
             }
         }

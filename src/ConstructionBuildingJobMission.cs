@@ -265,19 +265,19 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
                 if(spawn)
                 {
                     bool bSpawned = false;
-                    NetworkPrefab.SpawnNetworkPrefab(resourceBagPrefabs[i % resourceBagPrefabs.Length], snb =>
+                    NetworkPrefab.SpawnNetworkPrefab(resourceBagPrefabs[i % resourceBagPrefabs.Length], spawnedBag =>
                     {
                         // The job may have been destroyed while the asset was loading; in that
                         // case the orphan bag is removed.
                         if(!this || !gameObject)
                         {
-                            VanishComponent.VanishAndDestroy(snb.gameObject);
+                            VanishComponent.VanishAndDestroy(spawnedBag.gameObject);
                             return;
                         }
 
                         bSpawned = true;
-                        jobInformation.resourceBags.Add(snb);
-                        OnServerResourceBagSpawned(snb);
+                        jobInformation.resourceBags.Add(spawnedBag);
+                        OnServerResourceBagSpawned(spawnedBag);
                     }, spawn.position, spawn.rotation);
                     // Spawns one at a time. If the spawn callback never sets the flag, the
                     // coroutine stalls and job information is never sent.
@@ -302,15 +302,15 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
                 if(spawn)
                 {
                     bool bSpawned = false;
-                    NetworkPrefab.SpawnNetworkPrefab(hammerPrefabs[i % hammerPrefabs.Length], snb =>
+                    NetworkPrefab.SpawnNetworkPrefab(hammerPrefabs[i % hammerPrefabs.Length], spawnedHammer =>
                     {
                         if(!this || !gameObject)
                         {
-                            snb.networkObject.Destroy();
+                            spawnedHammer.networkObject.Destroy();
                             return;
                         }
 
-                        hammers.Add(snb);
+                        hammers.Add(spawnedHammer);
                         bSpawned = true;
                     }, spawn.position, spawn.rotation);
                     yield return new WaitUntil(() => bSpawned);

@@ -116,8 +116,8 @@ public class ConstructionDestructable : HawkNetworkBehaviour, IExplode
             {
                 // Spawn transforms are reused cyclically. For example, 5 prefabs with 2 transforms
                 // use indices 0,1,0,1,0.
-                Transform t = spawnTransforms[i % spawnTransforms.Length];
-                if (t)
+                Transform spawnTransform = spawnTransforms[i % spawnTransforms.Length];
+                if (spawnTransform)
                 {
                     NetworkPrefab.SpawnNetworkPrefab(brokenPrefabs[i], x =>
                     {
@@ -140,7 +140,7 @@ public class ConstructionDestructable : HawkNetworkBehaviour, IExplode
                         {
                             x.networkObject.Destroy();
                         }
-                    }, t.position, t.rotation);
+                    }, spawnTransform.position, spawnTransform.rotation);
                 }
             }
 
@@ -262,8 +262,8 @@ public class ConstructionDestructable : HawkNetworkBehaviour, IExplode
 
                     if (collision.contactCount > 0)
                     {
-                        ContactPoint p = collision.GetContact(0);
-                        HandToolHit(p.point);
+                        ContactPoint contact = collision.GetContact(0);
+                        HandToolHit(contact.point);
                     }
 
                     // Checks for exactly zero because the counter is a byte. Once it passes zero

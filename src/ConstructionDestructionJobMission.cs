@@ -59,21 +59,21 @@ public class ConstructionDestructionJobMission : ConstructionBaseJobMission
                 if (spawn)
                 {
                     bool bSpawned = false;
-                    NetworkPrefab.SpawnNetworkPrefab(prefab, snb =>
+                    NetworkPrefab.SpawnNetworkPrefab(prefab, spawnedTool =>
                     {
                         // The flag is set before the checks, so the loop moves on even if the
                         // spawn returned nothing.
                         bSpawned = true;
-                        if (snb)
+                        if (spawnedTool)
                         {
                             // An orphan tool spawned after this job was destroyed is removed.
                             if(this && gameObject)
                             {
-                                spawnedTools.Add(snb);
+                                spawnedTools.Add(spawnedTool);
                             }
                             else
                             {
-                                VanishComponent.VanishAndDestroy(snb.gameObject);
+                                VanishComponent.VanishAndDestroy(spawnedTool.gameObject);
                             }
                         }
                     }, spawn.position, spawn.rotation);
