@@ -142,8 +142,8 @@ public class AncientTrialBeamPillarMain : HawkNetworkBehaviour
         // Open door
         if (System.Guid.TryParse(pillarDoorGUIDStr, out var pillarDoorGUID))
         {
-            var test = UnitySingleton<GUIDComponentManager>.Instance;
-            var guidComp = test.GetFirstGUIDComponent(pillarDoorGUID);
+            var guidComponentManager = UnitySingleton<GUIDComponentManager>.Instance;
+            var guidComp = guidComponentManager.GetFirstGUIDComponent(pillarDoorGUID);
             if (guidComp)
             {
                 var pillarDoor = guidComp.GetComponent<AncientTrialBeamPillarDoor>();

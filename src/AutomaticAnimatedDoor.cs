@@ -59,7 +59,7 @@ public class AutomaticAnimatedDoor : HawkNetworking.HawkNetworkSubBehaviour, IWo
     }
     #endregion
 
-    private void OnTriggerEntered(ColliderTriggerEvent arg0, Collider collider)
+    private void OnTriggerEntered(ColliderTriggerEvent triggerEvent, Collider collider)
     {
         if(!HawkMathUtils.IsInLayerMask(collider.gameObject.layer, allowedMask))
         {
@@ -84,7 +84,7 @@ public class AutomaticAnimatedDoor : HawkNetworking.HawkNetworkSubBehaviour, IWo
         }
     }
 
-    private void OnTriggerExited(ColliderTriggerEvent arg0, Collider collider)
+    private void OnTriggerExited(ColliderTriggerEvent triggerEvent, Collider collider)
     {
         if (!HawkMathUtils.IsInLayerMask(collider.gameObject.layer, allowedMask))
         {

@@ -80,12 +80,12 @@ public class BananaPeel : HawkNetworkBehaviour
 
         var direction = reader.ReadVector3();
 
-        var play = slipParticleInstance.Pop();
+        var slipParticle = slipParticleInstance.Pop();
 
-        if (play)
+        if (slipParticle)
         {
-            play.transform.forward = direction;
-            play.Play();
+            slipParticle.transform.forward = direction;
+            slipParticle.Play();
 
             // Returned to the pool right after playing.
             slipParticleInstance.Push();

@@ -31,7 +31,7 @@ public abstract class BaseArcadeGamemode : BaseGamemode
         // Player controllers are then not told of state changes.
         arcadeGameState = baseGameState as BaseArcadeGameState;
         
-        if ((bool)!arcadeGameState)
+        if (!arcadeGameState)
         {
             if (baseGameState)
             {
@@ -263,11 +263,11 @@ public abstract class BaseArcadeGamemode : BaseGamemode
         
         IteratePlayerControllers<BaseArcadePlayerController>(x =>
         {
-            InformPlayerControllerCurrentTrashGameState(stateChanged, x);
+            InformPlayerControllerCurrentGamemodeState(stateChanged, x);
         });
     }
     
-    void InformPlayerControllerCurrentTrashGameState(ArcadeGamemodeStateChanged stateChanged, BaseArcadePlayerController playerController)
+    void InformPlayerControllerCurrentGamemodeState(ArcadeGamemodeStateChanged stateChanged, BaseArcadePlayerController playerController)
     {
         if (!(bool)playerController || !(bool)arcadeGameState)
         {

@@ -265,20 +265,20 @@ public class ConstructionHouse : HawkNetworkBehaviour
 
                 foreach (Collider collider in colliders)
                 {
-                    var component = collider.GetComponentElseParent<HawkNetworkBehaviour>();
-                    if(component && (
-                        component is DynamicObject
-                        || component is PlayerCharacter
-                        || component is PlayerVehicle ))
+                    var networkBehaviour = collider.GetComponentElseParent<HawkNetworkBehaviour>();
+                    if(networkBehaviour && (
+                        networkBehaviour is DynamicObject
+                        || networkBehaviour is PlayerCharacter
+                        || networkBehaviour is PlayerVehicle ))
                     {
                         // Get out of vehicle first
-                        var mountInteracts = component.GetComponentsInChildren<ActionEnterExitInteract>();
+                        var mountInteracts = networkBehaviour.GetComponentsInChildren<ActionEnterExitInteract>();
                         foreach (ActionEnterExitInteract mountInteract in mountInteracts)
                         {
                             mountInteract.EvacuateAll(true);
                         }
 
-                        var playerCharacter = component as PlayerCharacter;
+                        var playerCharacter = networkBehaviour as PlayerCharacter;
                         if (playerCharacter && playerCharacter.GetPlayerController())
                         {
                             BaseGamemode baseGamemode = UnitySingleton<GameInstance>.Instance.GetGamemode();
@@ -300,7 +300,7 @@ public class ConstructionHouse : HawkNetworkBehaviour
                         {
                             // Covers dynamic objects, vehicles, and player characters with no
                             // controller.
-                            VanishComponent.VanishAndDestroy(component.gameObject);
+                            VanishComponent.VanishAndDestroy(networkBehaviour.gameObject);
                         }
                     }
                 }

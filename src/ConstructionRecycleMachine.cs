@@ -100,9 +100,9 @@ public class ConstructionRecycleMachine : HawkNetworkBehaviour {
 
 		// Unhook from objects still waiting so their destroy callbacks never reach this destroyed
 		// machine.
-		foreach(KeyValuePair<DynamicObject, int> dynamicObject in readyToBeDeposited) {
-			if(dynamicObject.Key) {
-				dynamicObject.Key.onDestroy.RemoveCallback(OnDepositObjectDestroyed);
+		foreach(KeyValuePair<DynamicObject, int> readyEntry in readyToBeDeposited) {
+			if(readyEntry.Key) {
+				readyEntry.Key.onDestroy.RemoveCallback(OnDepositObjectDestroyed);
 			}
 		}
     }
@@ -255,15 +255,15 @@ public class ConstructionRecycleMachine : HawkNetworkBehaviour {
 		// and the conveyor is stopped below.
 		if (!bIsProcessing && readyToBeDeposited.Count > 0) {
 			//Get first object ready to deploy
-			KeyValuePair<DynamicObject, int> dynamicObject = readyToBeDeposited.First();
-			if (dynamicObject.Key) {
-				readyToBeDeposited.Remove(dynamicObject.Key);
+			KeyValuePair<DynamicObject, int> readyEntry = readyToBeDeposited.First();
+			if (readyEntry.Key) {
+				readyToBeDeposited.Remove(readyEntry.Key);
 				// Hidden and removed from the queue before Deposited runs, so trigger exits or a
 				// retry cannot pick the same object twice.
-				dynamicObject.Key.gameObject.SetActive(false);
+				readyEntry.Key.gameObject.SetActive(false);
 
 				//Call DynamicObject's Deposit and count result
-				ConstructionRecycleDynamicObject constructionRecycleDynamicObject = dynamicObject.Key.GetComponent<ConstructionRecycleDynamicObject>();
+				ConstructionRecycleDynamicObject constructionRecycleDynamicObject = readyEntry.Key.GetComponent<ConstructionRecycleDynamicObject>();
 				if (constructionRecycleDynamicObject) {
 					constructionRecycleDynamicObject.Deposited(this);
 					networkObject.SendRPC(RPC_CLIENT_DEPOSITED, RPCRecievers.All, true);
@@ -284,7 +284,7 @@ public class ConstructionRecycleMachine : HawkNetworkBehaviour {
 
 				// Every object taken from the queue is destroyed, whether it was accepted or
 				// rejected.
-				dynamicObject.Key.networkObject.Destroy();
+				readyEntry.Key.networkObject.Destroy();
 				return;
 			}
 		}
@@ -382,7 +382,7 @@ public class ConstructionRecycleMachine : HawkNetworkBehaviour {
 		// Waits for the spit-out camera move to finish before spawning.
 		yield return new WaitForSeconds(spitoutCamera.GetDuration());
 
-		int waitIndex = 0;
+		int pendingSpawnCount = 0;
 		List<DynamicObject> spawnedObjects = new List<DynamicObject>();
 		for (int i = 0; i < OutputCount; i++) {
 			// Prefabs and spawn points are used in turn with modulo, so either array can be
@@ -395,13 +395,13 @@ public class ConstructionRecycleMachine : HawkNetworkBehaviour {
 					// Counts spawns still waiting: it goes up when a spawn is requested and down
 					// when the callback runs. That way it works whether the callback comes before
 					// or after the increment.
-					waitIndex--;
+					pendingSpawnCount--;
 					DynamicObject dynamicObject = networkBehaviour as DynamicObject;
 					if (dynamicObject) {
 						spawnedObjects.Add(dynamicObject);
 					}
 				}, outputSpawn.position, outputSpawn.rotation);
-				waitIndex++;
+				pendingSpawnCount++;
 			}
 		}
 
@@ -411,7 +411,7 @@ public class ConstructionRecycleMachine : HawkNetworkBehaviour {
 
 		//Wait until all items are spawned in
 		yield return new WaitUntil(delegate () {
-			return waitIndex <= 0;
+			return pendingSpawnCount <= 0;
 		});
 
 		// The driver is looked up again because they may have changed or left during the waits.
