@@ -140,8 +140,7 @@ public class AncientTrialMissionScrollClues : MonoBehaviour
 				SetLit(scrollChestType, bLit: false);
 				yield return new WaitForSeconds(0.5f);
 			}
-			int next = i + 1;
-			i = next;
+			i++;
 		}
 		// Restores the markers to mission state after the flashing overrode them.
 		UpdateScrolls();

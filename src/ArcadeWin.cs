@@ -31,8 +31,7 @@ public class ArcadeWin : MonoBehaviour
         // spawn, element 1 to second, and so on.
         results.Sort((KeyValuePair<PlayerController, ArcadeScoreboardPlayerResult> lhs, KeyValuePair<PlayerController, ArcadeScoreboardPlayerResult> rhs) =>
         {
-            var bLhs = lhs.Value;
-            return rhs.Value.score.CompareTo(bLhs.score);
+            return rhs.Value.score.CompareTo(lhs.Value.score);
         });
         if (results.Count > 0)
         {

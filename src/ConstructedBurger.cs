@@ -140,8 +140,7 @@ public class ConstructedBurger : DynamicObject
         // and 0.36.
         if (!TryCreateRecipeFromIngredients(burgerIngredients))
         {
-            const float buttomOffset = 0f;
-            var bottomOffset = buttomOffset;
+            var bottomOffset = 0f;
             for (int i = 0; i < burgerBottom.Count; i++)
             {
                 // The offset is raised before use, so the first piece sits one step up, never at
@@ -188,8 +187,7 @@ public class ConstructedBurger : DynamicObject
 
         if (foundRecipe)
         {
-            float buttomOffset = 0f;
-            float bottomOffset = buttomOffset;
+            float bottomOffset = 0f;
             var pieceIngredients = ingredients;
             // Walks the recipe list backwards, so the last entry ends up lowest, at 0.12.
             for (int i = pieceIngredients.Count - 1; i >= 0; i--)
