@@ -36,10 +36,10 @@ public class MeshGroundUpdatePacket : IHawkMessage
     public void Deserialize(HawkNetReader reader)
     {
         // The count is a single byte, so the list is sized to at most 255 entries.
-        byte b = reader.ReadByte();
+        byte count = reader.ReadByte();
         impactPixels.Clear();
-        impactPixels.Capacity = b;
-        for (int i = 0; i < b; i++)
+        impactPixels.Capacity = count;
+        for (int i = 0; i < count; i++)
         {
             impactPixels.Add(reader.ReadHawkMessage<MeshGroundImpact>());
         }
@@ -54,9 +54,9 @@ public class MeshGroundUpdatePacket : IHawkMessage
 
         // Lists of 255 or more items are cut to 254 entries; for example, 300 impacts send only
         // the first 254 and drop the rest.
-        int num = ((impactPixels.Count >= 255) ? 254 : impactPixels.Count);
-        writer.Write((byte)num);
-        for (int i = 0; i < num; i++)
+        int sentCount = ((impactPixels.Count >= 255) ? 254 : impactPixels.Count);
+        writer.Write((byte)sentCount);
+        for (int i = 0; i < sentCount; i++)
         {
             writer.Write(impactPixels[i]);
         }

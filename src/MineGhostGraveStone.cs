@@ -28,8 +28,8 @@ public class MineGhostGraveStone : MineOre, IGrabInteract
         {
             bSpook = true;
             // includeInactive also reaches lights on disabled objects.
-            MineLight[] array = Object.FindObjectsOfType<MineLight>(includeInactive: true);
-            foreach (MineLight mineLight in array)
+            MineLight[] mineLights = Object.FindObjectsOfType<MineLight>(includeInactive: true);
+            foreach (MineLight mineLight in mineLights)
             {
                 // SetSpooky sends only on the server, so on clients this call changes nothing.
                 mineLight.SetSpooky(bSpooky: true);

@@ -47,24 +47,24 @@ public class MissionMuseumPromptCounterActionInteract : ActionInteract
 		}
 		// The dialog still plays when the controller is null; the restore block below is skipped
 		// in that case.
-		List<PlayerController> list = new List<PlayerController>();
-		list.Add(playerController);
+		List<PlayerController> controllers = new List<PlayerController>();
+		controllers.Add(playerController);
 		if (this.missionDialog)
 		{
-			yield return this.missionDialog.PlayDialogLocally(list, null);
+			yield return this.missionDialog.PlayDialogLocally(controllers, null);
 		}
 		if (playerController)
 		{
 			playerController.SetOwnerCameraFocusPlayer();
-			PlayerControllerInputManager playerControllerInputManager2 = playerController.GetPlayerControllerInputManager();
-			if (playerControllerInputManager2)
+			PlayerControllerInputManager playerControllerInputManager = playerController.GetPlayerControllerInputManager();
+			if (playerControllerInputManager)
 			{
-				playerControllerInputManager2.EnableGameplayInput(this);
+				playerControllerInputManager.EnableGameplayInput(this);
 			}
-			PlayerControllerUnlocker playerControllerUnlocker2 = playerController.GetPlayerControllerUnlocker();
-			if (playerControllerUnlocker2)
+			PlayerControllerUnlocker playerControllerUnlocker = playerController.GetPlayerControllerUnlocker();
+			if (playerControllerUnlocker)
 			{
-				playerControllerUnlocker2.UnlockPromptCounter(this);
+				playerControllerUnlocker.UnlockPromptCounter(this);
 			}
 			playerController.SetMinimapVisible(true);
 			// The cutscene is stopped last, after input, counter and minimap are back, so a new

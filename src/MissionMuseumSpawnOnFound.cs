@@ -29,8 +29,8 @@ public class MissionMuseumSpawnOnFound : MissionMuseumRequiredBase
 					{
 						// Entries with no prefab are skipped; a null spawn transform leaves the
 						// instance at the scene root.
-						GameObject gameObject = Object.Instantiate<GameObject>(this.objectSpawns[i].prefab, this.objectSpawns[i].spawnTransform);
-						this.spawnedInstances.Add(gameObject);
+						GameObject spawnedInstance = Object.Instantiate<GameObject>(this.objectSpawns[i].prefab, this.objectSpawns[i].spawnTransform);
+						this.spawnedInstances.Add(spawnedInstance);
 					}
 				}
 				return;

@@ -20,18 +20,18 @@ public class NodeNavigationArea : NavigationArea {
     if(!navAgentGameObject){
       return -1;
     }
-    int i = GetNodesCount();
+    int numNodes = GetNodesCount();
     
     int indexClosestFood = FindClosestFoodIndex(navAgentGameObject);
     if (indexClosestFood >= 0){
       // Foods start right after the nodes, e.g. 5 nodes and closest food 2 gives index 7.
-      return i + indexClosestFood;
+      return numNodes + indexClosestFood;
     }
     int numFoods = foods.Count;
     int indexClosestplayer = FindClosestPlayerIndex(navAgentGameObject);
     if (indexClosestplayer >= 0) {
       // Players follow the foods, e.g. 5 nodes, 3 foods and closest player 1 gives index 9.
-      return i + numFoods + indexClosestplayer;
+      return numNodes + numFoods + indexClosestplayer;
     }
     // With an empty node list this returns 0, which GetNodeByIndex then reads from the food range.
     return UnityEngine.Random.Range(0, nodes.Count);
@@ -47,9 +47,9 @@ public class NodeNavigationArea : NavigationArea {
       if (!foods[i]) {
         continue;
       }
-      float num2 = Vector3.Distance(position, foods[i].transform.position);
-      if (num2 < distanceClosestFood){
-        distanceClosestFood = num2;
+      float distance = Vector3.Distance(position, foods[i].transform.position);
+      if (distance < distanceClosestFood){
+        distanceClosestFood = distance;
         indexClosestFood = i;
       }
     }
@@ -63,9 +63,9 @@ public class NodeNavigationArea : NavigationArea {
       if (!players[i]) {
         continue;
       }
-      float num2 = Vector3.Distance(position, players[i].GetPlayerTransform().position);
-      if (num2 < distanceClosestplayer){
-        distanceClosestplayer = num2;
+      float distance = Vector3.Distance(position, players[i].GetPlayerTransform().position);
+      if (distance < distanceClosestplayer){
+        distanceClosestplayer = distance;
         indexClosestplayer = i;
       }
     }

@@ -57,46 +57,46 @@ public class ObjectHolder : HawkNetworkBehaviour
 		{
 			return;
 		}
-		DynamicObject componentElseParent = UnityExtensions.GetComponentElseParent<DynamicObject>(collider);
-		if (componentElseParent)
+		DynamicObject dynamicObject = UnityExtensions.GetComponentElseParent<DynamicObject>(collider);
+		if (dynamicObject)
 		{
-			bool flag = false;
+			bool bAccepted = false;
 			if (this.acceptedPrefabs != null)
 			{
 				for (int i = 0; i < this.acceptedPrefabs.Length; i++)
 				{
 					// Matched on the addressable asset GUID, so any instance of an accepted prefab
 					// fits.
-					if (this.acceptedPrefabs[i].AssetGUID == componentElseParent.GetAssetIdRaw())
+					if (this.acceptedPrefabs[i].AssetGUID == dynamicObject.GetAssetIdRaw())
 					{
-						flag = true;
+						bAccepted = true;
 						break;
 					}
 				}
 			}
-			if (flag)
+			if (bAccepted)
 			{
 				// Released from all grabs first so nothing holding it pulls against the joint.
-				componentElseParent.ForceUngrabAll();
-				this.placedObject = componentElseParent;
-				Rigidbody component = componentElseParent.GetComponent<Rigidbody>();
-				if (component)
+				dynamicObject.ForceUngrabAll();
+				this.placedObject = dynamicObject;
+				Rigidbody objectRigidbody = dynamicObject.GetComponent<Rigidbody>();
+				if (objectRigidbody)
 				{
-					Rigidbody orAddComponent = UnityExtensions.GetOrAddComponent<Rigidbody>(base.gameObject);
-					if (orAddComponent)
+					Rigidbody holderRigidbody = UnityExtensions.GetOrAddComponent<Rigidbody>(base.gameObject);
+					if (holderRigidbody)
 					{
 						// Both the transform and the rigidbody pose are set so the body is already
 						// in place when the joint links it.
-						component.transform.SetPositionAndRotation(this.holderTransform.position, this.holderTransform.rotation);
-						component.position = this.holderTransform.position;
-						component.rotation = this.holderTransform.rotation;
+						objectRigidbody.transform.SetPositionAndRotation(this.holderTransform.position, this.holderTransform.rotation);
+						objectRigidbody.position = this.holderTransform.position;
+						objectRigidbody.rotation = this.holderTransform.rotation;
 						// The holder is kinematic so the joint pins the object without the holder
 						// moving.
-						orAddComponent.isKinematic = true;
-						FixedJoint fixedJoint = orAddComponent.gameObject.AddComponent<FixedJoint>();
+						holderRigidbody.isKinematic = true;
+						FixedJoint fixedJoint = holderRigidbody.gameObject.AddComponent<FixedJoint>();
 						if (fixedJoint)
 						{
-							fixedJoint.connectedBody = component;
+							fixedJoint.connectedBody = objectRigidbody;
 							base.StartCoroutine(this.ChangeJointBreakToWeak(fixedJoint));
 						}
 					}
@@ -124,8 +124,8 @@ public class ObjectHolder : HawkNetworkBehaviour
 
 	private void ClientSetConnected(HawkNetReader reader, HawkRPCInfo info)
 	{
-		bool flag = reader.ReadBoolean();
-		if (flag)
+		bool bConnected = reader.ReadBoolean();
+		if (bConnected)
 		{
 			if (!string.IsNullOrEmpty(this.onAttachedSound))
 			{
@@ -137,7 +137,7 @@ public class ObjectHolder : HawkNetworkBehaviour
 			WobblySoundRoomManager.PlayOneShot(this.soundRoom, this.onUnattachedSound, this.holderTransform.position);
 		}
 		// Sounds play before the flag and the event are updated.
-		this.bObjectConnected = flag;
+		this.bObjectConnected = bConnected;
 		Action<bool> action = this.onObjectConnectedChanged;
 		if (action != null)
 		{

@@ -67,10 +67,10 @@ public class PlayerBody : MonoBehaviour
 
         // The total is summed once in Awake, so rigidbodies added or removed later, or mass
         // changes, do not show up in GetTotalMass.
-        var hingeLimits = GetComponentsInChildren<Rigidbody>();
-        for (int i = 0; i < hingeLimits.Length; ++i)
+        var rigidbodies = GetComponentsInChildren<Rigidbody>();
+        for (int i = 0; i < rigidbodies.Length; ++i)
         {
-            totalMass += hingeLimits[i].mass;
+            totalMass += rigidbodies[i].mass;
         }
         // Footsteps are forwarded only when both feet are assigned. GetCenterFeetPosition still
         // needs both feet and throws if either is missing.
@@ -100,9 +100,9 @@ public class PlayerBody : MonoBehaviour
             return;
         if (character)
         {
-            if (playersGrabbingYouMap.TryGetValue(character, out int num))
+            if (playersGrabbingYouMap.TryGetValue(character, out int heldPartCount))
             {
-                playersGrabbingYouMap[character] = ++num;
+                playersGrabbingYouMap[character] = ++heldPartCount;
             }
             else
             {
@@ -116,12 +116,12 @@ public class PlayerBody : MonoBehaviour
     {
         if (!ragdollPart)
             return;
-        if (!ReferenceEquals(character, null) && playersGrabbingYouMap.TryGetValue(character, out int num))
+        if (!ReferenceEquals(character, null) && playersGrabbingYouMap.TryGetValue(character, out int heldPartCount))
         {
             // Once the count reaches zero the character is taken out of both the map and the list.
             // A release with no matching grab is ignored.
-            playersGrabbingYouMap[character] = --num;
-            if (num <= 0)
+            playersGrabbingYouMap[character] = --heldPartCount;
+            if (heldPartCount <= 0)
             {
                 playersGrabbingYouMap.Remove(character);
                 playersGrabbingYou.Remove(character);
