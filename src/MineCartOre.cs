@@ -25,8 +25,7 @@ public class MineCartOre : MonoBehaviour
         }
         // Stops any scale-up still running so an old coroutine cannot resize the new ore.
         StopAllCoroutines();
-        MineCartOreFullHalf[] array = mineCartOres;
-        foreach (MineCartOreFullHalf mineCartOreFullHalf in array)
+        foreach (MineCartOreFullHalf mineCartOreFullHalf in mineCartOres)
         {
             if ((bool)mineCartOreFullHalf.fullTransform)
             {

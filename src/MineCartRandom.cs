@@ -38,8 +38,7 @@ public class MineCartRandom : HawkNetworkBehaviour
         base.Awake();
         if (randomEvents != null)
         {
-            MineCartRandomEvent[] array = randomEvents;
-            foreach (MineCartRandomEvent mineCartRandomEvent in array)
+            foreach (MineCartRandomEvent mineCartRandomEvent in randomEvents)
             {
                 if ((bool)mineCartRandomEvent)
                 {

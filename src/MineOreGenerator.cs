@@ -43,15 +43,14 @@ public class MineOreGenerator : HawkNetworkBehaviour
         oreLocations.Remove(base.transform);
         foreach (Transform oreLocation in oreLocations)
         {
-            MineOreGen[] array = oreGens;
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < oreGens.Length; i++)
             {
                 // chance is a percent: 25 gives a threshold of 0.75, so about a 25% roll. Entries
                 // are tried in order and the first hit wins, so later ones get rolled less often.
-                float threshold = 1f - array[i].chance / 100f;
+                float threshold = 1f - oreGens[i].chance / 100f;
                 if (UnityEngine.Random.value >= threshold)
                 {
-                    SpawnOre(array[i].orePrefab, oreLocation);
+                    SpawnOre(oreGens[i].orePrefab, oreLocation);
                     break;
                 }
             }
