@@ -73,11 +73,11 @@ public class MissionMuseumCollectionActionInteract : ActionInteract
                 yield return new WaitForSeconds(collectionInteract.cameraFocus.GetDuration());
             }
 
-            if (System.Guid.TryParse(collectionInteract.artifactGUIDStr, out System.Guid artifactGUIDStr) && museumMission)
+            if (System.Guid.TryParse(collectionInteract.artifactGUIDStr, out System.Guid collectionArtifactGUID) && museumMission)
             {
                 MissionDialogScriptableObject targetDialog = null;
                 // Found artifacts play the in-museum dialog; others play the not-found dialog.
-                if (museumMission.HasFound(artifactGUIDStr))
+                if (museumMission.HasFound(collectionArtifactGUID))
                 {
                     targetDialog = collectionInteract.inMusumDialog;
                 }

@@ -131,7 +131,7 @@ public class MountainBaseOreDispenser : MountainBaseScienceMachineBit
 
 	private IEnumerator RotateOreTransfrom()
 	{
-		float time = Time.time;
+		float startTime = Time.time;
 		float inTime = 0f;
 
 		Quaternion startRotation = transform.localRotation;
@@ -153,7 +153,7 @@ public class MountainBaseOreDispenser : MountainBaseScienceMachineBit
 			yield return null;
 
 			// Fixed one-second slerp; inTime can pass 1 on the final frame before the loop exits.
-			inTime = (Time.time - time) / (1f);
+			inTime = (Time.time - startTime) / (1f);
 
 			transform.localRotation = Quaternion.Slerp(startRotation, endRotation, inTime);
 		}

@@ -344,8 +344,8 @@ public class MountainBaseUFOMission : HawkNetworkBehaviour
                     }
 
                     //Run cutscene
-                    Coroutine cut = mission.StartCutscene();
-                    if (cut != null) yield return cut;
+                    Coroutine missionCutscene = mission.StartCutscene();
+                    if (missionCutscene != null) yield return missionCutscene;
                 }
             }
 
@@ -359,11 +359,11 @@ public class MountainBaseUFOMission : HawkNetworkBehaviour
         collectedCoroutine = null;
     }
 
-    private System.Collections.IEnumerator OnFoundAllDialogIndexPlayed(int dialog, List<PlayerController> controllers)
+    private System.Collections.IEnumerator OnFoundAllDialogIndexPlayed(int dialogIndex, List<PlayerController> controllers)
     {
         // Dialog index 2 switches every listener to the terminal camera and holds for that
         // camera's duration.
-        if (dialog == 2 && ufoTerminalCamera)
+        if (dialogIndex == 2 && ufoTerminalCamera)
         {
             for (int i = 0; i < controllers.Count; i++)
             {

@@ -112,16 +112,16 @@ public class NPCNavigationNode_PickupObject : NPCNavigationNode
         // Get object to be picked up
         float currentTime = Time.time;
         float value = 0.0f;
-        NPCNavigationObject_PickupPlaced objectTransform = objectsPickupPlaced[0];
+        NPCNavigationObject_PickupPlaced pickupObject = objectsPickupPlaced[0];
         objectsPickupPlaced.RemoveAt(0);
 
         // Get start rotation and positions
-        Vector3 startPos = objectTransform.transform.position;
-        Quaternion startRot = objectTransform.transform.rotation;
+        Vector3 startPos = pickupObject.transform.position;
+        Quaternion startRot = pickupObject.transform.rotation;
 
         // Pickup object
-        objectTransform.OnPickedup();
-        Rigidbody rigidbody = objectTransform.gameObject.GetOrAddComponent<Rigidbody>();
+        pickupObject.OnPickedup();
+        Rigidbody rigidbody = pickupObject.gameObject.GetOrAddComponent<Rigidbody>();
         // Kinematic, so MovePosition and MoveRotation drive the object without physics forces.
         rigidbody.isKinematic = true;
         rigidbody.interpolation = RigidbodyInterpolation.Interpolate;
@@ -140,8 +140,8 @@ public class NPCNavigationNode_PickupObject : NPCNavigationNode
         yield return null;
 
         // Position object
-        objectTransform.transform.localPosition = Vector3.zero;
-        objectTransform.transform.localRotation = Quaternion.identity;
+        pickupObject.transform.localPosition = Vector3.zero;
+        pickupObject.transform.localRotation = Quaternion.identity;
 
         // Cleared before MoveToNextNode, so IsAllowedNextNode already returns true when the move
         // happens.
@@ -154,7 +154,7 @@ public class NPCNavigationNode_PickupObject : NPCNavigationNode
             PlayerNPCNavigation_ObjectHolder objectHolder = navigation.GetComponentInChildren<PlayerNPCNavigation_ObjectHolder>();
             if (objectHolder)
             {
-                objectHolder.HoldItem(objectTransform);
+                objectHolder.HoldItem(pickupObject);
             }
             
             navigation.MoveToNextNode();
@@ -164,10 +164,10 @@ public class NPCNavigationNode_PickupObject : NPCNavigationNode
     /// <summary>
     /// Adds an object to be picked up via a RPC
     /// </summary>
-    /// <param name="objectTransform"></param>
-    public void AddObjectTransform(NPCNavigationObject_PickupPlaced objectTransform, bool bResetPlacementPosition = false)
+    /// <param name="pickupObject"></param>
+    public void AddObjectTransform(NPCNavigationObject_PickupPlaced pickupObject, bool bResetPlacementPosition = false)
     {
-        objectsPickupPlaced.Add(objectTransform);
+        objectsPickupPlaced.Add(pickupObject);
 
         // Reset the position and rotation of the object as if this is the first time it ever placed this level
         // This fixes bugs where objects are thrown back onto the conveyor belt it gets destroyed
@@ -176,7 +176,7 @@ public class NPCNavigationNode_PickupObject : NPCNavigationNode
             // Reset slots are used round-robin: dequeued, then re-enqueued at the back. For
             // example, 3 slots cycle A, B, C, A.
             NPCNavigationNode_PickupObjectReset resetPosRot = resetPositionsQueue.Dequeue();
-            objectTransform.transform.SetPositionAndRotation(resetPosRot.position, resetPosRot.rotation);
+            pickupObject.transform.SetPositionAndRotation(resetPosRot.position, resetPosRot.rotation);
             resetPositionsQueue.Enqueue(resetPosRot);
         }
     }

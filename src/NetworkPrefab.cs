@@ -27,7 +27,7 @@ public class NetworkPrefab : MonoBehaviour
             AddressablesManager.LoadAssetAsync_Fix(assetReference, 
                 (asset) =>
                 {
-                    GameObject networkObject = asset as GameObject;
+                    GameObject prefab = asset as GameObject;
                     // The release is chained onto the caller's callback so the asset stays loaded
                     // until the spawn finishes, and is released whether the spawn succeeded or
                     // returned null.
@@ -36,7 +36,7 @@ public class NetworkPrefab : MonoBehaviour
                             AddressablesManager.ReleaseAssetAsync_Fix(assetReference);
                         };
 
-                    SpawnNetworkPrefab(networkObject, onComplete,
+                    SpawnNetworkPrefab(prefab, onComplete,
                         position, rotation, owner, bUseChunkSystem, bSendTransform, bCheckChunk, bMarkAsReplaced);
                 });
         }
@@ -98,7 +98,7 @@ public class NetworkPrefab : MonoBehaviour
             AddressablesManager.LoadAssetAsync_Fix(assetReference, 
                 (asset) =>
                 {
-                    GameObject networkObject = asset as GameObject;
+                    GameObject prefab = asset as GameObject;
                     // Release is appended after the caller's handler, so the caller sees the
                     // instance before its source asset is released.
                     onComplete += user_handle => 
@@ -106,7 +106,7 @@ public class NetworkPrefab : MonoBehaviour
                             AddressablesManager.ReleaseAssetAsync_Fix(assetReference);
                         };
 
-                    SpawnNetworkPrefab(networkObject, onComplete,
+                    SpawnNetworkPrefab(prefab, onComplete,
                         position, rotation, owner, bUseChunkSystem, bSendTransform, bCheckChunk, bMarkAsReplaced);
                 });
         }

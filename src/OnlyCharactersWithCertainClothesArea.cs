@@ -51,16 +51,15 @@ public class OnlyCharactersWithCertainClothesArea : WobblyPlayerCharacterTrigger
     {
         // Returns null when spawnPoints is empty, which leads the caller to a plain respawn.
         Vector3 playerPosition = playerCharacter.GetPlayerPosition();
-        float minMagSq = float.MaxValue;
+        float minDistance = float.MaxValue;
         PlayerCharacterSpawnPoint foundSpawnPoint = null;
         for (int i = 0; i < spawnPoints.Length; i++)
         {
-            // Plain distance, not squared, despite the names; comparing either gives the same
-            // nearest point.
-            float spawnPointMagMagSq = (spawnPoints[i].transform.position - playerPosition).magnitude;
-            if (spawnPointMagMagSq < minMagSq)
+            // Plain distance, not squared; comparing either gives the same nearest point.
+            float spawnPointDistance = (spawnPoints[i].transform.position - playerPosition).magnitude;
+            if (spawnPointDistance < minDistance)
             {
-                minMagSq = spawnPointMagMagSq;
+                minDistance = spawnPointDistance;
                 foundSpawnPoint = spawnPoints[i];
             }
         }

@@ -88,12 +88,12 @@ public class PetSlotDisplay : MonoBehaviour
             // Move back
             petInstance.transform.position = positionBefore;
 
-            Vector3 bPetSize = combinedRenderersBounds.size;
+            Vector3 petSize = combinedRenderersBounds.size;
 
             Vector3 localPos = camera.transform.localPosition;
             // Camera distance equals the box diagonal; a 1 x 2 x 2 box puts the camera 3 units
             // away.
-            localPos.z = bPetSize.magnitude;
+            localPos.z = petSize.magnitude;
             camera.transform.localPosition = localPos;
 
             if (bLookAt)

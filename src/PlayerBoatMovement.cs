@@ -305,11 +305,11 @@ public class PlayerBoatMovement : PlayerVehicleSeaMovement
         {
             PlayerBoatMotor motor = motorTransforms[i];
 
-            Quaternion from = Quaternion.AngleAxis(boatUpdateInfo.steerInput * maxSteerAngle, motor.motorRotationAxis);
+            Quaternion targetRotation = Quaternion.AngleAxis(boatUpdateInfo.steerInput * maxSteerAngle, motor.motorRotationAxis);
             Transform motorTransform = motor.motorTransform;
 
             // Smooth transition
-            motorTransform.localRotation = Quaternion.Lerp(motorTransform.localRotation, from, visualsDeltaTime);
+            motorTransform.localRotation = Quaternion.Lerp(motorTransform.localRotation, targetRotation, visualsDeltaTime);
         }
 
         // Propella speed
