@@ -70,7 +70,7 @@ public class MetalDetectorFrame : HawkNetworkBehaviour
 		RPC_CLIENT_SET_STATE = networkObject.RegisterRPC(ClientSetState);
 	}
 
-	private void OnDetectionEventEnter(ColliderTriggerEvent arg0, Collider arg1)
+	private void OnDetectionEventEnter(ColliderTriggerEvent triggerEvent, Collider other)
 	{
 		// Only the server runs detection, one at a time; entries during the two seconds are ignored.
 		if (detectionCoroutine == null && networkObject != null && networkObject.IsServer())

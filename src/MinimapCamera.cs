@@ -116,10 +116,10 @@ public class MinimapCamera : MonoBehaviour
             previousSpeed = Mathf.Lerp(previousSpeed, dist, Time.deltaTime);
 
             // Speeds below 0.3 give the minimum size; at 1.3 or more the size reaches its maximum.
-            var val = Mathf.Clamp(previousSpeed - ZoomSpeedDst_Min, 0.0f, 1.0f);
+            var zoomBlend = Mathf.Clamp(previousSpeed - ZoomSpeedDst_Min, 0.0f, 1.0f);
 
-            // For example, a smoothed speed of 0.8 gives val 0.5 and a size of 150.
-            camera.orthographicSize = Mathf.Lerp(ZoomSizeMin, ZoomSizeMax, val);
+            // For example, a smoothed speed of 0.8 gives zoomBlend 0.5 and a size of 150.
+            camera.orthographicSize = Mathf.Lerp(ZoomSizeMin, ZoomSizeMax, zoomBlend);
 
             transform.position = pos;
 

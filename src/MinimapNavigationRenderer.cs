@@ -89,7 +89,7 @@ public class MinimapNavigationRenderer : MonoBehaviour
             for (int i = 0; i < localControllersCache.Count; ++i)
             {
                 var playerController = localControllersCache[i];
-                var t = playerController.GetPlayerTransform();
+                var playerTransform = playerController.GetPlayerTransform();
                 var wpTrans = playerController.GetWaypointIcon();
                 int localplayerid = playerController.GetLocalPlayerid();
                 var mesh = meshes[localplayerid];
@@ -97,9 +97,9 @@ public class MinimapNavigationRenderer : MonoBehaviour
                 // Counted before the call so a callback that fires at once still brings the count
                 // back to zero.
                 calculationsInProgress++;
-                if (wpTrans && t)
+                if (wpTrans && playerTransform)
                 {
-                    navigationManager.CalculatePath(mesh, t.position, wpTrans.transform.position, callback, pathCache[localplayerid]);
+                    navigationManager.CalculatePath(mesh, playerTransform.position, wpTrans.transform.position, callback, pathCache[localplayerid]);
                 }
                 else
                 {

@@ -216,10 +216,10 @@ public class MissionMuseumCollectionData : MonoBehaviour
         var playerControllerUnlocker = playerController.GetPlayerControllerUnlocker();
         if (playerControllerUnlocker)
         {
-            var n = GetCollectedCount();
+            var collectedCount = GetCollectedCount();
             var total = GetCount();
 
-            playerControllerUnlocker.PromptCounter(counterDisplayData, n, total);
+            playerControllerUnlocker.PromptCounter(counterDisplayData, collectedCount, total);
         }
     }
 

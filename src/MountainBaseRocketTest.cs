@@ -116,12 +116,12 @@ public class MountainBaseRocketTest : HawkNetworkBehaviour
     }
 
 
-	private void OnColliderTriggerEnter(ColliderTriggerEvent arg0, Collider collider)
+	private void OnColliderTriggerEnter(ColliderTriggerEvent triggerEvent, Collider collider)
 	{
 		overlapping.Add(collider);
 	}
 
-	private void OnColliderTriggerExit(ColliderTriggerEvent arg0, Collider collider)
+	private void OnColliderTriggerExit(ColliderTriggerEvent triggerEvent, Collider collider)
 	{
 		overlapping.Remove(collider);
 	}

@@ -41,12 +41,12 @@ public class MovingBlockPuzzlePiece : MonoBehaviour
         OnLastRelease(null, null);
     }
 
-    private void OnLastRelease(PlayerCharacter arg1, RagdollHandJoint arg2)
+    private void OnLastRelease(PlayerCharacter playerCharacter, RagdollHandJoint handJoint)
     {
         SetIsKinematic(true);
     }
 
-    private void OnFirstGrab(PlayerCharacter arg1, RagdollHandJoint arg2)
+    private void OnFirstGrab(PlayerCharacter playerCharacter, RagdollHandJoint handJoint)
     {
         SetIsKinematic(false);
     }
