@@ -213,7 +213,7 @@ public class PetMovement : MonoBehaviour
 
         // Turning only happens when the pet is actually moving and the motion is not mostly
         // vertical; otherwise falling or standing still would pitch the model.
-        if (movementSpd >= UpdateTargetInterval && Mathf.Abs(Vector3.Dot(moveDirection, Vector3.up)) < 0.8f)
+        if (movementSpd >= 0.05f && Mathf.Abs(Vector3.Dot(moveDirection, Vector3.up)) < 0.8f)
         {
             targetRotation = Quaternion.LookRotation(moveDirection, Vector3.up);
         }
@@ -308,7 +308,7 @@ public class PetMovement : MonoBehaviour
         {
             // Inside PlayerDistance_Min the numerator is zero or negative, so this always clamps
             // to the lower bound of 0.1.
-            speedMul = Mathf.Clamp((distToTarget - PlayerDistance_Min) / PlayerDistance_IdleMax, PhysicsSimDoorInterval, 1.0f);
+            speedMul = Mathf.Clamp((distToTarget - PlayerDistance_Min) / PlayerDistance_IdleMax, 0.1f, 1.0f);
         }
 
         // A trail point is only added while the owner is beyond PlayerDistance_Max, and only when
@@ -364,9 +364,9 @@ public class PetMovement : MonoBehaviour
         float posDiff = Mathf.Abs(yGround - position.y);
         // Within 0.1 of the ground the pet snaps to it; above that it falls at a tenth of the
         // gravity rate.
-        if (position.y > yGround && posDiff > PhysicsSimDoorInterval)
+        if (position.y > yGround && posDiff > 0.1f)
         {
-            position.y += Physics.gravity.y * Time.deltaTime * PhysicsSimDoorInterval;
+            position.y += Physics.gravity.y * Time.deltaTime * 0.1f;
 
             SetIsGrounded(false);
         }
@@ -448,7 +448,7 @@ public class PetMovement : MonoBehaviour
 
         // A point is only dequeued once it is reached, so the pet may spend several frames on each
         // point.
-        if (Vector3.Distance(node, position) <= PhysicsSimDoorInterval)
+        if (Vector3.Distance(node, position) <= 0.1f)
         {
             followNodes.Dequeue();
         }
@@ -490,7 +490,7 @@ public class PetMovement : MonoBehaviour
         Vector3 moveDir = idlePosition - position;
         Vector3 moveDirNorm = moveDir.normalized;
 
-        if (moveDir.magnitude < PhysicsSimDoorInterval) { return; }
+        if (moveDir.magnitude < 0.1f) { return; }
 
         // Within 1.5 units of the owner's feet, a push away from them is added so the pet does not
         // walk through the owner.

@@ -118,12 +118,12 @@ public class PlayerBallMovement : PlayerVehicleLandMovement
         }
 
         //Set the position of the ball joints
-        Vector3 vectorToCenter = centerTransform.position + startOffset;
+        Vector3 seatRestPosition = centerTransform.position + startOffset;
         // Snaps the seat body back if it has drifted a jump radius or more from its rest offset,
         // which stops the joint from flying apart.
-        if (Vector3.Distance(vectorToCenter, playerJointRigidbody.position) >= jumpRadius)
+        if (Vector3.Distance(seatRestPosition, playerJointRigidbody.position) >= jumpRadius)
         {
-            playerJointRigidbody.transform.position = playerJointRigidbody.position = vectorToCenter;
+            playerJointRigidbody.transform.position = playerJointRigidbody.position = seatRestPosition;
         }
 
         Vector3 desiredVelocity = rigidbody.velocity;
@@ -168,7 +168,7 @@ public class PlayerBallMovement : PlayerVehicleLandMovement
 
         //Go to desired angle
         Quaternion desiredRotation = Quaternion.Euler(0f, input.yCamera, 0f);
-        float frequency = MaxSpeed;
+        float frequency = 20f;
         float damping = 0.2f;
         // Spring gains from the frequency: 6*20 = 120, squared times 0.25 gives 3600 stiffness,
         // and damping is 4.5*20*0.2 = 18.
