@@ -15,12 +15,12 @@ public class PlayerCharacterForceSpawnPoint : PlayerCharacterSpawnPoint
 	public override void OnPlayerCharacterSpawned(PlayerCharacter playerCharacter)
 	{
 		base.OnPlayerCharacterSpawned(playerCharacter);
-		if ((bool)playerCharacter)
+		if (playerCharacter)
 		{
-			PlayerCharacterMovement component = playerCharacter.GetPlayerCharacterMovement();
-			if ((bool)component)
+			PlayerCharacterMovement playerCharacterMovement = playerCharacter.GetPlayerCharacterMovement();
+			if (playerCharacterMovement)
 			{
-				component.AddForceToBody(GetSpawnTransform().TransformVector(relativeForce), forceMode);
+				playerCharacterMovement.AddForceToBody(GetSpawnTransform().TransformVector(relativeForce), forceMode);
 			}
 		}
 	}

@@ -9,7 +9,7 @@ public class PlayerCharacterSpawnPoint : MonoBehaviour
     [SerializeField]
     private bool bRagdoll;
 
-    private Transform transform;
+    private Transform spawnTransform;
 
     /// <summary>
     /// Reuses an existing component; the mod's ragdoll flag and transform are copied only when a
@@ -32,12 +32,12 @@ public class PlayerCharacterSpawnPoint : MonoBehaviour
     /// </summary>
     public virtual void OnPlayerCharacterSpawned(PlayerCharacter playerCharacter)
     {
-        if ((bool)playerCharacter && bRagdoll)
+        if (playerCharacter && bRagdoll)
         {
-            RagdollController component = playerCharacter.GetRagdollController();
-            if ((bool)component)
+            RagdollController ragdollController = playerCharacter.GetRagdollController();
+            if (ragdollController)
             {
-                component.Ragdoll();
+                ragdollController.Ragdoll();
             }
         }
     }
@@ -48,18 +48,18 @@ public class PlayerCharacterSpawnPoint : MonoBehaviour
     /// </summary>
     public Transform GetSpawnTransform()
     {
-        if (transform == null)
+        if (spawnTransform == null)
         {
-            if ((bool)overrideTransform)
+            if (overrideTransform)
             {
-                transform = overrideTransform;
+                spawnTransform = overrideTransform;
             }
             else
             {
-                transform = base.gameObject.transform;
+                spawnTransform = base.gameObject.transform;
             }
         }
-        return transform;
+        return spawnTransform;
     }
 
     private void OnDrawGizmosSelected()

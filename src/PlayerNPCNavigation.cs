@@ -245,7 +245,7 @@ public class PlayerNPCNavigation : MonoBehaviour
         currentNode = nextNode;
 
         // A null next node means the path is exhausted, so the component turns itself off.
-        this.enabled = (bool)currentNode;
+        this.enabled = currentNode;
 
         // Cleared so the arrival turn-to-rotation branch stops once travel resumes.
         waitNode = null;
