@@ -38,7 +38,7 @@ public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 	protected override void Start()
 	{
 		base.Start();
-		this.spaceHopperSpace = this.spaceHopper.GetPlayerSpaceHopperSound();
+		this.spaceHopperSound = this.spaceHopper.GetPlayerSpaceHopperSound();
 	}
 
 	// Token: 0x060012B3 RID: 4787 RVA: 0x0003E695 File Offset: 0x0003C895
@@ -77,22 +77,22 @@ public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 		this.previousInput = input;
 		// Yaw from the camera angle; its inverse becomes the joint target so the hopper turns to
 		// face the camera direction.
-		Quaternion quaternion = Quaternion.AngleAxis(input.cameraY, Vector3.up);
-		Vector3 velocity = (input.vertical * base.transform.forward + input.horizontal * base.transform.right) * 10f;
+		Quaternion cameraYawRotation = Quaternion.AngleAxis(input.cameraY, Vector3.up);
+		Vector3 velocity = (input.vertical * base.transform.forward + input.horizontal * base.transform.right) * PlayerSpaceHopperMovement.Speed;
 		// Horizontal speed comes from input at 10 units per second while vertical speed is kept,
 		// so steering never cancels a fall or a bounce.
 		velocity.y = this.rigidbody.velocity.y;
 		RaycastHit raycastHit;
 		// A bounce needs 0.5 s since the last one, solid non-trigger ground within 1 unit below,
 		// and no trampoline, which handles its own bounce.
-		if (Time.time - this.time >= 0.5f && Physics.Raycast(base.transform.position, Vector3.down, out raycastHit, 10f, this.collideMask) && !raycastHit.collider.GetComponentElseParent<Trampoline>() && raycastHit.distance <= 1f && !raycastHit.collider.isTrigger)
+		if (Time.time - this.lastBounceTime >= PlayerSpaceHopperMovement.TimeTillNextBounce && Physics.Raycast(base.transform.position, Vector3.down, out raycastHit, 10f, this.collideMask) && !raycastHit.collider.GetComponentElseParent<Trampoline>() && raycastHit.distance <= PlayerSpaceHopperMovement.Distance && !raycastHit.collider.isTrigger)
 		{
-			this.time = Time.time;
+			this.lastBounceTime = Time.time;
 			velocity.y = this.GetBounceValue(input.bJump);
 			this.OnBounce(velocity.y);
 		}
 		this.rigidbody.velocity = velocity;
-		this.joint.SetTargetRotationLocal(Quaternion.identity * Quaternion.Inverse(quaternion), this.startRotation);
+		this.joint.SetTargetRotationLocal(Quaternion.identity * Quaternion.Inverse(cameraYawRotation), this.startRotation);
 	}
 
 	// Token: 0x060012B6 RID: 4790 RVA: 0x0003E84C File Offset: 0x0003CA4C
@@ -113,7 +113,7 @@ public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 		{
 			return;
 		}
-		if (Time.time - this.time < 0.5f)
+		if (Time.time - this.lastBounceTime < PlayerSpaceHopperMovement.TimeTillNextBounce)
 		{
 			return;
 		}
@@ -122,7 +122,7 @@ public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 		{
 			return;
 		}
-		this.time = Time.time;
+		this.lastBounceTime = Time.time;
 		Vector3 velocity = this.rigidbody.velocity;
 		velocity.y = this.GetBounceValue(this.previousInput.bJump);
 		this.rigidbody.velocity = velocity;
@@ -132,13 +132,13 @@ public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 	// Token: 0x060012B7 RID: 4791 RVA: 0x0003E8FC File Offset: 0x0003CAFC
 	private void OnBounce(float up)
 	{
-		if (!this.spaceHopperSpace)
+		if (!this.spaceHopperSound)
 		{
 			return;
 		}
 		// With a minimum of 50, or 100 when jump is held, a result of 100 or more plays the big
 		// bounce sound.
-		this.spaceHopperSpace.Bounce(up >= 100f);
+		this.spaceHopperSound.Bounce(up >= 100f);
 	}
 
 	// Token: 0x060012B8 RID: 4792 RVA: 0x0003E918 File Offset: 0x0003CB18
@@ -146,13 +146,13 @@ public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 	{
 		// Bounce is nine times the stored vertical speed, at least 50 or 100 when jump is held;
 		// falling at 8 gives 72, at 3 gives 27 raised to 50.
-		float num = 50f * (bBounceHigher ? 2f : 1f);
-		float num2 = Mathf.Abs(this.previousVelocity.y * 9f);
-		if (num2 < num)
+		float minBounce = PlayerSpaceHopperMovement.MinBounce * (bBounceHigher ? 2f : 1f);
+		float bounce = Mathf.Abs(this.previousVelocity.y * PlayerSpaceHopperMovement.ReduceBounce);
+		if (bounce < minBounce)
 		{
-			num2 = num;
+			bounce = minBounce;
 		}
-		return num2;
+		return bounce;
 	}
 
 	// Token: 0x060012B9 RID: 4793 RVA: 0x0003E958 File Offset: 0x0003CB58
@@ -163,8 +163,8 @@ public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 		if (bTarget)
 		{
 			JointDrive drive = default(JointDrive);
-			drive.positionSpring = 20000f;
-			drive.positionDamper = 0f;
+			drive.positionSpring = PlayerSpaceHopperMovement.OnSpringStrength;
+			drive.positionDamper = PlayerSpaceHopperMovement.SpringDamp;
 			drive.maximumForce = float.PositiveInfinity;
 			this.joint.angularXDrive = drive;
 			this.joint.angularYZDrive = drive;
@@ -173,8 +173,8 @@ public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 		this.joint.angularXDrive = default(JointDrive);
 		this.joint.angularYZDrive = new JointDrive
 		{
-			positionSpring = 10000f,
-			positionDamper = 0f,
+			positionSpring = PlayerSpaceHopperMovement.OffSpringStrength,
+			positionDamper = PlayerSpaceHopperMovement.SpringDamp,
 			maximumForce = float.PositiveInfinity
 		};
 	}
@@ -224,7 +224,7 @@ public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 	private PlayerSpaceHopper spaceHopper;
 
 	// Token: 0x04000F9D RID: 3997
-	private PlayerSpaceHopperSound spaceHopperSpace;
+	private PlayerSpaceHopperSound spaceHopperSound;
 
 	// Token: 0x04000F9E RID: 3998
 	private ConfigurableJoint joint;
@@ -236,7 +236,7 @@ public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 	private LayerMask collideMask;
 
 	// Token: 0x04000FA1 RID: 4001
-	private float time;
+	private float lastBounceTime;
 
 	// Token: 0x04000FA2 RID: 4002
 	private SpaceHopperInput previousInput;
