@@ -22,7 +22,7 @@ public class PlayerUFOBeam : MonoBehaviour
 	private const float BEAM_VISUAL_TIME_TILL_FULLY_OUT = 0.2f;
 	private const float DESIRED_POSITION_OFFSET = 2f;
 	/// <summary>
-	/// Seconds of beam use from full charge. Update and Awake write this value as the literal 10f.
+	/// Seconds of beam use from full charge.
 	/// </summary>
 	private const float BEAM_MAX_TIME = 10f;
 
@@ -126,7 +126,7 @@ public class PlayerUFOBeam : MonoBehaviour
 			this.sharedMaterials[i].SetFloat(PlayerUFOBeam.Shader_YPosition, base.transform.localPosition.y + 2f);
 		}
 		this.chargeMaterial = this.chargeRenderer.material;
-		this.chargeMaterial.SetFloat(PlayerUFOBeam.Shader_ChargeProgress, 1f - this.timeSinceBeamOn / 10f);
+		this.chargeMaterial.SetFloat(PlayerUFOBeam.Shader_ChargeProgress, 1f - this.timeSinceBeamOn / PlayerUFOBeam.BEAM_MAX_TIME);
 		// Sets the beam off locally without an RPC, since networkObject is not yet known here.
 		this.SetBeamOn_Internal(false, false);
 	}
@@ -228,7 +228,7 @@ public class PlayerUFOBeam : MonoBehaviour
 				}
 				// Visual state goes out at most every 0.1 s and unreliably; clients smooth between
 				// updates.
-				bool bVisualUpdateDue = Time.time - this.visualUpdateTime >= 0.1f;
+				bool bVisualUpdateDue = Time.time - this.visualUpdateTime >= PlayerUFOBeam.BEAM_VISUAL_UPDATE_INTERVAL;
 				if (bVisualUpdateDue)
 				{
 					this.visualUpdateTime = Time.time;
@@ -251,7 +251,7 @@ public class PlayerUFOBeam : MonoBehaviour
 				this.timeSinceBeamOn += Time.deltaTime;
 				// Only the server ends the beam when energy runs out; clients keep counting until
 				// its RPC arrives.
-				bool bOutOfEnergy = this.timeSinceBeamOn >= 10f && this.networkObject.IsServer();
+				bool bOutOfEnergy = this.timeSinceBeamOn >= PlayerUFOBeam.BEAM_MAX_TIME && this.networkObject.IsServer();
 				if (bOutOfEnergy)
 				{
 					this.SetBeamOn(false, true);
@@ -272,13 +272,13 @@ public class PlayerUFOBeam : MonoBehaviour
 				{
 					// Starts the recharge sound partway, e.g. 4 s left to recharge gives a 6 s
 					// timeline offset.
-					float time = 10f - this.timeSinceBeamOn;
+					float time = PlayerUFOBeam.BEAM_MAX_TIME - this.timeSinceBeamOn;
 					this.SetRechargeSound(true, time);
 				}
 			}
 			// Progress passes 1 after 0.2 s; Mathf.Lerp clamps it, so the beam stays fully out or
 			// in.
-			float progress = (Time.time - this.visualGroundProgressTime) / 0.2f;
+			float progress = (Time.time - this.visualGroundProgressTime) / PlayerUFOBeam.BEAM_VISUAL_TIME_TILL_FULLY_OUT;
 			float beamTopY = base.transform.position.y + 2f;
 			float beamGroundY = this.groundPosition.y + 0.1f;
 			float beamY;
@@ -293,8 +293,8 @@ public class PlayerUFOBeam : MonoBehaviour
 			}
 			this.visualGroundPosition = new Vector3(this.groundPosition.x, beamY, this.groundPosition.z);
 			this.SetBeamVisualGround(this.visualGroundPosition);
-			this.timeSinceBeamOn = Mathf.Clamp(this.timeSinceBeamOn, 0f, 10f);
-			this.chargeMaterial.SetFloat(PlayerUFOBeam.Shader_ChargeProgress, 1f - this.timeSinceBeamOn / 10f);
+			this.timeSinceBeamOn = Mathf.Clamp(this.timeSinceBeamOn, 0f, PlayerUFOBeam.BEAM_MAX_TIME);
+			this.chargeMaterial.SetFloat(PlayerUFOBeam.Shader_ChargeProgress, 1f - this.timeSinceBeamOn / PlayerUFOBeam.BEAM_MAX_TIME);
 		}
 	}
 
@@ -318,25 +318,25 @@ public class PlayerUFOBeam : MonoBehaviour
 				// With no ground in range, the beam ends at its full length below the UFO.
 				this.groundPosition = base.transform.position - base.transform.up * this.maxBeamDistance;
 			}
-			this.beamDesiredTransform.position = this.visualGroundPosition + Vector3.up * 2f;
+			this.beamDesiredTransform.position = this.visualGroundPosition + Vector3.up * PlayerUFOBeam.DESIRED_POSITION_OFFSET;
 			this.beamedBodies.Clear();
 			bool bNotServer = this.networkObject == null || !this.networkObject.IsServer();
 			if (!bNotServer)
 			{
 				// Uses the animated ground point, so the beam grabs only where its visual has
 				// reached.
-				int overlapCount = Physics.OverlapSphereNonAlloc(this.visualGroundPosition, 4f, this.overlapsBuffer, int.MaxValue, QueryTriggerInteraction.Ignore);
+				int overlapCount = Physics.OverlapSphereNonAlloc(this.visualGroundPosition, PlayerUFOBeam.BEAM_RADIUS, this.overlapsBuffer, int.MaxValue, QueryTriggerInteraction.Ignore);
 				for (int i = 0; i < overlapCount; i++)
 				{
-					Component component = this.overlapsBuffer[i];
-					PlayerVehicle vehicle = component.GetComponentInParent<PlayerVehicle>();
+					Component overlapCollider = this.overlapsBuffer[i];
+					PlayerVehicle vehicle = overlapCollider.GetComponentInParent<PlayerVehicle>();
 					bool bHasVehicle = vehicle;
 					if (bHasVehicle)
 					{
 						// Wakes vehicles that are hit so the pull below acts on them.
 						vehicle.SetIsOptimized(false);
 					}
-					Rigidbody body = component.GetComponentElseParent<Rigidbody>();
+					Rigidbody body = overlapCollider.GetComponentElseParent<Rigidbody>();
 					bool bDynamicBody = body && !body.isKinematic;
 					if (bDynamicBody)
 					{
@@ -362,7 +362,7 @@ public class PlayerUFOBeam : MonoBehaviour
 					bool bBodyValid = rigidbody;
 					if (bBodyValid)
 					{
-						bool bInRange = Vector3.Distance(rigidbody.position, this.beamDesiredTransform.position) < 20f;
+						bool bInRange = Vector3.Distance(rigidbody.position, this.beamDesiredTransform.position) < PlayerUFOBeam.BEAM_OBJECT_DISTANCE_MAX;
 						if (bInRange)
 						{
 							float fixedDeltaTime = Time.fixedDeltaTime;
@@ -561,6 +561,6 @@ public class PlayerUFOBeam : MonoBehaviour
 	private void OnDrawGizmos()
 	{
 		Gizmos.color = Color.magenta;
-		Gizmos.DrawSphere(this.visualGroundPosition, 4f);
+		Gizmos.DrawSphere(this.visualGroundPosition, PlayerUFOBeam.BEAM_RADIUS);
 	}
 }

@@ -118,15 +118,15 @@ public class PlayerUFOMovement : PlayerVehicleAirMovement
 		float heightAcceleration;
 		if (this.ufoBeam.IsBeamOn())
 		{
-			speed = 0.6f;
-			sideSpeed = 0.3f;
-			heightAcceleration = 5f;
+			speed = PlayerUFOMovement.UFO_SPEED_BEAMED;
+			sideSpeed = PlayerUFOMovement.UFO_SIDE_SPEED_BEAMED;
+			heightAcceleration = PlayerUFOMovement.UFO_HEIGHT_ACCELERATION_BEAMED;
 		}
 		else
 		{
-			speed = 1f;
-			sideSpeed = 0.5f;
-			heightAcceleration = 10f;
+			speed = PlayerUFOMovement.UFO_SPEED;
+			sideSpeed = PlayerUFOMovement.UFO_SIDE_SPEED;
+			heightAcceleration = PlayerUFOMovement.UFO_HEIGHT_ACCELERATION;
 		}
 		// Height changes at 10 units/s per full input, or 5 while beaming.
 		this.targetHeight += input.heightInput * Time.fixedDeltaTime * heightAcceleration;
@@ -139,7 +139,7 @@ public class PlayerUFOMovement : PlayerVehicleAirMovement
 		this.rigidbody.AddForce(base.transform.right * input.side * sideSpeed, ForceMode.VelocityChange);
 		// If the target gets more than 10 above or below the UFO, for example while blocked, it
 		// snaps back to the current height.
-		bool bOutOfRange = Mathf.Abs(this.targetHeight - this.rigidbody.position.y) > 10f;
+		bool bOutOfRange = Mathf.Abs(this.targetHeight - this.rigidbody.position.y) > PlayerUFOMovement.UFO_HEIGHT_TARGET_OUTOFRANGE_DISTANCE;
 		if (bOutOfRange)
 		{
 			this.targetHeight = this.rigidbody.position.y;
@@ -219,10 +219,10 @@ public class PlayerUFOMovement : PlayerVehicleAirMovement
 			bool bHasInputHint = playerControllerInputHint;
 			if (bHasInputHint)
 			{
-				playerControllerInputHint.AddHint(this, "VehicleHeight:P", "Up", null, 0, false);
-				playerControllerInputHint.AddHint(this, "VehicleHeight:N", "Down", null, 0, false);
-				playerControllerInputHint.AddHint(this, "VehicleFire", "Beam", this.beamAction, 0, false);
-				playerControllerInputHint.AddHint(this, "Vehicle_Special_1", this.bGearsUp ? "Gears Down" : "Gears Up", this.gearsAction, 0, false);
+				playerControllerInputHint.AddHint(this, PlayerUFOMovement.ActionID_Up, "Up", null, 0, false);
+				playerControllerInputHint.AddHint(this, PlayerUFOMovement.ActionID_Down, "Down", null, 0, false);
+				playerControllerInputHint.AddHint(this, PlayerUFOMovement.ActionID_Beam, "Beam", this.beamAction, 0, false);
+				playerControllerInputHint.AddHint(this, PlayerUFOMovement.ActionID_ToggleGears, this.bGearsUp ? "Gears Down" : "Gears Up", this.gearsAction, 0, false);
 			}
 		}
 	}
@@ -236,10 +236,10 @@ public class PlayerUFOMovement : PlayerVehicleAirMovement
 			bool bHasInputHint = playerControllerInputHint;
 			if (bHasInputHint)
 			{
-				playerControllerInputHint.RemoveHint(this, "VehicleHeight:P");
-				playerControllerInputHint.RemoveHint(this, "VehicleHeight:N");
-				playerControllerInputHint.RemoveHint(this, "VehicleFire");
-				playerControllerInputHint.RemoveHint(this, "Vehicle_Special_1");
+				playerControllerInputHint.RemoveHint(this, PlayerUFOMovement.ActionID_Up);
+				playerControllerInputHint.RemoveHint(this, PlayerUFOMovement.ActionID_Down);
+				playerControllerInputHint.RemoveHint(this, PlayerUFOMovement.ActionID_Beam);
+				playerControllerInputHint.RemoveHint(this, PlayerUFOMovement.ActionID_ToggleGears);
 			}
 		}
 	}
