@@ -522,8 +522,8 @@ public class PlayerVehicleRoadAI : MonoBehaviour
             // to the next node if that node allows entry.
             if (sqrMag >= 6f * 6f)
             {
-                float angle = Vector3.Dot(direction, pivot.forward);
-                if (angle >= 0f)
+                float forwardDot = Vector3.Dot(direction, pivot.forward);
+                if (forwardDot >= 0f)
                 {
                     acceleration = 1f;
 
@@ -560,7 +560,7 @@ public class PlayerVehicleRoadAI : MonoBehaviour
                 steering = (localTarget.x / localTarget.magnitude) * 3f;
 
                 // Cut throttle in sharp turns at speed 15 or more.
-                if (angle >= 0f && currentSpeed >= 15f && Mathf.Abs(steering) >= 0.5f)
+                if (forwardDot >= 0f && currentSpeed >= 15f && Mathf.Abs(steering) >= 0.5f)
                 {
                     acceleration = -1f;
                 }
@@ -660,17 +660,17 @@ public class PlayerVehicleRoadAI : MonoBehaviour
                         // Braking distance grows with speed: within 2 units always, under 10 at
                         // speed 30 or more, under 20 at 50 or more. A road-raging car never brakes
                         // for moving vehicles.
-                        if (closestDistance <= 2f)
+                        if (closestDistance <= DistanceSensorBeforeBrakeFullBrake)
                         {
                             acceleration = 0f;
                             bBrake = true;
                         }
-                        else if (closestDistance < 10f && currentSpeed >= 30f)
+                        else if (closestDistance < DistanceSensorBeforeBrakeClose && currentSpeed >= DistanceSensorBeforeBrakeSpeedClose)
                         {
                             acceleration = 0f;
                             bBrake = true;
                         }
-                        else if (closestDistance < 20f && currentSpeed >= 50f)
+                        else if (closestDistance < DistanceSensorBeforeBrakeFar && currentSpeed >= DistanceSensorBeforeBrakeSpeedFar)
                         {
                             acceleration = 0f;
                             bBrake = true;
@@ -690,7 +690,7 @@ public class PlayerVehicleRoadAI : MonoBehaviour
                         timeSinceTooClose = Time.time;
                     }
 
-                    if (bTooCloseToObject && closestDistance < 10f)
+                    if (bTooCloseToObject && closestDistance < DistanceUntillReverseIsFinished)
                     {
                         acceleration = -1f;
                         steering = -steering;
@@ -711,7 +711,7 @@ public class PlayerVehicleRoadAI : MonoBehaviour
 
             // A moving car within 20 units that is reversing makes this car reverse too,
             // overriding any brake.
-            if (bIsFrontVehicleMoving && closestDistance < 20f && frontVehicleMovement.IsReversing())
+            if (bIsFrontVehicleMoving && closestDistance < DistanceUntillReverseLikeFrontVehicle && frontVehicleMovement.IsReversing())
             {
                 bBrake = false;
                 acceleration = -1f;
