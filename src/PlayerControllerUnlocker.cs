@@ -810,7 +810,7 @@ public class PlayerControllerUnlocker : MonoBehaviour
 
     private void OnPresentUnlockedChanged()
     {
-        bool n = HasUnlockedAllPresentsInActiveScene(out int currentCount, out int outOfCount);
+        bool bHasUnlockedAllPresents = HasUnlockedAllPresentsInActiveScene(out int currentCount, out int outOfCount);
 
         // The half-presents check uses integer division. For example, with 7 presents in total,
         // 7/2 = 3, so 3 collected is enough. It is evaluated on every present change, not only
@@ -829,9 +829,9 @@ public class PlayerControllerUnlocker : MonoBehaviour
                 }
             }
         }
-        // n is true only when the collected count equals the scene total, so this branch can also
-        // run on every later change once everything has been found.
-        if (n)
+        // bHasUnlockedAllPresents is true only when the collected count equals the scene total, so
+        // this branch can also run on every later change once everything has been found.
+        if (bHasUnlockedAllPresents)
         {
             LoadScene level = UnitySingleton<GameInstance>.Instance.GetActiveLoadScene();
             StaticRewardData staticRewardData = UnitySingleton<PersistentContentManager>.Instance.GetStaticRewardData();

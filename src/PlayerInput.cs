@@ -36,8 +36,8 @@ public struct PlayerInput : IInput, IHawkMessage
         xRotationAngle = reader.ReadCompressedAngle();
         yRotationAngle = reader.ReadCompressedAngle();
 
-        bool b4, b5;
-        reader.ReadMask(out bJump, out bLeftArmGrab, out bRightArmGrab, out bRagdoll, out bGameplayCameraExists, out bCameraInit, out b4, out b5);
+        bool bUnusedBit6, bUnusedBit7;
+        reader.ReadMask(out bJump, out bLeftArmGrab, out bRightArmGrab, out bRagdoll, out bGameplayCameraExists, out bCameraInit, out bUnusedBit6, out bUnusedBit7);
     }
 
     public void Serialize(HawkNetWriter writer)

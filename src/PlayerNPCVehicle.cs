@@ -141,27 +141,27 @@ public class PlayerNPCVehicle : MonoBehaviour
                                 {
                                     PlayerClothesData clothesData = characterCustomize.GetClothesData();
 
-                                    NetworkPrefab.SpawnNetworkPrefab(dynamicPrefab.gameObject, delegate (HawkNetworkBehaviour example)
+                                    NetworkPrefab.SpawnNetworkPrefab(dynamicPrefab.gameObject, delegate (HawkNetworkBehaviour dynamicNPC)
                                                                                                {
-                                                                                                   if (example)
+                                                                                                   if (dynamicNPC)
                                                                                                    {
-                                                                                                       Rigidbody exampleRigidbody = example.GetComponent<Rigidbody>();
+                                                                                                       Rigidbody dynamicNPCRigidbody = dynamicNPC.GetComponent<Rigidbody>();
 
-                                                                                                       if(exampleRigidbody)
+                                                                                                       if(dynamicNPCRigidbody)
                                                                                                        {
                                                                                                            // Impulse torque of 10 on every axis so the copy
                                                                                                            // visibly spins out.
-                                                                                                           exampleRigidbody.AddTorque(Vector3.one * 10.0f, ForceMode.Impulse);
+                                                                                                           dynamicNPCRigidbody.AddTorque(Vector3.one * 10.0f, ForceMode.Impulse);
                                                                                                        }
 
-                                                                                                       CharacterCustomize exampleCustomize = example.GetComponent<CharacterCustomize>();
+                                                                                                       CharacterCustomize dynamicNPCCustomize = dynamicNPC.GetComponent<CharacterCustomize>();
 
-                                                                                                       if(exampleCustomize)
+                                                                                                       if(dynamicNPCCustomize)
                                                                                                        {
-                                                                                                           exampleCustomize.SetClothesData(clothesData);
+                                                                                                           dynamicNPCCustomize.SetClothesData(clothesData);
                                                                                                        }
 
-                                                                                                       VanishComponent.VanishAndDestroy(example.gameObject, 5.0f);
+                                                                                                       VanishComponent.VanishAndDestroy(dynamicNPC.gameObject, 5.0f);
                                                                                                    }
                                                                                                }, exitTransform.position, exitTransform.rotation);
                                 }

@@ -18,8 +18,8 @@ public class PlayerRenderTextureCamera : MonoBehaviour
     private PlayerCharacter playerCharacter;
     private new Camera camera;
     private RenderTexture renderTexture;
-    private LayerMask invisibleMask;
-    private LayerMask visibleMask;
+    private LayerMask invisibleLayer;
+    private LayerMask visibleLayer;
     private List<object> handles = new List<object>();
     private FieldInfo canvasHackField;
     private object canvasHackObject;
@@ -40,8 +40,8 @@ public class PlayerRenderTextureCamera : MonoBehaviour
 
         if (playerCharacter)
         {
-            invisibleMask = LayerMask.NameToLayer("Invisible");
-            visibleMask = LayerMask.NameToLayer("Visible");
+            invisibleLayer = LayerMask.NameToLayer("Invisible");
+            visibleLayer = LayerMask.NameToLayer("Visible");
         }
 
         if (lights != null)
@@ -191,7 +191,7 @@ public class PlayerRenderTextureCamera : MonoBehaviour
             CharacterCustomize characterCustomize = playerCharacter.GetPlayerCharacterCustomize();
             if (characterCustomize)
             {
-                characterCustomize.SetLayer(visibleMask);
+                characterCustomize.SetLayer(visibleLayer);
             }
         }
     }
@@ -203,7 +203,7 @@ public class PlayerRenderTextureCamera : MonoBehaviour
             CharacterCustomize characterCustomize = playerCharacter.GetPlayerCharacterCustomize();
             if (characterCustomize)
             {
-                characterCustomize.SetLayer(invisibleMask);
+                characterCustomize.SetLayer(invisibleLayer);
             }
         }
     }

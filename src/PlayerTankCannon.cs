@@ -89,21 +89,21 @@ public class PlayerTankCannon : HawkNetworkSubBehaviour
 		{
 			return;
 		}
-		bool flag = false;
+		bool bHasDriver = false;
 		for (int i = 0; i < actionEnters.Length; i++)
 		{
 			if (actionEnters[i])
 			{
 				// Keeps only the first seat found with a driver; later seats are not checked once
 				// one is found.
-				flag = actionEnters[i].GetDriverController();
-				if (flag)
+				bHasDriver = actionEnters[i].GetDriverController();
+				if (bHasDriver)
 				{
 					break;
 				}
 			}
 		}
-		if (flag)
+		if (bHasDriver)
 		{
 			// Only the server simulates the cannon, while the sound coroutine runs on every peer.
 			if (networkObject.IsServer() && fixedUpdateCoroutine == null)

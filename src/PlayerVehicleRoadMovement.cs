@@ -219,12 +219,12 @@ public class PlayerVehicleRoadMovement : PlayerVehicleLandMovement
         {
             return;
         }
-        float currentSpeedMPH = rigidbody.velocity.magnitude;
-        if (currentSpeedMPH >= 0.1f)
+        float currentSpeed = rigidbody.velocity.magnitude;
+        if (currentSpeed >= 0.1f)
         {
-            // Despite the local name, this speed is in metres per second. Downforce grows linearly
+            // This speed is in metres per second. Downforce grows linearly
             // with speed, so 10 m/s with a downForce of 100 adds 1000 N downward.
-            rigidbody.AddForce(-transform.up * downForce * currentSpeedMPH);
+            rigidbody.AddForce(-transform.up * downForce * currentSpeed);
         }
     }
 
@@ -671,9 +671,9 @@ public class PlayerVehicleRoadMovement : PlayerVehicleLandMovement
         // Lights, reverse beeping and the dirty flag only change when brake or reverse state
         // differs from the last sent value while the engine is on. Otherwise state stays stale
         // until the engine is running.
-        bool previousBrakeLightIsOn = currentVehicleUpdate.bBrakeLight != bBrake && playerVehicleRoad.IsEngineOn();
-        bool previousReverseLightOn = currentVehicleUpdate.bReverse != revDirection && playerVehicleRoad.IsEngineOn();
-        if (previousBrakeLightIsOn || previousReverseLightOn)
+        bool bBrakeLightChanged = currentVehicleUpdate.bBrakeLight != bBrake && playerVehicleRoad.IsEngineOn();
+        bool bReverseLightChanged = currentVehicleUpdate.bReverse != revDirection && playerVehicleRoad.IsEngineOn();
+        if (bBrakeLightChanged || bReverseLightChanged)
         {
             if (playerVehicleRoadLight)
             {
@@ -995,8 +995,8 @@ public class PlayerVehicleRoadMovement : PlayerVehicleLandMovement
                 {
                     return;
                 }
-                float currentSpeedMPH = collision.relativeVelocity.magnitude;
-                if (currentSpeedMPH >= 1f)
+                float relativeSpeed = collision.relativeVelocity.magnitude;
+                if (relativeSpeed >= 1f)
                 {
                     Vector3 normVel = collision.relativeVelocity.normalized;
                     ContactPoint contactPoint = collision.GetContact(0);
@@ -1004,7 +1004,7 @@ public class PlayerVehicleRoadMovement : PlayerVehicleLandMovement
                     // within 60 degrees, which rules out grazing scrapes.
                     if (Vector3.Dot(normVel, contactPoint.normal) >= 0.5f)
                     {
-                        OnServerCrash(collision, contactPoint, currentSpeedMPH);
+                        OnServerCrash(collision, contactPoint, relativeSpeed);
                     }
                 }
             }
