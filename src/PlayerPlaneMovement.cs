@@ -155,8 +155,7 @@ public class PlayerPlaneMovement : PlayerVehicleAirMovement
         // does not snap the plane to a stale speed.
         if (bVehicleEnabled && networkObject.IsServer())
         {
-            float currSpeed = transform.InverseTransformDirection(rigidbody.velocity).z;
-            currentSpeed = currSpeed;
+            currentSpeed = transform.InverseTransformDirection(rigidbody.velocity).z;
         }
     }
 

@@ -393,7 +393,7 @@ public class PlayerVehicleDestructable : HawkNetworkSubBehaviour, IExplode
                             relativeDestructable.ServerDamage((short)relativeSpeed);
 
                             // Reduce our damage by 50% and damage dampening
-                            ServerDamage((short)((float)relativeSpeed * 0.5f));
+                            ServerDamage((short)(relativeSpeed * 0.5f));
                         }
                         else
                         {
