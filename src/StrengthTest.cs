@@ -79,7 +79,7 @@ public class StrengthTest : HawkNetworkBehaviour
 		}
 		if (bMoving && (bool)nodeRigidbody)
 		{
-			acceleration = Mathf.Clamp(acceleration, -5f, 5f);
+			acceleration = Mathf.Clamp(acceleration, -MaxAcceleration, MaxAcceleration);
 			// Loses 5 per second. A launch speed of 5 reaches at most 5²/(2·5)=2.5 progress units,
 			// so anything past 2 fits inside the full span of 1.
 			acceleration -= Time.fixedDeltaTime * 5f;
@@ -121,19 +121,19 @@ public class StrengthTest : HawkNetworkBehaviour
 		}
 	}
 
-	private void OnPlateCollisionEnter(CollisionEvent arg0, Collision arg1)
+	private void OnPlateCollisionEnter(CollisionEvent collisionEvent, Collision collision)
 	{
 		// Hits while the node is moving are ignored.
 		if (!bMoving)
 		{
-			float magnitude = arg1.relativeVelocity.magnitude;
+			float magnitude = collision.relativeVelocity.magnitude;
 			// Relative speed capped at 5 becomes the initial rate of progress.
-			acceleration = Mathf.Clamp(magnitude, 0f, 5f);
+			acceleration = Mathf.Clamp(magnitude, 0f, MaxAcceleration);
 			bMoving = true;
 		}
 	}
 
-	private void OnPlateCollisionExit(CollisionEvent arg0, Collision arg1)
+	private void OnPlateCollisionExit(CollisionEvent collisionEvent, Collision collision)
 	{
 	}
 

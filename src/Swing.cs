@@ -86,7 +86,7 @@ public class Swing : MonoBehaviour
 				float vertical = Mathf.Clamp(input.vertical, -1f, 1f);
 				// Input is clamped to ±1, so each physics step applies an impulse of at most 10
 				// along the seat's forward direction.
-				vertical *= 10f;
+				vertical *= Player_SwingForce_Push;
 				rigidbody.AddForceAtPosition(seatTransform.forward * vertical, seatTransform.position, ForceMode.Impulse);
 			}
 		}

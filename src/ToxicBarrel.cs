@@ -61,7 +61,7 @@ public class ToxicBarrel : MonoBehaviour
         }
     }
 
-    private void OnLastGrabRelease(PlayerCharacter arg1, RagdollHandJoint arg2)
+    private void OnLastGrabRelease(PlayerCharacter character, RagdollHandJoint handJoint)
     {
         Collider[] colliders = Physics.OverlapSphere(transform.position, RadiusCollider, explodeMask);
         foreach (Collider collider in colliders)
@@ -126,7 +126,7 @@ public class ToxicBarrel : MonoBehaviour
                 }
             }
 
-            if (armedTime >= 2)
+            if (armedTime >= ExplodeTime)
             {
                 bColourChanging = false;
             }
@@ -153,15 +153,15 @@ public class ToxicBarrel : MonoBehaviour
 
     private void CheckCollider(Collider collider)
     {
-        bool bValid = false;
+        bool bExcludedCollider = false;
 
         int layerMask = 1 << collider.gameObject.layer;
 
         // Conveyor platforms and other barrels never arm a barrel.
-        bValid |= collider.gameObject.GetComponentElseParent<ConveyorBeltPlatform>();
-        bValid |= collider.gameObject.GetComponentElseParent<ToxicBarrel>();
+        bExcludedCollider |= collider.gameObject.GetComponentElseParent<ConveyorBeltPlatform>();
+        bExcludedCollider |= collider.gameObject.GetComponentElseParent<ToxicBarrel>();
 
-        if (bValid)
+        if (bExcludedCollider)
         {
             return;
         }

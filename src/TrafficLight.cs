@@ -254,12 +254,12 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
             {
                 if (!(networkLampDynamic == null))
                 {
-                    Rigidbody component = networkLampDynamic.GetComponent<Rigidbody>();
-                    if ((bool)component)
+                    Rigidbody lampRigidbody = networkLampDynamic.GetComponent<Rigidbody>();
+                    if ((bool)lampRigidbody)
                     {
-                        component.velocity = velocity;
+                        lampRigidbody.velocity = velocity;
                     }
-                    VanishComponent.VanishAndDestroy(networkLampDynamic.gameObject, 10f);
+                    VanishComponent.VanishAndDestroy(networkLampDynamic.gameObject, DynamicPropDestroyTime);
                     OnBrake();
                     base.gameObject.SetActive(false);
                     // Buffered so late joiners also see the light broken. The arguments are
@@ -288,15 +288,15 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
         {
             // Impact as relative speed times mass; for example, 10 at mass 5 gives 50 and breaks
             // the light.
-            float num = collision.relativeVelocity.magnitude * collision.rigidbody.mass;
-            PlayerVehicleMovement componentInChildren = collision.gameObject.GetComponentInChildren<PlayerVehicleMovement>();
-            if ((bool)componentInChildren)
+            float impactForce = collision.relativeVelocity.magnitude * collision.rigidbody.mass;
+            PlayerVehicleMovement vehicleMovement = collision.gameObject.GetComponentInChildren<PlayerVehicleMovement>();
+            if ((bool)vehicleMovement)
             {
                 // Undoes the vehicle's speed loss from hitting the pole, whether or not the light
                 // breaks.
-                componentInChildren.ApplyPreviousVelocity();
+                vehicleMovement.ApplyPreviousVelocity();
             }
-            if (num >= 50f)
+            if (impactForce >= BreakForce)
             {
                 Break(collision.rigidbody.velocity);
             }
@@ -329,8 +329,8 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
     /// </summary>
     private void ClientTrafficLightBreak(HawkNetReader reader, HawkRPCInfo info)
     {
-        bool flag = reader.ReadBoolean();
-        if (!flag)
+        bool bActive = reader.ReadBoolean();
+        if (!bActive)
         {
             if (reader.ReadBoolean())
             {
@@ -352,7 +352,7 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
         }
         else
         {
-            base.gameObject.SetActive(flag);
+            base.gameObject.SetActive(bActive);
         }
     }
 

@@ -16,7 +16,7 @@ public class UIGameplayEmoteWheel : UIPlayerBasedElement
     private UnityEngine.RectTransform canvasRectTransform;
     private int rightStickX_id;
     private int rightStickY_id;
-    private UnityEngine.Vector2 vector;
+    private UnityEngine.Vector2 cursorOffset;
     /// <summary>
     /// One pointer event and result list are reused every frame to avoid allocations.
     /// </summary>
@@ -26,11 +26,11 @@ public class UIGameplayEmoteWheel : UIPlayerBasedElement
     protected override void Awake()
     {
         base.Awake();
-        this.rightStickX_id = Rewired.ReInput.mapping.GetActionId("LookDeltaX");
-        this.rightStickY_id = Rewired.ReInput.mapping.GetActionId("LookDeltaY");
-        UIPlayerBasedCanvas componentInParent = this.GetComponentInParent<UIPlayerBasedCanvas>();
-        if (componentInParent)
-            this.canvasRectTransform = componentInParent.GetComponent<UnityEngine.RectTransform>();
+        this.rightStickX_id = Rewired.ReInput.mapping.GetActionId(RightStickX);
+        this.rightStickY_id = Rewired.ReInput.mapping.GetActionId(RightStickY);
+        UIPlayerBasedCanvas parentCanvas = this.GetComponentInParent<UIPlayerBasedCanvas>();
+        if (parentCanvas)
+            this.canvasRectTransform = parentCanvas.GetComponent<UnityEngine.RectTransform>();
         foreach (UnityEngine.UI.Button button in this.GetComponentsInChildren<UnityEngine.UI.Button>())
         {
             // Clicks and hovers only count on pixels with alpha of at least 0.1, so the
@@ -69,16 +69,16 @@ public class UIGameplayEmoteWheel : UIPlayerBasedElement
         UnityEngine.Vector2 axis2d = rewiredPlayer.GetAxis2D(this.rightStickX_id, this.rightStickY_id);
         // The offset builds up from stick input each frame and is not reset on Hide, so the cursor
         // stays where it was when the wheel opens again.
-        this.vector += axis2d * 100f;
+        this.cursorOffset += axis2d * 100f;
         // Holds the cursor within clampRadius canvas units of the centre; for example (500, 0)
         // with radius 393 becomes (393, 0).
-        if (this.vector.magnitude >= this.clampRadius)
-            this.vector = this.vector.normalized * this.clampRadius;
+        if (this.cursorOffset.magnitude >= this.clampRadius)
+            this.cursorOffset = this.cursorOffset.normalized * this.clampRadius;
         PlayerController playerController = this.GetPlayerController();
         if (playerController)
         {
             if (this.fakeMouseTransform)
-                this.fakeMouseTransform.anchoredPosition = this.vector;
+                this.fakeMouseTransform.anchoredPosition = this.cursorOffset;
             GameplayCamera gameplayCamera = playerController.GetGameplayCamera();
             if (gameplayCamera)
             {
@@ -88,7 +88,7 @@ public class UIGameplayEmoteWheel : UIPlayerBasedElement
                     UnityEngine.Rect rect = this.canvasRectTransform.rect;
                     // Turns the pivot-relative canvas offset into a viewport fraction. With width
                     // 1920 and pivot 0.5, x = 393 gives (393 + 960) / 1920 ≈ 0.705.
-                    UnityEngine.Vector2 viewportPoint = this.vector;
+                    UnityEngine.Vector2 viewportPoint = this.cursorOffset;
                     viewportPoint.x = viewportPoint.x + this.canvasRectTransform.pivot.x * rect.width;
                     viewportPoint.x = viewportPoint.x / rect.width;
                     viewportPoint.y = viewportPoint.y + this.canvasRectTransform.pivot.y * rect.height;
