@@ -56,7 +56,7 @@ public class TeleportEnter : HawkNetworking.HawkNetworkSubBehaviour
     bool bOwnerFocus = true)
   {
     bool bTriggeredSceneLoad = false;
-    GUIDComponent foundGuidComponent = (GUIDComponent) null;
+    GUIDComponent foundGuidComponent = null;
     // Parse throws if the stored GUID string is malformed or empty.
     System.Guid guid = System.Guid.Parse(this.teleportExitGuidStr);
     float startTimeSeek = UnityEngine.Time.time;
@@ -64,7 +64,7 @@ public class TeleportEnter : HawkNetworking.HawkNetworkSubBehaviour
     {
       // Waits one frame before every search, so even an exit in a loaded scene is found at the
       // earliest one frame later.
-      yield return (object) null;
+      yield return null;
       // Asks to load the scene only once, and only when it is not already valid.
       if (!string.IsNullOrEmpty(this.sceneName) && !bTriggeredSceneLoad && !UnityEngine.SceneManagement.SceneManager.GetSceneByName(this.sceneName).IsValid())
       {
@@ -84,12 +84,12 @@ public class TeleportEnter : HawkNetworking.HawkNetworkSubBehaviour
       if ((double) UnityEngine.Time.time - (double) startTimeSeek >= 10.0)
         yield break;
     }
-    TeleportExit component = foundGuidComponent.GetComponent<TeleportExit>();
-    if ((bool) (UnityEngine.Object) component)
+    TeleportExit teleportExit = foundGuidComponent.GetComponent<TeleportExit>();
+    if ((bool) (UnityEngine.Object) teleportExit)
     {
       if ((bool) (UnityEngine.Object) playerCharacter)
         this.networkObject.SendRPC(this.RPC_CLIENT_PLAY_ENTER_SOUND, playerCharacter.networkObject.GetOwner());
-      component.Respawn(playerCharacter, onSpawned, bOwnerFocus);
+      teleportExit.Respawn(playerCharacter, onSpawned, bOwnerFocus);
     }
   }
 

@@ -65,31 +65,31 @@ public class ToggleDoor : HawkNetworking.HawkNetworkBehaviour, IWobblySetBool
       yield break;
     // The handle is cleared again as soon as the coroutine starts, so the guard in SetOpen does
     // not hold during the move.
-    this.movingCoroutine = (UnityEngine.Coroutine) null;
+    this.movingCoroutine = null;
     UnityEngine.WaitForFixedUpdate fixedUpdate = new UnityEngine.WaitForFixedUpdate();
     // Target is the base rotation turned by the chosen angle around the axis.
     UnityEngine.Quaternion targetRotation = this.startRotation * UnityEngine.Quaternion.AngleAxis(this.bIsOpen ? this.openAngle : this.closedAngle, this.axisRotation);
     if ((bool) (UnityEngine.Object) this.transform.parent)
       targetRotation = this.transform.parent.rotation * targetRotation;
-    UnityEngine.Rigidbody component = this.GetComponent<UnityEngine.Rigidbody>();
+    UnityEngine.Rigidbody doorRigidbody = this.GetComponent<UnityEngine.Rigidbody>();
     float startTime = UnityEngine.Time.time;
-    UnityEngine.Quaternion startRotation = component.rotation;
+    UnityEngine.Quaternion startRotation = doorRigidbody.rotation;
     // The sound goes only to clients. A listen-server host hears it only if Clients includes the
     // local client.
     this.networkObject.SendRPC(this.RPC_CLIENT_PLAY_DOOR_SOUND, HawkNetworking.RPCRecievers.Clients, this.bIsOpen);
-    if ((bool) (UnityEngine.Object) component)
+    if ((bool) (UnityEngine.Object) doorRigidbody)
     {
       float t = 0.0f;
       // t is measured by elapsed time, not by step count. The loop runs until t is past 1, and
       // Slerp clamps the last step to the target.
-      while ((double) t <= 1.0)
+      while (t <= 1f)
       {
-        yield return (object)fixedUpdate;
+        yield return fixedUpdate;
         t = (UnityEngine.Time.time - startTime) / this.moveTime;
-        component.MoveRotation(UnityEngine.Quaternion.Slerp(startRotation, targetRotation, t));
+        doorRigidbody.MoveRotation(UnityEngine.Quaternion.Slerp(startRotation, targetRotation, t));
       }
     }
-    this.movingCoroutine = (UnityEngine.Coroutine) null;
+    this.movingCoroutine = null;
   }
 
   private void ClientPlayDoorSound(HawkNetworking.HawkNetReader reader, HawkNetworking.HawkRPCInfo info)

@@ -67,13 +67,13 @@ public class TransitionDoor : HawkNetworking.HawkNetworkBehaviour
   private System.Collections.IEnumerator PreDoorCutscene(PlayerController playerController)
   {
     if ((bool) (UnityEngine.Object) this.cameraFocus)
-      yield return (object) new UnityEngine.WaitForSeconds(this.cameraFocus.GetDuration());
+      yield return new UnityEngine.WaitForSeconds(this.cameraFocus.GetDuration());
     if (this.bUseScreenFade && (bool) (UnityEngine.Object) playerController)
     {
-      PlayerBasedUI component = playerController.GetPlayerBasedUI();
-      if ((bool) (UnityEngine.Object) component)
+      PlayerBasedUI playerBasedUI = playerController.GetPlayerBasedUI();
+      if ((bool) (UnityEngine.Object) playerBasedUI)
       {
-        UIPlayerBasedEffectsCanvas uiEffectsCanvas = component.GetUIEffectsCanvas();
+        UIPlayerBasedEffectsCanvas uiEffectsCanvas = playerBasedUI.GetUIEffectsCanvas();
         if ((bool) (UnityEngine.Object) uiEffectsCanvas)
         {
           UIPlayerBasedEffectsFade fadeCircleEffect = uiEffectsCanvas.GetFadeCircleEffect();
@@ -110,12 +110,12 @@ public class TransitionDoor : HawkNetworking.HawkNetworkBehaviour
       if ((bool) (UnityEngine.Object) this.cameraFocus)
       {
         playerController.SetOwnerCameraFocus(this.cameraFocus, true);
-        yield return (object) new UnityEngine.WaitForSeconds(this.cameraFocus.GetDuration());
+        yield return new UnityEngine.WaitForSeconds(this.cameraFocus.GetDuration());
       }
     }
     // With a fade, waits until the door animation has stopped and at least 4 s have passed.
     // Without a fade, goes on at once.
-    yield return (object) new UnityEngine.WaitUntil((System.Func<bool>) (() => !this.bUseScreenFade || !this.bIsDoorAnimating && (double) UnityEngine.Time.time - (double) startTime >= 4.0));
+    yield return new UnityEngine.WaitUntil((System.Func<bool>) (() => !this.bUseScreenFade || !this.bIsDoorAnimating && (double) UnityEngine.Time.time - (double) startTime >= 4.0));
     bool bPlayerSpawned = false;
     if ((bool) (UnityEngine.Object) playerController)
     {
@@ -134,7 +134,7 @@ public class TransitionDoor : HawkNetworking.HawkNetworkBehaviour
     }
     // Also ends if the controller is destroyed, for example when the player leaves. Otherwise it
     // waits for the spawn callback, which never comes if the exit search times out.
-    yield return (object) new UnityEngine.WaitUntil((System.Func<bool>) (() => !(bool) (UnityEngine.Object) playerController || bPlayerSpawned));
+    yield return new UnityEngine.WaitUntil((System.Func<bool>) (() => !(bool) (UnityEngine.Object) playerController || bPlayerSpawned));
     if ((bool) (UnityEngine.Object) playerController)
     {
       PlayerControllerInputManager inputManager = playerController.GetPlayerControllerInputManager();
@@ -170,10 +170,10 @@ public class TransitionDoor : HawkNetworking.HawkNetworkBehaviour
     PlayerController controllerByNetworkId = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
     if (!(bool) (UnityEngine.Object) controllerByNetworkId || !controllerByNetworkId.IsLocal())
       return;
-    PlayerBasedUI component1 = controllerByNetworkId.GetPlayerBasedUI();
-    if (!(bool) (UnityEngine.Object) component1)
+    PlayerBasedUI playerBasedUI = controllerByNetworkId.GetPlayerBasedUI();
+    if (!(bool) (UnityEngine.Object) playerBasedUI)
       return;
-    UIPlayerBasedEffectsCanvas uiEffectsCanvas = component1.GetUIEffectsCanvas();
+    UIPlayerBasedEffectsCanvas uiEffectsCanvas = playerBasedUI.GetUIEffectsCanvas();
     if (!(bool) (UnityEngine.Object) uiEffectsCanvas)
       return;
     UIPlayerBasedEffectsFade fadeCircleEffect = uiEffectsCanvas.GetFadeCircleEffect();

@@ -15,10 +15,10 @@ public class TransitionDoorActionInteract : ActionInteract
   {
     if (this.IsAllowedToEnter(playerController))
     {
-      TransitionDoor component = this.GetComponent<TransitionDoor>();
-      if (!(bool) (UnityEngine.Object) component)
+      TransitionDoor transitionDoor = this.GetComponent<TransitionDoor>();
+      if (!(bool) (UnityEngine.Object) transitionDoor)
         return;
-      component.RequestEnter(playerController);
+      transitionDoor.RequestEnter(playerController);
     }
     else
     {
@@ -33,10 +33,9 @@ public class TransitionDoorActionInteract : ActionInteract
     MissionDialogScriptableObject dialog)
   {
     WorldMissionManager instance = UnitySingleton<WorldMissionManager>.Instance;
-    TransitionDoorActionInteract missionUiTrigger = this;
     System.Collections.Generic.List<PlayerController> players = new System.Collections.Generic.List<PlayerController>();
     players.Add(controller);
-    yield return (object) instance.PlaySimpleCutscene((object) missionUiTrigger, players, null, dialog);
+    yield return instance.PlaySimpleCutscene((object) this, players, null, dialog);
   }
 
   protected virtual bool IsAllowedToEnter(PlayerController playerController)

@@ -27,9 +27,7 @@ public class UIGameplayMinimap : UIPlayerBasedElement
     {
         if (!this.northAnchor)
             return;
-        UnityEngine.Transform component = this.northAnchor.transform;
-        UnityEngine.Vector3 forward = UnityEngine.Vector3.forward;
-        component.localRotation = UnityEngine.Quaternion.AngleAxis(angle, forward);
+        this.northAnchor.transform.localRotation = UnityEngine.Quaternion.AngleAxis(angle, UnityEngine.Vector3.forward);
     }
     private void UpdateMapIcon()
     {

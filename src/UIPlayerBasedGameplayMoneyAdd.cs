@@ -62,9 +62,7 @@ public class UIPlayerBasedGameplayMoneyAdd : UIPlayerBasedElement
     /// </summary>
     public void OnFinishedAnimation()
     {
-        System.Action action = this.onFinished;
-        if (action != null)
-            action();
+        this.onFinished?.Invoke();
         this.ForceHide();
     }
 }
