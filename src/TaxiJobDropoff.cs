@@ -43,7 +43,7 @@ public class TaxiJobDropoff : HawkNetworkBehaviour
     [SerializeField]
     private FMODUnity.StudioEventEmitter eventEmitter;
 
-    private float timeSinceLastTrigger;
+    private float lastTriggerTime;
     private PlayerVehicle playerVehicle;
     private Queue<TaxiJobDropoffNPCData> dropOffQueue = new Queue<TaxiJobDropoffNPCData>();
     private Coroutine dropOffUpdateCoroutine;
@@ -95,9 +95,9 @@ public class TaxiJobDropoff : HawkNetworkBehaviour
         {
             // The same vehicle re-entering within 0.1 s is ignored, which filters repeated enters
             // from multiple colliders. A different vehicle always triggers.
-            if (collidingPlayerVehicle != playerVehicle || Time.time - timeSinceLastTrigger >= 0.1f)
+            if (collidingPlayerVehicle != playerVehicle || Time.time - lastTriggerTime >= 0.1f)
             {
-                timeSinceLastTrigger = Time.time;
+                lastTriggerTime = Time.time;
                 playerVehicle = collidingPlayerVehicle;
                 onVehicleEntered?.Invoke(this, collidingPlayerVehicle);
             }

@@ -37,7 +37,7 @@ public class TaxiJobPickup : HawkNetworkBehaviour
 
     [SerializeField]
     private StudioEventEmitter eventEmitter;
-    private float timeSinceLastTrigger = 0;
+    private float lastTriggerTime = 0;
     private PlayerVehicle playerVehicle;
 
     protected override void RegisterRPCs(HawkNetworkObject networkObject)
@@ -66,14 +66,14 @@ public class TaxiJobPickup : HawkNetworkBehaviour
         }
     }
 
-    private void OnTriggerEnterEvent(ColliderTriggerEvent arg0, Collider collider)
+    private void OnTriggerEnterEvent(ColliderTriggerEvent triggerEvent, Collider collider)
     {
         PlayerVehicle otherPlayerVehicle = collider.GetComponentElseParent<PlayerVehicle>();
         if (otherPlayerVehicle)
         {
             // The same vehicle re-entering within 0.1 s is ignored. A different vehicle passes at
             // once.
-            if (otherPlayerVehicle != playerVehicle || Time.time - timeSinceLastTrigger >= 0.1f)
+            if (otherPlayerVehicle != playerVehicle || Time.time - lastTriggerTime >= 0.1f)
             {
                 // Any NPC carrying CharacterNPCRandomClothes ends the event without recording it.
                 // ServerRefreshNPCs adds that component to every NPC it shows.
@@ -84,7 +84,7 @@ public class TaxiJobPickup : HawkNetworkBehaviour
                         return;
                     }
                 }
-                timeSinceLastTrigger = Time.time;
+                lastTriggerTime = Time.time;
                 playerVehicle = otherPlayerVehicle;
                 onVehicleEntered?.Invoke(this, otherPlayerVehicle);
             }

@@ -8,7 +8,7 @@ public class TennisRacket : HawkNetworkSubBehaviour
     [SerializeField] private float forceMultipler = 5f;
     [SerializeField][EventRef] private string strikeSound;
 
-    private float timeSinceStrike = 0f;
+    private float lastStrikeTime = 0f;
 
     private byte RPC_CLIENT_PLAY_STRIKE;
 
@@ -51,9 +51,9 @@ public class TennisRacket : HawkNetworkSubBehaviour
 
                     // Strike sounds are throttled to at most one every 0.5 s per racket, so rapid
                     // repeated contacts do not stack sounds.
-                    if (Time.time - timeSinceStrike > 0.5f)
+                    if (Time.time - lastStrikeTime > 0.5f)
                     {
-                        timeSinceStrike = Time.time;
+                        lastStrikeTime = Time.time;
                         Strike(collision.relativeVelocity.magnitude);
                     }
                 }

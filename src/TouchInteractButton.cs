@@ -23,7 +23,7 @@ public class TouchInteractButton : HawkNetworkSubBehaviour
 	[EventRef]
 	[SerializeField] string buttonPressSoundEvent;
 
-	private float timeSinceLastGrab = 0f;
+	private float lastGrabTime = 0f;
 	Animator animator;
 	bool bButtonLocallyDisabled = false;
 
@@ -53,7 +53,7 @@ public class TouchInteractButton : HawkNetworkSubBehaviour
 
 	void OnPlayerArmGrab(PlayerCharacter character, RagdollHandJoint handJoint)
 	{
-		timeSinceLastGrab = Time.time;
+		lastGrabTime = Time.time;
 		if (character)
 		{
 			lastPresserController = character.GetPlayerController();
@@ -103,9 +103,8 @@ public class TouchInteractButton : HawkNetworkSubBehaviour
 
 	bool IsGrabable()
 	{
-		// Both the networked enabled flag and the cooldown must allow it; timeSinceLastGrab holds
-		// the time of the last grab, not an elapsed time.
-		return bButtonEnabled && (Time.time - timeSinceLastGrab >= TimeUtillPressIsAvaliable);
+		// Both the networked enabled flag and the cooldown must allow it.
+		return bButtonEnabled && (Time.time - lastGrabTime >= TimeUtillPressIsAvaliable);
 	}
 
 	public virtual void SetButtonEnabled(bool bButtonEnabled)

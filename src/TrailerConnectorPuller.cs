@@ -13,7 +13,7 @@ public class TrailerConnectorPuller : MonoBehaviour
     [SerializeField] private PlayerVehicleTrailerConnector pullTowardsConnector;
     
     private PlayerVehicleTrailerConnectorPart pullingPart;
-    private float time;
+    private float lastDisconnectTime;
     private WorldDynamicObject worldDynamicObject;
 
     private void Awake()
@@ -25,7 +25,7 @@ public class TrailerConnectorPuller : MonoBehaviour
     {
         // Pulling only runs on a dynamic copy (not the original object), at least Wait seconds
         // after the last disconnect, and while a part in the trigger is still unattached.
-        if (worldDynamicObject && !worldDynamicObject.IsOrignalObject() && Time.time - time >= Wait && pullingPart && !pullingPart.IsConnected() && pullTowardsConnector)
+        if (worldDynamicObject && !worldDynamicObject.IsOrignalObject() && Time.time - lastDisconnectTime >= Wait && pullingPart && !pullingPart.IsConnected() && pullTowardsConnector)
         {
             PlayerVehicleMovement playerVehicleMovement = pullingPart.GetComponentInParent<PlayerVehicleMovement>();
 
@@ -81,6 +81,6 @@ public class TrailerConnectorPuller : MonoBehaviour
     /// </summary>
     public void OnDisconnect()
     {
-        time = Time.time;
+        lastDisconnectTime = Time.time;
     }
 }

@@ -30,10 +30,10 @@ public class TreasureSpotManager : UnitySingleton<TreasureSpotManager>
         {
             if(!treasureSpots[i].HasBeenDug())
             {
-                float sqrMagnitude = (point - treasureSpots[i].transform.position).magnitude;
-                if(sqrMagnitude < distance)
+                float spotDistance = (point - treasureSpots[i].transform.position).magnitude;
+                if(spotDistance < distance)
                 {
-                    distance = sqrMagnitude;
+                    distance = spotDistance;
                     targetTreasureSpot = treasureSpots[i];
                 }
             }

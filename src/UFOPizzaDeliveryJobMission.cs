@@ -13,7 +13,7 @@ public class UFOPizzaDeliveryJobMission : PizzaDeliveryJobMission
     private Animator ufoAnimator;
 
     //Values
-    private LayerMask playerMask;
+    private LayerMask ragdollLayer;
 
     private bool bJobFinished;
 
@@ -25,7 +25,7 @@ public class UFOPizzaDeliveryJobMission : PizzaDeliveryJobMission
         ufoAnimator = GetComponent<Animator>();
 
         //Values
-        playerMask = LayerMask.NameToLayer("Ragdoll");
+        ragdollLayer = LayerMask.NameToLayer("Ragdoll");
 
         //Trigger event
         if (triggerEvent)
@@ -104,7 +104,7 @@ public class UFOPizzaDeliveryJobMission : PizzaDeliveryJobMission
 
                 if (collider != null)
                 {
-                    if (collider.gameObject.layer == playerMask)
+                    if (collider.gameObject.layer == ragdollLayer)
                     {
                         return;
                     }
@@ -130,7 +130,7 @@ public class UFOPizzaDeliveryJobMission : PizzaDeliveryJobMission
     private void OnTriggerEventEntered(ColliderTriggerDetection triggerDetection, Collider collider)
     {
         // A ragdoll entering the trigger restarts a paused animation.
-        if (collider.gameObject.layer == playerMask)
+        if (collider.gameObject.layer == ragdollLayer)
         {
             ResumeAnimation();
         }

@@ -21,7 +21,7 @@ public class UIImageAlphaFade : MonoBehaviour
     [SerializeField] private UIImageAlphaFadeState alphaState;
 
     private Image image;
-    private float timeSince;
+    private float fadeStartTime;
     private bool bIsRunning;
 
     private void Awake()
@@ -42,7 +42,7 @@ public class UIImageAlphaFade : MonoBehaviour
             Color color = image.color;
 
             // Example: time 2 and 1 second elapsed gives 0.5.
-            float percent = Mathf.Clamp01((Time.time - timeSince) / time);
+            float percent = Mathf.Clamp01((Time.time - fadeStartTime) / time);
 
             switch (alphaState)
             {
@@ -78,7 +78,7 @@ public class UIImageAlphaFade : MonoBehaviour
     public void SetAlphaFadeState(UIImageAlphaFadeState alphaState)
     {
         this.alphaState = alphaState;
-        timeSince = Time.time;
+        fadeStartTime = Time.time;
         bIsRunning = true;
         // None keeps the current alpha and Update does nothing.
         switch (alphaState)

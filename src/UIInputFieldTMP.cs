@@ -10,7 +10,7 @@ using UnityEngine.UI;
 public class UIInputFieldTMP : Selectable, ISubmitHandler
 {
     private TMP_InputField inputField;
-    private float time = 0;
+    private float keyboardClosedTime = 0;
     private bool bKeyboardActive;
 
     protected override void Awake()
@@ -52,7 +52,7 @@ public class UIInputFieldTMP : Selectable, ISubmitHandler
     {
         // Ignores submits within a second of closing the keyboard, so the closing press does not
         // reopen it.
-        if (Time.time - time >= 1.0f)
+        if (Time.time - keyboardClosedTime >= 1.0f)
         {
             bKeyboardActive = true;
             UnitySingleton<UIPromptsCanvas>.Instance.ShowKeyboard(OnKeyboardCompleted, inputField.characterLimit, inputField.text);
@@ -72,7 +72,7 @@ public class UIInputFieldTMP : Selectable, ISubmitHandler
             canvas.SetInteractable(true);
         }
         // Starts the one second cooldown.
-        time = Time.time;
+        keyboardClosedTime = Time.time;
         bKeyboardActive = false;
         if (inputField)
         {
