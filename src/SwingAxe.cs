@@ -69,10 +69,10 @@ public class SwingAxe : HawkNetworkBehaviour
 	/// </summary>
 	public void OnAxeCollisionEnter(CollisionEvent collisionEvent, Collision collision)
 	{
-		PlayerBody componentElseParent = UnityExtensions.GetComponentElseParent<PlayerBody>(collision.gameObject);
-		if ((bool)componentElseParent)
+		PlayerBody playerBody = UnityExtensions.GetComponentElseParent<PlayerBody>(collision.gameObject);
+		if ((bool)playerBody)
 		{
-			PlayerCharacter playerCharacter = componentElseParent.GetPlayerCharacter();
+			PlayerCharacter playerCharacter = playerBody.GetPlayerCharacter();
 			if ((bool)playerCharacter)
 			{
 				// The argument is passed straight to Kill; its meaning is set there.

@@ -226,7 +226,7 @@ public class TaxiJobMission : JobMission
         taxiJob.activePickup.SetGameObjectActive(false);
         taxiJob.activePickup.SetObjectiveZoneVisible(taxiJob.playerController, false);
         
-        List<TaxiJobDropoff>ANewList = new List<TaxiJobDropoff>();
+        List<TaxiJobDropoff>candidateDropoffs = new List<TaxiJobDropoff>();
         var currentPosition = pickup.transform.position;
         
         // eliminate any with too close, too far or same dropoff as previous time
@@ -237,16 +237,16 @@ public class TaxiJobMission : JobMission
             // dropoff, so consecutive trips do not end at the same spot.
             if (distance >= 150f && distance <= 500f && jobDropoffs[i] != taxiJob.previousDropoff)
             {
-                ANewList.Add(jobDropoffs[i]);
+                candidateDropoffs.Add(jobDropoffs[i]);
             }
         }
 
-        if (ANewList.Count == 0)
+        if (candidateDropoffs.Count == 0)
         {
             // This falls back to the full list, which may include the previous or very close
             // dropoffs. If jobDropoffs is empty, no dropoff is set and the vehicle stays between
             // stages.
-            ANewList = jobDropoffs;
+            candidateDropoffs = jobDropoffs;
             Debug.LogWarning("There was no valid pickups within range, using all avaliable instead");
         }
         
@@ -255,10 +255,10 @@ public class TaxiJobMission : JobMission
             networkObject.SendRPC(RPC_CLIENT_SUCCESSFUL_PICKUP, taxiJob.playerController.networkObject.GetOwner());
         }
         
-        int randomIndex = Random.Range(0, ANewList.Count);
-        if (ANewList.Count > 0)
+        int randomIndex = Random.Range(0, candidateDropoffs.Count);
+        if (candidateDropoffs.Count > 0)
         {
-            TaxiJobDropoff chosen = ANewList[randomIndex];
+            TaxiJobDropoff chosen = candidateDropoffs[randomIndex];
             if (chosen)
             {
                 taxiJob.activeDropoff = chosen;
@@ -375,8 +375,8 @@ public class TaxiJobMission : JobMission
             var action = playerControllerInteractor.GetEnteredAction();
             if (action != null)
             {
-                var go = action.GetGameObject();
-                PlayerVehicle playerVehicle = go.GetComponent<PlayerVehicle>();
+                var enteredGameObject = action.GetGameObject();
+                PlayerVehicle playerVehicle = enteredGameObject.GetComponent<PlayerVehicle>();
                 if (playerVehicle && activeVehiclePoints.TryGetValue(playerVehicle, out TaxiJobPlayerVehicle taxiJob))
                 {
                     // clean up 
@@ -439,18 +439,18 @@ public class TaxiJobMission : JobMission
                         var results = Physics.OverlapSphere(spawn.position, 1.0f, LayerMask.GetMask("Vehicle"), QueryTriggerInteraction.Ignore);
                         // A HashSet is used because one vehicle can return several colliders, and
                         // it must be destroyed only once.
-                        HashSet<PlayerVehicle> hashSet_Results = new HashSet<PlayerVehicle>();
+                        HashSet<PlayerVehicle> overlappingVehicles = new HashSet<PlayerVehicle>();
             
                         for (int i = 0; i < results.Length; i++)
                         {
-                            var vehicleCollider = results[i].GetComponentElseParent<PlayerVehicle>();
-                            if (vehicleCollider)
+                            var overlappingVehicle = results[i].GetComponentElseParent<PlayerVehicle>();
+                            if (overlappingVehicle)
                             {
-                                hashSet_Results.Add(vehicleCollider);
+                                overlappingVehicles.Add(overlappingVehicle);
                             }
                         }
 
-                        foreach (PlayerVehicle vehicleClear in hashSet_Results)
+                        foreach (PlayerVehicle vehicleClear in overlappingVehicles)
                         {
                             if (vehicleClear)
                             {
@@ -459,13 +459,13 @@ public class TaxiJobMission : JobMission
                             }
                         }
                         
-                        NetworkPrefab.SpawnNetworkPrefab(taxiVehiclePrefab.gameObject, (NetworkBehaviour) =>
+                        NetworkPrefab.SpawnNetworkPrefab(taxiVehiclePrefab.gameObject, (spawnedBehaviour) =>
                         {
-                            PlayerVehicle go = NetworkBehaviour as PlayerVehicle;
-                            if (go)
+                            PlayerVehicle spawnedVehicle = spawnedBehaviour as PlayerVehicle;
+                            if (spawnedVehicle)
                             {
-                                spawnedVehicles.Add(go);
-                                OnVehicleReadyHandled(playerController, go, true);
+                                spawnedVehicles.Add(spawnedVehicle);
+                                OnVehicleReadyHandled(playerController, spawnedVehicle, true);
                             }
                         }, spawn.position, spawn.rotation);
                     }
@@ -679,8 +679,8 @@ public class TaxiJobMission : JobMission
 
         for (int g = 0; g < jobPickups_Avaliable.Count; g++)
         {
-            Vector3 vector3 = position - jobPickups_Avaliable[g].transform.position;
-            float distance = vector3.magnitude;
+            Vector3 offset = position - jobPickups_Avaliable[g].transform.position;
+            float distance = offset.magnitude;
             // Pickups must be between 80 and 400 units from the vehicle to be preferred.
             if (distance >= 80f && distance <= 400f)
             {

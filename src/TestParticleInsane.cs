@@ -22,10 +22,10 @@ public class TestParticleInsane : MonoBehaviour
 
     private void Update()
     {
-        int velaSpawns = 1;
+        int spawnCount = 1;
         if (Input.GetKeyDown(KeyCode.G))
         {
-            velaSpawns = 500;
+            spawnCount = 500;
         }
 
         // Holding H destroys the oldest spawn, one per frame.
@@ -35,7 +35,7 @@ public class TestParticleInsane : MonoBehaviour
             spawned.RemoveAt(0);
         }
 
-        for (int i = 0; i < velaSpawns; i++)
+        for (int i = 0; i < spawnCount; i++)
         {
             // The prefab array must not be empty. An empty array gives index 0, which throws.
             int index = Random.Range(0, particlesPrefabs.Length);

@@ -78,12 +78,12 @@ public class ThreadManager : UnitySingleton<ThreadManager>
 
         if (ThreadManager.Instance)
         {
-            ThreadManager r = GetRawInstance();
+            ThreadManager manager = GetRawInstance();
 
-            lock (r.threadLock)
+            lock (manager.threadLock)
             {
-                r.actions.Add(action);
-                Monitor.Pulse(r.threadLock);
+                manager.actions.Add(action);
+                Monitor.Pulse(manager.threadLock);
             }
         }
     }

@@ -33,13 +33,13 @@ public class TntBox : MonoBehaviour, IGrabInteract
                     // Collisions between the box and the spawned object are ignored, so the spawn
                     // does not push against the box it appears inside.
                     Collider[] boxColliders = GetComponentsInChildren<Collider>();
-                    Collider[] pipebombColliders = networkBehaviour.GetComponentsInChildren<Collider>();
+                    Collider[] spawnedColliders = networkBehaviour.GetComponentsInChildren<Collider>();
 
                     foreach (Collider boxCollider in boxColliders)
                     {
-                        foreach (Collider pipebombCollider in pipebombColliders)
+                        foreach (Collider spawnedCollider in spawnedColliders)
                         {
-                            Physics.IgnoreCollision(boxCollider, pipebombCollider, true);
+                            Physics.IgnoreCollision(boxCollider, spawnedCollider, true);
                         }
                     }
 

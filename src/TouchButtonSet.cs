@@ -111,8 +111,8 @@ public class TouchButtonSet : TouchInteractButton, IWobblySetBool
             return;
         }
 
-        var bToggleWhenPressed = reader.ReadBoolean();
-        SetOn(bToggleWhenPressed);
+        var bIsOn = reader.ReadBoolean();
+        SetOn(bIsOn);
     }
 
     public void SetOn(bool bOn, bool bPlaySounds = true, bool bSyncNetwork = true)

@@ -33,30 +33,30 @@ public class TownClock : MonoBehaviour
         Quaternion hourRot = Quaternion.AngleAxis(hourAngle, Vector3.forward);
         for (int i = 0; i < hoursHands.Length; i++)
         {
-            Transform transform = hoursHands[i];
-            if (transform)
+            Transform hourHand = hoursHands[i];
+            if (hourHand)
             {
-                transform.localRotation = hourRot;
+                hourHand.localRotation = hourRot;
             }
         }
 
         Quaternion minuteRot = Quaternion.AngleAxis(minuteAngle, Vector3.forward);
         for (int i = 0; i < minuteHands.Length; i++)
         {
-            Transform transform = minuteHands[i];
-            if (transform)
+            Transform minuteHand = minuteHands[i];
+            if (minuteHand)
             {
-                transform.localRotation = minuteRot;
+                minuteHand.localRotation = minuteRot;
             }
         }
 
         Quaternion secondRot = Quaternion.AngleAxis(secondAngle, Vector3.forward);
         for (int i = 0; i < secondHands.Length; i++)
         {
-            Transform transform = secondHands[i];
-            if (transform)
+            Transform secondHand = secondHands[i];
+            if (secondHand)
             {
-                transform.localRotation = secondRot;
+                secondHand.localRotation = secondRot;
             }
         }
     }

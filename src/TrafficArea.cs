@@ -13,10 +13,10 @@ public class TrafficArea : MonoBehaviour
     /// </summary>
     private void Awake()
     {
-        Collider[] componentsInChildren = GetComponentsInChildren<Collider>();
-        for (int i = 0; i < componentsInChildren.Length; i++)
+        Collider[] colliders = GetComponentsInChildren<Collider>();
+        for (int i = 0; i < colliders.Length; i++)
         {
-            Object.Destroy(componentsInChildren[i]);
+            Object.Destroy(colliders[i]);
         }
     }
 
@@ -25,10 +25,10 @@ public class TrafficArea : MonoBehaviour
     /// </summary>
     private void OnValidate()
     {
-        Collider[] componentsInChildren = GetComponentsInChildren<Collider>();
-        for (int i = 0; i < componentsInChildren.Length; i++)
+        Collider[] colliders = GetComponentsInChildren<Collider>();
+        for (int i = 0; i < colliders.Length; i++)
         {
-            componentsInChildren[i].isTrigger = true;
+            colliders[i].isTrigger = true;
         }
     }
 

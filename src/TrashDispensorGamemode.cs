@@ -54,10 +54,10 @@ public class TrashDispensorGamemode : BaseArcadeGamemode
 
     private void ResetDynamicObjects()
     {
-        ResetTransform[] dynamicObjects = FindObjectsOfType<ResetTransform>();
-        foreach (ResetTransform dynamicObject in dynamicObjects)
+        ResetTransform[] resetTransforms = FindObjectsOfType<ResetTransform>();
+        foreach (ResetTransform resetTransform in resetTransforms)
         {
-            dynamicObject.ResetTransformToOrignal();
+            resetTransform.ResetTransformToOrignal();
         }
     }
 

@@ -43,11 +43,11 @@ public class TrashDispensorSiren : MonoBehaviour
 		}
 		if (enableOnSiren != null)
 		{
-			foreach (var obj in enableOnSiren)
+			foreach (var sirenObject in enableOnSiren)
 			{
-				if (obj)
+				if (sirenObject)
 				{
-					obj.SetActive(true);
+					sirenObject.SetActive(true);
 				}
 			}
 		}
@@ -63,11 +63,11 @@ public class TrashDispensorSiren : MonoBehaviour
 		}
 		if (enableOnSiren != null)
 		{
-			foreach (var obj in enableOnSiren)
+			foreach (var sirenObject in enableOnSiren)
 			{
-				if (obj)
+				if (sirenObject)
 				{
-					obj.SetActive(false);
+					sirenObject.SetActive(false);
 				}
 			}
 		}

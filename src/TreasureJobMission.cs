@@ -388,17 +388,17 @@ public class TreasureJobMission : JobMission
             // of 50 and 20, the pass takes 20. With 10 left, it falls back.
             while (currentAmount > 0)
             {
-                int randomMoneySortIndex = moneySorts.Count - 1;
+                int moneySortIndex = moneySorts.Count - 1;
 
                 MoneyBag randomMoneyBag = null;
-                while (randomMoneySortIndex >= 0 && randomMoneyBag == null)
+                while (moneySortIndex >= 0 && randomMoneyBag == null)
                 {
-                    TreasureMoneySort treasureEntry = moneySorts[randomMoneySortIndex];
+                    TreasureMoneySort treasureEntry = moneySorts[moneySortIndex];
                     if (treasureEntry.money <= currentAmount)
                     {
                         randomMoneyBag = treasureEntry.prefabs[UnityEngine.Random.Range(0, treasureEntry.prefabs.Count)];
                     }
-                    --randomMoneySortIndex;
+                    --moneySortIndex;
                 }
 
                 if (randomMoneyBag == null)

@@ -72,14 +72,14 @@ public class UIJobComponentJobMiner : UIPlayerBasedElement
 			return;
 		}
 
-		UIJobMinerOreDisplay ore = avaliableDisplays.Dequeue();
-		if(ore)
+		UIJobMinerOreDisplay display = avaliableDisplays.Dequeue();
+		if(display)
 		{
 			MineJobDataSuccessOre value = pendingData.Dequeue();
 
 			// The newest popup is drawn on top.
-			ore.transform.SetAsLastSibling();
-			ore.Show(value);
+			display.transform.SetAsLastSibling();
+			display.Show(value);
 			bAwaitingDisplayIn = true;
 		}
 	}

@@ -152,10 +152,10 @@ public class UIMultiplayerMenuPlayerMenu : UIElement
             return;
         }
 
-        PlayerRenderTextureCamera renderTexture = playerCharacter.GetPlayerRenderTextureCamera();
-        if (renderTexture)
+        PlayerRenderTextureCamera renderTextureCamera = playerCharacter.GetPlayerRenderTextureCamera();
+        if (renderTextureCamera)
         {
-            OnPlayerRenderTextureCameraShow(renderTexture);
+            OnPlayerRenderTextureCameraShow(renderTextureCamera);
         }
     }
 
@@ -166,10 +166,10 @@ public class UIMultiplayerMenuPlayerMenu : UIElement
             return;
         }
 
-        PlayerRenderTextureCamera renderTexture = playerCharacter.GetPlayerRenderTextureCamera();
-        if (renderTexture)
+        PlayerRenderTextureCamera renderTextureCamera = playerCharacter.GetPlayerRenderTextureCamera();
+        if (renderTextureCamera)
         {
-            OnPlayerRenderTextureCameraHide(renderTexture);
+            OnPlayerRenderTextureCameraHide(renderTextureCamera);
         }
     }
 

@@ -65,14 +65,14 @@ public abstract class UIOptionsPage : UIElement
             return null;
         }
 
-        var displayVideoModeSetting = Instantiate(selectionPrefab, layoutRoot, false);
-        if (displayVideoModeSetting)
+        var selectionSetting = Instantiate(selectionPrefab, layoutRoot, false);
+        if (selectionSetting)
         {
-            displayVideoModeSetting.Initalize(title, selections, selectedIndex, onApplySelected, null, bTab);
-            uiOptions.Add(displayVideoModeSetting);
+            selectionSetting.Initalize(title, selections, selectedIndex, onApplySelected, null, bTab);
+            uiOptions.Add(selectionSetting);
         }
 
-        return displayVideoModeSetting;
+        return selectionSetting;
     }
 
     protected UIOptionsMenuSettingSlider CreateOption(string title, float initialValue, Action<float> onApplySelected = null, float rangeMin = 0.0f, float rangeMax = 1.0f, Action<float> onDiscardSelected = null, bool bTab = false)
@@ -82,14 +82,14 @@ public abstract class UIOptionsPage : UIElement
             return null;
         }
 
-        var displayVideoModeSetting = Instantiate(sliderPrefab, layoutRoot, false);
-        if (displayVideoModeSetting)
+        var sliderSetting = Instantiate(sliderPrefab, layoutRoot, false);
+        if (sliderSetting)
         {
-            displayVideoModeSetting.Initalize(title, initialValue, onApplySelected, onDiscardSelected, rangeMin, rangeMax, bTab);
-            uiOptions.Add(displayVideoModeSetting);
+            sliderSetting.Initalize(title, initialValue, onApplySelected, onDiscardSelected, rangeMin, rangeMax, bTab);
+            uiOptions.Add(sliderSetting);
         }
 
-        return displayVideoModeSetting;
+        return sliderSetting;
     }
 
     protected UIOptionsMenuSettingSelection CreateEnumOption<T>(string title, T current, Action<T> onApplySelected) where T : Enum

@@ -98,10 +98,10 @@ public class UIPlayerBasedBookCanvas : UIPlayerBasedCanvas
     {
         // Parents under pagesContent without keeping world position, so the prefab's local layout
         // is kept inside the book.
-        UnityEngine.GameObject gameObject = UnityEngine.Object.Instantiate<UnityEngine.GameObject>(prefab, this.pagesContent, false);
+        UnityEngine.GameObject page = UnityEngine.Object.Instantiate<UnityEngine.GameObject>(prefab, this.pagesContent, false);
         // Every page starts hidden; only ShowPage turns the active spread on.
-        gameObject.SetActive(false);
-        return gameObject;
+        page.SetActive(false);
+        return page;
     }
     public override void Show()
     {
@@ -147,17 +147,17 @@ public class UIPlayerBasedBookCanvas : UIPlayerBasedCanvas
             return;
         // Hides the old spread before moving the index. On the first call activePageIndex is
         // already 0, so page 0 is hidden and then shown again.
-        UIBookDataInstance page1 = this.pages[this.activePageIndex];
-        if (page1.leftPageInstance)
-            page1.leftPageInstance.SetActive(false);
-        if (page1.rightPageInstance)
-            page1.rightPageInstance.SetActive(false);
+        UIBookDataInstance shownSpread = this.pages[this.activePageIndex];
+        if (shownSpread.leftPageInstance)
+            shownSpread.leftPageInstance.SetActive(false);
+        if (shownSpread.rightPageInstance)
+            shownSpread.rightPageInstance.SetActive(false);
         this.activePageIndex = pageIndex;
-        UIBookDataInstance page2 = this.pages[this.activePageIndex];
-        if (page2.leftPageInstance)
-            page2.leftPageInstance.SetActive(true);
-        if (!page2.rightPageInstance)
+        UIBookDataInstance nextSpread = this.pages[this.activePageIndex];
+        if (nextSpread.leftPageInstance)
+            nextSpread.leftPageInstance.SetActive(true);
+        if (!nextSpread.rightPageInstance)
             return;
-        page2.rightPageInstance.SetActive(true);
+        nextSpread.rightPageInstance.SetActive(true);
     }
 }

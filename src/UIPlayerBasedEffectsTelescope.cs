@@ -265,8 +265,8 @@ public class UIPlayerBasedEffectsTelescope : UIPlayerBasedCanvas
                 }
                 else if (timeOfDay > 270 && timeOfDay <= 360)
                 {
-                    float second = (timeOfDay - 271f) / 89f;
-                    alpha = 1 - second;
+                    float fadeOutProgress = (timeOfDay - 271f) / 89f;
+                    alpha = 1 - fadeOutProgress;
                 }
 
                 if (alpha < visiblity)

@@ -19,39 +19,39 @@ public class UIPlayerBasedGameplayInputHintCanvas : UIPlayerBasedCanvas
     }
     public void SetHints(System.Collections.Generic.List<InputHintData> hints)
     {
-        int count1;
+        int shownCount;
         // Extra hints beyond the slot count are dropped and an error is logged; only the first
         // slots.Count hints are shown.
         if (hints.Count <= this.hintSlots.Count)
         {
-            count1 = hints.Count;
+            shownCount = hints.Count;
         }
         else
         {
-            count1 = this.hintSlots.Count;
+            shownCount = this.hintSlots.Count;
             UnityEngine.Debug.LogError("Out of HintSlots!");
         }
         // Set when any slot changes visibility, so the layout is only rebuilt when the set of
         // visible slots changes, not when text changes.
-        bool flag = false;
-        for (int index = 0; index < count1; ++index)
+        bool bVisibilityChanged = false;
+        for (int index = 0; index < shownCount; ++index)
         {
             UIPlayerBasedGameplayInputHint hintSlot = this.hintSlots[index];
             InputHintData hint = hints[index];
             hintSlot.Set(hint);
-            if (!flag && !hintSlot.IsShowing())
-                flag = true;
+            if (!bVisibilityChanged && !hintSlot.IsShowing())
+                bVisibilityChanged = true;
             hintSlot.Show();
         }
-        int index1 = count1;
-        for (int count2 = this.hintSlots.Count; index1 < count2; ++index1)
+        int hiddenIndex = shownCount;
+        for (int slotCount = this.hintSlots.Count; hiddenIndex < slotCount; ++hiddenIndex)
         {
-            UIPlayerBasedGameplayInputHint hintSlot = this.hintSlots[index1];
-            if (!flag && hintSlot.IsShowing())
-                flag = true;
+            UIPlayerBasedGameplayInputHint hintSlot = this.hintSlots[hiddenIndex];
+            if (!bVisibilityChanged && hintSlot.IsShowing())
+                bVisibilityChanged = true;
             hintSlot.Hide();
         }
-        if (!flag || !this.layoutTransform)
+        if (!bVisibilityChanged || !this.layoutTransform)
             return;
         UnityEngine.UI.LayoutRebuilder.ForceRebuildLayoutImmediate(this.layoutTransform);
     }

@@ -52,10 +52,10 @@ public class UIPlayerBasedGameplayInteractNotification : UIPlayerBasedElement
                 TMPro.TMP_SpriteAsset usedSpriteAsset = null;
                 // Action tokens in the text are replaced with sprite glyphs; the sprite asset is
                 // changed only if the replacement used one.
-                string s = InputGlyphs.ReplaceActionTextWithGlypths(this.textString, this.GetRewiredPlayer(), out usedSpriteAsset);
+                string glyphText = InputGlyphs.ReplaceActionTextWithGlypths(this.textString, this.GetRewiredPlayer(), out usedSpriteAsset);
                 if (usedSpriteAsset)
                     this.text.spriteAsset = usedSpriteAsset;
-                this.text.text = s;
+                this.text.text = glyphText;
             }
             else
                 this.text.text = this.textString;

@@ -354,7 +354,7 @@ public class UIPlayerBasedGameplayWardrobeCanvas : UIPlayerBasedCanvas
         }
 
         // Category values are treated as starting at 1, so tab index i matches value i+1.
-        int count = (byte)selectionType;
+        int selectionValue = (byte)selectionType;
         for (int i = 0; i < tabButtons.Length; i++)
         {
             Button button = tabButtons[i];
@@ -363,7 +363,7 @@ public class UIPlayerBasedGameplayWardrobeCanvas : UIPlayerBasedCanvas
                 Image image = button.GetComponent<Image>();
                 if (image)
                 {
-                    image.sprite = (count - 1) == i ? button.spriteState.highlightedSprite : button.spriteState.disabledSprite;
+                    image.sprite = (selectionValue - 1) == i ? button.spriteState.highlightedSprite : button.spriteState.disabledSprite;
                 }
             }
         }
@@ -377,13 +377,13 @@ public class UIPlayerBasedGameplayWardrobeCanvas : UIPlayerBasedCanvas
     /// </summary>
     public void NextSelection()
     {
-        int count = (byte)selectionType;
-        count += 1;
-        if (count >= System.Enum.GetValues(typeof(ClothingSelectionType)).Length - 1)
+        int selectionValue = (byte)selectionType;
+        selectionValue += 1;
+        if (selectionValue >= System.Enum.GetValues(typeof(ClothingSelectionType)).Length - 1)
         {
-            count = 1;
+            selectionValue = 1;
         }
-        selectionType = (ClothingSelectionType)(byte)count;
+        selectionType = (ClothingSelectionType)(byte)selectionValue;
 
         SetSelection(selectionType);
     }
@@ -391,13 +391,13 @@ public class UIPlayerBasedGameplayWardrobeCanvas : UIPlayerBasedCanvas
     public void PreviousSelection()
     {
         // Wraps below 1 to the last cyclable value, Length-2, mirroring NextSelection.
-        int count = (byte)selectionType;
-        count -= 1;
-        if (count <= 0)
+        int selectionValue = (byte)selectionType;
+        selectionValue -= 1;
+        if (selectionValue <= 0)
         {
-            count = System.Enum.GetValues(typeof(ClothingSelectionType)).Length - 2;
+            selectionValue = System.Enum.GetValues(typeof(ClothingSelectionType)).Length - 2;
         }
-        selectionType = (ClothingSelectionType)(byte)count;
+        selectionType = (ClothingSelectionType)(byte)selectionValue;
 
         SetSelection(selectionType);
     }
@@ -462,7 +462,7 @@ public class UIPlayerBasedGameplayWardrobeCanvas : UIPlayerBasedCanvas
         Vector2Int columnRows = gridLayout.GetColumRowCount();
         // The x component is used as the number of items per grid row in the index arithmetic
         // below.
-        int numRows = columnRows.x;
+        int numColumns = columnRows.x;
 
         // Iterate over each button in the grid
         for (int i = 0; i < buttons.Count; ++i)
@@ -485,14 +485,14 @@ public class UIPlayerBasedGameplayWardrobeCanvas : UIPlayerBasedCanvas
             Selectable down = null;
 
             // Determine column and row positions
-            int column = i % numRows;
+            int column = i % numColumns;
 
             // First column
             if (column == 0)
             {
                 // From the first column, left wraps to the start of the next row, or to the apply
                 // button when no such button exists.
-                left = GetButtonAtIndex(i + numRows > buttons.Count ? buttons.Count : i + numRows);
+                left = GetButtonAtIndex(i + numColumns > buttons.Count ? buttons.Count : i + numColumns);
                 if (!left)
                 {
                     left = applyButton;
@@ -504,7 +504,7 @@ public class UIPlayerBasedGameplayWardrobeCanvas : UIPlayerBasedCanvas
                     right = backButton;
                 }
             }
-            else if (column >= numRows - 1)
+            else if (column >= numColumns - 1)
             {
                 left = GetButtonAtIndex(i - 1);
                 if (!left)
@@ -529,20 +529,20 @@ public class UIPlayerBasedGameplayWardrobeCanvas : UIPlayerBasedCanvas
                 }
             }
 
-            up = GetButtonAtIndex(i - numRows);
+            up = GetButtonAtIndex(i - numColumns);
             if (!up)
             {
                 up = backButton;
             }
 
-            down = GetButtonAtIndex(i + numRows);
+            down = GetButtonAtIndex(i + numColumns);
             // When nothing sits directly below, the loop ends on the index of the first button in
-            // the next row, i+numRows-column, if that exists.
+            // the next row, i+numColumns-column, if that exists.
             if (!down)
             {
                 for (int p = 1; p <= column; p++)
                 {
-                    down = GetButtonAtIndex((i + numRows) - p);
+                    down = GetButtonAtIndex((i + numColumns) - p);
                 }
             }
 
@@ -608,10 +608,10 @@ public class UIPlayerBasedGameplayWardrobeCanvas : UIPlayerBasedCanvas
     {
         for (int i = 0; i < clothingIconInstances.Count; ++i)
         {
-            GameObject button = clothingIconInstances[i];
-            if (button)
+            GameObject iconInstance = clothingIconInstances[i];
+            if (iconInstance)
             {
-                GameObject.Destroy(button);
+                GameObject.Destroy(iconInstance);
             }
         }
 

@@ -353,14 +353,14 @@ public class UIPlayerBasedMapCanvas : UIPlayerBasedCanvas {
 		Vector2 moveDelta = animateMoveDestination - cameraPos2D;
 		// This is exponential easing. At 60 fps the camera covers about 8% of the remaining
 		// distance each frame (5 × 1/60), so it slows as it arrives.
-		Vector2 lerp = Vector2.Lerp(cameraPos2D, animateMoveDestination, Time.deltaTime * AnimateMoveSpeed);
+		Vector2 nextCameraPos = Vector2.Lerp(cameraPos2D, animateMoveDestination, Time.deltaTime * AnimateMoveSpeed);
 
 		// The check uses the distance before this frame's step, so the final lerp still runs.
 		if (moveDelta.sqrMagnitude <= 0.01f) {
 			bAnimateMove = false;
 		}
 
-		mapCamera.Focus(lerp, false);
+		mapCamera.Focus(nextCameraPos, false);
 
 		// Hide info if any is showing
 		if (iconInfo && iconInfo.IsOpen()) {
@@ -419,19 +419,19 @@ public class UIPlayerBasedMapCanvas : UIPlayerBasedCanvas {
 					float threshold = closestIcon.GetIconScale() * 30f * 5f;
 					if (closestDistance <= threshold) {
 						if (!iconInfo.IsAnimating()) {
-							Vector3 worldPos2 = closestIcon.GetIconPosition();
-							worldPos2.y = 0;
+							Vector3 iconWorldPos = closestIcon.GetIconPosition();
+							iconWorldPos.y = 0;
 
 							// An open popup closes when another icon becomes closest or the icon
 							// has moved at least three thresholds away. Otherwise Open is called,
 							// which returns early if already open.
-							if (iconInfo.IsOpen() && (iconInfo.GetSelectedMinimapIcon() != closestIcon || Vector3.Distance(worldPos2, previousSelectedWorldPos) >= (threshold * 3f))) {
+							if (iconInfo.IsOpen() && (iconInfo.GetSelectedMinimapIcon() != closestIcon || Vector3.Distance(iconWorldPos, previousSelectedWorldPos) >= (threshold * 3f))) {
 								iconInfo.Close();
 							} else {
 								iconInfo.Open(closestIcon, playerController);
 							}
 
-							previousSelectedWorldPos = worldPos2;
+							previousSelectedWorldPos = iconWorldPos;
                         }
 					} else {
 						iconInfo.Close();

@@ -119,9 +119,9 @@ public class UIPlayerBasedPromptBasicPrompt : UIPlayerBasedElement
 
     private void DeletePrevious()
     {
-        foreach (GameObject go in buttons)
+        foreach (GameObject button in buttons)
         {
-            Destroy(go);
+            Destroy(button);
         }
         buttons.Clear();
     }
