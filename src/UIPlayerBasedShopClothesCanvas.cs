@@ -525,10 +525,10 @@ public class UIPlayerBasedShopClothesCanvas : UIPlayerBasedCanvas
 				return null;
 			}
 
-			GameObject obj = buttons[index];
-			if (obj)
+			GameObject buttonObject = buttons[index];
+			if (buttonObject)
 			{
-				return obj.GetComponentInChildren<Button>();
+				return buttonObject.GetComponentInChildren<Button>();
 			}
 			else
 			{
@@ -541,10 +541,10 @@ public class UIPlayerBasedShopClothesCanvas : UIPlayerBasedCanvas
 
 		for (int i = 0; i < buttons.Count; i++)
 		{
-			GameObject obj = buttons[i];
-			if (obj)
+			GameObject buttonObject = buttons[i];
+			if (buttonObject)
 			{
-				Button button = obj.GetComponentInChildren<Button>();
+				Button button = buttonObject.GetComponentInChildren<Button>();
 				if (button)
 				{
 					Selectable leftButton = null;
@@ -694,10 +694,10 @@ public class UIPlayerBasedShopClothesCanvas : UIPlayerBasedCanvas
 	{
 		for (int i = 0; i < clothingIconInstances.Count; i++)
 		{
-			GameObject obj = clothingIconInstances[i];
-			if (obj)
+			GameObject iconObject = clothingIconInstances[i];
+			if (iconObject)
 			{
-				Destroy(obj);
+				Destroy(iconObject);
 			}
 		}
 

@@ -199,7 +199,7 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 	{
 		// Seven stops spread evenly along the texture's width. Red appears at both ends, so slider
 		// values 0 and 1 show the same hue, matching HSVToRGB.
-		Color[] array = new Color[7]
+		Color[] pixelColors = new Color[7]
 		{
 			new Color(1f, 0f, 0f),
 			new Color(1f, 1f, 0f),
@@ -209,9 +209,9 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 			new Color(1f, 0f, 1f),
 			new Color(1f, 0f, 0f)
 		};
-		Texture2D texture2D = new Texture2D(array.Length, 1);
+		Texture2D texture2D = new Texture2D(pixelColors.Length, 1);
 		texture2D.name = "HueTexture";
-		texture2D.SetPixels(array);
+		texture2D.SetPixels(pixelColors);
 		texture2D.wrapMode = TextureWrapMode.Clamp;
 		texture2D.Apply();
 		return texture2D;
@@ -219,10 +219,10 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 
 	private Texture2D CreateValueTexture()
 	{
-		Color[] array = new Color[2] { Color.black, Color.white };
-		Texture2D texture2D = new Texture2D(array.Length, 1);
+		Color[] pixelColors = new Color[2] { Color.black, Color.white };
+		Texture2D texture2D = new Texture2D(pixelColors.Length, 1);
 		texture2D.name = "ValueTexture";
-		texture2D.SetPixels(array);
+		texture2D.SetPixels(pixelColors);
 		texture2D.wrapMode = TextureWrapMode.Clamp;
 		texture2D.Apply();
 		return texture2D;

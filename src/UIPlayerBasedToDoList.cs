@@ -98,11 +98,11 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
             content.gameObject.SetActive(false);
         }
 
-        foreach (UIToDoMissionCategoryContent obj in categoryContents)
+        foreach (UIToDoMissionCategoryContent categoryContent in categoryContents)
         {
             // Each category header is an anchor: active mission buttons are inserted just after it
             // in PopulateMissions.
-            categoryContentsDic.Add(obj.category, obj.content);
+            categoryContentsDic.Add(categoryContent.category, categoryContent.content);
         }
     }
 

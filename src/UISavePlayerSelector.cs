@@ -143,17 +143,17 @@ public class UISavePlayerSelector : UIElement
                 {
                     // Spawned far from the scene so the character model is out of view while it
                     // renders to its texture.
-                    CharacterUIRenderer temp = GameObject.Instantiate(characterUIRendererPrefab, new Vector3(10000, 10000, 10000), Quaternion.identity);
-                    if (temp)
+                    CharacterUIRenderer characterRenderer = GameObject.Instantiate(characterUIRendererPrefab, new Vector3(10000, 10000, 10000), Quaternion.identity);
+                    if (characterRenderer)
                     {
                         // An empty character slot still gets a renderer, just without clothes
                         // applied.
                         if (saveSlotInfoData.playerPersistentDatas[i] != null)
                         {
-                            temp.SetClothes(saveSlotInfoData.playerPersistentDatas[i].CurrentClothes);
+                            characterRenderer.SetClothes(saveSlotInfoData.playerPersistentDatas[i].CurrentClothes);
                         }
-                        playerSlots[i].Set(i, temp.GetRenderTexture());
-                        playerSlotsRenderers.Add(temp);
+                        playerSlots[i].Set(i, characterRenderer.GetRenderTexture());
+                        playerSlotsRenderers.Add(characterRenderer);
                     }
                 }
             }

@@ -54,16 +54,16 @@ public class UISavePlayerSlot : MonoBehaviour
                 }
             }
 
-            Image image = button.GetComponent<Image>();
-            if (image)
+            Image buttonImage = button.GetComponent<Image>();
+            if (buttonImage)
             {
                 if (bIsSelectedByAnother)
                 {
-                    image.color = inUseTint;
+                    buttonImage.color = inUseTint;
                 }
                 else
                 {
-                    image.color = Color.white;
+                    buttonImage.color = Color.white;
                 }
             }
 

@@ -160,16 +160,16 @@ public class UISaveSlotSelector : UIElement
 
         if (buttonPrefab && buttonEmptyPrefab)
         {
-            UISaveSlotButton temp = null;
+            UISaveSlotButton slotButton = null;
             // A missing slot gets a button only when empty slots are requested, titled with
             // emptyTitle.
             if (slotInfoData == null)
             {
                 if (bShowEmptySlots)
                 {
-                    temp = Instantiate(buttonEmptyPrefab, content, false);
+                    slotButton = Instantiate(buttonEmptyPrefab, content, false);
 
-                    TextMeshProUGUI text = temp.GetComponentInChildren<TextMeshProUGUI>();
+                    TextMeshProUGUI text = slotButton.GetComponentInChildren<TextMeshProUGUI>();
                     if (text && emptyTitle != null)
                     {
                         text.text = emptyTitle;
@@ -178,14 +178,14 @@ public class UISaveSlotSelector : UIElement
             }
             else
             {
-                temp = Instantiate(buttonPrefab, content, false);
+                slotButton = Instantiate(buttonPrefab, content, false);
             }
 
-            if (temp)
+            if (slotButton)
             {
-                temp.SetSaveSlot(this, saveSlot, slotInfoData);
-                temp.onPressed += OnPressed;
-                buttons.Add(temp);
+                slotButton.SetSaveSlot(this, saveSlot, slotInfoData);
+                slotButton.onPressed += OnPressed;
+                buttons.Add(slotButton);
             }
         }
 
