@@ -17,9 +17,9 @@ public class Underground : MonoBehaviour
         if(characterTrigger)
         {
             characterTrigger.onServerFirstPlayerEnter += OnServerFirstPlayerEnter;
-            // Registered on the last-exit event despite the handler's name, so the train is
-            // removed once every player has left.
-            characterTrigger.onServerLastPlayerExit += OnServerFirstPlayerExit;
+            // Registered on the last-exit event, so the train is removed once every player has
+            // left.
+            characterTrigger.onServerLastPlayerExit += OnServerLastPlayerExit;
         }
     }
 
@@ -85,7 +85,7 @@ public class Underground : MonoBehaviour
         }
     }
 
-    private void OnServerFirstPlayerExit(PlayerCharacter playerCharacter)
+    private void OnServerLastPlayerExit(PlayerCharacter playerCharacter)
     {
         //Attempt to destroy train, if all players have left the zone
         DestroyTrain();

@@ -346,10 +346,10 @@ public class VanishComponent : HawkNetworkSubBehaviour
         timestep = rpctimestep;
 
         bool bVanish = reader.ReadBoolean();
-        bool bSetVisible = reader.ReadBoolean();
+        bool bUseParticles = reader.ReadBoolean();
 
         // Use particles
-        if (bSetVisible)
+        if (bUseParticles)
         {
             if (bVanish)
             {

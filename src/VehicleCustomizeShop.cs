@@ -219,7 +219,7 @@ public class VehicleCustomizeShop : HawkNetworkBehaviour
         activeController = null;
     }
 
-    private void OnServerShopPlayerDestroyed(PlayerController arg1, PlayerCharacter arg2)
+    private void OnServerShopPlayerDestroyed(PlayerController playerController, PlayerCharacter playerCharacter)
     {
         if(activeVehicle)
         {

@@ -134,12 +134,12 @@ public class VehicleCustomizeShopDisplay : MonoBehaviour
                             if (vehicleNPC)
                             {
                                 vehicleNPC.PlaceOnSeat(targetSeat);
-                                PlayerNPCController pnpcc = vehicleNPC.GetComponent<PlayerNPCController>();
-                                if (pnpcc)
+                                PlayerNPCController npcController = vehicleNPC.GetComponent<PlayerNPCController>();
+                                if (npcController)
                                 {
                                     NPCAnimation animation = new NPCAnimation();
                                     animation.Set(targetSeat);
-                                    pnpcc.SetAnimation(animation, true, false);
+                                    npcController.SetAnimation(animation, true, false);
                                 }
                                 CharacterCustomize targetCustomize = vehicleNPC.GetComponent<CharacterCustomize>();
                                 if(targetCustomize)

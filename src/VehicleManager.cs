@@ -106,14 +106,14 @@ public class VehicleManager : UnitySingleton<VehicleManager>
                             }
 
                             //Get the seperation from the players transform and the vehicle transform
-                            float distance = (vehiclePosition - playerTransform.position).sqrMagnitude;
+                            float sqrDistance = (vehiclePosition - playerTransform.position).sqrMagnitude;
                             float optimizationDistance = vehicleOptimizationRadius + playerBufferDistance;
                             // Squared to compare against sqrMagnitude without a square root; radii
                             // 30 and 10 give 40, compared as 1600.
                             optimizationDistance *= optimizationDistance;
 
                             //Only optimize the vehicle if the distance is further away than the radius
-                            if (distance <= optimizationDistance)
+                            if (sqrDistance <= optimizationDistance)
                             {
                                 bShouldOptimize = false;
                                 break;

@@ -98,10 +98,10 @@ public class VehicleRepairShop : HawkNetworkBehaviour
             // so the door can reopen.
             if ((bool)playerVehicle && (bool)playerVehicle.GetDriverPlayerController())
             {
-                PlayerVehicleDestructable component = playerVehicle.GetComponent<PlayerVehicleDestructable>();
-                if ((bool)component)
+                PlayerVehicleDestructable vehicleDestructable = playerVehicle.GetComponent<PlayerVehicleDestructable>();
+                if ((bool)vehicleDestructable)
                 {
-                    component.ServerResetVehicle();
+                    vehicleDestructable.ServerResetVehicle();
                     // Movement is locked for the repair duration so the vehicle cannot leave while
                     // repairingVehicle is set.
                     playerVehicle.SetLockMovement(this, true);

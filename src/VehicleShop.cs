@@ -52,12 +52,12 @@ public class VehicleShop : HawkNetworkBehaviour
     private void OnPlayerExited(PlayerController playerController)
     {
         // Only local players have displays; an exit without a matching display does nothing.
-        if (!playerController || !playerController.IsLocal() || !activeDisplays.TryGetValue(playerController, out var value))
+        if (!playerController || !playerController.IsLocal() || !activeDisplays.TryGetValue(playerController, out var display))
         {
             return;
         }
-        value.CloseDisplay(this);
-        Object.Destroy(value.gameObject);
+        display.CloseDisplay(this);
+        Object.Destroy(display.gameObject);
         activeDisplays.Remove(playerController);
     }
 

@@ -60,7 +60,7 @@ public class VehicleShopDisplay : MonoBehaviour
         }
         if ((bool)vehicleShop)
         {
-            bool flag = false;
+            bool bHasCatalog = false;
             ShopVehiclesCatalog catalog = vehicleShop.GetCatalog();
             if ((bool)catalog)
             {
@@ -68,9 +68,9 @@ public class VehicleShopDisplay : MonoBehaviour
                 // Sorted cheapest first; the comparer returns -1 when either item is null, so null
                 // entries get no stable position.
                 Array.Sort(avaliableVehiclePrefabs, (ShopVehicleItem lhs, ShopVehicleItem rhs) => (lhs != null && rhs != null) ? lhs.price.CompareTo(rhs.price) : (-1));
-                flag = true;
+                bHasCatalog = true;
             }
-            if (!flag)
+            if (!bHasCatalog)
             {
                 Debug.LogError(vehicleShop.gameObject.name + " has invalid vehicle data");
             }
@@ -147,8 +147,8 @@ public class VehicleShopDisplay : MonoBehaviour
                         currentVehicle.transform.parent = vehiclePivot;
                         currentVehicle.transform.localPosition = Vector3.zero;
                         currentVehicle.transform.localRotation = Quaternion.identity;
-                        Rigidbody[] componentsInChildren = currentVehicle.GetComponentsInChildren<Rigidbody>();
-                        foreach (Rigidbody rigidbody in componentsInChildren)
+                        Rigidbody[] rigidbodies = currentVehicle.GetComponentsInChildren<Rigidbody>();
+                        foreach (Rigidbody rigidbody in rigidbodies)
                         {
                             // Kinematic so the preview vehicle does not fall or get pushed while
                             // parented to the pivot.

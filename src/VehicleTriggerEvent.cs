@@ -41,7 +41,7 @@ public class VehicleTriggerEvent : UnityEngine.MonoBehaviour
         onFirstVehicleEntered?.Invoke(playerVehicle);
     }
 
-    protected virtual void OnLastVehicleEntered(PlayerVehicle playerVehicle)
+    protected virtual void OnLastVehicleExited(PlayerVehicle playerVehicle)
     {
         onLastVehicleExited?.Invoke(playerVehicle);
     }
@@ -128,7 +128,7 @@ public class VehicleTriggerEvent : UnityEngine.MonoBehaviour
             // Runs after removal, so zero means this was the last vehicle.
             if (vehicles.Count == 0)
             {
-                OnLastVehicleEntered(playerVehicle);
+                OnLastVehicleExited(playerVehicle);
             }
 
             OnVehicleExited(playerVehicle);
@@ -153,7 +153,7 @@ public class VehicleTriggerEvent : UnityEngine.MonoBehaviour
                     vehiclesWithDrivers.Remove(vehicle);
                     if (vehiclesWithDrivers.Count == 0)
                     {
-                        OnLastVehicleEntered(vehicle);
+                        OnLastVehicleExited(vehicle);
                     }
 
                     OnVehicleExited(vehicle);

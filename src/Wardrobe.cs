@@ -276,7 +276,7 @@ public class Wardrobe : StaticObject
     public List<ClothingPiece> GetUnlockClothingPrefabs(PlayerController playerController, ClothingSelectionType selectionType)
     {
         // Returns an empty list rather than null when there is no player, unlocker or clothes set.
-        List<ClothingPiece> list = new List<ClothingPiece>();
+        List<ClothingPiece> unlockedPieces = new List<ClothingPiece>();
 
         if (playerController)
         {
@@ -290,14 +290,14 @@ public class Wardrobe : StaticObject
                     {
                         if (playerControllerUnlocker.IsClothingUnlocked(allPieces[i]))
                         {
-                            list.Add(allPieces[i]);
+                            unlockedPieces.Add(allPieces[i]);
                         }
                     }
                 }
             }
         }
 
-        return list;
+        return unlockedPieces;
     }
 
     public void SetTargetRotationValue(float targetRotationValue)

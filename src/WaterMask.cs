@@ -27,10 +27,10 @@ public class WaterMask : MonoBehaviour
     {
         if (objectGUIDsToIgnoreOnTrigger != null)
         {
-            foreach (string str in objectGUIDsToIgnoreOnTrigger)
+            foreach (string guidString in objectGUIDsToIgnoreOnTrigger)
             {
                 // Parse throws on a malformed GUID string, which stops the rest of Awake.
-                System.Guid guid = System.Guid.Parse(str);
+                System.Guid guid = System.Guid.Parse(guidString);
                 var guidComponents = GUIDComponentManager.Instance.GetGUIDComponents(guid);
                 if (guidComponents != null)
                     foreach (var guidComponent in guidComponents)
@@ -46,9 +46,9 @@ public class WaterMask : MonoBehaviour
     {
         if (objectGUIDsToIgnoreOnTrigger != null)
         {
-            foreach (string str in objectGUIDsToIgnoreOnTrigger)
+            foreach (string guidString in objectGUIDsToIgnoreOnTrigger)
             {
-                System.Guid guid = new System.Guid(str);
+                System.Guid guid = new System.Guid(guidString);
                 // Callbacks catch objects that register or unregister after Awake.
                 GUIDComponentManager.Instance.AddAssignedCallback(guid, AddColliders);
                 GUIDComponentManager.Instance.AddUnassignedCallback(guid, RemoveColliders);
@@ -60,9 +60,9 @@ public class WaterMask : MonoBehaviour
     {
         if (objectGUIDsToIgnoreOnTrigger != null)
         {
-            foreach (string str in objectGUIDsToIgnoreOnTrigger)
+            foreach (string guidString in objectGUIDsToIgnoreOnTrigger)
             {
-                System.Guid guid = new System.Guid(str);
+                System.Guid guid = new System.Guid(guidString);
                 if (GUIDComponentManager.InstanceExists)
                 {
                     GUIDComponentManager.Instance.RemoveAssignedCallback(guid, AddColliders);
@@ -125,10 +125,10 @@ public class WaterMask : MonoBehaviour
                 {
                     // Wheel colliders also ignore the listed colliders while the vehicle is
                     // inside.
-                    var wheelCollider = other.attachedRigidbody.GetComponentsInChildren<WheelCollider>();
-                    for (int i = 0; i < wheelCollider.Length; ++i)
+                    var wheelColliders = other.attachedRigidbody.GetComponentsInChildren<WheelCollider>();
+                    for (int i = 0; i < wheelColliders.Length; ++i)
                     {
-                        var wCollider = wheelCollider[i];
+                        var wCollider = wheelColliders[i];
                         foreach (var ignorecollider in ignoreColliders)
                         {
                             Physics.IgnoreCollision(ignorecollider, wCollider, true);
@@ -179,10 +179,10 @@ public class WaterMask : MonoBehaviour
                     //Exit
                     if (other.attachedRigidbody)
                     {
-                        var wheelCollider = other.attachedRigidbody.GetComponentsInChildren<WheelCollider>();
-                        for (int i = 0; i < wheelCollider.Length; ++i)
+                        var wheelColliders = other.attachedRigidbody.GetComponentsInChildren<WheelCollider>();
+                        for (int i = 0; i < wheelColliders.Length; ++i)
                         {
-                            var wCollider = wheelCollider[i];
+                            var wCollider = wheelColliders[i];
                             foreach (var ignorecollider in ignoreColliders)
                             {
                                 Physics.IgnoreCollision(ignorecollider, wCollider, false);

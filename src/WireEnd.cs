@@ -49,10 +49,10 @@ public class WireEnd : MonoBehaviour
             connectedJoint.SetTargetRotationLocal(rotation, transform.localRotation);
             connectedJoint.connectedBody = connectorRigidbody;
 
-            JointDrive joint = connectedJoint.slerpDrive;
-            joint.positionSpring = 1000;
-            joint.positionDamper = 10;
-            connectedJoint.slerpDrive = joint;
+            JointDrive slerpDrive = connectedJoint.slerpDrive;
+            slerpDrive.positionSpring = 1000;
+            slerpDrive.positionDamper = 10;
+            connectedJoint.slerpDrive = slerpDrive;
 
             // Stop motion
             connectedJoint.rotationDriveMode = RotationDriveMode.Slerp;

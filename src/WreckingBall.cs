@@ -144,14 +144,14 @@ public class WreckingBall : HawkNetworkSubBehaviour
         if (string.IsNullOrEmpty(impactSound) == false)
         {
             float velocity = reader.ReadSingle();
-            FMOD.Studio.EventInstance musicEventInstance = RuntimeManager.CreateInstance(impactSound);
+            FMOD.Studio.EventInstance impactInstance = RuntimeManager.CreateInstance(impactSound);
 
-            musicEventInstance.set3DAttributes(RuntimeUtils.To3DAttributes(wreckingBallCenter.position));
-            musicEventInstance.setParameterByName("ImpactVelocity", velocity);
-            musicEventInstance.start();
+            impactInstance.set3DAttributes(RuntimeUtils.To3DAttributes(wreckingBallCenter.position));
+            impactInstance.setParameterByName("ImpactVelocity", velocity);
+            impactInstance.start();
             // Releasing right after start lets FMOD free the one-shot instance when it finishes
             // playing.
-            musicEventInstance.release();
+            impactInstance.release();
         }
     }
 }
