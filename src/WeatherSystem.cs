@@ -253,11 +253,11 @@ public class WeatherSystem : UnitySingleton<WeatherSystem>
 		// Alpha goes above 1 once the transition is done. SmoothStep and Lerp clamp it, but the ≥
 		// 1 checks rely on the raw value.
 		float weatherTransitionAlpha = timeInSeconds / currentData.transitionTime;
-		bool bHasMovedToWeather = this.bHasMovedToWeather;
+		bool bHadMovedToWeather = this.bHasMovedToWeather;
 		this.bHasMovedToWeather = (weatherTransitionAlpha >= 1.0f);
 
 		// The event fires only on the false-to-true edge, once per weather change.
-		if (bHasMovedToWeather != this.bHasMovedToWeather && this.bHasMovedToWeather)
+		if (bHadMovedToWeather != this.bHasMovedToWeather && this.bHasMovedToWeather)
 		{
 			onMovedToWeather?.Invoke(this);
 		}
@@ -574,12 +574,12 @@ public class WeatherSystem : UnitySingleton<WeatherSystem>
 		
 		if (networkObject != null && networkObject.IsServer())
 		{
-			int p = Array.FindIndex(weatherDatas, x => x == previousWeatherData);
-			int c = Array.FindIndex(weatherDatas, x => x == currentWeatherData);
+			int previousWeatherDataIndex = Array.FindIndex(weatherDatas, x => x == previousWeatherData);
+			int currentWeatherDataIndex = Array.FindIndex(weatherDatas, x => x == currentWeatherData);
 
 			// The absolute changedTime is sent so clients blend from the same start. Previous and
 			// current are sent as array indices.
-			networkObject.SendRPC(RPC_CLIENT_SET_WEATHER, true, RPCRecievers.Everyone, changedTime, p, c);
+			networkObject.SendRPC(RPC_CLIENT_SET_WEATHER, true, RPCRecievers.Everyone, changedTime, previousWeatherDataIndex, currentWeatherDataIndex);
 		}
 	}
 

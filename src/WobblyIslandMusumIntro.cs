@@ -35,19 +35,19 @@ public class WobblyIslandMusumIntro : HawkNetworkBehaviour
 		{
 			return;
 		}
-		PlayerCharacter componentElseParent = UnityExtensions.GetComponentElseParent<PlayerCharacter>(other);
-		if (componentElseParent)
+		PlayerCharacter playerCharacter = UnityExtensions.GetComponentElseParent<PlayerCharacter>(other);
+		if (playerCharacter)
 		{
 			// The same character re-entering within 0.5 s is ignored.
-			if (this.previousCharacter == componentElseParent && Time.time - this.time <= 0.5f)
+			if (this.previousCharacter == playerCharacter && Time.time - this.time <= 0.5f)
 			{
 				return;
 			}
-			this.previousCharacter = componentElseParent;
+			this.previousCharacter = playerCharacter;
 			this.time = Time.time;
-			this.networkObject.SendRPC(this.RPC_CLIENT_TRIGGER_INTRO, componentElseParent.GetPlayerController().networkObject.GetOwner(), new object[]
+			this.networkObject.SendRPC(this.RPC_CLIENT_TRIGGER_INTRO, playerCharacter.GetPlayerController().networkObject.GetOwner(), new object[]
 			{
-				componentElseParent.GetPlayerController().networkObject.GetNetworkID()
+				playerCharacter.GetPlayerController().networkObject.GetNetworkID()
 			});
 		}
 	}
@@ -75,15 +75,15 @@ public class WobblyIslandMusumIntro : HawkNetworkBehaviour
 		{
 			for (int j = 0; j < controllers.Count; j++)
 			{
-				CameraFocus item = null;
+				CameraFocus previousCamera = null;
 				if (controllers[j])
 				{
-					item = controllers[j].GetCurrentCameraFocus();
+					previousCamera = controllers[j].GetCurrentCameraFocus();
 					controllers[j].SetOwnerCameraFocus(this.cameraFocus_MuseumGuy, true);
 				}
 				// A null is added for missing controllers too, so previousCameras indexes match
 				// controllers.
-				previousCameras.Add(item);
+				previousCameras.Add(previousCamera);
 			}
 		}
 		if (this.missionDialog != null)
@@ -168,18 +168,18 @@ public class WobblyIslandMusumIntro : HawkNetworkBehaviour
 		{
 			return;
 		}
-		PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
-		if (playerControllerByNetworkID && UnitySingleton<WorldMissionManager>.Instance)
+		PlayerController playerController = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
+		if (playerController && UnitySingleton<WorldMissionManager>.Instance)
 		{
-			WorldMissionWobblyIslandMuseumIntro firstActiveMissionByType = UnitySingleton<WorldMissionManager>.Instance.GetFirstActiveMissionByType<WorldMissionWobblyIslandMuseumIntro>();
-			if (firstActiveMissionByType && !firstActiveMissionByType.HasPlayedIntro())
+			WorldMissionWobblyIslandMuseumIntro museumIntro = UnitySingleton<WorldMissionManager>.Instance.GetFirstActiveMissionByType<WorldMissionWobblyIslandMuseumIntro>();
+			if (museumIntro && !museumIntro.HasPlayedIntro())
 			{
 				List<PlayerController> playerControllersWithinRadius = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(base.transform.position, this.playerRadius, true);
 				// Passes true to the radius query, unlike the deposit, so the result set may
 				// differ.
 				if (playerControllersWithinRadius.Count > 0)
 				{
-					this.cutsceneCoroutine = base.StartCoroutine(this.Intro(firstActiveMissionByType, playerControllersWithinRadius));
+					this.cutsceneCoroutine = base.StartCoroutine(this.Intro(museumIntro, playerControllersWithinRadius));
 				}
 			}
 		}

@@ -84,7 +84,7 @@ public class WobblyIslandObservatoryDelivery : HawkNetworkSubBehaviour
             uint networkID = dynamicObject.networkObject.GetNetworkID();
             // Add throws if this ID is still pending, which deliverCoroutine being set rules out.
             awaitingClientConfirmation.Add(networkID, localPlayerOwners);
-            float timeToWait = Time.time;
+            float waitStartTime = Time.time;
 
             // Send to the other players
             for (int i = 0; i < localPlayerOwners.Count; i++)
@@ -95,7 +95,7 @@ public class WobblyIslandObservatoryDelivery : HawkNetworkSubBehaviour
 
             // Waits up to 3 seconds for any client to answer; the first answer removes the entry
             // and ends the wait.
-            while (Time.time - timeToWait < 3f && awaitingClientConfirmation.ContainsKey(networkID))
+            while (Time.time - waitStartTime < 3f && awaitingClientConfirmation.ContainsKey(networkID))
             {
                 yield return null;
             }

@@ -156,12 +156,12 @@ public class WobblySoundEmitterSpline : WobblySoundEmitterRoom
     /// </summary>
     public Vector3 GetSplineSegment(Vector3 p1, Vector3 p2, Vector3 pos)
     {
-        Vector3 AB = pos - p1;
-        Vector3 AP = p2 - p1;
+        Vector3 p1ToPos = pos - p1;
+        Vector3 p1ToP2 = p2 - p1;
 
-        Vector3 _AP = AP.normalized;
+        Vector3 segmentDirection = p1ToP2.normalized;
 
-        float dot = Vector3.Dot(_AP, AB);
+        float dot = Vector3.Dot(segmentDirection, p1ToPos);
 
         if (dot < 0f)
         {
@@ -173,23 +173,23 @@ public class WobblySoundEmitterSpline : WobblySoundEmitterRoom
         }
         else
         {
-            return p1 + _AP * dot;
+            return p1 + segmentDirection * dot;
         }
     }
 
     private int GetClosestPoint(Vector3 position, Vector3[] points)
     {
-        float minDistance = float.MaxValue;
+        float minSqrDistance = float.MaxValue;
         // Returns -1 for an empty array; callers rely on a non-empty array.
         int minIndex = -1;
 
         for (int i = 0; i < points.Length; i++)
         {
-            float distance = (position - points[i]).sqrMagnitude;
+            float sqrDistance = (position - points[i]).sqrMagnitude;
 
-            if (distance < minDistance)
+            if (sqrDistance < minSqrDistance)
             {
-                minDistance = distance;
+                minSqrDistance = sqrDistance;
                 minIndex = i;
             }
         }

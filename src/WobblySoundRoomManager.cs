@@ -316,51 +316,51 @@ public class WobblySoundRoomManager : UnitySingleton<WobblySoundRoomManager>
             {
                 for (int j = 0; j < attachedInstance.Value.Count; ++j)
                 {
-                    RoomEventInstance eventInstance = attachedInstance.Value[j];
+                    RoomEventInstance roomEvent = attachedInstance.Value[j];
 
-                    if (!eventInstance.bOcclusion)
+                    if (!roomEvent.bOcclusion)
                     {
-                        eventInstance.eventInstance.getVolume(out var volume);
+                        roomEvent.eventInstance.getVolume(out var volume);
                         // fadeTime is a rate, not a duration: with fadeTime 1 the volume moves by
                         // 1 per second, so a full fade takes one second.
-                        volume = Mathf.MoveTowards(volume, 1.0f, Time.deltaTime * eventInstance.fadeTime);
-                        eventInstance.eventInstance.setVolume(volume);
+                        volume = Mathf.MoveTowards(volume, 1.0f, Time.deltaTime * roomEvent.fadeTime);
+                        roomEvent.eventInstance.setVolume(volume);
                     }
                     else
                     {
                         // The parameter is set only on a state change so FMOD is not called every
                         // frame.
-                        if (eventInstance.bCurrentOcclusion != eventInstance.bOcclusion)
+                        if (roomEvent.bCurrentOcclusion != roomEvent.bOcclusion)
                         {
-                            eventInstance.bCurrentOcclusion = false;
-                            eventInstance.eventInstance.setParameterByName(SoundRoomOcclusion_Parmeter, 0.0f);
+                            roomEvent.bCurrentOcclusion = false;
+                            roomEvent.eventInstance.setParameterByName(SoundRoomOcclusion_Parmeter, 0.0f);
                         }
                     }
 
-                    eventInstance.eventInstance.setPaused(false);
+                    roomEvent.eventInstance.setPaused(false);
                 }
             }
             else
             {
                 for (int j = 0; j < attachedInstance.Value.Count; ++j)
                 {
-                    RoomEventInstance eventInstance =
+                    RoomEventInstance roomEvent =
                         attachedInstance.Value[j];
 
-                    if (!eventInstance.bOcclusion)
+                    if (!roomEvent.bOcclusion)
                     {
-                        eventInstance.eventInstance.getVolume(out var volume);
-                        volume = Mathf.MoveTowards(volume, 0.0f, Time.deltaTime * eventInstance.fadeTime);
-                        eventInstance.eventInstance.setVolume(volume);
+                        roomEvent.eventInstance.getVolume(out var volume);
+                        volume = Mathf.MoveTowards(volume, 0.0f, Time.deltaTime * roomEvent.fadeTime);
+                        roomEvent.eventInstance.setVolume(volume);
                         // Pausing only once volume reaches zero lets the fade-out be heard first.
-                        eventInstance.eventInstance.setPaused(volume <= 0.0f);
+                        roomEvent.eventInstance.setPaused(volume <= 0.0f);
                     }
                     else
                     {
-                        if (eventInstance.bCurrentOcclusion != eventInstance.bOcclusion)
+                        if (roomEvent.bCurrentOcclusion != roomEvent.bOcclusion)
                         {
-                            eventInstance.bCurrentOcclusion = true;
-                            eventInstance.eventInstance.setParameterByName(SoundRoomOcclusion_Parmeter, 1.0f);
+                            roomEvent.bCurrentOcclusion = true;
+                            roomEvent.eventInstance.setParameterByName(SoundRoomOcclusion_Parmeter, 1.0f);
                         }
                     }
                 }

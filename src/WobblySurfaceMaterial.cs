@@ -24,12 +24,12 @@ public class WobblySurfaceMaterial : MonoBehaviour
         // hit but has no contacts.
         surface = WobblySurface.General;
 
-        if (collision.collider.TryGetComponent(out Terrain t) && collision.contactCount > 0)
+        if (collision.collider.TryGetComponent(out Terrain terrain) && collision.contactCount > 0)
         {
             // Only the first contact point is used to choose the terrain layer.
-            var imp = collision.GetContact(0);
+            var contact = collision.GetContact(0);
             
-            var layer = WobblyTerrainSurfaceMaterial.GetTerrainLayer(t, imp.point);
+            var layer = WobblyTerrainSurfaceMaterial.GetTerrainLayer(terrain, contact.point);
             surface = UnitySingleton<TerrainLayerSurfaceManager>.Instance.GetWobblySurface(layer);
         }
         else

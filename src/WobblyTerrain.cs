@@ -82,9 +82,9 @@ public class WobblyTerrain : MonoBehaviour
 		WobblyBakedTerrain[] bakedTerrains = GetComponentsInChildren<WobblyBakedTerrain>(true);
 
 		// Force terrainLODs active if they exist
-		foreach(WobblyBakedTerrain x in bakedTerrains)
+		foreach(WobblyBakedTerrain bakedTerrain in bakedTerrains)
 		{
-			x.gameObject.SetActive(true);
+			bakedTerrain.gameObject.SetActive(true);
 		}
 
 		// Disable the real terrain if there is a LOD0 render for it

@@ -16,13 +16,13 @@ public class WobblyTerrainManager : UnitySingleton<WobblyTerrainManager>
 	{
 		if (allMeshes != null)
 		{
-			foreach (Mesh x in allMeshes)
+			foreach (Mesh mesh in allMeshes)
 			{
-				if (x != null)
+				if (mesh != null)
 				{
-					x.Clear();
+					mesh.Clear();
 					// Meshes in allMeshes are owned here and destroyed with the manager.
-					Destroy(x);
+					Destroy(mesh);
 				}
 			}
 		}
@@ -50,10 +50,10 @@ public class WobblyTerrainManager : UnitySingleton<WobblyTerrainManager>
 
         for (int i = 0; i < localPlayersPositions.Length; i++)
         {
-			Vector3 localPlayerSqrPos = cameras[i].transform.position;
-			localPlayerSqrPos.y = 0f;
+			Vector3 localPlayerPosition = cameras[i].transform.position;
+			localPlayerPosition.y = 0f;
 
-			localPlayersPositions[i] = localPlayerSqrPos;
+			localPlayersPositions[i] = localPlayerPosition;
         }
 
 		for (int i = 0; i < wobblyTerrains.Count; i++)
@@ -62,18 +62,18 @@ public class WobblyTerrainManager : UnitySingleton<WobblyTerrainManager>
 			Vector3 wobblyTerrainPos = wobblyTerrain.GetPosition();
 			wobblyTerrainPos.y = 0f;
 
-			float hitDistance = float.MaxValue;
+			float closestSqrDistance = float.MaxValue;
 			float distanceToCenter = wobblyTerrain.GetDistanceToCenter();
 
 			for (int c = 0; c < localPlayersPositions.Length; c++)
 			{
-				var v = wobblyTerrainPos - localPlayersPositions[c];
+				var toTerrain = wobblyTerrainPos - localPlayersPositions[c];
 
-				float dist = v.sqrMagnitude;
+				float sqrDistance = toTerrain.sqrMagnitude;
 
-				if (dist <= hitDistance)
+				if (sqrDistance <= closestSqrDistance)
 				{
-					hitDistance = dist;
+					closestSqrDistance = sqrDistance;
 				}
 			}
 
@@ -81,7 +81,7 @@ public class WobblyTerrainManager : UnitySingleton<WobblyTerrainManager>
 			// For example, with a diagonal of 1000 and a distance of 1800, (1800 - 250) / 1000 =
 			// 1.55, which rounds to LOD 2. With no cameras the distance is huge and the result
 			// clamps to 2.
-			int targetLOD = Mathf.Clamp(Mathf.RoundToInt((Mathf.Sqrt(hitDistance) - (distanceToCenter * 0.25f)) / distanceToCenter), 0, 2);
+			int targetLOD = Mathf.Clamp(Mathf.RoundToInt((Mathf.Sqrt(closestSqrDistance) - (distanceToCenter * 0.25f)) / distanceToCenter), 0, 2);
 			wobblyTerrain.SetActiveLOD(targetLOD);
 
 			if (targetLOD == 0)

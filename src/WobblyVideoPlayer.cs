@@ -44,11 +44,11 @@ public class WobblyVideoPlayer : HawkNetworkBehaviour
                     videoPlayer.enabled = true;
 
                     // Time is synced assuming the networkManager is synced
-                    float time = (float)HawkNetworkManager.DefaultInstance.GetTimestep() / 1000;
+                    float networkSeconds = (float)HawkNetworkManager.DefaultInstance.GetTimestep() / 1000;
                     float videoLength = (float)videoPlayer.length;
                     // Seeking every 0.1 seconds keeps every client on the same frame from shared
                     // network time instead of free playback.
-                    videoPlayer.time = time % videoLength;
+                    videoPlayer.time = networkSeconds % videoLength;
                 }
                 else
                 {

@@ -73,8 +73,8 @@ public class WobblyWaterAmbientOcean : UnitySingleton<WobblyWaterAmbientOcean>
         EventDescription eventDescription = RuntimeManager.GetEventDescription(OceanEvent);
         // Looked up once so Update can set the distance parameter by id instead of by name every
         // frame.
-        eventDescription.getParameterDescriptionByName("OceanDistance", out var p);
-        parameterid_OceanDistance = p.id;
+        eventDescription.getParameterDescriptionByName("OceanDistance", out var parameterDescription);
+        parameterid_OceanDistance = parameterDescription.id;
     }
 
     private void OnDestroy()
@@ -117,12 +117,12 @@ public class WobblyWaterAmbientOcean : UnitySingleton<WobblyWaterAmbientOcean>
                 // so it cannot be the closest water.
                 if (depth != 0)
                 {
-                    var distance = position - sampledPosition;
-                    var magnitude = distance.magnitude;
+                    var toSample = position - sampledPosition;
+                    var sampleDistance = toSample.magnitude;
 
-                    if (magnitude < closestDistance)
+                    if (sampleDistance < closestDistance)
                     {
-                        closestDistance = magnitude;
+                        closestDistance = sampleDistance;
                         closestDepthSample = depth;
                     }
                 }
