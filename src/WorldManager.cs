@@ -278,12 +278,12 @@ public class WorldManager : UnitySingleton<WorldManager>
                 // (9,9) maps to index 19*20+19 = 399. GetChunkSceneName must use the same layout.
                 int index = (x * dim) + y;
 
-                int xx = -(int)worldSizeExtent + x;
-                int yy = -(int)worldSizeExtent + y;
+                int chunkX = -(int)worldSizeExtent + x;
+                int chunkY = -(int)worldSizeExtent + y;
 
                 // For example, loadKey "Master" and chunk (-3,4) give directoryPath +
                 // "Master_-3,4". TryParseChunkFromSceneName reads this format back.
-                string chunkScene = directoryPath + loadKey + "_" + xx + "," + yy;
+                string chunkScene = directoryPath + loadKey + "_" + chunkX + "," + chunkY;
 
                 allChunkScenes[index] = new(chunkScene, true);
             }
@@ -465,14 +465,14 @@ public class WorldManager : UnitySingleton<WorldManager>
     {
         if (!IsChunkLoaded(chunkPosition))
         {
-            LoadUnloadSceneData sceneDataName = GetChunkSceneName(chunkPosition);
+            LoadUnloadSceneData sceneData = GetChunkSceneName(chunkPosition);
 
-            if (sceneDataName is null)
+            if (sceneData is null)
             {
                 return;
             }
 
-            if (!LoadScene(sceneDataName))
+            if (!LoadScene(sceneData))
             {
                 return;
             }
@@ -488,9 +488,9 @@ public class WorldManager : UnitySingleton<WorldManager>
     {
         if (IsChunkLoaded(chunkPosition))
         {
-            LoadUnloadSceneData sceneDataName = GetChunkSceneName(chunkPosition);
+            LoadUnloadSceneData sceneData = GetChunkSceneName(chunkPosition);
 
-            if (!UnloadScene(sceneDataName))
+            if (!UnloadScene(sceneData))
             {
                 return;
             }
@@ -688,17 +688,17 @@ public class WorldManager : UnitySingleton<WorldManager>
     {
         distantChunks.Clear();
 
-        Vector2 pp = new Vector2(position.x, position.z) / ChunkSize;
+        Vector2 chunkSpacePosition = new Vector2(position.x, position.z) / ChunkSize;
 
-        float halfD = GetMaxChunkDistanceSqr();
+        float maxDistanceSqr = GetMaxChunkDistanceSqr();
 
         // Here a chunk exactly at the threshold counts as distant. The per-player overload keeps
         // such a chunk.
         foreach (Vector2Int chunk in chunksLoaded)
         {
-            float xx = (pp - chunk).sqrMagnitude;
+            float distanceSqr = (chunkSpacePosition - chunk).sqrMagnitude;
 
-            if (xx >= halfD)
+            if (distanceSqr >= maxDistanceSqr)
             {
                 distantChunks.Add(chunk);
             }
@@ -726,7 +726,7 @@ public class WorldManager : UnitySingleton<WorldManager>
         // (2.5,0.3) keeps chunk (7,0), since 4.5² + 0.3² = 20.34 ≤ 25. Chunks are kept within a
         // wider radius than LoadChunksAroundTransform loads, so chunks near the edge don't reload
         // and unload repeatedly.
-        float halfD = GetMaxChunkDistanceSqr();
+        float maxDistanceSqr = GetMaxChunkDistanceSqr();
 
         foreach (Vector2Int chunk in chunksLoaded)
         {
@@ -736,9 +736,9 @@ public class WorldManager : UnitySingleton<WorldManager>
 
             for (int i = 0; i < validPlayerTransformPositionCache.Count; i++)
             {
-                float xx = (validPlayerTransformPositionCache[i] - chunk).sqrMagnitude;
+                float distanceSqr = (validPlayerTransformPositionCache[i] - chunk).sqrMagnitude;
 
-                if (xx <= halfD)
+                if (distanceSqr <= maxDistanceSqr)
                 {
                     distant = false;
                     break;
@@ -984,11 +984,11 @@ public class WorldManager : UnitySingleton<WorldManager>
 
     public Scene GetSceneByChunk(Vector2Int chunkPosition)
     {
-        LoadUnloadSceneData sceneName = GetChunkSceneName(chunkPosition);
+        LoadUnloadSceneData sceneData = GetChunkSceneName(chunkPosition);
 
-        if(sceneName is not null)
+        if(sceneData is not null)
         {
-            return sceneName.GetLoadedScene();
+            return sceneData.GetLoadedScene();
         }
 
         return new();

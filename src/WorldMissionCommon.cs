@@ -76,7 +76,7 @@ public class WorldMissionCommonMissionShowGUID
 	/// True if any GUID of this group is already in the set; used to keep a GUID that an earlier
 	/// group showed from being hidden again.
 	/// </summary>
-	public bool ContainsGuids(HashSet<Guid> outGuids)
+	public bool ContainsGuids(HashSet<Guid> shownGuids)
 	{
 		if (missionShowGUIDs != null)
 		{
@@ -89,7 +89,7 @@ public class WorldMissionCommonMissionShowGUID
 					{
 						foreach (Guid guid in guids)
 						{
-							if (outGuids.Contains(guid))
+							if (shownGuids.Contains(guid))
 							{
 								return true;
 							}
@@ -199,11 +199,11 @@ public class WorldMissionCommonData : WorldMissionSaveData
 		commonValuesDic.Clear();
 
 		// On a duplicate GUID in the saved list the first entry wins and later ones are dropped.
-		foreach (var value in commonValues)
+		foreach (var savedValue in commonValues)
 		{
-			if (!commonValuesDic.ContainsKey(value.guid))
+			if (!commonValuesDic.ContainsKey(savedValue.guid))
 			{
-				commonValuesDic.Add(value.guid, value.value);
+				commonValuesDic.Add(savedValue.guid, savedValue.value);
 			}
 		}
 	}
@@ -216,9 +216,9 @@ public class WorldMissionCommonData : WorldMissionSaveData
 		// values.
 		commonValues.Clear();
 
-		foreach (var value in commonValuesDic)
+		foreach (var pair in commonValuesDic)
 		{
-			commonValues.Add(new MissionCommonSaveValue(value.Key, value.Value));
+			commonValues.Add(new MissionCommonSaveValue(pair.Key, pair.Value));
 		}
 	}
 
@@ -277,8 +277,8 @@ public class WorldMissionCommonVariable : ISerializationCallbackReceiver
 	/// </summary>
 	public void OnValidate()
 	{
-		Guid test;
-		if (string.IsNullOrEmpty(guid) || !Guid.TryParse(guid, out test))
+		Guid parsedGuid;
+		if (string.IsNullOrEmpty(guid) || !Guid.TryParse(guid, out parsedGuid))
 		{
 			GenerateNewId();
 		}

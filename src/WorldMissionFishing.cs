@@ -118,7 +118,7 @@ public class WorldMissionFishing : WorldMission
 
                 // Each fish is counted once per local player, so with 2 local players every fish
                 // gains 2 catches.
-                foreach (var fishes in allFishes)
+                foreach (var fish in allFishes)
                 {
                     foreach (var playerController in playerControllers)
                     {
@@ -126,10 +126,10 @@ public class WorldMissionFishing : WorldMission
 
                         if (playerUnlocker)
                         {
-                            playerUnlocker.PromptFishCaught(fishes);
+                            playerUnlocker.PromptFishCaught(fish);
                             // A null controller marks these as dev grants for onCaughtFish
                             // listeners.
-                            IncrementCaughtCount(fishes.GetAssetid(), null);
+                            IncrementCaughtCount(fish.GetAssetid(), null);
                         }
                     }
                 }
@@ -161,9 +161,9 @@ public class WorldMissionFishing : WorldMission
 
                                 var playerControllers = UnitySingleton<GameInstance>.Instance.GetLocalPlayerControllers();
 
-                                foreach (var fishes in allFishes)
+                                foreach (var fish in allFishes)
                                 {
-                                    if (!fishes || fishes.IsAFish() == false)
+                                    if (!fish || fish.IsAFish() == false)
                                     {
                                         continue;
                                     }
@@ -174,8 +174,8 @@ public class WorldMissionFishing : WorldMission
 
                                         if (playerUnlocker)
                                         {
-                                            playerUnlocker.PromptFishCaught(fishes);
-                                            IncrementCaughtCount(fishes.GetAssetid(), null);
+                                            playerUnlocker.PromptFishCaught(fish);
+                                            IncrementCaughtCount(fish.GetAssetid(), null);
                                         }
                                     }
                                 }

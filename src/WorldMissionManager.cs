@@ -487,8 +487,8 @@ public class WorldMissionManager : UnitySingleton<WorldMissionManager>
             onStartCallback.Invoke(ref newMission);
             if (startCallbacks.TryGetValue(newMission.GetGuid(), out HawkAction<WorldMission> missionCallback))
               missionCallback?.Invoke(ref newMission);
-            if (startCallbacksByType.TryGetValue(newMission.GetType(), out HawkAction<WorldMission> missionCallback1))
-              missionCallback1?.Invoke(ref newMission);
+            if (startCallbacksByType.TryGetValue(newMission.GetType(), out HawkAction<WorldMission> typeCallback))
+              typeCallback?.Invoke(ref newMission);
           }
         }
       }
@@ -526,8 +526,8 @@ public class WorldMissionManager : UnitySingleton<WorldMissionManager>
 
       worldMission.onMissionCompleted -= OnMissionCompleted;
       onCompletedCallback.Invoke(ref worldMission);
-      if (completeCallbacks.TryGetValue(worldMission.GetGuid(), out HawkAction<WorldMission> missionCallback1))
-        missionCallback1?.Invoke(ref worldMission);
+      if (completeCallbacks.TryGetValue(worldMission.GetGuid(), out HawkAction<WorldMission> missionCallback))
+        missionCallback?.Invoke(ref worldMission);
 
       worldMission.gameObject.SetActive(false);
       localCompletedMissions.Add(worldMission);

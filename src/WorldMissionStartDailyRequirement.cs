@@ -13,12 +13,12 @@ public class WorldMissionStartDailyRequirement : MonoBehaviour, IWorldMissionHas
         {
             // Assumes the daily component sits on the manager; if it is missing, the loop below
             // throws.
-            WorldMissionManager_DailyCompletedMissions missionManaager = UnitySingleton<WorldMissionManager>.GetRawInstance().GetComponent<WorldMissionManager_DailyCompletedMissions>();
+            WorldMissionManager_DailyCompletedMissions dailyCompletedMissions = UnitySingleton<WorldMissionManager>.GetRawInstance().GetComponent<WorldMissionManager_DailyCompletedMissions>();
             if (missionsMustNotBeCompletedToday != null)
             {
                 for (int i = 0; i < missionsMustNotBeCompletedToday.Length; i++)
                 {
-                    if (missionManaager.IsMissionCompletedToday(missionsMustNotBeCompletedToday[i].missionGuid))
+                    if (dailyCompletedMissions.IsMissionCompletedToday(missionsMustNotBeCompletedToday[i].missionGuid))
                     {
                         return false;
                     }

@@ -49,12 +49,12 @@ public class MissionFindScientistsData : WorldMissionSaveData
     /// </summary>
     public int GetFoundCount()
     {
-        int num = (int)foundScientists;
+        int remainingBits = (int)foundScientists;
         int count = 0;
-        while (num != 0)
+        while (remainingBits != 0)
         {
-            count += num & 1;
-            num >>= 1;
+            count += remainingBits & 1;
+            remainingBits >>= 1;
         }
         return count;
     }

@@ -152,9 +152,7 @@ public class WorldMissionWobblyIslandFishingSuperYacht : WorldMission
 		// player watches.
 		if ((bool)playerController)
 		{
-			List<PlayerController> list = new List<PlayerController>();
-			list.Add(playerController);
-			playerControllersLocal = list;
+			playerControllersLocal = new List<PlayerController> { playerController };
 		}
 		else
 		{
@@ -209,10 +207,10 @@ public class WorldMissionWobblyIslandFishingSuperYacht : WorldMission
 		base.GetMissionTasks(outMissionTasks);
 		// Counts come from the first active fishing mission, not the linked one; with none active
 		// no tasks are listed.
-		WorldMissionFishing firstActiveMissionByType = UnitySingleton<WorldMissionManager>.Instance.GetFirstActiveMissionByType<WorldMissionFishing>();
-		if ((bool)firstActiveMissionByType)
+		WorldMissionFishing activeFishingMission = UnitySingleton<WorldMissionManager>.Instance.GetFirstActiveMissionByType<WorldMissionFishing>();
+		if ((bool)activeFishingMission)
 		{
-			firstActiveMissionByType.GetFishStats(out var outNumFishCollected, out var outTotalFishCount, out var _);
+			activeFishingMission.GetFishStats(out var outNumFishCollected, out var outTotalFishCount, out var _);
 			outMissionTasks.Add(new WorldMissionTask(taskFishCaught, bTaskHeading:false,HasCompletedFoundAllFishes(),outNumFishCollected, outTotalFishCount));
 			if (HasCompletedFoundAllFishes())
 			{
