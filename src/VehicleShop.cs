@@ -39,7 +39,7 @@ public class VehicleShop : HawkNetworkBehaviour
         {
             // The display is placed 5000 units up (InstanceHeight) so its preview vehicle sits
             // away from the playable scene.
-            VehicleShopDisplay vehicleShopDisplay = Object.Instantiate(displayPrefab, Vector3.up * 5000f, Quaternion.identity);
+            VehicleShopDisplay vehicleShopDisplay = Object.Instantiate(displayPrefab, Vector3.up * InstanceHeight, Quaternion.identity);
             if ((bool)vehicleShopDisplay)
             {
                 // Add throws if the same player enters twice without exiting first.

@@ -114,7 +114,7 @@ public class VehicleShopDisplay : MonoBehaviour
         if ((bool)vehiclePivot)
         {
             // Rotates 10 degrees per second (DisplayRotationSpeed).
-            vehiclePivot.Rotate(Vector3.up, 10f * Time.deltaTime);
+            vehiclePivot.Rotate(Vector3.up, DisplayRotationSpeed * Time.deltaTime);
         }
     }
 

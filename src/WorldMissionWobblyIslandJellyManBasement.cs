@@ -77,11 +77,11 @@ public class WorldMissionWobblyIslandJellyManBasement : WorldMission
         AddDevComplete("Placed Engine", PlacedEngine);
         // Five calls reach the target from zero; once the target is reached, further calls are
         // ignored, so partial progress is simply topped up.
-        AddDevComplete("Jellies Delivered", () => { for (int i = 0; i < 5; i++) { IncrementJellyDeliveredCount(); } });
+        AddDevComplete("Jellies Delivered", () => { for (int i = 0; i < RequiredJellyDeliveredCount; i++) { IncrementJellyDeliveredCount(); } });
         AddDevComplete("Complete Jellies Basement Delivered Dialog", PlayedJellysDeliveredDialog);
         // Only takes effect after the engine is placed, because
         // IncrementJellyConveyorDeliveredCount ignores calls before that.
-        AddDevComplete("Jellies Delivered Conveyorbelt", () => { for (int i = 0; i < 5; i++) { IncrementJellyConveyorDeliveredCount(); } });
+        AddDevComplete("Jellies Delivered Conveyorbelt", () => { for (int i = 0; i < RequiredJellyDeliveredCount; i++) { IncrementJellyConveyorDeliveredCount(); } });
         AddDevComplete("Complete Jellies Delivered Conveyorbelt Dialog", CompletePostDeliveredJelliesConveyor);
         AddDevComplete("Built Jelly Car", CompleteBuiltJellyCar);
         AddDevComplete("Placed Steering Wheel", () => { PlacedSteeringWheel(); });
