@@ -19,7 +19,7 @@ public class SlidingDoorSound : UnityEngine.MonoBehaviour
   {
     if (!this.slidingDoorEvent.isValid())
       return;
-    int num = (int) this.slidingDoorEvent.stop(FMOD.Studio.STOP_MODE.IMMEDIATE);
+    this.slidingDoorEvent.stop(FMOD.Studio.STOP_MODE.IMMEDIATE);
     this.slidingDoorEvent.release();
   }
 
@@ -29,31 +29,31 @@ public class SlidingDoorSound : UnityEngine.MonoBehaviour
     float sqrMagnitude = (position - this.previousPosition).sqrMagnitude;
     // The threshold is squared per-step distance: 0.000225 is 0.015 squared, so moves under 1.5 cm
     // per fixed step count as standing still.
-    if ((double) sqrMagnitude >= 0.0002250000034365803)
+    if (sqrMagnitude >= 0.00022500001f)
     {
       if (!this.slidingDoorEvent.isValid())
       {
         this.slidingDoorEvent = FMODUnity.RuntimeManager.CreateInstance(this.slidingDoorSound);
         FMODUnity.RuntimeManager.AttachInstanceToGameObject(this.slidingDoorEvent, this.transform);
-        int num1 = (int) this.slidingDoorEvent.start();
+        this.slidingDoorEvent.start();
       }
       // Speed receives the squared step distance, not a velocity, so it scales with the physics
       // step length.
-      int num2 = (int) this.slidingDoorEvent.setParameterByName("Speed", sqrMagnitude);
+      this.slidingDoorEvent.setParameterByName("Speed", sqrMagnitude);
     }
     else if (this.slidingDoorEvent.isValid())
     {
       if (this.bTriggerCue)
       {
         // With a cue, the event plays its own ending section instead of being stopped outright.
-        int num = (int) this.slidingDoorEvent.triggerCue();
+        this.slidingDoorEvent.triggerCue();
       }
       else
       {
-        int num = (int) this.slidingDoorEvent.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
+        this.slidingDoorEvent.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
       }
       // The handle is released and cleared, so the next movement creates a fresh instance.
-      int num3 = (int) this.slidingDoorEvent.release();
+      this.slidingDoorEvent.release();
       this.slidingDoorEvent.clearHandle();
     }
     // Updated every step, so the distance is measured per fixed step and not from the starting
