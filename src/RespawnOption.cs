@@ -31,7 +31,7 @@ public abstract class RespawnOption : MonoBehaviour
 
     public void MakeAvaliable(PlayerController playerController)
     {
-        if ((bool)respawnSystem)
+        if (respawnSystem)
         {
             respawnSystem.MakeAvaliable(this, playerController);
         }
@@ -39,7 +39,7 @@ public abstract class RespawnOption : MonoBehaviour
 
     public void MakeUnavaliable(PlayerController playerController)
     {
-        if ((bool)respawnSystem)
+        if (respawnSystem)
         {
             respawnSystem.MakeUnavaliable(this, playerController);
         }

@@ -156,10 +156,10 @@ public class RoadNavigationManager : UnitySingleton<RoadNavigationManager>
         RoadNodeBase closestNode = trafficManager.GetClosestNode(from);
         RoadNodeBase closestNode2 = trafficManager.GetClosestNode(to);
         // When the start has no opposite node, an empty result is reported for that request.
-        if ((bool)closestNode && (bool)closestNode2)
+        if (closestNode && closestNode2)
         {
             RoadNodeBase closestOppisiteNode = trafficManager.GetClosestOppisiteNode(closestNode.GetPosition(), closestNode.GetForward());
-            if ((bool)closestOppisiteNode)
+            if (closestOppisiteNode)
             {
                 CalculatePath_Internal(caller, closestNode, closestOppisiteNode, closestNode2, to, callback, pathCache);
             }
@@ -354,7 +354,7 @@ public class RoadNavigationManager : UnitySingleton<RoadNavigationManager>
         {
             Gizmos.color = Color.yellow;
             Vector3 size = Vector3.one * 2f;
-            if ((bool)testEndNode && (bool)testStartNode)
+            if (testEndNode && testStartNode)
             {
                 // Queues a real threaded request on every gizmo repaint; the drawn cubes come from
                 // whatever editorPath holds at that moment.
@@ -369,11 +369,11 @@ public class RoadNavigationManager : UnitySingleton<RoadNavigationManager>
                 }
             }
         }
-        if (startNode != null && (bool)startNode.roadNode)
+        if (startNode != null && startNode.roadNode)
         {
             Gizmos.DrawCube(startNode.roadNode.transform.position, Vector3.one);
         }
-        if (endNode != null && (bool)endNode.roadNode)
+        if (endNode != null && endNode.roadNode)
         {
             Gizmos.DrawCube(endNode.roadNode.transform.position, Vector3.one);
         }

@@ -46,14 +46,14 @@ public abstract class RoadNodeBase : MonoBehaviour
     public virtual PlayerVehicle GetSpawnableVehiclePrefab(VehiclesScriptableObject genericVehiclesData)
     {
         prefabCache.Clear();
-        if ((bool)genericVehiclesData)
+        if (genericVehiclesData)
         {
             prefabCache.AddRange(genericVehiclesData.GetVehiclePrefabs());
         }
-        if ((bool)trafficArea)
+        if (trafficArea)
         {
             VehiclesScriptableObject vehiclesData = trafficArea.GetVehiclesData();
-            if ((bool)vehiclesData)
+            if (vehiclesData)
             {
                 prefabCache.AddRange(vehiclesData.GetVehiclePrefabs());
             }
@@ -100,7 +100,7 @@ public abstract class RoadNodeBase : MonoBehaviour
     /// </summary>
     public bool IsInsideLoadedWorld()
     {
-        if ((bool)UnitySingleton<WorldManager>.Instance)
+        if (UnitySingleton<WorldManager>.Instance)
         {
             Vector2Int chunk = WorldManager.WorldToChunkSpace(transform.position);
             return UnitySingleton<WorldManager>.Instance.IsChunkLoaded(chunk);

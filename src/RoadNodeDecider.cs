@@ -38,7 +38,7 @@ public class RoadNodeDecider : RoadNodeBase
             Gizmos.color = Color.cyan;
             for (int i = 0; i < potentialNextNodes.Length; i++)
             {
-                if ((bool)potentialNextNodes[i])
+                if (potentialNextNodes[i])
                 {
                     Gizmos.DrawLine(base.transform.position, potentialNextNodes[i].transform.position);
                 }

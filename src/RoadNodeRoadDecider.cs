@@ -66,7 +66,7 @@ public class RoadNodeRoadDecider : RoadNodeBase
             Gizmos.color = Color.cyan;
             for (int i = 0; i < potentialRoads.Length; i++)
             {
-                if (potentialRoads[i].GetRoadNodes() != null && potentialRoads[i].GetRoadNodes().Length != 0 && (bool)potentialRoads[i].GetRoadNodes()[0])
+                if (potentialRoads[i].GetRoadNodes() != null && potentialRoads[i].GetRoadNodes().Length != 0 && potentialRoads[i].GetRoadNodes()[0])
                 {
                     Gizmos.DrawLine(base.transform.position, potentialRoads[i].GetRoadNodes()[0].transform.position);
                 }

@@ -32,10 +32,10 @@ public class Snowman : StaticObject, IVehicleDamageOverride
 	{
 		// Runs on the server only. Impact is relative speed times the other body's mass, so a 0.5
 		// kg body at 2 m/s just reaches the threshold of 1; hits with no rigidbody never count.
-		if (!(networkObject == null) && networkObject.IsServer() && !(!base.gameObject.activeInHierarchy) && (bool)collision.rigidbody && collision.relativeVelocity.magnitude * collision.rigidbody.mass >= 1f)
+		if (!(networkObject == null) && networkObject.IsServer() && !(!base.gameObject.activeInHierarchy) && collision.rigidbody && collision.relativeVelocity.magnitude * collision.rigidbody.mass >= 1f)
 		{
 			PlayerVehicleMovement componentElseParent = UnityExtensions.GetComponentElseParent<PlayerVehicleMovement>(collision.gameObject);
-			if ((bool)componentElseParent)
+			if (componentElseParent)
 			{
 				// Gives a vehicle back its velocity from before the collision, so it keeps going
 				// instead of stopping dead.
@@ -71,14 +71,14 @@ public class Snowman : StaticObject, IVehicleDamageOverride
 		// first grabber of a GrabStat.
 		PlayerController destroyer = null;
 		PlayerVehicle componentElseParent = UnityExtensions.GetComponentElseParent<PlayerVehicle>(collisionGameObject);
-		if ((bool)componentElseParent)
+		if (componentElseParent)
 		{
 			destroyer = componentElseParent.GetDriverPlayerController();
 		}
 		if (!destroyer)
 		{
 			DynamicObject componentElseParent2 = UnityExtensions.GetComponentElseParent<DynamicObject>(collisionGameObject);
-			if ((bool)componentElseParent2)
+			if (componentElseParent2)
 			{
 				destroyer = componentElseParent2.GetLastGrabber();
 			}
@@ -86,27 +86,27 @@ public class Snowman : StaticObject, IVehicleDamageOverride
 		if (!destroyer)
 		{
 			GrabStat componentElseParent3 = UnityExtensions.GetComponentElseParent<GrabStat>(collisionGameObject);
-			if ((bool)componentElseParent3)
+			if (componentElseParent3)
 			{
 				PlayerCharacter firstGrabber = componentElseParent3.GetFirstGrabber();
-				if ((bool)firstGrabber)
+				if (firstGrabber)
 				{
 					destroyer = firstGrabber.GetPlayerController();
 				}
 			}
 		}
 		// With no destroyer to credit, the snowman does not break at all.
-		if ((bool)destroyer && (bool)snowManHeadPrefab && (bool)snowManHead)
+		if (destroyer && snowManHeadPrefab && snowManHead)
 		{
 			NetworkPrefab.SpawnNetworkPrefab(snowManHeadPrefab, delegate(HawkNetworkBehaviour snowManHeadInstance)
 			{
-				if ((bool)snowManHeadInstance)
+				if (snowManHeadInstance)
 				{
 					bDestroyed = true;
 					// Destroyed after 1 second, which leaves time for the RPC and particle to run
 					// first.
 					networkObject.Destroy(1f);
-					if ((bool)snowManParticle)
+					if (snowManParticle)
 					{
 						snowManParticle.PlayAndDestroy();
 					}
@@ -122,10 +122,10 @@ public class Snowman : StaticObject, IVehicleDamageOverride
 	private void ClientOnSnowManDestoryed(HawkNetReader reader, HawkRPCInfo info)
 	{
 		PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
-		if ((bool)playerControllerByNetworkID && playerControllerByNetworkID.IsLocal())
+		if (playerControllerByNetworkID && playerControllerByNetworkID.IsLocal())
 		{
 			PlayerControllerUnlocker playerControllerUnlocker = playerControllerByNetworkID.GetPlayerControllerUnlocker();
-			if ((bool)playerControllerUnlocker)
+			if (playerControllerUnlocker)
 			{
 				// The stat is a ushort, so the increment wraps to 0 after 65535.
 				ushort num = playerControllerUnlocker.GetWobblyStat(WobblyPlayerStat.SnowmanDestroyed);

@@ -49,7 +49,7 @@ public class SoundActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInte
 			networkObject.SendRPC(RPC_SERVER_REQUEST_INTERACT, RPCRecievers.Server);
 		}
 		PlayerControllerInteractor playerControllerInteractor = playerController.GetPlayerControllerInteractor();
-		if ((bool)playerControllerInteractor)
+		if (playerControllerInteractor)
 		{
 			playerControllerInteractor.OnFailedActionRequest(this);
 		}
