@@ -91,19 +91,19 @@ public class PresentManager : UnitySingleton<PresentManager> {
     }
 
     public int GetUnlockedPresentCount(List<Guid> unlocked) {
-        int num = 0;
+        int unlockedCount = 0;
         // Counts the entries of unlocked that are in the parsed guid list, and repeats count
         // again. For example, with A listed and unlocked = [A, A, B], the result is 2.
         if ((unlocked != null) && (presentsGUIDs != null)) {
             for (int i = 0; i < unlocked.Count; i++) {
 
                 if (presentsGUIDsData.Contains(unlocked[i])) {
-                    num++;
+                    unlockedCount++;
                 }
             }
 
         }
-        return num;
+        return unlockedCount;
     }
     public int GetAllPresentCount() {
         return allPresentsCount;

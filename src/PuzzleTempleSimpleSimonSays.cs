@@ -81,15 +81,15 @@ public class PuzzleTempleSimpleSimonSays : HawkNetworkBehaviour
 
         if(lights != null)
         {
-            foreach(PuzzleTempleSymbolLight l in lights)
+            foreach(PuzzleTempleSymbolLight symbolLight in lights)
             {
                 try
                 {
-                    if (l)
+                    if (symbolLight)
                     {
                         // Dictionary.Add throws on a repeated key, so a second light with the same
                         // symbol is skipped and logged rather than stopping Awake.
-                        keyLights.Add(l.GetSymbolKey(), l);
+                        keyLights.Add(symbolLight.GetSymbolKey(), symbolLight);
                     }
                 }
                 catch
@@ -101,30 +101,30 @@ public class PuzzleTempleSimpleSimonSays : HawkNetworkBehaviour
 
         if (buttons != null)
         {
-            foreach (PuzzleTempleSymbolButton b in buttons)
+            foreach (PuzzleTempleSymbolButton button in buttons)
             {
-                if (b)
+                if (button)
                 {
                     // Buttons call back on every peer, but input is only recorded in PlayerInput
                     // state, which only the server's Update reaches.
-                    b.onButtonPressed += new System.Action<PuzzleTempleSymbolButton>(OnSymbolButtonPressed);
+                    button.onButtonPressed += new System.Action<PuzzleTempleSymbolButton>(OnSymbolButtonPressed);
                 }
             }
         }
 
         if(showOnUncomplete != null)
         {
-            foreach(GameObject g in showOnUncomplete)
+            foreach(GameObject toggledObject in showOnUncomplete)
             {
-                if (g) g.SetActive(true);
+                if (toggledObject) toggledObject.SetActive(true);
             }
         }
 
         if (showComplete != null)
         {
-            foreach (GameObject g in showComplete)
+            foreach (GameObject toggledObject in showComplete)
             {
-                if (g) g.SetActive(false);
+                if (toggledObject) toggledObject.SetActive(false);
             }
         }
     }
@@ -235,10 +235,10 @@ public class PuzzleTempleSimpleSimonSays : HawkNetworkBehaviour
         {
             while (sequenceIndex < simonSequence.sequence.Length)
             {
-                char i = simonSequence.sequence[sequenceIndex];
+                char symbolKey = simonSequence.sequence[sequenceIndex];
                 if (networkObject != null && networkObject.IsServer())
                 {
-                    networkObject.SendRPC(RPC_CLIENT_LIT_LIGHT, RPCRecievers.All, new object[] { i });
+                    networkObject.SendRPC(RPC_CLIENT_LIT_LIGHT, RPCRecievers.All, new object[] { symbolKey });
                 }
 
                 yield return new WaitForSeconds(TimeBetweenLights / 3f);
@@ -262,10 +262,10 @@ public class PuzzleTempleSimpleSimonSays : HawkNetworkBehaviour
         int count = simonSequence.sequence.Length > playerInput.Count ? playerInput.Count : simonSequence.sequence.Length;
         for (int i = 0; i < count; i++)
         {
-            char a = simonSequence.sequence[i];
-            char b = playerInput[i];
+            char expectedKey = simonSequence.sequence[i];
+            char pressedKey = playerInput[i];
 
-            if(a != b)
+            if(expectedKey != pressedKey)
             {
                 sequenceState = SimpleSequenceState.Reset;
                 return;
@@ -291,10 +291,10 @@ public class PuzzleTempleSimpleSimonSays : HawkNetworkBehaviour
         {
             while (sequenceIndex < simonSequence.sequence.Length)
             {
-                char i = simonSequence.sequence[sequenceIndex];
+                char symbolKey = simonSequence.sequence[sequenceIndex];
                 if (networkObject != null && networkObject.IsServer())
                 {
-                    networkObject.SendRPC(RPC_CLIENT_LIT_LIGHT, RPCRecievers.All, new object[] { i });
+                    networkObject.SendRPC(RPC_CLIENT_LIT_LIGHT, RPCRecievers.All, new object[] { symbolKey });
                 }
 
                 yield return timeBetweenLights;
@@ -321,17 +321,17 @@ public class PuzzleTempleSimpleSimonSays : HawkNetworkBehaviour
     {
         if(showOnUncomplete != null)
         {
-            foreach(GameObject g in showOnUncomplete)
+            foreach(GameObject toggledObject in showOnUncomplete)
             {
-                if(g) g.SetActive(false);
+                if(toggledObject) toggledObject.SetActive(false);
             }
         }
 
         if (showComplete != null)
         {
-            foreach (GameObject g in showComplete)
+            foreach (GameObject toggledObject in showComplete)
             {
-                if (g) g.SetActive(true);
+                if (toggledObject) toggledObject.SetActive(true);
             }
         }
 
@@ -366,11 +366,11 @@ public class PuzzleTempleSimpleSimonSays : HawkNetworkBehaviour
 
         if (lights != null)
         {
-            foreach (PuzzleTempleSymbolLight l in lights)
+            foreach (PuzzleTempleSymbolLight symbolLight in lights)
             {
-                if (l)
+                if (symbolLight)
                 {
-                    l.SetLit(LitTime, true);
+                    symbolLight.SetLit(LitTime, true);
                 }
             }
         }

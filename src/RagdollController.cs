@@ -384,8 +384,8 @@ public class RagdollController : HawkNetworkSubBehaviour
             return; // Ignore if an earlier update is received
         previousRagdollStamp = newStamp;
 
-        bool newIsRad = reader.ReadBoolean();
-        SetIsActiveRagdoll_Internal(newIsRad);
+        bool newIsActiveRagdoll = reader.ReadBoolean();
+        SetIsActiveRagdoll_Internal(newIsActiveRagdoll);
     }
 
     private void ClientKnockoutEffectState(HawkNetReader reader, HawkRPCInfo info)

@@ -10,10 +10,10 @@ public class RespawnSystemPacket : IHawkMessage
     /// </summary>
     public void Deserialize(HawkNetReader reader)
     {
-        byte b = reader.ReadByte();
+        byte optionCount = reader.ReadByte();
         options.Clear();
-        options.Capacity = b;
-        for (int i = 0; i < b; i++)
+        options.Capacity = optionCount;
+        for (int i = 0; i < optionCount; i++)
         {
             options.Add(reader.ReadByte());
         }

@@ -77,8 +77,8 @@ public class RoadNavigationManager : UnitySingleton<RoadNavigationManager>
     /// </summary>
     public void CalculatePath(object caller, Vector3 from, Vector3 to, RoadNavigationCalculate callback, List<Vector3> pathCache = null)
     {
-        TrafficManager singleton = UnitySingleton<TrafficManager>.Instance;
-        if (!singleton)
+        TrafficManager trafficManager = UnitySingleton<TrafficManager>.Instance;
+        if (!trafficManager)
         {
             return;
         }
@@ -87,7 +87,7 @@ public class RoadNavigationManager : UnitySingleton<RoadNavigationManager>
             caller = caller,
             from = from,
             to = to,
-            trafficManager = singleton,
+            trafficManager = trafficManager,
             callback = callback,
             pathCache = pathCache
         };
@@ -105,36 +105,36 @@ public class RoadNavigationManager : UnitySingleton<RoadNavigationManager>
     /// </summary>
     private void FinishedCalculation_MainThread()
     {
-        RoadNavigationThreadPackageFin? obj = null;
+        RoadNavigationThreadPackageFin? dequeued = null;
         lock (finishedPackages)
         {
             if (finishedPackages.Count > 0)
             {
-                obj = finishedPackages.Dequeue();
+                dequeued = finishedPackages.Dequeue();
             }
         }
         
-        if (obj.HasValue)
+        if (dequeued.HasValue)
         {
-            RoadNavigationThreadPackageFin value = obj.Value;
-            value.callback?.Invoke(value.caller, value.pathCache);
+            RoadNavigationThreadPackageFin package = dequeued.Value;
+            package.callback?.Invoke(package.caller, package.pathCache);
         }
     }
 
     private void CalculateNextPath_Thread()
     {
-        RoadNavigationThreadPackage? obj = null;
+        RoadNavigationThreadPackage? dequeued = null;
         lock (threadPackages)
         {
             if (threadPackages.Count > 0)
             {
-                obj = threadPackages.Dequeue();
+                dequeued = threadPackages.Dequeue();
             }
         }
-        if (obj.HasValue)
+        if (dequeued.HasValue)
         {
-            RoadNavigationThreadPackage value = obj.Value;
-            CalculatePath_Thread(value);
+            RoadNavigationThreadPackage package = dequeued.Value;
+            CalculatePath_Thread(package);
         }
     }
 
@@ -153,15 +153,15 @@ public class RoadNavigationManager : UnitySingleton<RoadNavigationManager>
             CalculatePath_Finished_Thread(caller, callback, pathCache);
             return;
         }
-        RoadNodeBase closestNode = trafficManager.GetClosestNode(from);
-        RoadNodeBase closestNode2 = trafficManager.GetClosestNode(to);
+        RoadNodeBase closestFromNode = trafficManager.GetClosestNode(from);
+        RoadNodeBase closestToNode = trafficManager.GetClosestNode(to);
         // When the start has no opposite node, an empty result is reported for that request.
-        if (closestNode && closestNode2)
+        if (closestFromNode && closestToNode)
         {
-            RoadNodeBase closestOppisiteNode = trafficManager.GetClosestOppisiteNode(closestNode.GetPosition(), closestNode.GetForward());
+            RoadNodeBase closestOppisiteNode = trafficManager.GetClosestOppisiteNode(closestFromNode.GetPosition(), closestFromNode.GetForward());
             if (closestOppisiteNode)
             {
-                CalculatePath_Internal(caller, closestNode, closestOppisiteNode, closestNode2, to, callback, pathCache);
+                CalculatePath_Internal(caller, closestFromNode, closestOppisiteNode, closestToNode, to, callback, pathCache);
             }
             else
             {
@@ -213,7 +213,7 @@ public class RoadNavigationManager : UnitySingleton<RoadNavigationManager>
             // Goal radius: any node within the end node's distance to the real target plus 10 ends
             // the search. Example: target 30 from the end node gives a 40 radius around the end
             // node.
-            float num = Vector3.Distance(endNode.pos, realTo) + 10f;
+            float goalRadius = Vector3.Distance(endNode.pos, realTo) + 10f;
             openNodes.Add(startNode);
             openNodesDic.Add(startNode, 0);
             // Costs persist on map nodes between searches; only the seeds are reset here, and
@@ -230,20 +230,20 @@ public class RoadNavigationManager : UnitySingleton<RoadNavigationManager>
                 // Linear scan for the lowest fCost, with ties going to the lower hCost; O(n) per
                 // pick, with no heap.
                 RoadNavigationNode roadNavigationNode = openNodes[0];
-                float num2 = roadNavigationNode.fCost;
+                float lowestFCost = roadNavigationNode.fCost;
                 for (int i = 1; i < openNodes.Count; i++)
                 {
                     float fCost = openNodes[i].fCost;
-                    if (fCost < num2 || (fCost == num2 && openNodes[i].hCost < roadNavigationNode.hCost))
+                    if (fCost < lowestFCost || (fCost == lowestFCost && openNodes[i].hCost < roadNavigationNode.hCost))
                     {
                         roadNavigationNode = openNodes[i];
-                        num2 = roadNavigationNode.fCost;
+                        lowestFCost = roadNavigationNode.fCost;
                     }
                 }
                 openNodes.Remove(roadNavigationNode);
                 openNodesDic.Remove(roadNavigationNode);
                 closedNodes.Add(roadNavigationNode, 0);
-                if (Vector3.Distance(roadNavigationNode.pos, endNode.pos) <= num)
+                if (Vector3.Distance(roadNavigationNode.pos, endNode.pos) <= goalRadius)
                 {
                     RetracePath(caller, pathCache, startNode, startNodeOpp, roadNavigationNode, callback);
                     return;
@@ -252,27 +252,27 @@ public class RoadNavigationManager : UnitySingleton<RoadNavigationManager>
                 {
                     for (int j = 0; j < roadNavigationNode.connectedIndexes.Length; j++)
                     {
-                        int num3 = roadNavigationNode.connectedIndexes[j];
-                        RoadNavigationNode roadNavigationNode2 = map[num3];
-                        if (closedNodes.ContainsKey(roadNavigationNode2))
+                        int connectedIndex = roadNavigationNode.connectedIndexes[j];
+                        RoadNavigationNode connectedNode = map[connectedIndex];
+                        if (closedNodes.ContainsKey(connectedNode))
                         {
                             continue;
                         }
                         // GetDistance takes Vector2, so edge costs use x and z only, truncated to
                         // int.
-                        int num4 = roadNavigationNode.gCost + (int)GetDistance(new Vector2(roadNavigationNode.pos.x, roadNavigationNode.pos.z), new Vector2(roadNavigationNode2.pos.x, roadNavigationNode2.pos.z));
-                        if (!openNodesDic.ContainsKey(roadNavigationNode2))
+                        int newGCost = roadNavigationNode.gCost + (int)GetDistance(new Vector2(roadNavigationNode.pos.x, roadNavigationNode.pos.z), new Vector2(connectedNode.pos.x, connectedNode.pos.z));
+                        if (!openNodesDic.ContainsKey(connectedNode))
                         {
-                            openNodes.Add(roadNavigationNode2);
-                            openNodesDic.Add(roadNavigationNode2, 0);
+                            openNodes.Add(connectedNode);
+                            openNodesDic.Add(connectedNode, 0);
                         }
-                        else if (num4 >= roadNavigationNode2.gCost)
+                        else if (newGCost >= connectedNode.gCost)
                         {
                             continue;
                         }
-                        roadNavigationNode2.gCost = num4;
-                        roadNavigationNode2.hCost = (int)GetDistance(new Vector2(roadNavigationNode2.pos.x, roadNavigationNode2.pos.z), new Vector2(endNode.pos.x, endNode.pos.z));
-                        roadNavigationNode2.parent = roadNavigationNode;
+                        connectedNode.gCost = newGCost;
+                        connectedNode.hCost = (int)GetDistance(new Vector2(connectedNode.pos.x, connectedNode.pos.z), new Vector2(endNode.pos.x, endNode.pos.z));
+                        connectedNode.parent = roadNavigationNode;
                     }
                     continue;
                 }

@@ -38,19 +38,19 @@ public class RoadNodeRoadDecider : RoadNodeBase
     /// </summary>
     public void DisableNextNodes()
     {
-        Road[] array = potentialRoads;
-        for (int i = 0; i < array.Length; i++)
+        Road[] roads = potentialRoads;
+        for (int i = 0; i < roads.Length; i++)
         {
-            array[i].DisableRoad();
+            roads[i].DisableRoad();
         }
     }
 
     public void EnableNextNodes()
     {
-        Road[] array = potentialRoads;
-        for (int i = 0; i < array.Length; i++)
+        Road[] roads = potentialRoads;
+        for (int i = 0; i < roads.Length; i++)
         {
-            array[i].EnableRoad();
+            roads[i].EnableRoad();
         }
     }
 

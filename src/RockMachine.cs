@@ -407,10 +407,10 @@ public class RockMachine : HawkNetworkBehaviour
 		HawkNetworkBehaviour hawkNetworkBehaviour = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(networkId);
 		if (hawkNetworkBehaviour)
 		{
-			IRockMachineBreakable component = hawkNetworkBehaviour.GetComponent<IRockMachineBreakable>();
-			if (component != null)
+			IRockMachineBreakable breakable = hawkNetworkBehaviour.GetComponent<IRockMachineBreakable>();
+			if (breakable != null)
 			{
-				OnRockMachineBreakble(component, hawkNetworkBehaviour);
+				OnRockMachineBreakble(breakable, hawkNetworkBehaviour);
 			}
 		}
 	}

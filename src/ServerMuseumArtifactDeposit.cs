@@ -29,21 +29,21 @@ public class ServerMuseumArtifactDeposit : HawkNetworkBehaviour
 
 	private void OnDepositTriggerEnter(ColliderTriggerEvent triggerEvent, Collider collider)
 	{
-		MuseumArtifact componentElseParent = UnityExtensions.GetComponentElseParent<MuseumArtifact>(collider);
-		if (componentElseParent)
+		MuseumArtifact artifact = UnityExtensions.GetComponentElseParent<MuseumArtifact>(collider);
+		if (artifact)
 		{
 			// Trigger events from one artifact within 0.2 s are ignored, e.g. several colliders
 			// entering together.
-			if (this.previousChecked == componentElseParent && Time.time - this.timeSincePreviousCheck < 0.2f)
+			if (this.previousChecked == artifact && Time.time - this.timeSincePreviousCheck < 0.2f)
 			{
 				return;
 			}
-			this.previousChecked = componentElseParent;
+			this.previousChecked = artifact;
 			this.timeSincePreviousCheck = Time.time;
-			HawkNetworkBehaviour component = componentElseParent.GetComponent<HawkNetworkBehaviour>();
-			if (component && component.networkObject != null)
+			HawkNetworkBehaviour artifactBehaviour = artifact.GetComponent<HawkNetworkBehaviour>();
+			if (artifactBehaviour && artifactBehaviour.networkObject != null)
 			{
-				uint networkID = component.networkObject.GetNetworkID();
+				uint networkID = artifactBehaviour.networkObject.GetNetworkID();
 				// Only one check per artifact at a time; the entry also lists the players allowed
 				// to confirm it.
 				if (!this.checkingArtifacts.ContainsKey(networkID))
@@ -87,45 +87,45 @@ public class ServerMuseumArtifactDeposit : HawkNetworkBehaviour
 		{
 			return;
 		}
-		PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
-		uint num = reader.ReadUInt32();
-		List<PlayerController> collection;
+		PlayerController playerController = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
+		uint artifactNetworkID = reader.ReadUInt32();
+		List<PlayerController> allowedControllers;
 		// Accepted only if the sender owns the named player, the check is still open and that
 		// player was in range when it began.
-		if (playerControllerByNetworkID && playerControllerByNetworkID.networkObject.GetOwner() == info.sender && this.checkingArtifacts.TryGetValue(num, out collection) && collection.Contains(playerControllerByNetworkID))
+		if (playerController && playerController.networkObject.GetOwner() == info.sender && this.checkingArtifacts.TryGetValue(artifactNetworkID, out allowedControllers) && allowedControllers.Contains(playerController))
 		{
-			HawkNetworkBehaviour hawkNetworkBehaviour = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(num);
+			HawkNetworkBehaviour hawkNetworkBehaviour = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(artifactNetworkID);
 			if (hawkNetworkBehaviour)
 			{
 				// The object is hidden on every client right away and destroyed 2 s later.
 				hawkNetworkBehaviour.networkObject.Destroy(2f);
 				this.networkObject.SendRPC(this.RPC_CLIENT_SET_ACTIVE, RPCRecievers.All, new object[]
 				{
-					num,
+					artifactNetworkID,
 					false
 				});
 			}
 			// Removed even when the object is gone, so later confirmations for it fail.
-			this.checkingArtifacts.Remove(num);
+			this.checkingArtifacts.Remove(artifactNetworkID);
 		}
 	}
 
 	private void ClientCheck(HawkNetReader reader, HawkRPCInfo info)
 	{
-		PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
+		PlayerController playerController = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
 		uint netID = reader.ReadUInt32();
-		if (playerControllerByNetworkID)
+		if (playerController)
 		{
 			HawkNetworkBehaviour hawkNetworkBehaviour = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(netID);
 			if (hawkNetworkBehaviour)
 			{
-				MuseumArtifact component = hawkNetworkBehaviour.GetComponent<MuseumArtifact>();
+				MuseumArtifact artifact = hawkNetworkBehaviour.GetComponent<MuseumArtifact>();
 				// The confirm is sent only if the local mission accepted the found state.
-				if (component && component.SetFound(true))
+				if (artifact && artifact.SetFound(true))
 				{
 					this.networkObject.SendRPC(this.RPC_SERVER_CONFIRM, RPCRecievers.Server, new object[]
 					{
-						playerControllerByNetworkID.networkObject.GetNetworkID(),
+						playerController.networkObject.GetNetworkID(),
 						netID
 					});
 				}

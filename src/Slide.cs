@@ -18,7 +18,7 @@ public class Slide : MonoBehaviour
     /// Any player body part entering the trigger makes that character ragdoll, with no server
     /// check, so this runs on every peer.
     /// </summary>
-    private void OnSlideTriggerEnter(ColliderTriggerEvent arg0, Collider collider)
+    private void OnSlideTriggerEnter(ColliderTriggerEvent triggerEvent, Collider collider)
     {
         PlayerBody playerBody = collider.GetComponentElseParent<PlayerBody>();
 

@@ -32,14 +32,14 @@ public class Snowman : StaticObject, IVehicleDamageOverride
 	{
 		// Runs on the server only. Impact is relative speed times the other body's mass, so a 0.5
 		// kg body at 2 m/s just reaches the threshold of 1; hits with no rigidbody never count.
-		if (!(networkObject == null) && networkObject.IsServer() && !(!base.gameObject.activeInHierarchy) && collision.rigidbody && collision.relativeVelocity.magnitude * collision.rigidbody.mass >= 1f)
+		if (!(networkObject == null) && networkObject.IsServer() && !(!base.gameObject.activeInHierarchy) && collision.rigidbody && collision.relativeVelocity.magnitude * collision.rigidbody.mass >= DestroyImpact)
 		{
-			PlayerVehicleMovement componentElseParent = UnityExtensions.GetComponentElseParent<PlayerVehicleMovement>(collision.gameObject);
-			if (componentElseParent)
+			PlayerVehicleMovement vehicleMovement = UnityExtensions.GetComponentElseParent<PlayerVehicleMovement>(collision.gameObject);
+			if (vehicleMovement)
 			{
 				// Gives a vehicle back its velocity from before the collision, so it keeps going
 				// instead of stopping dead.
-				componentElseParent.ApplyPreviousVelocity();
+				vehicleMovement.ApplyPreviousVelocity();
 			}
 			DestroySnowman(collision);
 		}
@@ -70,25 +70,25 @@ public class Snowman : StaticObject, IVehicleDamageOverride
 		// The destroyer comes from the first source found: vehicle driver, then last grabber, then
 		// first grabber of a GrabStat.
 		PlayerController destroyer = null;
-		PlayerVehicle componentElseParent = UnityExtensions.GetComponentElseParent<PlayerVehicle>(collisionGameObject);
-		if (componentElseParent)
+		PlayerVehicle playerVehicle = UnityExtensions.GetComponentElseParent<PlayerVehicle>(collisionGameObject);
+		if (playerVehicle)
 		{
-			destroyer = componentElseParent.GetDriverPlayerController();
+			destroyer = playerVehicle.GetDriverPlayerController();
 		}
 		if (!destroyer)
 		{
-			DynamicObject componentElseParent2 = UnityExtensions.GetComponentElseParent<DynamicObject>(collisionGameObject);
-			if (componentElseParent2)
+			DynamicObject dynamicObject = UnityExtensions.GetComponentElseParent<DynamicObject>(collisionGameObject);
+			if (dynamicObject)
 			{
-				destroyer = componentElseParent2.GetLastGrabber();
+				destroyer = dynamicObject.GetLastGrabber();
 			}
 		}
 		if (!destroyer)
 		{
-			GrabStat componentElseParent3 = UnityExtensions.GetComponentElseParent<GrabStat>(collisionGameObject);
-			if (componentElseParent3)
+			GrabStat grabStat = UnityExtensions.GetComponentElseParent<GrabStat>(collisionGameObject);
+			if (grabStat)
 			{
-				PlayerCharacter firstGrabber = componentElseParent3.GetFirstGrabber();
+				PlayerCharacter firstGrabber = grabStat.GetFirstGrabber();
 				if (firstGrabber)
 				{
 					destroyer = firstGrabber.GetPlayerController();
@@ -121,16 +121,16 @@ public class Snowman : StaticObject, IVehicleDamageOverride
 
 	private void ClientOnSnowManDestoryed(HawkNetReader reader, HawkRPCInfo info)
 	{
-		PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
-		if (playerControllerByNetworkID && playerControllerByNetworkID.IsLocal())
+		PlayerController playerController = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
+		if (playerController && playerController.IsLocal())
 		{
-			PlayerControllerUnlocker playerControllerUnlocker = playerControllerByNetworkID.GetPlayerControllerUnlocker();
+			PlayerControllerUnlocker playerControllerUnlocker = playerController.GetPlayerControllerUnlocker();
 			if (playerControllerUnlocker)
 			{
 				// The stat is a ushort, so the increment wraps to 0 after 65535.
-				ushort num = playerControllerUnlocker.GetWobblyStat(WobblyPlayerStat.SnowmanDestroyed);
-				num = (ushort)(num + 1);
-				playerControllerUnlocker.SetWobblyStat(WobblyPlayerStat.SnowmanDestroyed, num);
+				ushort snowmenDestroyed = playerControllerUnlocker.GetWobblyStat(WobblyPlayerStat.SnowmanDestroyed);
+				snowmenDestroyed = (ushort)(snowmenDestroyed + 1);
+				playerControllerUnlocker.SetWobblyStat(WobblyPlayerStat.SnowmanDestroyed, snowmenDestroyed);
 			}
 		}
 		// The server already played the effect and hid the object; clients wait until the head
