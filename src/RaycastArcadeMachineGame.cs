@@ -131,7 +131,7 @@ public class RaycastArcadeMachineGame : ArcadeMachineGame
             if (rayAngle > 360f)
                 rayAngle = 360f - angle;
 
-            float rayAngleInRadians = 0.017453292f * rayAngle;
+            float rayAngleInRadians = Mathf.Deg2Rad * rayAngle;
             // 2 part stuff.
             float yx, xx, yy;
             float xa, xxa, ya;
@@ -235,7 +235,7 @@ public class RaycastArcadeMachineGame : ArcadeMachineGame
             // Converts world units back to cells; the value is not read afterwards.
             disT /= 64;
 
-            float rayAngleInRadiansAdd = 0.017453292f * angle;
+            float rayAngleInRadiansAdd = Mathf.Deg2Rad * angle;
             float directionX = Mathf.Cos(rayAngleInRadiansAdd) * 2;
             float directionY = Mathf.Sin(rayAngleInRadiansAdd) * 2;
 
@@ -274,13 +274,13 @@ public class RaycastArcadeMachineGame : ArcadeMachineGame
         float speed = 1f;
 
         // (45 / 360) * 2pi = rad.
-        float desiredAngleInRadians = 0.017453292f * angle;
+        float desiredAngleInRadians = Mathf.Deg2Rad * angle;
         float directionX = Mathf.Cos(desiredAngleInRadians) * speed;
         float directionY = Mathf.Sin(desiredAngleInRadians) * speed;
         Vector2 direction = new Vector2(directionX, directionY);
 
         // (45 / 360) * 2pi = rad.
-        float desiredRightAngleInRadians = 0.017453292f * (angle + 90);
+        float desiredRightAngleInRadians = Mathf.Deg2Rad * (angle + 90);
         directionX = Mathf.Cos(desiredRightAngleInRadians) * speed;
         directionY = Mathf.Sin(desiredRightAngleInRadians) * speed;
         Vector2 directionRight = new Vector2(directionX, directionY);

@@ -92,7 +92,7 @@ public abstract class RoadNodeBase : MonoBehaviour
     /// </summary>
     public bool IsApproximatelyThere(Vector3 position)
     {
-        return Vector3.Distance(transform.position, position) <= 6f;
+        return Vector3.Distance(transform.position, position) <= ApproximatelyDistance;
     }
 
     /// <summary>
