@@ -144,14 +144,13 @@ public class PlayerVehicleSensors : MonoBehaviour {
             commands[3] = new RaycastCommand(sensorFR, forward, SensorForwardLength, Layermask_Forward);
 
             Vector3 cornerOffset = transform.right * SensorCorner;
-            // Despite the name this points forward, tilted left for the left corner ray at index
-            // 4.
-            Vector3 backward = forward - cornerOffset;
+            // Points forward, tilted left for the left corner ray at index 4.
+            Vector3 cornerDirection = forward - cornerOffset;
 
-            commands[4] = new RaycastCommand(sensorFL, backward, SensorCornerLength, Layermask_Forward);
+            commands[4] = new RaycastCommand(sensorFL, cornerDirection, SensorCornerLength, Layermask_Forward);
 
-            backward = forward + cornerOffset;
-            commands[5] = new RaycastCommand(sensorFR, backward, SensorCornerLength, Layermask_Forward);
+            cornerDirection = forward + cornerOffset;
+            commands[5] = new RaycastCommand(sensorFR, cornerDirection, SensorCornerLength, Layermask_Forward);
 
             // Schedule the batch of raycasts
             sensorsJobHandle = RaycastCommand.ScheduleBatch(commands, results, 1, default(JobHandle));

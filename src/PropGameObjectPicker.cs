@@ -24,10 +24,10 @@ public class PropGameObjectPicker : HawkNetworkBehaviour
     protected override void RegisterRPCs(HawkNetworkObject networkObject)
     {
         base.RegisterRPCs(networkObject);
-        RPC_CLIENT_SET_GAMEOBJECT_INDEX = networkObject.RegisterRPC(ClientSetMeshIndex);
+        RPC_CLIENT_SET_GAMEOBJECT_INDEX = networkObject.RegisterRPC(ClientSetGameObjectIndex);
     }
     
-    private void ClientSetMeshIndex(HawkNetReader reader, HawkRPCInfo info)
+    private void ClientSetGameObjectIndex(HawkNetReader reader, HawkRPCInfo info)
     {
         if (networkObject.IsServer())
         {

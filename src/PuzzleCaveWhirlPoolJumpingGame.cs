@@ -52,22 +52,22 @@ public class PuzzleCaveWhirlPoolJumpingGame : MonoBehaviour
                 Vector3 end = data.endPoint.position;
                 // Dividing by the path length makes speed a distance per second: at speed 2 on a
                 // 10-unit path, lerp grows 0.2 per second.
-                float interval = 1 / (start - end).magnitude;
+                float inversePathLength = 1 / (start - end).magnitude;
                 for (int i = 0; i < data.kinematicBodies.Length; i++)
                 {
                     Rigidbody body = data.kinematicBodies[i];
 
                     // Body i is placed (i+1)/count ahead, so the last body sits at the same point
                     // as lerp itself.
-                    float mySpecialLerp = lerp + offset * (i + 1);
-                    while (mySpecialLerp >= 1)
+                    float bodyLerp = lerp + offset * (i + 1);
+                    while (bodyLerp >= 1)
                     {
-                        mySpecialLerp %= 1;
+                        bodyLerp %= 1;
                     }
-                    body.MovePosition(Vector3.Lerp(start, end, mySpecialLerp));
+                    body.MovePosition(Vector3.Lerp(start, end, bodyLerp));
                 }
 
-                lerp += delta * data.speed * interval;
+                lerp += delta * data.speed * inversePathLength;
 
                 while (lerp >= 1)
                 {

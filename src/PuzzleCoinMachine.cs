@@ -172,9 +172,9 @@ public class PuzzleCoinMachine : HawkNetworkBehaviour
         // Drawing and then removing each index keeps the code indices unique across inputs.
         for (int i = 0; i < currentCodes.Length; i++)
         {
-            int randomCode = Random.Range(0, potentialInputs.Count);
-            currentCodes[i] = potentialInputs[randomCode];
-            potentialInputs.RemoveAt(randomCode);
+            int randomIndex = Random.Range(0, potentialInputs.Count);
+            currentCodes[i] = potentialInputs[randomIndex];
+            potentialInputs.RemoveAt(randomIndex);
         }
         
         for (int i = 0; i < inputs.Length; i++)

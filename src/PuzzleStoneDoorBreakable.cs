@@ -53,16 +53,16 @@ public class PuzzleStoneDoorBreakable : HawkNetworkBehaviour, IExplode {
     /// network id is available.
     /// </summary>
     private void ClientReplace(HawkNetReader reader, HawkRPCInfo info) {
-        uint npid = reader.ReadUInt32();
+        uint partsNetworkID = reader.ReadUInt32();
 
         Vector3 position = transform.position;
-        StartCoroutine(NetworkCoroutine.WaitUntillNetworkObjectAvaliable<PuzzleStoneDoorBreakableParts>(npid, x => {
+        StartCoroutine(NetworkCoroutine.WaitUntillNetworkObjectAvaliable<PuzzleStoneDoorBreakableParts>(partsNetworkID, x => {
             Rigidbody[] rigidbodies = GetComponentsInChildren<Rigidbody>();
             for (var i = 0; i < rigidbodies.Length; i++) {
                 // Each door rigidbody is moved to the door position plus its position converted
                 // into the parts' local space.
-                Vector3 v = x.transform.InverseTransformVector(rigidbodies[i].position);
-                rigidbodies[i].position = position + v;
+                Vector3 localOffset = x.transform.InverseTransformVector(rigidbodies[i].position);
+                rigidbodies[i].position = position + localOffset;
             }
 
             if (!string.IsNullOrEmpty(crackSound)) {

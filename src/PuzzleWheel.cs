@@ -74,10 +74,10 @@ public class PuzzleWheel : MonoBehaviour
 
         if (rotator)
         {
-            Rigidbody rot = rotator.GetRigidbody();
-            if (rot && rigidbody)
+            Rigidbody rotatorBody = rotator.GetRigidbody();
+            if (rotatorBody && rigidbody)
             {
-                rigidbody.MoveRotation(startRotation * rot.rotation);                
+                rigidbody.MoveRotation(startRotation * rotatorBody.rotation);                
             }
         }
 
@@ -92,10 +92,10 @@ public class PuzzleWheel : MonoBehaviour
 
         if (rotator)
         {
-            Rigidbody rot = rotator.GetRigidbody();
-            if (rot && rigidbody)
+            Rigidbody rotatorBody = rotator.GetRigidbody();
+            if (rotatorBody && rigidbody)
             {
-                rigidbody.transform.rotation = startRotation * rot.transform.rotation;
+                rigidbody.transform.rotation = startRotation * rotatorBody.transform.rotation;
             }
         }
 

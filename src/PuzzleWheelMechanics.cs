@@ -23,11 +23,11 @@ public class PuzzleWheelMechanics : HawkNetworkBehaviour
 
         if(triggerEvents != null)
         {
-            foreach(ColliderTriggerEvent evet in triggerEvents)
+            foreach(ColliderTriggerEvent triggerEvent in triggerEvents)
             {
-                if (evet)
+                if (triggerEvent)
                 {
-                    evet.onTriggerEnter.AddListener(new UnityEngine.Events.UnityAction<ColliderTriggerEvent, Collider>(OnColliderTriggerEnter));
+                    triggerEvent.onTriggerEnter.AddListener(new UnityEngine.Events.UnityAction<ColliderTriggerEvent, Collider>(OnColliderTriggerEnter));
                 }
             }
         }

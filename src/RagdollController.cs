@@ -267,11 +267,11 @@ public class RagdollController : HawkNetworkSubBehaviour
         }
     }
 
-    void OnGrabbed(GameObject ungrabbedObject)
+    void OnGrabbed(GameObject grabbedObject)
     {
     }
 
-    void OnUngrabbed(GameObject grabbedObject)
+    void OnUngrabbed(GameObject ungrabbedObject)
     {
     }
 

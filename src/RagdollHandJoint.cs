@@ -241,8 +241,8 @@ public class RagdollHandJoint : MonoBehaviour {
 
     if (easyGrab) {
       // Unnormalised offset, so the nudge grows with distance.
-      Vector3 normalized = easyGrab.transform.position - transform.position;
-      rigidbody.AddForce(normalized);
+      Vector3 offset = easyGrab.transform.position - transform.position;
+      rigidbody.AddForce(offset);
     }
 
     if (grabCollider) {
@@ -673,14 +673,14 @@ public class RagdollHandJoint : MonoBehaviour {
   }
 
   public void SetMass(float mass) {
-    foreach (RagdollPart ragdollParts in upperArm.GetComponentsInChildren<RagdollPart>()) {
-      ragdollParts.SetMass(mass);
+    foreach (RagdollPart ragdollPart in upperArm.GetComponentsInChildren<RagdollPart>()) {
+      ragdollPart.SetMass(mass);
     }
   }
 
   public void DefaultMass() {
-    foreach (RagdollPart ragdollParts in upperArm.GetComponentsInChildren<RagdollPart>()) {
-      ragdollParts.DefaultMass();
+    foreach (RagdollPart ragdollPart in upperArm.GetComponentsInChildren<RagdollPart>()) {
+      ragdollPart.DefaultMass();
     }
   }
 

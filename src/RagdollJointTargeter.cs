@@ -56,11 +56,11 @@ public class RagdollJointTargeter : MonoBehaviour {
   private void Update() {
     if (joint) {
       // Every component is overwritten below; the read only sets the vector's type and size.
-      Vector3 target = this.target.localRotation.eulerAngles;
-      target.x = GetTargetAxis(xAxis) * (bXInverted ? -1 : 1);
-      target.y = GetTargetAxis(yAxis) * (bYInverted ? -1 : 1); ;
-      target.z = GetTargetAxis(zAxis) * (bZInverted ? -1 : 1);
-      joint.targetRotation = Quaternion.Euler(target);
+      Vector3 targetEulerAngles = this.target.localRotation.eulerAngles;
+      targetEulerAngles.x = GetTargetAxis(xAxis) * (bXInverted ? -1 : 1);
+      targetEulerAngles.y = GetTargetAxis(yAxis) * (bYInverted ? -1 : 1); ;
+      targetEulerAngles.z = GetTargetAxis(zAxis) * (bZInverted ? -1 : 1);
+      joint.targetRotation = Quaternion.Euler(targetEulerAngles);
     }
   }
 

@@ -10,7 +10,7 @@ public class RagdollPart : MonoBehaviour, IGrabInteract, IExplode {
   /// Squared 0.3 m compared against sqrMagnitude; a non-parent part drifting 0.3 m or more from its
   /// start snaps back in LateUpdate.
   /// </summary>
-  private const float MaxResetDistanceSqrt = 0.3f * 0.3f;
+  private const float MaxResetDistanceSqr = 0.3f * 0.3f;
 
   [NonSerialized]
   public Action<RagdollPart, RagdollHandJoint> onGrabbed;
@@ -85,7 +85,7 @@ public class RagdollPart : MonoBehaviour, IGrabInteract, IExplode {
 
   private void LateUpdate() {
     if (!bParent) {
-      if ((transform.localPosition - startPosition).sqrMagnitude >= MaxResetDistanceSqrt) {
+      if ((transform.localPosition - startPosition).sqrMagnitude >= MaxResetDistanceSqr) {
         ResetPose();
       }
     }

@@ -210,15 +210,14 @@ public class RaycastArcadeMachineGame : ArcadeMachineGame
             // distY is never computed, so disT is always the horizontal-line distance.
             float disT = distY < dist ? distY : dist;
 
-            // Uses screen height under this name; the screen is square, so the value is also the
-            // width.
-            int screenWidth = GetScreenHeight();
+            // The screen is square, so the height is also the width.
+            int screenHeight = GetScreenHeight();
 
             float wallProportion = disT / ViewDistance;
-            float heightMax = screenWidth * wallProportion;
+            float heightMax = screenHeight * wallProportion;
 
             int min = (int)heightMax;
-            int max = (int)(screenWidth - heightMax);
+            int max = (int)(screenHeight - heightMax);
             
             // Render wall.
             int fieldOfView = GetScreenWidth();

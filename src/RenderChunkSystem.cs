@@ -57,12 +57,12 @@ public class RenderChunkSystem : UnitySingleton<RenderChunkSystem>
                 {
                     int instanceId = element.GetInstanceID();
 
-                    List<RenderChunk> amount;
+                    List<RenderChunk> cameraChunks;
                     // Only cameras registered by OnCameraAssigned get a list. Other cameras are
                     // skipped.
-                    if (visibleChunks.TryGetValue(instanceId, out amount))
+                    if (visibleChunks.TryGetValue(instanceId, out cameraChunks))
                     {
-                        amount.Clear();
+                        cameraChunks.Clear();
                         Vector2Int cameraChunkPosition = WorldManager.WorldToChunkSpace(element.transform.position);
 
                         Vector2Int lowerBound = cameraChunkPosition - Vector2Int.one * VisibleChunkDistance;
@@ -79,7 +79,7 @@ public class RenderChunkSystem : UnitySingleton<RenderChunkSystem>
                                 List<RenderChunk> chunks;
                                 if (renderableChunks.TryGetValue(chunkPosition, out chunks))
                                 {
-                                    amount.AddRange(chunks);
+                                    cameraChunks.AddRange(chunks);
                                 }
                             }
                         }  

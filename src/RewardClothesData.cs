@@ -45,9 +45,9 @@ public class RewardClothesData : RewardData, IRewardLocal
                 return;
             }
             playerControllerUnlocker.PromptUnlock(unlockSprite, text);
-            foreach (var clothingDataKeyPair in clothingPieces)
+            foreach (var clothingPiece in clothingPieces)
             {
-                playerControllerUnlocker.UnlockClothing(clothingDataKeyPair);
+                playerControllerUnlocker.UnlockClothing(clothingPiece);
             }
         }
     }
@@ -72,10 +72,10 @@ public class RewardClothesData : RewardData, IRewardLocal
 
         if (playerControllerUnlocker)
         {
-            foreach (var clothingDataKeyPair in clothingPieces)
+            foreach (var clothingPiece in clothingPieces)
             {
                 // One missing piece is enough to make the reward count as not yet unlocked.
-                if (!playerControllerUnlocker.IsClothingUnlocked(clothingDataKeyPair))
+                if (!playerControllerUnlocker.IsClothingUnlocked(clothingPiece))
                 {
                     return false;
                 }

@@ -151,31 +151,31 @@ public class SaveOptionsData : ISaveGame
     /// Only records the value for the next save and does not touch FMOD. An unknown path is
     /// ignored.
     /// </summary>
-    public void SetVolume(string path, float x)
+    public void SetVolume(string path, float volume)
     {
         if(path == BUS_Master)
         {
-            MasterVolume = x;
+            MasterVolume = volume;
         }
         else if(path == VCA_Music)
         {
-            MusicVolume = x;
+            MusicVolume = volume;
         }
         else if(path == VCA_Sfx)
         {
-            SFXVolume = x;
+            SFXVolume = volume;
         }
         else if(path == VCA_EnvironmentalMusic)
         {
-            EnvironmentalMusic = x;
+            EnvironmentalMusic = volume;
         }
         else if(path == VCA_Pets)
         {
-            PetsVolume = x;
+            PetsVolume = volume;
         }
         else if(path == VCA_Vehicles)
         {
-            VehiclesVolume = x;
+            VehiclesVolume = volume;
         }
     }
 

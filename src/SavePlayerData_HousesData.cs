@@ -116,9 +116,9 @@ public class PlayerWorldHousesData : IHawkMessage, ISaveGame
 
     public bool IsValid()
     {
-        foreach (Guid housesGUID in this.housesGUID)
+        foreach (Guid houseGUID in this.housesGUID)
         {
-            if (housesGUID == Guid.Empty)
+            if (houseGUID == Guid.Empty)
             {
                 return false;
             }

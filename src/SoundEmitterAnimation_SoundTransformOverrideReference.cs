@@ -29,8 +29,8 @@ public class SoundEmitterAnimation_SoundTransformOverrideReference : MonoBehavio
     public Transform Get(string key)
     {
         BakeAll();
-        if (baked.TryGetValue(key, out var overrideReferenceData))
-            return overrideReferenceData;
+        if (baked.TryGetValue(key, out var overrideTransform))
+            return overrideTransform;
 
         return null;
     }
