@@ -59,7 +59,7 @@ public abstract class SaveGameManager : MonoBehaviour
 
     public static void TouchInstance()
     {
-        SaveGameManager temp = Instance;
+        _ = Instance;
     }
 
     public static System.Action onApplySettings;
