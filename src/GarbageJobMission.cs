@@ -163,14 +163,14 @@ public class GarbageJobMission : JobMission
 		}
 		for (int i = 0; i < amountOfGarbageBags; i++)
 		{
-			int num = UnityEngine.Random.Range(0, garbagePrefabs.Length);
-			GarbageBag garbageBag = garbagePrefabs[num];
+			int prefabIndex = UnityEngine.Random.Range(0, garbagePrefabs.Length);
+			GarbageBag garbageBag = garbagePrefabs[prefabIndex];
 			if (!garbageBag)
 			{
 				continue;
 			}
-			int num2 = UnityEngine.Random.Range(0, garbageSpawnParent.childCount);
-			Transform child = garbageSpawnParent.GetChild(num2);
+			int spawnPointIndex = UnityEngine.Random.Range(0, garbageSpawnParent.childCount);
+			Transform child = garbageSpawnParent.GetChild(spawnPointIndex);
 			if ((bool)child)
 			{
 				// Entries are added in the spawn callback. The initialCount line below therefore
@@ -179,12 +179,12 @@ public class GarbageJobMission : JobMission
 				{
 					if (garbageBagNetworkIObject != null)
 					{
-						GarbageBag component = garbageBagNetworkIObject.GetComponent<GarbageBag>();
-						if ((bool)component)
+						GarbageBag spawnedBag = garbageBagNetworkIObject.GetComponent<GarbageBag>();
+						if ((bool)spawnedBag)
 						{
-							component.GetNetworkObject().onDestroy.AddCallback(OnServerGarbageBagDumped);
+							spawnedBag.GetNetworkObject().onDestroy.AddCallback(OnServerGarbageBagDumped);
 							GarbageBagObject garbageBagObject = default(GarbageBagObject);
-							garbageBagObject.garbageBag = component;
+							garbageBagObject.garbageBag = spawnedBag;
 							jobInformation.garbageBagObjects.Add(garbageBagObject);
 						}
 					}
@@ -260,8 +260,8 @@ public class GarbageJobMission : JobMission
 		}
 		// Bags that do not belong to this job are ignored, so trucks shared between jobs do not
 		// pay twice.
-		int num = jobInformation.garbageBagObjects.RemoveAll((GarbageBagObject x) => x.garbageBag == garbageBag);
-		if (num == 0)
+		int removedCount = jobInformation.garbageBagObjects.RemoveAll((GarbageBagObject x) => x.garbageBag == garbageBag);
+		if (removedCount == 0)
 		{
 			return;
 		}
@@ -324,15 +324,15 @@ public class GarbageJobMission : JobMission
 		{
 			if ((bool)garbageBagObject.garbageBag)
 			{
-				PointingArrow componentInChildren = garbageBagObject.garbageBag.GetComponentInChildren<PointingArrow>();
-				if ((bool)componentInChildren)
+				PointingArrow pointingArrow = garbageBagObject.garbageBag.GetComponentInChildren<PointingArrow>();
+				if ((bool)pointingArrow)
 				{
-					componentInChildren.Hide(playerController);
+					pointingArrow.Hide(playerController);
 				}
-				MinimapIcon component = garbageBagObject.garbageBag.gameObject.GetComponent<MinimapIcon>();
-				if ((bool)component)
+				MinimapIcon minimapIcon = garbageBagObject.garbageBag.gameObject.GetComponent<MinimapIcon>();
+				if ((bool)minimapIcon)
 				{
-					component.Hide(playerController);
+					minimapIcon.Hide(playerController);
 				}
 			}
 		}
@@ -346,13 +346,13 @@ public class GarbageJobMission : JobMission
 		{
 			return;
 		}
-		uint networkID = reader.ReadUInt32();
-		uint networkID2 = reader.ReadUInt32();
-		PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(networkID);
+		uint playerNetworkID = reader.ReadUInt32();
+		uint garbageBagNetworkID = reader.ReadUInt32();
+		PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(playerNetworkID);
 		// The objective is updated only for the local player the message names.
 		if ((bool)playerControllerByNetworkID && playerControllerByNetworkID.IsLocal())
 		{
-			DynamicObject dynamicObject = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour<DynamicObject>(networkID2);
+			DynamicObject dynamicObject = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour<DynamicObject>(garbageBagNetworkID);
 			if ((bool)dynamicObject)
 			{
 				GarbageBag garbageBag = dynamicObject.GetComponent<GarbageBag>();
@@ -409,12 +409,12 @@ public class GarbageJobMission : JobMission
 	{
 		if ((bool)playerController && playerController.IsLocal() && (bool)objective)
 		{
-			int num = jobInformation.garbageBagObjects.Count;
-			int num2 = jobInformation.initialCount;
+			int bagsLeft = jobInformation.garbageBagObjects.Count;
+			int initialCount = jobInformation.initialCount;
 			// Progress is collected over initial. For example, 7 left of 10 shows 3/10. The clamp
 			// keeps the value within 0 and the initial count.
-			int num3 = Mathf.Clamp(num2 - num, 0, num2);
-			objective.SetJobObjective("Collect Trash " + num3 + "/" + num2, playerController);
+			int bagsCollected = Mathf.Clamp(initialCount - bagsLeft, 0, initialCount);
+			objective.SetJobObjective("Collect Trash " + bagsCollected + "/" + initialCount, playerController);
 		}
 	}
 

@@ -59,13 +59,13 @@ public class GolfTrophyCaseGoldClub : HawkNetworkBehaviour
         if (bOpened)
             return;
 
-        DynamicObject DynamicObject = collider.GetComponentElseParent<DynamicObject>();
+        DynamicObject dynamicObject = collider.GetComponentElseParent<DynamicObject>();
         
-        if (DynamicObject && keyPrefab && DynamicObject.GetAssetId() == keyPrefab.GetAssetId())
+        if (dynamicObject && keyPrefab && dynamicObject.GetAssetId() == keyPrefab.GetAssetId())
         {
             OpenDoor();
             
-            DynamicObject.DestroyGameObject();
+            dynamicObject.DestroyGameObject();
         }
     }
     

@@ -24,11 +24,11 @@ public class HolidayObject : MonoBehaviour
     {
         if (activesOnHoliday != null)
         {
-            foreach (var obj in activesOnHoliday)
+            foreach (var holidayObject in activesOnHoliday)
             {
-                if (obj)
+                if (holidayObject)
                 {
-                    obj.SetActive(bActive);
+                    holidayObject.SetActive(bActive);
                 }
             }
         }

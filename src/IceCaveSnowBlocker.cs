@@ -78,9 +78,9 @@ public class IceCaveSnowBlocker : HawkNetworkBehaviour
 		if (networkObject.IsServer())
 		{
 			List<PlayerCharacter> overlappingPlayers = respawnTrigger.GetOverlappingPlayers();
-			foreach (PlayerCharacter item in overlappingPlayers)
+			foreach (PlayerCharacter overlappingPlayer in overlappingPlayers)
 			{
-				PlayerController playerController = item.GetPlayerController();
+				PlayerController playerController = overlappingPlayer.GetPlayerController();
 				if ((bool)playerController)
 				{
 					playerController.ClientRequestRespawn();
@@ -90,12 +90,12 @@ public class IceCaveSnowBlocker : HawkNetworkBehaviour
 		// The shake and the sound are per machine, so only local players inside the cutscene
 		// trigger count. The sound plays once even when several local players are inside.
 		List<PlayerCharacter> cutscenePlayersLocal = cutsceneTrigger.GetOverlappingLocalPlayers();
-		foreach (PlayerCharacter item2 in cutscenePlayersLocal)
+		foreach (PlayerCharacter cutscenePlayer in cutscenePlayersLocal)
 		{
-			PlayerController playerController2 = item2.GetPlayerController();
-			if ((bool)playerController2)
+			PlayerController cutscenePlayerController = cutscenePlayer.GetPlayerController();
+			if ((bool)cutscenePlayerController)
 			{
-				playerController2.ShakeCamera(shakeSettings);
+				cutscenePlayerController.ShakeCamera(shakeSettings);
 			}
 		}
 		if (cutscenePlayersLocal.Count > 0 && !string.IsNullOrEmpty(caveShakeSound))
@@ -104,8 +104,7 @@ public class IceCaveSnowBlocker : HawkNetworkBehaviour
 		}
 		if (playOnCutsceneOneshots != null)
 		{
-			BaseParticle[] array = playOnCutsceneOneshots;
-			foreach (BaseParticle baseParticle in array)
+			foreach (BaseParticle baseParticle in playOnCutsceneOneshots)
 			{
 				baseParticle.Play();
 			}

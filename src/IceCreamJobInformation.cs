@@ -24,14 +24,14 @@ public class IceCreamJobOrderDisplay : IHawkMessage
 
 	public void Deserialize(HawkNetReader reader)
 	{
-		byte b = reader.ReadByte();
+		byte orderCount = reader.ReadByte();
 		// The array is reused when it is large enough, so entries past the received count can hold
 		// stale values from an earlier read.
-		if (orders == null || orders.Length < b)
+		if (orders == null || orders.Length < orderCount)
 		{
-			orders = new short[b];
+			orders = new short[orderCount];
 		}
-		for (int i = 0; i < b; i++)
+		for (int i = 0; i < orderCount; i++)
 		{
 			orders[i] = reader.ReadInt16();
 		}

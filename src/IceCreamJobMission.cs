@@ -384,7 +384,7 @@ public class IceCreamJobMission : JobMission
             ServerJobFailed("Didn't complete enough orders");
         }
     }
-    private void OnDeliveryTriggerEnter(ColliderTriggerEvent arg0, Collider collider)
+    private void OnDeliveryTriggerEnter(ColliderTriggerEvent triggerEvent, Collider collider)
     {
         if (networkObject == null || networkObject.IsServer() == false)
         {

@@ -25,11 +25,11 @@ public class ImpactBreak : MonoBehaviour
 
 	private void Awake()
 	{
-		HawkNetworkBehaviour component = GetComponent<HawkNetworkBehaviour>();
-		if ((bool)component)
+		HawkNetworkBehaviour networkBehaviour = GetComponent<HawkNetworkBehaviour>();
+		if ((bool)networkBehaviour)
 		{
-			component.registerRPCs.AddCallback(RegisterRPCs);
-			component.networkStart.AddCallback(NetworkStart);
+			networkBehaviour.registerRPCs.AddCallback(RegisterRPCs);
+			networkBehaviour.networkStart.AddCallback(NetworkStart);
 		}
 	}
 

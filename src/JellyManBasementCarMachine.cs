@@ -43,9 +43,9 @@ public class JellyManBasementCarMachine : MonoBehaviour
 		}
 		// A completed mission leaves the vats silent. An unparsable GUID skips this check and
 		// falls through to the active-mission check.
-		if (System.Guid.TryParse(basementMission, out var result))
+		if (System.Guid.TryParse(basementMission, out var basementMissionGuid))
 		{
-			if (UnitySingleton<WorldMissionManager>.Instance.IsMissionCompleted(result))
+			if (UnitySingleton<WorldMissionManager>.Instance.IsMissionCompleted(basementMissionGuid))
 			{
 				return;
 			}

@@ -37,7 +37,7 @@ public class JellyManBasementEngineFakeHeatCold : MonoBehaviour
 		}
 		if ((bool)engineRenderer)
 		{
-			Color value = engineHeatColorGradient.Evaluate(engineTemp);
+			Color engineColor = engineHeatColorGradient.Evaluate(engineTemp);
 			if (propertyBlock == null)
 			{
 				propertyBlock = new MaterialPropertyBlock();
@@ -45,7 +45,7 @@ public class JellyManBasementEngineFakeHeatCold : MonoBehaviour
 			// The block is reused, and it is read before being written so other properties already
 			// on the renderer are kept.
 			engineRenderer.GetPropertyBlock(propertyBlock);
-			propertyBlock.SetColor(Shader_PropertyID_EmissionColor, value);
+			propertyBlock.SetColor(Shader_PropertyID_EmissionColor, engineColor);
 			engineRenderer.SetPropertyBlock(propertyBlock);
 		}
 	}

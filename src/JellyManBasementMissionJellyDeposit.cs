@@ -134,18 +134,18 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworking.HawkNetworkSub
 
 	private void OnTriggerEventEnter(ColliderTriggerEvent triggerEvent, Collider collider)
 	{
-		HawkNetworking.HawkNetworkBehaviour componentElseParent = collider.GetComponentElseParent<HawkNetworking.HawkNetworkBehaviour>();
+		HawkNetworking.HawkNetworkBehaviour networkBehaviour = collider.GetComponentElseParent<HawkNetworking.HawkNetworkBehaviour>();
 		// The same object re-entering within 0.5 seconds is ignored, so one jelly bouncing in the
 		// trigger sends one round of checks, not one per contact.
-		if (!componentElseParent || (previousCheck == componentElseParent && (float)UnityEngine.Time.time - timeChecked < 0.5f))
+		if (!networkBehaviour || (previousCheck == networkBehaviour && UnityEngine.Time.time - timeChecked < 0.5f))
 		{
 			return;
 		}
-		previousCheck = componentElseParent;
+		previousCheck = networkBehaviour;
 		timeChecked = UnityEngine.Time.time;
 		// The throttle is recorded before the prefab check, so a non-jelly also resets the 0.5
 		// second window for itself.
-		if (componentElseParent.GetAssetId() != jellyPrefab.GetAssetId() || !controllersRadius)
+		if (networkBehaviour.GetAssetId() != jellyPrefab.GetAssetId() || !controllersRadius)
 		{
 			return;
 		}
@@ -157,7 +157,7 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworking.HawkNetworkSub
 			{
 				// One check goes to the owner of each nearby player; every receiver that passes
 				// the checks in ClientCheckJelly increments the count itself.
-				networkObject.SendRPC(RPC_CLIENT_CHECK_JELLY, playerController.networkObject.GetOwner(), componentElseParent.networkObject.GetNetworkID());
+				networkObject.SendRPC(RPC_CLIENT_CHECK_JELLY, playerController.networkObject.GetOwner(), networkBehaviour.networkObject.GetNetworkID());
 			}
 		}
 	}
@@ -171,11 +171,11 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworking.HawkNetworkSub
 	private void ClientCheckJelly(HawkNetworking.HawkNetReader reader, HawkNetworking.HawkRPCInfo info)
 	{
 		HawkNetworking.HawkNetworkBehaviour hawkNetworkBehaviour = HawkNetworking.HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(reader.ReadUInt32());
-		if (!hawkNetworkBehaviour || !Guid.TryParse(jellyBasementGUIDStr, out var result))
+		if (!hawkNetworkBehaviour || !Guid.TryParse(jellyBasementGUIDStr, out var basementMissionGuid))
 		{
 			return;
 		}
-		WorldMissionWobblyIslandJellyManBasement activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(result) as WorldMissionWobblyIslandJellyManBasement;
+		WorldMissionWobblyIslandJellyManBasement activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(basementMissionGuid) as WorldMissionWobblyIslandJellyManBasement;
 		// The activeInHierarchy test drops a jelly that this client already deactivated after an
 		// earlier check.
 		if ((bool)activeMission && activeMission.HasCompletedBasementIntro() && !activeMission.HasDeliveredJellys() && activeMission.HasPlacedEngine() && hawkNetworkBehaviour.gameObject.activeInHierarchy)

@@ -87,10 +87,10 @@ public class JellyManBasementMissionJellySpawner : HawkNetworking.HawkNetworkBeh
 
 	private void OnLocalPlayerEntered(PlayerCharacter playerCharacter)
 	{
-		WorldMissionWobblyIslandJellyManBasement firstActiveMissionByType = UnitySingleton<WorldMissionManager>.Instance.GetFirstActiveMissionByType<WorldMissionWobblyIslandJellyManBasement>();
+		WorldMissionWobblyIslandJellyManBasement jellyManBasementMission = UnitySingleton<WorldMissionManager>.Instance.GetFirstActiveMissionByType<WorldMissionWobblyIslandJellyManBasement>();
 		// Requests only after the delivered dialog has played and while conveyor index 0 is not
 		// yet delivered.
-		if ((bool)firstActiveMissionByType && !firstActiveMissionByType.HasDeliveredJellysConveyor(0) && firstActiveMissionByType.HasPlayedJellysDeliveredDialog())
+		if ((bool)jellyManBasementMission && !jellyManBasementMission.HasDeliveredJellysConveyor(0) && jellyManBasementMission.HasPlayedJellysDeliveredDialog())
 		{
 			ServerRequestJelly();
 		}
@@ -122,8 +122,7 @@ public class JellyManBasementMissionJellySpawner : HawkNetworking.HawkNetworkBeh
 		}
 		// Any dynamic object within 1 unit of the chute end blocks a new jelly, which keeps
 		// jellies from piling at the exit.
-		Collider[] array = Physics.OverlapSphere(endTransform.position, 1f, LayerMask.GetMask("DynamicObject"), QueryTriggerInteraction.Ignore);
-		foreach (Collider collider in array)
+		foreach (Collider collider in Physics.OverlapSphere(endTransform.position, 1f, LayerMask.GetMask("DynamicObject"), QueryTriggerInteraction.Ignore))
 		{
 			if ((bool)collider.GetComponentElseParent<DynamicObject>())
 			{

@@ -48,16 +48,16 @@ public class JellyManBasementMissionKeyDeposit : HawkNetworking.HawkNetworkSubBe
 
 	private void OnTriggerEventEnter(ColliderTriggerEvent triggerEvent, Collider collider)
 	{
-		HawkNetworking.HawkNetworkBehaviour componentElseParent = collider.GetComponentElseParent<HawkNetworking.HawkNetworkBehaviour>();
+		HawkNetworking.HawkNetworkBehaviour networkBehaviour = collider.GetComponentElseParent<HawkNetworking.HawkNetworkBehaviour>();
 		// Same 0.5 second per-object throttle as the jelly deposit, to avoid repeated checks from
 		// one key.
-		if (!componentElseParent || (previousCheck == componentElseParent && (float)UnityEngine.Time.time - timeChecked < 0.5f))
+		if (!networkBehaviour || (previousCheck == networkBehaviour && UnityEngine.Time.time - timeChecked < 0.5f))
 		{
 			return;
 		}
-		previousCheck = componentElseParent;
+		previousCheck = networkBehaviour;
 		timeChecked = UnityEngine.Time.time;
-		if (componentElseParent.GetAssetId() != keyPrefab.GetAssetId() || !controllersRadius)
+		if (networkBehaviour.GetAssetId() != keyPrefab.GetAssetId() || !controllersRadius)
 		{
 			return;
 		}
@@ -67,7 +67,7 @@ public class JellyManBasementMissionKeyDeposit : HawkNetworking.HawkNetworkSubBe
 			PlayerController playerController = playerControllers[i];
 			if ((bool)playerController)
 			{
-				networkObject.SendRPC(RPC_CLIENT_CHECK_KEY, playerController.networkObject.GetOwner(), componentElseParent.networkObject.GetNetworkID());
+				networkObject.SendRPC(RPC_CLIENT_CHECK_KEY, playerController.networkObject.GetOwner(), networkBehaviour.networkObject.GetNetworkID());
 			}
 		}
 	}
@@ -75,9 +75,9 @@ public class JellyManBasementMissionKeyDeposit : HawkNetworking.HawkNetworkSubBe
 	private void ClientCheckKey(HawkNetworking.HawkNetReader reader, HawkNetworking.HawkRPCInfo info)
 	{
 		HawkNetworking.HawkNetworkBehaviour hawkNetworkBehaviour = HawkNetworking.HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(reader.ReadUInt32());
-		if ((bool)hawkNetworkBehaviour && Guid.TryParse(jellyBasementGUIDStr, out var result))
+		if ((bool)hawkNetworkBehaviour && Guid.TryParse(jellyBasementGUIDStr, out var basementMissionGuid))
 		{
-			WorldMissionWobblyIslandJellyManBasement activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(result) as WorldMissionWobblyIslandJellyManBasement;
+			WorldMissionWobblyIslandJellyManBasement activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(basementMissionGuid) as WorldMissionWobblyIslandJellyManBasement;
 			// HasUnlockedBasement makes repeated checks from several nearby owners unlock and play
 			// the sound only once per client.
 			if ((bool)activeMission && !activeMission.HasUnlockedBasement())

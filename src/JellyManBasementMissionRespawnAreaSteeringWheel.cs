@@ -44,11 +44,11 @@ public class JellyManBasementMissionRespawnAreaSteeringWheel : HawkNetworking.Ha
 
 	private void OnLocalPlayerEnter(PlayerCharacter playerCharacter)
 	{
-		if (!Guid.TryParse(jellyBasementMissionGUIDStr, out var result))
+		if (!Guid.TryParse(jellyBasementMissionGUIDStr, out var missionGuid))
 		{
 			return;
 		}
-		WorldMissionWobblyIslandJellyManBasement activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission<WorldMissionWobblyIslandJellyManBasement>(result);
+		WorldMissionWobblyIslandJellyManBasement activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission<WorldMissionWobblyIslandJellyManBasement>(missionGuid);
 		if ((bool)activeMission)
 		{
 			// While the mission is active, players are only respawned until the jelly car is
@@ -62,7 +62,7 @@ public class JellyManBasementMissionRespawnAreaSteeringWheel : HawkNetworking.Ha
 		{
 			// With no active mission, players are respawned unless the mission is already
 			// completed.
-			if (UnitySingleton<WorldMissionManager>.Instance.IsMissionCompleted(result))
+			if (UnitySingleton<WorldMissionManager>.Instance.IsMissionCompleted(missionGuid))
 			{
 				return;
 			}
@@ -90,12 +90,12 @@ public class JellyManBasementMissionRespawnAreaSteeringWheel : HawkNetworking.Ha
 		// Random.Range with int bounds excludes the upper bound, so the index is always within the
 		// array.
 		int index = UnityEngine.Random.Range(0, respawnDialogs.Length);
-		MissionDialogScriptableObject mission = respawnDialogs[index];
+		MissionDialogScriptableObject dialog = respawnDialogs[index];
 		List<PlayerController> playerControllers = new List<PlayerController>
 		{
 			playerController
 		};
-		yield return UnitySingleton<WorldMissionManager>.Instance.PlaySimpleCutscene(this, playerControllers, jellyManCamera, mission);
+		yield return UnitySingleton<WorldMissionManager>.Instance.PlaySimpleCutscene(this, playerControllers, jellyManCamera, dialog);
 	}
 
 	private void ServerRespawn(HawkNetworking.HawkNetReader reader, HawkNetworking.HawkRPCInfo info)
@@ -107,8 +107,8 @@ public class JellyManBasementMissionRespawnAreaSteeringWheel : HawkNetworking.Ha
 		{
 			return;
 		}
-		int num = UnityEngine.Random.Range(0, spawnPoints.Length);
-		PlayerCharacterSpawnPoint spawnPoint = spawnPoints[num];
+		int spawnIndex = UnityEngine.Random.Range(0, spawnPoints.Length);
+		PlayerCharacterSpawnPoint spawnPoint = spawnPoints[spawnIndex];
 		if ((bool)spawnPoint)
 		{
 			BaseGamemode gamemode = UnitySingleton<GameInstance>.Instance.GetGamemode();

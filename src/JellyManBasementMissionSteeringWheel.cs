@@ -123,19 +123,19 @@ public class JellyManBasementMissionSteeringWheel : HawkNetworkSubBehaviour {
     }
 
     private void OnTriggerEventEntered(ColliderTriggerEvent triggerEvent, Collider collider) {
-        HawkNetworkBehaviour NetworkBehaviour = collider.GetComponentElseParent<HawkNetworkBehaviour>();
+        HawkNetworkBehaviour networkBehaviour = collider.GetComponentElseParent<HawkNetworkBehaviour>();
         // Only objects spawned from the steering wheel prefab asset count; other networked objects
         // in the trigger are ignored.
-        if(NetworkBehaviour && steeringWheelPrefab.GetAssetId() == NetworkBehaviour.GetAssetId()) {
+        if(networkBehaviour && steeringWheelPrefab.GetAssetId() == networkBehaviour.GetAssetId()) {
             //if the previous behaviour was the same as this one, and the time since then was less than 0.3, ignore
-            if(previousBehaviour != NetworkBehaviour || Time.time - previousTime >= 0.3f) {
-                previousBehaviour = NetworkBehaviour;
+            if(previousBehaviour != networkBehaviour || Time.time - previousTime >= 0.3f) {
+                previousBehaviour = networkBehaviour;
                 previousTime = Time.time;
 
                 //check all potential clients
                 List<PlayerController> playerControllers = cutsceneRadius.GetPlayerControllers(bLocalOnly: false);
                 for(int i = 0; i < playerControllers.Count; ++i) {
-                    networkObject.SendRPC(RPC_CLIENT_CHECK_STEERING_WHEEL, playerControllers[i].networkObject.GetOwner(), NetworkBehaviour.networkObject.GetNetworkID());
+                    networkObject.SendRPC(RPC_CLIENT_CHECK_STEERING_WHEEL, playerControllers[i].networkObject.GetOwner(), networkBehaviour.networkObject.GetNetworkID());
                 }
             }
         }
@@ -205,9 +205,9 @@ public class JellyManBasementMissionSteeringWheel : HawkNetworkSubBehaviour {
             // unread.
             uint steeringWheelID = reader.ReadUInt32();
             cutsceneCoroutine = StartCoroutine(CutscenePlacedWheel(localPlayersInArea));
-            HawkNetworkBehaviour NetworkBehaviour = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(steeringWheelID);
-            if (NetworkBehaviour) {
-                NetworkBehaviour.gameObject.SetActive(false);
+            HawkNetworkBehaviour networkBehaviour = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(steeringWheelID);
+            if (networkBehaviour) {
+                networkBehaviour.gameObject.SetActive(false);
             }
 
             // Sent to the server and the other clients so the wheel is hidden and destroyed
@@ -218,12 +218,12 @@ public class JellyManBasementMissionSteeringWheel : HawkNetworkSubBehaviour {
 
     void ServerConfirmSteeringWheel(HawkNetReader reader, HawkRPCInfo info) {
         uint steeringWheelID = reader.ReadUInt32();
-        HawkNetworkBehaviour NetworkBehaviour = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(steeringWheelID);
+        HawkNetworkBehaviour networkBehaviour = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(steeringWheelID);
         // Repeats the asset check so a confirm naming any other object cannot destroy it.
-        if(NetworkBehaviour && steeringWheelPrefab.GetAssetId() == NetworkBehaviour.GetAssetId()) {
-            NetworkBehaviour.gameObject.SetActive(false);
+        if(networkBehaviour && steeringWheelPrefab.GetAssetId() == networkBehaviour.GetAssetId()) {
+            networkBehaviour.gameObject.SetActive(false);
             // Already deactivated, the network object is destroyed after a 1 second delay.
-            NetworkBehaviour.networkObject.Destroy(1f);
+            networkBehaviour.networkObject.Destroy(1f);
         }
     }
 }

@@ -38,10 +38,10 @@ public class JobDispensorActionInteract : ActionInteract
         // object.
         JobDispensorManager.Instance.onAssigned += OnJobDispensorAssigned;
         JobDispensorManager.Instance.onUnassigned += OnJobDispensorUnassigned;
-        JobDispensorBehaviour jdb = JobDispensorManager.Instance.FindJobDispensorByGUID(dispensorGUID);
-        if(jdb)
+        JobDispensorBehaviour foundDispensor = JobDispensorManager.Instance.FindJobDispensorByGUID(dispensorGUID);
+        if(foundDispensor)
         {
-            OnJobDispensorAssigned(jdb);
+            OnJobDispensorAssigned(foundDispensor);
         }
         else
         {
@@ -154,7 +154,7 @@ public class JobDispensorActionInteract : ActionInteract
     {
         if (dialogData != null && playerController)
         {
-            List<PlayerController> list = new() { playerController };
+            List<PlayerController> dialogPlayers = new() { playerController };
             if (WorldMissionManager.Instance)
             {
                 if(WorldMissionManager.Instance.IsPlayingCutscene(playerController))
@@ -166,7 +166,7 @@ public class JobDispensorActionInteract : ActionInteract
             }
             if (gameObject.activeInHierarchy)
             {
-                yield return dialogData.PlayDialogLocally(list);
+                yield return dialogData.PlayDialogLocally(dialogPlayers);
             }
             if (WorldMissionManager.Instance)
             {

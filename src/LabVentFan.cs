@@ -69,9 +69,9 @@ public class LabVentFan : HawkNetworkBehaviour, IWobblySetBool
             var networkBehaviour = networkBehaviours[i];
             if (networkBehaviour)
             {
-                var componentInChildren = networkBehaviour.GetComponentInChildren<Rigidbody>();
+                var childRigidbody = networkBehaviour.GetComponentInChildren<Rigidbody>();
                 // Assumes every tracked behaviour has a Rigidbody in its children.
-                componentInChildren.AddForce((Vector3.up * 0.5f + behaviourTrigger.transform.forward) * Fan_Force, ForceMode.VelocityChange);
+                childRigidbody.AddForce((Vector3.up * 0.5f + behaviourTrigger.transform.forward) * Fan_Force, ForceMode.VelocityChange);
             }
             else
             {

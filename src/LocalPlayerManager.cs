@@ -197,7 +197,7 @@ public class LocalPlayerManager : UnitySingleton<LocalPlayerManager>
 
 	private int GetAvaliableLocalId()
 	{
-        List<PlayerController> pcList = GameInstance.Instance.GetPlayerControllers();
+        List<PlayerController> playerControllers = GameInstance.Instance.GetPlayerControllers();
 
         NativeList<int> ids = new NativeList<int>(Allocator.Temp);
 
@@ -206,12 +206,12 @@ public class LocalPlayerManager : UnitySingleton<LocalPlayerManager>
 			ids.Add(i);
 		}
 
-		for(int i = 0; i < pcList.Count; i++)
+		for(int i = 0; i < playerControllers.Count; i++)
 		{
-			PlayerController player = pcList[i];
-			if(player && player.IsLocal())
+			PlayerController playerController = playerControllers[i];
+			if(playerController && playerController.IsLocal())
 			{
-				int index = ids.IndexOf(player.GetLocalPlayerid());
+				int index = ids.IndexOf(playerController.GetLocalPlayerid());
 				ids.RemoveAt(index);
 			}
 		}

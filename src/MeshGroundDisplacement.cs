@@ -710,11 +710,11 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
             MeshGroundDisplacementImpactor[] impactors = hawkNetworkBehaviour.GetComponentsInChildren<MeshGroundDisplacementImpactor>();
             if (impactors.Length > 0)
             {
-                foreach (var i in impactors)
+                foreach (var impactor in impactors)
                 {
-                    if(!this.impactors.Contains(i))
+                    if(!this.impactors.Contains(impactor))
                     {
-                        this.impactors.Add(i);
+                        this.impactors.Add(impactor);
                     }
                 }
                 bAddedImpactor = true;
@@ -737,16 +737,16 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
             MeshGroundDisplacementImpactor[] impactors = hawkNetworkBehaviour.GetComponentsInChildren<MeshGroundDisplacementImpactor>();
             if (impactors.Length > 0)
             {
-                foreach (var i in impactors)
+                foreach (var impactor in impactors)
                 {
-                    if (i)
+                    if (impactor)
                     {
-                        i.StopGroundImpact(this);
+                        impactor.StopGroundImpact(this);
                     }
 
                     // Every impactor is told it stopped touching this ground, so its finish
                     // callbacks can fire even though it is no longer updated.
-                    this.impactors.Remove(i);
+                    this.impactors.Remove(impactor);
                 }
                 bAddedImpactor = true;
             }
@@ -851,11 +851,11 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
     {
         this.allowed = allowed;
 
-        foreach (var i in impactors)
+        foreach (var impactor in impactors)
         {
-            if (i)
+            if (impactor)
             {
-                i.StopGroundImpact(this);
+                impactor.StopGroundImpact(this);
             }
         }
     }
@@ -864,11 +864,11 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
     {
         this.specificAllowed = specificAllowed;
 
-        foreach (var i in impactors)
+        foreach (var impactor in impactors)
         {
-            if (i)
+            if (impactor)
             {
-                i.StopGroundImpact(this);
+                impactor.StopGroundImpact(this);
             }
         }
     }
@@ -1001,11 +1001,11 @@ public class MeshGroundDisplacementImpactor : MonoBehaviour
     {
         rigidbody = gameObject.GetComponentElseParent<Rigidbody>();
 
-        HawkNetworkBehaviour hnb = gameObject.GetComponentElseParent<HawkNetworkBehaviour>();
-        if (hnb)
+        HawkNetworkBehaviour networkBehaviour = gameObject.GetComponentElseParent<HawkNetworkBehaviour>();
+        if (networkBehaviour)
         {
-            hnb.networkStart.AddCallback(NetworkStart);
-            hnb.registerRPCs.AddCallback(RegisterRPCs);
+            networkBehaviour.networkStart.AddCallback(NetworkStart);
+            networkBehaviour.registerRPCs.AddCallback(RegisterRPCs);
         }
     }
 
