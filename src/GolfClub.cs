@@ -18,7 +18,7 @@ public class GolfClub : HawkNetworkSubBehaviour
     [SerializeField, EventRef] 
     private string strikeSound = "event:/Objects/Golf/Objects_Golf_StrikeBall";
 
-    private float timeSinceStrike;
+    private float lastStrikeTime;
     private byte RPC_CLIENT_PLAY_STRIKE;
 
     public override void RegisterRPCs(HawkNetworkObject networkObject)
@@ -62,9 +62,9 @@ public class GolfClub : HawkNetworkSubBehaviour
                 
                 // The 0.5 second gate only limits the sound; the impulse above is applied on every
                 // contact.
-                if (Time.time - timeSinceStrike > 0.5f) //Make sure we're not calling strike twice with the same and near impact
+                if (Time.time - lastStrikeTime > 0.5f) //Make sure we're not calling strike twice with the same and near impact
                 {
-                    timeSinceStrike = Time.time;
+                    lastStrikeTime = Time.time;
                     Strike(collision.relativeVelocity.magnitude);
                 }
             }

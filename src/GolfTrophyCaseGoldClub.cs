@@ -29,7 +29,7 @@ public class GolfTrophyCaseGoldClub : HawkNetworkBehaviour
     private string openSound;
 
     private bool bOpened;
-    private bool bSpawnedKey;
+    private bool bSpawnedGoldClub;
     
     private byte RPC_CLIENT_OPEN;
 
@@ -81,7 +81,7 @@ public class GolfTrophyCaseGoldClub : HawkNetworkBehaviour
     /// </summary>
     private void AnimationEvent_SpawnKey()
     {
-        if (bSpawnedKey)
+        if (bSpawnedGoldClub)
             return;
         
         if (fakeGoldClub)
@@ -89,7 +89,7 @@ public class GolfTrophyCaseGoldClub : HawkNetworkBehaviour
             fakeGoldClub.gameObject.SetActive(false);
         }
         
-        bSpawnedKey = true;
+        bSpawnedGoldClub = true;
         
         //If we're server then spawn gold club
         if (networkObject != null && networkObject.IsServer())

@@ -176,8 +176,8 @@ public class HarvesterArm : MonoBehaviour
             // The fill animates over 0.5 s. The loop runs one frame past lerp 1, and Mathf.Lerp
             // clamps that frame to the target.
             lerp = timePast / 0.5f;
-            float p = Mathf.Lerp(previousProgress, targetProgress, lerp);
-            SetHarvestProgress_Internal(p);
+            float shownProgress = Mathf.Lerp(previousProgress, targetProgress, lerp);
+            SetHarvestProgress_Internal(shownProgress);
             yield return null;
         }
         // Holds a full bar on screen for 0.5 s before the server resyncs it or resets it to 0.
@@ -201,15 +201,15 @@ public class HarvesterArm : MonoBehaviour
         spawnPoint = null;
         // Example: at progress 0.75 the next call reaches 1.0, which returns the spawn point and
         // starts a reset-after animation.
-        float _progress = progress + HARVEST_PROGRESS_INCREMENTS;
-        if(_progress >= 1)
+        float nextProgress = progress + HARVEST_PROGRESS_INCREMENTS;
+        if(nextProgress >= 1)
         {
             spawnPoint = this.spawnPoint;
-            SetHarvestProgress(_progress, true, true, true);
+            SetHarvestProgress(nextProgress, true, true, true);
         }
         else
         {
-            SetHarvestProgress(_progress, true, true);
+            SetHarvestProgress(nextProgress, true, true);
         }
 
         if(spawnPoint)

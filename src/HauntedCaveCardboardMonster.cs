@@ -10,7 +10,7 @@ public class HauntedCaveCardboardMonster : HawkNetworkBehaviour
     [SerializeField] private Animator animator;
     [SerializeField] private string triggerName;
 
-    private float timeSinceAnimationFinished;
+    private float animationFinishedTime;
     private bool bAnimationPlaying;
 
     protected override void RegisterRPCs(HawkNetworkObject networkObject)
@@ -29,7 +29,7 @@ public class HauntedCaveCardboardMonster : HawkNetworkBehaviour
 
     public void AnimationEvent_AnimationFinished()
     {
-        timeSinceAnimationFinished = Time.time;
+        animationFinishedTime = Time.time;
         bAnimationPlaying = false;
     }
     
@@ -37,7 +37,7 @@ public class HauntedCaveCardboardMonster : HawkNetworkBehaviour
     {
         // Triggers are ignored while the animation plays and for 0.5 s after the animation event
         // marks it finished.
-        if (bAnimationPlaying || Time.time - timeSinceAnimationFinished <= .5f)
+        if (bAnimationPlaying || Time.time - animationFinishedTime <= .5f)
         {
             return;
         }

@@ -188,15 +188,15 @@ public class HawkMasterTransformSync : MonoBehaviour
 
     private IEnumerator Unassign_Performance()
     {
-        int h_Index = 0;
-        int m_Index = 0;
-        int l_Index = 0;
+        int highPriorityIndex = 0;
+        int mediumPriorityIndex = 0;
+        int lowPriorityIndex = 0;
 
         do
         {
-            Unassign_Performance(ref h_Index, highPriorityTransformsSyncs);
-            Unassign_Performance(ref m_Index, mediumPriorityTransformsSyncs);
-            Unassign_Performance(ref l_Index, lowPriorityTransformsSyncs);
+            Unassign_Performance(ref highPriorityIndex, highPriorityTransformsSyncs);
+            Unassign_Performance(ref mediumPriorityIndex, mediumPriorityTransformsSyncs);
+            Unassign_Performance(ref lowPriorityIndex, lowPriorityTransformsSyncs);
             yield return null;
         } while (true);
     }
@@ -698,9 +698,9 @@ public class HawkMasterTransformSync : MonoBehaviour
         // flushed entries go back to worldSyncCache so the message objects are reused.
         if(packetsMissed >= MaxReconstructPackets)
         {
-            int interpoCount = interpolationBuffer.Count;
+            int bufferedCount = interpolationBuffer.Count;
 
-            for (int i = 0; i < interpoCount; i++)
+            for (int i = 0; i < bufferedCount; i++)
             {
                 worldSyncCache.Enqueue(interpolationBuffer.Dequeue());
             }

@@ -100,7 +100,7 @@ public class HawkTransformSync : HawkNetworkSubBehaviour
         // index 0 belongs to the first valid external transform.
         if (mainTransformSyncSetting.settings.IsValid())
         {
-            ExtTransformSyncSetting extTrs = new()
+            ExtTransformSyncSetting mainTransformSetting = new()
             {
                 syncSettings =
                 {
@@ -108,7 +108,7 @@ public class HawkTransformSync : HawkNetworkSubBehaviour
                 },
                 transform = transform,
             };
-            transformSyncSettings.Add(extTrs);
+            transformSyncSettings.Add(mainTransformSetting);
         }
 
         foreach (ExtTransformSyncSetting transformsToSync in externalTransformsToSync)
@@ -160,9 +160,9 @@ public class HawkTransformSync : HawkNetworkSubBehaviour
             RigidbodiesCache.Clear();
             GetComponentsInChildren(RigidbodiesCache);
 
-            foreach (Rigidbody t in RigidbodiesCache)
+            foreach (Rigidbody childRigidbody in RigidbodiesCache)
             {
-                t.interpolation = RigidbodyInterpolation.None;
+                childRigidbody.interpolation = RigidbodyInterpolation.None;
             }
         }
     }
@@ -391,7 +391,7 @@ public class HawkTransformSync : HawkNetworkSubBehaviour
             lerpDelta = 1.1f;
             ClientLerp(lerpDelta);
             bHasRecievedInitial = true;
-            timeSinceInitial = Time.time;
+            initialReceivedTime = Time.time;
             onRecievedInitial?.Invoke();
             return;
         }
@@ -636,7 +636,7 @@ public class HawkTransformSync : HawkNetworkSubBehaviour
     {
         // This waits 0.1s after the first snapshot so the snap and blend can settle. The host
         // always counts as received.
-        return (bHasRecievedInitial && Time.time - timeSinceInitial >= 0.1f) ||
+        return (bHasRecievedInitial && Time.time - initialReceivedTime >= 0.1f) ||
                (networkObject != null && networkObject.IsServer());
     }
 
@@ -657,7 +657,7 @@ public class HawkTransformSync : HawkNetworkSubBehaviour
     }
 
     private bool bHasRecievedInitial = false;
-    private float timeSinceInitial;
+    private float initialReceivedTime;
 
 
     private float lastFixedDeltaTimeTick;

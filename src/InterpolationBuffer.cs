@@ -93,22 +93,22 @@ public class InterpolationBuffer<T>
         // ahead with the new count.
         if (bufferCount == 0)
         {
-            bool bHackFound = false;
+            bool bRefilled = false;
             OnBufferEmpty();
             if (onBufferEmpty != null)
             {
                 if (onBufferEmpty.Invoke())
                 {
-                    bHackFound = true;
+                    bRefilled = true;
                     bufferCount = Count;
                 }
                 else
                 {
-                    bHackFound = false;
+                    bRefilled = false;
                 }
             }
 
-            if (!bHackFound)
+            if (!bRefilled)
             {
                 numOfSequentialFramesWithTooSmallBuffer++;
                 numOfSequentialFramesWithTooLargeBuffer = 0;

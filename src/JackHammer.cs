@@ -117,19 +117,19 @@ public class JackHammer : GrabStat, IHawkNetworkSubBehaviour
                        // Waits for the physics step after the interval so the impulse lands on
                        // fixed-update timing.
                        yield return fixedUpdate;
-                       Vector3 forwardDir = base.transform.up;
+                       Vector3 pushDirection = base.transform.up;
                        // Keeps only the vertical part of the up axis, so a tilted hammer still
                        // pushes straight up and down, but more weakly. Tilting by 60 degrees
                        // leaves y = 0.5, which gives half the push.
-                       forwardDir.x = 0f;
-                       forwardDir.z = 0f;
+                       pushDirection.x = 0f;
+                       pushDirection.z = 0f;
                        if (bUp)
                        {
-                               rigidbody.AddForce(forwardDir * force * rigidbody.mass, ForceMode.Impulse);
+                               rigidbody.AddForce(pushDirection * force * rigidbody.mass, ForceMode.Impulse);
                        }
                        else
                        {
-                               rigidbody.AddForce(forwardDir * (0f - force) * rigidbody.mass, ForceMode.Impulse);
+                               rigidbody.AddForce(pushDirection * (0f - force) * rigidbody.mass, ForceMode.Impulse);
                        }
                        bUp = !bUp;
                        configurableJoint.targetRotation = Quaternion.identity * startRotation;

@@ -362,8 +362,8 @@ public class JellyManBasementEngineRoomSystem : HawkNetworking.HawkNetworkBehavi
 		}
 
 		// True when the requested state equals the current one; repeated calls do nothing.
-		bool bRequestedCompute = this.bOn == bOn;
-		if (bRequestedCompute)
+		bool bAlreadyInState = this.bOn == bOn;
+		if (bAlreadyInState)
 		{
 			return;
 		}
@@ -552,8 +552,8 @@ public class JellyManBasementEngineRoomSystem : HawkNetworking.HawkNetworkBehavi
 		{
 			// Set when the state changed; particles are switched only on changes so effects are
 			// not restarted each packet.
-			bool bPreviousEngineTemp = previousEngineTemp != updatePacket.engineTemp;
-			if (bPreviousEngineTemp || bForce)
+			bool bEngineTempChanged = previousEngineTemp != updatePacket.engineTemp;
+			if (bEngineTempChanged || bForce)
 			{
 				previousEngineTemp = updatePacket.engineTemp;
 
@@ -577,8 +577,8 @@ public class JellyManBasementEngineRoomSystem : HawkNetworking.HawkNetworkBehavi
 				}
 			}
 
-			bool bPreviousEngineTempTarget = previousEngineTempTarget != updatePacket.engineTargetTemp;
-			if (bPreviousEngineTempTarget || bForce)
+			bool bEngineTargetTempChanged = previousEngineTempTarget != updatePacket.engineTargetTemp;
+			if (bEngineTargetTempChanged || bForce)
 			{
 				previousEngineTempTarget = updatePacket.engineTargetTemp;
 

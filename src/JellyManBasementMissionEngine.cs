@@ -86,10 +86,10 @@ public class JellyManBasementMissionEngine : HawkNetworkSubBehaviour {
 
                 // The false argument is passed here but not in the other GetPlayerControllers
                 // calls; one RPC goes to the owner of each player found.
-                List<PlayerController> localControllers = cutsceneRadius.GetPlayerControllers(false);
-                for (int i = 0; i < localControllers.Count; ++i) {
+                List<PlayerController> nearbyControllers = cutsceneRadius.GetPlayerControllers(false);
+                for (int i = 0; i < nearbyControllers.Count; ++i) {
                     // Request objective
-                    networkObject.SendRPC(RPC_CLIENT_CHECK_ENGINE, localControllers[i].networkObject.GetOwner(), networkBehaviour.networkObject.GetNetworkID());
+                    networkObject.SendRPC(RPC_CLIENT_CHECK_ENGINE, nearbyControllers[i].networkObject.GetOwner(), networkBehaviour.networkObject.GetNetworkID());
                 }
             }
         }

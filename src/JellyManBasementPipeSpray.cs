@@ -23,8 +23,8 @@ public class JellyManBasementPipeSpray : HawkNetworkBehaviour, IWobblySetBool
 			return;
 		}
 
-		bool bRequestedCompute = this.bOn == bValue;
-		if (bRequestedCompute)
+		bool bAlreadyInState = this.bOn == bValue;
+		if (bAlreadyInState)
 		{
 			return;
 		}

@@ -74,7 +74,7 @@ public class KnightSwordHole : HawkNetworkBehaviour
     private bool bOpened;
 
     private KnightSword activeSword;
-    private float timeSinceLastSword;
+    private float lastSwordEjectTime;
 
     private HawkNetworkBehaviour treasureRoomInstance;
 
@@ -363,7 +363,7 @@ public class KnightSwordHole : HawkNetworkBehaviour
             activeSword = null;
             // This timestamp starts the 1 s cooldown checked in OnColliderTriggerEnter, so the
             // ejected sword cannot immediately set off the trigger again.
-            timeSinceLastSword = Time.time;
+            lastSwordEjectTime = Time.time;
         }
     }
 
@@ -373,7 +373,7 @@ public class KnightSwordHole : HawkNetworkBehaviour
             return;
 
         // Ignores swords for 1 s after an ejection.
-        if (Time.time - timeSinceLastSword < 1f)
+        if (Time.time - lastSwordEjectTime < 1f)
             return;
 
         KnightSword knightSword = collider.gameObject.GetComponentElseParent<KnightSword>();

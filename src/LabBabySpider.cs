@@ -95,8 +95,8 @@ public class LabBabySpider : HawkNetworkSubBehaviour, IGrabInteract
 
                     // The int overload of Random.Range excludes the maximum, so the result is
                     // 0..Length-1. The byte cast limits the array to 256 entries.
-                    byte dialog = (byte)UnityEngine.Random.Range(0, dialogs.Length);
-                    networkObject.SendRPC(RPC_CLIENT_SET_DIALOG, RPCRecievers.All, dialog);
+                    byte dialogIndex = (byte)UnityEngine.Random.Range(0, dialogs.Length);
+                    networkObject.SendRPC(RPC_CLIENT_SET_DIALOG, RPCRecievers.All, dialogIndex);
                 }
             }
             else

@@ -67,23 +67,23 @@ public class LabBunsenBurner : HawkNetworkBehaviour
             {
                 yield return null;
 
-                List<PlayerCharacter> overlappingControllers = deathZoneTrigger.GetOverlappingPlayers();
-                for (int i = 0; i < overlappingControllers.Count; i++)
+                List<PlayerCharacter> overlappingPlayers = deathZoneTrigger.GetOverlappingPlayers();
+                for (int i = 0; i < overlappingPlayers.Count; i++)
                 {
-                    PlayerCharacter controller = overlappingControllers[i];
+                    PlayerCharacter playerCharacter = overlappingPlayers[i];
                     // The IsDead check stops a dead player from being killed again, and getting
                     // more sounds, on later frames.
-                    if (controller && !controller.IsDead())
+                    if (playerCharacter && !playerCharacter.IsDead())
                     {
-                        if (controller.GetPlayerCharacterCustomize())
+                        if (playerCharacter.GetPlayerCharacterCustomize())
                         {
                             // The upward VelocityChange adds 200 units/s to the player's speed
                             // regardless of mass.
-                            controller.GetPlayerCharacterMovement().AddForceToBody(transform.up * 200, ForceMode.VelocityChange);
+                            playerCharacter.GetPlayerCharacterMovement().AddForceToBody(transform.up * 200, ForceMode.VelocityChange);
                         }
 
-                        networkObject.SendRPC(RPC_CLIENT_PLAYER_DEATH_SOUND, RPCRecievers.All, controller.GetCenterFeetPosition());
-                        controller.Kill(2f);
+                        networkObject.SendRPC(RPC_CLIENT_PLAYER_DEATH_SOUND, RPCRecievers.All, playerCharacter.GetCenterFeetPosition());
+                        playerCharacter.Kill(2f);
                     }
                 }
             }

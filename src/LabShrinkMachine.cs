@@ -180,10 +180,10 @@ public class LabShrinkMachine : HawkNetworkBehaviour
             var guidComponent = UnitySingleton<GUIDComponentManager>.Instance.GetFirstGUIDComponent(shrinkMachineLargeGUID);
             if (guidComponent)
             {
-                var guidInChildren = guidComponent.GetComponent<LabLargeShrinkMachine>();
-                if (guidInChildren)
+                var foundLargeMachine = guidComponent.GetComponent<LabLargeShrinkMachine>();
+                if (foundLargeMachine)
                 {
-                    shrinkMachineLarge = guidInChildren;
+                    shrinkMachineLarge = foundLargeMachine;
                     return true;
                 }
             }

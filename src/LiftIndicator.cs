@@ -32,10 +32,10 @@ public class LiftIndicator : MonoBehaviour
     {
         if (UnitySingleton<GUIDComponentManager>.Instance)
         {
-            var elevator = UnitySingleton<GUIDComponentManager>.Instance.GetFirstGUIDComponent(elevatorGUID);
-            if (elevator)
+            var elevatorGUIDComponent = UnitySingleton<GUIDComponentManager>.Instance.GetFirstGUIDComponent(elevatorGUID);
+            if (elevatorGUIDComponent)
             {
-                OnElevatorAssigned(elevator);
+                OnElevatorAssigned(elevatorGUIDComponent);
             }
 
             // Also listens for the elevator being assigned later, for example when it loads after

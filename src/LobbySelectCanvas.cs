@@ -165,21 +165,21 @@ public class LobbySelectCanvas : UICanvas
             lobbies.Sort((HawkLobby lhs, HawkLobby rhs) =>
             {
                 int lplayerCount;
-                // Despite the variable name, true here means the lobby is full or its counts are
-                // invalid; such lobbies sort after open ones.
-                bool isplayerCountValid = IsFullOrInvalid(lhs, out lplayerCount);
+                // True means the lobby is full or its counts are invalid; such lobbies sort after
+                // open ones.
+                bool bLeftFullOrInvalid = IsFullOrInvalid(lhs, out lplayerCount);
                 int rplayerCount;
-                bool isRplayerCountValid = IsFullOrInvalid(rhs, out rplayerCount);
+                bool bRightFullOrInvalid = IsFullOrInvalid(rhs, out rplayerCount);
 
-                if (isplayerCountValid && isRplayerCountValid)
+                if (bLeftFullOrInvalid && bRightFullOrInvalid)
                 {
                     return 1;
                 }
-                else if (isplayerCountValid)
+                else if (bLeftFullOrInvalid)
                 {
                     return 1;
                 }
-                else if(isRplayerCountValid)
+                else if(bRightFullOrInvalid)
                 {
                     return -1;
                 }

@@ -54,8 +54,8 @@ public class LumberPlanksPlacement : HawkNetworkBehaviour
 		{
 			if (plankGameObjects[i])
 			{
-				ulong test = 1UL << i;
-				plankGameObjects[i].SetActive((visibleMask & test) != 0);
+				ulong plankBit = 1UL << i;
+				plankGameObjects[i].SetActive((visibleMask & plankBit) != 0);
 			}
 		}
 

@@ -32,7 +32,7 @@ public class MapCamera : MonoBehaviour
     RenderTexture renderTexture;
     PlayerController playerController;
     MinimapNavigationRenderer navigationRenderer;
-    float timeSinceInit;
+    float initTime;
 
     /// <summary>
     /// Default size and position are read from the camera as placed, so Default() restores the
@@ -51,7 +51,7 @@ public class MapCamera : MonoBehaviour
 
         navigationRenderer = MinimapNavigationRenderer.FindObjectOfType<MinimapNavigationRenderer>();
 
-        timeSinceInit = Time.time;
+        initTime = Time.time;
     }
 
     private void OnDestroy()
@@ -87,7 +87,7 @@ public class MapCamera : MonoBehaviour
         if(MinimapIconRenderer.Instance)
         {
             // The last argument stays false for the first 0.1 seconds after Awake.
-            MinimapIconRenderer.Instance.RenderIcons(playerController, camera, false, Time.time - timeSinceInit >= 0.1f);
+            MinimapIconRenderer.Instance.RenderIcons(playerController, camera, false, Time.time - initTime >= 0.1f);
         }
 
         if(navigationRenderer)

@@ -609,7 +609,7 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
         bool bReturn = false;
 
         int impactHalf = impact * ImpactArea_Half;
-        float sqrt_Radius = impactHalf * impactHalf;
+        float squaredRadius = impactHalf * impactHalf;
         // The loop bounds do not include +impactHalf, so the square runs from -h to h-1 on each
         // axis.
         for(int i = -impactHalf; i < impactHalf; i++)
@@ -618,7 +618,7 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
             {
                 // Adding impactHalf to the squared radius rounds the circle's edge outward. With
                 // h=3, offsets with i²+j² up to 12 are kept.
-                if ((i * i + j * j) - sqrt_Radius <= impactHalf)
+                if ((i * i + j * j) - squaredRadius <= impactHalf)
                 {
                     int pixel_X = pixelX + i;
                     int pixel_Y = pixelY + j;
