@@ -256,7 +256,7 @@ public class HawkMasterTransformSync : MonoBehaviour
             // 60 divided by the tick rate equals 60 * fixedDeltaTime. For example, a 0.02s step
             // gives 1, and a 1/30 step gives 2. This sets how many interpolated snapshots
             // SendAndApply emits per batch, and the int cast truncates.
-            int minimum = (int)((float)60 / (1.0f / Time.fixedDeltaTime));
+            int minimum = (int)(60f / (1.0f / Time.fixedDeltaTime));
             activeCachedMessagesMinRequired = minimum;
             interpolationBuffer.UpdateRecieveSendBufferFixed(networkManager.IsServer());
         }

@@ -74,7 +74,7 @@ public class ImpactBreak : MonoBehaviour
 	private void OnCollisionEnter(Collision collision)
 	{
 		// A speed of exactly 13 still breaks.
-		if (!(collision.relativeVelocity.magnitude < 13f))
+		if (!(collision.relativeVelocity.magnitude < Impact))
 		{
 			Break();
 		}

@@ -106,8 +106,7 @@ public abstract class InputBufferMonoBehaviour<T> : HawkNetworkSubBehaviour, IIn
         if (networkObject.IsServer())
             return;
 
-        var arr = input.SerializeNonAlloc();
-        networkObject.SendRPCUnreliable(RPC_SERVER_RECIEVE_INPUT, RPCRecievers.Server, arr);
+        networkObject.SendRPCUnreliable(RPC_SERVER_RECIEVE_INPUT, RPCRecievers.Server, input.SerializeNonAlloc());
     }
 
     private void ServerUpdateEnableDisable()

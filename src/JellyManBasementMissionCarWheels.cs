@@ -278,7 +278,7 @@ public class JellyManBasementMissionCarWheels : HawkNetworkSubBehaviour {
     {
         // Clamped so a count larger than the array reveals every wheel rather than indexing past
         // the end.
-        int receivedCount = (int)reader.ReadByte();
+        int receivedCount = reader.ReadByte();
         placedWheelsCount = Mathf.Max(placedWheelsCount, receivedCount);
         int numWheels = Mathf.Min(receivedCount, carWheels.Length);
         for (int i = 0; i < numWheels; ++i) {

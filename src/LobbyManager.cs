@@ -90,7 +90,7 @@ public class LobbyManager : HawkNetworkBehaviour
     {
         Debug.Log("Player disconnected from lobby");
 
-        int removedPlayers = lobbyPlayers.RemoveAll(x => x.networkingPlayer == player);
+        lobbyPlayers.RemoveAll(x => x.networkingPlayer == player);
 
         OnLobbyPlayersListUpdated(lobbyPlayers);
 

@@ -337,7 +337,7 @@ public class LocalPlayerManager : UnitySingleton<LocalPlayerManager>
 
     private void ClientLocalPlayerConnected(ArraySegment<byte> data)
     {
-        LocalPlayerMessage message = data.Deserialize<LocalPlayerMessage>();
+        data.Deserialize<LocalPlayerMessage>();
     }
 
     private void ServerRequestLocalPlayerJoin(ArraySegment<byte> data, HawkConnection player)
