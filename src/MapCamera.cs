@@ -64,10 +64,10 @@ public class MapCamera : MonoBehaviour
         // Turns the player's gameplay camera back on, undoing SetPlayerController.
         if (playerController)
         {
-            GameplayCamera pCam = playerController.GetGameplayCamera();
-            if (pCam)
+            GameplayCamera gameplayCamera = playerController.GetGameplayCamera();
+            if (gameplayCamera)
             {
-                pCam.SetRenderingEnabled(true);
+                gameplayCamera.SetRenderingEnabled(true);
             }
         }
 
@@ -139,10 +139,10 @@ public class MapCamera : MonoBehaviour
 
         if(playerController)
         {
-            GameplayCamera pcam = playerController.GetGameplayCamera();
-            if(pcam)
+            GameplayCamera gameplayCamera = playerController.GetGameplayCamera();
+            if(gameplayCamera)
             {
-                pcam.SetRenderingEnabled(false);
+                gameplayCamera.SetRenderingEnabled(false);
             }
         }
     }

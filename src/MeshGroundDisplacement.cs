@@ -320,7 +320,7 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
         int index = initialIndex;
 
         int iterated = 0;
-        bool bSured = false;
+        bool bSteppedOnce = false;
         if (colliders.Count > 0 && index >= 0)
         {
             //We want to impact up to "MaxIteration" colliders and make sure we can impact the current
@@ -331,10 +331,10 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
                     index = 0;
                 }
 
-                // bSured lets the first element be checked before the loop stops on coming back
+                // bSteppedOnce lets the first element be checked before the loop stops on coming back
                 // round to initialIndex, so each element is visited at most once per call even
                 // when all of them are asleep.
-                if ((bSured && index == initialIndex) || (initialIndex < 0 || index < 0 || colliders.Count == 0))
+                if ((bSteppedOnce && index == initialIndex) || (initialIndex < 0 || index < 0 || colliders.Count == 0))
                 {
                     break;
                 }
@@ -374,7 +374,7 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
                     iterated += 1;
                 }
 
-                bSured = true;
+                bSteppedOnce = true;
             }
         }
 
@@ -396,7 +396,7 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
         int index = initialIndex;
 
         int iterated = 0;
-        bool bSured = false;
+        bool bSteppedOnce = false;
         if (impactors.Count > 0 && index >= 0)
         {
             //We want to impact up to "MaxIteration" impactors and make sure we can impact the current
@@ -407,7 +407,7 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
                     index = 0;
                 }
 
-                if ((bSured && index == initialIndex) || (initialIndex < 0 || index < 0 || impactors.Count == 0))
+                if ((bSteppedOnce && index == initialIndex) || (initialIndex < 0 || index < 0 || impactors.Count == 0))
                 {
                     break;
                 }
@@ -469,7 +469,7 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
                     iterated += 1;
                 }
 
-                bSured = true;
+                bSteppedOnce = true;
             }
         }
 
