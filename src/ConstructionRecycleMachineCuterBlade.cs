@@ -60,7 +60,7 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
     /// <summary>
     /// Time the last cut animation finished. IsPendingCut uses it for a one-second cooldown.
     /// </summary>
-    float timeSinceCut;
+    float cutFinishedTime;
 
     public override void RegisterRPCs(HawkNetworking.HawkNetworkObject networkObject)
     {
@@ -91,7 +91,7 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
     public void AnimationEvent_CutFinished()
     {
         bPendingCut = false;
-        timeSinceCut = Time.time;
+        cutFinishedTime = Time.time;
     }
 
     public void AnimationEvent_CutCorrect()
@@ -354,6 +354,6 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
     }
     public bool IsPendingCut()
     {
-        return bPendingCut || Time.time - timeSinceCut <= 1.0f;
+        return bPendingCut || Time.time - cutFinishedTime <= 1.0f;
     }
 }

@@ -326,7 +326,7 @@ public class ConstructionRecycleMachineMixer : ConstructionRecycleMachineType
 						inputData.progress += spinAmount * progressMultipler * Time.deltaTime;
 						inputData.progress = Mathf.Clamp01(inputData.progress);
 					}
-					if (spinAmount >= 0.1f && uprightDot >= 0.5f && uprightDot <= 0.8f)
+					if (spinAmount >= 0.1f && uprightDot >= MoveCementDotMin && uprightDot <= MoveCementDotMax)
 					{
 						// At spinAmount 3 this adds 30 per second, so the speed hits the clamp of
 						// 1 within about 2 frames while in the band.
@@ -337,7 +337,7 @@ public class ConstructionRecycleMachineMixer : ConstructionRecycleMachineType
 					{
 						inputData.cementSpeed = Mathf.MoveTowards(inputData.cementSpeed, 0f, Time.deltaTime);
 					}
-					if (Time.time - clientSendInputTime >= 0.033333335f)
+					if (Time.time - clientSendInputTime >= InputDataSendInterval)
 					{
 						clientSendInputTime = Time.time;
 						networkObject.SendRPCUnreliable(RPC_SERVER_UPDATE_INPUT_DATA, RPCRecievers.NotLocalOwner, inputData.SerializeNonAlloc());

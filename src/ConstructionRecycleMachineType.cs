@@ -186,10 +186,10 @@ public class ConstructionRecycleMachineType : HawkNetworkSubBehaviour
 		// are harmless.
 		if (info.sender.IsHost)
 		{
-			bool flag = reader.ReadBoolean();
-			if (bOn != flag)
+			bool bTurnOn = reader.ReadBoolean();
+			if (bOn != bTurnOn)
 			{
-				if (flag)
+				if (bTurnOn)
 				{
 					OnTurnOn();
 				}

@@ -8,28 +8,28 @@ public class ConstructionRecycleMachine_SeatAnimationEventRedirector : MonoBehav
 {
 	public void AnimationEvent_FinishedSeatMovement()
 	{
-		ConstructionRecycleMachine componentInParent = GetComponentInParent<ConstructionRecycleMachine>();
-		if ((bool)componentInParent)
+		ConstructionRecycleMachine recycleMachine = GetComponentInParent<ConstructionRecycleMachine>();
+		if ((bool)recycleMachine)
 		{
-			componentInParent.AnimationEvent_FinishedSeatMovement();
+			recycleMachine.AnimationEvent_FinishedSeatMovement();
 		}
 	}
 
 	public void AnimationEvent_ZoomOutCamera()
 	{
-		ConstructionRecycleMachine componentInParent = GetComponentInParent<ConstructionRecycleMachine>();
-		if ((bool)componentInParent)
+		ConstructionRecycleMachine recycleMachine = GetComponentInParent<ConstructionRecycleMachine>();
+		if ((bool)recycleMachine)
 		{
-			componentInParent.AnimationEvent_ZoomOutCamera();
+			recycleMachine.AnimationEvent_ZoomOutCamera();
 		}
 	}
 
 	public void AnimationEvent_ZoomInCamera()
 	{
-		ConstructionRecycleMachine componentInParent = GetComponentInParent<ConstructionRecycleMachine>();
-		if ((bool)componentInParent)
+		ConstructionRecycleMachine recycleMachine = GetComponentInParent<ConstructionRecycleMachine>();
+		if ((bool)recycleMachine)
 		{
-			componentInParent.AnimationEvent_ZoomInCamera();
+			recycleMachine.AnimationEvent_ZoomInCamera();
 		}
 	}
 }

@@ -183,10 +183,10 @@ public class ConstructionRoofComplete : HawkNetworkSubBehaviour
         Vector3 startScale = new Vector3(1, 0, 1);
         Vector3 endScale = new Vector3(1, 1, 1);
 
-        foreach (GameObject roofObject in scaffoldingObjects)
+        foreach (GameObject scaffoldingObject in scaffoldingObjects)
         {
-            roofObject.transform.localScale = startScale;
-            roofObject.SetActive(true);
+            scaffoldingObject.transform.localScale = startScale;
+            scaffoldingObject.SetActive(true);
         }
 
         // Stops once progress passes 1, so the last frame may lerp slightly past full scale.
@@ -196,9 +196,9 @@ public class ConstructionRoofComplete : HawkNetworkSubBehaviour
 
             animateTime = (Time.time - animateTimeOffset) / animateDuration;
 
-            foreach (GameObject roofObject in scaffoldingObjects)
+            foreach (GameObject scaffoldingObject in scaffoldingObjects)
             {
-                roofObject.transform.localScale = Vector3.Lerp(startScale, endScale, animateTime);
+                scaffoldingObject.transform.localScale = Vector3.Lerp(startScale, endScale, animateTime);
             }
         }
     }
@@ -217,9 +217,9 @@ public class ConstructionRoofComplete : HawkNetworkSubBehaviour
         Vector3 startScale = new Vector3(1, 1, 1);
         Vector3 endScale = new Vector3(1, 0, 1);
 
-        foreach (GameObject roofObject in scaffoldingObjects)
+        foreach (GameObject scaffoldingObject in scaffoldingObjects)
         {
-            roofObject.transform.localScale = startScale;
+            scaffoldingObject.transform.localScale = startScale;
         }
 
         while (animateTime <= 1.0f)
@@ -228,17 +228,17 @@ public class ConstructionRoofComplete : HawkNetworkSubBehaviour
 
             animateTime = (Time.time - animateTimeOffset) / animateDuration;
 
-            foreach (GameObject roofObject in scaffoldingObjects)
+            foreach (GameObject scaffoldingObject in scaffoldingObjects)
             {
-                roofObject.transform.localScale = Vector3.Lerp(startScale, endScale, animateTime);
+                scaffoldingObject.transform.localScale = Vector3.Lerp(startScale, endScale, animateTime);
             }
         }
 
         // Scaffolding is deactivated only after shrinking, so it is hidden at zero height rather
         // than cut off mid-animation.
-        foreach (GameObject roofObject in scaffoldingObjects)
+        foreach (GameObject scaffoldingObject in scaffoldingObjects)
         {
-            roofObject.SetActive(false);
+            scaffoldingObject.SetActive(false);
         }
     }
 
