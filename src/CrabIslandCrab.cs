@@ -116,10 +116,10 @@ public class CrabIslandCrab : HawkNetworkBehaviour
 		}
 		if (networkObject != null && networkObject.IsServer())
 		{
-			WeatherSystem instance = UnitySingleton<WeatherSystem>.Instance;
-			if ((bool)instance)
+			WeatherSystem weatherSystem = UnitySingleton<WeatherSystem>.Instance;
+			if ((bool)weatherSystem)
 			{
-				instance.ResetWeather(true);
+				weatherSystem.ResetWeather(true);
 			}
 		}
 		if ((bool)risingParticle)
@@ -141,13 +141,13 @@ public class CrabIslandCrab : HawkNetworkBehaviour
 		Vector3 endPosition = startPosition;
 		// The crab always rises to world height zero, whatever its start height.
 		endPosition.y = 0f;
-		float syncedTime = Time.time;
+		float startTime = Time.time;
 		float alpha = 0f;
 		while (alpha <= 1f)
 		{
 			yield return null;
 			// The rise lasts 5 seconds, e.g. 2.5 s in gives alpha 0.5, halfway up.
-			alpha = (Time.time - syncedTime) / 5f;
+			alpha = (Time.time - startTime) / 5f;
 			anchorTransform.position = Vector3.Lerp(startPosition, endPosition, alpha);
 		}
 		if ((bool)animator)

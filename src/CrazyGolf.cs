@@ -16,7 +16,7 @@ public class CrazyGolf : HawkNetworkBehaviour
 	[EventRef]
 	private string holeSound = "event:/Objects/Golf/Objects_Golf_BallInHole";
 
-	private float timeSinceHoleSound = 0.0f;
+	private float lastHoleSoundTime = 0.0f;
 
 	protected override void RegisterRPCs(HawkNetworkObject networkObject)
 	{
@@ -34,16 +34,16 @@ public class CrazyGolf : HawkNetworkBehaviour
 		}
 	}
 
-	private void OnHoleTriggerEnter(ColliderTriggerEvent arg0, Collider collider)
+	private void OnHoleTriggerEnter(ColliderTriggerEvent triggerEvent, Collider collider)
 	{
 		// Any trigger entry within 0.5 seconds of the last sound is dropped, including ones from
 		// non-ball colliders.
-		if((Time.time - timeSinceHoleSound) < 0.5f) { return; /* prevent event spam*/ }
+		if((Time.time - lastHoleSoundTime) < 0.5f) { return; /* prevent event spam*/ }
 
 		GolfBall golfBall = collider.transform.GetComponentElseParent<GolfBall>();
 		if(golfBall)
 		{
-			timeSinceHoleSound = Time.time;
+			lastHoleSoundTime = Time.time;
 			// broadcast sound event to all clients
 			if(networkObject != null)
 			{

@@ -107,7 +107,7 @@ public class CrazyGolfForceAdjustment : HawkNetworkSubBehaviour
         {
             Vector3 targetPosition = pointParent.GetChild(i).position;
             
-            float timeTillForceUpdate = Time.time;
+            float pointStartTime = Time.time;
             
             float distanceFromTarget;
 
@@ -125,7 +125,7 @@ public class CrazyGolfForceAdjustment : HawkNetworkSubBehaviour
                 if (distanceFromTarget <= 2f)
                     break;
                 
-                float elapsedTime = Time.time - timeTillForceUpdate;
+                float elapsedTime = Time.time - pointStartTime;
                     
                 if (elapsedTime >= 2f)
                 {
