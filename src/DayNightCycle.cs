@@ -456,22 +456,22 @@ public class DayNightCycle : HawkNetworkBehaviour
 		// later phase at progress 1. For example, 45 degrees gives a morning progress of 0.5.
 		if (IsMorning())
 		{
-			float morningTime = (1.0f - ((90.0f - (float)timeOfDay) / 90.0f));
+			float morningTime = (1.0f - ((90.0f - timeOfDay) / 90.0f));
 			Lerp(morningSettings, middaySettings, morningTime);
         }
         else if (IsMidday())
 		{
-			float middayTime = (1.0f - ((180.0f - (float)timeOfDay) / 90.0f));
+			float middayTime = (1.0f - ((180.0f - timeOfDay) / 90.0f));
 			Lerp(middaySettings, eveningSettings, middayTime);
         }
         else if (IsEvening())
 		{
-			float eveningTime = (1.0f - ((270.0f - (float)timeOfDay) / 90.0f));
+			float eveningTime = (1.0f - ((270.0f - timeOfDay) / 90.0f));
 			Lerp(eveningSettings, midnightSettings, eveningTime);
 		}
 		else if (IsMidnight())
 		{
-			float midnightTime = (1.0f - ((360.0f - (float)timeOfDay) / 90.0f));
+			float midnightTime = (1.0f - ((360.0f - timeOfDay) / 90.0f));
 			Lerp(midnightSettings, morningSettings, midnightTime);
 		}
 	}
@@ -498,14 +498,13 @@ public class DayNightCycle : HawkNetworkBehaviour
             // This should really be a user requirement
             bool bIsFoggy = RenderSettings.fogEndDistance <= ShadowFogMin;
 
-            // The name reads outdoor, but the value is true when indoors: indoors always keeps
-            // shadows, and outdoors loses them only in heavy fog.
-            bool bOutDoor = gameplayIndoorOutdoor.IsIndoors();
+            // Indoors always keeps shadows, and outdoors loses them only in heavy fog.
+            bool bIndoors = gameplayIndoorOutdoor.IsIndoors();
 
             // If the fog is high, don't show outdoor shadows (hack: only works for high fog)
             // Note, we purely control the light's objects super low for performance since we don't have a shadow caster that only goes to a certain length
-            bool bShowShadowSun = (!bIsFoggy || bOutDoor);
-            bool bShowShadowMoon = (!bIsFoggy || bOutDoor);
+            bool bShowShadowSun = (!bIsFoggy || bIndoors);
+            bool bShowShadowMoon = (!bIsFoggy || bIndoors);
             bool bShowLight = bPlayersShowLight[localPlayerId];
 
             Light overrideLight = playersOverrideLight[localPlayerId];
@@ -735,7 +734,7 @@ public class DayNightCycle : HawkNetworkBehaviour
         bool bIsAM = true;
 		if (timeOfDay >= 0 && timeOfDay <= 90)
 		{
-			float morningTime = (1.0f - ((90.0f - (float)timeOfDay) / 90.0f));
+			float morningTime = (1.0f - ((90.0f - timeOfDay) / 90.0f));
             currentTime = Mathf.Lerp(6, 12, morningTime);
             if (morningTime >= 1.0f)
             {
@@ -744,7 +743,7 @@ public class DayNightCycle : HawkNetworkBehaviour
         }
 		else if (timeOfDay >= 90 && timeOfDay <= 180)
 		{
-			float middayTime = (1.0f - ((180.0f - (float)timeOfDay) / 90.0f));
+			float middayTime = (1.0f - ((180.0f - timeOfDay) / 90.0f));
             // Within a quarter, the first sixth maps to 12 to 13 and the rest restarts at 0. For
             // example, 120 degrees gives lerpedTime 2, which shows 2 o'clock.
             float lerpedTime = Mathf.Lerp(0.0f, 6, middayTime);
@@ -761,14 +760,14 @@ public class DayNightCycle : HawkNetworkBehaviour
         }
 		else if (timeOfDay >= 180 && timeOfDay <= 270)
 		{
-			float eveningTime = (1.0f - ((270.0f - (float)timeOfDay) / 90.0f));
+			float eveningTime = (1.0f - ((270.0f - timeOfDay) / 90.0f));
             currentTime = Mathf.Lerp(6, 12, eveningTime);
 
             bIsAM = false;
 		}
 		else if (timeOfDay >= 270 && timeOfDay <= 360)
 		{
-			float midnightTime = (1.0f - ((360.0f - (float)timeOfDay) / 90.0f));
+			float midnightTime = (1.0f - ((360.0f - timeOfDay) / 90.0f));
             float lerpedTime = Mathf.Lerp(0.0f, 6, midnightTime);
             if (lerpedTime < 1.0f)
             {
