@@ -9,11 +9,11 @@ public class DeathArea : MonoBehaviour
 	private void OnTriggerEnter(Collider other)
 	{
 		// Matches colliders on child objects of a player character too.
-		PlayerCharacter componentElseParent = other.GetComponentElseParent<PlayerCharacter>();
-		if ((bool)componentElseParent && !componentElseParent.IsDead())
+		PlayerCharacter playerCharacter = other.GetComponentElseParent<PlayerCharacter>();
+		if ((bool)playerCharacter && !playerCharacter.IsDead())
 		{
 			// Skipping dead players avoids killing the same character twice.
-			componentElseParent.Kill(1f);
+			playerCharacter.Kill(1f);
 		}
 	}
 }

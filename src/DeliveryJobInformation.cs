@@ -15,11 +15,11 @@ class DeliveryJobInformation : IHawkMessage
         deliveryItems.Capacity = numItems;
         deliveryItems.Clear();
 
-        HawkNetworkManager instance = HawkNetworkManager.DefaultInstance;
+        HawkNetworkManager networkManager = HawkNetworkManager.DefaultInstance;
         for (int i = 0; i < numItems; i++)
         {
             uint uiNetworkBehaviourId = reader.ReadUInt32();
-            deliveryItems.Add(instance.FindNetworkBehaviour(uiNetworkBehaviourId));
+            deliveryItems.Add(networkManager.FindNetworkBehaviour(uiNetworkBehaviourId));
         }
     }
 

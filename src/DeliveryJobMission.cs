@@ -143,7 +143,7 @@ public class DeliveryJobMission : JobMission
                             }
 
                             //Add grab stat
-                            GrabStat grabStat = deliveryItem.gameObject.AddComponent<GrabStat>();
+                            deliveryItem.gameObject.AddComponent<GrabStat>();
 
                             //Add to delivery items list
                             jobInformation.deliveryItems.Add(deliveryItem);

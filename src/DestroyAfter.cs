@@ -13,11 +13,11 @@ public class DestroyAfter : MonoBehaviour
 
 	private void Awake()
 	{
-		HawkNetworkBehaviour component = GetComponent<HawkNetworkBehaviour>();
-		if ((bool)component)
+		HawkNetworkBehaviour networkBehaviour = GetComponent<HawkNetworkBehaviour>();
+		if ((bool)networkBehaviour)
 		{
 			// Waits for the network post step so the server check has a network object to query.
-			component.networkPost.AddCallback(NetworkPost);
+			networkBehaviour.networkPost.AddCallback(NetworkPost);
 		}
 	}
 

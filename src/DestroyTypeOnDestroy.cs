@@ -16,24 +16,24 @@ public abstract class DestroyTypeOnDestroy<T> : MonoBehaviour where T : HawkNetw
 
 	private void OnTriggerEnter(Collider other)
 	{
-		T componentElseParent = other.GetComponentElseParent<T>();
-		if ((bool)componentElseParent)
+		T behaviour = other.GetComponentElseParent<T>();
+		if ((bool)behaviour)
 		{
-			if (destroyObjects.TryGetValue(componentElseParent, out var value))
+			if (destroyObjects.TryGetValue(behaviour, out _))
 			{
-				destroyObjects[componentElseParent]++;
+				destroyObjects[behaviour]++;
 				return;
 			}
-			destroyObjects.Add(componentElseParent, 1);
-			if (componentElseParent.networkObject != null)
+			destroyObjects.Add(behaviour, 1);
+			if (behaviour.networkObject != null)
 			{
-				componentElseParent.networkObject.onDestroy.AddCallback(OnObjectDestroy);
+				behaviour.networkObject.onDestroy.AddCallback(OnObjectDestroy);
 			}
 			else
 			{
 				// The network object may not exist yet, so the destroy callback is hooked once it
 				// starts.
-				componentElseParent.networkStart.AddCallback(OnObjectNetworkStart);
+				behaviour.networkStart.AddCallback(OnObjectNetworkStart);
 			}
 		}
 	}
@@ -45,19 +45,17 @@ public abstract class DestroyTypeOnDestroy<T> : MonoBehaviour where T : HawkNetw
 
 	private void OnTriggerExit(Collider other)
 	{
-		T componentElseParent = other.GetComponentElseParent<T>();
-		if ((bool)componentElseParent && destroyObjects.TryGetValue(componentElseParent, out var value))
+		T behaviour = other.GetComponentElseParent<T>();
+		if ((bool)behaviour && destroyObjects.TryGetValue(behaviour, out _))
 		{
-			Dictionary<T, int> dictionary = destroyObjects;
-			T key = componentElseParent;
-			int num = dictionary[key] - 1;
-			dictionary[key] = num;
-			if (num <= 0)
+			int overlapCount = destroyObjects[behaviour] - 1;
+			destroyObjects[behaviour] = overlapCount;
+			if (overlapCount <= 0)
 			{
-				destroyObjects.Remove(componentElseParent);
-				if (componentElseParent.networkObject != null)
+				destroyObjects.Remove(behaviour);
+				if (behaviour.networkObject != null)
 				{
-					componentElseParent.networkObject.onDestroy.RemoveCallback(OnObjectDestroy);
+					behaviour.networkObject.onDestroy.RemoveCallback(OnObjectDestroy);
 				}
 			}
 		}
@@ -65,11 +63,11 @@ public abstract class DestroyTypeOnDestroy<T> : MonoBehaviour where T : HawkNetw
 
 	private void OnObjectDestroy(HawkNetworkObject networkObject)
 	{
-		T val = networkObject.GetNetworkBehaviour() as T;
-		if ((bool)val)
+		T destroyedObject = networkObject.GetNetworkBehaviour() as T;
+		if ((bool)destroyedObject)
 		{
 			// Drops objects destroyed elsewhere so they are not destroyed again later.
-			destroyObjects.Remove(val);
+			destroyObjects.Remove(destroyedObject);
 		}
 	}
 
@@ -82,13 +80,12 @@ public abstract class DestroyTypeOnDestroy<T> : MonoBehaviour where T : HawkNetw
 				continue;
 			}
 			// Passengers are evacuated when this is disabled, before any destroy.
-			ActionEnterExitInteract[] componentsInChildren = destroyObject.Key.GetComponentsInChildren<ActionEnterExitInteract>();
-			if (componentsInChildren == null)
+			ActionEnterExitInteract[] enterExitInteracts = destroyObject.Key.GetComponentsInChildren<ActionEnterExitInteract>();
+			if (enterExitInteracts == null)
 			{
 				continue;
 			}
-			ActionEnterExitInteract[] array = componentsInChildren;
-			foreach (ActionEnterExitInteract actionEnterExitInteract in array)
+			foreach (ActionEnterExitInteract actionEnterExitInteract in enterExitInteracts)
 			{
 				if ((bool)actionEnterExitInteract)
 				{
@@ -105,10 +102,10 @@ public abstract class DestroyTypeOnDestroy<T> : MonoBehaviour where T : HawkNetw
 			if ((bool)destroyObject.Key && destroyObject.Key.networkObject != null)
 			{
 				destroyObject.Key.networkObject.onDestroy.RemoveCallback(OnObjectDestroy);
-				WorldDynamicObject component = destroyObject.Key.GetComponent<WorldDynamicObject>();
+				WorldDynamicObject worldDynamicObject = destroyObject.Key.GetComponent<WorldDynamicObject>();
 				// Objects with a WorldDynamicObject that does not move scene on chunk change are
 				// left alone.
-				if (!component || component.IsMoveSceneOnChunkChanged())
+				if (!worldDynamicObject || worldDynamicObject.IsMoveSceneOnChunkChanged())
 				{
 					destroyObject.Key.networkObject.Destroy(0.5f);
 				}

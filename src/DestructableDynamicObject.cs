@@ -43,10 +43,10 @@ public class DestructableDynamicObject : HawkNetworkSubBehaviour, IExplode
 	public override void NetworkStart(HawkNetworkObject networkObject)
 	{
 		base.NetworkStart(networkObject);
-		WorldDynamicObject component = GetComponent<WorldDynamicObject>();
-		if ((bool)component)
+		WorldDynamicObject worldDynamicObject = GetComponent<WorldDynamicObject>();
+		if ((bool)worldDynamicObject)
 		{
-			component.onReplacement += OnReplacement;
+			worldDynamicObject.onReplacement += OnReplacement;
 		}
 	}
 
@@ -58,11 +58,11 @@ public class DestructableDynamicObject : HawkNetworkSubBehaviour, IExplode
 	{
 		if ((bool)replacementObject.GetNetworkBehaviour())
 		{
-			DestructableDynamicObject component = replacementObject.GetNetworkBehaviour().GetComponent<DestructableDynamicObject>();
-			if ((bool)component)
+			DestructableDynamicObject replacement = replacementObject.GetNetworkBehaviour().GetComponent<DestructableDynamicObject>();
+			if ((bool)replacement)
 			{
-				component.randomObjectPrefabs = randomObjectPrefabs;
-				component.spawnObjectPercentage = spawnObjectPercentage;
+				replacement.randomObjectPrefabs = randomObjectPrefabs;
+				replacement.spawnObjectPercentage = spawnObjectPercentage;
 			}
 		}
 	}
@@ -72,8 +72,8 @@ public class DestructableDynamicObject : HawkNetworkSubBehaviour, IExplode
 		// Spawns with probability spawnObjectPercentage, e.g. 0.25 gives about one break in four.
 		if (!(spawnObjectPercentage <= 0f) && !(Random.value > spawnObjectPercentage) && randomObjectPrefabs != null && randomObjectPrefabs.Length != 0)
 		{
-			GameObject gameObject = randomObjectPrefabs[Random.Range(0, randomObjectPrefabs.Length)];
-			if ((bool)gameObject)
+			GameObject randomPrefab = randomObjectPrefabs[Random.Range(0, randomObjectPrefabs.Length)];
+			if ((bool)randomPrefab)
 			{
 				if (!spawnPointTransform)
 				{
@@ -81,7 +81,7 @@ public class DestructableDynamicObject : HawkNetworkSubBehaviour, IExplode
 				}
 				// With no spawn point set, the object's own transform is used and kept from then
 				// on.
-				NetworkPrefab.SpawnNetworkPrefab(gameObject, null, spawnPointTransform.position, spawnPointTransform.rotation, null, true, false, false, true);
+				NetworkPrefab.SpawnNetworkPrefab(randomPrefab, null, spawnPointTransform.position, spawnPointTransform.rotation, null, true, false, false, true);
 			}
 		}
 	}
@@ -92,35 +92,35 @@ public class DestructableDynamicObject : HawkNetworkSubBehaviour, IExplode
 		if (!bReplaced && networkObject != null && networkObject.IsServer() && base.gameObject.activeSelf)
 		{
 			bReplaced = true;
-			NetworkPrefab.SpawnNetworkPrefab(destructableVersionPrefab, delegate(HawkNetworkBehaviour networkBehaviours)
+			NetworkPrefab.SpawnNetworkPrefab(destructableVersionPrefab, delegate(HawkNetworkBehaviour destructableVersion)
 			{
-				if ((bool)networkBehaviours)
+				if ((bool)destructableVersion)
 				{
 					SpawnRandomPrefab();
-					Rigidbody[] componentsInChildren = networkBehaviours.GetComponentsInChildren<Rigidbody>();
-					Rigidbody component = GetComponent<Rigidbody>();
-					if ((bool)component)
+					Rigidbody[] pieceRigidbodies = destructableVersion.GetComponentsInChildren<Rigidbody>();
+					Rigidbody ownRigidbody = GetComponent<Rigidbody>();
+					if ((bool)ownRigidbody)
 					{
-						for (int i = 0; i < componentsInChildren.Length; i++)
+						for (int i = 0; i < pieceRigidbodies.Length; i++)
 						{
-							Rigidbody rigidbody = componentsInChildren[i];
+							Rigidbody rigidbody = pieceRigidbodies[i];
 							if ((bool)rigidbody)
 							{
 								// Pieces inherit the whole object's motion so the break looks
 								// continuous.
-								rigidbody.velocity = component.velocity;
-								rigidbody.angularVelocity = component.angularVelocity;
+								rigidbody.velocity = ownRigidbody.velocity;
+								rigidbody.angularVelocity = ownRigidbody.angularVelocity;
 							}
 						}
 					}
 					// Sends the new ID so clients can wait for the pieces to arrive before hiding
 					// the original.
-					networkObject.SendRPC(RPC_CLIENT_REPLACE, RPCRecievers.All, networkBehaviours.networkObject.GetNetworkID());
+					networkObject.SendRPC(RPC_CLIENT_REPLACE, RPCRecievers.All, destructableVersion.networkObject.GetNetworkID());
 					// The two-second delay gives clients time to handle the replace RPC before the
 					// object goes.
 					networkObject.Destroy(2f);
 				}
-				onSpawnedInstance?.Invoke(networkBehaviours);
+				onSpawnedInstance?.Invoke(destructableVersion);
 			}, base.transform.position, base.transform.rotation, null, true, true, false, true);
 		}
 		else
@@ -144,8 +144,8 @@ public class DestructableDynamicObject : HawkNetworkSubBehaviour, IExplode
 		{
 			if ((bool)networkBehaviour)
 			{
-				IExplode[] componentsInChildren = networkBehaviour.GetComponentsInChildren<IExplode>();
-				foreach (IExplode explode in componentsInChildren)
+				IExplode[] explodables = networkBehaviour.GetComponentsInChildren<IExplode>();
+				foreach (IExplode explode in explodables)
 				{
 					explode.Explode(data);
 				}
@@ -158,19 +158,19 @@ public class DestructableDynamicObject : HawkNetworkSubBehaviour, IExplode
 		uint networkID = reader.ReadUInt32();
 		// Position is captured now, before the object can move while waiting for the pieces.
 		Vector3 position = base.transform.position;
-		StartCoroutine(NetworkCoroutine.WaitUntillNetworkObjectAvaliable(networkID, delegate(HawkNetworkBehaviour x)
+		StartCoroutine(NetworkCoroutine.WaitUntillNetworkObjectAvaliable(networkID, delegate(HawkNetworkBehaviour spawnedVersion)
 		{
 			if (!string.IsNullOrEmpty(brakeSound))
 			{
 				RuntimeManager.PlayOneShot(brakeSound, base.transform.position);
 			}
-			Rigidbody[] componentsInChildren = GetComponentsInChildren<Rigidbody>();
-			for (int i = 0; i < componentsInChildren.Length; i++)
+			Rigidbody[] rigidbodies = GetComponentsInChildren<Rigidbody>();
+			for (int i = 0; i < rigidbodies.Length; i++)
 			{
 				// Rigidbodies here are re-placed relative to the captured position, using the
 				// spawned object's local space.
-				Vector3 vector = x.transform.InverseTransformVector(componentsInChildren[i].position);
-				componentsInChildren[i].position = position + vector;
+				Vector3 localOffset = spawnedVersion.transform.InverseTransformVector(rigidbodies[i].position);
+				rigidbodies[i].position = position + localOffset;
 			}
 			base.gameObject.SetActive(value: false);
 		}));

@@ -56,34 +56,34 @@ public class DestructibleStaticProp : HawkNetworkSubBehaviour, IExplode, IFenceB
 		}
 		else if ((bool)dynamicVersionPrefab)
 		{
-			NetworkPrefab.SpawnNetworkPrefab(dynamicVersionPrefab, delegate(HawkNetworkBehaviour networkLampDynamic)
+			NetworkPrefab.SpawnNetworkPrefab(dynamicVersionPrefab, delegate(HawkNetworkBehaviour dynamicVersion)
 			{
-				if (networkLampDynamic != null)
+				if (dynamicVersion != null)
 				{
-					Rigidbody component = networkLampDynamic.GetComponent<Rigidbody>();
-					if ((bool)component)
+					Rigidbody dynamicRigidbody = dynamicVersion.GetComponent<Rigidbody>();
+					if ((bool)dynamicRigidbody)
 					{
-						component.velocity = velocity * 1f;
+						dynamicRigidbody.velocity = velocity * 1f;
 					}
 					OnBrake();
 					base.gameObject.SetActive(value: false);
 					// The loose dynamic version fades out and is destroyed after 10 seconds.
-					VanishComponent.VanishAndDestroy(networkLampDynamic.gameObject, 10f);
+					VanishComponent.VanishAndDestroy(dynamicVersion.gameObject, DynamicPropDestroyTime);
 					if (bDontDestroy)
 					{
 						// Props marked not to destroy stay hidden, so the break is buffered for
 						// late joiners.
-						networkObject.SendRPC(RPC_CLIENT_PROP_BREAK, true, RPCRecievers.OthersBuffered, networkLampDynamic.networkObject.GetNetworkID());
+						networkObject.SendRPC(RPC_CLIENT_PROP_BREAK, true, RPCRecievers.OthersBuffered, dynamicVersion.networkObject.GetNetworkID());
 					}
 					else
 					{
 						// Otherwise the prop is destroyed after 2 seconds, so the break need not
 						// be buffered.
-						networkObject.SendRPC(RPC_CLIENT_PROP_BREAK, RPCRecievers.Others, networkLampDynamic.networkObject.GetNetworkID());
+						networkObject.SendRPC(RPC_CLIENT_PROP_BREAK, RPCRecievers.Others, dynamicVersion.networkObject.GetNetworkID());
 						networkObject.Destroy(2f);
 					}
 				}
-				onSpawnedInstance?.Invoke(networkLampDynamic);
+				onSpawnedInstance?.Invoke(dynamicVersion);
 			}, base.transform.position, base.transform.rotation, null, true, true, false, true);
 		}
 		else
@@ -99,9 +99,8 @@ public class DestructibleStaticProp : HawkNetworkSubBehaviour, IExplode, IFenceB
 		{
 			if ((bool)dynamicObject)
 			{
-				GameObject gameObject = dynamicObject.gameObject;
-				IExplode component = gameObject.GetComponent<IExplode>();
-				component?.Explode(data);
+				IExplode explode = dynamicObject.gameObject.GetComponent<IExplode>();
+				explode?.Explode(data);
 			}
 		});
 	}
@@ -112,15 +111,15 @@ public class DestructibleStaticProp : HawkNetworkSubBehaviour, IExplode, IFenceB
 		{
 			return;
 		}
-		float num = collision.relativeVelocity.magnitude * collision.rigidbody.mass;
-		PlayerVehicleMovement componentInChildren = collision.gameObject.GetComponentInChildren<PlayerVehicleMovement>();
-		if ((bool)componentInChildren)
+		float impactMomentum = collision.relativeVelocity.magnitude * collision.rigidbody.mass;
+		PlayerVehicleMovement vehicleMovement = collision.gameObject.GetComponentInChildren<PlayerVehicleMovement>();
+		if ((bool)vehicleMovement)
 		{
 			// Vehicles hitting the prop get their pre-collision velocity back, so the prop does
 			// not stop them.
-			componentInChildren.ApplyPreviousVelocity();
+			vehicleMovement.ApplyPreviousVelocity();
 		}
-		if (num >= 50f)
+		if (impactMomentum >= BreakForce)
 		{
 			Break(collision.rigidbody.velocity, null);
 		}
