@@ -98,11 +98,11 @@ public class DiscoJobMission : JobMission
 			UnitySingleton<GUIDComponentManager>.Instance.AddAssignedCallback(discoFloorGuid, OnDiscoFloorHooked);
 
 			// hook to current
-			GUIDComponent component = UnitySingleton<GUIDComponentManager>.Instance.GetFirstGUIDComponent(discoFloorGuid);
+			GUIDComponent guidComponent = UnitySingleton<GUIDComponentManager>.Instance.GetFirstGUIDComponent(discoFloorGuid);
 			// The floor may already exist before this mission wakes, so hook it now as well as
 			// registering for later assignment.
-			if (component) {
-				OnDiscoFloorHooked(component);
+			if (guidComponent) {
+				OnDiscoFloorHooked(guidComponent);
 			}
 		}
 	}
@@ -247,9 +247,9 @@ public class DiscoJobMission : JobMission
 		}
 
 		// destroy UI
-		foreach (var temp in localUI) {
-			if (temp.Value) {
-				Addressables.ReleaseInstance(temp.Value.gameObject);
+		foreach (var localUIEntry in localUI) {
+			if (localUIEntry.Value) {
+				Addressables.ReleaseInstance(localUIEntry.Value.gameObject);
 			}
 		}
 
@@ -448,8 +448,8 @@ public class DiscoJobMission : JobMission
 		}
 
 		// send to each UI
-		foreach (var temp in localUI) {
-			UIDiscoJob discoJobUI = temp.Value as UIDiscoJob;
+		foreach (var localUIEntry in localUI) {
+			UIDiscoJob discoJobUI = localUIEntry.Value as UIDiscoJob;
 			if (discoJobUI) {
 				discoJobUI.SetDiscoSuccessValue(successValue);
 			}

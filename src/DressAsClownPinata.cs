@@ -28,7 +28,7 @@ public class DressAsClownPinata : MonoBehaviour
     /// <summary>
     /// ServerPlayApplause returns on non-servers, so applause is only sent from the server.
     /// </summary>
-    private void OnHit(Pinata obj)
+    private void OnHit(Pinata hitPinata)
     {
         if (kidsRandomTalking)
         {

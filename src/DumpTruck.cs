@@ -20,13 +20,13 @@ public class DumpTruck : HawkNetworkSubBehaviour
 	public override void NetworkStart(HawkNetworkObject networkObject)
 	{
 		base.NetworkStart(networkObject);
-		PlayerVehicle component = base.GetComponent<PlayerVehicle>();
-		component.onPlayerDriverChanged += this.OnPlayerDriverChanged;
+		PlayerVehicle playerVehicle = base.GetComponent<PlayerVehicle>();
+		playerVehicle.onPlayerDriverChanged += this.OnPlayerDriverChanged;
 		// A driver already seated before network start gets the same setup a driver change would
 		// give.
-		if (component.GetDriverPlayerController())
+		if (playerVehicle.GetDriverPlayerController())
 		{
-			this.OnPlayerDriverChanged(null, null, component.GetDriverPlayerController());
+			this.OnPlayerDriverChanged(null, null, playerVehicle.GetDriverPlayerController());
 		}
 		this.vehicleSound = base.GetComponent<PlayerVehicleSound>();
 	}
@@ -143,10 +143,10 @@ public class DumpTruck : HawkNetworkSubBehaviour
 			yield return fixedUpdate;
 			// The target moves toward the joint's upper limit when raising or its lower limit when
 			// lowering, at 50 degrees per second; one 0.02 s step moves 1 degree.
-			float num = (this.currentMode == DumpTruck.DumpTruckMode.Raise) ? this.dumpJoint.highAngularXLimit.limit : this.dumpJoint.lowAngularXLimit.limit;
-			Vector3 vector = this.dumpJoint.targetRotation.eulerAngles;
-			vector.x = Mathf.MoveTowardsAngle(vector.x, num, Time.fixedDeltaTime * 50f);
-			this.dumpJoint.targetRotation = Quaternion.Euler(vector);
+			float targetAngle = (this.currentMode == DumpTruck.DumpTruckMode.Raise) ? this.dumpJoint.highAngularXLimit.limit : this.dumpJoint.lowAngularXLimit.limit;
+			Vector3 targetEulers = this.dumpJoint.targetRotation.eulerAngles;
+			targetEulers.x = Mathf.MoveTowardsAngle(targetEulers.x, targetAngle, Time.fixedDeltaTime * 50f);
+			this.dumpJoint.targetRotation = Quaternion.Euler(targetEulers);
 		}
 		this.networkObject.SendRPC(this.RPC_CLIENT_SET_MOVING, RPCRecievers.AllClients, new object[]
 		{
@@ -165,8 +165,7 @@ public class DumpTruck : HawkNetworkSubBehaviour
 		{
 			return;
 		}
-		DumpTruck.DumpTruckMode dumpTruckMode = (DumpTruck.DumpTruckMode)reader.ReadByte();
-		this.currentMode = dumpTruckMode;
+		this.currentMode = (DumpTruck.DumpTruckMode)reader.ReadByte();
 		// A coroutine cannot start on an inactive object, and a running loop already reads the new
 		// mode, so at most one runs.
 		if (base.gameObject.activeInHierarchy && this.serverCurrentModeCoroutine == null && this.currentMode != DumpTruck.DumpTruckMode.None)

@@ -67,13 +67,13 @@ public class DyeShop : HawkNetworkBehaviour
             {
                 cameraFocus.SetUsingCharacterCutoff(false);
 
-                GameObject gameObject = new GameObject("Target Camera");
-                if(gameObject)
+                GameObject targetCameraObject = new GameObject("Target Camera");
+                if(targetCameraObject)
                 {
-                    gameObject.transform.parent = cameraFocus.transform;
-                    gameObject.transform.localPosition = Vector3.zero;
-                    gameObject.transform.localRotation = Quaternion.identity;
-                    playerTargetCamera = gameObject.AddComponent<WobblyOnlyShowCharacterCamera>();
+                    targetCameraObject.transform.parent = cameraFocus.transform;
+                    targetCameraObject.transform.localPosition = Vector3.zero;
+                    targetCameraObject.transform.localRotation = Quaternion.identity;
+                    playerTargetCamera = targetCameraObject.AddComponent<WobblyOnlyShowCharacterCamera>();
                 }
 
                 PlayerCharacter playerCharacter = playerController.GetPlayerCharacter();

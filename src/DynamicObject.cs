@@ -76,8 +76,8 @@ public class DynamicObject : HawkNetworkBehaviour, IWaterInteract, IExplode, IGr
     base.OnValidate();
   }
   private void Reset() {
-    HawkTransformSync component = GetComponent<HawkTransformSync>();
-    if (!component) {
+    HawkTransformSync transformSync = GetComponent<HawkTransformSync>();
+    if (!transformSync) {
       gameObject.AddComponent<HawkTransformSync>();
     }
   }

@@ -204,8 +204,8 @@ public class Elevator : StaticObject, IGrabInteract
         if (bMoving && !bDoorsInMotion)
         {
             // At 5 units per second with a 0.02 s fixed step, the lift moves 0.1 units per step.
-            Vector3 vector = Vector3.MoveTowards(liftRigidbody.position, targetFloor.floorTransform.position, Time.fixedDeltaTime * 5f);
-            liftRigidbody.MovePosition(vector);
+            Vector3 nextPosition = Vector3.MoveTowards(liftRigidbody.position, targetFloor.floorTransform.position, Time.fixedDeltaTime * ElevatorSpeed);
+            liftRigidbody.MovePosition(nextPosition);
             // The 0.1 arrival tolerance matches one step at that speed, so the lift settles within
             // about one step of the target.
             if (Vector3.Distance(liftRigidbody.position, targetFloor.floorTransform.position) < 0.1f)
@@ -232,18 +232,18 @@ public class Elevator : StaticObject, IGrabInteract
 
     private void ServerSimulateDoors()
     {
-        bool flag = false;
-        bool flag2 = false;
+        bool bStillMoving = false;
+        bool bFloorDoorStillMoving = false;
         // Each flag collects "still moving"; door motion ends only when both the lift door and the
         // current floor's door report that they have arrived.
-        flag |= !ServerSimulateDoor(elevatorDoor, !bCloseElevatorDoors);
+        bStillMoving |= !ServerSimulateDoor(elevatorDoor, !bCloseElevatorDoors);
         if (currentFloor != null && (bool)currentFloor.floorTransform)
         {
-            flag2 |= !ServerSimulateDoor(currentFloor.floorDoor, !bCloseCurrentFloorDoors);
+            bFloorDoorStillMoving |= !ServerSimulateDoor(currentFloor.floorDoor, !bCloseCurrentFloorDoors);
         }
 
-        flag |= flag2;
-        if (!flag)
+        bStillMoving |= bFloorDoorStillMoving;
+        if (!bStillMoving)
         {
             bDoorsInMotion = false;
         }
@@ -260,34 +260,34 @@ public class Elevator : StaticObject, IGrabInteract
             return true;
         }
 
-        Vector3 vector;
-        Vector3 vector2;
+        Vector3 leftTarget;
+        Vector3 rightTarget;
         if (!bIsOpen)
         {
-            vector = door.leftSideDoorClosedPosition;
-            vector2 = door.rightSideDoorClosedPosition;
+            leftTarget = door.leftSideDoorClosedPosition;
+            rightTarget = door.rightSideDoorClosedPosition;
         }
         else
         {
             // Opening slides the halves 1.5 units apart along local forward, in opposite
             // directions.
-            vector = door.leftSideDoorClosedPosition + Vector3.forward * 1.5f;
-            vector2 = door.rightSideDoorClosedPosition - Vector3.forward * 1.5f;
+            leftTarget = door.leftSideDoorClosedPosition + Vector3.forward * 1.5f;
+            rightTarget = door.rightSideDoorClosedPosition - Vector3.forward * 1.5f;
         }
 
-        Vector3 localPosition = door.leftSideDoor.localPosition;
-        Vector3 localPosition2 = door.rightSideDoor.localPosition;
-        Vector3 vector3 = Vector3.MoveTowards(localPosition, vector, Time.fixedDeltaTime * 1f);
-        Vector3 vector4 = Vector3.MoveTowards(localPosition2, vector2, Time.fixedDeltaTime * 1f);
-        door.leftSideDoor.localPosition = vector3;
-        door.rightSideDoor.localPosition = vector4;
+        Vector3 leftPosition = door.leftSideDoor.localPosition;
+        Vector3 rightPosition = door.rightSideDoor.localPosition;
+        Vector3 newLeftPosition = Vector3.MoveTowards(leftPosition, leftTarget, Time.fixedDeltaTime * ElevatorDoorSpeed);
+        Vector3 newRightPosition = Vector3.MoveTowards(rightPosition, rightTarget, Time.fixedDeltaTime * ElevatorDoorSpeed);
+        door.leftSideDoor.localPosition = newLeftPosition;
+        door.rightSideDoor.localPosition = newRightPosition;
         // The distance is measured from the pose before this step's move, so arrival is reported
         // one step after the halves actually reach the target.
-        float num = Vector3.Distance(localPosition, vector);
-        float num2 = Vector3.Distance(localPosition2, vector2);
-        bool flag = num <= 0.05f;
-        bool flag2 = num2 <= 0.05f;
-        return flag && flag2;
+        float leftDistance = Vector3.Distance(leftPosition, leftTarget);
+        float rightDistance = Vector3.Distance(rightPosition, rightTarget);
+        bool bLeftArrived = leftDistance <= 0.05f;
+        bool bRightArrived = rightDistance <= 0.05f;
+        return bLeftArrived && bRightArrived;
     }
 
     /// <summary>
@@ -340,8 +340,8 @@ public class Elevator : StaticObject, IGrabInteract
     {
         // With looping, stepping past the last floor wraps round to floor 0 and on; without
         // looping, it stops at the end.
-        int num = ((!bLoop) ? (currentFloorIndex + offset) : ((currentFloorIndex + offset) % elevatorFloors.Length));
-        if (num >= elevatorFloors.Length)
+        int floorIndex = ((!bLoop) ? (currentFloorIndex + offset) : ((currentFloorIndex + offset) % elevatorFloors.Length));
+        if (floorIndex >= elevatorFloors.Length)
         {
             return;
         }
@@ -354,10 +354,10 @@ public class Elevator : StaticObject, IGrabInteract
             return;
         }
 
-        ElevatorFloor elevatorFloor = elevatorFloors[num];
+        ElevatorFloor elevatorFloor = elevatorFloors[floorIndex];
         if ((bool)elevatorFloor.floorTransform && (elevatorFloor.canReachedPredicate == null || elevatorFloor.canReachedPredicate.IsTrue()))
         {
-            GoToFloor(num);
+            GoToFloor(floorIndex);
         }
         else
         {
@@ -383,8 +383,8 @@ public class Elevator : StaticObject, IGrabInteract
 
     private void PreviousFloor_Internal(int offset = 1, bool bLoop = true)
     {
-        int num = ((!bLoop) ? (currentFloorIndex - offset) : (((currentFloorIndex - offset) % elevatorFloors.Length + elevatorFloors.Length) % elevatorFloors.Length));
-        if (num < 0)
+        int floorIndex = ((!bLoop) ? (currentFloorIndex - offset) : (((currentFloorIndex - offset) % elevatorFloors.Length + elevatorFloors.Length) % elevatorFloors.Length));
+        if (floorIndex < 0)
         {
             return;
         }
@@ -395,10 +395,10 @@ public class Elevator : StaticObject, IGrabInteract
             return;
         }
 
-        ElevatorFloor elevatorFloor = elevatorFloors[num];
+        ElevatorFloor elevatorFloor = elevatorFloors[floorIndex];
         if ((bool)elevatorFloor.floorTransform && (elevatorFloor.canReachedPredicate == null || elevatorFloor.canReachedPredicate.IsTrue()))
         {
-            GoToFloor(num);
+            GoToFloor(floorIndex);
         }
         else
         {
@@ -429,7 +429,7 @@ public class Elevator : StaticObject, IGrabInteract
         }
 
         this.bMoving = bMoving;
-        bool flag = false;
+        bool bSoundChanged = false;
         if (bMoving)
         {
             if (!movingEvent.isValid())
@@ -437,7 +437,7 @@ public class Elevator : StaticObject, IGrabInteract
                 movingEvent = RuntimeManager.CreateInstance(movingSound);
                 RuntimeManager.AttachInstanceToGameObject(movingEvent, liftRigidbody.transform, liftRigidbody);
                 movingEvent.start();
-                flag = true;
+                bSoundChanged = true;
             }
         }
         else if (movingEvent.isValid())
@@ -447,10 +447,10 @@ public class Elevator : StaticObject, IGrabInteract
             movingEvent.triggerCue();
             movingEvent.release();
             movingEvent.clearHandle();
-            flag = true;
+            bSoundChanged = true;
         }
 
-        if (networkObject != null && networkObject.IsServer() && flag)
+        if (networkObject != null && networkObject.IsServer() && bSoundChanged)
         {
             // The RPC is sent only when the sound state actually changed.
             networkObject.SendRPC(RPC_CLIENT_MOVING, bBuffered: true, RPCRecievers.ServerOnly_TargetedClients, bMoving);
@@ -535,10 +535,9 @@ public class Elevator : StaticObject, IGrabInteract
         }
 
         Gizmos.color = Color.blue;
-        ElevatorFloor[] array = elevatorFloors;
-        for (int i = 0; i < array.Length; i++)
+        for (int i = 0; i < elevatorFloors.Length; i++)
         {
-            ElevatorFloor elevatorFloor = array[i];
+            ElevatorFloor elevatorFloor = elevatorFloors[i];
             if ((bool)elevatorFloor.floorTransform)
             {
                 Gizmos.DrawCube(elevatorFloor.floorTransform.position + Vector3.up * 0.5f, Vector3.one);

@@ -122,9 +122,9 @@ public class FarmCrop : HawkNetworkBehaviour
         {
             uint netID = reader.ReadUInt32();
             // The ID may arrive before the spawned object exists on this client, hence the wait.
-            StartCoroutine(NetworkCoroutine.WaitUntillNetworkObjectAvaliable(netID, delegate (HawkNetworkBehaviour x)
+            StartCoroutine(NetworkCoroutine.WaitUntillNetworkObjectAvaliable(netID, delegate (HawkNetworkBehaviour harvestedCrop)
             {
-                OnHarvestCrop(x);
+                OnHarvestCrop(harvestedCrop);
             }));
         }
         else

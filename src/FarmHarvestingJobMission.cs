@@ -360,10 +360,10 @@ public class FarmHarvestingJobMission : FarmDisplacementJobMission
             objective.SetJobIcon(cropDeliveryMinimapSprite, playerController);
 
             // Show the delivery trigger.
-            PlayerVisibilityRenderer visibleCrop = cropDeliveryTrigger.gameObject.GetOrAddComponent<PlayerVisibilityRenderer>();
-            if (visibleCrop)
+            PlayerVisibilityRenderer deliveryTriggerVisibility = cropDeliveryTrigger.gameObject.GetOrAddComponent<PlayerVisibilityRenderer>();
+            if (deliveryTriggerVisibility)
             {
-                visibleCrop.Show(playerController);
+                deliveryTriggerVisibility.Show(playerController);
             }
 
             if (!cropDeliveryTrigger.GetComponentInChildren<PointingArrow>())

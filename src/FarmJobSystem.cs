@@ -190,9 +190,9 @@ public class FarmJobSystem : StaticObject
         }
 
         // Move the job to the back.
-        JobDispensorBehaviour temp = jobDispensors[0];
+        JobDispensorBehaviour finishedDispensor = jobDispensors[0];
         jobDispensors.RemoveAt(0);
-        jobDispensors.Add(temp);
+        jobDispensors.Add(finishedDispensor);
 
         SetActiveDispensor(jobDispensors[0] as IFarmJobDispensor);
     }

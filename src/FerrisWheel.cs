@@ -125,10 +125,10 @@ public class FerrisWheel : MonoBehaviour
             {
                 // The wheel rotation relative to the base turns the stored offsets with the wheel
                 // while the karts keep their own orientation.
-                Quaternion quaternion = wheelRigidbody.rotation * Quaternion.Inverse(base.transform.rotation);
+                Quaternion wheelTurn = wheelRigidbody.rotation * Quaternion.Inverse(base.transform.rotation);
                 for (int i = 0; i < kartsRigidbody.Length; i++)
                 {
-                    kartsRigidbody[i].MovePosition(wheelRigidbody.position + quaternion * kartStartPositions[i]);
+                    kartsRigidbody[i].MovePosition(wheelRigidbody.position + wheelTurn * kartStartPositions[i]);
                 }
             }
         }
@@ -142,10 +142,10 @@ public class FerrisWheel : MonoBehaviour
         {
             return;
         }
-        Quaternion quaternion = wheelRigidbody.transform.rotation * Quaternion.Inverse(base.transform.rotation);
+        Quaternion wheelTurn = wheelRigidbody.transform.rotation * Quaternion.Inverse(base.transform.rotation);
         for (int i = 0; i < kartsRigidbody.Length; i++)
         {
-            kartsRigidbody[i].transform.position = wheelRigidbody.transform.position + quaternion * kartStartPositions[i];
+            kartsRigidbody[i].transform.position = wheelRigidbody.transform.position + wheelTurn * kartStartPositions[i];
         }
     }
 

@@ -81,17 +81,17 @@ public class FireFighterTankHangerDoors : MonoBehaviour
         // An unparsable guid string leaves the doors unlinked and never moving.
         if (Guid.TryParse(jobDispensorGuidStrs, out jobDispensorGuid))
         {
-            GUIDComponentManager instance = UnitySingleton<GUIDComponentManager>.Instance;
-            GUIDComponent component = instance.GetFirstGUIDComponent(jobDispensorGuid);
-            if (component)
+            GUIDComponentManager guidManager = UnitySingleton<GUIDComponentManager>.Instance;
+            GUIDComponent guidComponent = guidManager.GetFirstGUIDComponent(jobDispensorGuid);
+            if (guidComponent)
             {
-                OnJobDispensorAssigned(component);
+                OnJobDispensorAssigned(guidComponent);
             }
             else
             {
                 // The dispenser may register after these doors, so wait for its guid to be
                 // assigned.
-                instance.AddAssignedCallback(jobDispensorGuid, OnJobDispensorAssigned);
+                guidManager.AddAssignedCallback(jobDispensorGuid, OnJobDispensorAssigned);
             }
         }
     }

@@ -34,13 +34,13 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
 	protected override void OnFirstGrab(PlayerCharacter character, RagdollHandJoint handJoint)
 	{
 		base.OnFirstGrab(character, handJoint);
-		this.timeSinceFirstGrab = Time.time;
-		WorldDynamicObject componentInParent = base.GetComponentInParent<WorldDynamicObject>();
+		this.firstGrabTime = Time.time;
+		WorldDynamicObject worldDynamicObject = base.GetComponentInParent<WorldDynamicObject>();
 		// Grabbing the original world object swaps it for a replacement: the grab is dropped, the
 		// replacement takes the hose poses, and the grab is replayed on the matching hose.
-		if (componentInParent && componentInParent.IsOrignalObject())
+		if (worldDynamicObject && worldDynamicObject.IsOrignalObject())
 		{
-			componentInParent.onReplacement += delegate(HawkNetworkObject replacement)
+			worldDynamicObject.onReplacement += delegate(HawkNetworkObject replacement)
 			{
 				HawkNetworkBehaviour networkBehaviour = replacement.GetNetworkBehaviour();
 				if (!networkBehaviour)
@@ -79,7 +79,7 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
 				networkBehaviour.StartCoroutine(ReapplyVelocity(realHose));
 			};
 			handJoint.ForceUngrab();
-			componentInParent.ForceReplacement();
+			worldDynamicObject.ForceReplacement();
 			return;
 		}
 		base.StartCoroutine(HandleHandOnce());
@@ -152,7 +152,7 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
 	{
 		// Recoil starts 0.5 s after the first grab so the hand weld is settled before the hose is
 		// pushed backward.
-		if (Time.time - this.timeSinceFirstGrab >= 0.5f && base.IsPlayersGrabbing())
+		if (Time.time - this.firstGrabTime >= 0.5f && base.IsPlayersGrabbing())
 		{
 			this.rigidbody.AddForce(-this.rigidbody.transform.forward * this.pushBackForce);
 		}
@@ -162,7 +162,7 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
 	private void Update()
 	{
 		// Three seconds after the water stops, drawing and Update turn off until the next change.
-		if (!this.bWaterOn && Time.time - this.timeSinceChanged >= 3f)
+		if (!this.bWaterOn && Time.time - this.waterChangedTime >= 3f)
 		{
 			base.enabled = false;
 			this.lineRenderer.enabled = false;
@@ -178,7 +178,7 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
 	{
 		// Three seconds after release the hose snaps to its anchor with motion cleared, in case it
 		// got stuck under the truck.
-		yield return new WaitForSeconds(3f);
+		yield return new WaitForSeconds(SnapTime);
 		if (this.rigidbody && this.hoseStartAnchorTransform)
 		{
 			this.rigidbody.position = this.hoseStartAnchorTransform.position;
@@ -223,7 +223,7 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
 		this.bWaterOn = bOn;
 		this.lineRenderer.enabled = true;
 		base.enabled = true;
-		this.timeSinceChanged = Time.time;
+		this.waterChangedTime = Time.time;
 		if (this.waterParticleSystem)
 		{
 			if (bOn)
@@ -291,10 +291,10 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
 	private bool bWaterOn;
 
 	// Token: 0x0400201C RID: 8220
-	private float timeSinceChanged;
+	private float waterChangedTime;
 
 	// Token: 0x0400201D RID: 8221
-	private float timeSinceFirstGrab;
+	private float firstGrabTime;
 
 	// Token: 0x0400201E RID: 8222
 	private Vector3[] positions = new Vector3[2];

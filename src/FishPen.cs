@@ -83,9 +83,9 @@ public class FishPen : HawkNetworkBehaviour
         }
 
         // Async load; a slot reused before completion keeps whichever instance finishes last.
-        fishCatchableScriptableObject.GetStaticPrefab().InstantiateAsync(fishParents[spawnIndex].parent, true).Completed += (AsyncOperationHandle<GameObject> x) =>
+        fishCatchableScriptableObject.GetStaticPrefab().InstantiateAsync(fishParents[spawnIndex].parent, true).Completed += (AsyncOperationHandle<GameObject> handle) =>
         {
-            if (x.Status == AsyncOperationStatus.Succeeded)
+            if (handle.Status == AsyncOperationStatus.Succeeded)
             {
                 // Releases the previous fish in this slot so only one instance occupies it.
                 if (spawnedFishes[spawnIndex])
@@ -93,7 +93,7 @@ public class FishPen : HawkNetworkBehaviour
                     Addressables.ReleaseInstance(spawnedFishes[spawnIndex]);
                 }
 
-                GameObject instance = x.Result;
+                GameObject instance = handle.Result;
                 instance.transform.localPosition = Vector3.zero;
                 instance.transform.localRotation = Quaternion.identity;
                 spawnedFishes[spawnIndex] = instance;

@@ -88,10 +88,10 @@ public class FishingJobMission : JobMission
             {
                 continue;
             }
-            FishingFish component = hawkNetworkBehaviour.GetComponent<FishingFish>();
-            if ((bool)component)
+            FishingFish fishingFish = hawkNetworkBehaviour.GetComponent<FishingFish>();
+            if ((bool)fishingFish)
             {
-                UnhookFishCallbacks(component);
+                UnhookFishCallbacks(fishingFish);
             }
             // Only the server owns the caught fish, so clients just drop their callbacks. The
             // short delay gives this destroy time to run before the fish goes.
@@ -144,26 +144,26 @@ public class FishingJobMission : JobMission
         // added on top, so 3 fish worth 10 each give 20 + 30 = 50.
         if (serverTotalSoldFish > 0)
         {
-            int num = baseMoney + serverTotalSoldFish;
-            UnitySingleton<RewardManager>.Instance.ServerReward(playerController, RewardType.MoneyBag, num);
+            int reward = baseMoney + serverTotalSoldFish;
+            UnitySingleton<RewardManager>.Instance.ServerReward(playerController, RewardType.MoneyBag, reward);
         }
     }
 
     private void OnServerEnteredAction(PlayerController playerController, IActionEnterExitInteract actionEnterExit)
     {
-        FishingRod componentInParent = actionEnterExit.GetGameObject().GetComponentInParent<FishingRod>();
-        if ((bool)componentInParent)
+        FishingRod fishingRod = actionEnterExit.GetGameObject().GetComponentInParent<FishingRod>();
+        if ((bool)fishingRod)
         {
-            componentInParent.onServerFishCaught += OnServerFishCaught;
+            fishingRod.onServerFishCaught += OnServerFishCaught;
         }
     }
 
     private void OnServerExitedAction(PlayerController playerController, IActionEnterExitInteract actionEnterExit)
     {
-        FishingRod componentInParent = actionEnterExit.GetGameObject().GetComponentInParent<FishingRod>();
-        if ((bool)componentInParent)
+        FishingRod fishingRod = actionEnterExit.GetGameObject().GetComponentInParent<FishingRod>();
+        if ((bool)fishingRod)
         {
-            componentInParent.onServerFishCaught -= OnServerFishCaught;
+            fishingRod.onServerFishCaught -= OnServerFishCaught;
         }
     }
 
@@ -173,12 +173,12 @@ public class FishingJobMission : JobMission
         // fishing is marked done.
         if (!jobInformation.bFishingDone)
         {
-            HawkNetworkBehaviour component = fishingFish.GetComponent<HawkNetworkBehaviour>();
+            HawkNetworkBehaviour fishBehaviour = fishingFish.GetComponent<HawkNetworkBehaviour>();
             // A fish counts only if its callbacks could be hooked, meaning it was caught inside
             // the area with positive fish money.
-            if ((bool)component && HookFishCallbacks(fishingFish))
+            if ((bool)fishBehaviour && HookFishCallbacks(fishingFish))
             {
-                jobInformation.caughtFishes.Add(component.networkObject.GetNetworkID());
+                jobInformation.caughtFishes.Add(fishBehaviour.networkObject.GetNetworkID());
                 ServerUpdateJobInformation_Pre();
             }
         }
@@ -257,21 +257,21 @@ public class FishingJobMission : JobMission
     /// </summary>
     private bool HookFishCallbacks(FishingFish fishingFish)
     {
-        HawkNetworkBehaviour component = fishingFish.GetComponent<HawkNetworkBehaviour>();
-        MoneyBag component2 = fishingFish.GetComponent<MoneyBag>();
-        if ((bool)component2 && (bool)component && (bool)fishAreaMinimapIcon && Vector3.Distance(component.transform.position, fishAreaMinimapIcon.transform.position) <= fishAreaRadius)
+        HawkNetworkBehaviour fishBehaviour = fishingFish.GetComponent<HawkNetworkBehaviour>();
+        MoneyBag moneyBag = fishingFish.GetComponent<MoneyBag>();
+        if ((bool)moneyBag && (bool)fishBehaviour && (bool)fishAreaMinimapIcon && Vector3.Distance(fishBehaviour.transform.position, fishAreaMinimapIcon.transform.position) <= fishAreaRadius)
         {
-            int money = component2.GetMoney();
-            if (money > 0 && (component2.GetMoneyType() & MoneyType.Fish) != 0)
+            int money = moneyBag.GetMoney();
+            if (money > 0 && (moneyBag.GetMoneyType() & MoneyType.Fish) != 0)
             {
                 // Add throws if the same network ID is hooked twice, so each fish must pass
                 // through here only once.
-                serverCaughtFishesCost.Add(component.networkObject.GetNetworkID(), money);
+                serverCaughtFishesCost.Add(fishBehaviour.networkObject.GetNetworkID(), money);
                 // The fish's own value is zeroed so cashing it in pays nothing directly. Its value
                 // is banked here and paid out as a lump sum when the job finishes.
-                component2.SetMoney(0);
-                component2.onMoneyBagCashedIn += OnFishCashedIn;
-                component.onDestroy.AddCallback(OnFishDestroyed);
+                moneyBag.SetMoney(0);
+                moneyBag.onMoneyBagCashedIn += OnFishCashedIn;
+                fishBehaviour.onDestroy.AddCallback(OnFishDestroyed);
                 return true;
             }
         }
@@ -280,13 +280,13 @@ public class FishingJobMission : JobMission
 
     private void UnhookFishCallbacks(FishingFish fishingFish)
     {
-        HawkNetworkBehaviour component = fishingFish.GetComponent<HawkNetworkBehaviour>();
-        MoneyBag component2 = fishingFish.GetComponent<MoneyBag>();
-        if ((bool)component2 && (bool)component)
+        HawkNetworkBehaviour fishBehaviour = fishingFish.GetComponent<HawkNetworkBehaviour>();
+        MoneyBag moneyBag = fishingFish.GetComponent<MoneyBag>();
+        if ((bool)moneyBag && (bool)fishBehaviour)
         {
-            serverCaughtFishesCost.Remove(component.networkObject.GetNetworkID());
-            component2.onMoneyBagCashedIn -= OnFishCashedIn;
-            component.onDestroy.RemoveCallback(OnFishDestroyed);
+            serverCaughtFishesCost.Remove(fishBehaviour.networkObject.GetNetworkID());
+            moneyBag.onMoneyBagCashedIn -= OnFishCashedIn;
+            fishBehaviour.onDestroy.RemoveCallback(OnFishDestroyed);
         }
     }
 
@@ -297,12 +297,12 @@ public class FishingJobMission : JobMission
             // The sold count goes up even if the fish's value was never banked. Only the money
             // total depends on the dictionary entry.
             jobInformation.fishSoldCount++;
-            HawkNetworkBehaviour component = moneyBag.GetComponent<HawkNetworkBehaviour>();
+            HawkNetworkBehaviour fishBehaviour = moneyBag.GetComponent<HawkNetworkBehaviour>();
             // The entry is kept until the fish is destroyed, because OnFishDestroyed removes it at
             // that point.
-            if ((bool)component && serverCaughtFishesCost.TryGetValue(component.networkObject.GetNetworkID(), out var value))
+            if ((bool)fishBehaviour && serverCaughtFishesCost.TryGetValue(fishBehaviour.networkObject.GetNetworkID(), out var fishValue))
             {
-                serverTotalSoldFish += value;
+                serverTotalSoldFish += fishValue;
             }
             IterateControllersOnJob(delegate (PlayerController x)
             {
@@ -321,8 +321,8 @@ public class FishingJobMission : JobMission
             {
                 // Shows how many fish are still needed. For example, a target of 5 with 2 caught
                 // reads "Catch 3 fish".
-                int num = fishToCatchCount - jobInformation.caughtFishes.Count;
-                objective.SetJobObjective("Catch " + num + " fish in the fishing area", playerController);
+                int fishLeftToCatch = fishToCatchCount - jobInformation.caughtFishes.Count;
+                objective.SetJobObjective("Catch " + fishLeftToCatch + " fish in the fishing area", playerController);
                 if ((bool)fishAreaMinimapIcon)
                 {
                     fishAreaMinimapIcon.Show(playerController);
@@ -336,8 +336,8 @@ public class FishingJobMission : JobMission
             {
                 // In the delivery phase the count shown is the caught fish not yet destroyed, so
                 // it falls as each fish is delivered.
-                int num2 = jobInformation.caughtFishes.Count;
-                objective.SetJobObjective("Deliver " + num2 + " fish to the fish pen", playerController);
+                int fishToDeliver = jobInformation.caughtFishes.Count;
+                objective.SetJobObjective("Deliver " + fishToDeliver + " fish to the fish pen", playerController);
                 ShowFishAreaWorldIcon(playerController, true);
                 if ((bool)fishAreaMinimapIcon)
                 {
@@ -387,10 +387,10 @@ public class FishingJobMission : JobMission
             {
                 continue;
             }
-            WorldDynamicObject component = hawkNetworkBehaviour.GetComponent<WorldDynamicObject>();
-            if ((bool)component)
+            WorldDynamicObject worldDynamicObject = hawkNetworkBehaviour.GetComponent<WorldDynamicObject>();
+            if ((bool)worldDynamicObject)
             {
-                Transform worldTransform = component.GetWorldTransform();
+                Transform worldTransform = worldDynamicObject.GetWorldTransform();
                 if (!worldTransform)
                 {
                     continue;
@@ -415,22 +415,22 @@ public class FishingJobMission : JobMission
                         minimapIcon.Hide(playerController);
                     }
                 }
-                PointingArrow componentInChildren = worldTransform.GetComponentInChildren<PointingArrow>();
+                PointingArrow pointingArrow = worldTransform.GetComponentInChildren<PointingArrow>();
                 // An arrow is created even when hiding, and it also starts hidden for everyone.
-                if (!componentInChildren)
+                if (!pointingArrow)
                 {
-                    componentInChildren = PointingArrow.AttachCreateInstance(worldTransform, 1f, bUseFading: true);
-                    componentInChildren.HideAll();
+                    pointingArrow = PointingArrow.AttachCreateInstance(worldTransform, 1f, bUseFading: true);
+                    pointingArrow.HideAll();
                 }
-                if ((bool)componentInChildren)
+                if ((bool)pointingArrow)
                 {
                     if (bVisible)
                     {
-                        componentInChildren.Show(playerController);
+                        pointingArrow.Show(playerController);
                     }
                     else
                     {
-                        componentInChildren.Hide(playerController);
+                        pointingArrow.Hide(playerController);
                     }
                 }
             }
