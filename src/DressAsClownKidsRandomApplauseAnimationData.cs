@@ -8,7 +8,7 @@ public class DressAsClownKidsRandomApplauseAnimationData
 
   public void Play()
   {
-    if (!(this.animator != (UnityEngine.Object) null))
+    if (!(this.animator != null))
       return;
     // Blends into the state over 0.1 s instead of snapping.
     this.animator.CrossFade(this.stateName, 0.1f);

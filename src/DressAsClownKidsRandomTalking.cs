@@ -25,7 +25,7 @@ public class DressAsClownKidsRandomTalking : HawkNetworkSubBehaviour
     [SerializeField] private DressAsClownKidsRandomApplauseData[] applauseData;
 
     // Variables
-    private float timeSinceLastDialog;
+    private float lastDialogTime;
 
     #endregion
 
@@ -55,7 +55,7 @@ public class DressAsClownKidsRandomTalking : HawkNetworkSubBehaviour
 
     /// <summary>
     /// Polls every frame, so a hint fires once 13 seconds pass without any hint or applause, since
-    /// both reset timeSinceLastDialog.
+    /// both reset lastDialogTime.
     /// </summary>
     private IEnumerator ServerUpdate()
     {
@@ -63,9 +63,9 @@ public class DressAsClownKidsRandomTalking : HawkNetworkSubBehaviour
         {
             yield return null;
 
-            // timeSinceLastDialog is only set on receipt of an RPC; if the RPC does not reach the
+            // lastDialogTime is only set on receipt of an RPC; if the RPC does not reach the
             // server itself, this fires again each frame.
-            if ((Time.time - timeSinceLastDialog) >= HintTime)
+            if ((Time.time - lastDialogTime) >= HintTime)
             {
                 ServerPlayHint();
             }
@@ -106,7 +106,7 @@ public class DressAsClownKidsRandomTalking : HawkNetworkSubBehaviour
         if (hintsData != null && hintsData.Length > index)
         {
             hintsData[index].Play();
-            timeSinceLastDialog = Time.time;
+            lastDialogTime = Time.time;
         }
     }
 
@@ -118,7 +118,7 @@ public class DressAsClownKidsRandomTalking : HawkNetworkSubBehaviour
         if (applauseData != null && applauseData.Length > index)
         {
             applauseData[index].Play();
-            timeSinceLastDialog = Time.time;
+            lastDialogTime = Time.time;
         }
     }
 
