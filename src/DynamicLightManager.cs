@@ -114,8 +114,8 @@ public class DynamicLightManager : UnitySingleton<DynamicLightManager>
         Vector2 minPos = playerPos - (Vector2)ChunkWorldOffset;
         Vector2 maxPos = playerPos + (Vector2)ChunkWorldOffset;
 
-        Vector2Int minChunkPos = WorldManager.WorldToChunkSpace(minPos, 50);
-        Vector2Int maxChunkPos = WorldManager.WorldToChunkSpace(maxPos, 50);
+        Vector2Int minChunkPos = WorldManager.WorldToChunkSpace(minPos, DynamicLightChunk.ChunkSize);
+        Vector2Int maxChunkPos = WorldManager.WorldToChunkSpace(maxPos, DynamicLightChunk.ChunkSize);
 
         // Cleared here rather than in post-render, so the last gathered set stays in place for the
         // gizmo drawing.
@@ -147,7 +147,7 @@ public class DynamicLightManager : UnitySingleton<DynamicLightManager>
             transform =
             {
                 parent = transform,
-                position = WorldManager.ChunkSpaceToWorld(chunkPos, 50)
+                position = WorldManager.ChunkSpaceToWorld(chunkPos, DynamicLightChunk.ChunkSize)
             }
         }.AddComponent<DynamicLightChunk>();
     }
