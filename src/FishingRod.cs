@@ -800,9 +800,6 @@ public class FishingRod : HawkNetworkBehaviour
             ServerRPC_StopFishing();
             return;
         }
-        Vector3 newFish = fishingPoint;
-        newFish.y += 0.1f;
-
         markerRenderer.gameObject.SetActive(false);
 
         if (readyCatchable)
@@ -931,7 +928,7 @@ public class FishingRod : HawkNetworkBehaviour
 
             rodSound.SetFishMovementPosition(fishingCenterPoint, rodDriverUpdatePacket.bFishPulling);
 
-            Vector3 up = new Vector3(0f, ReelInSpeed, 0f);
+            Vector3 up = new Vector3(0f, 0.2f, 0f);
             Vector3 newSplashPosition = fishingCenterPoint + up;
 
             if (splashingParticle_Ring)
@@ -956,8 +953,8 @@ public class FishingRod : HawkNetworkBehaviour
                 }    
     
                 reelCurrentRotationX = Mathf.MoveTowards(reelCurrentRotationX, reelTargetRotationX, Time.deltaTime * 200f * fTime);
-                Quaternion quaternion = Quaternion.AngleAxis(reelCurrentRotationX, Vector3.right); 
-                workingFishingRodReel.localRotation = quaternion;
+                Quaternion reelRotation = Quaternion.AngleAxis(reelCurrentRotationX, Vector3.right); 
+                workingFishingRodReel.localRotation = reelRotation;
             }
 
             if (rodDriverUpdatePacket.bIsReelingIn && !rodDriverUpdatePacket.bFishPulling)
@@ -1007,7 +1004,7 @@ public class FishingRod : HawkNetworkBehaviour
             yield return null;
 
             lineRenderer.SetPosition(0, lineStartTransform.position);
-            float z = Time.time - startTime;
+            float elapsedTime = Time.time - startTime;
             time = (Time.time - startTime) / seconds;
 
             if (!bPlayedSplash && time >= 1f)
@@ -1024,27 +1021,27 @@ public class FishingRod : HawkNetworkBehaviour
             float angleValue = 0f;
             if (lineAngleCurve.length > 0)
             {
-                if (z <= lineAngleCurve.keys[lineAngleCurve.length - 1].time)
+                if (elapsedTime <= lineAngleCurve.keys[lineAngleCurve.length - 1].time)
                 {
-                    angleValue = lineAngleCurve.Evaluate(z);
+                    angleValue = lineAngleCurve.Evaluate(elapsedTime);
                 }
                 else
                 {
-                    angleValue = lineAngleCurveIdle.Evaluate(z);
+                    angleValue = lineAngleCurveIdle.Evaluate(elapsedTime);
                 }
             }
 
-            float v1 = angleValue / 10f;
+            float angleStep = angleValue / 10f;
             Vector3 thisPoint = Vector3.Lerp(start, target.position, time);
             floatTransform.position = thisPoint;
 
-            Vector3 vector2 = thisPoint - lineStartTransform.position;
-            var dirNorm = vector2.normalized;
-            var dirMag = vector2.magnitude;
+            Vector3 startToFloat = thisPoint - lineStartTransform.position;
+            var dirNorm = startToFloat.normalized;
+            var dirMag = startToFloat.magnitude;
 
             while (index <= 10)
             {
-                Vector3 dirRot = Quaternion.AngleAxis((10 - index) * v1, Vector3.right) * dirNorm;
+                Vector3 dirRot = Quaternion.AngleAxis((10 - index) * angleStep, Vector3.right) * dirNorm;
                 Vector3 actualPosition = lineStartTransform.position + (dirRot * (0.1f * index * dirMag));
                 lineRenderer.SetPosition(index, actualPosition);
 
@@ -1123,16 +1120,16 @@ public class FishingRod : HawkNetworkBehaviour
 
         if (markerRenderer && markerHeightTransform)
         {
-            float value = 1;
+            float sensitivity = 1;
             var userData = SaveGameManager.Instance.GetPlayerSettingsData(actionInteract.GetDriverController().GetPlayerSaveSelectedSlot());
             if (userData != null)
             {
-                value = userData.sensitivity;
+                sensitivity = userData.sensitivity;
             }
 
             float moveX = player.GetAxisRelative(rewired_MoveX_ID, 50f);
 
-            direction += moveX * Time.deltaTime * MarkerSpeed * value;
+            direction += moveX * Time.deltaTime * MarkerSpeed * sensitivity;
             direction = Mathf.Clamp(direction, -1f, 1f);
 
             Vector3 forward = transform.forward;
@@ -1210,19 +1207,19 @@ public class FishingRod : HawkNetworkBehaviour
             fishRodPullValue = Mathf.Clamp(fishRodPullValue, -MaxRodPull, MaxRodPull);
 
             float value = 0.0f;
-            float value1 = 1;
+            float sensitivity = 1;
             var userData = SaveGameManager.Instance.GetPlayerSettingsData(actionInteract.GetDriverController().GetPlayerSaveSelectedSlot());
             if (userData != null)
             {
-                value1 = userData.sensitivity;
+                sensitivity = userData.sensitivity;
             }
 
             if (!bIsReelingIn)
             {
-                value = player.GetAxisRelative(rewired_MoveX_ID, 50f) * value1;
+                value = player.GetAxisRelative(rewired_MoveX_ID, 50f) * sensitivity;
             }
 
-            value += fishRodPullValue * value1;
+            value += fishRodPullValue * sensitivity;
 
             direction += value * Time.deltaTime * MarkerSpeed;
             direction = Mathf.Clamp(direction, currentMinAngleCatching, currentMaxAngleCatching);
@@ -1752,9 +1749,9 @@ public class FishingRod : HawkNetworkBehaviour
 
             if (animator)
             {
-                float val = animator.GetFloat("Preparing");
-                val = Mathf.MoveTowards(val, rodDriverUpdatePacket.preparingValue, Time.deltaTime * 10);
-                animator.SetFloat("Preparing", val);
+                float preparing = animator.GetFloat("Preparing");
+                preparing = Mathf.MoveTowards(preparing, rodDriverUpdatePacket.preparingValue, Time.deltaTime * 10);
+                animator.SetFloat("Preparing", preparing);
             }    
         }    
         
