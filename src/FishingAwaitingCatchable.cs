@@ -11,7 +11,7 @@ public class FishingAwaitingCatchable
     public OnFishCatchable onCatchable;
     public System.Action onMissed;
     public FishAreaScriptableObject fishArea;
-    public float timeSinceEvent;
+    public float lastEventTime;
     public bool bFoundCatchable;
 
     public float secondsTillNextFind;
@@ -31,7 +31,7 @@ public class FishingAwaitingCatchable
     /// </summary>
     public void RefreshSecondsTillNextFind()
     {
-        timeSinceEvent = Time.time;
+        lastEventTime = Time.time;
         secondsTillNextFind = Random.Range(3.0f, 12.0f);
     }
 }

@@ -103,15 +103,15 @@ public class FishingSystem : UnitySingleton<FishingSystem>
         // the normal wait starts from now.
         if (catchable.bFoundCatchable)
         {
-            if (currentTime - catchable.timeSinceEvent >= FishMissTime) 
+            if (currentTime - catchable.lastEventTime >= FishMissTime) 
             {
-                catchable.timeSinceEvent = currentTime;
+                catchable.lastEventTime = currentTime;
                 catchable.bFoundCatchable = false;
 
                 catchable.onMissed?.Invoke();
             }
         }
-        else if (currentTime - catchable.timeSinceEvent >= catchable.secondsTillNextFind) 
+        else if (currentTime - catchable.lastEventTime >= catchable.secondsTillNextFind) 
         {
             // The timer restarts even when the area returns no fish, so the next roll comes after
             // a fresh 3 to 12 seconds.
