@@ -227,7 +227,7 @@ public class FootballMinigame : HawkNetworkBehaviour, IWobblySetBool
         }
     }
 
-    private void OnRightGoalTriggerEnter(ColliderTriggerEvent arg0, Collider collider)
+    private void OnRightGoalTriggerEnter(ColliderTriggerEvent triggerEvent, Collider collider)
     {
         DynamicObject dynamicObject = collider.transform.GetComponentElseParent<DynamicObject>();
         // Only the tracked football counts; any other dynamic object entering the goal is ignored,

@@ -760,13 +760,13 @@ public class GameInstance : UnitySingleton<GameInstance>
 
     public T GetPlayerCharacterByNetworkID<T>(uint networkid) where T : PlayerCharacter
     {
-        foreach (PlayerCharacter pc in activeCharacters)
+        foreach (PlayerCharacter playerCharacter in activeCharacters)
         {
             // A direct cast, so it throws if an active character is not a T. The controller lookup
             // by network id uses 'as' instead and returns null.
-            T pcc = (T)pc;
-            if (pcc.networkObject.GetNetworkID() == networkid)
-                return pcc;
+            T typedCharacter = (T)playerCharacter;
+            if (typedCharacter.networkObject.GetNetworkID() == networkid)
+                return typedCharacter;
         }
         return null;
     }
@@ -808,9 +808,9 @@ public class GameInstance : UnitySingleton<GameInstance>
         foreach (PlayerController controller in activeControllers)
         {
             // A direct cast here as well, so every active controller must be a T or this throws.
-            T pc = (T)controller;
-            if (pc.GetPlayerCharacter() == playerCharacter)
-                return pc;
+            T typedController = (T)controller;
+            if (typedController.GetPlayerCharacter() == playerCharacter)
+                return typedController;
         }
         return null;
     }
