@@ -152,10 +152,10 @@ public class GameplayCamera : MonoBehaviour
                 GameplayCamera gameplayCamera = Instantiate(gameplayCameraPrefab);
                 if(gameplayCamera)
                 {
-                    // Parks the new camera high above the world, pitched straight down (FOV_MAX
-                    // doubles as 90 degrees), until a focus or room takes over.
+                    // Parks the new camera high above the world, pitched straight down, until a
+                    // focus or room takes over.
                     gameplayCamera.transform.position = Vector3.up * 400.0f;
-                    gameplayCamera.transform.eulerAngles = new Vector3(FOV_MAX, 0.0f, 0.0f);
+                    gameplayCamera.transform.eulerAngles = new Vector3(90.0f, 0.0f, 0.0f);
 
                     onCreated?.Invoke(gameplayCamera);
                 }
