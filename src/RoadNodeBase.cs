@@ -88,7 +88,7 @@ public abstract class RoadNodeBase : MonoBehaviour
     }
 
     /// <summary>
-    /// 6 matches ApproximatelyDistance.
+    /// True when the position is within ApproximatelyDistance of the node.
     /// </summary>
     public bool IsApproximatelyThere(Vector3 position)
     {

@@ -104,8 +104,8 @@ public class TransitionDoor : HawkNetworking.HawkNetworkBehaviour
         inputManager.ResetPlayerInput();
         inputManager.DisablePlayerTransformInput((object) this);
       }
-      // Respawn is blocked during the cutscene so the player cannot escape mid-transition. Line
-      // 420 allows it again.
+      // Respawn is blocked during the cutscene so the player cannot escape mid-transition. It is
+      // allowed again once the player has come out at the exit.
       playerController.SetAllowedToRespawn((object) this, false);
       if ((bool) (UnityEngine.Object) this.cameraFocus)
       {

@@ -103,7 +103,7 @@ public class UIMissionCutscenePages : UIElement
                         alphaFader.SetAlphaFadeState(UIImageAlphaFade.UIImageAlphaFadeState.ToFullAlpha);
                     }
 
-                    // The event is released after its cue, so the cue at 1256 is skipped because
+                    // The event is released after its cue, so the cue further down is skipped because
                     // the handle has been cleared.
                     if (eventInstance.isValid())
                     {
