@@ -25,7 +25,7 @@ public class AncientTrialMissionScrollClues : MonoBehaviour
 		if (Guid.TryParse(ancientTrialMissionGUIDStr, out ancientTrialMissionGUID))
 		{
 			WorldMission activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(ancientTrialMissionGUID);
-			if ((bool)activeMission)
+			if (activeMission)
 			{
 				OnMissionStarted(activeMission);
 			}
@@ -54,7 +54,7 @@ public class AncientTrialMissionScrollClues : MonoBehaviour
 
 	private void HookMissionCallbacks()
 	{
-		if ((bool)mission)
+		if (mission)
 		{
 			mission.onScrollsDeliveredChanged += OnScrollsDeliveredChanged;
 			mission.onScrollsFoundChanged += OnScrollsFoundChanged;
@@ -63,7 +63,7 @@ public class AncientTrialMissionScrollClues : MonoBehaviour
 
 	private void UnhookMissionCallbacks()
 	{
-		if ((bool)mission)
+		if (mission)
 		{
 			mission.onScrollsDeliveredChanged -= OnScrollsDeliveredChanged;
 			mission.onScrollsFoundChanged -= OnScrollsFoundChanged;
@@ -95,7 +95,7 @@ public class AncientTrialMissionScrollClues : MonoBehaviour
 	/// </summary>
 	private void UpdateScrolls(bool bOverrideComplete = false)
 	{
-		if ((bool)mission || bOverrideComplete)
+		if (mission || bOverrideComplete)
 		{
 			for (int i = 0; i < scrollClues.Length; i++)
 			{
@@ -133,7 +133,7 @@ public class AncientTrialMissionScrollClues : MonoBehaviour
 		{
 			AncientTrialsScrollChestType scrollChestType = litOrder[i];
 			// Checked on every step, so a scroll found mid-animation is skipped.
-			if ((bool)mission && !mission.IsScrollDelivered(scrollChestType) && !mission.IsScrollFound(scrollChestType))
+			if (mission && !mission.IsScrollDelivered(scrollChestType) && !mission.IsScrollFound(scrollChestType))
 			{
 				SetLit(scrollChestType, bLit: true);
 				yield return new WaitForSeconds(0.5f);

@@ -35,7 +35,7 @@ public class AncientTrialMissionScrollDeliver : HawkNetworkSubBehaviour
 	public override void NetworkStart(HawkNetworkObject networkObject)
 	{
 		base.NetworkStart(networkObject);
-		if ((bool)deliverTrigger)
+		if (deliverTrigger)
 		{
 			// Only the first local player entering fires this, so standing inside does not repeat
 			// the handover.
@@ -52,7 +52,7 @@ public class AncientTrialMissionScrollDeliver : HawkNetworkSubBehaviour
 	{
 		WorldMissionWobblyIslandAncientTrials firstActiveMissionByType = UnitySingleton<WorldMissionManager>.Instance.GetFirstActiveMissionByType<WorldMissionWobblyIslandAncientTrials>();
 		// Once the final cutscene has been recorded as played, entering the trigger does nothing.
-		if ((bool)firstActiveMissionByType && !firstActiveMissionByType.HasPlayedAllScrollsDelivered())
+		if (firstActiveMissionByType && !firstActiveMissionByType.HasPlayedAllScrollsDelivered())
 		{
 			AncientTrialsScrollChestType[] allUndeliveriedScrolls = firstActiveMissionByType.GetAllUndeliveriedScrolls();
 			switch (allUndeliveriedScrolls.Length)
@@ -82,7 +82,7 @@ public class AncientTrialMissionScrollDeliver : HawkNetworkSubBehaviour
 
 	private IEnumerator LastScrollCutscene()
 	{
-		if ((bool)deliverTrigger && (bool)controllersRadius)
+		if (deliverTrigger && controllersRadius)
 		{
 			List<PlayerController> nearbyControllers = controllersRadius.GetPlayerControllers(true);
 			UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, nearbyControllers);
@@ -90,16 +90,16 @@ public class AncientTrialMissionScrollDeliver : HawkNetworkSubBehaviour
 			// the next entry.
 			if (nearbyControllers.Count > 0)
 			{
-				if ((bool)guyCamera)
+				if (guyCamera)
 				{
 					yield return guyCamera.SetToCamera(nearbyControllers, bSnap: true);
 				}
-				if ((bool)lastScrollHandedDialog)
+				if (lastScrollHandedDialog)
 				{
 					yield return lastScrollHandedDialog.PlayDialogLocally(nearbyControllers, OnLastScrollDialogIndexPlayed);
 				}
 				WorldMissionWobblyIslandAncientTrials firstActiveMissionByType = UnitySingleton<WorldMissionManager>.Instance.GetFirstActiveMissionByType<WorldMissionWobblyIslandAncientTrials>();
-				if ((bool)firstActiveMissionByType)
+				if (firstActiveMissionByType)
 				{
 					firstActiveMissionByType.PlayedAllScrollsDelivered();
 				}
@@ -123,11 +123,11 @@ public class AncientTrialMissionScrollDeliver : HawkNetworkSubBehaviour
 		}
 		List<PlayerController> nearbyControllers = controllersRadius.GetPlayerControllers(true);
 		UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, nearbyControllers);
-		if ((bool)scrollTableCamera)
+		if (scrollTableCamera)
 		{
 			yield return scrollTableCamera.SetToCamera(nearbyControllers, bSnap: true);
 		}
-		if ((bool)mission)
+		if (mission)
 		{
 			for (int i = 0; i < undeliveriedScrolls.Length; i++)
 			{
@@ -136,7 +136,7 @@ public class AncientTrialMissionScrollDeliver : HawkNetworkSubBehaviour
 				mission.SetScrollDelivered(undeliveriedScrolls[i], bDelivered: true);
 			}
 		}
-		if ((bool)missionDialog)
+		if (missionDialog)
 		{
 			yield return missionDialog.PlayDialogLocally(nearbyControllers);
 		}

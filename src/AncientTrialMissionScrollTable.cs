@@ -26,7 +26,7 @@ public class AncientTrialMissionScrollTable : MonoBehaviour
 		if (Guid.TryParse(ancientMissionGUIDStr, out ancientMissionGUID))
 		{
 			WorldMission activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(ancientMissionGUID);
-			if ((bool)activeMission)
+			if (activeMission)
 			{
 				OnMissionStarted(activeMission);
 			}
@@ -58,7 +58,7 @@ public class AncientTrialMissionScrollTable : MonoBehaviour
 
 	private void HookMissionCallbacks()
 	{
-		if ((bool)mission)
+		if (mission)
 		{
 			mission.onScrollsDeliveredChanged += OnScrollsDeliveredChanged;
 		}
@@ -66,7 +66,7 @@ public class AncientTrialMissionScrollTable : MonoBehaviour
 
 	private void UnhookMissionCallbacks()
 	{
-		if ((bool)mission)
+		if (mission)
 		{
 			mission.onScrollsDeliveredChanged -= OnScrollsDeliveredChanged;
 		}
@@ -86,7 +86,7 @@ public class AncientTrialMissionScrollTable : MonoBehaviour
 		int deliveredCount = 0;
 		if (!bOverrideComplete)
 		{
-			if ((bool)mission)
+			if (mission)
 			{
 				deliveredCount = mission.GetDeliveredScrollsCount();
 			}
@@ -101,10 +101,10 @@ public class AncientTrialMissionScrollTable : MonoBehaviour
 		for (; i < visibleCount; i++)
 		{
 			// Only newly shown scrolls pop a particle, so repeated updates do not replay it.
-			if ((bool)scrollGameObjects[i] && !scrollGameObjects[i].activeInHierarchy)
+			if (scrollGameObjects[i] && !scrollGameObjects[i].activeInHierarchy)
 			{
 				scrollGameObjects[i].SetActive(value: true);
-				if ((bool)vanishParticlePrefab && !bOverrideComplete)
+				if (vanishParticlePrefab && !bOverrideComplete)
 				{
 					UnitySingleton<ParticleManager>.Instance.PopPlayPush(vanishParticlePrefab, scrollGameObjects[i].transform.position, scrollGameObjects[i].transform.rotation, 1f, SoundRoom.None);
 				}
@@ -112,7 +112,7 @@ public class AncientTrialMissionScrollTable : MonoBehaviour
 		}
 		for (; i < scrollGameObjects.Length; i++)
 		{
-			if ((bool)scrollGameObjects[i])
+			if (scrollGameObjects[i])
 			{
 				scrollGameObjects[i].SetActive(value: false);
 			}

@@ -143,7 +143,7 @@ public class AncientTrialMissionWhirlPoolHat : HawkNetworkBehaviour
 			return true;
 		}
 		WorldMissionWobblyIslandAncientTrials worldMissionWobblyIslandAncientTrials = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(missionGUID) as WorldMissionWobblyIslandAncientTrials;
-		if ((bool)worldMissionWobblyIslandAncientTrials)
+		if (worldMissionWobblyIslandAncientTrials)
 		{
 			if (worldMissionWobblyIslandAncientTrials.HasDeliveredHat())
 			{
@@ -172,7 +172,7 @@ public class AncientTrialMissionWhirlPoolHat : HawkNetworkBehaviour
 		{
 			this.bIsAvaliable = bIsAvaliable;
 			networkObject.SendRPC(RPC_CLIENT_SET_AVALIABLE, true, RPCRecievers.All, bIsAvaliable);
-			if (bIsAvaliable && (bool)guy2CharacterCustomize)
+			if (bIsAvaliable && guy2CharacterCustomize)
 			{
 				// Putting the ancient hat back on the second character shows a hat is ready again.
 				guy2CharacterCustomize.SetClothingPiece(ClothingSelectionType.Hat, ancientHatPrefab);
@@ -182,7 +182,7 @@ public class AncientTrialMissionWhirlPoolHat : HawkNetworkBehaviour
 
 	private IEnumerator PlayDialog(MissionDialogScriptableObject missionDialog, PlayerController playerController)
 	{
-		if ((bool)missionDialog && (bool)playerController)
+		if (missionDialog && playerController)
 		{
 			yield return UnitySingleton<WorldMissionManager>.Instance.PlaySimpleCutscene(this, new List<PlayerController> { playerController }, guy1CameraFocus, missionDialog);
 		}
@@ -196,7 +196,7 @@ public class AncientTrialMissionWhirlPoolHat : HawkNetworkBehaviour
 		}
 		List<PlayerController> controllers = new List<PlayerController> { playerController };
 		UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, controllers);
-		if ((bool)gettingHatAllScrollDialog)
+		if (gettingHatAllScrollDialog)
 		{
 			yield return gettingHatAllScrollDialog.PlayDialogLocally(new List<PlayerController> { playerController }, OnGettingHatDialogIndexPlayed);
 		}
@@ -214,19 +214,19 @@ public class AncientTrialMissionWhirlPoolHat : HawkNetworkBehaviour
 		switch (dialogIndex)
 		{
 		case 0:
-			if ((bool)guy1CameraFocus)
+			if (guy1CameraFocus)
 			{
 				yield return guy1CameraFocus.SetToCamera(controllers, bSnap: true);
 			}
 			break;
 		case 3:
-			if ((bool)guy2CameraFocus)
+			if (guy2CameraFocus)
 			{
 				yield return guy2CameraFocus.SetToCamera(controllers, bSnap: true);
 			}
 			break;
 		case 4:
-			if ((bool)guy1CameraFocus)
+			if (guy1CameraFocus)
 			{
 				yield return guy1CameraFocus.SetToCamera(controllers, bSnap: true);
 			}
@@ -246,7 +246,7 @@ public class AncientTrialMissionWhirlPoolHat : HawkNetworkBehaviour
 	private void UnassignAwaitingController(PlayerController playerController)
 	{
 		// Ignores a controller that is not the current awaiting one.
-		if (!(playerController != awaitingController) && (bool)awaitingController)
+		if (!(playerController != awaitingController) && awaitingController)
 		{
 			awaitingController = null;
 			playerController.onDestroy.RemoveCallback(OnAwaitingControllerDestroyed);
@@ -274,7 +274,7 @@ public class AncientTrialMissionWhirlPoolHat : HawkNetworkBehaviour
 		// arrives.
 		StartCoroutine(NetworkCoroutine.WaitUntillNetworkObjectAvaliable(reader.ReadUInt32(), delegate(HawkNetworkBehaviour x)
 		{
-			if ((bool)x && (bool)vanishParticlePrefab)
+			if (x && vanishParticlePrefab)
 			{
 				UnitySingleton<ParticleManager>.Instance.PopPlayPush(vanishParticlePrefab, x.transform.position, x.transform.rotation, 1f, SoundRoom.None);
 			}
@@ -289,16 +289,16 @@ public class AncientTrialMissionWhirlPoolHat : HawkNetworkBehaviour
 			PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(networkID);
 			// The sender must own the controller and be the player the server assigned; otherwise
 			// no hat spawns.
-			if ((bool)playerControllerByNetworkID && playerControllerByNetworkID.networkObject.GetOwner() == info.sender && awaitingController == playerControllerByNetworkID && (bool)spawnTransform && (bool)hatPrefab)
+			if (playerControllerByNetworkID && playerControllerByNetworkID.networkObject.GetOwner() == info.sender && awaitingController == playerControllerByNetworkID && spawnTransform && hatPrefab)
 			{
 				NetworkPrefab.SpawnNetworkPrefab(hatPrefab, delegate(HawkNetworkBehaviour x)
 				{
-					if ((bool)x)
+					if (x)
 					{
 						networkObject.SendRPC(RPC_CLIENT_ON_HAT_SPAWNED, RPCRecievers.AllExceptServer, x.networkObject.GetNetworkID());
 					}
 				}, spawnTransform.position, spawnTransform.rotation, null, true, false, false, true);
-				if ((bool)guy2CharacterCustomize)
+				if (guy2CharacterCustomize)
 				{
 					guy2CharacterCustomize.SetClothingPiece(ClothingSelectionType.Hat, normalHatPrefab);
 				}
@@ -317,7 +317,7 @@ public class AncientTrialMissionWhirlPoolHat : HawkNetworkBehaviour
 		uint networkID = reader.ReadUInt32();
 		PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(networkID);
 		// Only the client that owns this controller plays the cutscene.
-		if ((bool)playerControllerByNetworkID && playerControllerByNetworkID.IsLocal())
+		if (playerControllerByNetworkID && playerControllerByNetworkID.IsLocal())
 		{
 			StartCoroutine(PlayGettingHatCutscene(playerControllerByNetworkID));
 		}
@@ -330,7 +330,7 @@ public class AncientTrialMissionWhirlPoolHat : HawkNetworkBehaviour
 			uint networkID = reader.ReadUInt32();
 			PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(networkID);
 			// A second request while someone is awaiting a hat is dropped without a reply.
-			if ((bool)playerControllerByNetworkID && playerControllerByNetworkID.networkObject.GetOwner() == info.sender && !awaitingController)
+			if (playerControllerByNetworkID && playerControllerByNetworkID.networkObject.GetOwner() == info.sender && !awaitingController)
 			{
 				AssignAwaitingController(playerControllerByNetworkID);
 				networkObject.SendRPC(RPC_CLIENT_CONFIRM_INTERACTION, info.sender, networkID);

@@ -35,14 +35,14 @@ public class AncientTrialRaceMissionDoor : MonoBehaviour
 			else
 			{
 				WorldMission activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(ancientMissionGUID);
-				if ((bool)activeMission)
+				if (activeMission)
 				{
 					OnMissionStarted(activeMission);
 				}
 			}
 			UnitySingleton<WorldMissionManager>.Instance.AddStartCallback(ancientMissionGUID, OnMissionStarted);
 		}
-		if ((bool)actionInteract)
+		if (actionInteract)
 		{
 			// The door stays unusable until bDoorInteractable is set; a bad GUID keeps it shut.
 			actionInteract.isInteractable.AddCallback(IsDoorInteractable);
@@ -66,7 +66,7 @@ public class AncientTrialRaceMissionDoor : MonoBehaviour
 
 	private void HookMissionCallbacks()
 	{
-		if ((bool)mission)
+		if (mission)
 		{
 			mission.onPostCompletedTrials += OnPostCompletedTrials;
 			// Applies the current state at once, since the event fires only on later changes.
@@ -83,7 +83,7 @@ public class AncientTrialRaceMissionDoor : MonoBehaviour
 
 	private void UnhookMissionCallbacks()
 	{
-		if ((bool)mission)
+		if (mission)
 		{
 			mission.onPostCompletedTrials -= OnPostCompletedTrials;
 		}
@@ -92,7 +92,7 @@ public class AncientTrialRaceMissionDoor : MonoBehaviour
 	private void OnPostCompletedTrials()
 	{
 		bDoorInteractable = true;
-		if ((bool)animator)
+		if (animator)
 		{
 			animator.SetBool("bLit", value: true);
 		}
@@ -101,7 +101,7 @@ public class AncientTrialRaceMissionDoor : MonoBehaviour
 	private void OnNotPostCompletedTrials()
 	{
 		bDoorInteractable = false;
-		if ((bool)animator)
+		if (animator)
 		{
 			animator.SetBool("bLit", value: false);
 		}

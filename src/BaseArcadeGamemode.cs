@@ -228,10 +228,10 @@ public abstract class BaseArcadeGamemode : BaseGamemode
     {
         HideScoreboard();
         var arcadeCanvas = UnitySingleton<UIArcadeCanvas>.Instance;
-        if ((bool)arcadeCanvas)
+        if (arcadeCanvas)
         {
             var scoreboard = arcadeCanvas.GetUIArcadeScoreboard();
-            if ((bool)scoreboard)
+            if (scoreboard)
             {
                 scoreboard.onCountDownFinished -= OnScoreboardCountDownFinished;
             }
@@ -269,7 +269,7 @@ public abstract class BaseArcadeGamemode : BaseGamemode
     
     void InformPlayerControllerCurrentGamemodeState(ArcadeGamemodeStateChanged stateChanged, BaseArcadePlayerController playerController)
     {
-        if (!(bool)playerController || !(bool)arcadeGameState)
+        if (!playerController || !arcadeGameState)
         {
             return;
         }
@@ -320,10 +320,10 @@ public abstract class BaseArcadeGamemode : BaseGamemode
         });
 
         var arcadeCanvas = UnitySingleton<UIArcadeCanvas>.Instance;
-        if ((bool)arcadeCanvas)
+        if (arcadeCanvas)
         {
             var scoreboard = arcadeCanvas.GetUIArcadeScoreboard();
-            if ((bool)scoreboard)
+            if (scoreboard)
             {
                 // Only the local canvas countdown moves the state on. Without a canvas, or a
                 // scoreboard on it, the round never leaves RoundEnded through this path.

@@ -98,7 +98,7 @@ public abstract class BaseGamemode : MonoBehaviour
             });
         }
 
-        if ((bool)gameState && gameState.networkObject is not null)
+        if (gameState && gameState.networkObject is not null)
         {
             gameState.networkObject.Destroy();
         }
@@ -111,7 +111,7 @@ public abstract class BaseGamemode : MonoBehaviour
             return;
         }
 
-        if ((bool)networkManager)
+        if (networkManager)
         {
             networkManager.IteratePlayers(player =>
             {
@@ -150,7 +150,7 @@ public abstract class BaseGamemode : MonoBehaviour
     {
         // Duplicate controllers are refused: a connection that already has one for this local
         // player id gets null through the callback.
-        if (!IsServer() || (bool)UnitySingleton<GameInstance>.Instance.GetPlayerController(player, localPlayerid))
+        if (!IsServer() || UnitySingleton<GameInstance>.Instance.GetPlayerController(player, localPlayerid))
         {
             onSpawned?.Invoke(null);
             return;
@@ -163,7 +163,7 @@ public abstract class BaseGamemode : MonoBehaviour
             NetworkPrefab.SpawnNetworkPrefab(playerControllerPrefab.gameObject, (behaviour) =>
             {
                 PlayerController playerController = behaviour as PlayerController;
-                if ((bool)playerController)
+                if (playerController)
                 {
                     // The death handler is attached before OnSpawnedPlayerController, so
                     // subclasses see a controller that is already wired.
@@ -171,7 +171,7 @@ public abstract class BaseGamemode : MonoBehaviour
                     playerController.SetLocalPlayerid(localPlayerid);
                     OnSpawnedPlayerController(playerController);
 
-                    if ((bool)gameState)
+                    if (gameState)
                     {
                         playerController.ServerGameStateReady(gameState);
                     }
@@ -197,7 +197,7 @@ public abstract class BaseGamemode : MonoBehaviour
         // spawn reports null.
         var spawnPoint = GetPlayerSpawnPoint(playerController);
         
-        if ((bool)spawnPoint)
+        if (spawnPoint)
         {
             SpawnPlayerCharacter(playerController, onSpawned, spawnPoint, bOwnerFocus);
         }
@@ -209,11 +209,11 @@ public abstract class BaseGamemode : MonoBehaviour
     
     public virtual void SpawnPlayerCharacter(PlayerController playerController, System.Action<PlayerCharacter> onSpawned, Transform playerSpawn, bool bOwnerFocus = true, PlayerCharacter playerCharacterPrefab = null)
     {
-        if ((bool)playerSpawn)
+        if (playerSpawn)
         {
             playerController.ServerSpawnPlayerCharacter(playerCharacterPrefab, (character) =>
             {
-                if ((bool)character)
+                if (character)
                 {
                     OnSpawnedPlayerCharacter(playerController, character);
                 }
@@ -236,7 +236,7 @@ public abstract class BaseGamemode : MonoBehaviour
         
         SpawnPlayerCharacter(playerController, playerCharacter =>
         {
-            if ((bool)playerCharacter)
+            if (playerCharacter)
             {
                 spawnPoint.OnPlayerCharacterSpawned(playerCharacter);
             }
@@ -262,11 +262,11 @@ public abstract class BaseGamemode : MonoBehaviour
         // A respawn option chosen by the player takes precedence. The respawn point is used only
         // when no option is available.
         RespawnOption respawn = null;
-        if ((bool)respawnSystem)
+        if (respawnSystem)
         {
             respawn = respawnSystem.GetAvaliableRespawnOption(playerController, respawnOption);
         }
-        if ((bool)respawn)
+        if (respawn)
         {
             respawn.RespawnPlayer(this, playerController);
             return;
@@ -325,7 +325,7 @@ public abstract class BaseGamemode : MonoBehaviour
 
     public virtual void DisablePlayerGameplayInput(PlayerController playerController, bool bReset = false)
     {
-        if ((bool)playerController)
+        if (playerController)
         {
             var inputManager = playerController.GetPlayerControllerInputManager();
 
@@ -335,7 +335,7 @@ public abstract class BaseGamemode : MonoBehaviour
 
     public virtual void EnablePlayerGameplayInput(PlayerController playerController)
     {
-        if ((bool)playerController)
+        if (playerController)
         {
             var inputManager = playerController.GetPlayerControllerInputManager();
 

@@ -228,7 +228,7 @@ public class ConstructionRecycleMachineMixer : ConstructionRecycleMachineType
 
 	private void CheckUI()
 	{
-		if ((bool)uiConstruction)
+		if (uiConstruction)
 		{
 			if (drainFillCoroutine == null && IsOn())
 			{
@@ -285,14 +285,14 @@ public class ConstructionRecycleMachineMixer : ConstructionRecycleMachineType
 				continue;
 			}
 			PlayerControllerInputManager playerControllerInputManager = driverController.GetPlayerControllerInputManager();
-			if ((bool)playerControllerInputManager && playerControllerInputManager.IsGameplayInputEnabled())
+			if (playerControllerInputManager && playerControllerInputManager.IsGameplayInputEnabled())
 			{
 				Rewired.Player rewiredPlayer = playerControllerInputManager.GetRewiredPlayer();
 				if (rewiredPlayer != null)
 				{
 					// Stays zero while the prompt is hidden, so no spin registers during the fill.
 					Vector2 input = Vector2.zero;
-					if ((bool)uiConstruction && uiConstruction.IsShowingSpinnerPrompt())
+					if (uiConstruction && uiConstruction.IsShowingSpinnerPrompt())
 					{
 						input.x = rewiredPlayer.GetAxisRelative("LookDeltaX", 50f);
 						input.y = rewiredPlayer.GetAxisRelative("LookDeltaY", 50f);
@@ -355,14 +355,14 @@ public class ConstructionRecycleMachineMixer : ConstructionRecycleMachineType
 
 	private void OnInputUpdated(ConstructionRecycleMachineMixerInputData inputData)
 	{
-		if ((bool)mixerTransform)
+		if (mixerTransform)
 		{
 			Vector3 localEulerAngles = mixerTransform.localEulerAngles;
 			// Multiplying by lossyScale.x flips the spin direction on a mirrored machine.
 			localEulerAngles.z = inputData.rotation * base.transform.lossyScale.x;
 			mixerTransform.localEulerAngles = localEulerAngles;
 		}
-		if ((bool)uiConstruction)
+		if (uiConstruction)
 		{
 			uiConstruction.SetProgressValue(inputData.progress);
 		}
@@ -385,7 +385,7 @@ public class ConstructionRecycleMachineMixer : ConstructionRecycleMachineType
 			PlayerController driverController = GetDriverController();
 			// The owner of the seated driver already applied this state locally, so relayed echoes
 			// are ignored to avoid jitter.
-			if ((bool)driverController && driverController.networkObject.IsOwner())
+			if (driverController && driverController.networkObject.IsOwner())
 			{
 				return;
 			}
@@ -402,7 +402,7 @@ public class ConstructionRecycleMachineMixer : ConstructionRecycleMachineType
 		}
 		PlayerController driverController = GetDriverController();
 		// Only input from the seated driver's owner or the host is accepted.
-		if (((bool)driverController && driverController.networkObject.GetOwner() == info.sender) || info.sender.IsHost)
+		if ((driverController && driverController.networkObject.GetOwner() == info.sender) || info.sender.IsHost)
 		{
 			if (IsOn())
 			{

@@ -46,7 +46,7 @@ public class ConstructionRecycleMachineType : HawkNetworkSubBehaviour
 
 	protected virtual void OnDestroy()
 	{
-		if ((bool)currentUI)
+		if (currentUI)
 		{
 			Addressables.ReleaseInstance(currentUI.gameObject);
 		}
@@ -58,11 +58,11 @@ public class ConstructionRecycleMachineType : HawkNetworkSubBehaviour
 		// later.
 		if (bOn)
 		{
-			if ((bool)previousDriver && previousDriver.IsLocal())
+			if (previousDriver && previousDriver.IsLocal())
 			{
 				StopControlling(previousDriver);
 			}
-			if ((bool)currentDriver && currentDriver.IsLocal())
+			if (currentDriver && currentDriver.IsLocal())
 			{
 				StartControlling(currentDriver);
 			}
@@ -72,13 +72,13 @@ public class ConstructionRecycleMachineType : HawkNetworkSubBehaviour
 	protected virtual void StartControlling(PlayerController localController)
 	{
 		PlayerControllerUI playerControllerUI = localController.GetPlayerControllerUI();
-		if ((bool)playerControllerUI && uiPrefab.RuntimeKeyIsValid())
+		if (playerControllerUI && uiPrefab.RuntimeKeyIsValid())
 		{
 			PlayerBasedUI playerBasedUI = playerControllerUI.GetPlayerBasedUI();
-			if ((bool)playerBasedUI)
+			if (playerBasedUI)
 			{
 				UIPlayerBasedJobCanvas jobCanvas = playerBasedUI.GetUIJobCanvas();
-				if ((bool)jobCanvas)
+				if (jobCanvas)
 				{
 					jobCanvas.CreateAddressable(uiPrefab, delegate(UIElement x)
 					{
@@ -110,7 +110,7 @@ public class ConstructionRecycleMachineType : HawkNetworkSubBehaviour
 
 	protected virtual void StopControlling(PlayerController localController)
 	{
-		if ((bool)currentUI)
+		if (currentUI)
 		{
 			Addressables.ReleaseInstance(currentUI.gameObject);
 			currentUI = null;
@@ -133,13 +133,13 @@ public class ConstructionRecycleMachineType : HawkNetworkSubBehaviour
 		bOn = true;
 		for (int i = 0; i < turnOnGameObjects.Length; i++)
 		{
-			if ((bool)turnOnGameObjects[i])
+			if (turnOnGameObjects[i])
 			{
 				turnOnGameObjects[i].SetActive(value: true);
 			}
 		}
 		PlayerController driverController = GetDriverController();
-		if ((bool)driverController && driverController.IsLocal())
+		if (driverController && driverController.IsLocal())
 		{
 			StartControlling(driverController);
 		}
@@ -150,13 +150,13 @@ public class ConstructionRecycleMachineType : HawkNetworkSubBehaviour
 		bOn = false;
 		for (int i = 0; i < turnOnGameObjects.Length; i++)
 		{
-			if ((bool)turnOnGameObjects[i])
+			if (turnOnGameObjects[i])
 			{
 				turnOnGameObjects[i].SetActive(value: false);
 			}
 		}
 		PlayerController driverController = GetDriverController();
-		if ((bool)driverController && driverController.IsLocal())
+		if (driverController && driverController.IsLocal())
 		{
 			StopControlling(driverController);
 		}
@@ -213,7 +213,7 @@ public class ConstructionRecycleMachineType : HawkNetworkSubBehaviour
 
 	protected PlayerController GetDriverController()
 	{
-		if ((bool)seatInteract)
+		if (seatInteract)
 		{
 			return seatInteract.GetDriverController();
 		}

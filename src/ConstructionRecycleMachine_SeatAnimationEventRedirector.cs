@@ -9,7 +9,7 @@ public class ConstructionRecycleMachine_SeatAnimationEventRedirector : MonoBehav
 	public void AnimationEvent_FinishedSeatMovement()
 	{
 		ConstructionRecycleMachine recycleMachine = GetComponentInParent<ConstructionRecycleMachine>();
-		if ((bool)recycleMachine)
+		if (recycleMachine)
 		{
 			recycleMachine.AnimationEvent_FinishedSeatMovement();
 		}
@@ -18,7 +18,7 @@ public class ConstructionRecycleMachine_SeatAnimationEventRedirector : MonoBehav
 	public void AnimationEvent_ZoomOutCamera()
 	{
 		ConstructionRecycleMachine recycleMachine = GetComponentInParent<ConstructionRecycleMachine>();
-		if ((bool)recycleMachine)
+		if (recycleMachine)
 		{
 			recycleMachine.AnimationEvent_ZoomOutCamera();
 		}
@@ -27,7 +27,7 @@ public class ConstructionRecycleMachine_SeatAnimationEventRedirector : MonoBehav
 	public void AnimationEvent_ZoomInCamera()
 	{
 		ConstructionRecycleMachine recycleMachine = GetComponentInParent<ConstructionRecycleMachine>();
-		if ((bool)recycleMachine)
+		if (recycleMachine)
 		{
 			recycleMachine.AnimationEvent_ZoomInCamera();
 		}

@@ -41,13 +41,13 @@ public class CrabIsland : HawkNetworkBehaviour
 		base.NetworkStart(networkObject);
 		for (int i = 0; i < showRenderersOnUnlock.Length; i++)
 		{
-			if ((bool)showRenderersOnUnlock[i])
+			if (showRenderersOnUnlock[i])
 			{
 				showRenderersOnUnlock[i].enabled = false;
 			}
 		}
 		// Only the server listens for completion. Clients learn of it through RPC_CLIENT_RAISE.
-		if (networkObject.IsServer() && (bool)buttonSystem)
+		if (networkObject.IsServer() && buttonSystem)
 		{
 			buttonSystem.onSystemComplete += OnSystemComplete;
 		}
@@ -76,7 +76,7 @@ public class CrabIsland : HawkNetworkBehaviour
 		}
 		for (int i = 0; i < showRenderersOnUnlock.Length; i++)
 		{
-			if ((bool)showRenderersOnUnlock[i])
+			if (showRenderersOnUnlock[i])
 			{
 				showRenderersOnUnlock[i].enabled = true;
 			}
@@ -100,7 +100,7 @@ public class CrabIsland : HawkNetworkBehaviour
 		List<PlayerController> localPlayerControllers = UnitySingleton<GameInstance>.Instance.GetLocalPlayerControllers();
 		for (int j = 0; j < localPlayerControllers.Count; j++)
 		{
-			if ((bool)localPlayerControllers[j])
+			if (localPlayerControllers[j])
 			{
 				localPlayerControllers[j].ShakeCamera(cameraShake);
 			}

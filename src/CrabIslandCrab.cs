@@ -48,7 +48,7 @@ public class CrabIslandCrab : HawkNetworkBehaviour
 	protected override void Awake()
 	{
 		base.Awake();
-		if ((bool)animator)
+		if (animator)
 		{
 			// Kept off until the rise finishes so the dance does not start while the crab is still
 			// hidden.
@@ -67,14 +67,14 @@ public class CrabIslandCrab : HawkNetworkBehaviour
 		base.NetworkStart(networkObject);
 		for (int i = 0; i < showRenderersOnUnlock.Length; i++)
 		{
-			if ((bool)showRenderersOnUnlock[i])
+			if (showRenderersOnUnlock[i])
 			{
 				// Hidden on every peer at start; they are shown only when the raise begins.
 				showRenderersOnUnlock[i].enabled = false;
 			}
 		}
 		// Only the server listens for completion, so the raise RPC is sent once.
-		if (networkObject.IsServer() && (bool)buttonSystem)
+		if (networkObject.IsServer() && buttonSystem)
 		{
 			buttonSystem.onSystemComplete += OnSystemComplete;
 		}
@@ -117,12 +117,12 @@ public class CrabIslandCrab : HawkNetworkBehaviour
 		if (networkObject != null && networkObject.IsServer())
 		{
 			WeatherSystem weatherSystem = UnitySingleton<WeatherSystem>.Instance;
-			if ((bool)weatherSystem)
+			if (weatherSystem)
 			{
 				weatherSystem.ResetWeather(true);
 			}
 		}
-		if ((bool)risingParticle)
+		if (risingParticle)
 		{
 			risingParticle.Play();
 		}
@@ -132,7 +132,7 @@ public class CrabIslandCrab : HawkNetworkBehaviour
 		}
 		for (int i = 0; i < showRenderersOnUnlock.Length; i++)
 		{
-			if ((bool)showRenderersOnUnlock[i])
+			if (showRenderersOnUnlock[i])
 			{
 				showRenderersOnUnlock[i].enabled = true;
 			}
@@ -150,7 +150,7 @@ public class CrabIslandCrab : HawkNetworkBehaviour
 			alpha = (Time.time - startTime) / 5f;
 			anchorTransform.position = Vector3.Lerp(startPosition, endPosition, alpha);
 		}
-		if ((bool)animator)
+		if (animator)
 		{
 			animator.enabled = true;
 			animator.SetBool("bDance", value: true);

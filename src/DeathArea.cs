@@ -10,7 +10,7 @@ public class DeathArea : MonoBehaviour
 	{
 		// Matches colliders on child objects of a player character too.
 		PlayerCharacter playerCharacter = other.GetComponentElseParent<PlayerCharacter>();
-		if ((bool)playerCharacter && !playerCharacter.IsDead())
+		if (playerCharacter && !playerCharacter.IsDead())
 		{
 			// Skipping dead players avoids killing the same character twice.
 			playerCharacter.Kill(1f);

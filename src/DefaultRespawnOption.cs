@@ -10,7 +10,7 @@ public class DefaultRespawnOption : RespawnOption
     /// </summary>
     protected override void OnRespawnPlayer(BaseGamemode gamemode, PlayerController playerController)
     {
-        if ((bool)overrideSpawnPoint)
+        if (overrideSpawnPoint)
         {
             gamemode.RespawnPlayerCharacter(playerController, overrideSpawnPoint, true);
         }
@@ -25,7 +25,7 @@ public class DefaultRespawnOption : RespawnOption
     /// </summary>
     public override Vector3 GetRespawnPointPosition()
     {
-        if ((bool)overrideSpawnPoint)
+        if (overrideSpawnPoint)
         {
             return overrideSpawnPoint.GetSpawnTransform().position;
         }

@@ -14,7 +14,7 @@ public class DestroyAfter : MonoBehaviour
 	private void Awake()
 	{
 		HawkNetworkBehaviour networkBehaviour = GetComponent<HawkNetworkBehaviour>();
-		if ((bool)networkBehaviour)
+		if (networkBehaviour)
 		{
 			// Waits for the network post step so the server check has a network object to query.
 			networkBehaviour.networkPost.AddCallback(NetworkPost);

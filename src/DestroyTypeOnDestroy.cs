@@ -17,7 +17,7 @@ public abstract class DestroyTypeOnDestroy<T> : MonoBehaviour where T : HawkNetw
 	private void OnTriggerEnter(Collider other)
 	{
 		T behaviour = other.GetComponentElseParent<T>();
-		if ((bool)behaviour)
+		if (behaviour)
 		{
 			if (destroyObjects.TryGetValue(behaviour, out _))
 			{
@@ -46,7 +46,7 @@ public abstract class DestroyTypeOnDestroy<T> : MonoBehaviour where T : HawkNetw
 	private void OnTriggerExit(Collider other)
 	{
 		T behaviour = other.GetComponentElseParent<T>();
-		if ((bool)behaviour && destroyObjects.TryGetValue(behaviour, out _))
+		if (behaviour && destroyObjects.TryGetValue(behaviour, out _))
 		{
 			int overlapCount = destroyObjects[behaviour] - 1;
 			destroyObjects[behaviour] = overlapCount;
@@ -64,7 +64,7 @@ public abstract class DestroyTypeOnDestroy<T> : MonoBehaviour where T : HawkNetw
 	private void OnObjectDestroy(HawkNetworkObject networkObject)
 	{
 		T destroyedObject = networkObject.GetNetworkBehaviour() as T;
-		if ((bool)destroyedObject)
+		if (destroyedObject)
 		{
 			// Drops objects destroyed elsewhere so they are not destroyed again later.
 			destroyObjects.Remove(destroyedObject);
@@ -87,7 +87,7 @@ public abstract class DestroyTypeOnDestroy<T> : MonoBehaviour where T : HawkNetw
 			}
 			foreach (ActionEnterExitInteract actionEnterExitInteract in enterExitInteracts)
 			{
-				if ((bool)actionEnterExitInteract)
+				if (actionEnterExitInteract)
 				{
 					actionEnterExitInteract.EvacuateAll(false);
 				}
@@ -99,7 +99,7 @@ public abstract class DestroyTypeOnDestroy<T> : MonoBehaviour where T : HawkNetw
 	{
 		foreach (KeyValuePair<T, int> destroyObject in destroyObjects)
 		{
-			if ((bool)destroyObject.Key && destroyObject.Key.networkObject != null)
+			if (destroyObject.Key && destroyObject.Key.networkObject != null)
 			{
 				destroyObject.Key.networkObject.onDestroy.RemoveCallback(OnObjectDestroy);
 				WorldDynamicObject worldDynamicObject = destroyObject.Key.GetComponent<WorldDynamicObject>();

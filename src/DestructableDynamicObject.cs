@@ -44,7 +44,7 @@ public class DestructableDynamicObject : HawkNetworkSubBehaviour, IExplode
 	{
 		base.NetworkStart(networkObject);
 		WorldDynamicObject worldDynamicObject = GetComponent<WorldDynamicObject>();
-		if ((bool)worldDynamicObject)
+		if (worldDynamicObject)
 		{
 			worldDynamicObject.onReplacement += OnReplacement;
 		}
@@ -56,10 +56,10 @@ public class DestructableDynamicObject : HawkNetworkSubBehaviour, IExplode
 	/// </summary>
 	private void OnReplacement(HawkNetworkObject replacementObject)
 	{
-		if ((bool)replacementObject.GetNetworkBehaviour())
+		if (replacementObject.GetNetworkBehaviour())
 		{
 			DestructableDynamicObject replacement = replacementObject.GetNetworkBehaviour().GetComponent<DestructableDynamicObject>();
-			if ((bool)replacement)
+			if (replacement)
 			{
 				replacement.randomObjectPrefabs = randomObjectPrefabs;
 				replacement.spawnObjectPercentage = spawnObjectPercentage;
@@ -73,7 +73,7 @@ public class DestructableDynamicObject : HawkNetworkSubBehaviour, IExplode
 		if (!(spawnObjectPercentage <= 0f) && !(Random.value > spawnObjectPercentage) && randomObjectPrefabs != null && randomObjectPrefabs.Length != 0)
 		{
 			GameObject randomPrefab = randomObjectPrefabs[Random.Range(0, randomObjectPrefabs.Length)];
-			if ((bool)randomPrefab)
+			if (randomPrefab)
 			{
 				if (!spawnPointTransform)
 				{
@@ -94,17 +94,17 @@ public class DestructableDynamicObject : HawkNetworkSubBehaviour, IExplode
 			bReplaced = true;
 			NetworkPrefab.SpawnNetworkPrefab(destructableVersionPrefab, delegate(HawkNetworkBehaviour destructableVersion)
 			{
-				if ((bool)destructableVersion)
+				if (destructableVersion)
 				{
 					SpawnRandomPrefab();
 					Rigidbody[] pieceRigidbodies = destructableVersion.GetComponentsInChildren<Rigidbody>();
 					Rigidbody ownRigidbody = GetComponent<Rigidbody>();
-					if ((bool)ownRigidbody)
+					if (ownRigidbody)
 					{
 						for (int i = 0; i < pieceRigidbodies.Length; i++)
 						{
 							Rigidbody rigidbody = pieceRigidbodies[i];
-							if ((bool)rigidbody)
+							if (rigidbody)
 							{
 								// Pieces inherit the whole object's motion so the break looks
 								// continuous.
@@ -142,7 +142,7 @@ public class DestructableDynamicObject : HawkNetworkSubBehaviour, IExplode
 		// Explosion is forwarded to every piece so the fragments are blown apart too.
 		Break(delegate(HawkNetworkBehaviour networkBehaviour)
 		{
-			if ((bool)networkBehaviour)
+			if (networkBehaviour)
 			{
 				IExplode[] explodables = networkBehaviour.GetComponentsInChildren<IExplode>();
 				foreach (IExplode explode in explodables)

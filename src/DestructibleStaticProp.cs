@@ -54,14 +54,14 @@ public class DestructibleStaticProp : HawkNetworkSubBehaviour, IExplode, IFenceB
 		{
 			onSpawnedInstance?.Invoke(null);
 		}
-		else if ((bool)dynamicVersionPrefab)
+		else if (dynamicVersionPrefab)
 		{
 			NetworkPrefab.SpawnNetworkPrefab(dynamicVersionPrefab, delegate(HawkNetworkBehaviour dynamicVersion)
 			{
 				if (dynamicVersion != null)
 				{
 					Rigidbody dynamicRigidbody = dynamicVersion.GetComponent<Rigidbody>();
-					if ((bool)dynamicRigidbody)
+					if (dynamicRigidbody)
 					{
 						dynamicRigidbody.velocity = velocity * 1f;
 					}
@@ -97,7 +97,7 @@ public class DestructibleStaticProp : HawkNetworkSubBehaviour, IExplode, IFenceB
 		// Velocity scales with distance from the blast, so farther props are thrown harder.
 		Break((base.transform.position - data.position) * data.force, delegate(HawkNetworkBehaviour dynamicObject)
 		{
-			if ((bool)dynamicObject)
+			if (dynamicObject)
 			{
 				IExplode explode = dynamicObject.gameObject.GetComponent<IExplode>();
 				explode?.Explode(data);
@@ -113,7 +113,7 @@ public class DestructibleStaticProp : HawkNetworkSubBehaviour, IExplode, IFenceB
 		}
 		float impactMomentum = collision.relativeVelocity.magnitude * collision.rigidbody.mass;
 		PlayerVehicleMovement vehicleMovement = collision.gameObject.GetComponentInChildren<PlayerVehicleMovement>();
-		if ((bool)vehicleMovement)
+		if (vehicleMovement)
 		{
 			// Vehicles hitting the prop get their pre-collision velocity back, so the prop does
 			// not stop them.

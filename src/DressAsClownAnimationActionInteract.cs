@@ -69,7 +69,7 @@ public class DressAsClownAnimationActionInteract : ActionInteract, HawkNetworkin
     if (this.bPlayed)
       return;
     this.bPlayed = true;
-    if (!(bool) this.animator)
+    if (!this.animator)
       return;
     this.animator.SetTrigger(this.triggerName);
   }

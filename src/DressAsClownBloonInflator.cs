@@ -24,14 +24,14 @@ public class DressAsClownBloonInflator : UnityEngine.MonoBehaviour
 
   private void OnBloonSpawned(BloonInflatorBloon bloon)
   {
-    if ((bool) this.characterTrigger && this.characterTrigger.ContainsLocalPlayers())
+    if (this.characterTrigger && this.characterTrigger.ContainsLocalPlayers())
     {
       ++this.localBloonCount;
       // Goes on applying for every balloon past the required count while the mission is active.
       if (this.localBloonCount >= this.requiredBloonsCount && this.missionCommonSetter.IsMissionActive())
         this.missionCommonSetter.Apply(true);
     }
-    if (!(bool) this.kidsRandomTalking)
+    if (!this.kidsRandomTalking)
       return;
     // Applause plays for every spawned balloon, whether or not a player is present.
     this.kidsRandomTalking.ServerPlayApplause();

@@ -34,7 +34,7 @@ public class DressAsClownFuseBox : HawkNetworking.HawkNetworkSubBehaviour
       for (int index = 0; index < this.hideWhenObjectConnected.Length; ++index)
         this.hideWhenObjectConnected[index].SetActive(!bConnected);
     }
-    if (this.networkObject == null || !this.networkObject.IsServer() || !(bool) this.hIFISystem)
+    if (this.networkObject == null || !this.networkObject.IsServer() || !this.hIFISystem)
       return;
     // Only the server switches the HIFI, since its state is presumably replicated.
     this.hIFISystem.SetOn(bConnected);

@@ -10,7 +10,7 @@ public class DressAsClownKidsRandomTalkingData
 
   public void Play()
   {
-    if (!(bool) this.npcDialog || !(bool) this.dialog)
+    if (!this.npcDialog || !this.dialog)
       return;
     // Interrupt-type lines are the only ones that cut off dialog already playing.
     this.npcDialog.PlayDialog(this.dialog, this.dialogType, this.dialogType == NPCDialogType.Interrupt);

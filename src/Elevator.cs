@@ -48,12 +48,12 @@ internal class ElevatorDoor
     /// </summary>
     public void Start()
     {
-        if ((bool)leftSideDoor)
+        if (leftSideDoor)
         {
             leftSideDoorClosedPosition = leftSideDoor.localPosition;
         }
 
-        if ((bool)rightSideDoor)
+        if (rightSideDoor)
         {
             rightSideDoorClosedPosition = rightSideDoor.localPosition;
         }
@@ -130,7 +130,7 @@ public class Elevator : StaticObject, IGrabInteract
         base.Awake();
         // liftRigidbody is only assigned in Start, so during Awake this check never passes and the
         // lift is not made kinematic here.
-        if ((bool)liftRigidbody)
+        if (liftRigidbody)
         {
             liftRigidbody.isKinematic = true;
         }
@@ -147,7 +147,7 @@ public class Elevator : StaticObject, IGrabInteract
     protected override void Start()
     {
         base.Start();
-        if ((bool)liftItself)
+        if (liftItself)
         {
             liftRigidbody = liftItself.GetRigidbody();
         }
@@ -237,7 +237,7 @@ public class Elevator : StaticObject, IGrabInteract
         // Each flag collects "still moving"; door motion ends only when both the lift door and the
         // current floor's door report that they have arrived.
         bStillMoving |= !ServerSimulateDoor(elevatorDoor, !bCloseElevatorDoors);
-        if (currentFloor != null && (bool)currentFloor.floorTransform)
+        if (currentFloor != null && currentFloor.floorTransform)
         {
             bFloorDoorStillMoving |= !ServerSimulateDoor(currentFloor.floorDoor, !bCloseCurrentFloorDoors);
         }
@@ -302,7 +302,7 @@ public class Elevator : StaticObject, IGrabInteract
         }
 
         ElevatorFloor elevatorFloor = elevatorFloors[floor];
-        if ((bool)elevatorFloor.floorTransform)
+        if (elevatorFloor.floorTransform)
         {
             if (elevatorFloor.canReachedPredicate == null || elevatorFloor.canReachedPredicate.IsTrue())
             {
@@ -355,7 +355,7 @@ public class Elevator : StaticObject, IGrabInteract
         }
 
         ElevatorFloor elevatorFloor = elevatorFloors[floorIndex];
-        if ((bool)elevatorFloor.floorTransform && (elevatorFloor.canReachedPredicate == null || elevatorFloor.canReachedPredicate.IsTrue()))
+        if (elevatorFloor.floorTransform && (elevatorFloor.canReachedPredicate == null || elevatorFloor.canReachedPredicate.IsTrue()))
         {
             GoToFloor(floorIndex);
         }
@@ -396,7 +396,7 @@ public class Elevator : StaticObject, IGrabInteract
         }
 
         ElevatorFloor elevatorFloor = elevatorFloors[floorIndex];
-        if ((bool)elevatorFloor.floorTransform && (elevatorFloor.canReachedPredicate == null || elevatorFloor.canReachedPredicate.IsTrue()))
+        if (elevatorFloor.floorTransform && (elevatorFloor.canReachedPredicate == null || elevatorFloor.canReachedPredicate.IsTrue()))
         {
             GoToFloor(floorIndex);
         }
@@ -538,7 +538,7 @@ public class Elevator : StaticObject, IGrabInteract
         for (int i = 0; i < elevatorFloors.Length; i++)
         {
             ElevatorFloor elevatorFloor = elevatorFloors[i];
-            if ((bool)elevatorFloor.floorTransform)
+            if (elevatorFloor.floorTransform)
             {
                 Gizmos.DrawCube(elevatorFloor.floorTransform.position + Vector3.up * 0.5f, Vector3.one);
             }

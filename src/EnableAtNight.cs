@@ -16,7 +16,7 @@ public class EnableAtNight : MonoBehaviour
     private void OnEnable()
     {
         dayNightCycle = DayNightCycle.Instance;
-        if ((bool)dayNightCycle)
+        if (dayNightCycle)
         {
             // The current phase is applied right away so the objects start out correct, not only
             // after the next transition.
@@ -36,7 +36,7 @@ public class EnableAtNight : MonoBehaviour
 
     private void OnDisable()
     {
-        if ((bool)dayNightCycle)
+        if (dayNightCycle)
         {
             dayNightCycle.onDay.RemoveCallback(OnDay);
             dayNightCycle.onNight.RemoveCallback(OnNight);
@@ -65,7 +65,7 @@ public class EnableAtNight : MonoBehaviour
         bEnabledComponents = true;
         for (int i = 0; i < gameObjects.Length; i++)
         {
-            if ((bool)gameObjects[i])
+            if (gameObjects[i])
             {
                 gameObjects[i].SetActive(value: true);
             }
@@ -82,7 +82,7 @@ public class EnableAtNight : MonoBehaviour
         bEnabledComponents = false;
         for (int i = 0; i < gameObjects.Length; i++)
         {
-            if ((bool)gameObjects[i])
+            if (gameObjects[i])
             {
                 gameObjects[i].SetActive(value: false);
             }

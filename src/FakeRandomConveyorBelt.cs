@@ -113,7 +113,7 @@ public class FakeRandomConveyorBelt : HawkNetworkBehaviour
         byte propIndex = reader.ReadByte();
         // Indexes props directly, so a byte past the array's end throws here.
         GameObject prop = props[propIndex];
-        if ((bool)prop && (bool)startTransform)
+        if (prop && startTransform)
         {
             prop.transform.position = startTransform.position;
             prop.SetActive(value: true);

@@ -142,22 +142,22 @@ public class FakeTVFrames : HawkNetworkSubBehaviour
     {
         if (bOn)
         {
-            if ((bool)offMeshFilter)
+            if (offMeshFilter)
             {
                 offMeshFilter.GetComponent<Renderer>().enabled = false;
             }
-            if ((bool)meshFilter)
+            if (meshFilter)
             {
                 meshFilter.GetComponent<Renderer>().enabled = true;
             }
         }
         else
         {
-            if ((bool)offMeshFilter)
+            if (offMeshFilter)
             {
                 offMeshFilter.GetComponent<Renderer>().enabled = true;
             }
-            if ((bool)meshFilter)
+            if (meshFilter)
             {
                 meshFilter.GetComponent<Renderer>().enabled = false;
             }

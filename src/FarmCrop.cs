@@ -48,9 +48,9 @@ public class FarmCrop : HawkNetworkBehaviour
         // The crop object is scheduled for network destruction after 3 seconds whichever branch
         // runs below.
         networkObject.Destroy(3f);
-        if ((bool)spawnPoint)
+        if (spawnPoint)
         {
-            if ((bool)harvestVersionPrefab)
+            if (harvestVersionPrefab)
             {
                 // With a spawn point but no harvestVersionPrefab, no RPC is sent and OnHarvestCrop
                 // is not called on any peer.
@@ -58,7 +58,7 @@ public class FarmCrop : HawkNetworkBehaviour
                     harvestVersionPrefab,
                     delegate (HawkNetworkBehaviour networkBehaviour)
                     {
-                        if ((bool)networkBehaviour)
+                        if (networkBehaviour)
                         {
                             // The spawned object's network ID is sent so clients can wait for it
                             // to exist before attaching Grow.
@@ -86,7 +86,7 @@ public class FarmCrop : HawkNetworkBehaviour
     {
         Vector2Int chunkPosition = WorldManager.WorldToChunkSpace(base.transform.position);
         // Nothing is sent unless the crop's chunk is loaded on the server.
-        if ((bool)WorldManager.Instance && WorldManager.Instance.IsChunkLoaded(chunkPosition) && networkObject != null && networkObject.IsServer())
+        if (WorldManager.Instance && WorldManager.Instance.IsChunkLoaded(chunkPosition) && networkObject != null && networkObject.IsServer())
         {
             networkObject.SendRPC(RPC_CLIENT_GROW, RPCRecievers.All, startScale, endScale, time);
         }
@@ -94,21 +94,21 @@ public class FarmCrop : HawkNetworkBehaviour
 
     private void OnHarvestCrop(HawkNetworkBehaviour cropBehaviour)
     {
-        if ((bool)harvestParticle)
+        if (harvestParticle)
         {
             harvestParticle.PlayAndDestroy();
         }
         base.gameObject.SetActive(value: false);
-        if ((bool)cropBehaviour)
+        if (cropBehaviour)
         {
             Grow grow = cropBehaviour.gameObject.AddComponent<Grow>();
-            if ((bool)grow)
+            if (grow)
             {
                 // The harvested object scales from 0 to 1 over 0.5.
                 grow.Set(0f, 1f, 0.5f);
             }
             Rigidbody rigidbody = cropBehaviour.GetComponent<Rigidbody>();
-            if ((bool)rigidbody)
+            if (rigidbody)
             {
                 rigidbody.collisionDetectionMode = CollisionDetectionMode.Continuous;
             }
@@ -136,7 +136,7 @@ public class FarmCrop : HawkNetworkBehaviour
     private void ClientGrow(HawkNetReader reader, HawkRPCInfo info)
     {
         Grow grow = base.gameObject.GetOrAddComponent<Grow>();
-        if ((bool)grow)
+        if (grow)
         {
             // Arguments are read in write order: startScale, endScale, time.
             grow.Set(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());

@@ -77,10 +77,10 @@ public class Fence : HawkNetworkBehaviour, IExplode, IFenceBatchable, IVehicleDa
             return;
         }
         // The random drop is rolled before the destroy branch, so it can spawn in either mode.
-        if (spawnObjectPercentage > 0f && (bool)fenceParticleSpawnTransform && Random.value <= spawnObjectPercentage && randomObjectPrefabs != null && randomObjectPrefabs.Length != 0)
+        if (spawnObjectPercentage > 0f && fenceParticleSpawnTransform && Random.value <= spawnObjectPercentage && randomObjectPrefabs != null && randomObjectPrefabs.Length != 0)
         {
             GameObject prefab = randomObjectPrefabs[Random.Range(0, randomObjectPrefabs.Length)];
-            if ((bool)prefab)
+            if (prefab)
             {
                 NetworkPrefab.SpawnNetworkPrefab(prefab, null, fenceParticleSpawnTransform.position, fenceParticleSpawnTransform.rotation);
             }
@@ -117,11 +117,11 @@ public class Fence : HawkNetworkBehaviour, IExplode, IFenceBatchable, IVehicleDa
             PlayerVehicleMovement vehicleMovement = collision.gameObject.GetComponentElseParent<PlayerVehicleMovement>();
             // Vehicles that are not allowed to break this fence return here, skipping the
             // hand-tool check as well.
-            if ((bool)vehicleMovement && !bAllowVehicles)
+            if (vehicleMovement && !bAllowVehicles)
             {
                 return;
             }
-            if ((bool)vehicleMovement)
+            if (vehicleMovement)
             {
                 // Restores the vehicle's speed from before the impact so crashing through does not
                 // slow it.
@@ -136,7 +136,7 @@ public class Fence : HawkNetworkBehaviour, IExplode, IFenceBatchable, IVehicleDa
         HandTool handTool = collision.collider.gameObject.GetComponentElseParent<HandTool>();
         // Hits closer than 0.5 seconds apart do not count, so one swing touching several times
         // counts once.
-        if ((bool)handTool && handTool.IsToolType(allowedHandToolType) && Time.time - handToolHitTime >= 0.5f)
+        if (handTool && handTool.IsToolType(allowedHandToolType) && Time.time - handToolHitTime >= 0.5f)
         {
             handToolHitTime = Time.time;
             handToolHitsLeft--;
@@ -200,7 +200,7 @@ public class Fence : HawkNetworkBehaviour, IExplode, IFenceBatchable, IVehicleDa
 
     private void ClientFenceDestroy(HawkNetReader reader, HawkRPCInfo info)
     {
-        if ((bool)fenceParticlePrefab && (bool)fenceParticleSpawnTransform)
+        if (fenceParticlePrefab && fenceParticleSpawnTransform)
         {
             UnitySingleton<ParticleManager>.Instance.PopPlayPush(fenceParticlePrefab, fenceParticleSpawnTransform.position, fenceParticleSpawnTransform.rotation, 1f);
         }

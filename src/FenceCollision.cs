@@ -9,7 +9,7 @@ public class FenceCollision : MonoBehaviour
     private void OnCollisionEnter(Collision collision)
     {
         Fence fence = base.gameObject.GetComponentElseParent<Fence>();
-        if ((bool)fence)
+        if (fence)
         {
             fence.OnFenceCollisionEnter(collision);
         }

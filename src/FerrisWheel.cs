@@ -88,7 +88,7 @@ public class FerrisWheel : MonoBehaviour
 
     private void Start()
     {
-        if ((bool)wheelRigidbody)
+        if (wheelRigidbody)
         {
             currentWheelRotation = wheelRigidbody.rotation.eulerAngles;
         }
@@ -116,12 +116,12 @@ public class FerrisWheel : MonoBehaviour
             {
                 SetRunning(bRunning: false);
             }
-            if ((bool)wheelRigidbody)
+            if (wheelRigidbody)
             {
                 currentWheelRotation.x += RotationSpeed * Time.fixedDeltaTime;
                 wheelRigidbody.MoveRotation(Quaternion.Euler(currentWheelRotation));
             }
-            if (kartsRigidbody != null && kartsRigidbody.Length != 0 && (bool)wheelRigidbody)
+            if (kartsRigidbody != null && kartsRigidbody.Length != 0 && wheelRigidbody)
             {
                 // The wheel rotation relative to the base turns the stored offsets with the wheel
                 // while the karts keep their own orientation.

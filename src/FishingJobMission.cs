@@ -52,12 +52,12 @@ public class FishingJobMission : JobMission
         base.Awake();
         // The area icon doubles as the centre of the fishing area, so without it no fish can ever
         // count toward the job.
-        if ((bool)fishAreaMinimapIcon)
+        if (fishAreaMinimapIcon)
         {
             fishAreaMinimapIcon.SetIconScaleToRadius(fishAreaRadius);
             fishAreaMinimapIcon.HideAll();
         }
-        if ((bool)fishMinimapIcon)
+        if (fishMinimapIcon)
         {
             // The fish icon is drawn at 35% of the area radius, never below 1. For example, a
             // radius of 50 gives 17.5.
@@ -89,7 +89,7 @@ public class FishingJobMission : JobMission
                 continue;
             }
             FishingFish fishingFish = hawkNetworkBehaviour.GetComponent<FishingFish>();
-            if ((bool)fishingFish)
+            if (fishingFish)
             {
                 UnhookFishCallbacks(fishingFish);
             }
@@ -114,7 +114,7 @@ public class FishingJobMission : JobMission
             return;
         }
         PlayerControllerInteractor playerControllerInteractor = playerController.GetPlayerControllerInteractor();
-        if ((bool)playerControllerInteractor)
+        if (playerControllerInteractor)
         {
             playerControllerInteractor.onEnteredAction += OnServerEnteredAction;
             playerControllerInteractor.onExitedAction += OnServerExitedAction;
@@ -129,7 +129,7 @@ public class FishingJobMission : JobMission
             return;
         }
         PlayerControllerInteractor playerControllerInteractor = playerController.GetPlayerControllerInteractor();
-        if ((bool)playerControllerInteractor)
+        if (playerControllerInteractor)
         {
             playerControllerInteractor.onEnteredAction -= OnServerEnteredAction;
             playerControllerInteractor.onExitedAction -= OnServerExitedAction;
@@ -152,7 +152,7 @@ public class FishingJobMission : JobMission
     private void OnServerEnteredAction(PlayerController playerController, IActionEnterExitInteract actionEnterExit)
     {
         FishingRod fishingRod = actionEnterExit.GetGameObject().GetComponentInParent<FishingRod>();
-        if ((bool)fishingRod)
+        if (fishingRod)
         {
             fishingRod.onServerFishCaught += OnServerFishCaught;
         }
@@ -161,7 +161,7 @@ public class FishingJobMission : JobMission
     private void OnServerExitedAction(PlayerController playerController, IActionEnterExitInteract actionEnterExit)
     {
         FishingRod fishingRod = actionEnterExit.GetGameObject().GetComponentInParent<FishingRod>();
-        if ((bool)fishingRod)
+        if (fishingRod)
         {
             fishingRod.onServerFishCaught -= OnServerFishCaught;
         }
@@ -176,7 +176,7 @@ public class FishingJobMission : JobMission
             HawkNetworkBehaviour fishBehaviour = fishingFish.GetComponent<HawkNetworkBehaviour>();
             // A fish counts only if its callbacks could be hooked, meaning it was caught inside
             // the area with positive fish money.
-            if ((bool)fishBehaviour && HookFishCallbacks(fishingFish))
+            if (fishBehaviour && HookFishCallbacks(fishingFish))
             {
                 jobInformation.caughtFishes.Add(fishBehaviour.networkObject.GetNetworkID());
                 ServerUpdateJobInformation_Pre();
@@ -187,11 +187,11 @@ public class FishingJobMission : JobMission
     protected override void OnClientJobStarted(PlayerController playerController, ulong jobStartedTimeStep)
     {
         base.OnClientJobStarted(playerController, jobStartedTimeStep);
-        if ((bool)fishAreaMinimapIcon)
+        if (fishAreaMinimapIcon)
         {
             fishAreaMinimapIcon.Show(playerController);
         }
-        if ((bool)fishMinimapIcon)
+        if (fishMinimapIcon)
         {
             fishMinimapIcon.Show(playerController);
         }
@@ -200,11 +200,11 @@ public class FishingJobMission : JobMission
     protected override void OnClientJobFinished(PlayerController playerController)
     {
         base.OnClientJobFinished(playerController);
-        if ((bool)fishAreaMinimapIcon)
+        if (fishAreaMinimapIcon)
         {
             fishAreaMinimapIcon.Hide(playerController);
         }
-        if ((bool)fishMinimapIcon)
+        if (fishMinimapIcon)
         {
             fishMinimapIcon.Hide(playerController);
         }
@@ -259,7 +259,7 @@ public class FishingJobMission : JobMission
     {
         HawkNetworkBehaviour fishBehaviour = fishingFish.GetComponent<HawkNetworkBehaviour>();
         MoneyBag moneyBag = fishingFish.GetComponent<MoneyBag>();
-        if ((bool)moneyBag && (bool)fishBehaviour && (bool)fishAreaMinimapIcon && Vector3.Distance(fishBehaviour.transform.position, fishAreaMinimapIcon.transform.position) <= fishAreaRadius)
+        if (moneyBag && fishBehaviour && fishAreaMinimapIcon && Vector3.Distance(fishBehaviour.transform.position, fishAreaMinimapIcon.transform.position) <= fishAreaRadius)
         {
             int money = moneyBag.GetMoney();
             if (money > 0 && (moneyBag.GetMoneyType() & MoneyType.Fish) != 0)
@@ -282,7 +282,7 @@ public class FishingJobMission : JobMission
     {
         HawkNetworkBehaviour fishBehaviour = fishingFish.GetComponent<HawkNetworkBehaviour>();
         MoneyBag moneyBag = fishingFish.GetComponent<MoneyBag>();
-        if ((bool)moneyBag && (bool)fishBehaviour)
+        if (moneyBag && fishBehaviour)
         {
             serverCaughtFishesCost.Remove(fishBehaviour.networkObject.GetNetworkID());
             moneyBag.onMoneyBagCashedIn -= OnFishCashedIn;
@@ -300,7 +300,7 @@ public class FishingJobMission : JobMission
             HawkNetworkBehaviour fishBehaviour = moneyBag.GetComponent<HawkNetworkBehaviour>();
             // The entry is kept until the fish is destroyed, because OnFishDestroyed removes it at
             // that point.
-            if ((bool)fishBehaviour && serverCaughtFishesCost.TryGetValue(fishBehaviour.networkObject.GetNetworkID(), out var fishValue))
+            if (fishBehaviour && serverCaughtFishesCost.TryGetValue(fishBehaviour.networkObject.GetNetworkID(), out var fishValue))
             {
                 serverTotalSoldFish += fishValue;
             }
@@ -315,7 +315,7 @@ public class FishingJobMission : JobMission
     protected override void OnClientJobInformation(PlayerController playerController)
     {
         base.OnClientJobInformation(playerController);
-        if ((bool)objective)
+        if (objective)
         {
             if (!jobInformation.bFishingDone)
             {
@@ -323,11 +323,11 @@ public class FishingJobMission : JobMission
                 // reads "Catch 3 fish".
                 int fishLeftToCatch = fishToCatchCount - jobInformation.caughtFishes.Count;
                 objective.SetJobObjective("Catch " + fishLeftToCatch + " fish in the fishing area", playerController);
-                if ((bool)fishAreaMinimapIcon)
+                if (fishAreaMinimapIcon)
                 {
                     fishAreaMinimapIcon.Show(playerController);
                 }
-                if ((bool)fishMinimapIcon)
+                if (fishMinimapIcon)
                 {
                     fishMinimapIcon.Show(playerController);
                 }
@@ -339,11 +339,11 @@ public class FishingJobMission : JobMission
                 int fishToDeliver = jobInformation.caughtFishes.Count;
                 objective.SetJobObjective("Deliver " + fishToDeliver + " fish to the fish pen", playerController);
                 ShowFishAreaWorldIcon(playerController, true);
-                if ((bool)fishAreaMinimapIcon)
+                if (fishAreaMinimapIcon)
                 {
                     fishAreaMinimapIcon.Hide(playerController);
                 }
-                if ((bool)fishMinimapIcon)
+                if (fishMinimapIcon)
                 {
                     fishMinimapIcon.Hide(playerController);
                 }
@@ -365,7 +365,7 @@ public class FishingJobMission : JobMission
             worldIcon = fishHutAreaTransform.gameObject.AddComponent<WorldIcon>();
             worldIcon.SetSprite(worldIconFishAreaSprite);
         }
-        if ((bool)worldIcon)
+        if (worldIcon)
         {
             if (bVisible)
             {
@@ -388,7 +388,7 @@ public class FishingJobMission : JobMission
                 continue;
             }
             WorldDynamicObject worldDynamicObject = hawkNetworkBehaviour.GetComponent<WorldDynamicObject>();
-            if ((bool)worldDynamicObject)
+            if (worldDynamicObject)
             {
                 Transform worldTransform = worldDynamicObject.GetWorldTransform();
                 if (!worldTransform)
@@ -404,7 +404,7 @@ public class FishingJobMission : JobMission
                     minimapIcon.SetIcon(fishMinimapSprite, MinimapCategory.ActiveJob);
                     minimapIcon.HideAll();
                 }
-                if ((bool)minimapIcon)
+                if (minimapIcon)
                 {
                     if (bVisible)
                     {
@@ -422,7 +422,7 @@ public class FishingJobMission : JobMission
                     pointingArrow = PointingArrow.AttachCreateInstance(worldTransform, 1f, bUseFading: true);
                     pointingArrow.HideAll();
                 }
-                if ((bool)pointingArrow)
+                if (pointingArrow)
                 {
                     if (bVisible)
                     {
@@ -457,7 +457,7 @@ public class FishingJobMission : JobMission
     protected override void OnDrawGizmos()
     {
         base.OnDrawGizmos();
-        if ((bool)fishAreaMinimapIcon)
+        if (fishAreaMinimapIcon)
         {
             Gizmos.color = Color.blue;
             Gizmos.DrawWireSphere(fishAreaMinimapIcon.transform.position, fishAreaRadius);

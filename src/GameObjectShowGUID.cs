@@ -10,7 +10,7 @@ public class GameObjectShowGUID : MonoBehaviour, IShowGUID
         // Shows or hides each listed object; null entries are skipped.
         for (int i = 0; i < visibleObjects.Length; i++)
         {
-            if ((bool)visibleObjects[i])
+            if (visibleObjects[i])
             {
                 visibleObjects[i].SetActive(bVisible);
             }

@@ -16,7 +16,7 @@ internal struct GarbageBagObject : IHawkMessage
 		uint networkID = reader.ReadUInt32();
 		// If the bag is not found on the reader, the field is left null. Later code removes null
 		// entries.
-		if ((bool)HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(networkID))
+		if (HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(networkID))
 		{
 			garbageBag = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(networkID).GetComponent<GarbageBag>();
 		}
@@ -24,7 +24,7 @@ internal struct GarbageBagObject : IHawkMessage
 
 	public void Serialize(HawkNetWriter writer)
 	{
-		if ((bool)garbageBag)
+		if (garbageBag)
 		{
 			writer.Write(garbageBag.GetNetworkObject().GetNetworkID());
 		}
@@ -99,7 +99,7 @@ public class GarbageJobMission : JobMission
 	protected override void OnEnable()
 	{
 		base.OnEnable();
-		if ((bool)UnitySingleton<VehicleManager>.Instance)
+		if (UnitySingleton<VehicleManager>.Instance)
 		{
 			UnitySingleton<VehicleManager>.Instance.onVehicleSpawned += OnVehicleSpawned;
 			UnitySingleton<VehicleManager>.Instance.onVehicleDespawned += OnVehicleDespawned;
@@ -131,7 +131,7 @@ public class GarbageJobMission : JobMission
 		}
 		foreach (GarbageTruck garbageTruck in garbageTrucks)
 		{
-			if ((bool)garbageTruck)
+			if (garbageTruck)
 			{
 				garbageTruck.onGarbageDisposed -= OnServerGarbageDisposed;
 			}
@@ -171,7 +171,7 @@ public class GarbageJobMission : JobMission
 			}
 			int spawnPointIndex = UnityEngine.Random.Range(0, garbageSpawnParent.childCount);
 			Transform child = garbageSpawnParent.GetChild(spawnPointIndex);
-			if ((bool)child)
+			if (child)
 			{
 				// Entries are added in the spawn callback. The initialCount line below therefore
 				// reads the correct count only if this callback runs synchronously.
@@ -180,7 +180,7 @@ public class GarbageJobMission : JobMission
 					if (garbageBagNetworkIObject != null)
 					{
 						GarbageBag spawnedBag = garbageBagNetworkIObject.GetComponent<GarbageBag>();
-						if ((bool)spawnedBag)
+						if (spawnedBag)
 						{
 							spawnedBag.GetNetworkObject().onDestroy.AddCallback(OnServerGarbageBagDumped);
 							GarbageBagObject garbageBagObject = default(GarbageBagObject);
@@ -207,7 +207,7 @@ public class GarbageJobMission : JobMission
 	{
 		base.ServerJobFinished(playerController);
 		Transform playerTransform = playerController.GetPlayerTransform();
-		if ((bool)playerTransform)
+		if (playerTransform)
 		{
 			UnitySingleton<RewardManager>.Instance.ServerReward(playerController, RewardType.MoneyBag, moneyEarnt, playerTransform.position + Vector3.up * 5f, playerTransform.rotation);
 		}
@@ -221,7 +221,7 @@ public class GarbageJobMission : JobMission
 		}
 		foreach (GarbageBagObject garbageBagObject in jobInformation.garbageBagObjects)
 		{
-			if ((bool)garbageBagObject.garbageBag)
+			if (garbageBagObject.garbageBag)
 			{
 				// The dumped callback is removed first so that cleaning up the bags does not count
 				// them as dumped.
@@ -235,7 +235,7 @@ public class GarbageJobMission : JobMission
 	private void OnVehicleSpawned(PlayerVehicle playerVehicle)
 	{
 		GarbageTruck garbageTruck = playerVehicle as GarbageTruck;
-		if ((bool)garbageTruck && !garbageTrucks.Contains(garbageTruck))
+		if (garbageTruck && !garbageTrucks.Contains(garbageTruck))
 		{
 			garbageTruck.onGarbageDisposed += OnServerGarbageDisposed;
 			garbageTrucks.Add(garbageTruck);
@@ -245,7 +245,7 @@ public class GarbageJobMission : JobMission
 	private void OnVehicleDespawned(PlayerVehicle playerVehicle)
 	{
 		GarbageTruck garbageTruck = playerVehicle as GarbageTruck;
-		if ((bool)garbageTruck)
+		if (garbageTruck)
 		{
 			garbageTruck.onGarbageDisposed -= OnServerGarbageDisposed;
 			garbageTrucks.Remove(garbageTruck);
@@ -308,7 +308,7 @@ public class GarbageJobMission : JobMission
 		{
 			return;
 		}
-		if ((bool)garbageBag)
+		if (garbageBag)
 		{
 			IterateControllersOnJob(delegate(PlayerController controller)
 			{
@@ -322,15 +322,15 @@ public class GarbageJobMission : JobMission
 		base.OnClientJobFinished(playerController);
 		foreach (GarbageBagObject garbageBagObject in jobInformation.garbageBagObjects)
 		{
-			if ((bool)garbageBagObject.garbageBag)
+			if (garbageBagObject.garbageBag)
 			{
 				PointingArrow pointingArrow = garbageBagObject.garbageBag.GetComponentInChildren<PointingArrow>();
-				if ((bool)pointingArrow)
+				if (pointingArrow)
 				{
 					pointingArrow.Hide(playerController);
 				}
 				MinimapIcon minimapIcon = garbageBagObject.garbageBag.gameObject.GetComponent<MinimapIcon>();
-				if ((bool)minimapIcon)
+				if (minimapIcon)
 				{
 					minimapIcon.Hide(playerController);
 				}
@@ -350,13 +350,13 @@ public class GarbageJobMission : JobMission
 		uint garbageBagNetworkID = reader.ReadUInt32();
 		PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(playerNetworkID);
 		// The objective is updated only for the local player the message names.
-		if ((bool)playerControllerByNetworkID && playerControllerByNetworkID.IsLocal())
+		if (playerControllerByNetworkID && playerControllerByNetworkID.IsLocal())
 		{
 			DynamicObject dynamicObject = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour<DynamicObject>(garbageBagNetworkID);
-			if ((bool)dynamicObject)
+			if (dynamicObject)
 			{
 				GarbageBag garbageBag = dynamicObject.GetComponent<GarbageBag>();
-				if ((bool)garbageBag)
+				if (garbageBag)
 				{
 					jobInformation.garbageBagObjects.RemoveAll((GarbageBagObject bag) => bag.garbageBag == garbageBag);
 					Debug.Log("Client: " + typeof(GarbageJobMission)?.ToString() + " GarbageBag disposed " + garbageBag);
@@ -374,18 +374,18 @@ public class GarbageJobMission : JobMission
 		base.OnClientJobInformation(playerController);
 		foreach (GarbageBagObject garbageBagObject in jobInformation.garbageBagObjects)
 		{
-			if ((bool)garbageBagObject.garbageBag)
+			if (garbageBagObject.garbageBag)
 			{
 				PointingArrow pointingArrow = garbageBagObject.garbageBag.GetComponentInChildren<PointingArrow>();
 				if (!pointingArrow)
 				{
 					pointingArrow = PointingArrow.AttachCreateInstance(garbageBagObject.garbageBag.transform, 2f, bUseFading: true);
 				}
-				if ((bool)pointingArrow)
+				if (pointingArrow)
 				{
 					pointingArrow.Show(playerController);
 				}
-				if ((bool)garbageBagMinimapSprite)
+				if (garbageBagMinimapSprite)
 				{
 					MinimapIcon minimapIcon = garbageBagObject.garbageBag.gameObject.GetComponent<MinimapIcon>();
 					if (!minimapIcon)
@@ -393,7 +393,7 @@ public class GarbageJobMission : JobMission
 						minimapIcon = garbageBagObject.garbageBag.gameObject.AddComponent<MinimapIcon>();
 						minimapIcon.HideAll();
 					}
-					if ((bool)minimapIcon)
+					if (minimapIcon)
 					{
 						minimapIcon.SetClampToMinimap(bClampToMinimap: true);
 						minimapIcon.SetIcon(garbageBagMinimapSprite, MinimapCategory.ActiveJob);
@@ -407,7 +407,7 @@ public class GarbageJobMission : JobMission
 
 	private void ClientUpdateObjective(PlayerController playerController)
 	{
-		if ((bool)playerController && playerController.IsLocal() && (bool)objective)
+		if (playerController && playerController.IsLocal() && objective)
 		{
 			int bagsLeft = jobInformation.garbageBagObjects.Count;
 			int initialCount = jobInformation.initialCount;
@@ -427,7 +427,7 @@ public class GarbageJobMission : JobMission
 	{
 		base.OnDrawGizmos();
 		Gizmos.color = Color.magenta;
-		if ((bool)garbageSpawnParent)
+		if (garbageSpawnParent)
 		{
 			foreach (Transform item in garbageSpawnParent)
 			{

@@ -62,10 +62,10 @@ public class IceCaveSnowBlocker : HawkNetworkBehaviour
 	/// </summary>
 	private void OnServerRespawnTriggerPlayerEntered(PlayerCharacter playerCharacter)
 	{
-		if (bIsSnowBlockerChanging && (bool)playerCharacter)
+		if (bIsSnowBlockerChanging && playerCharacter)
 		{
 			PlayerController playerController = playerCharacter.GetPlayerController();
-			if ((bool)playerController)
+			if (playerController)
 			{
 				playerController.ClientRequestRespawn();
 			}
@@ -81,7 +81,7 @@ public class IceCaveSnowBlocker : HawkNetworkBehaviour
 			foreach (PlayerCharacter overlappingPlayer in overlappingPlayers)
 			{
 				PlayerController playerController = overlappingPlayer.GetPlayerController();
-				if ((bool)playerController)
+				if (playerController)
 				{
 					playerController.ClientRequestRespawn();
 				}
@@ -93,7 +93,7 @@ public class IceCaveSnowBlocker : HawkNetworkBehaviour
 		foreach (PlayerCharacter cutscenePlayer in cutscenePlayersLocal)
 		{
 			PlayerController cutscenePlayerController = cutscenePlayer.GetPlayerController();
-			if ((bool)cutscenePlayerController)
+			if (cutscenePlayerController)
 			{
 				cutscenePlayerController.ShakeCamera(shakeSettings);
 			}
@@ -160,7 +160,7 @@ public class IceCaveSnowBlocker : HawkNetworkBehaviour
 		{
 			for (int i = 0; i < showWhenSnowBlockerInvisible.Length; i++)
 			{
-				if ((bool)showWhenSnowBlockerInvisible[i])
+				if (showWhenSnowBlockerInvisible[i])
 				{
 					showWhenSnowBlockerInvisible[i].SetActive(value: true);
 				}
@@ -170,7 +170,7 @@ public class IceCaveSnowBlocker : HawkNetworkBehaviour
 		{
 			for (int j = 0; j < showWhenSnowBlockerVisible.Length; j++)
 			{
-				if ((bool)showWhenSnowBlockerVisible[j])
+				if (showWhenSnowBlockerVisible[j])
 				{
 					showWhenSnowBlockerVisible[j].SetActive(value: false);
 				}

@@ -26,7 +26,7 @@ public class ImpactBreak : MonoBehaviour
 	private void Awake()
 	{
 		HawkNetworkBehaviour networkBehaviour = GetComponent<HawkNetworkBehaviour>();
-		if ((bool)networkBehaviour)
+		if (networkBehaviour)
 		{
 			networkBehaviour.registerRPCs.AddCallback(RegisterRPCs);
 			networkBehaviour.networkStart.AddCallback(NetworkStart);
@@ -61,7 +61,7 @@ public class ImpactBreak : MonoBehaviour
 	private void Break_Internal()
 	{
 		base.gameObject.SetActive(value: false);
-		if ((bool)particlePrefab)
+		if (particlePrefab)
 		{
 			if (!particleSpawn)
 			{

@@ -35,7 +35,7 @@ public class JellyManBasementCarMachine : MonoBehaviour
 
 	private void Start()
 	{
-		if (!string.IsNullOrEmpty(controlPanelSound) && (bool)soundTransformControlPanel)
+		if (!string.IsNullOrEmpty(controlPanelSound) && soundTransformControlPanel)
 		{
 			eventInstance_ControlPanel = WobblySoundRoomManager.CreateInstance(soundRoom, controlPanelSound);
 			eventInstance_ControlPanel.set3DAttributes(FMODUnity.RuntimeUtils.To3DAttributes(soundTransformControlPanel.position));
@@ -54,7 +54,7 @@ public class JellyManBasementCarMachine : MonoBehaviour
 		// With no active basement mission, the vat sound still plays.
 		if (!worldMissionWobblyIslandJellyManBasement || !worldMissionWobblyIslandJellyManBasement.IsJellyCarBuilt())
 		{
-			if (!string.IsNullOrEmpty(soundVAT) && (bool)soundTransformVAT)
+			if (!string.IsNullOrEmpty(soundVAT) && soundTransformVAT)
 			{
 				eventInstance_VAT = WobblySoundRoomManager.CreateInstance(soundRoom, soundVAT);
 				eventInstance_VAT.set3DAttributes(FMODUnity.RuntimeUtils.To3DAttributes(soundTransformVAT.position));

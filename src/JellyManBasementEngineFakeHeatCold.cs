@@ -30,12 +30,12 @@ public class JellyManBasementEngineFakeHeatCold : MonoBehaviour
 		Color color = lightHeatColorGradient.Evaluate(engineTemp);
 		for (int i = 0; i < lights.Length; i++)
 		{
-			if ((bool)lights[i])
+			if (lights[i])
 			{
 				lights[i].color = color;
 			}
 		}
-		if ((bool)engineRenderer)
+		if (engineRenderer)
 		{
 			Color engineColor = engineHeatColorGradient.Evaluate(engineTemp);
 			if (propertyBlock == null)

@@ -48,7 +48,7 @@ public class JellyManBasementEngineOutConveyorSystem : HawkNetworkBehaviour
 			// Handles a mission that is already active at network start, then registers for later
 			// starts.
 			WorldMission activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(jellyBasementMissionGUID);
-			if ((bool)activeMission)
+			if (activeMission)
 			{
 				OnMissionStarted(activeMission);
 			}
@@ -75,21 +75,21 @@ public class JellyManBasementEngineOutConveyorSystem : HawkNetworkBehaviour
 
 	private void HookMissionCallbacks()
 	{
-		if ((bool)mission)
+		if (mission)
 		{
 		}
 	}
 
 	private void UnhookMissionCallbacks()
 	{
-		if ((bool)mission)
+		if (mission)
 		{
 		}
 	}
 
 	public IEnumerator Cutscene(List<PlayerController> controllers)
 	{
-		if ((bool)cameraFocus)
+		if (cameraFocus)
 		{
 			yield return cameraFocus.SetToCamera(controllers, bImmediate: false);
 		}
@@ -106,15 +106,15 @@ public class JellyManBasementEngineOutConveyorSystem : HawkNetworkBehaviour
 				SceneManager.MoveGameObjectToScene(x.gameObject, base.gameObject.scene);
 			}, startTransform.position, startTransform.rotation, null, false, true, false);
 			// The server waits for the spawn callback before the delivery timing starts.
-			yield return new WaitUntil(() => (bool)engineRigidbody);
+			yield return new WaitUntil(() => engineRigidbody);
 		}
-		if ((bool)cameraFocus)
+		if (cameraFocus)
 		{
 			// Spawn time counts toward the camera transition, so only the remainder is waited: a 3
 			// s duration with 1 s spent spawning waits 2 s.
 			yield return new WaitForSeconds(cameraFocus.GetDuration() - (Time.time - startTime));
 		}
-		if (networkObject.IsServer() && (bool)conveyorBelt)
+		if (networkObject.IsServer() && conveyorBelt)
 		{
 			conveyorBelt.SetIsOn(bOn: true);
 		}
@@ -133,12 +133,12 @@ public class JellyManBasementEngineOutConveyorSystem : HawkNetworkBehaviour
 			{
 				yield return waitForFixedUpdate;
 				alpha = (Time.fixedTime - startTime) / timeTillArrival;
-				if ((bool)engineRigidbody)
+				if (engineRigidbody)
 				{
 					engineRigidbody.MovePosition(Vector3.Lerp(startTransform.position, endTransform.position, alpha));
 				}
 			}
-			if ((bool)engineRigidbody)
+			if (engineRigidbody)
 			{
 				// Physics takes over only after the engine arrives.
 				engineRigidbody.isKinematic = false;
@@ -148,7 +148,7 @@ public class JellyManBasementEngineOutConveyorSystem : HawkNetworkBehaviour
 		{
 			yield return new WaitForSeconds(timeTillArrival);
 		}
-		if (networkObject.IsServer() && (bool)conveyorBelt)
+		if (networkObject.IsServer() && conveyorBelt)
 		{
 			conveyorBelt.SetIsOn(bOn: false);
 		}

@@ -12,7 +12,7 @@ public class JellyManBasementEngineRoomEngineProgress : MonoBehaviour
 	public void SetProgress(float value)
 	{
 		value = Mathf.Clamp01(value);
-		if ((bool)progressTransform)
+		if (progressTransform)
 		{
 			progressTransform.transform.localScale = new Vector3(value, 1f, 1f);
 		}

@@ -70,7 +70,7 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworking.HawkNetworkSub
 		WorldMission activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(jellyBasementGUID);
 		// Handles a mission that was already running before this object started, since the start
 		// callback would not fire for it.
-		if ((bool)activeMission)
+		if (activeMission)
 		{
 			OnMissionStarted(activeMission);
 		}
@@ -100,7 +100,7 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworking.HawkNetworkSub
 
 	private void HookMissionCallbacks()
 	{
-		if ((bool)mission)
+		if (mission)
 		{
 			mission.onEnginePlaced += OnEnginePlaced;
 			mission.onJelliesDelivered += OnJelliesDelivered;
@@ -109,7 +109,7 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworking.HawkNetworkSub
 
 	private void UnhookMissionCallbacks()
 	{
-		if ((bool)mission)
+		if (mission)
 		{
 			mission.onEnginePlaced -= OnEnginePlaced;
 			mission.onJelliesDelivered -= OnJelliesDelivered;
@@ -118,7 +118,7 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworking.HawkNetworkSub
 
 	private void OnJelliesDelivered()
 	{
-		if ((bool)depositRendererGameObject)
+		if (depositRendererGameObject)
 		{
 			depositRendererGameObject.SetActive(false);
 		}
@@ -126,7 +126,7 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworking.HawkNetworkSub
 
 	private void OnEnginePlaced()
 	{
-		if ((bool)depositRendererGameObject)
+		if (depositRendererGameObject)
 		{
 			depositRendererGameObject.SetActive(true);
 		}
@@ -153,7 +153,7 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworking.HawkNetworkSub
 		for (int i = 0; i < playerControllers.Count; i++)
 		{
 			PlayerController playerController = playerControllers[i];
-			if ((bool)playerController)
+			if (playerController)
 			{
 				// One check goes to the owner of each nearby player; every receiver that passes
 				// the checks in ClientCheckJelly increments the count itself.
@@ -178,7 +178,7 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworking.HawkNetworkSub
 		WorldMissionWobblyIslandJellyManBasement activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(basementMissionGuid) as WorldMissionWobblyIslandJellyManBasement;
 		// The activeInHierarchy test drops a jelly that this client already deactivated after an
 		// earlier check.
-		if ((bool)activeMission && activeMission.HasCompletedBasementIntro() && !activeMission.HasDeliveredJellys() && activeMission.HasPlacedEngine() && hawkNetworkBehaviour.gameObject.activeInHierarchy)
+		if (activeMission && activeMission.HasCompletedBasementIntro() && !activeMission.HasDeliveredJellys() && activeMission.HasPlacedEngine() && hawkNetworkBehaviour.gameObject.activeInHierarchy)
 		{
 			List<PlayerController> playerControllers = controllersRadius.GetPlayerControllers(bLocalOnly: true);
 			if (playerControllers.Count > 0)
@@ -189,7 +189,7 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworking.HawkNetworkSub
 				if (activeMission.HasDeliveredJellys() && lastJellyCutsceneCoroutine == null)
 				{
 					lastJellyCutsceneCoroutine = StartCoroutine(LastJellyCutscene(playerControllers));
-					if ((bool)depositRendererGameObject)
+					if (depositRendererGameObject)
 					{
 						depositRendererGameObject.SetActive(value: false);
 					}
@@ -199,7 +199,7 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworking.HawkNetworkSub
 					FMODUnity.RuntimeManager.PlayOneShot(deliveredSound);
 				}
 				networkObject.SendRPC(RPC_SERVER_CONFIRM_JELLY, HawkNetworking.RPCRecievers.EveryoneElse, hawkNetworkBehaviour.networkObject.GetNetworkID());
-				if ((bool)deliveredParticlePrefab && (bool)triggerEvent)
+				if (deliveredParticlePrefab && triggerEvent)
 				{
 					UnitySingleton<ParticleManager>.Instance.PopPlayPush(deliveredParticlePrefab, triggerEvent.transform.position, triggerEvent.transform.rotation, 1f, SoundRoom.None);
 				}
@@ -215,7 +215,7 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworking.HawkNetworkSub
 		HawkNetworking.HawkNetworkBehaviour hawkNetworkBehaviour = HawkNetworking.HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(reader.ReadUInt32());
 		// The asset id match stops a confirm with an unrelated network id from removing some other
 		// object.
-		if ((bool)hawkNetworkBehaviour && (bool)jellyPrefab && hawkNetworkBehaviour.GetAssetId() == jellyPrefab.GetAssetId())
+		if (hawkNetworkBehaviour && jellyPrefab && hawkNetworkBehaviour.GetAssetId() == jellyPrefab.GetAssetId())
 		{
 			hawkNetworkBehaviour.gameObject.SetActive(value: false);
 			hawkNetworkBehaviour.networkObject.Destroy(0.2f);

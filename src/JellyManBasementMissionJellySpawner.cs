@@ -53,7 +53,7 @@ public class JellyManBasementMissionJellySpawner : HawkNetworking.HawkNetworkBeh
 		characterTrigger.onLocalPlayerEnter += OnLocalPlayerEntered;
 		// The start callback is only added when the mission is already active, and
 		// OnMissionStarted is not called directly here.
-		if (Guid.TryParse(basementMissionGUIDStr, out basementMissionGUID) && (bool)UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(basementMissionGUID))
+		if (Guid.TryParse(basementMissionGUIDStr, out basementMissionGUID) && UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(basementMissionGUID))
 		{
 			UnitySingleton<WorldMissionManager>.Instance.AddStartCallback(basementMissionGUID, OnMissionStarted);
 		}
@@ -90,7 +90,7 @@ public class JellyManBasementMissionJellySpawner : HawkNetworking.HawkNetworkBeh
 		WorldMissionWobblyIslandJellyManBasement jellyManBasementMission = UnitySingleton<WorldMissionManager>.Instance.GetFirstActiveMissionByType<WorldMissionWobblyIslandJellyManBasement>();
 		// Requests only after the delivered dialog has played and while conveyor index 0 is not
 		// yet delivered.
-		if ((bool)jellyManBasementMission && !jellyManBasementMission.HasDeliveredJellysConveyor(0) && jellyManBasementMission.HasPlayedJellysDeliveredDialog())
+		if (jellyManBasementMission && !jellyManBasementMission.HasDeliveredJellysConveyor(0) && jellyManBasementMission.HasPlayedJellysDeliveredDialog())
 		{
 			ServerRequestJelly();
 		}
@@ -124,7 +124,7 @@ public class JellyManBasementMissionJellySpawner : HawkNetworking.HawkNetworkBeh
 		// jellies from piling at the exit.
 		foreach (Collider collider in Physics.OverlapSphere(endTransform.position, 1f, LayerMask.GetMask("DynamicObject"), QueryTriggerInteraction.Ignore))
 		{
-			if ((bool)collider.GetComponentElseParent<DynamicObject>())
+			if (collider.GetComponentElseParent<DynamicObject>())
 			{
 				return;
 			}

@@ -65,7 +65,7 @@ public class JellyManBasementMissionKeyDeposit : HawkNetworking.HawkNetworkSubBe
 		for (int i = 0; i < playerControllers.Count; i++)
 		{
 			PlayerController playerController = playerControllers[i];
-			if ((bool)playerController)
+			if (playerController)
 			{
 				networkObject.SendRPC(RPC_CLIENT_CHECK_KEY, playerController.networkObject.GetOwner(), networkBehaviour.networkObject.GetNetworkID());
 			}
@@ -75,12 +75,12 @@ public class JellyManBasementMissionKeyDeposit : HawkNetworking.HawkNetworkSubBe
 	private void ClientCheckKey(HawkNetworking.HawkNetReader reader, HawkNetworking.HawkRPCInfo info)
 	{
 		HawkNetworking.HawkNetworkBehaviour hawkNetworkBehaviour = HawkNetworking.HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(reader.ReadUInt32());
-		if ((bool)hawkNetworkBehaviour && Guid.TryParse(jellyBasementGUIDStr, out var basementMissionGuid))
+		if (hawkNetworkBehaviour && Guid.TryParse(jellyBasementGUIDStr, out var basementMissionGuid))
 		{
 			WorldMissionWobblyIslandJellyManBasement activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(basementMissionGuid) as WorldMissionWobblyIslandJellyManBasement;
 			// HasUnlockedBasement makes repeated checks from several nearby owners unlock and play
 			// the sound only once per client.
-			if ((bool)activeMission && !activeMission.HasUnlockedBasement())
+			if (activeMission && !activeMission.HasUnlockedBasement())
 			{
 				activeMission.UnlockBasement();
 				if (!string.IsNullOrEmpty(doorUnlockedSound))
@@ -97,7 +97,7 @@ public class JellyManBasementMissionKeyDeposit : HawkNetworking.HawkNetworkSubBe
 	private void ServerConfirmKey(HawkNetworking.HawkNetReader reader, HawkNetworking.HawkRPCInfo info)
 	{
 		HawkNetworking.HawkNetworkBehaviour hawkNetworkBehaviour = HawkNetworking.HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(reader.ReadUInt32());
-		if ((bool)hawkNetworkBehaviour && (bool)keyPrefab && hawkNetworkBehaviour.GetAssetId() == keyPrefab.GetAssetId())
+		if (hawkNetworkBehaviour && keyPrefab && hawkNetworkBehaviour.GetAssetId() == keyPrefab.GetAssetId())
 		{
 			hawkNetworkBehaviour.gameObject.SetActive(value: false);
 			hawkNetworkBehaviour.networkObject.Destroy(0.2f);

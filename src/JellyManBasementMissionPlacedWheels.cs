@@ -38,7 +38,7 @@ public class JellyManBasementMissionPlacedWheels : HawkNetworking.HawkNetworkSub
 		if (Guid.TryParse(basementMissionGUIDStr, out basementMissionGUID))
 		{
 			WorldMission activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(basementMissionGUID);
-			if ((bool)activeMission)
+			if (activeMission)
 			{
 				OnMissionStarted(activeMission);
 			}
@@ -64,7 +64,7 @@ public class JellyManBasementMissionPlacedWheels : HawkNetworking.HawkNetworkSub
 
 	private void HookMissionCallbacks()
 	{
-		if ((bool)mission)
+		if (mission)
 		{
 			mission.onPlacedAllWheels += OnPlacedAllWheels;
 		}
@@ -72,7 +72,7 @@ public class JellyManBasementMissionPlacedWheels : HawkNetworking.HawkNetworkSub
 
 	private void UnhookMissionCallbacks()
 	{
-		if ((bool)mission)
+		if (mission)
 		{
 			mission.onPlacedAllWheels -= OnPlacedAllWheels;
 		}
@@ -82,7 +82,7 @@ public class JellyManBasementMissionPlacedWheels : HawkNetworking.HawkNetworkSub
 	{
 		// Catches players who were out of range when all wheels were placed, since the
 		// dialog-played flag is set only during the cutscene.
-		if ((bool)mission && mission.HasPlacedAllWheels() && !mission.HasPlacedWheelsDialogPlayed())
+		if (mission && mission.HasPlacedAllWheels() && !mission.HasPlacedWheelsDialogPlayed())
 		{
 			OnPlacedAllWheels();
 		}
@@ -110,12 +110,12 @@ public class JellyManBasementMissionPlacedWheels : HawkNetworking.HawkNetworkSub
 		// second waits.
 		if (dialogIndex == 3)
 		{
-			if ((bool)doorCamera)
+			if (doorCamera)
 			{
 				yield return doorCamera.SetToCamera(controllers);
 			}
 			yield return new WaitForSeconds(1f);
-			if ((bool)mission)
+			if (mission)
 			{
 				mission.PlacedWheelsDialogPlayed();
 			}

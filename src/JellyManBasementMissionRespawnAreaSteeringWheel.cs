@@ -49,7 +49,7 @@ public class JellyManBasementMissionRespawnAreaSteeringWheel : HawkNetworking.Ha
 			return;
 		}
 		WorldMissionWobblyIslandJellyManBasement activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission<WorldMissionWobblyIslandJellyManBasement>(missionGuid);
-		if ((bool)activeMission)
+		if (activeMission)
 		{
 			// While the mission is active, players are only respawned until the jelly car is
 			// built.
@@ -72,7 +72,7 @@ public class JellyManBasementMissionRespawnAreaSteeringWheel : HawkNetworking.Ha
 
 	private void ClientRespawnPlayer(PlayerController playerController)
 	{
-		if ((bool)playerController && networkObject != null)
+		if (playerController && networkObject != null)
 		{
 			networkObject.SendRPC(RPC_SERVER_RESPAWN, playerController.networkObject.GetOwner(), playerController.networkObject.GetNetworkID());
 		}
@@ -109,14 +109,14 @@ public class JellyManBasementMissionRespawnAreaSteeringWheel : HawkNetworking.Ha
 		}
 		int spawnIndex = UnityEngine.Random.Range(0, spawnPoints.Length);
 		PlayerCharacterSpawnPoint spawnPoint = spawnPoints[spawnIndex];
-		if ((bool)spawnPoint)
+		if (spawnPoint)
 		{
 			BaseGamemode gamemode = UnitySingleton<GameInstance>.Instance.GetGamemode();
-			if ((bool)gamemode)
+			if (gamemode)
 			{
 				gamemode.SpawnPlayerCharacter(playerControllerByNetworkID, delegate
 				{
-					if ((bool)playerControllerByNetworkID)
+					if (playerControllerByNetworkID)
 					{
 						// The callback rechecks the controller, since it may be gone by the time
 						// the spawn completes.
@@ -133,7 +133,7 @@ public class JellyManBasementMissionRespawnAreaSteeringWheel : HawkNetworking.Ha
 		if (info.sender.IsHost)
 		{
 			PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
-			if ((bool)playerControllerByNetworkID)
+			if (playerControllerByNetworkID)
 			{
 				StartCoroutine(Cutscene(playerControllerByNetworkID));
 			}

@@ -38,7 +38,7 @@ public class LargeLabArea : HawkNetworkBehaviour
         // when this zone is destroyed.
         playerCharacter.onPlayerCharacterKilled += OnPlayerCharacterKilled;
         CharacterCustomize playerCharacterCustomize = playerCharacter.GetPlayerCharacterCustomize();
-        if ((bool)playerCharacterCustomize)
+        if (playerCharacterCustomize)
         {
             // Passing this zone as the key lets the same source lift its own restriction later.
             playerCharacterCustomize.SetAllowCustoms(this, bAllowedCustoms: false);
@@ -49,7 +49,7 @@ public class LargeLabArea : HawkNetworkBehaviour
     {
         playerCharacter.onPlayerCharacterKilled -= OnPlayerCharacterKilled;
         CharacterCustomize playerCharacterCustomize = playerCharacter.GetPlayerCharacterCustomize();
-        if ((bool)playerCharacterCustomize)
+        if (playerCharacterCustomize)
         {
             playerCharacterCustomize.SetAllowCustoms(this, bAllowedCustoms: true);
         }
@@ -70,7 +70,7 @@ public class LargeLabArea : HawkNetworkBehaviour
         List<PlayerCharacter> overlappingPlayers = characterTrigger.GetOverlappingPlayers();
         for (int i = 0; i < overlappingPlayers.Count; i++)
         {
-            if ((bool)overlappingPlayers[i])
+            if (overlappingPlayers[i])
             {
                 overlappingPlayers[i].onPlayerCharacterKilled -= OnPlayerCharacterKilled;
             }

@@ -12,7 +12,7 @@ public class LoadSpecialScene : MonoBehaviour
     /// </summary>
     private void Start()
     {
-        if (HawkNetworkManager.DefaultInstance.IsServer() && (bool)UnitySingleton<WorldManager>.Instance)
+        if (HawkNetworkManager.DefaultInstance.IsServer() && UnitySingleton<WorldManager>.Instance)
         {
             UnitySingleton<WorldManager>.Instance.LoadSpecialScene(sceneName);
         }

@@ -86,13 +86,13 @@ public class MineBreakableOre : HawkNetworkBehaviour, IExplode
         // effect plays.
         Transform spawnTransform = (destroyParticle ? destroyParticle.transform : base.transform);
         // A percentage of 0 never spawns; at 1 it always does, since Random.value is at most 1.
-        if (spawnObjectPercentage > 0f && (bool)spawnTransform && UnityEngine.Random.value <= spawnObjectPercentage && randomObjectPrefabs != null)
+        if (spawnObjectPercentage > 0f && spawnTransform && UnityEngine.Random.value <= spawnObjectPercentage && randomObjectPrefabs != null)
         {
             int prefabCount = randomObjectPrefabs.Length;
             if (prefabCount != 0)
             {
                 GameObject randomPrefab = randomObjectPrefabs[UnityEngine.Random.Range(0, prefabCount)];
-                if ((bool)randomPrefab)
+                if (randomPrefab)
                 {
                     NetworkPrefab.SpawnNetworkPrefab(randomPrefab, null, spawnTransform.transform.position, spawnTransform.transform.rotation, null, true, false, false, true);
                 }
@@ -107,7 +107,7 @@ public class MineBreakableOre : HawkNetworkBehaviour, IExplode
             return;
         }
         SpawnRandomPrefab();
-        if ((bool)destroyParticle)
+        if (destroyParticle)
         {
             destroyParticle.PlayAndDestroy();
         }
@@ -117,7 +117,7 @@ public class MineBreakableOre : HawkNetworkBehaviour, IExplode
         {
             Vector3 spawnPosition = base.transform.position;
             MeshRenderer meshRenderer = GetComponent<MeshRenderer>();
-            if ((bool)meshRenderer)
+            if (meshRenderer)
             {
                 spawnPosition = meshRenderer.bounds.center;
             }
@@ -150,13 +150,13 @@ public class MineBreakableOre : HawkNetworkBehaviour, IExplode
                 bOrePicked = true;
                 UnityEngine.Debug.Log("Mined Ore: Small " + oreCount);
             }
-            if ((bool)mineOre)
+            if (mineOre)
             {
                 for (int i = 0; i < oreCount; i++)
                 {
                     NetworkPrefab.SpawnNetworkPrefab(mineOre.gameObject, delegate (HawkNetworkBehaviour mineOreInstance)
                     {
-                        if ((bool)mineOreInstance)
+                        if (mineOreInstance)
                         {
                             // Only explosions carry data; hand tool breaks spawn ore with no push.
                             if (data.HasValue)
@@ -174,7 +174,7 @@ public class MineBreakableOre : HawkNetworkBehaviour, IExplode
     {
         // The 0.5 s gate stops one swing that touches several times from using up more than one
         // hit.
-        if ((bool)UnityExtensions.GetComponentElseParent<HandTool>(collision.collider.gameObject) && Time.time - time >= 0.5f)
+        if (UnityExtensions.GetComponentElseParent<HandTool>(collision.collider.gameObject) && Time.time - time >= 0.5f)
         {
             time = Time.time;
             // Byte counter: hits after the break take it from 0 to 255, so Mine is not reached

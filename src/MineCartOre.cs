@@ -27,11 +27,11 @@ public class MineCartOre : MonoBehaviour
         StopAllCoroutines();
         foreach (MineCartOreFullHalf mineCartOreFullHalf in mineCartOres)
         {
-            if ((bool)mineCartOreFullHalf.fullTransform)
+            if (mineCartOreFullHalf.fullTransform)
             {
                 mineCartOreFullHalf.fullTransform.gameObject.SetActive(value: false);
             }
-            if ((bool)mineCartOreFullHalf.halfTransform)
+            if (mineCartOreFullHalf.halfTransform)
             {
                 mineCartOreFullHalf.halfTransform.gameObject.SetActive(value: false);
             }
@@ -40,7 +40,7 @@ public class MineCartOre : MonoBehaviour
         // halfTransform may then be null, so nothing is shown.
         MineCartOreFullHalf matchingOre = Array.Find(mineCartOres, (MineCartOreFullHalf x) => x.oreType == oreType);
         activeOre = (bFull ? matchingOre.fullTransform : matchingOre.halfTransform);
-        if ((bool)activeOre)
+        if (activeOre)
         {
             activeOre.gameObject.SetActive(value: true);
             activeOre.localScale = Vector3.zero;
@@ -57,7 +57,7 @@ public class MineCartOre : MonoBehaviour
         {
             yield return null;
             lerpValue = (Time.time - time) / seconds;
-            if ((bool)transform)
+            if (transform)
             {
                 transform.localScale = Vector3.Lerp(Vector3.zero, Vector3.one, lerpValue);
             }

@@ -40,7 +40,7 @@ public class MineCartRandom : HawkNetworkBehaviour
         {
             foreach (MineCartRandomEvent mineCartRandomEvent in randomEvents)
             {
-                if ((bool)mineCartRandomEvent)
+                if (mineCartRandomEvent)
                 {
                     mineCartRandomEvent.Unpick();
                 }
@@ -52,7 +52,7 @@ public class MineCartRandom : HawkNetworkBehaviour
     {
         base.NetworkStart(networkObject);
         animator = GetComponent<Animator>();
-        if ((bool)animator)
+        if (animator)
         {
             // Only the server animates, because the animation-finished callback drives picking the
             // next event.
@@ -87,7 +87,7 @@ public class MineCartRandom : HawkNetworkBehaviour
             queuedEvents[swapIndex] = queuedEvents[0];
             queuedEvents[0] = swapped;
         }
-        if ((bool)previousEvent)
+        if (previousEvent)
         {
             queuedEvents.Remove(previousEvent);
             queuedEvents.Add(previousEvent);
@@ -110,14 +110,14 @@ public class MineCartRandom : HawkNetworkBehaviour
 
     private void PlayEvent_Internal(MineCartRandomEvent randomEvent)
     {
-        if ((bool)currentEvent)
+        if (currentEvent)
         {
             currentEvent.Unpick();
         }
         // The event being replaced is kept in previousEvent.
         previousEvent = currentEvent;
         currentEvent = randomEvent;
-        if ((bool)currentEvent)
+        if (currentEvent)
         {
             currentEvent.Pick();
         }
@@ -133,7 +133,7 @@ public class MineCartRandom : HawkNetworkBehaviour
         // mid-animation.
         if (!(networkObject == null) && networkObject.IsServer() && bAnimationFinished)
         {
-            if ((bool)animator)
+            if (animator)
             {
                 animator.SetTrigger("tTrigger");
                 bAnimationFinished = false;

@@ -28,7 +28,7 @@ public class MineCartRandomEventSwitch : MineCartRandomEvent
         bPicked = true;
         foreach (GameObject content in contents)
         {
-            if ((bool)content)
+            if (content)
             {
                 content.SetActive(value: true);
             }
@@ -40,7 +40,7 @@ public class MineCartRandomEventSwitch : MineCartRandomEvent
         bPicked = false;
         foreach (GameObject content in contents)
         {
-            if ((bool)content)
+            if (content)
             {
                 content.SetActive(value: false);
             }

@@ -10,7 +10,7 @@ public class MineGhostGraveStone : MineOre, IGrabInteract
 
     public override void Break(RockMachine rockMachine)
     {
-        if ((bool)rockMachine)
+        if (rockMachine)
         {
             rockMachine.PlayCrushed(RockMachineCrush.Ghost);
         }
@@ -35,17 +35,17 @@ public class MineGhostGraveStone : MineOre, IGrabInteract
                 mineLight.SetSpooky(bSpooky: true);
             }
             MineAmbience mineAmbience = Object.FindObjectOfType<MineAmbience>();
-            if ((bool)mineAmbience)
+            if (mineAmbience)
             {
                 mineAmbience.SetSecret(bOn: true);
             }
             MinerJobMission minerJobMission = Object.FindObjectOfType<MinerJobMission>();
-            if ((bool)minerJobMission)
+            if (minerJobMission)
             {
                 minerJobMission.OnServerGhostRockGrabbed();
             }
             MineArea mineArea = Object.FindObjectOfType<MineArea>();
-            if ((bool)mineArea)
+            if (mineArea)
             {
                 mineArea.OnGhostRockGrabbed();
             }

@@ -37,7 +37,7 @@ public class MineLight : HawkNetworkBehaviour
 
     private void Update()
     {
-        if ((bool)light)
+        if (light)
         {
             SetMaterialLightColor(light.color);
         }
@@ -60,7 +60,7 @@ public class MineLight : HawkNetworkBehaviour
 
     private void SetSpooky_Internal(bool bSpooky)
     {
-        if ((bool)animator)
+        if (animator)
         {
             animator.SetBool("bSpooky", bSpooky);
         }
@@ -72,7 +72,7 @@ public class MineLight : HawkNetworkBehaviour
         {
             // Example: with hdrValue 3 a colour of (1, 0.5, 0) becomes (3, 1.5, 0) for HDR glow.
             propertyBlock.SetColor(ShaderLightID, color * hdrValue);
-            if ((bool)lightRenderer)
+            if (lightRenderer)
             {
                 // A property block changes this renderer's one material slot without changing the
                 // shared material.

@@ -37,7 +37,7 @@ public class MineOre : MonoBehaviour, IRockMachineBreakable
     /// </summary>
     public virtual void Break(RockMachine rockMachine)
     {
-        if ((bool)rockMachine)
+        if (rockMachine)
         {
             rockMachine.PlayCrushed(RockMachineCrush.Rock);
         }

@@ -61,7 +61,7 @@ public class MineOreGenerator : HawkNetworkBehaviour
     {
         NetworkPrefab.SpawnNetworkPrefab(orePrefab.gameObject, delegate (HawkNetworkBehaviour networkBehaviour)
         {
-            if ((bool)networkBehaviour)
+            if (networkBehaviour)
             {
                 // Moves the rock into the spawn point's scene before parenting, since a parent
                 // must be in the same scene.

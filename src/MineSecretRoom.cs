@@ -18,7 +18,7 @@ public class MineSecretRoom : HawkNetworkBehaviour
     protected override void OnDestroy()
     {
         base.OnDestroy();
-        if ((bool)currentJob)
+        if (currentJob)
         {
             currentJob.onDestroy.RemoveCallback(OnMinerJobDestroyed);
         }
@@ -32,12 +32,12 @@ public class MineSecretRoom : HawkNetworkBehaviour
         if (HawkNetworkManager.DefaultInstance.IsServer())
         {
             // Unhooks from the old job so its destruction no longer removes the stone.
-            if ((bool)currentJob)
+            if (currentJob)
             {
                 currentJob.onDestroy.RemoveCallback(OnMinerJobDestroyed);
             }
             currentJob = minerJobMission;
-            if ((bool)currentJob)
+            if (currentJob)
             {
                 currentJob.onDestroy.AddCallback(OnMinerJobDestroyed);
             }
@@ -57,7 +57,7 @@ public class MineSecretRoom : HawkNetworkBehaviour
 
     private void OnMinerJobDestroyed(HawkNetworkBehaviour networkBehaviour)
     {
-        if ((bool)mineGhostGraveInstance)
+        if (mineGhostGraveInstance)
         {
             // Destroys the stone through its network object so every peer loses it.
             mineGhostGraveInstance.networkObject.Destroy();

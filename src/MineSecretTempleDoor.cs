@@ -35,13 +35,13 @@ public class MineSecretTempleDoor : MonoBehaviour
 
     private void Awake()
     {
-        if ((bool)templeKeyHole)
+        if (templeKeyHole)
         {
             // Attach and detach both recheck the door, so removing a key closes it again.
             templeKeyHole.onKeyAttached.AddListener(OnKeyChanged);
             templeKeyHole.onKeyDeattached.AddListener(OnKeyChanged);
         }
-        if ((bool)caveKeyHole)
+        if (caveKeyHole)
         {
             caveKeyHole.onKeyAttached.AddListener(OnKeyChanged);
             caveKeyHole.onKeyDeattached.AddListener(OnKeyChanged);
@@ -54,12 +54,12 @@ public class MineSecretTempleDoor : MonoBehaviour
         bool bTempleKeyAttached = false;
         bool bCaveKeyAttached = false;
         // An unassigned key hole is treated as satisfied, so one key hole alone can open the door.
-        if ((bool)templeKeyHole)
+        if (templeKeyHole)
         {
             bTempleKeyAttached = templeKeyHole.IsKeyAttached();
             bKeyMissing |= !bTempleKeyAttached;
         }
-        if ((bool)caveKeyHole)
+        if (caveKeyHole)
         {
             bCaveKeyAttached = caveKeyHole.IsKeyAttached();
             bKeyMissing |= !bCaveKeyAttached;
@@ -74,11 +74,11 @@ public class MineSecretTempleDoor : MonoBehaviour
             OnFailure();
         }
         // Each glyph lights for its own key, whether or not the door opens.
-        if ((bool)glyphRenderer_Temple)
+        if (glyphRenderer_Temple)
         {
             glyphRenderer_Temple.sharedMaterial = (bTempleKeyAttached ? glyphLitMaterial : glypthUnlitMaterial);
         }
-        if ((bool)glyphRenderer_Cave)
+        if (glyphRenderer_Cave)
         {
             glyphRenderer_Cave.sharedMaterial = (bCaveKeyAttached ? glyphLitMaterial : glypthUnlitMaterial);
         }
@@ -86,7 +86,7 @@ public class MineSecretTempleDoor : MonoBehaviour
 
     private void OnSuccess()
     {
-        if ((bool)stoneDoorway)
+        if (stoneDoorway)
         {
             stoneDoorway.SetDoorOpen(bDoorOpen: true);
         }
@@ -95,7 +95,7 @@ public class MineSecretTempleDoor : MonoBehaviour
         if (!bSpawnedPrefab)
         {
             bSpawnedPrefab = true;
-            if ((bool)secretRoomPrefab)
+            if (secretRoomPrefab)
             {
                 NetworkPrefab.SpawnNetworkPrefab(secretRoomPrefab.gameObject);
             }
@@ -104,7 +104,7 @@ public class MineSecretTempleDoor : MonoBehaviour
 
     private void OnFailure()
     {
-        if ((bool)stoneDoorway)
+        if (stoneDoorway)
         {
             stoneDoorway.SetDoorOpen(bDoorOpen: false);
         }

@@ -31,7 +31,7 @@ public class MineTrack : MonoBehaviour
         // Takes the network callbacks from the nearest HawkNetworkBehaviour on this object or its
         // parents; with none, networkObject stays unset.
         HawkNetworkBehaviour componentInParent = GetComponentInParent<HawkNetworkBehaviour>();
-        if ((bool)componentInParent)
+        if (componentInParent)
         {
             componentInParent.networkStart.AddCallback(NetworkStart);
             componentInParent.registerRPCs.AddCallback(RegisterRPCs);

@@ -17,11 +17,11 @@ public class SpongeTrampoline : Trampoline
 	protected override void PlayBounceSound_Internal()
 	{
 		base.PlayBounceSound_Internal();
-		if ((bool)animator)
+		if (animator)
 		{
 			animator.SetTrigger("tBounce");
 		}
-		if ((bool)splashParticleTransform && (bool)splashParticlePrefab)
+		if (splashParticleTransform && splashParticlePrefab)
 		{
 			UnitySingleton<ParticleManager>.Instance.PopPlayPush(splashParticlePrefab, splashParticleTransform.position, splashParticleTransform.rotation, 1f, SoundRoom.None);
 		}

@@ -36,7 +36,7 @@ public class StoneDoorway : HawkNetworkBehaviour, IWobblySetBool
 	{
 		base.Awake();
 		animator = GetComponent<Animator>();
-		if ((bool)colliderTrigger)
+		if (colliderTrigger)
 		{
 			// The doors open while any player stands in the trigger and close when the last one
 			// leaves.
@@ -62,7 +62,7 @@ public class StoneDoorway : HawkNetworkBehaviour, IWobblySetBool
 		base.NetworkStart(networkObject);
 		// Clients do not animate; the door's pose comes from the network, and running the animator
 		// there would fight it.
-		if (!networkObject.IsServer() && (bool)animator)
+		if (!networkObject.IsServer() && animator)
 		{
 			animator.enabled = false;
 		}
@@ -95,7 +95,7 @@ public class StoneDoorway : HawkNetworkBehaviour, IWobblySetBool
 		if (this.bDoorOpen != bDoorOpen)
 		{
 			this.bDoorOpen = bDoorOpen;
-			if (networkObject != null && networkObject.IsServer() && (bool)animator)
+			if (networkObject != null && networkObject.IsServer() && animator)
 			{
 				animator.SetBool("bOpened", bDoorOpen);
 			}

@@ -44,17 +44,17 @@ public class StrengthTest : HawkNetworkBehaviour
 	protected override void Awake()
 	{
 		base.Awake();
-		if ((bool)plateEvent)
+		if (plateEvent)
 		{
 			plateEvent.onCollisionEnter.AddListener(OnPlateCollisionEnter);
 			plateEvent.onCollisionExit.AddListener(OnPlateCollisionExit);
 		}
-		if ((bool)nodeStart)
+		if (nodeStart)
 		{
 			// Endpoints are captured once in Awake, so moving the markers afterward has no effect.
 			nodeStartPosition = nodeStart.position;
 		}
-		if ((bool)nodeEnd)
+		if (nodeEnd)
 		{
 			nodeEndPosition = nodeEnd.position;
 		}
@@ -77,7 +77,7 @@ public class StrengthTest : HawkNetworkBehaviour
 		{
 			return;
 		}
-		if (bMoving && (bool)nodeRigidbody)
+		if (bMoving && nodeRigidbody)
 		{
 			acceleration = Mathf.Clamp(acceleration, -MaxAcceleration, MaxAcceleration);
 			// Loses 5 per second. A launch speed of 5 reaches at most 5²/(2·5)=2.5 progress units,
@@ -110,7 +110,7 @@ public class StrengthTest : HawkNetworkBehaviour
 	{
 		if (networkObject != null)
 		{
-			if ((bool)nodeEnd)
+			if (nodeEnd)
 			{
 				RuntimeManager.PlayOneShot(bellSound, nodeEnd.position);
 			}

@@ -34,7 +34,7 @@ public class Swing : MonoBehaviour
 		playerSwingInput = GetComponent<PlayerSwingInput>();
 		actionInteract = GetComponent<ActionEnterExitInteract>();
 		transformSync = GetComponent<HawkTransformSync>();
-		if ((bool)actionInteract)
+		if (actionInteract)
 		{
 			actionInteract.onDriverChanged += OnDriverChanged;
 			actionInteract.onPlayerExited += OnPlayerExited;
@@ -42,7 +42,7 @@ public class Swing : MonoBehaviour
 			// changes.
 			OnDriverChanged(actionInteract, null, actionInteract.GetDriverController());
 		}
-		if ((bool)networkBehaviour)
+		if (networkBehaviour)
 		{
 			networkBehaviour.networkStart.AddCallback(NetworkStart);
 		}
@@ -66,7 +66,7 @@ public class Swing : MonoBehaviour
 		{
 			return;
 		}
-		if (networkObject.IsServer() && (bool)actionInteract.GetDriverController())
+		if (networkObject.IsServer() && actionInteract.GetDriverController())
 		{
 			SimulateSwing(playerSwingInput.GetLatestInput());
 		}
@@ -78,10 +78,10 @@ public class Swing : MonoBehaviour
 		{
 			return;
 		}
-		if ((bool)driversSeat)
+		if (driversSeat)
 		{
 			Transform seatTransform = driversSeat.GetSeatTransform();
-			if ((bool)seatTransform)
+			if (seatTransform)
 			{
 				float vertical = Mathf.Clamp(input.vertical, -1f, 1f);
 				// Input is clamped to ±1, so each physics step applies an impulse of at most 10
@@ -102,13 +102,13 @@ public class Swing : MonoBehaviour
 	{
 		// Leaving while the swing spins at 5 rad/s or more ragdolls the player, on the server
 		// only.
-		if (networkObject != null && networkObject.IsServer() && (bool)playerController && (bool)rigidbody && rigidbody.angularVelocity.magnitude >= 5f)
+		if (networkObject != null && networkObject.IsServer() && playerController && rigidbody && rigidbody.angularVelocity.magnitude >= 5f)
 		{
 			PlayerCharacter playerCharacter = playerController.GetPlayerCharacter();
-			if ((bool)playerCharacter)
+			if (playerCharacter)
 			{
 				RagdollController ragdollController = playerCharacter.GetRagdollController();
-				if ((bool)ragdollController)
+				if (ragdollController)
 				{
 					ragdollController.Ragdoll();
 				}

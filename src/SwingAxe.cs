@@ -32,7 +32,7 @@ public class SwingAxe : HawkNetworkBehaviour
 		base.NetworkStart(networkObject);
 		// Only the server starts the swing; client poses come from the network.
 		SetSwinging(bSwingOnAwake && networkObject.IsServer());
-		if ((bool)animator)
+		if (animator)
 		{
 			animator.enabled = networkObject.IsServer();
 		}
@@ -58,7 +58,7 @@ public class SwingAxe : HawkNetworkBehaviour
 
 	public void SetSwinging(bool bSwinging)
 	{
-		if ((bool)animator)
+		if (animator)
 		{
 			animator.SetBool("bSwinging", bSwinging);
 		}
@@ -70,10 +70,10 @@ public class SwingAxe : HawkNetworkBehaviour
 	public void OnAxeCollisionEnter(CollisionEvent collisionEvent, Collision collision)
 	{
 		PlayerBody playerBody = UnityExtensions.GetComponentElseParent<PlayerBody>(collision.gameObject);
-		if ((bool)playerBody)
+		if (playerBody)
 		{
 			PlayerCharacter playerCharacter = playerBody.GetPlayerCharacter();
-			if ((bool)playerCharacter)
+			if (playerCharacter)
 			{
 				// The argument is passed straight to Kill; its meaning is set there.
 				playerCharacter.Kill(2f);

@@ -26,7 +26,7 @@ public class TeleportEnter : HawkNetworking.HawkNetworkSubBehaviour
   public override void NetworkStart(HawkNetworking.HawkNetworkObject networkObject)
   {
     base.NetworkStart(networkObject);
-    if (!(bool) (UnityEngine.Object) this.playerTrigger)
+    if (!this.playerTrigger)
       return;
     this.playerTrigger.onPlayerEntered.AddListener(new UnityEngine.Events.UnityAction<PlayerCharacter>(this.OnPlayerEntered));
   }
@@ -35,7 +35,7 @@ public class TeleportEnter : HawkNetworking.HawkNetworkSubBehaviour
   {
     // A repeat trigger by the same character within 0.1 s is ignored. Only the server handles
     // entries.
-    if ((double) UnityEngine.Time.time - (double) this.previousEnterTime < 0.100000001490116 && (UnityEngine.Object) this.previousCharacter == (UnityEngine.Object) playerCharacter || this.networkObject == null || !this.networkObject.IsServer())
+    if ((double) UnityEngine.Time.time - (double) this.previousEnterTime < 0.100000001490116 && this.previousCharacter == playerCharacter || this.networkObject == null || !this.networkObject.IsServer())
       return;
     this.Enter(playerCharacter);
   }
@@ -60,7 +60,7 @@ public class TeleportEnter : HawkNetworking.HawkNetworkSubBehaviour
     // Parse throws if the stored GUID string is malformed or empty.
     System.Guid guid = System.Guid.Parse(this.teleportExitGuidStr);
     float startTimeSeek = UnityEngine.Time.time;
-    while (!(bool) (UnityEngine.Object) foundGuidComponent)
+    while (!foundGuidComponent)
     {
       // Waits one frame before every search, so even an exit in a loaded scene is found at the
       // earliest one frame later.
@@ -68,14 +68,14 @@ public class TeleportEnter : HawkNetworking.HawkNetworkSubBehaviour
       // Asks to load the scene only once, and only when it is not already valid.
       if (!string.IsNullOrEmpty(this.sceneName) && !bTriggeredSceneLoad && !UnityEngine.SceneManagement.SceneManager.GetSceneByName(this.sceneName).IsValid())
       {
-        if ((bool) (UnityEngine.Object) UnitySingleton<WorldManager>.Instance)
+        if (UnitySingleton<WorldManager>.Instance)
         {
           if (UnitySingleton<WorldManager>.Instance.LoadSpecialScene(this.sceneName))
             bTriggeredSceneLoad = true;
         }
         else
         {
-          UnityEngine.Debug.LogError((object) ("No " + typeof (WorldManager).ToString()));
+          UnityEngine.Debug.LogError(("No " + typeof (WorldManager).ToString()));
           yield break;
         }
       }
@@ -85,9 +85,9 @@ public class TeleportEnter : HawkNetworking.HawkNetworkSubBehaviour
         yield break;
     }
     TeleportExit teleportExit = foundGuidComponent.GetComponent<TeleportExit>();
-    if ((bool) (UnityEngine.Object) teleportExit)
+    if (teleportExit)
     {
-      if ((bool) (UnityEngine.Object) playerCharacter)
+      if (playerCharacter)
         this.networkObject.SendRPC(this.RPC_CLIENT_PLAY_ENTER_SOUND, playerCharacter.networkObject.GetOwner());
       teleportExit.Respawn(playerCharacter, onSpawned, bOwnerFocus);
     }

@@ -14,12 +14,12 @@ public class TeleportExit : UnityEngine.MonoBehaviour
   {
     // Skips quietly when the character or spawn point is missing. Spawning is handed to the
     // current gamemode.
-    if (!(bool) (UnityEngine.Object) playerCharacter)
+    if (!playerCharacter)
       return;
-    if (!(bool) (UnityEngine.Object) this.spawnPoint)
+    if (!this.spawnPoint)
       return;
     BaseGamemode gamemode = UnitySingleton<GameInstance>.Instance.GetGamemode();
-    if ((bool) (UnityEngine.Object) gamemode)
+    if (gamemode)
       gamemode.SpawnPlayerCharacter(playerCharacter.GetPlayerController(), onSpawned, this.spawnPoint, bOwnerFocus);
   }
 }

@@ -69,7 +69,7 @@ public class ToggleDoor : HawkNetworking.HawkNetworkBehaviour, IWobblySetBool
     UnityEngine.WaitForFixedUpdate fixedUpdate = new UnityEngine.WaitForFixedUpdate();
     // Target is the base rotation turned by the chosen angle around the axis.
     UnityEngine.Quaternion targetRotation = this.startRotation * UnityEngine.Quaternion.AngleAxis(this.bIsOpen ? this.openAngle : this.closedAngle, this.axisRotation);
-    if ((bool) (UnityEngine.Object) this.transform.parent)
+    if (this.transform.parent)
       targetRotation = this.transform.parent.rotation * targetRotation;
     UnityEngine.Rigidbody doorRigidbody = this.GetComponent<UnityEngine.Rigidbody>();
     float startTime = UnityEngine.Time.time;
@@ -77,7 +77,7 @@ public class ToggleDoor : HawkNetworking.HawkNetworkBehaviour, IWobblySetBool
     // The sound goes only to clients. A listen-server host hears it only if Clients includes the
     // local client.
     this.networkObject.SendRPC(this.RPC_CLIENT_PLAY_DOOR_SOUND, HawkNetworking.RPCRecievers.Clients, this.bIsOpen);
-    if ((bool) (UnityEngine.Object) doorRigidbody)
+    if (doorRigidbody)
     {
       float t = 0.0f;
       // t is measured by elapsed time, not by step count. The loop runs until t is past 1, and

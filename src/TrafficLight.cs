@@ -126,7 +126,7 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
         // Syncs visibility to the current chunk state before subscribing, so a chunk that is
         // already loaded is not missed.
         chunkPosition = WorldManager.WorldToChunkSpace(transform.position);
-        if ((bool)UnitySingleton<WorldManager>.Instance)
+        if (UnitySingleton<WorldManager>.Instance)
         {
             if (UnitySingleton<WorldManager>.Instance.IsChunkLoaded(chunkPosition))
             {
@@ -168,15 +168,15 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
             return;
         }
         currentLightState = TrafficLightState.Red;
-        if ((bool)redLightRenderer)
+        if (redLightRenderer)
         {
             redLightRenderer.sharedMaterial = redLightMaterial;
         }
-        if ((bool)yellowLightRenderer)
+        if (yellowLightRenderer)
         {
             yellowLightRenderer.sharedMaterial = defaultMaterial;
         }
-        if ((bool)greenLightRenderer)
+        if (greenLightRenderer)
         {
             greenLightRenderer.sharedMaterial = defaultMaterial;
         }
@@ -193,15 +193,15 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
             return;
         }
         currentLightState = TrafficLightState.Yellow;
-        if ((bool)redLightRenderer)
+        if (redLightRenderer)
         {
             redLightRenderer.sharedMaterial = defaultMaterial;
         }
-        if ((bool)yellowLightRenderer)
+        if (yellowLightRenderer)
         {
             yellowLightRenderer.sharedMaterial = yellowLightMaterial;
         }
-        if ((bool)greenLightRenderer)
+        if (greenLightRenderer)
         {
             greenLightRenderer.sharedMaterial = defaultMaterial;
         }
@@ -218,15 +218,15 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
             return;
         }
         currentLightState = TrafficLightState.Green;
-        if ((bool)redLightRenderer)
+        if (redLightRenderer)
         {
             redLightRenderer.sharedMaterial = defaultMaterial;
         }
-        if ((bool)yellowLightRenderer)
+        if (yellowLightRenderer)
         {
             yellowLightRenderer.sharedMaterial = defaultMaterial;
         }
-        if ((bool)greenLightRenderer)
+        if (greenLightRenderer)
         {
             greenLightRenderer.sharedMaterial = greenLightMaterial;
         }
@@ -246,7 +246,7 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
         {
             return;
         }
-        if ((bool)trafficLightDynamicPrefab)
+        if (trafficLightDynamicPrefab)
         {
             // Deactivation and the RPC wait for the spawn callback, so the static light stays
             // until its physics replacement exists.
@@ -255,7 +255,7 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
                 if (!(networkLampDynamic == null))
                 {
                     Rigidbody lampRigidbody = networkLampDynamic.GetComponent<Rigidbody>();
-                    if ((bool)lampRigidbody)
+                    if (lampRigidbody)
                     {
                         lampRigidbody.velocity = velocity;
                     }
@@ -284,13 +284,13 @@ public class TrafficLight : MonoBehaviour, IVehicleDamageOverride, IDestructable
 
     public void OnTrafficLightCollisionEnter(CollisionEvent collisionEvent, Collision collision)
     {
-        if (networkObject != null && networkObject.IsServer() && (bool)collision.rigidbody)
+        if (networkObject != null && networkObject.IsServer() && collision.rigidbody)
         {
             // Impact as relative speed times mass; for example, 10 at mass 5 gives 50 and breaks
             // the light.
             float impactForce = collision.relativeVelocity.magnitude * collision.rigidbody.mass;
             PlayerVehicleMovement vehicleMovement = collision.gameObject.GetComponentInChildren<PlayerVehicleMovement>();
-            if ((bool)vehicleMovement)
+            if (vehicleMovement)
             {
                 // Undoes the vehicle's speed loss from hitting the pole, whether or not the light
                 // breaks.

@@ -41,14 +41,14 @@ public class TransitionDoor : HawkNetworking.HawkNetworkBehaviour
   protected override void NetworkStart(HawkNetworking.HawkNetworkObject networkObject)
   {
     base.NetworkStart(networkObject);
-    if (!(bool) (UnityEngine.Object) this.autoTrigger)
+    if (!this.autoTrigger)
       return;
     this.autoTrigger.onLocalPlayerEnter += new WobblyPlayerCharacterTrigger.WobblyPlayerCharacterTriggerCallback(this.OnLocalPlayerEnterTrigger);
   }
 
   private void OnLocalPlayerEnterTrigger(PlayerCharacter playerCharacter)
   {
-    if (!(bool) (UnityEngine.Object) playerCharacter.GetPlayerController())
+    if (!playerCharacter.GetPlayerController())
       return;
     this.RequestEnter(playerCharacter.GetPlayerController());
   }
@@ -56,28 +56,28 @@ public class TransitionDoor : HawkNetworking.HawkNetworkBehaviour
   public void RequestEnter(PlayerController playerController)
   {
     // Only the local player may request. A player already in a cutscene is ignored.
-    if (!(bool) (UnityEngine.Object) playerController || !playerController.IsLocal() || UnitySingleton<WorldMissionManager>.Instance.IsPlayingCutscene(playerController) || this.networkObject == null)
+    if (!playerController || !playerController.IsLocal() || UnitySingleton<WorldMissionManager>.Instance.IsPlayingCutscene(playerController) || this.networkObject == null)
       return;
     // The local cutscene starts before the server answers. ClientRequestEnter stops it later.
-    UnitySingleton<WorldMissionManager>.Instance.StartCutscene((object) this, playerController, false, false);
+    UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, playerController, false, false);
     this.StartCoroutine(this.PreDoorCutscene(playerController));
     this.networkObject.SendRPC(this.RPC_SERVER_REQUEST_ENTER, HawkNetworking.RPCRecievers.Server, playerController.networkObject.GetNetworkID());
   }
 
   private System.Collections.IEnumerator PreDoorCutscene(PlayerController playerController)
   {
-    if ((bool) (UnityEngine.Object) this.cameraFocus)
+    if (this.cameraFocus)
       yield return new UnityEngine.WaitForSeconds(this.cameraFocus.GetDuration());
-    if (this.bUseScreenFade && (bool) (UnityEngine.Object) playerController)
+    if (this.bUseScreenFade && playerController)
     {
       PlayerBasedUI playerBasedUI = playerController.GetPlayerBasedUI();
-      if ((bool) (UnityEngine.Object) playerBasedUI)
+      if (playerBasedUI)
       {
         UIPlayerBasedEffectsCanvas uiEffectsCanvas = playerBasedUI.GetUIEffectsCanvas();
-        if ((bool) (UnityEngine.Object) uiEffectsCanvas)
+        if (uiEffectsCanvas)
         {
           UIPlayerBasedEffectsFade fadeCircleEffect = uiEffectsCanvas.GetFadeCircleEffect();
-          if ((bool) (UnityEngine.Object) fadeCircleEffect)
+          if (fadeCircleEffect)
           {
             // Fades to black over 3 s. The server's 4 s minimum wait assumes this fade has
             // finished.
@@ -96,18 +96,18 @@ public class TransitionDoor : HawkNetworking.HawkNetworkBehaviour
     if (!this.bIsDoorAnimating)
       this.SetDoorOpen(true);
     float startTime = UnityEngine.Time.time;
-    if ((bool) (UnityEngine.Object) playerController)
+    if (playerController)
     {
       PlayerControllerInputManager inputManager = playerController.GetPlayerControllerInputManager();
-      if ((bool) (UnityEngine.Object) inputManager)
+      if (inputManager)
       {
         inputManager.ResetPlayerInput();
-        inputManager.DisablePlayerTransformInput((object) this);
+        inputManager.DisablePlayerTransformInput(this);
       }
       // Respawn is blocked during the cutscene so the player cannot escape mid-transition. It is
       // allowed again once the player has come out at the exit.
-      playerController.SetAllowedToRespawn((object) this, false);
-      if ((bool) (UnityEngine.Object) this.cameraFocus)
+      playerController.SetAllowedToRespawn(this, false);
+      if (this.cameraFocus)
       {
         playerController.SetOwnerCameraFocus(this.cameraFocus, true);
         yield return new UnityEngine.WaitForSeconds(this.cameraFocus.GetDuration());
@@ -117,30 +117,30 @@ public class TransitionDoor : HawkNetworking.HawkNetworkBehaviour
     // Without a fade, goes on at once.
     yield return new UnityEngine.WaitUntil((System.Func<bool>) (() => !this.bUseScreenFade || !this.bIsDoorAnimating && (double) UnityEngine.Time.time - (double) startTime >= 4.0));
     bool bPlayerSpawned = false;
-    if ((bool) (UnityEngine.Object) playerController)
+    if (playerController)
     {
       PlayerCharacter playerCharacter = playerController.GetPlayerCharacter();
-      if ((bool) (UnityEngine.Object) this.teleportEnter && (bool) (UnityEngine.Object) playerCharacter)
+      if (this.teleportEnter && playerCharacter)
         this.teleportEnter.Enter(playerCharacter, (System.Action<PlayerCharacter>) (x =>
         {
-          if ((bool) (UnityEngine.Object) playerController)
+          if (playerController)
           {
             PlayerControllerInputManager inputManager = playerController.GetPlayerControllerInputManager();
-            if ((bool) (UnityEngine.Object) inputManager)
-              inputManager.DisablePlayerTransformInput((object) this);
+            if (inputManager)
+              inputManager.DisablePlayerTransformInput(this);
           }
           bPlayerSpawned = true;
         }), false);
     }
     // Also ends if the controller is destroyed, for example when the player leaves. Otherwise it
     // waits for the spawn callback, which never comes if the exit search times out.
-    yield return new UnityEngine.WaitUntil((System.Func<bool>) (() => !(bool) (UnityEngine.Object) playerController || bPlayerSpawned));
-    if ((bool) (UnityEngine.Object) playerController)
+    yield return new UnityEngine.WaitUntil((System.Func<bool>) (() => !playerController || bPlayerSpawned));
+    if (playerController)
     {
       PlayerControllerInputManager inputManager = playerController.GetPlayerControllerInputManager();
-      if ((bool) (UnityEngine.Object) inputManager)
-        inputManager.EnablePlayerTransformInput((object) this);
-      playerController.SetAllowedToRespawn((object) this, true);
+      if (inputManager)
+        inputManager.EnablePlayerTransformInput(this);
+      playerController.SetAllowedToRespawn(this, true);
       // Tells the owner's client to end its local cutscene and fade back in.
       this.networkObject.SendRPC(this.RPC_CLIENT_REQUEST_ENTER, playerController.networkObject.GetOwner(), playerController.networkObject.GetNetworkID());
       playerController.SetOwnerCameraFocusPlayer();
@@ -168,18 +168,18 @@ public class TransitionDoor : HawkNetworking.HawkNetworkBehaviour
   private void ClientRequestEnter(HawkNetworking.HawkNetReader reader, HawkNetworking.HawkRPCInfo info)
   {
     PlayerController controllerByNetworkId = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
-    if (!(bool) (UnityEngine.Object) controllerByNetworkId || !controllerByNetworkId.IsLocal())
+    if (!controllerByNetworkId || !controllerByNetworkId.IsLocal())
       return;
     PlayerBasedUI playerBasedUI = controllerByNetworkId.GetPlayerBasedUI();
-    if (!(bool) (UnityEngine.Object) playerBasedUI)
+    if (!playerBasedUI)
       return;
     UIPlayerBasedEffectsCanvas uiEffectsCanvas = playerBasedUI.GetUIEffectsCanvas();
-    if (!(bool) (UnityEngine.Object) uiEffectsCanvas)
+    if (!uiEffectsCanvas)
       return;
     UIPlayerBasedEffectsFade fadeCircleEffect = uiEffectsCanvas.GetFadeCircleEffect();
-    if (!(bool) (UnityEngine.Object) fadeCircleEffect)
+    if (!fadeCircleEffect)
       return;
-    UnitySingleton<WorldMissionManager>.Instance.StopCutscene((object) this, controllerByNetworkId);
+    UnitySingleton<WorldMissionManager>.Instance.StopCutscene(this, controllerByNetworkId);
     if (!this.bUseScreenFade)
       return;
     fadeCircleEffect.Fade_Out(3f);
@@ -190,7 +190,7 @@ public class TransitionDoor : HawkNetworking.HawkNetworkBehaviour
     PlayerController controllerByNetworkId = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
     // Accepted only from the controller's owner or the host, and not while that player already has
     // a cutscene running.
-    if (!(bool) (UnityEngine.Object) controllerByNetworkId || (object) controllerByNetworkId.networkObject.GetOwner() != (object) info.sender && !info.sender.IsHost || this.serverPlayingCutscenes.Contains(controllerByNetworkId))
+    if (!controllerByNetworkId || controllerByNetworkId.networkObject.GetOwner() != info.sender && !info.sender.IsHost || this.serverPlayingCutscenes.Contains(controllerByNetworkId))
       return;
     this.serverPlayingCutscenes.Add(controllerByNetworkId);
     this.StartCoroutine(this.ServerCutscene(controllerByNetworkId));
@@ -211,7 +211,7 @@ public class TransitionDoor : HawkNetworking.HawkNetworkBehaviour
 
   private void SetDoorOpen_Internal(bool bOpen)
   {
-    if ((bool) (UnityEngine.Object) this.animator)
+    if (this.animator)
       this.animator.SetBool("bOpen", bOpen);
     this.bIsDoorOpen = bOpen;
   }

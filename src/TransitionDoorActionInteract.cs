@@ -16,13 +16,13 @@ public class TransitionDoorActionInteract : ActionInteract
     if (this.IsAllowedToEnter(playerController))
     {
       TransitionDoor transitionDoor = this.GetComponent<TransitionDoor>();
-      if (!(bool) (UnityEngine.Object) transitionDoor)
+      if (!transitionDoor)
         return;
       transitionDoor.RequestEnter(playerController);
     }
     else
     {
-      if (!(bool) (UnityEngine.Object) this.nonInteractableDialog)
+      if (!this.nonInteractableDialog)
         return;
       this.StartCoroutine(this.Dialog(playerController, this.nonInteractableDialog));
     }
@@ -35,7 +35,7 @@ public class TransitionDoorActionInteract : ActionInteract
     WorldMissionManager instance = UnitySingleton<WorldMissionManager>.Instance;
     System.Collections.Generic.List<PlayerController> players = new System.Collections.Generic.List<PlayerController>();
     players.Add(controller);
-    yield return instance.PlaySimpleCutscene((object) this, players, null, dialog);
+    yield return instance.PlaySimpleCutscene(this, players, null, dialog);
   }
 
   protected virtual bool IsAllowedToEnter(PlayerController playerController)
@@ -48,6 +48,6 @@ public class TransitionDoorActionInteract : ActionInteract
     if (!base.IsAvaliableToEnter(playerController) || UnitySingleton<WorldMissionManager>.Instance.IsPlayingCutscene(playerController))
       return false;
     // A door with a refusal dialog stays available, so the player can still get the explanation.
-    return (bool) (UnityEngine.Object) this.nonInteractableDialog || this.isInteractable.Invoke(playerController);
+    return this.nonInteractableDialog || this.isInteractable.Invoke(playerController);
   }
 }

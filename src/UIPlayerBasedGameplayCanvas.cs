@@ -82,7 +82,7 @@ public class UIPlayerBasedGameplayCanvas : UIPlayerBasedCanvas
 
 	public void AddWorldIcon(WorldIcon worldIcon)
 	{
-		if ((bool)worldIconCanvas)
+		if (worldIconCanvas)
 		{
 			worldIconCanvas.AddWorldIcon(worldIcon);
 		}
@@ -90,7 +90,7 @@ public class UIPlayerBasedGameplayCanvas : UIPlayerBasedCanvas
 
 	public void RemoveWorldIcon(WorldIcon worldIcon)
 	{
-		if ((bool)worldIconCanvas)
+		if (worldIconCanvas)
 		{
 			worldIconCanvas.RemoveWorldIcon(worldIcon);
 		}

@@ -25,15 +25,15 @@ public class UIPlayerBasedGameplayTelephoneCanvas : UIPlayerBasedCanvas
 		// Show runs before the focus is set, so the selection targets objects that are already
 		// active.
 		Show();
-		if ((bool)vehicleDisplay)
+		if (vehicleDisplay)
 		{
 			if (vehicleDisplay.HasVehicles())
 			{
-				if ((bool)selectionTransform)
+				if (selectionTransform)
 				{
 					selectionTransform.gameObject.SetActive(value: true);
 				}
-				if ((bool)noVehiclesText)
+				if (noVehiclesText)
 				{
 					noVehiclesText.gameObject.SetActive(value: false);
 				}
@@ -41,15 +41,15 @@ public class UIPlayerBasedGameplayTelephoneCanvas : UIPlayerBasedCanvas
 			}
 			else
 			{
-				if ((bool)selectionTransform)
+				if (selectionTransform)
 				{
 					selectionTransform.gameObject.SetActive(value: false);
 				}
-				if ((bool)noVehiclesText)
+				if (noVehiclesText)
 				{
 					noVehiclesText.gameObject.SetActive(value: true);
 				}
-				if ((bool)cancelButton)
+				if (cancelButton)
 				{
 					// Focus goes to Cancel so a controller user can still leave when there is
 					// nothing to pick.
@@ -64,7 +64,7 @@ public class UIPlayerBasedGameplayTelephoneCanvas : UIPlayerBasedCanvas
 		base.Show();
 		SetCursorVisible(true);
 		SetGameplayInputEnabled(false);
-		if ((bool)playerController)
+		if (playerController)
 		{
 			playerController.SetMinimapVisible(false);
 		}
@@ -75,7 +75,7 @@ public class UIPlayerBasedGameplayTelephoneCanvas : UIPlayerBasedCanvas
 		base.Hide();
 		SetCursorVisible(false);
 		SetGameplayInputEnabled(true);
-		if ((bool)playerController)
+		if (playerController)
 		{
 			playerController.SetMinimapVisible(true);
 		}

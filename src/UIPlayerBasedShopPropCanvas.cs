@@ -53,7 +53,7 @@ public class UIPlayerBasedShopPropCanvas : UIPlayerBasedCanvas
 		this.propShop = propShop;
 		CreateCatalog(propShop.GetPropCatalog());
 		Show();
-		if ((bool)purchaseButton)
+		if (purchaseButton)
 		{
 			purchaseButton.interactable = true;
 		}
@@ -64,7 +64,7 @@ public class UIPlayerBasedShopPropCanvas : UIPlayerBasedCanvas
 		base.Show();
 		SetCursorVisible(true);
 		SetGameplayInputEnabled(false);
-		if ((bool)scrollbar)
+		if (scrollbar)
 		{
 			// The scrollbar is only usable with mouse or keyboard; with a joystick, selection
 			// moves through the explicit navigation instead.
@@ -72,10 +72,10 @@ public class UIPlayerBasedShopPropCanvas : UIPlayerBasedCanvas
 			scrollbar.value = 0f;
 		}
 		UIPlayerBasedGameplayCanvas uIGameplayCanvas = playerBasedUI.GetUIGameplayCanvas();
-		if ((bool)uIGameplayCanvas)
+		if (uIGameplayCanvas)
 		{
 			UIPlayerBasedGameplayGenericCanvas genericCanvas = uIGameplayCanvas.GetGenericCanvas();
-			if ((bool)genericCanvas)
+			if (genericCanvas)
 			{
 				genericCanvas.ShowMoney(this);
 			}
@@ -88,10 +88,10 @@ public class UIPlayerBasedShopPropCanvas : UIPlayerBasedCanvas
 		SetCursorVisible(false);
 		SetGameplayInputEnabled(true);
 		UIPlayerBasedGameplayCanvas uIGameplayCanvas = playerBasedUI.GetUIGameplayCanvas();
-		if ((bool)uIGameplayCanvas)
+		if (uIGameplayCanvas)
 		{
 			UIPlayerBasedGameplayGenericCanvas genericCanvas = uIGameplayCanvas.GetGenericCanvas();
-			if ((bool)genericCanvas)
+			if (genericCanvas)
 			{
 				genericCanvas.HideMoney(this);
 			}
@@ -100,7 +100,7 @@ public class UIPlayerBasedShopPropCanvas : UIPlayerBasedCanvas
 
 	public void ExitShop()
 	{
-		if ((bool)propShop)
+		if (propShop)
 		{
 			propShop.ExitShop(playerController);
 		}
@@ -109,7 +109,7 @@ public class UIPlayerBasedShopPropCanvas : UIPlayerBasedCanvas
 	protected override void OnLastActiveControllerChanged(ControllerType controllerType, Controller controller)
 	{
 		base.OnLastActiveControllerChanged(controllerType, controller);
-		if ((bool)scrollbar)
+		if (scrollbar)
 		{
 			scrollbar.interactable = controllerType != ControllerType.Joystick;
 		}
@@ -118,23 +118,23 @@ public class UIPlayerBasedShopPropCanvas : UIPlayerBasedCanvas
 	public void BuySelected()
 	{
 		bool canAfford = false;
-		if ((bool)selectedPropItem)
+		if (selectedPropItem)
 		{
 			PlayerControllerEmployment playerControllerEmployment = playerController.GetPlayerControllerEmployment();
 			// A zero-cost item passes even when money is negative. Example: money 50, cost 50
 			// gives 0, which is affordable; cost 51 gives -1, which is not.
-			if ((bool)playerControllerEmployment && (playerControllerEmployment.GetLocalMoney() - selectedPropItem.cost >= 0 || selectedPropItem.cost == 0))
+			if (playerControllerEmployment && (playerControllerEmployment.GetLocalMoney() - selectedPropItem.cost >= 0 || selectedPropItem.cost == 0))
 			{
 				canAfford = true;
 			}
 		}
 		if (canAfford)
 		{
-			if ((bool)propShop)
+			if (propShop)
 			{
 				propShop.Purchase(playerController, selectedPropItem);
 			}
-			if ((bool)purchaseButton)
+			if (purchaseButton)
 			{
 				// Disabled after one purchase until the shop is shown again, so repeated presses
 				// do not buy twice.
@@ -161,7 +161,7 @@ public class UIPlayerBasedShopPropCanvas : UIPlayerBasedCanvas
 		{
 			return;
 		}
-		if ((bool)storeImage)
+		if (storeImage)
 		{
 			storeImage.sprite = catalog.GetCatalogSprite();
 		}
@@ -171,7 +171,7 @@ public class UIPlayerBasedShopPropCanvas : UIPlayerBasedCanvas
 			for (int i = 0; i < propItems.Length; i++)
 			{
 				UIPropShopItemButton uIPropShopItemButton = UnityEngine.Object.Instantiate(propButtonPrefab, content, worldPositionStays: false);
-				if ((bool)uIPropShopItemButton)
+				if (uIPropShopItemButton)
 				{
 					uIPropShopItemButton.Set(this, propItems[i]);
 					buttons.Add(uIPropShopItemButton);
@@ -251,10 +251,10 @@ public class UIPlayerBasedShopPropCanvas : UIPlayerBasedCanvas
 					break;
 				}
 				UIPropShopItemButton itemButton = buttons[j];
-				if ((bool)itemButton)
+				if (itemButton)
 				{
 					Button button = itemButton.GetButton();
-					if ((bool)button)
+					if (button)
 					{
 						Navigation navigation = button.navigation;
 						navigation.mode = Navigation.Mode.Explicit;
@@ -273,7 +273,7 @@ public class UIPlayerBasedShopPropCanvas : UIPlayerBasedCanvas
 				SetSelectedPropItem(propItems[0]);
 			}
 		}
-		if ((bool)backButton)
+		if (backButton)
 		{
 			Navigation backNavigation = backButton.navigation;
 			backNavigation.mode = Navigation.Mode.Explicit;
@@ -290,7 +290,7 @@ public class UIPlayerBasedShopPropCanvas : UIPlayerBasedCanvas
 			backNavigation.selectOnRight = purchaseButton;
 			backButton.navigation = backNavigation;
 		}
-		if ((bool)purchaseButton)
+		if (purchaseButton)
 		{
 			Navigation purchaseNavigation = purchaseButton.navigation;
 			purchaseNavigation.mode = Navigation.Mode.Explicit;
@@ -318,15 +318,15 @@ public class UIPlayerBasedShopPropCanvas : UIPlayerBasedCanvas
 		{
 			return;
 		}
-		if ((bool)selectedPropImage)
+		if (selectedPropImage)
 		{
 			selectedPropImage.sprite = selectedPropItem.iconSprite;
 		}
-		if ((bool)selectedPropText)
+		if (selectedPropText)
 		{
 			selectedPropText.text = selectedPropItem.propTitle;
 		}
-		if ((bool)selectedPropPriceText)
+		if (selectedPropPriceText)
 		{
 			selectedPropPriceText.text = "$" + selectedPropItem.cost.ToString();
 		}

@@ -47,34 +47,34 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 	{
 		// This calls the base Awake.
 		base.Awake();
-		if ((bool)hueSliderBackground)
+		if (hueSliderBackground)
 		{
 			hueSliderBackground.texture = CreateHueTexture();
 		}
-		if ((bool)valueSliderBackground)
+		if (valueSliderBackground)
 		{
 			valueSliderBackground.texture = CreateValueTexture();
 		}
 		// The saturation gradient depends on the current hue, so it must be built before any
 		// slider event fires.
 		SetSaturationColour(GetHueColour());
-		if ((bool)hueSlider)
+		if (hueSlider)
 		{
 			hueSlider.onValueChanged.AddListener(OnHueSliderChanged);
 		}
-		if ((bool)saturationSlider)
+		if (saturationSlider)
 		{
 			saturationSlider.onValueChanged.AddListener(OnSaturationSliderChanged);
 		}
-		if ((bool)valueSlider)
+		if (valueSlider)
 		{
 			valueSlider.onValueChanged.AddListener(OnValueSliderChanged);
 		}
-		if ((bool)buyButton)
+		if (buyButton)
 		{
 			buyButton.onClick.AddListener(Buy);
 		}
-		if ((bool)cancelButton)
+		if (cancelButton)
 		{
 			cancelButton.onClick.AddListener(Cancel);
 		}
@@ -100,7 +100,7 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 
 	private void OnColourChanged()
 	{
-		if ((bool)customizeDisplay)
+		if (customizeDisplay)
 		{
 			customizeDisplay.SetColour(GetHSVColour());
 		}
@@ -118,7 +118,7 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 		// Sets the sliders before storing the display would matter: the slider callbacks push the
 		// colour back to the display, which is already assigned here.
 		SetColour(customizeDisplay.GetColour());
-		if ((bool)priceText)
+		if (priceText)
 		{
 			priceText.text = "$" + customizeDisplay.GetCost().ToString();
 		}
@@ -137,19 +137,19 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 	{
 		base.Show();
 		UIPlayerBasedGameplayCanvas uIGameplayCanvas = playerBasedUI.GetUIGameplayCanvas();
-		if ((bool)uIGameplayCanvas)
+		if (uIGameplayCanvas)
 		{
 			UIPlayerBasedGameplayGenericCanvas genericCanvas = uIGameplayCanvas.GetGenericCanvas();
-			if ((bool)genericCanvas)
+			if (genericCanvas)
 			{
 				genericCanvas.ShowMoney(this);
 			}
 		}
-		if ((bool)playerController)
+		if (playerController)
 		{
 			playerController.SetMinimapVisible(false);
 			PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
-			if ((bool)playerControllerInputHint)
+			if (playerControllerInputHint)
 			{
 				playerControllerInputHint.HideInputHints(this);
 			}
@@ -160,19 +160,19 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 	{
 		base.Hide();
 		UIPlayerBasedGameplayCanvas uIGameplayCanvas = playerBasedUI.GetUIGameplayCanvas();
-		if ((bool)uIGameplayCanvas)
+		if (uIGameplayCanvas)
 		{
 			UIPlayerBasedGameplayGenericCanvas genericCanvas = uIGameplayCanvas.GetGenericCanvas();
-			if ((bool)genericCanvas)
+			if (genericCanvas)
 			{
 				genericCanvas.HideMoney(this);
 			}
 		}
-		if ((bool)playerController)
+		if (playerController)
 		{
 			playerController.SetMinimapVisible(true);
 			PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
-			if ((bool)playerControllerInputHint)
+			if (playerControllerInputHint)
 			{
 				playerControllerInputHint.ShowInputHints(this);
 			}
@@ -181,7 +181,7 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 
 	private void Cancel()
 	{
-		if ((bool)customizeDisplay)
+		if (customizeDisplay)
 		{
 			customizeDisplay.Cancel(GetPlayerController());
 		}
@@ -189,7 +189,7 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 
 	private void Buy()
 	{
-		if ((bool)customizeDisplay)
+		if (customizeDisplay)
 		{
 			customizeDisplay.Buy(GetPlayerController());
 		}
@@ -242,13 +242,13 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 			Color.white,
 			hueColor
 		};
-		if ((bool)saturationTexture)
+		if (saturationTexture)
 		{
 			saturationTexture.SetPixels(colors);
 			saturationTexture.wrapMode = TextureWrapMode.Clamp;
 			saturationTexture.Apply();
 		}
-		if ((bool)saturationSliderBackground)
+		if (saturationSliderBackground)
 		{
 			saturationSliderBackground.texture = saturationTexture;
 		}
@@ -277,15 +277,15 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 		// For greys, RGBToHSV gives a hue of 0, so the hue slider jumps to red when the saturation
 		// is 0.
 		Color.RGBToHSV(color, out var H, out var S, out var V);
-		if ((bool)hueSlider)
+		if (hueSlider)
 		{
 			hueSlider.value = H;
 		}
-		if ((bool)saturationSlider)
+		if (saturationSlider)
 		{
 			saturationSlider.value = S;
 		}
-		if ((bool)valueSlider)
+		if (valueSlider)
 		{
 			valueSlider.value = V;
 		}

@@ -29,19 +29,19 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
 	protected override void Awake()
 	{
 		base.Awake();
-		if ((bool)buyButton)
+		if (buyButton)
 		{
 			buyButton.onClick.AddListener(Buy);
 		}
-		if ((bool)cancelButton)
+		if (cancelButton)
 		{
 			cancelButton.onClick.AddListener(Cancel);
 		}
-		if ((bool)nextButton)
+		if (nextButton)
 		{
 			nextButton.onClick.AddListener(NextVehicle);
 		}
-		if ((bool)backButton)
+		if (backButton)
 		{
 			backButton.onClick.AddListener(PreviousVehicle);
 		}
@@ -50,7 +50,7 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
 	public void Show(VehicleShopDisplay vehicleShopDisplay)
 	{
 		this.vehicleShopDisplay = vehicleShopDisplay;
-		if ((bool)vehicleShopDisplay)
+		if (vehicleShopDisplay)
 		{
 			// The subscription is removed in Hide(VehicleShopDisplay). Hiding through the
 			// parameterless Hide leaves the handler attached.
@@ -61,7 +61,7 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
 
 	public void Hide(VehicleShopDisplay vehicleShopDisplay)
 	{
-		if ((bool)vehicleShopDisplay)
+		if (vehicleShopDisplay)
 		{
 			vehicleShopDisplay.onCurrentItemChanged -= CheckCurrent;
 		}
@@ -82,12 +82,12 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
 		{
 			canAfford |= currentItem.price == 0;
 			PlayerControllerEmployment playerControllerEmployment = playerController.GetPlayerControllerEmployment();
-			if ((bool)playerControllerEmployment)
+			if (playerControllerEmployment)
 			{
 				canAfford |= playerControllerEmployment.GetLocalMoney() - currentItem.price >= 0;
 			}
 			PlayerControllerUnlocker playerControllerUnlocker = playerController.GetPlayerControllerUnlocker();
-			if ((bool)playerControllerUnlocker)
+			if (playerControllerUnlocker)
 			{
 				owned = playerControllerUnlocker.IsVehicleUnlocked(currentItem.vehicle);
 			}
@@ -103,11 +103,11 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
 		{
 			canBuy = false;
 		}
-		if ((bool)buyButton)
+		if (buyButton)
 		{
 			buyButton.interactable = canBuy;
 		}
-		if ((bool)displayText)
+		if (displayText)
 		{
 			displayText.text = text;
 		}
@@ -118,15 +118,15 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
 		base.Show();
 		SetCursorVisible(true);
 		SetGameplayInputEnabled(false);
-		if ((bool)playerController)
+		if (playerController)
 		{
 			playerController.SetMinimapVisible(false);
 		}
 		UIPlayerBasedGameplayCanvas uIGameplayCanvas = playerBasedUI.GetUIGameplayCanvas();
-		if ((bool)uIGameplayCanvas)
+		if (uIGameplayCanvas)
 		{
 			UIPlayerBasedGameplayGenericCanvas genericCanvas = uIGameplayCanvas.GetGenericCanvas();
-			if ((bool)genericCanvas)
+			if (genericCanvas)
 			{
 				genericCanvas.ShowMoney(this);
 			}
@@ -138,15 +138,15 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
 		base.Hide();
 		SetCursorVisible(false);
 		SetGameplayInputEnabled(true);
-		if ((bool)playerController)
+		if (playerController)
 		{
 			playerController.SetMinimapVisible(true);
 		}
 		UIPlayerBasedGameplayCanvas uIGameplayCanvas = playerBasedUI.GetUIGameplayCanvas();
-		if ((bool)uIGameplayCanvas)
+		if (uIGameplayCanvas)
 		{
 			UIPlayerBasedGameplayGenericCanvas genericCanvas = uIGameplayCanvas.GetGenericCanvas();
-			if ((bool)genericCanvas)
+			if (genericCanvas)
 			{
 				genericCanvas.HideMoney(this);
 			}
@@ -155,7 +155,7 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
 
 	private void Buy()
 	{
-		if ((bool)vehicleShopDisplay)
+		if (vehicleShopDisplay)
 		{
 			vehicleShopDisplay.Buy();
 		}
@@ -163,7 +163,7 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
 
 	private void Cancel()
 	{
-		if ((bool)vehicleShopDisplay)
+		if (vehicleShopDisplay)
 		{
 			vehicleShopDisplay.Cancel();
 		}
@@ -171,7 +171,7 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
 
 	private void NextVehicle()
 	{
-		if ((bool)vehicleShopDisplay)
+		if (vehicleShopDisplay)
 		{
 			vehicleShopDisplay.NextVehicle();
 		}
@@ -179,7 +179,7 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
 
 	private void PreviousVehicle()
 	{
-		if ((bool)vehicleShopDisplay)
+		if (vehicleShopDisplay)
 		{
 			vehicleShopDisplay.PreviousVehicle();
 		}

@@ -96,10 +96,10 @@ public class VehicleRepairShop : HawkNetworkBehaviour
             PlayerVehicle playerVehicle = repairTrigger.GetVehicles()[0];
             // A vehicle without a driver is not repaired; the shutter coroutine is started instead
             // so the door can reopen.
-            if ((bool)playerVehicle && (bool)playerVehicle.GetDriverPlayerController())
+            if (playerVehicle && playerVehicle.GetDriverPlayerController())
             {
                 PlayerVehicleDestructable vehicleDestructable = playerVehicle.GetComponent<PlayerVehicleDestructable>();
-                if ((bool)vehicleDestructable)
+                if (vehicleDestructable)
                 {
                     vehicleDestructable.ServerResetVehicle();
                     // Movement is locked for the repair duration so the vehicle cannot leave while
@@ -132,7 +132,7 @@ public class VehicleRepairShop : HawkNetworkBehaviour
     /// </summary>
     private IEnumerator ServerShutterDoor()
     {
-        while ((bool)repairingVehicle)
+        while (repairingVehicle)
         {
             yield return null;
         }
@@ -140,7 +140,7 @@ public class VehicleRepairShop : HawkNetworkBehaviour
         while (true)
         {
             yield return null;
-            if (shutterDoorTrigger.GetVehicles().Count <= 0 && shutterDoorSensorTrigger.GetVehicles().Count <= 0 && repairTrigger.GetVehicles().Count <= 1 && !repairTrigger.GetVehicles().Exists((PlayerVehicle x) => (bool)x && !x.GetDriverPlayerController()))
+            if (shutterDoorTrigger.GetVehicles().Count <= 0 && shutterDoorSensorTrigger.GetVehicles().Count <= 0 && repairTrigger.GetVehicles().Count <= 1 && !repairTrigger.GetVehicles().Exists((PlayerVehicle x) => x && !x.GetDriverPlayerController()))
             {
                 break;
             }

@@ -26,7 +26,7 @@ public class VehicleShop : HawkNetworkBehaviour
     {
         base.Awake();
         actionInteract = GetComponent<ActionEnterExitInteract>();
-        if ((bool)actionInteract)
+        if (actionInteract)
         {
             actionInteract.onPlayerEntered += OnPlayerEntered;
             actionInteract.onPlayerExited += OnPlayerExited;
@@ -35,12 +35,12 @@ public class VehicleShop : HawkNetworkBehaviour
 
     private void OnPlayerEntered(PlayerController playerController)
     {
-        if ((bool)playerController && playerController.IsLocal())
+        if (playerController && playerController.IsLocal())
         {
             // The display is placed 5000 units up (InstanceHeight) so its preview vehicle sits
             // away from the playable scene.
             VehicleShopDisplay vehicleShopDisplay = Object.Instantiate(displayPrefab, Vector3.up * InstanceHeight, Quaternion.identity);
-            if ((bool)vehicleShopDisplay)
+            if (vehicleShopDisplay)
             {
                 // Add throws if the same player enters twice without exiting first.
                 activeDisplays.Add(playerController, vehicleShopDisplay);
@@ -72,19 +72,19 @@ public class VehicleShop : HawkNetworkBehaviour
             return;
         }
         PlayerControllerUnlocker playerControllerUnlocker = playerController.GetPlayerControllerUnlocker();
-        if ((bool)playerControllerUnlocker && !playerControllerUnlocker.IsVehicleUnlocked(item.vehicle))
+        if (playerControllerUnlocker && !playerControllerUnlocker.IsVehicleUnlocked(item.vehicle))
         {
             PlayerControllerEmployment playerControllerEmployment = playerController.GetPlayerControllerEmployment();
             // A free item is always allowed; otherwise money must stay at or above zero after
             // paying, e.g. 300 money buys a 300-price item and leaves 0.
-            if ((bool)playerControllerEmployment && (item.price == 0 || playerControllerEmployment.GetLocalMoney() - item.price >= 0))
+            if (playerControllerEmployment && (item.price == 0 || playerControllerEmployment.GetLocalMoney() - item.price >= 0))
             {
                 playerControllerEmployment.UpdateMoney(-item.price);
                 playerControllerUnlocker.UnlockVehicle(item.vehicle);
             }
         }
         // The player is sent out of the shop whether or not the purchase happened.
-        if ((bool)actionInteract)
+        if (actionInteract)
         {
             actionInteract.RequestExit(playerController);
         }
@@ -92,7 +92,7 @@ public class VehicleShop : HawkNetworkBehaviour
 
     public void Cancel(PlayerController playerController)
     {
-        if ((bool)actionInteract)
+        if (actionInteract)
         {
             actionInteract.RequestExit(playerController);
         }

@@ -39,7 +39,7 @@ public class VehicleShopDisplay : MonoBehaviour
     private void Awake()
     {
         visibilityRenderer = GetComponent<PlayerVisibilityRenderer>();
-        if ((bool)visibilityRenderer)
+        if (visibilityRenderer)
         {
             // Hidden to all players until ShowDisplay reveals it to the one browsing.
             visibilityRenderer.HideAll();
@@ -54,15 +54,15 @@ public class VehicleShopDisplay : MonoBehaviour
         }
         this.vehicleShop = vehicleShop;
         this.playerController = playerController;
-        if ((bool)visibilityRenderer)
+        if (visibilityRenderer)
         {
             visibilityRenderer.Show(playerController);
         }
-        if ((bool)vehicleShop)
+        if (vehicleShop)
         {
             bool bHasCatalog = false;
             ShopVehiclesCatalog catalog = vehicleShop.GetCatalog();
-            if ((bool)catalog)
+            if (catalog)
             {
                 avaliableVehiclePrefabs = catalog.GetPlayerVehicles();
                 // Sorted cheapest first; the comparer returns -1 when either item is null, so null
@@ -75,14 +75,14 @@ public class VehicleShopDisplay : MonoBehaviour
                 Debug.LogError(vehicleShop.gameObject.name + " has invalid vehicle data");
             }
         }
-        if ((bool)playerController)
+        if (playerController)
         {
             playerController.SetOwnerCameraFocus(cameraFocus, true);
             PlayerBasedUI playerBasedUI = playerController.GetPlayerBasedUI();
-            if ((bool)playerBasedUI)
+            if (playerBasedUI)
             {
                 UIPlayerBasedGameplayCanvas gameplayCanvas = playerBasedUI.GetUIGameplayCanvas();
-                if ((bool)gameplayCanvas)
+                if (gameplayCanvas)
                 {
                     gameplayCanvas.GetShopCanvas()?.ShowVehiclesCanvas(this);
                 }
@@ -95,13 +95,13 @@ public class VehicleShopDisplay : MonoBehaviour
 
     public void CloseDisplay(VehicleShop vehicleShop)
     {
-        if ((bool)playerController)
+        if (playerController)
         {
             PlayerBasedUI playerBasedUI = playerController.GetPlayerBasedUI();
-            if ((bool)playerBasedUI)
+            if (playerBasedUI)
             {
                 UIPlayerBasedGameplayCanvas gameplayCanvas = playerBasedUI.GetUIGameplayCanvas();
-                if ((bool)gameplayCanvas)
+                if (gameplayCanvas)
                 {
                     gameplayCanvas.GetShopCanvas()?.HideVehiclesCanvas(this);
                 }
@@ -111,7 +111,7 @@ public class VehicleShopDisplay : MonoBehaviour
 
     private void Update()
     {
-        if ((bool)vehiclePivot)
+        if (vehiclePivot)
         {
             // Rotates 10 degrees per second (DisplayRotationSpeed).
             vehiclePivot.Rotate(Vector3.up, DisplayRotationSpeed * Time.deltaTime);
@@ -127,7 +127,7 @@ public class VehicleShopDisplay : MonoBehaviour
             return;
         }
         bChangingIndex = true;
-        if ((bool)currentVehicle)
+        if (currentVehicle)
         {
             UnityEngine.Object.Destroy(currentVehicle);
         }
@@ -136,13 +136,13 @@ public class VehicleShopDisplay : MonoBehaviour
         if (avaliableVehiclePrefabs != null && index >= 0 && index < avaliableVehiclePrefabs.Length)
         {
             currentItem = avaliableVehiclePrefabs[index];
-            if (currentItem != null && (bool)currentItem.vehicle)
+            if (currentItem != null && currentItem.vehicle)
             {
                 HawkNetworkManager.DefaultInstance.InstantiateNonNetworkedPrefab(currentItem.vehicle.gameObject, delegate (HawkNetworkBehaviour x)
                 {
                     bChangingIndex = false;
                     currentVehicle = x.gameObject;
-                    if ((bool)currentVehicle)
+                    if (currentVehicle)
                     {
                         currentVehicle.transform.parent = vehiclePivot;
                         currentVehicle.transform.localPosition = Vector3.zero;
@@ -156,7 +156,7 @@ public class VehicleShopDisplay : MonoBehaviour
                         }
                         currentVehicle.name = currentVehicle.name.Replace("(Clone)", "");
                     }
-                    if ((bool)visibilityRenderer)
+                    if (visibilityRenderer)
                     {
                         // Rebaked after the new vehicle is added so it follows the display's
                         // visibility.
@@ -170,7 +170,7 @@ public class VehicleShopDisplay : MonoBehaviour
 
     public void Buy()
     {
-        if ((bool)vehicleShop)
+        if (vehicleShop)
         {
             vehicleShop.Buy(currentItem, playerController);
         }
@@ -178,7 +178,7 @@ public class VehicleShopDisplay : MonoBehaviour
 
     public void Cancel()
     {
-        if ((bool)vehicleShop)
+        if (vehicleShop)
         {
             vehicleShop.Cancel(playerController);
         }

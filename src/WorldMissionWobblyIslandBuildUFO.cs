@@ -47,7 +47,7 @@ public class WorldMissionWobblyIslandBuildUFO : WorldMission
 		{
 			StartMissionIfNotAlready(bPromptPlayer: true);
 		}
-		if ((bool)minimapIcon_DeliverParts)
+		if (minimapIcon_DeliverParts)
 		{
 			// The deliver-parts marker shows only between the initial scene and the last part
 			// collected.
@@ -133,7 +133,7 @@ public class WorldMissionWobblyIslandBuildUFO : WorldMission
 	{
 		base.OnCompleteMission(bPreviousCompleted);
 		System.Collections.Generic.List<PlayerController> localPlayerControllers = UnitySingleton<GameInstance>.Instance.GetLocalPlayerControllers();
-		if ((bool)ufoVehicleReward)
+		if (ufoVehicleReward)
 		{
 			for (int i = 0; i < localPlayerControllers.Count; i++)
 			{

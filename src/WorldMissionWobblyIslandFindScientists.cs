@@ -90,7 +90,7 @@ public class WorldMissionWobblyIslandFindScientists : WorldMission
     protected override void OnMissionCheck()
     {
         base.OnMissionCheck();
-        if ((bool)minimapIcon_FindScientists)
+        if (minimapIcon_FindScientists)
         {
             // Starting the mission is tied to the marker, so with no marker assigned this check
             // never starts it.
@@ -104,21 +104,21 @@ public class WorldMissionWobblyIslandFindScientists : WorldMission
                 StartMissionIfNotAlready(bPromptPlayer: true);
             }
         }
-        if ((bool)scientist1Star)
+        if (scientist1Star)
         {
             // Each scientist's star shows only after the leader scene and until that scientist is
             // found.
             scientist1Star.SetVisible(this, HasLeaderInitial() && !HasFound(FindScientistsType.Scientist_1));
         }
-        if ((bool)scientist2Star)
+        if (scientist2Star)
         {
             scientist2Star.SetVisible(this, HasLeaderInitial() && !HasFound(FindScientistsType.Scientist_2));
         }
-        if ((bool)scientist3Star)
+        if (scientist3Star)
         {
             scientist3Star.SetVisible(this, HasLeaderInitial() && !HasFound(FindScientistsType.Scientist_3));
         }
-        if ((bool)scientist4Star)
+        if (scientist4Star)
         {
             scientist4Star.SetVisible(this, HasLeaderInitial() && !HasFound(FindScientistsType.Scientist_4));
         }

@@ -41,11 +41,11 @@ public class WorldMissionWobblyIslandFishingSuperYacht : WorldMission
 	protected override void Awake()
 	{
 		base.Awake();
-		if ((bool)visitOldFishermanMinimapIcon)
+		if (visitOldFishermanMinimapIcon)
 		{
 			visitOldFishermanMinimapIcon.SetGlobalVisible(bGlobalVisible: false);
 		}
-		if ((bool)oldFisherManIcon)
+		if (oldFisherManIcon)
 		{
 			oldFisherManIcon.SetVisible(this, bVisible: false);
 		}
@@ -63,7 +63,7 @@ public class WorldMissionWobblyIslandFishingSuperYacht : WorldMission
 		// Hooks right away if the fishing mission is already running, since the start callback
 		// only covers later starts.
 		WorldMission activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(fishingMissionGUID);
-		if ((bool)activeMission)
+		if (activeMission)
 		{
 			OnFishingMissionStarted(activeMission);
 		}
@@ -91,7 +91,7 @@ public class WorldMissionWobblyIslandFishingSuperYacht : WorldMission
 
 	private void HookFishingMissionCallbacks()
 	{
-		if ((bool)fishingMission)
+		if (fishingMission)
 		{
 			fishingMission.onCaughtFish += OnCaughtFish;
 		}
@@ -99,7 +99,7 @@ public class WorldMissionWobblyIslandFishingSuperYacht : WorldMission
 
 	private void UnhookFishingMissionCallbacks()
 	{
-		if ((bool)fishingMission)
+		if (fishingMission)
 		{
 			fishingMission.onCaughtFish -= OnCaughtFish;
 		}
@@ -112,22 +112,22 @@ public class WorldMissionWobblyIslandFishingSuperYacht : WorldMission
 		// fisherman scene.
 		if (HasCompletedFoundAllFishes() && !HasCompletedFoundAllFishesCutscene())
 		{
-			if ((bool)visitOldFishermanMinimapIcon)
+			if (visitOldFishermanMinimapIcon)
 			{
 				visitOldFishermanMinimapIcon.SetGlobalVisible(bGlobalVisible: true);
 			}
-			if ((bool)oldFisherManIcon)
+			if (oldFisherManIcon)
 			{
 				oldFisherManIcon.SetVisible(this, bVisible: true);
 			}
 		}
 		else
 		{
-			if ((bool)oldFisherManIcon)
+			if (oldFisherManIcon)
 			{
 				oldFisherManIcon.SetVisible(this, bVisible: false);
 			}
-			if ((bool)visitOldFishermanMinimapIcon)
+			if (visitOldFishermanMinimapIcon)
 			{
 				visitOldFishermanMinimapIcon.SetGlobalVisible(bGlobalVisible: false);
 			}
@@ -139,7 +139,7 @@ public class WorldMissionWobblyIslandFishingSuperYacht : WorldMission
 		StartMissionIfNotAlready(bPromptPlayer: true);
 		// Each catch after the last fish restarts the dialog until the flag is saved, as the flag
 		// is set only when the cutscene ends.
-		if (!HasCompletedFoundAllFishes() && (bool)fishingMission && fishingMission.HasCollectedAllFishes())
+		if (!HasCompletedFoundAllFishes() && fishingMission && fishingMission.HasCollectedAllFishes())
 		{
 			StartCoroutine(Cutscene(controller));
 		}
@@ -150,7 +150,7 @@ public class WorldMissionWobblyIslandFishingSuperYacht : WorldMission
 		List<PlayerController> playerControllersLocal;
 		// A catch with a known player limits the dialog to that player; otherwise every local
 		// player watches.
-		if ((bool)playerController)
+		if (playerController)
 		{
 			playerControllersLocal = new List<PlayerController> { playerController };
 		}
@@ -159,7 +159,7 @@ public class WorldMissionWobblyIslandFishingSuperYacht : WorldMission
 			playerControllersLocal = UnitySingleton<GameInstance>.Instance.GetLocalPlayerControllers();
 		}
 		UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, playerControllersLocal);
-		if ((bool)allFishDialog)
+		if (allFishDialog)
 		{
 			yield return allFishDialog.PlayDialogLocally(playerControllersLocal);
 		}
@@ -208,7 +208,7 @@ public class WorldMissionWobblyIslandFishingSuperYacht : WorldMission
 		// Counts come from the first active fishing mission, not the linked one; with none active
 		// no tasks are listed.
 		WorldMissionFishing activeFishingMission = UnitySingleton<WorldMissionManager>.Instance.GetFirstActiveMissionByType<WorldMissionFishing>();
-		if ((bool)activeFishingMission)
+		if (activeFishingMission)
 		{
 			activeFishingMission.GetFishStats(out var outNumFishCollected, out var outTotalFishCount, out var _);
 			outMissionTasks.Add(new WorldMissionTask(taskFishCaught, bTaskHeading:false,HasCompletedFoundAllFishes(),outNumFishCollected, outTotalFishCount));

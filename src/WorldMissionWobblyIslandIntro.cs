@@ -23,7 +23,7 @@ public class WorldMissionWobblyIslandIntro : WorldMission
 		base.OnEnable();
 		// Controllers assigned later get the current spawn rule, so players joining mid-cutscene
 		// stay held.
-		if ((bool)UnitySingleton<GameInstance>.Instance)
+		if (UnitySingleton<GameInstance>.Instance)
 		{
 			UnitySingleton<GameInstance>.Instance.onAssignedPlayerController += OnAssignedPlayerController;
 		}
@@ -32,7 +32,7 @@ public class WorldMissionWobblyIslandIntro : WorldMission
 	protected override void OnDisable()
 	{
 		base.OnDisable();
-		if ((bool)UnitySingleton<GameInstance>.Instance)
+		if (UnitySingleton<GameInstance>.Instance)
 		{
 			UnitySingleton<GameInstance>.Instance.onAssignedPlayerController -= OnAssignedPlayerController;
 		}
