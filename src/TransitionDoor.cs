@@ -115,13 +115,13 @@ public class TransitionDoor : HawkNetworking.HawkNetworkBehaviour
     }
     // With a fade, waits until the door animation has stopped and at least 4 s have passed.
     // Without a fade, goes on at once.
-    yield return new UnityEngine.WaitUntil((System.Func<bool>) (() => !this.bUseScreenFade || !this.bIsDoorAnimating && (double) UnityEngine.Time.time - (double) startTime >= 4.0));
+    yield return new UnityEngine.WaitUntil(() => !this.bUseScreenFade || !this.bIsDoorAnimating && (double) UnityEngine.Time.time - (double) startTime >= 4.0);
     bool bPlayerSpawned = false;
     if (playerController)
     {
       PlayerCharacter playerCharacter = playerController.GetPlayerCharacter();
       if (this.teleportEnter && playerCharacter)
-        this.teleportEnter.Enter(playerCharacter, (System.Action<PlayerCharacter>) (x =>
+        this.teleportEnter.Enter(playerCharacter, x =>
         {
           if (playerController)
           {
@@ -130,11 +130,11 @@ public class TransitionDoor : HawkNetworking.HawkNetworkBehaviour
               inputManager.DisablePlayerTransformInput(this);
           }
           bPlayerSpawned = true;
-        }), false);
+        }, false);
     }
     // Also ends if the controller is destroyed, for example when the player leaves. Otherwise it
     // waits for the spawn callback, which never comes if the exit search times out.
-    yield return new UnityEngine.WaitUntil((System.Func<bool>) (() => !playerController || bPlayerSpawned));
+    yield return new UnityEngine.WaitUntil(() => !playerController || bPlayerSpawned);
     if (playerController)
     {
       PlayerControllerInputManager inputManager = playerController.GetPlayerControllerInputManager();
