@@ -2,12 +2,10 @@ using System.Collections;
 using HawkNetworking;
 using UnityEngine;
 
-// Token: 0x0200065E RID: 1630
 [DisallowMultipleComponent]
 [RequireComponent(typeof(ConfigurableJoint))]
 public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverride
 {
-	// Token: 0x06001F64 RID: 8036 RVA: 0x0000A4A8 File Offset: 0x000086A8
 	public void NetworkStart(HawkNetworkObject networkObject)
 	{
 		this.networkObject = networkObject;
@@ -19,18 +17,15 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
 		base.enabled = false;
 	}
 
-	// Token: 0x06001F65 RID: 8037 RVA: 0x0000A4E2 File Offset: 0x000086E2
 	public void RegisterRPCs(HawkNetworkObject networkObject)
 	{
 		this.RPC_CLIENT_SET_WATER_ON = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(this.ClientSetWaterOn));
 	}
 
-	// Token: 0x06001F66 RID: 8038 RVA: 0x00003C91 File Offset: 0x00001E91
 	public void NetworkPost(HawkNetworkObject networkObject)
 	{
 	}
 
-	// Token: 0x06001F67 RID: 8039 RVA: 0x0007171C File Offset: 0x0006F91C
 	protected override void OnFirstGrab(PlayerCharacter character, RagdollHandJoint handJoint)
 	{
 		base.OnFirstGrab(character, handJoint);
@@ -126,7 +121,6 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
 		}
 	}
 
-	// Token: 0x06001F68 RID: 8040 RVA: 0x000717A8 File Offset: 0x0006F9A8
 	protected override void OnLastRelease(PlayerCharacter character, RagdollHandJoint handJoint)
 	{
 		base.OnLastRelease(character, handJoint);
@@ -147,7 +141,6 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
 		}
 	}
 
-	// Token: 0x06001F69 RID: 8041 RVA: 0x00071841 File Offset: 0x0006FA41
 	private void FixedUpdate()
 	{
 		// Recoil starts 0.5 s after the first grab so the hand weld is settled before the hose is
@@ -158,7 +151,6 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
 		}
 	}
 
-	// Token: 0x06001F6A RID: 8042 RVA: 0x00071880 File Offset: 0x0006FA80
 	private void Update()
 	{
 		// Three seconds after the water stops, drawing and Update turn off until the next change.
@@ -173,7 +165,6 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
 		this.lineRenderer.SetPositions(this.positions);
 	}
 
-	// Token: 0x06001F6B RID: 8043 RVA: 0x0000A500 File Offset: 0x00008700
 	private IEnumerator FixHoseUnderTruck()
 	{
 		// Three seconds after release the hose snaps to its anchor with motion cleared, in case it
@@ -190,7 +181,6 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
 		yield break;
 	}
 
-	// Token: 0x06001F6C RID: 8044 RVA: 0x0000A50F File Offset: 0x0000870F
 	private void ClientSetWaterOn(HawkNetReader reader, HawkRPCInfo info)
 	{
 		// The server applied this state itself in SetWaterParticleOn before sending.
@@ -201,7 +191,6 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
 		this.SetWaterParticleOn_Internal(reader.ReadBoolean());
 	}
 
-	// Token: 0x06001F6D RID: 8045 RVA: 0x0000A52C File Offset: 0x0000872C
 	public void SetWaterParticleOn(bool bOn)
 	{
 		// Only the server decides water state; it applies it locally and sends it reliably to
@@ -217,7 +206,6 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
 		});
 	}
 
-	// Token: 0x06001F6E RID: 8046 RVA: 0x000718E4 File Offset: 0x0006FAE4
 	private void SetWaterParticleOn_Internal(bool bOn)
 	{
 		this.bWaterOn = bOn;
@@ -235,73 +223,54 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
 		}
 	}
 
-	// Token: 0x06001F6F RID: 8047 RVA: 0x00003B3D File Offset: 0x00001D3D
 	public GameObject GetGameObject()
 	{
 		return base.gameObject;
 	}
 
-	// Token: 0x06001F70 RID: 8048 RVA: 0x0000B44F File Offset: 0x0000964F
 	public bool IsPlayerNonMoveable()
 	{
 		return false;
 	}
 
-	// Token: 0x04002010 RID: 8208
 	private byte RPC_CLIENT_SET_WATER_ON;
 
-	// Token: 0x04002011 RID: 8209
 	[SerializeField]
 	private LineRenderer lineRenderer;
 
-	// Token: 0x04002012 RID: 8210
 	[SerializeField]
 	private Transform hoseStartTransform;
 
-	// Token: 0x04002013 RID: 8211
 	[SerializeField]
 	private BaseParticle waterParticleSystem;
 
-	// Token: 0x04002014 RID: 8212
 	[SerializeField]
 	private Transform handGrabPositionTransform;
 
-	// Token: 0x04002015 RID: 8213
 	[SerializeField]
 	private Transform hoseStartAnchorTransform;
 
-	// Token: 0x04002016 RID: 8214
 	[SerializeField]
 	private float maxHoseDistance = 10f;
 
-	// Token: 0x04002017 RID: 8215
 	[SerializeField]
 	private float pushBackForce = 10f;
 
-	// Token: 0x04002018 RID: 8216
 	private HawkNetworkObject networkObject;
 
-	// Token: 0x04002019 RID: 8217
 	private ConfigurableJoint joint;
 
-	// Token: 0x0400201A RID: 8218
 	private new Rigidbody rigidbody;
 
-	// Token: 0x0400201B RID: 8219
 	private bool bWaterOn;
 
-	// Token: 0x0400201C RID: 8220
 	private float waterChangedTime;
 
-	// Token: 0x0400201D RID: 8221
 	private float firstGrabTime;
 
-	// Token: 0x0400201E RID: 8222
 	private Vector3[] positions = new Vector3[2];
 
-	// Token: 0x0400201F RID: 8223
 	private const float SnapTime = 3f;
 
-	// Token: 0x04002020 RID: 8224
 	private Coroutine fixHoseUnderTruckCoroutine;
 }

@@ -1,11 +1,9 @@
 using HawkNetworking;
 using UnityEngine;
 
-// Token: 0x020003B1 RID: 945
 [RequireComponent(typeof(ConfigurableJoint))]
 public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 {
-	// Token: 0x060012B1 RID: 4785 RVA: 0x0003E5CC File Offset: 0x0003C7CC
 	protected override void Awake()
 	{
 		base.Awake();
@@ -34,20 +32,17 @@ public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 		});
 	}
 
-	// Token: 0x060012B2 RID: 4786 RVA: 0x0003E67C File Offset: 0x0003C87C
 	protected override void Start()
 	{
 		base.Start();
 		this.spaceHopperSound = this.spaceHopper.GetPlayerSpaceHopperSound();
 	}
 
-	// Token: 0x060012B3 RID: 4787 RVA: 0x0003E695 File Offset: 0x0003C895
 	private void OnDriverChanged(ActionEnterExitInteract actionInteract, PlayerController previousDriver, PlayerController currentDriver)
 	{
 		this.SetTargetRotation(currentDriver);
 	}
 
-	// Token: 0x060012B4 RID: 4788 RVA: 0x0003E6A0 File Offset: 0x0003C8A0
 	protected override void FixedUpdate_Special()
 	{
 		// Nothing simulates until the network object exists; only the server drives movement, and
@@ -67,7 +62,6 @@ public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 		base.FixedUpdate_Special();
 	}
 
-	// Token: 0x060012B5 RID: 4789 RVA: 0x0003E6FC File Offset: 0x0003C8FC
 	private void SimulateMovement(SpaceHopperInput input)
 	{
 		if (!this.rigidbody || !this.joint)
@@ -95,7 +89,6 @@ public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 		this.joint.SetTargetRotationLocal(Quaternion.identity * Quaternion.Inverse(cameraYawRotation), this.startRotation);
 	}
 
-	// Token: 0x060012B6 RID: 4790 RVA: 0x0003E84C File Offset: 0x0003CA4C
 	protected override void OnCollisionEnter(Collision collision)
 	{
 		base.OnCollisionEnter(collision);
@@ -129,7 +122,6 @@ public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 		this.OnBounce(velocity.y);
 	}
 
-	// Token: 0x060012B7 RID: 4791 RVA: 0x0003E8FC File Offset: 0x0003CAFC
 	private void OnBounce(float up)
 	{
 		if (!this.spaceHopperSound)
@@ -141,7 +133,6 @@ public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 		this.spaceHopperSound.Bounce(up >= 100f);
 	}
 
-	// Token: 0x060012B8 RID: 4792 RVA: 0x0003E918 File Offset: 0x0003CB18
 	private float GetBounceValue(bool bBounceHigher)
 	{
 		// Bounce is nine times the stored vertical speed, at least 50 or 100 when jump is held;
@@ -155,7 +146,6 @@ public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 		return bounce;
 	}
 
-	// Token: 0x060012B9 RID: 4793 RVA: 0x0003E958 File Offset: 0x0003CB58
 	private void SetTargetRotation(bool bTarget)
 	{
 		// While driven, both angular drives pull at 20000 to hold the yaw target; otherwise X is
@@ -179,7 +169,6 @@ public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 		};
 	}
 
-	// Token: 0x060012BA RID: 4794 RVA: 0x0003E9F9 File Offset: 0x0003CBF9
 	protected override void OnVehicleEnabledChanged(bool bVehicleEnabled)
 	{
 		base.OnVehicleEnabledChanged(bVehicleEnabled);
@@ -196,48 +185,33 @@ public class PlayerSpaceHopperMovement : PlayerVehicleLandMovement
 		}
 	}
 
-	// Token: 0x04000F94 RID: 3988
 	private const float OffSpringStrength = 10000f;
 
-	// Token: 0x04000F95 RID: 3989
 	private const float OnSpringStrength = 20000f;
 
-	// Token: 0x04000F96 RID: 3990
 	private const float SpringDamp = 0f;
 
-	// Token: 0x04000F97 RID: 3991
 	private const float MinBounce = 50f;
 
-	// Token: 0x04000F98 RID: 3992
 	private const float ReduceBounce = 9f;
 
-	// Token: 0x04000F99 RID: 3993
 	private const float TimeTillNextBounce = 0.5f;
 
-	// Token: 0x04000F9A RID: 3994
 	private const float Speed = 10f;
 
-	// Token: 0x04000F9B RID: 3995
 	private const float Distance = 1f;
 
-	// Token: 0x04000F9C RID: 3996
 	private PlayerSpaceHopper spaceHopper;
 
-	// Token: 0x04000F9D RID: 3997
 	private PlayerSpaceHopperSound spaceHopperSound;
 
-	// Token: 0x04000F9E RID: 3998
 	private ConfigurableJoint joint;
 
-	// Token: 0x04000F9F RID: 3999
 	private Quaternion startRotation;
 
-	// Token: 0x04000FA0 RID: 4000
 	private LayerMask collideMask;
 
-	// Token: 0x04000FA1 RID: 4001
 	private float lastBounceTime;
 
-	// Token: 0x04000FA2 RID: 4002
 	private SpaceHopperInput previousInput;
 }

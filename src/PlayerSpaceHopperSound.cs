@@ -4,10 +4,8 @@ using FMODUnity;
 using HawkNetworking;
 using UnityEngine;
 
-// Token: 0x020003B2 RID: 946
 public class PlayerSpaceHopperSound : MonoBehaviour
 {
-	// Token: 0x060012BD RID: 4797 RVA: 0x0003EA90 File Offset: 0x0003CC90
 	private void Awake()
 	{
 		this.playerSpaceHopper = base.GetComponent<PlayerSpaceHopper>();
@@ -21,19 +19,16 @@ public class PlayerSpaceHopperSound : MonoBehaviour
 		this.rigidbody = base.GetComponent<Rigidbody>();
 	}
 
-	// Token: 0x060012BE RID: 4798 RVA: 0x0003EAF7 File Offset: 0x0003CCF7
 	private void RegisterRPCs(HawkNetworkObject networkObject)
 	{
 		this.RPC_CLIENT_BOUNCE = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(this.ClientBounce));
 	}
 
-	// Token: 0x060012BF RID: 4799 RVA: 0x0003EB10 File Offset: 0x0003CD10
 	private void NetworkStart(HawkNetworkObject networkObject)
 	{
 		this.networkObject = networkObject;
 	}
 
-	// Token: 0x060012C0 RID: 4800 RVA: 0x0003EB1C File Offset: 0x0003CD1C
 	public void Bounce(bool bBigBounce = false)
 	{
 		if (!this.rigidbody)
@@ -57,7 +52,6 @@ public class PlayerSpaceHopperSound : MonoBehaviour
 		}
 	}
 
-	// Token: 0x060012C1 RID: 4801 RVA: 0x0003EBBE File Offset: 0x0003CDBE
 	private void ClientBounce(HawkNetReader reader, HawkRPCInfo info)
 	{
 		// The server already played the sound in Bounce, so it ignores its own RPC.
@@ -68,25 +62,19 @@ public class PlayerSpaceHopperSound : MonoBehaviour
 		this.Bounce(reader.ReadBoolean());
 	}
 
-	// Token: 0x04000FA3 RID: 4003
 	private byte RPC_CLIENT_BOUNCE;
 
-	// Token: 0x04000FA4 RID: 4004
 	[SerializeField]
 	[EventRef]
 	private string bounceSound = "event:/Objects/Objects_SpaceHopper_Bounce";
 
-	// Token: 0x04000FA5 RID: 4005
 	[SerializeField]
 	[EventRef]
 	private string bounceSoundBig = "event:/Objects/Objects_SpaceHopper_BigBounce";
 
-	// Token: 0x04000FA6 RID: 4006
 	private PlayerSpaceHopper playerSpaceHopper;
 
-	// Token: 0x04000FA7 RID: 4007
 	private HawkNetworkObject networkObject;
 
-	// Token: 0x04000FA8 RID: 4008
 	private Rigidbody rigidbody;
 }
