@@ -351,7 +351,7 @@ public class PlayerCharacterMovement : MonoBehaviour, IWaterInteract, IExplode
 
 		// The ray starts 0.1 above the feet so it still hits a floor the feet have sunk into
 		// slightly. It reaches 1.2 units and skips ragdoll-layer colliders.
-		if (Physics.Raycast(GetCenterFeetPosition() + (Vector3.up * MovementThreshhold), Vector3.down, out hit, 1.2f, slopeMask, QueryTriggerInteraction.Ignore))
+		if (Physics.Raycast(GetCenterFeetPosition() + (Vector3.up * 0.1f), Vector3.down, out hit, 1.2f, slopeMask, QueryTriggerInteraction.Ignore))
 		{
 			// Colliders on the noneSlopedMask layers count as flat ground, so standing on another
 			// ragdoll or a dynamic object never tilts the hip or causes sliding.
@@ -524,7 +524,7 @@ public class PlayerCharacterMovement : MonoBehaviour, IWaterInteract, IExplode
 			time += Time.fixedDeltaTime * 5.0f;
 
 			Vector3 newPosition = endPos;
-			newPosition.y += Mathf.Sin(time) * MovementThreshhold;
+			newPosition.y += Mathf.Sin(time) * 0.1f;
 			
 			if (fakeDeathBody)
 			{
@@ -552,9 +552,9 @@ public class PlayerCharacterMovement : MonoBehaviour, IWaterInteract, IExplode
 
 		Vector2 movement = GetMovement(input.horizontal, input.vertical);
 
-		// For 0.2 s after a forced rotation (GroundRadiusCollider reused as the time value),
-		// camera rotation from input is ignored so it cannot overwrite the forced heading.
-		bool bCameraLocked = Time.time - timeSinceSetRotation < GroundRadiusCollider && input.bCameraInit;
+		// For 0.2 s after a forced rotation, camera rotation from input is ignored so it cannot
+		// overwrite the forced heading.
+		bool bCameraLocked = Time.time - timeSinceSetRotation < 0.2f && input.bCameraInit;
 
 		if (input.bGameplayCameraExists && !bCameraLocked)
 		{
@@ -779,7 +779,7 @@ public class PlayerCharacterMovement : MonoBehaviour, IWaterInteract, IExplode
 	{
 		float currentTime = Time.time;
 
-		if ((currentTime - rotationSimTime) >= MovementThreshhold)
+		if ((currentTime - rotationSimTime) >= 0.1f)
 		{
 			rotationSimTime = currentTime;
 

@@ -514,7 +514,7 @@ public class PlayerVehicleRoadMovement : PlayerVehicleLandMovement
         onAccelerate?.Invoke(rigidbody, acceleration);
 
         //@100mph start disabling steering
-        float speedLimit = Mathf.Clamp(1 - Mathf.Abs(currentSpeedMph) / SlowTurningAtMPH, SurfaceUpdateInterval, 1f);
+        float speedLimit = Mathf.Clamp(1 - Mathf.Abs(currentSpeedMph) / SlowTurningAtMPH, 0.2f, 1f);
 
         float motor = maxTorque * acceleration * damageSpeedMul;
 
@@ -579,11 +579,11 @@ public class PlayerVehicleRoadMovement : PlayerVehicleLandMovement
         else
         {
             // Without the handbrake, stiffness snaps back to full immediately. With the handbrake,
-            // it eases down toward 0.5 at 10 per second, reusing HillStartForce as that rate.
+            // it eases down toward 0.5 at 10 per second.
             stiffness = wheelStiffnessTarget = wheelStiffness;
         }
 
-        wheelStiffnessTarget = Mathf.MoveTowards(wheelStiffnessTarget, stiffness, Time.fixedDeltaTime * HillStartForce);
+        wheelStiffnessTarget = Mathf.MoveTowards(wheelStiffnessTarget, stiffness, Time.fixedDeltaTime * 10f);
 
         //Spin the wheels
         foreach (AxleInfo axleInfo in axleInfos)
