@@ -138,11 +138,7 @@ public class ObjectHolder : HawkNetworkBehaviour
 		}
 		// Sounds play before the flag and the event are updated.
 		this.bObjectConnected = bConnected;
-		Action<bool> action = this.onObjectConnectedChanged;
-		if (action != null)
-		{
-			action(this.bObjectConnected);
-		}
+		this.onObjectConnectedChanged?.Invoke(this.bObjectConnected);
 	}
 
 	public bool IsObjectConnected()
