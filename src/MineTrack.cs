@@ -30,11 +30,11 @@ public class MineTrack : MonoBehaviour
     {
         // Takes the network callbacks from the nearest HawkNetworkBehaviour on this object or its
         // parents; with none, networkObject stays unset.
-        HawkNetworkBehaviour componentInParent = GetComponentInParent<HawkNetworkBehaviour>();
-        if (componentInParent)
+        HawkNetworkBehaviour networkBehaviour = GetComponentInParent<HawkNetworkBehaviour>();
+        if (networkBehaviour)
         {
-            componentInParent.networkStart.AddCallback(NetworkStart);
-            componentInParent.registerRPCs.AddCallback(RegisterRPCs);
+            networkBehaviour.networkStart.AddCallback(NetworkStart);
+            networkBehaviour.registerRPCs.AddCallback(RegisterRPCs);
         }
     }
 
