@@ -28,7 +28,7 @@ public class AncientTrialMissionHatDeliver : HawkNetworkSubBehaviour
     private List<uint> checkingObjects = new List<uint>();
 
     private DynamicObject previousObject;
-    private float timeSinceCollide = 0;
+    private float lastCollideTime = 0;
 
     public override void RegisterRPCs(HawkNetworkObject networkObject)
     {
@@ -57,10 +57,10 @@ public class AncientTrialMissionHatDeliver : HawkNetworkSubBehaviour
         if(dynamicObject && dynamicHatPrefab && (dynamicObject.GetAssetId() == dynamicHatPrefab.GetAssetId()) && dynamicObject.networkObject != null)
         {
             // Throttles repeated collisions from the same hat
-            if (Time.time - timeSinceCollide >= 0.5f || previousObject != dynamicObject)
+            if (Time.time - lastCollideTime >= 0.5f || previousObject != dynamicObject)
             {
                 previousObject = dynamicObject;
-                timeSinceCollide = Time.time;
+                lastCollideTime = Time.time;
                 uint networkId = dynamicObject.networkObject.GetNetworkID();
                 // A hat already being checked is skipped even if the throttle lets it through.
                 if (!checkingObjects.Contains(networkId))

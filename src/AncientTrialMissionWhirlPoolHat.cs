@@ -65,7 +65,7 @@ public class AncientTrialMissionWhirlPoolHat : HawkNetworkBehaviour
 	[SerializeField]
 	private ClothingHat normalHatPrefab;
 
-	private float timeSinceInteract;
+	private float lastInteractTime;
 
 	private PlayerController awaitingController;
 
@@ -97,7 +97,7 @@ public class AncientTrialMissionWhirlPoolHat : HawkNetworkBehaviour
 		}
 		// Set before any checks, so even an interaction that plays only a dialog restarts the
 		// local wait in IsAvaliableToEnter.
-		timeSinceInteract = Time.time;
+		lastInteractTime = Time.time;
 		if (!Guid.TryParse(ancientMissionGUIDStr, out var missionGUID))
 		{
 			return;
@@ -155,7 +155,7 @@ public class AncientTrialMissionWhirlPoolHat : HawkNetworkBehaviour
 			}
 			// Needs both the server-synced flag and the local 30 seconds since this client last
 			// interacted.
-			if (bIsAvaliable && Time.time - timeSinceInteract >= SpawnAnotherTime)
+			if (bIsAvaliable && Time.time - lastInteractTime >= SpawnAnotherTime)
 			{
 				return true;
 			}

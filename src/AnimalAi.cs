@@ -27,7 +27,7 @@ public class AnimalAi : MonoBehaviour
 
     private System.Guid navigationAreaGUIDID;
 
-    private float timeSinceNextSound;
+    private float lastSoundTime;
     private float nextSoundTime;
     private float eatTime;
 
@@ -147,8 +147,7 @@ public class AnimalAi : MonoBehaviour
                 this.animal.SetSpeed(this.clientSpeed);
             }
 
-            // timeSinceNextSound holds the time of the last sound, not an elapsed duration.
-            if ((Time.time - this.timeSinceNextSound) >= this.nextSoundTime)
+            if ((Time.time - this.lastSoundTime) >= this.nextSoundTime)
             {
                 this.PlayAnimalSound();
             }
@@ -179,7 +178,7 @@ public class AnimalAi : MonoBehaviour
 
     private void PlayAnimalSound()
     {
-        this.timeSinceNextSound = Time.time;
+        this.lastSoundTime = Time.time;
         this.nextSoundTime = UnityEngine.Random.Range(this.nextSoundMin, this.nextSoundMax);
 
         if (this.animal)

@@ -14,7 +14,7 @@ public class AnimalNavigationNodeAi : AnimalAi
     [SerializeField]
     private bool bServerMovementOnly;
 
-    private float timeSinceNextNode;
+    private float lastNodePickTime;
     private float nextNodeInterval;
     private Food foodNode;
 
@@ -57,9 +57,9 @@ public class AnimalNavigationNodeAi : AnimalAi
         if (this.networkObject.IsServer())
         {
             // Only the server picks nodes, so all players share one schedule.
-            if ((Time.time - this.timeSinceNextNode) >= this.nextNodeInterval)
+            if ((Time.time - this.lastNodePickTime) >= this.nextNodeInterval)
             {
-                this.timeSinceNextNode = Time.time;
+                this.lastNodePickTime = Time.time;
                 this.NextNode();
             }
         }

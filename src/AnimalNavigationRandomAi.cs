@@ -16,7 +16,7 @@ public class AnimalNavigationRandomAi : AnimalAi
     [SerializeField]
     private float walkRangeMax = 20.0f;
 
-    private float timeSinceNextNode;
+    private float lastNodePickTime;
     private float nextNodeInterval;
 
     protected override void Awake()
@@ -50,9 +50,9 @@ public class AnimalNavigationRandomAi : AnimalAi
         {
             // Every 8 to 20 seconds by default, picks a point between walkRangeMin and
             // walkRangeMax away within the area.
-            if ((Time.time - this.timeSinceNextNode) >= this.nextNodeInterval)
+            if ((Time.time - this.lastNodePickTime) >= this.nextNodeInterval)
             {
-                this.timeSinceNextNode = Time.time;
+                this.lastNodePickTime = Time.time;
 
                 RandomNavigationArea navigationArea = this.navigationArea as RandomNavigationArea;
 

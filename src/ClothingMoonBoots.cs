@@ -89,7 +89,7 @@ public class ClothingMoonBoots: ClothingCustom
 
 	private IEnumerator JumpCheck(PlayerCharacterMovement movement, Rigidbody rigidbody)
 	{
-		float timeSinceJump = Time.time;
+		float jumpTime = Time.time;
 		bool bDoubleJump = false;
 
 		bool bInputOff = false;
@@ -99,7 +99,7 @@ public class ClothingMoonBoots: ClothingCustom
 		while(movement && !movement.IsGrounded() && IsAllowedCustom())
 		{
 			yield return fixedUpdate;
-			float timeElapsed = Time.time - timeSinceJump;
+			float timeElapsed = Time.time - jumpTime;
 
 			// Jump has to be released and then pressed again. Holding the first jump never counts
 			// as the second.

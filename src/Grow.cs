@@ -12,18 +12,18 @@ public class Grow : MonoBehaviour
     [SerializeField]
     private float time = 1f;
 
-    private float timeSince;
+    private float startTime;
 
     private void Awake()
     {
-        timeSince = Time.time;
+        startTime = Time.time;
     }
 
     private void Update()
     {
         // Normalised progress; e.g. time 2 and 1 second elapsed gives 0.5. A time of zero yields
         // infinity, which finishes on the first frame.
-        float delta = (Time.time - timeSince) / time;
+        float delta = (Time.time - startTime) / time;
 
         transform.localScale = Vector3.Lerp(Vector3.one * startScale, Vector3.one * endScale, delta);
 
@@ -39,7 +39,7 @@ public class Grow : MonoBehaviour
         this.startScale = startScale;
         this.endScale = endScale;
         this.time = time;
-        timeSince = Time.time;
+        startTime = Time.time;
 
         // Applies the start scale at once so no frame shows the old scale before Update.
         transform.localScale = Vector3.Lerp(Vector3.one * startScale, Vector3.one * endScale, 0f);

@@ -38,7 +38,7 @@ public class ObjectHolder : HawkNetworkBehaviour
 	private void OnJointBreak(float breakForce)
 	{
 		this.placedObject = null;
-		this.timeSinceLastPlaced = Time.time;
+		this.lastPlacedTime = Time.time;
 		this.networkObject.SendRPC(this.RPC_CLIENT_SET_CONNECTED, RPCRecievers.AllExceptSender, new object[]
 		{
 			false
@@ -53,7 +53,7 @@ public class ObjectHolder : HawkNetworkBehaviour
 		}
 		// Ignores entries for 2 s after a place or break, so a just-released object is not grabbed
 		// back at once.
-		if (Time.time - this.timeSinceLastPlaced <= 2f)
+		if (Time.time - this.lastPlacedTime <= 2f)
 		{
 			return;
 		}
@@ -101,7 +101,7 @@ public class ObjectHolder : HawkNetworkBehaviour
 						}
 					}
 				}
-				this.timeSinceLastPlaced = Time.time;
+				this.lastPlacedTime = Time.time;
 				this.networkObject.SendRPC(this.RPC_CLIENT_SET_CONNECTED, RPCRecievers.AllExceptSender, new object[]
 				{
 					true
@@ -175,5 +175,5 @@ public class ObjectHolder : HawkNetworkBehaviour
 
 	private bool bObjectConnected;
 
-	private float timeSinceLastPlaced;
+	private float lastPlacedTime;
 }

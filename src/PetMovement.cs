@@ -72,7 +72,7 @@ public class PetMovement : MonoBehaviour
     float idleTimeEnd;
     bool bNextIdlePosition = true;
 
-    float timeSincePlayerMove;
+    float lastPlayerMoveTime;
 
     Vector3 heightAnchorDefault;
 
@@ -335,7 +335,7 @@ public class PetMovement : MonoBehaviour
         {
             MoveTowardsNode(ref position, ref bGroundValid, ref speedMul, yGround, targetYGround, bTargetGroundValid, distToTarget, target, targetDirection);
         }
-        else if (Time.time - timeSincePlayerMove >= TimeTillIdle)
+        else if (Time.time - lastPlayerMoveTime >= TimeTillIdle)
         {
             IdleUpdate(ref position, target, distToTarget, bGroundValid, yGround);
         }
@@ -444,7 +444,7 @@ public class PetMovement : MonoBehaviour
         // Any trail movement resets the idle timer and forces a new idle position once the trail
         // is used up.
         bNextIdlePosition = true;
-        timeSincePlayerMove = Time.time;
+        lastPlayerMoveTime = Time.time;
 
         // A point is only dequeued once it is reached, so the pet may spend several frames on each
         // point.

@@ -31,7 +31,7 @@ public class Pinata : HawkNetworkSubBehaviour
 
     private List<BaseParticle> particles;
     private bool bBroken;
-    private float timeSinceLastImpact;
+    private float lastImpactTime;
 
     public override void RegisterRPCs(HawkNetworkObject networkObject)
     {
@@ -76,9 +76,9 @@ public class Pinata : HawkNetworkSubBehaviour
                 impactVelocity = Mathf.Clamp(impactVelocity, 0.0f, 20.0f);
 
                 // Hits closer together than 0.2 seconds are ignored.
-                if (Time.time - timeSinceLastImpact >= 0.2f)
+                if (Time.time - lastImpactTime >= 0.2f)
                 {
-                    timeSinceLastImpact = Time.time;
+                    lastImpactTime = Time.time;
 
                     // Hit effects are sent unreliably because losing one is harmless.
                     networkObject.SendRPCUnreliable(RPC_CLIENT_HIT, RPCRecievers.All);

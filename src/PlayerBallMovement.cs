@@ -26,7 +26,7 @@ public class PlayerBallMovement : PlayerVehicleLandMovement
     Vector3 startOffset;
     LayerMask floorMask;
 
-    float timeSinceLastImpact = 0f;
+    float lastImpactTime = 0f;
 
     float lastJumpTime = 0f;
     Collider previousJumpCollider = null;
@@ -205,7 +205,7 @@ public class PlayerBallMovement : PlayerVehicleLandMovement
     {
         base.OnCollisionEnter(collision);
         // At most one impact sound every half second.
-        if (Time.time - timeSinceLastImpact < 0.5f)
+        if (Time.time - lastImpactTime < 0.5f)
             return;
         if (collision.gameObject.layer == LayerMask.NameToLayer("Ragdoll"))
             return;
@@ -213,7 +213,7 @@ public class PlayerBallMovement : PlayerVehicleLandMovement
         // Only vertical impacts of 5 or more count, so rolling scrapes along walls stay silent.
         if (Mathf.Abs(collisionForce.y) < 5f)
             return;
-        timeSinceLastImpact = Time.time;
+        lastImpactTime = Time.time;
         float speed = collisionForce.magnitude;
         if(speed > 0f && ballSound)
         {

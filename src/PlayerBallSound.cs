@@ -20,7 +20,7 @@ public class PlayerBallSound : PlayerVehicleSound
     Vector3 previousPosition;
     EventInstance movementInstance;
 
-    float timeSinceMoved = 0f;
+    float lastMovedTime = 0f;
 
     LayerMask floorMask;
     bool bIsGrounded = false;
@@ -101,7 +101,7 @@ public class PlayerBallSound : PlayerVehicleSound
         //Play loop sound when moving
         if (currentSpeed >= 0.01f && bIsGrounded)
         {
-            timeSinceMoved = Time.time;
+            lastMovedTime = Time.time;
             if (!movementInstance.isValid()) {
                 movementInstance = RuntimeManager.CreateInstance(movementSound);
                 RuntimeManager.AttachInstanceToGameObject(movementInstance, this.transform, rigidbody);
@@ -112,9 +112,9 @@ public class PlayerBallSound : PlayerVehicleSound
                 movementInstance.setParameterByName("VehicleSpeed", currentSpeed * 100f);
             }
         }
-        else if (Time.time - timeSinceMoved >= 0.2f)
+        else if (Time.time - lastMovedTime >= 0.2f)
         {
-            timeSinceMoved = Time.time;
+            lastMovedTime = Time.time;
             if (movementInstance.isValid())
             {
                 movementInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);

@@ -106,8 +106,8 @@ public class PlayerCharacterMovement : MonoBehaviour, IWaterInteract, IExplode
 
 	private float timeDrowning;
 
-	private float timeSinceSetRotation;
-	private float timeSinceEnabled;
+	private float lastSetRotationTime;
+	private float enabledTime;
 
 	private RagdollUpperLeg[] upperLegs;
 
@@ -209,7 +209,7 @@ public class PlayerCharacterMovement : MonoBehaviour, IWaterInteract, IExplode
 	{
 		CheckJump();
 
-		timeSinceEnabled = Time.time;
+		enabledTime = Time.time;
 	}
 
 	private void OnDestroy()
@@ -554,7 +554,7 @@ public class PlayerCharacterMovement : MonoBehaviour, IWaterInteract, IExplode
 
 		// For 0.2 s after a forced rotation, camera rotation from input is ignored so it cannot
 		// overwrite the forced heading.
-		bool bCameraLocked = Time.time - timeSinceSetRotation < 0.2f && input.bCameraInit;
+		bool bCameraLocked = Time.time - lastSetRotationTime < 0.2f && input.bCameraInit;
 
 		if (input.bGameplayCameraExists && !bCameraLocked)
 		{
@@ -735,7 +735,7 @@ public class PlayerCharacterMovement : MonoBehaviour, IWaterInteract, IExplode
 		}
 
 		// Wait for a while after enabling the script (since when we have sync movement enabled we always calculate inputs for jumping)
-		if (Time.time - timeSinceEnabled < 0.5f)
+		if (Time.time - enabledTime < 0.5f)
 		{
 			return;
 		}
@@ -1096,7 +1096,7 @@ public class PlayerCharacterMovement : MonoBehaviour, IWaterInteract, IExplode
 
 		if (hipRigidbody)
 		{
-			timeSinceSetRotation = Time.time;
+			lastSetRotationTime = Time.time;
 
 			hipRigidbody.transform.rotation = rotation;
 			hipRigidbody.rotation = rotation;
@@ -1133,7 +1133,7 @@ public class PlayerCharacterMovement : MonoBehaviour, IWaterInteract, IExplode
 			// Resetting detectGroundTime delays the next ground check by DetectGroundCheck after a
 			// teleport.
 			detectGroundTime = Time.time;
-			timeSinceSetRotation = Time.time;
+			lastSetRotationTime = Time.time;
 
 			// hipRigidbody.transform.localPosition is an offset to feet position
 			Vector3 center = playerBody.GetCenterFeetPosition();

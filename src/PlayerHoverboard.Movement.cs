@@ -54,7 +54,7 @@ public class PlayerHoverboardMovement : PlayerVehicleLandMovement
     private float offMass;
     private float offAngularDrag;
     private int groundMask;
-    private float timeSinceJump;
+    private float lastJumpTime;
     private HoverboardUpdate hoverboardUpdate = new HoverboardUpdate();
     private float impactTime;
     private Vector3 currentUpAxis;
@@ -190,7 +190,7 @@ public class PlayerHoverboardMovement : PlayerVehicleLandMovement
 
         // For one second after a jump the ground ray is skipped while rising, so the hover spring
         // does not cancel the jump.
-        var bCanJump = Time.time - timeSinceJump >= TimeTillNextJump;
+        var bCanJump = Time.time - lastJumpTime >= TimeTillNextJump;
         var velocity = rigidbody.velocity;
 
         Vector3 slopeNormalAxis = Vector3.up;
@@ -254,7 +254,7 @@ public class PlayerHoverboardMovement : PlayerVehicleLandMovement
             {
                 if (bCanJump)
                 {
-                    timeSinceJump = Time.time;
+                    lastJumpTime = Time.time;
                     // The jump sets vertical speed; it is written back with the other velocity at
                     // the end.
                     velocity.y = jumpForce;

@@ -365,7 +365,7 @@ public abstract class PlayerVehicleMovement : HawkNetworkSubBehaviour, IVehicleM
     #endregion
 
     #region Optimizable
-    float timeSinceOptimizedIsReady = 0.0f;
+    float optimizedReadyTime = 0.0f;
     bool bLastFrameWasReadyOptimized = false;
     public virtual void OnIsOptimizedUpdated(bool bIsOptimized)
     {
@@ -410,12 +410,12 @@ public abstract class PlayerVehicleMovement : HawkNetworkSubBehaviour, IVehicleM
         if (bLastFrameWasReadyOptimized == false)
         {
             bLastFrameWasReadyOptimized = true;
-            timeSinceOptimizedIsReady = Time.time;
+            optimizedReadyTime = Time.time;
             return false;
         }
 
         //Wait 3 seconds for the rigidbody to be stable before it is stopped.
-        if (Time.time - timeSinceOptimizedIsReady < 3.0f)
+        if (Time.time - optimizedReadyTime < 3.0f)
         {
             return false;
         }

@@ -47,7 +47,7 @@ public class PlayerVehicleRoadAI : MonoBehaviour
     private RoadNodeBase nextNode;
 
     private bool bTooCloseToObject = false;
-    private float timeSinceTooClose = 0f;
+    private float lastTooCloseTime = 0f;
 
     private VehicleRoadInput input;
 
@@ -55,7 +55,7 @@ public class PlayerVehicleRoadAI : MonoBehaviour
     private Coroutine roadRageCoroutine;
     private PlayerVehicle roadRageVehicle;
     private bool bRoadRage = false;
-    private float timeSinceRoadRage = 0f;
+    private float lastRoadRageTime = 0f;
 
     private Coroutine destroyCoroutine = null;
 
@@ -684,10 +684,10 @@ public class PlayerVehicleRoadAI : MonoBehaviour
                     // A static obstacle under 2 units starts a reverse with mirrored steering,
                     // lasting up to 2.5 s or until it is 10 units away; a new reverse can start
                     // only 2.5 s after the last.
-                    if (closestDistance < 2f && Time.time - timeSinceTooClose >= 2.5f)
+                    if (closestDistance < 2f && Time.time - lastTooCloseTime >= 2.5f)
                     {
                         bTooCloseToObject = true;
-                        timeSinceTooClose = Time.time;
+                        lastTooCloseTime = Time.time;
                     }
 
                     if (bTooCloseToObject && closestDistance < DistanceUntillReverseIsFinished)
@@ -695,9 +695,9 @@ public class PlayerVehicleRoadAI : MonoBehaviour
                         acceleration = -1f;
                         steering = -steering;
 
-                        if (Time.time - timeSinceTooClose >= 2.5f)
+                        if (Time.time - lastTooCloseTime >= 2.5f)
                         {
-                            timeSinceTooClose = Time.time;
+                            lastTooCloseTime = Time.time;
                             bTooCloseToObject = false;
                         }
                     }
@@ -725,7 +725,7 @@ public class PlayerVehicleRoadAI : MonoBehaviour
     /// </summary>
     private void StartRoadRage(PlayerVehicle playerVehicle)
     {
-        timeSinceRoadRage = Time.time;
+        lastRoadRageTime = Time.time;
         roadRageVehicle = playerVehicle;
 
         input.bHorn = false;
@@ -880,14 +880,14 @@ public class PlayerVehicleRoadAI : MonoBehaviour
         {
             // Road rage only changes state 2 s after the last change; hitting the target again
             // ends it, while any other player-driven car has a 10% chance of starting it.
-            if(playerVehicle == roadRageVehicle && Time.time - timeSinceRoadRage >= 2f)
+            if(playerVehicle == roadRageVehicle && Time.time - lastRoadRageTime >= 2f)
             {
-                timeSinceRoadRage = Time.time;
+                lastRoadRageTime = Time.time;
                 StopRoadRage();
             }
-            else if(Time.time - timeSinceRoadRage >= 2f && playerVehicle.GetDriverPlayerController() && UnityEngine.Random.value < 0.1f)
+            else if(Time.time - lastRoadRageTime >= 2f && playerVehicle.GetDriverPlayerController() && UnityEngine.Random.value < 0.1f)
             {
-                timeSinceRoadRage = Time.time;
+                lastRoadRageTime = Time.time;
 
                 StartRoadRage(playerVehicle);
             }

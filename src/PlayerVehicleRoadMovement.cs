@@ -84,7 +84,7 @@ public class PlayerVehicleRoadMovement : PlayerVehicleLandMovement
     private float lastVehicleUpdateTime;
     private bool bRecievedVehicleUpdate;
     private float localWheelForward;
-    private float timeSinceVehicleUpdateRecieved;
+    private float lastVehicleUpdateRecievedTime;
     private bool bVehicleUpdateDirty;
 
     private float lastSurfaceUpdateTime;
@@ -314,7 +314,7 @@ public class PlayerVehicleRoadMovement : PlayerVehicleLandMovement
         bool bIsServer = networkObject.IsServer();
         // Clients freeze visuals when more than 1 second has passed since the last host update.
         // The host skips them when nearly stationary.
-        if (!bIsServer && Time.time - timeSinceVehicleUpdateRecieved > 1f)
+        if (!bIsServer && Time.time - lastVehicleUpdateRecievedTime > 1f)
         {
             //Don't update visuals unless we have recieved updates from the server
             return;
@@ -1179,7 +1179,7 @@ public class PlayerVehicleRoadMovement : PlayerVehicleLandMovement
         }
         ArraySegment<byte> serialized = reader.ReadBytesAndSize();
         bRecievedVehicleUpdate = true;
-        timeSinceVehicleUpdateRecieved = Time.time;
+        lastVehicleUpdateRecievedTime = Time.time;
 
         bThreadReady = false;
         // Decodes straight into currentVehicleUpdate, so the visual code reads the newest fields

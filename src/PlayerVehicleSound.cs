@@ -22,12 +22,12 @@ public abstract class PlayerVehicleSound : HawkNetworkSubBehaviour
 
     bool bIsBoat;
 
-    float timeSinceInit_Splashing = 0.0f;
+    float splashingInitTime = 0.0f;
     public override void RegisterRPCs(HawkNetworkObject networkObject)
     {
         base.RegisterRPCs(networkObject);
 
-        timeSinceInit_Splashing = Time.time;
+        splashingInitTime = Time.time;
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)
@@ -69,7 +69,7 @@ public abstract class PlayerVehicleSound : HawkNetworkSubBehaviour
 
     void OnOptimizationChanged(bool bOptimized)
     {
-        timeSinceInit_Splashing = Time.time;
+        splashingInitTime = Time.time;
     }
 
     void OnVehicleEnabledChanged(bool bVehicleEnabled)
@@ -187,7 +187,7 @@ public abstract class PlayerVehicleSound : HawkNetworkSubBehaviour
 
     protected virtual void OnEnteredWater(Water water)
     {
-        if (Time.time - timeSinceInit_Splashing >= 0.5f)
+        if (Time.time - splashingInitTime >= 0.5f)
         {
             if (playWaterImpactOn == VehicleWaterEnterExitSound.Both || playWaterImpactOn == VehicleWaterEnterExitSound.Enter)
             {
@@ -198,7 +198,7 @@ public abstract class PlayerVehicleSound : HawkNetworkSubBehaviour
 
     protected virtual void OnExitedWater(Water water)
     {
-        if (Time.time - timeSinceInit_Splashing >= 0.5f)
+        if (Time.time - splashingInitTime >= 0.5f)
         {
             if (playWaterImpactOn == VehicleWaterEnterExitSound.Both || playWaterImpactOn == VehicleWaterEnterExitSound.Exit)
             {

@@ -131,8 +131,8 @@ public class PuzzleCavePondPlatform : HawkNetworkBehaviour, IWobblySetBool
             yield return cameraFocus.SetToCamera(controllers);
         }
 
-        float timeSinceStart = Time.time;
-        yield return new WaitUntil(() => bFinishedRising || Time.time - timeSinceStart >= 10.0f);
+        float startTime = Time.time;
+        yield return new WaitUntil(() => bFinishedRising || Time.time - startTime >= 10.0f);
 
         yield return new WaitForSeconds(1.0f);
 

@@ -39,7 +39,7 @@ public class PuzzleKeyHole : HawkNetworkBehaviour
 
     private PuzzleKeyOrb puzzleKey;
 
-    private float timeSinceBreak;
+    private float lastBreakTime;
 
     private FixedJoint joint;
 
@@ -77,7 +77,7 @@ public class PuzzleKeyHole : HawkNetworkBehaviour
             return;
         }
 
-        if (Time.time - timeSinceBreak >= BreakInterval)
+        if (Time.time - lastBreakTime >= BreakInterval)
         {
             PuzzleKeyOrb puzzleKey = UnityExtensions.GetComponentElseParent<PuzzleKeyOrb>(collider);
             if (puzzleKey)
@@ -179,7 +179,7 @@ public class PuzzleKeyHole : HawkNetworkBehaviour
     {
         OnKeyDeattached();
 
-        timeSinceBreak = Time.time;
+        lastBreakTime = Time.time;
         puzzleKey = null;
     }
 

@@ -19,7 +19,7 @@ public class PuzzleTempleBallSystem : HawkNetworkBehaviour {
     [SerializeField]
     private bool bIsDoorOpen;
 
-    private float timeSinceSpawn;
+    private float lastSpawnTime;
     private float timeOffset;
 
     private List<PuzzleTempleBallTrack> spawnedTracks = new List<PuzzleTempleBallTrack>();
@@ -28,7 +28,7 @@ public class PuzzleTempleBallSystem : HawkNetworkBehaviour {
     protected override void NetworkStart(HawkNetworkObject networkObject) {
         base.NetworkStart(networkObject);
 
-        timeSinceSpawn = Time.time;
+        lastSpawnTime = Time.time;
         SetDoorOpen(bIsDoorOpen);
         // Spawns the first ball immediately so one is ready whether the door starts open or
         // closed.
@@ -58,8 +58,8 @@ public class PuzzleTempleBallSystem : HawkNetworkBehaviour {
         
         if (bIsDoorOpen) {
             // Spawn after time offset.
-            if (Time.time - timeSinceSpawn >= spawnTimeSeconds) {
-                timeSinceSpawn = Time.time;
+            if (Time.time - lastSpawnTime >= spawnTimeSeconds) {
+                lastSpawnTime = Time.time;
                 SpawnPuzzleBall();
             }
         } else {
@@ -126,14 +126,14 @@ public class PuzzleTempleBallSystem : HawkNetworkBehaviour {
             doorGameObject.SetActive(!bOpen);   
         }
 
-        // Closing stores how far into the interval the timer was; opening rewinds timeSinceSpawn
+        // Closing stores how far into the interval the timer was; opening rewinds lastSpawnTime
         // by that amount. E.g. closed 3s after a spawn with 4s interval, the next ball comes 1s
         // after reopening.
         if (!bOpen) {
             // Capture current time so it can be restored later when door is re-opened.
-            timeOffset = Time.time - timeSinceSpawn;
+            timeOffset = Time.time - lastSpawnTime;
         } else {
-            timeSinceSpawn = Time.time - timeOffset;
+            lastSpawnTime = Time.time - timeOffset;
             // timeOffset is overwritten here and is recomputed on the next close before it is read
             // again.
             timeOffset = Time.time;

@@ -34,12 +34,12 @@ public class ServerMuseumArtifactDeposit : HawkNetworkBehaviour
 		{
 			// Trigger events from one artifact within 0.2 s are ignored, e.g. several colliders
 			// entering together.
-			if (this.previousChecked == artifact && Time.time - this.timeSincePreviousCheck < 0.2f)
+			if (this.previousChecked == artifact && Time.time - this.previousCheckTime < 0.2f)
 			{
 				return;
 			}
 			this.previousChecked = artifact;
-			this.timeSincePreviousCheck = Time.time;
+			this.previousCheckTime = Time.time;
 			HawkNetworkBehaviour artifactBehaviour = artifact.GetComponent<HawkNetworkBehaviour>();
 			if (artifactBehaviour && artifactBehaviour.networkObject != null)
 			{
@@ -167,5 +167,5 @@ public class ServerMuseumArtifactDeposit : HawkNetworkBehaviour
 
 	private MuseumArtifact previousChecked;
 
-	private float timeSincePreviousCheck;
+	private float previousCheckTime;
 }

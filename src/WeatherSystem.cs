@@ -59,8 +59,8 @@ public class WeatherSystem : UnitySingleton<WeatherSystem>
 	private WeatherIntensity rainState;
 	private float rainValue;
 	private bool bIsStorm;
-	private float timeSinceSkyLighting;
-	private float timeSinceStrikeLighting;
+	private float lastSkyLightingTime;
+	private float lastStrikeLightingTime;
 	private float timeTillNextSkyLighting;
 	private float timeTillNextStrikeLighting;
 	private bool bHasMovedToWeather;
@@ -315,9 +315,9 @@ public class WeatherSystem : UnitySingleton<WeatherSystem>
 		ThunderData thunderData = currentWeatherData.data.thunderData;
 
 		// Striking lighting
-		if (timeSinceStartup - timeSinceStrikeLighting >= timeTillNextStrikeLighting)
+		if (timeSinceStartup - lastStrikeLightingTime >= timeTillNextStrikeLighting)
 		{
-			timeSinceStrikeLighting = timeSinceStartup;
+			lastStrikeLightingTime = timeSinceStartup;
 			timeTillNextStrikeLighting = UnityEngine.Random.Range(thunderData.minLightingStrikeFrequency, thunderData.maxLightingStrikeFrequency);
 
 			if (GetRandomPositionAroundPlayers(out Vector3 position, ThunderLightingType.Strike))
@@ -565,8 +565,8 @@ public class WeatherSystem : UnitySingleton<WeatherSystem>
 			changedTime -= (ulong)(currentWeatherData.data.transitionTime * 1000f);
 		}
 
-		timeSinceSkyLighting = Time.time;
-		timeSinceStrikeLighting = Time.time;
+		lastSkyLightingTime = Time.time;
+		lastStrikeLightingTime = Time.time;
 
 		// Setup initial sky & strike lighting
 		timeTillNextSkyLighting = UnityEngine.Random.Range(currentWeatherData.data.thunderData.minLightingSkyFrequency, currentWeatherData.data.thunderData.maxLightingSkyFrequency);

@@ -27,7 +27,7 @@ public class WobblyIslandObservatoryDelivery : HawkNetworkSubBehaviour
 
     private Coroutine dialogCoroutine = null;
 
-    private float timeSinceLastDelivery = 0f;
+    private float lastDeliveryTime = 0f;
     private DynamicObject previousObjectCheck = null;
 
 
@@ -62,9 +62,9 @@ public class WobblyIslandObservatoryDelivery : HawkNetworkSubBehaviour
         {
             // Enter events from the same object within 0.5 s are ignored so multiple colliders
             // count once.
-            if (previousObjectCheck != dynamicObject || Time.time - timeSinceLastDelivery >= 0.5f)
+            if (previousObjectCheck != dynamicObject || Time.time - lastDeliveryTime >= 0.5f)
             {
-                timeSinceLastDelivery = Time.time;
+                lastDeliveryTime = Time.time;
                 previousObjectCheck = dynamicObject;
                 // Check if is moon boots
                 if (moonBootsBoxPrefab && moonBootsBoxPrefab.GetAssetId() == dynamicObject.GetAssetId())

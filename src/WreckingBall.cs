@@ -16,7 +16,7 @@ public class WreckingBall : HawkNetworkSubBehaviour
     private PlayerVehicle playerVehicle;
     private Rigidbody rigidbody;
     
-    private float timeSinceCollideVehicle;
+    private float lastVehicleCollideTime;
     private PlayerVehicle previousVehicle;
 
     public override void NetworkStart(HawkNetworkObject networkObject)
@@ -96,9 +96,9 @@ public class WreckingBall : HawkNetworkSubBehaviour
                 {
                     // The same vehicle is pushed at most once every 0.5 s; a different vehicle is
                     // pushed at once.
-                    if (previousVehicle != vehicle || Time.time - timeSinceCollideVehicle >= 0.5f)
+                    if (previousVehicle != vehicle || Time.time - lastVehicleCollideTime >= 0.5f)
                     {
-                        timeSinceCollideVehicle = Time.time;
+                        lastVehicleCollideTime = Time.time;
                         previousVehicle = vehicle;
 
                         Rigidbody vehicleRigidbody = vehicle.GetComponent<Rigidbody>();
