@@ -23,7 +23,7 @@ public class ObservatoryMoonBootsDig : ActionInteract, IHawkNetworkSubBehaviour
 
     private HawkNetworkObject networkObject = null;
 
-    private ulong timeSinceLastDug = 0;
+    private ulong lastDugTimestep = 0;
     public void RegisterRPCs(HawkNetworkObject networkObject)
     {
         RPC_SERVER_DIG = networkObject.RegisterRPC(ServerDig);
@@ -33,7 +33,7 @@ public class ObservatoryMoonBootsDig : ActionInteract, IHawkNetworkSubBehaviour
     {
         this.networkObject = networkObject;
         // Backdated by 60000 ms so digging can happen as soon as the object starts.
-        timeSinceLastDug = HawkNetworkManager.DefaultInstance.GetTimestep() - (ulong)(NextDigTime * 1000f);
+        lastDugTimestep = HawkNetworkManager.DefaultInstance.GetTimestep() - (ulong)(NextDigTime * 1000f);
     }
     public void NetworkPost(HawkNetworkObject networkObject)
     {
@@ -48,7 +48,7 @@ public class ObservatoryMoonBootsDig : ActionInteract, IHawkNetworkSubBehaviour
         {
             // A client starts its own cooldown right away to hide the prompt before the server's
             // RPC arrives.
-            timeSinceLastDug = HawkNetworkManager.DefaultInstance.GetTimestep();
+            lastDugTimestep = HawkNetworkManager.DefaultInstance.GetTimestep();
         }
 
         networkObject.SendRPC(RPC_SERVER_DIG, RPCRecievers.Server);
@@ -59,7 +59,7 @@ public class ObservatoryMoonBootsDig : ActionInteract, IHawkNetworkSubBehaviour
         if (!base.IsAvaliableToEnter(playerController)) return false;
 
         // Integer division rounds down, so digging opens only once 61 whole seconds have passed.
-        if ((HawkNetworkManager.DefaultInstance.GetTimestep() - timeSinceLastDug) / 1000 <= NextDigTime) return false;
+        if ((HawkNetworkManager.DefaultInstance.GetTimestep() - lastDugTimestep) / 1000 <= NextDigTime) return false;
 
         WorldMissionWobblyIslandObservatory observatoryMission = UnitySingleton<WorldMissionManager>.Instance.GetFirstActiveMissionByType<WorldMissionWobblyIslandObservatory>();
 
@@ -72,15 +72,15 @@ public class ObservatoryMoonBootsDig : ActionInteract, IHawkNetworkSubBehaviour
 
     private void ServerDig(HawkNetReader reader, HawkRPCInfo info)
     {
-        if ((HawkNetworkManager.DefaultInstance.GetTimestep() - timeSinceLastDug) / 1000 <= NextDigTime) return;
+        if ((HawkNetworkManager.DefaultInstance.GetTimestep() - lastDugTimestep) / 1000 <= NextDigTime) return;
 
         // The cooldown check comes before the server check; a client receiving this RPC returns
         // without acting.
         if (!networkObject.IsServer()) return;
 
-        timeSinceLastDug = HawkNetworkManager.DefaultInstance.GetTimestep();
+        lastDugTimestep = HawkNetworkManager.DefaultInstance.GetTimestep();
         // The server's timestamp is sent so clients show the same cooldown.
-        networkObject.SendRPC(RPC_CLIENT_DIG, true, RPCRecievers.Others, timeSinceLastDug);
+        networkObject.SendRPC(RPC_CLIENT_DIG, true, RPCRecievers.Others, lastDugTimestep);
 
         if(!treasureSpawnPoint)
         {
@@ -110,6 +110,6 @@ public class ObservatoryMoonBootsDig : ActionInteract, IHawkNetworkSubBehaviour
 
     private void ClientDig(HawkNetReader reader, HawkRPCInfo info)
     {
-        timeSinceLastDug = reader.ReadUInt64();
+        lastDugTimestep = reader.ReadUInt64();
     }
 }

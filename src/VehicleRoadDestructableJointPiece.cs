@@ -30,7 +30,7 @@ public class VehicleRoadDestructableJointPiece
     private float currentVelocity;
 
     [NonSerialized]
-    private float timeSinceSlam = 0f;
+    private float lastSlamTime = 0f;
 
     [NonSerialized]
     private float previousSlam;
@@ -113,9 +113,9 @@ public class VehicleRoadDestructableJointPiece
                     previousSlam = currentAngle;
 
                     // To prevent spamming too much sounds at once
-                    if (Time.time - timeSinceSlam >= 0.2f)
+                    if (Time.time - lastSlamTime >= 0.2f)
                     {
-                        timeSinceSlam = Time.time;
+                        lastSlamTime = Time.time;
 
                         RuntimeManager.PlayOneShotAttached(slamSound, transform.gameObject);
                     }
