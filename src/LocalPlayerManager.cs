@@ -380,7 +380,7 @@ public class LocalPlayerManager : UnitySingleton<LocalPlayerManager>
             if (currentGamemode)
             {
                 PlayerController playerController = GameInstance.Instance.GetPlayerControllerByNetworkID(message.playerControllerid);
-                if (playerController)
+                if (playerController && playerController.networkObject.GetOwner() == player)
                 {
                     ServerRequestLocalPlayerDropout(playerController);
                 }
