@@ -157,9 +157,9 @@ public class GarbageJobMission : JobMission
 		}
 		if (garbagePrefabs.Length == 0 || garbageSpawnParent.childCount == 0)
 		{
-			// This does not return, so the loop below still runs. Random.Range on an empty array
-			// or child list would fail.
+			// Random.Range on an empty array or child list would fail in the loop below.
 			ServerJobFailed("Job Error");
+			return;
 		}
 		for (int i = 0; i < amountOfGarbageBags; i++)
 		{

@@ -370,6 +370,23 @@ public class ServiceJobTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    [Fact]
+    public void GarbageRoundWithNoSpawnPointsFailsAndFreesThePlayer()
+    {
+        PlayerController player = Player();
+        GameObject bag = Prop("GarbageBag", x => x.AddComponent<GarbageBag>());
+        Transform spawns = null;
+        GarbageJobMission prefab = Prefab<GarbageJobMission>("GarbageJob", go => spawns = Child<Transform>(go, "Spawns"), ("amountOfGarbageBags", 2u));
+        Set(prefab, "garbagePrefabs", new[] { bag.GetComponent<GarbageBag>() });
+        Set(prefab, "garbageSpawnParent", spawns);
+        StartJob<GarbageJobDispensor>(prefab, player);
+        Engine.Step(120);
+
+        Assert.False(player.GetPlayerControllerEmployment().IsAlreadyOnAJob());
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<GarbageBag>());
+        Assert.Empty(exceptions);
+    }
+
     // A taxi stop as the job's prefab holds it: its trigger and the three waiting passengers.
     private static T Stop<T>(GameObject job, string name, Vector3 position) where T : HawkNetworkBehaviour
     {
