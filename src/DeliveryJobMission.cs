@@ -407,12 +407,10 @@ public class DeliveryJobMission : JobMission
             //Items
             for (int x = 0; x < jobInformation.deliveryItems.Count; x++)
             {
-                // Item data is read by the same index as the tracked item, which assumes list
-                // order and length match the data array.
-                JobDeliveryItemData jobDeliveryItemData = deliveryItemsData[x];
                 HawkNetworkBehaviour networkBehaviour = jobInformation.deliveryItems[x];
+                JobDeliveryItemData jobDeliveryItemData = GetDeliveryItemData(networkBehaviour);
 
-                if (networkBehaviour != null && jobDeliveryItemData.IsValid())
+                if (networkBehaviour != null && jobDeliveryItemData)
                 {
                     //Minimap icon
                     MinimapIcon minimapIcon = networkBehaviour.gameObject.GetComponent<MinimapIcon>();
@@ -470,10 +468,10 @@ public class DeliveryJobMission : JobMission
             //Items
             for (int x = 0; x < jobInformation.deliveryItems.Count; x++)
             {
-                JobDeliveryItemData jobDeliveryItemData = deliveryItemsData[x];
                 HawkNetworkBehaviour networkBehaviour = jobInformation.deliveryItems[x];
+                JobDeliveryItemData jobDeliveryItemData = GetDeliveryItemData(networkBehaviour);
 
-                if (networkBehaviour != null && jobDeliveryItemData.IsValid())
+                if (networkBehaviour != null && jobDeliveryItemData)
                 {
                     //Minimap icon
                     MinimapIcon minimapIcon = networkBehaviour.gameObject.GetComponent<MinimapIcon>();
@@ -530,6 +528,20 @@ public class DeliveryJobMission : JobMission
     public DeliveryEndpointTrigger GetDeliveryEndpointTrigger()
     {
         return deliveryEndpointTrigger;
+    }
+
+    /// <summary>
+    /// The valid item data whose prefab the tracked item was spawned from, or null. Items join the
+    /// list as their spawns finish (data that is not valid spawns none) and leave it when
+    /// delivered, so an item's index is not its data's.
+    /// </summary>
+    private JobDeliveryItemData GetDeliveryItemData(HawkNetworkBehaviour networkBehaviour)
+    {
+        if (networkBehaviour == null)
+        {
+            return null;
+        }
+        return System.Array.Find(deliveryItemsData, (x) => x && x.IsValid() && x.GetDeliveryItemPrefab().GetComponent<HawkNetworkBehaviour>().GetAssetId() == networkBehaviour.GetAssetId());
     }
 
     /// <summary>

@@ -116,6 +116,22 @@ public class ServiceJobTests : GameTest
     }
 
     [Fact]
+    public void DeliveryItemListedAfterOneLeftUnfinishedIsStillMarked()
+    {
+        PlayerController player = Player();
+        FurnitureDeliveryJobMission prefab = DeliveryJob<FurnitureDeliveryJobMission>("FurnitureJob");
+        // The first slot's lamp has no icon yet, so only the sofa after it is spawned.
+        JobDeliveryItemData lamp = ScriptableObject.CreateInstance<JobDeliveryItemData>();
+        Set(lamp, "deliveryItemPrefab", Prop("LampItem"));
+        Set(prefab, "deliveryItemsData", new[] { lamp, Get<JobDeliveryItemData[]>(prefab, "deliveryItemsData")[0] });
+        StartJob<FurnitureDeliveryJobDispensor>(prefab, player);
+
+        // The sofa and the drop-off are marked on the player's screen.
+        Assert.Equal(2, player.GetPlayerBasedUI().GetComponentsInChildren<UIPlayerBasedWorldIcon>().Length);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
     public void PatientRushedToTheHospitalBeforeTheTimerRunsOutCompletesTheAmbulanceJob()
     {
         PlayerController player = Player();
