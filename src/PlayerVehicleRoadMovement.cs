@@ -797,6 +797,7 @@ public class PlayerVehicleRoadMovement : PlayerVehicleLandMovement
                             if (!touchingDisplacements.Contains(prevDisplacement))
                             {
                                 prevDisplacement.CollisionExitHit(gameObject, null);
+                                previousDisplacements.RemoveAt(i);
                             }
                             else
                             {
@@ -806,8 +807,6 @@ public class PlayerVehicleRoadMovement : PlayerVehicleLandMovement
                                     wobblySurface = prevDisplacement.GetWobblySurface();
                                     isDrivingThroughThickSurface = true;
                                 }
-
-                                previousDisplacements.RemoveAt(i);
                             }
                         }
                     }
