@@ -89,11 +89,11 @@ public class AncientTrialArchaeologistMissionDialog : ActionInteract
             }
             else if (activeMission.HasPlayedAllScrollsDelivered())
             {
-                return deliveredAllScrollsDialog;
-            }
-            else if (activeMission.HasPlayedAllScrollsDelivered())
-            {
                 return findingHatDialog;
+            }
+            else if (activeMission.HasDeliveredAllScrolls())
+            {
+                return deliveredAllScrollsDialog;
             }
             else if (activeMission.HasIntroPlayed())
             {

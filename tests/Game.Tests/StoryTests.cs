@@ -724,6 +724,27 @@ public class StoryTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    [Theory]
+    [InlineData(false, "Bring them to the table")]
+    [InlineData(true, "Now find my hat")]
+    public void ArchaeologistSendsThePlayerAfterTheHatOnceTheLastScrollsSceneHasPlayed(bool bScrollsScenePlayed, string expected)
+    {
+        Host();
+        const AncientTrialsScrollChestType allScrolls = (AncientTrialsScrollChestType)15;
+        Saved(MissionA, new WorldMissionWobblyIslandAncientTrialsData { bIntro = true, foundScrolls = allScrolls, deliveredScrolls = allScrolls,
+            bHasAllScrollsDeliveredPlayed = bScrollsScenePlayed });
+        Missions(MissionPrefab<WorldMissionWobblyIslandAncientTrials>(MissionA, null));
+        AncientTrialArchaeologistMissionDialog archaeologist = Add<AncientTrialArchaeologistMissionDialog>("Archaeologist", ("missionGUIDStr", MissionA),
+            ("scrollMissionDialog", Dialog("Find my scrolls")), ("deliveredAllScrollsDialog", Dialog("Bring them to the table")),
+            ("findingHatDialog", Dialog("Now find my hat")), ("deliveredHatScrollsDialog", Dialog("The trials await")));
+
+        archaeologist.RequestEnter(player);
+        Engine.Step(5);
+
+        Assert.Equal(expected, ShownLine);
+        Assert.Empty(exceptions);
+    }
+
     [Fact]
     public void FishermansCutsceneAfterEveryFishEndsTheSuperYachtMissionAndOpensItsPhoneBox()
     {
