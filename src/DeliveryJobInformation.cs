@@ -12,8 +12,8 @@ class DeliveryJobInformation : IHawkMessage
         // The count is a single byte, so Serialize must never write more than 255 items. Any ID
         // that cannot be resolved adds a null entry.
         int numItems = reader.ReadByte();
-        deliveryItems.Capacity = numItems;
         deliveryItems.Clear();
+        deliveryItems.Capacity = numItems;
 
         HawkNetworkManager networkManager = HawkNetworkManager.DefaultInstance;
         for (int i = 0; i < numItems; i++)

@@ -185,6 +185,19 @@ public class FoodJobTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    [Fact]
+    public void JobInformationWithFewerPizzasThanTrackedReplacesTheTrackedList()
+    {
+        DeliveryJobMission job = TakeJob(PizzaShop(), PlayerWithCharacter());
+        Assert.NotNull(job.GetFirstDeliveryObjectInstance());
+        HawkNetWriter noPizzas = new HawkNetWriter();
+        noPizzas.Write((byte)0);
+
+        job.GetJobInformationMessage().Deserialize(new HawkNetReader(noPizzas.AsArraySegment()));
+
+        Assert.Null(job.GetFirstDeliveryObjectInstance());
+    }
+
     public enum Failure { OutOfTime, PizzaLost, Quit }
 
     [Theory]
