@@ -226,7 +226,7 @@ public class PuzzleCoinMachine : HawkNetworkBehaviour
         ResetAllInputs();
         if (networkObject != null && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_ON_WRONG, RPCRecievers.Others);
+            networkObject.SendRPC(RPC_CLIENT_ON_WRONG, RPCRecievers.All);
             GenerateCode();
             
         }
