@@ -30,9 +30,7 @@ public class ConstructionRecycleMachineSeat : HawkNetworkBehaviour
 	{
 		if (networkObject != null && networkObject.IsServer())
 		{
-			// RPCRecievers.Local plays the sound on the server only. Other machines rely on their
-			// own calls.
-			networkObject.SendRPC(RPC_CLIENT_PLAY_CHAIR1_SOUND, RPCRecievers.Local);
+			networkObject.SendRPC(RPC_CLIENT_PLAY_CHAIR1_SOUND, RPCRecievers.All);
 		}
 	}
 
@@ -40,7 +38,7 @@ public class ConstructionRecycleMachineSeat : HawkNetworkBehaviour
 	{
 		if (networkObject != null && networkObject.IsServer())
 		{
-			networkObject.SendRPC(RPC_CLIENT_PLAY_CHAIR2_SOUND, RPCRecievers.Local);
+			networkObject.SendRPC(RPC_CLIENT_PLAY_CHAIR2_SOUND, RPCRecievers.All);
 		}
 	}
 
