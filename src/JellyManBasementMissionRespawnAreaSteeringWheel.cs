@@ -74,7 +74,7 @@ public class JellyManBasementMissionRespawnAreaSteeringWheel : HawkNetworking.Ha
 	{
 		if (playerController && networkObject != null)
 		{
-			networkObject.SendRPC(RPC_SERVER_RESPAWN, playerController.networkObject.GetOwner(), playerController.networkObject.GetNetworkID());
+			networkObject.SendRPC(RPC_SERVER_RESPAWN, HawkNetworking.RPCRecievers.Server, playerController.networkObject.GetNetworkID());
 		}
 	}
 
