@@ -114,7 +114,7 @@ public class IceCaveSnowBlocker : HawkNetworkBehaviour
 		yield return new WaitForSeconds(4f);
 		if (networkObject.IsServer())
 		{
-			networkObject.SendRPC(RPC_CLIENT_SET_SNOWBLOCKER_DISABLED, bBuffered: true, RPCRecievers.ServerExcludingSender);
+			networkObject.SendRPC(RPC_CLIENT_SET_SNOWBLOCKER_DISABLED, bBuffered: true, RPCRecievers.All);
 		}
 		bIsSnowBlockerChanging = false;
 	}
@@ -130,7 +130,7 @@ public class IceCaveSnowBlocker : HawkNetworkBehaviour
 		if (networkObject.IsServer())
 		{
 			bPlayedCutscene = true;
-			networkObject.SendRPC(RPC_CLIENT_CUTSCENE, RPCRecievers.AllExcludingSender);
+			networkObject.SendRPC(RPC_CLIENT_CUTSCENE, RPCRecievers.All);
 		}
 	}
 

@@ -1172,4 +1172,24 @@ public class WorldObjectTests : GameTest
         Assert.False(WorldMissionManager.Instance.IsPlayingCutscene(player));
         Assert.Empty(exceptions);
     }
+
+    [Fact]
+    public void IceCaveCutsceneOnTheServerSwapsTheSnowBlockerForTheClearedWayFourSecondsLater()
+    {
+        HostPlayer(0);
+        GameObject snow = new GameObject("Snow"), cleared = new GameObject("ClearedWay");
+        cleared.SetActive(false);
+        IceCaveSnowBlocker blocker = Add<IceCaveSnowBlocker>("SnowBlocker", ("respawnTrigger", Trigger<WobblyPlayerCharacterTrigger>("Respawn")),
+            ("cutsceneTrigger", Trigger<WobblyPlayerCharacterTrigger>("Cutscene")), ("showWhenSnowBlockerInvisible", new[] { cleared }),
+            ("showWhenSnowBlockerVisible", new[] { snow }), ("playOnCutsceneOneshots", new BaseParticle[0]));
+        Engine.Step(2);
+
+        blocker.ServerPlayCutscene();
+        Engine.Step(230);
+        Assert.True(snow.activeSelf);
+        Engine.Step(20);
+        Assert.False(snow.activeSelf);
+        Assert.True(cleared.activeSelf);
+        Assert.Empty(exceptions);
+    }
 }
