@@ -152,11 +152,11 @@ public class JackHammer : GrabStat, IHawkNetworkSubBehaviour
                {
                        if (bOn)
                        {
-                               networkObject.SendRPC(RPC_CLIENT_SET_ON, bBuffered: true, RPCRecievers.ServerExcludingSender, bOn);
+                               networkObject.SendRPC(RPC_CLIENT_SET_ON, bBuffered: true, RPCRecievers.All, bOn);
                        }
                        else
                        {
-                               networkObject.SendRPC(RPC_CLIENT_SET_ON, RPCRecievers.AllExcludingSender, bOn);
+                               networkObject.SendRPC(RPC_CLIENT_SET_ON, RPCRecievers.All, bOn);
                                // Clears the buffered on message after sending off, so a stored on
                                // state is not replayed afterwards.
                                networkObject.ClearBuffered(RPC_CLIENT_SET_ON);

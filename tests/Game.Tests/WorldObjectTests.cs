@@ -804,6 +804,27 @@ public class WorldObjectTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    [Fact]
+    public void JackhammerGrabbedOnTheServerRunsItsLoopingSoundUntilItIsLetGo()
+    {
+        PlayerController player = Freemode();
+        JackHammer hammer = Spawn<JackHammer>(PropPrefab(go =>
+        {
+            JackHammer x = go.AddComponent<JackHammer>();
+            Set(x, "rigidbody", go.GetComponent<Rigidbody>());
+            Set(x, "configurableJoint", go.AddComponent<ConfigurableJoint>());
+        }), BesideTheRightHand(player));
+        Rewired.Player input = Rewired.ReInput.players.GetPlayer(0);
+
+        input.SetButton("RightArmGrab", true);
+        Engine.Step(5);
+        Assert.True(Get<FMOD.Studio.EventInstance>(hammer, "instance").isValid());
+        input.SetButton("RightArmGrab", false);
+        Engine.Step(5);
+        Assert.False(Get<FMOD.Studio.EventInstance>(hammer, "instance").isValid());
+        Assert.Empty(exceptions);
+    }
+
     // ---------------------------------------------------------------- doors and gates
 
     /// <summary>A trigger zone under the door that tells it who comes and goes.</summary>
