@@ -53,9 +53,17 @@ public class ThreadManager : UnitySingleton<ThreadManager>
                     actions.Clear();
                 }
 
+                // One failing action does not end the thread, nor stop the actions after it.
                 foreach (System.Action action in newActions)
                 {
-                    action?.Invoke();
+                    try
+                    {
+                        action?.Invoke();
+                    }
+                    catch (System.Exception exception) when (exception is not ThreadInterruptedException)
+                    {
+                        Debug.LogException(exception);
+                    }
                 }
 
                 newActions.Clear();

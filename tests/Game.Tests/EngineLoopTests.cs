@@ -38,4 +38,17 @@ public class EngineLoopTests : GameTest
         Engine.Step(1);
         Assert.True(combiner.jobSettings.useMainThread);
     }
+
+    [Fact]
+    public void AnActionThatThrowsOnTheBackgroundThreadLeavesTheThreadRunningLaterActions()
+    {
+        ThreadManager.Run(() => throw new System.InvalidOperationException("no path found"));
+        Engine.Step(1);
+        Assert.True(System.Threading.SpinWait.SpinUntil(() => exceptions.Count > 0, 5000));
+
+        bool ran = false;
+        ThreadManager.Run(() => ran = true);
+        Assert.True(System.Threading.SpinWait.SpinUntil(() => ran, 5000));
+        Assert.Single(exceptions);
+    }
 }
