@@ -170,6 +170,7 @@ public class TransitionDoor : HawkNetworking.HawkNetworkBehaviour
     PlayerController controllerByNetworkId = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
     if (!controllerByNetworkId || !controllerByNetworkId.IsLocal())
       return;
+    UnitySingleton<WorldMissionManager>.Instance.StopCutscene(this, controllerByNetworkId);
     PlayerBasedUI playerBasedUI = controllerByNetworkId.GetPlayerBasedUI();
     if (!playerBasedUI)
       return;
@@ -179,7 +180,6 @@ public class TransitionDoor : HawkNetworking.HawkNetworkBehaviour
     UIPlayerBasedEffectsFade fadeCircleEffect = uiEffectsCanvas.GetFadeCircleEffect();
     if (!fadeCircleEffect)
       return;
-    UnitySingleton<WorldMissionManager>.Instance.StopCutscene(this, controllerByNetworkId);
     if (!this.bUseScreenFade)
       return;
     fadeCircleEffect.Fade_Out(3f);

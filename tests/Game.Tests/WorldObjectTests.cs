@@ -1162,11 +1162,10 @@ public class WorldObjectTests : GameTest
         Assert.Empty(exceptions);
     }
 
-    [Fact]
-    public void WalkingIntoATransitionDoorOpensItAndTakesThePlayerThroughInACutscene()
+    /// <summary>A walk-in door without a screen fade, to the basement's special scene.</summary>
+    TransitionDoor BasementDoor()
     {
         CaveScene("WobblyIsland_Basement", new Vector3(-30f, 1f, 12f));
-        PlayerController player = Freemode();
         Streaming(("specialScenes", new[] { "WobblyIsland_Basement" }));
         TeleportEnter through = Entrance("WobblyIsland_Basement");
         GameObject go = new GameObject("BasementDoor");
@@ -1179,6 +1178,15 @@ public class WorldObjectTests : GameTest
         Set(door, "autoTrigger", go.AddComponent<WobblyPlayerCharacterTrigger>());
         go.SetActive(true);
         Engine.Step(1);
+        return door;
+    }
+
+    [Fact]
+    public void WalkingIntoATransitionDoorOpensItAndTakesThePlayerThroughInACutscene()
+    {
+        PlayerController player = Freemode();
+        TransitionDoor door = BasementDoor();
+        GameObject go = door.gameObject;
 
         Engine.BeginContact(Body(player), go.GetComponent<Collider>());
         Engine.Step(1);
@@ -1211,6 +1219,22 @@ public class WorldObjectTests : GameTest
         Engine.Step(20);
         Assert.False(snow.activeSelf);
         Assert.True(cleared.activeSelf);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void ATransitionDoorWithoutAScreenFadeEndsThePlayersCutsceneEvenWithNoFadeEffect()
+    {
+        PlayerController player = Freemode();
+        TransitionDoor door = BasementDoor();
+        Object.Destroy(player.GetPlayerBasedUI().GetUIEffectsCanvas().GetFadeCircleEffect());
+        Engine.Step(1);
+
+        Engine.BeginContact(Body(player), door.GetComponent<Collider>());
+        Engine.Step(11);
+        Vector3 at = player.GetPlayerCharacter().GetPlayerPosition();
+        Assert.True(Vector2.Distance(new Vector2(-30f, 12f), new Vector2(at.x, at.z)) < 1f, at.ToString());
+        Assert.False(WorldMissionManager.Instance.IsPlayingCutscene(player));
         Assert.Empty(exceptions);
     }
 }
