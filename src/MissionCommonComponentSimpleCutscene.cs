@@ -24,6 +24,10 @@ public class MissionCommonComponentSimpleCutscene : MonoBehaviour
 
     private Coroutine cutsceneCoroutine;
 
+    // True from StartCutscene until the dialog has played: a stop then never reaches the coroutine's
+    // EndCutscene. A stop from the var setters comes while the coroutine runs on to its EndCutscene.
+    private bool bHoldingCutscene;
+
     List<PlayerController> cacheLocalPlayers = new List<PlayerController>();
 
     private void OnEnable()
@@ -70,9 +74,11 @@ public class MissionCommonComponentSimpleCutscene : MonoBehaviour
         {
             if (cutsceneCoroutine != null)
             {
-                // Stopping here skips EndCutscene, so the manager is not told the cutscene ended.
+                // Stopping here skips the coroutine's EndCutscene, so the players are released here.
                 StopCoroutine(cutsceneCoroutine);
                 cutsceneCoroutine = null;
+                if (bHoldingCutscene)
+                    UnitySingleton<WorldMissionManager>.Instance.EndCutscene(this, cacheLocalPlayers);
             }
         }
     }
@@ -91,10 +97,12 @@ public class MissionCommonComponentSimpleCutscene : MonoBehaviour
             UnitySingleton<GameInstance>.Instance.GetLocalPlayerControllersNonAlloc(cacheLocalPlayers);
 
             UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, cacheLocalPlayers);
+            bHoldingCutscene = true;
 
             if (cacheLocalPlayers.Count > 0)
             {
                 yield return missionDialog.PlayDialogLocally(cacheLocalPlayers);
+                bHoldingCutscene = false;
 
                 if (completedCutsceneVarSet != null && cacheLocalPlayers.Count > 0)
                 {

@@ -438,6 +438,35 @@ public class StoryTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    [Fact]
+    public void SimpleCutsceneWhoseVariableMovesAwayMidDialogLetsThePlayerGo()
+    {
+        Host();
+        WorldMissionManager manager = StepMission();
+        Add<MissionCommonComponentSimpleCutscene>("SimpleCutscene", ("requirements", new[] { AtStepOne() }),
+            ("missionDialog", Dialog("Wait here")), ("completedCutsceneVarSet", new[] { ToStepTwo() }));
+        Engine.Step(2);
+
+        StepVar().SetVariable(1);
+        Engine.Step(2);
+        Assert.Equal("Wait here", ShownLine);
+        StepVar().SetVariable(0);
+        Engine.Step(10);
+        Assert.Null(ShownLine);
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.True(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
+
+        // Played again to its end, its setter moves the step on (and so stops it) as it lets the player go.
+        StepVar().SetVariable(1);
+        Engine.Step(2);
+        Continue();
+        Engine.Step(10);
+        Assert.Equal(2, StepVar().GetVariable());
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.DoesNotContain(errors, x => x.Contains("cutscene"));
+        Assert.Empty(exceptions);
+    }
+
     static MissionCommonVar StepVar()
     {
         MissionCommonVar variable = new MissionCommonVar();
@@ -446,24 +475,33 @@ public class StoryTests : GameTest
         return variable;
     }
 
-    /// <summary>Mission A with a "step" variable, and a cutscene near the origin that plays at step 1 and
-    /// moves the story on to step 2.</summary>
-    WorldMissionManager StepOneCutscene()
+    /// <summary>Mission A with a "step" variable; it completes at step 3.</summary>
+    static WorldMissionManager StepMission() => Missions(MissionPrefab<WorldMissionCommon>(MissionA, null,
+        ("variables", new[] { new WorldMissionCommonVariable { name = "step", guid = Step } }),
+        ("missionRequirements", new[] { new WorldMissionCommonRequirements { subRequirements = new[] {
+            new WorldMissionCommonRequirementData { variableGUIDStr = Step, compareValue = 3, compare = CommonMissionCompareRequirement.GreaterThanEqualTo } } } })));
+
+    static MissionCommonComponentRequirement AtStepOne() => Add<MissionCommonComponentRequirement>("AtStepOne", ("requirements",
+        new[] { new MissionCommonComponentRequirementData { variable = StepVar(), compare = CommonMissionCompareRequirement.Equal, compareValue = 1 } }));
+
+    static MissionCommonVarSetter ToStepTwo()
     {
-        WorldMissionManager manager = Missions(MissionPrefab<WorldMissionCommon>(MissionA, null,
-            ("variables", new[] { new WorldMissionCommonVariable { name = "step", guid = Step } }),
-            ("missionRequirements", new[] { new WorldMissionCommonRequirements { subRequirements = new[] {
-                new WorldMissionCommonRequirementData { variableGUIDStr = Step, compareValue = 3, compare = CommonMissionCompareRequirement.GreaterThanEqualTo } } } })));
-        MissionCommonComponentRequirement atStepOne = Add<MissionCommonComponentRequirement>("AtStepOne", ("requirements",
-            new[] { new MissionCommonComponentRequirementData { variable = StepVar(), compare = CommonMissionCompareRequirement.Equal, compareValue = 1 } }));
         MissionCommonVarSetter toStepTwo = new MissionCommonVarSetter();
         Set(toStepTwo, "variable", StepVar());
         Set(toStepTwo, "setterType", MissionCommonVarSetter.MissionCommonVarSetterType.Set);
         Set(toStepTwo, "setValue", 2);
+        return toStepTwo;
+    }
+
+    /// <summary>Mission A with a "step" variable, and a cutscene near the origin that plays at step 1 and
+    /// moves the story on to step 2.</summary>
+    WorldMissionManager StepOneCutscene()
+    {
+        WorldMissionManager manager = StepMission();
         Networked<MissionCommonComponentCutscene>("StepOneCutscene", ("cutsceneRadius", Add<PlayerControllersRadius>("CutsceneRadius")),
             ("triggerEvent", Volume<WobblyPlayerCharacterTrigger>("Porch", new Vector3(0f, 0f, 30f))), ("startDialogVar", new MissionCommonVarSetter()),
-            ("requirements", new[] { atStepOne }), ("missionDialog", Dialog("Step one is done")), ("lines", new MissionCommonComponentMissionDialogLineData[0]),
-            ("completedDialogVar", toStepTwo));
+            ("requirements", new[] { AtStepOne() }), ("missionDialog", Dialog("Step one is done")), ("lines", new MissionCommonComponentMissionDialogLineData[0]),
+            ("completedDialogVar", ToStepTwo()));
         return manager;
     }
 
