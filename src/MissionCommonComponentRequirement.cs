@@ -56,8 +56,9 @@ public class MissionCommonComponentRequirement : MonoBehaviour {
     }
 
     /// <summary>
-    /// Only the variable requirements register callbacks. Time of day and object activity send no
-    /// change notification, so they are only re-checked when some other event triggers a check.
+    /// Only the variable requirements register callbacks, on their variable and on each variable
+    /// they compare against. Time of day and object activity send no change notification, so they
+    /// are only re-checked when some other event triggers a check.
     /// </summary>
     public void SetupVariableChangeCallback(WorldMissionCommon.OnMissionCommonVariableChanged callback)
     {
@@ -66,6 +67,10 @@ public class MissionCommonComponentRequirement : MonoBehaviour {
             for (int i = 0; i < requirements.Length; i++)
             {
                 requirements[i].variable.AddVariableChangeCallback(callback, true);
+                if (requirements[i].bCompareAgainstVariable)
+                    requirements[i].compareVar.AddVariableChangeCallback(callback, true);
+                if (requirements[i].bCompare2 && requirements[i].bCompare2AgainstVariable)
+                    requirements[i].compare2Var.AddVariableChangeCallback(callback, true);
             }
         }
     }
@@ -77,6 +82,10 @@ public class MissionCommonComponentRequirement : MonoBehaviour {
             for (int i = 0; i < requirements.Length; i++)
             {
                 requirements[i].variable.RemoveVariableChangeCallback(callback);
+                if (requirements[i].bCompareAgainstVariable)
+                    requirements[i].compareVar.RemoveVariableChangeCallback(callback);
+                if (requirements[i].bCompare2 && requirements[i].bCompare2AgainstVariable)
+                    requirements[i].compare2Var.RemoveVariableChangeCallback(callback);
             }
         }
     }

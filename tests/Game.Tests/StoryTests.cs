@@ -14,6 +14,7 @@ public class StoryTests : GameTest
     const string MissionA = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4e01", MissionB = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4e02";
     const string CameraGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f01", CutsceneGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f02";
     const string HatGuid = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f03", Step = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f05";
+    const string Target = "5d1e7a20-3c4b-4f6a-8e9d-0a1b2c3d4f06";
 
     PlayerController player;
 
@@ -467,6 +468,26 @@ public class StoryTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    [Fact]
+    public void RequirementAgainstAnotherVariableIsCheckedAgainWhenOnlyThatVariableChanges()
+    {
+        Host();
+        StepMission(new WorldMissionCommonVariable { name = "target", guid = Target });
+        MissionCommonVar target = new MissionCommonVar();
+        Set(target, "missionGUID", MissionA);
+        Set(target, "variableGUIDStr", Target);
+        MissionCommonComponentRequirement atTarget = Add<MissionCommonComponentRequirement>("AtTarget", ("requirements", new[] {
+            new MissionCommonComponentRequirementData { variable = StepVar(), bCompareAgainstVariable = true, compareVar = target, compare = CommonMissionCompareRequirement.Equal } }));
+        GameObject gate = new GameObject("OpenGate");
+        Add<MissionCommonComponentVisibility>("GateVisibility", ("requirements", new[] { atTarget }), ("showWhenComplete", new[] { gate }));
+        StepVar().SetVariable(2);
+        Assert.False(gate.activeSelf);
+
+        target.SetVariable(2);
+        Assert.True(gate.activeSelf);
+        Assert.Empty(exceptions);
+    }
+
     static MissionCommonVar StepVar()
     {
         MissionCommonVar variable = new MissionCommonVar();
@@ -475,9 +496,9 @@ public class StoryTests : GameTest
         return variable;
     }
 
-    /// <summary>Mission A with a "step" variable; it completes at step 3.</summary>
-    static WorldMissionManager StepMission() => Missions(MissionPrefab<WorldMissionCommon>(MissionA, null,
-        ("variables", new[] { new WorldMissionCommonVariable { name = "step", guid = Step } }),
+    /// <summary>Mission A with a "step" variable (and any more); it completes at step 3.</summary>
+    static WorldMissionManager StepMission(params WorldMissionCommonVariable[] more) => Missions(MissionPrefab<WorldMissionCommon>(MissionA, null,
+        ("variables", more.Prepend(new WorldMissionCommonVariable { name = "step", guid = Step }).ToArray()),
         ("missionRequirements", new[] { new WorldMissionCommonRequirements { subRequirements = new[] {
             new WorldMissionCommonRequirementData { variableGUIDStr = Step, compareValue = 3, compare = CommonMissionCompareRequirement.GreaterThanEqualTo } } } })));
 
