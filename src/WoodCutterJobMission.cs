@@ -230,8 +230,8 @@ public class WoodCutterJobMission : JobMission
         int spawnCount = 0;
         spawnedTreeInstances = new List<HawkNetworkBehaviour>(maxTrees);
 
-        // spawnCount only rises in the async callback, so this loop ends because each pass removes
-        // a point; it runs until the points run out, whatever maxTrees is.
+        // spawnCount counts requested spawns, so the loop stops at maxTrees even if the spawn
+        // callbacks run later; each pass also removes a point, so it stops when the points run out.
         while (spawnCount < maxTrees && potentailSpawnPoints.Count > 0)
         {
             int randomIndex = UnityEngine.Random.Range(0, potentailSpawnPoints.Count);
@@ -260,7 +260,6 @@ public class WoodCutterJobMission : JobMission
                                 // find the trees and show their minimap icons.
                                 jobInformation.treeNetworkids.Add(treeBehaviour.networkObject.GetNetworkID());
                                 spawnedTreeInstances.Add(treeBehaviour);
-                                spawnCount++;
                             }
                             else
                             {
@@ -276,6 +275,7 @@ public class WoodCutterJobMission : JobMission
                     false,
                     true
                 );
+                spawnCount++;
             }
         }
     }
