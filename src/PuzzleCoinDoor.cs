@@ -88,8 +88,9 @@ public class PuzzleCoinDoor : HawkNetworkSubBehaviour
 
     private void OnColliderTriggerEnter(ColliderTriggerEvent triggerEvent, Collider collider)
     {
-        // Ignores entries during a check or cooldown, after success, or before the network start.
-        if (coroutine != null || bComplete || networkObject == null)
+        // Ignores entries during a check or cooldown, after success, before the network start, or
+        // on a client (only the server places and checks the coin).
+        if (coroutine != null || bComplete || networkObject == null || !networkObject.IsServer())
             return;
         
         DynamicObject dynamicObject = UnityExtensions.GetComponentElseParent<DynamicObject>(collider.gameObject);
