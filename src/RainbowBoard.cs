@@ -225,7 +225,7 @@ public class RainbowBoard : StaticObject
 		// The RPC is handled on the main thread because it touches Unity objects.
 		MainThreadManager.Run(delegate
 		{
-			reader.ReadBytesAndSize();
+			boardData.Deserialize(reader.ReadBytesAndSize());
 			RefreshColorBoard();
 		}, UpdateMode.Update, true);
 	}
