@@ -4,8 +4,7 @@ using HawkNetworking;
 using UnityEngine;
 
 /// <summary>
-/// Network message carrying the palette colours and the drop index. Per-tile colour indices are not
-/// part of the serialized data.
+/// Network message carrying the palette colours, the drop index and each tile's colour index.
 /// </summary>
 public class RainbowBoardData : IHawkMessage
 {
@@ -31,6 +30,10 @@ public class RainbowBoardData : IHawkMessage
 		}
 		// Sent as an sbyte, which covers -1 for "none" and the five colour indices.
 		tileMaterialDropIndex = reader.ReadSByte();
+		for (int i = 0; i < tilesMaterialIndex.Length; ++i)
+		{
+			tilesMaterialIndex[i] = reader.ReadByte();
+		}
 	}
 
 	public void Serialize(HawkNetWriter writer)
@@ -40,6 +43,10 @@ public class RainbowBoardData : IHawkMessage
 			writer.Write(sharedMaterial.color);
 		}
 		writer.Write((sbyte)tileMaterialDropIndex);
+		foreach (byte tileMaterialIndex in tilesMaterialIndex)
+		{
+			writer.Write(tileMaterialIndex);
+		}
 	}
 
 	public Material[] sharedMaterials;

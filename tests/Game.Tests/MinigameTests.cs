@@ -352,6 +352,25 @@ public class MinigameTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    // ---- Rainbow board ----
+
+    [Fact]
+    public void RainbowBoardMessageCarriesThePaletteTheDropAndEachTilesColourToAnotherPeer()
+    {
+        Material tile = new Material(Shader.Find("Standard"));
+        RainbowBoardData sent = new RainbowBoardData(tile, 5, 3) { tileMaterialDropIndex = 2 };
+        sent.tilesMaterialIndex[0] = 4;
+        sent.tilesMaterialIndex[2] = 2;
+        sent.sharedMaterials[4].color = Color.red;
+        RainbowBoardData received = new RainbowBoardData(tile, 5, 3);
+
+        received.Deserialize(sent.SerializeNonAlloc());
+
+        Assert.Equal(new byte[] { 4, 0, 2 }, received.tilesMaterialIndex);
+        Assert.Equal(Color.red, received.sharedMaterials[4].color);
+        Assert.Equal(2, received.tileMaterialDropIndex);
+    }
+
     // ---- Temple: coin machine ----
 
     [Fact]
