@@ -45,6 +45,23 @@ public class RespawnSystem : HawkNetworkBehaviour
         // Taken before the overlap pass below, because OnServerPlayerEnter goes through
         // defaultRespawnOptions and would throw while it is still null.
         defaultRespawnOptions = GetComponentsInChildren<DefaultRespawnOption>();
+
+        // Fills the list in place; the order of the child components sets each option's index, and
+        // server and client rely on it matching. Bound before the overlap pass too, since an option
+        // without its system makes nothing available.
+        GetComponentsInChildren(respawnOptions);
+        if (respawnOptions != null)
+        {
+            for (int i = 0; i < respawnOptions.Count; i++)
+            {
+                RespawnOption option = respawnOptions[i];
+                if (option)
+                {
+                    option.SetRespawnSystem(i, this);
+                }
+            }
+        }
+
         if (characterTrigger)
         {
             // Players already inside the trigger when it wakes would not raise an enter event, so
@@ -61,21 +78,6 @@ public class RespawnSystem : HawkNetworkBehaviour
 
             characterTrigger.onServerPlayerEnter += OnServerPlayerEnter;
             characterTrigger.onServerPlayerExit += OnServerPlayerExit;
-        }
-
-        // Fills the list in place; the order of the child components sets each option's index, and
-        // server and client rely on it matching.
-        GetComponentsInChildren(respawnOptions);
-        if (respawnOptions != null)
-        {
-            for (int i = 0; i < respawnOptions.Count; i++)
-            {
-                RespawnOption option = respawnOptions[i];
-                if (option)
-                {
-                    option.SetRespawnSystem(i, this);
-                }
-            }
         }
     }
 

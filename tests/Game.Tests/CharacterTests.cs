@@ -586,6 +586,32 @@ public class CharacterTests : GameTest
         Assert.Empty(exceptions);
     }
 
+    /// <summary>A respawn system added to a volume the player already stands in takes them in at once, with its option.
+    /// </summary>
+    [Fact]
+    public void ARespawnSystemThatWakesAroundThePlayerGivesThemItsOption()
+    {
+        WobblyPlayerCharacterTrigger volume = Volume<WobblyPlayerCharacterTrigger>("RespawnSystem", SpawnPosition);
+        DefaultRespawnOption option = new GameObject("Option").AddComponent<DefaultRespawnOption>();
+        option.transform.SetParent(volume.transform, false);
+        Set(option, "overrideSpawnPoint", SpawnPoint("OptionSpawnPoint", new Vector3(-30f, 0f, 0f)));
+        UndermapTrigger undermap = Volume<UndermapTrigger>("Undermap", new Vector3(0f, -50f, 0f));
+        Play();
+        Enter(volume);
+        Engine.Step(2);
+
+        RespawnSystem system = volume.gameObject.AddComponent<RespawnSystem>();
+        Engine.Step(2);
+        Assert.Same(system, player.GetRespawnSystem());
+        Assert.Equal(new RespawnOption[] { option }, system.GetRespawnOptions(player));
+        character.SetPlayerPosition(new Vector3(20f, -50f, 0f));
+        Enter(undermap);
+        Engine.Step(5);
+
+        Near(new Vector3(-30f, 0f, 0f), player.GetPlayerCharacter().GetCenterFeetPosition());
+        Assert.Empty(exceptions);
+    }
+
     [Fact]
     public void LeavingARespawnSystemForgetsItsOptions()
     {
