@@ -24,8 +24,9 @@ public class MissionCommonComponentSimpleCutscene : MonoBehaviour
 
     private Coroutine cutsceneCoroutine;
 
-    // True from StartCutscene until the dialog has played: a stop then never reaches the coroutine's
-    // EndCutscene. A stop from the var setters comes while the coroutine runs on to its EndCutscene.
+    // True from StartCutscene until the dialog has played: a stop (Check's, or OnDisable's) then never
+    // reaches the coroutine's EndCutscene. A stop from the var setters comes while the coroutine runs
+    // on to its EndCutscene.
     private bool bHoldingCutscene;
 
     List<PlayerController> cacheLocalPlayers = new List<PlayerController>();
@@ -49,6 +50,23 @@ public class MissionCommonComponentSimpleCutscene : MonoBehaviour
             for (int i = 0; i < requirements.Length; i++)
             {
                 requirements[i].UnsetupVariableChangeCallback(OnVariableChanged);
+            }
+        }
+
+        // Deactivating the object kills the coroutine before its EndCutscene (disabling only this
+        // component does not, so it is stopped here too): the players are released as in Check, and
+        // a later Check can start a new one.
+        if (cutsceneCoroutine != null)
+        {
+            StopCoroutine(cutsceneCoroutine);
+            cutsceneCoroutine = null;
+            if (bHoldingCutscene)
+            {
+                bHoldingCutscene = false;
+                // While a scene is torn down the manager may be gone already, and looking it up would
+                // make a new one.
+                if (UnitySingleton<WorldMissionManager>.InstanceExists)
+                    UnitySingleton<WorldMissionManager>.Instance.EndCutscene(this, cacheLocalPlayers);
             }
         }
     }

@@ -469,6 +469,37 @@ public class StoryTests : GameTest
     }
 
     [Fact]
+    public void SimpleCutsceneDeactivatedMidDialogLetsThePlayerGoAndPlaysAgainOnceActive()
+    {
+        Host();
+        WorldMissionManager manager = StepMission();
+        MissionCommonComponentSimpleCutscene cutscene = Add<MissionCommonComponentSimpleCutscene>("SimpleCutscene",
+            ("requirements", new[] { AtStepOne() }), ("missionDialog", Dialog("Wait here")), ("completedCutsceneVarSet", new[] { ToStepTwo() }));
+        Engine.Step(2);
+
+        StepVar().SetVariable(1);
+        Engine.Step(2);
+        Assert.Equal("Wait here", ShownLine);
+        cutscene.gameObject.SetActive(false);
+        StepVar().SetVariable(0);
+        Engine.Step(10);
+        Assert.Null(ShownLine);
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.True(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
+
+        cutscene.gameObject.SetActive(true);
+        StepVar().SetVariable(1);
+        Engine.Step(2);
+        Assert.Equal("Wait here", ShownLine);
+        Continue();
+        Engine.Step(10);
+        Assert.Equal(2, StepVar().GetVariable());
+        Assert.False(manager.IsPlayingCutscene(player));
+        Assert.DoesNotContain(errors, x => x.Contains("cutscene"));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
     public void RequirementAgainstAnotherVariableIsCheckedAgainWhenOnlyThatVariableChanges()
     {
         Host();
