@@ -105,7 +105,7 @@ public abstract class PlayerVehicleTrailerControl : MonoBehaviour
         // Sent before the parent is set, so clients learn the new layer and driver first; the
         // server itself only sets the layer through ClientTrailerStatChanged, if that RPC reaches
         // it.
-        ServerSetTrailerStat(connectedLayer, connectedParent.GetDriverPlayerController());
+        ServerSetTrailerStat(connectedLayer, connectedParent ? connectedParent.GetDriverPlayerController() : null);
         
         SetConnectedParent(connectedParent);
     }

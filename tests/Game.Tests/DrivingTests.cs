@@ -639,4 +639,28 @@ public class DrivingTests : GameTest
         Assert.False(second.IsConnected());
         Assert.Empty(exceptions);
     }
+
+    [Fact]
+    public void ATrailerHitchesBehindALooseTrailer()
+    {
+        HostPlayer(0);
+        GameObject trailerPrefab = RegisteredPrefab("Trailer", go =>
+        {
+            BuildCar(go);
+            go.AddComponent<PlayerVehicleTrailerControlGeneral>();
+            Child(go, "Hook", new Vector3(0f, 0f, 2.5f)).gameObject.AddComponent<PlayerVehicleTrailerConnectorPart>();
+            Child(go, "Hitch", new Vector3(0f, 0f, -2.5f)).gameObject.AddComponent<PlayerVehicleTrailerConnector>().GetComponent<SphereCollider>().isTrigger = true;
+        });
+        PlayerVehicleRoad front = Spawn<PlayerVehicleRoad>(trailerPrefab);
+        PlayerVehicleRoad rear = Spawn<PlayerVehicleRoad>(trailerPrefab, new Vector3(0f, 0f, -5f));
+        Engine.Step(200); // past the hitch's wait after the start
+        PlayerVehicleTrailerConnector hitch = front.GetComponentInChildren<PlayerVehicleTrailerConnector>();
+
+        Engine.BeginContact(hitch.GetComponent<Collider>(), rear.GetComponentInChildren<PlayerVehicleTrailerConnectorPart>().GetComponent<Collider>());
+        Engine.Step(1);
+
+        Assert.Same(rear, hitch.GetConnectedVehicle());
+        Assert.Null(rear.GetComponent<PlayerVehicleTrailerControl>().GetParentVehicle());
+        Assert.Empty(exceptions);
+    }
 }
