@@ -102,9 +102,8 @@ public abstract class PlayerVehicleTrailerControl : MonoBehaviour
 
     void TrailerConnected(PlayerVehicle connectedParent, PlayerVehicleTrailerConnector connectedTrailer, int connectedLayer)
     {
-        // Sent before the parent is set, so clients learn the new layer and driver first; the
-        // server itself only sets the layer through ClientTrailerStatChanged, if that RPC reaches
-        // it.
+        // Sent before the parent is set, so every peer, the server included, learns the new layer
+        // and driver first through ClientTrailerStatChanged.
         ServerSetTrailerStat(connectedLayer, connectedParent ? connectedParent.GetDriverPlayerController() : null);
         
         SetConnectedParent(connectedParent);
@@ -257,11 +256,11 @@ public abstract class PlayerVehicleTrailerControl : MonoBehaviour
                 // Payload in order: timestep, layer as sbyte, has-driver flag, then the driver's
                 // network ID only when the flag is true; ClientTrailerStatChanged reads them in
                 // that order.
-                networkObject.SendRPC(RPC_CLIENT_TRAILER_STAT_CHANGED, true, RPCRecievers.Others, HawkNetworkManager.DefaultInstance.GetTimestep(), (sbyte)connectedLayer, true, driverController.networkObject.GetNetworkID());
+                networkObject.SendRPC(RPC_CLIENT_TRAILER_STAT_CHANGED, true, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), (sbyte)connectedLayer, true, driverController.networkObject.GetNetworkID());
             }
             else
             {
-                networkObject.SendRPC(RPC_CLIENT_TRAILER_STAT_CHANGED, true, RPCRecievers.Others, HawkNetworkManager.DefaultInstance.GetTimestep(), (sbyte)connectedLayer, false);
+                networkObject.SendRPC(RPC_CLIENT_TRAILER_STAT_CHANGED, true, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), (sbyte)connectedLayer, false);
             }
         }
     }

@@ -663,4 +663,38 @@ public class DrivingTests : GameTest
         Assert.Null(rear.GetComponent<PlayerVehicleTrailerControl>().GetParentVehicle());
         Assert.Empty(exceptions);
     }
+
+    [Fact]
+    public void ATrailerHitchedToADrivenCarOnTheHostKnowsItsLayerAndDriverAndStaysHitchedForTheNextDriver()
+    {
+        PlayerController player = HostPlayerWithCharacter();
+        PlayerVehicleRoad car = Spawn<PlayerVehicleRoad>(RegisteredPrefab("Car", go =>
+        {
+            BuildCar(go);
+            Child(go, "Hitch", new Vector3(0f, 0f, -2.5f)).gameObject.AddComponent<PlayerVehicleTrailerConnector>().GetComponent<SphereCollider>().isTrigger = true;
+        }));
+        PlayerVehicleTrailerControl trailer = Spawn<PlayerVehicleRoad>(RegisteredPrefab("Trailer", go =>
+        {
+            BuildCar(go);
+            go.AddComponent<PlayerVehicleTrailerControlGeneral>();
+            Child(go, "Hook", new Vector3(0f, 0f, 2.5f)).gameObject.AddComponent<PlayerVehicleTrailerConnectorPart>();
+        }), new Vector3(0f, 0f, -5f)).GetComponent<PlayerVehicleTrailerControl>();
+        Engine.Step(200); // past the hitch's wait after the start
+        Enter(car, player);
+
+        Engine.BeginContact(car.GetComponentInChildren<PlayerVehicleTrailerConnector>().GetComponent<Collider>(),
+            trailer.GetComponentInChildren<PlayerVehicleTrailerConnectorPart>().GetComponent<Collider>());
+        Engine.Step(1);
+        Assert.Equal(1, trailer.GetConnectedLayer());
+        Assert.Same(player, trailer.GetConnectedDriver());
+
+        car.GetActionEnterExitInteract().RequestExit(player);
+        Engine.Step(2);
+        Enter(car, player);
+
+        Assert.True(trailer.IsConnected());
+        Assert.Equal(1, trailer.GetConnectedLayer());
+        Assert.Same(player, trailer.GetConnectedDriver());
+        Assert.Empty(exceptions);
+    }
 }
