@@ -65,9 +65,9 @@ public class UIPlayerBasedEffectsTelescope : UIPlayerBasedCanvas
         RectTransform selfRectTransform = GetComponent<RectTransform>();
         Vector2 screenRectBounds = new Vector2(selfRectTransform.rect.width, selfRectTransform.rect.height);
 
-        // After this, worldBounds is the pan limit, world size minus the canvas rect. For example,
-        // 1920x1080 on a 1280x720 canvas leaves ±640 by ±360.
-        worldBounds -= screenRectBounds;
+        // After this, worldBounds is the pan limit each way from the centred start: half of the world
+        // size less the canvas rect. For example, 1920x1080 on a 1280x720 canvas leaves ±320 by ±180.
+        worldBounds = (worldBounds - screenRectBounds) * 0.5f;
     }
 
     private void OnDestroy()

@@ -476,6 +476,36 @@ public class CharacterTests : GameTest
     }
 
     [Fact]
+    public void ATelescopePannedAllTheWayStopsWhereTheEdgeOfItsWorldImageMeetsTheEdgeOfTheView()
+    {
+        ActionEnterExitInteract stand = Seat<Telescope, ActionEnterExitInteract>("Telescope");
+        // Its canvas prefab: a 1280 by 720 view onto the world image (1920 by 1080, the view's default).
+        GameObject view = new GameObject("Telescope-Canvas", typeof(RectTransform));
+        view.SetActive(false);
+        ((RectTransform)view.transform).sizeDelta = new Vector2(1280f, 720f);
+        UIPlayerBasedEffectsTelescope telescopeView = view.AddComponent<UIPlayerBasedEffectsTelescope>();
+        GameObject world = new GameObject("World", typeof(RectTransform));
+        world.transform.SetParent(view.transform, false);
+        Set(telescopeView, "worldObject", world.transform);
+        Engine.AddResource("Prefabs/UI/Telescope-Canvas", view);
+        view.SetActive(true);
+        Set(stand.GetComponent<Telescope>(), "actionInteract", stand);
+        Set(stand.GetComponent<Telescope>(), "telecopeCanvasPrefab", telescopeView);
+        Play();
+        Press("ActionEnterExitInteract");
+        Transform shownWorld = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedEffectsTelescope>().transform.Find("World");
+
+        // Two seconds at full look input pan 2000 units each way, far past the image's edges (±320 by ±180 from its
+        // centred start).
+        Input.SetAxis("LookDeltaX", 1f);
+        Input.SetAxis("LookDeltaY", -1f);
+        Engine.Step(120);
+
+        Near(new Vector3(320f, -180f, 0f), shownWorld.localPosition);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
     public void InteractEntersTheNearestSeat()
     {
         ActionEnterExitInteract near = Seat<Toilet, ActionEnterExitInteract>("Near", -0.5f);
