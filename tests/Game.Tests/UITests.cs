@@ -273,4 +273,26 @@ public class UITests : GameTest
         Assert.False(tabs[1].interactable);
         Assert.True(tabs[0].interactable);
     }
+
+    [Fact]
+    public void CutoutMaskDrawsWithOneNotEqualStencilMaterialMadeAgainOnlyWhenItsBaseMaterialChanges()
+    {
+        UIRawImageCutoutMask cutout = new GameObject("Cutout").AddComponent<UIRawImageCutoutMask>();
+
+        // The UI system reads the material on each rebuild of the graphic.
+        Material first = cutout.materialForRendering;
+        Assert.Same(first, cutout.materialForRendering);
+        Assert.Equal((int)UnityEngine.Rendering.CompareFunction.NotEqual, first.GetInt("_StencilComp"));
+
+        cutout.material = new Material(Shader.Find("UI/Default"));
+        Material second = cutout.materialForRendering;
+        Assert.NotSame(first, second);
+        Assert.Equal((int)UnityEngine.Rendering.CompareFunction.NotEqual, second.GetInt("_StencilComp"));
+        Engine.Step(1);
+        Assert.False(first);
+
+        Object.Destroy(cutout.gameObject);
+        Engine.Step(1);
+        Assert.False(second);
+    }
 }

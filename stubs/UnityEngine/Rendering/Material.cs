@@ -73,6 +73,7 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => properties.Set(nameID, value);
         public void SetInt(string name, int value) => SetInt(Shader.PropertyToID(name), value);
         public void SetInt(int nameID, int value) => properties.Set(nameID, (float)value);
+        public int GetInt(string name) => (int)properties.Get<float>(Shader.PropertyToID(name));
         public void SetVector(int nameID, Vector4 value) => properties.Set(nameID, value);
         public void SetTexture(int nameID, Texture value) => properties.Set(nameID, value);
     }
