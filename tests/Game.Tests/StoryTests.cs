@@ -439,37 +439,10 @@ public class StoryTests : GameTest
         Assert.Empty(exceptions);
     }
 
-    [Fact]
-    public void SimpleCutsceneWhoseVariableMovesAwayMidDialogLetsThePlayerGo()
-    {
-        Host();
-        WorldMissionManager manager = StepMission();
-        Add<MissionCommonComponentSimpleCutscene>("SimpleCutscene", ("requirements", new[] { AtStepOne() }),
-            ("missionDialog", Dialog("Wait here")), ("completedCutsceneVarSet", new[] { ToStepTwo() }));
-        Engine.Step(2);
-
-        StepVar().SetVariable(1);
-        Engine.Step(2);
-        Assert.Equal("Wait here", ShownLine);
-        StepVar().SetVariable(0);
-        Engine.Step(10);
-        Assert.Null(ShownLine);
-        Assert.False(manager.IsPlayingCutscene(player));
-        Assert.True(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
-
-        // Played again to its end, its setter moves the step on (and so stops it) as it lets the player go.
-        StepVar().SetVariable(1);
-        Engine.Step(2);
-        Continue();
-        Engine.Step(10);
-        Assert.Equal(2, StepVar().GetVariable());
-        Assert.False(manager.IsPlayingCutscene(player));
-        Assert.DoesNotContain(errors, x => x.Contains("cutscene"));
-        Assert.Empty(exceptions);
-    }
-
-    [Fact]
-    public void SimpleCutsceneDeactivatedMidDialogLetsThePlayerGoAndPlaysAgainOnceActive()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void SimpleCutsceneStoppedMidDialogLetsThePlayerGoAndPlaysAgain(bool bDeactivated)
     {
         Host();
         WorldMissionManager manager = StepMission();
@@ -480,13 +453,16 @@ public class StoryTests : GameTest
         StepVar().SetVariable(1);
         Engine.Step(2);
         Assert.Equal("Wait here", ShownLine);
-        cutscene.gameObject.SetActive(false);
+        // Stopped by its variable moving away, or by its object being deactivated (the variable then moves while it
+        // is inactive, so no Check runs).
+        cutscene.gameObject.SetActive(!bDeactivated);
         StepVar().SetVariable(0);
         Engine.Step(10);
         Assert.Null(ShownLine);
         Assert.False(manager.IsPlayingCutscene(player));
         Assert.True(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
 
+        // Played again to its end, its setter moves the step on (and so stops it) as it lets the player go.
         cutscene.gameObject.SetActive(true);
         StepVar().SetVariable(1);
         Engine.Step(2);
